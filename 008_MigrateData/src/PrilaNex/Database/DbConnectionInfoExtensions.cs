@@ -1,0 +1,383 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Threading.Tasks;
+using Dapper;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PrilaNex.AppModel.Sql;
+
+namespace PrilaNex.Database
+{
+    /// <summary>
+    /// Extension methods that read and write catalog data for whichever dialect the scoped
+    /// connection carries. Names are embedded as quoted literals through the dialect rather than
+    /// passed as parameters.
+    /// </summary>
+    public static class DbConnectionInfoExtensions
+    {
+        public static IEnumerable<string> GetSchemaNames(this ScopedDbConnection connection)
+        {
+            var dialect = connection.Dialect;
+            return connection.Connection.Query<string>(dialect.SchemasNamesQuery());
+        }
+
+        public static IEnumerable<string> GetTableAndViewNames(this ScopedDbConnection connection, string schemaName, bool viewsAlso)
+        {
+            var dialect = connection.Dialect;
+            return connection.Connection.Query<string>(dialect.TableNamesQuery(dialect.QuoteValue(schemaName), viewsAlso));
+        }
+
+        /// <summary>
+        /// Returns null when the table has no comment or extended property, or when the JSON
+        /// comment lacks the key. On PostgreSQL the whole table comment is expected to be a JSON
+        /// object, and any other comment text makes JObject.Parse throw.
+        /// </summary>
+        public static async Task<string> GetTableCustomPropertyAsync(
+            this ScopedDbConnection connection, 
+            string schemaName, 
+            string tableName,
+            string propertyName)
+        {
+            var dialect = connection.Dialect;
+
+            switch (dialect)
+            {
+                // Only minor_id = 0 rows are taken, so properties attached to columns of the same
+                // table are excluded.
+                case SqlServerDialect _:
+                    return await connection.Connection.QuerySingleOrDefaultAsync<string>($@"
+SELECT ep.value
+FROM sys.extended_properties ep
+JOIN sys.objects obj ON ep.major_id = obj.object_id and ep.minor_id = 0
+WHERE obj.type in ('U', 'V') and 
+obj.schema_id = SCHEMA_ID({dialect.QuoteValue(schemaName)}) and obj.name = {dialect.QuoteValue(tableName)}
+and ep.name = {dialect.QuoteValue(propertyName)}
+");
+
+                case PostgreSqlDialect _:
+
+                    var text = await connection.Connection.QuerySingleOrDefaultAsync<string>($@"
+SELECT
+    obj_description(format('%s.%s', {dialect.QuoteValue(schemaName)}, {dialect.QuoteValue(tableName)})::regclass::oid) AS table_comment;
+");
+
+                    var jobject = string.IsNullOrEmpty(text) ? null : JObject.Parse(text);
+                    return (string)jobject?.Property(propertyName)?.Value;
+
+                default:
+                    throw new NotSupportedException();
+            }
+        }
+
+        /// <summary>
+        /// Upserts one property. On PostgreSQL the existing JSON comment is read, merged and
+        /// written back, so other keys in it are kept.
+        /// </summary>
+        public static async Task SetTableCustomPropertyAsync(
+            this ScopedDbConnection connection, 
+            string schema, 
+            string tableName,
+            string propertyName,
+            string value)
+        {
+            var dialect = connection.Dialect;
+
+            var s_schema = dialect.QuoteValue(schema);
+            var s_tableName = dialect.QuoteValue(tableName);
+            var s_propertyName = dialect.QuoteValue(propertyName);
+            var s_value = dialect.QuoteValue(value);
+
+            switch (dialect)
+            {
+                // Joins sys.tables, not sys.objects, so the existence check only sees tables. A
+                // view would always fall through to sp_addextendedproperty.
+                case SqlServerDialect _:
+
+                    var cmd1 = $@"
+IF EXISTS (
+    SELECT 1 FROM sys.extended_properties ep
+    JOIN sys.tables t ON ep.major_id = t.object_id and ep.minor_id = 0
+    JOIN sys.schemas s ON t.schema_id = s.schema_id
+    WHERE ep.name = {s_propertyName}
+      AND s.name = {s_schema}
+      AND t.name = {s_tableName}
+)
+BEGIN
+    EXEC sys.sp_updateextendedproperty  
+        @name = {s_propertyName},  
+        @value = {s_value},  
+        @level0type = N'SCHEMA', @level0name = {s_schema},  
+        @level1type = N'TABLE',  @level1name = {s_tableName};
+END
+ELSE
+BEGIN
+    EXEC sys.sp_addextendedproperty  
+        @name = {s_propertyName},  
+        @value = {s_value},  
+        @level0type = N'SCHEMA', @level0name = {s_schema},  
+        @level1type = N'TABLE',  @level1name = {s_tableName};
+END
+";
+                    await connection.Connection.ExecuteAsync(cmd1);
+                    break;
+
+                case PostgreSqlDialect _:
+
+                    var cmd2 = $@"
+SELECT
+    obj_description(format('%s.%s', {s_schema}, {s_tableName})::regclass::oid) AS table_comment;
+";
+                    var text = await connection.Connection.QuerySingleOrDefaultAsync<string>(cmd2);
+                    // The empty-comment case starts from an empty object so the first property
+                    // creates a valid JSON comment.
+                    var jobject = string.IsNullOrEmpty(text) ? JObject.Parse("{}") : JObject.Parse(text);
+                    jobject[propertyName] = value;
+
+                    // Identifiers are quoted with QuoteIdentifier here, while the read above used
+                    // QuoteValue inside format(); both must name the same relation.
+                    cmd2 = $"COMMENT ON TABLE {dialect.QuoteIdentifier(schema)}.{dialect.QuoteIdentifier(tableName)} IS {dialect.QuoteValue(jobject.ToString(Formatting.None))};";
+
+                    await connection.Connection.ExecuteAsync(cmd2);
+                    break;
+
+                default:
+                    throw new NotSupportedException();
+            }
+        }
+
+        public static IEnumerable<DbColumnInformation> GetColumnInformation(this ScopedDbConnection connection,
+                string schemaName,
+                string tableName)
+        {
+            var dialect = connection.Dialect;
+            var query = dialect.ColumnInformationQuery(
+                dialect.QuoteValue(schemaName),
+                dialect.QuoteValue(tableName));
+            return connection.Connection.Query<DbColumnInformation>(query);
+        }
+
+        /// <summary>
+        /// Returns one row per (column, property). On PostgreSQL each column comment is a JSON
+        /// object and is flattened into one row per key, so a non-JSON column comment throws.
+        /// </summary>
+        public static async Task<IEnumerable<DbColumnCustomMetadata>> GetColumnCustomMetadataAsync(this ScopedDbConnection connection,
+            string schemaName,
+            string tableName)
+        {
+            var dialect = connection.Dialect;
+
+            switch (dialect)
+            {
+                case SqlServerDialect _:
+                    var cmd = $@"
+SELECT 
+    ep.name AS property_name,
+    ep.value AS property_value,
+    obj.name AS table_name,
+    col.name AS column_name
+FROM sys.extended_properties ep
+JOIN sys.objects obj ON ep.major_id = obj.object_id
+JOIN sys.columns col ON ep.major_id = col.object_id AND ep.minor_id = col.column_id
+WHERE obj.type in ('U', 'V') and
+obj.schema_id = SCHEMA_ID({dialect.QuoteValue(schemaName)}) and obj.name = {dialect.QuoteValue(tableName)}
+";
+                    return await connection.Connection.QueryAsync<DbColumnCustomMetadata>(cmd);
+
+                case PostgreSqlDialect _:
+
+                    var rows = await connection.GetPostgresColumnCommentAsync(schemaName, tableName);
+
+                    return rows.SelectMany(c =>
+                    {
+                        // A column with an empty comment contributes no rows instead of failing to
+                        // parse.
+                        var cp = string.IsNullOrEmpty(c.property_value) ? null : JObject.Parse(c.property_value);
+                        return cp?.Properties().Select(jp =>
+                           new DbColumnCustomMetadata
+                           {
+                               table_name = c.table_name,
+                               column_name = c.column_name,
+                               property_name = jp.Name,
+                               property_value = (string)jp.Value
+                           }) ?? Enumerable.Empty<DbColumnCustomMetadata>();
+                    });
+
+                default:
+                    throw new NotSupportedException();
+            }
+        }
+
+        /// <summary>
+        /// Returns one row per commented column with the raw comment text in property_value.
+        /// property_name stays unset.
+        /// </summary>
+        private static async Task<IEnumerable<DbColumnCustomMetadata>> GetPostgresColumnCommentAsync(this ScopedDbConnection connection,
+            string schemaName,
+            string tableName)
+        {
+            var dialect = connection.Dialect;
+
+            // attnum > 0 skips system columns and attisdropped skips dropped ones, so only live
+            // user columns are matched.
+            var cmd = $@"
+SELECT 
+    cls.relname AS table_name,
+    att.attname AS column_name,
+    pgd.description AS property_value
+FROM 
+    pg_catalog.pg_attribute att
+JOIN 
+    pg_catalog.pg_class cls ON att.attrelid = cls.oid
+JOIN 
+    pg_catalog.pg_namespace ns ON cls.relnamespace = ns.oid
+JOIN 
+    pg_catalog.pg_description pgd ON pgd.objoid = att.attrelid AND pgd.objsubid = att.attnum
+WHERE 
+    cls.relname = {dialect.QuoteValue(tableName)}
+    AND ns.nspname = {dialect.QuoteValue(schemaName)}
+    AND att.attnum > 0                  -- ignore system columns
+    AND NOT att.attisdropped
+ORDER BY 
+    att.attnum;
+
+";
+
+            return await connection.Connection.QueryAsync<DbColumnCustomMetadata>(cmd);
+        }
+
+        /// <summary>
+        /// Writes only what differs from the stored metadata, and properties absent from
+        /// customProperties are left untouched. All statements go out as one batch, and nothing is
+        /// sent if the batch is empty.
+        /// </summary>
+        public static async Task SetColumnCustomMetadataAsync(
+            this ScopedDbConnection connection, 
+            string schemaName, 
+            string tableName,
+            IEnumerable<DbColumnCustomMetadata> customProperties)
+        {
+            var dialect = connection.Dialect;
+
+            switch (dialect)
+            {
+                case SqlServerDialect _:
+
+                    var query1 = new System.Text.StringBuilder();
+                    // ToDictionary throws if the same (column, property) pair comes back twice.
+                    // Each pair is unique per column in extended properties.
+                    var existingMap = (await connection.GetColumnCustomMetadataAsync(schemaName, tableName)).ToDictionary(
+                        p => (p.column_name, p.property_name), p => p.property_value);
+
+                    foreach (var p in customProperties)
+                    {
+                        if (existingMap.TryGetValue((p.column_name, p.property_name), out var curValue))
+                        {
+                            // Equal values are skipped so unchanged properties produce no
+                            // statement.
+                            if (curValue != p.property_value)
+                            {
+                                query1.Append($@"
+EXEC sp_updateextendedproperty  
+    @name = {dialect.QuoteValue(p.property_name)}, 
+    @value = {dialect.QuoteValue(p.property_value)}, 
+    @level0type = N'SCHEMA', @level0name = {dialect.QuoteValue(schemaName)}, 
+    @level1type = N'TABLE',  @level1name = {dialect.QuoteValue(tableName)}, 
+    @level2type = N'COLUMN', @level2name = {dialect.QuoteValue(p.column_name)};
+");
+                            }
+                        }
+                        else
+                        {
+                            query1.Append($@"
+EXEC sp_addextendedproperty 
+    @name = {dialect.QuoteValue(p.property_name)}, 
+    @value = {dialect.QuoteValue(p.property_value)}, 
+    @level0type = N'SCHEMA', @level0name = {dialect.QuoteValue(schemaName)}, 
+    @level1type = N'TABLE',  @level1name = {dialect.QuoteValue(tableName)}, 
+    @level2type = N'COLUMN', @level2name = {dialect.QuoteValue(p.column_name)};
+");
+                        }
+                    }
+
+                    if (query1.Length > 0)
+                    {
+                        await connection.Connection.ExecuteAsync(query1.ToString());
+                    }
+                    break;
+
+                case PostgreSqlDialect _:
+
+                    var query2 = new System.Text.StringBuilder();
+                    var existingMap2 = (await connection.GetPostgresColumnCommentAsync(schemaName, tableName)).ToDictionary(
+                        p => p.column_name,
+                        p => p.property_value);
+
+                    // Grouping by column lets all properties of one column be merged into a single
+                    // COMMENT ON COLUMN. A later duplicate property name in a group overwrites an
+                    // earlier one.
+                    foreach (var g in customProperties.GroupBy(p => p.column_name))
+                    {
+                        existingMap2.TryGetValue(g.Key, out var cur);
+
+                        // Existing keys are kept and incoming ones overwrite them. For example,
+                        // {"a":"1"} merged with b=2 becomes {"a":"1","b":"2"}.
+                        var jobject = JObject.Parse(string.IsNullOrEmpty(cur) ? "{}" : cur);
+
+                        foreach(var p in g)
+                        {
+                            jobject[p.property_name] = p.property_value;
+                        }
+                        var newValue = jobject.ToString(Formatting.None);
+
+                        // Compares against the compact serialization, so a stored comment with
+                        // different spacing or key order is rewritten even if its content is the
+                        // same.
+                        if (cur != newValue)
+                        {
+                            query2.Append($@"
+COMMENT ON COLUMN {dialect.QuoteIdentifier(schemaName)}.{dialect.QuoteIdentifier(tableName)}.{dialect.QuoteIdentifier(g.Key)} IS {dialect.QuoteValue(newValue)};");
+                        }
+                    }
+
+                    if (query2.Length > 0)
+                    {
+                        await connection.Connection.ExecuteAsync(query2.ToString());
+                    }
+                    break;
+
+                default:
+                    throw new NotSupportedException();
+            }
+        }
+
+        public static IEnumerable<DbIndexInformation> GetIndexInformation(this ScopedDbConnection connection, string schemaName,
+            string tableName,
+            bool reportAll)
+        {
+            var dialect = connection.Dialect;
+
+            // Same for both SQL Server and Postgres
+            var query = dialect.IndexInformationQuery(
+                dialect.QuoteValue(schemaName),
+                dialect.QuoteValue(tableName), reportAll == true ? dialect.TRUE : dialect.FALSE);
+            return connection.Connection.Query<DbIndexInformation>(query);
+        }
+
+        public static IEnumerable<DbDefaultConstraintInformation> GetDefaultConstraintInformation(
+            this ScopedDbConnection connection, 
+            string schema, 
+            string table)
+        {
+            var dialect = connection.Dialect;
+
+            var query = dialect.DefaultConstraintNamesQuery(
+                dialect.QuoteValue(schema),
+                dialect.QuoteValue(table));
+
+            return connection.Connection.Query<DbDefaultConstraintInformation>(query);
+        }
+
+    }
+}

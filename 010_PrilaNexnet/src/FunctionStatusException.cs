@@ -1,0 +1,23 @@
+using System;
+using PrilaNex.AppModel;
+
+namespace PrilaNex.net
+{
+    /// <summary>
+    /// Carries a status code and an optional worksheet error alongside the message; ErrorValue is
+    /// null when no cell error applies.
+    /// </summary>
+    class FunctionStatusException : Exception
+    {
+        public int StatusCode { get; private set; }
+
+        public ErrorType? ErrorValue { get; private set; }
+
+        public FunctionStatusException(int code, string message, ErrorType? errorValue)
+            : base(message)
+        {
+            StatusCode = code;
+            ErrorValue = errorValue;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace PrilaNex.AppModel
+{
+    public class DocumentsListDetails
+    {
+        public string[] Paths;
+        public DocumentsConfig Config { get; set; }
+    }
+}
