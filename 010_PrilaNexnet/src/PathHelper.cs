@@ -6,7 +6,7 @@ using System.IO;
 
 namespace PrilaNex.net
 {
-    class PathHelper
+    static class PathHelper
     {
         public static bool IsFileSystemPath(string path)
         {
@@ -78,7 +78,7 @@ namespace PrilaNex.net
             return sb.ToString();
         }
 
-        public static string GetFileReadExceptionMessage(Exception ex)
+        public static string GetFileReadExceptionMessage(this Exception ex)
         {
             if (ex is FileNotFoundException)
             {

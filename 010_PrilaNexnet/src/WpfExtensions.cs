@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace PrilaNex.net
+{
+    /// <summary>
+    /// Small extension methods the windows and view models call.
+    /// </summary>
+    public static class WpfExtensions
+    {
+        /// <summary>
+        /// Appends text on a new line, or as the first line when the builder is empty.
+        /// </summary>
+        public static StringBuilder AppendAfterLine(this StringBuilder builder, string text)
+        {
+            if (builder.Length > 0)
+                builder.AppendLine();
+            return builder.Append(text);
+        }
+
+        /// <summary>
+        /// Removes every item the predicate picks; returns how many were removed.
+        /// </summary>
+        public static int RemoveWhere<T>(this IList<T> list, Func<T, bool> predicate)
+        {
+            int removed = 0;
+            for (int i = list.Count - 1; i >= 0; i--)
+            {
+                if (predicate(list[i]))
+                {
+                    list.RemoveAt(i);
+                    removed++;
+                }
+            }
+            return removed;
+        }
+
+        /// <summary>
+        /// Index of the first item the predicate picks, or -1.
+        /// </summary>
+        public static int IndexOf<T>(this IList<T> list, Func<T, bool> predicate)
+        {
+            for (int i = 0; i < list.Count; i++)
+            {
+                if (predicate(list[i]))
+                    return i;
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// The key pressed, also when it comes with Alt (Key.System) or through the input method.
+        /// </summary>
+        public static Key GetRealKey(this KeyEventArgs e)
+        {
+            switch (e.Key)
+            {
+                case Key.System:
+                    return e.SystemKey;
+                case Key.ImeProcessed:
+                    return e.ImeProcessedKey;
+                case Key.DeadCharProcessed:
+                    return e.DeadCharProcessedKey;
+                default:
+                    return e.Key;
+            }
+        }
+
+        /// <summary>
+        /// Scrolls the items control so the container of item sits in the middle of the view.
+        /// </summary>
+        public static void ScrollToCenterOfView(this ItemsControl itemsControl, object item)
+        {
+            var container = itemsControl.ItemContainerGenerator.ContainerFromItem(item) as FrameworkElement;
+            if (container == null)
+                return;
+            var scrollViewer = itemsControl.Descendants<ScrollViewer>().FirstOrDefault();
+            if (scrollViewer == null)
+            {
+                container.BringIntoView();
+                return;
+            }
+            Point position = container.TransformToAncestor(scrollViewer).Transform(new Point(0, 0));
+            scrollViewer.ScrollToHorizontalOffset(scrollViewer.HorizontalOffset + position.X + container.ActualWidth / 2 - scrollViewer.ViewportWidth / 2);
+            scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset + position.Y + container.ActualHeight / 2 - scrollViewer.ViewportHeight / 2);
+        }
+    }
+}
