@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json;
 using Npgsql;
+using Oracle.DataAccess.Client;
 using static PrilaNex.AppModel.Sql.DialectHelper;
 using static PrilaNex.AppModel.Sql.SchemaHelpers;
 using PrilaNex.AppModel;

@@ -76,7 +76,7 @@ namespace PrilaNex.Database
 
                     joinedJoins = string.Join("", additionalJoinedColumns.Select((n, i) =>
                         Invariant($" left outer join {GetJoinedColInfoTableName(n)} {dialect.AliasSyntax} x{i} on ")
-                        + string.Join(" AND ", n.Joins.Select(t => Invariant($"a.{(EqualsI(t.Item1, right.KeyColumnName) ? keyColumnValueCol : Q(t.Item1))} = x{i}.{Q(t.Item2)}")))
+                        + string.Join(" AND ", n.Joins.Select(t => Invariant($"a.{(StringUtils.EqualsI(t.Item1, right.KeyColumnName) ? keyColumnValueCol : Q(t.Item1))} = x{i}.{Q(t.Item2)}")))
                     ));
                 }
             }

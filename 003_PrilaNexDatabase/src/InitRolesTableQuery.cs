@@ -1,9 +1,7 @@
 using Npgsql;
-using PrilaNex.AppModel.Context;
 using PrilaNex.AppModel.Sql;
 using System;
 using System.Linq;
-using static PrilaNex.AppModel.Context.ListExtensions;
 
 namespace PrilaNex.Database
 {

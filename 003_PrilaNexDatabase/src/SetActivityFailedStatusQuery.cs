@@ -1,7 +1,6 @@
 using Dapper;
 using Npgsql;
 using PrilaNex.AppModel;
-using PrilaNex.AppModel.Admin.Utils;
 using PrilaNex.AppModel.Sql;
 using System;
 using System.Linq;

@@ -1,0 +1,133 @@
+namespace PrilaNex.Database
+{
+    /// <summary>
+    /// The sk schema on PostgreSQL, as revisions: Init runs each revision above the database's
+    /// recorded one, in order, and records it in sk.SchemaVersions. Every statement can run again
+    /// without harm. Times are OLE Automation dates (double precision), names citext, ids bigint.
+    /// </summary>
+    internal static class AppSchema
+    {
+        /// <summary>Revision 1: the tables. The roles table comes from InitRolesTableQuery.</summary>
+        const string Revision1 = @"
+create extension if not exists citext;
+create schema if not exists sk;
+
+create table if not exists sk.""Configuration"" (""Key"" citext not null primary key, ""Value"" text null);
+create table if not exists sk.""SchemaVersions"" (""Version"" int not null primary key, ""Upgraded"" double precision not null);
+create table if not exists sk.""DowngradeScripts"" (""Version"" bigint not null, ""Revision"" int not null, ""Script"" text not null, primary key (""Version"", ""Revision""));
+
+create or replace function sk.lo_size(oid) returns bigint language plpgsql as $f$
+declare fd int; sz bigint;
+begin
+  fd := lo_open($1, 262144);
+  sz := lo_lseek64(fd, 0, 2);
+  perform lo_close(fd);
+  return sz;
+end $f$;
+
+create table if not exists sk.""Users"" (
+  ""Id"" bigserial primary key, ""UserName"" citext not null unique, ""Source"" text not null default 'Local',
+  ""FirstName"" text null, ""MiddleName"" text null, ""LastName"" text null, ""Email"" citext null,
+  ""HashedPassword"" text null, ""SecurityStamp"" text null, ""Profile"" text null, ""PrimaryUserId"" bigint null,
+  ""Enabled"" boolean not null default true, ""ForcePasswordChange"" boolean null,
+  ""LastSuccessfulLoginTime"" double precision not null default 0);
+create table if not exists sk.""UserAuthSources"" (""SourceName"" citext not null, ""UserName"" citext not null, ""UserId"" bigint not null references sk.""Users"" (""Id"") on delete cascade, ""Info"" text null, primary key (""SourceName"", ""UserName""));
+create table if not exists sk.""FailedLogins"" (""UserId"" bigint not null references sk.""Users"" (""Id"") on delete cascade, ""Time"" double precision not null);
+create table if not exists sk.""UserSettings"" (""UserId"" bigint not null, ""Key"" citext not null, ""SubKey"" citext not null, ""Value"" text null, ""Time"" double precision not null, primary key (""UserId"", ""Key"", ""SubKey""));
+
+create table if not exists sk.""Rights"" (""Name"" citext not null primary key, ""Description"" text null, ""SchemaName"" citext null, ""TableName"" citext null, ""KeyColumnName"" citext not null default '', ""DisplayInfo"" text null);
+create table if not exists sk.""ImpliedRights"" (""RightName"" citext not null, ""ImpliedRightName"" citext not null, primary key (""RightName"", ""ImpliedRightName""));
+create table if not exists sk.""UserRights"" (""UserId"" bigint not null references sk.""Users"" (""Id"") on delete cascade, ""RightName"" citext not null, ""KeyColumnName"" citext not null default '', ""KeyColumnValue"" citext not null default '', ""Access"" boolean not null, ""ImpliedBy"" citext not null default '', primary key (""UserId"", ""RightName"", ""KeyColumnName"", ""KeyColumnValue"", ""ImpliedBy""));
+create table if not exists sk.""InternetRights"" (""RightName"" citext not null, ""KeyColumnName"" citext not null default '', ""KeyColumnValue"" citext not null default '', ""Access"" boolean not null, ""ImpliedBy"" citext not null default '', primary key (""RightName"", ""KeyColumnName"", ""KeyColumnValue"", ""ImpliedBy""));
+create table if not exists sk.""SecurityActions"" (""Id"" bigserial primary key, ""UserId"" bigint not null, ""Time"" double precision not null, ""Action"" text not null, ""SessionUniqueId"" uuid not null, ""ChangeRef"" text null, ""TargetUserId"" bigint null, ""TargetRole"" citext null, ""RightName"" citext null, ""KeyColumnName"" citext null, ""KeyColumnValue"" citext null);
+
+create table if not exists sk.""LoginTokens"" (""Token"" text not null primary key, ""UserId"" bigint not null, ""LoginTime"" double precision not null, ""UniqueId"" uuid not null, ""RenewTime"" double precision not null, ""LogoutTime"" double precision not null default 0, ""LogoutType"" text null, ""Address"" text null, ""Scope"" text null);
+create index if not exists ""IX_sk_LoginTokens_UniqueId"" on sk.""LoginTokens"" (""UniqueId"");
+create table if not exists sk.""TemporaryTokens"" (""Token"" text not null primary key, ""Created"" double precision not null, ""UserId"" bigint not null, ""SessionUniqueId"" uuid not null, ""Type"" text null);
+create table if not exists sk.""TemporaryKeys"" (""Id"" citext not null primary key, ""Created"" double precision not null, ""Key"" text not null, ""Address"" text null);
+
+create table if not exists sk.""ActivitySchemas"" (""Name"" citext not null primary key, ""DisplayName"" text null, ""Order"" int not null default 0, ""GuideTitle"" text null);
+create table if not exists sk.""Activities"" (
+  ""Id"" bigserial primary key, ""Version"" bigint not null default 1, ""Name"" citext not null, ""Type"" text not null,
+  ""ProcedureName"" text null, ""Description"" text null, ""SingleRun"" boolean not null default false, ""IsActive"" boolean not null default true,
+  ""Group"" text null, ""Function"" text null, ""Order"" int not null default 0, ""UniqueId"" uuid not null unique, ""Schema"" citext null,
+  ""DisplayInfo"" text null, ""EmailTriggerInfo"" text null, ""EnableDrafts"" boolean not null default false, ""ApprovalFlowId"" bigint null,
+  ""MemoryCost"" double precision not null default 0, ""AppName"" text null, ""ApiName"" citext null);
+create table if not exists sk.""ActivityFiles"" (""Id"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""Version"" bigint not null, ""Modified"" double precision not null, ""ModifiedBy"" bigint not null default 0, ""Hash"" text null, ""ChangeDescription"" text null, ""Name"" text null, ""Compression"" citext not null default '', ""Location"" citext not null default '', ""Content"" bytea null, primary key (""Id"", ""Version""));
+create table if not exists sk.""ActivityInputs"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""ActivityVersion"" bigint not null, ""Name"" citext not null, ""Info"" text null, ""PresetValue"" text null);
+create table if not exists sk.""ActivityOutputs"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""ActivityVersion"" bigint not null, ""Name"" citext not null, ""Info"" text null);
+create table if not exists sk.""ActivityLinks"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null, ""Name"" text null, ""LinkInfo"" text null);
+create table if not exists sk.""ActivitySchedules"" (""ActivityId"" bigint not null primary key, ""UserId"" bigint not null, ""Schedule"" text null);
+create table if not exists sk.""ActivityRunRetentions"" (""ActivityId"" bigint not null primary key, ""Info"" text null);
+create table if not exists sk.""PickerDefinitions"" (""Module"" citext not null, ""Name"" citext not null, ""Type"" text not null, ""Definition"" text null, primary key (""Module"", ""Name""));
+create table if not exists sk.""TableViews"" (""Id"" bigint not null primary key, ""ConnectionName"" citext not null default '', ""SchemaName"" citext not null, ""TableName"" citext not null, ""OwnsTable"" boolean not null default false, ""Info"" text null);
+create table if not exists sk.""ExternalConnections"" (""Id"" bigserial primary key, ""ConnectionName"" citext not null, ""Type"" text not null, ""Module"" citext null);
+create table if not exists sk.""DocsRepos"" (""Name"" citext not null primary key);
+create table if not exists sk.""ApprovalFlows"" (""Id"" bigserial primary key, ""Name"" text null, ""Info"" text null);
+create table if not exists sk.""Drafts"" (""Id"" bigserial primary key, ""UserId"" bigint not null, ""ActivityId"" bigint not null, ""Name"" text not null default '', ""Type"" text not null, ""Status"" text null, ""CreationTime"" double precision not null, ""ModificationTime"" double precision not null, ""Value"" text null);
+
+create table if not exists sk.""ActivityRuns"" (
+  ""Id"" bigserial primary key, ""ActivityId"" bigint not null, ""ActivityVersion"" bigint not null, ""UserId"" bigint not null,
+  ""Status"" text not null, ""Server"" uuid null, ""ServerAttempt"" int null, ""QueueTime"" double precision not null,
+  ""PickupTime"" double precision null, ""StartTime"" double precision null, ""EndTime"" double precision null,
+  ""ParentRunId"" bigint null, ""ActivityLinkId"" bigint null, ""RunType"" text not null, ""ChecklistRunId"" bigint null,
+  ""Info"" text null, ""DraftId"" bigint null, ""MemoryCost"" double precision not null default 0);
+create index if not exists ""IX_sk_ActivityRuns_Status"" on sk.""ActivityRuns"" (""Status"");
+create index if not exists ""IX_sk_ActivityRuns_ParentRunId"" on sk.""ActivityRuns"" (""ParentRunId"");
+create table if not exists sk.""ActivityRunLocks"" (""ActivityRunId"" bigint not null primary key, ""Server"" uuid not null, ""LockTime"" double precision not null);
+create table if not exists sk.""RetriedActivityRuns"" (""Id"" bigint not null primary key, ""LatestId"" bigint not null, ""Status"" text null);
+create table if not exists sk.""ActivityRunInputs"" (""ActivityRunId"" bigint not null, ""ActivityParameterId"" bigint not null, ""ArrayIndex"" int not null default 0, ""FileId"" bigint null, ""Value"" text null, primary key (""ActivityRunId"", ""ActivityParameterId"", ""ArrayIndex""));
+create table if not exists sk.""ActivityRunOutputs"" (""ActivityRunId"" bigint not null, ""ActivityParameterId"" bigint not null, ""ArrayIndex"" int not null default 0, ""FileId"" bigint null, ""Value"" text null, primary key (""ActivityRunId"", ""ActivityParameterId"", ""ArrayIndex""));
+create table if not exists sk.""ActivityRunLogEntries"" (""ActivityRunId"" bigint not null, ""Id"" bigint not null, ""SheetName"" text null, ""Row"" int not null, ""Col"" int not null, ""Category"" int not null, ""StatusCode"" int not null, ""Message"" text null, ""Occurrences"" int not null default 1, primary key (""ActivityRunId"", ""Id""));
+create table if not exists sk.""DismissedActivityLogEntries"" (""ActivityRunId"" bigint not null, ""LogEntryId"" bigint not null, ""UserId"" bigint not null, primary key (""ActivityRunId"", ""LogEntryId"", ""UserId""));
+create table if not exists sk.""ActivityRunners"" (""Server"" uuid not null primary key, ""Url"" text null, ""ServesUI"" boolean not null default false, ""Status"" text null, ""Count"" int not null default 0, ""LastSeen"" double precision not null default 0);
+create table if not exists sk.""SessionRecords"" (""SPID"" int not null primary key, ""UserId"" bigint not null, ""ActivityRunId"" bigint not null);
+
+create table if not exists sk.""FileEntries""
+(
+""Id"" bigserial not null,
+""Name"" citext not null,
+""Compression"" citext not null,
+""Created"" double precision not null,
+""Content"" oid null,
+""Location"" citext not null default '',
+constraint ""PK_sk_FileEntries"" primary key (""Id"")
+);
+create or replace function sk.""DeleteBlobForContent_FileEntries""() returns trigger language plpgsql security definer as $body$
+begin
+    if old.""Content"" is not null then perform lo_unlink(old.""Content""); end if;
+    return null;
+end
+$body$;
+drop trigger if exists ""TR_sk_FileEntries_AfterDelete"" on sk.""FileEntries"";
+create trigger ""TR_sk_FileEntries_AfterDelete"" after delete on sk.""FileEntries"" for each row execute procedure sk.""DeleteBlobForContent_FileEntries""();
+create or replace function sk.""DeleteBlobForContentAfterUpdate_FileEntries""() returns trigger language plpgsql security definer as $body$
+begin
+    if old.""Content"" is not null and old.""Content"" is distinct from new.""Content"" then perform lo_unlink(old.""Content""); end if;
+    return null;
+end
+$body$;
+drop trigger if exists ""TR_sk_FileEntries_AfterUpdate"" on sk.""FileEntries"";
+create trigger ""TR_sk_FileEntries_AfterUpdate"" after update on sk.""FileEntries"" for each row execute procedure sk.""DeleteBlobForContentAfterUpdate_FileEntries""();
+
+create table if not exists sk.""DocumentLinks"" (""UniqueId"" uuid not null primary key, ""SourceName"" citext not null, ""RelativePath"" citext not null, ""Type"" text null, ""CreationTime"" double precision not null, ""Description"" text null, ""ActivityRunId"" bigint null);
+
+create table if not exists sk.""SentEmails"" (""ActivityRunId"" bigint not null, ""Id"" bigint not null, ""Config"" text null, ""Subject"" text null, ""To"" text null, ""ReplyTo"" text null, ""Retain"" boolean not null default false, ""MaxRetryTime"" double precision not null default 0, ""MessageKey"" text null, ""FileId"" bigint null, ""Status"" text not null, ""SentTime"" double precision null, ""ErrorMessage"" text null, primary key (""ActivityRunId"", ""Id""));
+create table if not exists sk.""EmailRetryRecords"" (""ActivityRunId"" bigint not null, ""NextAttemptTime"" double precision not null, ""FailedAttempts"" int not null, ""AttemptInterval"" double precision not null, primary key (""ActivityRunId"", ""FailedAttempts""));
+create table if not exists sk.""EmailCheckRecords"" (""ActivityId"" bigint not null primary key, ""LastReceivedTime"" double precision not null, ""LastUidValidity"" bigint not null default 0, ""LastUid"" bigint not null default 0);
+create table if not exists sk.""EmailTriggerRecords"" (""ActivityId"" bigint not null, ""Id"" text not null, ""FileId"" bigint null, ""ReceivedTime"" double precision not null, ""Queued"" boolean not null default false, primary key (""ActivityId"", ""Id""));
+
+create table if not exists sk.""License"" (""Id"" int not null primary key, ""Key"" text null);
+insert into sk.""License"" (""Id"", ""Key"") values (1, null) on conflict do nothing;
+create table if not exists sk.""Notifications"" (""Id"" bigserial primary key, ""UserId"" bigint null, ""Time"" double precision not null, ""Type"" text null, ""Info"" text null);
+create table if not exists sk.""ChatThreadUserStatus"" (""ThreadId"" bigint not null, ""UserId"" bigint not null, ""ReadId"" bigint not null default 0, ""DismissedId"" bigint not null default 0, ""Notifications"" int not null default 0, primary key (""ThreadId"", ""UserId""));
+create table if not exists sk.""ChatScopeUserStatus"" (""ScopeId"" bigint not null, ""UserId"" bigint not null, ""Notifications"" int not null default 0, primary key (""ScopeId"", ""UserId""));
+create table if not exists sk.""ChatUserStatus"" (""UserId"" bigint not null primary key, ""Notifications"" int not null default 0);
+";
+
+        /// <summary>The SQL of each revision, index 0 holding revision 1.</summary>
+        internal static readonly string[] Revisions = { Revision1 };
+
+        internal static int Latest => Revisions.Length;
+    }
+}

@@ -1,0 +1,288 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Dapper;
+using Newtonsoft.Json;
+using PrilaNex.AppModel;
+using PrilaNex.AppModel.Sql;
+
+namespace PrilaNex.Database
+{
+    /// <summary>
+    /// Activity runs: queueing, acquiring by a runner, statuses, log entries and outputs.
+    /// Statuses and run types are stored by name.
+    /// </summary>
+    public partial class DbContext
+    {
+        /// <summary>
+        /// Queues a run of the activity (version 0: its current version) with its inputs and
+        /// returns it. A run queued with a server is locked to that server at once.
+        /// </summary>
+        public async Task<ActivityRun> QueueActivityRunAsync(long activityId, long activityVersion = 0, IEnumerable<ActivityRunInput> inputs = null,
+            long executionUserId = 0, double requestedDate = 0, long? additionalRunId = null, ActivityRunType runType = ActivityRunType.Normal,
+            long? linkId = null, ActivityRunStatus status = ActivityRunStatus.Queued, long? draftId = null, ActivityRunInfo info = null, Guid? server = null)
+        {
+            var run = await Connection.QuerySingleAsync<ActivityRun>(_QueryStore["QueueActivityRunQuery"], new
+            {
+                activityId,
+                activityVersion,
+                userId = executionUserId,
+                status = status.ToString(),
+                queueTime = requestedDate,
+                parentRunId = additionalRunId == 0 ? null : additionalRunId,
+                linkId,
+                runType = runType.ToString(),
+                info = info == null ? null : JsonConvert.SerializeObject(info),
+                draftId,
+                server
+            }, Transaction).ConfigureAwait(false);
+            if (inputs != null)
+            {
+                foreach (var input in inputs)
+                {
+                    await Connection.ExecuteAsync(_QueryStore["InsertActivityRunInputQuery"], new
+                    {
+                        runId = run.Id,
+                        input.ActivityParameterId,
+                        input.ArrayIndex,
+                        input.FileId,
+                        input.Value
+                    }, Transaction).ConfigureAwait(false);
+                }
+            }
+            if (server != null)
+                await Connection.ExecuteAsync(_QueryStore["LockActivityRunQuery"], new { runId = run.Id, server, time = requestedDate }, Transaction).ConfigureAwait(false);
+            return run;
+        }
+
+        /// <summary>
+        /// Takes up to maxUnits queued runs for this runner, oldest first, within maxMemoryCost
+        /// (0: no limit): each is locked to the server and marked PickedUp. Runs of users in
+        /// delayUserIds come after all others; allowedUserId, allowedSchemas and disallowedSchemas
+        /// narrow what this runner takes. A single-run activity is not taken while one of its runs
+        /// is locked. retryLater tells that queued runs were left behind.
+        /// </summary>
+        public List<ActivityRun> AcquireRuns(string serverId, int maxUnits, double time, double maxMemoryCost, long? allowedUserId,
+            IEnumerable<long> delayUserIds, IEnumerable<string> allowedSchemas, IEnumerable<string> disallowedSchemas, int attemptCount, out bool retryLater)
+        {
+            var server = Guid.Parse(serverId);
+            var acquired = new List<ActivityRun>();
+            retryLater = false;
+            if (maxUnits <= 0)
+                return acquired;
+            using (var own = Transaction == null ? BeginTransaction(false) : null)
+            {
+                var candidates = Connection.Query<ActivityRun>(_QueryStore["GetQueuedRunsQuery"], new
+                {
+                    allowedUserId,
+                    delayUserIds = (delayUserIds ?? Enumerable.Empty<long>()).ToArray(),
+                    allowedSchemas = allowedSchemas?.ToArray(),
+                    disallowedSchemas = (disallowedSchemas ?? Enumerable.Empty<string>()).ToArray(),
+                    limit = maxUnits + 1
+                }, Transaction).ToList();
+                double memory = 0;
+                var singleRunActivities = new HashSet<long>();
+                foreach (var run in candidates)
+                {
+                    if (acquired.Count == maxUnits || (maxMemoryCost > 0 && acquired.Count > 0 && memory + run.MemoryCost > maxMemoryCost))
+                    {
+                        retryLater = true;
+                        break;
+                    }
+                    if (run.SingleRun && !singleRunActivities.Add(run.ActivityId))
+                        continue;
+                    Connection.Execute(_QueryStore["AcquireRunQuery"], new { runId = run.Id, server, time, attempt = attemptCount }, Transaction);
+                    run.Status = ActivityRunStatus.PickedUp;
+                    run.Server = server;
+                    run.PickupTime = time;
+                    memory += run.MemoryCost;
+                    acquired.Add(run);
+                }
+                if (own != null) Transaction.Commit();
+            }
+            return acquired;
+        }
+
+        /// <summary>
+        /// Runs still locked to this server from an earlier session: they are ended as
+        /// InternalError, unlocked and returned.
+        /// </summary>
+        public List<ActivityRun> IdentifyAbandonedRuns(Guid server)
+        {
+            return Connection.Query<ActivityRun>(_QueryStore["IdentifyAbandonedRunsQuery"], new { server, status = ActivityRunStatus.InternalError.ToString(), time = DateTime.UtcNow.ToOADate() }, Transaction).ToList();
+        }
+
+        public async Task<List<ActivityRun>> IdentifyAbandonedRunsAsync(Guid server)
+        {
+            return (await Connection.QueryAsync<ActivityRun>(_QueryStore["IdentifyAbandonedRunsQuery"], new { server, status = ActivityRunStatus.InternalError.ToString(), time = DateTime.UtcNow.ToOADate() }, Transaction).ConfigureAwait(false)).ToList();
+        }
+
+        /// <summary>Records that this runner is alive, where it listens and how busy it is.</summary>
+        public void SetActivityRunner(Guid server, string url, bool servesUI, string status, int count)
+        {
+            Connection.Execute(_QueryStore["SetActivityRunnerQuery"], new { server, url, servesUI, status, count, time = DateTime.UtcNow.ToOADate() }, Transaction);
+        }
+
+        public async Task<List<string>> GetActivityRunnerUrlsAsync()
+        {
+            return (await Connection.QueryAsync<string>(_QueryStore["GetActivityRunnerUrlsQuery"], null, Transaction).ConfigureAwait(false)).ToList();
+        }
+
+        public async Task<string> GetUIActivityRunnerUrlAsync()
+        {
+            return await Connection.QueryFirstOrDefaultAsync<string>(_QueryStore["GetUIActivityRunnerUrlQuery"], null, Transaction).ConfigureAwait(false);
+        }
+
+        public void SetActivityStartedStatus(long runId, double startTime)
+        {
+            Connection.Execute(_QueryStore["SetActivityStartedStatusQuery"], new { runId, startTime, status = ActivityRunStatus.Started.ToString() }, Transaction);
+        }
+
+        /// <summary>Ends a run that succeeded: queued emails are dropped when processSentEmails, the run unlocked.</summary>
+        public void SetActivitySucceededStatus(long runId, double endTime, string status, bool processSentEmails)
+        {
+            Connection.Execute(_QueryStore["SetActivitySucceededStatusQuery"], new { runId, endTime, status, processSentEmails, idle = SentEmailStatus.idle.ToString() }, Transaction);
+        }
+
+        /// <summary>Ends a run that failed; its failed emails get a retry record (SetActivityFailedStatusQuery).</summary>
+        public void SetActivityFailedStatus(long runId, double endTime, string status, bool processSentEmails)
+        {
+            var sql = SetActivityFailedStatusQuery.Sql(Dialect, new Parameter<long>(nameof(runId), Dialect), new Parameter<double>(nameof(endTime), Dialect),
+                new Parameter<string>(nameof(status), Dialect), new Parameter<bool>(nameof(processSentEmails), Dialect));
+            if (Transaction != null)
+                sql = sql.Replace("start transaction;", "").Replace("begin transaction;", "").Replace("commit;", "");
+            Connection.Execute(sql, new { runId, endTime, status, processSentEmails }, Transaction);
+        }
+
+        public async Task<string> GetActivityRunStatusAsync(long runId)
+        {
+            return await Connection.QuerySingleOrDefaultAsync<string>(_QueryStore["GetActivityRunStatusQuery"], new { runId }, Transaction).ConfigureAwait(false);
+        }
+
+        public ActivityRun GetActivityRunOnly(long runId)
+        {
+            return Connection.QuerySingleOrDefault<ActivityRun>(_QueryStore["GetActivityRunOnlyQuery"], new { runId }, Transaction);
+        }
+
+        public async Task<ActivityRun> GetActivityRunOnlyAsync(long runId)
+        {
+            return await Connection.QuerySingleOrDefaultAsync<ActivityRun>(_QueryStore["GetActivityRunOnlyQuery"], new { runId }, Transaction).ConfigureAwait(false);
+        }
+
+        public async Task<List<ActivityRun>> GetPendingRunsAsync()
+        {
+            return (await Connection.QueryAsync<ActivityRun>(_QueryStore["GetPendingRunsQuery"], new { statuses = PendingStatuses }, Transaction).ConfigureAwait(false)).ToList();
+        }
+
+        static readonly string[] PendingStatuses = { ActivityRunStatus.Queued.ToString(), ActivityRunStatus.QueuedInSeq.ToString(), ActivityRunStatus.PickedUp.ToString(), ActivityRunStatus.Started.ToString(), ActivityRunStatus.Parsing.ToString(), ActivityRunStatus.Reading.ToString(), ActivityRunStatus.Writing.ToString() };
+
+        public async Task InsertActivityRunLogEntryAsync(long runId, long id, string sheetName, int row, int col, int statusCode, byte category, string message, int occurrences)
+        {
+            await Connection.ExecuteAsync(_QueryStore["InsertActivityRunLogEntryQuery"], new { runId, id, sheetName, row, col, statusCode, category = (int)category, message, occurrences }, Transaction).ConfigureAwait(false);
+        }
+
+        /// <summary>Stores an output value of a run; with a file entry, the entry is uploaded and referenced.</summary>
+        public void InsertActivityRunOutput(ActivityRunOutput output, FileEntry entry)
+        {
+            long? fileId = output.FileId;
+            if (entry != null)
+            {
+                using (var content = entry.Content as System.IO.Stream ?? new System.IO.MemoryStream(entry.Content as byte[] ?? new byte[0]))
+                    fileId = UploadFileEntry(entry.Name, content, entry.Created).Id;
+            }
+            Connection.Execute(_QueryStore["InsertActivityRunOutputQuery"], new { runId = output.ActivityRunId, output.ActivityParameterId, output.ArrayIndex, fileId, output.Value }, Transaction);
+        }
+
+        public async Task<List<ActivityRunOutput>> GetSingleActivityRunOutputsAsync(long runId)
+        {
+            return (await Connection.QueryAsync<ActivityRunOutput>(_QueryStore["GetActivityRunOutputsQuery"], new { runIds = new[] { runId } }, Transaction).ConfigureAwait(false)).ToList();
+        }
+
+        public List<ActivityRunInput> GetMultipleActivityRunInputs(IEnumerable<long> runIds)
+        {
+            return Connection.Query<ActivityRunInput>(_QueryStore["GetActivityRunInputsQuery"], new { runIds = runIds.ToArray() }, Transaction).ToList();
+        }
+
+        public List<ActivityRunOutput> GetMultipleActivityRunOutputs(IEnumerable<long> runIds)
+        {
+            return Connection.Query<ActivityRunOutput>(_QueryStore["GetActivityRunOutputsQuery"], new { runIds = runIds.ToArray() }, Transaction).ToList();
+        }
+
+        /// <summary>Cancels the queued or running runs (ids) under a run, and the run itself when runIds holds it.</summary>
+        public async Task CancelActivityAsync(ActivityRun run, ActivityType type, IEnumerable<long> runIds)
+        {
+            await Connection.ExecuteAsync(_QueryStore["CancelActivityRunsQuery"], new { runIds = runIds.ToArray(), status = ActivityRunStatus.Cancelled.ToString(), time = DateTime.UtcNow.ToOADate(), statuses = PendingStatuses }, Transaction).ConfigureAwait(false);
+        }
+
+        /// <summary>A session working for a run, so the run's database work can be traced to it.</summary>
+        public void CreateSessionRecord(long userId, long runId)
+        {
+            Connection.Execute(_QueryStore["CreateSessionRecordQuery"], new { userId, runId }, Transaction);
+        }
+
+        public void DiscardSessionRecord()
+        {
+            Connection.Execute(_QueryStore["DiscardSessionRecordQuery"], null, Transaction);
+        }
+    }
+
+    public partial class QueryStore
+    {
+        void InitRuns()
+        {
+            const string runCols = @"r.""Id"", r.""ActivityId"", r.""ActivityVersion"", r.""UserId"", r.""Status"", r.""Server"", r.""QueueTime"", r.""PickupTime"", r.""StartTime"", r.""EndTime"", r.""ParentRunId"", r.""ActivityLinkId"", r.""RunType"", r.""ChecklistRunId"", r.""Info"", r.""DraftId"", r.""MemoryCost""";
+            const string activityCols = @"a.""Name"", a.""Type"", a.""ProcedureName"", a.""UniqueId"", a.""Description"", a.""SingleRun"", a.""IsActive"", a.""Schema""";
+            Add("QueueActivityRunQuery", $@"
+insert into sk.""ActivityRuns"" (""ActivityId"", ""ActivityVersion"", ""UserId"", ""Status"", ""Server"", ""QueueTime"", ""ParentRunId"", ""ActivityLinkId"", ""RunType"", ""Info"", ""DraftId"", ""MemoryCost"")
+select a.""Id"", case when @activityVersion = 0 then a.""Version"" else @activityVersion end, @userId, @status, @server, @queueTime, @parentRunId, @linkId, @runType, @info, @draftId, a.""MemoryCost""
+from sk.""Activities"" a where a.""Id"" = @activityId
+returning ""Id"", ""ActivityId"", ""ActivityVersion"", ""UserId"", ""Status"", ""Server"", ""QueueTime"", ""ParentRunId"", ""ActivityLinkId"", ""RunType"", ""Info"", ""DraftId"", ""MemoryCost"";");
+            Add("InsertActivityRunInputQuery", @"insert into sk.""ActivityRunInputs"" (""ActivityRunId"", ""ActivityParameterId"", ""ArrayIndex"", ""FileId"", ""Value"") values (@runId, @ActivityParameterId, @ArrayIndex, @FileId, @Value);");
+            Add("InsertActivityRunOutputQuery", @"insert into sk.""ActivityRunOutputs"" (""ActivityRunId"", ""ActivityParameterId"", ""ArrayIndex"", ""FileId"", ""Value"") values (@runId, @ActivityParameterId, @ArrayIndex, @fileId, @Value) on conflict (""ActivityRunId"", ""ActivityParameterId"", ""ArrayIndex"") do update set ""FileId"" = excluded.""FileId"", ""Value"" = excluded.""Value"";");
+            Add("LockActivityRunQuery", @"insert into sk.""ActivityRunLocks"" (""ActivityRunId"", ""Server"", ""LockTime"") values (@runId, @server, @time) on conflict do nothing;");
+            Add("GetQueuedRunsQuery", $@"
+select {runCols}, {activityCols} from sk.""ActivityRuns"" r join sk.""Activities"" a on a.""Id"" = r.""ActivityId""
+where r.""Status"" = 'Queued'
+and not exists (select 1 from sk.""ActivityRunLocks"" l where l.""ActivityRunId"" = r.""Id"")
+and (@allowedUserId::bigint is null or r.""UserId"" = @allowedUserId)
+and (@allowedSchemas::text[] is null or a.""Schema""::text = any(@allowedSchemas))
+and not (coalesce(a.""Schema"", '')::text = any(@disallowedSchemas))
+and not (a.""SingleRun"" and exists (select 1 from sk.""ActivityRunLocks"" l2 join sk.""ActivityRuns"" r2 on r2.""Id"" = l2.""ActivityRunId"" where r2.""ActivityId"" = r.""ActivityId""))
+order by (r.""UserId"" = any(@delayUserIds)), r.""QueueTime"", r.""Id""
+limit @limit
+for update of r skip locked;");
+            Add("AcquireRunQuery", @"
+insert into sk.""ActivityRunLocks"" (""ActivityRunId"", ""Server"", ""LockTime"") values (@runId, @server, @time);
+update sk.""ActivityRuns"" set ""Status"" = 'PickedUp', ""Server"" = @server, ""PickupTime"" = @time, ""ServerAttempt"" = @attempt where ""Id"" = @runId;");
+            Add("IdentifyAbandonedRunsQuery", $@"
+with abandoned as (delete from sk.""ActivityRunLocks"" where ""Server"" = @server returning ""ActivityRunId"")
+update sk.""ActivityRuns"" r set ""Status"" = @status, ""EndTime"" = @time, ""ServerAttempt"" = null
+from abandoned where r.""Id"" = abandoned.""ActivityRunId"" and r.""EndTime"" is null
+returning {runCols};");
+            Add("SetActivityRunnerQuery", @"insert into sk.""ActivityRunners"" (""Server"", ""Url"", ""ServesUI"", ""Status"", ""Count"", ""LastSeen"") values (@server, @url, @servesUI, @status, @count, @time)
+on conflict (""Server"") do update set ""Url"" = excluded.""Url"", ""ServesUI"" = excluded.""ServesUI"", ""Status"" = excluded.""Status"", ""Count"" = excluded.""Count"", ""LastSeen"" = excluded.""LastSeen"";");
+            Add("GetActivityRunnerUrlsQuery", @"select ""Url"" from sk.""ActivityRunners"" where coalesce(""Url"", '') <> '' order by ""LastSeen"" desc;");
+            Add("GetUIActivityRunnerUrlQuery", @"select ""Url"" from sk.""ActivityRunners"" where ""ServesUI"" and coalesce(""Url"", '') <> '' order by ""LastSeen"" desc;");
+            Add("SetActivityStartedStatusQuery", @"update sk.""ActivityRuns"" set ""Status"" = @status, ""StartTime"" = @startTime where ""Id"" = @runId;");
+            Add("SetActivitySucceededStatusQuery", @"
+delete from sk.""SentEmails"" where @processSentEmails and ""ActivityRunId"" = @runId and ""Status"" = @idle;
+update sk.""ActivityRuns"" set ""Status"" = @status, ""EndTime"" = @endTime, ""ServerAttempt"" = null where ""Id"" = @runId;
+delete from sk.""RetriedActivityRuns"" where ""Id"" = (select ""ParentRunId"" from sk.""ActivityRuns"" where ""Id"" = @runId and ""RunType"" = 'Retry');
+delete from sk.""ActivityRunLocks"" where ""ActivityRunId"" = @runId;");
+            Add("GetActivityRunStatusQuery", @"select ""Status"" from sk.""ActivityRuns"" where ""Id"" = @runId;");
+            Add("GetActivityRunOnlyQuery", $@"select {runCols}, {activityCols} from sk.""ActivityRuns"" r left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" where r.""Id"" = @runId;");
+            Add("GetPendingRunsQuery", $@"select {runCols}, {activityCols} from sk.""ActivityRuns"" r left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" where r.""Status"" = any(@statuses) order by r.""Id"";");
+            Add("InsertActivityRunLogEntryQuery", @"insert into sk.""ActivityRunLogEntries"" (""ActivityRunId"", ""Id"", ""SheetName"", ""Row"", ""Col"", ""Category"", ""StatusCode"", ""Message"", ""Occurrences"") values (@runId, @id, @sheetName, @row, @col, @category, @statusCode, @message, @occurrences)
+on conflict (""ActivityRunId"", ""Id"") do update set ""Occurrences"" = excluded.""Occurrences"", ""Message"" = excluded.""Message"";");
+            const string parCols = @"p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"", p.""FileId"", p.""Value"", f.""Name"" as ""FileName"", f.""Compression"", r.""ActivityId"", a.""Name"" as ""ActivityName""";
+            Add("GetActivityRunInputsQuery", $@"select {parCols}, i.""Info"" as ""ParameterInfo"" from sk.""ActivityRunInputs"" p join sk.""ActivityRuns"" r on r.""Id"" = p.""ActivityRunId"" left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" left join sk.""FileEntries"" f on f.""Id"" = p.""FileId"" left join sk.""ActivityInputs"" i on i.""Id"" = p.""ActivityParameterId"" where p.""ActivityRunId"" = any(@runIds) order by p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"";");
+            Add("GetActivityRunOutputsQuery", $@"select {parCols}, o.""Info"" as ""ParameterInfo"" from sk.""ActivityRunOutputs"" p join sk.""ActivityRuns"" r on r.""Id"" = p.""ActivityRunId"" left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" left join sk.""FileEntries"" f on f.""Id"" = p.""FileId"" left join sk.""ActivityOutputs"" o on o.""Id"" = p.""ActivityParameterId"" where p.""ActivityRunId"" = any(@runIds) order by p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"";");
+            Add("CancelActivityRunsQuery", @"
+update sk.""ActivityRuns"" set ""Status"" = @status, ""EndTime"" = @time, ""ServerAttempt"" = null where ""Id"" = any(@runIds) and ""Status"" = any(@statuses);
+delete from sk.""ActivityRunLocks"" where ""ActivityRunId"" = any(@runIds);");
+            Add("CreateSessionRecordQuery", @"insert into sk.""SessionRecords"" (""SPID"", ""UserId"", ""ActivityRunId"") values (pg_backend_pid(), @userId, @runId) on conflict (""SPID"") do update set ""UserId"" = excluded.""UserId"", ""ActivityRunId"" = excluded.""ActivityRunId"";");
+            Add("DiscardSessionRecordQuery", @"delete from sk.""SessionRecords"" where ""SPID"" = pg_backend_pid();");
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using PrilaNex.AppModel.Sql;
+
+namespace PrilaNex.Database
+{
+    /// <summary>
+    /// The SQL of DbContext's named queries, for the dialect the store is made for. The PostgreSQL
+    /// text is the one this build runs; each part of DbContext adds its queries here.
+    /// </summary>
+    public partial class QueryStore : QueryStoreBase<QueryStore>
+    {
+        protected override void Initialize()
+        {
+            if (!(Dialect is PostgreSqlDialect))
+                return;
+            InitCore();
+            InitRights();
+            InitRuns();
+            InitFiles();
+            InitUsers();
+        }
+
+        void Add(string name, string sql) => this[name] = sql;
+    }
+}
