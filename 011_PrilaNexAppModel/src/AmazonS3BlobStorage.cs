@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using StringUtils;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;

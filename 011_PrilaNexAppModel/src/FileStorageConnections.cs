@@ -6,7 +6,6 @@ using Renci.SshNet.Sftp;
 using System.IO.Compression;
 using Newtonsoft;
 using FluentFTP;
-using BootstrapFormBuilder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Http.Headers;

@@ -185,7 +185,7 @@ namespace PrilaNex.AppModel
 
     public enum MailSecureSocketOptions { None, SslOnConnect, StartTls }
 
-    public enum ExternalConnectionType { StaticFolder, AmazonS3StorageClient, AzureBlobStorageClient }
+    public enum ExternalConnectionType { StaticFolder, AmazonS3StorageClient, AzureBlobStorageClient, Database }
 
     public enum ModuleInitMode { None, AllowedUpgrade, AllowedDowngrade, ForceUpgrade, ApplicationStartup }
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 
 namespace PrilaNex.AppModel {
-    public static class StringUtils {
+    public static partial class StringUtils {
         public static string AsQuoted(this string str) {
             // Wraps the text in double quotes and doubles any inner quote, so a"b becomes "a""b";
             // null gives "".

@@ -23,7 +23,10 @@ namespace PrilaNex.AppModel
         AutoIncrement,
         DateTime,
         ExcelTime,
-        DateOnly
+        DateOnly,
+        // The names other versions use for the same types, and the pivot column usages.
+        String = Text, Double = Number, Int = Integer, Int64 = BigInteger, Time = ExcelTime,
+        Amount, Percent, HighCard, LowCard
     }
 
 }
