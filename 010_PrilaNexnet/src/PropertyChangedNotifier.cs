@@ -80,7 +80,7 @@ namespace PrilaNex.net
         ///    }
         /// }
         /// </example>
-		protected virtual void RaisePropertyChanged(string propertyName)
+		protected virtual void RaisePropertyChanged([CallerMemberName] string propertyName = null)
 		{
             // Listeners on the raising thread run synchronously; listeners on other threads are
             // invoked on their own dispatchers, or queued while a safe-change block is open.
