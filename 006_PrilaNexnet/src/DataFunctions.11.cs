@@ -15,7 +15,6 @@ namespace PrilaNex.net
     using System.Threading;
     using System.Threading.Tasks;
     using AppModel;
-    using Sophia;
     using Utils;
     using ICSharpCode.SharpZipLib.Zip;
     using Markdig;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json;
 using PrilaNex.AppModel;
-using PrilaNex.AppModel.MultiIngestion;
 
 namespace PrilaNex.net
 {

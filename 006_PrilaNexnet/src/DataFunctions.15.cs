@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.Globalization;
-using org.html5lib;
 using AngleSharp;
 using AngleSharp.Dom;
 using System.Net.Http;
@@ -12,7 +11,6 @@ using System.Web;
 using AngleSharp.Html.Parser;
 using OfficeOpenXml;
 using ArrayList = System.Collections.ArrayList;
-using com.x2development.pdfconverter;
 using MsgReader.Mime.Header;
 using Markdig;
 using Markdig.Helpers;
@@ -21,13 +19,10 @@ using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
 using Markdig.Renderers;
 using Markdig.Renderers.Html;
-using PDFDataExtractPlugin;
 using System.Text.RegularExpressions;
-using com.x2development.filesystem;
 using Newtonsoft.Json;
 using IOPath = System.IO.Path;
 using System.Xml.Linq;
-using WebParser = org.html5lib.WebParser;
 
 namespace PrilaNex.net
 {

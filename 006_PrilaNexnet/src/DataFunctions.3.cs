@@ -6,9 +6,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Npgsql;
 using PrilaNex.AppModel;
-using PrilaNex.AppModel.Native;
 using PrilaNex.AppModel.Sql;
-using PrilaNex.CoreBase.Compiler;
 
 namespace PrilaNex.net
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using PrilaNex.AppModel.Folders;
 using System.IO;
 using System.Linq;
 using System.Net.Http.Headers;

@@ -13,7 +13,7 @@ namespace PrilaNex.net
 
         public ErrorType? ErrorValue { get; private set; }
 
-        public FunctionStatusException(int code, string message, ErrorType? errorValue)
+        public FunctionStatusException(int code, string message, ErrorType? errorValue = null)
             : base(message)
         {
             StatusCode = code;
