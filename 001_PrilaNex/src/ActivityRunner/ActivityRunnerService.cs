@@ -311,7 +311,7 @@ namespace PrilaNex.ActivityRunner
                 {
                     // Plugin metadata is saved in a single transaction, so a failure leaves the
                     // earlier stored metadata as it was.
-                    Integration.ModuleInfo.SaveMetadataInDatabase(db, moduleInfo.Select(m => m._info), ActivityType.DotNet);
+                    Integration.ModuleInfo.SaveMetadataInDatabase(db, moduleInfo.Select(m => m._info), ActivityType.DotNet, "");
                     db.Transaction.Commit();
                 }
 
