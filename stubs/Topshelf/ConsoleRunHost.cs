@@ -46,6 +46,7 @@ namespace Topshelf.Hosts
             AppDomain.CurrentDomain.UnhandledException += onUnhandled;
             Console.CancelKeyPress += onCancel;
             AppDomain.CurrentDomain.ProcessExit += onExit;
+            WatchUnixSignals();
             try
             {
                 ServiceHandle service = serviceFactory(settings);
@@ -74,6 +75,36 @@ namespace Topshelf.Hosts
                 AppDomain.CurrentDomain.ProcessExit -= onExit;
                 AppDomain.CurrentDomain.UnhandledException -= onUnhandled;
             }
+        }
+
+        /// <summary>
+        /// Under Mono, Ctrl+C (SIGINT) and SIGTERM reach the process as signals rather than as
+        /// Console.CancelKeyPress when no terminal is attached; Mono.Posix's UnixSignal, when
+        /// present, is watched on a background thread and stops the service the same way.
+        /// </summary>
+        void WatchUnixSignals()
+        {
+            Type unixSignal = Type.GetType("Mono.Unix.UnixSignal, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            Type signum = Type.GetType("Mono.Unix.Native.Signum, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            if (unixSignal == null || signum == null)
+                return;
+            Array signals = Array.CreateInstance(unixSignal, 2);
+            signals.SetValue(Activator.CreateInstance(unixSignal, Enum.Parse(signum, "SIGINT")), 0);
+            signals.SetValue(Activator.CreateInstance(unixSignal, Enum.Parse(signum, "SIGTERM")), 1);
+            var waitAny = unixSignal.GetMethod("WaitAny", new[] { signals.GetType(), typeof(int) });
+            var thread = new Thread(() =>
+            {
+                while (!stopRequested.WaitOne(0))
+                {
+                    int index = (int)waitAny.Invoke(null, new object[] { signals, 500 });
+                    if (index >= 0 && index < signals.Length)
+                    {
+                        HostLogger.Get<ConsoleRunHost>().Info((index == 0 ? "Control+C" : "SIGTERM") + " received, stopping the service");
+                        stopRequested.Set();
+                    }
+                }
+            }) { IsBackground = true, Name = "Topshelf signals" };
+            thread.Start();
         }
 
         public void RequestAdditionalTime(TimeSpan timeRemaining)
