@@ -1,0 +1,264 @@
+// Stand-in for the Workbook, Workbooks, Sheets, Names and Name objects of
+// Microsoft.Office.Interop.Excel: an in-memory workbook with its sheets and defined names.
+// Save and SaveCopyAs write no Excel file: this stand-in has no file format; they mark the
+// book saved and, for a copy, write the sheets' values as tab-separated text.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    public class _Workbook
+    {
+        internal _Workbook(Application app, string fullName)
+        {
+            Application = app;
+            FullName = fullName;
+            Worksheets = new Sheets((Workbook)this);
+            Names = new Names((Workbook)this, null);
+            Styles = new Styles();
+            TableStyles = new TableStyles();
+            Theme = new Theme();
+        }
+
+        public Application Application { get; }
+        public string FullName { get; private set; }
+        public string Name => System.IO.Path.GetFileName(FullName);
+        public string Path => System.IO.Path.GetDirectoryName(FullName) ?? "";
+        public Sheets Worksheets { get; }
+        public Sheets Sheets => Worksheets;
+        public Sheets Charts => new Sheets((Workbook)this);
+        public Names Names { get; }
+        public Styles Styles { get; }
+        public TableStyles TableStyles { get; }
+        public Theme Theme { get; }
+        public bool Saved { get; set; } = true;
+        public dynamic ActiveSheet { get; internal set; }
+
+        public void Activate()
+        {
+            Application.ActiveWorkbook = (Workbook)this;
+        }
+
+        public void Save()
+        {
+            Saved = true;
+        }
+
+        public void SaveAs(object Filename = null, object FileFormat = null, object Password = null, object WriteResPassword = null, object ReadOnlyRecommended = null, object CreateBackup = null, XlSaveAsAccessMode AccessMode = XlSaveAsAccessMode.xlNoChange, object ConflictResolution = null, object AddToMru = null, object TextCodepage = null, object TextVisualLayout = null, object Local = null)
+        {
+            if (Filename is string name)
+                FullName = System.IO.Path.GetFullPath(name);
+            SaveCopyAs(FullName);
+            Saved = true;
+        }
+
+        public void SaveCopyAs(object Filename)
+        {
+            var text = new StringBuilder();
+            foreach (Worksheet ws in Worksheets)
+            {
+                text.AppendLine("[" + ws.Name + "]");
+                foreach (var row in ws.CellRows())
+                    text.AppendLine(string.Join("\t", row.Select(v => v == null ? "" : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture))));
+            }
+            File.WriteAllText((string)Filename, text.ToString());
+        }
+
+        public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
+        {
+            Application.Workbooks.Remove((Workbook)this);
+        }
+    }
+
+    public class Workbook : _Workbook
+    {
+        internal Workbook(Application app, string fullName)
+            : base(app, fullName)
+        {
+        }
+    }
+
+    public class Workbooks : IEnumerable
+    {
+        readonly Application app;
+        readonly List<Workbook> books = new List<Workbook>();
+
+        internal Workbooks(Application app)
+        {
+            this.app = app;
+        }
+
+        public int Count => books.Count;
+
+        /// <summary>By 1-based index or by name.</summary>
+        public Workbook this[object Index] => Index is string name
+            ? books.First(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase))
+            : books[Convert.ToInt32(Index) - 1];
+
+        /// <summary>A new workbook with one sheet, made the active one.</summary>
+        public Workbook Add(object Template = null)
+        {
+            var book = new Workbook(app, System.IO.Path.Combine(Environment.CurrentDirectory, "Book" + (books.Count + 1) + ".xlsx"));
+            book.Worksheets.Add();
+            books.Add(book);
+            book.Activate();
+            return book;
+        }
+
+        /// <summary>Opens a workbook by name: a new in-memory workbook of that full name.</summary>
+        public Workbook Open(string Filename, params object[] options)
+        {
+            var book = new Workbook(app, System.IO.Path.GetFullPath(Filename));
+            book.Worksheets.Add();
+            books.Add(book);
+            book.Activate();
+            return book;
+        }
+
+        internal void Remove(Workbook book)
+        {
+            books.Remove(book);
+            if (app.ActiveWorkbook == book)
+                app.ActiveWorkbook = books.LastOrDefault();
+        }
+
+        public IEnumerator GetEnumerator() => books.ToList().GetEnumerator();
+    }
+
+    public class Sheets : IEnumerable
+    {
+        readonly Workbook book;
+        internal readonly List<Worksheet> sheets = new List<Worksheet>();
+
+        internal Sheets(Workbook book)
+        {
+            this.book = book;
+        }
+
+        public int Count => sheets.Count;
+
+        /// <summary>By 1-based index or by name.</summary>
+        [System.Runtime.CompilerServices.IndexerName("_Index")]
+        public dynamic this[object Index]
+        {
+            get
+            {
+                if (Index is string name)
+                {
+                    var sheet = sheets.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
+                    if (sheet == null)
+                        throw new ArgumentException("No sheet named " + name);
+                    return sheet;
+                }
+                return sheets[Convert.ToInt32(Index) - 1];
+            }
+        }
+
+        /// <summary>Adds a sheet (after the given one, else at the end) and makes it active.</summary>
+        public dynamic Add(object Before = null, object After = null, object Count = null, object Type = null)
+        {
+            int n = sheets.Count + 1;
+            while (sheets.Any(s => s.Name == "Sheet" + n))
+                n++;
+            var sheet = new Worksheet(book, "Sheet" + n);
+            int at = After is Worksheet a ? sheets.IndexOf(a) + 1 : Before is Worksheet b ? sheets.IndexOf(b) : sheets.Count;
+            sheets.Insert(at, sheet);
+            book.ActiveSheet = sheet;
+            return sheet;
+        }
+
+        public IEnumerator GetEnumerator() => sheets.ToList().GetEnumerator();
+    }
+
+    public class Names : IEnumerable
+    {
+        readonly Workbook book;
+        readonly Worksheet sheet;
+        internal readonly List<Name> names = new List<Name>();
+
+        internal Names(Workbook book, Worksheet sheet)
+        {
+            this.book = book;
+            this.sheet = sheet;
+        }
+
+        public int Count => names.Count;
+
+        /// <summary>By name, or by 1-based index; throws when there is no such name.</summary>
+        public Name Item(object Index = null, object IndexLocal = null, object RefersTo = null)
+        {
+            Name found = Index is string s
+                ? names.FirstOrDefault(n => string.Equals(n.Name, s, StringComparison.OrdinalIgnoreCase))
+                : Index != null ? names[Convert.ToInt32(Index) - 1] : null;
+            if (found == null)
+                throw new ArgumentException("No defined name " + Index);
+            return found;
+        }
+
+        [System.Runtime.CompilerServices.IndexerName("_Index")]
+
+        public Name this[object Index] => Item(Index);
+
+        public Name Add(object Name, object RefersTo = null, params object[] options)
+        {
+            names.RemoveAll(n => string.Equals(n.Name, (string)Name, StringComparison.OrdinalIgnoreCase));
+            var name = new DefinedName(this, (object)sheet ?? book, (string)Name, RefersTo as string ?? (RefersTo as Range)?.FullAddress());
+            names.Add(name);
+            return name;
+        }
+
+        internal Workbook Book => book ?? sheet.Parent;
+
+        public IEnumerator GetEnumerator() => names.ToList().GetEnumerator();
+    }
+
+    public interface Name
+    {
+        string Name { get; set; }
+        /// <summary>The formula, "=Sheet1!$A$1" style.</summary>
+        dynamic RefersTo { get; set; }
+        string Value { get; }
+        /// <summary>The workbook, or the worksheet of a sheet-level name.</summary>
+        dynamic Parent { get; }
+        Range RefersToRange { get; }
+        void Delete();
+    }
+
+    internal class DefinedName : Name
+    {
+        readonly Names owner;
+
+        internal DefinedName(Names owner, object parent, string name, string refersTo)
+        {
+            this.owner = owner;
+            Parent = parent;
+            Name = name;
+            RefersTo = refersTo;
+        }
+
+        public string Name { get; set; }
+        public dynamic RefersTo { get; set; }
+        public string Value => RefersTo as string;
+        public dynamic Parent { get; }
+
+        public Range RefersToRange
+        {
+            get
+            {
+                string refersTo = RefersTo as string;
+                if (string.IsNullOrEmpty(refersTo))
+                    throw new InvalidOperationException("The name refers to no range");
+                return owner.Book.Application.Range[refersTo];
+            }
+        }
+
+        public void Delete()
+        {
+            owner.names.Remove(this);
+        }
+    }
+}
