@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using PrilaNex.net.Ribbon;
 
 namespace PrilaNex.net
 {
@@ -154,7 +153,7 @@ namespace PrilaNex.net
 							var area = new Area(newValueRange.Row - 1, newValueRange.Row + newValueRange.Rows.Count - 2
 								, newValueRange.Column -1, newValueRange.Column + newValueRange.Columns.Count - 2);
 							edit.NotifyMouseSelection(ref area, true);
-							if (CalculationHelper.GetRange(newValueRange.Worksheet, area, out newValueRange) == System.Windows.Input.MouseButtonState.Pressed)
+							if (CalculationHelper.GetRange(newValueRange.Worksheet, area, out newValueRange) == ErrorCode.Success)
 							{
 								// Screen updating is switched off so the select-then-activate pair
 								// does not flicker; finally restores it even when Select throws.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace PrilaNex.net
 {
@@ -51,24 +50,6 @@ namespace PrilaNex.net
                     return i;
             }
             return -1;
-        }
-
-        /// <summary>
-        /// The key pressed, also when it comes with Alt (Key.System) or through the input method.
-        /// </summary>
-        public static Key GetRealKey(this KeyEventArgs e)
-        {
-            switch (e.Key)
-            {
-                case Key.System:
-                    return e.SystemKey;
-                case Key.ImeProcessed:
-                    return e.ImeProcessedKey;
-                case Key.DeadCharProcessed:
-                    return e.DeadCharProcessedKey;
-                default:
-                    return e.Key;
-            }
         }
 
         /// <summary>
