@@ -4,3 +4,4 @@ using System.Reflection;
 // the generated window code (EditConfigEntryWindow, InputPromptWindow: /PrilaNex.net;V2.18.5.0;component/...).
 [assembly: AssemblyVersion("2.18.5.0")]
 [assembly: AssemblyTitle("PrilaNex.net")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PrilaNex.Tests")]
