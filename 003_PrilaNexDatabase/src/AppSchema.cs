@@ -8,9 +8,13 @@ namespace PrilaNex.Database
     internal static class AppSchema
     {
         /// <summary>Revision 1: the tables. The roles table comes from InitRolesTableQuery.</summary>
-        const string Revision1 = @"
+        /// <summary>Run before the revisions, outside their transaction, so the connection can learn the citext type.</summary>
+        internal const string Prerequisites = @"
 create extension if not exists citext;
 create schema if not exists sk;
+";
+
+        const string Revision1 = @"
 
 create table if not exists sk.""Configuration"" (""Key"" citext not null primary key, ""Value"" text null);
 create table if not exists sk.""SchemaVersions"" (""Version"" int not null primary key, ""Upgraded"" double precision not null);
@@ -38,6 +42,8 @@ create table if not exists sk.""UserSettings"" (""UserId"" bigint not null, ""Ke
 create table if not exists sk.""Rights"" (""Name"" citext not null primary key, ""Description"" text null, ""SchemaName"" citext null, ""TableName"" citext null, ""KeyColumnName"" citext not null default '', ""DisplayInfo"" text null);
 create table if not exists sk.""ImpliedRights"" (""RightName"" citext not null, ""ImpliedRightName"" citext not null, primary key (""RightName"", ""ImpliedRightName""));
 create table if not exists sk.""UserRights"" (""UserId"" bigint not null references sk.""Users"" (""Id"") on delete cascade, ""RightName"" citext not null, ""KeyColumnName"" citext not null default '', ""KeyColumnValue"" citext not null default '', ""Access"" boolean not null, ""ImpliedBy"" citext not null default '', primary key (""UserId"", ""RightName"", ""KeyColumnName"", ""KeyColumnValue"", ""ImpliedBy""));
+create table if not exists sk.""UserRoles"" (""UserId"" bigint not null references sk.""Users"" (""Id"") on delete cascade, ""RoleName"" citext not null, primary key (""UserId"", ""RoleName""));
+create table if not exists sk.""RoleRights"" (""RoleName"" citext not null, ""RightName"" citext not null, ""KeyColumnName"" citext not null default '', ""KeyColumnValue"" citext not null default '', ""Access"" boolean not null, ""ImpliedBy"" citext not null default '', primary key (""RoleName"", ""RightName"", ""KeyColumnName"", ""KeyColumnValue"", ""ImpliedBy""));
 create table if not exists sk.""InternetRights"" (""RightName"" citext not null, ""KeyColumnName"" citext not null default '', ""KeyColumnValue"" citext not null default '', ""Access"" boolean not null, ""ImpliedBy"" citext not null default '', primary key (""RightName"", ""KeyColumnName"", ""KeyColumnValue"", ""ImpliedBy""));
 create table if not exists sk.""SecurityActions"" (""Id"" bigserial primary key, ""UserId"" bigint not null, ""Time"" double precision not null, ""Action"" text not null, ""SessionUniqueId"" uuid not null, ""ChangeRef"" text null, ""TargetUserId"" bigint null, ""TargetRole"" citext null, ""RightName"" citext null, ""KeyColumnName"" citext null, ""KeyColumnValue"" citext null);
 
@@ -53,6 +59,7 @@ create table if not exists sk.""Activities"" (
   ""Group"" text null, ""Function"" text null, ""Order"" int not null default 0, ""UniqueId"" uuid not null unique, ""Schema"" citext null,
   ""DisplayInfo"" text null, ""EmailTriggerInfo"" text null, ""EnableDrafts"" boolean not null default false, ""ApprovalFlowId"" bigint null,
   ""MemoryCost"" double precision not null default 0, ""AppName"" text null, ""ApiName"" citext null);
+create unique index if not exists ""UX_sk_Activities_Schema_Name"" on sk.""Activities"" (coalesce(""Schema"", ''), ""Name"");
 create table if not exists sk.""ActivityFiles"" (""Id"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""Version"" bigint not null, ""Modified"" double precision not null, ""ModifiedBy"" bigint not null default 0, ""Hash"" text null, ""ChangeDescription"" text null, ""Name"" text null, ""Compression"" citext not null default '', ""Location"" citext not null default '', ""Content"" bytea null, primary key (""Id"", ""Version""));
 create table if not exists sk.""ActivityInputs"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""ActivityVersion"" bigint not null, ""Name"" citext not null, ""Info"" text null, ""PresetValue"" text null);
 create table if not exists sk.""ActivityOutputs"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""ActivityVersion"" bigint not null, ""Name"" citext not null, ""Info"" text null);

@@ -196,6 +196,8 @@ namespace PrilaNex.Database
             if (current == 0 && mode == ModuleInitMode.None)
                 throw new DbContextException(DbErrorCode.VersionMismatch, $"The database has no PrilaNex schema; version {version} needs revision {latest}. Run with the upgrade switch to create it.");
 
+            Connection.Execute(AppSchema.Prerequisites, null, Transaction);
+            (Connection as Npgsql.NpgsqlConnection)?.ReloadTypes();
             using (var own = Transaction == null ? BeginTransaction(false) : null)
             {
                 for (int revision = force ? 1 : current + 1; revision <= latest; ++revision)

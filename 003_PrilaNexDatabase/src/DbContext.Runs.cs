@@ -79,7 +79,8 @@ namespace PrilaNex.Database
                     delayUserIds = (delayUserIds ?? Enumerable.Empty<long>()).ToArray(),
                     allowedSchemas = allowedSchemas?.ToArray(),
                     disallowedSchemas = (disallowedSchemas ?? Enumerable.Empty<string>()).ToArray(),
-                    limit = maxUnits + 1
+                    limit = maxUnits + 1,
+                    queued = ActivityRunStatus.Queued.ToString()
                 }, Transaction).ToList();
                 double memory = 0;
                 var singleRunActivities = new HashSet<long>();
@@ -92,7 +93,7 @@ namespace PrilaNex.Database
                     }
                     if (run.SingleRun && !singleRunActivities.Add(run.ActivityId))
                         continue;
-                    Connection.Execute(_QueryStore["AcquireRunQuery"], new { runId = run.Id, server, time, attempt = attemptCount }, Transaction);
+                    Connection.Execute(_QueryStore["AcquireRunQuery"], new { runId = run.Id, server, time, attempt = attemptCount, pickedUp = ActivityRunStatus.PickedUp.ToString() }, Transaction);
                     run.Status = ActivityRunStatus.PickedUp;
                     run.Server = server;
                     run.PickupTime = time;
@@ -142,7 +143,7 @@ namespace PrilaNex.Database
         /// <summary>Ends a run that succeeded: queued emails are dropped when processSentEmails, the run unlocked.</summary>
         public void SetActivitySucceededStatus(long runId, double endTime, string status, bool processSentEmails)
         {
-            Connection.Execute(_QueryStore["SetActivitySucceededStatusQuery"], new { runId, endTime, status, processSentEmails, idle = SentEmailStatus.idle.ToString() }, Transaction);
+            Connection.Execute(_QueryStore["SetActivitySucceededStatusQuery"], new { runId, endTime, status = Norm<ActivityRunStatus>(status), processSentEmails, idle = SentEmailStatus.idle.ToString(), retry = ActivityRunType.Retry.ToString() }, Transaction);
         }
 
         /// <summary>Ends a run that failed; its failed emails get a retry record (SetActivityFailedStatusQuery).</summary>
@@ -152,8 +153,14 @@ namespace PrilaNex.Database
                 new Parameter<string>(nameof(status), Dialect), new Parameter<bool>(nameof(processSentEmails), Dialect));
             if (Transaction != null)
                 sql = sql.Replace("start transaction;", "").Replace("begin transaction;", "").Replace("commit;", "");
-            Connection.Execute(sql, new { runId, endTime, status, processSentEmails }, Transaction);
+            Connection.Execute(sql, new { runId, endTime, status = Norm<ActivityRunStatus>(status), processSentEmails }, Transaction);
         }
+
+        /// <summary>
+        /// A status or type name as this process names its value, so stored names and the names
+        /// the queries compare with agree whichever synonym a caller used.
+        /// </summary>
+        static string Norm<T>(string name) where T : struct => Enum.TryParse<T>(name, true, out var value) ? value.ToString() : name;
 
         public async Task<string> GetActivityRunStatusAsync(long runId)
         {
@@ -243,7 +250,7 @@ returning ""Id"", ""ActivityId"", ""ActivityVersion"", ""UserId"", ""Status"", "
             Add("LockActivityRunQuery", @"insert into sk.""ActivityRunLocks"" (""ActivityRunId"", ""Server"", ""LockTime"") values (@runId, @server, @time) on conflict do nothing;");
             Add("GetQueuedRunsQuery", $@"
 select {runCols}, {activityCols} from sk.""ActivityRuns"" r join sk.""Activities"" a on a.""Id"" = r.""ActivityId""
-where r.""Status"" = 'Queued'
+where r.""Status"" = @queued
 and not exists (select 1 from sk.""ActivityRunLocks"" l where l.""ActivityRunId"" = r.""Id"")
 and (@allowedUserId::bigint is null or r.""UserId"" = @allowedUserId)
 and (@allowedSchemas::text[] is null or a.""Schema""::text = any(@allowedSchemas))
@@ -254,7 +261,7 @@ limit @limit
 for update of r skip locked;");
             Add("AcquireRunQuery", @"
 insert into sk.""ActivityRunLocks"" (""ActivityRunId"", ""Server"", ""LockTime"") values (@runId, @server, @time);
-update sk.""ActivityRuns"" set ""Status"" = 'PickedUp', ""Server"" = @server, ""PickupTime"" = @time, ""ServerAttempt"" = @attempt where ""Id"" = @runId;");
+update sk.""ActivityRuns"" set ""Status"" = @pickedUp, ""Server"" = @server, ""PickupTime"" = @time, ""ServerAttempt"" = @attempt where ""Id"" = @runId;");
             Add("IdentifyAbandonedRunsQuery", $@"
 with abandoned as (delete from sk.""ActivityRunLocks"" where ""Server"" = @server returning ""ActivityRunId"")
 update sk.""ActivityRuns"" r set ""Status"" = @status, ""EndTime"" = @time, ""ServerAttempt"" = null
@@ -268,7 +275,7 @@ on conflict (""Server"") do update set ""Url"" = excluded.""Url"", ""ServesUI"" 
             Add("SetActivitySucceededStatusQuery", @"
 delete from sk.""SentEmails"" where @processSentEmails and ""ActivityRunId"" = @runId and ""Status"" = @idle;
 update sk.""ActivityRuns"" set ""Status"" = @status, ""EndTime"" = @endTime, ""ServerAttempt"" = null where ""Id"" = @runId;
-delete from sk.""RetriedActivityRuns"" where ""Id"" = (select ""ParentRunId"" from sk.""ActivityRuns"" where ""Id"" = @runId and ""RunType"" = 'Retry');
+delete from sk.""RetriedActivityRuns"" where ""Id"" = (select ""ParentRunId"" from sk.""ActivityRuns"" where ""Id"" = @runId and ""RunType"" = @retry);
 delete from sk.""ActivityRunLocks"" where ""ActivityRunId"" = @runId;");
             Add("GetActivityRunStatusQuery", @"select ""Status"" from sk.""ActivityRuns"" where ""Id"" = @runId;");
             Add("GetActivityRunOnlyQuery", $@"select {runCols}, {activityCols} from sk.""ActivityRuns"" r left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" where r.""Id"" = @runId;");

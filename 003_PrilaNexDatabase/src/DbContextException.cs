@@ -7,7 +7,7 @@ namespace PrilaNex.Database
     {
         Unknown,
         EntityExists,
-        UniqueConstraintViolation,
+        UniqueConstraintViolation = EntityExists,
         EntityNotFound,
         VersionMismatch,
         NotSupported

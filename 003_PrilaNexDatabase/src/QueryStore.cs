@@ -17,6 +17,7 @@ namespace PrilaNex.Database
             InitRuns();
             InitFiles();
             InitUsers();
+            InitActivities();
         }
 
         void Add(string name, string sql) => this[name] = sql;
