@@ -100,7 +100,7 @@ namespace PrilaNex.AppModel
                     client.Config.EncryptionMode = mode;
                 if (info.Fingerprint != null)
                 {
-                    client.ValidateCertificate += (BaseFtpClient control, FtpSslValidationEventArgs e) =>
+                    client.ValidateCertificate += (FluentFTP.Client.BaseClient.BaseFtpClient control, FtpSslValidationEventArgs e) =>
                         e.Accept = e.Certificate.GetCertHash().SequenceEqual(info.Fingerprint);
                 }
                 var threw = true;

@@ -129,7 +129,7 @@ namespace PrilaNex.AppModel
         /// </summary>
         public static void Split(IEnumerable<string> extAppKeys, string name, out string product, out string role)
         {
-            if (StringUtils.StringUtils.SplitByFirst(name, '.', out var productName, out var roleName))
+            if (StringUtils.SplitByFirst(name, '.', out var productName, out var roleName))
             {
                 // Product names are compared with default string equality, so case matters.
                 if (extAppKeys.Contains(productName) || productName == "beacon")

@@ -17,7 +17,7 @@ namespace PrilaNex.AppModel.Sql
 	/// A column of a table. It prints as "alias.column" when its table has an alias, else as the
 	/// bare quoted column name.
 	/// </summary>
-	public class TableColumn
+	public struct TableColumn
 	{
 		public TableColumn(ITable table, string name)
 		{
