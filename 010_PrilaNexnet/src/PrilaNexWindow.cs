@@ -138,6 +138,7 @@ namespace PrilaNex.net
             {
                 try
                 {
+                    SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher));
                     T window = createWindow();
                     window.ShowDialog();
                     completion.SetResult(window);
@@ -173,6 +174,8 @@ namespace PrilaNex.net
 
             var thread = new Thread(() =>
             {
+                // View models built with the window post back through the current context.
+                SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher));
                 PrilaNexWindow window = createWindow();
                 lock (ownThreadWindows) ownThreadWindows[identifier] = window;
                 window.Closed += (s, e) =>
