@@ -385,7 +385,7 @@ namespace PrilaNex.net
                 }
                 else
                 {
-                    (PrilaNexWindow.CurrentDialog as DataFromExcelWindow).pathRangeBox.Browse();
+                    (PrilaNexWindow.CurrentDialog as DataFromEmailWindow).pathRangeBox.Browse();
                 }
                 return true;
             }

@@ -69,7 +69,7 @@ namespace PrilaNex.net {
 			return new RefBox(context.ReferenceCell, FormulaText);
 		}
 
-		public RefEditValue ChangeDisplayText(string text, DisplayString selectedItem) {
+		public RefEditValue ChangeDisplayText(string text, DisplayString selectedItem = null) {
 			RefEditValue editValue = new RefEditValue(context);
 			// A leading '$' marks a reference, so date and time parsing is skipped for it.
 			if (text != null && text.Length > 0 && text[0] != '$') {
