@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Microsoft.Office.Interop.Excel;
 using PrilaNex.net;
-using PrilaNex.net.Properties;
 using System;
 using System.Collections.Generic;
 using System.Linq;

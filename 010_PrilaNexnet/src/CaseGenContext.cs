@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Interop;
-using PrilaNex.net.Windows;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace PrilaNex.net

@@ -1,4 +1,3 @@
-using PrilaNexAppModel;
 using System.Windows.Input;
 
 namespace PrilaNex.net

@@ -1,4 +1,3 @@
-using Shortcuts;
 using PrilaNex.net.Utils;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Media.Animation;
-using PrilaNex.net.Diagnostics;
 
 namespace PrilaNex.net
 {

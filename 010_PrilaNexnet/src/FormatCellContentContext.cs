@@ -1,5 +1,3 @@
-using PrilaNex.net.Properties;
-using PrilaNex.net.Utility;
 using System;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Linq;

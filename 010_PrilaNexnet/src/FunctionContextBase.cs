@@ -12,8 +12,6 @@ using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using System.Xml.Linq;
 using PrilaNex.AppModel;
-using PrilaNex.AppModel.Database;
-using PrilaNex.AppModel.Email;
 using System.Globalization;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using Action = System.Action;

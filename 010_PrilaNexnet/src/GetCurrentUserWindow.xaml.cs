@@ -1,5 +1,3 @@
-using PrilaNex.net.Json;
-using PrilaNex.net.Model;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Runtime.Remoting.Messaging;

@@ -1,6 +1,3 @@
-using PrilaNex.net.Http;
-using PrilaNex.net.Json;
-using PrilaNex.net.Utilities;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Runtime.Remoting.Messaging;

@@ -1,4 +1,3 @@
-using Shortcuts;
 using PrilaNex.net.Utils;
 using System.Windows;
 using System.Windows.Controls;

@@ -6,7 +6,6 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Core;
 using PrilaNex.AppModel;
 using ExcelDna.Integration;
-using ExcelDna.DesktopIntegration;
 
 namespace PrilaNex.net
 {

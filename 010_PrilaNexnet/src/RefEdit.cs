@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.Office.Interop.Excel;
+using Window = System.Windows.Window;
 
 namespace PrilaNex.net
 {

@@ -1,4 +1,3 @@
-using PrilaNex.net.Generic;
 using System;
 using System.CodeDom;
 using System.Data.Common;

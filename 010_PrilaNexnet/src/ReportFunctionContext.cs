@@ -7,10 +7,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static PrilaNex.AppModel.FilterTree;
 using static PrilaNex.net.ReferenceHelpers;
 using static PrilaNex.net.CalculationHelper;
-using PrilaNex.WPF;
 
 namespace PrilaNex.net
 {

@@ -1,6 +1,4 @@
 using Newtonsoft.Json.Linq;
-using PrilaNex.net.OutputLogic;
-using PrilaNex.net.Properties;
 using System.Net.Mail;
 using System.Windows;
 using System.Windows.Controls;

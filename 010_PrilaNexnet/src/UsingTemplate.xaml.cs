@@ -1,4 +1,3 @@
-using PrilaNexAppModel;
 using System.Windows.Controls;
 using System.Windows;
 

@@ -1,7 +1,6 @@
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using PrilaNex.AppModel;
-using PrilaNex.net.AutoComplete;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,5 @@
 using System.Windows;
-using System.Windows.Interactivity;
 using System.Windows.Media.Effects;
-using PrilaNex.Marvel;
 
 namespace PrilaNex.net
 {
