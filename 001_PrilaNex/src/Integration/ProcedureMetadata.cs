@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Xml;
 using System.Text;
 using PrilaNex.net;
-using PrilaNex.AppModel.ValueFormatting;
 using Newtonsoft.Json;
 
 namespace PrilaNex.Integration
