@@ -370,6 +370,7 @@ namespace PrilaNex.net
         {
             Calculate,
             ClearOnly,
+            Change,
         }
 
         public static void CalculateSingleCell()
