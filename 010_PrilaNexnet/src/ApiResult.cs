@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Net;
-using PrilaNex.net.Properties; 
 namespace PrilaNex.net
 {
 	/// <summary>

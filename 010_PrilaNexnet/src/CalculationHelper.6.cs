@@ -440,7 +440,7 @@ namespace PrilaNex.net
                 allLogs.Add(calculationLog = new CalculationLog(application.ActiveWorkbook.FullName, handlerAddress, listenerAddress, sheetCount));
                 if (SKSettings.Instance.ShowLog)
                 {
-                    PrilaNexWindow.ShowInOwnThread(() => new CalcLogWindow(), calculationLog);
+                    PrilaNexWindow.ShowInOwnThread(() => new CalcLogWindow(calculationLog), calculationLog);
                 }
             }
         }

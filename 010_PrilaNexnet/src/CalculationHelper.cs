@@ -203,7 +203,7 @@ namespace PrilaNex.net
         /// <summary>
         /// With Alt held, WPF reports Key.System and puts the real key in SystemKey.
         /// </summary>
-        public static Key GetRealKey(MW.Input.KeyEventArgs e)
+        public static Key GetRealKey(this MW.Input.KeyEventArgs e)
         {
             if (e.Key == Key.System)
                 return e.SystemKey;

@@ -41,7 +41,13 @@ namespace PrilaNex.net
 		/// This is the highest code in use. New codes belong after it so that earlier values stay
 		/// unchanged.
 		/// </summary>
-		NativeException = 26
+		NativeException = 26,
+		PackageNotFound = 27,
+		DestFileIsDir = 28,
+		PackageCreateFailure = 29,
+		ActiveDirectoryConfigNotFound = 30,
+		ActiveDirectoryBindFailure = 31,
+		ActiveDirectoryInvalidCredentials = 32,
 	};
 	
 	internal enum GraphVertexGeneratorSubType
@@ -219,6 +225,7 @@ namespace PrilaNex.net
 		Read = 0,
 		Write = 1,
 		ReadWrite = 2,
+		Any = 3,
 	};
 
 	/// <summary>

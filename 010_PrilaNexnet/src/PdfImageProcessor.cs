@@ -24,6 +24,12 @@ namespace PrilaNex.net
         public int Y;
         public int Width;
         public int Height;
+        /// <summary>
+        /// The room a match of this area's image needs to the right of (below) its top-left
+        /// point: a match at X fits the page when X is at most the page width less this.
+        /// </summary>
+        public int RightMargin => Width;
+        public int BottomMargin => Height;
     }
 
     internal class PdfImageAnalyzer

@@ -363,7 +363,7 @@ namespace PrilaNex.net
         }
 
         [System.Diagnostics.DebuggerNonUserCode]
-        public static string _resolveFilePath(IntPtr argsPtr, string filePath, FileAccessPurpose purpose, int createDirectory)
+        public static string _resolveFilePath(IntPtr argsPtr, string filePath, FileAccessPurpose purpose, int createDirectory = 0)
         {
             try
             {
