@@ -1,7 +1,5 @@
 using Microsoft.AspNet.Identity;
 using PrilaNex.AppModel;
-using PrilaNex.AppModel.Auth;
-using PrilaNex.AppModel.Exceptions;
 using PrilaNex.Database;
 using System;
 using System.Collections.Generic;
@@ -10,7 +8,6 @@ using System.Threading.Tasks;
 using PrilaNex.net;
 using System.Web.Http;
 using System.Web.Http.Hosting;
-using PrilaNex.AppModel.Attributes;
 
 namespace PrilaNex.Web
 {

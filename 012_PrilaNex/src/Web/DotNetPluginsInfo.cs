@@ -1,6 +1,4 @@
 using PrilaNex.AppModel;
-using PrilaNex.AppModel.Auth;
-using PrilaNex.AppModel.Exceptions;
 using PrilaNex.Database;
 using PrilaNex.Plugins;
 using System;

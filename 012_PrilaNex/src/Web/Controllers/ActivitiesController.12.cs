@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using System.Net.Http.Headers;
 using Microsoft.AspNet.Identity.Owin;
 using Microsoft.Owin.Security;
-using PrilaNex.Common;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.IO.Compression;
@@ -33,26 +32,13 @@ using System.Xml.Serialization;
 using PrilaNex.AppModel;
 using PrilaNex.AppModel.Api;
 using PrilaNex.AppModel.Sql;
-using PrilaNex.AppModel.Chart;
-using PrilaNex.AppModel.Installation;
-using PrilaNex.AppModel.Integration;
 using System.Runtime.CompilerServices;
-using PrilaNex.ActivityDesign;
-using PrilaNex.Web.Auth;
-using PrilaNex.Calculation;
-using PrilaNex.MachineLearning;
-using PrilaNex.Packaging;
-using PrilaNex.SystemService;
 using System.Security.Principal;
 using PrilaNex.Database;
-using PrilaNex.Fetch.Db;
-using PrilaNex.Fetch;
 using Microsoft.AspNet.Identity;
-using PrilaNex.DataBroker;
 using OfficeOpenXml;
 using breeze = PrilaNex.AppModel.Breeze;
 using System.Runtime.Caching;
-using PrilaNex.AppModel.Attachment;
 
 namespace PrilaNex.Web.Controllers
 {

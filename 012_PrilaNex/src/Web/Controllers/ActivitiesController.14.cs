@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using PrilaNex.AppModel;
 using PrilaNex.AppModel.Api;
 using PrilaNex.net;
-using PrilaNex.Web.Models;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

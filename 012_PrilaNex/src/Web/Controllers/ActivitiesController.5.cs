@@ -3,7 +3,6 @@ using PrilaNex.AppModel.Api;
 using PrilaNex.Database;
 using PrilaNex.net;
 using PrilaNex.Utils;
-using PrilaNex.Web.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

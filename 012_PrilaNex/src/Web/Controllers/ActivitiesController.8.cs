@@ -6,8 +6,6 @@ using PrilaNex.AppModel.Api;
 using PrilaNex.Database;
 using PrilaNex.Integration;
 using PrilaNex.Plugins;
-using PrilaNex.Runner.Core;
-using PrilaNex.Web.Controllers.Api;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

@@ -8,16 +8,12 @@ using System.Net;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
-using PrilaNex.Exceptions;
 using PrilaNex.AppModel;
 using PrilaNex.AppModel.Api;
-using PrilaNex.net.polling;
 using System.Net.Http.Formatting;
 using OfficeOpenXml;
 using PrilaNex.Database;
-using PrilaNex.Exceptions.GaldeVik;
 using PrilaNex.net;
-using PrilaNex.net.Serializers;
 using PrilaNex.Utils;
 namespace PrilaNex.Web.Controllers
 {

@@ -8,7 +8,6 @@ using PrilaNex.Database;
 using PrilaNex.Integration;
 using PrilaNex.net;
 using PrilaNex.Web;
-using PrilaNex.Web.Plugins;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

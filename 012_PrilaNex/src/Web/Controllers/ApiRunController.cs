@@ -6,8 +6,6 @@ using System.Web.Http;
 using PrilaNex.AppModel;
 using PrilaNex.Database;
 using PrilaNex.Web.Identity;
-using PrilaNex.Web.Model;
-using PrilaNex.Web.Utils;
 using PrilaNex.Utils;
 using System.Linq;
 using Microsoft.Owin.Security.OAuth;

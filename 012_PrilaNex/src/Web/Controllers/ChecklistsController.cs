@@ -14,7 +14,6 @@ using PrilaNex.AppModel;
 using PrilaNex.AppModel.Api;
 using PrilaNex.Database;
 using PrilaNex.Integration;
-using PrilaNex.UtilitiesCommon;
 using System.Text.RegularExpressions;
 
 namespace PrilaNex.Web.Controllers

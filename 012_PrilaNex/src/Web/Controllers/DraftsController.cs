@@ -9,7 +9,6 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.IO.Compression;
-using PrilaNex.UtilitiesCommon;
 using System.Diagnostics;
 using PrilaNex.Integration;
 using System.Data;

@@ -1,10 +1,8 @@
 using Newtonsoft.Json;
-using PrilaNex.Api;
 using PrilaNex.AppModel;
 using PrilaNex.AppModel.Api;
 using PrilaNex.Database;
 using PrilaNex.Web.Controllers;
-using PrilaNex.WebModel;
 using System;
 using System.Collections.Generic;
 using System.IO;

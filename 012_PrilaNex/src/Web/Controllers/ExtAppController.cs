@@ -8,7 +8,6 @@ using PrilaNex.AppModel;
 using PrilaNex.Database;
 using PrilaNex.Integration;
 using PrilaNex.net;
-using PrilaNex.Storage.Databases;
 using PrilaNex.Utils;
 using System;
 using System.Collections.Generic;

@@ -12,8 +12,6 @@ using Newtonsoft.Json;
 using PrilaNex.AppModel;
 using PrilaNex.AppModel.Api;
 using PrilaNex.Database;
-using PrilaNex.Database.Utils;
-using PrilaNex.Web.Model.Api;
 
 namespace PrilaNex.Web.Controllers
 {

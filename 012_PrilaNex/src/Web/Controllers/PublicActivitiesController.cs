@@ -18,7 +18,6 @@ using PrilaNex.AppModel;
 using PrilaNex.AppModel.Api;
 using PrilaNex.Integration;
 using PrilaNex.net;
-using PrilaNex.Web.Utils;
 
 namespace PrilaNex.Web.Controllers
 {

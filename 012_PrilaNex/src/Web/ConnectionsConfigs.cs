@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
+using PrilaNex.AppModel;
+
+namespace PrilaNex.Web
+{
+    /// <summary>The named database connections of the connectionStrings file, by name (any case).</summary>
+    public class DbConnectionsConfig
+    {
+        public DbConnectionsConfig(string connectionsFilePath)
+        {
+            DbConnections = new Dictionary<string, DbConnectionConfig>(StringComparer.InvariantCultureIgnoreCase);
+            if (File.Exists(connectionsFilePath))
+                foreach (var kv in ConfigParsingHelpers.ReadDbConfigFile(connectionsFilePath))
+                    DbConnections[kv.Key] = kv.Value;
+        }
+
+        public Dictionary<string, DbConnectionConfig> DbConnections { get; }
+    }
+
+    public class ConnectedEnvironmentInfo
+    {
+        public string Url { get; set; }
+    }
+
+    /// <summary>
+    /// Other environments a user may log in to from this one: environments.config, one entry a
+    /// line, the key naming the environment and the value its base URL.
+    /// </summary>
+    public class ConnectedEnvironmentsConfig
+    {
+        public ConnectedEnvironmentsConfig(string path, Action<string> warn)
+        {
+            ConnectedEnvironments = new Dictionary<string, ConnectedEnvironmentInfo>(StringComparer.InvariantCultureIgnoreCase);
+            if (!File.Exists(path))
+                return;
+            foreach (var kv in ConfigParsingHelpers.ReadConfigFile(path))
+            {
+                if (!Uri.TryCreate(kv.Value, UriKind.Absolute, out _))
+                {
+                    warn?.Invoke($"Connected environment '{kv.Key}' in {path} has no valid URL and is ignored.");
+                    continue;
+                }
+                ConnectedEnvironments[kv.Key] = new ConnectedEnvironmentInfo { Url = kv.Value };
+            }
+        }
+
+        public Dictionary<string, ConnectedEnvironmentInfo> ConnectedEnvironments { get; }
+    }
+
+    public class ExtAppInfo
+    {
+        public string Url { get; set; }
+        /// <summary>Identifies the application's runs as a runner's machine id does.</summary>
+        public Guid UniqueId { get; set; }
+    }
+
+    /// <summary>
+    /// External applications (the extApps file): each key names an application, its value is a
+    /// JSON object with Url and UniqueId. ApiPort is the port of their callback API.
+    /// </summary>
+    public class ExtAppsConfig
+    {
+        public ExtAppsConfig(string path, Action<string> warn)
+        {
+            ExtApps = new Dictionary<string, ExtAppInfo>(StringComparer.InvariantCultureIgnoreCase);
+            if (!File.Exists(path))
+                return;
+            foreach (var kv in ConfigParsingHelpers.ReadConfigFile(path))
+            {
+                try
+                {
+                    var info = JsonConvert.DeserializeObject<ExtAppInfo>(kv.Value);
+                    if (string.IsNullOrEmpty(info?.Url))
+                        throw new FormatException("Url is missing");
+                    ExtApps[kv.Key] = info;
+                }
+                catch (Exception ex) when (ex is JsonException || ex is FormatException)
+                {
+                    warn?.Invoke($"External application '{kv.Key}' in {path} could not be read: {ex.Message}");
+                }
+            }
+        }
+
+        public Dictionary<string, ExtAppInfo> ExtApps { get; }
+        public int ApiPort { get; set; }
+    }
+
+    /// <summary>The mailboxes of the emailConnections file, by name.</summary>
+    public class EmailConnectionsConfig
+    {
+        public EmailConnectionsConfig(string path, Action<string> warn)
+        {
+            EmailConnections = EmailConnectionInfo.ParseSettings(path, warn);
+        }
+
+        public Dictionary<string, EmailConnectionInfo> EmailConnections { get; }
+    }
+}

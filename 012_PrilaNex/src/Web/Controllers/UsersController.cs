@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web.Http;
+using Microsoft.AspNet.Identity;
+using PrilaNex.AppModel;
+using PrilaNex.Database;
+using PrilaNex.net;
+using PrilaNex.Web.Identity;
+
+namespace PrilaNex.Web.Controllers
+{
+    /// <summary>
+    /// Sign-in helpers: the per-login key the client encrypts the password with (generatekey), its
+    /// decryption, the password rules and password change.
+    /// </summary>
+    [RoutePrefix("api/users")]
+    public partial class UsersController : DbController
+    {
+        const string RequestIdChars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
+        readonly AuthProvidersConfig authProvidersConfig;
+
+        public UsersController(DbContext db, AuthProvidersConfig authProvidersConfig) : base(db)
+        {
+            this.authProvidersConfig = authProvidersConfig;
+        }
+
+        public class GenerateKeyInput
+        {
+            public string username { get; set; }
+        }
+
+        public class RenewTokenResponse
+        {
+            public string access_token { get; set; }
+            public double expiry { get; set; }
+            public double inactivityTimeout { get; set; }
+            public double? ssoExpiry { get; set; }
+            public string ssoProvider { get; set; }
+        }
+
+        /// <summary>The state of a login to another environment, shared between the two servers.</summary>
+        public class CrossEnvLogin
+        {
+            public string Id { get; set; }
+            public string Key { get; set; }
+        }
+
+        /// <summary>
+        /// A fresh AES-128 key and IV, 24 Base64 characters each, kept for this user name until
+        /// the next token request reads it (at most two minutes).
+        /// </summary>
+        [AllowAnonymous]
+        [HttpPost]
+        [Route("generatekey")]
+        public async Task<string> GenerateKey(GenerateKeyInput input)
+        {
+            if (string.IsNullOrEmpty(input?.username))
+                throw new ApiException(HttpStatusCode.BadRequest, "username is required");
+            var keyAndIV = new byte[32];
+            secureRandom.GetBytes(keyAndIV);
+            var key = Convert.ToBase64String(keyAndIV, 0, 16) + Convert.ToBase64String(keyAndIV, 16, 16);
+            await db.StoreTemporaryKeyForUserAsync(input.username, key, DateTime.UtcNow.ToOADate(), RemoteIpAddress);
+            return key;
+        }
+
+        /// <summary>
+        /// Reverses the client's encryption: AES-128-CBC with PKCS7 padding, the key and IV being
+        /// the first and second 24 Base64 characters of the generated key. Any failure, a missing
+        /// key included, gives an empty string.
+        /// </summary>
+        public static string Decrypt(string text, string randomKey)
+        {
+            if (string.IsNullOrEmpty(text) || randomKey == null || randomKey.Length < 48)
+                return string.Empty;
+            try
+            {
+                using (var aes = Aes.Create())
+                {
+                    aes.Mode = CipherMode.CBC;
+                    aes.Padding = PaddingMode.PKCS7;
+                    aes.Key = Convert.FromBase64String(randomKey.Substring(0, 24));
+                    aes.IV = Convert.FromBase64String(randomKey.Substring(24, 24));
+                    var cipher = Convert.FromBase64String(text);
+                    using (var dec = aes.CreateDecryptor())
+                        return Encoding.UTF8.GetString(dec.TransformFinalBlock(cipher, 0, cipher.Length));
+                }
+            }
+            catch (Exception ex) when (ex is FormatException || ex is CryptographicException || ex is ArgumentException)
+            {
+                return string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// Weak: shorter than 8 or longer than 128 characters, or lacking a digit, an upper-case
+        /// letter, a lower-case letter or a special character.
+        /// </summary>
+        public static bool IsWeakPassword(string password)
+        {
+            if (string.IsNullOrEmpty(password) || password.Length < 8 || password.Length > 128)
+                return true;
+            return !(password.Any(char.IsDigit) && password.Any(char.IsUpper) && password.Any(char.IsLower)
+                && password.Any(c => !char.IsLetterOrDigit(c)));
+        }
+
+        /// <summary>A random id of the given length from letters and digits.</summary>
+        public static string RequestId(int length)
+        {
+            var bytes = new byte[length * 4];
+            secureRandom.GetBytes(bytes);
+            var sb = new StringBuilder(length);
+            for (int i = 0; i < length; i++)
+                sb.Append(RequestIdChars[(int)(BitConverter.ToUInt32(bytes, i * 4) % (uint)RequestIdChars.Length)]);
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Changes a local user's password after checking the current one. A weak new password is
+        /// refused with 400, as is one equal to the current password.
+        /// </summary>
+        public static async Task<IdentityResult> ChangePasswordActualAsync(DbContext db, UserValidationConfig userValidation, Identity.UserManager manager,
+            long userId, string password, string newPassword, string changeRef)
+        {
+            var user = await manager.FindByIdAsync(userId);
+            if (user == null)
+                throw new ApiException(HttpStatusCode.NotFound, "User not found");
+            if (user.Source != UserSource.Local)
+                throw new ApiException(HttpStatusCode.BadRequest, "Only the password of a local user can be changed here");
+            if (IsWeakPassword(newPassword))
+                throw new ApiException(HttpStatusCode.BadRequest, "Password must be at least 8 characters, must contain at least one number, upper-case letter, lower-case letter, and special character. It cannot be longer than 128 characters.");
+            if (!await manager.CheckPasswordAsync(user, password))
+                return IdentityResult.Failed("Incorrect password");
+            if (userValidation.PreviousPasswords > 0
+                && manager.PasswordHasher.VerifyHashedPassword(user.HashedPassword, newPassword) != PasswordVerificationResult.Failed)
+                throw new ApiException(HttpStatusCode.BadRequest, "The new password must differ from the current password");
+            user.ChangeRef = changeRef;
+            await manager.SetNewPasswordAsync(user, manager.PasswordHasher.HashPassword(newPassword));
+            // Rewriting the stamp records now as the password's set date.
+            user.ForcePasswordChange = false;
+            await manager.ForcePasswordChange(user);
+            return IdentityResult.Success;
+        }
+    }
+}
