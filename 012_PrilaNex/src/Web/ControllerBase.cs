@@ -65,8 +65,6 @@ namespace PrilaNex.Web
         public ListItems<T> WrapInList<T>(IEnumerable<T> items) => items.WrapInList();
 
         public ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasMore) => items.WrapInList(hasMore);
-
-        public ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasNext, bool hasPrev) => items.WrapInList(hasNext, hasPrev);
     }
 
     /// <summary>A signed-in user known without a bearer token; carries the same claims a token does.</summary>
@@ -102,11 +100,6 @@ namespace PrilaNex.Web
         public static ListItems<T> WrapInList<T>(this IEnumerable<T> items, bool hasMore)
         {
             return new ListItems<T> { Items = items.ToList(), HasMore = hasMore };
-        }
-
-        public static ListItems<T> WrapInList<T>(this IEnumerable<T> items, bool hasNext, bool hasPrev)
-        {
-            return new ListItems<T> { Items = items.ToList(), HasMore = hasNext, HasPrev = hasPrev };
         }
     }
 }
