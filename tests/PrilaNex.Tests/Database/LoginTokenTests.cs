@@ -1,0 +1,34 @@
+using System;
+using PrilaNex.Database;
+using Xunit;
+
+namespace PrilaNex.Tests.Database
+{
+    public class LoginTokenTests : IClassFixture<FreshDatabase>
+    {
+        readonly FreshDatabase fresh;
+        public LoginTokenTests(FreshDatabase fresh) { this.fresh = fresh; }
+
+        [Fact]
+        public void TokenVerifiesUntilRenewedOrExpired()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                var now = DateTime.UtcNow.ToOADate();
+                var session = Guid.NewGuid();
+                db.InsertLoginTokenAsync(3, "tok-1", now, 1, session, "10.0.0.1", "").Wait();
+                db.InsertLoginTokenAsync(3, "tok-old", now - 2, 1, Guid.NewGuid(), "10.0.0.1", "").Wait();
+
+                var verified = db.VerifyLoginTokenAsync("tok-1").Result;
+                Assert.Equal(3, verified.UserId);
+                Assert.Equal(session, verified.UniqueId);
+                Assert.Null(db.VerifyLoginTokenAsync("tok-old").Result);
+                Assert.Null(db.VerifyLoginTokenAsync("unknown").Result);
+
+                Assert.NotNull(db.RenewLoginTokenAsync("tok-1", now, "tok-2", "10.0.0.1").Result);
+                Assert.Null(db.VerifyLoginTokenAsync("tok-1").Result);
+            }
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using PrilaNex.AppModel;
+using PrilaNex.Database;
+using Xunit;
+
+namespace PrilaNex.Tests.Database
+{
+    public class RightsTests : IClassFixture<FreshDatabase>
+    {
+        readonly FreshDatabase fresh;
+        public RightsTests(FreshDatabase fresh) { this.fresh = fresh; }
+
+        [Fact]
+        public void GrantGivesAccessDenyAndAbsenceRefuse()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                long granted = db.InsertUserAsync("ann", "Local", "Ann", null, "A", null, null, null, null, null, null, null, "", "").Result;
+                long other = db.InsertUserAsync("bob", "Local", "Bob", null, "B", null, null, null, null, null, null, null, "", "").Result;
+
+                db.GrantUserRights(granted, Right.RunActivity, "", "");
+                Assert.True(db.HasAccessAsync(granted, false, Right.RunActivity).Result);
+                Assert.False(db.HasAccessAsync(other, false, Right.RunActivity).Result);
+                // Not for internet requests while the internet user holds nothing.
+                Assert.False(db.HasAccessAsync(granted, true, Right.RunActivity).Result);
+
+                // A role grant reaches its members; a user's own deny outweighs it.
+                db.CreateRoleAsync("Runners", null).Wait();
+                db.GrantRoleRights("Runners", Right.ViewActivity, "", "");
+                db.IncludeUsersInRoleAsync("Runners", new[] { other }, null).Wait();
+                Assert.True(db.HasAccessAsync(other, false, Right.ViewActivity).Result);
+                db.UpdateUserRightsAsync(new[] { other }, Right.ViewActivity, "", "", RightUpdateType.Deny, null).Wait();
+                Assert.False(db.HasAccessAsync(other, false, Right.ViewActivity).Result);
+            }
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Linq;
+using PrilaNex.AppModel;
+using PrilaNex.Database;
+using Xunit;
+
+namespace PrilaNex.Tests.Database
+{
+    public class RunTests : IClassFixture<FreshDatabase>
+    {
+        readonly FreshDatabase fresh;
+        public RunTests(FreshDatabase fresh) { this.fresh = fresh; }
+
+        [Fact]
+        public void QueuedRunIsAcquiredOnceAndEnded()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                var activity = db.CreateActivityAsync("Report", "", false, "G", "F", 0, ActivityType.Workbook, "h", new MemoryStream(new byte[] { 1 }), null,
+                    new[] { new ActivityInput { Name = "In" } }, new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                var run = db.QueueActivityRunAsync(activity.Id, activity.Version, new[] { new ActivityRunInput { ActivityParameterId = activity.Id, Value = "x" } }, 7, 2).Result;
+
+                var server = Guid.NewGuid().ToString();
+                var acquired = db.AcquireRuns(server, 5, 3, 0, null, null, null, null, 1, out var retryLater);
+                Assert.Equal(new[] { run.Id }, acquired.Select(r => r.Id));
+                Assert.Equal("Report", acquired[0].Name);
+                Assert.False(retryLater);
+                Assert.Empty(db.AcquireRuns(Guid.NewGuid().ToString(), 5, 4, 0, null, null, null, null, 1, out _));
+
+                db.SetActivityStartedStatus(run.Id, 5);
+                Assert.Equal(ActivityRunStatus.Started, (ActivityRunStatus)Enum.Parse(typeof(ActivityRunStatus), db.GetActivityRunStatusAsync(run.Id).Result));
+                db.SetActivityFailedStatus(run.Id, 6, ActivityRunStatus.Failed.ToString(), true);
+                var ended = db.GetActivityRunOnly(run.Id);
+                Assert.Equal(ActivityRunStatus.Failed, ended.Status);
+                Assert.Equal(6, ended.EndTime);
+                // The lock went with the end, and nothing is left behind for this server.
+                Assert.Empty(db.IdentifyAbandonedRuns(Guid.Parse(server)));
+            }
+        }
+    }
+}
