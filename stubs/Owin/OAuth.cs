@@ -272,7 +272,9 @@ namespace Microsoft.Owin.Security.OAuth
                 return;
             }
 
-            var issued = DateTimeOffset.UtcNow;
+            // Whole seconds, as the ticket keeps its times.
+            var now = DateTimeOffset.UtcNow;
+            var issued = new DateTimeOffset(now.Ticks - now.Ticks % TimeSpan.TicksPerSecond, TimeSpan.Zero);
             ticket.Properties.IssuedUtc = issued;
             ticket.Properties.ExpiresUtc = issued.Add(options.AccessTokenExpireTimeSpan);
 

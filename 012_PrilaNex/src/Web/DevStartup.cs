@@ -537,11 +537,11 @@ namespace PrilaNex.Web
             config.Filters.Add(new LimitedAuthScopeFilter());
             config.MapHttpAttributeRoutes();
             // This catch-all route is added after attribute routes so that any unmatched URL goes
-            // to the get action.
+            // to UrlController.Get.
             config.Routes.MapHttpRoute(
                 name: "Fallback",
                 routeTemplate: "{*url}",
-                defaults: new { url = "url", action = "get" });
+                defaults: new { controller = "url", url = "url", action = "get" });
             config.DependencyResolver = new SimpleInjectorWebApiDependencyResolver(container);
 
             config.Services.Add(typeof(IExceptionLogger), new SKExceptionLogger());

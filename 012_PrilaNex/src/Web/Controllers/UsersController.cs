@@ -1,12 +1,15 @@
 using System;
-using System.IO;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
 using Microsoft.AspNet.Identity;
+using Microsoft.Owin.Security.OAuth;
 using PrilaNex.AppModel;
 using PrilaNex.Database;
 using PrilaNex.net;
@@ -23,10 +26,14 @@ namespace PrilaNex.Web.Controllers
     {
         const string RequestIdChars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
         readonly AuthProvidersConfig authProvidersConfig;
+        readonly Identity.UserManager userManager;
+        readonly OAuthAuthorizationServerOptions options;
 
-        public UsersController(DbContext db, AuthProvidersConfig authProvidersConfig) : base(db)
+        public UsersController(DbContext db, AuthProvidersConfig authProvidersConfig, Identity.UserManager userManager, OAuthAuthorizationServerOptions options) : base(db)
         {
             this.authProvidersConfig = authProvidersConfig;
+            this.userManager = userManager;
+            this.options = options;
         }
 
         public class GenerateKeyInput
@@ -66,6 +73,30 @@ namespace PrilaNex.Web.Controllers
             var key = Convert.ToBase64String(keyAndIV, 0, 16) + Convert.ToBase64String(keyAndIV, 16, 16);
             await db.StoreTemporaryKeyForUserAsync(input.username, key, DateTime.UtcNow.ToOADate(), RemoteIpAddress);
             return key;
+        }
+
+        /// <summary>
+        /// Logs the add-in in with the one-time token a web login asked for (x-for-app-ott-login):
+        /// the token is used once, within two minutes, and gives a new token of the same session
+        /// and scope, with the full login response.
+        /// </summary>
+        [AllowAnonymous]
+        [HttpPost]
+        [Route("~/api/sso/login/{ott}")]
+        public async Task<Dictionary<string, object>> SsoLogin(string ott)
+        {
+            var value = await db.DeleteTemporaryKeyForUserAsync(ott, DateTime.UtcNow.AddMinutes(-2).ToOADate(), RemoteIpAddress, authProvidersConfig.ValidateRequestIP, Logger.LogException);
+            // userId:app_<token>:<cross-environment login id>:<escaped scope>
+            var parts = (value ?? "").Split(':');
+            if (parts.Length != 4 || !parts[1].StartsWith("app_") || !long.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var userId))
+                throw new ApiException(HttpStatusCode.Unauthorized, "Login failed");
+            var session = await db.VerifyLoginTokenAsync(parts[1].Substring("app_".Length));
+            var user = session?.UserId == userId ? await userManager.FindByIdAsync(userId) : null;
+            if (user == null)
+                throw new ApiException(HttpStatusCode.Unauthorized, "Login failed");
+            db.SetLoggedInUserInfo(userId, session.UniqueId);
+            return await (options.Provider as AppOAuthAuthorizationServerProvider).GenerateNewTokenResponse(options, Request.GetOwinContext(), session.UniqueId,
+                user, Uri.UnescapeDataString(parts[3]), parts[2], false);
         }
 
         /// <summary>
