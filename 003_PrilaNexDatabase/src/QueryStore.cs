@@ -18,6 +18,9 @@ namespace PrilaNex.Database
             InitFiles();
             InitUsers();
             InitActivities();
+            InitEmails();
+            InitWorkflows();
+            InitChecklists();
         }
 
         void Add(string name, string sql) => this[name] = sql;
