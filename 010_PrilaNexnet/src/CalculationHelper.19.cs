@@ -15,7 +15,7 @@ namespace PrilaNex.net
         {
             try
             {
-                Workbook wb = ((Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application).ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook wb = ((Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application).ActiveWorkbook;
                 // The workbook-level name is made sure to exist before any formatting is applied.
                 CreateFormatName(wb);
                 string formulaAdr = formulaAddress;
@@ -149,7 +149,7 @@ namespace PrilaNex.net
         {
             try
             {
-                Workbook workbook = ((Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application).ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook workbook = ((Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application).ActiveWorkbook;
                 foreach (var worksheet in workbook.Worksheets)
                 {
                     // Cells covers the whole sheet, so every conditional format on it is examined.
@@ -278,7 +278,7 @@ namespace PrilaNex.net
             }
         }
 
-        private static void CreateFormatName(Workbook workbook)
+        private static void CreateFormatName(Microsoft.Office.Interop.Excel.Workbook workbook)
         {
             try // if name not defined it may error; so need to check if error and define is so
             {

@@ -12,7 +12,7 @@ namespace PrilaNex.net
         public static ErrorCode PopulateNames(IntPtr workbookAddress)
         {
             Application application = (Application)ExcelDnaUtil.Application;
-            Workbook workbook = application.ActiveWorkbook;
+            Microsoft.Office.Interop.Excel.Workbook workbook = application.ActiveWorkbook;
 
             SelectionAndScrollPosition selectionAndScrollPosition = null;
 
@@ -82,7 +82,7 @@ namespace PrilaNex.net
         public static ErrorCode PopulateSingleSheetName(string sheetName, string name, IntPtr worksheetAddress)
         {
             Application application = (Application)ExcelDnaUtil.Application;
-            Workbook workbook = application.ActiveWorkbook;
+            Microsoft.Office.Interop.Excel.Workbook workbook = application.ActiveWorkbook;
 
             SelectionAndScrollPosition selectionAndScrollPosition = null;
 
@@ -151,7 +151,7 @@ namespace PrilaNex.net
 
         private static ErrorCode PopulateNamesInWorksheet(string sheetName, Application application, IntPtr worksheetAddress)
         {
-            Workbook workbook = application.ActiveWorkbook;
+            Microsoft.Office.Interop.Excel.Workbook workbook = application.ActiveWorkbook;
 
             SelectionAndScrollPosition selectionAndScrollPosition = null;
 
@@ -219,7 +219,7 @@ namespace PrilaNex.net
                 CalculationHandler calculationHandler = new CalculationHandler(handlerAddress);
 
                 Application application = (Application)ExcelDnaUtil.Application;
-                Workbook workbook = application.ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook workbook = application.ActiveWorkbook;
 
                 foreach (Worksheet worksheet in workbook.Worksheets)
                 {

@@ -20,7 +20,7 @@ namespace PrilaNex.net
             {
                 dynamic app = ExcelDnaUtil.Application;
                 var handler = new CalculationHandler(handlerAddress);
-                Workbook wb = app.ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook wb = app.ActiveWorkbook;
                 foreach (Worksheet ws in wb.Worksheets)
                 {
                     foreach (PivotTable p in ws.PivotTables())
@@ -251,7 +251,7 @@ namespace PrilaNex.net
             try
             {
                 dynamic app = ExcelDnaUtil.Application;
-                Workbook wb = app.ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook wb = app.ActiveWorkbook;
 
                 sheetName = GetRawSheetName(sheetName);
 

@@ -118,7 +118,7 @@ namespace PrilaNex.net
         {
             try
             {
-		        Workbook workbook = ((Application)ExcelDnaUtil.Application).ActiveWorkbook;
+		        Microsoft.Office.Interop.Excel.Workbook workbook = ((Application)ExcelDnaUtil.Application).ActiveWorkbook;
 
                 sheetName = GetRawSheetName(sheetName);
 

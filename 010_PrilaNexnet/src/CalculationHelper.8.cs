@@ -39,7 +39,7 @@ namespace PrilaNex.net
             {
                 ExcelApp excelApp = ExcelDnaUtil.Application as ExcelApp;
                 string name = Path.GetFileName(bookName);
-                Workbook oldBook = excelApp.Workbooks[name];
+                Microsoft.Office.Interop.Excel.Workbook oldBook = excelApp.Workbooks[name];
                 oldBook.Activate();
                 Dictionary<string, XlSheetVisibility> hiddenSheets = new Dictionary<string, XlSheetVisibility>();
                 var activeSheet = oldBook.ActiveSheet;
@@ -129,7 +129,7 @@ namespace PrilaNex.net
             {
                 ExcelApp excelApp = ExcelDnaUtil.Application as ExcelApp;
                 string name = Path.GetFileName(bookName);
-                Workbook oldBook = excelApp.Workbooks[name];
+                Microsoft.Office.Interop.Excel.Workbook oldBook = excelApp.Workbooks[name];
                 // The close is queued to run as a macro once Excel is ready, so Success only means
                 // it was scheduled; a failure inside the close is not reported here.
                 ExcelAsyncUtil.QueueAsMacro(() =>
@@ -153,7 +153,7 @@ namespace PrilaNex.net
             {
                 ExcelApp excelApp = ExcelDnaUtil.Application as ExcelApp;
                 HashSet<string> allBooks = new HashSet<string>(CaseInsensitiveComparer);
-                foreach (Workbook item in excelApp.Workbooks)
+                foreach (Microsoft.Office.Interop.Excel.Workbook item in excelApp.Workbooks)
                 {
                     allBooks.Add(item.FullName);
                 }
@@ -329,7 +329,7 @@ namespace PrilaNex.net
             try
             {
                 ExcelApp excelApp = ExcelDnaUtil.Application as ExcelApp;
-                Workbook activeBook = excelApp.ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook activeBook = excelApp.ActiveWorkbook;
 
                 // A GUID in the name gives every export its own file in the temp data folder; the
                 // copy is saved without changing the active workbook's own path or saved state.

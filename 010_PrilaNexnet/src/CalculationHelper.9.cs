@@ -43,7 +43,7 @@ namespace PrilaNex.net
         private static string FixupStaleWorkbook(string filePath)
         {
             var app = (Application)(ExcelDnaUtil.Application);
-            foreach (Workbook workbook in app.Workbooks)
+            foreach (Microsoft.Office.Interop.Excel.Workbook workbook in app.Workbooks)
             {
                 // Workbooks are matched by full path, ignoring case. A workbook that is open but
                 // saved is read from disk as is.
@@ -79,7 +79,7 @@ namespace PrilaNex.net
         /// The order of the returned array is fixed: Light1, Dark1, Light2, Dark2, then Accent1 to
         /// Accent6, ten entries in all. Callers index by position.
         /// </summary>
-        public static int[] GetThemeColors(Workbook book)
+        public static int[] GetThemeColors(Microsoft.Office.Interop.Excel.Workbook book)
         {
             Office.ThemeColorScheme themeColorScheme = book.Theme.ThemeColorScheme;
             return new int[]{

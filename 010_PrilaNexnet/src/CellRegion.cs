@@ -88,7 +88,7 @@ namespace PrilaNex.net
             // NamedVarWorkbook.
             if (string.IsNullOrEmpty(sheetName))
             {
-                Workbook workbook = application.ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook workbook = application.ActiveWorkbook;
                 return workbook.Names.Item(namedVar, Type.Missing, Type.Missing).Value;
             }
 

@@ -103,7 +103,7 @@ namespace PrilaNex.net
     {
         public static bool SkipLibFuncSaveCloseHandlers = false;
 
-        static void app_WorkbookOpen(Workbook Wb)
+        static void app_WorkbookOpen(Microsoft.Office.Interop.Excel.Workbook Wb)
         {
             ActivitiesContext.UpdateIsOpen();
         }
@@ -112,7 +112,7 @@ namespace PrilaNex.net
         static int countAtClosing = 0;
         static string closingName = null;
 
-        static void app_WorkbookBeforeClose(Workbook Wb, ref bool Cancel)
+        static void app_WorkbookBeforeClose(Microsoft.Office.Interop.Excel.Workbook Wb, ref bool Cancel)
         {
             // Workbook events raised during calculation are ignored.
             if (IsCalculating)
@@ -186,7 +186,7 @@ namespace PrilaNex.net
 
         static string beforeSaveName = null;
 
-        static void app_WorkbookBeforeSave(Workbook Wb, bool SaveAsUI, ref bool Cancel)
+        static void app_WorkbookBeforeSave(Microsoft.Office.Interop.Excel.Workbook Wb, bool SaveAsUI, ref bool Cancel)
         {
             if (IsCalculating)
                 return;
@@ -212,7 +212,7 @@ namespace PrilaNex.net
 
         public static bool IsCalculating { get; set; }
 
-        static void app_WorkbookActivate(Workbook Wb)
+        static void app_WorkbookActivate(Microsoft.Office.Interop.Excel.Workbook Wb)
         {
             if (IsCalculating)
                 return;
@@ -229,7 +229,7 @@ namespace PrilaNex.net
             ExcelAsyncUtil.QueueAsMacro(() => DefFuncManager._activateWorkbook(name));
         }
 
-        static void app_WorkbookDeactivate(Workbook Wb)
+        static void app_WorkbookDeactivate(Microsoft.Office.Interop.Excel.Workbook Wb)
         {
             if (IsCalculating)
                 return;
@@ -247,7 +247,7 @@ namespace PrilaNex.net
             ExcelAsyncUtil.QueueAsMacro(() => DefFuncManager._deactivateWorkbook(name));
         }
 
-        static void app_WorkbookAfterSave(Workbook Wb, bool Success)
+        static void app_WorkbookAfterSave(Microsoft.Office.Interop.Excel.Workbook Wb, bool Success)
         {
             if (IsCalculating)
                 return;
