@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
-using PrilaNexAppModel;
 
 namespace PrilaNex.net
 {

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PrilaNex.AppModel;
-using PrilaNex.AppModel.FunctionClasses;
 
 namespace PrilaNex.net
 {

@@ -9,7 +9,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security;
 using System.Text.RegularExpressions;
-using static ExceleratorTools.ExceleratorToolsUtil;
 
 namespace PrilaNex.net
 {

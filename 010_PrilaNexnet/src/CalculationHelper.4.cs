@@ -6,9 +6,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Office.Interop.Excel;
 using PrilaNex.AppModel;
-using PrilaNex.PlatformIOC;
-using PrilaNex.VisualResources;
-using QuickGraph;
 
 namespace PrilaNex.net
 {

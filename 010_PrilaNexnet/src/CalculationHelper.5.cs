@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Office.Interop.Excel;
 
 using ExcelDna.Integration;
-using ExcelDna.Integration.Rtd;
 
 using PrilaNex.AppModel;
 

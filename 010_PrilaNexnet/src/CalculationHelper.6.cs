@@ -7,8 +7,6 @@ using System.Windows;
 using ExcelDna.Integration;
 using Excel = Microsoft.Office.Interop.Excel;
 using PrilaNex.AppModel;
-using CachedNames = PrilaNex.AppModel.CachedNames;
-using NativeException = PrilaNex.AppModel.NativeException;
 using System.Collections.Concurrent;
 
 namespace PrilaNex.net

@@ -2,13 +2,11 @@ using ExcelDna.Integration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PrilaNex.AppModel;
-using PrilaNex.DatabaseHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Excel;
-using ExcelDna.Integration.Rtd;
 using DataTable = System.Data.DataTable;
 
 namespace PrilaNex.net

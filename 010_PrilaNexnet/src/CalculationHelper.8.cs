@@ -1,10 +1,6 @@
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
-using MS.Win32;
 using PrilaNex.AppModel;
-using PrilaNex.Net;
-using PrilaNex.WPF;
-using PrilaNex.AppModel.Addin;
 using ExcelApp = Microsoft.Office.Interop.Excel.Application;
 using Application = System.Windows.Application;
 using Sheet = Microsoft.Office.Interop.Excel._Worksheet;
@@ -18,15 +14,7 @@ using System.Windows;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using static ExcelDna.Integration.ExcelDnaUtil;
-using static ExcelDna.Integration.ExcelIntegration;
-using static PrilaNex.PrilaNexNative;
-using static PrilaNex.PrilaNexConstants;
-using static PrilaNex.WPF.MainWindow;
-using Field = PrilaNex.AppModel.Field;
-using LogType = PrilaNex.AppModel.LogType;
 using LogSeverity = PrilaNex.AppModel.LogSeverity;
-using PrilaNex.Updater;
-using PrilaNex.AppModel.Import;
 
 
 namespace PrilaNex.net

@@ -15,7 +15,6 @@ using PrilaNex.AppModel;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Diagnostics.CodeAnalysis;
 using Npgsql.TypeHandlers;
-using Ude;
 using System.Windows.Media;
 
 namespace PrilaNex.net

@@ -1,5 +1,4 @@
 using Markdig;
-using Markdig.Extensions.GridTables;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;

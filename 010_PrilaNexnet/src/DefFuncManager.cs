@@ -1,4 +1,3 @@
-using AppModel;
 using System;
 using System.Runtime.InteropServices;
 

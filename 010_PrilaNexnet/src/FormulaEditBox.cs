@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
-using static PrilaNex.net.FormulaOperations;
 using static PrilaNex.net.TreeExtensions;
 
 namespace PrilaNex.net {

@@ -6,7 +6,6 @@ using log4net;
 using log4net.Config;
 using log4net.Appender;
 using log4net.Layout;
-using ExcelDna.Logging;
 using ExcelDna.Integration;
 
 using PrilaNex.AppModel;

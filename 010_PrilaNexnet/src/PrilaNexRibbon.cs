@@ -17,7 +17,7 @@ using Office = Microsoft.Office.Core;
 
 namespace PrilaNex.net {
     [System.Runtime.InteropServices.ComVisible(true)]
-    public class PrilaNexRibbon : CustomUI.ExcelRibbon {
+    public class PrilaNexRibbon : ExcelDna.Integration.CustomUI.ExcelRibbon {
         private static LicenseContext licenseContext = new LicenseContext();
         private static Office.IRibbonUI ribbon;
         public PrilaNexRibbon() {}

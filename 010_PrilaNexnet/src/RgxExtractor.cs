@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using PrilaNex.net;
-using PrilaNex.net.Common;
 using System;
 using System.Collections;
 using System.Collections.Generic;

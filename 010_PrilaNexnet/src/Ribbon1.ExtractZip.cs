@@ -6,7 +6,6 @@ using Microsoft.Office.Interop.Excel;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using System.Windows;
 using System.Windows.Controls;
-using PrilaNex.net.Commands;
 
 namespace PrilaNex.net {
     /// <summary>

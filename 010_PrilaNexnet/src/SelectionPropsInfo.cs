@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using ExcelControlLib;
 namespace PrilaNex.net
 {
     public class SelectionPropsInfo

@@ -13,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using PrilaNex.AppModel;
 using Fleck;
-using Formulary.Web;
 using Newtonsoft.Json;
 using ExcelDna.Integration;
 

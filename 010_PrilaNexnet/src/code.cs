@@ -1,6 +1,4 @@
 using ExcelDna.Integration;
-using K4os.Compression.LZ4;
-using K4os.Compression.LZ4.Streams;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Win32;
@@ -22,7 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Threading;
-using System.Windows.Interactivity;
 using System.Xml.XPath;
 using Application = System.Windows.Application;
 using Window = System.Windows.Window;
@@ -99,7 +96,7 @@ namespace PrilaNex.net
         public CommandList() : base() { }
     }
 
-    class ExcelEventHandlers
+    partial class ExcelEventHandlers
     {
         public static bool SkipLibFuncSaveCloseHandlers = false;
 

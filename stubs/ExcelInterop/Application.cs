@@ -8,7 +8,7 @@ using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    public class Application
+    public partial class Application
     {
         public Application()
         {

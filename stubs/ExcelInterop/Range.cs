@@ -110,7 +110,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Value2
         {
             get { return Get(c => c?.Value); }
-            set { Set((object)value, (c, v) => { c.Value = v; c.Formula = null; }); }
+            set { Set((object)value, (c, v) => { c.Value = v; c.Formula = null; }); Application.OnSheetChange(Worksheet, this); }
         }
 
         public dynamic Value
@@ -127,7 +127,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Formula
         {
             get { return Get(c => c?.Formula ?? AsText(c?.Value)); }
-            set { Set((object)value, SetFormula); }
+            set { Set((object)value, SetFormula); Application.OnSheetChange(Worksheet, this); }
         }
 
         /// <summary>One formula over the whole range, as an array formula.</summary>
@@ -231,6 +231,7 @@ namespace Microsoft.Office.Interop.Excel
             Worksheet.Activate();
             Worksheet.Selection = this;
             Worksheet.ActiveCell = new Range(Worksheet, Row, Column, 1, 1);
+            Application.OnSheetSelectionChange(Worksheet, this);
         }
 
         public void Calculate()

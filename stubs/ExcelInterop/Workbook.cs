@@ -40,20 +40,32 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Activate()
         {
+            var previous = Application.ActiveWorkbook;
+            if (previous == this)
+                return;
             Application.ActiveWorkbook = (Workbook)this;
+            if (previous != null)
+                Application.OnWorkbookDeactivate(previous);
+            Application.OnWorkbookActivate((Workbook)this);
         }
 
         public void Save()
         {
+            if (!Application.OnWorkbookBeforeSave((Workbook)this, false))
+                return;
             Saved = true;
+            Application.OnWorkbookAfterSave((Workbook)this, true);
         }
 
         public void SaveAs(object Filename = null, object FileFormat = null, object Password = null, object WriteResPassword = null, object ReadOnlyRecommended = null, object CreateBackup = null, XlSaveAsAccessMode AccessMode = XlSaveAsAccessMode.xlNoChange, object ConflictResolution = null, object AddToMru = null, object TextCodepage = null, object TextVisualLayout = null, object Local = null)
         {
+            if (!Application.OnWorkbookBeforeSave((Workbook)this, false))
+                return;
             if (Filename is string name)
                 FullName = System.IO.Path.GetFullPath(name);
             SaveCopyAs(FullName);
             Saved = true;
+            Application.OnWorkbookAfterSave((Workbook)this, true);
         }
 
         public void SaveCopyAs(object Filename)
@@ -70,6 +82,8 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
         {
+            if (!Application.OnWorkbookBeforeClose((Workbook)this))
+                return;
             Application.Workbooks.Remove((Workbook)this);
         }
     }
@@ -115,6 +129,7 @@ namespace Microsoft.Office.Interop.Excel
             var book = new Workbook(app, System.IO.Path.GetFullPath(Filename));
             book.Worksheets.Add();
             books.Add(book);
+            app.OnWorkbookOpen(book);
             book.Activate();
             return book;
         }

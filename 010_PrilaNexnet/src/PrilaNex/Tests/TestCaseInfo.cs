@@ -1,4 +1,3 @@
-using QuickGraph;
 using PrilaNex.AppModel;
 using PrilaNex.net;
 using System;
