@@ -44,6 +44,10 @@ namespace ConfigEditor
             connection.EditCommand.Execute();
             return true;
         }
+
+        protected override void OnTestOverride()
+        {
+        }
     }
 
     public class Connection : PropertyChangedNotifier

@@ -33,6 +33,9 @@ namespace ConfigEditor
             CanTest = HasNetwork;
         }
 
+        // The smtp section has no keys to add.
+        protected override bool OnAddOverride() => false;
+
         public string From
         {
             get => section.From;

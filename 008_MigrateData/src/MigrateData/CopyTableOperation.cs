@@ -5,8 +5,6 @@ using Newtonsoft.Json.Linq;
 using PrilaNex.AppModel;
 using PrilaNex.AppModel.Sql;
 using PrilaNex.Database;
-using PrilaNex.MigrateDataPositioning;
-using PrilaNex.Template.POD;
 using System;
 using System.Collections.Generic;
 using System.Data;

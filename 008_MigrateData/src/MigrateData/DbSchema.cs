@@ -1,4 +1,3 @@
-using PrilaNex.Main;
 using PrilaNex.net;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using PrilaNex.net;
-using PrilaNex.Template.POD;
 using System;
 using System.IO.Compression;
 using System.Windows;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ConfigEditor
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,26 @@
+using System.Windows;
+
+namespace ConfigEditor
+{
+    /// <summary>
+    /// Edits a azureBlobStorage entry: its value as written in the config.
+    /// </summary>
+    public partial class AzureBlobStorage : Window
+    {
+        private readonly ConfigKeyValuePair entry;
+
+        public AzureBlobStorage(ConfigKeyValuePair entry, string folderPath)
+        {
+            InitializeComponent();
+            this.entry = entry;
+            this.DataContext = entry;
+            valueBox.Text = entry.Value;
+        }
+
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            entry.Value = valueBox.Text;
+            DialogResult = true;
+        }
+    }
+}
