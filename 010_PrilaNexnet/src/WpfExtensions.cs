@@ -40,6 +40,15 @@ namespace PrilaNex.net
         }
 
         /// <summary>
+        /// Runs the action on each item.
+        /// </summary>
+        public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (T item in items)
+                action(item);
+        }
+
+        /// <summary>
         /// Index of the first item the predicate picks, or -1.
         /// </summary>
         public static int IndexOf<T>(this IList<T> list, Func<T, bool> predicate)
