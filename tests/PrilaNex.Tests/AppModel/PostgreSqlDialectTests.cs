@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Dapper;
+using Npgsql;
+using PrilaNex.AppModel;
+using PrilaNex.AppModel.Sql;
+using Xunit;
+
+namespace PrilaNex.Tests.AppModel
+{
+    // The dialect's SQL run on the test PostgreSQL, each test in a schema of its own.
+    public class PostgreSqlDialectTests : IDisposable
+    {
+        static readonly PostgreSqlDialect d = PostgreSqlDialect.Instance;
+        readonly string schema = "am_" + Guid.NewGuid().ToString("N").Substring(0, 10);
+        readonly NpgsqlConnection conn = new NpgsqlConnection(TestDb.ServerConnectionString);
+
+        public PostgreSqlDialectTests()
+        {
+            conn.Open();
+            conn.Execute($"create extension if not exists citext; create schema {d.QuoteIdentifier(schema)};");
+            conn.ReloadTypes();
+        }
+
+        public void Dispose()
+        {
+            conn.Execute($"drop schema {d.QuoteIdentifier(schema)} cascade;");
+            conn.Dispose();
+        }
+
+        class Table : ITable
+        {
+            public Table(string schema, string name, string alias = null) { _Schema_ = schema; _Name_ = name; _Alias_ = alias; }
+            public string _Schema_ { get; }
+            public string _Name_ { get; }
+            public string _Alias_ { get; }
+            public ISqlDialect _Dialect_ => d;
+            public ITable _WithAlias_() => this;
+            public override string ToString() => d.TableName(_Schema_, _Name_, TableType.Normal) + (_Alias_ == null ? "" : d.AliasSyntax + _Alias_);
+        }
+
+        [Fact]
+        public void QuotedNamesAndLiteralsRoundTrip()
+        {
+            var t = d.TableName(schema, "we\"ird", TableType.Normal);
+            var when = new DateTime(2020, 1, 2, 3, 4, 5, 678);
+            conn.Execute($"create table {t} ({d.QuoteIdentifier("te\"xt")} citext, n double precision, b boolean, t timestamp, d timestamp, i bigint, z citext);");
+            conn.Execute($"insert into {t} values ({d.LiteralValue("it's")}, {d.LiteralValue(0.1)}, {d.LiteralValue(true)}, {d.LiteralValue(when)}, {d.LiteralValue(when.Date)}, {d.LiteralValue(long.MaxValue)}, {d.LiteralValue(null)});");
+            var row = conn.QuerySingle($"select {d.QuoteIdentifier("te\"xt")} as s, n, b, t, d, i, z from {t}");
+            Assert.Equal("it's", (string)row.s);
+            Assert.Equal(0.1, (double)row.n);
+            Assert.True((bool)row.b);
+            Assert.Equal(when, (DateTime)row.t);
+            Assert.Equal(when.Date, (DateTime)row.d);
+            Assert.Equal(long.MaxValue, (long)row.i);
+            Assert.Null(row.z);
+        }
+
+        [Fact]
+        public void ColumnTypesReadBackAsTheirTypes()
+        {
+            conn.Execute($@"create table {d.TableName(schema, "types", TableType.Normal)} (
+                ci {d.ColumnType<string>()}, cs {d.ColumnType<UStringCS>(20)}, i {d.ColumnType<int>()}, l {d.ColumnType<long>()},
+                f {d.ColumnType<double>()}, b {d.ColumnType<bool>()}, t {d.ColumnType<DateTime>()}, g {d.ColumnType<Guid>()},
+                blob {d.ColumnType<byte[]>()}, inl {d.ColumnType<InlineByteA>()}, id {d.ColumnTypeAutoIncrement()}, def integer default 7);");
+            var cols = conn.Query<DbColumnInformation>(d.ColumnInformationQuery("@s", "@t"), new { s = schema, t = "types" }).ToDictionary(c => c.column_name);
+            Assert.Equal(typeof(UStringCI), d.DbType(cols["ci"]));
+            Assert.Equal(typeof(UStringCS), d.DbType(cols["cs"]));
+            Assert.Equal(20, d.GetTableColumnInfo(cols["cs"]).Length);
+            Assert.Equal(typeof(int), d.DbType(cols["i"]));
+            Assert.Equal(typeof(long), d.DbType(cols["l"]));
+            Assert.Equal(typeof(double), d.DbType(cols["f"]));
+            Assert.Equal(typeof(bool), d.DbType(cols["b"]));
+            Assert.Equal(typeof(DateTime), d.DbType(cols["t"]));
+            Assert.Equal(typeof(Guid), d.DbType(cols["g"]));
+            Assert.Equal("oid", cols["blob"].data_type);
+            Assert.Equal("bytea", cols["inl"].data_type);
+            Assert.Equal(TableColumnType.AutoIncrement, d.GetTableColumnInfo(cols["id"]).Usage);
+            Assert.Equal("7", d.GetTableColumnInfo(cols["def"]).DefaultValue);
+            // A null table name lists every table of the schema.
+            Assert.Equal(12, conn.Query<DbColumnInformation>(d.ColumnInformationQuery("@s", "null"), new { s = schema }).Count());
+        }
+
+        [Fact]
+        public void UpsertInsertsThenUpdatesAndReturnsTheRow()
+        {
+            var table = new Table(schema, "kv", "x");
+            conn.Execute($"create table {d.TableName(schema, "kv", TableType.Normal)} (k integer primary key, v citext, n integer);");
+            TableColumn k = new TableColumn(table, "k"), v = new TableColumn(table, "v"), n = new TableColumn(table, "n");
+            var sql = d.Upsert(table, new (TableColumn, object)[] { (k, "@k") }, new (TableColumn, object)[] { (v, "@v"), (n, "1") }, false, new (TableColumn, object)[] { (v, "@v") });
+            Assert.Equal("a", conn.QuerySingle(sql, new { k = 1, v = "a" }).v);
+            var updated = conn.QuerySingle(sql, new { k = 1, v = "b" });
+            Assert.Equal("b", (string)updated.v);
+            Assert.Equal(1, (int)updated.n);
+            // Without update columns a matching row is left as it is.
+            var keep = d.Upsert(table, new (TableColumn, object)[] { (k, "@k") }, new (TableColumn, object)[] { (v, "@v") }, false, new (TableColumn, object)[0]);
+            Assert.Empty(conn.Query(keep, new { k = 1, v = "c" }));
+            Assert.Equal("b", conn.ExecuteScalar<string>($"select v from {d.TableName(schema, "kv", TableType.Normal)}"));
+            // updateAll updates every inserted column.
+            var all = d.Upsert(table, new (TableColumn, object)[] { (k, "@k") }, new (TableColumn, object)[] { (v, "@v"), (n, "2") }, true, null);
+            Assert.Equal(2, (int)conn.QuerySingle(all, new { k = 1, v = "d" }).n);
+            Assert.Equal(1L, conn.ExecuteScalar<long>($"select count(*) from {d.TableName(schema, "kv", TableType.Normal)}"));
+        }
+
+        [Fact]
+        public void ExistsConditionsAndIfBlocks()
+        {
+            Table t = new Table(schema, "e"), missing = new Table(schema, "missing");
+            conn.Execute($"create table {t} (k integer);");
+            var col = new TableColumn(t, "k");
+            var noCol = new TableColumn(t, "nope");
+            Assert.True(conn.ExecuteScalar<bool>($"select {d.TableExists(t)} and {d.TableDoesNotExist(missing)} and {d.ColumnExists(t, col)} and {d.ColumnDoesNotExist(t, noCol)} and {d.RowDoesNotExists(t, "k = 5")}"));
+            Assert.False(conn.ExecuteScalar<bool>($"select {d.TableExists(missing)} or {d.ColumnExists(t, noCol)}"));
+            // If runs the body only when the condition holds, else the else part.
+            conn.Execute(d.If(d.TableDoesNotExist(missing), $"create table {missing} (k integer);"));
+            conn.Execute(d.If(d.TableDoesNotExist(missing), "raise exception 'ran twice';", $"insert into {missing} values (1);"));
+            Assert.Equal(1L, conn.ExecuteScalar<long>($"select count(*) from {missing}"));
+            conn.Execute(d.CreateIndexIfNotExists(t, "unique nonclustered", "ix_e", null, d.QuoteIdentifier("k")));
+            conn.Execute(d.CreateIndexIfNotExists(t, "unique nonclustered", "ix_e", null, d.QuoteIdentifier("k")));
+            var index = conn.Query<DbIndexInformation>(d.IndexInformationQuery("@s", "@t", d.TRUE), new { s = schema, t = "e" }).Single();
+            Assert.True(index.is_unique);
+            Assert.Equal("ASC", index.order);
+        }
+    }
+}
