@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Office.Interop.Excel;
 using PrilaNex.AppModel;
+using QuickGraph;
 
 namespace PrilaNex.net
 {

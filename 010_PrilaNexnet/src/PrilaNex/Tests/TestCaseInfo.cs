@@ -1,3 +1,4 @@
+using QuickGraph;
 using PrilaNex.AppModel;
 using PrilaNex.net;
 using System;
