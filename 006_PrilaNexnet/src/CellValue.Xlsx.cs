@@ -178,6 +178,15 @@ namespace PrilaNex.net
 					ExcelAddress appendReferenceAddress = null;
 					int startRow = 0, startCol = 0;
 					bool clearExisting = false;
+					// Makes room for a block of rows by cols cells at the start position, moving it past the leading gaps.
+					void WriteToOut(int rows, int cols, ref int transGap)
+					{
+						var gaps = new OutputGaps { preGap = preGap, postGap = postGap, transPreGap = transGap };
+						var insertion = new OutputInsertion { appendRight = appendRight, outSheet = outSheet, startRow = startRow, startCol = startCol };
+						insertion.InsertSpace(rows, cols, ref gaps);
+						startRow = insertion.startRow;
+						startCol = insertion.startCol;
+					}
 					
 		    			excelPkg = new ExcelPackage(fi, PrilaNexNative._getTempDataPath());
 					// packagePtr is a GCHandle to the setup workbook, which supplies the source,

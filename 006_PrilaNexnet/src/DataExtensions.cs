@@ -24,9 +24,9 @@ using Newtonsoft.Json.Linq;
 using PrilaNex.net;
 using System.Diagnostics.Eventing.Reader;
 using Markdig;
-using AngleSharp.Parser.Html;
+using AngleSharp.Html.Parser;
 using AngleSharp.Dom;
-using AngleSharp.Dom.Html;
+using AngleSharp.Html.Dom;
 
 namespace PrilaNex.net
 {

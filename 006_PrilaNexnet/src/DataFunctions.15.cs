@@ -564,6 +564,7 @@ namespace PrilaNex.net
 
             public bool UseHorizontalSeparatorLines;
             public bool UseVerticalSeparatorLines;
+            public double? MatchAccuracy;
 
         }
 

@@ -16,6 +16,11 @@ namespace PrilaNex.net
     {
         private sealed partial class OutputInsertion
         {
+            internal bool appendRight;
+            internal ExcelWorksheet outSheet;
+            internal int startRow;
+            internal int startCol;
+
             /// <summary>
             /// Grows the output area before writing a block of rows by cols cells, including the
             /// gaps before and after it. Afterwards startRow and startCol point past the leading

@@ -235,7 +235,7 @@ namespace PrilaNex.net
                             // A NULL is an error only for non-nullable columns fed from data.
                             // Default-sourced columns may be empty because the database fills
                             // them.
-                            if (!info.IsNullable && info.ValueSource == DbValueSource.Data)
+                            if (!info.IsNullable && info.ValueSource == DbValueSource.None)
                             {
                                 errorSet.Add(info.Name);
                                 faultyCols.Add(info.Name);

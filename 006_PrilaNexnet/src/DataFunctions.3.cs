@@ -200,7 +200,7 @@ order by {uniqueIdColName};
                 var updateSetOutputColList = string.Join(", ", allOutputCols.Select(info => info.EscapedName));
                 // Upsert never deletes. Other operations delete table rows whose key is not among
                 // the input, unless a duplicate exists.
-                var existenceDeleteCheck = (operation == DbOperation.Upsert) ? "" :
+                var existenceDeleteCheck = (operation == DbOperation.UpdateOrInsert) ? "" :
                     $@"
 delete from {table} as dst where 
 not exists (select 1 from {tempTablePrefix} where {actionColName} = 'DUP' limit 1)
