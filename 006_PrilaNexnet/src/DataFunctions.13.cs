@@ -319,7 +319,7 @@ namespace PrilaNex.net
                                         if (diff >= template.Table.RowSeparator.Size || foundTextStart)
                                         {
                                             // if we got to the end of the page, make sure that there is a separator subject to configuration
-                                            if (foundTextStart || !template.UseHorizontalSeparatorLines || lines.Pages[j - 1].HorizontalLines.IndexOf(l => l.Offset + l.Height == k + diff) >= 0)
+                                            if (foundTextStart || !template.UseHorizontalSeparatorLines || lines.Pages[j - 1].HorizontalLines.IndexOf(l => l.Y == k + diff) >= 0)
                                             {
                                                 // The first row ever written creates the result
                                                 // array, and every later row is appended.

@@ -167,7 +167,7 @@ namespace PrilaNex.net
                     result.SetArrayCellValue(rowIdx, 0, "NONE");
                     for(int currentColumnNumber = 1; currentColumnNumber <= outputCols.Count; currentColumnNumber++)
                     {
-                        result.SetArrayCellValue(rowIdx, currentColumnNumber, AppModel.ErrorTypeMethods.ToErrorWrapper(ErrorType.CellNotFound));
+                        result.SetArrayCellValue(rowIdx, currentColumnNumber, ErrorTypeMethods.ToErrorWrapper(ErrorType.CellNotFound));
                     }
                 }
             }
@@ -376,7 +376,7 @@ namespace PrilaNex.net
                 // The GCHandle keeps the package alive while native code holds only the pointer.
                 // The pointer must reach CloseExcelPackage exactly once, or the package stays
                 // pinned in memory.
-                GCHandle handle = GCHandle.Alloc(new ExcelPackage(new FileInfo(workbookPath), PrilaNexNative._getTempDataPath()));
+                GCHandle handle = GCHandle.Alloc(new ExcelPackage(new FileInfo(workbookPath)));
                 resPtr = GCHandle.ToIntPtr(handle);
             }, IntPtr.Zero);
 

@@ -43,22 +43,24 @@ namespace PrilaNex.net
         True = 1,
     }
 
-    /// <summary>
-    /// One shared EPPlus error value per error, so a value can be compared with them by reference
-    /// as the export code does.
-    /// </summary>
-    internal static class ExcelErrorValue
-    {
-        public static readonly OfficeOpenXml.ExcelErrorValue NA = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.NA).ErrorValue;
-        public static readonly OfficeOpenXml.ExcelErrorValue Div0 = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Div0).ErrorValue;
-        public static readonly OfficeOpenXml.ExcelErrorValue Value = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Value).ErrorValue;
-        public static readonly OfficeOpenXml.ExcelErrorValue Ref = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Ref).ErrorValue;
-        public static readonly OfficeOpenXml.ExcelErrorValue Name = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Name).ErrorValue;
-        public static readonly OfficeOpenXml.ExcelErrorValue Num = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Num).ErrorValue;
-    }
-
     internal static partial class DataFunctions
     {
+        /// <summary>
+        /// One shared EPPlus error value per error, so a value can be compared with them by reference
+        /// as the export code does. GettingData has no EPPlus error and is written as #N/A, as
+        /// NpoiValue does, without counting as #N/A.
+        /// </summary>
+        internal static class ExcelErrorValue
+        {
+            public static readonly OfficeOpenXml.ExcelErrorValue NA = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.NA).ErrorValue;
+            public static readonly OfficeOpenXml.ExcelErrorValue Div0 = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Div0).ErrorValue;
+            public static readonly OfficeOpenXml.ExcelErrorValue Value = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Value).ErrorValue;
+            public static readonly OfficeOpenXml.ExcelErrorValue Ref = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Ref).ErrorValue;
+            public static readonly OfficeOpenXml.ExcelErrorValue Name = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Name).ErrorValue;
+            public static readonly OfficeOpenXml.ExcelErrorValue Num = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.Num).ErrorValue;
+            public static readonly OfficeOpenXml.ExcelErrorValue GettingData = new OfficeOpenXml.FormulaParsing.Exceptions.ExcelErrorValueException(eErrorType.NA).ErrorValue;
+        }
+
         private static void ModifyTemplate(IElement element, object value, ref IDocument template, ref HtmlParser parser)
         {
             IncludereplaceElementField(element, value, parser, template);

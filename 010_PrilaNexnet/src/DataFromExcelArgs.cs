@@ -1,5 +1,4 @@
 using PrilaNex.AppModel;
-using PrilaNex.net.CSharpUtils;
 using System;
 using System.IO;
 

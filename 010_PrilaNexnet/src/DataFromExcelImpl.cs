@@ -56,13 +56,13 @@ namespace PrilaNex.net
             {
                 return IDataFromXMethods.CreateHandler(instance, Args.FilePath, Args.Password,
                     sheetIndexOrName as string, Args.FileType,
-                    whichDecorations: true, CreateHandlerSource.DataFromExcel);
+                    retry: true, CreateHandlerSource.DataFromExcel);
             }
             else if (sheetIndexOrName is double)
             {
                 return IDataFromXMethods.CreateHandler(instance, Args.FilePath, Args.Password,
                     (int) (double) sheetIndexOrName, Args.FileType,
-                    whichDecorations: true, CreateHandlerSource.DataFromExcel);
+                    retry: true, CreateHandlerSource.DataFromExcel);
             }
 
             throw new FunctionStatusException(-21013,

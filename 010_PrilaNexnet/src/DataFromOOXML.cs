@@ -393,7 +393,7 @@ namespace PrilaNex.net
 		{
 			OfficeOpenXml.ExcelCellAddress address = new OfficeOpenXml.ExcelCellAddress(cellRef);
 			// EPPlus addresses are 1-based; "B3" gives (2, 1).
-			return Tuple.Create(address.Row - 1, address.Column - 1);
+			return System.Tuple.Create(address.Row - 1, address.Column - 1);
 		}
 
 		private int GetRowIndex(Row rowElement)

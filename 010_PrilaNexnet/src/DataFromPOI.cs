@@ -14,7 +14,7 @@ namespace PrilaNex.net
     internal class DataFromPOI : IDataFromX
     {
         #region Properties
-        private Workbook Workbook { get; }
+        private org.apache.poi.ss.usermodel.Workbook Workbook { get; }
 
         private Sheet _Sheet = null;
         /// <summary>
@@ -154,7 +154,7 @@ namespace PrilaNex.net
         /// Runs the selector and throws -21003 on null. It also records on the caller whether the
         /// sheet is hidden or very hidden.
         /// </summary>
-        private Sheet ValidateSheet(IDataFromExcelImpl instance, Func<Workbook, Sheet> func)
+        private Sheet ValidateSheet(IDataFromExcelImpl instance, Func<org.apache.poi.ss.usermodel.Workbook, Sheet> func)
         {
             Sheet sheet = func(Workbook);
             if (sheet == null)

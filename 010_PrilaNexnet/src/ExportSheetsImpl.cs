@@ -5,16 +5,11 @@ using System.Runtime.InteropServices;
 using PrilaNex.AppModel;
 using OfficeOpenXml;
 using System.IO;
-using PrilaNex.SQLWrangler;
 using System.Security;
-using PrilaNex.SQLWrangler.Providers;
 using System.Data.OleDb;
-using PrilaNex.SQLWrangler.FileTypes;
 using OfficeOpenXml.FormulaParsing.Excel.Functions.DateTime;
 using System.Xml;
 using System.Drawing;
-using PrilaNex.SQLWrangler.Interfaces;
-using OfficeOpenXml.Core.ExcelPackage;
 using OfficeOpenXml.Drawing.Chart;
 
 namespace PrilaNex.net
@@ -299,12 +294,12 @@ namespace PrilaNex.net
         {
           // A new book, or one given no read password, is opened without a password.
           destPackage = IsNewBook || string.IsNullOrEmpty(readPassword)
-            ? new ExcelPackage(destFileInfo, PrilaNexNative._getTempDataPath())
-            : new ExcelPackage(destFileInfo, readPassword, PrilaNexNative._getTempDataPath());
+            ? new ExcelPackage(destFileInfo)
+            : new ExcelPackage(destFileInfo, readPassword);
         }
         catch when (!string.IsNullOrEmpty(altPassword))
         {
-          destPackage = new ExcelPackage(destFileInfo, altPassword, PrilaNexNative._getTempDataPath());
+          destPackage = new ExcelPackage(destFileInfo, altPassword);
         }
       }
       catch (Exception ex)
@@ -353,25 +348,25 @@ namespace PrilaNex.net
             val = null;
             break;
           case ErrorType.Div0:
-            val = ExcelErrorValue.Div0;
+            val = DataFunctions.ExcelErrorValue.Div0;
             break;
           case ErrorType.Value:
-            val = ExcelErrorValue.Value;
+            val = DataFunctions.ExcelErrorValue.Value;
             break;
           case ErrorType.Ref:
-            val = ExcelErrorValue.Ref;
+            val = DataFunctions.ExcelErrorValue.Ref;
             break;
           case ErrorType.Name:
-            val = ExcelErrorValue.Name;
+            val = DataFunctions.ExcelErrorValue.Name;
             break;
           case ErrorType.Num:
-            val = ExcelErrorValue.Num;
+            val = DataFunctions.ExcelErrorValue.Num;
             break;
           case ErrorType.NA:
-            val = naToBlank ? null : (object)ExcelErrorValue.NA;
+            val = naToBlank ? null : (object)DataFunctions.ExcelErrorValue.NA;
             break;
           case ErrorType.GettingData:
-            val = ExcelErrorValue.GettingData;
+            val = DataFunctions.ExcelErrorValue.GettingData;
             break;
         }
       else if (val as string is string str)
@@ -955,7 +950,7 @@ namespace PrilaNex.net
 
       if (fooRowsBreakRow)
       {
-        destSheet.Cells[1, 1, footerRows, colMax].Copy(destSheet.Cells[rowMax + 1, 1, rowMax + footerRows, colMax], null, true); // Copy the header to the bottom
+        destSheet.Cells[1, 1, footerRows, colMax].Copy(destSheet.Cells[rowMax + 1, 1, rowMax + footerRows, colMax], null); // Copy the header to the bottom
         destSheet.DeleteRow(1, footerRows);
       }
 
