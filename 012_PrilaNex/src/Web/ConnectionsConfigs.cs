@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.IO;
-using Newtonsoft.Json;
 using PrilaNex.AppModel;
 
 namespace PrilaNex.Web
@@ -58,8 +58,8 @@ namespace PrilaNex.Web
     }
 
     /// <summary>
-    /// External applications (the extApps file): each key names an application, its value is a
-    /// JSON object with Url and UniqueId. ApiPort is the port of their callback API.
+    /// External applications (the extApps file): each key names an application, its value is
+    /// "Url=...;UniqueId=..." (UniqueId a GUID). ApiPort is the port of their callback API.
     /// </summary>
     public class ExtAppsConfig
     {
@@ -72,12 +72,17 @@ namespace PrilaNex.Web
             {
                 try
                 {
-                    var info = JsonConvert.DeserializeObject<ExtAppInfo>(kv.Value);
-                    if (string.IsNullOrEmpty(info?.Url))
+                    var values = new DbConnectionStringBuilder { ConnectionString = kv.Value };
+                    var info = new ExtAppInfo
+                    {
+                        Url = values.TryGetValue("Url", out var url) ? url as string : null,
+                        UniqueId = values.TryGetValue("UniqueId", out var id) ? Guid.Parse((string)id) : Guid.Empty,
+                    };
+                    if (string.IsNullOrEmpty(info.Url))
                         throw new FormatException("Url is missing");
                     ExtApps[kv.Key] = info;
                 }
-                catch (Exception ex) when (ex is JsonException || ex is FormatException)
+                catch (Exception ex) when (ex is ArgumentException || ex is FormatException)
                 {
                     warn?.Invoke($"External application '{kv.Key}' in {path} could not be read: {ex.Message}");
                 }
@@ -93,7 +98,18 @@ namespace PrilaNex.Web
     {
         public EmailConnectionsConfig(string path, Action<string> warn)
         {
-            EmailConnections = EmailConnectionInfo.ParseSettings(path, warn);
+            EmailConnections = new Dictionary<string, EmailConnectionInfo>(StringComparer.InvariantCultureIgnoreCase);
+            foreach (var kv in ConfigParsingHelpers.ReadConfigFile(path))
+            {
+                try
+                {
+                    EmailConnections[kv.Key] = EmailConnectionInfo.Parse(kv.Value);
+                }
+                catch (Exception ex) when (ex is ArgumentException || ex is FormatException || ex is NotSupportedException)
+                {
+                    warn?.Invoke($"Email connection '{kv.Key}' in {path} could not be read: {ex.Message}");
+                }
+            }
         }
 
         public Dictionary<string, EmailConnectionInfo> EmailConnections { get; }
