@@ -35,6 +35,23 @@ namespace PrilaNex.AppModel
             return -1;
         }
 
+        /// <summary>Removes the items that match; returns how many were removed.</summary>
+        public static int RemoveWhere<T>(IList<T> items, Func<T, bool> match)
+        {
+            int removed = 0;
+            for (int i = items.Count - 1; i >= 0; i--)
+            {
+                if (match(items[i]))
+                {
+                    items.RemoveAt(i);
+                    removed++;
+                }
+            }
+            return removed;
+        }
+
+        public static T Max<T>(T a, T b) where T : IComparable<T> => a.CompareTo(b) >= 0 ? a : b;
+
         /// <summary>The index of the last item that matches, or -1.</summary>
         public static int LastIndexOf<T>(IEnumerable<T> items, Func<T, bool> match)
         {

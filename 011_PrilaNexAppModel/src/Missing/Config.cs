@@ -254,6 +254,9 @@ namespace PrilaNex.AppModel
             info.Load(value);
             return info;
         }
+
+        public static Dictionary<string, EmailConnectionInfo> ParseSettings(string path, Action<string> log = null)
+            => ConfigParsingHelpers.ParseSettings(path, (v, dir) => Parse(v), log);
     }
 
     public class SmtpConfig : ConfigValueSettings

@@ -163,7 +163,8 @@ namespace PrilaNex.AppModel
 
     public enum ActivityPublishImpactType { NotAvailable, NewActivity, NewVersion, SameVersion, OldVersion, DivergentVersion, UnrelatedVersion }
 
-    public enum ServerLicenseStatus { Valid, NearExpiry, GracePeriod, Expired, EssentialExpired, Invalid }
+    /// <summary>EssentialExpired is another version's name of Expired: both checks stop work on an expired licence.</summary>
+    public enum ServerLicenseStatus { Valid, NearExpiry, GracePeriod, Expired, EssentialExpired = Expired, Invalid }
 
     public enum DbCellPickerMatchType { Prefix, StartsWith = Prefix, WordPrefix, Contains }
 
@@ -186,6 +187,12 @@ namespace PrilaNex.AppModel
     public enum MailSecureSocketOptions { None, SslOnConnect, StartTls }
 
     public enum ExternalConnectionType { StaticFolder, AmazonS3StorageClient, AzureBlobStorageClient, Database }
+
+    /// <summary>The kinds of SQL Server backup DbContext.BackupDatabase takes.</summary>
+    public enum DbBackupType { Full, Diff, Log }
+
+    /// <summary>What a purge of activity runs removes: the run records, or the files of runs or of drafts.</summary>
+    public enum ActivityRunPurgeType { Run, Record, Draft }
 
     public enum ModuleInitMode { None, AllowedUpgrade, AllowedDowngrade, ForceUpgrade, ApplicationStartup }
 
