@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Office.Interop.Excel;
 
 using ExcelDna.Integration;
-using ExcelDna.Integration.Rtd;
 
 using PrilaNex.AppModel;
 
@@ -118,7 +117,7 @@ namespace PrilaNex.net
         {
             try
             {
-		        Workbook workbook = ((Application)ExcelDnaUtil.Application).ActiveWorkbook;
+		        Microsoft.Office.Interop.Excel.Workbook workbook = ((Application)ExcelDnaUtil.Application).ActiveWorkbook;
 
                 sheetName = GetRawSheetName(sheetName);
 
