@@ -63,9 +63,9 @@ create unique index if not exists ""UX_sk_Activities_Schema_Name"" on sk.""Activ
 create table if not exists sk.""ActivityFiles"" (""Id"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""Version"" bigint not null, ""Modified"" double precision not null, ""ModifiedBy"" bigint not null default 0, ""Hash"" text null, ""ChangeDescription"" text null, ""Name"" text null, ""Compression"" citext not null default '', ""Location"" citext not null default '', ""Content"" bytea null, primary key (""Id"", ""Version""));
 create table if not exists sk.""ActivityInputs"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""ActivityVersion"" bigint not null, ""Name"" citext not null, ""Info"" text null, ""PresetValue"" text null);
 create table if not exists sk.""ActivityOutputs"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""ActivityVersion"" bigint not null, ""Name"" citext not null, ""Info"" text null);
-create table if not exists sk.""ActivityLinks"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null, ""Name"" text null, ""LinkInfo"" text null);
+create table if not exists sk.""ActivityLinks"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null, ""LinkedActivityId"" bigint not null, ""Name"" text null, ""LinkInfo"" text null);
 create table if not exists sk.""ActivitySchedules"" (""ActivityId"" bigint not null primary key, ""UserId"" bigint not null, ""Schedule"" text null);
-create table if not exists sk.""ActivityRunRetentions"" (""ActivityId"" bigint not null primary key, ""Info"" text null);
+create table if not exists sk.""ActivityRunRetentions"" (""ActivityId"" bigint not null primary key, ""RunRetention"" double precision null, ""RunDataRetention"" double precision null, ""RunInputsRetention"" double precision null);
 create table if not exists sk.""PickerDefinitions"" (""Module"" citext not null, ""Name"" citext not null, ""Type"" text not null, ""Definition"" text null, primary key (""Module"", ""Name""));
 create table if not exists sk.""TableViews"" (""Id"" bigint not null primary key, ""ConnectionName"" citext not null default '', ""SchemaName"" citext not null, ""TableName"" citext not null, ""OwnsTable"" boolean not null default false, ""Info"" text null);
 create table if not exists sk.""ExternalConnections"" (""Id"" bigserial primary key, ""ConnectionName"" citext not null, ""Type"" text not null, ""Module"" citext null);
@@ -77,7 +77,7 @@ create table if not exists sk.""WorkflowParameterMappings"" (""WorkflowId"" bigi
 create table if not exists sk.""Checklists"" (""Id"" bigserial primary key, ""Name"" citext not null, ""Schema"" citext null, ""Group"" text null, ""Order"" int not null default 0, ""Description"" text null, ""WorkflowId"" bigint null, ""UniqueId"" uuid not null unique);
 create table if not exists sk.""ChecklistInputs"" (""ChecklistId"" bigint not null, ""InputId"" bigint not null, ""InputName"" text not null, ""Order"" bigint not null default 0, primary key (""ChecklistId"", ""InputId""));
 create table if not exists sk.""ChecklistInputMappings"" (""ChecklistId"" bigint not null, ""InputId"" bigint not null, ""ActivityId"" bigint not null, ""ActivityInputName"" citext not null, primary key (""ChecklistId"", ""InputId"", ""ActivityId"", ""ActivityInputName""));
-create table if not exists sk.""ApprovalFlows"" (""Id"" bigserial primary key, ""Name"" text null, ""Info"" text null);
+create table if not exists sk.""ApprovalFlows"" (""Id"" bigserial primary key, ""UniqueId"" uuid not null default gen_random_uuid(), ""Name"" text null, ""Info"" text null);
 create table if not exists sk.""Drafts"" (""Id"" bigserial primary key, ""UserId"" bigint not null, ""ActivityId"" bigint not null, ""Name"" text not null default '', ""Type"" text not null, ""Status"" text null, ""CreationTime"" double precision not null, ""ModificationTime"" double precision not null, ""Value"" text null);
 
 create table if not exists sk.""ActivityRuns"" (

@@ -21,6 +21,9 @@ namespace PrilaNex.Database
             InitEmails();
             InitWorkflows();
             InitChecklists();
+            InitRunDetails();
+            InitDrafts();
+            InitMetadata();
         }
 
         void Add(string name, string sql) => this[name] = sql;
