@@ -1,10 +1,6 @@
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
-using MS.Win32;
 using PrilaNex.AppModel;
-using PrilaNex.Net;
-using PrilaNex.WPF;
-using PrilaNex.AppModel.Addin;
 using ExcelApp = Microsoft.Office.Interop.Excel.Application;
 using Application = System.Windows.Application;
 using Sheet = Microsoft.Office.Interop.Excel._Worksheet;
@@ -18,15 +14,7 @@ using System.Windows;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using static ExcelDna.Integration.ExcelDnaUtil;
-using static ExcelDna.Integration.ExcelIntegration;
-using static PrilaNex.PrilaNexNative;
-using static PrilaNex.PrilaNexConstants;
-using static PrilaNex.WPF.MainWindow;
-using Field = PrilaNex.AppModel.Field;
-using LogType = PrilaNex.AppModel.LogType;
 using LogSeverity = PrilaNex.AppModel.LogSeverity;
-using PrilaNex.Updater;
-using PrilaNex.AppModel.Import;
 
 
 namespace PrilaNex.net
@@ -39,7 +27,7 @@ namespace PrilaNex.net
             {
                 ExcelApp excelApp = ExcelDnaUtil.Application as ExcelApp;
                 string name = Path.GetFileName(bookName);
-                Workbook oldBook = excelApp.Workbooks[name];
+                Microsoft.Office.Interop.Excel.Workbook oldBook = excelApp.Workbooks[name];
                 oldBook.Activate();
                 Dictionary<string, XlSheetVisibility> hiddenSheets = new Dictionary<string, XlSheetVisibility>();
                 var activeSheet = oldBook.ActiveSheet;
@@ -129,7 +117,7 @@ namespace PrilaNex.net
             {
                 ExcelApp excelApp = ExcelDnaUtil.Application as ExcelApp;
                 string name = Path.GetFileName(bookName);
-                Workbook oldBook = excelApp.Workbooks[name];
+                Microsoft.Office.Interop.Excel.Workbook oldBook = excelApp.Workbooks[name];
                 // The close is queued to run as a macro once Excel is ready, so Success only means
                 // it was scheduled; a failure inside the close is not reported here.
                 ExcelAsyncUtil.QueueAsMacro(() =>
@@ -153,7 +141,7 @@ namespace PrilaNex.net
             {
                 ExcelApp excelApp = ExcelDnaUtil.Application as ExcelApp;
                 HashSet<string> allBooks = new HashSet<string>(CaseInsensitiveComparer);
-                foreach (Workbook item in excelApp.Workbooks)
+                foreach (Microsoft.Office.Interop.Excel.Workbook item in excelApp.Workbooks)
                 {
                     allBooks.Add(item.FullName);
                 }
@@ -329,7 +317,7 @@ namespace PrilaNex.net
             try
             {
                 ExcelApp excelApp = ExcelDnaUtil.Application as ExcelApp;
-                Workbook activeBook = excelApp.ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook activeBook = excelApp.ActiveWorkbook;
 
                 // A GUID in the name gives every export its own file in the temp data folder; the
                 // copy is saved without changing the active workbook's own path or saved state.

@@ -1,6 +1,4 @@
 using ExcelDna.Integration;
-using K4os.Compression.LZ4;
-using K4os.Compression.LZ4.Streams;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Win32;
@@ -22,7 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Threading;
-using System.Windows.Interactivity;
 using System.Xml.XPath;
 using Application = System.Windows.Application;
 using Window = System.Windows.Window;
@@ -99,11 +96,11 @@ namespace PrilaNex.net
         public CommandList() : base() { }
     }
 
-    class ExcelEventHandlers
+    partial class ExcelEventHandlers
     {
         public static bool SkipLibFuncSaveCloseHandlers = false;
 
-        static void app_WorkbookOpen(Workbook Wb)
+        static void app_WorkbookOpen(Microsoft.Office.Interop.Excel.Workbook Wb)
         {
             ActivitiesContext.UpdateIsOpen();
         }
@@ -112,7 +109,7 @@ namespace PrilaNex.net
         static int countAtClosing = 0;
         static string closingName = null;
 
-        static void app_WorkbookBeforeClose(Workbook Wb, ref bool Cancel)
+        static void app_WorkbookBeforeClose(Microsoft.Office.Interop.Excel.Workbook Wb, ref bool Cancel)
         {
             // Workbook events raised during calculation are ignored.
             if (IsCalculating)
@@ -186,7 +183,7 @@ namespace PrilaNex.net
 
         static string beforeSaveName = null;
 
-        static void app_WorkbookBeforeSave(Workbook Wb, bool SaveAsUI, ref bool Cancel)
+        static void app_WorkbookBeforeSave(Microsoft.Office.Interop.Excel.Workbook Wb, bool SaveAsUI, ref bool Cancel)
         {
             if (IsCalculating)
                 return;
@@ -212,7 +209,7 @@ namespace PrilaNex.net
 
         public static bool IsCalculating { get; set; }
 
-        static void app_WorkbookActivate(Workbook Wb)
+        static void app_WorkbookActivate(Microsoft.Office.Interop.Excel.Workbook Wb)
         {
             if (IsCalculating)
                 return;
@@ -229,7 +226,7 @@ namespace PrilaNex.net
             ExcelAsyncUtil.QueueAsMacro(() => DefFuncManager._activateWorkbook(name));
         }
 
-        static void app_WorkbookDeactivate(Workbook Wb)
+        static void app_WorkbookDeactivate(Microsoft.Office.Interop.Excel.Workbook Wb)
         {
             if (IsCalculating)
                 return;
@@ -247,7 +244,7 @@ namespace PrilaNex.net
             ExcelAsyncUtil.QueueAsMacro(() => DefFuncManager._deactivateWorkbook(name));
         }
 
-        static void app_WorkbookAfterSave(Workbook Wb, bool Success)
+        static void app_WorkbookAfterSave(Microsoft.Office.Interop.Excel.Workbook Wb, bool Success)
         {
             if (IsCalculating)
                 return;
