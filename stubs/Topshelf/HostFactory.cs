@@ -34,7 +34,7 @@ namespace Topshelf
         void Stop(TopshelfExitCode exitCode);
     }
 
-    public static class HostFactory
+    public class HostFactory
     {
         /// <summary>Runs the configuration, parses the command line (custom switches are set here) and returns the host to run.</summary>
         public static Host New(Action<HostConfigurator> configure)
