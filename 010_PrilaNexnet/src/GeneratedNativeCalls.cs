@@ -768,6 +768,13 @@ namespace PrilaNex.net
 		public IntPtr DataFunctions_MarkdownToHtml;
 		public IntPtr DataFunctions_UniqueIdentifier;
 		public IntPtr DataFunctions_GetADUserInfo;
+		public IntPtr SpreadsheetCoreHost_setupWorkbook;
+		public IntPtr SpreadsheetCoreHost_destroy;
+		public IntPtr SpreadsheetCoreHost_setRangeValues;
+		public IntPtr SpreadsheetCoreHost_getCalculatedValues;
+		public IntPtr SpreadsheetCoreHost_runWorkbook;
+		public IntPtr SpreadsheetCoreHost_setToolParentPath;
+		public IntPtr SpreadsheetCoreHost_analyze;
 	}
 
 	#endregion // Generated Callback Info

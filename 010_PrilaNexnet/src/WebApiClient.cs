@@ -13,6 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PrilaNex.AppModel;
 using Fleck;
+using Activity = PrilaNex.AppModel.Activity;
 using Newtonsoft.Json;
 using ExcelDna.Integration;
 

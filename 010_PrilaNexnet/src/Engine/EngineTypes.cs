@@ -55,8 +55,8 @@ namespace PrilaNex.net
     }
 
     /// <summary>
-    /// One match of the PDF image analyzer: the top-left point and the match score. Sequential,
-    /// as the native analyzer fills arrays of it.
+    /// One match of the PDF image analyzer: the top-left point, the match score and the number
+    /// of matching points. Sequential, as the native analyzer fills arrays of it.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct PdfImagePoint
@@ -64,5 +64,6 @@ namespace PrilaNex.net
         public int X;
         public int Y;
         public double Max;
+        public int Points;
     }
 }

@@ -5,12 +5,6 @@ namespace PrilaNex.net
 {
     partial class ExcelEventHandlers
     {
-        /// <summary>
-        /// Raised while the add-in itself drives Excel (a calculation run, writing a formula), so
-        /// that the workbook and sheet events it causes are ignored.
-        /// </summary>
-        public static bool IsCalculating;
-
         private static Application attached;
 
         /// <summary>Subscribes the handlers to the Excel application's events (from XlAutoOpen).</summary>
