@@ -188,9 +188,6 @@ namespace PrilaNex.AppModel
 
     public enum ExternalConnectionType { StaticFolder, AmazonS3StorageClient, AzureBlobStorageClient, Database }
 
-    /// <summary>The kinds of SQL Server backup DbContext.BackupDatabase takes.</summary>
-    public enum DbBackupType { Full, Diff, Log }
-
     /// <summary>What a purge of activity runs removes: the run records, or the files of runs or of drafts.</summary>
     public enum ActivityRunPurgeType { Run, Record, Draft }
 
