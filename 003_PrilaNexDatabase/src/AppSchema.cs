@@ -49,6 +49,7 @@ create table if not exists sk.""SecurityActions"" (""Id"" bigserial primary key,
 
 create table if not exists sk.""LoginTokens"" (""Token"" text not null primary key, ""UserId"" bigint not null, ""LoginTime"" double precision not null, ""UniqueId"" uuid not null, ""RenewTime"" double precision not null, ""LogoutTime"" double precision not null default 0, ""LogoutType"" text null, ""Address"" text null, ""Scope"" text null);
 create index if not exists ""IX_sk_LoginTokens_UniqueId"" on sk.""LoginTokens"" (""UniqueId"");
+create table if not exists sk.""AuthProviderTokens"" (""UniqueId"" uuid not null, ""Key"" text not null, ""CreationTime"" double precision not null, ""ProviderName"" text null, ""Expiry"" double precision not null default 0, ""AccessToken"" text null, ""RefreshToken"" text null, ""Address"" text null, primary key (""UniqueId"", ""Key""));
 create table if not exists sk.""TemporaryTokens"" (""Token"" text not null primary key, ""Created"" double precision not null, ""UserId"" bigint not null, ""SessionUniqueId"" uuid not null, ""Type"" text null);
 create table if not exists sk.""TemporaryKeys"" (""Id"" citext not null primary key, ""Created"" double precision not null, ""Key"" text not null, ""Address"" text null);
 

@@ -117,7 +117,7 @@ namespace PrilaNex.Database
         }
 
         /// <summary>The activity with, when withDetails, its inputs and outputs.</summary>
-        public async Task<Activity> GetActivityDetailsAsync(long id, bool withDetails)
+        public async Task<Activity> GetActivityDetailsAsync(long id, bool withDetails = true)
         {
             var activity = await Connection.QuerySingleOrDefaultAsync<Activity>(_QueryStore["GetActivitiesQuery"] + @" where a.""Id"" = @id", new { id }, Transaction).ConfigureAwait(false);
             if (activity != null && withDetails)

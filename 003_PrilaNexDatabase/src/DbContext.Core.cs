@@ -43,7 +43,7 @@ namespace PrilaNex.Database
         public void OpenConnection() => DbConnection.Open();
 
         /// <summary>Starts a transaction; disposing the handle ends it (uncommitted work is rolled back).</summary>
-        public IDisposable BeginTransaction(bool readOnly)
+        public IDisposable BeginTransaction(bool readOnly = false)
         {
             var handle = DbConnection.BeginTransaction(IsolationLevel.ReadCommitted);
             if (readOnly && Dialect is PostgreSqlDialect)

@@ -62,9 +62,9 @@ namespace PrilaNex.Database
             return (stream, row.Name, row.Compression, stream == null ? 0 : (stream.CanSeek ? stream.Length : -1));
         }
 
-        public Task<(Stream Stream, string FileName, string Compression, long Length)> DownloadFileEntryAsync(long id)
+        public Task<(Stream Stream, string FileName, string Compression, long Length)> DownloadFileEntryAsync(long id, Func<string, IBlobStorageClient> getClient = null)
         {
-            return Task.Run(() => DownloadFileEntry(id));
+            return Task.Run(() => DownloadFileEntry(id, getClient));
         }
 
         /// <summary>Drops a file entry's content but keeps the entry.</summary>

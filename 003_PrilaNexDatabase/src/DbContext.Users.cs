@@ -10,32 +10,45 @@ namespace PrilaNex.Database
 {
     /// <summary>
     /// Users, their login tokens, temporary tokens and keys, failed logins and settings.
-    /// A login token is valid until its RenewTime (the login time plus its validity) and while it
-    /// has no logout time.
+    /// A login token is valid while it has no logout time; RenewTime is when it was last renewed.
     /// </summary>
     public partial class DbContext
     {
+        /// <summary>
+        /// Stores a new login token and returns the user's previous one (null on a first login).
+        /// The user's tokens unused for longer than validityDays are ended as expired.
+        /// </summary>
         public async Task<LoginToken> InsertLoginTokenAsync(long userId, string token, double loginTime, double validityDays, Guid uniqueId, string address, string scope)
         {
-            return await Connection.QuerySingleAsync<LoginToken>(_QueryStore["InsertLoginTokenQuery"], new { userId, token, loginTime, renewTime = loginTime + validityDays, uniqueId, address, scope }, Transaction).ConfigureAwait(false);
+            var previous = await Connection.QueryFirstOrDefaultAsync<LoginToken>(_QueryStore["GetLastLoginTokenQuery"], new { userId }, Transaction).ConfigureAwait(false);
+            await Connection.ExecuteAsync(_QueryStore["ExpireLoginTokensQuery"], new { userId, loginTime, validityDays }, Transaction).ConfigureAwait(false);
+            await Connection.ExecuteAsync(_QueryStore["InsertLoginTokenQuery"], new { userId, token, loginTime, renewTime = loginTime, uniqueId, address, scope }, Transaction).ConfigureAwait(false);
+            return previous;
         }
 
-        /// <summary>The token's record while it is valid; null when it is unknown, ended or expired.</summary>
+        /// <summary>The token's record while it has not ended (logout, renewal, expiry); null otherwise.</summary>
         public async Task<LoginToken> VerifyLoginTokenAsync(string token)
         {
-            return await Connection.QuerySingleOrDefaultAsync<LoginToken>(_QueryStore["VerifyLoginTokenQuery"], new { token, now = DateTime.UtcNow.ToOADate() }, Transaction).ConfigureAwait(false);
+            return await Connection.QuerySingleOrDefaultAsync<LoginToken>(_QueryStore["VerifyLoginTokenQuery"], new { token }, Transaction).ConfigureAwait(false);
         }
 
-        /// <summary>Ends a valid token as renewed and returns it; null when it was not valid.</summary>
+        /// <summary>
+        /// Replaces a token that has not ended by a new one of the same session: the old one ends
+        /// as renewed, the new one keeps its user, session, login time and scope. Returns the old
+        /// record; null when it had ended.
+        /// </summary>
         public async Task<LoginToken> RenewLoginTokenAsync(string oldToken, double now, string newToken, string address)
         {
-            return await Connection.QuerySingleOrDefaultAsync<LoginToken>(_QueryStore["RenewLoginTokenQuery"], new { token = oldToken, now, logoutType = "Renewed:" + newToken.Length }, Transaction).ConfigureAwait(false);
+            var old = await Connection.QuerySingleOrDefaultAsync<LoginToken>(_QueryStore["EndLoginTokenQuery"], new { token = oldToken, now, logoutType = "Renewed" }, Transaction).ConfigureAwait(false);
+            if (old != null)
+                await Connection.ExecuteAsync(_QueryStore["InsertLoginTokenQuery"], new { old.UserId, token = newToken, old.LoginTime, renewTime = now, old.UniqueId, address, old.Scope }, Transaction).ConfigureAwait(false);
+            return old;
         }
 
-        /// <summary>The latest token of a session.</summary>
-        public async Task<LoginToken> GetAuthTokenByUniqueIdAsync(Guid uniqueId)
+        /// <summary>The single sign-on provider token of a session, or null.</summary>
+        public async Task<AuthProviderToken> GetAuthTokenByUniqueIdAsync(Guid uniqueId)
         {
-            return await Connection.QueryFirstOrDefaultAsync<LoginToken>(_QueryStore["GetLoginTokenByUniqueIdQuery"], new { uniqueId }, Transaction).ConfigureAwait(false);
+            return await Connection.QueryFirstOrDefaultAsync<AuthProviderToken>(_QueryStore["GetAuthProviderTokenQuery"], new { uniqueId }, Transaction).ConfigureAwait(false);
         }
 
         public User FindUserById(long id)
@@ -192,10 +205,12 @@ namespace PrilaNex.Database
         {
             const string tokenCols = @"""Token"", ""UserId"", ""LoginTime"", ""UniqueId"", ""RenewTime"", ""LogoutTime"", ""LogoutType"", ""Address"", ""Scope""";
             const string userCols = @"u.""Id"", u.""UserName"", u.""Source"", u.""FirstName"", u.""MiddleName"", u.""LastName"", u.""Email"", u.""HashedPassword"", u.""SecurityStamp"", u.""Profile"", u.""PrimaryUserId"", u.""Enabled"", u.""ForcePasswordChange"", u.""LastSuccessfulLoginTime""";
-            Add("InsertLoginTokenQuery", $@"insert into sk.""LoginTokens"" ({tokenCols}) values (@token, @userId, @loginTime, @uniqueId, @renewTime, 0, null, @address, @scope) returning {tokenCols};");
-            Add("VerifyLoginTokenQuery", $@"select {tokenCols} from sk.""LoginTokens"" where ""Token"" = @token and ""LogoutTime"" = 0 and ""RenewTime"" > @now;");
-            Add("RenewLoginTokenQuery", $@"update sk.""LoginTokens"" set ""LogoutTime"" = @now, ""LogoutType"" = 'Renewed' where ""Token"" = @token and ""LogoutTime"" = 0 and ""RenewTime"" > @now returning {tokenCols};");
-            Add("GetLoginTokenByUniqueIdQuery", $@"select {tokenCols} from sk.""LoginTokens"" where ""UniqueId"" = @uniqueId order by ""LoginTime"" desc;");
+            Add("InsertLoginTokenQuery", $@"insert into sk.""LoginTokens"" ({tokenCols}) values (@token, @userId, @loginTime, @uniqueId, @renewTime, 0, null, @address, @scope);");
+            Add("GetLastLoginTokenQuery", $@"select {tokenCols} from sk.""LoginTokens"" where ""UserId"" = @userId order by ""LoginTime"" desc, ""RenewTime"" desc limit 1;");
+            Add("ExpireLoginTokensQuery", @"update sk.""LoginTokens"" set ""LogoutTime"" = ""RenewTime"" + @validityDays, ""LogoutType"" = 'Expired' where ""UserId"" = @userId and ""LogoutTime"" = 0 and ""RenewTime"" + @validityDays < @loginTime;");
+            Add("VerifyLoginTokenQuery", $@"select {tokenCols} from sk.""LoginTokens"" where ""Token"" = @token and ""LogoutTime"" = 0;");
+            Add("EndLoginTokenQuery", $@"update sk.""LoginTokens"" set ""LogoutTime"" = @now, ""LogoutType"" = @logoutType where ""Token"" = @token and ""LogoutTime"" = 0 returning {tokenCols};");
+            Add("GetAuthProviderTokenQuery", @"select ""UniqueId"", ""Key"", ""CreationTime"", ""ProviderName"", ""Expiry"", ""AccessToken"", ""RefreshToken"", ""Address"" from sk.""AuthProviderTokens"" where ""UniqueId"" = @uniqueId order by ""CreationTime"" desc;");
             Add("FindUserByIdQuery", $@"select {userCols} from sk.""Users"" u where u.""Id"" = @id;");
             Add("FindUserByEmailQuery", $@"select {userCols} from sk.""Users"" u where u.""Email"" = @email::citext order by u.""Id"";");
             Add("FindUsersByIdsQuery", $@"select {userCols} from sk.""Users"" u where u.""Id"" = any(@ids) order by u.""UserName"";");

@@ -313,7 +313,7 @@ namespace PrilaNex.Database
         /// <param name="nextId"></param>
         /// <param name="targetUserId"></param>
         /// <returns></returns>
-        public async Task<List<SecurityAction>> GetSecurityActionsAsync(bool desc, int count, long prevId, long nextId, long? targetUserId)
+        public async Task<List<SecurityAction>> GetSecurityActionsAsync(bool desc, int count, long prevId, long nextId = 0, long? targetUserId = null)
         {
             // The sort direction is baked into the SQL text, while count and both ids are bound as
             // parameters. A null targetUserId is passed through, and the generated SQL decides how

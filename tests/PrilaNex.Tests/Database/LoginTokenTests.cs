@@ -17,8 +17,9 @@ namespace PrilaNex.Tests.Database
                 var db = fresh.Context(conn);
                 var now = DateTime.UtcNow.ToOADate();
                 var session = Guid.NewGuid();
-                db.InsertLoginTokenAsync(3, "tok-1", now, 1, session, "10.0.0.1", "").Wait();
-                db.InsertLoginTokenAsync(3, "tok-old", now - 2, 1, Guid.NewGuid(), "10.0.0.1", "").Wait();
+                Assert.Null(db.InsertLoginTokenAsync(3, "tok-old", now - 2, 1, Guid.NewGuid(), "10.0.0.1", "").Result);
+                // The second login returns the first, and ends it: unused for longer than its validity.
+                Assert.Equal("tok-old", db.InsertLoginTokenAsync(3, "tok-1", now, 1, session, "10.0.0.1", "").Result.Token);
 
                 var verified = db.VerifyLoginTokenAsync("tok-1").Result;
                 Assert.Equal(3, verified.UserId);
@@ -26,8 +27,11 @@ namespace PrilaNex.Tests.Database
                 Assert.Null(db.VerifyLoginTokenAsync("tok-old").Result);
                 Assert.Null(db.VerifyLoginTokenAsync("unknown").Result);
 
-                Assert.NotNull(db.RenewLoginTokenAsync("tok-1", now, "tok-2", "10.0.0.1").Result);
+                // Renewal ends the old token; the new one carries the session on.
+                Assert.Equal(session, db.RenewLoginTokenAsync("tok-1", now + 0.1, "tok-2", "10.0.0.1").Result.UniqueId);
                 Assert.Null(db.VerifyLoginTokenAsync("tok-1").Result);
+                Assert.Equal(session, db.VerifyLoginTokenAsync("tok-2").Result.UniqueId);
+                Assert.Null(db.RenewLoginTokenAsync("tok-1", now + 0.2, "tok-3", "10.0.0.1").Result);
             }
         }
     }
