@@ -172,7 +172,7 @@ namespace PrilaNex.net
             {
                 for (int c = 0; c < src.Columns; c++)
                 {
-                    ExcelRange cell = src.Offset(r, c, 1, 1);
+                    ExcelRangeBase cell = src.Offset(r, c, 1, 1);
                     int rr = cell.Start.Row - src.Start.Row;
                     int cc = cell.Start.Column - src.Start.Column;
 
@@ -320,7 +320,7 @@ namespace PrilaNex.net
                 {
                     for (int c = 0; c < range.Columns; c++)
                     {
-                        ExcelRange cell = range.Offset(r, c, 1, 1);
+                        ExcelRangeBase cell = range.Offset(r, c, 1, 1);
 
                         // When the condition evaluates to an error, it is ignored and every cell
                         // is styled, not none.
