@@ -15,7 +15,7 @@ namespace PrilaNex.net
     using System.Threading;
     using System.Threading.Tasks;
     using AppModel;
-    using Utils;
+    using PrilaNex.Utils;
     using ICSharpCode.SharpZipLib.Zip;
     using Markdig;
     using System.Security.Cryptography;
