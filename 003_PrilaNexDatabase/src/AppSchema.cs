@@ -49,7 +49,6 @@ create table if not exists sk.""SecurityActions"" (""Id"" bigserial primary key,
 
 create table if not exists sk.""LoginTokens"" (""Token"" text not null primary key, ""UserId"" bigint not null, ""LoginTime"" double precision not null, ""UniqueId"" uuid not null, ""RenewTime"" double precision not null, ""LogoutTime"" double precision not null default 0, ""LogoutType"" text null, ""Address"" text null, ""Scope"" text null);
 create index if not exists ""IX_sk_LoginTokens_UniqueId"" on sk.""LoginTokens"" (""UniqueId"");
-create table if not exists sk.""AuthProviderTokens"" (""UniqueId"" uuid not null, ""Key"" text not null, ""CreationTime"" double precision not null, ""ProviderName"" text null, ""Expiry"" double precision not null default 0, ""AccessToken"" text null, ""RefreshToken"" text null, ""Address"" text null, primary key (""UniqueId"", ""Key""));
 create table if not exists sk.""TemporaryTokens"" (""Token"" text not null primary key, ""Created"" double precision not null, ""UserId"" bigint not null, ""SessionUniqueId"" uuid not null, ""Type"" text null);
 create table if not exists sk.""TemporaryKeys"" (""Id"" citext not null primary key, ""Created"" double precision not null, ""Key"" text not null, ""Address"" text null);
 
@@ -71,13 +70,6 @@ create table if not exists sk.""PickerDefinitions"" (""Module"" citext not null,
 create table if not exists sk.""TableViews"" (""Id"" bigint not null primary key, ""ConnectionName"" citext not null default '', ""SchemaName"" citext not null, ""TableName"" citext not null, ""OwnsTable"" boolean not null default false, ""Info"" text null);
 create table if not exists sk.""ExternalConnections"" (""Id"" bigserial primary key, ""ConnectionName"" citext not null, ""Type"" text not null, ""Module"" citext null);
 create table if not exists sk.""DocsRepos"" (""Name"" citext not null primary key);
-create table if not exists sk.""Workflows"" (""Id"" bigint not null, ""Version"" bigint not null, ""Info"" text null, primary key (""Id"", ""Version""));
-create table if not exists sk.""WorkflowActivities"" (""WorkflowId"" bigint not null, ""WorkflowVersion"" bigint not null, ""ActivityId"" bigint not null, ""Index"" int not null, ""Info"" text null, primary key (""WorkflowId"", ""WorkflowVersion"", ""ActivityId"", ""Index""));
-create table if not exists sk.""WorkflowConnections"" (""WorkflowId"" bigint not null, ""WorkflowVersion"" bigint not null, ""Index"" int not null, ""FromActivityId"" bigint not null, ""FromActivityIndex"" int not null, ""ToActivityId"" bigint not null, ""ToActivityIndex"" int not null, ""Info"" text null, primary key (""WorkflowId"", ""WorkflowVersion"", ""Index""));
-create table if not exists sk.""WorkflowParameterMappings"" (""WorkflowId"" bigint not null, ""WorkflowVersion"" bigint not null, ""Index"" int not null, ""FromActivityId"" bigint not null, ""FromActivityIndex"" int not null, ""ToActivityId"" bigint not null, ""ToActivityIndex"" int not null, ""FromParameterType"" text null, ""FromParameterName"" text null, ""ToParameterType"" text null, ""ToParameterName"" text null, ""Info"" text null, primary key (""WorkflowId"", ""WorkflowVersion"", ""Index""));
-create table if not exists sk.""Checklists"" (""Id"" bigserial primary key, ""Name"" citext not null, ""Schema"" citext null, ""Group"" text null, ""Order"" int not null default 0, ""Description"" text null, ""WorkflowId"" bigint null, ""UniqueId"" uuid not null unique);
-create table if not exists sk.""ChecklistInputs"" (""ChecklistId"" bigint not null, ""InputId"" bigint not null, ""InputName"" text not null, ""Order"" bigint not null default 0, primary key (""ChecklistId"", ""InputId""));
-create table if not exists sk.""ChecklistInputMappings"" (""ChecklistId"" bigint not null, ""InputId"" bigint not null, ""ActivityId"" bigint not null, ""ActivityInputName"" citext not null, primary key (""ChecklistId"", ""InputId"", ""ActivityId"", ""ActivityInputName""));
 create table if not exists sk.""ApprovalFlows"" (""Id"" bigserial primary key, ""UniqueId"" uuid not null default gen_random_uuid(), ""Name"" text null, ""Info"" text null);
 create table if not exists sk.""Drafts"" (""Id"" bigserial primary key, ""UserId"" bigint not null, ""ActivityId"" bigint not null, ""Name"" text not null default '', ""Type"" text not null, ""Status"" text null, ""CreationTime"" double precision not null, ""ModificationTime"" double precision not null, ""Value"" text null);
 
@@ -140,8 +132,49 @@ create table if not exists sk.""ChatScopeUserStatus"" (""ScopeId"" bigint not nu
 create table if not exists sk.""ChatUserStatus"" (""UserId"" bigint not null primary key, ""Notifications"" int not null default 0);
 ";
 
+        /// <summary>
+        /// Revision 2: workflows, checklists and single sign-on provider tokens, and the columns
+        /// retention, links and approval flows gained.
+        /// </summary>
+        const string Revision2 = @"
+create table if not exists sk.""AuthProviderTokens"" (""UniqueId"" uuid not null, ""Key"" text not null, ""CreationTime"" double precision not null, ""ProviderName"" text null, ""Expiry"" double precision not null default 0, ""AccessToken"" text null, ""RefreshToken"" text null, ""Address"" text null, primary key (""UniqueId"", ""Key""));
+create table if not exists sk.""Workflows"" (""Id"" bigint not null, ""Version"" bigint not null, ""Info"" text null, primary key (""Id"", ""Version""));
+create table if not exists sk.""WorkflowActivities"" (""WorkflowId"" bigint not null, ""WorkflowVersion"" bigint not null, ""ActivityId"" bigint not null, ""Index"" int not null, ""Info"" text null, primary key (""WorkflowId"", ""WorkflowVersion"", ""ActivityId"", ""Index""));
+create table if not exists sk.""WorkflowConnections"" (""WorkflowId"" bigint not null, ""WorkflowVersion"" bigint not null, ""Index"" int not null, ""FromActivityId"" bigint not null, ""FromActivityIndex"" int not null, ""ToActivityId"" bigint not null, ""ToActivityIndex"" int not null, ""Info"" text null, primary key (""WorkflowId"", ""WorkflowVersion"", ""Index""));
+create table if not exists sk.""WorkflowParameterMappings"" (""WorkflowId"" bigint not null, ""WorkflowVersion"" bigint not null, ""Index"" int not null, ""FromActivityId"" bigint not null, ""FromActivityIndex"" int not null, ""ToActivityId"" bigint not null, ""ToActivityIndex"" int not null, ""FromParameterType"" text null, ""FromParameterName"" text null, ""ToParameterType"" text null, ""ToParameterName"" text null, ""Info"" text null, primary key (""WorkflowId"", ""WorkflowVersion"", ""Index""));
+create table if not exists sk.""Checklists"" (""Id"" bigserial primary key, ""Name"" citext not null, ""Schema"" citext null, ""Group"" text null, ""Order"" int not null default 0, ""Description"" text null, ""WorkflowId"" bigint null, ""UniqueId"" uuid not null unique);
+create table if not exists sk.""ChecklistInputs"" (""ChecklistId"" bigint not null, ""InputId"" bigint not null, ""InputName"" text not null, ""Order"" bigint not null default 0, primary key (""ChecklistId"", ""InputId""));
+create table if not exists sk.""ChecklistInputMappings"" (""ChecklistId"" bigint not null, ""InputId"" bigint not null, ""ActivityId"" bigint not null, ""ActivityInputName"" citext not null, primary key (""ChecklistId"", ""InputId"", ""ActivityId"", ""ActivityInputName""));
+alter table sk.""ActivityRunRetentions"" drop column if exists ""Info"";
+alter table sk.""ActivityRunRetentions"" add column if not exists ""RunRetention"" double precision null;
+alter table sk.""ActivityRunRetentions"" add column if not exists ""RunDataRetention"" double precision null;
+alter table sk.""ActivityRunRetentions"" add column if not exists ""RunInputsRetention"" double precision null;
+alter table sk.""ActivityLinks"" add column if not exists ""LinkedActivityId"" bigint not null default 0;
+alter table sk.""ApprovalFlows"" add column if not exists ""UniqueId"" uuid not null default gen_random_uuid();
+alter table sk.""EmailRetryRecords"" drop constraint if exists ""EmailRetryRecords_pkey"";
+alter table sk.""EmailRetryRecords"" add primary key (""ActivityRunId"", ""NextAttemptTime"");
+";
+
+        /// <summary>What takes revision 2 back, for an older version that finds it.</summary>
+        const string Downgrade2 = @"
+drop table if exists sk.""ChecklistInputMappings"";
+drop table if exists sk.""ChecklistInputs"";
+drop table if exists sk.""Checklists"";
+drop table if exists sk.""WorkflowParameterMappings"";
+drop table if exists sk.""WorkflowConnections"";
+drop table if exists sk.""WorkflowActivities"";
+drop table if exists sk.""Workflows"";
+drop table if exists sk.""AuthProviderTokens"";
+";
+
         /// <summary>The SQL of each revision, index 0 holding revision 1.</summary>
-        internal static readonly string[] Revisions = { Revision1 };
+        internal static readonly string[] Revisions = { Revision1, Revision2 };
+
+        /// <summary>
+        /// What takes each revision back (null: nothing to undo), kept in sk.DowngradeScripts when
+        /// the revision is applied, so an older version can run it.
+        /// </summary>
+        internal static readonly string[] Downgrades = { null, Downgrade2 };
 
         internal static int Latest => Revisions.Length;
     }

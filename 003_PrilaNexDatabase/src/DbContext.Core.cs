@@ -205,6 +205,8 @@ namespace PrilaNex.Database
                     Connection.Execute(AppSchema.Revisions[revision - 1], null, Transaction);
                     if (revision == 1)
                         Connection.Execute(InitRolesTableQuery.Sql(Dialect), null, Transaction);
+                    if (AppSchema.Downgrades[revision - 1] != null)
+                        Connection.Execute(_QueryStore["SetDowngradeScriptQuery"], new { version = revision, revision = 1, script = AppSchema.Downgrades[revision - 1] }, Transaction);
                     Connection.Execute(_QueryStore["SetSchemaVersionQuery"], new { version = revision, upgraded = DateTime.UtcNow.ToOADate() }, Transaction);
                 }
                 SetConfiguration("AppVersion", version?.ToString());
@@ -262,6 +264,7 @@ namespace PrilaNex.Database
             Add("GetSchemaRevisionQuery", @"select coalesce(max(""Version""), 0) from sk.""SchemaVersions"";");
             Add("SetSchemaVersionQuery", @"insert into sk.""SchemaVersions"" (""Version"", ""Upgraded"") values (@version, @upgraded) on conflict (""Version"") do update set ""Upgraded"" = excluded.""Upgraded"";");
             Add("GetDowngradeScriptsQuery", @"select ""Version"", ""Revision"", ""Script"" from sk.""DowngradeScripts"" where ""Version"" > @version order by ""Version"" desc, ""Revision"" desc;");
+            Add("SetDowngradeScriptQuery", @"insert into sk.""DowngradeScripts"" (""Version"", ""Revision"", ""Script"") values (@version, @revision, @script) on conflict (""Version"", ""Revision"") do update set ""Script"" = excluded.""Script"";");
             Add("DeleteSchemaVersionsAboveQuery", @"delete from sk.""SchemaVersions"" where ""Version"" > @version;");
             Add("GetLicenseQuery", @"select ""Key"" from sk.""License"" where ""Id"" = 1;");
             Add("RenewLicenseQuery", @"update sk.""License"" set ""Key"" = @newKey where ""Id"" = 1;");
