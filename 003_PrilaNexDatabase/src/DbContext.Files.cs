@@ -116,19 +116,21 @@ on conflict (""Id"") do update set ""Name"" = excluded.""Name"", ""Created"" = e
                 new { id, name, created, content = ReadAll(content) }, Transaction);
         }
 
-        /// <summary>
-        /// A stored file by its identifier "schema.table/id"; a null stream when it does not exist.
-        /// </summary>
-        public (Stream Stream, string FileName, string Compression, long Length) DownloadStoredFile(string identifier)
+        /// <summary>The schema and table of a stored file id "schema.table.unique" (null when it has no such form).</summary>
+        static (string Schema, string Table)? StoredFileTableOf(string fileId)
         {
-            var slash = identifier.IndexOf('/');
-            var dot = identifier.IndexOf('.');
-            if (slash < 0 || dot < 0 || dot > slash)
-                return (null, null, null, 0);
-            var schemaName = identifier.Substring(0, dot);
-            var tableName = identifier.Substring(dot + 1, slash - dot - 1);
-            var id = identifier.Substring(slash + 1);
-            var row = Connection.QuerySingleOrDefault<StoredContent>($@"select ""Name"", ""Compression"", '' as ""Location"", case when ""Content"" is null then null else lo_get(""Content"") end as ""Content"" from {StoredFileTable(schemaName, tableName)} where ""Id"" = @id::citext;", new { id }, Transaction);
+            var parts = fileId?.Split(new[] { '.' }, 3);
+            return parts == null || parts.Length < 3 || parts.Any(string.IsNullOrEmpty) ? null : ((string, string)?)(parts[0], parts[1]);
+        }
+
+        /// <summary>
+        /// A stored file by its id "schema.table.unique", read from that table; a null stream
+        /// when it does not exist. An id of another form is an ArgumentException.
+        /// </summary>
+        public (Stream Stream, string FileName, string Compression, long Length) DownloadStoredFile(string fileId)
+        {
+            var table = StoredFileTableOf(fileId) ?? throw new ArgumentException($"'{fileId}' is not a stored file id", nameof(fileId));
+            var row = Connection.QuerySingleOrDefault<StoredContent>($@"select ""Name"", ""Compression"", '' as ""Location"", case when ""Content"" is null then null else lo_get(""Content"") end as ""Content"" from {StoredFileTable(table.Schema, table.Table)} where ""Id"" = @fileId::citext;", new { fileId }, Transaction);
             if (row == null)
                 return (null, null, null, 0);
             return (row.Content == null ? null : new MemoryStream(row.Content), row.Name, row.Compression, row.Content?.LongLength ?? 0);
@@ -139,10 +141,13 @@ on conflict (""Id"") do update set ""Name"" = excluded.""Name"", ""Created"" = e
             return Task.Run(() => DownloadStoredFile(identifier));
         }
 
-        /// <summary>Ids and names of file entries (without content).</summary>
-        public List<FileEntry> GetStoredFileDetails(IEnumerable<long> fileIds)
+        /// <summary>Ids, names and times of stored files (without content), from the tables their ids name.</summary>
+        public List<StoredFile> GetStoredFileDetails(IEnumerable<string> fileIds)
         {
-            return Connection.Query<FileEntry>(_QueryStore["GetFileEntryDetailsQuery"], new { ids = fileIds.ToArray() }, Transaction).ToList();
+            var files = new List<StoredFile>();
+            foreach (var group in fileIds.Where(id => StoredFileTableOf(id) != null).GroupBy(id => StoredFileTableOf(id).Value))
+                files.AddRange(Connection.Query<StoredFile>($@"select ""Id"", ""Name"", ""Compression"", ""Created"" from {StoredFileTable(group.Key.Schema, group.Key.Table)} where ""Id"" = any(@ids::citext[]);", new { ids = group.ToArray() }, Transaction));
+            return files;
         }
 
         #endregion
@@ -207,7 +212,6 @@ on conflict (""Id"") do update set ""Name"" = excluded.""Name"", ""Created"" = e
             Add("GetFileEntriesToMigrateQuery", @"select ""Id"", ""Name"", ""Compression"", ""Created"" from sk.""FileEntries"" where ""Location"" = @location and ""Id"" > @minId order by ""Id"" limit 100;");
             Add("SetFileEntryContentQuery", @"update sk.""FileEntries"" set ""Compression"" = coalesce(@compression, ''), ""Content"" = lo_from_bytea(0, @content), ""Location"" = '' where ""Id"" = @id;");
             Add("SetFileEntryLocationQuery", @"update sk.""FileEntries"" set ""Compression"" = coalesce(@compression, ''), ""Content"" = null, ""Location"" = @location where ""Id"" = @id;");
-            Add("GetFileEntryDetailsQuery", @"select ""Id"", ""Name"", ""Compression"", ""Created"" from sk.""FileEntries"" where ""Id"" = any(@ids);");
             Add("GetActivityRunInfoQuery", @"select ""Info"" from sk.""ActivityRuns"" where ""Id"" = @runId;");
             Add("SetActivityRunInfoQuery", @"update sk.""ActivityRuns"" set ""Info"" = @info where ""Id"" = @runId;");
             Add("GetActivityFileQuery", @"select f.""Name"", a.""Name"" as ""ActivityName"", f.""Version"", f.""Compression"", f.""Location"", f.""Content"" from sk.""ActivityFiles"" f join sk.""Activities"" a on a.""Id"" = f.""Id"" where f.""Id"" = @id and (f.""Version"" = @version or (@version = 0 and f.""Version"" = a.""Version""));");

@@ -189,14 +189,20 @@ namespace PrilaNex.Database
             await Connection.ExecuteAsync(_QueryStore["InsertActivityRunLogEntryQuery"], new { runId, id, sheetName, row, col, statusCode, category = (int)category, message, occurrences }, Transaction).ConfigureAwait(false);
         }
 
-        /// <summary>Stores an output value of a run; with a file entry, the entry is uploaded and referenced.</summary>
+        /// <summary>
+        /// Stores an output value of a run. With a file entry, the file is uploaded (the entry's
+        /// content, else the file at the output's value, a path) under the entry's name and
+        /// compression, and the output refers to it.
+        /// </summary>
         public void InsertActivityRunOutput(ActivityRunOutput output, FileEntry entry)
         {
             long? fileId = output.FileId;
             if (entry != null)
             {
-                using (var content = entry.Content as System.IO.Stream ?? new System.IO.MemoryStream(entry.Content as byte[] ?? new byte[0]))
-                    fileId = UploadFileEntry(entry.Name, content, entry.Created).Id;
+                var created = entry.Created == 0 ? DateTime.UtcNow.ToOADate() : entry.Created;
+                using (var content = entry.Content as System.IO.Stream
+                    ?? (entry.Content is byte[] bytes ? (System.IO.Stream)new System.IO.MemoryStream(bytes) : System.IO.File.OpenRead(output.Value)))
+                    fileId = UploadFileEntry(entry.Name, content, created, entry.Compression).Id;
             }
             Connection.Execute(_QueryStore["InsertActivityRunOutputQuery"], new { runId = output.ActivityRunId, output.ActivityParameterId, output.ArrayIndex, fileId, output.Value }, Transaction);
         }

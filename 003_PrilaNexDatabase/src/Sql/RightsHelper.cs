@@ -24,13 +24,16 @@ namespace PrilaNex.AppModel.Sql
             return numeric ? $"cast({expression} as number(19))" : $"cast({expression} as nvarchar2(450))";
         }
 
-        /// <summary>A key column value converted to text, as the rights tables store it.</summary>
+        /// <summary>
+        /// A key column value converted to text as the rights tables store it (citext on
+        /// PostgreSQL, so it compares with their values without regard to case).
+        /// </summary>
         public static string StringType(ISqlDialect dialect, string tableName, string keyColumnName, string expression)
         {
             if (dialect is SqlServerDialect)
                 return $"cast({expression} as nvarchar(450))";
             if (dialect is PostgreSqlDialect)
-                return $"cast({expression} as text)";
+                return $"cast(cast({expression} as text) as citext)";
             return $"to_char({expression})";
         }
 
