@@ -47,13 +47,13 @@ namespace PrilaNex.ActivityRunner
             var builder = new DbConnectionStringBuilder { ConnectionString = cs.ConnectionString };
             PrilaNexDbName = (builder.TryGetValue("Database", out var db) ? db : builder.TryGetValue("Initial Catalog", out db) ? db : null) as string;
 
-            StaticFolder.LoadFoldersFromConfig(configuration.GetConfigPath("staticFolders"));
-            ActiveDirectoriesFilePath = configuration.GetConfigPath("activeDirectories");
-            HttpSessionsFilePath = configuration.GetConfigPath("httpSessions");
-            FtpConnectionsFilePath = configuration.GetConfigPath("ftpConnections");
-            AmazonS3BucketsFilePath = configuration.GetConfigPath("amazonS3Buckets");
+            StaticFolder.LoadFoldersFromConfig(ConfigParsingHelpers.GetConfigPath(configuration, "staticFolders"));
+            ActiveDirectoriesFilePath = ConfigParsingHelpers.GetConfigPath(configuration, "activeDirectories");
+            HttpSessionsFilePath = ConfigParsingHelpers.GetConfigPath(configuration, "httpSessions");
+            FtpConnectionsFilePath = ConfigParsingHelpers.GetConfigPath(configuration, "ftpConnections");
+            AmazonS3BucketsFilePath = ConfigParsingHelpers.GetConfigPath(configuration, "amazonS3Buckets");
             AmazonS3BucketInfo.ParseSettings(AmazonS3BucketsFilePath, s => Logger.LogMessage(LogSeverity.Warning, s)).TryGetValue("PrilaNex", out var awsInfo);
-            AzureBlobStorageFilePath = configuration.GetConfigPath("azureBlobStorage");
+            AzureBlobStorageFilePath = ConfigParsingHelpers.GetConfigPath(configuration, "azureBlobStorage");
             AzureBlobStorageInfo.ParseSettings(AzureBlobStorageFilePath, s => Logger.LogMessage(LogSeverity.Warning, s)).TryGetValue("PrilaNex", out var azureInfo);
             BlobStorageProvidersConfig.AmazonS3 = awsInfo;
             BlobStorageProvidersConfig.AzureBlob = azureInfo;
@@ -62,11 +62,8 @@ namespace PrilaNex.ActivityRunner
 
             TrustedHosts = ConfigHelpers.ReadTrustedHosts(ConfigDirectoryPath) ?? new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
             SendEmailConfig = new SendEmailConfig(Path.Combine(ConfigDirectoryPath, "smtp.config"), TrustedHosts, configuration);
-            // Each key of the emailConnections section names a mailbox; the value is its connection string.
-            EmailConnections = new Dictionary<string, EmailConnectionInfo>(StringComparer.InvariantCultureIgnoreCase);
-            if (configuration.GetSection("emailConnections") is AppSettingsSection emailSection)
-                foreach (KeyValueConfigurationElement e in emailSection.Settings)
-                    EmailConnections[e.Key] = EmailConnectionInfo.Parse(e.Value);
+            // Each key of the emailConnections file names a mailbox; the value is its settings string.
+            EmailConnections = EmailConnectionInfo.ParseSettings(ConfigParsingHelpers.GetConfigPath(configuration, "emailConnections"), s => Logger.LogMessage(LogSeverity.Warning, s));
 
             // The databaseMaintenance section (keys dbPrimaryBackupFolder, dbRestoreFolder, ...) is
             // for SQL Server backups and standby restores; without it nothing is backed up or restored.
