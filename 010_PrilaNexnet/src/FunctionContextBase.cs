@@ -962,7 +962,7 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 				return new List<KeyValuePair<string, string>>();
 			}
 		}
-		protected abstract List<KeyValuePair<string, string>> BuildDescriptionOverride();
+		protected virtual List<KeyValuePair<string, string>> BuildDescriptionOverride() { throw new NotImplementedException(); }
 		public List<Range> GetInputDataRange()
 		{
 			try
@@ -974,7 +974,7 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 				return new List<Range>();
 			}
 		}
-		protected abstract List<Range> GetInputDataRangeOverride();
+		protected virtual List<Range> GetInputDataRangeOverride() { throw new NotImplementedException(); }
 		/// <summary>
 		/// Builds a context without showing a window. The target cell is selected and the formula
 		/// is evaluated over the whole range first. Headers with no case here return null, as does

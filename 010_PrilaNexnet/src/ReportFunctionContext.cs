@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using static PrilaNex.net.FilterTree;
 using static PrilaNex.net.ReferenceHelpers;
 using static PrilaNex.net.CalculationHelper;
 
@@ -296,7 +297,7 @@ namespace PrilaNex.net
             public ReportColumnItem(IReportColumnsContext context, string customExpression, string headerName = "", string noMatchValue = "")
             {
                 this.context = context;
-                _Info = PrilaNex.AppModel.FilterTree.ColumnInfo.Custom;
+                _Info = FilterTree.ColumnInfo.Custom;
                 _DisplayName = headerName;
                 // Setting CustomValue may replace _Info with the selected column, so this
                 // assignment must come after _Info is set to Custom.

@@ -54,6 +54,22 @@ namespace PrilaNex.net
     }
 
     /// <summary>
+    /// The cells of a reference text, with the active cell that relative references are read
+    /// from; RefBox folds them into their bounding box.
+    /// </summary>
+    internal class ListRefCells
+    {
+        public ListRefCells(RefCell cell)
+        {
+            ActiveCell = cell.ActiveCell;
+            Cells = new List<RefCell> { cell };
+        }
+
+        public Microsoft.Office.Interop.Excel.Range ActiveCell { get; private set; }
+        public List<RefCell> Cells { get; private set; }
+    }
+
+    /// <summary>
     /// Orders items by a partial order: compare(x, y) &lt; 0 puts x before y, 0 means unrelated.
     /// Unrelated items keep their given order.
     /// </summary>
