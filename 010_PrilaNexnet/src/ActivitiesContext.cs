@@ -8,6 +8,7 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
+using Activity = PrilaNex.AppModel.Activity;
 using System.IO;
 using System.Linq;
 using System.Reflection;

@@ -1,4 +1,3 @@
-using GraphX.Controls;
 using GraphX.PCL.Common.Enums;
 using GraphX.PCL.Common.Interfaces;
 using GraphX.PCL.Common.Models;
@@ -17,7 +16,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Area = PrilaNex.net.DefFuncManager.DefFuncGraphVertex.Area;
 using Graph = PrilaNex.net.DataFlowContext.Graph;
 using System.Runtime.CompilerServices;
 using Microsoft.CSharp.RuntimeBinder;

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Runtime.Remoting.Contexts;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
-using Outlook = Microsoft.Office.Interop.Outlook;
 using Office = Microsoft.Office.Core;
 using Microsoft.Office.Core;
 using System.Dynamic;

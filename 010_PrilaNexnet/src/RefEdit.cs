@@ -27,6 +27,20 @@ namespace PrilaNex.net
     }
 
     /// <summary>
+    /// The data context of a RefEditBox: the reference being edited and its F2 (keyboard
+    /// selection) mode.
+    /// </summary>
+    internal interface IRefEditBoxUser
+    {
+        void UpdateSelectedBox(RefEditBox box);
+        bool GetF2Mode();
+        void StartF2Mode();
+        void StopF2Mode();
+        EditableRangeReference GetReference();
+        void UpdateUI();
+    }
+
+    /// <summary>
     /// Reference box: an editable combo box (RefEditTextBox) holding a range, a formula or a
     /// value, typed or picked on the sheet with the mouse or, in selecting mode (F2), the keys.
     /// Its Value is a RefEditValue; its drop-down offers the region alternatives of a range.

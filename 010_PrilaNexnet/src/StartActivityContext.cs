@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using Activity = PrilaNex.AppModel.Activity;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;

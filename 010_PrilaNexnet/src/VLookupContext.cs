@@ -499,6 +499,126 @@ namespace PrilaNex.net
         }
 
         //Methods for FilterTreeContext
+        /// <summary>
+        /// Reads an existing VLookup.SK or CompareRows.SK formula back into the editor: the two
+        /// ranges (VLookup.SK takes the keys first), the Report.SK columns, MatchBy.SK, the
+        /// match-only-once flag with its MultiMatchBy.SK criteria, and the Headers.SK flags.
+        /// </summary>
+        protected override void LoadExistingFormula(LoadFormulaHelper loader)
+        {
+            SwappedColsMapping.Clear();
+            _IsLookUp = ExistingFunction == "VLookup.SK";
+            _IsCompareRows = !_IsLookUp;
+            Initialize();
+
+            if (IsLookUp)
+            {
+                loader.GetRangeArgument(0, out _RightRange);
+                loader.GetRangeArgument(1, out _LeftRange);
+            }
+            else
+            {
+                loader.GetRangeArgument(0, out _LeftRange);
+                loader.GetRangeArgument(1, out _RightRange);
+            }
+
+            // Headers.SK: 0 copies the headers; 1 and 2 mark headers above the first and second
+            // range as written (keys and table for VLookup.SK, left and right for CompareRows.SK).
+            var headers = loader.Headers ?? new List<int>();
+            _CopyHeaders = headers.Contains(0);
+            bool first = headers.Contains(1), second = headers.Contains(2);
+            _HeadersAboveRight = IsLookUp ? first : second;
+            _HeadersAboveLeft = IsLookUp ? second : first;
+
+            string functionName;
+            _HasMatchCondition = loader.GetFunctionArgument(3, out functionName) && functionName == "MatchBy.SK";
+            var matchLoader = _HasMatchCondition ? loader.GetArgumentLoader(3) : null;
+
+            var once = loader.GetScalarArgumentValue(4, out RefEditValue onceValue, typeof(double), false) as double?;
+            _MatchOnlyOnce = once.HasValue && once.Value != 0;
+            if (loader.GetFunctionArgument(5, out functionName) && functionName == "MultiMatchBy.SK")
+            {
+                _MultiMatchMode = true;
+                MultiCriteria = new MultiMatchCriteria(this);
+                var multiLoader = loader.GetArgumentLoader(5);
+                // MultiMatchBy.SK(SUM(right)=left[, groupBy])
+                var equality = multiLoader.GetArgumentLoader(0);
+                var sum = equality?.GetArgumentLoader(0);
+                if (sum != null)
+                {
+                    sum.GetRangeArgument(0, out RefEditValue rightCol);
+                    equality.GetRangeArgument(1, out RefEditValue leftCol);
+                    MultiCriteria.RightTableCol = rightCol;
+                    MultiCriteria.LeftTableCol = leftCol;
+                }
+                if (multiLoader.ArgumentCount > 1)
+                {
+                    multiLoader.GetRangeArgument(1, out RefEditValue groupBy);
+                    MultiCriteria.GroupBy = groupBy;
+                    MultiCriteria.HasGrouping = true;
+                }
+            }
+
+            ShowCopyHeaders = _CopyHeaders || HeadersAboveLeft;
+            OnRangesChanged(matchLoader?.Arguments.FirstOrDefault() ?? IntPtr.Zero);
+
+            // Report.SK: each column is one of ReportFunctions over a column of the ranges, or a
+            // custom expression.
+            ReportItems.Clear();
+            var reportLoader = loader.GetFunctionArgument(2, out functionName) && functionName == "Report.SK" ? loader.GetArgumentLoader(2) : null;
+            if (reportLoader != null)
+            {
+                foreach (IntPtr item in reportLoader.Arguments)
+                {
+                    string formula = Handler._formulaNodeFormula(item);
+                    var function = ReportFunction.MatchFormula(this, formula, LeftRangeInfo.GetHeadCellRangeAddress(ReferenceCell),
+                        out ReferenceHelpers.RangeReference range, out string expression, out bool isRowIndex);
+                    FilterTree.ColumnInfo info = null;
+                    if (function != null && range != null)
+                    {
+                        int index;
+                        if (LeftRangeInfo.IsInsideDataRange(range.SheetName, range.Start.Row, range.Start.Col, out index))
+                            info = LeftRangeInfo.ColumnInfos[index];
+                        else if (IsCompareRows && RightRangeInfo.IsInsideDataRange(range.SheetName, range.Start.Row, range.Start.Col, out index))
+                            info = RightRangeInfo.ColumnInfos[index];
+                    }
+                    if (info != null)
+                        ReportItems.Add(new ReportColumnItem(this, info, function, GetDefaultHeader(function, info.Description)));
+                    else
+                        ReportItems.Add(new ReportColumnItem(this, formula, "Custom"));
+                }
+            }
+            UpdateOldReportColumns();
+            UpdateTargetRangeRef((Application)ExcelDnaUtil.Application);
+            UpdateFormula();
+        }
+
+        /// <summary>
+        /// The ranges changed: the column lists are rebuilt from them, report columns over columns
+        /// that are gone are dropped, and the match conditions start anew over the new columns
+        /// (or are read from matchNode, the MatchBy.SK condition of a formula being loaded). A
+        /// range left unchosen (its selection was cancelled) cancels the editor.
+        /// </summary>
+        void OnRangesChanged(IntPtr matchNode = default(IntPtr))
+        {
+            if (_LeftRange?.EvaluatedValue as Range == null || _RightRange?.EvaluatedValue as Range == null)
+            {
+                if (Tree == null)
+                    throw new OperationCanceledException();
+                return;
+            }
+            CreateColumnInfos(Tree != null, out List<FilterTree.ColumnInfo> removedLeftInfos, out List<FilterTree.ColumnInfo> removedRightInfos);
+            ReportItems.RemoveWhere(r => !r.IsCustom && (removedLeftInfos.Contains(r.Info) || removedRightInfos.Contains(r.Info)));
+            CreateReportInfos();
+            if (Tree == null || matchNode != IntPtr.Zero || removedLeftInfos.Count > 0 || removedRightInfos.Count > 0)
+                Tree = new FilterTree(this, matchNode);
+            else
+                Tree.UpdateOperandList();
+            RaisePropertyChanged(nameof(Tree));
+            RaisePropertyChanged(nameof(ReportInfos));
+            UpdateFormula();
+        }
+
         #region IFilterTreeContext Members
 
         #region Data Range
@@ -850,8 +970,8 @@ namespace PrilaNex.net
 
         private void SetColumnDisplayNames()
         {
-            LeftRangeInfo.SetColumnDisplayNames(hasHeaders: HeadersAboveLeft);
-            RightRangeInfo.SetColumnDisplayNames(hasHeaders: HeadersAboveRight);
+            LeftRangeInfo.SetColumnDisplayNames(headersAboveData: HeadersAboveLeft);
+            RightRangeInfo.SetColumnDisplayNames(headersAboveData: HeadersAboveRight);
         }
 
         #endregion

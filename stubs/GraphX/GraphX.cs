@@ -9,10 +9,6 @@ using GraphX.PCL.Logic.Algorithms.LayoutAlgorithms;
 using GraphX.PCL.Logic.Algorithms.OverlapRemoval;
 using QuickGraph;
 
-namespace GraphX.Controls
-{
-}
-
 namespace GraphX.PCL.Common.Enums
 {
     public enum LayoutAlgorithmTypeEnum { EfficientSugiyama, SimpleTree, Tree, Sugiyama, KK, FR, Circular, Custom }
