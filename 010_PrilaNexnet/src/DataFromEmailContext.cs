@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {
@@ -332,7 +333,7 @@ namespace PrilaNex.net
 
             if (range != null)
             {
-                range = range.Resize(1, 1);
+                range = range.Resize[1, 1];
                 // The label is written only when a row exists above the path cell and that cell is
                 // empty, so existing content is never overwritten.
                 if (FilePaths.WriteFileNamesLabel && range.Row > 1 && range.Offset[-1].Value2 == null)

@@ -11,6 +11,7 @@ using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using PrilaNex.AppModel;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net {
     /// <summary>

@@ -11,6 +11,7 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Windows;
 using System.Windows.Threading;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text;
 using System.IO;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -8,6 +8,7 @@ using ExcelInterop = Microsoft.Office.Interop.Excel;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using System.Runtime.CompilerServices;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Excel = Microsoft.Office.Interop.Excel;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -15,6 +15,7 @@ using PrilaNex.AppModel;
 using System.Globalization;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using Action = System.Action;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
 using PrilaNex.AppModel;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

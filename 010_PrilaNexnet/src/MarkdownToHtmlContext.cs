@@ -303,7 +303,7 @@ namespace PrilaNex.net
       }
       else if (!refEditValue.IsNull)
       {
-        Excel.Range startCell = range.Resize(1, 1);
+        Excel.Range startCell = range.Resize[1, 1];
         for (int row = 0; row < range.Rows.Count; ++row)
         {
           for (int column = 0; column < range.Columns.Count; ++column)
@@ -335,7 +335,7 @@ namespace PrilaNex.net
       }
       else if (!refEditValue.IsNull)
       {
-        Excel.Range startCell = range.Resize(1, 1);
+        Excel.Range startCell = range.Resize[1, 1];
         // Switches to the values range's sheet while its cells are read, then switches back to the
         // reference cell's sheet afterwards. Both activations must stay paired, or the user is
         // left on the wrong sheet.
@@ -478,7 +478,7 @@ namespace PrilaNex.net
     /// </summary>
     protected override string OnTargetCellSelected(ref Excel.Range range)
     {
-      Excel.Range startCell = range.Resize(1, 1);
+      Excel.Range startCell = range.Resize[1, 1];
 
       int rowOffset = 0;
       AllocateMarkdown(startCell, ref rowOffset);
@@ -505,7 +505,7 @@ namespace PrilaNex.net
       if (ShowSubstitutionButtons && Substitutions.Count > 0)
       {
         writeSubstitutionRanges = true;
-        Excel.Range namesRange = startCell.Resize(Substitutions.Count, 1);
+        Excel.Range namesRange = startCell.Resize[Substitutions.Count, 1];
         // Names and values are placed side by side, one row below the current offset, leaving a
         // header row for the "Name" and "Value" labels. The block uses Count + 2 rows: the header,
         // the items and a gap.
@@ -556,13 +556,13 @@ namespace PrilaNex.net
       // A markdown cell that holds a formula is never overwritten.
       if (range != null && !IsMarkdownReadOnly)
       {
-        range = range.Resize(1, 1);
+        range = range.Resize[1, 1];
         // A label is written only for cells this dialog allocated, and only when a column exists
         // to the left of the cell.
         if (range.Column != 1 && writeMarkdown)
         {
           range.Offset[0, -1].Value2 = "Markdown";
-          SetCellStyle(range.Offset[0, -1].Resize(1, 1), LabelStyle);
+          SetCellStyle(range.Offset[0, -1].Resize[1, 1], LabelStyle);
         }
         range.SetCellValue(Markdown);
         SetCellStyle(range, ValueStyle);
@@ -570,7 +570,7 @@ namespace PrilaNex.net
       range = _NamesRange.EvaluatedValue as Excel.Range;
       if (range != null)
       {
-        Excel.Range startCell = range.Resize(1, 1);
+        Excel.Range startCell = range.Resize[1, 1];
         if (range.Row != 1 && writeSubstitutionRanges)
         {
           startCell.Offset[-1, 0].Value2 = "Name";
@@ -590,7 +590,7 @@ namespace PrilaNex.net
       range = _ValuesRange.EvaluatedValue as Excel.Range;
       if (range != null)
       {
-        Excel.Range startCell = range.Resize(1, 1);
+        Excel.Range startCell = range.Resize[1, 1];
         if (range.Row != 1 && writeSubstitutionRanges)
         {
           startCell.Offset[-1, 0].Value2 = "Value";
@@ -646,7 +646,7 @@ namespace PrilaNex.net
       if (selection == null)
         return;
 
-      Excel.Range startCell = (selection.EvaluatedValue as Excel.Range).Resize(1, 1);
+      Excel.Range startCell = (selection.EvaluatedValue as Excel.Range).Resize[1, 1];
 
       int rowOffset = 0;
       AllocateMarkdown(startCell, ref rowOffset);

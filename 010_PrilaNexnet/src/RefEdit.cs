@@ -254,16 +254,20 @@ namespace PrilaNex.net
 
         /// <summary>
         /// Asks for a range in a RefEditWindow; onSelected gets it (null when cancelled) and
-        /// whether it has headers. With hideOwner the dialog it was opened from is hidden meanwhile.
+        /// whether it has headers. workbook and sheetName name where the user picks (the
+        /// workbook and sheet are activated first); with hideOwner the dialog it was opened from
+        /// is hidden meanwhile.
         /// </summary>
         public static void SelectDataRange(Func<RefEditValue> initialValue, RefEditWindow.Context context, Func<RefEditValue, string> validator,
-            Action<RefEditValue, bool> onSelected, Action<RefEditWindow> onShown = null, Window owner = null, bool hideOwner = false)
+            Action<RefEditValue, bool> onSelected, Workbook workbook = null, string sheetName = null, bool hideOwner = false)
         {
+            if (workbook != null)
+            {
+                workbook.Activate();
+                if (!string.IsNullOrEmpty(sheetName))
+                    (workbook.Worksheets[sheetName] as Worksheet)?.Activate();
+            }
             var window = CreateWindow(initialValue(), context, validator);
-            if (owner != null)
-                window.Owner = owner;
-            if (onShown != null)
-                window.Loaded += (s, e) => onShown(window);
             ShowWindow(window, hideOwner);
             onSelected(window.Cancelled ? null : window.refEdit.Value, context.HasHeaders);
         }

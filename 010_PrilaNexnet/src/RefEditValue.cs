@@ -17,7 +17,23 @@ namespace PrilaNex.net {
 			return new RefEditValue(context);
 		}
 
-		public static RefEditValue FromRange(Microsoft.Office.Interop.Excel.Range range, WindowContext context, bool rowAbs = true, bool colAbs = true) {
+		/// <summary>
+		/// isAbsolute sets both absolute flags. With hasHeaders and rangeIncludesHeaders, or with
+		/// checkRowHeader / checkColumnHeader and a text first row or column, the header row or
+		/// column is left out. The other flags concern text typed into the box later: a value made
+		/// from a range has nothing for them to check.
+		/// </summary>
+		public static RefEditValue FromRange(Microsoft.Office.Interop.Excel.Range range, WindowContext context, bool rowAbs = true, bool colAbs = true,
+				bool? isAbsolute = null, bool hasHeaders = false, bool rangeIncludesHeaders = false, bool checkRowHeader = false, bool checkColumnHeader = false,
+				bool allowMultipleSelection = false, bool preventIncreasedFocus = false, bool throwInvalidExpression = false, bool throwFormulaException = false,
+				bool warnWhenEditable = false) {
+			if (isAbsolute.HasValue)
+				rowAbs = colAbs = isAbsolute.Value;
+			if (range != null && range.Rows.Count > 1 &&
+					(hasHeaders && rangeIncludesHeaders || checkRowHeader && range.get_Resize(1, 1).Value2 is string))
+				range = range.get_Offset(1, 0).get_Resize(range.Rows.Count - 1, range.Columns.Count);
+			if (range != null && range.Columns.Count > 1 && checkColumnHeader && range.get_Resize(1, 1).Value2 is string)
+				range = range.get_Offset(0, 1).get_Resize(range.Rows.Count, range.Columns.Count - 1);
 			RefEditValue editValue = new RefEditValue(context);
 			if (range != null) {
 				string wbName = range.Worksheet.Name;
@@ -256,7 +272,12 @@ namespace PrilaNex.net {
 		/// returned unchanged when it is not a range or when the text is not a raw address or a
 		/// region form.
 		/// </summary>
-		internal RefEditValue ChangeTo(RegionFuncType regionType, bool singleAlso, bool includeHeadersAboveData, bool rowAbs = true, bool colAbs = true) {
+		/// <summary>
+		/// initFromSelection: the value is the user's selection, so a single row is also offered
+		/// as a region (as singleAlso).
+		/// </summary>
+		internal RefEditValue ChangeTo(RegionFuncType regionType, bool singleAlso = false, bool includeHeadersAboveData = false, bool rowAbs = true, bool colAbs = true, bool initFromSelection = false) {
+			singleAlso |= initFromSelection;
 			Range evaluatedValue = EvaluatedValue as Range;
 			if (evaluatedValue == null)
 				return this;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {
@@ -28,6 +29,18 @@ namespace PrilaNex.net
 				FixedHeight = fixedHeight;
 				FixedWidth = fixedWidth;
 			}
+
+			/// <summary>
+			/// The form the editors call by name: title is the prompt, featureName (or groupTitle)
+			/// the window caption; multiSelection allows several areas.
+			/// </summary>
+			public Context(string title, string featureName = null, string groupTitle = null, RefEditMode mode = RefEditMode.AnyRange, int height = 0, int width = 0, bool multiSelection = false)
+				: this(title, featureName ?? groupTitle, mode, height, width)
+			{
+				MultiSelection = multiSelection;
+			}
+
+			public bool MultiSelection { get; private set; }
 
 			public string OKText { get; set; } = "OK";
 			public string CancelText { get; set; } = "Cancel";

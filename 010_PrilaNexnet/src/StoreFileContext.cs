@@ -10,6 +10,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -30,7 +30,7 @@ namespace PrilaNex.net
 
             if (count == 0)
             {
-                selection = selection.Resize(1, 1);
+                selection = selection.Resize[1, 1];
                 this.ReferenceCell = selection;
                 _ValueRange = RefEdit.SelectDataRange(RefEditValue.Empty(this),
                     new RefEditWindow.Context(ValueRangeTitle, Title, RefEditMode.AnyRange), RefEdit.RequiredRange, out _HeadersAboveRight);
@@ -241,13 +241,13 @@ namespace PrilaNex.net
                     this.ReferenceCell = ReferenceCell.Cells[2, 1];
                 }
 
-                this.ReferenceCell.Resize(1, 1);
+                this.ReferenceCell.Resize[1, 1];
 
                 // An existing array formula at the target must be shrunk as a whole; resizing a
                 // single cell of an array is not allowed by Excel.
                 if (CalculationHelper.Has_Array(ReferenceCell))
                 {
-                    this.ReferenceCell.CurrentArray.Resize(1, 1);
+                    this.ReferenceCell.CurrentArray.Resize[1, 1];
                 }
             }
         }
@@ -474,7 +474,7 @@ namespace PrilaNex.net
             // Cells[1,2].
             if (lookupValueReference.Rows.Count == 1)
             {
-                lookupRowHeaderReference = lookupValueReference.Resize(1, 1);
+                lookupRowHeaderReference = lookupValueReference.Resize[1, 1];
             }
             else
             {
@@ -483,7 +483,7 @@ namespace PrilaNex.net
 
             if (lookupValueReference.Columns.Count == 1)
             {
-                lookupColHeaderReference = lookupValueReference.Resize(1, 1);
+                lookupColHeaderReference = lookupValueReference.Resize[1, 1];
             }
             else
             {
@@ -524,7 +524,7 @@ namespace PrilaNex.net
                     _HeadersAboveRight = false;
                 }
                 var valueColumnCount = valueRange.Columns.Count;
-                var tableRange = valueRange.Resize(1, 1);
+                var tableRange = valueRange.Resize[1, 1];
                 // First pass counts each header text; the second pass appends the column letter to
                 // repeated texts so every entry in RowHeaders is unique. Example: two "ID" headers
                 // in B and D become "ID (B)" and "ID (D)"; two blank headers become "(B)" and

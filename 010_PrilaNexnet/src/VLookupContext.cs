@@ -80,7 +80,7 @@ namespace PrilaNex.net
                     // With an empty selection the result goes in its top-left cell and the user
                     // picks every range from scratch; a non-empty selection is offered as the
                     // first range, with headers assumed to be in it.
-                    selection = selection.Resize(1, 1);
+                    selection = selection.Resize[1, 1];
                     ReferenceCell = selection;
 
                     _RightRange = RefEdit.SelectDataRange(RefEditValue.Empty(this)
@@ -102,7 +102,7 @@ namespace PrilaNex.net
             {
                 if (isRangeEmpty)
                 {
-                    selection = selection.Resize(1, 1);
+                    selection = selection.Resize[1, 1];
                     ReferenceCell = selection;
 
                     _LeftRange = RefEdit.SelectDataRange(RefEditValue.Empty(this),
@@ -325,20 +325,20 @@ namespace PrilaNex.net
                     ReferenceCell = result;
                 }
 
-                Range headerCell = (Range)ReferenceCell.Resize(1, 1);
+                Range headerCell = (Range)ReferenceCell.Resize[1, 1];
                 // When the reference cell is part of an array formula, the header goes above the
                 // array's first cell rather than above the reference cell.
                 if (CalculationHelper.Has_Array(ReferenceCell))
                 {
-                    headerCell = ReferenceCell.CurrentArray.Resize(1, 1);
+                    headerCell = ReferenceCell.CurrentArray.Resize[1, 1];
                 }
                 if (headerCell.Row > 1)
                 {
                     //using offset property and header cell we can access data without modifing worksheet
                     if (PreviousColSize > ReportItems.Count)
-                        headerCell.Offset[-1, 0].Resize(1, PreviousColSize).Clear();
+                        headerCell.Offset[-1, 0].Resize[1, PreviousColSize].Clear();
 
-                    Range headerCells = headerCell.Offset[-1, 0].Resize(1, ReportItems.Count);
+                    Range headerCells = headerCell.Offset[-1, 0].Resize[1, ReportItems.Count];
 
                     //ensuring that the headers are copied in sequential manner, in the order of column_heade rschema
                     int index = 0;

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {
