@@ -18,6 +18,12 @@ namespace PrilaNex.Database
             InitFiles();
             InitUsers();
             InitActivities();
+            InitEmails();
+            InitWorkflows();
+            InitChecklists();
+            InitRunDetails();
+            InitDrafts();
+            InitMetadata();
         }
 
         void Add(string name, string sql) => this[name] = sql;

@@ -13,7 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PrilaNex.AppModel;
 using Fleck;
-using Formulary.Web;
+using Activity = PrilaNex.AppModel.Activity;
 using Newtonsoft.Json;
 using ExcelDna.Integration;
 
