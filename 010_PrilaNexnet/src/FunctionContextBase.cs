@@ -15,6 +15,7 @@ using PrilaNex.AppModel;
 using System.Globalization;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using Action = System.Action;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {
@@ -962,7 +963,7 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 				return new List<KeyValuePair<string, string>>();
 			}
 		}
-		protected abstract List<KeyValuePair<string, string>> BuildDescriptionOverride();
+		protected virtual List<KeyValuePair<string, string>> BuildDescriptionOverride() { throw new NotImplementedException(); }
 		public List<Range> GetInputDataRange()
 		{
 			try
@@ -974,7 +975,7 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 				return new List<Range>();
 			}
 		}
-		protected abstract List<Range> GetInputDataRangeOverride();
+		protected virtual List<Range> GetInputDataRangeOverride() { throw new NotImplementedException(); }
 		/// <summary>
 		/// Builds a context without showing a window. The target cell is selected and the formula
 		/// is evaluated over the whole range first. Headers with no case here return null, as does
