@@ -159,9 +159,10 @@ namespace PrilaNex.Database
                 throw new DbContextException(DbErrorCode.NotSupported, $"The app database is set up on PostgreSQL only; this connection is {Dialect?.Name}.");
             DbConnection.Open();
 
-            bool allowUpgrade = (mode & ModuleInitMode.AllowedUpgrade) != 0 || mode == ModuleInitMode.ForceUpgrade || (mode & ModuleInitMode.ApplicationStartup) != 0;
-            bool allowDowngrade = (mode & ModuleInitMode.AllowedDowngrade) != 0 && mode != ModuleInitMode.ForceUpgrade;
-            bool force = mode == ModuleInitMode.ForceUpgrade;
+            // The modes are switches the callers combine with |.
+            bool force = (mode & ModuleInitMode.ForceUpgrade) == ModuleInitMode.ForceUpgrade;
+            bool allowUpgrade = force || (mode & ModuleInitMode.AllowedUpgrade) != 0 || (mode & ModuleInitMode.ApplicationStartup) != 0;
+            bool allowDowngrade = (mode & ModuleInitMode.AllowedDowngrade) != 0;
 
             int current = Connection.QuerySingle<bool>(_QueryStore["SchemaVersionsExistQuery"], null, Transaction)
                 ? Connection.QuerySingle<int>(_QueryStore["GetSchemaRevisionQuery"], null, Transaction) : 0;

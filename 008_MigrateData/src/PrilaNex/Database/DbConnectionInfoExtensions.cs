@@ -60,7 +60,7 @@ and ep.name = {dialect.QuoteValue(propertyName)}
 
                     var text = await connection.Connection.QuerySingleOrDefaultAsync<string>($@"
 SELECT
-    obj_description(format('%s.%s', {dialect.QuoteValue(schemaName)}, {dialect.QuoteValue(tableName)})::regclass::oid) AS table_comment;
+    obj_description(format('%I.%I', {dialect.QuoteValue(schemaName)}, {dialect.QuoteValue(tableName)})::regclass::oid) AS table_comment;
 ");
 
                     var jobject = string.IsNullOrEmpty(text) ? null : JObject.Parse(text);
@@ -127,7 +127,7 @@ END
 
                     var cmd2 = $@"
 SELECT
-    obj_description(format('%s.%s', {s_schema}, {s_tableName})::regclass::oid) AS table_comment;
+    obj_description(format('%I.%I', {s_schema}, {s_tableName})::regclass::oid) AS table_comment;
 ";
                     var text = await connection.Connection.QuerySingleOrDefaultAsync<string>(cmd2);
                     // The empty-comment case starts from an empty object so the first property
