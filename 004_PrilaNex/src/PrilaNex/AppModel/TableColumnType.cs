@@ -24,9 +24,9 @@ namespace PrilaNex.AppModel
         DateTime,
         ExcelTime,
         DateOnly,
-        // The names other versions use for the same types, and the pivot column usages.
-        String = Text, Double = Number, Int = Integer, Int64 = BigInteger, Time = ExcelTime,
-        Amount, Percent, HighCard, LowCard
+        // The pivot column usages, and the names other versions use for the same types.
+        Amount, Percent, HighCard, LowCard,
+        String = Text, Double = Number, Int = Integer, Int64 = BigInteger, Time = ExcelTime
     }
 
 }
