@@ -232,6 +232,24 @@ namespace PrilaNex.AppModel
         }
     }
 
+    /// <summary>
+    /// A SAML2 identity provider users sign in with (an entry of the saml2 settings file): the
+    /// provider's single sign-on endpoint, which the sign-in page may frame, and the label of its button.
+    /// </summary>
+    public class Saml2Info : ConfigValueSettings
+    {
+        public string SsoEndpoint { get; set; }
+        public string LoginButtonLabel { get; set; }
+
+        public static Dictionary<string, Saml2Info> ParseSettings(string path, Action<string> log = null)
+            => ConfigParsingHelpers.ParseSettings(path, (value, dir) =>
+            {
+                var info = new Saml2Info();
+                info.Load(value);
+                return info;
+            }, log);
+    }
+
     public static class SslUtil
     {
         /// <summary>

@@ -43,7 +43,7 @@ namespace PrilaNex.AppModel
         }
 
         /// <summary>The full path of the file a section of the configuration is read from (its configSource).</summary>
-        public static string GetConfigPath(Configuration configuration, string sectionName)
+        public static string GetConfigPath(this Configuration configuration, string sectionName)
         {
             var source = configuration.GetSection(sectionName)?.SectionInformation.ConfigSource;
             if (string.IsNullOrEmpty(source))
@@ -74,6 +74,8 @@ namespace PrilaNex.AppModel
                 try
                 {
                     result[kv.Key] = parse(kv.Value, dir);
+                    if (result[kv.Key] is IConfigSetting setting && !string.IsNullOrEmpty(setting.ErrorsEncounteredInParsing))
+                        log?.Invoke($"The entry {kv.Key} of {path} is not valid: {setting.ErrorsEncounteredInParsing}");
                 }
                 catch (Exception ex)
                 {
@@ -92,17 +94,39 @@ namespace PrilaNex.AppModel
     /// public property is read from and written under its own name. Passwords, secrets, keys and
     /// tokens are masked when shown.
     /// </summary>
-    public abstract class ConfigValueSettings
+    public abstract class ConfigValueSettings : IConfigSetting
     {
+        string errors;
+
+        /// <summary>Empty when the entry parsed; else each value that did not parse, with why.</summary>
+        public string ErrorsEncounteredInParsing => errors ?? "";
+
         protected void Load(string value)
         {
-            var builder = new DbConnectionStringBuilder { ConnectionString = value ?? "" };
+            var found = new StringBuilder();
+            var builder = new DbConnectionStringBuilder();
+            try
+            {
+                builder.ConnectionString = value ?? "";
+            }
+            catch (ArgumentException ex)
+            {
+                found.AppendLine(ex.Message);
+            }
             foreach (var p in Properties(GetType()))
             {
                 if (!builder.TryGetValue(p.Name, out var v) || v == null || (v as string) == "")
                     continue;
-                p.SetValue(this, Convert((string)v, p.PropertyType, p.Name));
+                try
+                {
+                    p.SetValue(this, Convert((string)v, p.PropertyType, p.Name));
+                }
+                catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException || ex is NotSupportedException)
+                {
+                    found.AppendLine(p.Name + ": " + ex.Message);
+                }
             }
+            errors = found.ToString().Trim();
         }
 
         public string ToString(bool maskSecrets)
@@ -216,11 +240,14 @@ namespace PrilaNex.AppModel
         public string BlobSasToken { get; set; }
         /// <summary>Folder inside the container that all keys are under.</summary>
         public string Prefix { get; set; }
+        /// <summary>Local folder that keeps copies of read blobs; relative to the settings file's folder.</summary>
+        public string CacheFolder { get; set; }
 
         public static AzureBlobStorageInfo Parse(string value, string dir)
         {
             var info = new AzureBlobStorageInfo();
             info.Load(value);
+            info.CacheFolder = ConfigParsingHelpers.ResolvePath(dir, info.CacheFolder);
             return info;
         }
 

@@ -7,6 +7,7 @@ namespace PrilaNex.AppModel
     {
         public List<T> Items { get; set; }
         public bool? HasMore { get; set; }
+        public bool? HasPrev { get; set; }
     }
 
     /// <summary>A user as the web API creates one (NewUserInfo adds the password).</summary>
