@@ -133,8 +133,9 @@ create table if not exists sk.""ChatUserStatus"" (""UserId"" bigint not null pri
 ";
 
         /// <summary>
-        /// Revision 2: workflows, checklists and single sign-on provider tokens, and the columns
-        /// retention, links and approval flows gained.
+        /// Revision 2: workflows, checklists and single sign-on provider tokens, the columns
+        /// retention, links and approval flows gained, and the internet (anonymous) user the public
+        /// pages act as (no password: it cannot sign in).
         /// </summary>
         const string Revision2 = @"
 create table if not exists sk.""AuthProviderTokens"" (""UniqueId"" uuid not null, ""Key"" text not null, ""CreationTime"" double precision not null, ""ProviderName"" text null, ""Expiry"" double precision not null default 0, ""AccessToken"" text null, ""RefreshToken"" text null, ""Address"" text null, primary key (""UniqueId"", ""Key""));
@@ -153,6 +154,7 @@ alter table sk.""ActivityLinks"" add column if not exists ""LinkedActivityId"" b
 alter table sk.""ApprovalFlows"" add column if not exists ""UniqueId"" uuid not null default gen_random_uuid();
 alter table sk.""EmailRetryRecords"" drop constraint if exists ""EmailRetryRecords_pkey"";
 alter table sk.""EmailRetryRecords"" add primary key (""ActivityRunId"", ""NextAttemptTime"");
+insert into sk.""Users"" (""UserName"", ""Source"", ""Enabled"") values ('sk.Anonymous', 'Local', true) on conflict do nothing;
 ";
 
         /// <summary>What takes revision 2 back, for an older version that finds it.</summary>

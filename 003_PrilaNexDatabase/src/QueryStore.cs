@@ -11,7 +11,13 @@ namespace PrilaNex.Database
         protected override void Initialize()
         {
             if (!(Dialect is PostgreSqlDialect))
+            {
+                // No SQL here for other engines: the queries DbContext treats as optional are
+                // present and empty, so those calls do nothing there.
+                Add("RenewLicenseQuery", "");
+                Add("ClearUsersRolesAndRightsForTestingQuery", "");
                 return;
+            }
             InitCore();
             InitRights();
             InitRuns();
