@@ -222,10 +222,15 @@ namespace PrilaNex.Database
             return Connection.Query<ActivityRunOutput>(_QueryStore["GetActivityRunOutputsQuery"], new { runIds = runIds.ToArray() }, Transaction).ToList();
         }
 
-        /// <summary>Cancels the queued or running runs (ids) under a run, and the run itself when runIds holds it.</summary>
-        public async Task CancelActivityAsync(ActivityRun run, ActivityType type, IEnumerable<long> runIds)
+        /// <summary>
+        /// Cancels a run and the runs under it (through any depth) that have not ended, and adds
+        /// them to cancelledRuns, with their activity's type and procedure, so the caller can stop
+        /// those a runner or an external app is running.
+        /// </summary>
+        public async Task CancelActivityAsync(ActivityRun run, ActivityType type, List<ActivityRun> cancelledRuns)
         {
-            await Connection.ExecuteAsync(_QueryStore["CancelActivityRunsQuery"], new { runIds = runIds.ToArray(), status = ActivityRunStatus.Cancelled.ToString(), time = DateTime.UtcNow.ToOADate(), statuses = PendingStatuses }, Transaction).ConfigureAwait(false);
+            var cancelled = await Connection.QueryAsync<ActivityRun>(_QueryStore["CancelActivityRunsQuery"], new { runId = run.Id, status = ActivityRunStatus.Cancelled.ToString(), time = DateTime.UtcNow.ToOADate(), statuses = PendingStatuses }, Transaction).ConfigureAwait(false);
+            cancelledRuns?.AddRange(cancelled);
         }
 
         /// <summary>A session working for a run, so the run's database work can be traced to it.</summary>
@@ -291,9 +296,13 @@ on conflict (""ActivityRunId"", ""Id"") do update set ""Occurrences"" = excluded
             const string parCols = @"p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"", p.""FileId"", p.""Value"", f.""Name"" as ""FileName"", f.""Compression"", r.""ActivityId"", a.""Name"" as ""ActivityName""";
             Add("GetActivityRunInputsQuery", $@"select {parCols}, i.""Info"" as ""ParameterInfo"" from sk.""ActivityRunInputs"" p join sk.""ActivityRuns"" r on r.""Id"" = p.""ActivityRunId"" left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" left join sk.""FileEntries"" f on f.""Id"" = p.""FileId"" left join sk.""ActivityInputs"" i on i.""Id"" = p.""ActivityParameterId"" where p.""ActivityRunId"" = any(@runIds) order by p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"";");
             Add("GetActivityRunOutputsQuery", $@"select {parCols}, o.""Info"" as ""ParameterInfo"" from sk.""ActivityRunOutputs"" p join sk.""ActivityRuns"" r on r.""Id"" = p.""ActivityRunId"" left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" left join sk.""FileEntries"" f on f.""Id"" = p.""FileId"" left join sk.""ActivityOutputs"" o on o.""Id"" = p.""ActivityParameterId"" where p.""ActivityRunId"" = any(@runIds) order by p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"";");
-            Add("CancelActivityRunsQuery", @"
-update sk.""ActivityRuns"" set ""Status"" = @status, ""EndTime"" = @time, ""ServerAttempt"" = null where ""Id"" = any(@runIds) and ""Status"" = any(@statuses);
-delete from sk.""ActivityRunLocks"" where ""ActivityRunId"" = any(@runIds);");
+            Add("CancelActivityRunsQuery", $@"
+with recursive tree as (select ""Id"" from sk.""ActivityRuns"" where ""Id"" = @runId
+union all select c.""Id"" from sk.""ActivityRuns"" c join tree t on c.""ParentRunId"" = t.""Id""),
+unlocked as (delete from sk.""ActivityRunLocks"" where ""ActivityRunId"" in (select ""Id"" from tree)),
+cancelled as (update sk.""ActivityRuns"" r set ""Status"" = @status, ""EndTime"" = @time, ""ServerAttempt"" = null
+where r.""Id"" in (select ""Id"" from tree) and r.""Status"" = any(@statuses) returning r.*)
+select {runCols}, {activityCols} from cancelled r left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" order by r.""Id"";");
             Add("CreateSessionRecordQuery", @"insert into sk.""SessionRecords"" (""SPID"", ""UserId"", ""ActivityRunId"") values (pg_backend_pid(), @userId, @runId) on conflict (""SPID"") do update set ""UserId"" = excluded.""UserId"", ""ActivityRunId"" = excluded.""ActivityRunId"";");
             Add("DiscardSessionRecordQuery", @"delete from sk.""SessionRecords"" where ""SPID"" = pg_backend_pid();");
         }
