@@ -126,7 +126,6 @@ create table if not exists sk.""EmailTriggerRecords"" (""ActivityId"" bigint not
 
 create table if not exists sk.""License"" (""Id"" int not null primary key, ""Key"" text null);
 insert into sk.""License"" (""Id"", ""Key"") values (1, null) on conflict do nothing;
-create table if not exists sk.""Notifications"" (""Id"" bigserial primary key, ""UserId"" bigint null, ""Time"" double precision not null, ""Type"" text null, ""Info"" text null);
 create table if not exists sk.""ChatThreadUserStatus"" (""ThreadId"" bigint not null, ""UserId"" bigint not null, ""ReadId"" bigint not null default 0, ""DismissedId"" bigint not null default 0, ""Notifications"" int not null default 0, primary key (""ThreadId"", ""UserId""));
 create table if not exists sk.""ChatScopeUserStatus"" (""ScopeId"" bigint not null, ""UserId"" bigint not null, ""Notifications"" int not null default 0, primary key (""ScopeId"", ""UserId""));
 create table if not exists sk.""ChatUserStatus"" (""UserId"" bigint not null primary key, ""Notifications"" int not null default 0);

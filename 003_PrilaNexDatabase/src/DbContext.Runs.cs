@@ -23,7 +23,7 @@ namespace PrilaNex.Database
             long executionUserId = 0, double requestedDate = 0, long? additionalRunId = null, ActivityRunType runType = ActivityRunType.Normal,
             long? linkId = null, ActivityRunStatus status = ActivityRunStatus.Queued, long? draftId = null, ActivityRunInfo info = null, Guid? server = null)
         {
-            var run = await Connection.QuerySingleAsync<ActivityRun>(_QueryStore["QueueActivityRunQuery"], new
+            var run = await Connection.QuerySingleOrDefaultAsync<ActivityRun>(_QueryStore["QueueActivityRunQuery"], new
             {
                 activityId,
                 activityVersion,
@@ -36,7 +36,8 @@ namespace PrilaNex.Database
                 info = info == null ? null : JsonConvert.SerializeObject(info),
                 draftId,
                 server
-            }, Transaction).ConfigureAwait(false);
+            }, Transaction).ConfigureAwait(false)
+                ?? throw new DbContextException(DbErrorCode.EntityNotFound, FormattableString.Invariant($"No activity has the id {activityId}"));
             if (inputs != null)
             {
                 foreach (var input in inputs)
