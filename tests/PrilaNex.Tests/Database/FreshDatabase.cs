@@ -39,7 +39,7 @@ namespace PrilaNex.Tests.Database
         public void Dispose()
         {
             NpgsqlConnection.ClearAllPools();
-            Admin($"drop database if exists \"{Name}\"");
+            Admin($"drop database if exists \"{Name}\" with (force)");
         }
     }
 }
