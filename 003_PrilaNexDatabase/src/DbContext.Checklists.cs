@@ -85,7 +85,7 @@ namespace PrilaNex.Database
                 prevRunId = query.PrevRunId,
                 nextRunId = query.NextRunId,
                 rows = query.ApproxRows <= 0 ? 50 : query.ApproxRows
-            }, Transaction).ConfigureAwait(false)).ToList();
+            }, Transaction).ConfigureAwait(false)).OrderByDescending(r => r.Id).ToList();
             if (runs.Count > 0)
             {
                 var inputs = (await Connection.QueryAsync<ActivityRunInput>(_QueryStore["GetActivityRunInputsQuery"], new { runIds = runs.Select(r => r.Id).ToArray() }, Transaction).ConfigureAwait(false)).ToLookup(i => i.ActivityRunId);
@@ -218,7 +218,7 @@ from sk.""ActivityRuns"" r left join sk.""Users"" u on u.""Id"" = r.""UserId""
 where r.""ActivityId"" = @workflowId and r.""ParentRunId"" is null
 and (@userIds::bigint[] is null or r.""UserId"" = any(@userIds)) and (@queueTimeMin::float8 is null or r.""QueueTime"" >= @queueTimeMin) and (@queueTimeMax::float8 is null or r.""QueueTime"" <= @queueTimeMax)
 and (@statuses::text[] is null or r.""Status"" = any(@statuses)) and (@prevRunId::bigint is null or r.""Id"" < @prevRunId) and (@nextRunId::bigint is null or r.""Id"" > @nextRunId)
-order by r.""Id"" desc limit @rows;");
+order by case when @nextRunId::bigint is null then -r.""Id"" else r.""Id"" end limit @rows;");
             Add("UpsertChecklistQuery", @"insert into sk.""Checklists"" (""Name"", ""Schema"", ""Group"", ""Order"", ""Description"", ""WorkflowId"", ""UniqueId"") values (@Name, @Schema, @Group, @Order, @Description, @workflowId, @UniqueId)
 on conflict (""UniqueId"") do update set ""Name"" = excluded.""Name"", ""Schema"" = excluded.""Schema"", ""Group"" = excluded.""Group"", ""Order"" = excluded.""Order"", ""Description"" = excluded.""Description"", ""WorkflowId"" = excluded.""WorkflowId"" returning ""Id"";");
             Add("ClearChecklistInputsQuery", @"delete from sk.""ChecklistInputMappings"" where ""ChecklistId"" = @id; delete from sk.""ChecklistInputs"" where ""ChecklistId"" = @id;");

@@ -46,7 +46,8 @@ namespace PrilaNex.Database
         }
 
         /// <summary>
-        /// One page of an activity's runs, newest first. Without user ids in the query a
+        /// One page of an activity's runs, newest first: the newest before PrevRunId, or the
+        /// oldest after NextRunId. Without user ids in the query a
         /// single-run activity shows everyone's runs and any other only the user's own; for a
         /// workflow only the workflow runs themselves are listed.
         /// </summary>
@@ -66,7 +67,7 @@ namespace PrilaNex.Database
                 linkId = query.LinkId,
                 topOnly = isWorkflow,
                 rows = query.ApproxRows <= 0 ? 50 : query.ApproxRows
-            }, Transaction).ConfigureAwait(false)).ToList();
+            }, Transaction).ConfigureAwait(false)).OrderByDescending(r => r.Id).ToList();
         }
 
         public async Task<List<ActivityRunInput>> GetActivityRunInputAsync(long runId, long parameterId)
@@ -193,7 +194,7 @@ and (@queueTimeMin::float8 is null or r.""QueueTime"" >= @queueTimeMin) and (@qu
 and (@statuses::text[] is null or r.""Status"" = any(@statuses)) and (@linkId::bigint is null or r.""ActivityLinkId"" = @linkId)
 and (@draftTypes::text[] is null or exists (select 1 from sk.""Drafts"" d where d.""Id"" = r.""DraftId"" and d.""Type"" = any(@draftTypes)))
 and (@prevRunId::bigint is null or r.""Id"" < @prevRunId) and (@nextRunId::bigint is null or r.""Id"" > @nextRunId) and (not @topOnly or r.""ParentRunId"" is null)
-order by r.""Id"" desc limit @rows;");
+order by case when @nextRunId::bigint is null then -r.""Id"" else r.""Id"" end limit @rows;");
             Add("DismissLogEntryQuery", @"insert into sk.""DismissedActivityLogEntries"" (""ActivityRunId"", ""LogEntryId"", ""UserId"") values (@runId, @logEntryId, @userId) on conflict do nothing;");
             Add("GetNotificationsQuery", @"select e.""ActivityRunId"", e.""Id"" as ""LogEntryId"", e.""Category"", e.""StatusCode"", e.""Message"", coalesce(r.""EndTime"", r.""QueueTime"") as ""Time"", r.""ActivityId"", a.""Name"" as ""ActivityName"", r.""ActivityLinkId"",
 exists (select 1 from sk.""DismissedActivityLogEntries"" d where d.""ActivityRunId"" = e.""ActivityRunId"" and d.""LogEntryId"" = e.""Id"" and d.""UserId"" = @userId) as ""Dismissed""
