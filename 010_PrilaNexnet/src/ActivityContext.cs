@@ -45,7 +45,7 @@ namespace PrilaNex.net
         /// forceHashCheck makes the saved-hash check rehash file contents instead of trusting
         /// last-write timestamps.
         /// </summary>
-        public void Update(bool forceHashCheck)
+        public void Update(bool forceHashCheck = false)
         {
             // Runs first so HashHistories holds the current server's version list before the
             // server status below reads it.

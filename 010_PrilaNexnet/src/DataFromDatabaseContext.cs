@@ -212,7 +212,7 @@ namespace PrilaNex.net
                     var formulaNodePtr = loaders[index];
                     if (formulaNodePtr != IntPtr.Zero)
                     {
-                        var refCell = RefEditValue.FromFormulaText(this.WindowContext.Handler._formulaNodeFormula(formulaNodePtr), this, true);
+                        var refCell = RefEditValue.FromFormulaText(WindowContext.Handler._formulaNodeFormula(formulaNodePtr), this, true);
                         var rangeCheck = refCell.EvaluatedValue as Range;
                         if (rangeCheck != null)
                         {
@@ -1039,7 +1039,7 @@ namespace PrilaNex.net
 
             public override string GetFormattedValue(int row, int col)
             {
-                return arr[row + 1, col].CellValueToStr();
+                return CellValueFormatter.CellValueToStr(arr[row + 1, col]);
             }
 
             public override string GetRowName(int row)

@@ -75,7 +75,7 @@ namespace PrilaNex.net
                 {
                     for (int i = 0; i < count; i++)
                     {
-                                                    string property = argLoader.GetScalarArgumentValue(i, out _) as string;
+                                                    string property = argLoader.GetScalarArgumentValue(i, out _, typeof(string)) as string;
                         if (string.IsNullOrEmpty(property))
                         {
                             return;

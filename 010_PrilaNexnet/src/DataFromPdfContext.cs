@@ -98,7 +98,7 @@ namespace PrilaNex.net
 
 			if (!string.IsNullOrEmpty(_SelectedConfig))
 			{
-				SetupContext = new PdfSetupContext(_SelectedConfig, minimal:false);
+				SetupContext = new PdfSetupContext(_SelectedConfig, New: false);
 				// On a load error the options are not read, so the dialog keeps no columns.
 				if (!string.IsNullOrEmpty(SetupContext.ErrorString))
 				{
@@ -373,7 +373,7 @@ namespace PrilaNex.net
 		public DelegateCommand NewSetupCommand { get; private set; }
 		void NewSetupCommandExecuted(DelegateCommand command)
 		{
-			SetupContext = new PdfSetupContext(FilePath: null, minimal:true);
+			SetupContext = new PdfSetupContext(configFolder: null, New: true);
 			PdfSetupWindow.Show(SetupContext, onClosed: () =>
 			{
 				if (SetupContext.Accepted)
@@ -404,7 +404,7 @@ namespace PrilaNex.net
 		public DelegateCommand EditSetupCommand { get; private set; }
 		void EditSetupCommandExecuted(DelegateCommand command)
 		{
-			SetupContext = new PdfSetupContext(_SelectedConfig, minimal:false);
+			SetupContext = new PdfSetupContext(_SelectedConfig, New: false);
 			if (!string.IsNullOrEmpty(SetupContext.ErrorString))
 			{
 				PrilaNexRibbon.ShowErrorMessage(SetupContext.ErrorString);

@@ -1236,8 +1236,8 @@ namespace PrilaNex.net
                     // The label goes one column left of the value, which OnTargetCellSelected
                     // keeps at column 2.
                     connectionStringRange.Offset[0, -1].Value2 = "Connection String";
-                    this.SetCellStyle(connectionStringRange, this.ValueStyle);
-                    this.SetCellStyle(connectionStringRange.Offset[0, -1], this.LabelStyle);
+                    this.SetCellStyle(connectionStringRange, ValueStyle);
+                    this.SetCellStyle(connectionStringRange.Offset[0, -1], LabelStyle);
                 }
             }
 
@@ -1265,7 +1265,7 @@ namespace PrilaNex.net
                     // Only columns not MissingInDb are written, packed left, and i ends as their
                     // count.
                     columnInfoRange.Offset[0, i].Value2 = dbCol.DbColumnName;
-                    this.SetCellStyle(columnInfoRange.Offset[0, i], this.ValueStyle);
+                    this.SetCellStyle(columnInfoRange.Offset[0, i], ValueStyle);
                     columnInfoRange.Offset[1, i].Value2 = dbCol.ColumnType;
                     columnInfoRange.Offset[2, i].Value2 = dbCol.Nullable;
                     columnInfoRange.Offset[3, i].Value2 = dbCol.ValueSource;
@@ -1285,15 +1285,15 @@ namespace PrilaNex.net
                 extraColumns.ClearFormats();
             }
             columnInfoRange.Offset[0, -1].Value2 = "Column Name";
-            this.SetCellStyle(columnInfoRange.Offset[0, -1], this.LabelStyle);
+            this.SetCellStyle(columnInfoRange.Offset[0, -1], LabelStyle);
             columnInfoRange.Offset[1, -1].Value2 = "Column Type";
-            this.SetCellStyle(columnInfoRange.Offset[1, -1], this.LabelStyle);
+            this.SetCellStyle(columnInfoRange.Offset[1, -1], LabelStyle);
             columnInfoRange.Offset[2, -1].Value2 = "Nullable";
-            this.SetCellStyle(columnInfoRange.Offset[2, -1], this.LabelStyle);
+            this.SetCellStyle(columnInfoRange.Offset[2, -1], LabelStyle);
             columnInfoRange.Offset[3, -1].Value2 = "Value Source";
-            this.SetCellStyle(columnInfoRange.Offset[3, -1], this.LabelStyle);
+            this.SetCellStyle(columnInfoRange.Offset[3, -1], LabelStyle);
             columnInfoRange.Offset[4, -1].Value2 = "Key";
-            this.SetCellStyle(columnInfoRange.Offset[4, -1], this.LabelStyle);
+            this.SetCellStyle(columnInfoRange.Offset[4, -1], LabelStyle);
 
             if (CopyHeaders)
             {

@@ -1370,7 +1370,7 @@ namespace PrilaNex.net
             {
                 // The simple view cannot show the special operands, so they are removed from the
                 // shared list. They are added back below when the user switches to advanced.
-                Comparisons.RemoveWhere(LeftOperandList, a => a.IsRowIndex || a.IsCustom || a.IsAnyColumn || a.IsAllColumns);
+                LeftOperandList.RemoveWhere(a => a.IsRowIndex || a.IsCustom || a.IsAnyColumn || a.IsAllColumns);
             }
             else if (!IsCompareRows)
             {
@@ -1470,7 +1470,7 @@ namespace PrilaNex.net
             CalculationHandler handler = WindowContext.Handler;
             FormulaNodeType formulaType = handler._formulaNodeType(filterNodePtr);
 
-            if (formulaType == FormulaNodeType.Operation)
+            if (formulaType == FormulaNodeType.Operator)
             {
                 return CreateFilterConditionNode(context, filterNodePtr, parent, tree);
             }

@@ -1119,7 +1119,7 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 			/// reference argument is read as a single path cell where possible, otherwise as a list
 			/// of paths.
 			/// </summary>
-			public void Load(LoadFormulaHelper loader, int argIndex)
+			public void Load(LoadFormulaHelper loader, int argIndex = 0)
 			{
 				ExpressionValue argValue;
 				IntPtr argument = loader.Arguments.ElementAtOrDefault(argIndex);
@@ -1157,7 +1157,7 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 			/// relative when its formula looks relative. Returns false without changing state
 			/// otherwise.
 			/// </summary>
-			public bool InterpretRangeAsPath(Range range, bool resetPathRange, bool createPreview)
+			public bool InterpretRangeAsPath(Range range, bool resetPathRange = true, bool createPreview = true)
 			{
 				// Non-array formulas are recalculated so Value2 reflects the current path.
 				if (CalculationHelper.Has_Formula(range) && !CalculationHelper.Has_Array(range))
@@ -1438,6 +1438,9 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 			private string _DisplayFileNames;
 
 			public bool HasFile { get { return !string.IsNullOrEmpty(FileNames) && FileError == null; } }
+
+			/// <summary>A path has been given, typed or read from a range.</summary>
+			public bool IsInitialized { get { return !string.IsNullOrEmpty(FileNames); } }
 
 			public string FileError
 			{

@@ -105,7 +105,7 @@ namespace PrilaNex.net {
 
 				// Histories are reversed so index 0 is the newest version. A version counts as
 				// current when its hash equals the published hash.
-				var versions = historyItem?.Reverse().Select(h => new ActivityVersion(h, h.Hash == publishedHash, isCompare, this)).ToList() ?? new List<ActivityVersion>();
+				var versions = historyItem?.AsEnumerable().Reverse().Select(h => new ActivityVersion(h, h.Hash == publishedHash, isCompare, this)).ToList() ?? new List<ActivityVersion>();
 
 				bool isReverted = false;
 

@@ -20,14 +20,14 @@ namespace PrilaNex.net
                 LoadImgViewer();
         }
 
-        public static void Show(PdfSetupContext context, Action onSelected)
+        public static void Show(PdfSetupContext context, Action onClosed)
         {
             CurrentDialog.OpenFunctionWindow(() =>
             {
                 var wnd = new PdfSetupWindow(context);
-                // onSelected runs on every close, OK or Cancel; callers check Accepted to tell
+                // onClosed runs on every close, OK or Cancel; callers check Accepted to tell
                 // which.
-                wnd.Closed += (s, e) => onSelected();
+                wnd.Closed += (s, e) => onClosed();
                 return wnd;
             });
         }

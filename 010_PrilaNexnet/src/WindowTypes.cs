@@ -26,6 +26,28 @@ namespace PrilaNex.net
     }
 
     /// <summary>
+    /// How a file of an activity folder stood before the tree was shown: published with the
+    /// activity, left out (ignore list), or new since.
+    /// </summary>
+    public enum ActivityFileOldStatus
+    {
+        New,
+        Included,
+        Excluded
+    }
+
+    /// <summary>
+    /// The kind of a content control (w:sdt) of a Word template that WordBinding fills.
+    /// </summary>
+    internal enum SDTType
+    {
+        None,
+        Normal,
+        RepeatingSection,
+        RepeatingSectionItem
+    }
+
+    /// <summary>
     /// A part of a text (start index and length) that the user marked in the TextToColumns
     /// editor; SelectionID says which output column it belongs to.
     /// </summary>

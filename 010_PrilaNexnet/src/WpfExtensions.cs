@@ -40,6 +40,28 @@ namespace PrilaNex.net
         }
 
         /// <summary>
+        /// Index of the last item the predicate picks, or -1.
+        /// </summary>
+        public static int LastIndexOf<T>(this IList<T> list, Func<T, bool> predicate)
+        {
+            for (int i = list.Count - 1; i >= 0; i--)
+            {
+                if (predicate(list[i]))
+                    return i;
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// Removes count items from index on.
+        /// </summary>
+        public static void RemoveRange<T>(this IList<T> list, int index, int count)
+        {
+            for (int i = 0; i < count; i++)
+                list.RemoveAt(index);
+        }
+
+        /// <summary>
         /// Runs the action on each item.
         /// </summary>
         public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
