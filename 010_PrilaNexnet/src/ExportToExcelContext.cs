@@ -2503,7 +2503,7 @@ namespace PrilaNex.net
                 {                   
                     optionsRange.Offset[-1, -1].Value2 = "";
                     optionsRange.Offset[-1, 0].Value2 = "Column Specification";
-                    this.SetCellStyle(optionsRange.Offset[-1, 0], this.LabelStyle);
+                    this.SetCellStyle(optionsRange.Offset[-1, 0], LabelStyle);
                 }
                 if (writeColumnSpecLabel && optionsRange.Column > 1)
                 {
@@ -2513,7 +2513,7 @@ namespace PrilaNex.net
                     optionsRange.Offset[headRowCount, -1].Value2 = "#N/A To Blank";
                     optionsRange.Offset[headRowCount + 1, -1].Value2 = "Format";
                     optionsRange.Offset[headRowCount + 2, -1].Value2 = "Export Column";
-                    this.SetCellStyle(optionsRange.Resize[4].Offset[headRowCount - 1, -1], this.LabelStyle);
+                    this.SetCellStyle(optionsRange.Resize[4].Offset[headRowCount - 1, -1], LabelStyle);
                 }
                 int existingCols = 0;
                 Range exportColRange = null;
@@ -2545,7 +2545,7 @@ namespace PrilaNex.net
                     exportColRange.Offset[0, i].Resize[1, existingCols - i].Clear();
                 // The value style covers the flag row, or the flag, format and export rows when
                 // those are written.
-                this.SetCellStyle(optionsRange.Resize[this.writeFormatsAndExportCols ? 3 : 1, i].Offset[headRowCount, 0], this.ValueStyle);
+                this.SetCellStyle(optionsRange.Resize[this.writeFormatsAndExportCols ? 3 : 1, i].Offset[headRowCount, 0], ValueStyle);
             }
             var pathRange = this.FilePath.PathRange.EvaluatedValue as Range;
             if (pathRange != null)
@@ -2555,7 +2555,7 @@ namespace PrilaNex.net
                     if (pathRange.Column > 1)
                     {
                         pathRange.Offset[0, -1].Value2 = "Filename";
-                        this.SetCellStyle(pathRange.Offset[0, -1], this.LabelStyle);
+                        this.SetCellStyle(pathRange.Offset[0, -1], LabelStyle);
                     }
                 }
                 if (this.FilePath.WriteFileName)
@@ -2570,7 +2570,7 @@ namespace PrilaNex.net
                     }
                     else
                         pathRange.Value = this.FilePath.FileNames;
-                    this.SetCellStyle(pathRange, this.ValueStyle);
+                    this.SetCellStyle(pathRange, ValueStyle);
                 }
             }
             if (this.headersRange != null)

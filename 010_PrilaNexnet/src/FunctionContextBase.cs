@@ -1157,7 +1157,7 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 			/// relative when its formula looks relative. Returns false without changing state
 			/// otherwise.
 			/// </summary>
-			public bool InterpretRangeAsPath(Range range, bool resetPathRange = true, bool createPreview = true)
+			public bool InterpretRangeAsPath(Range range, bool resetPathRange = true, bool createPreview = true, bool WriteLabel = false, bool dequote = false)
 			{
 				// Non-array formulas are recalculated so Value2 reflects the current path.
 				if (CalculationHelper.Has_Formula(range) && !CalculationHelper.Has_Array(range))
@@ -1165,6 +1165,9 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 					range.Calculate();
 				}
 				string str = range.get_Resize(1, 1).Value2 as string;
+				// dequote: a path written in quotes ("C:\a b\c.xlsx") counts without them.
+				if (dequote && str != null && str.Length > 1 && str[0] == '"' && str[str.Length - 1] == '"')
+					str = str.Substring(1, str.Length - 2);
 
 
 				object mergeCells = range.MergeCells;
@@ -1182,7 +1185,7 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 							ShowBrowse = true;
 							UseRelativePath = false;
 						}
-						WriteFileNamesLabel = false;
+						WriteFileNamesLabel = WriteLabel;
 						if (resetPathRange)
 						{
 							_PathRange = RefEditValue.FromRange(range, context, true, true);

@@ -35,7 +35,7 @@ namespace PrilaNex.net
 
         #region SubControls 
         Canvas canvas => (Canvas)FindName("canvasImage");
-        Image Img => (Image)FindName("image");
+        System.Windows.Controls.Image Img => (System.Windows.Controls.Image)FindName("image");
         private Rectangle rectSelectArea { get; set; }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace PrilaNex.net
             if (canvasImage == null)
                 return;
 
-            Image image = (Image)ImgViewer.FindName("image");
+            System.Windows.Controls.Image image = (System.Windows.Controls.Image)ImgViewer.FindName("image");
             if (image == null)
                 return;
 
@@ -367,7 +367,7 @@ namespace PrilaNex.net
                 return;
 
 
-            Image image = (Image)ImgViewer.FindName("image");
+            System.Windows.Controls.Image image = (System.Windows.Controls.Image)ImgViewer.FindName("image");
             if (image == null)
                 return;
 
@@ -427,7 +427,7 @@ namespace PrilaNex.net
             if (!int.TryParse(separator.Size, out size))
                 return;
 
-            Image image = (Image)ImgViewer.FindName("image");
+            System.Windows.Controls.Image image = (System.Windows.Controls.Image)ImgViewer.FindName("image");
             if (image == null)
                 return;
 
@@ -519,7 +519,7 @@ namespace PrilaNex.net
                 rect.PreviewMouseRightButtonDown += new MouseButtonEventHandler(ImgViewer.Rect_PreviewMouseRightButtonDown);
             }
 
-            Image image = (Image)ImgViewer.FindName("image");
+            System.Windows.Controls.Image image = (System.Windows.Controls.Image)ImgViewer.FindName("image");
             if (image == null)
                 return;
 
@@ -560,7 +560,7 @@ namespace PrilaNex.net
                 StrokeThickness = 2
             };
 
-            Image image = (Image)ImgViewer.FindName("image");
+            System.Windows.Controls.Image image = (System.Windows.Controls.Image)ImgViewer.FindName("image");
             if (image == null)
                 return;
 

@@ -47,7 +47,7 @@ namespace PrilaNex.net
         /// Builds a path from folder to path by comparing segments case-insensitively. For folder
         /// C:\a\b and path C:\a\c\f.txt, "C:" and "a" match at level 2, giving "..\c\f.txt".
         /// </summary>
-        public static string RelativePath(string path, string folder)
+        public static string RelativePath(this string path, string folder)
         {
             string[] parts = folder.Split(Path.DirectorySeparatorChar);
             string[] parts2 = path.Split(Path.DirectorySeparatorChar);

@@ -369,7 +369,7 @@ namespace PrilaNex.net
                 Sheet.Name,
                 Start.Row - 1, End.Row - 1,
                 Start.Column - 1, End.Column - 1,
-                replace ? 1 : 0);
+                replace ? 1 : 0, 0);
         }
         public void Highlight(bool tryCenter, int direction, bool replace = true, int color = 0)
         {

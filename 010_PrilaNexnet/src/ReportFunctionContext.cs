@@ -45,8 +45,8 @@ namespace PrilaNex.net
             // A non-array formula occupies a single column, so right equals left.
             int right = left + (CalculationHelper.Has_Array(ReferenceCell) ? ReferenceCell.CurrentArray.Columns.Count - 1 : 0);
             string sheetName = ReferenceCell.Worksheet.Name;
-            string topLeft = ReferenceHelpers.RowColToAddress(top, left, fixedRow: false, fixedCol: false);
-            string bottomRight = ReferenceHelpers.RowColToAddress(bottom, right, fixedRow: false, fixedCol: false);
+            string topLeft = ReferenceHelpers.RowColToAddress(top, left, rowAbsolute: false, colAbsolute: false);
+            string bottomRight = ReferenceHelpers.RowColToAddress(bottom, right, rowAbsolute: false, colAbsolute: false);
             // Sheet names are quoted and embedded quotes doubled so names with spaces or
             // apostrophes still form a valid address.
             OldTargetRangeRef = app.Range["'" + sheetName.Replace("'", "''") + "'!" + topLeft + ":" + bottomRight];
@@ -180,7 +180,7 @@ namespace PrilaNex.net
                             // Array formulas must be read from the top-left cell and written back
                             // as a whole array; writing Formula into part of an array fails in
                             // Excel.
-                            if (Has_Array(range))
+                            if (CalculationHelper.Has_Array(range))
                             {
                                 dynamic formulaArray = (range[1, 1] as Excel.Range).FormulaArray;
                                 ArrayHelpers.SetArrayFormula(range, "=" + WindowContext.Handler._getColsSwappedFormulaString(formulaArray, OldTargetRangeRef.Worksheet.Name, expVal.Address), true);

@@ -116,7 +116,7 @@ namespace PrilaNex.net
                     // returns at once when IsTemplate is false. The fields then have to exist
                     // before LoadXmlTemplateFormula binds them.
                     ReadFile();
-                    LoadXmlTemplateFormula(emailLoader);
+                    LoadXmlTemplateFormula(emailLoader, false);
                 }
                 IsHtmlBody = true;
             } else if (bodySpec.EqualsI("EmailFile.SK")) {
@@ -931,7 +931,7 @@ namespace PrilaNex.net
                         if (conflicts[header] > 1) {
                             if (header.Length > 0)
                                 header = header + " ";
-                            header = header + "(" + (firstRange.Column + ci).ColumnString() + ")";
+                            header = header + "(" + ReferenceHelpers.ColumnString(firstRange.Column + ci) + ")";
                         }
                         AttachmentsRangeCols.Add(header);
                     }
@@ -939,7 +939,7 @@ namespace PrilaNex.net
                 else {
                     // No header row, just column letters
                     for (int ci = 1; ci < colsCount; ci++) {
-                        string header = "Column " + (firstRange.Column + ci).ColumnString();
+                        string header = "Column " + ReferenceHelpers.ColumnString(firstRange.Column + ci);
                         AttachmentsRangeCols.Add(header);
                     }
                 }

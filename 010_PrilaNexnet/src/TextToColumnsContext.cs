@@ -1007,9 +1007,9 @@ namespace PrilaNex.net
                     return b;
                 }
                 if (PrilaNex.AppModel.StringUtils.EqualsI(val, "#N/A"))
-                    return PrilaNex.AppModel.ErrorTypeMethods.ToErrorWrapper(PrilaNex.AppModel.ErrorType.NotAvailable);
+                    return ErrorTypeMethods.ToErrorWrapper(ErrorType.NotAvailable);
                 if (PrilaNex.AppModel.StringUtils.EqualsI(val, "#VALUE!"))
-                    return PrilaNex.AppModel.ErrorTypeMethods.ToErrorWrapper(PrilaNex.AppModel.ErrorType.Value);
+                    return ErrorTypeMethods.ToErrorWrapper(ErrorType.Value);
                 return val;
             }
         }

@@ -106,7 +106,7 @@ namespace PrilaNex.net
                 Status = $"Failed to read version file received from the server.";
                 return;
             }
-            var current = PrilaNex.AppModel.LicenseManager._getVersionStr().Split('.').Select(v => int.Parse(v)).ToArray();
+            var current = LicenseManager._getVersionStr().Split('.').Select(v => int.Parse(v)).ToArray();
             var currentInfo = new VersionInfo
             {
                 Major = current[0],

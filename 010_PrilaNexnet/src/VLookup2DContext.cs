@@ -241,13 +241,13 @@ namespace PrilaNex.net
                     this.ReferenceCell = ReferenceCell.Cells[2, 1];
                 }
 
-                this.ReferenceCell.Resize[1, 1];
+                this.ReferenceCell.get_Resize(1, 1);
 
                 // An existing array formula at the target must be shrunk as a whole; resizing a
                 // single cell of an array is not allowed by Excel.
                 if (CalculationHelper.Has_Array(ReferenceCell))
                 {
-                    this.ReferenceCell.CurrentArray.Resize[1, 1];
+                    this.ReferenceCell.CurrentArray.get_Resize(1, 1);
                 }
             }
         }

@@ -252,7 +252,7 @@ namespace PrilaNex.net
 			if (Handler == null)
 			{
 				if (load)
-					Handler = new CalculationHandler(CalculationHandler._createAndLoad());
+					Handler = new CalculationHandler(CalculationHandler._createAndLoad(new int[0], 0));
 				else
 					Handler = new CalculationHandler(CalculationHandler._create());
 

@@ -48,6 +48,16 @@ namespace PrilaNex.net
     }
 
     /// <summary>
+    /// The popup button of the values grid's column headers: ChildMouseChangedEvent tells it the
+    /// mouse entered or left one of its child controls.
+    /// </summary>
+    internal class PopupButton : System.Windows.Controls.Primitives.ToggleButton
+    {
+        public static readonly System.Windows.RoutedEvent ChildMouseChangedEvent = System.Windows.EventManager.RegisterRoutedEvent(
+            "ChildMouseChanged", System.Windows.RoutingStrategy.Bubble, typeof(System.Windows.RoutedEventHandler), typeof(PopupButton));
+    }
+
+    /// <summary>
     /// A part of a text (start index and length) that the user marked in the TextToColumns
     /// editor; SelectionID says which output column it belongs to.
     /// </summary>
@@ -62,6 +72,12 @@ namespace PrilaNex.net
         public int Index { get; set; }
         public int Count { get; set; }
         public int SelectionID { get; set; }
+
+        /// <summary>True when the character at index lies in this segment.</summary>
+        public bool IsPart(int index)
+        {
+            return index >= Index && index < Index + Count;
+        }
     }
 
     /// <summary>
