@@ -126,15 +126,15 @@ create table if not exists sk.""EmailTriggerRecords"" (""ActivityId"" bigint not
 
 create table if not exists sk.""License"" (""Id"" int not null primary key, ""Key"" text null);
 insert into sk.""License"" (""Id"", ""Key"") values (1, null) on conflict do nothing;
-create table if not exists sk.""Notifications"" (""Id"" bigserial primary key, ""UserId"" bigint null, ""Time"" double precision not null, ""Type"" text null, ""Info"" text null);
 create table if not exists sk.""ChatThreadUserStatus"" (""ThreadId"" bigint not null, ""UserId"" bigint not null, ""ReadId"" bigint not null default 0, ""DismissedId"" bigint not null default 0, ""Notifications"" int not null default 0, primary key (""ThreadId"", ""UserId""));
 create table if not exists sk.""ChatScopeUserStatus"" (""ScopeId"" bigint not null, ""UserId"" bigint not null, ""Notifications"" int not null default 0, primary key (""ScopeId"", ""UserId""));
 create table if not exists sk.""ChatUserStatus"" (""UserId"" bigint not null primary key, ""Notifications"" int not null default 0);
 ";
 
         /// <summary>
-        /// Revision 2: workflows, checklists and single sign-on provider tokens, and the columns
-        /// retention, links and approval flows gained.
+        /// Revision 2: workflows, checklists and single sign-on provider tokens, the columns
+        /// retention, links and approval flows gained, and the internet (anonymous) user the public
+        /// pages act as (no password: it cannot sign in).
         /// </summary>
         const string Revision2 = @"
 create table if not exists sk.""AuthProviderTokens"" (""UniqueId"" uuid not null, ""Key"" text not null, ""CreationTime"" double precision not null, ""ProviderName"" text null, ""Expiry"" double precision not null default 0, ""AccessToken"" text null, ""RefreshToken"" text null, ""Address"" text null, primary key (""UniqueId"", ""Key""));
@@ -153,6 +153,7 @@ alter table sk.""ActivityLinks"" add column if not exists ""LinkedActivityId"" b
 alter table sk.""ApprovalFlows"" add column if not exists ""UniqueId"" uuid not null default gen_random_uuid();
 alter table sk.""EmailRetryRecords"" drop constraint if exists ""EmailRetryRecords_pkey"";
 alter table sk.""EmailRetryRecords"" add primary key (""ActivityRunId"", ""NextAttemptTime"");
+insert into sk.""Users"" (""UserName"", ""Source"", ""Enabled"") values ('sk.Anonymous', 'Local', true) on conflict do nothing;
 ";
 
         /// <summary>What takes revision 2 back, for an older version that finds it.</summary>
