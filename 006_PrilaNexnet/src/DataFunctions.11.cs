@@ -88,7 +88,7 @@ namespace PrilaNex.net
                         {
                             // One row is created: column 0 for the file path plus one column per
                             // requested header. Only the first row of the header names is read.
-                            result.ConvertToArray(1, respHeaderNames.Cols + 1, retainValues: false, retainFormulas: false);
+                            result.ConvertToArray(1, respHeaderNames.Cols + 1, false, false);
                             var countOfHeadersRetrieved = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
                             for (int col = 0; col < respHeaderNames.Cols; col++)
                             {
@@ -354,7 +354,7 @@ namespace PrilaNex.net
                 var result = new ExpressionValue(resultPtr);
                 // Every row starts as #N/A, so rows skipped by an early return or a continue keep
                 // that value.
-                result.ConvertToArray(rowsCount, 1, retainValues: false, retainFormulas: false);
+                result.ConvertToArray(rowsCount, 1, false, false);
                 for (int i = 0; i < rowsCount; i++)
                 {
                     result.SetArrayCellValue(i, 0, ErrorType.Na.ToErrorWrapper());
@@ -600,7 +600,7 @@ namespace PrilaNex.net
                 // With no matches, one row of #NULL! spans every requested field column.
                 if (matchedListEntries.Count == 0)
                 {
-                    result.ConvertToArray(1, fields.GetLength(1), retainValues: false, retainFormulas: false);
+                    result.ConvertToArray(1, fields.GetLength(1), false, false);
                     for (int col = 0; col < result.Cols; col++)
                     {
                         result.SetArrayCellValue(0, col, ErrorType.Null.ToErrorWrapper());
@@ -608,7 +608,7 @@ namespace PrilaNex.net
                     return;
                 }
 
-                result.ConvertToArray(matchedListEntries.Count, fields.GetLength(1), retainValues: false, retainFormulas: false);
+                result.ConvertToArray(matchedListEntries.Count, fields.GetLength(1), false, false);
                 var invalidFieldValue = ErrorType.NotAvailable.ToErrorWrapper();
                 for (int i = 0; i < matchedListEntries.Count; i++)
                 {
@@ -739,7 +739,7 @@ namespace PrilaNex.net
                     }
                     catch (FormatException)
                     {
-                        result.SetScalarValue(ErrorTypeMethods.Value);
+                        result.SetScalarValue(ErrorType.Value.ToErrorWrapper());
                         ReportStatus(argsPtr, 139001, "The input is not encoded in base 64");
                     }
                 }

@@ -468,7 +468,7 @@ namespace PrilaNex.net
                             var value = resultRange.GetArrayCellValue(i, j);
                             // Empty cells get the column default when one is given. Otherwise a
                             // null becomes an empty string, and an empty string is left unchanged.
-                            if ((resultRange.GetArrayCellValueType(i, j) == ArrayCellType.Empty) || string.IsNullOrEmpty(value.ToString()))
+                            if ((resultRange.GetArrayCellValueType(i, j) == CellValueType.Blank) || string.IsNullOrEmpty(value.ToString()))
                             {
                                 if (defaultValue != null)
                                 {
