@@ -18,7 +18,7 @@ namespace PrilaNex.net
                 // The workbook-level name is made sure to exist before any formatting is applied.
                 CreateFormatName(wb);
                 string formulaAdr = formulaAddress;
-                Range formulaCell = GetFormulaCell(formulaAdr, sheetNameTarget);
+                GetFormulaCell(formulaAdr, sheetNameTarget);
                 var workSheet = default(Microsoft.Office.Interop.Excel.Worksheet);
                 var errCode = GetWorksheet(wb, sheetNameTarget, out workSheet);
                 if (errCode != ErrorCode.Success)

@@ -321,7 +321,7 @@ namespace PrilaNex.net
                 }
             }
 
-            public object ActiveSheet { get; private set; }
+            public dynamic ActiveSheet { get; private set; }
 
 
             private Excel.Application app;

@@ -426,7 +426,7 @@ namespace PrilaNex.net
 
             // A previous log for the same workbook is cleared and dropped so only one log per file
             // is kept.
-            var oldLog = allLogs.FirstOrDefault(o => o.FullFileName == application.ActiveWorkbook.FullName);
+            var oldLog = allLogs.FirstOrDefault(o => o.WorkbookName == application.ActiveWorkbook.FullName);
             if (oldLog != null)
             {
                 oldLog.Clear();

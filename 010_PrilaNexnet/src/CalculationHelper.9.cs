@@ -169,7 +169,7 @@ namespace PrilaNex.net
                 {
                     // On reuse only columns A to N are cleared. That covers the inputs block
                     // starting at column A and the outputs block starting at column H.
-                    trackSheet.Cells.Range["A:N"].Clear();
+                    trackSheet.Range["A:N"].Clear();
                 }
                 Range inputsStart = trackSheet.Cells[1, 1];
                 Range outputsStart = trackSheet.Cells[1, 8];

@@ -38,7 +38,7 @@ namespace PrilaNex.net
             }
 
             public ColumnInfo(Microsoft.Office.Interop.Excel.Range reference)
-                : base(CalculationHelper.FullAddress(reference, rowAbsolute: true, colAbsolute: true, excludeBook: false), string.Empty)
+                : base(CalculationHelper.FullAddress(reference, rowAbs: true, colAbs: true, includeBookName: true), string.Empty)
             {
                 Reference = reference;
                 Column = reference.Column;
@@ -114,7 +114,7 @@ namespace PrilaNex.net
 
                 if (Reference != null)
                 {
-                    return CalculationHelper.FullAddress(Reference, rowAbsolute: true, colAbsolute: true, excludeBook: false);
+                    return CalculationHelper.FullAddress(Reference, rowAbs: true, colAbs: true, includeBookName: true);
                 }
 
                 return Value;
@@ -149,7 +149,7 @@ namespace PrilaNex.net
                         RelativeTo: System.Type.Missing];
                 }
 
-                return CalculationHelper.FullAddress(_DataRangeHeadCell, rowAbsolute: true, colAbsolute: true, excludeBook: false);
+                return CalculationHelper.FullAddress(_DataRangeHeadCell, rowAbs: true, colAbs: true, includeBookName: true);
             }
 
             public void SetDataRange(Microsoft.Office.Interop.Excel.Range range, bool retainHeadersInfo, ref bool showHeadersAboveData,
@@ -1889,7 +1889,7 @@ namespace PrilaNex.net
                                 ReferenceStyle: XlReferenceStyle.xlA1,
                                 External: System.Type.Missing,
                                 RelativeTo: System.Type.Missing]
-                            : CalculationHelper.FullAddress(range, rowAbsolute: true, colAbsolute: true, excludeBook: false);
+                            : CalculationHelper.FullAddress(range, rowAbs: true, colAbs: true, includeBookName: true);
                     }
 
                     return condition.Operator.ToFormula(sheetText);

@@ -191,9 +191,15 @@ namespace PrilaNex.net
 		Result = 9,
 	};
 
+	/// <summary>
+	/// Operation and LeafNode are other names callers give Operator: a binary operator node, whose
+	/// header stands between its two children.
+	/// </summary>
 	internal enum FormulaNodeType
 	{
 		Operator = 0,
+		Operation = Operator,
+		LeafNode = Operator,
 		FunctionCall = 1,
 		ArrayString = 2,
 		ArrayTable = 3,
@@ -252,9 +258,11 @@ namespace PrilaNex.net
 		VariableArray = 17,
 	};
 	
+	/// <summary>ReferenceArgument is the callers' other name for Input: an argument read from a range.</summary>
 	public enum ArgumentType
 	{
 		Input = 0,
+		ReferenceArgument = Input,
 		Result = 1,
 	};
 	

@@ -13,6 +13,40 @@ namespace Microsoft.Office.Interop.Excel
     {
         public Panes Panes { get; } = new Panes();
         public Pane ActivePane => Panes[1];
+        public bool FreezePanes { get; set; }
+
+        /// <summary>The selected sheets of the active workbook (the active sheet).</summary>
+        public Sheets SelectedSheets
+        {
+            get
+            {
+                var book = ExcelApplication.Current?.ActiveWorkbook;
+                var sheets = new Sheets(book);
+                if (book?.ActiveSheet is Worksheet sheet)
+                    sheets.sheets.Add(sheet);
+                return sheets;
+            }
+        }
+
+        /// <summary>Scrolls the active pane by rows (Down, Up) and columns (ToRight, ToLeft).</summary>
+        public void SmallScroll(object Down = null, object Up = null, object ToRight = null, object ToLeft = null)
+        {
+            var pane = ActivePane;
+            pane.ScrollRow = System.Math.Max(1, pane.ScrollRow + Int(Down) - Int(Up));
+            pane.ScrollColumn = System.Math.Max(1, pane.ScrollColumn + Int(ToRight) - Int(ToLeft));
+        }
+
+        /// <summary>The cell under a screen point of the active pane (a cell is 48 x 15 points), or null.</summary>
+        public dynamic RangeFromPoint(int x, int y)
+        {
+            var pane = ActivePane;
+            var sheet = ExcelApplication.Current?.ActiveSheet as Worksheet;
+            if (sheet == null || x < 0 || y < 0)
+                return null;
+            return sheet.Cells.get__Default(pane.ScrollRow + (int)(y / 15.0), pane.ScrollColumn + (int)(x / 48.0));
+        }
+
+        static int Int(object value) => value == null || value is System.Reflection.Missing ? 0 : System.Convert.ToInt32(value);
     }
 
     public class Panes : IEnumerable
@@ -105,9 +139,9 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic SourceData { get; set; }
         public Range TableRange2 { get; set; }
         public Range DataBodyRange { get; set; }
-        public dynamic DataFields { get; set; } = new List<object>();
-        public dynamic RowFields { get; set; } = new List<object>();
-        public dynamic ColumnFields { get; set; } = new List<object>();
+        public dynamic DataFields { get; set; } = new List<PivotField>();
+        public dynamic RowFields { get; set; } = new List<PivotField>();
+        public dynamic ColumnFields { get; set; } = new List<PivotField>();
 
         public PivotCache PivotCache() => cache;
     }
@@ -118,6 +152,9 @@ namespace Microsoft.Office.Interop.Excel
         public XlFormControl FormControlType { get; set; }
         public double Top { get; set; }
         public double Left { get; set; }
+        /// <summary>The macro the control runs.</summary>
+        public string OnAction { get; set; }
+        public Range TopLeftCell { get; set; }
     }
 
     public class Shapes : IEnumerable
@@ -141,6 +178,15 @@ namespace Microsoft.Office.Interop.Excel
     public class ListColumn
     {
         public string Name { get; set; }
+        /// <summary>The total row's function of the column (an XlTotalsCalculation number; 0 is none).</summary>
+        public dynamic TotalsCalculation { get; set; } = 0;
+    }
+
+    public class PivotField
+    {
+        public string Name { get; set; }
+        public string SourceName { get; set; }
+        public XlConsolidationFunction Function { get; set; } = XlConsolidationFunction.xlSum;
     }
 
     public class ListObject
@@ -251,8 +297,19 @@ namespace Microsoft.Office.Core
     /// <summary>The Office theme's colours (as RGB ints, red in the low byte).</summary>
     public class ThemeColorScheme
     {
-        static readonly int[] Office = { 0x000000, 0xFFFFFF, 0x7D491F, 0xE1ECEE, 0xBD814F, 0x4D50C0, 0x59BB9B, 0xA26480, 0xC6AC4B, 0x4696F7 };
+        readonly int[] colors = { 0x000000, 0xFFFFFF, 0x7D491F, 0xE1ECEE, 0xBD814F, 0x4D50C0, 0x59BB9B, 0xA26480, 0xC6AC4B, 0x4696F7 };
 
-        public ThemeColor Colors(MsoThemeColorSchemeIndex Index) => new ThemeColor { RGB = Office[(int)Index - 1] };
+        public ThemeColor Colors(MsoThemeColorSchemeIndex Index) => new ThemeColor { RGB = colors[(int)Index - 1] };
+
+        /// <summary>Writes the ten colours to a file, one number a line.</summary>
+        public void Save(string FileName) => System.IO.File.WriteAllLines(FileName, System.Array.ConvertAll(colors, c => c.ToString()));
+
+        /// <summary>Reads colours written by Save.</summary>
+        public void Load(string FileName)
+        {
+            var lines = System.IO.File.ReadAllLines(FileName);
+            for (int i = 0; i < colors.Length && i < lines.Length; i++)
+                colors[i] = int.Parse(lines[i]);
+        }
     }
 }

@@ -215,6 +215,28 @@ namespace Microsoft.Office.Interop.Excel
             ForEachCell((r, c) => { var cell = Worksheet.Cell(r, c, false); if (cell != null) { cell.Value = null; cell.Formula = null; cell.ArrayArea = null; } });
         }
 
+        /// <summary>Deletes the cells: of whole rows (columns), the rows (columns) below (to the right) move up (left).</summary>
+        public void Delete(object Shift = null)
+        {
+            bool rowsWhole = cols == _Worksheet.MaxColumns, colsWhole = rows == _Worksheet.MaxRows;
+            var moved = new Dictionary<long, CellData>();
+            foreach (var entry in Worksheet.cells)
+            {
+                int r = _Worksheet.Row(entry.Key), c = _Worksheet.Col(entry.Key);
+                bool inside = r >= Row && r < Row + rows && c >= Column && c < Column + cols;
+                if (inside)
+                    continue;
+                if (rowsWhole && r >= Row + rows)
+                    r -= rows;
+                else if (!rowsWhole && c >= Column + cols && r >= Row && r < Row + rows)
+                    c -= cols;
+                moved[_Worksheet.Key(r, c)] = entry.Value;
+            }
+            Worksheet.cells.Clear();
+            foreach (var entry in moved)
+                Worksheet.cells[entry.Key] = entry.Value;
+        }
+
         public void ClearFormats()
         {
             ForEachCell((r, c) => { var cell = Worksheet.Cell(r, c, false); if (cell != null) { cell.NumberFormat = "General"; cell.Font = null; cell.Interior = null; cell.Borders = null; cell.Style = null; } });

@@ -36,6 +36,11 @@ namespace Microsoft.Office.Interop.Excel
         public TableStyles TableStyles { get; }
         public Theme Theme { get; }
         public bool Saved { get; set; } = true;
+        /// <summary>The workbook's 56-colour palette (BGR ints).</summary>
+        public dynamic Colors { get; set; } = new object[56];
+
+        /// <summary>The pivot caches of the pivot tables on the workbook's sheets.</summary>
+        public dynamic PivotCaches() => Worksheets.Cast<Worksheet>().SelectMany(s => s.pivotTables).Select(p => p.PivotCache()).ToList();
         public dynamic ActiveSheet { get; internal set; }
 
         public void Activate()
@@ -124,7 +129,7 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>Opens a workbook by name: a new in-memory workbook of that full name.</summary>
-        public Workbook Open(string Filename, params object[] options)
+        public Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null, object Format = null, object Password = null, object WriteResPassword = null, object IgnoreReadOnlyRecommended = null, object Origin = null, object Delimiter = null, object Editable = null, object Notify = null, object Converter = null, object AddToMru = null, object Local = null, object CorruptLoad = null)
         {
             var book = new Workbook(app, System.IO.Path.GetFullPath(Filename));
             book.Worksheets.Add();
@@ -186,6 +191,22 @@ namespace Microsoft.Office.Interop.Excel
             return sheet;
         }
 
+        /// <summary>Copies the sheets (their cells and names) into a new workbook, which becomes the active one.</summary>
+        public void Copy(object Before = null, object After = null)
+        {
+            var target = book.Application.Workbooks.Add();
+            var first = target.Worksheets.sheets[0];
+            foreach (var sheet in sheets)
+            {
+                var copy = target.Worksheets.Add(After: target.Worksheets.sheets.Last());
+                copy.Name = sheet.Name;
+                foreach (var cell in sheet.cells)
+                    copy.cells[cell.Key] = new CellData { Value = cell.Value.Value, Formula = cell.Value.Formula, NumberFormat = cell.Value.NumberFormat };
+            }
+            target.Worksheets.sheets.Remove(first);
+            target.ActiveSheet = target.Worksheets.sheets.FirstOrDefault();
+        }
+
         public IEnumerator GetEnumerator() => sheets.ToList().GetEnumerator();
     }
 
@@ -218,10 +239,16 @@ namespace Microsoft.Office.Interop.Excel
 
         public Name this[object Index] => Item(Index);
 
-        public Name Add(object Name, object RefersTo = null, params object[] options)
+        /// <summary>Defines (or redefines) a name; RefersToR1C1 is taken relative to A1.</summary>
+        public Name Add(object Name = null, object RefersTo = null, object Visible = null, object MacroType = null, object ShortcutKey = null, object Category = null, object NameLocal = null, object RefersToLocal = null, object CategoryLocal = null, object RefersToR1C1 = null, object RefersToR1C1Local = null)
         {
+            string refersTo = RefersTo as string ?? (RefersTo as Range)?.FullAddress() ?? RefersToLocal as string;
+            if (refersTo == null && (RefersToR1C1 ?? RefersToR1C1Local) is string r1c1)
+                refersTo = A1.FromR1C1(r1c1, 1, 1);
             names.RemoveAll(n => string.Equals(n.Name, (string)Name, StringComparison.OrdinalIgnoreCase));
-            var name = new DefinedName(this, (object)sheet ?? book, (string)Name, RefersTo as string ?? (RefersTo as Range)?.FullAddress());
+            var name = new DefinedName(this, (object)sheet ?? book, (string)Name, refersTo);
+            if (Visible is bool visible)
+                name.Visible = visible;
             names.Add(name);
             return name;
         }
@@ -237,6 +264,7 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>The formula, "=Sheet1!$A$1" style.</summary>
         dynamic RefersTo { get; set; }
         string Value { get; }
+        bool Visible { get; set; }
         /// <summary>The workbook, or the worksheet of a sheet-level name.</summary>
         dynamic Parent { get; }
         Range RefersToRange { get; }
@@ -258,6 +286,7 @@ namespace Microsoft.Office.Interop.Excel
         public string Name { get; set; }
         public dynamic RefersTo { get; set; }
         public string Value => RefersTo as string;
+        public bool Visible { get; set; } = true;
         public dynamic Parent { get; }
 
         public Range RefersToRange

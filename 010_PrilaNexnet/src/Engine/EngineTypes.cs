@@ -38,6 +38,15 @@ namespace PrilaNex.net
         Alphabet,
     }
 
+    /// <summary>Kinds of Word content controls a custom-XML binding walks through.</summary>
+    public enum SDTType
+    {
+        None,
+        Normal,
+        RepeatingSection,
+        RepeatingSectionItem,
+    }
+
     /// <summary>Licence kinds (LicenseContext).</summary>
     public enum SKU
     {
