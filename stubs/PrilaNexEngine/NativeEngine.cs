@@ -1,0 +1,140 @@
+// Stand-in for the native engine (the .xll that Excel loads, and CalmeTor64.dll on servers). It is
+// no worksheet engine: it fills the engine's half of the CallbackInfo table with the functions of
+// NativeFunctions below (values, strings, file paths, status reports, Excel C API registration,
+// and the licence calls, which answer that no licence is held), every other engine function with
+// one that throws NotSupportedException, and calls InteropHelper.Initialize, which adds the
+// managed exports. The managed exports are then called through the table as the engine calls them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using PrilaNex.net;
+
+namespace PrilaNex.Engine
+{
+    public static class NativeEngine
+    {
+        static readonly Assembly managed = typeof(CallbackInfo).Assembly;
+        static readonly List<Delegate> roots = new List<Delegate>();
+        static CallbackInfo table;
+        static bool loaded;
+
+        /// <summary>The table after Load: engine functions and managed exports.</summary>
+        public static CallbackInfo Table => table;
+
+        /// <summary>Engine functions that are no part of this stand-in (they throw when called).</summary>
+        public static List<string> Missing { get; } = new List<string>();
+
+        /// <summary>
+        /// Fills the table and initializes the managed side (InteropHelper.Initialize; while that
+        /// class is not built, the Initialize of each wrapper class that is). Loads once.
+        /// </summary>
+        public static void Load()
+        {
+            if (loaded)
+                return;
+            object boxed = table;
+            foreach (FieldInfo field in typeof(CallbackInfo).GetFields())
+            {
+                int split = field.Name.IndexOf('_');
+                Type owner = managed.GetType("PrilaNex.net." + field.Name.Substring(0, split));
+                Type delegateType = owner?.GetNestedType(field.Name.Substring(split + 1) + "Delegate", BindingFlags.Public | BindingFlags.NonPublic);
+                if (delegateType == null)
+                    continue; // a managed export, or a class not built
+                bool passesBuffer = delegateType.GetMethod("Invoke").GetParameters().Any(IsBuffer);
+                if (passesBuffer && IsMono)
+                {
+                    // Mono makes no native entry for a delegate with a buffer parameter (a
+                    // StringBuilder, an [Out] array of structs): the function takes the buffer as
+                    // a pointer, behind a jump the engine would own.
+                    delegateType = BufferAsPointer(delegateType);
+                }
+                MethodInfo impl = typeof(NativeFunctions).GetMethod(field.Name + (passesBuffer && IsMono ? "_buffer" : ""), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                Delegate d = impl != null ? Delegate.CreateDelegate(delegateType, impl) : NotInStandIn(delegateType, field.Name);
+                if (impl == null)
+                    Missing.Add(field.Name);
+                roots.Add(d);
+                IntPtr entry = Marshal.GetFunctionPointerForDelegate(d);
+                field.SetValue(boxed, passesBuffer && IsMono ? Trampoline.JumpTo(entry) : entry);
+            }
+            table = (CallbackInfo)boxed;
+
+            Type interop = managed.GetType("PrilaNex.net.InteropHelper");
+            var initializers = interop != null
+                ? new[] { interop.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static) }
+                : typeof(CallbackInfo).GetFields().Select(f => f.Name.Substring(0, f.Name.IndexOf('_'))).Distinct()
+                    .Select(name => managed.GetType("PrilaNex.net." + name)?.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(CallbackInfo).MakeByRefType() }, null))
+                    .Where(m => m != null).ToArray();
+            foreach (MethodInfo init in initializers)
+            {
+                var args = new object[] { table };
+                init.Invoke(null, args);
+                table = (CallbackInfo)args[0];
+            }
+            loaded = true;
+        }
+
+        /// <summary>
+        /// Calls a managed export of the table (for example "DataFunctions_QueryJsonFile") with
+        /// the arguments the engine passes; out and ref arguments come back in args.
+        /// </summary>
+        public static object Call(string export, params object[] args)
+        {
+            Load();
+            IntPtr ptr = (IntPtr)typeof(CallbackInfo).GetField(export).GetValue(table);
+            if (ptr == IntPtr.Zero)
+                throw new InvalidOperationException("The add-in exports no " + export);
+            string name = export.Substring(export.IndexOf('_') + 1) + "Delegate";
+            Type delegateType = managed.GetType("PrilaNex.net.InteropHelper")?.GetNestedType(name, BindingFlags.Public | BindingFlags.NonPublic)
+                ?? LoadableTypes().Select(t => t.GetNestedType(name, BindingFlags.Public | BindingFlags.NonPublic)).First(t => t != null);
+            Delegate d = Marshal.GetDelegateForFunctionPointer(ptr, delegateType);
+            try
+            {
+                return d.DynamicInvoke(args);
+            }
+            catch (TargetInvocationException e)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+
+        /// <summary>The add-in's types this runtime can load (under Mono, none that need WPF).</summary>
+        static IEnumerable<Type> LoadableTypes()
+        {
+            try
+            {
+                return managed.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
+        }
+
+        static bool IsMono => Type.GetType("Mono.Runtime") != null;
+
+        static bool IsBuffer(ParameterInfo p) => p.ParameterType == typeof(StringBuilder) || (p.ParameterType.IsArray && p.IsOut && !p.ParameterType.IsByRef);
+
+        /// <summary>The delegate type with each buffer parameter taken as a pointer.</summary>
+        static Type BufferAsPointer(Type delegateType)
+        {
+            MethodInfo invoke = delegateType.GetMethod("Invoke");
+            var types = invoke.GetParameters().Select(p => IsBuffer(p) ? typeof(IntPtr) : p.ParameterType).ToList();
+            types.Add(invoke.ReturnType);
+            return Expression.GetDelegateType(types.ToArray());
+        }
+
+        static Delegate NotInStandIn(Type delegateType, string name)
+        {
+            MethodInfo invoke = delegateType.GetMethod("Invoke");
+            var parameters = invoke.GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
+            var body = Expression.Throw(Expression.New(typeof(NotSupportedException).GetConstructor(new[] { typeof(string) }),
+                Expression.Constant("The engine stand-in has no " + name)), invoke.ReturnType);
+            return Expression.Lambda(delegateType, body, parameters).Compile();
+        }
+    }
+}
