@@ -415,7 +415,7 @@ namespace DatabaseSetup
 			var config = $"sk.{dialect.QuoteIdentifier("Configuration")}";
 			var key= dialect.QuoteIdentifier("Key");
 			var sql = $@"
-select Value
+select {dialect.QuoteIdentifier("Value")}
 from {config}
 where {key} = 'SchedulerID'
 ";

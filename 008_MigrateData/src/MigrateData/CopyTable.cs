@@ -62,11 +62,11 @@ namespace MigrateData {
 			var dialect = db.Dialect;
 
 			var columns = db.Connection.Query<DbColumnInformation>(
-				dialect.ColumnInformationQuery(schema.QuoteValue(dialect), table.QuoteValue(dialect))
+				dialect.ColumnInformationQuery(dialect.QuoteValue(schema), dialect.QuoteValue(table))
 			);
 
 			var indexes = db.Connection.Query<DbIndexInformation>(
-				dialect.IndexInformationQuery(schema.QuoteValue(dialect), table.QuoteValue(dialect), dialect.TRUE)
+				dialect.IndexInformationQuery(dialect.QuoteValue(schema), dialect.QuoteValue(table), dialect.TRUE)
 			);
 
 			var def = new TableDef {

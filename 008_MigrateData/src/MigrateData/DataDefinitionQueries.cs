@@ -91,8 +91,9 @@ namespace MigrateData
 			var columns = string.Join(", ", index.Columns.Select(c => dialect.QuoteIdentifier(c.Name) + (c.Order == TableIndexColumnOrder.Desc ? " DESC" : " ASC")));
 			var name = dialect.QuoteIdentifier(string.IsNullOrEmpty(index.Name) ? "IX_" + tableName + "_" + string.Join("_", index.Columns.Select(c => c.Name)) : index.Name);
 			var clustered = dialect is SqlServerDialect ? (index.Clustered ? " CLUSTERED" : " NONCLUSTERED") : "";
+			// PostgreSQL and Oracle take no column order in a key constraint.
 			if (index.Type == TableIndexType.PrimaryKey)
-				return $"ALTER TABLE {table} ADD CONSTRAINT {name} PRIMARY KEY{clustered} ({columns});";
+				return $"ALTER TABLE {table} ADD CONSTRAINT {name} PRIMARY KEY{clustered} ({(dialect is SqlServerDialect ? columns : string.Join(", ", index.Columns.Select(c => dialect.QuoteIdentifier(c.Name))))});";
 			return $"CREATE {(index.Type == TableIndexType.Unique ? "UNIQUE " : "")}INDEX {name} ON {table} ({columns});";
 		}
 	}

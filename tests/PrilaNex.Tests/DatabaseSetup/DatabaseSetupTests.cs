@@ -1,0 +1,70 @@
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+using Npgsql;
+using Xunit;
+
+namespace PrilaNex.Tests.DatabaseSetup
+{
+    public class DatabaseSetupTests
+    {
+        static T Field<T>(object form, string name) => (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+
+        // Fills MainForm as a user would and clicks Create Database; the message boxes it shows are closed as they open.
+        static (string script, string derived) CreateDatabase(string name, string password, string adminConnection)
+        {
+            var form = new global::DatabaseSetup.MainForm();
+            Field<TextBox>(form, "TxtDatabaseName").Text = name;
+            Field<TextBox>(form, "PassPrilanex").Text = password;
+            Field<RadioButton>(form, "postgreSql").Checked = true;
+            Field<TextBox>(form, "TxtConnectionString").Text = adminConnection;
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form open in Application.OpenForms)
+                        if (open != form) { open.Close(); break; }
+                };
+                timer.Start();
+                Assert.Equal("Create Database", Field<Button>(form, "BtnCreateDb").Text);
+                form.GetType().GetMethod("createSQL_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+            }
+            var result = (Field<TextBox>(form, "TxtSql").Text, Field<TextBox>(form, "txtReadWriteConn").Text);
+            form.Dispose();
+            return result;
+        }
+
+        [Fact]
+        public void CreateDatabaseOnPostgreSqlMakesDatabaseLoginAndExtension()
+        {
+            var name = "prilanex_setup_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var (script, derived) = CreateDatabase(name, "Pass#'123", TestDb.ServerConnectionString);
+            try
+            {
+                Assert.Contains("CREATE DATABASE \"" + name + "\"", script);
+                using (var conn = new NpgsqlConnection(derived))
+                {
+                    conn.Open();
+                    Assert.Equal(name, conn.Database);
+                    using (var cmd = new NpgsqlCommand("select current_user, (select count(*) from pg_extension where extname = 'citext'), (select pg_get_userbyid(datdba) from pg_database where datname = current_database())", conn))
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        Assert.True(reader.Read());
+                        Assert.Equal("prilanex", reader.GetString(0));
+                        Assert.Equal(1L, reader.GetInt64(1));
+                        Assert.Equal("prilanex", reader.GetString(2));
+                    }
+                }
+            }
+            finally
+            {
+                NpgsqlConnection.ClearAllPools();
+                using (var admin = new NpgsqlConnection(TestDb.ServerConnectionString))
+                {
+                    admin.Open();
+                    new NpgsqlCommand("DROP DATABASE IF EXISTS \"" + name + "\"", admin).ExecuteNonQuery();
+                }
+            }
+        }
+    }
+}

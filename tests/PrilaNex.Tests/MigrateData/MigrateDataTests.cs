@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml.Linq;
+using Dapper;
+using MigrateData;
+using Newtonsoft.Json;
+using Npgsql;
+using PrilaNex.AppModel;
+using PrilaNex.AppModel.Sql;
+using Xunit;
+
+namespace PrilaNex.Tests.MigrateData
+{
+    /// <summary>
+    /// The copy code path of MigrateData's operations on PostgreSQL: export to archive and import
+    /// from archive (validation and Change table). Moving rows is SQL Server only (SqlBulkCopy, MERGE).
+    /// </summary>
+    public class MigrateDataTests : IDisposable
+    {
+        readonly string source = "prilanex_mig_src_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        readonly string target = "prilanex_mig_dst_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public MigrateDataTests()
+        {
+            using (var admin = new NpgsqlConnection(TestDb.ServerConnectionString))
+            {
+                admin.Open();
+                admin.Execute($"CREATE DATABASE {source}; ");
+                admin.Execute($"CREATE DATABASE {target}; ");
+            }
+            using (var conn = new NpgsqlConnection(TestDb.ConnectionStringFor(source)))
+                conn.Execute("CREATE SCHEMA app; CREATE TABLE app.items (id int primary key, name varchar(40) not null, amount numeric(10,2)); INSERT INTO app.items VALUES (1, 'a', 1.5), (2, 'b', null);");
+        }
+
+        public void Dispose()
+        {
+            NpgsqlConnection.ClearAllPools();
+            using (var admin = new NpgsqlConnection(TestDb.ServerConnectionString))
+            {
+                admin.Open();
+                admin.Execute($"DROP DATABASE IF EXISTS {source}; ");
+                admin.Execute($"DROP DATABASE IF EXISTS {target}; ");
+            }
+        }
+
+        // The provider factory directly: Mono's DbProviderFactories has no Npgsql registration.
+        static ScopedDbConnection Open(string database) => new ScopedDbConnection(NpgsqlFactory.Instance, TestDb.ConnectionStringFor(database), DatabaseType.PostgreSQL);
+
+        static CopyTable Table(MigrationInfo info, string table) =>
+            new CopyTable(info, new CopyInfo { SchemaName = "app", TableName = table, WhereClause = "", DeleteCriteria = "None", BatchColumns = new string[0] });
+
+        [Fact]
+        public void ExportToArchiveValidatesSourceTablesAndWritesConfig()
+        {
+            var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+            using (var src = Open(source))
+            using (var dir = new TempDir())
+            {
+                var info = new MigrationInfo { Source = src, TargetDirectory = dir };
+                Assert.Equal((false, ""), Table(info, "items").InitAndValidate());
+                Assert.Equal((false, "The table does not exist in the source"), Table(info, "missing").InitAndValidate());
+                // Rows are exported from SQL Server sources only.
+                Assert.Equal(0, Table(info, "items").Copy().Item1);
+                dir.Archive(zip, new XElement("Config", new XElement("Parameters"), new XElement("Tables", new XElement("Table", new XAttribute("schema", "app"), new XAttribute("name", "items")))));
+            }
+            using (var archive = ZipFile.OpenRead(zip))
+            {
+                var config = XElement.Load(archive.GetEntry("Data/config.xml").Open());
+                Assert.Equal("items", (string)config.Element("Tables").Element("Table").Attribute("name"));
+            }
+            File.Delete(zip);
+        }
+
+        [Fact]
+        public void ImportFromArchiveCreatesMissingTargetTable()
+        {
+            var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+            // The archive as an export writes it: Data/<schema>.<table>.def holds the source's definition.
+            using (var src = Open(source))
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                var d = src.Dialect;
+                var def = new TableDef
+                {
+                    Columns = src.Connection.Query<DbColumnInformation>(d.ColumnInformationQuery("'app'", "'items'")).ToList(),
+                    Indexes = src.Connection.Query<DbIndexInformation>(d.IndexInformationQuery("'app'", "'items'", d.TRUE)).ToList(),
+                };
+                using (var w = new StreamWriter(archive.CreateEntry("Data/app.items.def").Open()))
+                    w.Write(JsonConvert.SerializeObject(def));
+            }
+            using (var dst = Open(target))
+            using (var archive = ZipFile.OpenRead(zip))
+            {
+                dst.Connection.Execute("CREATE SCHEMA app");
+                var info = new MigrationInfo { SourceArchive = archive, Target = dst };
+                Assert.Equal((true, "The table needs to be created in the target"), Table(info, "items").InitAndValidate());
+                Assert.Equal((false, "The table definition does not exist in the source"), Table(info, "other").InitAndValidate());
+
+                Table(info, "items").ChangeTable();
+
+                Assert.Equal((false, ""), Table(info, "items").InitAndValidate());
+            }
+            File.Delete(zip);
+        }
+    }
+}
