@@ -23,7 +23,7 @@ namespace PrilaNex.Database
             long executionUserId = 0, double requestedDate = 0, long? additionalRunId = null, ActivityRunType runType = ActivityRunType.Normal,
             long? linkId = null, ActivityRunStatus status = ActivityRunStatus.Queued, long? draftId = null, ActivityRunInfo info = null, Guid? server = null)
         {
-            var run = await Connection.QuerySingleAsync<ActivityRun>(_QueryStore["QueueActivityRunQuery"], new
+            var run = await Connection.QuerySingleOrDefaultAsync<ActivityRun>(_QueryStore["QueueActivityRunQuery"], new
             {
                 activityId,
                 activityVersion,
@@ -36,7 +36,8 @@ namespace PrilaNex.Database
                 info = info == null ? null : JsonConvert.SerializeObject(info),
                 draftId,
                 server
-            }, Transaction).ConfigureAwait(false);
+            }, Transaction).ConfigureAwait(false)
+                ?? throw new DbContextException(DbErrorCode.EntityNotFound, FormattableString.Invariant($"No activity has the id {activityId}"));
             if (inputs != null)
             {
                 foreach (var input in inputs)
@@ -189,14 +190,20 @@ namespace PrilaNex.Database
             await Connection.ExecuteAsync(_QueryStore["InsertActivityRunLogEntryQuery"], new { runId, id, sheetName, row, col, statusCode, category = (int)category, message, occurrences }, Transaction).ConfigureAwait(false);
         }
 
-        /// <summary>Stores an output value of a run; with a file entry, the entry is uploaded and referenced.</summary>
+        /// <summary>
+        /// Stores an output value of a run. With a file entry, the file is uploaded (the entry's
+        /// content, else the file at the output's value, a path) under the entry's name and
+        /// compression, and the output refers to it.
+        /// </summary>
         public void InsertActivityRunOutput(ActivityRunOutput output, FileEntry entry)
         {
             long? fileId = output.FileId;
             if (entry != null)
             {
-                using (var content = entry.Content as System.IO.Stream ?? new System.IO.MemoryStream(entry.Content as byte[] ?? new byte[0]))
-                    fileId = UploadFileEntry(entry.Name, content, entry.Created).Id;
+                var created = entry.Created == 0 ? DateTime.UtcNow.ToOADate() : entry.Created;
+                using (var content = entry.Content as System.IO.Stream
+                    ?? (entry.Content is byte[] bytes ? (System.IO.Stream)new System.IO.MemoryStream(bytes) : System.IO.File.OpenRead(output.Value)))
+                    fileId = UploadFileEntry(entry.Name, content, created, entry.Compression).Id;
             }
             Connection.Execute(_QueryStore["InsertActivityRunOutputQuery"], new { runId = output.ActivityRunId, output.ActivityParameterId, output.ArrayIndex, fileId, output.Value }, Transaction);
         }
@@ -216,10 +223,15 @@ namespace PrilaNex.Database
             return Connection.Query<ActivityRunOutput>(_QueryStore["GetActivityRunOutputsQuery"], new { runIds = runIds.ToArray() }, Transaction).ToList();
         }
 
-        /// <summary>Cancels the queued or running runs (ids) under a run, and the run itself when runIds holds it.</summary>
-        public async Task CancelActivityAsync(ActivityRun run, ActivityType type, IEnumerable<long> runIds)
+        /// <summary>
+        /// Cancels a run and the runs under it (through any depth) that have not ended, and adds
+        /// them to cancelledRuns, with their activity's type and procedure, so the caller can stop
+        /// those a runner or an external app is running.
+        /// </summary>
+        public async Task CancelActivityAsync(ActivityRun run, ActivityType type, List<ActivityRun> cancelledRuns)
         {
-            await Connection.ExecuteAsync(_QueryStore["CancelActivityRunsQuery"], new { runIds = runIds.ToArray(), status = ActivityRunStatus.Cancelled.ToString(), time = DateTime.UtcNow.ToOADate(), statuses = PendingStatuses }, Transaction).ConfigureAwait(false);
+            var cancelled = await Connection.QueryAsync<ActivityRun>(_QueryStore["CancelActivityRunsQuery"], new { runId = run.Id, status = ActivityRunStatus.Cancelled.ToString(), time = DateTime.UtcNow.ToOADate(), statuses = PendingStatuses }, Transaction).ConfigureAwait(false);
+            cancelledRuns?.AddRange(cancelled);
         }
 
         /// <summary>A session working for a run, so the run's database work can be traced to it.</summary>
@@ -285,9 +297,13 @@ on conflict (""ActivityRunId"", ""Id"") do update set ""Occurrences"" = excluded
             const string parCols = @"p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"", p.""FileId"", p.""Value"", f.""Name"" as ""FileName"", f.""Compression"", r.""ActivityId"", a.""Name"" as ""ActivityName""";
             Add("GetActivityRunInputsQuery", $@"select {parCols}, i.""Info"" as ""ParameterInfo"" from sk.""ActivityRunInputs"" p join sk.""ActivityRuns"" r on r.""Id"" = p.""ActivityRunId"" left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" left join sk.""FileEntries"" f on f.""Id"" = p.""FileId"" left join sk.""ActivityInputs"" i on i.""Id"" = p.""ActivityParameterId"" where p.""ActivityRunId"" = any(@runIds) order by p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"";");
             Add("GetActivityRunOutputsQuery", $@"select {parCols}, o.""Info"" as ""ParameterInfo"" from sk.""ActivityRunOutputs"" p join sk.""ActivityRuns"" r on r.""Id"" = p.""ActivityRunId"" left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" left join sk.""FileEntries"" f on f.""Id"" = p.""FileId"" left join sk.""ActivityOutputs"" o on o.""Id"" = p.""ActivityParameterId"" where p.""ActivityRunId"" = any(@runIds) order by p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"";");
-            Add("CancelActivityRunsQuery", @"
-update sk.""ActivityRuns"" set ""Status"" = @status, ""EndTime"" = @time, ""ServerAttempt"" = null where ""Id"" = any(@runIds) and ""Status"" = any(@statuses);
-delete from sk.""ActivityRunLocks"" where ""ActivityRunId"" = any(@runIds);");
+            Add("CancelActivityRunsQuery", $@"
+with recursive tree as (select ""Id"" from sk.""ActivityRuns"" where ""Id"" = @runId
+union all select c.""Id"" from sk.""ActivityRuns"" c join tree t on c.""ParentRunId"" = t.""Id""),
+unlocked as (delete from sk.""ActivityRunLocks"" where ""ActivityRunId"" in (select ""Id"" from tree)),
+cancelled as (update sk.""ActivityRuns"" r set ""Status"" = @status, ""EndTime"" = @time, ""ServerAttempt"" = null
+where r.""Id"" in (select ""Id"" from tree) and r.""Status"" = any(@statuses) returning r.*)
+select {runCols}, {activityCols} from cancelled r left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" order by r.""Id"";");
             Add("CreateSessionRecordQuery", @"insert into sk.""SessionRecords"" (""SPID"", ""UserId"", ""ActivityRunId"") values (pg_backend_pid(), @userId, @runId) on conflict (""SPID"") do update set ""UserId"" = excluded.""UserId"", ""ActivityRunId"" = excluded.""ActivityRunId"";");
             Add("DiscardSessionRecordQuery", @"delete from sk.""SessionRecords"" where ""SPID"" = pg_backend_pid();");
         }

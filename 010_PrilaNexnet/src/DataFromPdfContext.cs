@@ -11,6 +11,7 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Windows;
 using System.Windows.Threading;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {
@@ -97,7 +98,7 @@ namespace PrilaNex.net
 
 			if (!string.IsNullOrEmpty(_SelectedConfig))
 			{
-				SetupContext = new PdfSetupContext(_SelectedConfig, minimal:false);
+				SetupContext = new PdfSetupContext(_SelectedConfig, New: false);
 				// On a load error the options are not read, so the dialog keeps no columns.
 				if (!string.IsNullOrEmpty(SetupContext.ErrorString))
 				{
@@ -372,7 +373,7 @@ namespace PrilaNex.net
 		public DelegateCommand NewSetupCommand { get; private set; }
 		void NewSetupCommandExecuted(DelegateCommand command)
 		{
-			SetupContext = new PdfSetupContext(FilePath: null, minimal:true);
+			SetupContext = new PdfSetupContext(configFolder: null, New: true);
 			PdfSetupWindow.Show(SetupContext, onClosed: () =>
 			{
 				if (SetupContext.Accepted)
@@ -403,7 +404,7 @@ namespace PrilaNex.net
 		public DelegateCommand EditSetupCommand { get; private set; }
 		void EditSetupCommandExecuted(DelegateCommand command)
 		{
-			SetupContext = new PdfSetupContext(_SelectedConfig, minimal:false);
+			SetupContext = new PdfSetupContext(_SelectedConfig, New: false);
 			if (!string.IsNullOrEmpty(SetupContext.ErrorString))
 			{
 				PrilaNexRibbon.ShowErrorMessage(SetupContext.ErrorString);

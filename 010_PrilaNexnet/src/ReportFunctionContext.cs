@@ -7,8 +7,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using static PrilaNex.net.FilterTree;
 using static PrilaNex.net.ReferenceHelpers;
 using static PrilaNex.net.CalculationHelper;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {
@@ -43,8 +45,8 @@ namespace PrilaNex.net
             // A non-array formula occupies a single column, so right equals left.
             int right = left + (CalculationHelper.Has_Array(ReferenceCell) ? ReferenceCell.CurrentArray.Columns.Count - 1 : 0);
             string sheetName = ReferenceCell.Worksheet.Name;
-            string topLeft = ReferenceHelpers.RowColToAddress(top, left, fixedRow: false, fixedCol: false);
-            string bottomRight = ReferenceHelpers.RowColToAddress(bottom, right, fixedRow: false, fixedCol: false);
+            string topLeft = ReferenceHelpers.RowColToAddress(top, left, rowAbsolute: false, colAbsolute: false);
+            string bottomRight = ReferenceHelpers.RowColToAddress(bottom, right, rowAbsolute: false, colAbsolute: false);
             // Sheet names are quoted and embedded quotes doubled so names with spaces or
             // apostrophes still form a valid address.
             OldTargetRangeRef = app.Range["'" + sheetName.Replace("'", "''") + "'!" + topLeft + ":" + bottomRight];
@@ -178,7 +180,7 @@ namespace PrilaNex.net
                             // Array formulas must be read from the top-left cell and written back
                             // as a whole array; writing Formula into part of an array fails in
                             // Excel.
-                            if (Has_Array(range))
+                            if (CalculationHelper.Has_Array(range))
                             {
                                 dynamic formulaArray = (range[1, 1] as Excel.Range).FormulaArray;
                                 ArrayHelpers.SetArrayFormula(range, "=" + WindowContext.Handler._getColsSwappedFormulaString(formulaArray, OldTargetRangeRef.Worksheet.Name, expVal.Address), true);
@@ -296,7 +298,7 @@ namespace PrilaNex.net
             public ReportColumnItem(IReportColumnsContext context, string customExpression, string headerName = "", string noMatchValue = "")
             {
                 this.context = context;
-                _Info = PrilaNex.AppModel.FilterTree.ColumnInfo.Custom;
+                _Info = FilterTree.ColumnInfo.Custom;
                 _DisplayName = headerName;
                 // Setting CustomValue may replace _Info with the selected column, so this
                 // assignment must come after _Info is set to Custom.

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
+using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {
@@ -251,7 +252,7 @@ namespace PrilaNex.net
 			if (Handler == null)
 			{
 				if (load)
-					Handler = new CalculationHandler(CalculationHandler._createAndLoad());
+					Handler = new CalculationHandler(CalculationHandler._createAndLoad(new int[0], 0));
 				else
 					Handler = new CalculationHandler(CalculationHandler._create());
 
