@@ -821,7 +821,7 @@ namespace PrilaNex.net
             }
             catch (Exception exc)
             {
-                PrilaNex.AppModel.Logger.LogException(LogSeverity.Error, exc);
+                Logger.LogException(LogSeverity.Error, exc);
             }
 
             return ErrorCode.UnknownException;

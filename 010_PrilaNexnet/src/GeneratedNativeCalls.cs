@@ -59,6 +59,7 @@ namespace PrilaNex.net
 		/// bits into bit 8.
 		/// </summary>
 		Standalone = 0,
+		None = Standalone,
 		HasChildren = 0x0040,
 		Child = 0x0080,
 		SubChild = 0x00C0,
@@ -69,6 +70,7 @@ namespace PrilaNex.net
 	internal enum GraphVertexOutputSubType
 	{
 		Standalone = 0,
+		None = Standalone,
 		/// <summary>
 		/// These values are already shifted to the output subtype offset of 4 (0x10 is 1 &lt;&lt;
 		/// 4), so they can be OR-ed into a vertex code directly. LastChild (0x30) sets both the

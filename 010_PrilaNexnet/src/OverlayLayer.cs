@@ -410,7 +410,7 @@ namespace PrilaNex.net
                 CurrentRefEdit.NotifyMouseSelection(ref selectedArea, true);
                 // The RefEdit may adjust the area by ref, so the selection is rebuilt from what it
                 // returns.
-                if (CalculationHelper.GetRange(selection.Worksheet, selectedArea, out selection) != Result.Ok) return;
+                if (CalculationHelper.GetRange(selection.Worksheet, selectedArea, out selection) != ErrorCode.Success) return;
             }
             
             // Screen updating is turned off so that Select and Activate repaint only once.
@@ -609,7 +609,7 @@ namespace PrilaNex.net
                 return;
 
             Microsoft.Office.Interop.Excel.Range selected;
-            if (CalculationHelper.GetRange(activeSheet, selectedArea, out selected) == Result.Ok)
+            if (CalculationHelper.GetRange(activeSheet, selectedArea, out selected) == ErrorCode.Success)
             {
                 app.ScreenUpdating = false;
                 selected.Select();

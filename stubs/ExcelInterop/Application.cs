@@ -38,6 +38,8 @@ namespace Microsoft.Office.Interop.Excel
         public bool ScreenUpdating { get; set; } = true;
         public bool DisplayStatusBar { get; set; } = true;
         public bool Visible { get; set; }
+        /// <summary>The handle of Excel's main window (the host's; 0 when it shows none).</summary>
+        public int Hwnd { get; set; }
         public dynamic StatusBar { get; set; } = false;
         public dynamic CutCopyMode { get; set; } = 0;
         internal Range Clipboard { get; set; }

@@ -685,7 +685,7 @@ namespace PrilaNex.Tests
         // Called by C# to schedule continuation. We implement via ExcelAsyncUtil.
         public void OnCompleted(Action continuation)
         {
-            ExcelAsyncUtil.QueueAsMacro(continuation);
+            ExcelAsyncUtil.QueueAsMacro(new ExcelAction(continuation));
         }
 
         // Called by C# to get the "result". There is none, really.
