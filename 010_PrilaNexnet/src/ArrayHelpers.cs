@@ -319,7 +319,7 @@ namespace PrilaNex.net
         /// </summary>
         /// <param name="cell"></param>
         /// <param name="formula"></param>
-        public static void SetArrayFormula(Microsoft.Office.Interop.Excel.Range cell, string formula, bool useContinueArray, bool indicative = false)
+        public static void SetArrayFormula(Microsoft.Office.Interop.Excel.Range cell, string formula, bool useContinueArray = false, bool indicative = false)
         {
             var result = ExpandToCurrentArray(cell);
             // The R1C1 form is measured, because its length can differ from the A1 text.

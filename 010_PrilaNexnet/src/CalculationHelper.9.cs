@@ -342,7 +342,7 @@ namespace PrilaNex.net
             return tables;
         }
 
-        public static List<string> GetTablesFromDatabase(string connectionType, string connectionStr, out string errorMsg, bool isProcedure)
+        public static List<string> GetTablesFromDatabase(string connectionType, string connectionStr, out string errorMsg, bool isProcedure = false)
         {
             errorMsg = String.Empty;
             try

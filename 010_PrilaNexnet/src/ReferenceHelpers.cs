@@ -274,7 +274,7 @@ namespace PrilaNex.net
             return columnString;
         }
 
-        public static string EscapeString(string str)
+        public static string EscapeString(this string str)
         {
             var builder = new StringBuilder();
 

@@ -220,6 +220,9 @@ namespace Microsoft.Office.Interop.Excel
             return new[] { arg };
         }
 
+        /// <summary>Counts the numbers.</summary>
+        public double Count(object Arg1, params object[] more) => Values(Arg1).Concat(more.SelectMany(Values)).Count(v => v is double);
+
         public double CountA(object Arg1, params object[] more) => Values(Arg1).Concat(more.SelectMany(Values)).Count(v => v != null);
 
         public double CountBlank(Range Arg1) => Values(Arg1).Count(v => v == null || v as string == "");

@@ -200,6 +200,10 @@ namespace Microsoft.Office.Interop.Excel
         public DisplayFormat DisplayFormat => new DisplayFormat(this);
         public FormatConditions FormatConditions => Worksheet.FormatConditionsOf(this);
 
+        /// <summary>The pivot table the first cell is in; throws when there is none, as Excel does.</summary>
+        public PivotTable PivotTable => Worksheet.pivotTables.FirstOrDefault(p => p.TableRange2 != null && Application.Intersect(p.TableRange2, new Range(Worksheet, Row, Column, 1, 1)) != null)
+            ?? throw new System.Runtime.InteropServices.COMException("The cell is in no pivot table");
+
         public double Left => (Column - 1) * 48.0;
         public double Top => (Row - 1) * 15.0;
         public double Width => cols * 48.0;

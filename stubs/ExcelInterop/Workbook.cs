@@ -43,6 +43,25 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic PivotCaches() => Worksheets.Cast<Worksheet>().SelectMany(s => s.pivotTables).Select(p => p.PivotCache()).ToList();
         public dynamic ActiveSheet { get; internal set; }
 
+        /// <summary>Whether the workbook's structure is protected (Protect).</summary>
+        public bool ProtectStructure { get; private set; }
+        string protectPassword;
+
+        public void Protect(object Password = null, object Structure = null, object Windows = null)
+        {
+            ProtectStructure = !(Structure is bool structure) || structure;
+            protectPassword = Password as string;
+        }
+
+        /// <summary>Unprotects the workbook; a wrong password is refused, as Excel does.</summary>
+        public void Unprotect(object Password = null)
+        {
+            if (ProtectStructure && !string.IsNullOrEmpty(protectPassword) && protectPassword != Password as string)
+                throw new System.Runtime.InteropServices.COMException("The password you supplied is not correct.");
+            ProtectStructure = false;
+            protectPassword = null;
+        }
+
         public void Activate()
         {
             var previous = Application.ActiveWorkbook;

@@ -94,6 +94,25 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Select(object Replace = null) => Activate();
 
+        /// <summary>Whether the sheet's cells are protected (Protect).</summary>
+        public bool ProtectContents { get; private set; }
+        internal string protectPassword;
+
+        public void Protect(object Password = null, object DrawingObjects = null, object Contents = null, object Scenarios = null, object UserInterfaceOnly = null)
+        {
+            ProtectContents = !(Contents is bool contents) || contents;
+            protectPassword = Password as string;
+        }
+
+        /// <summary>Unprotects the sheet; a wrong password is refused, as Excel does.</summary>
+        public void Unprotect(object Password = null)
+        {
+            if (ProtectContents && !string.IsNullOrEmpty(protectPassword) && protectPassword != Password as string)
+                throw new System.Runtime.InteropServices.COMException("The password you supplied is not correct.");
+            ProtectContents = false;
+            protectPassword = null;
+        }
+
         public void Delete()
         {
             Parent.Worksheets.sheets.Remove((Worksheet)this);

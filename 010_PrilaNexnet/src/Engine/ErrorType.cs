@@ -64,6 +64,15 @@ namespace PrilaNex.net
     {
         const int ErrorCodeBase = unchecked((int)0x800A0000);
 
+        /// <summary>The worksheet errors as cell values.</summary>
+        public static ErrorWrapper Null => ErrorType.Null.ToErrorWrapper();
+        public static ErrorWrapper Div0 => ErrorType.Div0.ToErrorWrapper();
+        public static ErrorWrapper Value => ErrorType.Value.ToErrorWrapper();
+        public static ErrorWrapper Ref => ErrorType.Ref.ToErrorWrapper();
+        public static ErrorWrapper Name => ErrorType.Name.ToErrorWrapper();
+        public static ErrorWrapper Num => ErrorType.Num.ToErrorWrapper();
+        public static ErrorWrapper NA => ErrorType.NA.ToErrorWrapper();
+
         public static int ToErrorCode(this ErrorType errorType)
         {
             return ErrorCodeBase | (int)errorType;
