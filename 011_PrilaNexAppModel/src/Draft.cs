@@ -27,6 +27,7 @@ namespace PrilaNex.AppModel
         public string UserFullName { get; set; } 
         public string ActivityName { get; set; }
         public string NextStage { get; set; }
+        public string ExcelFileName { get; set; }
 
     }
 

@@ -197,8 +197,8 @@ namespace PrilaNex.AppModel
             IReadOnlyDictionary<string, ColumnMeta> colList,
             IReadOnlyDictionary<string, ColumnMeta> displayNamesList,
             List<ColumnMeta> colMetaArray,
-            string flow,
-            bool strict
+            string flow = "",
+            bool strict = true
         )
         {
             string result = "";

@@ -69,6 +69,25 @@ namespace PrilaNex.AppModel
     public static partial class StringUtils
     {
         public static string EnsureNotNull(string str) => str ?? "";
+
+        /// <summary>The id a file is named by: "1234.xlsx" (or a path to it) gives 1234.</summary>
+        public static long GetIdNoExt(this string fileName)
+            => long.Parse(System.IO.Path.GetFileNameWithoutExtension(fileName), System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Items are equal when the keys the delegate takes from them are equal.</summary>
+    public class DelegateEqualityComparer<T, TKey> : IEqualityComparer<T>
+    {
+        readonly Func<T, TKey> key;
+
+        public DelegateEqualityComparer(Func<T, TKey> key)
+        {
+            this.key = key;
+        }
+
+        public bool Equals(T x, T y) => EqualityComparer<TKey>.Default.Equals(key(x), key(y));
+
+        public int GetHashCode(T obj) => EqualityComparer<TKey>.Default.GetHashCode(key(obj));
     }
 
     public static class TypeExtensions

@@ -191,7 +191,9 @@ namespace PrilaNex.AppModel
     /// <summary>What a purge of activity runs removes: the run records, or the files of runs or of drafts.</summary>
     public enum ActivityRunPurgeType { Run, Record, Draft }
 
-    public enum ModuleInitMode { None, AllowedUpgrade, AllowedDowngrade, ForceUpgrade, ApplicationStartup }
+    /// <summary>Bits: the runner combines its switches with |= (ForceUpgrade, then AllowedUpgrade, AllowedDowngrade).</summary>
+    [System.Flags]
+    public enum ModuleInitMode { None = 0, AllowedUpgrade = 1, AllowedDowngrade = 2, ForceUpgrade = 4, ApplicationStartup = 8 }
 
     // Only stored and passed on (as numbers from the database and JSON): no caller names a member.
     public enum ChatNotificationLevel { }
