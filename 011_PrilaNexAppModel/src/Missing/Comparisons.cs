@@ -23,7 +23,7 @@ namespace PrilaNex.AppModel
         }
 
         /// <summary>The index of the first item that matches, or -1.</summary>
-        public static int IndexOf<T>(IEnumerable<T> items, Func<T, bool> match)
+        public static int IndexOf<T>(this IEnumerable<T> items, Func<T, bool> match)
         {
             int i = 0;
             foreach (var item in items)
@@ -36,7 +36,7 @@ namespace PrilaNex.AppModel
         }
 
         /// <summary>Removes the items that match; returns how many were removed.</summary>
-        public static int RemoveWhere<T>(IList<T> items, Func<T, bool> match)
+        public static int RemoveWhere<T>(this IList<T> items, Func<T, bool> match)
         {
             int removed = 0;
             for (int i = items.Count - 1; i >= 0; i--)
@@ -53,7 +53,7 @@ namespace PrilaNex.AppModel
         public static T Max<T>(T a, T b) where T : IComparable<T> => a.CompareTo(b) >= 0 ? a : b;
 
         /// <summary>The index of the last item that matches, or -1.</summary>
-        public static int LastIndexOf<T>(IEnumerable<T> items, Func<T, bool> match)
+        public static int LastIndexOf<T>(this IEnumerable<T> items, Func<T, bool> match)
         {
             int i = 0, found = -1;
             foreach (var item in items)
