@@ -17,7 +17,14 @@ namespace ConfigEditor
         {
             InitializeComponent();
 
-            this.DataContext = new FtpConnectionContext(entry, folderPath, this);
+            var context = new FtpConnectionContext(entry, folderPath, this);
+            this.DataContext = context;
+
+            // The password boxes take no binding: they are filled and read here.
+            passwordValue.Password = context.Password;
+            proxyPasswordValue.Password = context.ProxyPassword;
+            passwordValue.PasswordChanged += (s, e) => context.Password = passwordValue.Password;
+            proxyPasswordValue.PasswordChanged += (s, e) => context.ProxyPassword = proxyPasswordValue.Password;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Npgsql;
@@ -32,6 +33,24 @@ namespace PrilaNex.Tests.DatabaseSetup
             var result = (Field<TextBox>(form, "TxtSql").Text, Field<TextBox>(form, "txtReadWriteConn").Text);
             form.Dispose();
             return result;
+        }
+
+        [Fact]
+        public void ApplicationFolderReadsWebConfigConnection()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "ds-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "Web.config"), "<configuration><connectionStrings>" +
+                "<add name=\"PrilaNex\" providerName=\"Npgsql\" connectionString=\"Host=h;Database=appdb;Username=u;Password=p\" />" +
+                "</connectionStrings></configuration>");
+            using (var form = new global::DatabaseSetup.MainForm())
+            {
+                Field<TextBox>(form, "appFolderBox").Text = dir;
+                Assert.Equal("appdb", Field<TextBox>(form, "TxtDatabaseName").Text);
+                Assert.True(Field<RadioButton>(form, "postgreSql").Checked);
+                Assert.Equal("Host=h;Database=appdb;Username=u;Password=p", Field<TextBox>(form, "TxtConnectionString").Text);
+            }
+            Directory.Delete(dir, true);
         }
 
         [Fact]
