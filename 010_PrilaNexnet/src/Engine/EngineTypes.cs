@@ -47,6 +47,11 @@ namespace PrilaNex.net
         RepeatingSectionItem,
     }
 
+    /// <summary>How a formula node's result is used, as the engine's code for it (formulaNodeUsage).</summary>
+    public enum ResultUsage
+    {
+    }
+
     /// <summary>Licence kinds (LicenseContext).</summary>
     public enum SKU
     {
