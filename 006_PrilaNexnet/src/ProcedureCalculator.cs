@@ -62,7 +62,7 @@ namespace PrilaNex.net
                     // The sign of StatusCode decides severity: negative is an error, positive or
                     // zero is a warning. Only the absolute value is reported as the code. A
                     // failing operation is reported, and the remaining operations still run.
-                    listener.ReportStatus(op.Name, op.Id, 0, Math.Abs(ex.StatusCode), ex.StatusCode < 0 ? AppModel.StatusCategory.ERROR : AppModel.StatusCategory.WARNING, ex.Message, 1);
+                    listener.ReportStatus(op.Name, (int)op.Id, 0, Math.Abs(ex.StatusCode), ex.StatusCode < 0 ? AppModel.StatusCategory.ERROR : AppModel.StatusCategory.WARNING, ex.Message, 1);
                 }
             }
         }
