@@ -41,6 +41,10 @@ namespace PrilaNex.Engine
 
         // ---- values ----
 
+        internal static IntPtr Create() => PrilaNexNative_createExpressionValue();
+
+        internal static void Destroy(IntPtr value) => PrilaNexNative_destroyExpressionValue(value);
+
         static IntPtr PrilaNexNative_createExpressionValue()
         {
             IntPtr value = Marshal.AllocHGlobal(HeaderSize);

@@ -1,0 +1,109 @@
+// The shortest host of the add-in: it does Excel's part (an in-memory Excel application with a
+// workbook) and the native engine's (stubs/PrilaNexEngine fills the call table and calls
+// InteropHelper.Initialize), loads the add-in (xlAutoOpen, the ribbon's OnLoad), then calls
+// DataFunctions callbacks the way the engine calls them, on files it makes, and writes each result
+// into the sheet and reads it back.
+//   ExcelHost.exe [PostgreSQL connection string]
+using System;
+using System.IO;
+using System.IO.Compression;
+using ExcelDna.Integration;
+using Microsoft.Office.Interop.Excel;
+using PrilaNex.Engine;
+using PrilaNex.net;
+
+namespace ExcelHost
+{
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            string work = Path.Combine(Path.GetTempPath(), "ExcelHost");
+            Directory.CreateDirectory(work);
+            EngineState.BaseFolder = work;
+            EngineState.TempDataPath = work;
+
+            // Excel: the application and a workbook the add-in works on.
+            var app = new Application();
+            ExcelApplication.Current = app;
+            ExcelDnaUtil.Application = app;
+            ExcelDnaUtil.XllPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrilaNex.xll");
+            Workbook book = app.Workbooks.Add();
+            Worksheet sheet = book.ActiveSheet;
+
+            // The engine loads the add-in.
+            NativeEngine.Load();
+            Console.WriteLine("xlAutoOpen: " + NativeEngine.Call("XlAddIn_XlAutoOpen"));
+            new PrilaNexRibbon().OnLoad(new RibbonUI());
+
+            int row = 1;
+            File.WriteAllText(Path.Combine(work, "people.json"), "{\"people\":[{\"name\":\"Ann\",\"age\":41},{\"name\":\"Bo\",\"age\":7}]}");
+            row = Show(sheet, row, "QueryJsonFile", Query("DataFunctions_QueryJsonFile", "people.json", "people", null));
+            File.WriteAllText(Path.Combine(work, "people.xml"), "<people><person><name>Ann</name><age>41</age></person><person><name>Bo</name><age>7</age></person></people>");
+            row = Show(sheet, row, "QueryXmlFile", Query("DataFunctions_QueryXmlFile", "people.xml", "people/person", EngineValues.Scalar(Type.Missing)));
+
+            string zip = Path.Combine(work, "notes.zip");
+            File.Delete(zip);
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(archive.CreateEntry("notes/readme.txt").Open()))
+                writer.Write("from the zip");
+            IntPtr extracted = EngineValues.Scalar();
+            Console.WriteLine("ExtractZip: " + NativeEngine.Call("DataFunctions_ExtractZip", IntPtr.Zero, "notes.zip", null, "unzipped", 1, extracted));
+            row = Show(sheet, row, "ExtractZip", extracted);
+
+            if (args.Length > 0)
+            {
+                IntPtr result = EngineValues.Scalar();
+                var call = new object[] { IntPtr.Zero, "PostgreSQL", args[0], "Query", "select 1 as one, 'two' as two", null,
+                    EngineValues.Scalar(Type.Missing), EngineValues.Scalar(Type.Missing), EngineValues.Scalar(Type.Missing), EngineValues.Scalar(Type.Missing), result, IntPtr.Zero, 0 };
+                Console.WriteLine("QueryDatabase: " + NativeEngine.Call("DataFunctions_QueryDatabase", call) + " " + EngineValues.Message((IntPtr)call[11], (int)call[12]));
+                row = Show(sheet, row, "QueryDatabase", result);
+            }
+
+            foreach (var report in EngineState.StatusReports)
+                Console.WriteLine("status " + report.Code + ": " + report.Message);
+            return 0;
+        }
+
+        /// <summary>Calls a Query*File export: file, start node, no column headers; gives the result value.</summary>
+        static IntPtr Query(string export, string file, string startNode, IntPtr? namespaces)
+        {
+            IntPtr result = EngineValues.Scalar();
+            var call = namespaces == null
+                ? new object[] { IntPtr.Zero, file, 0, startNode, EngineValues.Scalar(Type.Missing), 0, result, IntPtr.Zero, 0, 0 }
+                : new object[] { IntPtr.Zero, file, 0, startNode, EngineValues.Scalar(Type.Missing), 0, namespaces.Value, result, IntPtr.Zero, 0, 0 };
+            object code = NativeEngine.Call(export, call);
+            int last = call.Length - 1;
+            Console.WriteLine(export.Substring(export.IndexOf('_') + 1) + ": " + code + " " + EngineValues.Message((IntPtr)call[last - 2], (int)call[last - 1]));
+            return result;
+        }
+
+        /// <summary>Writes a result value into the sheet under its label and prints what the sheet holds.</summary>
+        static int Show(Worksheet sheet, int row, string label, IntPtr value)
+        {
+            object[,] cells = EngineValues.Read(value);
+            sheet.Cells[row, 1].Value2 = label;
+            Range target = sheet.Cells[row + 1, 1].Resize[cells.GetLength(0), cells.GetLength(1)];
+            target.Value2 = cells;
+            object back = target.Value2;
+            if (back is object[,] grid)
+                for (int r = grid.GetLowerBound(0); r <= grid.GetUpperBound(0); r++)
+                {
+                    var line = new string[grid.GetLength(1)];
+                    for (int c = 0; c < line.Length; c++)
+                        line[c] = Convert.ToString(grid[r, grid.GetLowerBound(1) + c]);
+                    Console.WriteLine("  " + string.Join(" | ", line));
+                }
+            else
+                Console.WriteLine("  " + back);
+            EngineValues.Free(value);
+            return row + cells.GetLength(0) + 2;
+        }
+
+        /// <summary>Excel's side of the ribbon: it redraws a control when asked.</summary>
+        class RibbonUI : Microsoft.Office.Core.IRibbonUI
+        {
+            public void InvalidateControl(string ControlID) => Console.WriteLine("ribbon: redraw " + ControlID);
+        }
+    }
+}
