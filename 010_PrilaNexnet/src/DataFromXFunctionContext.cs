@@ -64,19 +64,19 @@ namespace PrilaNex.net
                 if (bool.TryParse(val, out bool b))
                     return b;
                 if (StringUtils.EqualsI(val, "#DIV/0!"))
-                    return ErrorTypeMethods.Div0;
+                    return ErrorType.Div0.ToErrorWrapper();
                 if (StringUtils.EqualsI(val, "#N/A"))
-                    return ErrorTypeMethods.NA;
+                    return ErrorType.NA.ToErrorWrapper();
                 if (StringUtils.EqualsI(val, "#NAME?"))
-                    return ErrorTypeMethods.Name;
+                    return ErrorType.Name.ToErrorWrapper();
                 if (StringUtils.EqualsI(val, "#NULL!"))
-                    return ErrorTypeMethods.Null;
+                    return ErrorType.Null.ToErrorWrapper();
                 if (StringUtils.EqualsI(val, "#NUM!"))
-                    return ErrorTypeMethods.Num;
+                    return ErrorType.Num.ToErrorWrapper();
                 if (StringUtils.EqualsI(val, "#REF!"))
-                    return ErrorTypeMethods.Ref;
+                    return ErrorType.Ref.ToErrorWrapper();
                 if (StringUtils.EqualsI(val, "#VALUE!"))
-                    return ErrorTypeMethods.Value;
+                    return ErrorType.Value.ToErrorWrapper();
                 return val;
             }
 
