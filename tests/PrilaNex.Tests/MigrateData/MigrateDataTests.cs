@@ -73,11 +73,10 @@ namespace PrilaNex.Tests.MigrateData
             File.Delete(zip);
         }
 
-        [Fact]
-        public void ImportFromArchiveCreatesMissingTargetTable()
+        // The archive as an export writes it: Data/<schema>.<table>.def holds the source's definition.
+        string WriteArchive()
         {
             var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
-            // The archive as an export writes it: Data/<schema>.<table>.def holds the source's definition.
             using (var src = Open(source))
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
@@ -90,6 +89,13 @@ namespace PrilaNex.Tests.MigrateData
                 using (var w = new StreamWriter(archive.CreateEntry("Data/app.items.def").Open()))
                     w.Write(JsonConvert.SerializeObject(def));
             }
+            return zip;
+        }
+
+        [Fact]
+        public void ImportFromArchiveCreatesMissingTargetTable()
+        {
+            var zip = WriteArchive();
             using (var dst = Open(target))
             using (var archive = ZipFile.OpenRead(zip))
             {
@@ -97,6 +103,28 @@ namespace PrilaNex.Tests.MigrateData
                 var info = new MigrationInfo { SourceArchive = archive, Target = dst };
                 Assert.Equal((true, "The table needs to be created in the target"), Table(info, "items").InitAndValidate());
                 Assert.Equal((false, "The table definition does not exist in the source"), Table(info, "other").InitAndValidate());
+
+                Table(info, "items").ChangeTable();
+
+                Assert.Equal((false, ""), Table(info, "items").InitAndValidate());
+            }
+            File.Delete(zip);
+        }
+
+        [Fact]
+        public void ImportFromArchiveListsAndMakesTargetTableChanges()
+        {
+            var zip = WriteArchive();
+            using (var dst = Open(target))
+            using (var archive = ZipFile.OpenRead(zip))
+            {
+                dst.Connection.Execute("CREATE SCHEMA app; CREATE TABLE app.items (id int primary key, name varchar(20), old int)");
+                var info = new MigrationInfo { SourceArchive = archive, Target = dst };
+                var (needsChange, detail) = Table(info, "items").InitAndValidate();
+                Assert.True(needsChange);
+                Assert.Contains("old -> drop", detail);
+                Assert.Contains("amount -> add", detail);
+                Assert.Contains("name -> change", detail);
 
                 Table(info, "items").ChangeTable();
 
