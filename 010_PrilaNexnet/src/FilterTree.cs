@@ -39,7 +39,7 @@ namespace PrilaNex.net
             }
 
             public ColumnInfo(Microsoft.Office.Interop.Excel.Range reference)
-                : base(CalculationHelper.FullAddress(reference, rowAbsolute: true, colAbsolute: true, excludeBook: false), string.Empty)
+                : base(CalculationHelper.FullAddress(reference, true, true), string.Empty)
             {
                 Reference = reference;
                 Column = reference.Column;
@@ -115,7 +115,7 @@ namespace PrilaNex.net
 
                 if (Reference != null)
                 {
-                    return CalculationHelper.FullAddress(Reference, rowAbsolute: true, colAbsolute: true, excludeBook: false);
+                    return CalculationHelper.FullAddress(Reference, true, true);
                 }
 
                 return Value;
@@ -150,7 +150,7 @@ namespace PrilaNex.net
                         RelativeTo: System.Type.Missing];
                 }
 
-                return CalculationHelper.FullAddress(_DataRangeHeadCell, rowAbsolute: true, colAbsolute: true, excludeBook: false);
+                return CalculationHelper.FullAddress(_DataRangeHeadCell, true, true);
             }
 
             public void SetDataRange(Microsoft.Office.Interop.Excel.Range range, bool retainHeadersInfo, ref bool showHeadersAboveData,
@@ -1890,7 +1890,7 @@ namespace PrilaNex.net
                                 ReferenceStyle: XlReferenceStyle.xlA1,
                                 External: System.Type.Missing,
                                 RelativeTo: System.Type.Missing]
-                            : CalculationHelper.FullAddress(range, rowAbsolute: true, colAbsolute: true, excludeBook: false);
+                            : CalculationHelper.FullAddress(range, true, true);
                     }
 
                     return condition.Operator.ToFormula(sheetText);

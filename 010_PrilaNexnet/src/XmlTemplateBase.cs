@@ -471,7 +471,7 @@ namespace PrilaNex.net
                     {
                         for (var i = 0; i < itemCount; i++)
                         {
-                            string value = CellValueFormatter.CellValueToStr(typeof(CellValueFormatter), itemColumnTop.Offset[-1, i].Value2);
+                            string value = CellValueFormatter.CellValueToStr(itemColumnTop.Offset[-1, i].Value2);
                             // The first pass counts how often each header text appears. The second
                             // pass appends the column letter to any repeated text, so two "Qty"
                             // headers in columns C and D become "Qty (C)" and "Qty (D)".
@@ -482,7 +482,7 @@ namespace PrilaNex.net
                         }
                         for (var i = 0; i < itemCount; i++)
                         {
-                            string value = CellValueFormatter.CellValueToStr(typeof(CellValueFormatter), itemColumnTop.Offset[-1, i].Value2);
+                            string value = CellValueFormatter.CellValueToStr(itemColumnTop.Offset[-1, i].Value2);
                             var repeatCount = columnValueFrequencyDict[value];
                             if (repeatCount > 1)
                             {
