@@ -7,15 +7,6 @@ using System.Threading;
 namespace PrilaNex.net
 {
     /// <summary>
-    /// A running operation shown by LongOperationWindow: Token is cancelled by the window's
-    /// Cancel button; disposing it ends the operation and closes the window.
-    /// </summary>
-    internal interface ILongOperation : IDisposable
-    {
-        CancellationToken Token { get; }
-    }
-
-    /// <summary>
     /// How the engine reads the references of a formula text it parses (_parseFormula's second
     /// argument).
     /// </summary>
