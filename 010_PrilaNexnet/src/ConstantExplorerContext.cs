@@ -6,7 +6,6 @@ using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using static PrilaNex.net.CalculationHelper;
 using static PrilaNex.net.TreeExtensions;
-using static PrilaNex.net.ModelExtensions;
 
 namespace PrilaNex.net {
 	/// <summary>
