@@ -116,14 +116,19 @@ namespace PrilaNex.Database
             return await Connection.QueryFirstOrDefaultAsync<Activity>(_QueryStore["GetActivitiesQuery"] + @" where coalesce(a.""ApiName"", a.""Name"") = @apiName::citext and a.""IsActive"" order by a.""Id""", new { apiName }, Transaction).ConfigureAwait(false);
         }
 
-        /// <summary>The activity with, when withDetails, its inputs and outputs.</summary>
+        /// <summary>
+        /// The activity with its inputs and outputs (every caller, scheduled runs included, reads
+        /// them); withDetails adds the links to other activities that the activity and run pages show.
+        /// </summary>
         public async Task<Activity> GetActivityDetailsAsync(long id, bool withDetails = true)
         {
             var activity = await Connection.QuerySingleOrDefaultAsync<Activity>(_QueryStore["GetActivitiesQuery"] + @" where a.""Id"" = @id", new { id }, Transaction).ConfigureAwait(false);
-            if (activity != null && withDetails)
+            if (activity != null)
             {
                 activity.Inputs = await GetActivityInputsAsync(id).ConfigureAwait(false);
                 activity.Outputs = await GetActivityOutputsAsync(id).ConfigureAwait(false);
+                if (withDetails)
+                    activity.ActivityLinks = await GetLinksOfActivityAsync(id).ConfigureAwait(false);
             }
             return activity;
         }

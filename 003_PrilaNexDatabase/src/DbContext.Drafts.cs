@@ -57,6 +57,10 @@ namespace PrilaNex.Database
 
         public Task DeleteActivityLinkAsync(long id) => Connection.ExecuteAsync(_QueryStore["DeleteActivityLinkQuery"], new { id }, Transaction);
 
+        /// <summary>The links from the activity to others, in the order they were made.</summary>
+        async Task<ActivityLink[]> GetLinksOfActivityAsync(long activityId)
+            => (await Connection.QueryAsync<ActivityLink>(_QueryStore["GetActivityLinksQuery"] + @" where l.""ActivityId"" = @activityId order by l.""Id"";", new { activityId }, Transaction).ConfigureAwait(false)).ToArray();
+
         /// <summary>A link with, when asked, both activities' details and the link's last run.</summary>
         public async Task<ActivityLink> GetActivityLinkDetailsAsync(long id, bool withDetails)
         {

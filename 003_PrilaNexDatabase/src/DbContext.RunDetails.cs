@@ -17,7 +17,7 @@ namespace PrilaNex.Database
     {
         /// <summary>
         /// A run with its activity's details; with details, its inputs, outputs, log entries,
-        /// emails, retry record and the counts of its child runs. childRunIds asks for the statuses
+        /// emails, retry record, the counts of its child runs and its activity's links. childRunIds asks for the statuses
         /// of those runs.
         /// </summary>
         public async Task<ActivityRun> GetActivityRunAsync(long runId, long[] childRunIds = null, bool withDetails = true)
@@ -39,6 +39,7 @@ namespace PrilaNex.Database
                 run.RunningChildRuns = children.Count(c => pending.Contains(c.Status));
                 run.FailedChildRuns = children.Count - run.SuccessfulChildRuns - run.RunningChildRuns;
                 run.MaxChildRunEndTime = children.Max(c => c.EndTime);
+                run.ActivityLinks = await GetLinksOfActivityAsync(run.ActivityId).ConfigureAwait(false);
             }
             if (childRunIds != null)
                 run.ChildStatuses = (await Connection.QueryAsync<ActivityRun>(_QueryStore["GetRunStatusesQuery"], new { runIds = childRunIds }, Transaction).ConfigureAwait(false)).ToDictionary(r => r.Id, r => r.Status);

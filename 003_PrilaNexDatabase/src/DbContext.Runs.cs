@@ -6,6 +6,7 @@ using Dapper;
 using Newtonsoft.Json;
 using PrilaNex.AppModel;
 using PrilaNex.AppModel.Sql;
+using PrilaNex.Contracts;
 
 namespace PrilaNex.Database
 {
@@ -18,11 +19,18 @@ namespace PrilaNex.Database
         /// <summary>
         /// Queues a run of the activity (version 0: its current version) with its inputs and
         /// returns it. A run queued with a server is locked to that server at once.
+        /// Throws QueueActivityException 1 when the activity is no longer at activityVersion and 2
+        /// when it is single-run and one of its runs is still pending.
         /// </summary>
         public async Task<ActivityRun> QueueActivityRunAsync(long activityId, long activityVersion = 0, IEnumerable<ActivityRunInput> inputs = null,
             long executionUserId = 0, double requestedDate = 0, long? additionalRunId = null, ActivityRunType runType = ActivityRunType.Normal,
             long? linkId = null, ActivityRunStatus status = ActivityRunStatus.Queued, long? draftId = null, ActivityRunInfo info = null, Guid? server = null)
         {
+            var current = await Connection.QuerySingleOrDefaultAsync<QueueCheck>(_QueryStore["QueueCheckQuery"], new { activityId, statuses = PendingStatuses }, Transaction).ConfigureAwait(false);
+            if (current != null && activityVersion != 0 && activityVersion != current.Version)
+                throw new QueueActivityException(1, FormattableString.Invariant($"Activity version was changed before it could be queued (version {activityVersion}, now {current.Version})"));
+            if (current != null && current.SingleRun && current.Pending)
+                throw new QueueActivityException(2, "Simultaneous runs are not allowed for activity");
             var run = await Connection.QuerySingleOrDefaultAsync<ActivityRun>(_QueryStore["QueueActivityRunQuery"], new
             {
                 activityId,
@@ -65,7 +73,7 @@ namespace PrilaNex.Database
         /// is locked. retryLater tells that queued runs were left behind.
         /// </summary>
         public List<ActivityRun> AcquireRuns(string serverId, int maxUnits, double time, double maxMemoryCost, long? allowedUserId,
-            IEnumerable<long> delayUserIds, IEnumerable<string> allowedSchemas, IEnumerable<string> disallowedSchemas, int attemptCount, out bool retryLater)
+            IEnumerable<long> delayUserIds, IEnumerable<string> allowedSchemas, IEnumerable<string> disallowedSchemas, long attemptCount, out bool retryLater)
         {
             var server = Guid.Parse(serverId);
             var acquired = new List<ActivityRun>();
@@ -244,6 +252,14 @@ namespace PrilaNex.Database
         {
             Connection.Execute(_QueryStore["DiscardSessionRecordQuery"], null, Transaction);
         }
+
+        /// <summary>The activity's current version, whether it is single-run and has a pending run.</summary>
+        internal class QueueCheck
+        {
+            public long Version { get; set; }
+            public bool SingleRun { get; set; }
+            public bool Pending { get; set; }
+        }
     }
 
     public partial class QueryStore
@@ -252,6 +268,7 @@ namespace PrilaNex.Database
         {
             const string runCols = @"r.""Id"", r.""ActivityId"", r.""ActivityVersion"", r.""UserId"", r.""Status"", r.""Server"", r.""QueueTime"", r.""PickupTime"", r.""StartTime"", r.""EndTime"", r.""ParentRunId"", r.""ActivityLinkId"", r.""RunType"", r.""ChecklistRunId"", r.""Info"", r.""DraftId"", r.""MemoryCost""";
             const string activityCols = @"a.""Name"", a.""Type"", a.""ProcedureName"", a.""UniqueId"", a.""Description"", a.""SingleRun"", a.""IsActive"", a.""Schema""";
+            Add("QueueCheckQuery", @"select a.""Version"", a.""SingleRun"", exists (select 1 from sk.""ActivityRuns"" r where r.""ActivityId"" = a.""Id"" and r.""Status"" = any(@statuses)) as ""Pending"" from sk.""Activities"" a where a.""Id"" = @activityId;");
             Add("QueueActivityRunQuery", $@"
 insert into sk.""ActivityRuns"" (""ActivityId"", ""ActivityVersion"", ""UserId"", ""Status"", ""Server"", ""QueueTime"", ""ParentRunId"", ""ActivityLinkId"", ""RunType"", ""Info"", ""DraftId"", ""MemoryCost"")
 select a.""Id"", case when @activityVersion = 0 then a.""Version"" else @activityVersion end, @userId, @status, @server, @queueTime, @parentRunId, @linkId, @runType, @info, @draftId, a.""MemoryCost""

@@ -45,6 +45,12 @@ namespace PrilaNex.Database
             return old;
         }
 
+        /// <summary>Ends a token that has not ended (logout time and type); returns its record, null when it had ended.</summary>
+        public async Task<LoginToken> LogoutLoginTokenAsync(string token, double now, string logoutType)
+        {
+            return await Connection.QuerySingleOrDefaultAsync<LoginToken>(_QueryStore["EndLoginTokenQuery"], new { token, now, logoutType }, Transaction).ConfigureAwait(false);
+        }
+
         /// <summary>The single sign-on provider token of a session, or null.</summary>
         public async Task<AuthProviderToken> GetAuthTokenByUniqueIdAsync(Guid uniqueId)
         {

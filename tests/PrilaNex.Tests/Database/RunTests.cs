@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using PrilaNex.AppModel;
+using PrilaNex.Contracts;
 using PrilaNex.Database;
 using Xunit;
 
@@ -37,6 +38,27 @@ namespace PrilaNex.Tests.Database
                 Assert.Equal(6, ended.EndTime);
                 // The lock went with the end, and nothing is left behind for this server.
                 Assert.Empty(db.IdentifyAbandonedRuns(Guid.Parse(server)));
+            }
+        }
+
+        [Fact]
+        public void QueueRefusesStaleVersionAndSecondPendingSingleRun()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                var activity = db.CreateActivityAsync("Single", "", true, "G", "F", 0, ActivityType.Workbook, "h", new MemoryStream(new byte[] { 1 }), null,
+                    new[] { new ActivityInput { Name = "In" } }, new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                // ScheduleRunner reads the inputs after asking without details.
+                Assert.Equal("In", db.GetActivityDetailsAsync(activity.Id, false).Result.Inputs.Single().Name);
+
+                var stale = Assert.IsType<QueueActivityException>(Assert.Throws<AggregateException>(() => db.QueueActivityRunAsync(activity.Id, activity.Version + 1).Result).InnerException);
+                Assert.Equal(1, stale.Code);
+                var run = db.QueueActivityRunAsync(activity.Id, activity.Version).Result;
+                var busy = Assert.IsType<QueueActivityException>(Assert.Throws<AggregateException>(() => db.QueueActivityRunAsync(activity.Id).Result).InnerException);
+                Assert.Equal(2, busy.Code);
+                db.SetActivityFailedStatus(run.Id, 6, ActivityRunStatus.Failed.ToString(), true);
+                Assert.NotEqual(run.Id, db.QueueActivityRunAsync(activity.Id).Result.Id);
             }
         }
     }

@@ -23,7 +23,7 @@ namespace PrilaNex.Database
             return connection.Connection.Query<string>(dialect.SchemasNamesQuery());
         }
 
-        public static IEnumerable<string> GetTableAndViewNames(this ScopedDbConnection connection, string schemaName, bool viewsAlso)
+        public static IEnumerable<string> GetTableAndViewNames(this ScopedDbConnection connection, string schemaName, bool viewsAlso = true)
         {
             var dialect = connection.Dialect;
             return connection.Connection.Query<string>(dialect.TableNamesQuery(dialect.QuoteValue(schemaName), viewsAlso));
