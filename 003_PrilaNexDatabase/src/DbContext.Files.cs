@@ -59,7 +59,17 @@ namespace PrilaNex.Database
             if (string.IsNullOrEmpty(row.Location))
                 return (row.Content == null ? null : new MemoryStream(row.Content), row.Name, row.Compression, row.Content?.LongLength ?? 0);
             var stream = CreateClient(row.Location, getClient).ReadBlob(FileEntry.ExternalKey(id));
-            return (stream, row.Name, row.Compression, stream == null ? 0 : (stream.CanSeek ? stream.Length : -1));
+            return (stream, row.Name, row.Compression, BlobLength(stream));
+        }
+
+        /// <summary>A blob's length: 0 when missing; the stores' wrapped streams know it without seeking; -1 when unknown.</summary>
+        static long BlobLength(Stream stream)
+        {
+            if (stream == null)
+                return 0;
+            if (stream.CanSeek || stream is StreamWrapper)
+                return stream.Length;
+            return -1;
         }
 
         public Task<(Stream Stream, string FileName, string Compression, long Length)> DownloadFileEntryAsync(long id, Func<string, IBlobStorageClient> getClient = null)
@@ -73,7 +83,7 @@ namespace PrilaNex.Database
             await Connection.ExecuteAsync(_QueryStore["ClearFileEntryQuery"], new { id }, Transaction).ConfigureAwait(false);
         }
 
-        /// <summary>Entries still kept at the old location, after minId, a page at a time.</summary>
+        /// <summary>Entries kept elsewhere than at location (the current one, where they move to), after minId, a page at a time.</summary>
         public List<FileEntry> GetFileEntriesToMigrate(string location, long minId)
         {
             return Connection.Query<FileEntry>(_QueryStore["GetFileEntriesToMigrateQuery"], new { location, minId }, Transaction).ToList();
@@ -163,7 +173,7 @@ on conflict (""Id"") do update set ""Name"" = excluded.""Name"", ""Created"" = e
             if (string.IsNullOrEmpty(row.Location))
                 return (row.Content == null ? null : new MemoryStream(row.Content), row.ActivityName, row.Name, row.Content?.LongLength ?? 0);
             var stream = CreateClient(row.Location, getClient).ReadBlob(ActivityFile.ExternalKey(id, row.Version));
-            return (stream, row.ActivityName, row.Name, stream == null ? 0 : (stream.CanSeek ? stream.Length : -1));
+            return (stream, row.ActivityName, row.Name, BlobLength(stream));
         }
 
         public Task<(Stream Stream, string Name, string FileName, long Length)> DownloadActivityFileAsync(long id, long version)
@@ -209,13 +219,13 @@ on conflict (""Id"") do update set ""Name"" = excluded.""Name"", ""Created"" = e
             Add("InsertFileEntryRefQuery", @"insert into sk.""FileEntries"" (""Name"", ""Compression"", ""Created"", ""Content"", ""Location"") values (@name, coalesce(@compression, ''), @created, null, @location) returning ""Id"", ""Name"", ""Compression"", ""Created"";");
             Add("GetFileEntryQuery", @"select ""Name"", ""Compression"", ""Location"", case when ""Content"" is null then null else lo_get(""Content"") end as ""Content"" from sk.""FileEntries"" where ""Id"" = @id;");
             Add("ClearFileEntryQuery", @"update sk.""FileEntries"" set ""Content"" = null where ""Id"" = @id;");
-            Add("GetFileEntriesToMigrateQuery", @"select ""Id"", ""Name"", ""Compression"", ""Created"" from sk.""FileEntries"" where ""Location"" = @location and ""Id"" > @minId order by ""Id"" limit 100;");
+            Add("GetFileEntriesToMigrateQuery", @"select ""Id"", ""Name"", ""Compression"", ""Created"" from sk.""FileEntries"" where ""Location"" <> @location and ""Id"" > @minId order by ""Id"" limit 100;");
             Add("SetFileEntryContentQuery", @"update sk.""FileEntries"" set ""Compression"" = coalesce(@compression, ''), ""Content"" = lo_from_bytea(0, @content), ""Location"" = '' where ""Id"" = @id;");
             Add("SetFileEntryLocationQuery", @"update sk.""FileEntries"" set ""Compression"" = coalesce(@compression, ''), ""Content"" = null, ""Location"" = @location where ""Id"" = @id;");
             Add("GetActivityRunInfoQuery", @"select ""Info"" from sk.""ActivityRuns"" where ""Id"" = @runId;");
             Add("SetActivityRunInfoQuery", @"update sk.""ActivityRuns"" set ""Info"" = @info where ""Id"" = @runId;");
             Add("GetActivityFileQuery", @"select f.""Name"", a.""Name"" as ""ActivityName"", f.""Version"", f.""Compression"", f.""Location"", f.""Content"" from sk.""ActivityFiles"" f join sk.""Activities"" a on a.""Id"" = f.""Id"" where f.""Id"" = @id and (f.""Version"" = @version or (@version = 0 and f.""Version"" = a.""Version""));");
-            Add("GetActivityFilesToMigrateQuery", @"select ""Id"", ""Version"", ""Modified"", ""ModifiedBy"", ""Hash"", ""Name"" from sk.""ActivityFiles"" where ""Location"" = @location and (""Id"" > @minId or (""Id"" = @minId and ""Version"" > @minVersion)) order by ""Id"", ""Version"" limit 100;");
+            Add("GetActivityFilesToMigrateQuery", @"select ""Id"", ""Version"", ""Modified"", ""ModifiedBy"", ""Hash"", ""Name"" from sk.""ActivityFiles"" where ""Location"" <> @location and (""Id"" > @minId or (""Id"" = @minId and ""Version"" > @minVersion)) order by ""Id"", ""Version"" limit 100;");
             Add("SetActivityFileContentQuery", @"update sk.""ActivityFiles"" set ""Name"" = coalesce(@fileName, ""Name""), ""Content"" = @content, ""Location"" = '' where ""Id"" = @id and ""Version"" = @version;");
             Add("SetActivityFileLocationQuery", @"update sk.""ActivityFiles"" set ""Name"" = coalesce(@fileName, ""Name""), ""Content"" = null, ""Location"" = @location where ""Id"" = @id and ""Version"" = @version;");
         }

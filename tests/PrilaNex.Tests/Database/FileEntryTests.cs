@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using PrilaNex.AppModel;
 using PrilaNex.Database;
 using Xunit;
 
@@ -28,6 +29,35 @@ namespace PrilaNex.Tests.Database
                 db.ClearFileEntryAsync(entry.Id).Wait();
                 Assert.Null(db.DownloadFileEntry(entry.Id).Stream);
             }
+        }
+    }
+
+    public class FileMigrationTests : IClassFixture<FreshDatabase>
+    {
+        readonly FreshDatabase fresh;
+        public FileMigrationTests(FreshDatabase fresh) { this.fresh = fresh; }
+
+        [Fact]
+        public void MigrationMovesEntriesKeptElsewhereToTheCurrentLocation()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "prilanex_fs_" + Guid.NewGuid().ToString("N"));
+            using (var conn = fresh.Open())
+            {
+                var inDb = fresh.Context(conn).UploadFileEntry("a.txt", new MemoryStream(new byte[] { 1, 2, 3 }), 45000);
+                Dapper.SqlMapper.Execute(conn.Connection, @"insert into sk.""Configuration"" (""Key"", ""Value"") values ('FileStorageLocation', @value)", new { value = "FileSystem" });
+                var db = new DbContext(conn, new BlobStorageProvidersConfig { FileSystem = dir });
+
+                // As PrilaNexFileStorage pages them: the current location's short name.
+                var toMove = db.GetFileEntriesToMigrate(db.FileStorageLocation.ToShortName(), 0);
+                Assert.Contains(toMove, e => e.Id == inDb.Id);
+                db.MigrateFileEntry(inDb.Id, "", db.DownloadFileEntry(inDb.Id).Stream, null);
+
+                Assert.DoesNotContain(db.GetFileEntriesToMigrate("fs", 0), e => e.Id == inDb.Id);
+                var (stream, _, _, length) = db.DownloadFileEntry(inDb.Id);
+                using (stream)
+                    Assert.Equal(3, length);
+            }
+            Directory.Delete(dir, true);
         }
     }
 }
