@@ -56,6 +56,8 @@ namespace PrilaNex.net
             {
                 new OperatorFunction("EqualsTo", "Equals to", "@=#", true),
                 new OperatorFunction("NotEqualsTo", "Not equals to", "NOT(@=#)", true),
+                // Before LessThan, which would otherwise read "A1<>5" as "A1 < (>5)".
+                ExcelNotEqualsTo,
                 new OperatorFunction("GreaterThanOrEqualTo", "Greater than or equal to", "@>=#", true),
                 new OperatorFunction("LessThanOrEqualTo", "Less than or equal to", "@<=#", true),
                 new OperatorFunction("GreaterThan", "Greater than", "@>#", true),
@@ -74,7 +76,6 @@ namespace PrilaNex.net
                 new OperatorFunction("IsText", "Is Text", "ISTEXT(@)"),
                 new OperatorFunction("IsNumber", "Is Number", "ISNUMBER(@)"),
                 PrilaNexEqualsTo,
-                ExcelNotEqualsTo,
             };
 
             /// <summary>The conditions offered in the editor's operator lists.</summary>
