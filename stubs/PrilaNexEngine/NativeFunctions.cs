@@ -125,6 +125,31 @@ namespace PrilaNex.Engine
             Marshal.WriteInt32(value, AllocString);
         }
 
+        /// <summary>
+        /// The stand-in's row reader (the rows of a range the engine hands an export) is an array
+        /// value: row `row` is copied into the 1 x n row value; past the last row nothing is copied.
+        /// </summary>
+        static void PrilaNexNative_fetchRowFromRowReader(IntPtr rowReaderPtr, int row, IntPtr rowPtr)
+        {
+            int rows = Marshal.ReadInt32(rowReaderPtr, RowsOffset), cols = Marshal.ReadInt32(rowReaderPtr, ColsOffset);
+            if (Marshal.ReadInt32(rowReaderPtr) != Array || row < 0 || row >= rows)
+                return;
+            int rowCols = Marshal.ReadInt32(rowPtr, ColsOffset);
+            for (int c = 0; c < cols && c < rowCols; c++)
+            {
+                IntPtr from = Cell(rowReaderPtr, (long)row * cols + c), to = Cell(rowPtr, c);
+                if (Marshal.ReadInt32(from) == AllocString)
+                    PrilaNexNative_setOutCellValueString(to, PrilaNexNative_getCellValueString(from));
+                else
+                {
+                    if (Marshal.ReadInt32(to) == AllocString)
+                        PrilaNexNative_setOutCellValueString(to, null);
+                    Marshal.WriteInt64(to, PayloadOffset, Marshal.ReadInt64(from, PayloadOffset));
+                    Marshal.WriteInt32(to, Marshal.ReadInt32(from));
+                }
+            }
+        }
+
         /// <summary>Grows the chunk table to hold count cells; true when the table moved.</summary>
         static bool EnsureCapacity(IntPtr valuePtr, long count)
         {
@@ -252,6 +277,75 @@ namespace PrilaNex.Engine
             catch (WebException e)
             {
                 error = e.Message;
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// An HTTP request: headers are a two-column value (name, value); the body is a
+        /// two-column value sent as a form ("form-data") or a scalar sent as JSON ("json") or text.
+        /// Gives the response body and status; a failed connection gives status 0 and the error.
+        /// </summary>
+        static string PrilaNexNative_getHttpResponse(string url, string method, string postFormat, IntPtr postData, IntPtr headers, int checkForServerCertRev, out HttpStatusCode statusCode, out string errorMsg, out string errorCode)
+        {
+            errorMsg = errorCode = null;
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = method;
+            if (headers != IntPtr.Zero)
+            {
+                object[,] h = new ExpressionValue(headers).GetArray();
+                for (int i = 0; i < h.GetLength(0); i++)
+                    if (h[i, 0] is string name && !string.IsNullOrEmpty(name))
+                    {
+                        if (name == HttpRequestHeader.Accept.ToString())
+                            request.Accept = h[i, 1] as string;
+                        else
+                            request.Headers[name] = h[i, 1] as string;
+                    }
+            }
+            try
+            {
+                if (postData != IntPtr.Zero)
+                {
+                    var body = new ExpressionValue(postData);
+                    string text;
+                    if (postFormat == "form-data")
+                    {
+                        object[,] f = body.GetArray();
+                        var pairs = new List<string>();
+                        for (int i = 0; i < f.GetLength(0); i++)
+                            pairs.Add(Uri.EscapeDataString(Convert.ToString(f[i, 0])) + "=" + Uri.EscapeDataString(Convert.ToString(f[i, 1])));
+                        text = string.Join("&", pairs);
+                        request.ContentType = "application/x-www-form-urlencoded";
+                    }
+                    else
+                    {
+                        text = Convert.ToString(body.ScalarValue);
+                        request.ContentType = postFormat == "json" ? "application/json" : "text/plain";
+                    }
+                    byte[] bytes = Encoding.UTF8.GetBytes(text);
+                    using (var stream = request.GetRequestStream())
+                        stream.Write(bytes, 0, bytes.Length);
+                }
+                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    statusCode = response.StatusCode;
+                    return reader.ReadToEnd();
+                }
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse failed)
+            {
+                statusCode = failed.StatusCode;
+                errorMsg = failed.StatusDescription;
+                using (var reader = new StreamReader(failed.GetResponseStream()))
+                    return reader.ReadToEnd();
+            }
+            catch (WebException e)
+            {
+                statusCode = 0;
+                errorMsg = e.Message;
+                errorCode = e.Status.ToString();
                 return null;
             }
         }
