@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
+using PrilaNex.AppModel;
 using ExcelDna.Integration;
 using Excel = Microsoft.Office.Interop.Excel;
 

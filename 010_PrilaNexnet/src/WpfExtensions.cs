@@ -23,36 +23,6 @@ namespace PrilaNex.net
         }
 
         /// <summary>
-        /// Removes every item the predicate picks; returns how many were removed.
-        /// </summary>
-        public static int RemoveWhere<T>(this IList<T> list, Func<T, bool> predicate)
-        {
-            int removed = 0;
-            for (int i = list.Count - 1; i >= 0; i--)
-            {
-                if (predicate(list[i]))
-                {
-                    list.RemoveAt(i);
-                    removed++;
-                }
-            }
-            return removed;
-        }
-
-        /// <summary>
-        /// Index of the last item the predicate picks, or -1.
-        /// </summary>
-        public static int LastIndexOf<T>(this IList<T> list, Func<T, bool> predicate)
-        {
-            for (int i = list.Count - 1; i >= 0; i--)
-            {
-                if (predicate(list[i]))
-                    return i;
-            }
-            return -1;
-        }
-
-        /// <summary>
         /// Removes count items from index on.
         /// </summary>
         public static void RemoveRange<T>(this IList<T> list, int index, int count)
@@ -68,19 +38,6 @@ namespace PrilaNex.net
         {
             foreach (T item in items)
                 action(item);
-        }
-
-        /// <summary>
-        /// Index of the first item the predicate picks, or -1.
-        /// </summary>
-        public static int IndexOf<T>(this IList<T> list, Func<T, bool> predicate)
-        {
-            for (int i = 0; i < list.Count; i++)
-            {
-                if (predicate(list[i]))
-                    return i;
-            }
-            return -1;
         }
 
         /// <summary>
