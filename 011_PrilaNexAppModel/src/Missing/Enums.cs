@@ -96,7 +96,8 @@ namespace PrilaNex.AppModel
     {
         Queued, Pending = Queued, QueuedInSeq, PickedUp,
         Started, Running = Started, InProgress = Started, Processing = Started,
-        Parsing, Reading, Writing,
+        // 007's ScheduleRunner waits while a run is Parsing, Reading or Writing: its version's names of picked up and running.
+        Parsing = PickedUp, Reading = Started, Writing = Started,
         Succeeded, Completed = Succeeded, Finished = Succeeded, Exited = Succeeded,
         SucceededWarn, ExitedWithWarning = SucceededWarn, Warning = SucceededWarn,
         CompletedWithErrors,
