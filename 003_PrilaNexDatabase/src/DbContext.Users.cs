@@ -16,13 +16,15 @@ namespace PrilaNex.Database
     {
         /// <summary>
         /// Stores a new login token and returns the user's previous one (null on a first login).
-        /// The user's tokens unused for longer than validityDays are ended as expired.
+        /// The user's tokens unused for longer than validityDays are ended as expired. The login is
+        /// the user's last successful one (inactivity and lockout count from it).
         /// </summary>
         public async Task<LoginToken> InsertLoginTokenAsync(long userId, string token, double loginTime, double validityDays, Guid uniqueId, string address, string scope)
         {
             var previous = await Connection.QueryFirstOrDefaultAsync<LoginToken>(_QueryStore["GetLastLoginTokenQuery"], new { userId }, Transaction).ConfigureAwait(false);
             await Connection.ExecuteAsync(_QueryStore["ExpireLoginTokensQuery"], new { userId, loginTime, validityDays }, Transaction).ConfigureAwait(false);
             await Connection.ExecuteAsync(_QueryStore["InsertLoginTokenQuery"], new { userId, token, loginTime, renewTime = loginTime, uniqueId, address, scope }, Transaction).ConfigureAwait(false);
+            await Connection.ExecuteAsync(_QueryStore["SetLastSuccessfulLoginQuery"], new { userId, loginTime }, Transaction).ConfigureAwait(false);
             return previous;
         }
 
@@ -213,6 +215,7 @@ namespace PrilaNex.Database
             const string userCols = @"u.""Id"", u.""UserName"", u.""Source"", u.""FirstName"", u.""MiddleName"", u.""LastName"", u.""Email"", u.""HashedPassword"", u.""SecurityStamp"", u.""Profile"", u.""PrimaryUserId"", u.""Enabled"", u.""ForcePasswordChange"", u.""LastSuccessfulLoginTime"",
 s.""SourceName"", s.""UserName"" as ""SourceUserName"", s.""Info"" as ""SourceInfo""";
             Add("InsertLoginTokenQuery", $@"insert into sk.""LoginTokens"" ({tokenCols}) values (@token, @userId, @loginTime, @uniqueId, @renewTime, 0, null, @address, @scope);");
+            Add("SetLastSuccessfulLoginQuery", @"update sk.""Users"" set ""LastSuccessfulLoginTime"" = greatest(""LastSuccessfulLoginTime"", @loginTime) where ""Id"" = @userId;");
             Add("GetLastLoginTokenQuery", $@"select {tokenCols} from sk.""LoginTokens"" where ""UserId"" = @userId order by ""LoginTime"" desc, ""RenewTime"" desc limit 1;");
             Add("ExpireLoginTokensQuery", @"update sk.""LoginTokens"" set ""LogoutTime"" = ""RenewTime"" + @validityDays, ""LogoutType"" = 'Expired' where ""UserId"" = @userId and ""LogoutTime"" = 0 and ""RenewTime"" + @validityDays < @loginTime;");
             Add("VerifyLoginTokenQuery", $@"select {tokenCols} from sk.""LoginTokens"" where ""Token"" = @token and ""LogoutTime"" = 0;");

@@ -34,5 +34,23 @@ namespace PrilaNex.Tests.Database
                 Assert.Null(db.RenewLoginTokenAsync("tok-1", now + 0.2, "tok-3", "10.0.0.1").Result);
             }
         }
+
+        [Fact]
+        public void LoginRestartsTheFailedLoginCount()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                var id = db.InsertUserAsync("ann", "Local", "Ann", null, "Lee", "ann@example.com", "h", "s", null, null, null, null, null, null).Result;
+                db.RecordFailedLoginAttemptAsync(id, 100.1, 3).Wait();
+                db.RecordFailedLoginAttemptAsync(id, 100.2, 3).Wait();
+                db.InsertLoginTokenAsync(id, "tok-ann", 100.3, 1, Guid.NewGuid(), null, "").Wait();
+                db.RecordFailedLoginAttemptAsync(id, 100.4, 3).Wait();
+
+                var user = db.GetUserWithLockoutByUserNameAsync("ann", 100).Result;
+                Assert.Equal(100.3, user.LastSuccessfulLoginTime);
+                Assert.False(user.LockedOut);
+            }
+        }
     }
 }
