@@ -200,6 +200,10 @@ namespace Microsoft.Office.Interop.Excel
         public DisplayFormat DisplayFormat => new DisplayFormat(this);
         public FormatConditions FormatConditions => Worksheet.FormatConditionsOf(this);
 
+        /// <summary>The pivot table the first cell is in; throws when there is none, as Excel does.</summary>
+        public PivotTable PivotTable => Worksheet.pivotTables.FirstOrDefault(p => p.TableRange2 != null && Application.Intersect(p.TableRange2, new Range(Worksheet, Row, Column, 1, 1)) != null)
+            ?? throw new System.Runtime.InteropServices.COMException("The cell is in no pivot table");
+
         public double Left => (Column - 1) * 48.0;
         public double Top => (Row - 1) * 15.0;
         public double Width => cols * 48.0;
@@ -213,6 +217,28 @@ namespace Microsoft.Office.Interop.Excel
         public void ClearContents()
         {
             ForEachCell((r, c) => { var cell = Worksheet.Cell(r, c, false); if (cell != null) { cell.Value = null; cell.Formula = null; cell.ArrayArea = null; } });
+        }
+
+        /// <summary>Deletes the cells: of whole rows (columns), the rows (columns) below (to the right) move up (left).</summary>
+        public void Delete(object Shift = null)
+        {
+            bool rowsWhole = cols == _Worksheet.MaxColumns, colsWhole = rows == _Worksheet.MaxRows;
+            var moved = new Dictionary<long, CellData>();
+            foreach (var entry in Worksheet.cells)
+            {
+                int r = _Worksheet.Row(entry.Key), c = _Worksheet.Col(entry.Key);
+                bool inside = r >= Row && r < Row + rows && c >= Column && c < Column + cols;
+                if (inside)
+                    continue;
+                if (rowsWhole && r >= Row + rows)
+                    r -= rows;
+                else if (!rowsWhole && c >= Column + cols && r >= Row && r < Row + rows)
+                    c -= cols;
+                moved[_Worksheet.Key(r, c)] = entry.Value;
+            }
+            Worksheet.cells.Clear();
+            foreach (var entry in moved)
+                Worksheet.cells[entry.Key] = entry.Value;
         }
 
         public void ClearFormats()

@@ -96,7 +96,8 @@ namespace PrilaNex.AppModel
     {
         Queued, Pending = Queued, QueuedInSeq, PickedUp,
         Started, Running = Started, InProgress = Started, Processing = Started,
-        Parsing, Reading, Writing,
+        // 007's ScheduleRunner waits while a run is Parsing, Reading or Writing: its version's names of picked up and running.
+        Parsing = PickedUp, Reading = Started, Writing = Started,
         Succeeded, Completed = Succeeded, Finished = Succeeded, Exited = Succeeded,
         SucceededWarn, ExitedWithWarning = SucceededWarn, Warning = SucceededWarn,
         CompletedWithErrors,
@@ -191,7 +192,9 @@ namespace PrilaNex.AppModel
     /// <summary>What a purge of activity runs removes: the run records, or the files of runs or of drafts.</summary>
     public enum ActivityRunPurgeType { Run, Record, Draft }
 
-    public enum ModuleInitMode { None, AllowedUpgrade, AllowedDowngrade, ForceUpgrade, ApplicationStartup }
+    /// <summary>Bits: the runner combines its switches with |= (ForceUpgrade, then AllowedUpgrade, AllowedDowngrade).</summary>
+    [System.Flags]
+    public enum ModuleInitMode { None = 0, AllowedUpgrade = 1, AllowedDowngrade = 2, ForceUpgrade = 4, ApplicationStartup = 8 }
 
     // Only stored and passed on (as numbers from the database and JSON): no caller names a member.
     public enum ChatNotificationLevel { }
