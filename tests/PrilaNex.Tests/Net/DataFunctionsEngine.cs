@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using ExcelDna.Integration;
 using PrilaNex.Engine;
 using PrilaNex.net;
 
@@ -8,7 +10,16 @@ namespace PrilaNex.Tests.Net
     /// <summary>The engine stand-in the DataFunctions tests call through, and the values they pass.</summary>
     static class DataFunctionsEngine
     {
-        public static void Load() => NativeEngine.Load();
+        /// <summary>
+        /// Does the host's part: names the add-in's .xll (its packed resources lie beside it, in the
+        /// test output) and loads the engine.
+        /// </summary>
+        public static void Load()
+        {
+            if (ExcelDnaUtil.XllPath == null)
+                ExcelDnaUtil.XllPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrilaNex.xll");
+            NativeEngine.Load();
+        }
 
         /// <summary>A value of the engine holding the cells, row by row.</summary>
         public static ExpressionValue Array(object[,] cells)
