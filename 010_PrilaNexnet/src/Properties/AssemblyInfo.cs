@@ -5,5 +5,3 @@ using System.Reflection;
 [assembly: AssemblyVersion("2.18.5.0")]
 [assembly: AssemblyTitle("PrilaNex.net")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PrilaNex.Tests")]
-// Default styles of the add-in's own controls (RefEditTextBox) are in Themes/Generic.xaml.
-[assembly: System.Windows.ThemeInfo(System.Windows.ResourceDictionaryLocation.None, System.Windows.ResourceDictionaryLocation.SourceAssembly)]
