@@ -303,7 +303,7 @@ namespace PrilaNex.net
             foreach (var swp in activitiesByPath)
                 open[swp.Key] = false;
                 
-            foreach (Workbook wb in Application.Workbooks)
+            foreach (Microsoft.Office.Interop.Excel.Workbook wb in Application.Workbooks)
                 open[wb.FullName] = true;
 
             SynchronizationContext.Post(_ =>

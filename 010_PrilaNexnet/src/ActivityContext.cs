@@ -325,7 +325,7 @@ namespace PrilaNex.net
             // An already-open copy of the same file is just activated. A different workbook with
             // the same file name blocks the open, because Excel cannot hold two workbooks with one
             // name.
-            foreach (Workbook wb in app.Workbooks)
+            foreach (Microsoft.Office.Interop.Excel.Workbook wb in app.Workbooks)
             {
                 if (wb.FullName.EqualsI(fileName))
                 {

@@ -19,7 +19,7 @@ namespace PrilaNex.net
     /// </summary>
     internal partial class CalcLogWindow : PrilaNexWindow
     {
-        private Workbook workbook;
+        private Microsoft.Office.Interop.Excel.Workbook workbook;
 
         private bool hideWarnings;
 

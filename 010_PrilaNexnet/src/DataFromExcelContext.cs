@@ -622,7 +622,6 @@ namespace PrilaNex.net {
                     this.workbook =
                         ((Excel.Application)ExcelDnaUtil.Application).Workbooks.Open(
                             FilePaths.PreviewFilePath,
-                            false,
                             UpdateLinks: true, //this flag is setting the Update Links dialogs to automatically update links
                             Password: (PasswordRange.EvaluatedValue as Excel.Range)?.Text ?? PasswordRange.EvaluatedValue as string,
                             AddToMru: false,

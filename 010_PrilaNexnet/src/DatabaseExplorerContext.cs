@@ -449,7 +449,7 @@ namespace PrilaNex.net
             int colIndex = 0;
             var rowCount = range.Rows.Count;
             var f = range.Application.WorksheetFunction;
-            var parent = (range.Worksheet.Parent as Workbook);
+            var parent = (range.Worksheet.Parent as Microsoft.Office.Interop.Excel.Workbook);
             // The scratch workbook opens as the active one, so the user's workbook is activated
             // again right away. The scratch workbook is closed without saving at the end.
             var bk2 = range.Application.Workbooks.Add();

@@ -21,7 +21,7 @@ namespace PrilaNex.net
     {
         #region Constructor
 
-        Workbook book;
+        Microsoft.Office.Interop.Excel.Workbook book;
         Dictionary<int, Name> inputNames;
         Dictionary<int, Dictionary<int, Name>> pickerNames;
         Dictionary<int, Name> valNames;
@@ -37,7 +37,7 @@ namespace PrilaNex.net
             AddOutputCommand = new DelegateCommand(OnAddOutputCommandExecuted);
             AcceptCommand = new DelegateCommand(OnAcceptCommandExecuted);
             SaveCommand = new DelegateCommand(OnSaveCommandExecuted);
-            book = ReferenceCell.Worksheet.Parent as Workbook;
+            book = ReferenceCell.Worksheet.Parent as Microsoft.Office.Interop.Excel.Workbook;
 
             inputNames = new Dictionary<int, Name>();
             pickerNames = new Dictionary<int, Dictionary<int, Name>>();
@@ -46,7 +46,7 @@ namespace PrilaNex.net
 
             foreach (Name name in book.Names)
             {
-                if (name.Parent is Workbook)
+                if (name.Parent is Microsoft.Office.Interop.Excel.Workbook)
                 {
                     string n = name.Name;
                     if (n.StartsWith(InputPrefix) && int.TryParse(n.Substring(InputPrefix.Length), out int num))
@@ -1954,7 +1954,7 @@ namespace PrilaNex.net
                 };
             }
 
-            public void CreateNames(Workbook book, string prefix)
+            public void CreateNames(Microsoft.Office.Interop.Excel.Workbook book, string prefix)
             {
                 Range r = (Range.EvaluatedValue as Range).Resize[1, 1];
                 book.Names.Add(prefix + Index.ToString(CultureInfo.InvariantCulture),
@@ -2672,7 +2672,7 @@ namespace PrilaNex.net
         #region WorkbookName
 
         private string WbPickerRange(WbCellPickerInfo info) {
-            Workbook w = ReferenceCell.Worksheet.Parent;
+            Microsoft.Office.Interop.Excel.Workbook w = ReferenceCell.Worksheet.Parent;
             Worksheet ws = w.Worksheets[info.SheetName];
             Range r = ws.Cells[info.Row + 1, info.Col + 1];
             string pickerRange;

@@ -528,7 +528,7 @@ namespace PrilaNex.net
 
 		}
 
-		private static Microsoft.Office.Interop.Excel.Name GetExistingFormulaInfoName(Workbook book, string formulaPrefix, out string[] args, out int formulaNum)
+		private static Microsoft.Office.Interop.Excel.Name GetExistingFormulaInfoName(Microsoft.Office.Interop.Excel.Workbook book, string formulaPrefix, out string[] args, out int formulaNum)
 		{
 
 			// With the cache active, book.Names is scanned once and later lookups are dictionary
@@ -599,7 +599,7 @@ namespace PrilaNex.net
 
 		public static string[] GetFormulaInfoArgs(Range formulaCell)
 		{
-			Workbook book = (ExcelDnaUtil.Application as Microsoft.Office.Interop.Excel.Application).ActiveWorkbook;
+			Microsoft.Office.Interop.Excel.Workbook book = (ExcelDnaUtil.Application as Microsoft.Office.Interop.Excel.Application).ActiveWorkbook;
 			string rangeAddress = CalculationHelper.FullAddress(formulaCell, true, true);
 			string formulaPrefix = "=Formula.SK(" + rangeAddress + ",";
 			string[] args;
@@ -616,7 +616,7 @@ namespace PrilaNex.net
 		/// </summary>
 		public static void UpdateFormulaInfoName(Range formulaCell, bool delete, bool fromUI, string[] args = null)
 		{
-			Workbook book = (ExcelDnaUtil.Application as Microsoft.Office.Interop.Excel.Application).ActiveWorkbook;
+			Microsoft.Office.Interop.Excel.Workbook book = (ExcelDnaUtil.Application as Microsoft.Office.Interop.Excel.Application).ActiveWorkbook;
 			string rangeAddress = CalculationHelper.FullAddress(formulaCell, true, true);
 			string formulaPrefix = "=Formula.SK(" + rangeAddress + ",";
 			string[] args_;
@@ -769,7 +769,7 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 			}
 			catch
 			{
-				Workbook parent = range.Worksheet.Parent as Workbook;
+				Microsoft.Office.Interop.Excel.Workbook parent = range.Worksheet.Parent as Microsoft.Office.Interop.Excel.Workbook;
 				try
 				{
 					switch (style)

@@ -7,7 +7,7 @@ using System.Windows.Threading;
 using System.IO;
 using System.Text;
 using SYSTEM = System.Environment;
-using GOSSIP = PrilaNex.AppModel.Logger;
+using GOSSIP = PrilaNex.net.Logger;
 using System.Windows.Forms;
 
 namespace PrilaNex.net

@@ -23,7 +23,7 @@ namespace PrilaNex.net
         PivotTable _PivotTable;
         object _ActiveSheet;
         Chart _Chart;
-        Workbook _Workbook;
+        Microsoft.Office.Interop.Excel.Workbook _Workbook;
         public const string ChartPrefix = "PrilaNexChart.";
         public const string PivotPrefix = "PrilaNexPivot.";
 

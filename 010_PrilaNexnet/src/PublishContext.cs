@@ -13,7 +13,7 @@ namespace PrilaNex.net
     {
         public const string AppSheetName = "PrilaNexApp";
 
-        private Workbook book;
+        private Microsoft.Office.Interop.Excel.Workbook book;
 
         public PublishContext()
         {

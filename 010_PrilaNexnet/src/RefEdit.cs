@@ -259,7 +259,7 @@ namespace PrilaNex.net
         /// is hidden meanwhile.
         /// </summary>
         public static void SelectDataRange(Func<RefEditValue> initialValue, RefEditWindow.Context context, Func<RefEditValue, string> validator,
-            Action<RefEditValue, bool> onSelected, Workbook workbook = null, string sheetName = null, bool hideOwner = false)
+            Action<RefEditValue, bool> onSelected, Microsoft.Office.Interop.Excel.Workbook workbook = null, string sheetName = null, bool hideOwner = false)
         {
             if (workbook != null)
             {

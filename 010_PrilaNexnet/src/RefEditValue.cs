@@ -149,7 +149,7 @@ namespace PrilaNex.net {
 			// The reference cell's sheet is only used as the local sheet when its workbook is the
 			// active one; otherwise the active cell's sheet takes its place.
 			string cellSheetPrefix =
-				(context.ReferenceCell.Worksheet.Parent as Workbook).Name ==
+				(context.ReferenceCell.Worksheet.Parent as Microsoft.Office.Interop.Excel.Workbook).Name ==
 					app.ActiveWorkbook.Name ?
 				CalculationHelper.SheetPrefix(context.ReferenceCell.Worksheet, false) :
 				null;
@@ -283,7 +283,7 @@ namespace PrilaNex.net {
 				return this;
 			Application app = evaluatedValue.Application;
 			string rangeWorkbookName =
-				(evaluatedValue.Worksheet.Parent as Workbook).Name;
+				(evaluatedValue.Worksheet.Parent as Microsoft.Office.Interop.Excel.Workbook).Name;
 			if (!IsRawRangeOrRegion())
 				return this;
 			if (includeHeadersAboveData) {

@@ -28,17 +28,6 @@ namespace PrilaNex.net
     }
 
     /// <summary>
-    /// The kind of a content control (w:sdt) of a Word template that WordBinding fills.
-    /// </summary>
-    internal enum SDTType
-    {
-        None,
-        Normal,
-        RepeatingSection,
-        RepeatingSectionItem
-    }
-
-    /// <summary>
     /// The popup button of the values grid's column headers: ChildMouseChangedEvent tells it the
     /// mouse entered or left one of its child controls.
     /// </summary>
