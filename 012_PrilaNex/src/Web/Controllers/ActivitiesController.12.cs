@@ -30,6 +30,7 @@ using MailKit;
 using MailKit.Net.Smtp;
 using System.Xml.Serialization;
 using PrilaNex.AppModel;
+using Activity = PrilaNex.AppModel.Activity;
 using PrilaNex.AppModel.Api;
 using PrilaNex.AppModel.Sql;
 using System.Runtime.CompilerServices;
@@ -37,14 +38,13 @@ using System.Security.Principal;
 using PrilaNex.Database;
 using Microsoft.AspNet.Identity;
 using OfficeOpenXml;
-using breeze = PrilaNex.AppModel.Breeze;
 using System.Runtime.Caching;
 
 namespace PrilaNex.Web.Controllers
 {
 	public partial class ActivitiesController : DbController
 	{
-		public class FetchActivitiesQuery
+		public partial class FetchActivitiesQuery
 		{
 			public string RightName { get; set; } = "sk.ViewActivity";
 		}

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Http;
-using DataAccess;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PrilaNex.AppModel;

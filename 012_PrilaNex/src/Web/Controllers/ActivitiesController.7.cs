@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PrilaNex.AppModel;
+using Activity = PrilaNex.AppModel.Activity;
 using PrilaNex.AppModel.Api;
 using PrilaNex.AppModel.Sql;
 using PrilaNex.Database;

@@ -1,8 +1,8 @@
-using DataAccess;
 using log4net.Util;
 using Microsoft.Owin.StaticFiles.ContentTypes;
 using Newtonsoft.Json;
 using PrilaNex.AppModel;
+using Activity = PrilaNex.AppModel.Activity;
 using PrilaNex.AppModel.Api;
 using PrilaNex.Database;
 using PrilaNex.Integration;

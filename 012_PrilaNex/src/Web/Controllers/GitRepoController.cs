@@ -15,15 +15,14 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 
-using DbException = PrilaNex.Database.DbException;
 using PrilaNex.Database;
 
 using PrilaNex.AppModel;
+using User = PrilaNex.AppModel.User;
 using PrilaNex.AppModel.Api;
 using PrilaNex.net;
 
 using UTF8Encoding = System.Text.UTF8Encoding;
-using StandardUtilities = PrilaNex.AppModel.StandardUtilities;
 using StringUtils = PrilaNex.AppModel.StringUtils;
 using Microsoft.Owin.Security.OAuth;
 using PrilaNex.Web.Identity;

@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 
 using PrilaNex.Database;
 using PrilaNex.AppModel;
+using Activity = PrilaNex.AppModel.Activity;
 using PrilaNex.AppModel.Api;
 using PrilaNex.Integration;
 using PrilaNex.net;

@@ -5,7 +5,6 @@ using PrilaNex.Database;
 using PrilaNex.AppModel;
 using System.Threading.Tasks;
 using PrilaNex.AppModel.Sql;
-using Database;
 using System.Linq;
 using PrilaNex.net;
 using PrilaNex.AppModel.Api;
