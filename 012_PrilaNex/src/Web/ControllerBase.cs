@@ -25,11 +25,17 @@ namespace PrilaNex.Web
 
         public static readonly RandomNumberGenerator secureRandom = RandomNumberGenerator.Create();
 
-        protected static LogExceptionDelegate LogException { get; private set; } = (s, e, m) => { };
+        static LogExceptionDelegate defaultLogger = (s, e, m) => { };
 
         public static void SetDefaultLogger(LogExceptionDelegate logException)
         {
-            LogException = logException;
+            defaultLogger = logException;
+        }
+
+        /// <summary>Writes to the logger set by SetDefaultLogger; the exception may be null.</summary>
+        protected static void Log(LogSeverity severity, Exception exception, string message)
+        {
+            defaultLogger(severity, exception, message);
         }
 
         /// <summary>The UserId claim of the principal, or 0 when there is none.</summary>

@@ -24,6 +24,14 @@ namespace PrilaNex.Web.Controllers
             UpdateBody();
         }
 
+        /// <summary>The cause is kept with the exception; the client gets only the message.</summary>
+        public ApiException(HttpStatusCode statusCode, string message, Exception cause) : this(statusCode, message)
+        {
+            Cause = cause;
+        }
+
+        public Exception Cause { get; }
+
         public override string Message => message;
 
         public HttpStatusCode StatusCode => Response.StatusCode;

@@ -256,7 +256,7 @@ namespace PrilaNex.Web.Controllers
                 // entry by its own link rights, on top of the folder check above.
                 var docHelper = new DocHelper(this.GetUserId(), sourceName, IsInternetRequest, db.GetDocumentLinkByPathWithAccessCheckAsync);
                 // Listing is paged 100 at a time. Marker continues from an earlier page.
-                var (response, getErrors) = await client.GetDocList(serverPath, docHelper, details.Marker, details.SearchText, details.MaxEntries, pageSize: 100);
+                var (response, getErrors) = await client.GetDocList(serverPath, docHelper, details.Marker, details.SearchText, details.MaxEntries, maxKeysPerReq: 100);
                 if (!string.IsNullOrEmpty(getErrors))
                 {
                     throw new ApiException(HttpStatusCode.BadRequest, getErrors);

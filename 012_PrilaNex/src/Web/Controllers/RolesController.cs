@@ -11,6 +11,7 @@ using Microsoft.Owin.Security.OAuth;
 
 using PrilaNex.Database;
 using PrilaNex.AppModel;
+using User = PrilaNex.AppModel.User;
 using PrilaNex.AppModel.Api;
 using PrilaNex.net;
 using PrilaNex.Web.Identity;

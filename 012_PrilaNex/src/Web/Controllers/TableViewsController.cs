@@ -105,7 +105,7 @@ namespace PrilaNex.Web.Controllers {
                     }
 
                     try {
-                        return WrapInList(conn.GetTableAndViewNames(schema));
+                        return WrapInList(conn.GetTableAndViewNames(schema, true));
                     } catch (Exception x) {
                         throw new ApiException(HttpStatusCode.InternalServerError, "Failed to get table and view names", x);
                     }
