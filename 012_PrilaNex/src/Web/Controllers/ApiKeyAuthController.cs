@@ -114,7 +114,15 @@ namespace PrilaNex.Web.Controllers
             };
         }
 
-        const string CrossEnvPrefix = "crossenv:";
+        internal const string CrossEnvPrefix = "crossenv:";
+
+        /// <summary>A prepared login for another environment, and the user once one logged in with it.</summary>
+        internal class CrossEnvLoginRecord
+        {
+            public string Id { get; set; }
+            public string Key { get; set; }
+            public long? UserId { get; set; }
+        }
 
         /// <summary>
         /// A login made for another environment (x-cross-env-login-id) records its user under the
@@ -130,9 +138,9 @@ namespace PrilaNex.Web.Controllers
                 var prepared = await db.DeleteTemporaryKeyForUserAsync(CrossEnvPrefix + crossEnvLoginId, DateTime.UtcNow.AddMinutes(-10).ToOADate(), "", false, log);
                 if (string.IsNullOrEmpty(prepared))
                     return;
-                var state = JsonConvert.DeserializeObject<UsersController.CrossEnvLogin>(prepared);
-                await db.StoreTemporaryKeyForUserAsync(CrossEnvPrefix + crossEnvLoginId,
-                    JsonConvert.SerializeObject(new { state.Id, state.Key, UserId = userId }), DateTime.UtcNow.ToOADate(), "");
+                var record = JsonConvert.DeserializeObject<CrossEnvLoginRecord>(prepared);
+                record.UserId = userId;
+                await db.StoreTemporaryKeyForUserAsync(CrossEnvPrefix + crossEnvLoginId, JsonConvert.SerializeObject(record), DateTime.UtcNow.ToOADate(), "");
             }
             catch (Exception ex)
             {

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using Microsoft.AspNet.Identity;
 using Microsoft.Owin.Security.OAuth;
+using Newtonsoft.Json;
 using PrilaNex.AppModel;
 using PrilaNex.Database;
 using PrilaNex.net;
@@ -97,6 +98,43 @@ namespace PrilaNex.Web.Controllers
             db.SetLoggedInUserInfo(userId, session.UniqueId);
             return await (options.Provider as AppOAuthAuthorizationServerProvider).GenerateNewTokenResponse(options, Request.GetOwinContext(), session.UniqueId,
                 user, Uri.UnescapeDataString(parts[3]), parts[2], false);
+        }
+
+        /// <summary>
+        /// Another environment's server starts a login of one of this environment's users: the
+        /// returned id goes to the user's browser, which logs in here with it
+        /// (x-cross-env-login-id); the key stays with the other server, which completes the login.
+        /// </summary>
+        [AllowAnonymous]
+        [HttpPost]
+        [Route("crossenv/preparelogin/{envKey}")]
+        public async Task<CrossEnvLogin> PrepareCrossEnvLogin(string envKey)
+        {
+            var state = new CrossEnvLogin { Id = RequestId(20), Key = RequestId(40) };
+            await db.StoreTemporaryKeyForUserAsync(ApiKeyAuthController.CrossEnvPrefix + state.Id, JsonConvert.SerializeObject(state), DateTime.UtcNow.ToOADate(), RemoteIpAddress);
+            return state;
+        }
+
+        /// <summary>
+        /// Gives the other environment's server a token of the user who logged in with the
+        /// prepared id, once, within ten minutes, and only for the matching key.
+        /// </summary>
+        [AllowAnonymous]
+        [HttpPost]
+        [Route("crossenv/completelogin")]
+        public async Task<Dictionary<string, object>> CompleteCrossEnvLogin(CrossEnvLogin state)
+        {
+            var stored = string.IsNullOrEmpty(state?.Id) ? null
+                : await db.DeleteTemporaryKeyForUserAsync(ApiKeyAuthController.CrossEnvPrefix + state.Id, DateTime.UtcNow.AddMinutes(-10).ToOADate(), "", false, Logger.LogException);
+            var login = stored == null ? null : JsonConvert.DeserializeObject<ApiKeyAuthController.CrossEnvLoginRecord>(stored);
+            if (login?.UserId == null || login.Key != state.Key)
+                throw new ApiException(HttpStatusCode.BadRequest, "Invalid request");
+            var user = await userManager.FindByIdAsync(login.UserId.Value)
+                ?? throw new ApiException(HttpStatusCode.BadRequest, "Invalid request");
+            var uniqueId = Guid.NewGuid();
+            db.SetLoggedInUserInfo(user.Id, uniqueId);
+            return await (options.Provider as AppOAuthAuthorizationServerProvider).GenerateNewTokenResponse(options, Request.GetOwinContext(), uniqueId,
+                user, "full", "", false);
         }
 
         /// <summary>
