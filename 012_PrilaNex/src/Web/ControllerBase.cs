@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
@@ -7,6 +9,7 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Web.Http;
+using System.Xml.Linq;
 using Microsoft.Owin;
 using PrilaNex.AppModel;
 
@@ -92,6 +95,27 @@ namespace PrilaNex.Web
 
     public static class WebExtensions
     {
+        /// <summary>
+        /// The key/value entries of a section of the configuration (appSettings, or any section
+        /// of &lt;add key value/&gt; entries); empty when the section is absent.
+        /// </summary>
+        public static NameValueCollection GetNameValues(this Configuration configuration, string sectionName)
+        {
+            var values = new NameValueCollection();
+            var section = configuration.GetSection(sectionName);
+            if (section is AppSettingsSection appSettings)
+            {
+                foreach (KeyValueConfigurationElement e in appSettings.Settings)
+                    values[e.Key] = e.Value;
+            }
+            else if (section != null && section.ElementInformation.IsPresent)
+            {
+                foreach (var e in XElement.Parse(section.SectionInformation.GetRawXml()).Elements("add"))
+                    values[(string)e.Attribute("key")] = (string)e.Attribute("value");
+            }
+            return values;
+        }
+
         /// <summary>Whether the request came from outside the intranet ranges (set by the first middleware).</summary>
         public static bool IsInternetRequest(this IOwinContext context)
         {
