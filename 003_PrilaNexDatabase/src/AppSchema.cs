@@ -63,14 +63,14 @@ create unique index if not exists ""UX_sk_Activities_Schema_Name"" on sk.""Activ
 create table if not exists sk.""ActivityFiles"" (""Id"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""Version"" bigint not null, ""Modified"" double precision not null, ""ModifiedBy"" bigint not null default 0, ""Hash"" text null, ""ChangeDescription"" text null, ""Name"" text null, ""Compression"" citext not null default '', ""Location"" citext not null default '', ""Content"" bytea null, primary key (""Id"", ""Version""));
 create table if not exists sk.""ActivityInputs"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""ActivityVersion"" bigint not null, ""Name"" citext not null, ""Info"" text null, ""PresetValue"" text null);
 create table if not exists sk.""ActivityOutputs"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null references sk.""Activities"" (""Id"") on delete cascade, ""ActivityVersion"" bigint not null, ""Name"" citext not null, ""Info"" text null);
-create table if not exists sk.""ActivityLinks"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null, ""Name"" text null, ""LinkInfo"" text null);
+create table if not exists sk.""ActivityLinks"" (""Id"" bigserial primary key, ""ActivityId"" bigint not null, ""LinkedActivityId"" bigint not null, ""Name"" text null, ""LinkInfo"" text null);
 create table if not exists sk.""ActivitySchedules"" (""ActivityId"" bigint not null primary key, ""UserId"" bigint not null, ""Schedule"" text null);
-create table if not exists sk.""ActivityRunRetentions"" (""ActivityId"" bigint not null primary key, ""Info"" text null);
+create table if not exists sk.""ActivityRunRetentions"" (""ActivityId"" bigint not null primary key, ""RunRetention"" double precision null, ""RunDataRetention"" double precision null, ""RunInputsRetention"" double precision null);
 create table if not exists sk.""PickerDefinitions"" (""Module"" citext not null, ""Name"" citext not null, ""Type"" text not null, ""Definition"" text null, primary key (""Module"", ""Name""));
 create table if not exists sk.""TableViews"" (""Id"" bigint not null primary key, ""ConnectionName"" citext not null default '', ""SchemaName"" citext not null, ""TableName"" citext not null, ""OwnsTable"" boolean not null default false, ""Info"" text null);
 create table if not exists sk.""ExternalConnections"" (""Id"" bigserial primary key, ""ConnectionName"" citext not null, ""Type"" text not null, ""Module"" citext null);
 create table if not exists sk.""DocsRepos"" (""Name"" citext not null primary key);
-create table if not exists sk.""ApprovalFlows"" (""Id"" bigserial primary key, ""Name"" text null, ""Info"" text null);
+create table if not exists sk.""ApprovalFlows"" (""Id"" bigserial primary key, ""UniqueId"" uuid not null default gen_random_uuid(), ""Name"" text null, ""Info"" text null);
 create table if not exists sk.""Drafts"" (""Id"" bigserial primary key, ""UserId"" bigint not null, ""ActivityId"" bigint not null, ""Name"" text not null default '', ""Type"" text not null, ""Status"" text null, ""CreationTime"" double precision not null, ""ModificationTime"" double precision not null, ""Value"" text null);
 
 create table if not exists sk.""ActivityRuns"" (
@@ -120,20 +120,62 @@ create trigger ""TR_sk_FileEntries_AfterUpdate"" after update on sk.""FileEntrie
 create table if not exists sk.""DocumentLinks"" (""UniqueId"" uuid not null primary key, ""SourceName"" citext not null, ""RelativePath"" citext not null, ""Type"" text null, ""CreationTime"" double precision not null, ""Description"" text null, ""ActivityRunId"" bigint null);
 
 create table if not exists sk.""SentEmails"" (""ActivityRunId"" bigint not null, ""Id"" bigint not null, ""Config"" text null, ""Subject"" text null, ""To"" text null, ""ReplyTo"" text null, ""Retain"" boolean not null default false, ""MaxRetryTime"" double precision not null default 0, ""MessageKey"" text null, ""FileId"" bigint null, ""Status"" text not null, ""SentTime"" double precision null, ""ErrorMessage"" text null, primary key (""ActivityRunId"", ""Id""));
-create table if not exists sk.""EmailRetryRecords"" (""ActivityRunId"" bigint not null, ""NextAttemptTime"" double precision not null, ""FailedAttempts"" int not null, ""AttemptInterval"" double precision not null, primary key (""ActivityRunId"", ""FailedAttempts""));
+create table if not exists sk.""EmailRetryRecords"" (""ActivityRunId"" bigint not null, ""NextAttemptTime"" double precision not null, ""FailedAttempts"" int not null, ""AttemptInterval"" double precision not null, primary key (""ActivityRunId"", ""NextAttemptTime""));
 create table if not exists sk.""EmailCheckRecords"" (""ActivityId"" bigint not null primary key, ""LastReceivedTime"" double precision not null, ""LastUidValidity"" bigint not null default 0, ""LastUid"" bigint not null default 0);
 create table if not exists sk.""EmailTriggerRecords"" (""ActivityId"" bigint not null, ""Id"" text not null, ""FileId"" bigint null, ""ReceivedTime"" double precision not null, ""Queued"" boolean not null default false, primary key (""ActivityId"", ""Id""));
 
 create table if not exists sk.""License"" (""Id"" int not null primary key, ""Key"" text null);
 insert into sk.""License"" (""Id"", ""Key"") values (1, null) on conflict do nothing;
-create table if not exists sk.""Notifications"" (""Id"" bigserial primary key, ""UserId"" bigint null, ""Time"" double precision not null, ""Type"" text null, ""Info"" text null);
 create table if not exists sk.""ChatThreadUserStatus"" (""ThreadId"" bigint not null, ""UserId"" bigint not null, ""ReadId"" bigint not null default 0, ""DismissedId"" bigint not null default 0, ""Notifications"" int not null default 0, primary key (""ThreadId"", ""UserId""));
 create table if not exists sk.""ChatScopeUserStatus"" (""ScopeId"" bigint not null, ""UserId"" bigint not null, ""Notifications"" int not null default 0, primary key (""ScopeId"", ""UserId""));
 create table if not exists sk.""ChatUserStatus"" (""UserId"" bigint not null primary key, ""Notifications"" int not null default 0);
 ";
 
+        /// <summary>
+        /// Revision 2: workflows, checklists and single sign-on provider tokens, the columns
+        /// retention, links and approval flows gained, and the internet (anonymous) user the public
+        /// pages act as (no password: it cannot sign in).
+        /// </summary>
+        const string Revision2 = @"
+create table if not exists sk.""AuthProviderTokens"" (""UniqueId"" uuid not null, ""Key"" text not null, ""CreationTime"" double precision not null, ""ProviderName"" text null, ""Expiry"" double precision not null default 0, ""AccessToken"" text null, ""RefreshToken"" text null, ""Address"" text null, primary key (""UniqueId"", ""Key""));
+create table if not exists sk.""Workflows"" (""Id"" bigint not null, ""Version"" bigint not null, ""Info"" text null, primary key (""Id"", ""Version""));
+create table if not exists sk.""WorkflowActivities"" (""WorkflowId"" bigint not null, ""WorkflowVersion"" bigint not null, ""ActivityId"" bigint not null, ""Index"" int not null, ""Info"" text null, primary key (""WorkflowId"", ""WorkflowVersion"", ""ActivityId"", ""Index""));
+create table if not exists sk.""WorkflowConnections"" (""WorkflowId"" bigint not null, ""WorkflowVersion"" bigint not null, ""Index"" int not null, ""FromActivityId"" bigint not null, ""FromActivityIndex"" int not null, ""ToActivityId"" bigint not null, ""ToActivityIndex"" int not null, ""Info"" text null, primary key (""WorkflowId"", ""WorkflowVersion"", ""Index""));
+create table if not exists sk.""WorkflowParameterMappings"" (""WorkflowId"" bigint not null, ""WorkflowVersion"" bigint not null, ""Index"" int not null, ""FromActivityId"" bigint not null, ""FromActivityIndex"" int not null, ""ToActivityId"" bigint not null, ""ToActivityIndex"" int not null, ""FromParameterType"" text null, ""FromParameterName"" text null, ""ToParameterType"" text null, ""ToParameterName"" text null, ""Info"" text null, primary key (""WorkflowId"", ""WorkflowVersion"", ""Index""));
+create table if not exists sk.""Checklists"" (""Id"" bigserial primary key, ""Name"" citext not null, ""Schema"" citext null, ""Group"" text null, ""Order"" int not null default 0, ""Description"" text null, ""WorkflowId"" bigint null, ""UniqueId"" uuid not null unique);
+create table if not exists sk.""ChecklistInputs"" (""ChecklistId"" bigint not null, ""InputId"" bigint not null, ""InputName"" text not null, ""Order"" bigint not null default 0, primary key (""ChecklistId"", ""InputId""));
+create table if not exists sk.""ChecklistInputMappings"" (""ChecklistId"" bigint not null, ""InputId"" bigint not null, ""ActivityId"" bigint not null, ""ActivityInputName"" citext not null, primary key (""ChecklistId"", ""InputId"", ""ActivityId"", ""ActivityInputName""));
+alter table sk.""ActivityRunRetentions"" drop column if exists ""Info"";
+alter table sk.""ActivityRunRetentions"" add column if not exists ""RunRetention"" double precision null;
+alter table sk.""ActivityRunRetentions"" add column if not exists ""RunDataRetention"" double precision null;
+alter table sk.""ActivityRunRetentions"" add column if not exists ""RunInputsRetention"" double precision null;
+alter table sk.""ActivityLinks"" add column if not exists ""LinkedActivityId"" bigint not null default 0;
+alter table sk.""ApprovalFlows"" add column if not exists ""UniqueId"" uuid not null default gen_random_uuid();
+alter table sk.""EmailRetryRecords"" drop constraint if exists ""EmailRetryRecords_pkey"";
+alter table sk.""EmailRetryRecords"" add primary key (""ActivityRunId"", ""NextAttemptTime"");
+insert into sk.""Users"" (""UserName"", ""Source"", ""Enabled"") values ('sk.Anonymous', 'Local', true) on conflict do nothing;
+";
+
+        /// <summary>What takes revision 2 back, for an older version that finds it.</summary>
+        const string Downgrade2 = @"
+drop table if exists sk.""ChecklistInputMappings"";
+drop table if exists sk.""ChecklistInputs"";
+drop table if exists sk.""Checklists"";
+drop table if exists sk.""WorkflowParameterMappings"";
+drop table if exists sk.""WorkflowConnections"";
+drop table if exists sk.""WorkflowActivities"";
+drop table if exists sk.""Workflows"";
+drop table if exists sk.""AuthProviderTokens"";
+";
+
         /// <summary>The SQL of each revision, index 0 holding revision 1.</summary>
-        internal static readonly string[] Revisions = { Revision1 };
+        internal static readonly string[] Revisions = { Revision1, Revision2 };
+
+        /// <summary>
+        /// What takes each revision back (null: nothing to undo), kept in sk.DowngradeScripts when
+        /// the revision is applied, so an older version can run it.
+        /// </summary>
+        internal static readonly string[] Downgrades = { null, Downgrade2 };
 
         internal static int Latest => Revisions.Length;
     }

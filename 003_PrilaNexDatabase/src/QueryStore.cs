@@ -11,13 +11,25 @@ namespace PrilaNex.Database
         protected override void Initialize()
         {
             if (!(Dialect is PostgreSqlDialect))
+            {
+                // No SQL here for other engines: the queries DbContext treats as optional are
+                // present and empty, so those calls do nothing there.
+                Add("RenewLicenseQuery", "");
+                Add("ClearUsersRolesAndRightsForTestingQuery", "");
                 return;
+            }
             InitCore();
             InitRights();
             InitRuns();
             InitFiles();
             InitUsers();
             InitActivities();
+            InitEmails();
+            InitWorkflows();
+            InitChecklists();
+            InitRunDetails();
+            InitDrafts();
+            InitMetadata();
         }
 
         void Add(string name, string sql) => this[name] = sql;

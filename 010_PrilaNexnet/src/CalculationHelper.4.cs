@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Office.Interop.Excel;
 using PrilaNex.AppModel;
-using PrilaNex.PlatformIOC;
-using PrilaNex.VisualResources;
 using QuickGraph;
 
 namespace PrilaNex.net
@@ -20,7 +18,7 @@ namespace PrilaNex.net
             {
                 dynamic app = ExcelDnaUtil.Application;
                 var handler = new CalculationHandler(handlerAddress);
-                Workbook wb = app.ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook wb = app.ActiveWorkbook;
                 foreach (Worksheet ws in wb.Worksheets)
                 {
                     foreach (PivotTable p in ws.PivotTables())
@@ -251,7 +249,7 @@ namespace PrilaNex.net
             try
             {
                 dynamic app = ExcelDnaUtil.Application;
-                Workbook wb = app.ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook wb = app.ActiveWorkbook;
 
                 sheetName = GetRawSheetName(sheetName);
 
