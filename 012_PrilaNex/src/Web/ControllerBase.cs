@@ -74,6 +74,8 @@ namespace PrilaNex.Web
         public ListItems<T> WrapInList<T>(IEnumerable<T> items) => items.WrapInList();
 
         public ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasMore) => items.WrapInList(hasMore);
+
+        public ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasNext, bool hasPrev) => items.WrapInList(hasNext, hasPrev);
     }
 
     /// <summary>A signed-in user known without a bearer token; carries the same claims a token does.</summary>
@@ -130,6 +132,12 @@ namespace PrilaNex.Web
         public static ListItems<T> WrapInList<T>(this IEnumerable<T> items, bool hasMore)
         {
             return new ListItems<T> { Items = items.ToList(), HasMore = hasMore };
+        }
+
+        /// <summary>A page of a list that can be paged both ways: HasMore tells of a next page, HasPrev of a previous one.</summary>
+        public static ListItems<T> WrapInList<T>(this IEnumerable<T> items, bool hasNext, bool hasPrev)
+        {
+            return new ListItems<T> { Items = items.ToList(), HasMore = hasNext, HasPrev = hasPrev };
         }
     }
 }
