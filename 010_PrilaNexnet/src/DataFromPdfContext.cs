@@ -98,7 +98,7 @@ namespace PrilaNex.net
 
 			if (!string.IsNullOrEmpty(_SelectedConfig))
 			{
-				SetupContext = new PdfSetupContext(_SelectedConfig, minimal:false);
+				SetupContext = new PdfSetupContext(_SelectedConfig, New: false);
 				// On a load error the options are not read, so the dialog keeps no columns.
 				if (!string.IsNullOrEmpty(SetupContext.ErrorString))
 				{
@@ -373,7 +373,7 @@ namespace PrilaNex.net
 		public DelegateCommand NewSetupCommand { get; private set; }
 		void NewSetupCommandExecuted(DelegateCommand command)
 		{
-			SetupContext = new PdfSetupContext(FilePath: null, minimal:true);
+			SetupContext = new PdfSetupContext(configFolder: null, New: true);
 			PdfSetupWindow.Show(SetupContext, onClosed: () =>
 			{
 				if (SetupContext.Accepted)
@@ -404,7 +404,7 @@ namespace PrilaNex.net
 		public DelegateCommand EditSetupCommand { get; private set; }
 		void EditSetupCommandExecuted(DelegateCommand command)
 		{
-			SetupContext = new PdfSetupContext(_SelectedConfig, minimal:false);
+			SetupContext = new PdfSetupContext(_SelectedConfig, New: false);
 			if (!string.IsNullOrEmpty(SetupContext.ErrorString))
 			{
 				PrilaNexRibbon.ShowErrorMessage(SetupContext.ErrorString);
@@ -989,31 +989,31 @@ namespace PrilaNex.net
 				}
 				if (StringUtils.EqualsI(val, "#DIV/0!"))
 				{
-					return ErrorTypeMethods.Div0;
+					return ErrorType.Div0.ToErrorWrapper();
 				}
 				if (StringUtils.EqualsI(val, "#N/A"))
 				{
-					return ErrorTypeMethods.NA;
+					return ErrorType.NA.ToErrorWrapper();
 				}
 				if (StringUtils.EqualsI(val, "#NAME?"))
 				{
-					return ErrorTypeMethods.Name;
+					return ErrorType.Name.ToErrorWrapper();
 				}
 				if (StringUtils.EqualsI(val, "#NULL!"))
 				{
-					return ErrorTypeMethods.Null;
+					return ErrorType.Null.ToErrorWrapper();
 				}
 				if (StringUtils.EqualsI(val, "#NUM!"))
 				{
-					return ErrorTypeMethods.Num;
+					return ErrorType.Num.ToErrorWrapper();
 				}
 				if (StringUtils.EqualsI(val, "#REF!"))
 				{
-					return ErrorTypeMethods.Ref;
+					return ErrorType.Ref.ToErrorWrapper();
 				}
 				if (StringUtils.EqualsI(val, "#VALUE!"))
 				{
-					return ErrorTypeMethods.Value;
+					return ErrorType.Value.ToErrorWrapper();
 				}
 				return val;
 			}
