@@ -71,11 +71,11 @@ namespace PrilaNex.Web
                 owin.Request.User = user;
         }
 
-        public ListItems<T> WrapInList<T>(IEnumerable<T> items) => items.WrapInList();
+        public static ListItems<T> WrapInList<T>(IEnumerable<T> items) => items.WrapInList();
 
-        public ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasMore) => items.WrapInList(hasMore);
+        public static ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasMore) => items.WrapInList(hasMore);
 
-        public ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasNext, bool hasPrev) => items.WrapInList(hasNext, hasPrev);
+        public static ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasNext, bool hasPrev) => items.WrapInList(hasNext, hasPrev);
     }
 
     /// <summary>A signed-in user known without a bearer token; carries the same claims a token does.</summary>

@@ -28,12 +28,14 @@ using SimpleInjector.Lifestyles;
 using static SimpleInjector.Lifestyle;
 using SimpleInjector.Integration.WebApi;
 using PrilaNex.AppModel;
+using PrilaNex.AppModel.Sql;
 using Configuration = System.Configuration.Configuration;
 using PrilaNex.Database;
 using PrilaNex.Integration;
 using PrilaNex.Plugins;
 using PrilaNex.net;
 using PrilaNex.Web.Identity;
+using User = PrilaNex.Web.Identity.User;
 
 namespace PrilaNex.Web
 {

@@ -277,7 +277,7 @@ namespace PrilaNex.Web.Controllers
 
 
                         // Validate TableViewInfo before attempting to register the analysis as activity.
-                        SchemaSpecification tableSchema;
+                        TableViewInfo tableSchema;
                         try
                         {
                             tableSchema = await ValidateTableInfo(db, dbConnections, tableViewInfo);

@@ -120,7 +120,7 @@ namespace PrilaNex.Web.Controllers
             {
                 var worksheet = excelPackage.Workbook.Worksheets.Add("Sheet1");
 
-                foreach (GridCellProps e in gridCells)
+                foreach (CellProps e in gridCells)
                 {
                     var cell = worksheet.Cells[dictRows[e.row], dictCols[e.col]];
                     var cellValue = EPPlusValue(e.value);

@@ -218,7 +218,7 @@ namespace PrilaNex.Web.Controllers
             }
 
             // The run is read back so the caller sees its stored final state.
-            return await StatusActualAsync(controller, userId, run.Id);
+            return await StatusActualAsync(controller, userId, run.Id, null, false);
         }
 
         internal static async Task<InternalActivityRunResult> UpdateDotNetProcedureAsync(DbController controller, ProcConfigSettings configSettings, DotNetPluginsInfo dotNetPluginsInfo, Activity activity,
@@ -464,7 +464,7 @@ namespace PrilaNex.Web.Controllers
 
             // The run is looked up by the id from the app, or by the locally recorded run when the
             // licence has expired.
-            return await StatusActualAsync(controller, userId, id);
+            return await StatusActualAsync(controller, userId, id, null, false);
         }
     }
 }

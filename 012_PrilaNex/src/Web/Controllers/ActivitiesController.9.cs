@@ -12,6 +12,7 @@ using PrilaNex.AppModel;
 using PrilaNex.AppModel.Api;
 using System.Net.Http.Formatting;
 using OfficeOpenXml;
+using CompressionLevel = System.IO.Compression.CompressionLevel;
 using PrilaNex.Database;
 using PrilaNex.net;
 using PrilaNex.Utils;

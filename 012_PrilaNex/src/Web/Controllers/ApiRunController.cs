@@ -677,7 +677,7 @@ namespace PrilaNex.Web.Controllers
                 throw new ApiException(HttpStatusCode.BadRequest, "The inputs provided are disallowed by security policy");
             }
 
-            var run = await ActivitiesController.QueueOrRunActivity(this, configSettings, extAppsConfig, dotNetPluginsInfo, activity, inputs, userId, null, ActivityRunType.Api,
+            var run = await ActivitiesController.QueueOrRunActivity(this, configSettings, extAppsConfig, dotNetPluginsInfo, activity, inputs, userId, null, ActivityRunType.Api, null,
                 runners: runners);
 
             // In async mode only the run id is returned, through an ApiException with status 200.

@@ -57,7 +57,7 @@ namespace PrilaNex.Web.Controllers
             {
                 // Assumes a checklist run always carries a WorkflowId; a null here throws instead
                 // of returning the run without details.
-                run.Checklist.Workflow = await ActivitiesController.DetailsActual(this, GetUserId(), run.Checklist.WorkflowId.Value);
+                run.Checklist.Workflow = await ActivitiesController.DetailsActual(this, GetUserId(), run.Checklist.WorkflowId.Value, null, false);
             }
             return run;
         }

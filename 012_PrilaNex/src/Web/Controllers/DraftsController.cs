@@ -1,4 +1,5 @@
 using PrilaNex.AppModel;
+using Activity = PrilaNex.AppModel.Activity;
 using PrilaNex.AppModel.Api;
 using PrilaNex.Database;
 using Newtonsoft.Json;

@@ -81,7 +81,7 @@ namespace PrilaNex.Web.Controllers
             // Public runs are forced to be synchronous and to keep their output, so the caller
             // gets the finished run in the response.
             return await ActivitiesController.StartActual(this, runners, inputValidation, configSettings, extAppsConfig, dotNetPluginsInfo, anon.Id, 
-                runInfo, setSynchronous: true, setNoOutput: false);
+                runInfo, waitUntilComplete: true);
         }
 
         [Route("runscheduled/{id}")]
