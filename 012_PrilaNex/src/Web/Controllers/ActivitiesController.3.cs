@@ -27,10 +27,10 @@ namespace PrilaNex.Web.Controllers
             List<TableColumnInfo> allColumns = new List<TableColumnInfo>();
             // Only columns with a picker type other than None are offered, from the base table and
             // from every linked table.
-            allColumns.AddRange(tableViewInfo.BaseColumns.Where(c => c.PickerType != TableColumnPickerType.None));
+            allColumns.AddRange(tableViewInfo.BaseColumns.Where(c => c.PickerType != PickerDefinitionType.None));
             allColumns.AddRange(from t in tableViewInfo.LinkedTables
                                 from c in t.LinkedColumns
-                                where c.PickerType != TableColumnPickerType.None
+                                where c.PickerType != PickerDefinitionType.None
                                 select c);
 
             // clone
