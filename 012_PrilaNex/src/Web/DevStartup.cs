@@ -181,9 +181,10 @@ namespace PrilaNex.Web
             container.RegisterInstance(new RunnersCollection(m));
 
             var p = new ProcConfigSettings();
-            p.ConfigDirectoryPath = Path.GetDirectoryName(webConfig.ConnectionStrings.ElementInformation.Source);
+            // Mono leaves ElementInformation.Source empty; web.config itself is then the source.
+            p.ConfigDirectoryPath = Path.GetDirectoryName(webConfig.ConnectionStrings.ElementInformation.Source ?? webConfig.FilePath);
             p.ContentRootPath = AppDomain.CurrentDomain.BaseDirectory;
-            p.NamedDbConnectionsFilePath = webConfig.ConnectionStrings.ElementInformation.Source;
+            p.NamedDbConnectionsFilePath = webConfig.ConnectionStrings.ElementInformation.Source ?? webConfig.FilePath;
             var cs = webConfig.ConnectionStrings.ConnectionStrings["PrilaNex"];
             p.PrilaNexDbConnectionString = new DbConnectionConfig(cs.ProviderName, cs.ConnectionString);
 
@@ -230,7 +231,7 @@ namespace PrilaNex.Web
             // Each section source is null when the section is not present in web.config.
             var af = StartupUtils.ParseAuthProvidersConfig(appSettings, ad, saml2, oauth2, ses);
 
-            var ai = new DbConnectionsConfig(webConfig.ConnectionStrings.ElementInformation.Source);
+            var ai = new DbConnectionsConfig(webConfig.ConnectionStrings.ElementInformation.Source ?? webConfig.FilePath);
             var allowInsecureHttp = bool.Parse(appSettings["AllowInsecureHttp"] ?? "true");
             // The setting is parsed as a double and then truncated, so "1.9" becomes 1.
             var passwordExpiry = (int)double.Parse(appSettings["PasswordExpiry"] ?? "0");
