@@ -133,7 +133,7 @@ namespace PrilaNex.Web.Controllers
 					Pickers = new object[] { null },
 					Name = c.Name,
 					RangeType = RangeType.SingleRange,
-					Specifications = new ActivityInputSpecification[] { null },
+					Specifications = new ActivityInputSpecification[] { default },
 					SqlNames = new string[] { null },
 					DisplayFormats = new string[] { null }
 				};
