@@ -59,6 +59,7 @@ namespace PrilaNex.net
 		/// bits into bit 8.
 		/// </summary>
 		Standalone = 0,
+		None = Standalone,
 		HasChildren = 0x0040,
 		Child = 0x0080,
 		SubChild = 0x00C0,
@@ -69,6 +70,7 @@ namespace PrilaNex.net
 	internal enum GraphVertexOutputSubType
 	{
 		Standalone = 0,
+		None = Standalone,
 		/// <summary>
 		/// These values are already shifted to the output subtype offset of 4 (0x10 is 1 &lt;&lt;
 		/// 4), so they can be OR-ed into a vertex code directly. LastChild (0x30) sets both the
@@ -191,9 +193,15 @@ namespace PrilaNex.net
 		Result = 9,
 	};
 
+	/// <summary>
+	/// Operation and LeafNode are other names callers give Operator: a binary operator node, whose
+	/// header stands between its two children.
+	/// </summary>
 	internal enum FormulaNodeType
 	{
 		Operator = 0,
+		Operation = Operator,
+		LeafNode = Operator,
 		FunctionCall = 1,
 		ArrayString = 2,
 		ArrayTable = 3,
@@ -252,9 +260,11 @@ namespace PrilaNex.net
 		VariableArray = 17,
 	};
 	
+	/// <summary>ReferenceArgument is the callers' other name for Input: an argument read from a range.</summary>
 	public enum ArgumentType
 	{
 		Input = 0,
+		ReferenceArgument = Input,
 		Result = 1,
 	};
 	

@@ -38,6 +38,20 @@ namespace PrilaNex.net
         Alphabet,
     }
 
+    /// <summary>Kinds of Word content controls a custom-XML binding walks through.</summary>
+    public enum SDTType
+    {
+        None,
+        Normal,
+        RepeatingSection,
+        RepeatingSectionItem,
+    }
+
+    /// <summary>How a formula node's result is used, as the engine's code for it (formulaNodeUsage).</summary>
+    public enum ResultUsage
+    {
+    }
+
     /// <summary>Licence kinds (LicenseContext).</summary>
     public enum SKU
     {
