@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
@@ -7,6 +9,7 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Web.Http;
+using System.Xml.Linq;
 using Microsoft.Owin;
 using PrilaNex.AppModel;
 
@@ -25,11 +28,17 @@ namespace PrilaNex.Web
 
         public static readonly RandomNumberGenerator secureRandom = RandomNumberGenerator.Create();
 
-        protected static LogExceptionDelegate LogException { get; private set; } = (s, e, m) => { };
+        static LogExceptionDelegate defaultLogger = (s, e, m) => { };
 
         public static void SetDefaultLogger(LogExceptionDelegate logException)
         {
-            LogException = logException;
+            defaultLogger = logException;
+        }
+
+        /// <summary>Writes to the logger set by SetDefaultLogger; the exception may be null.</summary>
+        protected static void Log(LogSeverity severity, Exception exception, string message)
+        {
+            defaultLogger(severity, exception, message);
         }
 
         /// <summary>The UserId claim of the principal, or 0 when there is none.</summary>
@@ -62,9 +71,11 @@ namespace PrilaNex.Web
                 owin.Request.User = user;
         }
 
-        public ListItems<T> WrapInList<T>(IEnumerable<T> items) => items.WrapInList();
+        public static ListItems<T> WrapInList<T>(IEnumerable<T> items) => items.WrapInList();
 
-        public ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasMore) => items.WrapInList(hasMore);
+        public static ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasMore) => items.WrapInList(hasMore);
+
+        public static ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasNext, bool hasPrev) => items.WrapInList(hasNext, hasPrev);
     }
 
     /// <summary>A signed-in user known without a bearer token; carries the same claims a token does.</summary>
@@ -86,6 +97,27 @@ namespace PrilaNex.Web
 
     public static class WebExtensions
     {
+        /// <summary>
+        /// The key/value entries of a section of the configuration (appSettings, or any section
+        /// of &lt;add key value/&gt; entries); empty when the section is absent.
+        /// </summary>
+        public static NameValueCollection GetNameValues(this Configuration configuration, string sectionName)
+        {
+            var values = new NameValueCollection();
+            var section = configuration.GetSection(sectionName);
+            if (section is AppSettingsSection appSettings)
+            {
+                foreach (KeyValueConfigurationElement e in appSettings.Settings)
+                    values[e.Key] = e.Value;
+            }
+            else if (section != null && section.ElementInformation.IsPresent)
+            {
+                foreach (var e in XElement.Parse(section.SectionInformation.GetRawXml()).Elements("add"))
+                    values[(string)e.Attribute("key")] = (string)e.Attribute("value");
+            }
+            return values;
+        }
+
         /// <summary>Whether the request came from outside the intranet ranges (set by the first middleware).</summary>
         public static bool IsInternetRequest(this IOwinContext context)
         {
@@ -100,6 +132,12 @@ namespace PrilaNex.Web
         public static ListItems<T> WrapInList<T>(this IEnumerable<T> items, bool hasMore)
         {
             return new ListItems<T> { Items = items.ToList(), HasMore = hasMore };
+        }
+
+        /// <summary>A page of a list that can be paged both ways: HasMore tells of a next page, HasPrev of a previous one.</summary>
+        public static ListItems<T> WrapInList<T>(this IEnumerable<T> items, bool hasNext, bool hasPrev)
+        {
+            return new ListItems<T> { Items = items.ToList(), HasMore = hasNext, HasPrev = hasPrev };
         }
     }
 }
