@@ -1,4 +1,8 @@
 using System;
+using Xunit;
+
+// Windows Forms under Mono keeps one UI state per process: tests that show forms must not run beside each other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PrilaNex.Tests
 {
