@@ -5,7 +5,6 @@ using PrilaNex.Database;
 using PrilaNex.AppModel;
 using System.Threading.Tasks;
 using PrilaNex.AppModel.Sql;
-using Database;
 using System.Linq;
 using PrilaNex.net;
 using PrilaNex.AppModel.Api;
@@ -106,7 +105,7 @@ namespace PrilaNex.Web.Controllers {
                     }
 
                     try {
-                        return WrapInList(conn.GetTableAndViewNames(schema));
+                        return WrapInList(conn.GetTableAndViewNames(schema, true));
                     } catch (Exception x) {
                         throw new ApiException(HttpStatusCode.InternalServerError, "Failed to get table and view names", x);
                     }
