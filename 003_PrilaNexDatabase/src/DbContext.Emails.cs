@@ -108,7 +108,8 @@ namespace PrilaNex.Database
 
         /// <summary>
         /// Queues a run of the activity for each received email not yet queued, the email's file
-        /// given as the email input, for the user of the activity's schedule (0 without one).
+        /// given as the email input, for the user of the activity's schedule (0 without one); a
+        /// single-run activity gets them all, AcquireRuns takes them one at a time.
         /// </summary>
         public void QueueActivityRunsForEmails(long activityId, long activityVersion, long emailInputId, double time)
         {
@@ -116,8 +117,8 @@ namespace PrilaNex.Database
             var userId = Connection.QuerySingleOrDefault<long?>(_QueryStore["GetActivityScheduleUserQuery"], new { activityId }, Transaction) ?? 0;
             foreach (var record in records)
             {
-                QueueActivityRunAsync(activityId, activityVersion, new[] { new ActivityRunInput { ActivityId = activityId, ActivityParameterId = emailInputId, FileId = record.FileId } },
-                    userId, time).GetAwaiter().GetResult();
+                InsertQueuedRunAsync(activityId, activityVersion, new[] { new ActivityRunInput { ActivityId = activityId, ActivityParameterId = emailInputId, FileId = record.FileId } },
+                    userId, time, null, ActivityRunType.Normal, null, ActivityRunStatus.Queued, null, null, null).GetAwaiter().GetResult();
                 Connection.Execute(_QueryStore["UpsertEmailTriggerRecordQuery"], new { activityId, id = record.Id, fileId = record.FileId, receivedTime = record.ReceivedTime, queued = true }, Transaction);
             }
         }

@@ -31,6 +31,13 @@ namespace PrilaNex.Database
                 throw new QueueActivityException(1, FormattableString.Invariant($"Activity version was changed before it could be queued (version {activityVersion}, now {current.Version})"));
             if (current != null && current.SingleRun && current.Pending)
                 throw new QueueActivityException(2, "Simultaneous runs are not allowed for activity");
+            return await InsertQueuedRunAsync(activityId, activityVersion, inputs, executionUserId, requestedDate, additionalRunId, runType, linkId, status, draftId, info, server).ConfigureAwait(false);
+        }
+
+        /// <summary>Queues the run without QueueActivityRunAsync's checks (runs of received emails wait their turn in AcquireRuns).</summary>
+        async Task<ActivityRun> InsertQueuedRunAsync(long activityId, long activityVersion, IEnumerable<ActivityRunInput> inputs, long executionUserId, double requestedDate,
+            long? additionalRunId, ActivityRunType runType, long? linkId, ActivityRunStatus status, long? draftId, ActivityRunInfo info, Guid? server)
+        {
             var run = await Connection.QuerySingleOrDefaultAsync<ActivityRun>(_QueryStore["QueueActivityRunQuery"], new
             {
                 activityId,

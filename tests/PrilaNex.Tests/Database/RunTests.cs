@@ -61,5 +61,24 @@ namespace PrilaNex.Tests.Database
                 Assert.NotEqual(run.Id, db.QueueActivityRunAsync(activity.Id).Result.Id);
             }
         }
+
+        [Fact]
+        public void EmailsOfASingleRunActivityAllQueueAndRunOneAtATime()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                var activity = db.CreateActivityAsync("Mail", "", true, "G", "F", 0, ActivityType.Workbook, "h", new MemoryStream(new byte[] { 1 }), null,
+                    new[] { new ActivityInput { Name = "Email" } }, new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                var inputId = db.GetActivityInputsAsync(activity.Id).Result.Single().Id;
+                foreach (var id in new[] { "m1", "m2" })
+                    db.InsertOrUpdateEmailTriggerRecord(activity.Id, id, db.UploadFileEntry(id + ".eml", new MemoryStream(new byte[] { 2 }), 10).Id, 10, false);
+
+                db.QueueActivityRunsForEmails(activity.Id, activity.Version, inputId, 11);
+                Assert.All(db.GetEmailTriggerRecords(0, new[] { activity.Id }), r => Assert.True(r.Queued));
+                Assert.Single(db.AcquireRuns(Guid.NewGuid().ToString(), 5, 12, 0, null, null, null, null, 1, out _), r => r.ActivityId == activity.Id);
+                Assert.DoesNotContain(db.AcquireRuns(Guid.NewGuid().ToString(), 5, 13, 0, null, null, null, null, 1, out _), r => r.ActivityId == activity.Id);
+            }
+        }
     }
 }
