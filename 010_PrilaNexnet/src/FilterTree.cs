@@ -39,7 +39,7 @@ namespace PrilaNex.net
             }
 
             public ColumnInfo(Microsoft.Office.Interop.Excel.Range reference)
-                : base(CalculationHelper.FullAddress(reference, true, true), string.Empty)
+                : base(CalculationHelper.FullAddress(reference, rowAbs: true, colAbs: true, includeBookName: true), string.Empty)
             {
                 Reference = reference;
                 Column = reference.Column;
@@ -115,7 +115,7 @@ namespace PrilaNex.net
 
                 if (Reference != null)
                 {
-                    return CalculationHelper.FullAddress(Reference, true, true);
+                    return CalculationHelper.FullAddress(Reference, rowAbs: true, colAbs: true, includeBookName: true);
                 }
 
                 return Value;
@@ -150,7 +150,7 @@ namespace PrilaNex.net
                         RelativeTo: System.Type.Missing];
                 }
 
-                return CalculationHelper.FullAddress(_DataRangeHeadCell, true, true);
+                return CalculationHelper.FullAddress(_DataRangeHeadCell, rowAbs: true, colAbs: true, includeBookName: true);
             }
 
             public void SetDataRange(Microsoft.Office.Interop.Excel.Range range, bool retainHeadersInfo, ref bool showHeadersAboveData,
@@ -1890,7 +1890,7 @@ namespace PrilaNex.net
                                 ReferenceStyle: XlReferenceStyle.xlA1,
                                 External: System.Type.Missing,
                                 RelativeTo: System.Type.Missing]
-                            : CalculationHelper.FullAddress(range, true, true);
+                            : CalculationHelper.FullAddress(range, rowAbs: true, colAbs: true, includeBookName: true);
                     }
 
                     return condition.Operator.ToFormula(sheetText);
