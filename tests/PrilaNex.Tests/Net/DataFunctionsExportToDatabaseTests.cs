@@ -1,0 +1,112 @@
+using System;
+using Npgsql;
+using PrilaNex.AppModel;
+using PrilaNex.net;
+using Xunit;
+using static PrilaNex.Tests.Net.DataFunctionsEngine;
+
+namespace PrilaNex.Tests.Net
+{
+    // ExportToDatabase.SK (UpdateOrInsert) and DeleteRowsFromTable.SK on the local PostgreSQL: the rows
+    // go through a temporary table, each row reports what happened to it, and the run's end commits.
+    [Collection("NativeEngine")]
+    public class DataFunctionsExportToDatabaseTests
+    {
+        [Fact]
+        public void UpsertInsertsThenUpdatesOnlyChangedRows()
+        {
+            Load();
+            var table = "df_export_" + Guid.NewGuid().ToString("N");
+            using (var admin = new NpgsqlConnection(TestDb.ServerConnectionString))
+            {
+                admin.Open();
+                new NpgsqlCommand($"create table {table} (id integer primary key, name text, qty double precision default 7)", admin).ExecuteNonQuery();
+                try
+                {
+                    DataFunctions.ConnectionProvider = new ConnectionProvider(null, null, null, null, null, null, null);
+                    object[,] info = {
+                        { "id", "name", "qty" },
+                        { "integer", "text", "double precision" },
+                        { "FALSE", "TRUE", "TRUE" },
+                        { "", "", "DEFAULT" },
+                        { "PRIMARY", "", "" } };
+                    Assert.Equal(new object[] { "INSERT", "INSERT" }, Export(table, info, new object[,] { { 1.0, "pen", 2.0 }, { 2.0, "ink", null } }));
+                    Assert.Equal(new object[] { "UPDATE", "NONE" }, Export(table, info, new object[,] { { 1.0, "pencil", 2.0 }, { 2.0, "ink", 7.0 } }));
+                    DataFunctions.ConnectionProvider.Complete(OverallRunStatus.Success);
+
+                    using (var reader = new NpgsqlCommand($"select string_agg(id || ':' || name || ':' || qty, ',' order by id) from {table}", admin).ExecuteReader())
+                    {
+                        Assert.True(reader.Read());
+                        // The null quantity of the first export took the column default.
+                        Assert.Equal("1:pencil:2,2:ink:7", reader.GetString(0));
+                    }
+                }
+                finally
+                {
+                    // A failed export leaves its connection's transaction open: roll it back first.
+                    DataFunctions.ConnectionProvider.Complete(OverallRunStatus.Error);
+                    new NpgsqlCommand($"drop table if exists {table}", admin).ExecuteNonQuery();
+                }
+            }
+        }
+
+        [Fact]
+        public void DeleteRowsByKeyReportsEachRowAndTheDeletedValues()
+        {
+            Load();
+            var table = "df_delete_" + Guid.NewGuid().ToString("N");
+            using (var admin = new NpgsqlConnection(TestDb.ServerConnectionString))
+            {
+                admin.Open();
+                new NpgsqlCommand($"create table {table} (id integer primary key, name text); insert into {table} values (1, 'pen'), (2, 'ink'), (3, 'pad')", admin).ExecuteNonQuery();
+                try
+                {
+                    DataFunctions.ConnectionProvider = new ConnectionProvider(null, null, null, null, null, null, null);
+                    using (var columnInfo = Array(new object[,] { { "id", "name" }, { "integer", "text" }, { "FALSE", "TRUE" }, { "", "" }, { "PRIMARY", "" } }))
+                    using (var keys = Array(new object[,] { { 3.0 }, { 9.0 }, { 1.0 } }))
+                    using (var keyColumn = Array(new object[,] { { 0.0 } }))
+                    using (var output = Array(new object[,] { { 1.0 } }))
+                    using (var none = new ExpressionValue())
+                    using (var result = new ExpressionValue())
+                    {
+                        var code = DataFunctions.DeleteRowsFromTable(IntPtr.Zero, "PostgreSQL", TestDb.ServerConnectionString, table, columnInfo.Address, keyColumn.Address, output.Address,
+                            "", none.Address, none.Address, keys.Address, keys.Address, result.Address, out _, out _);
+                        Assert.Equal(ErrorCode.Success, code);
+                        var cells = Cells(result);
+                        Assert.Equal("DELETE", cells[0, 0]);
+                        Assert.Equal("pad", cells[0, 1]);
+                        Assert.Equal("NONE", cells[1, 0]);
+                        Assert.Equal(ErrorType.CellNotFound, ErrorTypeMethods.ToErrorType(cells[1, 1]));
+                        Assert.Equal("pen", cells[2, 1]);
+                    }
+                    DataFunctions.ConnectionProvider.Complete(OverallRunStatus.Success);
+                    Assert.Equal("ink", new NpgsqlCommand($"select string_agg(name, ',') from {table}", admin).ExecuteScalar());
+                }
+                finally
+                {
+                    DataFunctions.ConnectionProvider.Complete(OverallRunStatus.Error);
+                    new NpgsqlCommand($"drop table if exists {table}", admin).ExecuteNonQuery();
+                }
+            }
+        }
+
+        static object[] Export(string table, object[,] info, object[,] rows)
+        {
+            using (var columnInfo = Array(info))
+            using (var data = Array(rows))
+            using (var input = Array(new object[,] { { 0.0, 1.0, 2.0 } }))
+            using (var keys = Array(new object[,] { { 0.0 } }))
+            using (var none = new ExpressionValue())
+            using (var result = new ExpressionValue())
+            {
+                var code = DataFunctions.ExportToDatabase(IntPtr.Zero, "PostgreSQL", TestDb.ServerConnectionString, table, columnInfo.Address, "UpdateOrInsert",
+                    rows.GetLength(0), rows.GetLength(1), data.Address, input.Address, none.Address, keys.Address, none.Address, 0, 0, IntPtr.Zero,
+                    result.Address, out var messagePtr, out int messageLength);
+                Assert.Equal("", messageLength == 0 ? "" : System.Runtime.InteropServices.Marshal.PtrToStringUni(messagePtr, messageLength));
+                Assert.Equal(ErrorCode.Success, code);
+                var cells = Cells(result);
+                return new[] { cells[0, 0], cells[1, 0] };
+            }
+        }
+    }
+}
