@@ -156,6 +156,48 @@ alter table sk.""EmailRetryRecords"" add primary key (""ActivityRunId"", ""NextA
 insert into sk.""Users"" (""UserName"", ""Source"", ""Enabled"") values ('sk.Anonymous', 'Local', true) on conflict do nothing;
 ";
 
+        /// <summary>
+        /// Revision 3: the catalogue of the product's own rights (011 Schema.cs Right), without keys,
+        /// so they can be listed, granted and managed on a new database.
+        /// </summary>
+        const string Revision3 = @"
+insert into sk.""Rights"" (""Name"", ""Description"") values
+('sk.Admin', 'Administer everything'),
+('sk.ManageUsers', 'Manage users'),
+('sk.CreateRoles', 'Create roles'),
+('sk.ManageUserRoles', 'Manage the roles of users'),
+('sk.DefineRights', 'Define rights'),
+('sk.ManageUserRights', 'Grant and deny rights'),
+('sk.ManageUserPasswords', 'Manage the passwords of users'),
+('sk.CreateActivity', 'Create activities'),
+('sk.EditActivity', 'Edit activities'),
+('sk.ViewActivity', 'View activities'),
+('sk.ViewActivityFile', 'View the files of activities'),
+('sk.RunActivity', 'Run activities'),
+('sk.RunActivityLink', 'Run activity links'),
+('sk.PurgeActivityRuns', 'Purge activity runs'),
+('sk.CreateActivitySchema', 'Create modules'),
+('sk.CreateViews', 'Create table views'),
+('sk.EditViews', 'Edit table views'),
+('sk.RunViews', 'Use table views'),
+('sk.ViewSecurityMatrix', 'View the security matrix'),
+('sk.ViewSecurityActions', 'View security actions'),
+('sk.InternetAccess', 'Sign in from the internet'),
+('sk.ViewDocument', 'View documents'),
+('sk.EditDocument', 'Edit documents'),
+('sk.ViewExternalConnections', 'View external connections'),
+('sk.ReadGuideRepo', 'Read the guide repository'),
+('sk.WriteGuideRepo', 'Write the guide repository'),
+('sk.ReadDocsRepo', 'Read documentation repositories'),
+('sk.WriteDocsRepo', 'Write documentation repositories')
+on conflict do nothing;
+";
+
+        /// <summary>What takes revision 3 back: the catalogue entries it added.</summary>
+        const string Downgrade3 = @"
+delete from sk.""Rights"" where ""Name"" in ('sk.Admin', 'sk.ManageUsers', 'sk.CreateRoles', 'sk.ManageUserRoles', 'sk.DefineRights', 'sk.ManageUserRights', 'sk.ManageUserPasswords', 'sk.CreateActivity', 'sk.EditActivity', 'sk.ViewActivity', 'sk.ViewActivityFile', 'sk.RunActivity', 'sk.RunActivityLink', 'sk.PurgeActivityRuns', 'sk.CreateActivitySchema', 'sk.CreateViews', 'sk.EditViews', 'sk.RunViews', 'sk.ViewSecurityMatrix', 'sk.ViewSecurityActions', 'sk.InternetAccess', 'sk.ViewDocument', 'sk.EditDocument', 'sk.ViewExternalConnections', 'sk.ReadGuideRepo', 'sk.WriteGuideRepo', 'sk.ReadDocsRepo', 'sk.WriteDocsRepo');
+";
+
         /// <summary>What takes revision 2 back, for an older version that finds it.</summary>
         const string Downgrade2 = @"
 drop table if exists sk.""ChecklistInputMappings"";
@@ -169,13 +211,13 @@ drop table if exists sk.""AuthProviderTokens"";
 ";
 
         /// <summary>The SQL of each revision, index 0 holding revision 1.</summary>
-        internal static readonly string[] Revisions = { Revision1, Revision2 };
+        internal static readonly string[] Revisions = { Revision1, Revision2, Revision3 };
 
         /// <summary>
         /// What takes each revision back (null: nothing to undo), kept in sk.DowngradeScripts when
         /// the revision is applied, so an older version can run it.
         /// </summary>
-        internal static readonly string[] Downgrades = { null, Downgrade2 };
+        internal static readonly string[] Downgrades = { null, Downgrade2, Downgrade3 };
 
         internal static int Latest => Revisions.Length;
     }

@@ -34,5 +34,21 @@ namespace PrilaNex.Tests.Database
                 Assert.False(db.HasAccessAsync(other, false, Right.ViewActivity).Result);
             }
         }
+
+        [Fact]
+        public void ProductRightsCanBeManagedOnANewDatabase()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                long manager = db.InsertUserAsync("max", "Local", "Max", null, "M", null, null, null, null, null, null, null, "", "").Result;
+                long other = db.InsertUserAsync("liz", "Local", "Liz", null, "L", null, null, null, null, null, null, null, "", "").Result;
+                db.GrantUserRights(manager, Right.ManageUserRights, "", "");
+
+                // The web's grant endpoint asks this before granting sk.RunActivity.
+                Assert.Single(db.CanManageRightAsync(manager, false, Right.RunActivity).Result);
+                Assert.Empty(db.CanManageRightAsync(other, false, Right.RunActivity).Result);
+            }
+        }
     }
 }
