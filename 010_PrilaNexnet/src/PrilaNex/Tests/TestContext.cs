@@ -279,7 +279,7 @@ namespace PrilaNex.Tests
                 TestCaseInfo test;
                 if (context.SourceFolder == null)
                 {
-                    Workbook wb = app.ActiveWorkbook;
+                    Microsoft.Office.Interop.Excel.Workbook wb = app.ActiveWorkbook;
                     string wbRefFolder = Path.Combine(referenceFolder, context.Name);
                     Directory.CreateDirectory(wbRefFolder);
                     // The dump is taken from whatever workbook is active in Excel; wb is not
@@ -316,7 +316,7 @@ namespace PrilaNex.Tests
                         string ext = Path.GetExtension(file);
                         if (StringUtils.EqualsI(ext,".xls") || StringUtils.EqualsI(ext, ".xlsx"))
                         {
-                            Workbook wb = app.Workbooks.Open(file);
+                            Microsoft.Office.Interop.Excel.Workbook wb = app.Workbooks.Open(file);
                             string wbFolder = Path.GetDirectoryName(file);
                             string fileName = Path.GetFileNameWithoutExtension(file).Trim();
                             // The workbook's folder relative to the source root is appended to the
