@@ -76,7 +76,9 @@ namespace PrilaNex.AppModel
         ExtAppProcedure, ExternalApp, ExtApp = ExternalApp, ExternalProgram = ExternalApp,
         Analysis, SavedAnalysis, SavedAnalysisReport, AutomatedLook, FlowchartReport, PivotTableQuery, Query,
         Report, Dashboard, Workflow, WorkflowActivity, LinkActivity, APIIntegration, Antelope, Java,
-        Table, TransformationView, Apply, SystemConfig, Initialize
+        Table, TransformationView, Apply, SystemConfig,
+        // 012 StartupUtils saves the web's .NET plugin procedures under this name; the runner saves the same ones as DotNet.
+        Initialize = DotNetProcedure
     }
 
     /// <summary>What an activity input accepts.</summary>
