@@ -73,7 +73,7 @@ namespace PrilaNex.AppModel
     {
         Activity, ExcelActivity = Activity, Workbook = Activity, ExcelWorkbook = Activity, LocalExcel = Activity,
         Procedure, StoredProcedure, DotNetProcedure, DotNet = DotNetProcedure, DotNetPlugin = DotNetProcedure,
-        ExtAppProcedure, ExternalApp, ExtApp = ExternalApp, ExternalProgram = ExternalApp,
+        ExternalApp, ExtApp = ExternalApp, ExternalProgram = ExternalApp, ExtAppProcedure = ExternalApp,
         Analysis, SavedAnalysis, SavedAnalysisReport, AutomatedLook, FlowchartReport, PivotTableQuery, Query,
         Report, Dashboard, Workflow, WorkflowActivity, LinkActivity, APIIntegration, Antelope, Java,
         Table, TransformationView, Apply, SystemConfig,
