@@ -59,14 +59,14 @@ namespace PrilaNex.net
         
         /// <summary>
         /// Returns true when a login dialog was shown or queued, and false when a session already
-        /// exists. In the queued case the dialog runs later as an Excel macro, so the return comes
+        /// exists (unless force asks for the dialog all the same). In the queued case the dialog runs later as an Excel macro, so the return comes
         /// before the user signs in. When onExcelThread is false, the callback is posted back to
         /// the caller's SynchronizationContext, and that context must be non-null for the Post to
         /// work.
         /// </summary>
-        public static bool LoginPromptReqired(Action afterLoginAttempt = null, bool onExcelThread = true)
+        public static bool LoginPromptReqired(Action afterLoginAttempt = null, bool onExcelThread = true, bool force = false)
         {
-            if (IsLoggedIn)
+            if (IsLoggedIn && !force)
             {
                 afterLoginAttempt?.Invoke();
                 return false;

@@ -28,19 +28,47 @@ namespace ExcelHost
             ExcelApplication.Current = app;
             ExcelDnaUtil.Application = app;
             ExcelDnaUtil.XllPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrilaNex.xll");
-            Workbook book = app.Workbooks.Add();
+            Microsoft.Office.Interop.Excel.Workbook book = app.Workbooks.Add();
             Worksheet sheet = book.ActiveSheet;
 
             // The engine loads the add-in.
             NativeEngine.Load();
             Console.WriteLine("xlAutoOpen: " + NativeEngine.Call("XlAddIn_XlAutoOpen"));
-            new PrilaNexRibbon().OnLoad(new RibbonUI());
+            try
+            {
+                new PrilaNexRibbon().OnLoad(new RibbonUI());
+                Console.WriteLine("ribbon: loaded");
+            }
+            catch (TypeInitializationException e) when (e.InnerException is TypeLoadException)
+            {
+                // The ribbon holds the licence view model, a WPF type: a runtime without WPF
+                // (Mono) cannot load it, and Excel would show no ribbon.
+                Console.WriteLine("ribbon: not loaded, " + e.InnerException.Message);
+            }
+
+            // The engine starts a calculation run (the add-in sets up its connections then)...
+            bool started = false;
+            try
+            {
+                var start = new object[] { IntPtr.Zero, IntPtr.Zero, 1, 0, 0 };
+                NativeEngine.Call("CalculationHelper_StartCalculation", start);
+                Console.WriteLine("StartCalculation: continue " + start[4]);
+                started = true;
+            }
+            catch (System.IO.FileNotFoundException e)
+            {
+                // Starting a run may prompt the user (WPF): without WPF (Mono) only its set-up of
+                // the database connections is done.
+                Console.WriteLine("StartCalculation: " + e.Message);
+                typeof(CallbackInfo).Assembly.GetType("PrilaNex.net.CalculationHelper")
+                    .GetMethod("InitializeDbConnectionProvider").Invoke(null, null);
+            }
 
             int row = 1;
             File.WriteAllText(Path.Combine(work, "people.json"), "{\"people\":[{\"name\":\"Ann\",\"age\":41},{\"name\":\"Bo\",\"age\":7}]}");
-            row = Show(sheet, row, "QueryJsonFile", Query("DataFunctions_QueryJsonFile", "people.json", "people", null));
+            row = Show(sheet, row, "QueryJsonFile", Query("DataFunctions_QueryJsonFile", Path.Combine(work, "people.json"), "people", null, EngineValues.Array(new object[,] { { "name", "age" } })));
             File.WriteAllText(Path.Combine(work, "people.xml"), "<people><person><name>Ann</name><age>41</age></person><person><name>Bo</name><age>7</age></person></people>");
-            row = Show(sheet, row, "QueryXmlFile", Query("DataFunctions_QueryXmlFile", "people.xml", "people/person", EngineValues.Scalar(Type.Missing)));
+            row = Show(sheet, row, "QueryXmlFile", Query("DataFunctions_QueryXmlFile", Path.Combine(work, "people.xml"), "people/person", IntPtr.Zero, EngineValues.Array(new object[,] { { "name", "age" } })));
 
             string zip = Path.Combine(work, "notes.zip");
             File.Delete(zip);
@@ -48,30 +76,36 @@ namespace ExcelHost
             using (var writer = new StreamWriter(archive.CreateEntry("notes/readme.txt").Open()))
                 writer.Write("from the zip");
             IntPtr extracted = EngineValues.Scalar();
-            Console.WriteLine("ExtractZip: " + NativeEngine.Call("DataFunctions_ExtractZip", IntPtr.Zero, "notes.zip", null, "unzipped", 1, extracted));
+            Console.WriteLine("ExtractZip: " + NativeEngine.Call("DataFunctions_ExtractZip", IntPtr.Zero, zip, null, Path.Combine(work, "unzipped"), 1, extracted));
             row = Show(sheet, row, "ExtractZip", extracted);
+
+            var hash = new object[] { "abc", "SHA256", "Text", "Hex", IntPtr.Zero, 0, IntPtr.Zero, 0, 0 };
+            Console.WriteLine("HashText: " + NativeEngine.Call("DataFunctions_HashText", hash) + " " + EngineValues.Message((IntPtr)hash[4], (int)hash[5]));
 
             if (args.Length > 0)
             {
                 IntPtr result = EngineValues.Scalar();
-                var call = new object[] { IntPtr.Zero, "PostgreSQL", args[0], "Query", "select 1 as one, 'two' as two", null,
-                    EngineValues.Scalar(Type.Missing), EngineValues.Scalar(Type.Missing), EngineValues.Scalar(Type.Missing), EngineValues.Scalar(Type.Missing), result, IntPtr.Zero, 0 };
+                var call = new object[] { IntPtr.Zero, "PostgreSQL", args[0], "Parameterized", "select 1 as one, 'two' as two", "",
+                    EngineValues.Scalar(Type.Missing), EngineValues.Scalar(Type.Missing), IntPtr.Zero, IntPtr.Zero, result, IntPtr.Zero, 0 };
                 Console.WriteLine("QueryDatabase: " + NativeEngine.Call("DataFunctions_QueryDatabase", call) + " " + EngineValues.Message((IntPtr)call[11], (int)call[12]));
                 row = Show(sheet, row, "QueryDatabase", result);
             }
 
+            // ...and completes it.
+            if (started)
+                Console.WriteLine("CompleteCalculation: " + NativeEngine.Call("CalculationHelper_CompleteCalculation"));
             foreach (var report in EngineState.StatusReports)
                 Console.WriteLine("status " + report.Code + ": " + report.Message);
             return 0;
         }
 
-        /// <summary>Calls a Query*File export: file, start node, no column headers; gives the result value.</summary>
-        static IntPtr Query(string export, string file, string startNode, IntPtr? namespaces)
+        /// <summary>Calls a Query*File export: file, start node, the columns to take (namespaces for XML); gives the result value.</summary>
+        static IntPtr Query(string export, string file, string startNode, IntPtr? namespaces, IntPtr columns)
         {
             IntPtr result = EngineValues.Scalar();
             var call = namespaces == null
-                ? new object[] { IntPtr.Zero, file, 0, startNode, EngineValues.Scalar(Type.Missing), 0, result, IntPtr.Zero, 0, 0 }
-                : new object[] { IntPtr.Zero, file, 0, startNode, EngineValues.Scalar(Type.Missing), 0, namespaces.Value, result, IntPtr.Zero, 0, 0 };
+                ? new object[] { IntPtr.Zero, file, 0, startNode, columns, 0, result, IntPtr.Zero, 0, 0 }
+                : new object[] { IntPtr.Zero, file, 0, startNode, columns, 0, namespaces.Value, result, IntPtr.Zero, 0, 0 };
             object code = NativeEngine.Call(export, call);
             int last = call.Length - 1;
             Console.WriteLine(export.Substring(export.IndexOf('_') + 1) + ": " + code + " " + EngineValues.Message((IntPtr)call[last - 2], (int)call[last - 1]));

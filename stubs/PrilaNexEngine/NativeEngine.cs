@@ -63,18 +63,47 @@ namespace PrilaNex.Engine
             table = (CallbackInfo)boxed;
 
             Type interop = managed.GetType("PrilaNex.net.InteropHelper");
-            var initializers = interop != null
-                ? new[] { interop.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static) }
-                : typeof(CallbackInfo).GetFields().Select(f => f.Name.Substring(0, f.Name.IndexOf('_'))).Distinct()
-                    .Select(name => managed.GetType("PrilaNex.net." + name)?.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(CallbackInfo).MakeByRefType() }, null))
-                    .Where(m => m != null).ToArray();
-            foreach (MethodInfo init in initializers)
+            if (interop != null)
             {
-                var args = new object[] { table };
-                init.Invoke(null, args);
-                table = (CallbackInfo)args[0];
+                try
+                {
+                    var args = new object[] { table };
+                    interop.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
+                    table = (CallbackInfo)args[0];
+                }
+                catch (TargetInvocationException e) when (e.InnerException is TypeLoadException)
+                {
+                    // A runtime without WPF (Mono) cannot load the window types InteropHelper
+                    // names: the wrappers are initialized one by one and exports are called by name.
+                    InitializeWrappers();
+                }
             }
+            else
+                InitializeWrappers();
             loaded = true;
+        }
+
+        /// <summary>Each wrapper class's Initialize (the classes this runtime can load).</summary>
+        static void InitializeWrappers()
+        {
+            foreach (string name in typeof(CallbackInfo).GetFields().Select(f => f.Name.Substring(0, f.Name.IndexOf('_'))).Distinct())
+            {
+                try
+                {
+                    MethodInfo init = managed.GetType("PrilaNex.net." + name)?.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(CallbackInfo).MakeByRefType() }, null);
+                    if (init == null)
+                        continue;
+                    var args = new object[] { table };
+                    init.Invoke(null, args);
+                    table = (CallbackInfo)args[0];
+                }
+                catch (TypeLoadException)
+                {
+                }
+                catch (TargetInvocationException e) when (e.InnerException is TypeLoadException)
+                {
+                }
+            }
         }
 
         /// <summary>
@@ -86,7 +115,7 @@ namespace PrilaNex.Engine
             Load();
             IntPtr ptr = (IntPtr)typeof(CallbackInfo).GetField(export).GetValue(table);
             if (ptr == IntPtr.Zero)
-                throw new InvalidOperationException("The add-in exports no " + export);
+                return CallByName(export, args);
             string name = export.Substring(export.IndexOf('_') + 1) + "Delegate";
             Type delegateType = managed.GetType("PrilaNex.net.InteropHelper")?.GetNestedType(name, BindingFlags.Public | BindingFlags.NonPublic)
                 ?? LoadableTypes().Select(t => t.GetNestedType(name, BindingFlags.Public | BindingFlags.NonPublic)).First(t => t != null);
@@ -126,6 +155,29 @@ namespace PrilaNex.Engine
             var types = invoke.GetParameters().Select(p => IsBuffer(p) ? typeof(IntPtr) : p.ParameterType).ToList();
             types.Add(invoke.ReturnType);
             return Expression.GetDelegateType(types.ToArray());
+        }
+
+        /// <summary>
+        /// An export InteropHelper did not publish (it could not run here) is the static method of
+        /// the same name of its class, called with the same arguments.
+        /// </summary>
+        static object CallByName(string export, object[] args)
+        {
+            int split = export.IndexOf('_');
+            Type owner = managed.GetType("PrilaNex.net." + export.Substring(0, split));
+            MethodInfo method = owner?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+                .FirstOrDefault(m => m.Name == export.Substring(split + 1) && m.GetParameters().Length == args.Length);
+            if (method == null)
+                throw new InvalidOperationException("The add-in exports no " + export);
+            try
+            {
+                return method.Invoke(null, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
         }
 
         static Delegate NotInStandIn(Type delegateType, string name)

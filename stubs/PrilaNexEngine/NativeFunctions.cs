@@ -366,6 +366,11 @@ namespace PrilaNex.Engine
             });
         }
 
+        // ---- the worksheet engine ----
+
+        /// <summary>The ';'-separated names of the engine's functions that return arrays: the stand-in computes no worksheet functions.</summary>
+        static string CalculationHandler_getArrayFunctionNames() => string.Empty;
+
         // ---- Excel's C API ----
 
         /// <summary>xlEventRegister: the macro is recorded for the event; TRUE.</summary>
