@@ -63,6 +63,25 @@ namespace PrilaNex.Tests.Database
         }
 
         [Fact]
+        public void RunAndActivityPagesCarryTheActivityLinks()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                Activity Make(string name) => db.CreateActivityAsync(name, "", false, "G", "F", 0, ActivityType.Workbook, "h", new MemoryStream(new byte[] { 1 }), null,
+                    new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                var source = Make("Source");
+                var link = db.CreateActivityLinkAsync(source.Id, Make("Target").Id, "[]", "Next").Result;
+                var run = db.QueueActivityRunAsync(source.Id).Result;
+
+                // ActivitiesController.14 finds the link of a link run among the run's links.
+                Assert.Equal(link.Id, db.GetActivityRunAsync(run.Id).Result.ActivityLinks.Single().Id);
+                Assert.Equal("Target", db.GetActivityDetailsAsync(source.Id, true).Result.ActivityLinks.Single().LinkedActivityName);
+                Assert.Null(db.GetActivityDetailsAsync(source.Id, false).Result.ActivityLinks);
+            }
+        }
+
+        [Fact]
         public void EmailsOfASingleRunActivityAllQueueAndRunOneAtATime()
         {
             using (var conn = fresh.Open())
