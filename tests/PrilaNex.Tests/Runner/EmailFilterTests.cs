@@ -1,0 +1,64 @@
+using System.Reflection;
+using System.Runtime.Serialization;
+using MailKit;
+using MimeKit;
+using PrilaNex.ActivityRunner;
+using PrilaNex.AppModel;
+using Xunit;
+
+namespace PrilaNex.Tests.Runner
+{
+    // The IMAP connection's trigger filter (EmailChecker.IMAPConnection.Filter) on one message's headers.
+    public class EmailFilterTests
+    {
+        static readonly MessageSummary Message = CreateMessage();
+
+        static MessageSummary CreateMessage()
+        {
+            var message = new MessageSummary(0) { Envelope = new Envelope { Subject = "  Monthly Sales report " } };
+            message.Envelope.From.Add(new MailboxAddress("", "alice@corp.example"));
+            message.Envelope.To.Add(new MailboxAddress("", "bob@corp.example"));
+            message.Envelope.Cc.Add(new MailboxAddress("", "carol@partner.example"));
+            return message;
+        }
+
+        static bool Matches(EmailFilterCondition condition)
+        {
+            var imap = typeof(EmailChecker).GetNestedType("IMAPConnection", BindingFlags.NonPublic);
+            var filter = imap.GetMethod("Filter", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(IMessageSummary), typeof(EmailFilterCondition) }, null);
+            return (bool)filter.Invoke(FormatterServices.GetUninitializedObject(imap), new object[] { Message, condition });
+        }
+
+        static EmailFilterCondition Leaf(EmailFilterField field, EmailFilterOperation op, string value)
+            => new EmailFilterCondition { Criterion = new EmailFilterCriterion { Field = field, Operation = op, Value = value } };
+
+        [Theory]
+        [InlineData(EmailFilterField.From, EmailFilterOperation.Equals, "ALICE@corp.example", true)]
+        [InlineData(EmailFilterField.To, EmailFilterOperation.StartsWith, "bob@", true)]
+        [InlineData(EmailFilterField.Cc, EmailFilterOperation.EndsWith, "@PARTNER.example", true)]
+        [InlineData(EmailFilterField.Subject, EmailFilterOperation.Equals, "monthly sales report", true)]
+        [InlineData(EmailFilterField.Subject, EmailFilterOperation.Contains, "SALES", true)]
+        [InlineData(EmailFilterField.Subject, EmailFilterOperation.MatchesRegex, "^Monthly .* report$", true)]
+        [InlineData(EmailFilterField.Subject, EmailFilterOperation.StartsWith, "Weekly", false)]
+        [InlineData(EmailFilterField.To, EmailFilterOperation.Equals, "carol@partner.example", false)]
+        public void EachOperationMatchesTheField(EmailFilterField field, EmailFilterOperation op, string value, bool expected)
+        {
+            Assert.Equal(expected, Matches(Leaf(field, op, value)));
+        }
+
+        [Theory]
+        [InlineData(LogicalOperation.And, false)]
+        [InlineData(LogicalOperation.Or, true)]
+        [InlineData(LogicalOperation.Not, true)]
+        [InlineData(LogicalOperation.Nor, false)]
+        public void OperationsJoinAMatchAndAMiss(LogicalOperation op, bool expected)
+        {
+            var condition = new EmailFilterCondition
+            {
+                Operation = op,
+                Conditions = new[] { Leaf(EmailFilterField.Subject, EmailFilterOperation.Contains, "sales"), Leaf(EmailFilterField.From, EmailFilterOperation.Equals, "mallory@evil.example") },
+            };
+            Assert.Equal(expected, Matches(condition));
+        }
+    }
+}
