@@ -27,7 +27,8 @@ namespace PrilaNex.ActivityRunner
             Url = setting("Url");
             ServesUI = bool.Parse(setting("ServesUI") ?? "false");
             Threads = int.Parse(setting("Threads") ?? System.Environment.ProcessorCount.ToString());
-            MemoryCapacity = double.Parse(setting("MemoryCapacity") ?? "100", System.Globalization.CultureInfo.InvariantCulture);
+            // The summed MemoryCost of the runs running at once stays within this; 0 sets no limit.
+            MemoryCapacity = double.Parse(setting("MemoryCapacity") ?? "0", System.Globalization.CultureInfo.InvariantCulture);
             // Windows in which no run is picked up, written "22:00-06:00; 12:00-13:00".
             SleepTimes = list("SleepTimes").Select(w => w.Split('-')).Select(p => (TimeSpan.Parse(p[0].Trim()), TimeSpan.Parse(p[1].Trim()))).ToList();
             AllowedUserId = string.IsNullOrEmpty(setting("AllowedUserId")) ? (long?)null : long.Parse(setting("AllowedUserId"));

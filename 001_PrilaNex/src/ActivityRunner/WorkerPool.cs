@@ -19,13 +19,13 @@ namespace PrilaNex.Contracts
     /// <summary>What the pool asks of the code that finds and does the work.</summary>
     public interface IWorkHandler<TWork, TId>
     {
-        /// <summary>Memory the pool may spend on the costs of the items running at once.</summary>
+        /// <summary>Memory the pool may spend on the costs of the items running at once; 0 sets no limit.</summary>
         double MemoryCapacity { get; }
 
         /// <summary>Runs once before any work is asked for; false means try again later.</summary>
         bool Initialize();
 
-        /// <summary>Up to maxUnits items costing at most maxMemoryCost; null when the poll failed. retryLater asks for a poll again soon.</summary>
+        /// <summary>Up to maxUnits items costing at most maxMemoryCost (0: no limit); null when the poll failed. retryLater asks for a poll again soon.</summary>
         IEnumerable<TWork> GetWork(int maxUnits, double maxMemoryCost, out bool retryLater);
 
         void DoWork(TWork work, CancellationToken token, Action<IReceiveMessage> registerReceiver);
@@ -154,10 +154,11 @@ namespace PrilaNex
                 lock (sync)
                 {
                     freeUnits = threads - running.Count;
-                    freeMemory = handler.MemoryCapacity - running.Values.Sum(j => j.MemoryCost);
+                    // A capacity of 0 sets no memory limit, and 0 is passed on as "no limit".
+                    freeMemory = handler.MemoryCapacity > 0 ? handler.MemoryCapacity - running.Values.Sum(j => j.MemoryCost) : 0;
                 }
                 var wait = PollInterval;
-                if (freeUnits > 0)
+                if (freeUnits > 0 && (handler.MemoryCapacity <= 0 || freeMemory > 0))
                 {
                     IEnumerable<TWork> work = null;
                     bool retryLater = false;
