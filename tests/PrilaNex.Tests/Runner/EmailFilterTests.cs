@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Serialization;
 using MailKit;
@@ -59,6 +60,24 @@ namespace PrilaNex.Tests.Runner
                 Conditions = new[] { Leaf(EmailFilterField.Subject, EmailFilterOperation.Contains, "sales"), Leaf(EmailFilterField.From, EmailFilterOperation.Equals, "mallory@evil.example") },
             };
             Assert.Equal(expected, Matches(condition));
+        }
+    
+        // A trigger that cannot work is dropped (null) when the checker loads the activities.
+        [Theory]
+        [InlineData(@"{""ConnectionName"":""inbox"",""EmailInputName"":""Mail""}", true)]
+        [InlineData(@"{""EmailInputName"":""Mail""}", false)]
+        [InlineData(@"{""ConnectionName"":""inbox"",""EmailInputName"":""Attachment""}", false)]
+        [InlineData(@"{""ConnectionName"":""inbox"",""EmailInputName"":""mail"",""Condition"":{""Conditions"":[{""Criterion"":{""Field"":""Subject"",""Operation"":""Contains"",""Value"":""x""}}]}}", false)]
+        [InlineData(@"{""ConnectionName"":""inbox"",""EmailInputName"":""mail"",""Condition"":{""Criterion"":{""Field"":""Subject"",""Operation"":""MatchesRegex"",""Value"":""(""}}}", false)]
+        [InlineData(@"{""ConnectionName"":""inbox"",""EmailInputName"":""mail"",""Condition"":{""Criterion"":{""Field"":""Subject"",""Operation"":""MatchesRegex"",""Value"":""^Sales""}}}", true)]
+        public void InvalidTriggersAreDropped(string triggerInfo, bool kept)
+        {
+            var activity = new Activity { Id = 4, Name = "Report", EmailTriggerInfo = triggerInfo, Inputs = new List<ActivityInput> { new ActivityInput { Id = 9, Name = "Mail" } } };
+            var triggerType = typeof(EmailChecker).GetNestedType("TriggerInfo", BindingFlags.NonPublic);
+            var trigger = triggerType.GetMethod("Create").Invoke(null, new object[] { activity });
+            Assert.Equal(kept, trigger != null);
+            if (kept)
+                Assert.Equal(9L, triggerType.GetProperty("EmailInputId").GetValue(trigger));
         }
     }
 }
