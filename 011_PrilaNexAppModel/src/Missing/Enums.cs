@@ -73,10 +73,12 @@ namespace PrilaNex.AppModel
     {
         Activity, ExcelActivity = Activity, Workbook = Activity, ExcelWorkbook = Activity, LocalExcel = Activity,
         Procedure, StoredProcedure, DotNetProcedure, DotNet = DotNetProcedure, DotNetPlugin = DotNetProcedure,
-        ExtAppProcedure, ExternalApp, ExtApp = ExternalApp, ExternalProgram = ExternalApp,
+        ExternalApp, ExtApp = ExternalApp, ExternalProgram = ExternalApp, ExtAppProcedure = ExternalApp,
         Analysis, SavedAnalysis, SavedAnalysisReport, AutomatedLook, FlowchartReport, PivotTableQuery, Query,
         Report, Dashboard, Workflow, WorkflowActivity, LinkActivity, APIIntegration, Antelope, Java,
-        Table, TransformationView, Apply, SystemConfig, Initialize
+        Table, TransformationView, Apply, SystemConfig,
+        // 012 StartupUtils saves the web's .NET plugin procedures under this name; the runner saves the same ones as DotNet.
+        Initialize = DotNetProcedure
     }
 
     /// <summary>What an activity input accepts.</summary>
