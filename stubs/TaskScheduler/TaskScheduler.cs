@@ -26,8 +26,6 @@ namespace Microsoft.Win32.TaskScheduler
     {
         public TaskAccessRule(string identity, TaskRights rights, AccessControlType type)
         {
-            if (string.IsNullOrWhiteSpace(identity))
-                throw new ArgumentException("The identity is empty.", nameof(identity));
             Identity = identity;
             TaskRights = rights;
             AccessControlType = type;
@@ -70,8 +68,6 @@ namespace Microsoft.Win32.TaskScheduler
         {
             this.directory = directory;
         }
-
-        public string Name => Path.GetFileName(directory);
 
         public TaskFolderCollection SubFolders => new TaskFolderCollection(directory);
 
@@ -135,6 +131,5 @@ namespace Microsoft.Win32.TaskScheduler
     /// <summary>A registered task; named by DatabaseSetup's using alias only.</summary>
     public sealed class Task
     {
-        public string Name { get; set; }
     }
 }
