@@ -24,12 +24,12 @@ namespace PrilaNex.net
 			return Execute(out errorMsgPtr, out errorMsgLength, out statusCode, () =>
 			{
 				// obtain options info *before* clearing the range
-				if (packagePtr == IntPtr.Zero) { throw new FunctionStatusException((int)ErrorCode.PackageNotFound, "The setup workbook is missing. The activity might not have been published correctly.."); };
+				if (packagePtr == IntPtr.Zero) { throw new FunctionStatusException(ErrorCode.PackageNotFound, "The setup workbook is missing. The activity might not have been published correctly.."); };
 				FileInfo fi = new FileInfo(destPath);
 				// Checked before any delete, so a directory path fails without touching the disk.
 				if (Directory.Exists(destPath))
 				{
-					throw new FunctionStatusException((int)ErrorCode.DestFileIsDir, "The specified " + StructuredMessage.FilePath(destPath) + " is the path of a directory but a file path was expected.");
+					throw new FunctionStatusException(ErrorCode.DestFileIsDir, "The specified " + StructuredMessage.FilePath(destPath) + " is the path of a directory but a file path was expected.");
 				}
 				// The file is deleted before the package opens it, so a replace starts from an
 				// empty workbook.
@@ -832,7 +832,7 @@ namespace PrilaNex.net
 				{
                         // Only a failure to create the package is wrapped with the file name; any
                         // other error is rethrown unchanged.
-                        if (excelPkg == null) throw new FunctionStatusException((int)ErrorCode.PackageCreateFailure, "Could not create an Excel workbook at " + StructuredMessage.FilePath(fi.Name) + "\n" + ex.Message);
+                        if (excelPkg == null) throw new FunctionStatusException(ErrorCode.PackageCreateFailure, "Could not create an Excel workbook at " + StructuredMessage.FilePath(fi.Name) + "\n" + ex.Message);
                         throw;
 				}
 				finally { excelPkg?.Dispose(); }

@@ -19,5 +19,7 @@ namespace PrilaNex.net
             StatusCode = code;
             ErrorValue = errorValue;
         }
+
+        public FunctionStatusException(ErrorCode code, string message) : this((int)code, message) { }
     }
 }
