@@ -3,17 +3,18 @@ using System.Windows;
 namespace ConfigEditor
 {
     /// <summary>
-    /// Edits a activeDirectories entry: its value as written in the config.
+    /// Edits an entry of a section that has no editor of its own: its value as written in the config.
     /// </summary>
-    public partial class ActiveDirectoryWindow : Window
+    public partial class EntryValueWindow : Window
     {
         private readonly ConfigKeyValuePair entry;
 
-        public ActiveDirectoryWindow(ConfigKeyValuePair entry)
+        public EntryValueWindow(ConfigKeyValuePair entry, string title)
         {
             InitializeComponent();
             this.entry = entry;
             this.DataContext = entry;
+            Title = title;
             valueBox.Text = entry.Value;
         }
 
@@ -22,5 +23,23 @@ namespace ConfigEditor
             entry.Value = valueBox.Text;
             DialogResult = true;
         }
+    }
+
+    /// <summary>Edits an activeDirectories entry.</summary>
+    public class ActiveDirectoryWindow : EntryValueWindow
+    {
+        public ActiveDirectoryWindow(ConfigKeyValuePair entry) : base(entry, "Active Directory") { }
+    }
+
+    /// <summary>Edits an amazonS3Buckets entry.</summary>
+    public class AwsS3Bucket : EntryValueWindow
+    {
+        public AwsS3Bucket(ConfigKeyValuePair entry, string folderPath) : base(entry, "Amazon S3 Bucket") { }
+    }
+
+    /// <summary>Edits an azureBlobStorage entry.</summary>
+    public class AzureBlobStorage : EntryValueWindow
+    {
+        public AzureBlobStorage(ConfigKeyValuePair entry, string folderPath) : base(entry, "Azure Blob Storage") { }
     }
 }
