@@ -118,7 +118,6 @@ namespace PrilaNex.net
         /// </summary>
         private static Dictionary<string, string> GetCollations(IntPtr argsPtr, string table, DbConnection connection, DbTransaction transaction)
         {
-            var collations = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
             string sql;
             if (connection is System.Data.SqlClient.SqlConnection)
                 sql = "select name, collation_name from sys.columns where object_id = object_id(@table) and collation_name is not null";
@@ -126,9 +125,16 @@ namespace PrilaNex.net
                 sql = "select a.attname, c.collname from pg_attribute a join pg_collation c on c.oid = a.attcollation " +
                       "where a.attrelid = cast(@table as regclass) and a.attnum > 0 and c.collname <> 'default'";
             else
-                return collations;
+                return new Dictionary<string, string>();
 
             PrilaNexNative._checkCancellationAndReportProgress(argsPtr);
+            return ReadPairs(sql, table, connection, transaction);
+        }
+
+        /// <summary>The two text columns of a query on a table (@table) as name and value, names in any case.</summary>
+        private static Dictionary<string, string> ReadPairs(string sql, string table, DbConnection connection, DbTransaction transaction)
+        {
+            var pairs = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
             using (var command = connection.CreateCommand())
             {
                 command.Transaction = transaction;
@@ -141,10 +147,10 @@ namespace PrilaNex.net
                 using (var reader = command.ExecuteReader())
                 {
                     while (reader.Read())
-                        collations[reader.GetString(0)] = reader.GetString(1);
+                        pairs[reader.GetString(0)] = reader.GetString(1);
                 }
             }
-            return collations;
+            return pairs;
         }
 
         /// <summary>The key columns take the collation their columns have in the table.</summary>
@@ -236,22 +242,9 @@ namespace PrilaNex.net
             var defaultColumns = columns.Where(c => c.ValueSource == DbValueSource.Default).ToList();
             if (defaultColumns.Count > 0)
             {
-                var defaults = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
-                using (var command = connection.CreateCommand())
-                {
-                    command.CommandText = "select a.attname, pg_get_expr(d.adbin, d.adrelid) from pg_attrdef d " +
-                        "join pg_attribute a on a.attrelid = d.adrelid and a.attnum = d.adnum where d.adrelid = cast(@table as regclass)";
-                    var p = command.CreateParameter();
-                    p.ParameterName = "table";
-                    p.Value = table;
-                    command.Parameters.Add(p);
-                    using (ConnectionProvider.UseCommand(command))
-                    using (var reader = command.ExecuteReader())
-                    {
-                        while (reader.Read())
-                            defaults[reader.GetString(0)] = reader.GetString(1);
-                    }
-                }
+                var defaults = ReadPairs("select a.attname, pg_get_expr(d.adbin, d.adrelid) from pg_attrdef d " +
+                    "join pg_attribute a on a.attrelid = d.adrelid and a.attnum = d.adnum where d.adrelid = cast(@table as regclass)",
+                    table, connection.Connection, connection.Transaction);
                 foreach (var c in defaultColumns)
                 {
                     if (defaults.TryGetValue(c.Name, out var expression))
