@@ -17,8 +17,8 @@ namespace ConfigEditor
         {
             InitializeComponent();
 
-            var context = new FtpConnectionContext(entry, folderPath, this);
-            this.DataContext = context;
+            this.DataContext = new FtpConnectionContext(entry, folderPath, this);
+            var context = (FtpConnectionContext)this.DataContext;
 
             // The password boxes take no binding: they are filled and read here.
             passwordValue.Password = context.Password;
