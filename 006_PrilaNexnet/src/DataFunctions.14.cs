@@ -246,7 +246,7 @@ namespace PrilaNex.net
                     {
                         var matchTemplate = PdfImageAnalyzer
                             .MatchTemplate(nextPage_image, Path.Combine(configFolder, "Template2.png"), maskedAreas2.ToArray())
-                            .Where(point => point.X >= template.Template2.Area.X && point.X <= template.Template2.Area.X + template.Template2.Area.Width && point.Y >= template.Template2.Area.Y && point.Y <= template.Template2.Area.Y + template.Template2.Area.Height)
+                            .Where(point => point.X >= template.Template2.Area.X && point.X <= template.Width - template.Template2.Area.RightMargin && point.Y >= template.Template2.Area.Y && point.Y <= template.Height - template.Template2.Area.BottomMargin)
                             .OrderBy(point => point.X);
                         foreach (var point in matchTemplate.ToArray())
                         {
@@ -273,7 +273,7 @@ namespace PrilaNex.net
                                 {
                                     var nextPage3_image = Path.Combine(tempFolder, "Page" + nextPageNoToFind.ToString() + ".png");
                                     var matchTemplate22 = PdfImageAnalyzer.MatchTemplate(nextPage3_image, Path.Combine(configFolder, "Template1.png"), maskedAreas1.ToArray())
-                                        .Where(candidate => candidate.X >= template.Template1.Area.X && candidate.X <= template.Template1.Area.X + template.Template1.Area.Width && candidate.Y >= template.Template1.Area.Y && candidate.Y <= template.Template1.Area.Y + template.Template1.Area.Height)
+                                        .Where(candidate => candidate.X >= template.Template1.Area.X && candidate.X <= template.Width - template.Template1.Area.RightMargin && candidate.Y >= template.Template1.Area.Y && candidate.Y <= template.Height - template.Template1.Area.BottomMargin)
                                         .OrderBy(candidate => candidate.Y);
                                     foreach (var point1 in matchTemplate22)
                                     {
@@ -311,7 +311,7 @@ namespace PrilaNex.net
                 {
                     var matchTemplate = PdfImageAnalyzer
                         .MatchTemplate(nextPage_image, Path.Combine(configFolder, "Template1.png"), maskedAreas1.ToArray())
-                        .Where(point => point.X >= template.Template1.Area.X && point.X <= template.Template1.Area.X + template.Template1.Area.Width && point.Y >= template.Template1.Area.Y && point.Y <= template.Template1.Area.Y + template.Template1.Area.Height)
+                        .Where(point => point.X >= template.Template1.Area.X && point.X <= template.Width - template.Template1.Area.RightMargin && point.Y >= template.Template1.Area.Y && point.Y <= template.Height - template.Template1.Area.BottomMargin)
                         .OrderBy(point => point.Y);
                     foreach (var point in matchTemplate.ToArray())
                     {
