@@ -2,14 +2,17 @@
 // the real System.Web.Http HttpServer, and HttpRequestMessage.GetOwinContext gives controllers
 // the OWIN context of their request.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Controllers;
+using System.Web.Http.Dispatcher;
 using System.Web.Http.Routing;
 using Microsoft.Owin;
 
@@ -28,10 +31,26 @@ namespace System.Net.Http
 
 namespace Owin
 {
+    /// <summary>
+    /// Controllers are looked for only in the loaded assemblies that reference System.Web.Http:
+    /// Mono cannot even test other types (a WPF window's, say) for being controllers when their
+    /// field types are not there.
+    /// </summary>
+    class WebApiAssembliesResolver : DefaultAssembliesResolver
+    {
+        public override ICollection<Assembly> GetAssemblies()
+        {
+            var webApi = typeof(ApiController).Assembly.GetName().Name;
+            return base.GetAssemblies().Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == webApi)).ToList();
+        }
+    }
+
     public static class WebApiAppBuilderExtensions
     {
         public static IAppBuilder UseWebApi(this IAppBuilder app, HttpConfiguration configuration)
         {
+            if (configuration.Services.GetAssembliesResolver()?.GetType() == typeof(DefaultAssembliesResolver))
+                configuration.Services.Replace(typeof(IAssembliesResolver), new WebApiAssembliesResolver());
             var server = new HttpServer(configuration);
             var invoker = new HttpMessageInvoker(server, false);
             return app.Use(async (ctx, next) =>
