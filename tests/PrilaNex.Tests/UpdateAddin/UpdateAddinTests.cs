@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
-namespace PrilaNex.Tests
+namespace PrilaNex.Tests.UpdateAddin
 {
     public class UpdateAddinTests
     {
