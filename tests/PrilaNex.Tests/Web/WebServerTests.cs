@@ -60,7 +60,7 @@ namespace PrilaNex.Tests.Web
             var url = $"http://localhost:{port}/";
             app = WebApp.Start<DevStartup>(url);
             Client = new HttpClient { BaseAddress = new Uri(url) };
-            UserId = CreateUserAsync().GetAwaiter().GetResult();
+            UserId = CreateUserAsync(UserName, Password).GetAwaiter().GetResult();
         }
 
         public string ConnectionString { get; }
@@ -86,16 +86,17 @@ namespace PrilaNex.Tests.Web
             return new DbContext(conn, new BlobStorageProvidersConfig());
         }
 
-        async Task<long> CreateUserAsync()
+        /// <summary>A local user made as the product makes one: UserManager over the database's user store.</summary>
+        public async Task<long> CreateUserAsync(string userName, string password)
         {
             var db = OpenDb(out var conn);
             using (conn)
             {
                 var manager = new UserManager(new UserStore(db, 5), new AuthProvidersConfig { AllowLocalUsers = true }, 0);
-                var result = await manager.CreateAsync(new User { UserName = UserName, Source = UserSource.Local, FirstName = "Web", LastName = "Tester", Email = "webtester@localhost" }, Password);
+                var result = await manager.CreateAsync(new User { UserName = userName, Source = UserSource.Local, FirstName = "Web", LastName = "Tester", Email = userName + "@localhost" }, password);
                 if (!result.Succeeded)
                     throw new InvalidOperationException(string.Join(", ", result.Errors));
-                var id = (await db.GetUserByUserNameAsync(UserName)).Id;
+                var id = (await db.GetUserByUserNameAsync(userName)).Id;
                 await db.IncludeRolesForUserAsync(id, new[] { "sk.Admin", "sk.SecurityAdmin" }, "");
                 foreach (var right in new[] { "sk.Admin", "sk.CreateActivitySchema", "sk.CreateActivity", "sk.ViewActivity", "sk.ViewSecurityActions" })
                     db.GrantUserRights(id, right, "", "");
@@ -104,7 +105,7 @@ namespace PrilaNex.Tests.Web
         }
 
         /// <summary>The client's login: a per-login key, the password encrypted under it, the token endpoint.</summary>
-        public async Task<HttpResponseMessage> RequestTokenAsync(string userName, string password)
+        public async Task<HttpResponseMessage> RequestTokenAsync(string userName, string password, string newPassword = null)
         {
             var keyResponse = await Client.PostAsync("api/users/generatekey", new StringContent(JsonConvert.SerializeObject(new { username = userName }), Encoding.UTF8, "application/json"));
             keyResponse.EnsureSuccessStatusCode();
@@ -113,7 +114,7 @@ namespace PrilaNex.Tests.Web
             {
                 ["grant_type"] = "password",
                 ["username"] = userName,
-                ["password"] = Encrypt(password, key),
+                ["password"] = Encrypt(password, key) + (newPassword == null ? "" : "\n" + Encrypt(newPassword, key)),
             }));
         }
 
@@ -201,6 +202,25 @@ namespace PrilaNex.Tests.Web
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Equal("invalid_grant", (string)body["error"]);
             Assert.Equal("display:Login failed.", (string)body["error_description"]);
+        }
+
+        [Fact]
+        public async Task PasswordChangedAtLoginReplacesTheOldOne()
+        {
+            await server.CreateUserAsync("changer", "Old!Pass1");
+            Assert.Equal(HttpStatusCode.BadRequest, (await server.RequestTokenAsync("changer", "Old!Pass1", "weak")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await server.RequestTokenAsync("changer", "Old!Pass1", "New!Pass2")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await server.RequestTokenAsync("changer", "New!Pass2")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await server.RequestTokenAsync("changer", "Old!Pass1")).StatusCode);
+        }
+
+        [Fact]
+        public async Task LoggedOutTokenIsRefused()
+        {
+            var token = (string)JObject.Parse(await (await server.RequestTokenAsync(WebServerFixture.UserName, WebServerFixture.Password)).Content.ReadAsStringAsync())["access_token"];
+            HttpRequestMessage Request(string path) => new HttpRequestMessage(HttpMethod.Post, path) { Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) } };
+            Assert.Equal(HttpStatusCode.NoContent, (await server.Client.SendAsync(Request("api/logout"))).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client.SendAsync(Request("api/renewtoken"))).StatusCode);
         }
 
         [Fact]
