@@ -262,10 +262,7 @@ namespace PrilaNex.net
                 if (workbook.ActiveSheet.Name != worksheet.Name)
                     worksheet.Select();
 
-                DisplayHelper.ScrollIntoView(
-                    target: range,
-                    scrollForOffset: false,
-                    leftOffset: 0);
+                DisplayHelper.ScrollIntoView(range, false, 0);
 
                 // The overlay is refreshed after the scroll, so it matches the newly visible area.
                 OverlayLayer.Current._updateVisibleRanges();
