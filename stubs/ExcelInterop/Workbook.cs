@@ -241,14 +241,18 @@ namespace Microsoft.Office.Interop.Excel
             this.sheet = sheet;
         }
 
-        public int Count => names.Count;
+        /// <summary>A workbook's names are its own and, as "Sheet!Name", those of its sheets.</summary>
+        List<Name> All => sheet != null ? names : names.Concat(book.Worksheets.sheets.SelectMany(ws => ws.Names.names)).ToList();
+
+        public int Count => All.Count;
 
         /// <summary>By name, or by 1-based index; throws when there is no such name.</summary>
         public Name Item(object Index = null, object IndexLocal = null, object RefersTo = null)
         {
+            var all = All;
             Name found = Index is string s
-                ? names.FirstOrDefault(n => string.Equals(n.Name, s, StringComparison.OrdinalIgnoreCase))
-                : Index != null ? names[Convert.ToInt32(Index) - 1] : null;
+                ? all.FirstOrDefault(n => string.Equals(n.Name, s, StringComparison.OrdinalIgnoreCase) || (n is DefinedName d && sheet != null && string.Equals(d.LocalName, s, StringComparison.OrdinalIgnoreCase)))
+                : Index != null ? all[Convert.ToInt32(Index) - 1] : null;
             if (found == null)
                 throw new ArgumentException("No defined name " + Index);
             return found;
@@ -264,7 +268,7 @@ namespace Microsoft.Office.Interop.Excel
             string refersTo = RefersTo as string ?? (RefersTo as Range)?.FullAddress() ?? RefersToLocal as string;
             if (refersTo == null && (RefersToR1C1 ?? RefersToR1C1Local) is string r1c1)
                 refersTo = A1.FromR1C1(r1c1, 1, 1);
-            names.RemoveAll(n => string.Equals(n.Name, (string)Name, StringComparison.OrdinalIgnoreCase));
+            names.RemoveAll(n => string.Equals(((DefinedName)n).LocalName, (string)Name, StringComparison.OrdinalIgnoreCase));
             var name = new DefinedName(this, (object)sheet ?? book, (string)Name, refersTo);
             if (Visible is bool visible)
                 name.Visible = visible;
@@ -274,7 +278,7 @@ namespace Microsoft.Office.Interop.Excel
 
         internal Workbook Book => book ?? sheet.Parent;
 
-        public IEnumerator GetEnumerator() => names.ToList().GetEnumerator();
+        public IEnumerator GetEnumerator() => All.GetEnumerator();
     }
 
     public interface Name
@@ -298,11 +302,24 @@ namespace Microsoft.Office.Interop.Excel
         {
             this.owner = owner;
             Parent = parent;
-            Name = name;
+            LocalName = name;
             RefersTo = refersTo;
         }
 
-        public string Name { get; set; }
+        internal string LocalName;
+
+        /// <summary>A sheet's name is qualified with its sheet, as Excel gives it: Sheet1!Rate, 'My Sheet'!Rate.</summary>
+        public string Name
+        {
+            get
+            {
+                if (!(Parent is Worksheet ws))
+                    return LocalName;
+                string sheetName = ws.Name;
+                return (System.Text.RegularExpressions.Regex.IsMatch(sheetName, @"^\w+$") ? sheetName : "'" + sheetName.Replace("'", "''") + "'") + "!" + LocalName;
+            }
+            set { LocalName = value.Substring(value.LastIndexOf('!') + 1); }
+        }
         public dynamic RefersTo { get; set; }
         public string Value => RefersTo as string;
         public bool Visible { get; set; } = true;

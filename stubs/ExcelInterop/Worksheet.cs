@@ -191,7 +191,7 @@ namespace Microsoft.Office.Interop.Excel
             int r1, c1, r2, c2;
             if (A1.TryParseArea(address, out r1, out c1, out r2, out c2))
                 return new Range(sheet, r1, c1, r2 - r1 + 1, c2 - c1 + 1);
-            var name = sheet.Names.names.Concat(sheet.Parent.Names.names).FirstOrDefault(n => string.Equals(n.Name, address, StringComparison.OrdinalIgnoreCase));
+            var name = sheet.Names.names.Concat(sheet.Parent.Names.names).FirstOrDefault(n => string.Equals(((DefinedName)n).LocalName, address, StringComparison.OrdinalIgnoreCase));
             if (name != null)
                 return name.RefersToRange;
             throw new ArgumentException("Not a reference: " + address);

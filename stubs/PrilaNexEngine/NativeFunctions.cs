@@ -28,6 +28,8 @@ namespace PrilaNex.Engine
         public static string ToolsParentPath { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
         public static int MaxChunksInMemory { get; set; }
         public static List<StatusReport> StatusReports { get; } = new List<StatusReport>();
+        /// <summary>Defined names the add-in gave the engine: the workbook's or worksheet's handle, the name and its formula.</summary>
+        public static List<Tuple<IntPtr, string, string>> NamedVariables { get; } = new List<Tuple<IntPtr, string, string>>();
         /// <summary>Excel events the add-in registered for (xlEventRegister): macro name and event id.</summary>
         public static List<KeyValuePair<string, int>> RegisteredEvents { get; } = new List<KeyValuePair<string, int>>();
     }
@@ -370,6 +372,20 @@ namespace PrilaNex.Engine
 
         /// <summary>The ';'-separated names of the engine's functions that return arrays: the stand-in computes no worksheet functions.</summary>
         static string CalculationHandler_getArrayFunctionNames() => string.Empty;
+
+        /// <summary>A workbook-level defined name, recorded against the engine's workbook handle.</summary>
+        static void CalculationHandler_setBookNamedVariable(IntPtr workbookPtr, string name, string formula)
+        {
+            lock (EngineState.NamedVariables)
+                EngineState.NamedVariables.Add(Tuple.Create(workbookPtr, name, formula));
+        }
+
+        /// <summary>A sheet-level defined name, recorded against the engine's worksheet handle.</summary>
+        static void CalculationHandler_setSheetNamedVariable(IntPtr pWorksheet, string name, string formula)
+        {
+            lock (EngineState.NamedVariables)
+                EngineState.NamedVariables.Add(Tuple.Create(pWorksheet, name, formula));
+        }
 
         // ---- Excel's C API ----
 
