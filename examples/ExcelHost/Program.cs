@@ -79,6 +79,13 @@ namespace ExcelHost
             Console.WriteLine("ExtractZip: " + NativeEngine.Call("DataFunctions_ExtractZip", IntPtr.Zero, zip, null, Path.Combine(work, "unzipped"), 1, extracted));
             row = Show(sheet, row, "ExtractZip", extracted);
 
+            // Export: the rows become copies of the template's Repeat element (GenerateXml).
+            File.WriteAllText(Path.Combine(work, "template.xml"), "<people xmlns:sk=\"http://www.prilanex.com/xml-transform\"><person sk:Repeat=\"true\"><name><sk:Replace id=\"1\"/></name><age><sk:Replace id=\"2\"/></age></person></people>");
+            IntPtr rows = EngineValues.Array(new object[,] { { "Ann", 41.0 }, { "Bo", 7.0 } });
+            Console.WriteLine("GenerateXml: " + NativeEngine.Call("DataFunctions_GenerateXml", Path.Combine(work, "template.xml"), Path.Combine(work, "out.xml"), rows));
+            Console.WriteLine("  " + File.ReadAllText(Path.Combine(work, "out.xml")).Replace(Environment.NewLine, " "));
+            EngineValues.Free(rows);
+
             var hash = new object[] { "abc", "SHA256", "Text", "Hex", IntPtr.Zero, 0, IntPtr.Zero, 0, 0 };
             Console.WriteLine("HashText: " + NativeEngine.Call("DataFunctions_HashText", hash) + " " + EngineValues.Message((IntPtr)hash[4], (int)hash[5]));
 
