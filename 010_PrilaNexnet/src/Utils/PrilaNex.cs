@@ -1,0 +1,18 @@
+using System.Windows.Media;
+
+namespace PrilaNex.net.Utils
+{
+    /// <summary>
+    /// Colour helper ChromeColors calls as PrilaNex.ChangeAlpha (written from that caller; the
+    /// original is not in the sources). Inside namespace PrilaNex.net.Utils this class hides the
+    /// root namespace PrilaNex, so code in this namespace names that namespace as global::PrilaNex.
+    /// </summary>
+    internal static class PrilaNex
+    {
+        /// <summary>The colour with its alpha replaced (0 transparent ... 255 opaque).</summary>
+        public static Color ChangeAlpha(Color color, byte alpha)
+        {
+            return Color.FromArgb(alpha, color.R, color.G, color.B);
+        }
+    }
+}
