@@ -27,7 +27,7 @@ namespace PrilaNex.net
     internal partial class RelationsControl : UserControl
     {
         private RelationsContext context;
-        private Workbook workbook;
+        private Microsoft.Office.Interop.Excel.Workbook workbook;
 
         public RelationsControl()
         {
