@@ -62,6 +62,10 @@ namespace PrilaNex.net
         {
             AlternativesView = CollectionViewSource.GetDefaultView(alternatives);
             textBox = new RefEditTextBox { ItemsSource = AlternativesView, DisplayMemberPath = nameof(DisplayString.Description) };
+            // RefEditTextBox keys its default style to its own type and no theme dictionary of this
+            // assembly holds one, so it takes the system theme's ComboBox style (the editable
+            // template with PART_EditableTextBox, which OnApplyTemplate looks for).
+            textBox.SetResourceReference(FrameworkElement.StyleProperty, typeof(ComboBox));
             Content = textBox;
             textBox.SetBinding(ComboBox.IsReadOnlyProperty, new Binding(nameof(IsReadOnly)) { Source = this });
         }
