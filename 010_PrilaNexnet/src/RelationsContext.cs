@@ -108,8 +108,9 @@ namespace PrilaNex.net
             else if (vertex != null)
             {
                 sheetName = vertex.SheetName;
-                area = new Area(vertex.Area.StartRow, vertex.Area.StartRow, vertex.Area.StartCol, vertex.Area.StartCol);
-                rangeText = AddressOf(area);
+                // The whole block is remembered; the engine's graph is of its top-left cell.
+                area = vertex.Area;
+                rangeText = vertex.Range;
             }
             else
             {
