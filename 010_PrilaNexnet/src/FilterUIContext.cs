@@ -16,7 +16,7 @@ namespace PrilaNex.net
     /// editor (ExternalDataSource). The additional parameter "FilterBy.SK" or "SortBy.SK" says
     /// which part a new formula starts with.
     /// </summary>
-    internal class FilterUIContext : ReportFunctionContext, IFilterTreeContext, ReportFunctionContext.IReportColumnsContext
+    internal class FilterUIContext : DataRangeReportContext
     {
         /// <summary>
         /// A condition the filter tree offers: its formula pattern ('@' the column, '#' the value)
@@ -188,57 +188,11 @@ namespace PrilaNex.net
             });
         }
 
-        public string Title => "Select Rows";
+        public override string Title => "Select Rows";
 
-        public string DataRangeTitle => "Select the table to filter";
+        public override string DataRangeTitle => "Select the table to filter";
 
         bool initializing;
-        RefEditValue _DataRange;
-        public RefEditValue DataRange
-        {
-            get { return _DataRange; }
-            set
-            {
-                _DataRange = value;
-                RaisePropertyChanged(nameof(DataRange));
-                OnDataRangeChanged();
-            }
-        }
-
-        bool _HeadersAboveData;
-        public bool HeadersAboveData
-        {
-            get { return _HeadersAboveData; }
-            set
-            {
-                _HeadersAboveData = value;
-                LeftRangeInfo.SetColumnDisplayNames(_HeadersAboveData);
-                RaisePropertyChanged(nameof(HeadersAboveData));
-                UpdateFormula();
-            }
-        }
-
-        bool _ShowHeadersAboveData;
-        public bool ShowHeadersAboveData => _ShowHeadersAboveData;
-
-        #region IFilterTreeContext, IReportColumnsContext
-
-        public RefEditValue LeftRange => _DataRange;
-        public FilterTree.TabularRangeInfo LeftRangeInfo { get; private set; }
-        /// <summary>Conditions compare the table's columns with values and with its own columns.</summary>
-        public FilterTree.TabularRangeInfo RightRangeInfo => LeftRangeInfo;
-        public bool IsCompareRows => false;
-        public bool HasBoth => false;
-        public FilterTree.TabularRangeInfo GetLeftRangeInfo() { return LeftRangeInfo; }
-        public FilterTree.TabularRangeInfo GetRightRangeInfo() { return LeftRangeInfo; }
-        public List<FilterTree.ColumnInfo> ReportInfos { get; private set; } = new List<FilterTree.ColumnInfo>();
-
-        public string GetDefaultHeader(ReportFunction function, string columnName)
-        {
-            return function != null && function.HasColName ? function.Description + " of " + columnName : columnName;
-        }
-
-        #endregion
 
         public FilterTree Tree { get; private set; }
 
@@ -257,7 +211,9 @@ namespace PrilaNex.net
         /// <summary>The functions a report column of SelectRows.SK may apply.</summary>
         public static readonly List<ReportFunction> ReportFunctions = VLookupContext.ReportFunctions;
 
-        void OnDataRangeChanged(IntPtr filterNode = default(IntPtr))
+        protected override void OnDataRangeChanged() { OnDataRangeChanged(IntPtr.Zero); }
+
+        void OnDataRangeChanged(IntPtr filterNode)
         {
             var range = _DataRange?.EvaluatedValue as Excel.Range;
             if (range == null && dataSource == null)
@@ -290,13 +246,7 @@ namespace PrilaNex.net
             }
             else
             {
-                bool headers;
-                if (((Excel.Application)ExcelDnaUtil.Application).WorksheetFunction.CountA(selection) == 0)
-                    _DataRange = RefEdit.SelectDataRange(RefEditValue.Empty(this), new RefEditWindow.Context(DataRangeTitle, Title, RefEditMode.AnyRange), RefEdit.RequiredRange, out headers);
-                else
-                    _DataRange = RefEdit.SelectDataRange(RefEditValue.FromRange(selection, this, hasHeaders: true, rangeIncludesHeaders: true),
-                        new RefEditWindow.Context(DataRangeTitle, Title, RefEditMode.AnyRange), RefEdit.RequiredRange, out headers);
-                _HeadersAboveData = headers;
+                SelectDataRange(selection);
             }
             _HasFilter = initialPart != "SortBy.SK";
             OnDataRangeChanged();
@@ -354,14 +304,6 @@ namespace PrilaNex.net
             UpdateFormula();
         }
 
-        FilterTree.ColumnInfo ColumnOf(Excel.Range cell)
-        {
-            int index;
-            if (cell != null && LeftRangeInfo.IsInsideDataRange(cell.Worksheet.Name, cell.Row, cell.Column, out index))
-                return LeftRangeInfo.ColumnInfos[index];
-            return null;
-        }
-
         public override void UpdateFormula()
         {
             if (initializing || Tree == null) return;
@@ -394,14 +336,6 @@ namespace PrilaNex.net
                 list.Add(new KeyValuePair<string, string>("Filter", Tree.BuildDescription()));
             if (SortItems.Count > 0)
                 list.Add(new KeyValuePair<string, string>("Sort", string.Join(", ", SortItems.Select(s => s.DisplayName + (s.Ascending ? " ascending" : " descending")))));
-            return list;
-        }
-
-        protected override List<Excel.Range> GetInputDataRangeOverride()
-        {
-            var list = new List<Excel.Range>();
-            if (_DataRange?.EvaluatedValue is Excel.Range range)
-                list.Add(range);
             return list;
         }
     }

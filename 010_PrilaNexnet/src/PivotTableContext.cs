@@ -15,7 +15,7 @@ namespace PrilaNex.net
     /// where each cell is the first data cell of a column (as CalculationHelper writes an Excel
     /// pivot table out). The window drags columns (ColumnItem) into rows, columns and values.
     /// </summary>
-    internal class PivotTableContext : ReportFunctionContext, IFilterTreeContext, ReportFunctionContext.IReportColumnsContext
+    internal class PivotTableContext : DataRangeReportContext
     {
         /// <summary>A column of the data, as dragged in the window.</summary>
         internal class ColumnItem : PropertyChangedNotifier
@@ -67,59 +67,13 @@ namespace PrilaNex.net
             ReportItems.CollectionChanged += (s, e) => UpdateFormula();
         }
 
-        public string Title => "Pivot Table";
-        public string DataRangeTitle => "Select the data to pivot";
-
-        RefEditValue _DataRange;
-        public RefEditValue DataRange
-        {
-            get { return _DataRange; }
-            set
-            {
-                _DataRange = value;
-                RaisePropertyChanged(nameof(DataRange));
-                OnDataRangeChanged();
-            }
-        }
-
-        bool _HeadersAboveData;
-        public bool HeadersAboveData
-        {
-            get { return _HeadersAboveData; }
-            set
-            {
-                _HeadersAboveData = value;
-                LeftRangeInfo.SetColumnDisplayNames(_HeadersAboveData);
-                RaisePropertyChanged(nameof(HeadersAboveData));
-                UpdateFormula();
-            }
-        }
-
-        bool _ShowHeadersAboveData;
-        public bool ShowHeadersAboveData => _ShowHeadersAboveData;
+        public override string Title => "Pivot Table";
+        public override string DataRangeTitle => "Select the data to pivot";
 
         /// <summary>The data's columns, to drag from.</summary>
         public ObservableCollection<ColumnItem> Columns { get; } = new ObservableCollection<ColumnItem>();
         public ObservableCollection<ColumnItem> PivotRows { get; } = new ObservableCollection<ColumnItem>();
         public ObservableCollection<ColumnItem> PivotColumns { get; } = new ObservableCollection<ColumnItem>();
-
-        #region IFilterTreeContext, IReportColumnsContext
-
-        public RefEditValue LeftRange => _DataRange;
-        public FilterTree.TabularRangeInfo LeftRangeInfo { get; private set; }
-        public FilterTree.TabularRangeInfo RightRangeInfo => LeftRangeInfo;
-        public bool IsCompareRows => false;
-        public bool HasBoth => false;
-        public FilterTree.TabularRangeInfo GetLeftRangeInfo() { return LeftRangeInfo; }
-        public FilterTree.TabularRangeInfo GetRightRangeInfo() { return LeftRangeInfo; }
-        public List<FilterTree.ColumnInfo> ReportInfos { get; private set; } = new List<FilterTree.ColumnInfo>();
-
-        public string GetDefaultHeader(ReportFunction function, string columnName)
-        {
-            return function != null && function.HasColName ? function.Description + " of " + columnName : columnName;
-        }
-
-        #endregion
 
         public void AddPivotRow(FilterTree.ColumnInfo info)
         {
@@ -139,7 +93,7 @@ namespace PrilaNex.net
                 ReportItems.Add(new ReportColumnItem(this, info, ReportFunctions[0], GetDefaultHeader(ReportFunctions[0], info.Description)));
         }
 
-        void OnDataRangeChanged()
+        protected override void OnDataRangeChanged()
         {
             var range = _DataRange?.EvaluatedValue as Excel.Range;
             if (range == null)
@@ -167,13 +121,7 @@ namespace PrilaNex.net
         {
             initializing = true;
             Initialize();
-            bool headers;
-            if (((Excel.Application)ExcelDnaUtil.Application).WorksheetFunction.CountA(selection) == 0)
-                _DataRange = RefEdit.SelectDataRange(RefEditValue.Empty(this), new RefEditWindow.Context(DataRangeTitle, Title, RefEditMode.AnyRange), RefEdit.RequiredRange, out headers);
-            else
-                _DataRange = RefEdit.SelectDataRange(RefEditValue.FromRange(selection, this, hasHeaders: true, rangeIncludesHeaders: true),
-                    new RefEditWindow.Context(DataRangeTitle, Title, RefEditMode.AnyRange), RefEdit.RequiredRange, out headers);
-            _HeadersAboveData = headers;
+            SelectDataRange(selection);
             OnDataRangeChanged();
             initializing = false;
             UpdateFormula();
@@ -217,14 +165,6 @@ namespace PrilaNex.net
             UpdateFormula();
         }
 
-        FilterTree.ColumnInfo ColumnOf(Excel.Range cell)
-        {
-            int index;
-            if (cell != null && LeftRangeInfo.IsInsideDataRange(cell.Worksheet.Name, cell.Row, cell.Column, out index))
-                return LeftRangeInfo.ColumnInfos[index];
-            return null;
-        }
-
         public override void UpdateFormula()
         {
             if (initializing || _DataRange == null) return;
@@ -253,14 +193,6 @@ namespace PrilaNex.net
                 list.Add(new KeyValuePair<string, string>("Rows", string.Join(", ", PivotRows.Select(r => r.Name))));
             if (PivotColumns.Count > 0)
                 list.Add(new KeyValuePair<string, string>("Columns", string.Join(", ", PivotColumns.Select(c => c.Name))));
-            return list;
-        }
-
-        protected override List<Excel.Range> GetInputDataRangeOverride()
-        {
-            var list = new List<Excel.Range>();
-            if (_DataRange?.EvaluatedValue is Excel.Range range)
-                list.Add(range);
             return list;
         }
     }
