@@ -739,7 +739,7 @@ namespace PrilaNex.net
                     }
                     catch (FormatException)
                     {
-                        result.SetScalarValue(ErrorType.Value.ToErrorWrapper());
+                        result.SetScalarValue(ErrorTypeMethods.Value);
                         ReportStatus(argsPtr, 139001, "The input is not encoded in base 64");
                     }
                 }

@@ -64,19 +64,19 @@ namespace PrilaNex.net
                 if (bool.TryParse(val, out bool b))
                     return b;
                 if (StringUtils.EqualsI(val, "#DIV/0!"))
-                    return ErrorType.Div0.ToErrorWrapper();
+                    return ErrorTypeMethods.Div0;
                 if (StringUtils.EqualsI(val, "#N/A"))
-                    return ErrorType.NA.ToErrorWrapper();
+                    return ErrorTypeMethods.NA;
                 if (StringUtils.EqualsI(val, "#NAME?"))
-                    return ErrorType.Name.ToErrorWrapper();
+                    return ErrorTypeMethods.Name;
                 if (StringUtils.EqualsI(val, "#NULL!"))
-                    return ErrorType.Null.ToErrorWrapper();
+                    return ErrorTypeMethods.Null;
                 if (StringUtils.EqualsI(val, "#NUM!"))
-                    return ErrorType.Num.ToErrorWrapper();
+                    return ErrorTypeMethods.Num;
                 if (StringUtils.EqualsI(val, "#REF!"))
-                    return ErrorType.Ref.ToErrorWrapper();
+                    return ErrorTypeMethods.Ref;
                 if (StringUtils.EqualsI(val, "#VALUE!"))
-                    return ErrorType.Value.ToErrorWrapper();
+                    return ErrorTypeMethods.Value;
                 return val;
             }
 
