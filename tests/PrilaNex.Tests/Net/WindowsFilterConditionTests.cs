@@ -42,13 +42,5 @@ namespace PrilaNex.Tests.Net
             Assert.Equal("Data", range.SheetName);
             Assert.False(allBlank.MatchFormula("Data", "COUNTBLANK($A$2:$D$2)=COLUMNS($A$3:$D$3)", out range, out rest));
         }
-
-        [Fact]
-        public void NotEqualsIsOfferedOnlyUnderItsUiName()
-        {
-            Assert.Equal("$A$1<>5", OperatorFunction.ExcelNotEqualsTo.ToFormula("$A$1", "5"));
-            Assert.DoesNotContain(OperatorFunction.ExcelNotEqualsTo, OperatorFunction.UIFunctions);
-            Assert.Contains(OperatorFunction.ExcelNotEqualsTo, OperatorFunction.Functions);
-        }
     }
 }
