@@ -52,7 +52,7 @@ namespace PrilaNex.net
                     new NewSchemaWindow().ShowDialog();
                     GetSchemas();
                 }
-            });
+            }, force: true);
         }
 
         /// <summary>
