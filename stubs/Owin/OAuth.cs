@@ -59,7 +59,6 @@ namespace Microsoft.Owin.Security.OAuth
         public bool HasError { get; private set; }
         public string Error { get; private set; }
         public string ErrorDescription { get; private set; }
-        public string ErrorUri { get; private set; }
 
         public virtual bool Validated()
         {
@@ -74,14 +73,10 @@ namespace Microsoft.Owin.Security.OAuth
             HasError = false;
         }
 
-        public void SetError(string error) => SetError(error, null, null);
-        public void SetError(string error, string errorDescription) => SetError(error, errorDescription, null);
-
-        public void SetError(string error, string errorDescription, string errorUri)
+        public void SetError(string error, string errorDescription)
         {
             Error = error;
             ErrorDescription = errorDescription;
-            ErrorUri = errorUri;
             Rejected();
             HasError = true;
         }
@@ -119,19 +114,6 @@ namespace Microsoft.Owin.Security.OAuth
 
         public IReadableStringCollection Parameters { get; }
         public string ClientId { get; private set; }
-
-        public bool Validated(string clientId)
-        {
-            ClientId = clientId;
-            return Validated();
-        }
-
-        public bool TryGetFormCredentials(out string clientId, out string clientSecret)
-        {
-            clientId = Parameters?.Get("client_id");
-            clientSecret = Parameters?.Get("client_secret");
-            return !string.IsNullOrEmpty(clientId);
-        }
     }
 
     public class OAuthGrantResourceOwnerCredentialsContext : BaseValidatingTicketContext<OAuthAuthorizationServerOptions>
@@ -160,26 +142,12 @@ namespace Microsoft.Owin.Security.OAuth
             Identity = ticket.Identity;
             Properties = ticket.Properties;
             Parameters = parameters;
-            TokenIssued = Identity != null;
         }
 
-        public ClaimsIdentity Identity { get; private set; }
-        public AuthenticationProperties Properties { get; private set; }
+        public ClaimsIdentity Identity { get; }
+        public AuthenticationProperties Properties { get; }
         public IReadableStringCollection Parameters { get; }
         public IDictionary<string, object> AdditionalResponseParameters { get; } = new Dictionary<string, object>(StringComparer.Ordinal);
-        public bool TokenIssued { get; private set; }
-
-        public void Issue(ClaimsIdentity identity, AuthenticationProperties properties)
-        {
-            Identity = identity;
-            Properties = properties;
-            TokenIssued = true;
-        }
-
-        public void Reject()
-        {
-            TokenIssued = false;
-        }
     }
 
     public class OAuthTokenEndpointResponseContext : BaseContext<OAuthAuthorizationServerOptions>
@@ -280,11 +248,6 @@ namespace Microsoft.Owin.Security.OAuth
 
             var endpoint = new OAuthTokenEndpointContext(ctx, options, ticket, form);
             await provider.TokenEndpoint(endpoint);
-            if (!endpoint.TokenIssued)
-            {
-                await WriteErrorAsync(ctx, "invalid_grant", null);
-                return;
-            }
             ticket = new AuthenticationTicket(endpoint.Identity, endpoint.Properties);
             var accessToken = options.AccessTokenFormat.Protect(ticket);
 
@@ -332,25 +295,16 @@ namespace Microsoft.Owin.Security.OAuth
         public string Token { get; set; }
     }
 
-    public class OAuthValidateIdentityContext : BaseValidatingTicketContext<OAuthBearerAuthenticationOptions>
-    {
-        public OAuthValidateIdentityContext(IOwinContext context, OAuthBearerAuthenticationOptions options, AuthenticationTicket ticket)
-            : base(context, options, ticket) { }
-    }
-
     public interface IOAuthBearerAuthenticationProvider
     {
         Task RequestToken(OAuthRequestTokenContext context);
-        Task ValidateIdentity(OAuthValidateIdentityContext context);
     }
 
     public class OAuthBearerAuthenticationProvider : IOAuthBearerAuthenticationProvider
     {
         public Func<OAuthRequestTokenContext, Task> OnRequestToken { get; set; } = c => Task.CompletedTask;
-        public Func<OAuthValidateIdentityContext, Task> OnValidateIdentity { get; set; } = c => Task.CompletedTask;
 
         public virtual Task RequestToken(OAuthRequestTokenContext context) => OnRequestToken(context);
-        public virtual Task ValidateIdentity(OAuthValidateIdentityContext context) => OnValidateIdentity(context);
     }
 
     public class OAuthBearerAuthenticationOptions
@@ -382,14 +336,8 @@ namespace Microsoft.Owin.Security.OAuth
             if (!string.IsNullOrEmpty(token))
             {
                 var ticket = options.AccessTokenFormat.Unprotect(token);
-                if (ticket != null && (!ticket.Properties.ExpiresUtc.HasValue || ticket.Properties.ExpiresUtc.Value > DateTimeOffset.UtcNow))
-                {
-                    var validate = new OAuthValidateIdentityContext(ctx, options, ticket);
-                    validate.Validated();
-                    await options.Provider.ValidateIdentity(validate);
-                    if (validate.IsValidated && validate.Ticket?.Identity != null)
-                        ctx.Request.User = new ClaimsPrincipal(validate.Ticket.Identity);
-                }
+                if (ticket?.Identity != null && (!ticket.Properties.ExpiresUtc.HasValue || ticket.Properties.ExpiresUtc.Value > DateTimeOffset.UtcNow))
+                    ctx.Request.User = new ClaimsPrincipal(ticket.Identity);
             }
             await next();
         }

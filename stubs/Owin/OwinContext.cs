@@ -26,19 +26,13 @@ namespace Microsoft.Owin
     {
         IOwinContext Context { get; }
         string Method { get; set; }
-        string Scheme { get; }
         bool IsSecure { get; }
-        HostString Host { get; }
-        PathString PathBase { get; }
         PathString Path { get; set; }
-        QueryString QueryString { get; }
         Uri Uri { get; }
         IHeaderDictionary Headers { get; }
         Stream Body { get; set; }
         string RemoteIpAddress { get; set; }
-        int? RemotePort { get; }
         string LocalIpAddress { get; }
-        int? LocalPort { get; }
         IPrincipal User { get; set; }
         string ContentType { get; }
         Task<IFormCollection> ReadFormAsync();
@@ -52,10 +46,6 @@ namespace Microsoft.Owin
         IHeaderDictionary Headers { get; }
         Stream Body { get; set; }
         string ContentType { get; set; }
-        long? ContentLength { get; set; }
-        void Write(string text);
-        void Write(byte[] data);
-        Task WriteAsync(string text);
         Task WriteAsync(byte[] data);
     }
 
@@ -75,23 +65,6 @@ namespace Microsoft.Owin
         void Append(string key, string value);
         void AppendValues(string key, params string[] values);
         void Set(string key, string value);
-    }
-
-    public struct HostString
-    {
-        public HostString(string value) { Value = value; }
-        public string Value { get; }
-        public bool HasValue => !string.IsNullOrEmpty(Value);
-        public override string ToString() => Value ?? "";
-    }
-
-    public struct QueryString
-    {
-        public QueryString(string value) { Value = value; }
-        /// <summary>The query without its leading '?'.</summary>
-        public string Value { get; }
-        public bool HasValue => !string.IsNullOrEmpty(Value);
-        public override string ToString() => HasValue ? "?" + Value : "";
     }
 
     /// <summary>A request path: empty, or starting with '/'. Compared case-insensitively.</summary>
@@ -292,19 +265,13 @@ namespace Microsoft.Owin
 
         public IOwinContext Context { get; }
         public string Method { get; set; }
-        public string Scheme => request.Url.Scheme;
         public bool IsSecure => request.IsSecureConnection;
-        public HostString Host => new HostString(request.Url.Authority);
-        public PathString PathBase => PathString.Empty;
         public PathString Path { get; set; }
-        public QueryString QueryString => new QueryString(request.Url.Query.TrimStart('?'));
         public Uri Uri => request.Url;
         public IHeaderDictionary Headers => headers;
         public Stream Body { get; set; }
         public string RemoteIpAddress { get; set; }
-        public int? RemotePort => request.RemoteEndPoint?.Port;
         public string LocalIpAddress => request.LocalEndPoint?.Address.ToString();
-        public int? LocalPort => request.LocalEndPoint?.Port;
         public IPrincipal User { get; set; }
         public string ContentType => headers.Get("Content-Type");
 
@@ -351,15 +318,6 @@ namespace Microsoft.Owin
             set => headers.Set("Content-Type", value);
         }
 
-        public long? ContentLength
-        {
-            get => long.TryParse(headers.Get("Content-Length"), out var l) ? l : (long?)null;
-            set => headers.Set("Content-Length", value?.ToString());
-        }
-
-        public void Write(string text) => Write(Encoding.UTF8.GetBytes(text));
-        public void Write(byte[] data) => Body.Write(data, 0, data.Length);
-        public Task WriteAsync(string text) => WriteAsync(Encoding.UTF8.GetBytes(text));
         public Task WriteAsync(byte[] data) => Body.WriteAsync(data, 0, data.Length);
     }
 }

@@ -283,11 +283,6 @@ namespace Owin
             return app.Properties.TryGetValue(DataProtectionProviderKey, out var p) ? p as IDataProtectionProvider : null;
         }
 
-        public static void SetDataProtectionProvider(this IAppBuilder app, IDataProtectionProvider provider)
-        {
-            app.Properties[DataProtectionProviderKey] = provider;
-        }
-
         /// <summary>A protector from the host's provider, or else from the DPAPI-like one named after the application.</summary>
         public static IDataProtector CreateDataProtector(this IAppBuilder app, params string[] purposes)
         {
@@ -299,11 +294,6 @@ namespace Owin
         public static void SetDefaultSignInAsAuthenticationType(this IAppBuilder app, string authenticationType)
         {
             app.Properties[DefaultSignInKey] = authenticationType;
-        }
-
-        public static string GetDefaultSignInAsAuthenticationType(this IAppBuilder app)
-        {
-            return app.Properties.TryGetValue(DefaultSignInKey, out var t) ? t as string : null;
         }
     }
 }

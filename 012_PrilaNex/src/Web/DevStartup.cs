@@ -540,7 +540,7 @@ namespace PrilaNex.Web
             config.Filters.Add(new LimitedAuthScopeFilter());
             config.MapHttpAttributeRoutes();
             // This catch-all route is added after attribute routes so that any unmatched URL goes
-            // to UrlController.Get.
+            // to the get action.
             config.Routes.MapHttpRoute(
                 name: "Fallback",
                 routeTemplate: "{*url}",
