@@ -7,25 +7,6 @@ using System.Threading;
 namespace PrilaNex.net
 {
     /// <summary>
-    /// What a FilterTree reads from the editor it belongs to (VLookupContext, FilterUIContext,
-    /// PivotTableContext). Moved here from DataInterfaces.cs, whose reader interfaces netdata
-    /// builds in DataReaderInterfaces.cs (DataInterfaces.cs stays out).
-    /// </summary>
-    internal interface IFilterTreeContext
-    {
-        RefEditValue LeftRange { get; }
-
-        /// <summary>
-        /// Describes the left range; RightRangeInfo describes the other side of the comparison.
-        /// </summary>
-        FilterTree.TabularRangeInfo LeftRangeInfo { get; }
-
-        FilterTree.TabularRangeInfo RightRangeInfo { get; }
-
-        bool IsCompareRows { get; }
-    }
-
-    /// <summary>
     /// How the engine reads the references of a formula text it parses (_parseFormula's second
     /// argument).
     /// </summary>
