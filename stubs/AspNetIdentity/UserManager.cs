@@ -19,7 +19,6 @@ namespace Microsoft.AspNet.Identity
 
         protected internal IUserStore<TUser, TKey> Store { get; set; }
         public IIdentityValidator<TUser> UserValidator { get; set; }
-        public IIdentityValidator<string> PasswordValidator { get; set; }
         public IPasswordHasher PasswordHasher { get; set; }
         public IUserTokenProvider<TUser, TKey> UserTokenProvider { get; set; }
         public IIdentityMessageService EmailService { get; set; }
@@ -55,12 +54,6 @@ namespace Microsoft.AspNet.Identity
                 throw new ArgumentNullException(nameof(user));
             if (password == null)
                 throw new ArgumentNullException(nameof(password));
-            if (PasswordValidator != null)
-            {
-                var valid = await PasswordValidator.ValidateAsync(password).ConfigureAwait(false);
-                if (!valid.Succeeded)
-                    return valid;
-            }
             await PasswordStore.SetPasswordHashAsync(user, PasswordHasher.HashPassword(password)).ConfigureAwait(false);
             return await CreateAsync(user).ConfigureAwait(false);
         }

@@ -68,6 +68,5 @@ namespace NetTools
             return 0;
         }
 
-        public override string ToString() => Begin.Equals(End) ? Begin.ToString() : $"{Begin}-{End}";
     }
 }

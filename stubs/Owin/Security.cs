@@ -34,8 +34,6 @@ namespace Microsoft.Owin.Security.DataProtection
         static byte[] secret;
         readonly string appName;
 
-        public DpapiDataProtectionProvider() : this(AppDomain.CurrentDomain.FriendlyName) { }
-
         public DpapiDataProtectionProvider(string appName)
         {
             this.appName = appName ?? "";

@@ -31,11 +31,6 @@ namespace Microsoft.Owin.Hosting
             }, typeof(TStartup).Name);
         }
 
-        public static IDisposable Start(string url, Action<IAppBuilder> startup)
-        {
-            return Start(url, startup, AppDomain.CurrentDomain.FriendlyName);
-        }
-
         static IDisposable Start(string url, Action<IAppBuilder> startup, string appName)
         {
             var server = new ListenerServer(url);
@@ -61,7 +56,6 @@ namespace Microsoft.Owin.Hosting
             var builder = new AppBuilder();
             builder.Properties["host.OnAppDisposing"] = disposing.Token;
             builder.Properties["host.AppName"] = appName;
-            builder.Properties["host.Addresses"] = prefix;
             startup(builder);
             app = builder.Build();
             listener.Prefixes.Add(prefix);

@@ -24,17 +24,12 @@ namespace PrilaNex.Web.Controllers
             UpdateBody();
         }
 
-        /// <summary>The cause is kept with the exception; the client gets only the message.</summary>
+        /// <summary>The client gets only the message, not the cause.</summary>
         public ApiException(HttpStatusCode statusCode, string message, Exception cause) : this(statusCode, message)
         {
-            Cause = cause;
         }
 
-        public Exception Cause { get; }
-
         public override string Message => message;
-
-        public HttpStatusCode StatusCode => Response.StatusCode;
 
         public bool MessageIsInternal
         {

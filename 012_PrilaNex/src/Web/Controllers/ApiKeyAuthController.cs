@@ -116,14 +116,6 @@ namespace PrilaNex.Web.Controllers
 
         internal const string CrossEnvPrefix = "crossenv:";
 
-        /// <summary>A prepared login for another environment, and the user once one logged in with it.</summary>
-        internal class CrossEnvLoginRecord
-        {
-            public string Id { get; set; }
-            public string Key { get; set; }
-            public long? UserId { get; set; }
-        }
-
         /// <summary>
         /// A login made for another environment (x-cross-env-login-id) records its user under the
         /// prepared login id, for that environment to complete. The prepared key must still be
@@ -138,7 +130,7 @@ namespace PrilaNex.Web.Controllers
                 var prepared = await db.DeleteTemporaryKeyForUserAsync(CrossEnvPrefix + crossEnvLoginId, DateTime.UtcNow.AddMinutes(-10).ToOADate(), "", false, log);
                 if (string.IsNullOrEmpty(prepared))
                     return;
-                var record = JsonConvert.DeserializeObject<CrossEnvLoginRecord>(prepared);
+                var record = JsonConvert.DeserializeObject<UsersController.CrossEnvLogin>(prepared);
                 record.UserId = userId;
                 await db.StoreTemporaryKeyForUserAsync(CrossEnvPrefix + crossEnvLoginId, JsonConvert.SerializeObject(record), DateTime.UtcNow.ToOADate(), "");
             }

@@ -51,11 +51,15 @@ namespace PrilaNex.Web.Controllers
             public string ssoProvider { get; set; }
         }
 
-        /// <summary>The state of a login to another environment, shared between the two servers.</summary>
+        /// <summary>
+        /// The state of a login to another environment, shared between the two servers; UserId is
+        /// set once a user logged in with it.
+        /// </summary>
         public class CrossEnvLogin
         {
             public string Id { get; set; }
             public string Key { get; set; }
+            public long? UserId { get; set; }
         }
 
         /// <summary>
@@ -126,7 +130,7 @@ namespace PrilaNex.Web.Controllers
         {
             var stored = string.IsNullOrEmpty(state?.Id) ? null
                 : await db.DeleteTemporaryKeyForUserAsync(ApiKeyAuthController.CrossEnvPrefix + state.Id, DateTime.UtcNow.AddMinutes(-10).ToOADate(), "", false, Logger.LogException);
-            var login = stored == null ? null : JsonConvert.DeserializeObject<ApiKeyAuthController.CrossEnvLoginRecord>(stored);
+            var login = stored == null ? null : JsonConvert.DeserializeObject<CrossEnvLogin>(stored);
             if (login?.UserId == null || login.Key != state.Key)
                 throw new ApiException(HttpStatusCode.BadRequest, "Invalid request");
             var user = await userManager.FindByIdAsync(login.UserId.Value)
