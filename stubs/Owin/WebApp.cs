@@ -31,6 +31,11 @@ namespace Microsoft.Owin.Hosting
             }, typeof(TStartup).Name);
         }
 
+        public static IDisposable Start(string url, Action<IAppBuilder> startup)
+        {
+            return Start(url, startup, AppDomain.CurrentDomain.FriendlyName);
+        }
+
         static IDisposable Start(string url, Action<IAppBuilder> startup, string appName)
         {
             var server = new ListenerServer(url);

@@ -73,9 +73,10 @@ namespace PrilaNex.Web
 
         public static ListItems<T> WrapInList<T>(IEnumerable<T> items) => items.WrapInList();
 
-        public static ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasMore) => items.WrapInList(hasMore);
+        public static ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasMore) => new ListItems<T> { Items = items.ToList(), HasMore = hasMore };
 
-        public static ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasNext, bool hasPrev) => items.WrapInList(hasNext, hasPrev);
+        /// <summary>A page of a list that can be paged both ways: HasMore tells of a next page, HasPrev of a previous one.</summary>
+        public static ListItems<T> WrapInList<T>(IEnumerable<T> items, bool hasNext, bool hasPrev) => new ListItems<T> { Items = items.ToList(), HasMore = hasNext, HasPrev = hasPrev };
     }
 
     /// <summary>A signed-in user known without a bearer token; carries the same claims a token does.</summary>
@@ -127,17 +128,6 @@ namespace PrilaNex.Web
         public static ListItems<T> WrapInList<T>(this IEnumerable<T> items)
         {
             return new ListItems<T> { Items = items.ToList() };
-        }
-
-        public static ListItems<T> WrapInList<T>(this IEnumerable<T> items, bool hasMore)
-        {
-            return new ListItems<T> { Items = items.ToList(), HasMore = hasMore };
-        }
-
-        /// <summary>A page of a list that can be paged both ways: HasMore tells of a next page, HasPrev of a previous one.</summary>
-        public static ListItems<T> WrapInList<T>(this IEnumerable<T> items, bool hasNext, bool hasPrev)
-        {
-            return new ListItems<T> { Items = items.ToList(), HasMore = hasNext, HasPrev = hasPrev };
         }
     }
 }
