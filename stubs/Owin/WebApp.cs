@@ -61,7 +61,6 @@ namespace Microsoft.Owin.Hosting
             var builder = new AppBuilder();
             builder.Properties["host.OnAppDisposing"] = disposing.Token;
             builder.Properties["host.AppName"] = appName;
-            builder.Properties["host.Addresses"] = prefix;
             startup(builder);
             app = builder.Build();
             listener.Prefixes.Add(prefix);
