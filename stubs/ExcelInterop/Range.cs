@@ -141,8 +141,6 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        public bool HasArray => Worksheet.Cell(Row, Column, false)?.ArrayArea != null;
-
         /// <summary>The array formula area the first cell is in; throws when there is none, as Excel does.</summary>
         public Range CurrentArray => Worksheet.Cell(Row, Column, false)?.ArrayArea ?? throw new System.Runtime.InteropServices.COMException("No array formula");
 
