@@ -105,15 +105,8 @@ namespace Microsoft.Owin.Security.OAuth
 
     public class OAuthValidateClientAuthenticationContext : BaseValidatingContext<OAuthAuthorizationServerOptions>
     {
-        public OAuthValidateClientAuthenticationContext(IOwinContext context, OAuthAuthorizationServerOptions options, IReadableStringCollection parameters)
-            : base(context, options)
-        {
-            Parameters = parameters;
-            ClientId = parameters?.Get("client_id");
-        }
-
-        public IReadableStringCollection Parameters { get; }
-        public string ClientId { get; private set; }
+        public OAuthValidateClientAuthenticationContext(IOwinContext context, OAuthAuthorizationServerOptions options)
+            : base(context, options) { }
     }
 
     public class OAuthGrantResourceOwnerCredentialsContext : BaseValidatingTicketContext<OAuthAuthorizationServerOptions>
@@ -136,29 +129,26 @@ namespace Microsoft.Owin.Security.OAuth
 
     public class OAuthTokenEndpointContext : BaseContext<OAuthAuthorizationServerOptions>
     {
-        public OAuthTokenEndpointContext(IOwinContext context, OAuthAuthorizationServerOptions options, AuthenticationTicket ticket, IReadableStringCollection parameters)
+        public OAuthTokenEndpointContext(IOwinContext context, OAuthAuthorizationServerOptions options, AuthenticationTicket ticket)
             : base(context, options)
         {
             Identity = ticket.Identity;
             Properties = ticket.Properties;
-            Parameters = parameters;
         }
 
         public ClaimsIdentity Identity { get; }
         public AuthenticationProperties Properties { get; }
-        public IReadableStringCollection Parameters { get; }
         public IDictionary<string, object> AdditionalResponseParameters { get; } = new Dictionary<string, object>(StringComparer.Ordinal);
     }
 
     public class OAuthTokenEndpointResponseContext : BaseContext<OAuthAuthorizationServerOptions>
     {
         public OAuthTokenEndpointResponseContext(IOwinContext context, OAuthAuthorizationServerOptions options, AuthenticationTicket ticket,
-            IReadableStringCollection parameters, string accessToken, IDictionary<string, object> additionalResponseParameters)
+            string accessToken, IDictionary<string, object> additionalResponseParameters)
             : base(context, options)
         {
             Identity = ticket.Identity;
             Properties = ticket.Properties;
-            Parameters = parameters;
             AccessToken = accessToken;
             AdditionalResponseParameters = additionalResponseParameters;
             TokenIssued = Identity != null;
@@ -166,15 +156,9 @@ namespace Microsoft.Owin.Security.OAuth
 
         public ClaimsIdentity Identity { get; }
         public AuthenticationProperties Properties { get; }
-        public IReadableStringCollection Parameters { get; }
         public string AccessToken { get; }
         public IDictionary<string, object> AdditionalResponseParameters { get; }
-        public bool TokenIssued { get; private set; }
-
-        public void Reject()
-        {
-            TokenIssued = false;
-        }
+        public bool TokenIssued { get; }
     }
 
     /// <summary>The server's callbacks; each does nothing unless overridden.</summary>
@@ -212,7 +196,7 @@ namespace Microsoft.Owin.Security.OAuth
             var form = await ctx.Request.ReadFormAsync();
             var provider = options.Provider;
 
-            var clientContext = new OAuthValidateClientAuthenticationContext(ctx, options, form);
+            var clientContext = new OAuthValidateClientAuthenticationContext(ctx, options);
             await provider.ValidateClientAuthentication(clientContext);
             if (!clientContext.IsValidated)
             {
@@ -225,7 +209,7 @@ namespace Microsoft.Owin.Security.OAuth
             if (grantType == "password")
             {
                 var scope = (form.Get("scope") ?? "").Split(' ');
-                var grant = new OAuthGrantResourceOwnerCredentialsContext(ctx, options, clientContext.ClientId, form.Get("username"), form.Get("password"), scope);
+                var grant = new OAuthGrantResourceOwnerCredentialsContext(ctx, options, form.Get("client_id"), form.Get("username"), form.Get("password"), scope);
                 await provider.GrantResourceOwnerCredentials(grant);
                 if (!grant.IsValidated || grant.Ticket == null)
                 {
@@ -246,12 +230,12 @@ namespace Microsoft.Owin.Security.OAuth
             ticket.Properties.IssuedUtc = issued;
             ticket.Properties.ExpiresUtc = issued.Add(options.AccessTokenExpireTimeSpan);
 
-            var endpoint = new OAuthTokenEndpointContext(ctx, options, ticket, form);
+            var endpoint = new OAuthTokenEndpointContext(ctx, options, ticket);
             await provider.TokenEndpoint(endpoint);
             ticket = new AuthenticationTicket(endpoint.Identity, endpoint.Properties);
             var accessToken = options.AccessTokenFormat.Protect(ticket);
 
-            var responseContext = new OAuthTokenEndpointResponseContext(ctx, options, ticket, form, accessToken, endpoint.AdditionalResponseParameters);
+            var responseContext = new OAuthTokenEndpointResponseContext(ctx, options, ticket, accessToken, endpoint.AdditionalResponseParameters);
             await provider.TokenEndpointResponse(responseContext);
 
             var body = new Dictionary<string, object>(StringComparer.Ordinal)
@@ -309,7 +293,6 @@ namespace Microsoft.Owin.Security.OAuth
 
     public class OAuthBearerAuthenticationOptions
     {
-        public string AuthenticationType { get; set; } = "Bearer";
         public IOAuthBearerAuthenticationProvider Provider { get; set; }
         public ISecureDataFormat<AuthenticationTicket> AccessTokenFormat { get; set; }
     }
