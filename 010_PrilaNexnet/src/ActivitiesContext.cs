@@ -21,7 +21,6 @@ using System.Windows.Data;
 using System.Windows.Forms;
 using System.Windows.Input;
 using Microsoft.Office.Interop.Excel;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

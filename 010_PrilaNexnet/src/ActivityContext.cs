@@ -8,7 +8,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
 using PrilaNex.AppModel;
 using Microsoft.Office.Interop.Excel;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

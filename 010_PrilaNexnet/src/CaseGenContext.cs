@@ -8,7 +8,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Interop;
 using Excel = Microsoft.Office.Interop.Excel;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

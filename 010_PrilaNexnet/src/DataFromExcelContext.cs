@@ -11,7 +11,6 @@ using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using PrilaNex.AppModel;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net {
     /// <summary>

@@ -11,7 +11,6 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Windows;
 using System.Windows.Threading;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -1,6 +1,5 @@
 namespace PrilaNex.net
 {
-    using ExcelDna.Integration;
     using Microsoft.Office.Interop.Excel;
     using PrilaNex.AppModel;
     using PrilaNex.net.Utils;

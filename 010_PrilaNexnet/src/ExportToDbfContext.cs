@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text;
 using System.IO;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

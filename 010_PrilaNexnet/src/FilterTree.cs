@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Threading;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

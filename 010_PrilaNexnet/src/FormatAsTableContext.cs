@@ -7,7 +7,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -8,7 +8,6 @@ using ExcelInterop = Microsoft.Office.Interop.Excel;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using System.Runtime.CompilerServices;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -9,7 +9,6 @@ using PrilaNex.AppModel;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using CellValueFormatter = PrilaNex.AppModel.CellValueFormatter;
 using StringUtils = PrilaNex.AppModel.StringUtils;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

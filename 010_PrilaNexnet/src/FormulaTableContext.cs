@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Excel = Microsoft.Office.Interop.Excel;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

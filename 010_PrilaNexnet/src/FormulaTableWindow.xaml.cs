@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using ExcelApplication = Microsoft.Office.Interop.Excel.Application;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

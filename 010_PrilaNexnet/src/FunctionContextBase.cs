@@ -15,7 +15,6 @@ using PrilaNex.AppModel;
 using System.Globalization;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using Action = System.Action;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

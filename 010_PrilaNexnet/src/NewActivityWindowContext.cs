@@ -7,7 +7,6 @@ using System.Windows;
 using Excel = Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using PrilaNex.AppModel;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

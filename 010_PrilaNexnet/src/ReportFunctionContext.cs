@@ -10,7 +10,6 @@ using System.Windows.Input;
 using static PrilaNex.net.FilterTree;
 using static PrilaNex.net.ReferenceHelpers;
 using static PrilaNex.net.CalculationHelper;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

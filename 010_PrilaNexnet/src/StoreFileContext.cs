@@ -10,7 +10,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

@@ -7,7 +7,6 @@ using Microsoft.Office.Interop.Excel;
 using System.Globalization;
 using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

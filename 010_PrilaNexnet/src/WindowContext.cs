@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {

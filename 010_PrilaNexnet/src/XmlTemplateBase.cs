@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Microsoft.Office.Interop.Excel;
 using PrilaNex.AppModel;
-using ExcelDna.Integration;
 
 namespace PrilaNex.net
 {
