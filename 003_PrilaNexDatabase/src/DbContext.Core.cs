@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
-using Newtonsoft.Json;
 using PrilaNex.AppModel;
 using PrilaNex.AppModel.Sql;
 
@@ -222,7 +221,7 @@ namespace PrilaNex.Database
 
         #region licence
 
-        /// <summary>The stored licence, or null when none is stored or it does not parse.</summary>
+        /// <summary>The stored licence, or null when none is stored or it cannot be verified (see FromLicenseString).</summary>
         public ServerLicense GetLicense()
         {
             return FromLicenseString(Connection.QuerySingleOrDefault<string>(_QueryStore["GetLicenseQuery"], null, Transaction));
@@ -234,22 +233,13 @@ namespace PrilaNex.Database
         }
 
         /// <summary>
-        /// Reads a licence text: a JSON object with Company and Expiry (an OLE Automation date).
-        /// Anything else gives null.
+        /// The licence a key holds. The product's keys are issued and signed by its maker and nothing
+        /// here can verify one, so no text is taken as a licence: a stored key reads as none, and
+        /// the web's renewal refuses every key as not valid.
         /// </summary>
         public ServerLicense FromLicenseString(string license)
         {
-            if (string.IsNullOrWhiteSpace(license))
-                return null;
-            try
-            {
-                var parsed = JsonConvert.DeserializeObject<ServerLicense>(license);
-                return parsed?.Company == null ? null : parsed;
-            }
-            catch (JsonException)
-            {
-                return null;
-            }
+            return null;
         }
 
         #endregion

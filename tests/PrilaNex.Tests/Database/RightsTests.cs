@@ -36,6 +36,19 @@ namespace PrilaNex.Tests.Database
         }
 
         [Fact]
+        public void AKeyAnyoneCanWriteIsNoLicence()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                const string madeUp = "{\"Company\":\"Anyone\",\"Expiry\":99999}";
+                Assert.Null(db.FromLicenseString(madeUp));
+                Assert.Equal(1, db.RenewLicenseAsync(madeUp).Result);
+                Assert.Null(db.GetLicense());
+            }
+        }
+
+        [Fact]
         public void ProductRightsCanBeManagedOnANewDatabase()
         {
             using (var conn = fresh.Open())
