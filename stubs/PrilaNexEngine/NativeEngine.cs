@@ -28,14 +28,9 @@ namespace PrilaNex.Engine
         /// <summary>Engine functions that are no part of this stand-in (they throw when called).</summary>
         public static List<string> Missing { get; } = new List<string>();
 
-        /// <summary>
-        /// Fills the table and initializes the managed side (InteropHelper.Initialize; while that
-        /// class is not built, the Initialize of each wrapper class that is). Loads once.
-        /// </summary>
-        public static void Load()
+        /// <summary>The engine's half of the table: the functions of NativeFunctions, the rest throwing.</summary>
+        static void FillTable()
         {
-            if (loaded)
-                return;
             object boxed = table;
             foreach (FieldInfo field in typeof(CallbackInfo).GetFields())
             {
@@ -61,26 +56,59 @@ namespace PrilaNex.Engine
                 field.SetValue(boxed, passesBuffer && IsMono ? Trampoline.JumpTo(entry) : entry);
             }
             table = (CallbackInfo)boxed;
-
-            Type interop = managed.GetType("PrilaNex.net.InteropHelper");
-            if (interop != null)
-            {
-                try
-                {
-                    var args = new object[] { table };
-                    interop.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
-                    table = (CallbackInfo)args[0];
-                }
-                catch (TargetInvocationException e) when (e.InnerException is TypeLoadException)
-                {
-                    // A runtime without WPF (Mono) cannot load the window types InteropHelper
-                    // names: the wrappers are initialized one by one and exports are called by name.
-                    InitializeWrappers();
-                }
-            }
-            else
-                InitializeWrappers();
             loaded = true;
+        }
+
+        /// <summary>
+        /// Fills the table and initializes the managed side (InteropHelper.Initialize; while that
+        /// class is not built, the Initialize of each wrapper class that is). Loads once.
+        /// </summary>
+        public static void Load()
+        {
+            if (loaded)
+                return;
+            FillTable();
+            Type interop = managed.GetType("PrilaNex.net.InteropHelper");
+            if (interop == null)
+            {
+                InitializeWrappers();
+                return;
+            }
+            try
+            {
+                var args = new object[] { table };
+                interop.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
+                table = (CallbackInfo)args[0];
+            }
+            catch (TargetInvocationException e) when (e.InnerException is TypeLoadException)
+            {
+                // A runtime without WPF (Mono) cannot load the window types InteropHelper
+                // names: the wrappers are initialized one by one and exports are called by name.
+                InitializeWrappers();
+            }
+        }
+
+        delegate void InitializeInteropCallback(ref CallbackInfo callbackInfo);
+
+        /// <summary>
+        /// The export of CalmeTor64.dll (CalmeTor64.c hands it on here): fills the table and calls
+        /// the managed callback Workbook.Initialize gives (InteropHelper.Initialize) with it.
+        /// </summary>
+        public static void InitializeInterop(IntPtr callback)
+        {
+            if (!loaded)
+                FillTable();
+            // Mono hands back the add-in's own delegate for its pointer, whatever type is asked for.
+            var args = new object[] { table };
+            try
+            {
+                Marshal.GetDelegateForFunctionPointer(callback, typeof(InitializeInteropCallback)).DynamicInvoke(args);
+                table = (CallbackInfo)args[0];
+            }
+            catch (TargetInvocationException e) when (e.InnerException is TypeLoadException)
+            {
+                InitializeWrappers();
+            }
         }
 
         /// <summary>Each wrapper class's Initialize (the classes this runtime can load).</summary>

@@ -234,6 +234,8 @@ namespace PrilaNex.Engine
 
         static string PrilaNexNative_getToolsParentPath() => EngineState.ToolsParentPath;
 
+        static void SpreadsheetCoreHost_setToolParentPath(string toolsParentPath) => EngineState.ToolsParentPath = toolsParentPath;
+
         /// <summary>A relative path is taken from the workbook's folder; the folder of a path to write is made when asked.</summary>
         static string PrilaNexNative_resolveFilePath(IntPtr argsPtr, string filePath, FileAccessPurpose purpose, int createDirectory)
         {
