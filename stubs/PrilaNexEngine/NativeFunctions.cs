@@ -34,7 +34,7 @@ namespace PrilaNex.Engine
         public static List<KeyValuePair<string, int>> RegisteredEvents { get; } = new List<KeyValuePair<string, int>>();
     }
 
-    internal static class NativeFunctions
+    internal static partial class NativeFunctions
     {
         const int Blank = 0, Number = 3, AllocString = 5, Array = 8;
         const int HeaderSize = 32, CellSize = 16, PayloadOffset = 8, RowsOffset = 16, ColsOffset = 20, FlagsOffset = 24, ChunksOffset = 28;
