@@ -80,7 +80,7 @@ namespace PrilaNex.Engine
                 interop.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
                 table = (CallbackInfo)args[0];
             }
-            catch (TargetInvocationException e) when (e.InnerException is TypeLoadException)
+            catch (TargetInvocationException e) when (CannotLoad(e.InnerException))
             {
                 // A runtime without WPF (Mono) cannot load the window types InteropHelper
                 // names: the wrappers are initialized one by one and exports are called by name.
@@ -105,7 +105,7 @@ namespace PrilaNex.Engine
                 Marshal.GetDelegateForFunctionPointer(callback, typeof(InitializeInteropCallback)).DynamicInvoke(args);
                 table = (CallbackInfo)args[0];
             }
-            catch (TargetInvocationException e) when (e.InnerException is TypeLoadException)
+            catch (TargetInvocationException e) when (CannotLoad(e.InnerException))
             {
                 InitializeWrappers();
             }
@@ -125,10 +125,10 @@ namespace PrilaNex.Engine
                     init.Invoke(null, args);
                     table = (CallbackInfo)args[0];
                 }
-                catch (TypeLoadException)
+                catch (Exception e) when (CannotLoad(e))
                 {
                 }
-                catch (TargetInvocationException e) when (e.InnerException is TypeLoadException)
+                catch (TargetInvocationException e) when (CannotLoad(e.InnerException))
                 {
                 }
             }
@@ -171,6 +171,9 @@ namespace PrilaNex.Engine
                 return e.Types.Where(t => t != null);
             }
         }
+
+        /// <summary>A type this runtime cannot load (Mono: TypeLoadException, and for a type that failed before, BadImageFormatException).</summary>
+        static bool CannotLoad(Exception e) => e is TypeLoadException || e is BadImageFormatException;
 
         static bool IsMono => Type.GetType("Mono.Runtime") != null;
 

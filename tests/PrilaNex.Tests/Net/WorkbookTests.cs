@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MimeKit;
+using Newtonsoft.Json;
+using NPOI.XSSF.UserModel;
+using PrilaNex.AppModel;
+using PrilaNex.net;
+using Xunit;
+
+namespace PrilaNex.Tests.Net
+{
+    // The servers' workbook runs (Workbook.Run) and ExportActivityInfo's Workbook.Analyze, on the
+    // engine Workbook.Initialize loads (CalmeTor64.dll, the stand-in): inputs are set into the
+    // workbook and outputs read back from it.
+    [Collection("NativeEngine")]
+    public class WorkbookTests
+    {
+        static WorkbookTests()
+        {
+            Workbook.Initialize(Path.GetTempPath(), "");
+        }
+
+        /// <summary>An activity folder: Sales.xlsx (cells and formulas with their saved results) and PrilaNexConfig.json.</summary>
+        static string Activity(string inputSheet, params (int row, int col, object value, string formula)[] cells)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "PrilaNexActivity" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var book = new XSSFWorkbook();
+            var sheet = book.CreateSheet("Sales");
+            foreach (var (row, col, value, formula) in cells)
+            {
+                var cell = (sheet.GetRow(row) ?? sheet.CreateRow(row)).CreateCell(col);
+                if (formula != null)
+                    cell.SetCellFormula(formula);
+                if (value is double d)
+                    cell.SetCellValue(d);
+                else
+                    cell.SetCellValue((string)value);
+            }
+            using (var file = File.Create(Path.Combine(dir, "Sales.xlsx")))
+                book.Write(file);
+            var info = new ActivityInfo
+            {
+                MainFileName = "Sales.xlsx",
+                InputInfos = new[] { new ActivityInputInfo { Name = "Region", SheetName = inputSheet, Row = 0, Col = 1, Height = 1, Width = 1, RangeType = RangeType.Cell, CellUsages = new[] { CellValueUsage.Text } } },
+                OutputInfos = new[]
+                {
+                    new ActivityOutputInfo { Name = "Region", SheetName = "Sales", Row = 0, Col = 1, Height = 1, Width = 1, RangeType = RangeType.Cell, CellUsages = new[] { CellValueUsage.Text }, DisplayFormats = new[] { "" } },
+                    new ActivityOutputInfo { Name = "Orders", SheetName = "Sales", Row = 3, Col = 0, Width = 2, RowsVariable = true, HeaderRows = 1, RangeType = RangeType.RowCol, CellUsages = new[] { CellValueUsage.Text, CellValueUsage.Number }, DisplayFormats = new[] { "", "0.00" } },
+                },
+            };
+            File.WriteAllText(Path.Combine(dir, "PrilaNexConfig.json"), JsonConvert.SerializeObject(info));
+            return Path.Combine(dir, "PrilaNexConfig.json");
+        }
+
+        static readonly (int, int, object, string)[] SalesCells =
+        {
+            (0, 0, "Region", null), (0, 1, "South", null),
+            (3, 0, "Region", null), (3, 1, "Amount", null),
+            (4, 0, "North", "DataFromDatabase.SK(\"Application\",\"\",SqlTable.SK(\"public\",\"orders\"),A4:B4)"), (4, 1, 250.0, null),
+            (5, 0, "South", null), (5, 1, 120.0, null),
+        };
+
+        static OverallRunStatus Run(string config, Listener listener)
+        {
+            var provider = new ConnectionProvider(new DbConnectionConfig("Npgsql", TestDb.ServerConnectionString), null, null, null, null, null, null);
+            return Workbook.Run(false, 7, config, null, null, null, provider, new List<string> { "\"North\"" }, new List<string>(), listener);
+        }
+
+        [Fact]
+        public void ARunSetsTheInputsAndReportsTheOutputsFromTheWorkbook()
+        {
+            var listener = new Listener();
+            Assert.Equal(OverallRunStatus.Succeeded, Run(Activity("Sales", SalesCells), listener));
+
+            // The input replaced the saved value; the table's rows end at the first blank row.
+            Assert.Equal("North", listener.Outputs[0].Raw[0, 0]);
+            var orders = listener.Outputs[1];
+            Assert.Equal(new object[,] { { "Region", "Amount" }, { "North", 250.0 }, { "South", 120.0 } }, orders.Raw);
+            Assert.Equal("250.00", orders.Display[1, 1]);
+            // The engine reported the sheet's formula cells (it calculates none).
+            Assert.Equal(("Sales", 4, 0), Assert.Single(listener.Statuses));
+        }
+
+        [Fact]
+        public void AnInputTheWorkbookCannotTakeFailsTheRunBeforeAnyOutput()
+        {
+            var listener = new Listener();
+            Assert.Equal(OverallRunStatus.FailedError, Run(Activity("Regions", SalesCells), listener));
+            Assert.Empty(listener.Outputs);
+        }
+
+        [Fact]
+        public void AnalyzeListsTheDatabaseFunctionsWithTheirConnectionsAndObjects()
+        {
+            string config = Activity("Sales",
+                (0, 1, "Application", null),
+                (1, 0, 3.0, "ExportToDatabase.SK(B1,\"\",SqlTable.SK(\"public\",\"totals\"),A4:B4)"),
+                (2, 0, "x", "SelectRows.SK(DataFromDatabase.SK(\"Stock\",\"Host=db\",SqlQuery.SK(\"select 'DataFromDatabase.SK(' as t\"),A4),A4)"),
+                (3, 0, "y", "DataFromDatabase.SK(\"Application\",\"\",SqlProc.SK(\"sales\",\"by_region\",B1),A4)"));
+
+            var rows = Workbook.Analyze(config).Select(i => new[] { i.Function, i.DbConnectionName, i.DbConnectionValue, i.DbObjType, i.DbObjSchema, i.DbObjName });
+
+            Assert.Equal(new[]
+            {
+                new[] { "ExportToDatabase.SK", "Application", "", "Table", "public", "totals" },
+                new[] { "DataFromDatabase.SK", "Stock", "Host=db", "Query", null, "select 'DataFromDatabase.SK(' as t" },
+                new[] { "DataFromDatabase.SK", "Application", "", "Procedure", "sales", "by_region" },
+            }, rows);
+            Assert.Null(Workbook.Analyze(Path.Combine(Path.GetTempPath(), "NoActivity" + Guid.NewGuid().ToString("N"), "PrilaNexConfig.json")));
+        }
+
+        /// <summary>The runner's side of a workbook run: it keeps the outputs and where statuses were reported.</summary>
+        class Listener : IProgressListener
+        {
+            public List<ActivityOutputValue> Outputs { get; } = new List<ActivityOutputValue>();
+            public List<(string, int, int)> Statuses { get; } = new List<(string, int, int)>();
+
+            public void ReportStatus(string sheetName, int row, int col, int statusCode, StatusCategory category, string firstMsg, int numOccurrences) => Statuses.Add((sheetName, row, col));
+            public void ReportProgress(string sheetName, int row, int col, int active, int complete) { }
+            public void ClearPreviousStatus() { }
+            public int ShouldCancel() => 0;
+            public void ProcessOutput(int index, ActivityOutputValue value, string[] filePaths) => Outputs.Add(value);
+            public void CreateDiagnosticsFileEntry(string filePath) => throw new NotSupportedException();
+            public void SendEmails(ref OverallRunStatus status) { }
+            public int SendEmail(MimeMessage email, string configName, bool retain, double retryPeriod, (List<string>, List<string>, List<string>) invalid) => throw new NotSupportedException();
+            public ActivityInput[] GetActivityInputInfos(Guid activityUniqueId, out object activityObj) => throw new NotSupportedException();
+            public long StartActivity(object activityObj, string[] inputs, string condition, out string errorMessage) => throw new NotSupportedException();
+            public string GetActivityRunStatus(long activityRunId, out ActivityRunOutput[] outputs, out string errorMessage) => throw new NotSupportedException();
+            public string StoreFile(string filePath, string schemaName, string tableName, out string errorMessage) => throw new NotSupportedException();
+            public string LoadFile(string fileId, out string errorMessage) => throw new NotSupportedException();
+            public List<StoredFile> GetStoredFileDetails(List<string> fileIds) => throw new NotSupportedException();
+            public User GetCurrentUser() => throw new NotSupportedException();
+            public string WaitForInput(string message, string key, int timeout, string inputType) => throw new NotSupportedException();
+            public string CreateDocumentLink(string type, string sourceName, string relativePath, string description) => throw new NotSupportedException();
+            public void GrantRight(string rightName, List<long> userIds, List<string> roleNames, string keyColumnName, string keyColumnValue) => throw new NotSupportedException();
+            public void SetSuggestedInputs(ActivityInputInfo[] infos, string[] inputValues) { }
+            public void SetPickerValues(int inputIndex, DbCellPickerValue[][] values) => throw new NotSupportedException();
+        }
+    }
+}
