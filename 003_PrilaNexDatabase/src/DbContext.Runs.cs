@@ -93,7 +93,8 @@ namespace PrilaNex.Database
                 {
                     allowedUserId,
                     delayUserIds = (delayUserIds ?? Enumerable.Empty<long>()).ToArray(),
-                    allowedSchemas = allowedSchemas?.ToArray(),
+                    // An empty list sets no limit, as the runner's EmailChecker reads AllowedSchemas.
+                    allowedSchemas = allowedSchemas != null && allowedSchemas.Any() ? allowedSchemas.ToArray() : null,
                     disallowedSchemas = (disallowedSchemas ?? Enumerable.Empty<string>()).ToArray(),
                     limit = maxUnits + 1,
                     queued = ActivityRunStatus.Queued.ToString()
@@ -115,6 +116,16 @@ namespace PrilaNex.Database
                     run.PickupTime = time;
                     memory += run.MemoryCost;
                     acquired.Add(run);
+                }
+                // The runner runs each acquired run with its inputs (and the input's preset where the
+                // run gives no value) and one output row per output of the activity's version.
+                var runIds = acquired.Select(r => r.Id).ToArray();
+                var inputs = Connection.Query<ActivityRunInput>(_QueryStore["GetAcquiredRunInputsQuery"], new { runIds }, Transaction).ToLookup(i => i.ActivityRunId);
+                var outputs = Connection.Query<ActivityRunOutput>(_QueryStore["GetAcquiredRunOutputsQuery"], new { runIds }, Transaction).ToLookup(o => o.ActivityRunId);
+                foreach (var run in acquired)
+                {
+                    run.Inputs = inputs[run.Id].ToArray();
+                    run.Outputs = outputs[run.Id].ToArray();
                 }
                 if (own != null) Transaction.Commit();
             }
@@ -298,6 +309,11 @@ for update of r skip locked;");
             Add("AcquireRunQuery", @"
 insert into sk.""ActivityRunLocks"" (""ActivityRunId"", ""Server"", ""LockTime"") values (@runId, @server, @time);
 update sk.""ActivityRuns"" set ""Status"" = @pickedUp, ""Server"" = @server, ""PickupTime"" = @time, ""ServerAttempt"" = @attempt where ""Id"" = @runId;");
+            Add("GetAcquiredRunInputsQuery", @"select p.""ActivityRunId"", p.""ActivityParameterId"", p.""ArrayIndex"", p.""FileId"", p.""Value"", i.""Info"" as ""ParameterInfo"",
+case when p.""Value"" is null and p.""FileId"" is null then i.""PresetValue"" end as ""PresetValue"", (p.""Value"" is null and p.""FileId"" is null and i.""PresetValue"" is not null) as ""HasPresetValue""
+from sk.""ActivityRunInputs"" p join sk.""ActivityInputs"" i on i.""Id"" = p.""ActivityParameterId"" where p.""ActivityRunId"" = any(@runIds) order by p.""ActivityRunId"", i.""Id"", p.""ArrayIndex"";");
+            Add("GetAcquiredRunOutputsQuery", @"select r.""Id"" as ""ActivityRunId"", o.""Id"" as ""ActivityParameterId"", o.""Info"" as ""ParameterInfo"", r.""ActivityId""
+from sk.""ActivityRuns"" r join sk.""ActivityOutputs"" o on o.""ActivityId"" = r.""ActivityId"" and o.""ActivityVersion"" = r.""ActivityVersion"" where r.""Id"" = any(@runIds) order by r.""Id"", o.""Id"";");
             Add("IdentifyAbandonedRunsQuery", $@"
 with abandoned as (delete from sk.""ActivityRunLocks"" where ""Server"" = @server returning ""ActivityRunId"")
 update sk.""ActivityRuns"" r set ""Status"" = @status, ""EndTime"" = @time, ""ServerAttempt"" = null

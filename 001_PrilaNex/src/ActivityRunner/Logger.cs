@@ -20,6 +20,9 @@ namespace PrilaNex.net
         /// </summary>
         static Logger()
         {
+            // PrilaNex.net's Logger (the add-in's, which Integration logs through) configures log4net
+            // from the add-in's settings on first use; it is set up first, so the runner's settings stand.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(Type.GetType("PrilaNex.net.Logger, PrilaNex.net", true).TypeHandle);
             log4net.Config.XmlConfigurator.ConfigureAndWatch(new FileInfo(GetLogConfigPath()));
             Instance = LogManager.GetLogger(typeof(Logger));
             GlobalContext.Properties["PrilaNexVersion"] = Assembly.GetExecutingAssembly().GetName().Version.ToString();
