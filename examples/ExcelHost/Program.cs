@@ -75,9 +75,14 @@ namespace ExcelHost
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             using (var writer = new StreamWriter(archive.CreateEntry("notes/readme.txt").Open()))
                 writer.Write("from the zip");
+            LinkSevenZip();
+            if (Directory.Exists(Path.Combine(work, "unzipped")))
+                Directory.Delete(Path.Combine(work, "unzipped"), true);
             IntPtr extracted = EngineValues.Scalar();
             Console.WriteLine("ExtractZip: " + NativeEngine.Call("DataFunctions_ExtractZip", IntPtr.Zero, zip, null, Path.Combine(work, "unzipped"), 1, extracted));
             row = Show(sheet, row, "ExtractZip", extracted);
+            string unzipped = Path.Combine(work, "unzipped", "notes", "readme.txt");
+            Console.WriteLine("  " + unzipped + ": " + (File.Exists(unzipped) ? File.ReadAllText(unzipped) : "not extracted"));
 
             // Export: the rows become copies of the template's Repeat element (GenerateXml).
             File.WriteAllText(Path.Combine(work, "template.xml"), "<people xmlns:sk=\"http://www.prilanex.com/xml-transform\"><person sk:Repeat=\"true\"><name><sk:Replace id=\"1\"/></name><age><sk:Replace id=\"2\"/></age></person></people>");
@@ -105,6 +110,22 @@ namespace ExcelHost
                 Console.WriteLine("status " + report.Code + ": " + report.Message);
             return 0;
         }
+
+        /// <summary>
+        /// The install layout's part: the add-in runs 7-Zip from Tools/7-zip/7z.exe under the tools
+        /// path. Where there is none but p7zip's 7z is installed (Linux), 7z.exe links to it.
+        /// </summary>
+        static void LinkSevenZip()
+        {
+            string tool = Path.Combine(EngineState.ToolsParentPath, "Tools", "7-zip", "7z.exe");
+            if (File.Exists(tool) || !File.Exists("/usr/bin/7z"))
+                return;
+            Directory.CreateDirectory(Path.GetDirectoryName(tool));
+            symlink("/usr/bin/7z", tool);
+        }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int symlink(string target, string linkPath);
 
         /// <summary>Calls a Query*File export: file, start node, the columns to take (namespaces for XML); gives the result value.</summary>
         static IntPtr Query(string export, string file, string startNode, IntPtr? namespaces, IntPtr columns)

@@ -4,6 +4,7 @@ using System.Linq;
 using ExcelDna.Integration;
 using PrilaNex.Engine;
 using PrilaNex.net;
+using Xunit;
 
 namespace PrilaNex.Tests.Net
 {
@@ -43,6 +44,23 @@ namespace PrilaNex.Tests.Net
                     cells[r, c] = value.GetArrayCellValue(r, c);
             return cells;
         }
+
+        /// <summary>
+        /// Does the install layout's part for ExtractZip: Tools/7-zip/7z.exe under the engine's tools
+        /// path, linked to p7zip's 7z (package p7zip-full) where there is none.
+        /// </summary>
+        public static void LinkSevenZip()
+        {
+            string tool = Path.Combine(EngineState.ToolsParentPath, "Tools", "7-zip", "7z.exe");
+            if (File.Exists(tool))
+                return;
+            Assert.True(File.Exists("/usr/bin/7z"), "ExtractZip runs 7-Zip: install p7zip-full");
+            Directory.CreateDirectory(Path.GetDirectoryName(tool));
+            symlink("/usr/bin/7z", tool);
+        }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int symlink(string target, string linkPath);
 
         /// <summary>Whether the function reported this status code to the engine.</summary>
         public static bool Reported(int code)
