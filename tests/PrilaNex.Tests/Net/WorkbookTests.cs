@@ -19,7 +19,8 @@ namespace PrilaNex.Tests.Net
     {
         static WorkbookTests()
         {
-            Workbook.Initialize(Path.GetTempPath(), "");
+            // The engine's tools folder is process-wide: the one the other tests' engine has (Tools/ in the output).
+            Workbook.Initialize(Path.GetTempPath(), AppDomain.CurrentDomain.BaseDirectory);
         }
 
         /// <summary>An activity folder: Sales.xlsx (cells and formulas with their saved results) and PrilaNexConfig.json.</summary>
