@@ -626,8 +626,8 @@ namespace PrilaNex.Integration
                     }
                 }
 
-                // The first queueing from a pending workflow moves it to started.
-                if (statusWfAndRuns.Item1.Status == ActivityRunStatus.Pending)
+                // The first queueing, from the workflow run the runner has just picked up, moves it to started.
+                if (statusWfAndRuns.Item1.Status == ActivityRunStatus.PickedUp)
                 {
                     // Mark the workflow as started
                     statusDb.SetActivityStartedStatus(workflowRun.Id, DateTime.UtcNow.ToOADate());
