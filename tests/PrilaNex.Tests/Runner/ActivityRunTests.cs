@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using Newtonsoft.Json;
 using PrilaNex.AppModel;
 using PrilaNex.Database;
 using PrilaNex.Tests.Database;
@@ -29,7 +31,7 @@ namespace PrilaNex.Tests.Runner
                     {
                         var cmd = conn.Connection.CreateCommand();
                         cmd.CommandText = "select total from public.totals";
-                        Assert.Equal(37.75m, cmd.ExecuteScalar());
+                        Assert.Equal(10.5m, cmd.ExecuteScalar());
                     }
                 }
             }
@@ -54,22 +56,88 @@ namespace PrilaNex.Tests.Runner
             }
         }
 
-        static long Define(FreshDatabase fresh)
+        // The workflow's runner queues its first step; the step's end queues the next; the last one's end ends the workflow.
+        [Fact]
+        public void WorkflowRunsItsStepsInTurn()
+        {
+            using (var fresh = new FreshDatabase())
+            {
+                var runId = Queue(fresh, Workflow(fresh, false, Define(fresh), Define(fresh, "Second total")));
+                using (var runner = new RunnerProcess(fresh.Name))
+                {
+                    Assert.Equal(ActivityRunStatus.Succeeded, WaitForEnd(fresh, runId, 60));
+                    using (var conn = fresh.Open())
+                    {
+                        var db = new DbContext(conn, new BlobStorageProvidersConfig());
+                        Assert.NotNull(db.GetActivityRunOnly(runId).StartTime);
+                        Assert.All(db.GetActivityRunsByWorkflowRunId(runId).Item1, r => Assert.Equal(ActivityRunStatus.Succeeded, r.Status));
+                        var cmd = conn.Connection.CreateCommand();
+                        cmd.CommandText = "select count(*) from public.totals";
+                        Assert.Equal(2L, cmd.ExecuteScalar());
+                    }
+                }
+            }
+        }
+
+        // A failing step (its procedure is missing) logs the error and cancels a workflow set to cancel on any failure.
+        [Fact]
+        public void FailingStepCancelsTheWorkflow()
+        {
+            using (var fresh = new FreshDatabase())
+            {
+                var runId = Queue(fresh, Workflow(fresh, true, Define(fresh, "Broken total", "public.no_such_total"), Define(fresh)));
+                using (var runner = new RunnerProcess(fresh.Name))
+                {
+                    Assert.Equal(ActivityRunStatus.Cancelled, WaitForEnd(fresh, runId, 60));
+                    using (var conn = fresh.Open())
+                    {
+                        var runs = new DbContext(conn, new BlobStorageProvidersConfig()).GetActivityRunsByWorkflowRunId(runId);
+                        Assert.Equal(new[] { ActivityRunStatus.Cancelled, ActivityRunStatus.Failed }, runs.Item1.ConvertAll(r => r.Status).ToArray());
+                        Assert.Contains("Failed to run stored procedure public.no_such_total", Assert.Single(runs.Item2).Message);
+                    }
+                }
+            }
+        }
+
+        static long Define(FreshDatabase fresh, string name = "Nightly total", string procedure = "public.nightly_total")
         {
             using (var conn = fresh.Open())
             {
                 var db = fresh.Context(conn);
                 var cmd = conn.Connection.CreateCommand();
-                cmd.CommandText = @"create table public.sales (amount numeric not null); insert into public.sales values (10.5), (20), (7.25);
-create table public.totals (total numeric not null);
-create function public.nightly_total() returns void language sql as $$ insert into public.totals select sum(amount) from public.sales $$;";
+                cmd.CommandText = @"create table if not exists public.sales (amount numeric not null); insert into public.sales select 10.5 where not exists (select 1 from public.sales);
+create table if not exists public.totals (total numeric not null);
+create or replace function public.nightly_total() returns void language sql as $$ insert into public.totals select sum(amount) from public.sales $$;";
                 cmd.ExecuteNonQuery();
-                db.CreateActivitySchema("Sales", "Sales");
-                var a = db.CreateActivityAsync("Nightly total", "", false, "Reports", "Totals", 0, ActivityType.StoredProcedure, "h", new MemoryStream(new byte[] { 1 }), null,
+                if (db.GetActivitySchemas().Count == 0)
+                    db.CreateActivitySchema("Sales", "Sales");
+                var a = db.CreateActivityAsync(name, "", false, "Reports", "Totals", 0, ActivityType.StoredProcedure, "h", new MemoryStream(new byte[] { 1 }), null,
                     new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
                 // The web's activity update names the procedure.
-                db.UpdateActivityAsync(a.Name, "", false, true, "Reports", "Totals", 0, 0, "StoredProcedure", "public.nightly_total", a.UniqueId, null).Wait();
+                db.UpdateActivityAsync(a.Name, "", false, true, "Reports", "Totals", 0, 0, "StoredProcedure", procedure, a.UniqueId, null).Wait();
                 return a.Id;
+            }
+        }
+
+        /// <summary>A workflow whose steps run one after another, each started by the end of the one before.</summary>
+        static long Workflow(FreshDatabase fresh, bool cancelOnAnyFailure, params long[] steps)
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                var id = Guid.NewGuid();
+                var ids = new List<Guid> { id };
+                var definition = new WorkflowDefinition { Activities = new List<WorkflowActivityDefinition> { new WorkflowActivityDefinition { ActivityUniqueId = id } }, Connections = new List<WorkflowConnectionDefinition>() };
+                foreach (var step in steps)
+                {
+                    ids.Add(db.GetActivityDetailsAsync(step).Result.UniqueId);
+                    definition.Activities.Add(new WorkflowActivityDefinition { ActivityUniqueId = ids[ids.Count - 1], Index = ids.Count - 1 });
+                    definition.Connections.Add(new WorkflowConnectionDefinition { FromActivityUniqueId = ids[ids.Count - 2], FromActivityIndex = ids.Count - 2, ToActivityUniqueId = ids[ids.Count - 1], ToActivityIndex = ids.Count - 1,
+                        Info = JsonConvert.SerializeObject(new WorkflowConnectionInfo { AutoStart = true }) });
+                }
+                var workflow = new Workflow { Name = "Nightly flow", Description = "", Group = "Reports", Function = "Flow", Schema = "Sales", UniqueId = id, IsActive = true,
+                    Info = JsonConvert.SerializeObject(new WorkflowInfo { CancelOnAnyFailure = cancelOnAnyFailure }) };
+                return db.WriteWorkflowAsync(new CreateWorkflowRequest { Workflow = workflow, WorkflowDefinition = definition }, 0, new MemoryStream(new byte[] { 2 }), "w").Result.Id;
             }
         }
 
