@@ -1,7 +1,7 @@
 // Part of the native engine stand-in: the workbook SpreadsheetCoreHost.setupWorkbook opens. It is no
 // calculation engine: the file is read with NPOI, each cell keeping the value saved in it (a formula
 // cell its last calculated result), values set into a range replace the cells' values and are read
-// back as they are, and formulas are kept as text.
+// back as they are, and formulas are kept as text. SaveAs writes it with its current values.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,10 +15,12 @@ namespace PrilaNex.Engine
     internal class EngineWorkbook
     {
         readonly Dictionary<string, Dictionary<(int row, int col), object>> values = new Dictionary<string, Dictionary<(int, int), object>>(StringComparer.OrdinalIgnoreCase);
+        readonly IWorkbook file;
 
-        public EngineWorkbook(string path)
+        EngineWorkbook(string path, IWorkbook file)
         {
             Path = path;
+            this.file = file;
         }
 
         public string Path { get; }
@@ -42,7 +44,7 @@ namespace PrilaNex.Engine
             {
                 return null;
             }
-            var workbook = new EngineWorkbook(path);
+            var workbook = new EngineWorkbook(path, file);
             for (int i = 0; i < file.NumberOfSheets; i++)
             {
                 ISheet sheet = file.GetSheetAt(i);
@@ -62,7 +64,6 @@ namespace PrilaNex.Engine
                             cells[(cell.RowIndex, cell.ColumnIndex)] = value;
                     }
             }
-            file.Close();
             return workbook;
         }
 
@@ -99,12 +100,45 @@ namespace PrilaNex.Engine
             }
         }
 
+        /// <summary>The workbook with its current values (a formula cell keeps its formula, the value as its result).</summary>
+        public void SaveAs(string path)
+        {
+            foreach (string name in SheetNames)
+            {
+                ISheet sheet = file.GetSheet(name);
+                foreach (IRow row in sheet)
+                    foreach (ICell cell in row.Cells)
+                        if (this[name, cell.RowIndex, cell.ColumnIndex] == null && cell.CellType != CellType.Formula)
+                            cell.SetBlank();
+                foreach (var entry in values[name])
+                {
+                    IRow row = sheet.GetRow(entry.Key.row) ?? sheet.CreateRow(entry.Key.row);
+                    ICell cell = row.GetCell(entry.Key.col) ?? row.CreateCell(entry.Key.col);
+                    if (entry.Value is double number)
+                        cell.SetCellValue(number);
+                    else if (entry.Value is bool flag)
+                        cell.SetCellValue(flag);
+                    else if (entry.Value is ErrorType error && error <= ErrorType.NA)
+                        cell.SetCellErrorValue((byte)(error - ErrorType.Null));
+                    else
+                        cell.SetCellValue(Convert.ToString(entry.Value, System.Globalization.CultureInfo.InvariantCulture));
+                }
+            }
+            using (var stream = File.Create(path))
+                file.Write(stream);
+        }
+
         // The handle the engine gives for a workbook.
 
         public IntPtr ToHandle() => GCHandle.ToIntPtr(GCHandle.Alloc(this));
 
         public static EngineWorkbook FromHandle(IntPtr handle) => (EngineWorkbook)GCHandle.FromIntPtr(handle).Target;
 
-        public static void Free(IntPtr handle) => GCHandle.FromIntPtr(handle).Free();
+        public static void Free(IntPtr handle)
+        {
+            GCHandle workbook = GCHandle.FromIntPtr(handle);
+            ((EngineWorkbook)workbook.Target).file.Close();
+            workbook.Free();
+        }
     }
 }

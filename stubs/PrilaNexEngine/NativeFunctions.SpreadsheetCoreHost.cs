@@ -2,8 +2,9 @@
 // servers (006 Workbook.Run and Workbook.Analyze). The workbook is an EngineWorkbook: values set are
 // kept and read back, every other cell gives the value saved in the file. A run calculates nothing:
 // it reports each sheet's formula cells through the run's callbacks (a status saying they keep their
-// saved values, and the progress), polls for cancellation between sheets, generates no files, and
-// returns Success or Cancelled. Analyze lists the workbook's database functions.
+// saved values, and the progress), polls for cancellation between sheets, writes the diagnostics
+// workbook when asked (the workbook with its current values; no other file) and returns Success or
+// Cancelled. Analyze lists the workbook's database functions.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -98,6 +99,19 @@ namespace PrilaNex.Engine
                 Callback<ReportStatusCallback>(reportStatus, sheet, formulas[0].row, formulas[0].col, 0, StatusCategory.Info,
                     "The engine stand-in calculates no formulas: formula cells keep the values saved in the workbook", formulas.Count);
                 Callback<ReportProgressCallback>(reportProgress, sheet, formulas.Last().row, formulas.Last().col, 0, formulas.Count);
+            }
+            if (diagWbFileName != null)
+            {
+                // The file the run generates, in the thread's temp folder, is redirected from the
+                // workbook's Outputs folder (redirected paths: target, temp file, create folder, copy).
+                string temp = System.IO.Path.Combine(PrilaNexNative_getTempDataPath(), diagWbFileName);
+                workbook.SaveAs(temp);
+                var redirections = new ExpressionValue(redirectedPaths);
+                redirections.ConvertToArray(1, 4);
+                redirections.SetArrayCellValue(0, 0, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(workbook.Path), "Outputs", diagWbFileName));
+                redirections.SetArrayCellValue(0, 1, temp);
+                redirections.SetArrayCellValue(0, 2, true);
+                redirections.SetArrayCellValue(0, 3, false);
             }
             return OverallRunStatus.Success;
         }

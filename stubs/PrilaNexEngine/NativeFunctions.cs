@@ -225,12 +225,19 @@ namespace PrilaNex.Engine
 
         // ---- paths, status and progress ----
 
+        /// <summary>A thread's own temp folder (the servers give each run's thread one), else the process's.</summary>
+        [ThreadStatic]
+        static string threadTempDataPath;
+
         static void PrilaNexNative_setTempDataPath(string path, int threadLocal)
         {
-            EngineState.TempDataPath = path;
+            if (threadLocal != 0)
+                threadTempDataPath = path;
+            else
+                EngineState.TempDataPath = path;
         }
 
-        static string PrilaNexNative_getTempDataPath() => EngineState.TempDataPath;
+        static string PrilaNexNative_getTempDataPath() => threadTempDataPath ?? EngineState.TempDataPath;
 
         static string PrilaNexNative_getToolsParentPath() => EngineState.ToolsParentPath;
 

@@ -64,10 +64,10 @@ namespace PrilaNex.Tests.Net
             (5, 0, "South", null), (5, 1, 120.0, null),
         };
 
-        static OverallRunStatus Run(string config, Listener listener)
+        static OverallRunStatus Run(string config, Listener listener, bool diagnostics = false)
         {
             var provider = new ConnectionProvider(new DbConnectionConfig("Npgsql", TestDb.ServerConnectionString), null, null, null, null, null, null);
-            return Workbook.Run(false, 7, config, null, null, null, provider, new List<string> { "\"North\"" }, new List<string>(), listener);
+            return Workbook.Run(diagnostics, 7, config, null, null, null, provider, new List<string> { "\"North\"" }, new List<string>(), listener);
         }
 
         [Fact]
@@ -83,6 +83,19 @@ namespace PrilaNex.Tests.Net
             Assert.Equal("250.00", orders.Display[1, 1]);
             // The engine reported the sheet's formula cells (it calculates none).
             Assert.Equal(("Sales", 4, 0), Assert.Single(listener.Statuses));
+        }
+
+        [Fact]
+        public void ADiagnosticsRunGivesTheRunnerTheWorkbookAsRun()
+        {
+            var listener = new Listener();
+            Assert.Equal(OverallRunStatus.Succeeded, Run(Activity("Sales", SalesCells), listener, diagnostics: true));
+
+            // Named after the workbook and the run; the engine wrote it to its temp folder, redirected from Outputs.
+            Assert.Equal("Sales_7.xlsx", Path.GetFileName(listener.Diagnostics));
+            using (var file = File.OpenRead(listener.Diagnostics))
+                Assert.Equal("North", new XSSFWorkbook(file).GetSheet("Sales").GetRow(0).GetCell(1).StringCellValue);
+            File.Delete(listener.Diagnostics);
         }
 
         [Fact]
@@ -118,13 +131,14 @@ namespace PrilaNex.Tests.Net
         {
             public List<ActivityOutputValue> Outputs { get; } = new List<ActivityOutputValue>();
             public List<(string, int, int)> Statuses { get; } = new List<(string, int, int)>();
+            public string Diagnostics { get; private set; }
 
             public void ReportStatus(string sheetName, int row, int col, int statusCode, StatusCategory category, string firstMsg, int numOccurrences) => Statuses.Add((sheetName, row, col));
             public void ReportProgress(string sheetName, int row, int col, int active, int complete) { }
             public void ClearPreviousStatus() { }
             public int ShouldCancel() => 0;
             public void ProcessOutput(int index, ActivityOutputValue value, string[] filePaths) => Outputs.Add(value);
-            public void CreateDiagnosticsFileEntry(string filePath) => throw new NotSupportedException();
+            public void CreateDiagnosticsFileEntry(string filePath) => Diagnostics = filePath;
             public void SendEmails(ref OverallRunStatus status) { }
             public int SendEmail(MimeMessage email, string configName, bool retain, double retryPeriod, (List<string>, List<string>, List<string>) invalid) => throw new NotSupportedException();
             public ActivityInput[] GetActivityInputInfos(Guid activityUniqueId, out object activityObj) => throw new NotSupportedException();
