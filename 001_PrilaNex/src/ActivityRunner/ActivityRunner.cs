@@ -397,6 +397,7 @@ namespace PrilaNex.ActivityRunner
                 try
                 {
                     var cmd = _connection.Connection.CreateCommand();
+                    using var registration = connectionProvider.UseCommand(cmd);
                     // A timeout of zero lets the stored procedure run with no time limit;
                     // cancellation goes through OnCancelled instead.
                     cmd.CommandTimeout = 0;

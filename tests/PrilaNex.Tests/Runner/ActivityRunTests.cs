@@ -99,6 +99,33 @@ namespace PrilaNex.Tests.Runner
             }
         }
 
+        // POST cancel stops the stored procedure the run waits on; the run ends Failed with the reason in its log.
+        [Fact]
+        public void CancelOverHttpStopsTheRunningProcedure()
+        {
+            using (var fresh = new FreshDatabase())
+            {
+                var activityId = Define(fresh, "Slow total", "public.slow_total");
+                using (var conn = fresh.Open())
+                {
+                    var cmd = conn.Connection.CreateCommand();
+                    cmd.CommandText = "create function public.slow_total() returns void language sql as $$ select pg_sleep(60) $$;";
+                    cmd.ExecuteNonQuery();
+                }
+                var runId = Queue(fresh, activityId);
+                using (var runner = new RunnerProcess(fresh.Name))
+                {
+                    Assert.Equal(ActivityRunStatus.Started, WaitForEnd(fresh, runId, 60, s => s != ActivityRunStatus.Started));
+                    Thread.Sleep(500);
+                    using (var http = new HttpClient())
+                        Assert.Equal(HttpStatusCode.NoContent, http.PostAsync(runner.Url + "cancel", new StringContent($"[{runId}]", System.Text.Encoding.UTF8, "application/json")).Result.StatusCode);
+                    Assert.Equal(ActivityRunStatus.Failed, WaitForEnd(fresh, runId, 15));
+                    using (var conn = fresh.Open())
+                        Assert.Contains("cancelled", Assert.Single(new DbContext(conn, new BlobStorageProvidersConfig()).GetActivityRunsByWorkflowRunId(runId).Item2).Message);
+                }
+            }
+        }
+
         static long Define(FreshDatabase fresh, string name = "Nightly total", string procedure = "public.nightly_total")
         {
             using (var conn = fresh.Open())
@@ -147,10 +174,10 @@ create or replace function public.nightly_total() returns void language sql as $
                 return fresh.Context(conn).QueueActivityRunAsync(activityId, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
         }
 
-        static ActivityRunStatus WaitForEnd(FreshDatabase fresh, long runId, int seconds)
+        static ActivityRunStatus WaitForEnd(FreshDatabase fresh, long runId, int seconds, Func<ActivityRunStatus, bool> waiting = null)
         {
             var status = ActivityRunStatus.Queued;
-            for (int i = 0; i < seconds * 5 && status.IsPending(); i++)
+            for (int i = 0; i < seconds * 5 && (waiting ?? (s => s.IsPending()))(status); i++)
             {
                 Thread.Sleep(200);
                 using (var conn = fresh.Open())
