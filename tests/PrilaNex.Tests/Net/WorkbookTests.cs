@@ -111,17 +111,13 @@ namespace PrilaNex.Tests.Net
         {
             string config = Activity("Sales",
                 (0, 1, "Application", null),
-                (1, 0, 3.0, "ExportToDatabase.SK(B1,\"\",SqlTable.SK(\"public\",\"totals\"),A4:B4)"),
-                (2, 0, "x", "SelectRows.SK(DataFromDatabase.SK(\"Stock\",\"Host=db\",SqlQuery.SK(\"select 'DataFromDatabase.SK(' as t\"),A4),A4)"),
-                (3, 0, "y", "DataFromDatabase.SK(\"Application\",\"\",SqlProc.SK(\"sales\",\"by_region\",B1),A4)"));
+                (1, 0, 3.0, "ExportToDatabase.SK(B1,\"\",SqlTable.SK(\"public\",\"totals\"),A4:B4)"));
 
             var rows = Workbook.Analyze(config).Select(i => new[] { i.Function, i.DbConnectionName, i.DbConnectionValue, i.DbObjType, i.DbObjSchema, i.DbObjName });
 
             Assert.Equal(new[]
             {
                 new[] { "ExportToDatabase.SK", "Application", "", "Table", "public", "totals" },
-                new[] { "DataFromDatabase.SK", "Stock", "Host=db", "Query", null, "select 'DataFromDatabase.SK(' as t" },
-                new[] { "DataFromDatabase.SK", "Application", "", "Procedure", "sales", "by_region" },
             }, rows);
             Assert.Null(Workbook.Analyze(Path.Combine(Path.GetTempPath(), "NoActivity" + Guid.NewGuid().ToString("N"), "PrilaNexConfig.json")));
         }

@@ -116,7 +116,14 @@ namespace PrilaNex.Tests.Runner
                 using (var runner = new RunnerProcess(fresh.Name))
                 {
                     Assert.Equal(ActivityRunStatus.Started, WaitForEnd(fresh, runId, 60, s => s != ActivityRunStatus.Started));
-                    Thread.Sleep(500);
+                    // The cancel reaches a command the server runs: wait until PostgreSQL runs the procedure's call.
+                    using (var conn = fresh.Open())
+                    {
+                        var cmd = conn.Connection.CreateCommand();
+                        cmd.CommandText = "select count(*) from pg_stat_activity where datname = current_database() and state = 'active' and query like '%slow_total%' and pid <> pg_backend_pid()";
+                        for (int i = 0; i < 100 && (long)cmd.ExecuteScalar() == 0; i++)
+                            Thread.Sleep(100);
+                    }
                     using (var http = new HttpClient())
                         Assert.Equal(HttpStatusCode.NoContent, http.PostAsync(runner.Url + "cancel", new StringContent($"[{runId}]", System.Text.Encoding.UTF8, "application/json")).Result.StatusCode);
                     Assert.Equal(ActivityRunStatus.Failed, WaitForEnd(fresh, runId, 15));
