@@ -2,7 +2,8 @@
 // servers (006 Workbook.Run and Workbook.Analyze). The workbook is an EngineWorkbook: values set are
 // kept and read back, every other cell gives the value saved in the file. A run calculates nothing:
 // it reports each sheet's formula cells through the run's callbacks (a status saying they keep their
-// saved values, and the progress), polls for cancellation between sheets, writes the diagnostics
+// saved values, and the progress), hands each SendEmail.SK call to the sendEmail callback (arguments
+// read as analyze reads them), polls for cancellation between sheets, writes the diagnostics
 // workbook when asked (the workbook with its current values; no other file) and returns Success or
 // Cancelled. Analyze lists the workbook's database functions.
 using System;
@@ -25,6 +26,8 @@ namespace PrilaNex.Engine
         delegate void ReportProgressCallback([MarshalAs(UnmanagedType.LPWStr)] string sheetName, int row, int col, int active, int complete);
 
         delegate int ShouldCancelCallback();
+
+        delegate int SendEmailCallback(IntPtr argsPtr, [MarshalAs(UnmanagedType.LPWStr)] string from, IntPtr to, [MarshalAs(UnmanagedType.LPWStr)] string subject, [MarshalAs(UnmanagedType.LPWStr)] string emailBody, int isHtml, IntPtr emailAttachments, IntPtr cc, IntPtr bcc, [MarshalAs(UnmanagedType.LPWStr)] string configName, int retain, double retryPeriod, [MarshalAs(UnmanagedType.LPWStr)] string inReplyToPath, int appendTrail, IntPtr msgHeaders, int relaxedValidation);
 
         /// <summary>The workbook of the file, or no handle (zero) when the file cannot be read as a workbook.</summary>
         static IntPtr SpreadsheetCoreHost_setupWorkbook(string workbookPath)
@@ -99,6 +102,9 @@ namespace PrilaNex.Engine
                 Callback<ReportStatusCallback>(reportStatus, sheet, formulas[0].row, formulas[0].col, 0, StatusCategory.Info,
                     "The engine stand-in calculates no formulas: formula cells keep the values saved in the workbook", formulas.Count);
                 Callback<ReportProgressCallback>(reportProgress, sheet, formulas.Last().row, formulas.Last().col, 0, formulas.Count);
+                foreach (var f in formulas)
+                    foreach (Match call in SendEmailFunction.Matches(MaskStrings(f.formula)))
+                        SendEmail(sendEmail, Arguments(f.formula, call.Index + call.Length).Select(a => ArgumentValue(workbook, sheet, a)).ToList());
             }
             if (diagWbFileName != null)
             {
@@ -114,6 +120,32 @@ namespace PrilaNex.Engine
                 redirections.SetArrayCellValue(0, 3, false);
             }
             return OverallRunStatus.Success;
+        }
+
+        /// <summary>
+        /// Calls sendEmail with one SendEmail.SK call's arguments (from, to, subject, body,
+        /// attachments, cc, bcc, file path, config name, retain, retry period, in reply to, append
+        /// trail, header names, header values, relaxed validation): to, cc and bcc each as a one-cell
+        /// array of the argument's text (blank when none); the body as plain text; no attachments
+        /// or headers (blank values).
+        /// </summary>
+        static void SendEmail(IntPtr sendEmail, List<string> args)
+        {
+            string Arg(int i) => string.IsNullOrEmpty(args.ElementAtOrDefault(i)) ? null : args[i];
+            IntPtr Addresses(int i) => Arg(i) == null ? EngineValues.Scalar() : EngineValues.Array(new object[,] { { Arg(i) } });
+            IntPtr[] values = { Addresses(1), EngineValues.Scalar(), Addresses(5), Addresses(6), EngineValues.Scalar() };
+            double.TryParse(Arg(10), NumberStyles.Float, CultureInfo.InvariantCulture, out double retryPeriod);
+            double.TryParse(Arg(15), NumberStyles.Float, CultureInfo.InvariantCulture, out double relaxed);
+            try
+            {
+                Callback<SendEmailCallback>(sendEmail, IntPtr.Zero, Arg(0), values[0], Arg(2), Arg(3), 0, values[1], values[2], values[3], Arg(8),
+                    "TRUE".Equals(Arg(9), StringComparison.OrdinalIgnoreCase) ? 1 : 0, retryPeriod, Arg(11), "FALSE".Equals(Arg(12), StringComparison.OrdinalIgnoreCase) ? 0 : 1, values[4], relaxed > 0 ? 1 : 0);
+            }
+            finally
+            {
+                foreach (IntPtr value in values)
+                    EngineValues.Free(value);
+            }
         }
 
         /// <summary>Calls a function pointer the add-in handed the engine.</summary>
@@ -132,6 +164,7 @@ namespace PrilaNex.Engine
         }
 
         static readonly Regex DatabaseFunction = new Regex(@"(?<![\w.])(?:_xll\.)?(DataFromDatabase|ExportToDatabase|DeleteRowsFromTable)\.SK\s*\(", RegexOptions.IgnoreCase);
+        static readonly Regex SendEmailFunction = new Regex(@"(?<![\w.])(?:_xll\.)?SendEmail\.SK\s*\(", RegexOptions.IgnoreCase);
         static readonly Regex DatabaseObject = new Regex(@"^(?:_xll\.)?Sql(Table|Proc|Query)\.SK\s*\(", RegexOptions.IgnoreCase);
         static readonly Regex CellReference = new Regex(@"^(?:(?:'((?:[^']|'')+)'|([\w.]+))!)?\$?([A-Za-z]{1,3})\$?(\d+)$");
 

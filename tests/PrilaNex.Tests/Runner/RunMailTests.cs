@@ -1,0 +1,89 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using MimeKit;
+using Newtonsoft.Json;
+using NPOI.XSSF.UserModel;
+using PrilaNex.AppModel;
+using PrilaNex.net;
+using PrilaNex.Tests.Database;
+using Xunit;
+
+namespace PrilaNex.Tests.Runner
+{
+    // A queued workbook run as the ActivityRunner takes it (GetWork, DoWork: Workbook.Run on the engine
+    // stand-in with the runner's listener), with the shipped ActivityRunner.exe.config: the workbook's
+    // SendEmail.SK cell sends its mail to the pickup folder.
+    [Collection("NativeEngine")]
+    public class RunMailTests
+    {
+        [Fact]
+        public void AWorkbookRunSendsTheMailOfItsSendEmailCellToThePickupFolder()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var pickup = Path.Combine(bin, "Temp", "emails");
+            var before = Directory.Exists(pickup) ? Directory.GetFiles(pickup, "*.eml") : new string[0];
+            using (var fresh = new FreshDatabase())
+            {
+                long runId;
+                string folder;
+                using (var conn = fresh.Open())
+                {
+                    var db = fresh.Context(conn);
+                    db.CreateActivitySchema("Sales", "Sales");
+                    var a = db.CreateActivityAsync("Sales mail", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(), null,
+                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
+                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                }
+                var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(bin, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
+                configuration.ConnectionStrings.ConnectionStrings["PrilaNex"].ConnectionString = TestDb.ConnectionStringFor(fresh.Name);
+                try
+                {
+                    var runner = new PrilaNex.ActivityRunner.ActivityRunner(() => { }, new PrilaNex.ActivityRunner.ConfigSettings(configuration), null);
+                    Assert.True(runner.Initialize());
+                    var run = runner.GetWork(1, 0, out _).Single();
+                    runner.DoWork(run, CancellationToken.None, _ => { });
+
+                    var written = Directory.GetFiles(pickup, "*.eml").Except(before).Single();
+                    var mail = MimeMessage.Load(written);
+                    File.Delete(written);
+                    Assert.Equal("Orders by region", mail.Subject);
+                    Assert.Equal("bob@example.com", mail.To.Mailboxes.Single().Address);
+                    Assert.Equal("Sales loaded.", mail.TextBody.TrimEnd());
+                    using (var conn = fresh.Open())
+                        Assert.Equal(ActivityRunStatus.Succeeded, fresh.Context(conn).GetActivityRunOnly(runId).Status);
+                }
+                finally
+                {
+                    // The runner's folders under the test output; the engine as the other tests have it.
+                    if (Directory.Exists(folder))
+                        Directory.Delete(folder, true);
+                    Workbook.Initialize(Path.GetTempPath(), bin);
+                }
+            }
+        }
+
+        /// <summary>A workbook activity's package: Sales.xlsx, whose SendEmail.SK cell takes the address in B1.</summary>
+        static Stream Package()
+        {
+            var book = new XSSFWorkbook();
+            var sheet = book.CreateSheet("Sales");
+            sheet.CreateRow(0).CreateCell(1).SetCellValue("bob@example.com");
+            sheet.CreateRow(1).CreateCell(1).SetCellFormula("SendEmail.SK(\"runner@example.com\",B1,\"Orders by region\",\"Sales loaded.\")");
+            var package = new MemoryStream();
+            using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
+            {
+                using (var entry = zip.CreateEntry("Sales.xlsx").Open())
+                    book.Write(entry);
+                using (var entry = new StreamWriter(zip.CreateEntry("PrilaNexConfig.json").Open()))
+                    entry.Write(JsonConvert.SerializeObject(new ActivityInfo { MainFileName = "Sales.xlsx", Type = ActivityType.Workbook, InputInfos = new ActivityInputInfo[0], OutputInfos = new ActivityOutputInfo[0] }));
+            }
+            package.Position = 0;
+            return package;
+        }
+    }
+}
