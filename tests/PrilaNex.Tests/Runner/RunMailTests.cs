@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 using MimeKit;
 using Newtonsoft.Json;
-using NPOI.XSSF.UserModel;
+using NPOI.HSSF.UserModel;
 using PrilaNex.AppModel;
 using PrilaNex.net;
 using PrilaNex.Tests.Database;
@@ -67,20 +67,24 @@ namespace PrilaNex.Tests.Runner
             }
         }
 
-        /// <summary>A workbook activity's package: Sales.xlsx, whose SendEmail.SK cell takes the address in B1.</summary>
+        /// <summary>
+        /// A workbook activity's package: Sales.xls, whose SendEmail.SK cell takes the address in B1. (An .xls: NPOI
+        /// writes and reads an .xlsx through SharpZipLib, which fails under Mono once AngleSharp, in the HTML tests,
+        /// registered its code pages in this process.)
+        /// </summary>
         static Stream Package()
         {
-            var book = new XSSFWorkbook();
+            var book = new HSSFWorkbook();
             var sheet = book.CreateSheet("Sales");
             sheet.CreateRow(0).CreateCell(1).SetCellValue("bob@example.com");
             sheet.CreateRow(1).CreateCell(1).SetCellFormula("SendEmail.SK(\"runner@example.com\",B1,\"Orders by region\",\"Sales loaded.\")");
             var package = new MemoryStream();
             using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
             {
-                using (var entry = zip.CreateEntry("Sales.xlsx").Open())
+                using (var entry = zip.CreateEntry("Sales.xls").Open())
                     book.Write(entry);
                 using (var entry = new StreamWriter(zip.CreateEntry("PrilaNexConfig.json").Open()))
-                    entry.Write(JsonConvert.SerializeObject(new ActivityInfo { MainFileName = "Sales.xlsx", Type = ActivityType.Workbook, InputInfos = new ActivityInputInfo[0], OutputInfos = new ActivityOutputInfo[0] }));
+                    entry.Write(JsonConvert.SerializeObject(new ActivityInfo { MainFileName = "Sales.xls", Type = ActivityType.Workbook, InputInfos = new ActivityInputInfo[0], OutputInfos = new ActivityOutputInfo[0] }));
             }
             package.Position = 0;
             return package;
