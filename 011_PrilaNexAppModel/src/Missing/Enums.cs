@@ -62,9 +62,9 @@ namespace PrilaNex.AppModel
     {
         Success, Succeeded = Success, CompletedSave = Success,
         Warning, SucceededWarn = Warning, SuccessWithWarnings = Warning,
-        Error, Failed = Error, Failure = Error, FailedError = Error, RuntimeError = Error,
+        Error, Failed = Error, Failure = Error, FailedError = Error, RuntimeError = Error, InternalError = Error,
         Info, Report = Info,
-        Cancelled, CompletedCancel, FailedWarn, SuccessWithOutputErrors, ProcessingError, ValidationError, InternalError,
+        Cancelled, CompletedCancel, FailedWarn, SuccessWithOutputErrors, ProcessingError, ValidationError,
         DeadlineExceeded, Restarted, Running, WaitingForChildren,
         AccountLimitExceeded, MissingConfiguration, NotLicensed, ServerLicenseExpired
     }

@@ -67,6 +67,34 @@ namespace PrilaNex.Tests.Runner
             }
         }
 
+        // A package the runner cannot load is marked InternalError when acquired; its run ends Failed, not left running.
+        [Fact]
+        public void ARunWhosePackageCannotBeLoadedEndsFailed()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            using (var fresh = new FreshDatabase())
+            {
+                long runId;
+                using (var conn = fresh.Open())
+                {
+                    var db = fresh.Context(conn);
+                    db.CreateActivitySchema("Sales", "Sales");
+                    var a = db.CreateActivityAsync("Sales broken", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", new MemoryStream(new byte[] { 1, 2, 3 }), null,
+                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                }
+                var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(bin, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
+                configuration.ConnectionStrings.ConnectionStrings["PrilaNex"].ConnectionString = TestDb.ConnectionStringFor(fresh.Name);
+                var runner = new PrilaNex.ActivityRunner.ActivityRunner(() => { }, new PrilaNex.ActivityRunner.ConfigSettings(configuration), null);
+                Assert.True(runner.Initialize());
+                var run = runner.GetWork(1, 0, out _).Single();
+                Assert.Equal(ActivityRunStatus.InternalError, run.Status);
+                runner.DoWork(run, CancellationToken.None, _ => { });
+                using (var conn = fresh.Open())
+                    Assert.Equal(ActivityRunStatus.Failed, fresh.Context(conn).GetActivityRunOnly(runId).Status);
+            }
+        }
+
         /// <summary>
         /// A workbook activity's package: Sales.xls, whose SendEmail.SK cell takes the address in B1. (An .xls: NPOI
         /// writes and reads an .xlsx through SharpZipLib, which fails under Mono once AngleSharp, in the HTML tests,
