@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using MimeKit;
 using Npgsql;
 using OfficeOpenXml;
 using PrilaNex.AppModel;
@@ -83,7 +82,7 @@ namespace PrilaNex.Tests.Net
             Sql($"create table public.{table} (item text not null, qty integer)");
             try
             {
-                var listener = new Listener();
+                var listener = new RecordingListener();
                 var provider = new ConnectionProvider(new DbConnectionConfig("Npgsql", TestDb.ServerConnectionString), null, null, null, null, null, null);
                 ProcedureCalculator.Calculate(Procedure(file, table, "Item"), new List<string>(), provider, listener);
                 provider.Complete(OverallRunStatus.Succeeded);
@@ -98,47 +97,20 @@ namespace PrilaNex.Tests.Net
 
                 // A header that is not in the first row stops that operation; it is reported under
                 // the operation's name, and the rest of the procedure still runs.
-                var second = new Listener();
+                var second = new RecordingListener();
                 var provider2 = new ConnectionProvider(new DbConnectionConfig("Npgsql", TestDb.ServerConnectionString), null, null, null, null, null, null);
                 ProcedureCalculator.Calculate(Procedure(file, table, "Article"), new List<string>(), provider2, second);
                 provider2.Complete(OverallRunStatus.Succeeded);
                 var status = Assert.Single(second.Statuses);
-                Assert.Equal("Read items", status.Item1);
-                Assert.Equal(21007, status.Item2);
-                Assert.Contains("'Article'", status.Item3);
+                Assert.Equal("Read items", status.Sheet);
+                Assert.Equal(21007, status.Code);
+                Assert.Contains("'Article'", status.Message);
             }
             finally
             {
                 Sql($"drop table if exists public.{table}");
                 File.Delete(file);
             }
-        }
-
-        /// <summary>The runner's side of a procedure run: it records the statuses reported.</summary>
-        class Listener : IProgressListener
-        {
-            public List<Tuple<string, int, string>> Statuses { get; } = new List<Tuple<string, int, string>>();
-
-            public void ReportStatus(string sheetName, int row, int col, int statusCode, StatusCategory category, string firstMsg, int numOccurrences) => Statuses.Add(Tuple.Create(sheetName, statusCode, firstMsg));
-            public void ReportProgress(string sheetName, int row, int col, int active, int complete) { }
-            public void ClearPreviousStatus() { }
-            public int ShouldCancel() => 0;
-            public void ProcessOutput(int index, ActivityOutputValue value, string[] filePaths) => throw new NotSupportedException();
-            public void CreateDiagnosticsFileEntry(string filePath) => throw new NotSupportedException();
-            public void SendEmails(ref OverallRunStatus status) => throw new NotSupportedException();
-            public int SendEmail(MimeMessage email, string configName, bool retain, double retryPeriod, (List<string>, List<string>, List<string>) invalid) => throw new NotSupportedException();
-            public ActivityInput[] GetActivityInputInfos(Guid activityUniqueId, out object activityObj) => throw new NotSupportedException();
-            public long StartActivity(object activityObj, string[] inputs, string condition, out string errorMessage) => throw new NotSupportedException();
-            public string GetActivityRunStatus(long activityRunId, out ActivityRunOutput[] outputs, out string errorMessage) => throw new NotSupportedException();
-            public string StoreFile(string filePath, string schemaName, string tableName, out string errorMessage) => throw new NotSupportedException();
-            public string LoadFile(string fileId, out string errorMessage) => throw new NotSupportedException();
-            public List<StoredFile> GetStoredFileDetails(List<string> fileIds) => throw new NotSupportedException();
-            public User GetCurrentUser() => throw new NotSupportedException();
-            public string WaitForInput(string message, string key, int timeout, string inputType) => throw new NotSupportedException();
-            public string CreateDocumentLink(string type, string sourceName, string relativePath, string description) => throw new NotSupportedException();
-            public void GrantRight(string rightName, List<long> userIds, List<string> roleNames, string keyColumnName, string keyColumnValue) => throw new NotSupportedException();
-            public void SetSuggestedInputs(ActivityInputInfo[] infos, string[] inputValues) => throw new NotSupportedException();
-            public void SetPickerValues(int inputIndex, DbCellPickerValue[][] values) => throw new NotSupportedException();
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MimeKit;
 using Newtonsoft.Json;
 using NPOI.XSSF.UserModel;
 using PrilaNex.AppModel;
@@ -64,7 +63,7 @@ namespace PrilaNex.Tests.Net
             (5, 0, "South", null), (5, 1, 120.0, null),
         };
 
-        static OverallRunStatus Run(string config, Listener listener, bool diagnostics = false)
+        static OverallRunStatus Run(string config, RecordingListener listener, bool diagnostics = false)
         {
             var provider = new ConnectionProvider(new DbConnectionConfig("Npgsql", TestDb.ServerConnectionString), null, null, null, null, null, null);
             return Workbook.Run(diagnostics, 7, config, null, null, null, provider, new List<string> { "\"North\"" }, new List<string>(), listener);
@@ -73,7 +72,7 @@ namespace PrilaNex.Tests.Net
         [Fact]
         public void ARunSetsTheInputsAndReportsTheOutputsFromTheWorkbook()
         {
-            var listener = new Listener();
+            var listener = new RecordingListener();
             Assert.Equal(OverallRunStatus.Succeeded, Run(Activity("Sales", SalesCells), listener));
 
             // The input replaced the saved value; the table's rows end at the first blank row.
@@ -82,13 +81,14 @@ namespace PrilaNex.Tests.Net
             Assert.Equal(new object[,] { { "Region", "Amount" }, { "North", 250.0 }, { "South", 120.0 } }, orders.Raw);
             Assert.Equal("250.00", orders.Display[1, 1]);
             // The engine reported the sheet's formula cells (it calculates none).
-            Assert.Equal(("Sales", 4, 0), Assert.Single(listener.Statuses));
+            var status = Assert.Single(listener.Statuses);
+            Assert.Equal(("Sales", 4, 0), (status.Sheet, status.Row, status.Col));
         }
 
         [Fact]
         public void ADiagnosticsRunGivesTheRunnerTheWorkbookAsRun()
         {
-            var listener = new Listener();
+            var listener = new RecordingListener();
             Assert.Equal(OverallRunStatus.Succeeded, Run(Activity("Sales", SalesCells), listener, diagnostics: true));
 
             // Named after the workbook and the run; the engine wrote it to its temp folder, redirected from Outputs.
@@ -101,7 +101,7 @@ namespace PrilaNex.Tests.Net
         [Fact]
         public void AnInputTheWorkbookCannotTakeFailsTheRunBeforeAnyOutput()
         {
-            var listener = new Listener();
+            var listener = new RecordingListener();
             Assert.Equal(OverallRunStatus.FailedError, Run(Activity("Regions", SalesCells), listener));
             Assert.Empty(listener.Outputs);
         }
@@ -120,35 +120,6 @@ namespace PrilaNex.Tests.Net
                 new[] { "ExportToDatabase.SK", "Application", "", "Table", "public", "totals" },
             }, rows);
             Assert.Null(Workbook.Analyze(Path.Combine(Path.GetTempPath(), "NoActivity" + Guid.NewGuid().ToString("N"), "PrilaNexConfig.json")));
-        }
-
-        /// <summary>The runner's side of a workbook run: it keeps the outputs and where statuses were reported.</summary>
-        class Listener : IProgressListener
-        {
-            public List<ActivityOutputValue> Outputs { get; } = new List<ActivityOutputValue>();
-            public List<(string, int, int)> Statuses { get; } = new List<(string, int, int)>();
-            public string Diagnostics { get; private set; }
-
-            public void ReportStatus(string sheetName, int row, int col, int statusCode, StatusCategory category, string firstMsg, int numOccurrences) => Statuses.Add((sheetName, row, col));
-            public void ReportProgress(string sheetName, int row, int col, int active, int complete) { }
-            public void ClearPreviousStatus() { }
-            public int ShouldCancel() => 0;
-            public void ProcessOutput(int index, ActivityOutputValue value, string[] filePaths) => Outputs.Add(value);
-            public void CreateDiagnosticsFileEntry(string filePath) => Diagnostics = filePath;
-            public void SendEmails(ref OverallRunStatus status) { }
-            public int SendEmail(MimeMessage email, string configName, bool retain, double retryPeriod, (List<string>, List<string>, List<string>) invalid) => throw new NotSupportedException();
-            public ActivityInput[] GetActivityInputInfos(Guid activityUniqueId, out object activityObj) => throw new NotSupportedException();
-            public long StartActivity(object activityObj, string[] inputs, string condition, out string errorMessage) => throw new NotSupportedException();
-            public string GetActivityRunStatus(long activityRunId, out ActivityRunOutput[] outputs, out string errorMessage) => throw new NotSupportedException();
-            public string StoreFile(string filePath, string schemaName, string tableName, out string errorMessage) => throw new NotSupportedException();
-            public string LoadFile(string fileId, out string errorMessage) => throw new NotSupportedException();
-            public List<StoredFile> GetStoredFileDetails(List<string> fileIds) => throw new NotSupportedException();
-            public User GetCurrentUser() => throw new NotSupportedException();
-            public string WaitForInput(string message, string key, int timeout, string inputType) => throw new NotSupportedException();
-            public string CreateDocumentLink(string type, string sourceName, string relativePath, string description) => throw new NotSupportedException();
-            public void GrantRight(string rightName, List<long> userIds, List<string> roleNames, string keyColumnName, string keyColumnValue) => throw new NotSupportedException();
-            public void SetSuggestedInputs(ActivityInputInfo[] infos, string[] inputValues) { }
-            public void SetPickerValues(int inputIndex, DbCellPickerValue[][] values) => throw new NotSupportedException();
         }
     }
 }

@@ -39,12 +39,9 @@ namespace PrilaNex.Tests.Runner
                     folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
                     runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
                 }
-                var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(bin, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
-                configuration.ConnectionStrings.ConnectionStrings["PrilaNex"].ConnectionString = TestDb.ConnectionStringFor(fresh.Name);
                 try
                 {
-                    var runner = new PrilaNex.ActivityRunner.ActivityRunner(() => { }, new PrilaNex.ActivityRunner.ConfigSettings(configuration), null);
-                    Assert.True(runner.Initialize());
+                    var runner = Runner(fresh);
                     var run = runner.GetWork(1, 0, out _).Single();
                     runner.DoWork(run, CancellationToken.None, _ => { });
 
@@ -71,7 +68,6 @@ namespace PrilaNex.Tests.Runner
         [Fact]
         public void ARunWhosePackageCannotBeLoadedEndsFailed()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
             using (var fresh = new FreshDatabase())
             {
                 long runId;
@@ -83,16 +79,23 @@ namespace PrilaNex.Tests.Runner
                         new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
                     runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
                 }
-                var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(bin, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
-                configuration.ConnectionStrings.ConnectionStrings["PrilaNex"].ConnectionString = TestDb.ConnectionStringFor(fresh.Name);
-                var runner = new PrilaNex.ActivityRunner.ActivityRunner(() => { }, new PrilaNex.ActivityRunner.ConfigSettings(configuration), null);
-                Assert.True(runner.Initialize());
+                var runner = Runner(fresh);
                 var run = runner.GetWork(1, 0, out _).Single();
                 Assert.Equal(ActivityRunStatus.InternalError, run.Status);
                 runner.DoWork(run, CancellationToken.None, _ => { });
                 using (var conn = fresh.Open())
                     Assert.Equal(ActivityRunStatus.Failed, fresh.Context(conn).GetActivityRunOnly(runId).Status);
             }
+        }
+
+        /// <summary>The ActivityRunner with the shipped ActivityRunner.exe.config, pointed at the fresh database.</summary>
+        static PrilaNex.ActivityRunner.ActivityRunner Runner(FreshDatabase fresh)
+        {
+            var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
+            configuration.ConnectionStrings.ConnectionStrings["PrilaNex"].ConnectionString = TestDb.ConnectionStringFor(fresh.Name);
+            var runner = new PrilaNex.ActivityRunner.ActivityRunner(() => { }, new PrilaNex.ActivityRunner.ConfigSettings(configuration), null);
+            Assert.True(runner.Initialize());
+            return runner;
         }
 
         /// <summary>
