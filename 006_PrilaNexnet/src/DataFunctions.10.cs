@@ -595,7 +595,7 @@ namespace PrilaNex.net
 			return !(lowerMethod == "get" || lowerMethod == "head" || lowerMethod == "options" || lowerMethod == "trace");
 		}
 
-		private static HttpContent MakeHttpRequestContent(IntPtr argsPtr, string method, string url, int contentType, IntPtr contentValPtr)
+		private static HttpContent MakeHttpRequestContent(IntPtr argsPtr, string method, ref string url, int contentType, IntPtr contentValPtr)
 		{
 			var contentValue = new ExpressionValue(contentValPtr);
 			HttpContent content = null;

@@ -293,7 +293,7 @@ namespace PrilaNex.net
                 }
 
                 var connectionProvider = ConnectionProvider;
-                var content = MakeHttpRequestContent(argsPtr, method, url, contentType, contentValPtr);
+                var content = MakeHttpRequestContent(argsPtr, method, ref url, contentType, contentValPtr);
                 Task task;
                 // When a synchronization context is present, the request runs on the thread pool
                 // so that no continuation needs the context that GetResult blocks below.

@@ -259,7 +259,9 @@ namespace PrilaNex.net
                 StringMarshaler.SendToNative(error, out errorMsgPtr, out errorMsgLength);
             }
 
-            statusCode = localErrorCode;
+            // A failure Execute caught keeps the status it set; otherwise the parse status is given.
+            if (statusCode == 0)
+                statusCode = localErrorCode;
 
             return retValue;
         }

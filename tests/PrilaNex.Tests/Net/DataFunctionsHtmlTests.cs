@@ -41,5 +41,19 @@ namespace PrilaNex.Tests.Net
                 Assert.Equal(ErrorType.NA, ErrorTypeMethods.ToErrorType(Cells(result)[0, 0]));
             }
         }
+
+        [Fact]
+        public void MissingFileGivesItsStatus()
+        {
+            Load();
+            using (var patterns = new ExpressionValue())
+            using (var result = new ExpressionValue())
+            {
+                var missing = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".html");
+                DataFunctions.QueryHtmlFile(IntPtr.Zero, missing, out int isFile, 0, "$('table')", patterns.Address, 1, result.Address, out _, out _, out int status);
+                Assert.Equal(1, isFile);
+                Assert.Equal(-112004, status);
+            }
+        }
     }
 }

@@ -61,5 +61,46 @@ namespace PrilaNex.Tests.Net
                 listener.Close();
             }
         }
+
+        [Fact]
+        public void GetSendsItsParametersInTheQueryString()
+        {
+            Load();
+            DataFunctions.ConnectionProvider = new ConnectionProvider(null, null, null, null, null, null, null);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://localhost:{port}/");
+            listener.Start();
+            var served = Task.Run(() =>
+            {
+                var context = listener.GetContext();
+                var body = Encoding.UTF8.GetBytes(context.Request.Url.Query);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            try
+            {
+                DataFunctions.HttpStart("", out int session, out _, out _, out _);
+                using (var content = Array(new object[,] { { "q", "a b" }, { "n", "1" } }))
+                using (var headerNames = new ExpressionValue())
+                using (var headerValues = new ExpressionValue())
+                using (var wanted = new ExpressionValue())
+                using (var result = new ExpressionValue())
+                {
+                    DataFunctions.HttpRequest(IntPtr.Zero, session, "GET", $"http://localhost:{port}/find?x=0", 0, content.Address,
+                        headerNames.Address, headerValues.Address, null, wanted.Address, result.Address, out _, out _, out int status);
+                    Assert.Equal(0, status);
+                    Assert.Equal("?x=0&q=a+b&n=1", File.ReadAllText((string)Cells(result)[0, 0]));
+                }
+                Assert.True(served.Wait(5000));
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
     }
 }
