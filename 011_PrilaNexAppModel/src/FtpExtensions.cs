@@ -106,7 +106,7 @@ namespace PrilaNex.AppModel
                 var threw = true;
                 try
                 {
-                    client.Connect(default(CancellationToken));
+                    client.Connect(default(CancellationToken)).ConfigureAwait(false).GetAwaiter().GetResult();
                     threw = false;
                 }
                 finally
