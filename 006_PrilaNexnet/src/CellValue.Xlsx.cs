@@ -188,7 +188,7 @@ namespace PrilaNex.net
 						startCol = insertion.startCol;
 					}
 					
-		    			excelPkg = new ExcelPackage(fi);
+		    			excelPkg = new ExcelPackage(fi, PrilaNexNative._getTempDataPath());
 					// packagePtr is a GCHandle to the setup workbook, which supplies the source,
 					// options and template sheets.
 					GCHandle outHandle = GCHandle.FromIntPtr (packagePtr);

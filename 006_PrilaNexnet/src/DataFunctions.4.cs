@@ -378,7 +378,7 @@ namespace PrilaNex.net
                 // The GCHandle keeps the package alive while native code holds only the pointer.
                 // The pointer must reach CloseExcelPackage exactly once, or the package stays
                 // pinned in memory.
-                GCHandle handle = GCHandle.Alloc(new ExcelPackage(new FileInfo(workbookPath)));
+                GCHandle handle = GCHandle.Alloc(new ExcelPackage(new FileInfo(workbookPath), PrilaNexNative._getTempDataPath()));
                 resPtr = GCHandle.ToIntPtr(handle);
             }, IntPtr.Zero);
 

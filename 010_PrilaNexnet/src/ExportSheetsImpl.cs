@@ -294,12 +294,12 @@ namespace PrilaNex.net
         {
           // A new book, or one given no read password, is opened without a password.
           destPackage = IsNewBook || string.IsNullOrEmpty(readPassword)
-            ? new ExcelPackage(destFileInfo)
-            : new ExcelPackage(destFileInfo, readPassword);
+            ? new ExcelPackage(destFileInfo, PrilaNexNative._getTempDataPath())
+            : new ExcelPackage(destFileInfo, readPassword, PrilaNexNative._getTempDataPath());
         }
         catch when (!string.IsNullOrEmpty(altPassword))
         {
-          destPackage = new ExcelPackage(destFileInfo, altPassword);
+          destPackage = new ExcelPackage(destFileInfo, altPassword, PrilaNexNative._getTempDataPath());
         }
       }
       catch (Exception ex)
@@ -950,7 +950,7 @@ namespace PrilaNex.net
 
       if (fooRowsBreakRow)
       {
-        destSheet.Cells[1, 1, footerRows, colMax].Copy(destSheet.Cells[rowMax + 1, 1, rowMax + footerRows, colMax], null); // Copy the header to the bottom
+        destSheet.Cells[1, 1, footerRows, colMax].Copy(destSheet.Cells[rowMax + 1, 1, rowMax + footerRows, colMax], null, true); // Copy the header to the bottom
         destSheet.DeleteRow(1, footerRows);
       }
 

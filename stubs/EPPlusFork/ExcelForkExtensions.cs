@@ -1,5 +1,6 @@
 // Stand-in for members of the customised EPPlus build PrilaNex.net was written against (not
-// served here): the ones ExportSheetsImpl calls, as extension methods over EPPlus 4.5.3.3.
+// served here): the ones ExportSheetsImpl and the web's exports call, as extension members over
+// EPPlus 4.5.3.3.
 using System.Drawing;
 using System.Xml;
 
@@ -56,12 +57,52 @@ namespace OfficeOpenXml
         }
 
         /// <summary>A namespace manager of the package's main spreadsheet namespace ("d") and relationships ("r").</summary>
-        public static XmlNamespaceManager CreateDefaultNSM(this ExcelPackage package)
+        public static XmlNamespaceManager CreateDefaultNSM(this Fork.ExcelPackage package)
         {
             var nsm = new XmlNamespaceManager(new NameTable());
             nsm.AddNamespace("d", "http://schemas.openxmlformats.org/spreadsheetml/2006/main");
             nsm.AddNamespace("r", "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
             return nsm;
         }
+
+        /// <summary>
+        /// Copies the cells as EPPlus's Copy does (values, formulas, styles, merged cells), and with
+        /// copyRowHeights the destination rows also take the source rows' heights.
+        /// </summary>
+        public static void Copy(this ExcelRangeBase range, ExcelRangeBase destination, ExcelRangeCopyOptionFlags? flags, bool copyRowHeights)
+        {
+            range.Copy(destination, flags);
+            if (!copyRowHeights)
+                return;
+            for (int r = 0; r <= range.End.Row - range.Start.Row; r++)
+            {
+                var source = range.Worksheet.Row(range.Start.Row + r);
+                if (source.CustomHeight)
+                    destination.Worksheet.Row(destination.Start.Row + r).Height = source.Height;
+            }
+        }
+
+        private static ExcelErrorValue Error(eErrorType type) => new FormulaParsing.Exceptions.ExcelErrorValueException(type).ErrorValue;
+
+        /// <summary>One shared value per Excel error; GettingData has no EPPlus error and is #N/A.</summary>
+        extension(ExcelErrorValue)
+        {
+            public static ExcelErrorValue Null => NullError;
+            public static ExcelErrorValue Div0 => Div0Error;
+            public static ExcelErrorValue Value => ValueError;
+            public static ExcelErrorValue Ref => RefError;
+            public static ExcelErrorValue Name => NameError;
+            public static ExcelErrorValue Num => NumError;
+            public static ExcelErrorValue NA => NAError;
+            public static ExcelErrorValue GettingData => NAError;
+        }
+
+        private static readonly ExcelErrorValue NullError = Error(eErrorType.Null);
+        private static readonly ExcelErrorValue Div0Error = Error(eErrorType.Div0);
+        private static readonly ExcelErrorValue ValueError = Error(eErrorType.Value);
+        private static readonly ExcelErrorValue RefError = Error(eErrorType.Ref);
+        private static readonly ExcelErrorValue NameError = Error(eErrorType.Name);
+        private static readonly ExcelErrorValue NumError = Error(eErrorType.Num);
+        private static readonly ExcelErrorValue NAError = Error(eErrorType.NA);
     }
 }

@@ -34,7 +34,7 @@ namespace PrilaNex.net
             }
             else
             {
-                helper.package = string.IsNullOrEmpty(password) ? new ExcelPackage(new FileInfo(fileName)) : new ExcelPackage(new FileInfo(fileName), password);
+                helper.package = string.IsNullOrEmpty(password) ? new ExcelPackage(new FileInfo(fileName)) : new ExcelPackage(new FileInfo(fileName), password, PrilaNexNative._getTempDataPath());
             }
             return helper;
         }

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using OfficeOpenXml;
 using CompressionLevel = System.IO.Compression.CompressionLevel;
-using ExcelErrorValue = PrilaNex.net.ExcelErrorValue;
 
 namespace PrilaNex.Web.Controllers
 {
