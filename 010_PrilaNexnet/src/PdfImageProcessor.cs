@@ -80,8 +80,17 @@ namespace PrilaNex.net
 
             // Reached only when a library file was found; when neither location has it, DllVersion
             // stays null and the later native calls fail at first use.
-            DllVersion = new Version(FileVersionInfo.GetVersionInfo(dllFilePath).FileVersion);
+            // A library without a version resource (a shared library on Linux) gives its version
+            // through its DllVersion export.
+            DllVersion = new Version(FileVersionInfo.GetVersionInfo(dllFilePath).FileVersion
+                ?? Marshal.PtrToStringAnsi(Environment.Is64BitProcess ? DllVersion64() : DllVersion32()));
         }
+
+        [DllImport("PdfImageAnalyzer32.dll", EntryPoint = "DllVersion")]
+        private static extern IntPtr DllVersion32();
+
+        [DllImport("PdfImageAnalyzer64.dll", EntryPoint = "DllVersion")]
+        private static extern IntPtr DllVersion64();
 
         [DllImport("PdfImageAnalyzer32.dll", EntryPoint = "MatchTemplate")]
         private static extern IntPtr MatchTemplate32(
