@@ -13,7 +13,11 @@ namespace PrilaNex.net
     {
         public DataFlowWindow() : base(new DataFlowContext())
         {
-            ((DataFlowContext)Context).Load();
+            var context = (DataFlowContext)Context;
+            context.Load();
+            // The first graph is shown until the user picks another.
+            if (context.Cores.Count > 0)
+                context.SetCore();
             InitializeComponent();
         }
 
