@@ -23,6 +23,7 @@ namespace PrilaNex.Database
             InitRuns();
             InitFiles();
             InitUsers();
+            InitSso();
             InitActivities();
             InitEmails();
             InitWorkflows();

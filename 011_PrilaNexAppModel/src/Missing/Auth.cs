@@ -1,14 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.AccountManagement;
+using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Microsoft.IdentityModel.Tokens;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace PrilaNex.AppModel
@@ -201,6 +207,58 @@ namespace PrilaNex.AppModel
                 return info;
             }, log);
 
+        async Task<JObject> GetDiscoveryAsync(HttpClient client)
+            => JObject.Parse(await client.GetStringAsync(Authority.TrimEnd('/') + "/.well-known/openid-configuration").ConfigureAwait(false));
+
+        /// <summary>
+        /// The provider's login page (its discovery document's authorization_endpoint) asking for an
+        /// authorization code sent back to redirectUri with the state, for an id token carrying the
+        /// nonce. Null (logged) when the provider cannot be reached.
+        /// </summary>
+        public async Task<string> GetAuthorizationUrlAsync(string redirectUri, string state, string nonce, LogExceptionDelegate log)
+        {
+            try
+            {
+                using (var client = HttpSessionInfo.CreateClient(session, log))
+                {
+                    var endpoint = (string)(await GetDiscoveryAsync(client).ConfigureAwait(false))["authorization_endpoint"];
+                    return endpoint + (endpoint.Contains("?") ? "&" : "?") + "response_type=code&scope=openid%20profile%20email&client_id=" + Uri.EscapeDataString(ClientId)
+                        + "&redirect_uri=" + Uri.EscapeDataString(redirectUri) + "&state=" + Uri.EscapeDataString(state) + "&nonce=" + Uri.EscapeDataString(nonce);
+                }
+            }
+            catch (Exception ex)
+            {
+                log?.Invoke(LogSeverity.Error, ex, "The sign-in provider " + Authority + " cannot be reached");
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Posts a token request (authorization code or refresh token grant) with the client's id and
+        /// secret to the provider's token endpoint; gives the values of its answer (an error's too), or
+        /// null (logged) when there is none.
+        /// </summary>
+        public async Task<Dictionary<string, object>> RequestTokenAsync(Dictionary<string, string> form, LogExceptionDelegate log)
+        {
+            try
+            {
+                using (var client = HttpSessionInfo.CreateClient(session, log))
+                {
+                    var endpoint = (string)(await GetDiscoveryAsync(client).ConfigureAwait(false))["token_endpoint"];
+                    form["client_id"] = ClientId;
+                    if (!string.IsNullOrEmpty(ClientSecret))
+                        form["client_secret"] = ClientSecret;
+                    var response = await client.PostAsync(endpoint, new FormUrlEncodedContent(form)).ConfigureAwait(false);
+                    return JsonConvert.DeserializeObject<Dictionary<string, object>>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
+                }
+            }
+            catch (Exception ex)
+            {
+                log?.Invoke(LogSeverity.Error, ex, "The token request to " + Authority + " failed");
+                return null;
+            }
+        }
+
         /// <summary>
         /// Checks an id token: signed by a key the provider publishes (its discovery document's
         /// jwks_uri), issued by it, for ClientId, and not expired. Returns the token, or null
@@ -212,7 +270,7 @@ namespace PrilaNex.AppModel
             {
                 using (var client = HttpSessionInfo.CreateClient(session, log))
                 {
-                    var discovery = JObject.Parse(await client.GetStringAsync(Authority.TrimEnd('/') + "/.well-known/openid-configuration").ConfigureAwait(false));
+                    var discovery = await GetDiscoveryAsync(client).ConfigureAwait(false);
                     var keys = new JsonWebKeySet(await client.GetStringAsync((string)discovery["jwks_uri"]).ConfigureAwait(false));
                     var parameters = new TokenValidationParameters
                     {
@@ -234,20 +292,47 @@ namespace PrilaNex.AppModel
 
     /// <summary>
     /// A SAML2 identity provider users sign in with (an entry of the saml2 settings file): the
-    /// provider's single sign-on endpoint, which the sign-in page may frame, and the label of its button.
+    /// provider's single sign-on endpoint, which the sign-in page may frame, the label of its button,
+    /// this server's entity id (the requests' issuer, the assertions' audience) and the file of the
+    /// certificate the provider signs its assertions with.
     /// </summary>
     public class Saml2Info : ConfigValueSettings
     {
         public string SsoEndpoint { get; set; }
         public string LoginButtonLabel { get; set; }
+        public string EntityId { get; set; }
+        /// <summary>The provider's signing certificate; a relative path is taken from the settings file's folder.</summary>
+        public string Certificate { get; set; }
 
         public static Dictionary<string, Saml2Info> ParseSettings(string path, Action<string> log = null)
             => ConfigParsingHelpers.ParseSettings(path, (value, dir) =>
             {
                 var info = new Saml2Info();
                 info.Load(value);
+                info.Certificate = ConfigParsingHelpers.ResolvePath(dir, info.Certificate);
                 return info;
             }, log);
+
+        /// <summary>
+        /// The provider's login URL for an AuthnRequest (HTTP-Redirect binding) with this id, whose
+        /// answer is posted to returnUrl with the relay state.
+        /// </summary>
+        public string GetLoginUrl(string returnUrl, string relayState, string requestId)
+        {
+            XNamespace samlp = "urn:oasis:names:tc:SAML:2.0:protocol", saml = "urn:oasis:names:tc:SAML:2.0:assertion";
+            var request = new XElement(samlp + "AuthnRequest", new XAttribute(XNamespace.Xmlns + "samlp", samlp), new XAttribute("ID", requestId), new XAttribute("Version", "2.0"),
+                new XAttribute("IssueInstant", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)), new XAttribute("Destination", SsoEndpoint),
+                new XAttribute("ProtocolBinding", "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST"), new XAttribute("AssertionConsumerServiceURL", returnUrl),
+                new XElement(saml + "Issuer", EntityId));
+            var deflated = new MemoryStream();
+            using (var deflate = new DeflateStream(deflated, CompressionMode.Compress))
+            {
+                var bytes = Encoding.UTF8.GetBytes(request.ToString(SaveOptions.DisableFormatting));
+                deflate.Write(bytes, 0, bytes.Length);
+            }
+            return SsoEndpoint + (SsoEndpoint.Contains("?") ? "&" : "?") + "SAMLRequest=" + Uri.EscapeDataString(Convert.ToBase64String(deflated.ToArray()))
+                + "&RelayState=" + Uri.EscapeDataString(relayState);
+        }
     }
 
     public static class SslUtil

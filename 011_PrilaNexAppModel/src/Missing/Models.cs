@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace PrilaNex.AppModel
 {
@@ -15,9 +17,19 @@ namespace PrilaNex.AppModel
     {
     }
 
-    /// <summary>A sign-in provider's token response (OidcTokenResponse).</summary>
+    /// <summary>
+    /// A sign-in provider's answer (OidcTokenResponse, Saml2Response): ValidateAsync checks it
+    /// before the user, the request it answers and the expiry are read.
+    /// </summary>
     public interface IAuthResponse
     {
+        bool IsSuccessful();
+        Task ValidateAsync(string audience, LogExceptionDelegate log);
+        DateTime GetExpiryUtc();
+        string GetUserName();
+        string GetInResponseTo();
+        string GetAccessToken();
+        string GetRefreshToken();
     }
 
     /// <summary>One user's share of a right, like RoleGrant for a role.</summary>

@@ -224,11 +224,11 @@ namespace PrilaNex.Web
             };
             git.SetupDefaults(AppDomain.CurrentDomain.BaseDirectory);
 
-            var ad = webConfig.GetSection("activeDirectories")?.ElementInformation.Source;
-            var saml2 = webConfig.GetSection("saml2")?.ElementInformation.Source;
-            var oauth2 = webConfig.GetSection("oauth2")?.ElementInformation.Source;
-            var ses = webConfig.GetSection("httpSessions")?.ElementInformation.Source;
-            // Each section source is null when the section is not present in web.config.
+            var ad = webConfig.GetConfigPath("activeDirectories");
+            var saml2 = webConfig.GetConfigPath("saml2");
+            var oauth2 = webConfig.GetConfigPath("oauth2");
+            var ses = webConfig.GetConfigPath("httpSessions");
+            // Each section's file is null when the section is not present in web.config.
             var af = StartupUtils.ParseAuthProvidersConfig(appSettings, ad, saml2, oauth2, ses);
 
             var ai = new DbConnectionsConfig(webConfig.ConnectionStrings.ElementInformation.Source ?? webConfig.FilePath);

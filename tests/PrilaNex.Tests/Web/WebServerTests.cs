@@ -36,7 +36,12 @@ namespace PrilaNex.Tests.Web
         readonly IDisposable app;
         readonly string database = "prilanex_web_" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        public WebServerFixture()
+        public WebServerFixture() : this("")
+        {
+        }
+
+        /// <param name="sections">further web.config sections, their configSections declaration first</param>
+        internal WebServerFixture(string sections)
         {
             using (var conn = new NpgsqlConnection(TestDb.ServerConnectionString))
             {
@@ -49,7 +54,7 @@ namespace PrilaNex.Tests.Web
             // The site layout IIS gave: web.config and bin/ (where plug-ins are looked for) in the base folder.
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin"));
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web.config"), $@"<?xml version=""1.0"" encoding=""utf-8""?>
-<configuration>
+<configuration>{sections}
   <connectionStrings><add name=""PrilaNex"" providerName=""Npgsql"" connectionString=""{ConnectionString}"" /></connectionStrings>
   <appSettings><add key=""Environment"" value=""Test"" /></appSettings>
 </configuration>");
