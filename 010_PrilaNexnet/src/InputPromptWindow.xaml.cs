@@ -41,6 +41,8 @@ namespace PrilaNex.net {
             // Throws if the DataContext is no longer an InputPromptContext, since the cast result
             // is used without a check.
             if ((DataContext as InputPromptContext).IsPassword) {
+                // A PasswordBox has no bindable text: what is typed becomes the context's Input.
+                passwordBox.PasswordChanged += (s, a) => (DataContext as InputPromptContext).Input = passwordBox.Password;
                 passwordBox.Focus();
             } else {
                 txtBox.Focus();
