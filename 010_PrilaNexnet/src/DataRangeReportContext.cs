@@ -80,6 +80,33 @@ namespace PrilaNex.net
             _HeadersAboveData = headers;
         }
 
+        /// <summary>
+        /// Reads the columns of a Report.SK argument into the editor's report items: a report
+        /// function over a column of one of the ranges (the first that holds it) gives that
+        /// column's item, anything else a custom item.
+        /// </summary>
+        internal static void LoadReportItems(ReportFunctionContext context, LoadFormulaHelper reportLoader, string headCellRange,
+            params FilterTree.TabularRangeInfo[] ranges)
+        {
+            var columns = (IReportColumnsContext)context;
+            foreach (IntPtr item in reportLoader?.Arguments ?? new IntPtr[0])
+            {
+                string formula = Handler._formulaNodeFormula(item);
+                var function = ReportFunction.MatchFormula(context, formula, headCellRange,
+                    out ReferenceHelpers.RangeReference range, out string expression, out bool isRowIndex);
+                FilterTree.ColumnInfo info = null;
+                for (int i = 0; function != null && range != null && info == null && i < ranges.Length; i++)
+                {
+                    if (ranges[i].IsInsideDataRange(range.SheetName, range.Start.Row, range.Start.Col, out int index))
+                        info = ranges[i].ColumnInfos[index];
+                }
+                if (info != null)
+                    context.ReportItems.Add(new ReportColumnItem(columns, info, function, columns.GetDefaultHeader(function, info.Description)));
+                else
+                    context.ReportItems.Add(new ReportColumnItem(columns, formula, "Custom"));
+            }
+        }
+
         protected FilterTree.ColumnInfo ColumnOf(Excel.Range cell)
         {
             int index;

@@ -1469,7 +1469,7 @@ namespace PrilaNex.net
             CalculationHandler handler = WindowContext.Handler;
             FormulaNodeType formulaType = handler._formulaNodeType(filterNodePtr);
 
-            if (formulaType == FormulaNodeType.Operator)
+            if (formulaType == FormulaNodeType.Operation)
             {
                 return CreateFilterConditionNode(context, filterNodePtr, parent, tree);
             }

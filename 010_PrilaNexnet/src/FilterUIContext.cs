@@ -288,17 +288,7 @@ namespace PrilaNex.net
                     SortItems.Add(new SortItem(this, info, !ascending.HasValue || ascending.Value != 0));
             }
 
-            foreach (IntPtr item in reportLoader?.Arguments ?? new IntPtr[0])
-            {
-                string formula = Handler._formulaNodeFormula(item);
-                var function = ReportFunction.MatchFormula(this, formula, LeftRangeInfo.GetHeadCellRangeAddress(ReferenceCell),
-                    out ReferenceHelpers.RangeReference range, out string expression, out bool isRowIndex);
-                int index;
-                if (function != null && range != null && LeftRangeInfo.IsInsideDataRange(range.SheetName, range.Start.Row, range.Start.Col, out index))
-                    ReportItems.Add(new ReportColumnItem(this, LeftRangeInfo.ColumnInfos[index], function, GetDefaultHeader(function, LeftRangeInfo.ColumnInfos[index].Description)));
-                else
-                    ReportItems.Add(new ReportColumnItem(this, formula, "Custom"));
-            }
+            LoadReportItems(this, reportLoader, LeftRangeInfo.GetHeadCellRangeAddress(ReferenceCell), LeftRangeInfo);
             UpdateOldReportColumns();
             initializing = false;
             UpdateFormula();

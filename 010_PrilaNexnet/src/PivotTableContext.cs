@@ -147,18 +147,7 @@ namespace PrilaNex.net
                     if (name == "PivotRowsBy.SK") AddPivotRow(info); else AddPivotColumn(info);
                 }
                 else if (name == "Report.SK")
-                {
-                    foreach (IntPtr item in argLoader.Arguments)
-                    {
-                        string formula = Handler._formulaNodeFormula(item);
-                        var function = ReportFunction.MatchFormula(this, formula, null, out ReferenceHelpers.RangeReference range, out string expression, out bool isRowIndex);
-                        int index;
-                        if (function != null && range != null && LeftRangeInfo.IsInsideDataRange(range.SheetName, range.Start.Row, range.Start.Col, out index))
-                            ReportItems.Add(new ReportColumnItem(this, LeftRangeInfo.ColumnInfos[index], function, GetDefaultHeader(function, LeftRangeInfo.ColumnInfos[index].Description)));
-                        else
-                            ReportItems.Add(new ReportColumnItem(this, formula, "Custom"));
-                    }
-                }
+                    LoadReportItems(this, argLoader, null, LeftRangeInfo);
             }
             UpdateOldReportColumns();
             initializing = false;

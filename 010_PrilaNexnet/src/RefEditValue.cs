@@ -20,15 +20,19 @@ namespace PrilaNex.net {
 		/// <summary>
 		/// isAbsolute sets both absolute flags. With hasHeaders and rangeIncludesHeaders, or with
 		/// checkRowHeader / checkColumnHeader and a text first row or column, the header row or
-		/// column is left out. The other flags concern text typed into the box later: a value made
-		/// from a range has nothing for them to check.
+		/// column is left out. A range of several areas keeps only its first unless
+		/// allowMultipleSelection; with throwInvalidExpression no range (no expression) throws
+		/// instead of giving an empty value.
 		/// </summary>
 		public static RefEditValue FromRange(Microsoft.Office.Interop.Excel.Range range, WindowContext context, bool rowAbs = true, bool colAbs = true,
 				bool? isAbsolute = null, bool hasHeaders = false, bool rangeIncludesHeaders = false, bool checkRowHeader = false, bool checkColumnHeader = false,
-				bool allowMultipleSelection = false, bool preventIncreasedFocus = false, bool throwInvalidExpression = false, bool throwFormulaException = false,
-				bool warnWhenEditable = false) {
+				bool allowMultipleSelection = false, bool throwInvalidExpression = false) {
+			if (range == null && throwInvalidExpression)
+				throw new ArgumentNullException(nameof(range));
 			if (isAbsolute.HasValue)
 				rowAbs = colAbs = isAbsolute.Value;
+			if (range != null && !allowMultipleSelection && range.Areas.Count > 1)
+				range = range.Areas[1];
 			if (range != null && range.Rows.Count > 1 &&
 					(hasHeaders && rangeIncludesHeaders || checkRowHeader && range.get_Resize(1, 1).Value2 is string))
 				range = range.get_Offset(1, 0).get_Resize(range.Rows.Count - 1, range.Columns.Count);

@@ -31,15 +31,13 @@ namespace PrilaNex.net
 
 			/// <summary>
 			/// The form the editors call by name: title is the prompt, featureName (or groupTitle)
-			/// the window caption; multiSelection allows several areas.
+			/// the window caption. The box takes one area, which is what every caller asks for
+			/// (multiSelection: false).
 			/// </summary>
 			public Context(string title, string featureName = null, string groupTitle = null, RefEditMode mode = RefEditMode.AnyRange, int height = 0, int width = 0, bool multiSelection = false)
 				: this(title, featureName ?? groupTitle, mode, height, width)
 			{
-				MultiSelection = multiSelection;
 			}
-
-			public bool MultiSelection { get; private set; }
 
 			public string OKText { get; set; } = "OK";
 			public string CancelText { get; set; } = "Cancel";

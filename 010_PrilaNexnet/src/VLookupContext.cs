@@ -566,28 +566,8 @@ namespace PrilaNex.net
             // custom expression.
             ReportItems.Clear();
             var reportLoader = loader.GetFunctionArgument(2, out functionName) && functionName == "Report.SK" ? loader.GetArgumentLoader(2) : null;
-            if (reportLoader != null)
-            {
-                foreach (IntPtr item in reportLoader.Arguments)
-                {
-                    string formula = Handler._formulaNodeFormula(item);
-                    var function = ReportFunction.MatchFormula(this, formula, LeftRangeInfo.GetHeadCellRangeAddress(ReferenceCell),
-                        out ReferenceHelpers.RangeReference range, out string expression, out bool isRowIndex);
-                    FilterTree.ColumnInfo info = null;
-                    if (function != null && range != null)
-                    {
-                        int index;
-                        if (LeftRangeInfo.IsInsideDataRange(range.SheetName, range.Start.Row, range.Start.Col, out index))
-                            info = LeftRangeInfo.ColumnInfos[index];
-                        else if (IsCompareRows && RightRangeInfo.IsInsideDataRange(range.SheetName, range.Start.Row, range.Start.Col, out index))
-                            info = RightRangeInfo.ColumnInfos[index];
-                    }
-                    if (info != null)
-                        ReportItems.Add(new ReportColumnItem(this, info, function, GetDefaultHeader(function, info.Description)));
-                    else
-                        ReportItems.Add(new ReportColumnItem(this, formula, "Custom"));
-                }
-            }
+            DataRangeReportContext.LoadReportItems(this, reportLoader, LeftRangeInfo.GetHeadCellRangeAddress(ReferenceCell),
+                IsCompareRows ? new[] { LeftRangeInfo, RightRangeInfo } : new[] { LeftRangeInfo });
             UpdateOldReportColumns();
             UpdateTargetRangeRef((Application)ExcelDnaUtil.Application);
             UpdateFormula();
