@@ -99,11 +99,11 @@ namespace PrilaNex.net
 			// column 2 and the output path at row 2, column 2.
 			if (InputFilePath.PathRange.EvaluatedValue == null)
 				InputFilePath.SetPathRangeInternal(
-					RefEditValue.FromRange((Range)range.Cells[1, 2], this, allowMultipleSelection:true));
+					RefEditValue.FromRange((Range)range.Cells[1, 2], this, allowMultipleSelection:true, preventIncreasedFocus:true));
 
 			if (OutputFilePath.PathRange.EvaluatedValue == null)
 				OutputFilePath.SetPathRangeInternal(
-					RefEditValue.FromRange((Range)range.Cells[2, 2], this, allowMultipleSelection:true));
+					RefEditValue.FromRange((Range)range.Cells[2, 2], this, allowMultipleSelection:true, preventIncreasedFocus:true));
 
 			// Keys and values each get one cell per static field, at least one, and run down a
 			// column unless _HorzDir is set. For example, three fields vertically give D1:D3 for
@@ -113,12 +113,12 @@ namespace PrilaNex.net
 					RefEditValue.FromRange(
 						(Range)(!_HorzDir
 							? range.Cells[1, 4].Resize(Math.Max(1, StaticFields.Count), 1)
-							: range.Cells[1, 4].Resize(1, Math.Max(1, StaticFields.Count))), this, allowMultipleSelection:true);
+							: range.Cells[1, 4].Resize(1, Math.Max(1, StaticFields.Count))), this, allowMultipleSelection:true, preventIncreasedFocus:true);
 
 			if (ValueRange.EvaluatedValue == null)
 				ValueRange =
 					RefEditValue.FromRange(
-						(Range)(!_HorzDir ? range.Cells[1, 5].Resize(Math.Max(1, StaticFields.Count), 1) : range.Cells[2, 4].Resize(1, Math.Max(1, StaticFields.Count))), this, allowMultipleSelection:true);
+						(Range)(!_HorzDir ? range.Cells[1, 5].Resize(Math.Max(1, StaticFields.Count), 1) : range.Cells[2, 4].Resize(1, Math.Max(1, StaticFields.Count))), this, allowMultipleSelection:true, preventIncreasedFocus:true);
 
 			// Moves the result anchor to row 4 of the target range.
 			range = range.Cells[4, 1];

@@ -22,11 +22,14 @@ namespace PrilaNex.net {
 		/// checkRowHeader / checkColumnHeader and a text first row or column, the header row or
 		/// column is left out. A range of several areas keeps only its first unless
 		/// allowMultipleSelection; with throwInvalidExpression no range (no expression) throws
-		/// instead of giving an empty value.
+		/// instead of giving an empty value. preventIncreasedFocus, throwFormulaException and
+		/// warnWhenEditable concern text typed into the box later: a value made from a range has
+		/// nothing for them to check.
 		/// </summary>
 		public static RefEditValue FromRange(Microsoft.Office.Interop.Excel.Range range, WindowContext context, bool rowAbs = true, bool colAbs = true,
 				bool? isAbsolute = null, bool hasHeaders = false, bool rangeIncludesHeaders = false, bool checkRowHeader = false, bool checkColumnHeader = false,
-				bool allowMultipleSelection = false, bool throwInvalidExpression = false) {
+				bool allowMultipleSelection = false, bool preventIncreasedFocus = false, bool throwInvalidExpression = false, bool throwFormulaException = false,
+				bool warnWhenEditable = false) {
 			if (range == null && throwInvalidExpression)
 				throw new ArgumentNullException(nameof(range));
 			if (isAbsolute.HasValue)

@@ -399,26 +399,26 @@ namespace PrilaNex.net
             {
                 if (InputFilePath.PathRange.EvaluatedValue == null) {
                     InputFilePath.SetPathRangeInternal(RefEditValue.FromRange(range.Cells[1, 2]
-                            , this, throwInvalidExpression: true));
+                            , this, throwInvalidExpression: true, throwFormulaException: true));
                 }
                 if (IsSaveMail && FilePath.PathRange.EvaluatedValue == null)
                 {
                     FilePath.SetPathRangeInternal(RefEditValue.FromRange(range.Cells[2, 2]
-                                , this, throwInvalidExpression: true));
+                                , this, throwInvalidExpression: true, throwFormulaException: true));
                 }
                 if (KeyRange.EvaluatedValue == null)
                 {
                     if (!_HorzDir)
-                        KeyRange = RefEditValue.FromRange(range.Cells[1, 4].Resize[Math.Max(1, StaticFields.Count), 1], this, throwInvalidExpression: true);
+                        KeyRange = RefEditValue.FromRange(range.Cells[1, 4].Resize[Math.Max(1, StaticFields.Count), 1], this, throwInvalidExpression: true, throwFormulaException: true);
                     else
-                        KeyRange = RefEditValue.FromRange(range.Cells[1, 4].Resize[1, Math.Max(1, StaticFields.Count)], this, throwInvalidExpression: true);
+                        KeyRange = RefEditValue.FromRange(range.Cells[1, 4].Resize[1, Math.Max(1, StaticFields.Count)], this, throwInvalidExpression: true, throwFormulaException: true);
                 }
                 if (ValueRange.EvaluatedValue == null)
                 {
                     if (!_HorzDir)
-                        ValueRange = RefEditValue.FromRange(range.Cells[1, 5].Resize[Math.Max(1, StaticFields.Count), 1], this, throwInvalidExpression: true);
+                        ValueRange = RefEditValue.FromRange(range.Cells[1, 5].Resize[Math.Max(1, StaticFields.Count), 1], this, throwInvalidExpression: true, throwFormulaException: true);
                     else
-                        ValueRange = RefEditValue.FromRange(range.Cells[2, 4].Resize[1, Math.Max(1, StaticFields.Count)], this, throwInvalidExpression: true);
+                        ValueRange = RefEditValue.FromRange(range.Cells[2, 4].Resize[1, Math.Max(1, StaticFields.Count)], this, throwInvalidExpression: true, throwFormulaException: true);
                 }
                 // This moves the formula cell below the path cells, and it must agree with the
                 // layout in GetResultSize.
@@ -428,12 +428,12 @@ namespace PrilaNex.net
             {
                 if (EmlFilePath.PathRange.EvaluatedValue == null) {
                     EmlFilePath.SetPathRangeInternal(RefEditValue.FromRange(range.Cells[1, 2]
-                            , this, throwInvalidExpression: true));
+                            , this, throwInvalidExpression: true, throwFormulaException: true));
                 }
                 if (IsSaveMail && FilePath.PathRange.EvaluatedValue == null)
                 {
                     FilePath.SetPathRangeInternal(RefEditValue.FromRange(range.Cells[2, 2]
-                                , this, throwInvalidExpression: true));
+                                , this, throwInvalidExpression: true, throwFormulaException: true));
                 }
                 range = range.Cells[3, 1];
             }
@@ -441,7 +441,7 @@ namespace PrilaNex.net
                 if (FilePath.PathRange.EvaluatedValue == null)
                 {
                     FilePath.SetPathRangeInternal(RefEditValue.FromRange(range.Cells[1, 2]
-                                , this, throwInvalidExpression: true));
+                                , this, throwInvalidExpression: true, throwFormulaException: true));
                 }
                 range = range.Cells[2, 1];
             }
@@ -530,7 +530,7 @@ namespace PrilaNex.net
                 if (InputFilePath.PathRange.EvaluatedValue == null)
                 {
                     InputFilePath.SetPathRangeInternal(RefEditValue.FromRange(refCell.Cells[1, 2]
-                            , this, throwInvalidExpression: true));
+                            , this, throwInvalidExpression: true, throwFormulaException: true));
 
                     // The old formula cell is cleared because the path now sits beside it, and the
                     // formula moves two rows down.
@@ -543,21 +543,21 @@ namespace PrilaNex.net
                     // The reference cell is now row 3, so offsetting by -1 reaches row 2, where
                     // the save path goes.
                     FilePath.SetPathRangeInternal(RefEditValue.FromRange(refCell.Offset[-1].Cells[1, 2]
-                                , this, throwInvalidExpression: true));
+                                , this, throwInvalidExpression: true, throwFormulaException: true));
                 }
                 if (KeyRange.EvaluatedValue == null)
                 {
                     if (!_HorzDir)
-                        KeyRange = RefEditValue.FromRange(refCell.Offset[-2].Cells[1, 4].Resize[Math.Max(1, StaticFields.Count), 1], this, throwInvalidExpression: true);
+                        KeyRange = RefEditValue.FromRange(refCell.Offset[-2].Cells[1, 4].Resize[Math.Max(1, StaticFields.Count), 1], this, throwInvalidExpression: true, throwFormulaException: true);
                     else
-                        KeyRange = RefEditValue.FromRange(refCell.Offset[-2].Cells[1, 4].Resize[1, Math.Max(1, StaticFields.Count)], this, throwInvalidExpression: true);
+                        KeyRange = RefEditValue.FromRange(refCell.Offset[-2].Cells[1, 4].Resize[1, Math.Max(1, StaticFields.Count)], this, throwInvalidExpression: true, throwFormulaException: true);
                 }
                 if (ValueRange.EvaluatedValue == null)
                 {
                     if (!_HorzDir)
-                        ValueRange = RefEditValue.FromRange(refCell.Offset[-2].Cells[1, 5].Resize[Math.Max(1, StaticFields.Count), 1], this, throwInvalidExpression: true);
+                        ValueRange = RefEditValue.FromRange(refCell.Offset[-2].Cells[1, 5].Resize[Math.Max(1, StaticFields.Count), 1], this, throwInvalidExpression: true, throwFormulaException: true);
                     else
-                        ValueRange = RefEditValue.FromRange(refCell.Offset[-1].Cells[1, 4].Resize[1, Math.Max(1, StaticFields.Count)], this, throwInvalidExpression: true);
+                        ValueRange = RefEditValue.FromRange(refCell.Offset[-1].Cells[1, 4].Resize[1, Math.Max(1, StaticFields.Count)], this, throwInvalidExpression: true, throwFormulaException: true);
                 }
             }
             else if (IsEmlBody)
@@ -565,7 +565,7 @@ namespace PrilaNex.net
                 if (EmlFilePath.PathRange.EvaluatedValue == null)
                 {
                     EmlFilePath.SetPathRangeInternal(RefEditValue.FromRange(refCell.Cells[1, 2]
-                            , this, throwInvalidExpression: true));
+                            , this, throwInvalidExpression: true, throwFormulaException: true));
 
                     // Unlike the HTML and save branches, this one does not clear the old formula
                     // cell.
@@ -576,7 +576,7 @@ namespace PrilaNex.net
                 if (FilePath.PathRange.EvaluatedValue == null)
                 {
                     FilePath.SetPathRangeInternal(RefEditValue.FromRange(refCell.Cells[1, 2]
-                            , this, throwInvalidExpression: true));
+                            , this, throwInvalidExpression: true, throwFormulaException: true));
 
                     ReferenceCell.Cells[1, 1].Clear();
                     ReferenceCell = refCell.Cells[2, 1];

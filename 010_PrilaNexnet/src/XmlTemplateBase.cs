@@ -106,10 +106,10 @@ namespace PrilaNex.net
                     // to the field list whatever size the formula had.
                     KeyRange = RefEditValue.FromRange((HorzDir ?
                         keyRange.Resize[1, 1].Offset[0, 0].Resize[1, Math.Max(1, StaticFields.Count)] :
-                        keyRange.Resize[1, 1].Offset[0, 0].Resize[Math.Max(1, StaticFields.Count), 1]), this, true);
+                        keyRange.Resize[1, 1].Offset[0, 0].Resize[Math.Max(1, StaticFields.Count), 1]), this, true, warnWhenEditable:true);
                     ValueRange = RefEditValue.FromRange((HorzDir ?
                         valueRange.Resize[1, 1].Offset[0, 0].Resize[1, Math.Max(1, StaticFields.Count)] :
-                        valueRange.Resize[1, 1].Offset[0, 0].Resize[Math.Max(1, StaticFields.Count), 1]), this, true);
+                        valueRange.Resize[1, 1].Offset[0, 0].Resize[Math.Max(1, StaticFields.Count), 1]), this, true, warnWhenEditable: true);
                 }
             }
 
