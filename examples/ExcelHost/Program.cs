@@ -1,12 +1,16 @@
 // The shortest host of the add-in: it does Excel's part (an in-memory Excel application with a
 // workbook) and the native engine's (stubs/PrilaNexEngine fills the call table and calls
-// InteropHelper.Initialize), loads the add-in (xlAutoOpen, the ribbon's OnLoad), then calls
+// InteropHelper.Initialize), loads the add-in (xlAutoOpen, the ribbon's OnLoad), presses each button of
+// the ribbon definition the add-in gives Excel, then calls
 // DataFunctions callbacks the way the engine calls them, on files it makes, and writes each result
 // into the sheet and reads it back.
 //   ExcelHost.exe [PostgreSQL connection string]
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using PrilaNex.Engine;
@@ -45,6 +49,7 @@ namespace ExcelHost
                 // (Mono) cannot load it, and Excel would show no ribbon.
                 Console.WriteLine("ribbon: not loaded, " + e.InnerException.Message);
             }
+            PressRibbon();
 
             // The engine starts a calculation run (the add-in sets up its connections then)...
             bool started = false;
@@ -160,6 +165,78 @@ namespace ExcelHost
                 Console.WriteLine("  " + back);
             EngineValues.Free(value);
             return row + cells.GetLength(0) + 2;
+        }
+
+        /// <summary>
+        /// Office's side of the ribbon: takes the definition the add-in gives (GetCustomUI), checks that
+        /// each callback it names is a method of PrilaNexRibbon, asks for the visibility, labels and
+        /// images it draws, and presses every button (its onAction called by name with a control
+        /// carrying the button's id and tag), printing each press and its outcome.
+        /// </summary>
+        static void PressRibbon()
+        {
+            // Excel-DNA makes the ribbon with its (empty) constructor; here it is made without running
+            // the class's initializer, so that where that fails (no WPF) each callback reports it.
+            var ribbon = (PrilaNexRibbon)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(PrilaNexRibbon));
+            XElement ui = XElement.Parse(ribbon.GetCustomUI("Microsoft.Excel.Workbook"));
+            var callbacks = new[] { "onLoad", "getVisible", "getLabel", "getImage", "onAction" };
+            int buttons = 0, missing = 0;
+            foreach (XElement control in ui.DescendantsAndSelf())
+            {
+                string id = (string)control.Attribute("id") ?? control.Name.LocalName;
+                foreach (XAttribute callback in control.Attributes().Where(a => callbacks.Contains(a.Name.LocalName)))
+                {
+                    MethodInfo method = typeof(PrilaNexRibbon).GetMethod(callback.Value);
+                    if (method == null)
+                    {
+                        Console.WriteLine("ribbon: " + id + " names " + callback.Value + ", which PrilaNexRibbon does not have");
+                        missing++;
+                    }
+                    else if (callback.Name.LocalName != "onLoad")
+                    {
+                        if (callback.Name.LocalName == "onAction")
+                            buttons++;
+                        string call = callback.Name.LocalName == "onAction" ? "press " + id : callback.Name.LocalName + " " + id;
+                        Console.WriteLine(call + ((string)control.Attribute("tag") is string tag ? " (" + tag + ")" : "") + ": " +
+                            Invoke(method, ribbon, new RibbonControl(id, (string)control.Attribute("tag"))));
+                    }
+                }
+            }
+            Console.WriteLine("ribbon: " + buttons + " buttons pressed, " + missing + " callbacks missing");
+        }
+
+        /// <summary>Calls a ribbon callback; gives what it returned, or why it failed.</summary>
+        static string Invoke(MethodInfo method, object ribbon, RibbonControl control)
+        {
+            try
+            {
+                object result = method.Invoke(ribbon, new object[] { control });
+                return method.ReturnType == typeof(void) ? "done" : "\"" + result + "\"";
+            }
+            catch (TargetInvocationException e)
+            {
+                Exception cause = e.InnerException;
+                while (cause.InnerException != null)
+                    cause = cause.InnerException;
+                // The ribbon and its windows hold WPF types: a runtime without WPF (Mono) cannot load them.
+                if (cause.Message.Contains("PresentationFramework"))
+                    return "not loadable here, " + (e.InnerException is TypeInitializationException init ? init.TypeName
+                        : cause is TypeLoadException load ? load.TypeName : cause.TargetSite?.DeclaringType?.FullName) + " needs WPF";
+                return cause.GetType().Name + ": " + cause.Message;
+            }
+        }
+
+        /// <summary>The control Office hands a callback: the ribbon element's id and tag.</summary>
+        class RibbonControl : Microsoft.Office.Core.IRibbonControl
+        {
+            public RibbonControl(string id, string tag)
+            {
+                Id = id;
+                Tag = tag;
+            }
+
+            public string Id { get; }
+            public string Tag { get; }
         }
 
         /// <summary>Excel's side of the ribbon: it redraws a control when asked.</summary>
