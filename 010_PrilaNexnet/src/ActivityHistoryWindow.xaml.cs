@@ -41,5 +41,14 @@ namespace PrilaNex.net
 			ctx.ToDownload = version != null ? version.File : row.File;
 			Close();
 		}
+
+		/// <summary>
+		/// A version's row height, from which the context draws the connectors between the two lists.
+		/// </summary>
+		private void OnVersionSizeChanged(object sender, SizeChangedEventArgs e)
+		{
+			if ((sender as FrameworkElement).DataContext is ActivityHistoryContext.ActivityVersion version)
+				version.Height = e.NewSize.Height;
+		}
 	}
 }

@@ -21,5 +21,13 @@ namespace PrilaNex.net
     {
       (sender as ComboBox).GetBindingExpression(ComboBox.TextProperty).UpdateSource();
     }
+
+    /// <summary>
+    /// Hands the typed password to the context: a PasswordBox's password cannot be bound.
+    /// </summary>
+    private void passwordBox_PasswordChanged(object sender, RoutedEventArgs e)
+    {
+      ((LoginWindowContext)Context).Password = passwordBox.Password;
+    }
   }
 }
