@@ -13,7 +13,7 @@ namespace ConfigEditor
         {
             InitializeComponent();
             this.entry = entry;
-            this.DataContext = entry;
+            keyText.Text = entry.Key;
             Title = title;
             valueBox.Text = entry.Value;
         }

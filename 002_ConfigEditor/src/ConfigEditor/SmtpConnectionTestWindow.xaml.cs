@@ -15,7 +15,7 @@ namespace ConfigEditor
         {
             InitializeComponent();
             this.context = context;
-            this.DataContext = context;
+            fromBox.Text = context.From;
         }
 
         private void Send_Click(object sender, RoutedEventArgs e)
