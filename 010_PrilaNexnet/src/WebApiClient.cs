@@ -648,7 +648,15 @@ namespace PrilaNex.net
             set
             {
                 _Token = value;
-                PrilaNexRibbon.InvalidateLogin();
+                try
+                {
+                    PrilaNexRibbon.InvalidateLogin();
+                }
+                catch (TypeInitializationException e) when (e.InnerException is TypeLoadException)
+                {
+                    // A runtime without WPF (Mono) cannot load the ribbon, which holds the licence
+                    // view model: there is no ribbon to redraw, and the token stands.
+                }
                 if (Token != null &&
                     Token.expires_in > 60)
                 {

@@ -1,7 +1,10 @@
 /* Stand-in for CalmeTor64.dll, the native engine that the server programs load (Workbook.Initialize).
-   It is no engine: its one export, InitializeInterop, hands the managed callback to the managed
-   engine stand-in (PrilaNex.Engine.dll beside this file, NativeEngine.InitializeInterop), which fills
-   the CallbackInfo table and calls it. Built on Linux for Mono, whose runtime functions it calls. */
+   It is no engine: its export InitializeInterop hands the managed callback to the managed engine
+   stand-in (PrilaNex.Engine.dll beside this file, NativeEngine.InitializeInterop), which fills the
+   CallbackInfo table and calls it. Its other exports are forwarders: the engine functions whose
+   add-in delegates pass a buffer (a StringBuilder, an [Out] array of structs), for which Mono makes
+   no native entry; each calls the function its <name>_target holds (set by the managed stand-in: a
+   delegate taking the buffer as a pointer). Built on Linux for Mono, whose runtime functions it calls. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <stdio.h>
@@ -35,4 +38,25 @@ void InitializeInterop(void *callback)
     void *method = ((method_from_name_t)dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name"))(klass, "InitializeInterop", 1);
     void *args[] = { &callback };
     ((runtime_invoke_t)dlsym(RTLD_DEFAULT, "mono_runtime_invoke"))(method, NULL, args, NULL);
+}
+
+int (*XlCall_GetName_target)(void *pName, int *nameLength);
+
+int XlCall_GetName(void *pName, int *nameLength)
+{
+    return XlCall_GetName_target(pName, nameLength);
+}
+
+int (*XlCall_GetWorkspace_target)(void *pVersion, int *versionLength, int option);
+
+int XlCall_GetWorkspace(void *pVersion, int *versionLength, int option)
+{
+    return XlCall_GetWorkspace_target(pVersion, versionLength, option);
+}
+
+void (*FormulaRegions_getAreas_target)(void *instance, void *regionPtr, void *areaArray);
+
+void FormulaRegions_getAreas(void *instance, void *regionPtr, void *areaArray)
+{
+    FormulaRegions_getAreas_target(instance, regionPtr, areaArray);
 }

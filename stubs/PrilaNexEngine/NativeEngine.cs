@@ -39,21 +39,21 @@ namespace PrilaNex.Engine
                 Type delegateType = owner?.GetNestedType(field.Name.Substring(split + 1) + "Delegate", BindingFlags.Public | BindingFlags.NonPublic);
                 if (delegateType == null)
                     continue; // a managed export, or a class not built
-                bool passesBuffer = delegateType.GetMethod("Invoke").GetParameters().Any(IsBuffer);
-                if (passesBuffer && IsMono)
+                bool passesBuffer = IsMono && delegateType.GetMethod("Invoke").GetParameters().Any(IsBuffer);
+                if (passesBuffer)
                 {
                     // Mono makes no native entry for a delegate with a buffer parameter (a
                     // StringBuilder, an [Out] array of structs): the function takes the buffer as
-                    // a pointer, behind a jump the engine would own.
+                    // a pointer, behind the forwarder CalmeTor64.dll exports for it.
                     delegateType = BufferAsPointer(delegateType);
                 }
-                MethodInfo impl = typeof(NativeFunctions).GetMethod(field.Name + (passesBuffer && IsMono ? "_buffer" : ""), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                MethodInfo impl = typeof(NativeFunctions).GetMethod(field.Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                 Delegate d = impl != null ? Delegate.CreateDelegate(delegateType, impl) : NotInStandIn(delegateType, field.Name);
                 if (impl == null)
                     Missing.Add(field.Name);
                 roots.Add(d);
                 IntPtr entry = Marshal.GetFunctionPointerForDelegate(d);
-                field.SetValue(boxed, passesBuffer && IsMono ? Trampoline.JumpTo(entry) : entry);
+                field.SetValue(boxed, passesBuffer ? Forwarder(field.Name, entry) : entry);
             }
             table = (CallbackInfo)boxed;
             loaded = true;
@@ -176,6 +176,17 @@ namespace PrilaNex.Engine
         static bool CannotLoad(Exception e) => e is TypeLoadException || e is BadImageFormatException;
 
         static bool IsMono => Type.GetType("Mono.Runtime") != null;
+
+        /// <summary>The forwarder of the engine function that CalmeTor64.dll (beside this assembly) exports, set to call target.</summary>
+        static IntPtr Forwarder(string name, IntPtr target)
+        {
+            IntPtr library = NativeMethods.LoadLibrary(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(NativeEngine).Assembly.Location), "CalmeTor64.dll"));
+            IntPtr forwarder = NativeMethods.GetProcAddress(library, name);
+            if (forwarder == IntPtr.Zero)
+                throw new InvalidOperationException("CalmeTor64.dll exports no forwarder " + name);
+            Marshal.WriteIntPtr(NativeMethods.GetProcAddress(library, name + "_target"), target);
+            return forwarder;
+        }
 
         static bool IsBuffer(ParameterInfo p) => p.ParameterType == typeof(StringBuilder) || (p.ParameterType.IsArray && p.IsOut && !p.ParameterType.IsByRef);
 

@@ -30,8 +30,6 @@ namespace PrilaNex.Engine
         public static List<StatusReport> StatusReports { get; } = new List<StatusReport>();
         /// <summary>Defined names the add-in gave the engine: the workbook's or worksheet's handle, the name and its formula.</summary>
         public static List<Tuple<IntPtr, string, string>> NamedVariables { get; } = new List<Tuple<IntPtr, string, string>>();
-        /// <summary>Excel events the add-in registered for (xlEventRegister): macro name and event id.</summary>
-        public static List<KeyValuePair<string, int>> RegisteredEvents { get; } = new List<KeyValuePair<string, int>>();
     }
 
     internal static partial class NativeFunctions
@@ -294,7 +292,8 @@ namespace PrilaNex.Engine
 
         /// <summary>
         /// An HTTP request: headers are a two-column value (name, value); the body is a
-        /// two-column value sent as a form ("form-data") or a scalar sent as JSON ("json") or text.
+        /// two-column value sent as a form ("form-data") or a scalar sent as JSON ("json"), as a
+        /// form already encoded ("form-urlencoded") or as text.
         /// Gives the response body and status; a failed connection gives status 0 and the error.
         /// </summary>
         static string PrilaNexNative_getHttpResponse(string url, string method, string postFormat, IntPtr postData, IntPtr headers, int checkForServerCertRev, out HttpStatusCode statusCode, out string errorMsg, out string errorCode)
@@ -332,7 +331,7 @@ namespace PrilaNex.Engine
                     else
                     {
                         text = Convert.ToString(body.ScalarValue);
-                        request.ContentType = postFormat == "json" ? "application/json" : "text/plain";
+                        request.ContentType = postFormat == "json" ? "application/json" : postFormat == "form-urlencoded" ? "application/x-www-form-urlencoded" : "text/plain";
                     }
                     byte[] bytes = Encoding.UTF8.GetBytes(text);
                     using (var stream = request.GetRequestStream())
@@ -398,24 +397,8 @@ namespace PrilaNex.Engine
 
         // ---- Excel's C API ----
 
-        /// <summary>xlEventRegister: the macro is recorded for the event; TRUE.</summary>
-        static double XlCall_EventRegister(string name, int eventId)
-        {
-            EngineState.RegisteredEvents.Add(new KeyValuePair<string, int>(name, eventId));
-            return 1;
-        }
-
-        /// <summary>xlGetName: the full path of the .xll, into the caller's UTF-16 buffer of nameLength chars.</summary>
-        static XlCall.XlReturn XlCall_GetName_buffer(IntPtr pName, ref int nameLength)
-        {
-            string name = ExcelDna.Integration.ExcelDnaUtil.XllPath ?? "";
-            int count = Math.Min(name.Length, Math.Max(0, nameLength - 1));
-            for (int i = 0; i < count; i++)
-                Marshal.WriteInt16(pName, i * 2, name[i]);
-            Marshal.WriteInt16(pName, count * 2, 0);
-            nameLength = count;
-            return XlCall.XlReturn.XlReturnSuccess;
-        }
+        /// <summary>xlEventRegister: TRUE; the stand-in calls no registered macro.</summary>
+        static double XlCall_EventRegister(string name, int eventId) => 1;
 
         // ---- licence: the stand-in holds no licence and has no licence server ----
 
@@ -442,6 +425,7 @@ namespace PrilaNex.Engine
             return Environment.MachineName;
         }
 
-        static string LicenseManager_getVersionStr() => "engine stand-in";
+        /// <summary>The engine's version: the add-in assembly's (major.minor.build.revision).</summary>
+        static string LicenseManager_getVersionStr() => typeof(CallbackInfo).Assembly.GetName().Version.ToString();
     }
 }
