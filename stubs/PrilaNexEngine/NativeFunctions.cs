@@ -18,6 +18,8 @@ namespace PrilaNex.Engine
     {
         public int Code { get; set; }
         public string Message { get; set; }
+        /// <summary>The engine's handle of the function call it was reported for (argsPtr).</summary>
+        internal IntPtr Args { get; set; }
     }
 
     public static class EngineState
@@ -262,7 +264,7 @@ namespace PrilaNex.Engine
         {
             lock (EngineState.StatusReports)
             {
-                EngineState.StatusReports.Add(new StatusReport { Code = statusCode });
+                EngineState.StatusReports.Add(new StatusReport { Code = statusCode, Args = argsPtr });
                 return new IntPtr(EngineState.StatusReports.Count);
             }
         }

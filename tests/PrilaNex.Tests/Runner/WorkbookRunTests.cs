@@ -16,9 +16,10 @@ namespace PrilaNex.Tests.Runner
 {
     // A queued workbook run as the ActivityRunner takes it (GetWork, DoWork: Workbook.Run on the engine
     // stand-in with the runner's listener), with the shipped ActivityRunner.exe.config: the workbook's
-    // SendEmail.SK cell sends its mail to the pickup folder.
+    // cells of the functions the runner serves reach it (mail to the pickup folder, follow-ups queued,
+    // files stored and loaded back).
     [Collection("NativeEngine")]
-    public class RunMailTests
+    public class WorkbookRunTests
     {
         [Fact]
         public void AWorkbookRunSendsTheMailOfItsSendEmailCellToThePickupFolder()
@@ -34,7 +35,7 @@ namespace PrilaNex.Tests.Runner
                 {
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
-                    var a = db.CreateActivityAsync("Sales mail", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(), null,
+                    var a = db.CreateActivityAsync("Sales mail", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(MailBook()), null,
                         new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
                     folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
                     runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
@@ -57,6 +58,60 @@ namespace PrilaNex.Tests.Runner
                 finally
                 {
                     // The runner's folders under the test output; the engine as the other tests have it.
+                    if (Directory.Exists(folder))
+                        Directory.Delete(folder, true);
+                    Workbook.Initialize(Path.GetTempPath(), bin);
+                }
+            }
+        }
+
+        // QueueActivity.SK queues the follow-up once the run has succeeded; StoreFile.SK stores the package's file in the
+        // user's table, and LoadFile.SK loads it back by the id the cell above it now holds (a failed call would end the run SucceededWarn).
+        [Fact]
+        public void AWorkbookRunQueuesItsFollowUpAndStoresAFileItLoadsBack()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            using (var fresh = new FreshDatabase())
+            {
+                long runId, followUpId;
+                string folder;
+                using (var conn = fresh.Open())
+                {
+                    var db = fresh.Context(conn);
+                    db.CreateActivitySchema("Sales", "Sales");
+                    var cmd = conn.Connection.CreateCommand();
+                    cmd.CommandText = @"create table public.files (""Id"" citext primary key, ""Name"" text not null, ""Compression"" text not null, ""Created"" double precision not null, ""Content"" oid)";
+                    cmd.ExecuteNonQuery();
+                    var followUp = db.CreateActivityAsync("Sales follow-up", "", false, "Reports", "Sales", 0, ActivityType.StoredProcedure, "h", new MemoryStream(new byte[] { 1 }), null,
+                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    followUpId = followUp.Id;
+                    var book = new HSSFWorkbook();
+                    var sheet = book.CreateSheet("Sales");
+                    sheet.CreateRow(0).CreateCell(0).SetCellFormula($"QueueActivity.SK(\"Sales follow-up\",\"{followUp.UniqueId}\",\"success\")");
+                    sheet.CreateRow(1).CreateCell(0).SetCellFormula("StoreFile.SK(\"report.txt\",\"public\",\"files\")");
+                    sheet.CreateRow(2).CreateCell(0).SetCellFormula("LoadFile.SK(A2)");
+                    var a = db.CreateActivityAsync("Sales report", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(book, ("report.txt", "North 250")), null,
+                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
+                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                }
+                try
+                {
+                    var runner = Runner(fresh);
+                    runner.DoWork(runner.GetWork(1, 0, out _).Single(), CancellationToken.None, _ => { });
+
+                    using (var conn = fresh.Open())
+                    {
+                        var runs = fresh.Context(conn).GetActivityRunsByWorkflowRunId(runId).Item1;
+                        Assert.Equal(new[] { (runId, ActivityRunStatus.Succeeded), (runs[1].Id, ActivityRunStatus.Queued) }, runs.Select(r => (r.Id, r.Status)));
+                        Assert.Equal(followUpId, runs[1].ActivityId);
+                        var cmd = conn.Connection.CreateCommand();
+                        cmd.CommandText = @"select ""Name"" || ': ' || convert_from(lo_get(""Content""), 'UTF8') from public.files";
+                        Assert.Equal("report.txt: North 250", cmd.ExecuteScalar());
+                    }
+                }
+                finally
+                {
                     if (Directory.Exists(folder))
                         Directory.Delete(folder, true);
                     Workbook.Initialize(Path.GetTempPath(), bin);
@@ -99,21 +154,29 @@ namespace PrilaNex.Tests.Runner
         }
 
         /// <summary>
-        /// A workbook activity's package: Sales.xls, whose SendEmail.SK cell takes the address in B1. (An .xls: NPOI
-        /// writes and reads an .xlsx through SharpZipLib, which fails under Mono once AngleSharp, in the HTML tests,
-        /// registered its code pages in this process.)
+        /// Sales.xls, whose SendEmail.SK cell takes the address in B1. (An .xls: NPOI writes and reads an .xlsx through
+        /// SharpZipLib, which fails under Mono once AngleSharp, in the HTML tests, registered its code pages in this process.)
         /// </summary>
-        static Stream Package()
+        static HSSFWorkbook MailBook()
         {
             var book = new HSSFWorkbook();
             var sheet = book.CreateSheet("Sales");
             sheet.CreateRow(0).CreateCell(1).SetCellValue("bob@example.com");
             sheet.CreateRow(1).CreateCell(1).SetCellFormula("SendEmail.SK(\"runner@example.com\",B1,\"Orders by region\",\"Sales loaded.\")");
+            return book;
+        }
+
+        /// <summary>A workbook activity's package: the workbook as Sales.xls, the files beside it, PrilaNexConfig.json.</summary>
+        static Stream Package(HSSFWorkbook book, params (string Name, string Text)[] files)
+        {
             var package = new MemoryStream();
             using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
             {
                 using (var entry = zip.CreateEntry("Sales.xls").Open())
                     book.Write(entry);
+                foreach (var file in files)
+                    using (var entry = new StreamWriter(zip.CreateEntry(file.Name).Open()))
+                        entry.Write(file.Text);
                 using (var entry = new StreamWriter(zip.CreateEntry("PrilaNexConfig.json").Open()))
                     entry.Write(JsonConvert.SerializeObject(new ActivityInfo { MainFileName = "Sales.xls", Type = ActivityType.Workbook, InputInfos = new ActivityInputInfo[0], OutputInfos = new ActivityOutputInfo[0] }));
             }
