@@ -7,6 +7,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using PrilaNex.Engine;
@@ -103,6 +104,8 @@ namespace ExcelHost
                 row = Show(sheet, row, "QueryDatabase", result);
             }
 
+            ExportBook(book, work);
+
             // ...and completes it.
             if (started)
                 Console.WriteLine("CompleteCalculation: " + NativeEngine.Call("CalculationHelper_CompleteCalculation"));
@@ -160,6 +163,39 @@ namespace ExcelHost
                 Console.WriteLine("  " + back);
             EngineValues.Free(value);
             return row + cells.GetLength(0) + 2;
+        }
+
+        /// <summary>
+        /// ExportToExcel.SK and ExportSheets.SK as the engine calls them on the sheet: the engine's
+        /// model of the workbook and the package of it (EngineExport), the add-in's exports, then what
+        /// the files written hold.
+        /// </summary>
+        static void ExportBook(Microsoft.Office.Interop.Excel.Workbook book, string work)
+        {
+            Worksheet sheet = book.ActiveSheet;
+            sheet.Cells[2, 1].Font.Bold = sheet.Cells[2, 2].Font.Bold = true;
+            sheet.Cells[3, 2].NumberFormat = sheet.Cells[4, 2].NumberFormat = "0.0";
+            IntPtr handle = EngineExport.Book(book);
+            IntPtr package = EngineExport.Package(handle);
+            string people = Path.Combine(work, "people.xlsx"), copy = Path.Combine(work, "copy.xlsx");
+            IntPtr values = EngineValues.Array((object[,])sheet.Range["A2:B4"].Value2);
+            var range = new object[] { IntPtr.Zero, package, sheet.Name, values, new Area(1, 3, 0, 1), people, "People", null, 1, null, 0, IntPtr.Zero, 0, IntPtr.Zero, 0, 0, null, new Area(),
+                IntPtr.Zero, IntPtr.Zero, handle, IntPtr.Zero, IntPtr.Zero, 0, IntPtr.Zero, 0, 0 };
+            Console.WriteLine("ExportRangeToExcel: " + NativeEngine.Call("DataFunctions_ExportRangeToExcel", range) + " " + EngineValues.Message((IntPtr)range[24], (int)range[25]));
+            IntPtr names = EngineValues.Array(new object[,] { { sheet.Name, "Results", true, false, 0.0, 0.0 } });
+            IntPtr used = EngineValues.Array(new object[,] { { (double)sheet.UsedRange.Rows.Count, (double)sheet.UsedRange.Columns.Count } });
+            var sheets = new object[] { IntPtr.Zero, handle, names, ExportWorkbookType.Values, package, copy, handle, new int[10], 1, used, EngineValues.Scalar(), "", "", "Results", IntPtr.Zero, 0, 0 };
+            Console.WriteLine("ExportSheets: " + NativeEngine.Call("DataFunctions_ExportSheets", sheets) + " " + EngineValues.Message((IntPtr)sheets[14], (int)sheets[15]));
+            NativeEngine.Call("DataFunctions_CloseExcelPackage", package);
+            EngineExport.Free(handle);
+            foreach (string file in new[] { people, copy })
+                using (var written = new OfficeOpenXml.ExcelPackage(new FileInfo(file)))
+                    foreach (var ws in written.Workbook.Worksheets)
+                    {
+                        Console.WriteLine("  " + Path.GetFileName(file) + " " + ws.Name + ":");
+                        for (int r = 1; r <= Math.Min(4, ws.Dimension?.End.Row ?? 0); r++)
+                            Console.WriteLine("    " + string.Join(" | ", new[] { 1, 2 }.Select(c => ws.Cells[r, c].Text + (ws.Cells[r, c].Style.Font.Bold ? " (bold)" : ""))));
+                    }
         }
 
         /// <summary>Excel's side of the ribbon: it redraws a control when asked.</summary>

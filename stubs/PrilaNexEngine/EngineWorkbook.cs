@@ -1,7 +1,8 @@
 // Part of the native engine stand-in: the workbook SpreadsheetCoreHost.setupWorkbook opens. It is no
 // calculation engine: the file is read with NPOI, each cell keeping the value saved in it (a formula
 // cell its last calculated result), values set into a range replace the cells' values and are read
-// back as they are, and formulas are kept as text. SaveAs writes it with its current values.
+// back as they are, and formulas are kept as text. SaveAs writes it with its current values. The
+// engine's model of the host's workbook (Excel's, for the add-in) is one too (EngineWorkbook.Host.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +13,7 @@ using PrilaNex.net;
 
 namespace PrilaNex.Engine
 {
-    internal class EngineWorkbook
+    internal partial class EngineWorkbook
     {
         readonly Dictionary<string, Dictionary<(int row, int col), object>> values = new Dictionary<string, Dictionary<(int, int), object>>(StringComparer.OrdinalIgnoreCase);
         readonly IWorkbook file;
@@ -27,6 +28,9 @@ namespace PrilaNex.Engine
 
         /// <summary>The sheets' names in the workbook's order.</summary>
         public List<string> SheetNames { get; } = new List<string>();
+
+        /// <summary>The values the engine gave the add-in's exports of this workbook (freed with it).</summary>
+        public List<IntPtr> ExportValues { get; } = new List<IntPtr>();
 
         /// <summary>The formula cells: sheet, 0-based row and column, the formula as written (no "=").</summary>
         public List<(string sheet, int row, int col, string formula)> Formulas { get; } = new List<(string, int, int, string)>();
@@ -137,7 +141,9 @@ namespace PrilaNex.Engine
         public static void Free(IntPtr handle)
         {
             GCHandle workbook = GCHandle.FromIntPtr(handle);
-            ((EngineWorkbook)workbook.Target).file.Close();
+            ((EngineWorkbook)workbook.Target).file?.Close();
+            foreach (IntPtr value in ((EngineWorkbook)workbook.Target).ExportValues)
+                NativeFunctions.Destroy(value);
             workbook.Free();
         }
     }
