@@ -265,7 +265,7 @@ namespace PrilaNex.Engine
                         Callback<CreateDocumentLinkCallback>(callback, argsPtr, Text(0), Text(1), Text(2), Text(3), result.Address);
                         return Cells(result);
                     }
-                default:
+                default: // grantright
                     using (var right = new ExpressionValue())
                     using (var userIds = new ExpressionValue())
                     using (var roleNames = new ExpressionValue())
