@@ -112,16 +112,19 @@ then {dialect.TRUE} else {dialect.FALSE} end;
         }
     }
 
-    /// <summary>One page of security actions, by id, optionally about one target user.</summary>
+    /// <summary>One page of security actions, by id, optionally about one target user, with the names of the actor and the target user.</summary>
     internal class GetSecurityActionsQuery : PrivateQuery<List<SecurityAction>>
     {
         public static string Sql(ISqlDialect dialect, bool desc, Parameter<int> count, Parameter<long> prevId, Parameter<long> nextId, Parameter<long?> targetUserId)
         {
             var a = new SecurityActionsTable("a", dialect);
             var u = new UsersTable("u", dialect);
+            var t = new UsersTable("t", dialect);
+            string FullName(UsersTable x) => dialect.Concat($"coalesce({x.FirstName}, '')", "' '", $"coalesce({x.LastName}, '')");
             return $@"
-select {dialect.Top(count)} {a._AllColumns}, {u.UserName} as {dialect.QuoteIdentifier("UserName")}
-from {a} left join {u} on {u.Id} = {a.UserId}
+select {dialect.Top(count)} {a._AllColumns}, {u.UserName} as {dialect.QuoteIdentifier("UserName")}, {FullName(u)} as {dialect.QuoteIdentifier("UserFullName")},
+{t.UserName} as {dialect.QuoteIdentifier("TargetUserName")}, {FullName(t)} as {dialect.QuoteIdentifier("TargetUserFullName")}
+from {a} left join {u} on {u.Id} = {a.UserId} left join {t} on {t.Id} = {a.TargetUserId}
 where {a.Id} < {prevId} and {a.Id} > {nextId} and ({targetUserId} is null or {a.TargetUserId} = {targetUserId})
 order by {a.Id} {(desc ? "desc" : "asc")} {dialect.Limit(count)};
 ";

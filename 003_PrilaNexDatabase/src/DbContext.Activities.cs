@@ -32,6 +32,7 @@ namespace PrilaNex.Database
             return Connection.QuerySingle<ActivitySchema>(_QueryStore["CreateActivitySchemaQuery"], new { name, displayName }, Transaction);
         }
 
+        /// <summary>The new schema, or null when one of that name exists already.</summary>
         public async Task<ActivitySchema> CreateActivitySchemaAsync(string name, string displayName)
         {
             try
@@ -40,7 +41,7 @@ namespace PrilaNex.Database
             }
             catch (Exception ex) when (Dialect.ClassifyException(ex) == SqlErrorType.Duplicate)
             {
-                throw new DbContextException(DbErrorCode.EntityExists, $"The schema {name} exists already", ex);
+                return null;
             }
         }
 
@@ -190,7 +191,7 @@ namespace PrilaNex.Database
             return (await Connection.QueryAsync<ActivityOutput>(_QueryStore["GetActivityOutputsQuery"], new { activityId }, Transaction).ConfigureAwait(false)).ToList();
         }
 
-        /// <summary>The versions of an activity up to maxVersion, newest first, without contents.</summary>
+        /// <summary>The versions of an activity up to maxVersion, oldest first, without contents.</summary>
         public async Task<List<ActivityFile>> GetVersionHistoryForActivityAsync(long id, long maxVersion)
         {
             return (await Connection.QueryAsync<ActivityFile>(_QueryStore["GetVersionHistoryQuery"], new { id, maxVersion }, Transaction).ConfigureAwait(false)).ToList();
@@ -309,7 +310,7 @@ from sk.""Activities"" a left join sk.""ActivitySchemas"" s on s.""Name"" = a.""
             Add("GetActivityOutputsQuery", @"select o.""Id"", o.""ActivityId"", o.""ActivityVersion"", o.""Name"", o.""Info"" from sk.""ActivityOutputs"" o join sk.""Activities"" a on a.""Id"" = o.""ActivityId"" and a.""Version"" = o.""ActivityVersion"" where o.""ActivityId"" = @activityId order by o.""Id"";");
             Add("GetVersionHistoryQuery", @"select f.""Id"", f.""Version"", f.""Modified"", f.""ModifiedBy"", f.""Hash"", f.""ChangeDescription"", f.""Name"", coalesce(length(f.""Content""), 0) as ""ContentLength"", a.""UniqueId"", a.""AppName"", a.""Schema"", a.""Group"", a.""Function"",
 trim(coalesce(u.""FirstName"", '') || ' ' || coalesce(u.""LastName"", '')) as ""UserFullName""
-from sk.""ActivityFiles"" f join sk.""Activities"" a on a.""Id"" = f.""Id"" left join sk.""Users"" u on u.""Id"" = f.""ModifiedBy"" where f.""Id"" = @id and f.""Version"" <= @maxVersion order by f.""Version"" desc;");
+from sk.""ActivityFiles"" f join sk.""Activities"" a on a.""Id"" = f.""Id"" left join sk.""Users"" u on u.""Id"" = f.""ModifiedBy"" where f.""Id"" = @id and f.""Version"" <= @maxVersion order by f.""Version"";");
             Add("CreateActivityVersionQuery", @"update sk.""Activities"" set ""Version"" = ""Version"" + 1, ""Name"" = @name, ""Description"" = @description, ""SingleRun"" = @singleRun, ""IsActive"" = @isActive, ""Group"" = @group, ""Function"" = @function, ""Order"" = @order, ""Type"" = @type, ""DisplayInfo"" = @displayInfo, ""EmailTriggerInfo"" = @emailTriggerInfo
 where ""UniqueId"" = @uniqueId returning *;");
             Add("InsertActivityFileQuery", @"insert into sk.""ActivityFiles"" (""Id"", ""Version"", ""Modified"", ""ModifiedBy"", ""Hash"", ""ChangeDescription"", ""Content"", ""Location"") values (@id, @version, @modified, @modifiedBy, @hash, @changeDescription, @content, '');");

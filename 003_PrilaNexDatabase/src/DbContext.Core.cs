@@ -221,7 +221,7 @@ namespace PrilaNex.Database
 
         #region licence
 
-        /// <summary>The stored licence, or null when none is stored or it cannot be verified (see FromLicenseString).</summary>
+        /// <summary>The stored licence (see FromLicenseString), or null when none is stored.</summary>
         public ServerLicense GetLicense()
         {
             return FromLicenseString(Connection.QuerySingleOrDefault<string>(_QueryStore["GetLicenseQuery"], null, Transaction));
@@ -233,13 +233,13 @@ namespace PrilaNex.Database
         }
 
         /// <summary>
-        /// The licence a key holds. The product's keys are issued and signed by its maker and nothing
-        /// here can verify one, so no text is taken as a licence: a stored key reads as none, and
-        /// the web's renewal refuses every key as not valid.
+        /// The licence a key holds: null for no key. The product's keys are issued and signed by its
+        /// maker and nothing here can verify one, so any key reads as an invalid licence (no company,
+        /// expiry 0): the licence checks stop on it and the web's renewal refuses it.
         /// </summary>
         public ServerLicense FromLicenseString(string license)
         {
-            return null;
+            return string.IsNullOrEmpty(license) ? null : new ServerLicense();
         }
 
         #endregion

@@ -11,9 +11,10 @@ namespace PrilaNex.Database
     /// <summary>Drafts of runs, approval flows and activity links.</summary>
     public partial class DbContext
     {
+        /// <summary>The new draft, or null when the user has a draft of that (non-empty) name for the activity.</summary>
         public async Task<Draft> CreateNewDraftAsync(long userId, long activityId, string type, string name, double creationTime, double modificationTime, string value, string status)
         {
-            return await Connection.QuerySingleAsync<Draft>(_QueryStore["CreateDraftQuery"], new { userId, activityId, type = Norm<DraftType>(type), name, creationTime, modificationTime, value, status }, Transaction).ConfigureAwait(false);
+            return await Connection.QuerySingleOrDefaultAsync<Draft>(_QueryStore["CreateDraftQuery"], new { userId, activityId, type = Norm<DraftType>(type), name, creationTime, modificationTime, value, status }, Transaction).ConfigureAwait(false);
         }
 
         public Task UpdateDraftAsync(long id, string name, string type, string value, double modificationTime, string status)
@@ -92,7 +93,8 @@ namespace PrilaNex.Database
     {
         void InitDrafts()
         {
-            Add("CreateDraftQuery", @"insert into sk.""Drafts"" (""UserId"", ""ActivityId"", ""Type"", ""Name"", ""CreationTime"", ""ModificationTime"", ""Value"", ""Status"") values (@userId, @activityId, @type, coalesce(@name, ''), @creationTime, @modificationTime, @value, @status) returning *;");
+            Add("CreateDraftQuery", @"insert into sk.""Drafts"" (""UserId"", ""ActivityId"", ""Type"", ""Name"", ""CreationTime"", ""ModificationTime"", ""Value"", ""Status"") select @userId, @activityId, @type, coalesce(@name, ''), @creationTime, @modificationTime, @value, @status
+where coalesce(@name, '') = '' or not exists (select 1 from sk.""Drafts"" where ""UserId"" = @userId and ""ActivityId"" = @activityId and ""Name"" = @name) returning *;");
             Add("UpdateDraftQuery", @"update sk.""Drafts"" set ""Name"" = coalesce(@name, ''), ""Type"" = @type, ""Value"" = @value, ""ModificationTime"" = @modificationTime, ""Status"" = @status where ""Id"" = @id;");
             Add("GetDraftsQuery", @"select d.""Id"", d.""UserId"", d.""Name"", d.""ActivityId"", d.""Type"", d.""CreationTime"", d.""ModificationTime"", d.""Value"", d.""Status"", a.""ApprovalFlowId"", a.""Schema"", a.""Name"" as ""ActivityName"",
 trim(coalesce(u.""FirstName"", '') || ' ' || coalesce(u.""LastName"", '')) as ""UserFullName""

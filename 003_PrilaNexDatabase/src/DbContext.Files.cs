@@ -45,11 +45,6 @@ namespace PrilaNex.Database
             return entry;
         }
 
-        public async Task<FileEntry> UploadFileEntryAsync(string name, Stream content, double created)
-        {
-            return await Task.Run(() => UploadFileEntry(name, content, created)).ConfigureAwait(false);
-        }
-
         /// <summary>A file entry's content, name, compression and length; a null stream when it has none.</summary>
         public (Stream Stream, string FileName, string Compression, long Length) DownloadFileEntry(long id, Func<string, IBlobStorageClient> getClient = null)
         {

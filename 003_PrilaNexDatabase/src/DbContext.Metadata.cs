@@ -156,11 +156,10 @@ namespace PrilaNex.Database
             var link = await Connection.QueryFirstOrDefaultAsync<DocumentLink>(_QueryStore["GetDocumentLinksQuery"] + @" where ""SourceName"" = @sourceName::citext and ""RelativePath"" = coalesce(@path, '')::citext", new { sourceName, path }, Transaction).ConfigureAwait(false);
             if (link == null)
                 return null;
-            var uid = userId.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var granted = GetAccessRulesQuery.Granted(Dialect, uid, Dialect.QuoteValue(rightName));
+            var granted = GetAccessRulesQuery.Granted(Dialect, "@userId", "@rightName::citext");
             var access = await Connection.QueryAsync<bool>($@"select g.""Access"" from ({granted}) g where g.""KeyColumnName"" = 'UniqueId' and g.""KeyColumnValue"" = @key
 union all select i.""Access"" from sk.""InternetRights"" i where @internet and i.""RightName"" = @rightName::citext and i.""KeyColumnName"" = 'UniqueId' and i.""KeyColumnValue"" = @key;",
-                new { key = link.UniqueId.ToString(), internet, rightName }, Transaction).ConfigureAwait(false);
+                new { key = link.UniqueId.ToString(), internet, rightName, userId }, Transaction).ConfigureAwait(false);
             var list = access.ToList();
             link.DefinedAccess_ = list.Count == 0 ? (bool?)null : list.All(a => a);
             return link;

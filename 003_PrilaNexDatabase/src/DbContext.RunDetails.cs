@@ -16,8 +16,8 @@ namespace PrilaNex.Database
     public partial class DbContext
     {
         /// <summary>
-        /// A run with its activity's details; with details, its inputs, outputs, log entries,
-        /// emails, retry record, the counts of its child runs and its activity's links. childRunIds asks for the statuses
+        /// A run with its activity's details, its outputs and log entries; with details, also its
+        /// inputs, emails, retry record, the counts of its child runs and its activity's links. childRunIds asks for the statuses
         /// of those runs.
         /// </summary>
         public async Task<ActivityRun> GetActivityRunAsync(long runId, long[] childRunIds = null, bool withDetails = true)
@@ -25,12 +25,12 @@ namespace PrilaNex.Database
             var run = await GetActivityRunOnlyAsync(runId).ConfigureAwait(false);
             if (run == null)
                 return null;
+            var ids = new[] { runId };
+            run.Outputs = (await Connection.QueryAsync<ActivityRunOutput>(_QueryStore["GetActivityRunOutputsQuery"], new { runIds = ids }, Transaction).ConfigureAwait(false)).ToArray();
+            run.LogEntries = (await Connection.QueryAsync<ActivityRunLogEntry>(_QueryStore["GetActivityRunLogEntriesQuery"], new { runId }, Transaction).ConfigureAwait(false)).ToArray();
             if (withDetails)
             {
-                var ids = new[] { runId };
                 run.Inputs = (await Connection.QueryAsync<ActivityRunInput>(_QueryStore["GetActivityRunInputsQuery"], new { runIds = ids }, Transaction).ConfigureAwait(false)).ToArray();
-                run.Outputs = (await Connection.QueryAsync<ActivityRunOutput>(_QueryStore["GetActivityRunOutputsQuery"], new { runIds = ids }, Transaction).ConfigureAwait(false)).ToArray();
-                run.LogEntries = (await Connection.QueryAsync<ActivityRunLogEntry>(_QueryStore["GetActivityRunLogEntriesQuery"], new { runId }, Transaction).ConfigureAwait(false)).ToArray();
                 run.SentEmails = (await Connection.QueryAsync<SentEmail>(_QueryStore["GetRunSentEmailsQuery"], new { runId }, Transaction).ConfigureAwait(false)).ToArray();
                 run.EmailRetryRecord = await Connection.QueryFirstOrDefaultAsync<EmailRetryRecord>(_QueryStore["GetRunEmailRetryRecordQuery"], new { runId }, Transaction).ConfigureAwait(false);
                 var children = (await Connection.QueryAsync<ActivityRun>(_QueryStore["GetChildRunsQuery"], new { runId }, Transaction).ConfigureAwait(false)).ToList();
@@ -90,7 +90,7 @@ namespace PrilaNex.Database
                 activity.LastRun = await Connection.QueryFirstOrDefaultAsync<ActivityRun>(_QueryStore["GetActivityLastRunQuery"], new { id = activity.Id, userId }, Transaction).ConfigureAwait(false);
         }
 
-        /// <summary>The versions of each activity, newest first.</summary>
+        /// <summary>The versions of each activity, oldest first.</summary>
         public async Task FillActivityVersionHistoryAsync(IEnumerable<Activity> activities)
         {
             foreach (var activity in activities)

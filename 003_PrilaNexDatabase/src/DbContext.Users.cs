@@ -163,10 +163,10 @@ namespace PrilaNex.Database
             return Connection.ExecuteAsync(_QueryStore["CreateTemporaryTokenQuery"], new { userId, token, type, sessionUniqueId, created }, Transaction);
         }
 
-        /// <summary>Takes a temporary token: it is returned once and deleted.</summary>
+        /// <summary>A temporary token, or null; it stays, serving until its caller's time limit is past.</summary>
         public async Task<TemporaryToken> GetTemporaryTokenAsync(string token)
         {
-            return await Connection.QuerySingleOrDefaultAsync<TemporaryToken>(_QueryStore["TakeTemporaryTokenQuery"], new { token }, Transaction).ConfigureAwait(false);
+            return await Connection.QuerySingleOrDefaultAsync<TemporaryToken>(_QueryStore["GetTemporaryTokenQuery"], new { token }, Transaction).ConfigureAwait(false);
         }
 
         public Task StoreTemporaryKeyForUserAsync(string id, string key, double created, string address)
@@ -239,7 +239,7 @@ delete from sk.""FailedLogins"" where ""UserId"" = @userId and ""Time"" < (selec
             Add("GetUserAuthSourceByUserNameQuery", @"select s.""SourceName"", s.""UserName"", s.""UserId"", s.""Info"", u.""UserName"" as ""UsersUserName"" from sk.""UserAuthSources"" s join sk.""Users"" u on u.""Id"" = s.""UserId"" where s.""SourceName"" = @sourceName::citext and s.""UserName"" = @userName::citext;");
             Add("GetUserAuthSourcesByIdQuery", @"select s.""SourceName"", s.""UserName"", s.""UserId"", s.""Info"", u.""UserName"" as ""UsersUserName"" from sk.""UserAuthSources"" s join sk.""Users"" u on u.""Id"" = s.""UserId"" where s.""UserId"" = @userId;");
             Add("CreateTemporaryTokenQuery", @"insert into sk.""TemporaryTokens"" (""Token"", ""Created"", ""UserId"", ""SessionUniqueId"", ""Type"") values (@token, @created, @userId, @sessionUniqueId, @type);");
-            Add("TakeTemporaryTokenQuery", @"delete from sk.""TemporaryTokens"" where ""Token"" = @token returning ""Token"", ""Created"", ""UserId"", ""SessionUniqueId"", ""Type"";");
+            Add("GetTemporaryTokenQuery", @"select ""Token"", ""Created"", ""UserId"", ""SessionUniqueId"", ""Type"" from sk.""TemporaryTokens"" where ""Token"" = @token;");
             Add("StoreTemporaryKeyQuery", @"insert into sk.""TemporaryKeys"" (""Id"", ""Created"", ""Key"", ""Address"") values (@id, @created, @key, @address) on conflict (""Id"") do update set ""Created"" = excluded.""Created"", ""Key"" = excluded.""Key"", ""Address"" = excluded.""Address"";");
             Add("TakeTemporaryKeyQuery", @"delete from sk.""TemporaryKeys"" where ""Id"" = @id::citext returning ""Id"", ""Created"", ""Key"", ""Address"";");
             Add("UpsertUserSettingQuery", @"insert into sk.""UserSettings"" (""UserId"", ""Key"", ""SubKey"", ""Value"", ""Time"") values (@userId, @key, @subKey, @value, @time) on conflict (""UserId"", ""Key"", ""SubKey"") do update set ""Value"" = excluded.""Value"", ""Time"" = excluded.""Time"";");

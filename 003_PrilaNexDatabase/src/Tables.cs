@@ -95,6 +95,8 @@ internal class UsersTable : TableBase<UsersTable>
 
     public TableColumn Id { get{ return _Column_("Id"); }}
     public TableColumn UserName { get{ return _Column_("UserName"); }}
+    public TableColumn FirstName { get{ return _Column_("FirstName"); }}
+    public TableColumn LastName { get{ return _Column_("LastName"); }}
     public string _AllColumns { get{ return $"{Id}, {UserName}"; }}
 }
 }

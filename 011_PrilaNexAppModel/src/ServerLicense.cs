@@ -20,12 +20,12 @@ namespace PrilaNex.AppModel
                 if (Expiry == 0) return ServerLicenseStatus.Invalid;
                 var now = DateTime.Now;
                 var exp = DateTime.FromOADate(Expiry).ToLocalTime();
-                // More than 30 days before expiry is Valid, the last 30 days are NearExpiry, up
-                // to 30 days after are GracePeriod, and later it is Expired.
+                // More than 30 days before expiry is Valid, the last 30 days are NearExpiry, and
+                // up to 30 days after are GracePeriod.
                 if (now < exp.AddDays(-30)) return ServerLicenseStatus.Valid;
                 if (now < exp) return ServerLicenseStatus.NearExpiry;
                 if (now < exp.AddDays(30)) return ServerLicenseStatus.GracePeriod;
-                return ServerLicenseStatus.Expired;
+                return ServerLicenseStatus.Invalid;
             }
         }
 

@@ -75,24 +75,32 @@ namespace Owin
                     });
                     Thread.CurrentPrincipal = owinRequest.User;
 
-                    using (var response = await invoker.SendAsync(request, CancellationToken.None).ConfigureAwait(false))
+                    // The request's resources (its dependency scope and the scope's database connection) end with it.
+                    try
                     {
-                        // A request no route matched goes on to the next middleware.
-                        if (response.StatusCode == HttpStatusCode.NotFound && request.Properties.ContainsKey("MS_NoRouteMatched"))
+                        using (var response = await invoker.SendAsync(request, CancellationToken.None).ConfigureAwait(false))
                         {
-                            await next();
-                            return;
-                        }
-                        ctx.Response.StatusCode = (int)response.StatusCode;
-                        ctx.Response.ReasonPhrase = response.ReasonPhrase;
-                        foreach (var h in response.Headers)
-                            ctx.Response.Headers.AppendValues(h.Key, h.Value.ToArray());
-                        if (response.Content != null)
-                        {
-                            foreach (var h in response.Content.Headers)
+                            // A request no route matched goes on to the next middleware.
+                            if (response.StatusCode == HttpStatusCode.NotFound && request.Properties.ContainsKey("MS_NoRouteMatched"))
+                            {
+                                await next();
+                                return;
+                            }
+                            ctx.Response.StatusCode = (int)response.StatusCode;
+                            ctx.Response.ReasonPhrase = response.ReasonPhrase;
+                            foreach (var h in response.Headers)
                                 ctx.Response.Headers.AppendValues(h.Key, h.Value.ToArray());
-                            await response.Content.CopyToAsync(ctx.Response.Body).ConfigureAwait(false);
+                            if (response.Content != null)
+                            {
+                                foreach (var h in response.Content.Headers)
+                                    ctx.Response.Headers.AppendValues(h.Key, h.Value.ToArray());
+                                await response.Content.CopyToAsync(ctx.Response.Body).ConfigureAwait(false);
+                            }
                         }
+                    }
+                    finally
+                    {
+                        request.DisposeRequestResources();
                     }
                 }
             });

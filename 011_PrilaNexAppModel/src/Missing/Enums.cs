@@ -166,8 +166,8 @@ namespace PrilaNex.AppModel
 
     public enum ActivityPublishImpactType { NotAvailable, NewActivity, NewVersion, SameVersion, OldVersion, DivergentVersion, UnrelatedVersion }
 
-    /// <summary>EssentialExpired is another version's name of Expired: both checks stop work on an expired licence.</summary>
-    public enum ServerLicenseStatus { Valid, NearExpiry, GracePeriod, Expired, EssentialExpired = Expired, Invalid }
+    /// <summary>Expired, EssentialExpired and Invalid are one value: the licence checks stop work on an expired licence and on one that is not valid.</summary>
+    public enum ServerLicenseStatus { Valid, NearExpiry, GracePeriod, Expired, EssentialExpired = Expired, Invalid = Expired }
 
     public enum DbCellPickerMatchType { Prefix, StartsWith = Prefix, WordPrefix, Contains }
 

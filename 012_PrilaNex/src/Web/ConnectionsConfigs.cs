@@ -2,19 +2,26 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
+using System.Xml.Linq;
 using PrilaNex.AppModel;
 
 namespace PrilaNex.Web
 {
-    /// <summary>The named database connections of the connectionStrings file, by name (any case).</summary>
+    /// <summary>
+    /// The named database connections of the connectionStrings file, by name (any case). Given
+    /// web.config itself, they are read from its connectionStrings section.
+    /// </summary>
     public class DbConnectionsConfig
     {
         public DbConnectionsConfig(string connectionsFilePath)
         {
             DbConnections = new Dictionary<string, DbConnectionConfig>(StringComparer.InvariantCultureIgnoreCase);
-            if (File.Exists(connectionsFilePath))
-                foreach (var kv in ConfigParsingHelpers.ReadDbConfigFile(connectionsFilePath))
-                    DbConnections[kv.Key] = kv.Value;
+            if (!File.Exists(connectionsFilePath))
+                return;
+            var root = XDocument.Load(connectionsFilePath).Root;
+            foreach (var e in (root.Element("connectionStrings") ?? root).Elements("add"))
+                if (!string.IsNullOrEmpty((string)e.Attribute("name")))
+                    DbConnections[(string)e.Attribute("name")] = new DbConnectionConfig((string)e.Attribute("providerName"), (string)e.Attribute("connectionString"));
         }
 
         public Dictionary<string, DbConnectionConfig> DbConnections { get; }

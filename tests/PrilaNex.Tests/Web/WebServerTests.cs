@@ -5,6 +5,7 @@ using System.Data.Common;
 using System.Reflection;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -46,24 +47,44 @@ namespace PrilaNex.Tests.Web
             }
             ConnectionString = TestDb.ConnectionStringFor(database);
             RegisterNpgsql();
-            // The site layout IIS gave: web.config and bin/ (where plug-ins are looked for) in the base folder.
-            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin"));
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web.config"), $@"<?xml version=""1.0"" encoding=""utf-8""?>
+            var port = FreePort();
+            // The site layout IIS gave: web.config and bin/ (where plug-ins are looked for) in the base folder;
+            // a static folder Docs, an external connection Reports and an external application Books, whose API is on the server's port.
+            var site = AppDomain.CurrentDomain.BaseDirectory;
+            Directory.CreateDirectory(Path.Combine(site, "bin"));
+            DocsFolder = Path.Combine(site, "docs_" + database);
+            Directory.CreateDirectory(DocsFolder);
+            const string section = @"type=""System.Configuration.AppSettingsSection, System.Configuration, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a""";
+            File.WriteAllText(Path.Combine(site, "web.config"), $@"<?xml version=""1.0"" encoding=""utf-8""?>
 <configuration>
-  <connectionStrings><add name=""PrilaNex"" providerName=""Npgsql"" connectionString=""{ConnectionString}"" /></connectionStrings>
-  <appSettings><add key=""Environment"" value=""Test"" /></appSettings>
+  <configSections><section name=""staticFolders"" {section} /><section name=""extApps"" {section} /></configSections>
+  <connectionStrings>
+    <add name=""PrilaNex"" providerName=""Npgsql"" connectionString=""{ConnectionString}"" />
+    <add name=""Reports"" providerName=""Npgsql"" connectionString=""{ConnectionString}"" />
+  </connectionStrings>
+  <appSettings><add key=""Environment"" value=""Test"" /><add key=""ExtAppsApiPort"" value=""{port}"" /></appSettings>
+  <staticFolders configSource=""staticFolders.config"" />
+  <extApps configSource=""extApps.config"" />
 </configuration>");
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            File.WriteAllText(Path.Combine(site, "staticFolders.config"), $@"<staticFolders><add key=""Docs"" value=""{DocsFolder}"" /></staticFolders>");
+            File.WriteAllText(Path.Combine(site, "extApps.config"), $@"<extApps><add key=""Books"" value=""Url=http://localhost/;UniqueId={Guid.NewGuid()}"" /></extApps>");
             var url = $"http://localhost:{port}/";
             app = WebApp.Start<DevStartup>(url);
             Client = new HttpClient { BaseAddress = new Uri(url) };
             UserId = CreateUserAsync(UserName, Password).GetAwaiter().GetResult();
         }
 
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public string ConnectionString { get; }
+        public string DocsFolder { get; }
         public HttpClient Client { get; }
         public long UserId { get; }
 
@@ -156,6 +177,7 @@ namespace PrilaNex.Tests.Web
         {
             app.Dispose();
             Client.Dispose();
+            Directory.Delete(DocsFolder, true);
             NpgsqlConnection.ClearAllPools();
             using (var conn = new NpgsqlConnection(TestDb.ServerConnectionString))
             {
@@ -230,38 +252,97 @@ namespace PrilaNex.Tests.Web
             Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
         }
 
-        [Fact]
-        public async Task PublishedActivityIsListed()
+        /// <summary>
+        /// Publishes a package as the add-in does: its config (one workbook whose file hash is
+        /// given) and its publish history, the earlier published versions and an unpublished entry.
+        /// </summary>
+        async Task<HttpResponseMessage> PublishAsync(string name, Guid uniqueId, string fileHash, params JToken[] published)
         {
-            await server.GetJsonAsync(HttpMethod.Post, "api/activities/create/newSchema", new { Name = "Sales", DisplayName = "Sales" });
+            await server.SendAsync(HttpMethod.Post, "api/activities/create/newSchema", new StringContent(JsonConvert.SerializeObject(new { Name = "Sales", DisplayName = "Sales" }), Encoding.UTF8, "application/json"));
             var package = new MemoryStream();
             using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
             {
                 var info = new ActivityInfo
                 {
-                    MainFileName = "Forecast.xlsx", IsActive = true, Group = "Planning", Function = "Forecast", UniqueId = Guid.NewGuid(), Schema = "Sales",
-                    Type = ActivityType.Workbook, FileHashes = new[] { new FileHash { RelativeName = "Forecast.xlsx", Hash = "0a1b2c" } },
+                    MainFileName = name + ".xlsx", IsActive = true, Group = "Planning", Function = name, UniqueId = uniqueId, Schema = "Sales",
+                    Type = ActivityType.Workbook, FileHashes = new[] { new FileHash { RelativeName = name + ".xlsx", Hash = fileHash } },
                 };
                 Add(zip, "PrilaNexConfig.json", JsonConvert.SerializeObject(info));
-                Add(zip, "PrilaNexPublishHistory.json", JsonConvert.SerializeObject(new[] { new ActivityFile { Version = 0 } }));
+                Add(zip, "PrilaNexPublishHistory.json", JsonConvert.SerializeObject(published.Append(JToken.FromObject(new ActivityFile { Version = 0 }))));
             }
             var form = new MultipartFormDataContent
             {
-                { new StringContent("Forecast"), "Name" },
+                { new StringContent(name), "Name" },
                 { new StringContent("false"), "AllowDivergent" },
-                { new ByteArrayContent(package.ToArray()), "file", "Forecast.zip" },
+                { new ByteArrayContent(package.ToArray()), "file", name + ".zip" },
             };
-            var response = await server.SendAsync(HttpMethod.Post, "api/activities/create", form);
-            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-
-            var list = await server.GetJsonAsync(HttpMethod.Get, "api/activities");
-            Assert.Contains(list["Activities"], a => (string)a["Name"] == "Forecast");
+            return await server.SendAsync(HttpMethod.Post, "api/activities/create", form);
         }
 
         static void Add(ZipArchive zip, string name, string text)
         {
             using (var w = new StreamWriter(zip.CreateEntry(name).Open()))
                 w.Write(text);
+        }
+
+        async Task<JObject> PublishNewAsync(string name)
+        {
+            var response = await PublishAsync(name, Guid.NewGuid(), "0a1b2c");
+            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task PublishedActivityIsListed()
+        {
+            await PublishNewAsync("Forecast");
+            var list = await server.GetJsonAsync(HttpMethod.Get, "api/activities");
+            Assert.Contains(list["Activities"], a => (string)a["Name"] == "Forecast");
+        }
+
+        [Fact]
+        public async Task PublishingTheCurrentVersionAgainIsRefused()
+        {
+            var uniqueId = Guid.NewGuid();
+            Assert.True((await PublishAsync("Budget", uniqueId, "01")).IsSuccessStatusCode);
+            var id = (long)(await server.GetJsonAsync(HttpMethod.Get, "api/activities")).SelectToken("Activities").First(a => (string)a["Name"] == "Budget")["Id"];
+            var first = (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/versions/{id}"))["Versions"][0];
+            Assert.True((await PublishAsync("Budget", uniqueId, "02", first)).IsSuccessStatusCode);
+
+            var again = await PublishAsync("Budget", uniqueId, "02", first);
+            Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+            Assert.Contains("already the current version", await again.Content.ReadAsStringAsync());
+            Assert.Equal(new long[] { 1, 2 }, (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/versions/{id}"))["Versions"].Select(v => (long)v["Version"]));
+        }
+
+        [Fact]
+        public async Task CreatingAModuleThatExistsIsRefused()
+        {
+            await server.GetJsonAsync(HttpMethod.Post, "api/activities/create/newSchema", new { Name = "Ledger", DisplayName = "Ledger" });
+            var again = await server.SendAsync(HttpMethod.Post, "api/activities/create/newSchema", new StringContent(JsonConvert.SerializeObject(new { Name = "Ledger", DisplayName = "Ledger" }), Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+            Assert.Contains("Schema already exists.", await again.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task SecondDraftOfTheSameNameIsRefused()
+        {
+            var activity = await PublishNewAsync("Drafted");
+            var draft = new { ActivityId = (long)activity["Id"], ActivityVersion = (long)activity["Version"], Inputs = new object[0], DraftId = 0, NewDraftName = "Mine", SkipRun = true };
+            await server.GetJsonAsync(HttpMethod.Post, "api/activities/updateui", draft);
+            var again = await server.SendAsync(HttpMethod.Post, "api/activities/updateui", new StringContent(JsonConvert.SerializeObject(draft), Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+            Assert.Contains("Draft Name already exists", await again.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task ApiRunIsPolledById()
+        {
+            await PublishNewAsync("Polled");
+            var id = await server.GetJsonAsync(HttpMethod.Post, "api/run/Polled", new { async = true });
+            var run = await server.GetJsonAsync(HttpMethod.Post, "api/run/Polled", new { id = (long)id });
+            Assert.Equal((long)id, (long)run["id"]);
+            Assert.Empty(run["errors"]);
         }
 
         [Fact]
@@ -272,10 +353,20 @@ namespace PrilaNex.Tests.Web
         }
 
         [Fact]
+        public async Task AuditCsvNamesTheActorAndTheTargetUser()
+        {
+            Assert.Equal(HttpStatusCode.NoContent, (await server.SendAsync(HttpMethod.Post, "api/roles/create/Auditors", new StringContent("{}", Encoding.UTF8, "application/json"))).StatusCode);
+            var token = await server.GetJsonAsync(HttpMethod.Post, "api/rights/downloadAll", new { });
+            var csv = await server.Client.GetStringAsync($"api/rights/downloadAll/{token}");
+            Assert.Contains("Role,Auditors,Role Created,,Web Tester,", csv);
+            Assert.Contains("User,Web Tester,Role Added,", csv);
+        }
+
+        [Fact]
         public async Task SecurityActionsShowTheRoleGrant()
         {
             var actions = await server.GetJsonAsync(HttpMethod.Get, "api/rights/securityActionsList");
-            Assert.Contains(actions["Items"], a => (long)a["TargetUserId"] == server.UserId && (string)a["TargetRole"] == "sk.SecurityAdmin");
+            Assert.Contains(actions["Items"], a => (long?)a["TargetUserId"] == server.UserId && (string)a["TargetRole"] == "sk.SecurityAdmin");
         }
 
         [Fact]
@@ -286,10 +377,27 @@ namespace PrilaNex.Tests.Web
         }
 
         [Fact]
-        public async Task DocumentConfigsAreListed()
+        public async Task DocumentsBelowTheRootAreServed()
         {
+            Directory.CreateDirectory(Path.Combine(server.DocsFolder, "sub"));
+            File.WriteAllText(Path.Combine(server.DocsFolder, "sub", "a.txt"), "hello");
+            var db = server.OpenDb(out var conn);
+            using (conn)
+            {
+                var link = db.CreateDocumentLink("Docs", Guid.NewGuid(), "", null, null, 0, null);
+                db.GrantUserRights(server.UserId, "sk.ViewDocument", "UniqueId", link.UniqueId.ToString());
+                db.GrantUserRights(server.UserId, "sk.EditDocument", "UniqueId", link.UniqueId.ToString());
+            }
             var configs = await server.GetJsonAsync(HttpMethod.Post, "api/documents/configs", new { });
-            Assert.Empty(configs["Items"]);
+            Assert.Contains(configs["Items"], c => (string)c["ConfigKey"] == "Docs");
+
+            var sub = new { Scheme = "file://", ConfigKey = "Docs", Path = "file://Docs/sub" };
+            var list = await server.GetJsonAsync(HttpMethod.Post, "api/documents/list", new { Config = sub, MaxEntries = 100, SearchText = "" });
+            Assert.Contains(list["Documents"], d => (string)d["Name"] == "a.txt");
+            await server.GetJsonAsync(HttpMethod.Post, "api/documents/createnewfolder", new { Scheme = "file://", ConfigKey = "Docs", Path = "file://Docs/sub/new" });
+            Assert.True(Directory.Exists(Path.Combine(server.DocsFolder, "sub", "new")));
+            var token = await server.GetJsonAsync(HttpMethod.Post, "api/documents/getdownloadtoken", new { Config = sub, Paths = new[] { "file://Docs/sub/a.txt" } });
+            Assert.Equal("hello", await server.Client.GetStringAsync($"api/documents/download/{token}"));
         }
 
         [Fact]
@@ -315,10 +423,33 @@ namespace PrilaNex.Tests.Web
         }
 
         [Fact]
-        public async Task TableViewConnectionsAreListed()
+        public async Task ExternalConnectionTablesAreListed()
         {
+            using (var conn = new NpgsqlConnection(server.ConnectionString))
+            {
+                conn.Open();
+                using (var cmd = new NpgsqlCommand(@"insert into sk.""ExternalConnections"" (""ConnectionName"", ""Type"") values ('Reports', 'Database')", conn))
+                    cmd.ExecuteNonQuery();
+            }
             var connections = await server.GetJsonAsync(HttpMethod.Get, "api/tableviews/dbConnections");
-            Assert.Empty(connections["Items"]);
+            Assert.Contains(connections["Items"], c => (string)c == "Reports");
+            var tables = await server.GetJsonAsync(HttpMethod.Get, "api/tableviews/tables/sk/Reports");
+            Assert.Contains(tables["Items"], t => (string)t == "Activities");
+        }
+
+        [Fact]
+        public async Task ExternalAppTokenServesMoreThanOneCall()
+        {
+            var db = server.OpenDb(out var conn);
+            using (conn)
+                await db.CreateTemporaryTokenAsync(0, "session.key", "Books", Guid.Empty, DateTime.UtcNow.ToOADate());
+            for (int i = 0; i < 2; i++)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, "api/extapp/start") { Content = new StringContent("{\"modules\":[]}", Encoding.UTF8, "application/json") };
+                request.Headers.Authorization = new AuthenticationHeaderValue("ValroRixKey", "session.key");
+                var response = await server.Client.SendAsync(request);
+                Assert.True(response.IsSuccessStatusCode, $"call {i + 1}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+            }
         }
 
         [Fact]
@@ -326,6 +457,37 @@ namespace PrilaNex.Tests.Web
         {
             var envs = await server.GetJsonAsync(HttpMethod.Get, "api/envs");
             Assert.Empty(envs);
+        }
+
+        [Fact]
+        public void StoredKeyThatCannotBeVerifiedStopsWork()
+        {
+            void SetKey(string key)
+            {
+                using (var conn = new NpgsqlConnection(server.ConnectionString))
+                {
+                    conn.Open();
+                    using (var cmd = new NpgsqlCommand(@"update sk.""License"" set ""Key"" = @key where ""Id"" = 1", conn))
+                    {
+                        cmd.Parameters.AddWithValue("key", (object)key ?? DBNull.Value);
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+            }
+            var held = ServerLicense.Instance;
+            SetKey("AAAA-BBBB-CCCC-DDDD");
+            try
+            {
+                // A server starting on the database reads its licence.
+                WebApp.Start<DevStartup>($"http://localhost:{WebServerFixture.FreePort()}/").Dispose();
+                Assert.Null(ServerLicense.Instance.Company);
+                Assert.Equal(ServerLicenseStatus.Expired, ServerLicense.Instance.Status);
+            }
+            finally
+            {
+                SetKey(null);
+                ServerLicense.Instance = held;
+            }
         }
 
         [Fact]

@@ -140,10 +140,11 @@ namespace PrilaNex.Web.Controllers
                 // denies set on the whole source.
                 if (string.IsNullOrEmpty(currentPath))
                     break;
-                // Path.GetDirectoryName yields "" for a single segment and can yield null at a
-                // root. Both are mapped to "", so the next pass checks the root and then the loop
-                // ends.
-                currentPath = Path.GetDirectoryName(currentPath) ?? "";
+                // Path.GetDirectoryName yields "" for a single segment, null at a root, and the
+                // path itself at a root it does not know as one ("\" under Mono). Each is mapped
+                // to "", so the next pass checks the root and then the loop ends.
+                var parent = Path.GetDirectoryName(currentPath);
+                currentPath = parent == currentPath ? "" : parent ?? "";
             }
 
             return access;
