@@ -36,15 +36,15 @@ namespace PrilaNex.Tests.Database
         }
 
         [Fact]
-        public void AKeyAnyoneCanWriteIsNoLicence()
+        public void AKeyAnyoneCanWriteIsAnInvalidLicence()
         {
             using (var conn = fresh.Open())
             {
                 var db = fresh.Context(conn);
                 const string madeUp = "{\"Company\":\"Anyone\",\"Expiry\":99999}";
-                Assert.Null(db.FromLicenseString(madeUp));
+                Assert.Null(db.FromLicenseString(madeUp).Company);
                 Assert.Equal(1, db.RenewLicenseAsync(madeUp).Result);
-                Assert.Null(db.GetLicense());
+                Assert.Equal(ServerLicenseStatus.Expired, db.GetLicense().Status);
             }
         }
 
