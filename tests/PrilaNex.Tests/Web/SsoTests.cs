@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -31,28 +30,17 @@ namespace PrilaNex.Tests.Web
         public SsoServerFixture()
         {
             var dir = AppDomain.CurrentDomain.BaseDirectory;
-            var url = $"http://localhost:{FreePort()}/";
+            var url = $"http://localhost:{WebServerFixture.FreePort()}/";
             Provider = new IdentityProviderServer(url, "alice", Path.Combine(dir, "sso-provider.cer"));
             File.WriteAllText(Path.Combine(dir, "oauth2.config"), $@"<oauth2><add key=""standin"" value=""Authority={url};ClientId=prilanex;UserNameClaim=preferred_username"" /></oauth2>");
             File.WriteAllText(Path.Combine(dir, "saml2.config"), $@"<saml2><add key=""standin"" value=""SsoEndpoint={url}saml2/sso;EntityId=urn:prilanex:tests;Certificate=sso-provider.cer"" /></saml2>");
-            const string section = @"<section name=""{0}"" type=""System.Configuration.AppSettingsSection, System.Configuration, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a"" />";
-            Server = new WebServerFixture("<configSections>" + string.Format(section, "oauth2") + string.Format(section, "saml2") + @"</configSections>
-  <oauth2 configSource=""oauth2.config"" /><saml2 configSource=""saml2.config"" />");
+            Server = new WebServerFixture("oauth2", "saml2");
             CreateSourceUserAsync("alice-oidc", "oidc:standin").GetAwaiter().GetResult();
             CreateSourceUserAsync("alice-saml", "saml2:standin").GetAwaiter().GetResult();
         }
 
         public WebServerFixture Server { get; }
         public IdentityProviderServer Provider { get; }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         async Task CreateSourceUserAsync(string userName, string source)
         {
@@ -93,7 +81,7 @@ namespace PrilaNex.Tests.Web
         /// </summary>
         async Task<(string message, HttpResponseMessage login)> SignInAsync(string protocol, Func<string, string> alterSaml2Response = null)
         {
-            var port = SsoServerFixture.FreePort();
+            var port = WebServerFixture.FreePort();
             var received = new TaskCompletionSource<string>();
             using (var listener = new WebSocketServer($"ws://127.0.0.1:{port}"))
             using (var browser = new HttpClient())
