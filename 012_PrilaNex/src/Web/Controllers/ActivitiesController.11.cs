@@ -47,7 +47,7 @@ namespace PrilaNex.Web.Controllers
 
             string name = "RunLog_" + runName + "." + Guid.NewGuid().ToString("N") + ".xlsx";
             FileInfo file = new FileInfo(Path.Combine(tempDir, name));
-            using (var excelPackage = new OfficeOpenXml.ExcelPackage(file, tempDir))
+            using (var excelPackage = new ExcelPackage(file, tempDir))
             {
                 var worksheet = excelPackage.Workbook.Worksheets.Add("Sheet1");
 
@@ -116,7 +116,7 @@ namespace PrilaNex.Web.Controllers
                 dictCols[gridColumns[i].name] = i + 1;
             }
 
-            using (var excelPackage = new OfficeOpenXml.ExcelPackage(file, tempDir))
+            using (var excelPackage = new ExcelPackage(file, tempDir))
             {
                 var worksheet = excelPackage.Workbook.Worksheets.Add("Sheet1");
 
