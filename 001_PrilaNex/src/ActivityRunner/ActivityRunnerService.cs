@@ -16,6 +16,8 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
+using System.Web.Http.Controllers;
+using System.Web.Http.Dispatcher;
 using System.Web.Http.Routing;
 using Topshelf;
 using Owin;
@@ -342,6 +344,9 @@ namespace PrilaNex.ActivityRunner
             {
                 DependencyResolver = new SimpleInjectorWebApiDependencyResolver(container)
             };
+            // Only the runner's own controllers: the default resolver loads every loaded type, some of which name types Mono lacks.
+            config.Services.Replace(typeof(IHttpControllerTypeResolver),
+                new DefaultHttpControllerTypeResolver(t => t.Namespace == typeof(RunnerController).Namespace && typeof(IHttpController).IsAssignableFrom(t)));
             config.MapHttpAttributeRoutes();
             return config;
         }

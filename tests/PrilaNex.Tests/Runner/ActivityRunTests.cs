@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PrilaNex.AppModel;
 using PrilaNex.Database;
@@ -133,6 +135,46 @@ namespace PrilaNex.Tests.Runner
             }
         }
 
+        // POST cancel reaches a running .NET plug-in procedure through its context's CancellationToken; the run ends Failed.
+        [Fact]
+        public void CancelOverHttpStopsTheRunningPlugin()
+        {
+            using (var fresh = new FreshDatabase())
+            {
+                using (var conn = fresh.Open())
+                    fresh.Context(conn);
+                using (var runner = new RunnerProcess(fresh.Name, plugin: true))
+                {
+                    // The runner saves the plug-in's procedure as an activity when it starts.
+                    Assert.True(runner.Ready.Wait(60000));
+                    long runId;
+                    using (var conn = fresh.Open())
+                        runId = Queue(fresh, fresh.Context(conn).GetActivityDetails(new Guid(SlowModule.Id)).Id);
+                    Assert.Equal(ActivityRunStatus.Started, WaitForEnd(fresh, runId, 30, s => s != ActivityRunStatus.Started));
+                    using (var http = new HttpClient())
+                        Assert.Equal(HttpStatusCode.NoContent, http.PostAsync(runner.Url + "cancel", new StringContent($"[{runId}]", System.Text.Encoding.UTF8, "application/json")).Result.StatusCode);
+                    Assert.Equal(ActivityRunStatus.Failed, WaitForEnd(fresh, runId, 15));
+                    using (var conn = fresh.Open())
+                        Assert.Contains("canceled", Assert.Single(new DbContext(conn, new BlobStorageProvidersConfig()).GetActivityRunsByWorkflowRunId(runId).Item2).Message);
+                }
+            }
+        }
+
+        public class SlowInputs { }
+        public class SlowOutputs { }
+
+        /// <summary>The plug-in the runner loads from ../bin (this assembly, linked there as tests-plugin.dll): one procedure that waits until cancelled.</summary>
+        [Export(typeof(IDotNetModule)), ModuleName("Slow", "Slow work")]
+        public class SlowModule : IDotNetModule
+        {
+            public const string Id = "5b1d3c1e-8a52-4f0e-9a57-2c4d9b1f7a10";
+            public LogExceptionDelegate Log { get; set; }
+            public void Initialize(ModuleInitMode mode) { }
+
+            [Procedure(Id, "Wait")]
+            public Task Wait(SlowInputs inputs, IProcContext context, SlowOutputs outputs) => Task.Delay(Timeout.Infinite, context.CancellationToken);
+        }
+
         static long Define(FreshDatabase fresh, string name = "Nightly total", string procedure = "public.nightly_total")
         {
             using (var conn = fresh.Open())
@@ -201,7 +243,7 @@ create or replace function public.nightly_total() returns void language sql as $
             public readonly string Url;
             public readonly ManualResetEventSlim Ready = new ManualResetEventSlim();
 
-            public RunnerProcess(string database)
+            public RunnerProcess(string database, bool plugin = false)
             {
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
@@ -214,6 +256,8 @@ create or replace function public.nightly_total() returns void language sql as $
                     if (!f.EndsWith(".config") && !f.EndsWith("ActivityRunner.exe") && !f.EndsWith("Temp"))
                         Process.Start("ln", $"-s \"{f}\" \"{Path.Combine(app, Path.GetFileName(f))}\"").WaitForExit();
                 File.Copy(Path.Combine(bin, "ActivityRunner.exe"), Path.Combine(app, "ActivityRunner.exe"));
+                if (plugin)
+                    Process.Start("ln", $"-s \"{typeof(SlowModule).Assembly.Location}\" \"{Directory.CreateDirectory(Path.Combine(root, "bin")).FullName}/tests-plugin.dll\"").WaitForExit();
                 File.WriteAllText(Path.Combine(root, "Web.config"), "<configuration><appSettings><add key=\"Environment\" value=\"Test\" /></appSettings></configuration>");
                 File.WriteAllText(Path.Combine(app, "ActivityRunner.exe.config"), $@"<configuration>
   <connectionStrings><add name=""PrilaNex"" providerName=""Npgsql"" connectionString=""{TestDb.ConnectionStringFor(database)}"" /></connectionStrings>
