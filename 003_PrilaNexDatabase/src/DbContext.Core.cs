@@ -210,6 +210,9 @@ namespace PrilaNex.Database
                     Connection.Execute(_QueryStore["SetSchemaVersionQuery"], new { version = revision, upgraded = DateTime.UtcNow.ToOADate() }, Transaction);
                 }
                 SetConfiguration("AppVersion", version?.ToString());
+                // The id of this database's Task Scheduler folder (PrilaNex-<id>, made by DatabaseSetup): set once.
+                if (string.IsNullOrEmpty(GetConfiguration("SchedulerID")))
+                    SetConfiguration("SchedulerID", Guid.NewGuid().ToString());
                 if (!string.IsNullOrEmpty(environment) && string.IsNullOrEmpty(GetConfiguration("Environment")))
                     SetConfiguration("Environment", environment);
                 if (own != null) Transaction.Commit();

@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Npgsql;
+using PrilaNex.Tests.Database;
 using Xunit;
 
 namespace PrilaNex.Tests.DatabaseSetup
@@ -19,6 +20,15 @@ namespace PrilaNex.Tests.DatabaseSetup
             Field<TextBox>(form, "PassPrilanex").Text = password;
             Field<RadioButton>(form, "postgreSql").Checked = true;
             Field<TextBox>(form, "TxtConnectionString").Text = adminConnection;
+            Assert.Equal("Create Database", Field<Button>(form, "BtnCreateDb").Text);
+            Click(form, "createSQL_Click");
+            var result = (Field<TextBox>(form, "TxtSql").Text, Field<TextBox>(form, "txtReadWriteConn").Text);
+            form.Dispose();
+            return result;
+        }
+
+        static void Click(Form form, string handler)
+        {
             using (var timer = new Timer { Interval = 100 })
             {
                 timer.Tick += (s, e) =>
@@ -27,12 +37,31 @@ namespace PrilaNex.Tests.DatabaseSetup
                         if (open != form) { open.Close(); break; }
                 };
                 timer.Start();
-                Assert.Equal("Create Database", Field<Button>(form, "BtnCreateDb").Text);
-                form.GetType().GetMethod("createSQL_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+                form.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
             }
-            var result = (Field<TextBox>(form, "TxtSql").Text, Field<TextBox>(form, "txtReadWriteConn").Text);
-            form.Dispose();
-            return result;
+        }
+
+        // Init gives the database its SchedulerID; Setup Scheduler reads it back and adds the web account's rule to the folder PrilaNex-<id>.
+        [Fact]
+        public void SetupSchedulerUsesTheFolderOfTheDatabasesSchedulerId()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "ts-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("TASKSCHEDULER_ROOT", root);
+            using (var fresh = new FreshDatabase())
+            {
+                string folder;
+                using (var conn = fresh.Open())
+                    folder = Directory.CreateDirectory(Path.Combine(root, "PrilaNex-" + fresh.Context(conn).GetConfiguration("SchedulerID"))).FullName;
+                using (var form = new global::DatabaseSetup.MainForm())
+                {
+                    Field<RadioButton>(form, "postgreSql").Checked = true;
+                    Field<TextBox>(form, "txtReadWriteConn").Text = TestDb.ConnectionStringFor(fresh.Name);
+                    Field<TextBox>(form, "webAccountBox").Text = "prilanex-web";
+                    Click(form, "setupScheduler_Click");
+                }
+                Assert.StartsWith("prilanex-web\t", File.ReadAllText(Path.Combine(folder, "security")));
+            }
+            Directory.Delete(root, true);
         }
 
         [Fact]
