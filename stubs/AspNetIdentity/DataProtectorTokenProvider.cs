@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.AspNet.Identity.Owin.DataProtectorTokenProvider<TUser,TKey>: the server
 // sets it up (protector, TokenLifespan) as UserManager's token provider; nothing in the code asks
-// it for a token, so it holds only what the setup gives it.
+// it for a token, so it keeps only the lifespan the setup sets.
 using System;
 using Microsoft.Owin.Security.DataProtection;
 
@@ -11,11 +11,9 @@ namespace Microsoft.AspNet.Identity.Owin
     {
         public DataProtectorTokenProvider(IDataProtector protector)
         {
-            Protector = protector ?? throw new ArgumentNullException(nameof(protector));
             TokenLifespan = TimeSpan.FromDays(1);
         }
 
-        public IDataProtector Protector { get; }
         public TimeSpan TokenLifespan { get; set; }
     }
 }

@@ -80,11 +80,9 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public ImpersonatedUserId(ConnectingIdType idType, string id)
         {
-            IdType = idType;
             Id = id;
         }
 
-        public ConnectingIdType IdType { get; }
         public string Id { get; }
     }
 
@@ -94,10 +92,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public ExchangeService(ExchangeVersion requestedServerVersion)
         {
-            RequestedServerVersion = requestedServerVersion;
         }
 
-        public ExchangeVersion RequestedServerVersion { get; }
         public ExchangeCredentials Credentials { get; set; }
         public bool UseDefaultCredentials { get; set; }
         public ImpersonatedUserId ImpersonatedUserId { get; set; }

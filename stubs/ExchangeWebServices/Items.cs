@@ -16,10 +16,7 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public FolderId(WellKnownFolderName folderName)
         {
-            FolderName = folderName;
         }
-
-        public WellKnownFolderName FolderName { get; }
     }
 
     public abstract class PropertyDefinitionBase
@@ -106,11 +103,9 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             if (pageSize <= 0)
                 throw new ArgumentException("The page size must be positive.", nameof(pageSize));
-            PageSize = pageSize;
             Offset = offset;
         }
 
-        public int PageSize { get; }
         public int Offset { get; }
         public OrderByCollection OrderBy { get; } = new OrderByCollection();
     }

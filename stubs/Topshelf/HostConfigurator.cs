@@ -15,7 +15,6 @@ namespace Topshelf.HostConfigurators
         public string ServiceName { get; private set; } = "TopshelfService";
         public string Description { get; private set; }
         public string Account { get; private set; }
-        public bool CanShutdown { get; private set; }
         public ServiceRecoveryConfigurator Recovery { get; private set; }
         public UnhandledExceptionPolicyCode UnhandledExceptionPolicy { get; set; }
 
@@ -39,7 +38,6 @@ namespace Topshelf.HostConfigurators
 
         public void EnableShutdown()
         {
-            CanShutdown = true;
         }
 
         public void SetServiceName(string name)
@@ -112,18 +110,13 @@ namespace Topshelf.HostConfigurators
 
     public class ServiceRecoveryConfigurator
     {
-        public List<int> RestartDelaysInMinutes { get; } = new List<int>();
-        public int ResetPeriodInDays { get; private set; }
-
         public ServiceRecoveryConfigurator RestartService(int delayInMinutes)
         {
-            RestartDelaysInMinutes.Add(delayInMinutes);
             return this;
         }
 
         public ServiceRecoveryConfigurator SetResetPeriod(int days)
         {
-            ResetPeriodInDays = days;
             return this;
         }
     }
