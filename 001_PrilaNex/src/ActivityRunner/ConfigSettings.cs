@@ -1,7 +1,7 @@
-// The runner's settings (missing from the first commit), read from ActivityRunner.exe.config and
-// written from their callers (Program.cs, ActivityRunnerService.cs, ActivityRunner.cs,
-// DbBackupRestoreAgent.cs, 005 and 009 Program.cs); the shared part, ProcConfigSettings, is filled the
-// way 012 src/Web/DevStartup.cs fills it for the web server.
+// The runner's settings, read from ActivityRunner.exe.config, for the runner (Program.cs,
+// ActivityRunnerService.cs, ActivityRunner.cs, DbBackupRestoreAgent.cs) and 005 and 009 Program.cs;
+// the shared part, ProcConfigSettings, is filled the way 012 src/Web/DevStartup.cs fills it for the
+// web server.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -1,6 +1,6 @@
-// The other half of EmailChecker.IMAPConnection (missing from the first commit): OpenConnection,
-// which Start retries until it succeeds, written from the fields it fills (client, inbox, canIdle,
-// count, credentials, uri, clientOpened), Cleanup, and the IMAP test of 002 EmailConnectionContext.cs.
+// The other half of EmailChecker.IMAPConnection: OpenConnection, which Start retries until it
+// succeeds. It fills client, inbox, canIdle, count, credentials, uri and clientOpened (Cleanup drops
+// the client first) and connects and signs in as the IMAP test of 002 EmailConnectionContext.cs does.
 using System;
 using System.Net;
 using System.Threading.Tasks;

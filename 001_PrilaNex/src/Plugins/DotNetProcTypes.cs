@@ -1,5 +1,5 @@
-// The kinds of a .NET plug-in procedure's inputs and outputs (missing from the first commit), as
-// 001 Plugins/* set them from the property types and 001 ProcRunner.cs reads them.
+// The kinds of a .NET plug-in procedure's inputs and outputs, as 001 Plugins/* set them from the
+// property types and 001 ProcRunner.cs reads them.
 namespace PrilaNex.Plugins
 {
     public enum DotNetProcInputType

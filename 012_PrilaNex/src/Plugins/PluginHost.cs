@@ -1,8 +1,7 @@
-// The web server's plug-in contracts (missing from the first commit), written from their callers in
-// 012 src/Web (Plugins.cs, StartupUtils.cs, DotNetPluginsInfo.cs): a plug-in exported through MEF
-// (IPlugin), the host it is given (IPluginHost2, implemented by PrilaNex.Web.Plugins) and the
-// optional start-up steps of a plug-in (IPluginInitializer). They name PrilaNex.Web.ControllerBase,
-// so they build in PrilaNex.Web.
+// The web server's plug-in contracts, used by 012 src/Web (Plugins.cs, StartupUtils.cs,
+// DotNetPluginsInfo.cs): a plug-in exported through MEF (IPlugin), the host it is given
+// (IPluginHost2, implemented by PrilaNex.Web.Plugins) and the optional start-up steps of a plug-in
+// (IPluginInitializer). They name PrilaNex.Web.ControllerBase, so they build in PrilaNex.Web.
 using System;
 using System.Data;
 using System.Threading.Tasks;

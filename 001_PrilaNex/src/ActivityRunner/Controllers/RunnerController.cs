@@ -1,7 +1,6 @@
-// The runner's own Web API (missing from the first commit), written from its caller 012
-// src/Web/RunnersCollection.cs: POST wakeup, cancel, provideinput, run and refreshemailcheckers under
-// the runner's Url. ActivityRunnerService.Configure maps the attribute routes and registers the
-// objects these actions reach.
+// The runner's own Web API, which 012 src/Web/RunnersCollection.cs calls: POST wakeup, cancel,
+// provideinput, run and refreshemailcheckers under the runner's Url. ActivityRunnerService.Configure
+// maps the attribute routes and registers the objects these actions reach.
 using System.Web.Http;
 using PrilaNex.AppModel;
 
