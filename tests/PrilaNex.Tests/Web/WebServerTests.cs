@@ -37,7 +37,12 @@ namespace PrilaNex.Tests.Web
         readonly IDisposable app;
         readonly string database = "prilanex_web_" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        public WebServerFixture()
+        public WebServerFixture() : this(new string[0])
+        {
+        }
+
+        /// <param name="sections">further sections of web.config, each read from its file &lt;name&gt;.config</param>
+        internal WebServerFixture(params string[] sections)
         {
             using (var conn = new NpgsqlConnection(TestDb.ServerConnectionString))
             {
@@ -57,14 +62,14 @@ namespace PrilaNex.Tests.Web
             const string section = @"type=""System.Configuration.AppSettingsSection, System.Configuration, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a""";
             File.WriteAllText(Path.Combine(site, "web.config"), $@"<?xml version=""1.0"" encoding=""utf-8""?>
 <configuration>
-  <configSections><section name=""staticFolders"" {section} /><section name=""extApps"" {section} /></configSections>
+  <configSections><section name=""staticFolders"" {section} /><section name=""extApps"" {section} />{string.Concat(sections.Select(n => $@"<section name=""{n}"" {section} />"))}</configSections>
   <connectionStrings>
     <add name=""PrilaNex"" providerName=""Npgsql"" connectionString=""{ConnectionString}"" />
     <add name=""Reports"" providerName=""Npgsql"" connectionString=""{ConnectionString}"" />
   </connectionStrings>
   <appSettings><add key=""Environment"" value=""Test"" /><add key=""ExtAppsApiPort"" value=""{port}"" /></appSettings>
   <staticFolders configSource=""staticFolders.config"" />
-  <extApps configSource=""extApps.config"" />
+  <extApps configSource=""extApps.config"" />{string.Concat(sections.Select(n => $@"<{n} configSource=""{n}.config"" />"))}
 </configuration>");
             File.WriteAllText(Path.Combine(site, "staticFolders.config"), $@"<staticFolders><add key=""Docs"" value=""{DocsFolder}"" /></staticFolders>");
             File.WriteAllText(Path.Combine(site, "extApps.config"), $@"<extApps><add key=""Books"" value=""Url=http://localhost/;UniqueId={Guid.NewGuid()}"" /></extApps>");
