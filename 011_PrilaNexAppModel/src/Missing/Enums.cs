@@ -189,7 +189,7 @@ namespace PrilaNex.AppModel
 
     public enum MailSecureSocketOptions { None, SslOnConnect, StartTls }
 
-    public enum ExternalConnectionType { StaticFolder, AmazonS3StorageClient, AzureBlobStorageClient }
+    public enum ExternalConnectionType { StaticFolder, AmazonS3StorageClient, AzureBlobStorageClient, Database }
 
     /// <summary>What a purge of activity runs removes: the run records, or the files of runs or of drafts.</summary>
     public enum ActivityRunPurgeType { Run, Record, Draft }
