@@ -37,16 +37,16 @@ namespace PrilaNex.net
 		ExportXmlNoRepeatElement = 23,
 		ExportXmlInvalidID = 24,
 		ExportXmlException = 25,
-		/// <summary>
-		/// This is the highest code in use. New codes belong after it so that earlier values stay
-		/// unchanged.
-		/// </summary>
 		NativeException = 26,
 		PackageNotFound = 27,
 		DestFileIsDir = 28,
 		PackageCreateFailure = 29,
 		ActiveDirectoryConfigNotFound = 30,
 		ActiveDirectoryBindFailure = 31,
+		/// <summary>
+		/// This is the highest code in use. New codes belong after it so that earlier values stay
+		/// unchanged.
+		/// </summary>
 		ActiveDirectoryInvalidCredentials = 32,
 	};
 	
@@ -194,8 +194,8 @@ namespace PrilaNex.net
 	};
 
 	/// <summary>
-	/// Operation and LeafNode are other names callers give Operator: a binary operator node, whose
-	/// header stands between its two children.
+	/// Operator, Operation and LeafNode are one node type: a binary operator node, whose header
+	/// stands between its two children.
 	/// </summary>
 	internal enum FormulaNodeType
 	{
@@ -260,7 +260,7 @@ namespace PrilaNex.net
 		VariableArray = 17,
 	};
 	
-	/// <summary>ReferenceArgument is the callers' other name for Input: an argument read from a range.</summary>
+	/// <summary>Input and ReferenceArgument are one value: an argument read from a range.</summary>
 	public enum ArgumentType
 	{
 		Input = 0,

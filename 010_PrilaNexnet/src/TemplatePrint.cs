@@ -1,4 +1,4 @@
-// TemplatePrint and TemplateCells, moved from ExportPrint.cs: that file stays out of the build because
+// TemplatePrint and TemplateCells, a copy of those of ExportPrint.cs: that file stays out of the build because
 // its TemplatePrintArray is the twin of 006 TemplatePrintArray.cs, which is built (it also holds
 // TemplateCellsArray and SpreadsheetCoreHost).
 using System;

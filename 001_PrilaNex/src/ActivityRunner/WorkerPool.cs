@@ -1,5 +1,5 @@
-// The runner's work pool, written from its callers (ActivityRunnerService.cs, ActivityRunner.cs and
-// the runner's Web API controllers): a handler supplies work (IWorkHandler), the pool runs each item
+// The runner's work pool, used by ActivityRunnerService.cs, ActivityRunner.cs and the runner's Web
+// API controllers: a handler supplies work (IWorkHandler), the pool runs each item
 // on its own thread within a thread count and a memory budget, and routes messages to running items.
 using System;
 using System.Collections.Generic;

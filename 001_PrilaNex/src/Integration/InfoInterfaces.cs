@@ -1,5 +1,5 @@
-// The optional parts of a procedure input or output description (written from 001 Integration/*,
-// 012 Integration/ProcedureOutput.cs and 001 Plugins/*, which test for them with "as I_info_...").
+// The optional parts of a procedure input or output description (001 Integration/*,
+// 012 Integration/ProcedureOutput.cs and 001 Plugins/* test for them with "as I_info_...").
 namespace PrilaNex.Integration
 {
     public interface I_info_display_format

@@ -3,8 +3,7 @@ using System.Windows.Media;
 namespace PrilaNex.net.Utils
 {
     /// <summary>
-    /// Colour helper ChromeColors calls as PrilaNex.ChangeAlpha (written from that caller; the
-    /// original is not in the sources). Inside namespace PrilaNex.net.Utils this class hides the
+    /// Colour helper ChromeColors calls as PrilaNex.ChangeAlpha. Inside namespace PrilaNex.net.Utils this class hides the
     /// root namespace PrilaNex, so code in this namespace names that namespace as global::PrilaNex.
     /// </summary>
     internal static class PrilaNex

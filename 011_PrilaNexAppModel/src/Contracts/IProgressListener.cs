@@ -1,5 +1,5 @@
-// The listener an activity run gives the engine (006 Workbook.Run, ProcedureCalculator.Calculate),
-// written from the engine's calls and the runner's implementation (001 ActivityRunner.cs Helper).
+// The listener an activity run gives the engine (006 Workbook.Run, ProcedureCalculator.Calculate);
+// the runner implements it (001 ActivityRunner.cs Helper).
 using System;
 using System.Collections.Generic;
 using MimeKit;

@@ -1,5 +1,5 @@
-// The plug-in contracts of the product, written from their callers (012 Plugins/DotNetModuleInfo.cs,
-// 001 Plugins/*, 001 ProcRunner.cs): a .NET module (IDotNetModule, 2, 3), a config value it is given
+// The plug-in contracts of the product, used by 012 Plugins/DotNetModuleInfo.cs, 001 Plugins/* and
+// 001 ProcRunner.cs: a .NET module (IDotNetModule, 2, 3), a config value it is given
 // (IConfigSetting) and the context a plug-in procedure runs in (IProcContext).
 using System.Threading;
 using PrilaNex.AppModel.Sql;

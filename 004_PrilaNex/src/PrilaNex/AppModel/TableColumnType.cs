@@ -24,9 +24,16 @@ namespace PrilaNex.AppModel
         DateTime,
         ExcelTime,
         DateOnly,
-        // The pivot column usages, and the names other versions use for the same types.
-        Amount, Percent, HighCard, LowCard,
-        String = Text, Double = Number, Int = Integer, Int64 = BigInteger, Time = ExcelTime
+        // The pivot column usages, and synonyms of the types above.
+        Amount,
+        Percent,
+        HighCard,
+        LowCard,
+        String = Text,
+        Double = Number,
+        Int = Integer,
+        Int64 = BigInteger,
+        Time = ExcelTime
     }
 
 }

@@ -19,7 +19,12 @@ namespace PrilaNex.AppModel
         public ProcExpr ObjectRef { get; set; }
     }
 
-    public enum ProcObjectType { Cell, Table, Operation }
+    public enum ProcObjectType
+    {
+        Cell,
+        Table,
+        Operation
+    }
 
     [JsonConverter(typeof(CSharpDiscUnionJsonConverter<ProcObject, ProcObjectType>), "ObjectType")]
     public abstract class ProcObject
@@ -64,7 +69,11 @@ namespace PrilaNex.AppModel
         public ProcOperationInfo Info { get; set; }
     }
 
-    public enum ProcOperationType { DataTableFromExcel, ExportToDatabaseTable }
+    public enum ProcOperationType
+    {
+        DataTableFromExcel,
+        ExportToDatabaseTable
+    }
 
     [JsonConverter(typeof(CSharpDiscUnionJsonConverter<ProcOperationInfo, ProcOperationType>), "OpType")]
     public abstract class ProcOperationInfo
@@ -117,7 +126,13 @@ namespace PrilaNex.AppModel
         public string DbColumnName { get; set; }
     }
 
-    public enum ProcExprType { Constant, CellRef, TableRef, ColumnRef }
+    public enum ProcExprType
+    {
+        Constant,
+        CellRef,
+        TableRef,
+        ColumnRef
+    }
 
     [JsonConverter(typeof(CSharpDiscUnionJsonConverter<ProcExpr, ProcExprType>), "ExprType")]
     public abstract class ProcExpr

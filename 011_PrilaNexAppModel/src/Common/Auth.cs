@@ -121,7 +121,11 @@ namespace PrilaNex.AppModel
     /// </summary>
     public class HttpSessionInfo : ConfigValueSettings
     {
-        public enum CertificateError { CertificateNotFound, CantLoadCertificate }
+        public enum CertificateError
+        {
+            CertificateNotFound,
+            CantLoadCertificate
+        }
 
         public string CertificatePath { get; set; }
         public string CertificatePassword { get; set; }

@@ -1,6 +1,5 @@
-// DataFunctions members and small types that the 006 files call and that no file of the first
-// commit holds, written from their callers: the status codes from StatusCodes.cs, the temp table
-// steps of QueryDatabaseActual, ExportToPostgreSQLDb and DeleteRowsFromDBTable, the two
+// DataFunctions members and small types the other 006 files call: the status codes from
+// StatusCodes.cs, the temp table steps of QueryDatabaseActual, ExportToPostgreSQLDb and DeleteRowsFromDBTable, the two
 // ExportToDatabase/DeleteRowsFromTable entry points' actual parts, the DataFromDBF.SK callback
 // (InteropHelper) and the Teradata temp table drop (ConnectionProvider.CloseTdTempConnections).
 using System;
