@@ -15,26 +15,31 @@ namespace PrilaNex.Tests.Net
     [Collection("NativeEngine")]
     public class DataFunctionsHttpTests
     {
-        [Fact]
-        public void GetSavesTheBodyAndGivesTheStatusCode()
+        /// <summary>Loads the engine and serves one request on a free loopback port with the body the answer gives.</summary>
+        static HttpListener Serve(Func<HttpListenerRequest, string> answer, out int port, out Task served)
         {
             Load();
             DataFunctions.ConnectionProvider = new ConnectionProvider(null, null, null, null, null, null, null);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://localhost:{port}/");
             listener.Start();
-            var served = Task.Run(() =>
+            served = Task.Run(() =>
             {
                 var context = listener.GetContext();
-                var body = Encoding.UTF8.GetBytes("hello from " + context.Request.Url.AbsolutePath);
-                context.Response.StatusCode = 200;
+                var body = Encoding.UTF8.GetBytes(answer(context.Request));
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
             });
+            return listener;
+        }
+        [Fact]
+        public void GetSavesTheBodyAndGivesTheStatusCode()
+        {
+            var listener = Serve(request => "hello from " + request.Url.AbsolutePath, out int port, out Task served);
             try
             {
                 DataFunctions.HttpStart("", out int session, out _, out _, out int status);
@@ -65,22 +70,7 @@ namespace PrilaNex.Tests.Net
         [Fact]
         public void GetSendsItsParametersInTheQueryString()
         {
-            Load();
-            DataFunctions.ConnectionProvider = new ConnectionProvider(null, null, null, null, null, null, null);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://localhost:{port}/");
-            listener.Start();
-            var served = Task.Run(() =>
-            {
-                var context = listener.GetContext();
-                var body = Encoding.UTF8.GetBytes(context.Request.Url.Query);
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            });
+            var listener = Serve(request => request.Url.Query, out int port, out Task served);
             try
             {
                 DataFunctions.HttpStart("", out int session, out _, out _, out _);
