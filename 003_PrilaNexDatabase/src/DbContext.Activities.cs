@@ -275,9 +275,9 @@ namespace PrilaNex.Database
 
         /// <summary>
         /// Registers a plugin procedure: a new activity, or the next version of the one with this
-        /// unique id; initProcInput is kept as its file. A new procedure is active when
-        /// activeByDefault; an existing one keeps its state and, unless doNotTransferAssociations,
-        /// its place.
+        /// unique id; its ProcedureName is the app implementing it, initProcInput is kept as its
+        /// file. A new procedure is active when activeByDefault; an existing one keeps its state
+        /// and, unless doNotTransferAssociations, its place.
         /// </summary>
         public ActivityFile CreatePluginProcedureVersion(string appName, bool doNotTransferAssociations, string name, ActivityType activityType, string moduleName, string group,
             string hash, Guid uniqueId, bool activeByDefault, List<ActivityInput> inputs, List<ActivityOutput> outputs, byte[] initProcInput)
@@ -321,7 +321,7 @@ where ""UniqueId"" = @uniqueId returning *;");
             Add("UpdateActivityDesignQuery", @"update sk.""Activities"" set ""DisplayInfo"" = @displayInfo where ""Id"" = @id;");
             Add("MakeActivityInactiveQuery", @"update sk.""Activities"" set ""IsActive"" = false where ""Id"" = @id;");
             Add("GetPluginProceduresQuery", @"select a.""Id"", a.""Version"", f.""Modified"", f.""Hash"", a.""UniqueId"", a.""AppName"", a.""Name"", a.""Schema"", a.""Group"" from sk.""Activities"" a left join sk.""ActivityFiles"" f on f.""Id"" = a.""Id"" and f.""Version"" = a.""Version"" where a.""Type"" = @type;");
-            Add("UpsertPluginProcedureQuery", @"insert into sk.""Activities"" (""Version"", ""Name"", ""Type"", ""ProcedureName"", ""Group"", ""UniqueId"", ""Schema"", ""IsActive"", ""AppName"") values (1, @name, @type, @name, @group, @uniqueId, @schema, @active, @appName)
+            Add("UpsertPluginProcedureQuery", @"insert into sk.""Activities"" (""Version"", ""Name"", ""Type"", ""ProcedureName"", ""Group"", ""UniqueId"", ""Schema"", ""IsActive"", ""AppName"") values (1, @name, @type, @appName, @group, @uniqueId, @schema, @active, @appName)
 on conflict (""UniqueId"") do update set ""Version"" = sk.""Activities"".""Version"" + 1, ""ProcedureName"" = excluded.""ProcedureName"", ""AppName"" = excluded.""AppName"",
 ""Name"" = case when @keep then sk.""Activities"".""Name"" else excluded.""Name"" end, ""Schema"" = case when @keep then sk.""Activities"".""Schema"" else excluded.""Schema"" end, ""Group"" = case when @keep then sk.""Activities"".""Group"" else excluded.""Group"" end
 returning ""Id"", ""Version"";");

@@ -647,6 +647,7 @@ namespace PrilaNex.Integration
                 case OverallRunStatus.Cancelled: return ActivityRunStatus.Cancelled;
                 case OverallRunStatus.MissingConfiguration: return ActivityRunStatus.MissingConfiguration;
                 case OverallRunStatus.AccountLimitExceeded: return ActivityRunStatus.AccountLimitExceeded;
+                case OverallRunStatus.ServerLicenseExpired: return ActivityRunStatus.NotLicensed;
                 // Info and WaitingForChildren are not end states. They map to in-progress and
                 // processing statuses.
                 case OverallRunStatus.Info: return ActivityRunStatus.InProgress;

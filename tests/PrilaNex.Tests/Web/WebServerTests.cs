@@ -72,7 +72,7 @@ namespace PrilaNex.Tests.Web
   <extApps configSource=""extApps.config"" />{string.Concat(sections.Select(n => $@"<{n} configSource=""{n}.config"" />"))}
 </configuration>");
             File.WriteAllText(Path.Combine(site, "staticFolders.config"), $@"<staticFolders><add key=""Docs"" value=""{DocsFolder}"" /></staticFolders>");
-            File.WriteAllText(Path.Combine(site, "extApps.config"), $@"<extApps><add key=""Books"" value=""Url=http://localhost/;UniqueId={Guid.NewGuid()}"" /></extApps>");
+            File.WriteAllText(Path.Combine(site, "extApps.config"), $@"<extApps><add key=""Books"" value=""Url=http://localhost:{BooksPort}/;UniqueId={Guid.NewGuid()}"" /></extApps>");
             var url = $"http://localhost:{port}/";
             app = WebApp.Start<DevStartup>(url);
             Client = new HttpClient { BaseAddress = new Uri(url) };
@@ -90,6 +90,8 @@ namespace PrilaNex.Tests.Web
 
         public string ConnectionString { get; }
         public string DocsFolder { get; }
+        /// <summary>The port of the external application Books (its Url).</summary>
+        public int BooksPort { get; } = FreePort();
         public HttpClient Client { get; }
         public long UserId { get; }
 
@@ -457,6 +459,68 @@ namespace PrilaNex.Tests.Web
             }
         }
 
+        /// <summary>
+        /// Books registers one procedure (a text input Title) through api/extapp/start under a
+        /// temporary token of its own, as the app does when it starts.
+        /// </summary>
+        async Task<(long Id, Guid UniqueId, string Key)> RegisterBooksProcedureAsync()
+        {
+            var key = "books." + Guid.NewGuid().ToString("N");
+            var db = server.OpenDb(out var conn);
+            using (conn)
+                await db.CreateTemporaryTokenAsync(0, key, "Books", Guid.Empty, DateTime.UtcNow.ToOADate());
+            var uniqueId = Guid.NewGuid();
+            var procedure = new { name = "Lend" + uniqueId.ToString("N"), unique_id = uniqueId, inputs = new[] { new { type = "text", name = "Title" } }, outputs = new object[0] };
+            var start = await AppCallAsync(key, "api/extapp/start", new { modules = new[] { new { name = "Library", display_name = "Library", procedures = new[] { procedure } } } });
+            return ((long)JObject.Parse(await start.Content.ReadAsStringAsync())[uniqueId.ToString()]["id"], uniqueId, key);
+        }
+
+        Task<HttpResponseMessage> AppCallAsync(string key, string path, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json") };
+            request.Headers.Authorization = new AuthenticationHeaderValue("ValroRixKey", key);
+            return server.Client.SendAsync(request);
+        }
+
+        /// <summary>The user runs the procedure with the Title "Moby Dick".</summary>
+        async Task<JToken> StartBooksProcedureAsync(long id)
+        {
+            var inputId = (long)(await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{id}"))["Inputs"][0]["Id"];
+            return await server.GetJsonAsync(HttpMethod.Post, "api/activities/start", new { ActivityId = id, Inputs = new[] { new { ActivityParameterId = inputId, Value = "\"Moby Dick\"" } } });
+        }
+
+        [Fact]
+        public async Task ExternalAppProcedureRunsThroughItsApp()
+        {
+            var (id, uniqueId, key) = await RegisterBooksProcedureAsync();
+            var listener = new HttpListener { Prefixes = { $"http://localhost:{server.BooksPort}/" } };
+            listener.Start();
+            // Books records the run it is asked for (api/extapp/procstarted) and answers with the run's id.
+            var app = Task.Run(async () =>
+            {
+                var context = await listener.GetContextAsync();
+                var call = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
+                var started = await AppCallAsync(key, "api/extapp/procstarted", new { id, version = 1, user_id = server.UserId, inputs = call["inputs"], run_context = call["context"] });
+                var answer = Encoding.UTF8.GetBytes($"{{\"id\":{await started.Content.ReadAsStringAsync()}}}");
+                context.Response.OutputStream.Write(answer, 0, answer.Length);
+                context.Response.Close();
+                return (context.Request.Url.AbsolutePath, call);
+            });
+            try
+            {
+                var run = await StartBooksProcedureAsync(id);
+                Assert.Equal((int)ActivityRunStatus.Running, (int)run["Status"]);
+                var (path, call) = await app;
+                Assert.Equal($"/procedures/run/{uniqueId}", path);
+                Assert.Equal("Moby Dick", (string)call["inputs"]["Title"]);
+                Assert.Equal(id, (long)run["ActivityId"]);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
         [Fact]
         public async Task EnvironmentsAreListed()
         {
@@ -465,7 +529,7 @@ namespace PrilaNex.Tests.Web
         }
 
         [Fact]
-        public void StoredKeyThatCannotBeVerifiedStopsWork()
+        public async Task StoredKeyThatCannotBeVerifiedStopsWork()
         {
             void SetKey(string key)
             {
@@ -480,6 +544,7 @@ namespace PrilaNex.Tests.Web
                 }
             }
             var held = ServerLicense.Instance;
+            var (id, _, _) = await RegisterBooksProcedureAsync();
             SetKey("AAAA-BBBB-CCCC-DDDD");
             try
             {
@@ -487,6 +552,8 @@ namespace PrilaNex.Tests.Web
                 WebApp.Start<DevStartup>($"http://localhost:{WebServerFixture.FreePort()}/").Dispose();
                 Assert.Null(ServerLicense.Instance.Company);
                 Assert.Equal(ServerLicenseStatus.Expired, ServerLicense.Instance.Status);
+                // A user's run is refused: recorded as not licensed, the app not called.
+                Assert.Equal((int)ActivityRunStatus.NotLicensed, (int)(await StartBooksProcedureAsync(id))["Status"]);
             }
             finally
             {

@@ -145,7 +145,7 @@ namespace PrilaNex.Web.Controllers
 			{
 				await ProcedureInfo.CancelWorkflowsOnFailureRecursiveAsync(db, run.Id, run.RunType, run.ParentRunId);
 			}
-			ModuleInfo.SaveMetadataInDatabase(db, info.modules, ActivityType.Procedure, appName);
+			ModuleInfo.SaveMetadataInDatabase(db, info.modules, ActivityType.ExternalApp, appName);
 
 			// This relies on SaveMetadataInDatabase having filled reg_id and reg_version, since
 			// .Value throws if either is null. ToDictionary throws if two procedures share a
