@@ -9,45 +9,33 @@ using static PrilaNex.Tests.Net.DataFunctionsEngine;
 
 namespace PrilaNex.Tests.Net
 {
-    // ExportToExcel.SK as the engine calls it in Excel: the range's values go to a sheet of an .xlsx,
-    // formatted as the host's cells of the range are (from the package of the host's workbook the
-    // engine gives the export).
+    // ExportToExcel.SK and ExportSheets.SK as the engine calls them in Excel, on a sheet Sales of the
+    // host's workbook: the engine gives each export its model of the workbook and the package of it.
     [Collection("NativeEngine")]
     public class ExportToExcelTests
     {
-        [Fact]
-        public void ARangeExportedToXlsxKeepsItsValuesAndTheFormatsOfItsCells()
+        /// <summary>
+        /// Sheet Sales holding the cells, formatted by format, is exported by export (the engine's
+        /// model, the package, the file to write); check reads the file written.
+        /// </summary>
+        static void Export(object[,] cells, Action<Worksheet> format, Action<IntPtr, IntPtr, string> export, Action<ExcelPackage> check)
         {
             Load();
             Microsoft.Office.Interop.Excel.Workbook book = new Application().Workbooks.Add();
             Worksheet sheet = book.ActiveSheet;
             sheet.Name = "Sales";
-            sheet.Cells[1, 1].Value2 = "Region";
-            sheet.Cells[1, 2].Value2 = "Amount";
-            sheet.Cells[2, 1].Value2 = "North";
-            sheet.Cells[2, 2].Value2 = 1250.5;
-            sheet.Cells[1, 2].Font.Bold = true;
-            sheet.Cells[2, 1].Interior.Color = 0x00FFFF;
-            sheet.Cells[2, 2].NumberFormat = "#,##0.00";
+            for (int r = 0; r < cells.GetLength(0); r++)
+                for (int c = 0; c < cells.GetLength(1); c++)
+                    sheet.Cells[r + 1, c + 1].Value2 = cells[r, c];
+            format(sheet);
             IntPtr handle = EngineExport.Book(book);
             IntPtr package = EngineExport.Package(handle);
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
             try
             {
-                using (var values = Array(new object[,] { { "Region", "Amount" }, { "North", 1300.25 } }))
-                {
-                    var code = DataFunctions.ExportRangeToExcel(IntPtr.Zero, package, "Sales", values.Address, new Area(0, 1, 0, 1), path, "Totals", null, (int)Sk2BoolValues.True, null, 0,
-                        IntPtr.Zero, 0, IntPtr.Zero, 0, 0, null, new Area(), IntPtr.Zero, IntPtr.Zero, handle, IntPtr.Zero, IntPtr.Zero, (int)Sk2BoolValues.False, out _, out _, out _);
-                    Assert.Equal(ErrorCode.Success, code);
-                }
+                export(handle, package, path);
                 using (var written = new ExcelPackage(new FileInfo(path)))
-                {
-                    var totals = written.Workbook.Worksheets["Totals"];
-                    Assert.Equal(new object[] { "Region", "Amount", "North", 1300.25 }, new[] { totals.Cells[1, 1].Value, totals.Cells[1, 2].Value, totals.Cells[2, 1].Value, totals.Cells[2, 2].Value });
-                    Assert.True(totals.Cells[1, 2].Style.Font.Bold);
-                    Assert.Equal("FFFFFF00", totals.Cells[2, 1].Style.Fill.BackgroundColor.Rgb);
-                    Assert.Equal("#,##0.00", totals.Cells[2, 2].Style.Numberformat.Format);
-                }
+                    check(written);
             }
             finally
             {
@@ -55,6 +43,56 @@ namespace PrilaNex.Tests.Net
                 EngineExport.Free(handle);
                 File.Delete(path);
             }
+        }
+
+        // The range's values go to a sheet of an .xlsx, formatted as the host's cells of the range are.
+        [Fact]
+        public void ARangeExportedToXlsxKeepsItsValuesAndTheFormatsOfItsCells()
+        {
+            Export(new object[,] { { "Region", "Amount" }, { "North", 1250.5 } }, sheet =>
+            {
+                sheet.Cells[1, 2].Font.Bold = true;
+                sheet.Cells[2, 1].Interior.Color = 0x00FFFF;
+                sheet.Cells[2, 2].NumberFormat = "#,##0.00";
+            }, (handle, package, path) =>
+            {
+                using (var values = Array(new object[,] { { "Region", "Amount" }, { "North", 1300.25 } }))
+                {
+                    var code = DataFunctions.ExportRangeToExcel(IntPtr.Zero, package, "Sales", values.Address, new Area(0, 1, 0, 1), path, "Totals", null, (int)Sk2BoolValues.True, null, 0,
+                        IntPtr.Zero, 0, IntPtr.Zero, 0, 0, null, new Area(), IntPtr.Zero, IntPtr.Zero, handle, IntPtr.Zero, IntPtr.Zero, (int)Sk2BoolValues.False, out _, out _, out _);
+                    Assert.Equal(ErrorCode.Success, code);
+                }
+            }, written =>
+            {
+                var totals = written.Workbook.Worksheets["Totals"];
+                Assert.Equal(new object[] { "Region", "Amount", "North", 1300.25 }, new[] { totals.Cells[1, 1].Value, totals.Cells[1, 2].Value, totals.Cells[2, 1].Value, totals.Cells[2, 2].Value });
+                Assert.True(totals.Cells[1, 2].Style.Font.Bold);
+                Assert.Equal("FFFFFF00", totals.Cells[2, 1].Style.Fill.BackgroundColor.Rgb);
+                Assert.Equal("#,##0.00", totals.Cells[2, 2].Style.Numberformat.Format);
+            });
+        }
+
+        // A sheet goes to a new .xlsx under its new name, its first row as footer (moved below the used rows).
+        [Fact]
+        public void SheetExportedWithItsFirstRowAsFooter()
+        {
+            Export(new object[,] { { "Region", "Ratio" }, { "North", 0.5 }, { "South", 2.0 } }, sheet => { }, (handle, package, path) =>
+            {
+                using (var names = Array(new object[,] { { "Sales", "Report", true, false, 1.0, 0.0 } }))
+                using (var used = Array(new object[,] { { 3.0, 2.0 } }))
+                using (var blanks = new ExpressionValue())
+                {
+                    var code = DataFunctions.ExportSheets(IntPtr.Zero, handle, names.Address, ExportWorkbookType.Values, package, path, handle, new int[10], 1, used.Address,
+                        blanks.Address, "", "", "Report", out _, out _, out int status);
+                    Assert.Equal(ErrorCode.Success, code);
+                    Assert.Equal(0, status);
+                }
+            }, written =>
+            {
+                var report = written.Workbook.Worksheets["Report"];
+                Assert.Equal(new object[] { "North", 0.5, "South", 2.0, "Region", "Ratio" }, new[] { report.Cells[1, 1].Value, report.Cells[1, 2].Value,
+                    report.Cells[2, 1].Value, report.Cells[2, 2].Value, report.Cells[3, 1].Value, report.Cells[3, 2].Value });
+            });
         }
     }
 }
