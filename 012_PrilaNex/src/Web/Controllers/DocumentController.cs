@@ -497,56 +497,65 @@ namespace PrilaNex.Web.Controllers
             var scheme = formData["Scheme"] ?? "";
             string path = formData["Path"] ?? "";
 
-            using (var client = fileExplorer.GetClient(scheme, configKey, out string errorMsg))
+            List<Stream> streams = new List<Stream>();
+            try
             {
-                if (client == null)
+                using (var client = fileExplorer.GetClient(scheme, configKey, out string errorMsg))
                 {
-                    throw new ApiException(HttpStatusCode.BadRequest, errorMsg) { MessageIsInternal = true };
-                }
-
-                var serverPath = client.GetServerSidePath(path, out string error);
-                if (!string.IsNullOrEmpty(error))
-                {
-                    throw new ApiException(HttpStatusCode.BadRequest, error) { MessageIsInternal = true };
-                }
-
-                string sourceName;
-                if (scheme == "file://")
-                {
-                    sourceName = configKey;
-                }
-                else
-                {
-                    sourceName = scheme + configKey;
-                }
-
-                if (!await CheckAccess(GetUserId(), sourceName, serverPath, "sk.EditDocument"))
-                {
-                    throw new ApiException(HttpStatusCode.Forbidden, "Access check for EditDocument failed") { MessageIsInternal = true };
-                }
-
-                List<string> fileNames = new List<string>();
-                List<Stream> streams = new List<Stream>();
-                // Names and streams are added in the same order, so index i in one array matches
-                // index i in the other.
-                foreach (var file in files)
-                {
-                    var name = file.GetFileName();
-                    fileNames.Add(name);
-                    streams.Add(file.OpenReadStream());
-                }
-
-                // A false result with no message is read as a name clash. The proposed final names
-                // are then sent back as the error content so the client can resolve them.
-                if (!client.UploadFiles(serverPath, streams.ToArray(), out List<DocChangeNameInfo> finalNames, fileNames.ToArray(), out string message))
-                {
-                    if (!string.IsNullOrEmpty(message))
+                    if (client == null)
                     {
-                        throw new ApiException(HttpStatusCode.BadRequest, message) { MessageIsInternal = true };
+                        throw new ApiException(HttpStatusCode.BadRequest, errorMsg) { MessageIsInternal = true };
                     }
-                    throw new ApiException(HttpStatusCode.BadRequest, "Upload failed due to duplicates") { Content = finalNames.ToArray() };
+
+                    var serverPath = client.GetServerSidePath(path, out string error);
+                    if (!string.IsNullOrEmpty(error))
+                    {
+                        throw new ApiException(HttpStatusCode.BadRequest, error) { MessageIsInternal = true };
+                    }
+
+                    string sourceName;
+                    if (scheme == "file://")
+                    {
+                        sourceName = configKey;
+                    }
+                    else
+                    {
+                        sourceName = scheme + configKey;
+                    }
+
+                    if (!await CheckAccess(GetUserId(), sourceName, serverPath, "sk.EditDocument"))
+                    {
+                        throw new ApiException(HttpStatusCode.Forbidden, "Access check for EditDocument failed") { MessageIsInternal = true };
+                    }
+
+                    List<string> fileNames = new List<string>();
+                    // Names and streams are added in the same order, so index i in one array matches
+                    // index i in the other.
+                    foreach (var file in files)
+                    {
+                        var name = file.GetFileName();
+                        fileNames.Add(name);
+                        streams.Add(file.OpenReadStream());
+                    }
+
+                    // A false result with no message is read as a name clash. The proposed final names
+                    // are then sent back as the error content so the client can resolve them.
+                    if (!client.UploadFiles(serverPath, streams.ToArray(), out List<DocChangeNameInfo> finalNames, fileNames.ToArray(), out string message))
+                    {
+                        if (!string.IsNullOrEmpty(message))
+                        {
+                            throw new ApiException(HttpStatusCode.BadRequest, message) { MessageIsInternal = true };
+                        }
+                        throw new ApiException(HttpStatusCode.BadRequest, "Upload failed due to duplicates") { Content = finalNames.ToArray() };
+                    }
+                    return finalNames.WrapInList();
                 }
-                return finalNames.WrapInList();
+            }
+            finally
+            {
+                foreach (var stream in streams)
+                    stream.Dispose();
+                provider.DeleteFiles();
             }
         }
 
@@ -672,48 +681,61 @@ namespace PrilaNex.Web.Controllers
                     var folderName = "documents" + Guid.NewGuid().ToString("N");
                     var path = Path.Combine(ContentRootPath, "App_Data", "temp", folderName);
                     Directory.CreateDirectory(path);
-                    foreach (var documentsRelativePath in allPaths)
-                    {
-                        var convertedPath = client.GetServerSidePath(documentsRelativePath, out string error);
-                        if (!string.IsNullOrEmpty(error))
-                        {
-                            throw new ApiException(HttpStatusCode.BadRequest, $"Error in filepath {documentsRelativePath}: {error}");
-                        }
-                        // Every selected path is checked on its own. One refusal fails the whole
-                        // download.
-                        if (!await CheckAccess(userId, sourceName, convertedPath))
-                        {
-                            throw new ApiException(HttpStatusCode.Forbidden, "Access check to download document failed") { MessageIsInternal = true };
-                        }
-
-                        using (Stream stream = client.ReadBlob(convertedPath))
-                        {
-                            // Zero-length files are left out of the zip rather than failing it.
-                            if (stream.Length > 0)
-                            {
-                                // Files are flattened to their bare names. CreateNew throws if two
-                                // selected paths end in the same name.
-                                using (var dbFileStream = new FileStream(Path.Combine(path, Path.GetFileName(convertedPath)), FileMode.CreateNew))
-                                {
-                                    stream.CopyTo(dbFileStream);
-                                }
-                            }
-                        }
-                    }
-
                     var zipFileName = folderName + ".zip";
                     // The zip is written next to the folder, not inside it. Inside,
                     // CreateFromDirectory would try to pack the zip file into itself.
                     var zipPath = Path.Combine(ContentRootPath, "App_Data", "temp", zipFileName);
-                    // includeBaseDirectory is false, so entries sit at the root of the archive
-                    // without the temp folder name.
-                    ZipFile.CreateFromDirectory(path, zipPath, CompressionLevel.Optimal, false);
+                    try
+                    {
+                        foreach (var documentsRelativePath in allPaths)
+                        {
+                            var convertedPath = client.GetServerSidePath(documentsRelativePath, out string error);
+                            if (!string.IsNullOrEmpty(error))
+                            {
+                                throw new ApiException(HttpStatusCode.BadRequest, $"Error in filepath {documentsRelativePath}: {error}");
+                            }
+                            // Every selected path is checked on its own. One refusal fails the whole
+                            // download.
+                            if (!await CheckAccess(userId, sourceName, convertedPath))
+                            {
+                                throw new ApiException(HttpStatusCode.Forbidden, "Access check to download document failed") { MessageIsInternal = true };
+                            }
 
-                    var zipStream = File.OpenRead(zipPath);
+                            using (Stream stream = client.ReadBlob(convertedPath))
+                            {
+                                // Zero-length files are left out of the zip rather than failing it.
+                                if (stream.Length > 0)
+                                {
+                                    // Files are flattened to their bare names. CreateNew throws if two
+                                    // selected paths end in the same name.
+                                    using (var dbFileStream = new FileStream(Path.Combine(path, Path.GetFileName(convertedPath)), FileMode.CreateNew))
+                                    {
+                                        stream.CopyTo(dbFileStream);
+                                    }
+                                }
+                            }
+                        }
+
+                        // includeBaseDirectory is false, so entries sit at the root of the archive
+                        // without the temp folder name.
+                        ZipFile.CreateFromDirectory(path, zipPath, CompressionLevel.Optimal, false);
+                    }
+                    catch
+                    {
+                        System.IO.File.Delete(zipPath);
+                        throw;
+                    }
+                    finally
+                    {
+                        Directory.Delete(path, true);
+                    }
+
+                    var zipStream = new FileStream(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
                     long fileSize = zipStream.Length;
 
                     if (fileSize == 0)
                     {
+                        zipStream.Dispose();
                         throw new ApiException(HttpStatusCode.BadRequest, "the file is empty.");
                     }
                     var mime = "application/zip";
