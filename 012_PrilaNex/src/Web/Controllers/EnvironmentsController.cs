@@ -285,19 +285,23 @@ namespace PrilaNex.Web.Controllers
 
         /// <summary>
         /// One HttpClient is cached per environment key and reused across requests. The cache is a
-        /// plain static Dictionary with no locking, and a URL change in the configuration is not
+        /// plain static Dictionary guarded by a lock, and a URL change in the configuration is not
         /// picked up once a client exists for that key.
         /// </summary>
         static (HttpClient client, HttpRequestMessage request) GetHttpClient(string app, ConnectedEnvironmentInfo info, string path, string method, string authToken = null, string accept = "application/json")
         {
-            if (!clients.TryGetValue(app, out HttpClient client))
+            HttpClient client;
+            lock (clients)
             {
-                var url = info.Url;
-                // Without a trailing slash, a relative path would replace the last segment of the
-                // base URL instead of being added after it.
-                if (!url.EndsWith("/"))
-                    url = url + "/";
-                clients[app] = client = new HttpClient() { BaseAddress = new Uri(url) };
+                if (!clients.TryGetValue(app, out client))
+                {
+                    var url = info.Url;
+                    // Without a trailing slash, a relative path would replace the last segment of the
+                    // base URL instead of being added after it.
+                    if (!url.EndsWith("/"))
+                        url = url + "/";
+                    clients[app] = client = new HttpClient() { BaseAddress = new Uri(url) };
+                }
             }
 
             var request = new HttpRequestMessage
