@@ -345,6 +345,8 @@ namespace PrilaNex.Web.Controllers
 			FilesController.ValidateMultipartContent(Request);
 			string uploadRoot = Path.Combine(ContentRootPath, "App_Data", "uploads");
 			var form = await Request.Content.ReadAsMultipartAsync(new MultipartFormDataStreamProvider(uploadRoot));
+			try
+			{
 			var formData = form.FormData;
 			var files = form.FileData;
 
@@ -472,6 +474,11 @@ namespace PrilaNex.Web.Controllers
 				message_id = messageId,
 				status = status.ToString()
 			};
+			}
+			finally
+			{
+				Extensions.DeleteFiles(form);
+			}
 		}
 	}
 }
