@@ -337,6 +337,8 @@ namespace PrilaNex.Web.Controllers
             // An upload names its input either by ActivityInputId or by Activity plus InputName;
             // both paths must pass the run-permission check before the size and type limits are
             // read.
+            try
+            {
             if (long.TryParse(formData["ActivityInputId"] ?? "", out activityInputId))
             {
                 var input = await db.GetActivityInputByIdAsync(activityInputId);
@@ -427,6 +429,13 @@ namespace PrilaNex.Web.Controllers
             // the error is raised.
             if (files.Count == 0)
                 throw new ApiException(HttpStatusCode.BadRequest, "File must be provided");
+            }
+            catch
+            {
+                // Uploaded files are removed when the request is rejected.
+                provider.DeleteFiles();
+                throw;
+            }
 
             // Read files and save them in the database after uploading is complete (this could be a long operation).
             return () =>
