@@ -103,7 +103,7 @@ namespace PrilaNex.Web.Controllers
             if (!StringUtils.EqualsI(repoType, "docs") && !StringUtils.EqualsI(repoType, "guides"))
                 throw new ApiException(HttpStatusCode.Forbidden, "Access denied");
 
-            string reqdScope = (StringUtils.EqualsI(path, "git-receive-pack") && StringUtils.EqualsI(Request.Method.ToString(), "POST"))
+            string reqdScope = (StringUtils.EqualsI((path ?? "").TrimStart('/'), "git-receive-pack") && StringUtils.EqualsI(Request.Method.ToString(), "POST"))
                 ? "git:write" : "git:read";
 
             var user = await AuthorizeAsync(reqdScope);
