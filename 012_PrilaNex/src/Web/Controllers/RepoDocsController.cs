@@ -39,8 +39,10 @@ namespace PrilaNex.Web.Controllers
                 throw new ApiException(HttpStatusCode.NotFound, "File not found");
 
             string parentDirectory = Path.GetFullPath(Path.Combine(gitHostingConfig.GitReposDirectory, repoType.ToLowerInvariant(), repoName));
+            if (!parentDirectory.StartsWith(Path.GetFullPath(Path.Combine(gitHostingConfig.GitReposDirectory, repoType.ToLowerInvariant())) + Path.DirectorySeparatorChar))
+                throw new ApiException(HttpStatusCode.NotFound, "File not found");
             string fullFilePath = Path.GetFullPath(Path.Combine(parentDirectory, path));
-            if (!fullFilePath.StartsWith(parentDirectory) || !File.Exists(fullFilePath))
+            if (!fullFilePath.StartsWith(parentDirectory + Path.DirectorySeparatorChar) || !File.Exists(fullFilePath))
                 throw new ApiException(HttpStatusCode.NotFound, "File not found");
 
             if (fullFilePath.Split(new char[] { '/', '\\' }).Any(s => s.StartsWith(".")))
@@ -78,7 +80,7 @@ namespace PrilaNex.Web.Controllers
 
             string parentDirectory = Path.GetFullPath(Path.Combine(gitHostingConfig.GitReposDirectory, repoType.ToLowerInvariant(), repoName));
             string fullDirPath = Path.GetFullPath(Path.Combine(parentDirectory, path ?? ""));
-            if (!fullDirPath.StartsWith(parentDirectory) || !Directory.Exists(fullDirPath))
+            if ((fullDirPath != parentDirectory && !fullDirPath.StartsWith(parentDirectory + Path.DirectorySeparatorChar)) || !Directory.Exists(fullDirPath))
                 throw new ApiException(HttpStatusCode.NotFound, "File not found");
 
             if (fullDirPath.Split(new char[] { '/', '\\' }).Any(s => s.StartsWith(".")))
