@@ -1279,9 +1279,9 @@ namespace PrilaNex.Web.Controllers
         {
             var identifierToken = await FilesController.ValidateToken(db, token, RemoteIpAddress, ts.ValidateRequestIP);
             string identifier = identifierToken.Item1;
-            // An unknown or expired token, or an IP mismatch when IP checking is enabled, yields a
-            // null identifier and a 404.
-            if (identifier == null)
+            // An unknown or expired token, a token issued for another download, or an IP mismatch
+            // when IP checking is enabled, gives a 404.
+            if (identifier == null || identifier != "AllSecurityActions")
             {
                 throw new ApiException(HttpStatusCode.NotFound, "Invalid token");
             }
