@@ -142,7 +142,7 @@ namespace PrilaNex.Web.Controllers {
                     string contentString = indexContents.GetOrAdd(appFile, _ => {
                         string rootDirectory = AppDomain.CurrentDomain.BaseDirectory;
                         ClientAppSettings settings = appName.Length==0 ? ClientAppSettings.Load() : null;
-                        String contents = File.ReadAllText(appName.Length == 0 ? Path.Combine(rootDirectory, beta, "index_html") : Path.Combine(rootDirectory, "apps", appName, "index.html"));
+                        String contents = File.ReadAllText(appName.Length == 0 ? Path.Combine(rootDirectory, beta, "index.html") : Path.Combine(rootDirectory, "apps", appName, "index.html"));
 
 
                         if (appName.Length == 0) {
