@@ -405,7 +405,7 @@ namespace PrilaNex.Web
                         Queue<double> sentTimes = null;
 
                         // quota limit is on
-                        if (config.SendingQuota > 0 && config.QuotaWindowInSeconds > 0)
+                        if (config?.SendingQuota > 0 && config.QuotaWindowInSeconds > 0)
                         {
                             // Per-host queues live in the dictionary across loop iterations, so
                             // the quota window spans batches. Only the single loop started by
