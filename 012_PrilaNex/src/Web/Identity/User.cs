@@ -181,13 +181,13 @@ namespace PrilaNex.Web.Identity
 
         /// <summary>
         /// Builds "&lt;guid&gt;|&lt;setDate&gt;|&lt;policy&gt;|&lt;reactivationDate&gt;", with both
-        /// dates in the "dd/MMM/yyyy HH:mm:ss" form. The format string has no culture argument, so
-        /// month names follow the current culture, while ParseSecurityStamp parses with
-        /// InvariantCulture. A null policy yields an empty field, which parses back as "Default".
+        /// dates in the "dd/MMM/yyyy HH:mm:ss" form. Both dates are formatted with InvariantCulture,
+        /// matching the culture ParseSecurityStamp parses with. A null policy yields an empty field,
+        /// which parses back as "Default".
         /// </summary>
         public static string FormatSecurityStamp(string stamp, DateTime date, string policy, DateTime reactivationDate)
         {
-            return stamp + "|" + date.ToString(PasswordSetDateFormat) + "|" + policy + "|" + reactivationDate.ToString(PasswordSetDateFormat);
+            return stamp + "|" + date.ToString(PasswordSetDateFormat, CultureInfo.InvariantCulture) + "|" + policy + "|" + reactivationDate.ToString(PasswordSetDateFormat, CultureInfo.InvariantCulture);
         }
 
         void ParseSecurityStamp(out string stamp, out DateTime date, out string policy, out DateTime reactivationDate)
@@ -210,7 +210,7 @@ namespace PrilaNex.Web.Identity
             // DateTime.MinValue is written by SetSecurityStampAsync when a password change is
             // forced; it is matched textually first so it stays MinValue instead of going through
             // the parse and UTC conversion.
-            if (StringUtils.EqualsI(dateString, DateTime.MinValue.ToString(PasswordSetDateFormat)))
+            if (StringUtils.EqualsI(dateString, DateTime.MinValue.ToString(PasswordSetDateFormat, CultureInfo.InvariantCulture)))
             {
                 date = DateTime.MinValue;
             }
@@ -234,7 +234,7 @@ namespace PrilaNex.Web.Identity
             StringUtils.SplitByFirst(rest2 ?? "", '|', out policy, out var rest3);
             if (string.IsNullOrEmpty(policy))
                 policy = "Default";
-            if (rest3 == null || StringUtils.EqualsI(rest3, DateTime.MinValue.ToString(PasswordSetDateFormat)))
+            if (rest3 == null || StringUtils.EqualsI(rest3, DateTime.MinValue.ToString(PasswordSetDateFormat, CultureInfo.InvariantCulture)))
             {
                 reactivationDate = DateTime.MinValue;
                 return;
