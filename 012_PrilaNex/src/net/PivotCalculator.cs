@@ -480,7 +480,10 @@ namespace PrilaNex.net
             {
                 sb.AppendLine("where " + filterStr);
             }
-            sb.AppendLine("group by " + categoryFlat);
+            if (categoryFlat.Length > 0)
+            {
+                sb.AppendLine("group by " + categoryFlat);
+            }
         }
 
         private void AddFlatTableSQL(int i)
