@@ -742,27 +742,30 @@ namespace PrilaNex.Web.Controllers
         }
 
         /// <summary>
-        /// There is one shared client per application name, created on first use. Later changes to
-        /// that application's URL are not picked up while the process runs.
+        /// There is one shared client per application name, created on first use under a lock.
+        /// Later changes to that application's URL are not picked up while the process runs.
         /// </summary>
         private static Dictionary<string, HttpClient> clients = new Dictionary<string, HttpClient>();
 
         public static HttpClient GetHttpClient(string app, ExtAppInfo appInfo)
         {
             HttpClient client;
-            if (!clients.TryGetValue(app, out client))
+            lock (clients)
             {
-                var baddr = appInfo.Url;
-                // A trailing slash makes relative request paths append to the base address.
-                // Without it, the last path segment of the base would be replaced.
-                if (!baddr.EndsWith("/"))
+                if (!clients.TryGetValue(app, out client))
                 {
-                    baddr += "/";
+                    var baddr = appInfo.Url;
+                    // A trailing slash makes relative request paths append to the base address.
+                    // Without it, the last path segment of the base would be replaced.
+                    if (!baddr.EndsWith("/"))
+                    {
+                        baddr += "/";
+                    }
+                    clients[app] = client = new HttpClient()
+                    {
+                        BaseAddress = new Uri(baddr)
+                    };
                 }
-                clients[app] = client = new HttpClient()
-                {
-                    BaseAddress = new Uri(baddr)
-                };
             }
             return client;
         }
