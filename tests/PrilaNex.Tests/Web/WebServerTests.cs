@@ -19,6 +19,7 @@ using Newtonsoft.Json.Linq;
 using Npgsql;
 using PrilaNex.AppModel;
 using PrilaNex.Database;
+using PrilaNex.Integration;
 using PrilaNex.Web;
 using PrilaNex.Web.Identity;
 using Xunit;
@@ -519,6 +520,56 @@ namespace PrilaNex.Tests.Web
             {
                 listener.Close();
             }
+        }
+
+        [Fact]
+        public async Task SiteRootServesTheMainPageWithTheClientSettings()
+        {
+            var index = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "index.html");
+            File.WriteAllText(index, "<html><head><title>PrilaNex</title><!--injectSettings--></head></html>");
+            var response = await server.Client.GetAsync("");
+            File.Delete(index);
+            var page = await response.Content.ReadAsStringAsync();
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("<title>PrilaNex</title><script type=\"text/javascript\">var configurable_settings = {", page);
+        }
+
+        /// <summary>
+        /// Books queues two e-mails of a run (api/extapp/sendemail, not immediate): the first under an
+        /// SMTP config key that is not configured, the second under one writing to a pickup folder.
+        /// The run's retry record is due, as the runner leaves it, and an e-mail service works the queue.
+        /// </summary>
+        [Fact]
+        public async Task QueuedEmailIsSentPastOneWithAnUnknownConfig()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "mail_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "smtp.config"), $@"<smtp><add key=""pickup"" value=""DeliveryMethod=SpecifiedPickupDirectory;PickupDirectory={dir}"" /></smtp>");
+            var key = "mail." + Guid.NewGuid().ToString("N");
+            var db = server.OpenDb(out var conn);
+            using (conn)
+            {
+                await db.CreateTemporaryTokenAsync(0, key, "Books", Guid.Empty, DateTime.UtcNow.ToOADate());
+                foreach (var (id, config) in new[] { ("1", "nosuch"), ("2", "pickup") })
+                {
+                    var form = new MultipartFormDataContent();
+                    foreach (var field in new Dictionary<string, string> { ["run_id"] = "4242", ["id"] = id, ["config_key"] = config, ["bcc"] = "", ["retain"] = "false", ["retry_hours"] = "1", ["immediate"] = "false", ["keep_alive"] = "false" })
+                        form.Add(new StringContent(field.Value), field.Key);
+                    form.Add(new StringContent("To: reader@localhost\r\nSubject: Due\r\n\r\nBack by Friday.\r\n"), "file", "due.eml");
+                    var request = new HttpRequestMessage(HttpMethod.Post, "api/extapp/sendemail") { Content = form };
+                    request.Headers.Authorization = new AuthenticationHeaderValue("ValroRixKey", key);
+                    Assert.Equal(HttpStatusCode.OK, (await server.Client.SendAsync(request)).StatusCode);
+                }
+                await db.InsertEmailRetryRecordAsync(4242, 1, DateTime.UtcNow.ToOADate(), 1);
+            }
+            var service = new EmailService(new ProcConfigSettings { PrilaNexDbConnectionString = new DbConnectionConfig("Npgsql", server.ConnectionString) },
+                new SendEmailConfig(Path.Combine(dir, "smtp.config"), new HashSet<string>(), null));
+            service.Start();
+            for (int i = 0; i < 50 && Directory.GetFiles(dir, "*.eml").Length == 0; i++)
+                await Task.Delay(100);
+            service.Stop();
+            Assert.Single(Directory.GetFiles(dir, "*.eml"));
+            Directory.Delete(dir, true);
         }
 
         [Fact]
