@@ -1058,12 +1058,12 @@ namespace PrilaNex.net
                     // two.
                     this.RangeColumns.RemoveRange(0, Math.Min(this.RangeColumns.Count, rangeColumns.Column - oldRange.Column));
                 }
-                // When the range starts further left, one entry per added column is counted; they
-                // are appended here, though they belong at the front.
+                // When the range starts further left, one entry per added column is inserted at
+                // the front.
                 int newColumns = rangeColumns.Column >= oldRange.Column ? 0 : Math.Min(oldRange.Column - rangeColumns.Column, rangeColumns.Columns.Count);
                 for (int i = 0; i < newColumns; ++i)
                 {
-                    this.RangeColumns.Add(new RangeColumn(databaseType));
+                    this.RangeColumns.Insert(0, new RangeColumn(databaseType));
                 }
             }
 
@@ -1519,9 +1519,10 @@ namespace PrilaNex.net
                 firstOne = true;
                 foreach (DbColumn dbCol in this.DbColumns)
                 {
-                    // This loop does not skip MissingInDb columns and keyNum counts all of them,
-                    // so the offset matches the packed layout only while no column is marked
-                    // missing.
+                    // MissingInDb columns are skipped and not counted, like in the keys loop, so
+                    // the offset stays packed.
+                    if (dbCol.Status == DbColumnStatus.MissingInDb)
+                        continue;
                     if (dbCol.IsBatch)
                     {
                         if (firstOne)
