@@ -166,8 +166,7 @@ namespace PrilaNex.net
             {
                 loader.GetRangeArgument(0, out _SourceRange);
                 loader.GetRangeArgument(1, out _DestinationRange);                
-                // The precedent is read from argument index 3, not 2, so index 2 is not read here.
-                loader.GetRangeArgument(3, out _PrecedentRange);
+                loader.GetRangeArgument(2, out _PrecedentRange);
                
 
                 if (_SourceRange == null)
