@@ -635,8 +635,8 @@ namespace PrilaNex.net
                     this._IsIntoTable = true;
 
                     // IntoTable.SK argument layout: 0 report, 1 file-headers value, 2 options
-                    // range, 3 header rows, 4 footer rows, 5 TemplateCells.SK, 6 header-range
-                    // Report.SK.
+                    // range, 3 header rows, 4 footer rows, 5 TemplateCells.SK, 6 Report.SK of the
+                    // template cells' formulas.
                     var intoTableLoader = loader.GetArgumentLoader(8);
                     fileHeadersValue = intoTableLoader.GetScalarArgumentValue(1, out this.headersRange, typeof(double), false) as double?;
                     if (intoTableLoader.GetFunctionArgument(0, out functionName) && functionName == "Report.SK")
@@ -820,9 +820,9 @@ namespace PrilaNex.net
             var headInd = wID.Column;
             SetDataRange(wID, false);
 
-            if (tempCellsLoader != null && reportLoader != null)
+            if (tempCellsLoader != null && headerRangeLoader != null)
             {
-                this.ProcessTemplateCells(tempCellsLoader, reportLoader);
+                this.ProcessTemplateCells(tempCellsLoader, headerRangeLoader);
             }
             if (reportLoader != null)
             {
@@ -867,7 +867,7 @@ namespace PrilaNex.net
                             int rowInd = r.Row - wID.Row + (this.IsHeadersChecked ? 1 : 0);
                             if (r.Worksheet.Name != wID.Worksheet.Name ||
                                 colInd < 0 || rowInd < 0 ||
-                                colInd > wID.Columns.Count || rowInd > wID.Rows.Count)
+                                colInd >= wID.Columns.Count || rowInd > wID.Rows.Count)
                             {
                                 this.ExportedColumns.Add(-1);
                             }
@@ -956,7 +956,7 @@ namespace PrilaNex.net
                         {
                             // The partition argument matches a data column only by identical full
                             // address. Anything else is kept as custom formula text.
-                            if (CalculationHelper.FullAddress(item.Reference) == CalculationHelper.FullAddress(r))
+                            if (item.Reference != null && CalculationHelper.FullAddress(item.Reference) == CalculationHelper.FullAddress(r))
                             {
                                 this.PartitionBy = item;
                                 flag = true;
@@ -1085,8 +1085,8 @@ namespace PrilaNex.net
                 foreach (var item in ColumnInfos)
                 {
                     // A partition that no longer matches any column becomes null. A custom
-                    // partition is left as it is.
-                    if (CalculationHelper.FullAddress(item.Reference) == CalculationHelper.FullAddress(refEdit.EvaluatedValue as Range))
+                    // partition is left as it is. The trailing Custom entry has no reference.
+                    if (item.Reference != null && refEdit.EvaluatedValue is Range partition && CalculationHelper.FullAddress(item.Reference) == CalculationHelper.FullAddress(partition))
                     {
                         _PartitionBy = item;
                         found = true;
@@ -1146,7 +1146,7 @@ namespace PrilaNex.net
                                     int rowInd = reference.Start.Row - sheetRange.Row + (this.IsHeadersChecked ? 1 : 0);
                                     if (reference.SheetName != sheetRange.Worksheet.Name ||
                                         colInd < 0 || rowInd < 0 ||
-                                        colInd > sheetRange.Columns.Count || rowInd > sheetRange.Rows.Count)
+                                        colInd >= sheetRange.Columns.Count || rowInd > sheetRange.Rows.Count)
                                     {
                                         this.TemplateCells.Add(new TemplateCellItem(this, re, formula));
                                     }
