@@ -168,7 +168,7 @@ namespace PrilaNex.net
         /// <summary>
         /// The learned shape is kept only while every example has the same sequence of run types. A
         /// run whose length differs becomes variable length. If the run count differs, the shape is
-        /// left unchanged.
+        /// dropped.
         /// </summary>
         public void ConfirmPattern(string str)
         {
@@ -204,6 +204,10 @@ namespace PrilaNex.net
                 {
                     Pattern = null;
                 }
+            }
+            else
+            {
+                Pattern = null;
             }
         }
 
