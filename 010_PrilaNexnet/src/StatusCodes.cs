@@ -434,7 +434,7 @@ namespace PrilaNex.net
                 [71002] = "Source must be a single area range",
                 [71003] = "Target range must be specified",
                 [71004] = "Target must be a single area range",
-                [70005] = "Source and Target must not intersect",
+                [71005] = "Source and Target must not intersect",
                 [71006] = "The conditions argument should be a single column matching the height of the target range OR a single row matching the width of the target range OR an array matching both the height and width of the target",
               },
              ["FixRef.SK"] =
