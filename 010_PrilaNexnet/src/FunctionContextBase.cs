@@ -1251,9 +1251,9 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 			public DelegateCommand BrowseFileCommand { get; private set; }
 
 			/// <summary>
-			/// The folder dialog's result is taken even when the user cancels. The file dialog
-			/// updates FileNames only on OK and after the optional overwrite warning. Inside an
-			/// activity, the path becomes relative.
+			/// The folder dialog updates FileNames only on OK. The file dialog updates FileNames
+			/// only on OK and after the optional overwrite warning. Inside an activity, the path
+			/// becomes relative.
 			/// </summary>
 			private void OnBrowseFileCommandExecuted(DelegateCommand command)
 			{
@@ -1266,7 +1266,8 @@ PrilaNexRibbon.ShowErrorMessage("An unexpected error occurred. This session of E
 
 					if (activityInfo != null) { path.InitialDirectory = activityInfo.DirectoryPath; }
 
-					path.ShowDialog();
+					if (!path.ShowDialog())
+						return;
 					FileNames = path.FileName;
 					if (activityInfo != null)
 					{
