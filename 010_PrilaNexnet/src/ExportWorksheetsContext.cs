@@ -116,16 +116,10 @@ namespace PrilaNex.net
                             newSheet = CellValueFormatter.CellValueToStr(ev.GetArrayCellValue(j, 1));
                         }
 
-                        WorksheetInfo info = null;
+                        bool _editSheetName = false;
+                        var info = GetSheetItem(oldSheet, newSheet, out _editSheetName);
+                        editSheetName |= _editSheetName;
 
-                        // Rows with fewer than three columns never reach GetSheetItem, so their
-                        // sheets are not checked.
-                        if (ev.Cols > 2)
-                        {
-                            bool _editSheetName = false;
-                            info = GetSheetItem(oldSheet, newSheet, out _editSheetName);
-                            editSheetName |= _editSheetName;
-                        }
                         if (ev.Cols > 2)
                         {
                             var condition = CellValueFormatter.CellValueToStr(ev.GetArrayCellValue(j, 2));
