@@ -336,7 +336,11 @@ namespace PrilaNex.net
                                 // e.g. B3:C5 gives rows 2..4 and columns 1..2.
                                 CalculationHandler._onCellsCleared(cell.Worksheet.Name, cell.Row - 1, cell.Row - 1 + cell.Rows.Count - 1, cell.Column - 1, cell.Column - 1 + cell.Columns.Count - 1);
 
-                                FunctionContextBase.UpdateFormulaInfoName((cell[1, 1] as Range), true, false, null);
+                                // Each formula cell of the area has its own info name; cells outside the used range hold none.
+                                var usedCells = app.Intersect(cell, cell.Worksheet.UsedRange);
+                                if (usedCells != null)
+                                    foreach (Range c in usedCells.Cells)
+                                        FunctionContextBase.UpdateFormulaInfoName(c, true, false, null);
                             }
                             else if (oneCellAtOnce)
                             {
