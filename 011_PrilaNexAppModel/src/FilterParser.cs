@@ -37,7 +37,7 @@ namespace PrilaNex.AppModel
     {
         public double Value { get; set; }
         public override bool IsNull => double.IsNaN(this.Value);
-        public override string ToString() => this.Value.ToString("R");
+        public override string ToString() => this.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
     }
     public class TextValue : Operand
     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 using PrilaNex.AppModel;
 using Xunit;
@@ -49,6 +50,22 @@ namespace PrilaNex.Tests.AppModel
             Assert.False(Condition("=", "{\"T\":\"number\",\"V\":1}").FilterRow(new Dictionary<string, int>(), new object[0], errors));
             Assert.Single(errors);
             Assert.Throws<ArgumentException>(() => Condition("LIKE", "{\"T\":\"text\",\"V\":\"x\"}"));
+        }
+
+        [Fact]
+        public void NumbersAreWrittenWithAPointUnderAGermanCulture()
+        {
+            var held = CultureInfo.CurrentCulture;
+            // German writes 1.5 as "1,5", which SQL reads as two values.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("\"Amount\" < 1.5", Condition("<", "{\"T\":\"number\",\"V\":1.5}").ToSql(new Calc()));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = held;
+            }
         }
     }
 }
