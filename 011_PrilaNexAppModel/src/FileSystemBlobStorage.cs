@@ -138,19 +138,20 @@ namespace PrilaNex.AppModel
                 int maxEntriesForReq = maxEntries == 0 ? 0 : maxEntries + 1;
                 var files = new List<DocumentDetails>();
                 var path = FullKey(directoryPath);
-                var cleanPrefix = GetCleanFileName(searchText);
+                var cleanPrefix = string.IsNullOrEmpty(searchText) ? "" : GetCleanFileName(searchText);
 
                 var filepaths = Directory.EnumerateFileSystemEntries(path).ToList();
 
                 if (!string.IsNullOrEmpty(cleanPrefix))
                 {
-                    filepaths = filepaths.Where(f => f.IndexOf(cleanPrefix, StringComparison.InvariantCultureIgnoreCase) >= 0).ToList();
+                    filepaths = filepaths.Where(f => Path.GetFileName(f).IndexOf(cleanPrefix, StringComparison.InvariantCultureIgnoreCase) >= 0).ToList();
                 }
 
                 if(!Int32.TryParse(marker, out int i))
                 {
                     i = 0;
                 }
+                int lastAdded = -1;
                 for (; i < filepaths.Count; i++ )
                 {
                     var filepath = filepaths[i];
@@ -172,11 +173,12 @@ namespace PrilaNex.AppModel
                             Name = dir.Name,
                             FullPath = fullpath,
                             CreationDate = dir.CreationTimeUtc.ToOADate(),
-                            LastModified = dir.LastAccessTimeUtc.ToOADate(),
+                            LastModified = dir.LastWriteTimeUtc.ToOADate(),
                             Size = 0,
                             Type = "folder"
                         };
                         files.Add(fd);
+                        lastAdded = i;
                     }
                     else if (File.Exists(filepath))
                     {
@@ -185,17 +187,18 @@ namespace PrilaNex.AppModel
                         fd.Name = fi.Name;
                         fd.FullPath = fullpath;
                         fd.CreationDate = fi.CreationTimeUtc.ToOADate();
-                        fd.LastModified = fi.LastAccessTimeUtc.ToOADate();
+                        fd.LastModified = fi.LastWriteTimeUtc.ToOADate();
                         fd.Size = fi.Length;
                         fd.Type = "file";
                         files.Add(fd);
+                        lastAdded = i;
                     }
                 }
 
                 string nextMarker = "";
                 if (maxEntriesForReq != 0 && files.Count > maxEntries)
                 {
-                    nextMarker = i.ToString();
+                    nextMarker = lastAdded.ToString();
                     files.RemoveAt(files.Count - 1);
                 }
 
@@ -242,7 +245,7 @@ namespace PrilaNex.AppModel
                 
                 foreach (var fileName in fileNames)
                 {
-                    var filePath = FullKey(Path.Combine(folderPath, fileName));
+                    var filePath = FullKey(Path.Combine(folderPath, GetCleanFileName(fileName)));
                     if (Exists(filePath))
                     {
                         Delete(filePath);
