@@ -127,7 +127,7 @@ namespace PrilaNex.AppModel
 			{
 				var x = new List<FileDetails>();
 				int baseCount = (!string.IsNullOrEmpty(info.Prefix) ? info.Prefix + "/" + directoryPath : directoryPath).Count(c => c == '/');
-				var list = bc.GetBlobs(prefix: directoryPath);
+				var list = bc.GetBlobs(prefix: FullKey(directoryPath));
 
 				foreach (var obj in list)
 				{
@@ -178,6 +178,8 @@ namespace PrilaNex.AppModel
 					list = bc.GetBlobs(prefix: directoryPath);
 					foreach (var obj in list)
 					{
+						if (!string.IsNullOrEmpty(marker) && string.CompareOrdinal(obj.Name, marker) <= 0) //blobs are listed in name order; the page starts after the marker
+							continue;
 						if (maxEntriesForReq != 0)
 						{
 							if (files.Count >= maxEntriesForReq)//just need 1 more document
@@ -188,7 +190,7 @@ namespace PrilaNex.AppModel
 							string fName = GetCleanFileName(obj.Name);
 							if (string.IsNullOrEmpty(fName) || (!string.IsNullOrEmpty(searchText) && fName.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) < 0)) //filtering files if searchText is provided by the user
 								continue;
-							if (await helper.AccessDeniedCheck(obj.Name, "sk.ViewDocument"))
+							if (await helper.AccessDeniedCheck(GetServerSidePath(GetClientSidePath(obj.Name), out _), "sk.ViewDocument"))
 								continue;
 							DocumentDetails file = new DocumentDetails()
 							{
@@ -210,7 +212,7 @@ namespace PrilaNex.AppModel
 								string fName = GetCleanFileName(f);
 								if (!string.IsNullOrEmpty(searchText) && fName.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) < 0) //filtering folders if searchText is provided by the user
 									continue;
-								if (await helper.AccessDeniedCheck(f, "sk.ViewDocument"))
+								if (await helper.AccessDeniedCheck(GetServerSidePath(GetClientSidePath(f), out _), "sk.ViewDocument"))
 									continue;
 								files.Add(new DocumentDetails()
 								{
@@ -261,7 +263,7 @@ namespace PrilaNex.AppModel
 
 			public bool Exists(string key)
 			{
-				return bc.GetBlobs(prefix: key).FirstOrDefault() == null ? false : true;
+				return key.EndsWith("/") ? bc.GetBlobs(prefix: key).Any() : bc.GetBlobClient(key).Exists().Value;
 			}
 
 			private string FullKey(string key)
@@ -344,7 +346,7 @@ namespace PrilaNex.AppModel
 					errorMsg = "There is an extra slash \"/\" character in the folder name";
 					return false;
 				}
-				if (Exists(path))
+				if (Exists(FullKey(path)))
 				{
 					errorMsg = "Folder with the name already exists";
 					return false;
@@ -352,7 +354,7 @@ namespace PrilaNex.AppModel
 				path = path + ".";
 				try
 				{
-					bc.UploadBlob(path, new BinaryData(""));
+					bc.UploadBlob(FullKey(path), new BinaryData(""));
 				}
 				catch (Exception e)
 				{
@@ -420,7 +422,7 @@ namespace PrilaNex.AppModel
 					string newPath = PathCombine(folderPath, newFileName);
 					if (await helper.AccessDeniedCheck(p, "sk.EditDocument"))
 						errorMsg1 += " " + fileName + ",";
-					if (Exists(newPath))
+					if (Exists(FullKey(newPath)))
 						errorMsg2 += "file with the new name " + newFileName + " already exists,";
 				}
 				if (!string.IsNullOrEmpty(errorMsg1))
@@ -472,7 +474,7 @@ namespace PrilaNex.AppModel
 					string changedName = f + "-backup";
 					bool replaceExisting = false;
 					//handling duplicates
-					if (Exists(p))
+					if (Exists(FullKey(p)))
 					{
 						replaceExisting = true;
 						int num = 1;
@@ -480,7 +482,7 @@ namespace PrilaNex.AppModel
 						while (true)
 						{
 							p2 = PathCombine(directoryPath, changedName + num + extension);
-							if (!Exists(p2))
+							if (!Exists(FullKey(p2)))
 								break;
 							num++;
 						}
@@ -503,9 +505,9 @@ namespace PrilaNex.AppModel
 					try
 					{
 						if (replaceExisting)
-							bc.GetBlobClient(p).Upload(stream, true);
+							bc.GetBlobClient(FullKey(p)).Upload(stream, true);
 						else
-							WriteBlob(p, stream);
+							WriteBlob(FullKey(p), stream);
 					}
 					catch (Exception e)
 					{
