@@ -302,7 +302,7 @@ namespace PrilaNex.AppModel
                                     continue;
                                 if (string.IsNullOrEmpty(searchText) || filename.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) >= 0)
                                 {
-                                    var accessDenied = await helper.AccessDeniedCheck(obj.Key, Right.ViewDocument);
+                                    var accessDenied = await helper.AccessDeniedCheck(this.GetServerSidePath(this.GetClientSidePath(obj.Key), out _), Right.ViewDocument);
                                     if (accessDenied)
                                         continue;
                                     var file = new DocumentDetails()
@@ -333,7 +333,7 @@ namespace PrilaNex.AppModel
                                     var cleanFileName = this.GetCleanFileName(filename);
                                     if (string.IsNullOrEmpty(searchText) || cleanFileName.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) >= 0)
                                     {
-                                        var accessDenied = await helper.AccessDeniedCheck(filename, Right.ViewDocument);
+                                        var accessDenied = await helper.AccessDeniedCheck(this.GetServerSidePath(this.GetClientSidePath(filename), out _), Right.ViewDocument);
                                         if (accessDenied)
                                             continue;
                                         //then it is a part of the subfolder. extract the folder and add it as a folder type
