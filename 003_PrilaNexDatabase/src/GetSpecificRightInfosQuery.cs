@@ -64,13 +64,13 @@ namespace PrilaNex.Database
                     anchorSelectColumns += string.Join("", additionalJoinedColumns.Select((n, i) => Invariant($", x{i}.{Q(n.Name)} as DisplayValue{i+1+displayInfo.Columns.Length}")));
 
                     // Columns that the joins need are added to the inner distinct select so that
-                    // the outer join can refer to a.column. Columns already selected and the key
-                    // column are skipped so that no name appears twice.
+                    // the outer join can refer to a.column; display columns too, as above they are
+                    // selected only as DisplayValueN. The key column is skipped: the join refers to
+                    // it as KeyColumnValue.
                     joinedSelectColumns += string.Join("",
                         additionalJoinedColumns
                             .SelectMany(n => n.Joins.Select(t => t.Item1))
                             .Distinct()
-                            .Except(displayInfo.Columns.Take(3))
                             .Except(new[] { right.KeyColumnName })
                             .Select(n => ", " + Q(n)));
 

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using PrilaNex.AppModel;
 using PrilaNex.Database;
 using Xunit;
@@ -61,6 +63,24 @@ namespace PrilaNex.Tests.Database
                 // The web's grant endpoint asks this before granting sk.RunActivity.
                 Assert.Single(db.CanManageRightAsync(manager, false, Right.RunActivity).Result);
                 Assert.Empty(db.CanManageRightAsync(other, false, Right.RunActivity).Result);
+            }
+        }
+
+        [Fact]
+        public void SpecificRightsShowAColumnTheJoinAlsoUses()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                db.CreateActivitySchemaAsync("Sales", "Sales team").Wait();
+                var activity = db.CreateActivityAsync("Forecast", "", false, "G", "F", 0, ActivityType.Workbook, "h", new MemoryStream(new byte[] { 1 }), null,
+                    new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                // Schema is shown, and the module's display name is joined on it.
+                db.CreateRightAsync("test.ViewForecast", null, "sk", "Activities", "Id", @"{""Columns"":[""Name"",""Schema""],
+                    ""JoinedColumns"":[{""Name"":""DisplayName"",""Schema"":""sk"",""Table"":""ActivitySchemas"",""Joins"":[{""Item1"":""Schema"",""Item2"":""Name""}]}]}").Wait();
+
+                var info = db.GetSpecificRightsAsync("test.ViewForecast", "Id").Result.SpecificInfos.Single(i => i.ForUsers);
+                Assert.Equal((activity.Id.ToString(), "Forecast", "Sales", "Sales team"), (info.KeyColumnValue, info.DisplayValue1, info.DisplayValue2, info.DisplayValue3));
             }
         }
     }
