@@ -61,7 +61,7 @@ namespace PrilaNex.AppModel
         /// </summary>
         public static string EscapeValueForLikeClause(string value)
         {
-            // escape % and \ for "like" clause (which we use with escape '\' to emulate startswith and contains operators)
+            // escape % and \ for a "like" clause with escape '\'
             return value.Replace("\\", "\\\\").Replace("%", "\\%");
         }
 
@@ -389,7 +389,7 @@ namespace PrilaNex.AppModel
             string lastSeen = (mode == "next" || mode == "both") ? value : "";
 
             // A null query tells the caller that some referenced input has no value yet.
-            if (!AddVariables(queryParts, otherInputValues, inputValue, firstSeen, lastSeen, otherInputs))
+            if (!AddVariables(dialect, queryParts, otherInputValues, inputValue, firstSeen, lastSeen, otherInputs))
             {
                 // stop query generation because it values for required inputs are not available at query-time yet
                 return (null, otherInputs);
@@ -456,7 +456,7 @@ namespace PrilaNex.AppModel
         /// "&lt;name&gt;esc_" copy for each variable used by a match clause. Returns false as soon
         /// as any needed input is missing or null.
         /// </summary>
-        private static bool AddVariables(List<TemplatePart> queryParts, Dictionary<string, string> otherInputValues, string value, string first, string last, ParameterDictionary otherInputs)
+        private static bool AddVariables(ISqlDialect dialect, List<TemplatePart> queryParts, Dictionary<string, string> otherInputValues, string value, string first, string last, ParameterDictionary otherInputs)
         {
             // all other inputs (referenced by name; reserved @_..._ variables are set by the caller)
             bool AddVariable(TemplatePart part)
@@ -533,7 +533,7 @@ namespace PrilaNex.AppModel
                                 break;
                             default:
                                 // it was not one of the reserved variables, so try reading it from the others
-                                if (otherInputValues == null || !otherInputValues.TryGetValue(variable, out string otherInputValueJs) || otherInputValueJs == null)
+                                if (otherInputValues == null || !otherInputValues.TryGetValue("@" + variable, out string otherInputValueJs) || otherInputValueJs == null)
                                 {
                                     // this query is queried at activity run-time, so it will re-try later when the input includes all required values
                                     // for example a picker of Country that has a cascading connection to Territory
@@ -549,7 +549,7 @@ namespace PrilaNex.AppModel
                         {
                             // Example: _input_ becomes parameter "_input_esc_", which is the name
                             // the query builder uses for the LIKE pattern.
-                            otherInputs.Add(variable + "esc_", EscapeValueForLikeClause(variableValue));
+                            otherInputs.Add(variable + "esc_", dialect.EscapeLikePatternValue(variableValue));
                         }
                     }
                 }

@@ -5,6 +5,7 @@ using Dapper;
 using Npgsql;
 using PrilaNex.AppModel;
 using PrilaNex.AppModel.Sql;
+using PrilaNex.Database;
 using Xunit;
 
 namespace PrilaNex.Tests.AppModel
@@ -121,6 +122,17 @@ namespace PrilaNex.Tests.AppModel
             var index = conn.Query<DbIndexInformation>(d.IndexInformationQuery("@s", "@t", d.TRUE), new { s = schema, t = "e" }).Single();
             Assert.True(index.is_unique);
             Assert.Equal("ASC", index.order);
+        }
+
+        [Fact]
+        public void PickerMatchesTheTextOfAnotherInputLiterally()
+        {
+            var t = d.TableName(schema, "codes", TableType.Normal);
+            conn.Execute($"create table {t} (code citext); insert into {t} values ('A_1'), ('AB1'), ('B_1');");
+            // The values start with the form's input Prefix, whose "_" is a character, not a wildcard.
+            var picker = new DbCellPickerInfo { CustomQuery = $"select distinct {{top (@_count_)}} code as \"Value\" from {t} where {{code startswith @Prefix}} {{order by code}} {{limit @_count_}}" };
+            var values = DbContext.GetPickerValuesAsync(d, conn, picker, 21, "", "", "both", 0, new Dictionary<string, string> { ["@Prefix"] = "\"A_\"" }).Result;
+            Assert.Equal(new[] { "A_1" }, values.Select(v => v.Value));
         }
     }
 }
