@@ -123,9 +123,9 @@ namespace PrilaNex
             if (_loadedAssembliesCache.TryGetValue(requested.Name, out var loaded))
             {
                 var loadedName = new AssemblyName(loaded.FullName);
-                // A loaded copy satisfies any request for the same or an older version, so one
-                // loaded build can serve several referencing versions.
-                if (loadedName.Version >= requested.Version)
+                // A loaded copy satisfies any request for the same or an older version, or for
+                // no version, so one loaded build can serve several referencing versions.
+                if (requested.Version == null || loadedName.Version >= requested.Version)
                     return loaded;
             }
 
@@ -205,8 +205,8 @@ namespace PrilaNex
                             return null; // token mismatch -> do not satisfy
                     }
 
-                // Accept exact or newer version
-                if (foundName.Version >= name.Version)
+                // Accept exact or newer version, or any when none is asked for
+                if (name.Version == null || foundName.Version >= name.Version)
                     return Assembly.LoadFrom(path);
                 }
 
