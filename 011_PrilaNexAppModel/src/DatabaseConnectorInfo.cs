@@ -155,10 +155,10 @@ namespace PrilaNex.AppModel
         /// </summary>
         static readonly Dictionary<string, DatabaseConnectorInfo> byFactoryClassName = new[] { SqlServer, PostgreSql, Oracle, MySql, Teradata, Db2 }.ToDictionary(i => i.FactoryClassName);
         /// <summary>
-        /// Case-sensitive, so a saved code name has to match CodeName exactly. Code names not
-        /// listed here, such as the OLE DB and ODBC ones, are handled before this map is used.
+        /// Code names are compared ignoring case, as above. Code names not listed here, such as
+        /// the OLE DB and ODBC ones, are handled before this map is used.
         /// </summary>
-        static readonly Dictionary<string, DatabaseConnectorInfo> byCodeName = new[] { SqlServer, PostgreSql, Oracle, MySql, Teradata, Db2 }.ToDictionary(i => i.CodeName);
+        static readonly Dictionary<string, DatabaseConnectorInfo> byCodeName = new[] { SqlServer, PostgreSql, Oracle, MySql, Teradata, Db2 }.ToDictionary(i => i.CodeName, StringComparer.InvariantCultureIgnoreCase);
         /// <summary>
         /// One entry per DatabaseType. A type absent here, such as MSAccess, has no preferred
         /// connector when sorting in GetInstalledConnectors.
@@ -862,7 +862,6 @@ namespace PrilaNex.AppModel
             }
             else
             {
-                // byCodeName is case-sensitive, unlike the comparisons above.
                 if (string.IsNullOrEmpty(invariant) && !string.IsNullOrEmpty(codeName) && byCodeName.TryGetValue(codeName, out var descriptor) && descriptor != null)
                     invariant = descriptor.Invariant;
                 if (!string.IsNullOrEmpty(invariant))

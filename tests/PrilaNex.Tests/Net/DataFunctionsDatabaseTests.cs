@@ -1,4 +1,5 @@
 using System;
+using PrilaNex.AppModel;
 using PrilaNex.net;
 using Xunit;
 using static PrilaNex.Tests.Net.DataFunctionsEngine;
@@ -36,6 +37,14 @@ namespace PrilaNex.Tests.Net
                 Assert.Equal(7.5, cells[0, 0]);
                 Assert.Equal("pen,ink,pad", cells[0, 1]);
             }
+        }
+
+        [Fact]
+        public void ACodeNameInAnyCaseNamesItsConnector()
+        {
+            // As ConnectionProvider opens a connection named by code name, not by a configured one.
+            using (var conn = DatabaseConnectorInfo.CreateConnection("postgresql", null, TestDb.ServerConnectionString, true))
+                Assert.Equal(DatabaseType.PostgreSQL, conn.Type);
         }
     }
 }
