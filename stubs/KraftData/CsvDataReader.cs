@@ -1,6 +1,6 @@
 // Stand-in for Kraft.Data.CsvDataReader: reads comma-separated text with a header row, as
-// MigrateData writes it (strings in double quotes with inner quotes doubled, dates in the "s"
-// pattern as UTC, numbers in the invariant culture, an empty unquoted field for null), and gives
+// MigrateData writes it (strings in double quotes with inner quotes doubled, dates as
+// yyyy-MM-ddTHH:mm:ss.fffffff, numbers in the invariant culture, an empty unquoted field for null), and gives
 // each column the .NET type it is constructed with.
 using System;
 using System.Collections.Generic;

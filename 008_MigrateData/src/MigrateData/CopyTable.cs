@@ -109,7 +109,7 @@ namespace MigrateData {
 			// Column names are matched case-insensitively, so batch column names from the copy
 			// settings may differ in case from the database.
 			columnsDict = columns.ToDictionary(c => c.Name, StringComparer.OrdinalIgnoreCase);
-			var unknownBatchColumnNames = batchColumnNames.Except(columnsDict.Keys).ToList();
+			var unknownBatchColumnNames = batchColumnNames.Where(c => !columnsDict.ContainsKey(c)).ToList();
 			if (unknownBatchColumnNames.Count > 0) {
 				return (false, "The columns $" + string.Join(", ", unknownBatchColumnNames) + " are specified as batch columns but are not in the table" );
 			}
@@ -267,14 +267,17 @@ namespace MigrateData {
 
 					break;
 				case DateTime dt:
-					// DateTimes are converted to UTC and written in the sortable "s" pattern,
-					// yyyy-MM-ddTHH:mm:ss, without fractional seconds.
-					writer.Write(dt.ToUniversalTime().ToString("s"));
+					// DateTimes are written as stored, with no time zone shift, as
+					// yyyy-MM-ddTHH:mm:ss.fffffff so fractional seconds are kept.
+					writer.Write(dt.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture));
 					break;
 				case IFormattable fmt:
 					// Invariant culture keeps numbers culture-neutral, for example 1.5 is never
 					// written as 1,5.
 					writer.Write(fmt.ToString(null, CultureInfo.InvariantCulture));
+					break;
+				case byte[] b:
+					writer.Write(Convert.ToBase64String(b));
 					break;
 				default:
 					// Null and DBNull values write nothing, which leaves an empty field.
@@ -296,9 +299,8 @@ namespace MigrateData {
 			string escapedUid = EscapeIdentifier("sk..uid");
 			string escapedAction = EscapeIdentifier("sk..action");
 
-			// Every criteria except OnlySourceRecords removes target rows that the source no
-			// longer has.
-			bool deleteUnmatched = deleteCriteria != DeleteCriteria.OnlySourceRecords;
+			// Every criteria except None removes target rows that the source no longer has.
+			bool deleteUnmatched = deleteCriteria != DeleteCriteria.None;
 
 			CreateSimilarTempTableSQLServer(tempData, copyToTable, escapedUid, escapedAction);
 			int rowCount = BulkCopySQLServer(tempData, escapedUid);

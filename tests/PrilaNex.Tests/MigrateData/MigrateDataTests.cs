@@ -73,6 +73,18 @@ namespace PrilaNex.Tests.MigrateData
             File.Delete(zip);
         }
 
+        [Fact]
+        public void BatchColumnsAreMatchedInAnyCase()
+        {
+            using (var src = Open(source))
+            using (var dir = new TempDir())
+            {
+                var info = new MigrationInfo { Source = src, TargetDirectory = dir };
+                var copy = new CopyTable(info, new CopyInfo { SchemaName = "app", TableName = "items", WhereClause = "", DeleteCriteria = "NotInSourceBatches", BatchColumns = new[] { "ID" } });
+                Assert.Equal((false, ""), copy.InitAndValidate());
+            }
+        }
+
         // The archive as an export writes it: Data/<schema>.<table>.def holds the source's definition.
         string WriteArchive()
         {
