@@ -41,9 +41,9 @@ namespace MigrateData
                             break;
                         case "Number":
                             par.DbType = DbType.Double;
-                            // Parses with the current culture, so the decimal separator depends on
-                            // the machine.
-                            par.Value = double.Parse(value);
+                            // Parses with the invariant culture, so "1.5" reads the same on every
+                            // machine.
+                            par.Value = double.Parse(value, CultureInfo.InvariantCulture);
                             break;
                         case "ExcelDate":
                             par.DbType = DbType.Double;
@@ -53,6 +53,10 @@ namespace MigrateData
                             // Stored as a spreadsheet serial date, e.g. "1-Jan-2000" becomes
                             // 36526.
                             par.Value = dt.ToOADate();
+                            break;
+                        case "Date":
+                            par.DbType = DbType.DateTime;
+                            par.Value = DateTime.ParseExact(value, dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
                             break;
                     }
                     result.Add(par);

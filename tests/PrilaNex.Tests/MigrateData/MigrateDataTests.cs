@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -82,6 +83,30 @@ namespace PrilaNex.Tests.MigrateData
                 var info = new MigrationInfo { Source = src, TargetDirectory = dir };
                 var copy = new CopyTable(info, new CopyInfo { SchemaName = "app", TableName = "items", WhereClause = "", DeleteCriteria = "NotInSourceBatches", BatchColumns = new[] { "ID" } });
                 Assert.Equal((false, ""), copy.InitAndValidate());
+            }
+        }
+
+        [Fact]
+        public void ParametersReadNumbersAndDatesInvariantlyUnderAGermanCulture()
+        {
+            var held = CultureInfo.CurrentCulture;
+            // German writes 1.5 as 1,5: "1.5" parses as 15 there.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var dst = Open(target))
+                {
+                    var info = new MigrationInfo { Target = dst };
+                    info.AddParameter("@n", "Number", "1.5");
+                    info.AddParameter("@d", "Date", "2-Jan-2024");
+                    var pars = info.Parameters;
+                    Assert.Equal(1.5, pars[0].Value);
+                    Assert.Equal(new DateTime(2024, 1, 2), pars[1].Value);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = held;
             }
         }
 
