@@ -293,9 +293,10 @@ namespace MigrateData
                     }
                     catch (Exception ex)
                     {
-                        // An exception during validation is recorded but the copy is still
-                        // attempted, and the table is counted by the copy's outcome.
+                        // An exception during validation counts the table as failed and skips it.
+                        ++countFailed;
                         table.Error = "Validation failed: " + ex.Message;
+                        continue;
                     }
 
                     try
