@@ -385,12 +385,15 @@ namespace PrilaNex.net
 						using (var reader = new StreamReader(filename))
 						{
 							// Names are read from tnsnames.ora as the text outside parentheses
-							// before each top-level "(". Entries starting with "#" are dropped as
-							// comments, and the separators "=", space and newlines are stripped.
+							// before each top-level "(". A "#" outside parentheses starts a
+							// comment, skipped to the end of its line, and the separators "=",
+							// space and newlines are stripped.
 							do
 							{
 								char c = (char)reader.Read();
-								if (c == '(')
+								if (c == '#' && parentheses == 0)
+									reader.ReadLine();
+								else if (c == '(')
 								{
 									if (parentheses == 0)
 									{
@@ -425,9 +428,9 @@ namespace PrilaNex.net
 					foreach (DataRow row in dt.Rows)
 					{
 						string name;
-						// Builds the entry as InstanceName, a backslash, then ServerName.
+						// Builds the entry as ServerName, a backslash, then InstanceName.
 						if (!string.IsNullOrEmpty(row["InstanceName"].ToString()))
-							name = row["InstanceName"]?.ToString() + "\\" + row["ServerName"]?.ToString();
+							name = row["ServerName"]?.ToString() + "\\" + row["InstanceName"]?.ToString();
 						else
 							name = (string)row["ServerName"];
 						list.Add(name);
