@@ -232,11 +232,11 @@ namespace DatabaseSetup
 					connStrs.Password = PassPrilanex.Text;
 					this.txtReadWriteConn.Text = connStrs.ToString();
 				} else {
-					// The Oracle database name is not written here. On Oracle the name maps to a
-					// user rather than a catalog.
+					// On Oracle the database name maps to a user rather than a catalog, so the
+					// name is written as the user.
 					var connStrs = DatabaseConnectorInfo.Oracle.CreateConnectionStringBuilder(connStr);
 					
-					connStrs["User ID"] = "prilanex";
+					connStrs["User ID"] = TxtDatabaseName.Text;
 					connStrs["Password"] = PassPrilanex.Text;
 					
 					this.txtReadWriteConn.Text = connStrs.ToString();
