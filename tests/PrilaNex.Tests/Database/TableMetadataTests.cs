@@ -1,3 +1,4 @@
+using Dapper;
 using PrilaNex.AppModel;
 using Xunit;
 
@@ -21,6 +22,26 @@ namespace PrilaNex.Tests.Database
                 var id = System.Array.Find(info.BaseColumns, c => c.Name == "Id");
                 Assert.True(id.IsKey);
                 Assert.Equal("Draft name", System.Array.Find(info.BaseColumns, c => c.Name == "Name").DisplayName);
+            }
+        }
+
+        // Ordinary PostgreSQL comments, not the JSON the metadata is kept in, hold no metadata; saving replaces them.
+        [Fact]
+        public void PlainTextCommentsReadAsNoMetadata()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                conn.Connection.Execute("create table public.customers (id int primary key, name text); comment on table public.customers is 'customer master'; comment on column public.customers.name is 'full name';");
+
+                var info = db.GetTableViewInfo("public", "customers", null, null).Result;
+                Assert.Null(info.Description);
+                Assert.Null(System.Array.Find(info.BaseColumns, c => c.Name == "name").DisplayName);
+
+                db.SaveTableMetadataAsync("public", "customers", "Customers", new[] { new TableColumnInfo { Name = "name", DisplayName = "Name" } }).Wait();
+                info = db.GetTableViewInfo("public", "customers", null, null).Result;
+                Assert.Equal("Customers", info.Description);
+                Assert.Equal("Name", System.Array.Find(info.BaseColumns, c => c.Name == "name").DisplayName);
             }
         }
     }

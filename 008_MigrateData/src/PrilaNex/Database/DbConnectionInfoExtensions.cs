@@ -31,8 +31,8 @@ namespace PrilaNex.Database
 
         /// <summary>
         /// Returns null when the table has no comment or extended property, or when the JSON
-        /// comment lacks the key. On PostgreSQL the whole table comment is expected to be a JSON
-        /// object, and any other comment text makes JObject.Parse throw.
+        /// comment lacks the key. On PostgreSQL the whole table comment holds the properties as a
+        /// JSON object; any other comment text holds none.
         /// </summary>
         public static async Task<string> GetTableCustomPropertyAsync(
             this ScopedDbConnection connection, 
@@ -63,7 +63,7 @@ SELECT
     obj_description(format('%I.%I', {dialect.QuoteValue(schemaName)}, {dialect.QuoteValue(tableName)})::regclass::oid) AS table_comment;
 ");
 
-                    var jobject = string.IsNullOrEmpty(text) ? null : JObject.Parse(text);
+                    var jobject = ParseComment(text);
                     return (string)jobject?.Property(propertyName)?.Value;
 
                 default:
@@ -130,9 +130,9 @@ SELECT
     obj_description(format('%I.%I', {s_schema}, {s_tableName})::regclass::oid) AS table_comment;
 ";
                     var text = await connection.Connection.QuerySingleOrDefaultAsync<string>(cmd2);
-                    // The empty-comment case starts from an empty object so the first property
-                    // creates a valid JSON comment.
-                    var jobject = string.IsNullOrEmpty(text) ? JObject.Parse("{}") : JObject.Parse(text);
+                    // An empty or non-JSON comment starts from an empty object so the first
+                    // property creates a valid JSON comment.
+                    var jobject = ParseComment(text) ?? new JObject();
                     jobject[propertyName] = value;
 
                     // Identifiers are quoted with QuoteIdentifier here, while the read above used
@@ -160,7 +160,7 @@ SELECT
 
         /// <summary>
         /// Returns one row per (column, property). On PostgreSQL each column comment is a JSON
-        /// object and is flattened into one row per key, so a non-JSON column comment throws.
+        /// object and is flattened into one row per key; a non-JSON column comment gives none.
         /// </summary>
         public static async Task<IEnumerable<DbColumnCustomMetadata>> GetColumnCustomMetadataAsync(this ScopedDbConnection connection,
             string schemaName,
@@ -191,9 +191,8 @@ obj.schema_id = SCHEMA_ID({dialect.QuoteValue(schemaName)}) and obj.name = {dial
 
                     return rows.SelectMany(c =>
                     {
-                        // A column with an empty comment contributes no rows instead of failing to
-                        // parse.
-                        var cp = string.IsNullOrEmpty(c.property_value) ? null : JObject.Parse(c.property_value);
+                        // A column with an empty or non-JSON comment contributes no rows.
+                        var cp = ParseComment(c.property_value);
                         return cp?.Properties().Select(jp =>
                            new DbColumnCustomMetadata
                            {
@@ -322,8 +321,9 @@ EXEC sp_addextendedproperty
                         existingMap2.TryGetValue(g.Key, out var cur);
 
                         // Existing keys are kept and incoming ones overwrite them. For example,
-                        // {"a":"1"} merged with b=2 becomes {"a":"1","b":"2"}.
-                        var jobject = JObject.Parse(string.IsNullOrEmpty(cur) ? "{}" : cur);
+                        // {"a":"1"} merged with b=2 becomes {"a":"1","b":"2"}. A non-JSON comment
+                        // is replaced.
+                        var jobject = ParseComment(cur) ?? new JObject();
 
                         foreach(var p in g)
                         {
@@ -349,6 +349,22 @@ COMMENT ON COLUMN {dialect.QuoteIdentifier(schemaName)}.{dialect.QuoteIdentifier
 
                 default:
                     throw new NotSupportedException();
+            }
+        }
+
+        /// <summary>
+        /// A PostgreSQL comment as the JSON object of properties; null when it is empty or not a
+        /// JSON object, such as an ordinary comment.
+        /// </summary>
+        static JObject ParseComment(string text)
+        {
+            try
+            {
+                return string.IsNullOrEmpty(text) ? null : JObject.Parse(text);
+            }
+            catch (JsonReaderException)
+            {
+                return null;
             }
         }
 
