@@ -299,7 +299,7 @@ namespace PrilaNex.net
         }
 
         /// <summary>
-        /// On Success or Cancelled, every non-application connection is committed first and the
+        /// On Success, every non-application connection is committed first and the
         /// application connection last. Each entry is removed from `connections` before its commit.
         /// If a commit throws, that connection is closed and the exception propagates. The finally
         /// block then rolls back whatever is still cached, including the application connection.
@@ -309,7 +309,7 @@ namespace PrilaNex.net
         {
             try
             {
-                if (status == OverallRunStatus.Success || status == OverallRunStatus.Cancelled)
+                if (status == OverallRunStatus.Success)
                 {
                     foreach (var con in connections.ToList())
                     {

@@ -8,7 +8,8 @@ using static PrilaNex.Tests.Net.DataFunctionsEngine;
 namespace PrilaNex.Tests.Net
 {
     // ExportToDatabase.SK (UpdateOrInsert) and DeleteRowsFromTable.SK on the local PostgreSQL: the rows
-    // go through a temporary table, each row reports what happened to it, and the run's end commits.
+    // go through a temporary table, each row reports what happened to it, and the run's end commits
+    // (a cancelled run's end rolls back).
     [Collection("NativeEngine")]
     public class DataFunctionsExportToDatabaseTests
     {
@@ -44,6 +45,38 @@ namespace PrilaNex.Tests.Net
                 finally
                 {
                     // A failed export leaves its connection's transaction open: roll it back first.
+                    DataFunctions.ConnectionProvider.Complete(OverallRunStatus.Error);
+                    new NpgsqlCommand($"drop table if exists {table}", admin).ExecuteNonQuery();
+                }
+            }
+        }
+
+        [Fact]
+        public void ACancelledRunRollsBackWhatItExported()
+        {
+            Load();
+            var table = "df_cancel_" + Guid.NewGuid().ToString("N");
+            using (var admin = new NpgsqlConnection(TestDb.ServerConnectionString))
+            {
+                admin.Open();
+                new NpgsqlCommand($"create table {table} (id integer primary key, name text, qty double precision)", admin).ExecuteNonQuery();
+                try
+                {
+                    DataFunctions.ConnectionProvider = new ConnectionProvider(null, null, null, null, null, null, null);
+                    object[,] info = {
+                        { "id", "name", "qty" },
+                        { "integer", "text", "double precision" },
+                        { "FALSE", "TRUE", "TRUE" },
+                        { "", "", "" },
+                        { "PRIMARY", "", "" } };
+                    Assert.Equal(new object[] { "INSERT", "INSERT" }, Export(table, info, new object[,] { { 1.0, "pen", 2.0 }, { 2.0, "ink", 3.0 } }));
+                    // The user refused the commit in the log window, or stopped the run.
+                    DataFunctions.ConnectionProvider.Complete(OverallRunStatus.Cancelled);
+
+                    Assert.Equal(0L, new NpgsqlCommand($"select count(*) from {table}", admin).ExecuteScalar());
+                }
+                finally
+                {
                     DataFunctions.ConnectionProvider.Complete(OverallRunStatus.Error);
                     new NpgsqlCommand($"drop table if exists {table}", admin).ExecuteNonQuery();
                 }
