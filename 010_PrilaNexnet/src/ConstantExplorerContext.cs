@@ -68,10 +68,9 @@ namespace PrilaNex.net {
 			private set;
 		}
 		public override void OnMouseSelection(Area area) {
-			// Area rows and columns are shifted down by one before the test, so a selection at
-			// StartRow 5, StartCol 3 is tested as row 4, column 2.
-			int topRow = area.StartRow - 1;
-			int leftCol = area.StartCol - 1;
+			// Area rows and columns are zero-based, like the regions' areas.
+			int topRow = area.StartRow;
+			int leftCol = area.StartCol;
 			Microsoft.Office.Interop.Excel.Worksheet excelSheet = ((Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application).ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet;
 			if (excelSheet == null) {
 				return;
