@@ -261,7 +261,7 @@ namespace PrilaNex.net
 
         public override void SetValue(int row, int col, object value)
         {
-            if(row == 1)
+            if(row == 0)
             {
                 if (context.UseRegex)
                 {
@@ -278,10 +278,10 @@ namespace PrilaNex.net
                         context.UpdateCalcPreviewAndFormula();
                     }), DispatcherPriority.Background);
                 }
-                else
-                {
-                    context.ColumnInfos[col].Format = value as string;
-                }
+            }
+            else if (row == 1)
+            {
+                context.ColumnInfos[col].Format = value as string;
             }
             else if (row == 2)
             {
