@@ -237,7 +237,7 @@ namespace PrilaNex.net
 
 			foreach (var arg in this.Args)
 			{
-				var range = (object)arg.ArgRange as Excel.Range;
+				var range = arg.ArgRange.EvaluatedValue as Excel.Range;
 				if (range != null)
 				{
 					ranges.Add(range);
