@@ -335,11 +335,12 @@ namespace PrilaNex.net
                 var entry = Log.LogEntries.Where(
                     e =>
                     {
-                        // Each entry address is parsed into numbers. The two limits passed in are
-                        // the largest row and column numbers of a sheet.
+                        // Each entry address is parsed into 1-based numbers, one more than the
+                        // zero-based area's. The two limits passed in are the largest row and
+                        // column numbers of a sheet.
                         RefCell.ParseCellReference(e.CellAddress, out string unused, out int row, out int col,
                             out bool absRow, out bool absCol, 1048576, 16384);
-                        return CalculationHelper.CaseInsensitiveComparer.Equals(e.CellSheet, sheetName) && row == row0 && col == col0;
+                        return CalculationHelper.CaseInsensitiveComparer.Equals(e.CellSheet, sheetName) && row == row0 + 1 && col == col0 + 1;
                     }).FirstOrDefault();
                 if (entry != null)
                 {
