@@ -578,7 +578,7 @@ namespace PrilaNex.net
         /// <summary>
         /// Returns -1 when the sheet or cell cannot be found and 0 when the cell is not part of an
         /// array. Otherwise it returns the array's row count plus the rows of continuation cells
-        /// below it. Row and col are zero-based.
+        /// below it. Row and col are 1-based, as Excel's.
         /// </summary>
         public static int GetRowsOfArrayFormula(string sheetName, int row, int col)
         {
@@ -593,8 +593,7 @@ namespace PrilaNex.net
 
             Excel.Range cell = null;
 
-            // Shifted by one because Excel cells are 1-based.
-            if (GetRange(worksheet, row + 1, col + 1, 1, 1, out cell) != ErrorCode.Success)
+            if (GetRange(worksheet, row, col, 1, 1, out cell) != ErrorCode.Success)
                 return -1;
 
             if (cell.Has_Array())
