@@ -596,6 +596,10 @@ namespace PrilaNex.net
                 {
                     oSourceSelectedPosition.Dispose();
                 }
+                foreach (var tempFile in openBooksToTempFile.Values)
+                {
+                    try { IO.File.Delete(tempFile); } catch { }
+                }
                 openBooksToTempFile.Clear();
             }
         }

@@ -67,7 +67,7 @@ namespace PrilaNex.net
                     var tempPath = Path.Combine(PrilaNexNative._getTempDataPath(), "DataFromExcel_" + Guid.NewGuid().ToString() + extension);
                     workbook.SaveCopyAs(tempPath);
 
-                    // We will leave the temp file hanging around, perhaps forever -- lifetime not tied to the calc.
+                    // CompleteCalculation deletes the copy at the end of the calculation.
                     openBooksToTempFile.Add(filePath, tempPath);
                     return tempPath;
                 }
