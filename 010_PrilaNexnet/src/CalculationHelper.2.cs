@@ -135,17 +135,23 @@ namespace PrilaNex.net
                 // The flag is set before the selection change below so that event handlers
                 // triggered by it can tell a calculation is running.
                 ExcelEventHandlers.IsCalculating = true;
-                var workbook = excelApp.ActiveWorkbook;
-                if (workbook != null)
+                try
                 {
-                    dynamic ws = workbook.ActiveSheet;
-                    ws.Select(true);
-                    InitializeDbConnectionProvider();
+                    var workbook = excelApp.ActiveWorkbook;
+                    if (workbook != null)
+                    {
+                        dynamic ws = workbook.ActiveSheet;
+                        ws.Select(true);
+                        InitializeDbConnectionProvider();
+                    }
+                    action();
                 }
-                // The flag is reset only when the action returns normally; the using block still
-                // restores selection and scroll position if it throws.
-                action();
-                ExcelEventHandlers.IsCalculating = false;
+                finally
+                {
+                    // The flag is reset even when the action throws; the using block then
+                    // restores selection and scroll position.
+                    ExcelEventHandlers.IsCalculating = false;
+                }
             }
         }
         #endregion // RunCalculation
