@@ -646,14 +646,13 @@ namespace PrilaNex.net
             catch { }
         }
 
-        static void CreateMissingConfig(Activity activity)
+        static void CreateMissingConfig(Activity activity, string extractPath)
         {
-            var activityPath = Path.Combine(BasePath, activity.Schema, activity.Name);
-            Directory.CreateDirectory(activityPath);
-            var artificialInfo = new LocalActivityInfo { DirectoryPath = activityPath };
+            var artificialInfo = new ActivityInfo();
             artificialInfo.InputInfos = activity.Inputs?.Select(i => JsonConvert.DeserializeObject<ActivityInputInfo>(i.Info)).ToArray();
             artificialInfo.OutputInfos = activity.Outputs?.Select(i => JsonConvert.DeserializeObject<ActivityOutputInfo>(i.Info)).ToArray();
-            artificialInfo.WriteToFile();
+            // Written unhidden: the caller rewrites the file in place.
+            File.WriteAllText(Path.Combine(extractPath, "PrilaNexConfig.json"), JsonConvert.SerializeObject(artificialInfo));
         }
         
         internal static bool VerifyAndFixupDownloadedPackage(Activity activity, string packagePath, string extractPath, out ActivityInfo info)
@@ -661,7 +660,7 @@ namespace PrilaNex.net
             var configFile = Path.Combine(extractPath, "PrilaNexConfig.json");
             
             if (!File.Exists(configFile))
-                CreateMissingConfig(activity);
+                CreateMissingConfig(activity, extractPath);
 
             info = JsonConvert.DeserializeObject<ActivityInfo>(File.ReadAllText(configFile));
             if (info.FileHashes == null)
