@@ -48,7 +48,9 @@ namespace PrilaNex.net {
 
         // Headers and footers add to the same data and template roots and bind with the same store
         // item ID and base path, so their tags sit beside the body's under Root.
-        ProcessFooterHeaders(mainPart, data, root, out error, guid, path);
+        if (!ProcessFooterHeaders(mainPart, data, root, out error, guid, path)) {
+          throw new Exception(error);
+        }
         // Delete each of its Custom XML parts; otherwise, they'll be saved when the document is saved.
         var customXmlPartsToDelete = mainPart.CustomXmlParts.Where(p => XElement.Load(p.GetStream(FileMode.Open)).Name.NamespaceName == d.NamespaceName).ToList();
         // Old parts are found by root namespace and removed before the new ones are added. In the
@@ -96,26 +98,29 @@ namespace PrilaNex.net {
     }
 
     /// <summary>
-    /// The missing-tag tracker starts empty here and is shared across all headers and footers. Each
-    /// ProcessSDT call overwrites error.
+    /// The missing-tag tracker starts empty here and is shared across all headers and footers. The
+    /// first header or footer that fails stops the walk, unsaved, and its error is returned.
     /// </summary>
-    private static void ProcessFooterHeaders(MainDocumentPart mainPart, XElement data, XElement template, out string error, string guid, string path) {
+    private static bool ProcessFooterHeaders(MainDocumentPart mainPart, XElement data, XElement template, out string error, string guid, string path) {
       IEnumerable<FooterPart> footers = mainPart.FooterParts;
       IEnumerable<HeaderPart> headers = mainPart.HeaderParts;
       error = "";
       string premissing = string.Empty;
       foreach (var item in headers) {
         XElement headerRoot = XElement.Load(item.GetStream(FileMode.Open));
-        ProcessSDT(headerRoot, data, template, SDTType.None, out error, guid, path, ref premissing);
+        if (!ProcessSDT(headerRoot, data, template, SDTType.None, out error, guid, path, ref premissing))
+          return false;
         using (Stream f = item.GetStream(FileMode.Create, FileAccess.Write))
           headerRoot.Save(f);
       }
       foreach (var footer in footers) {
         XElement footerRoot = XElement.Load(footer.GetStream(FileMode.Open));
-        ProcessSDT(footerRoot, data, template, SDTType.None, out error, guid, path, ref premissing);
+        if (!ProcessSDT(footerRoot, data, template, SDTType.None, out error, guid, path, ref premissing))
+          return false;
         using (Stream f = footer.GetStream(FileMode.Create, FileAccess.Write))
           footerRoot.Save(f);
       }
+      return true;
     }
 
     /// <summary>

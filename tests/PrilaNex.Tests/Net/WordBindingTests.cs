@@ -9,13 +9,13 @@ using Xunit;
 namespace PrilaNex.Tests.Net
 {
     // WordBinding.CreateWordFile: export to Word turns a template's tagged text controls into
-    // bindings on a data part the add-in later fills; a control without a tag stops it, naming the
-    // tag before it.
+    // bindings on a data part the add-in later fills; a control without a tag, in the body or a
+    // header, stops it, naming the tag before it.
     public class WordBindingTests
     {
         const string W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
-        static string Docx(string body)
+        static string Docx(string body, string header = null)
         {
             string file = Path.Combine(Path.GetTempPath(), "PrilaNexWord" + Guid.NewGuid().ToString("N") + ".docx");
             using (var doc = WordprocessingDocument.Create(file, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
@@ -23,6 +23,9 @@ namespace PrilaNex.Tests.Net
                 var part = doc.AddMainDocumentPart();
                 using (var writer = new StreamWriter(part.GetStream(FileMode.Create)))
                     writer.Write("<w:document xmlns:w=\"" + W + "\"><w:body>" + body + "</w:body></w:document>");
+                if (header != null)
+                    using (var writer = new StreamWriter(part.AddNewPart<HeaderPart>().GetStream(FileMode.Create)))
+                        writer.Write("<w:hdr xmlns:w=\"" + W + "\">" + header + "</w:hdr>");
             }
             return file;
         }
@@ -63,6 +66,18 @@ namespace PrilaNex.Tests.Net
             var error = Assert.Throws<Exception>(() => WordBinding.CreateWordFile(file));
 
             Assert.Equal("Tag after \"Customer\" is missing in the document template.", error.Message);
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void AControlWithoutATagInAHeaderIsRefusedToo()
+        {
+            string file = Docx(TextControl("Customer"), TextControl(null));
+
+            var error = Assert.Throws<Exception>(() => WordBinding.CreateWordFile(file));
+
+            // The headers' tag tracker starts afresh.
+            Assert.Equal("First tag is missing in the document template.", error.Message);
             File.Delete(file);
         }
     }
