@@ -225,10 +225,11 @@ namespace PrilaNex.net
                 {
                     foreach (ListObject table in worksheet.ListObjects)
                     {
-                        // DataBodyRange is null for a table with no data rows; the property access
-                        // below then throws and is logged as UnknownException, which stops the
-                        // remaining tables.
+                        // DataBodyRange is null for a table with no data rows; such a table is
+                        // passed over.
                         Range tableRange = table.DataBodyRange;
+                        if (tableRange == null)
+                            continue;
 
                         // Excel rows and columns are 1-based; the engine receives 0-based
                         // inclusive bounds of the data body only. Example: a body at C5 spanning 3
