@@ -120,7 +120,7 @@ namespace PrilaNex.net
                 SwappedCols[0, 0] = OldTargetRangeRef.Worksheet.Name;
                 SwappedCols[0, 1] = OldTargetRangeRef.Row - 1.0; //zero-based index for range
                 SwappedCols[0, 2] = OldTargetRangeRef.Column - 1.0; //zero-based index for range
-                SwappedCols[0, 3] = OldTargetRangeRef.Row - 1.0; //zero-based index for range
+                SwappedCols[0, 3] = (double)OldTargetRangeRef.Row + OldTargetRangeRef.Rows.Count - 2.0; // zero-based index
                 // Last zero-based column: e.g. column 3 with 4 columns gives 3 + 4 - 2 = 5.
                 SwappedCols[0, 4] = (double)OldTargetRangeRef.Column + OldTargetRangeRef.Columns.Count - 2.0; // zero-based index
 
