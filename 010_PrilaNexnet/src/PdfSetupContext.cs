@@ -437,7 +437,10 @@ namespace PrilaNex.net
         {
             var jarPath = DataFunctions.GetExportPdfContentJarPath();
             // Every export renders into a new folder named by a GUID, so pages of different files
-            // or DPIs never mix. TempFolder always points at the latest render.
+            // or DPIs never mix. TempFolder always points at the latest render; the previous one
+            // is removed (a page image still held open by a loaded image stays).
+            if (TempFolder != null)
+                try { Directory.Delete(TempFolder, true); } catch { }
             TempFolder = Path.Combine(PrilaNexNative._getTempDataPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(TempFolder);
             JsonFileName = "Words";
@@ -474,6 +477,7 @@ namespace PrilaNex.net
                     // again below if the sample itself is the file being shown.
                     LoadTmpImgSrcFromDpi(tempFolder);
                 }
+                try { Directory.Delete(tempFolder, true); } catch { }
             }
 
             if (RunCommand(command, fileName))
@@ -808,6 +812,15 @@ namespace PrilaNex.net
         }
 
         public bool Accepted { get; set; }
+
+        public override void OnClosed()
+        {
+            base.OnClosed();
+            // After OK the caller saves the setup from the latest render, so only a cancelled
+            // setup removes it here.
+            if (!Accepted && TempFolder != null)
+                try { Directory.Delete(TempFolder, true); } catch { }
+        }
 
         public bool IsNew { get; set; }
 
