@@ -132,7 +132,7 @@ namespace PrilaNex.net
         {
             hideWarnings = hideWarningsBox.IsChecked.GetValueOrDefault();
             if (hideWarnings)
-                logGrid.Items.Filter = i => ((CalculationLogEntry)i).Category == StatusCategory.Info;
+                logGrid.Items.Filter = i => ((CalculationLogEntry)i).Category != StatusCategory.Warning;
             else
                 logGrid.Items.Filter = null;
         }
