@@ -380,8 +380,8 @@ namespace PrilaNex.net
                     var quote = Type == "Text" ? "'" : "";
                     defValue = $" DEFAULT({quote}" + (quote == "'" ? Default?.Replace("'", "''") : Default) + $"{quote})";
                 }
-                // SERIAL is appended after the base type.
-                return result + (Identity ? " SERIAL" : "") + (Nullable ? " NULL" : " NOT NULL") + defValue;
+                // An identity column takes SERIAL or BIGSERIAL in place of the base type.
+                return (Identity ? (Type == "BigInteger" ? "BIGSERIAL" : "SERIAL") : result) + (Nullable ? " NULL" : " NOT NULL") + defValue;
             }
 
             bool _Ascii;
@@ -764,7 +764,7 @@ end $$
                 var hasKey = false;
                 foreach (var prop in Columns)
                 {
-                    if (prop.KeyType != "Not a key")
+                    if (prop.Create && prop.KeyType == "Primary")
                     {
                         hasKey = true;
                         break;
@@ -803,8 +803,8 @@ end $$
             var fullTableName = DataFunctions.EscapeIdentifier(SchemaName) + "." + DataFunctions.EscapeIdentifier(TableName);
             var pkName = DataFunctions.EscapeIdentifier("PK_" + SchemaName + "_" + TableName);
 
-            // Columns that are not created are left out of both keys. If every key column is
-            // unticked, the primary key list ends up empty.
+            // Columns that are not created are left out of both keys. Validate requires at least
+            // one created primary key column.
             var primaryKeyElements = string.Join(",", Columns.Where(c => c.Create && c.KeyType == "Primary").Select(c => c.EscapedName));
             var uniqueKeyElements = string.Join(",", Columns.Where(c => c.Create && c.KeyType == "Unique").Select(c => c.EscapedName));
 
