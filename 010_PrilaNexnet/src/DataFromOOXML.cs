@@ -59,9 +59,9 @@ namespace PrilaNex.net
 			{
 				// The original stream is copied to a new temp file so the repair can rewrite the
 				// zip without touching the source file; the copy then becomes the stream this
-				// object owns.
+				// object owns, and the file is deleted when that stream is closed.
 				Stream.Seek(0, SeekOrigin.Begin);
-				FileStream copy = new FileStream(Path.Combine(PrilaNexNative._getTempDataPath(), Guid.NewGuid().ToString() + Path.GetExtension(fileName)), FileMode.Create, FileAccess.ReadWrite);
+				FileStream copy = new FileStream(Path.Combine(PrilaNexNative._getTempDataPath(), Guid.NewGuid().ToString() + Path.GetExtension(fileName)), FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 				Stream.CopyTo(copy);
 				Stream.Close();
 				Stream = copy;
