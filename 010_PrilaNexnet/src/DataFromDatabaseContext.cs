@@ -293,7 +293,7 @@ namespace PrilaNex.net
                     {
                         var type = param.ParamValue.EvaluatedValue.GetType();
                         if (type == typeof(double) || type == typeof(bool))
-                            sb.Append(",").Append(param.ParamValue.EvaluatedValue);
+                            sb.Append(",").Append(Convert.ToString(param.ParamValue.EvaluatedValue, CultureInfo.InvariantCulture));
                         else if (type == typeof(string))
                             sb.Append(",").Append((param.ParamValue.EvaluatedValue as string).AsQuoted());
                         else if (type == typeof(ErrorWrapper))
