@@ -176,9 +176,13 @@ namespace PrilaNex.net
                 if (!string.IsNullOrEmpty(schemaName))
                 {
                     // MySQL compares plain names against information_schema, so each name becomes
-                    // a single-quoted literal with inner quotes doubled. An empty name stays
-                    // empty, which leaves "table_schema = " without a value in the query.
+                    // a single-quoted literal with inner quotes doubled. An empty schema name
+                    // stands for the connection's current database.
                     schemaName = "'" + schemaName.Replace("'", "''") + "'";
+                }
+                else
+                {
+                    schemaName = "DATABASE()";
                 }
                 if (!string.IsNullOrEmpty(tableName))
                 {
@@ -281,6 +285,11 @@ where " + qualifier + @" t.table_name = " + tableName;
                 }
                 else if (databaseType == DatabaseType.Postgre)
                 {
+                    // An empty schema name stands for the connection's current schema.
+                    if (string.IsNullOrEmpty(schemaName))
+                    {
+                        schemaName = "current_schema()";
+                    }
                     // Type names come from pg_attribute through the regclass cast of the quoted
                     // name. Length, nullability and identity come from information_schema. The two
                     // sets are joined on column name.
