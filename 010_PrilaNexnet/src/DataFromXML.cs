@@ -202,13 +202,13 @@ namespace PrilaNex.net
                 // This counts every descendant node, including Data elements, not just Cell
                 // elements.
                 int cellCount = row.Descendants().Count();
-                // An empty row is skipped without advancing the counter.
-                if (cellCount == 0) continue; // rows with no cell's within and a IDX would mess up the row count.
                 string rowIndex = row.Attribute(ss + "Index")?.Value;
                 CurrentRowIndex++;
                 // For example, a row after row 2 that has Index="5" becomes row 5, and the next
                 // row without Index is row 6.
                 if (!string.IsNullOrEmpty(rowIndex)) CurrentRowIndex = (int)ParseNumberOrDate(rowIndex);
+                // An empty row is counted, then skipped.
+                if (cellCount == 0) continue;
 
                 VisitCommand visitCommand = beforeRow(CurrentRowIndex - 1);
                 if (visitCommand == VisitCommand.ABORT) break;
@@ -256,10 +256,10 @@ namespace PrilaNex.net
             foreach (XElement row in Sheet.Descendants().Where(x => x.Name == ss + "Row"))
             {
                 int cellCount = row.Descendants().Count();
-                if (cellCount == 0) continue; // rows with no cell's within and a IDX would mess up the row count.
                 string rowIndexAttr = row.Attribute(ss + "Index")?.Value;
                 rowIndex++;
                 if (!string.IsNullOrEmpty(rowIndexAttr)) rowIndex = (int)ParseNumberOrDate(rowIndexAttr);
+                if (cellCount == 0) continue;
 
                 cellInfo.Row = rowIndex - 1;
                 int colIndex = 0;

@@ -7,8 +7,8 @@ using static PrilaNex.Tests.Net.DataFunctionsEngine;
 
 namespace PrilaNex.Tests.Net
 {
-    // DataFromExcel.SK: a region of a named sheet read from an .xlsx (Open XML reader) and from an
-    // .xls (the POI reader, on NPOI), the same cells either way.
+    // DataFromExcel.SK: a region of a named sheet read from an .xlsx (Open XML reader), from an .xls
+    // (the POI reader, on NPOI) and from a SpreadsheetML .xml, the same cells either way.
     [Collection("NativeEngine")]
     public class DataFunctionsExcelTests
     {
@@ -55,14 +55,39 @@ namespace PrilaNex.Tests.Net
             }
         }
 
-        static object[,] Read(string path)
+        [Fact]
+        public void AnEmptyRowOfSpreadsheetMlStillCountsForTheRowsAfterIt()
+        {
+            Load();
+            var xml = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+            // Excel writes an empty row of custom height as a Row with no cells.
+            File.WriteAllText(xml, "<?xml version=\"1.0\"?><Workbook xmlns=\"urn:schemas-microsoft-com:office:spreadsheet\" xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\">" +
+                "<Worksheet ss:Name=\"Data\"><Table>" +
+                "<Row><Cell><Data ss:Type=\"String\">name</Data></Cell><Cell><Data ss:Type=\"String\">qty</Data></Cell></Row>" +
+                "<Row ss:Height=\"30\"/>" +
+                "<Row><Cell><Data ss:Type=\"String\">pen</Data></Cell><Cell><Data ss:Type=\"Number\">2</Data></Cell></Row>" +
+                "<Row><Cell><Data ss:Type=\"String\">ink</Data></Cell><Cell><Data ss:Type=\"Number\">3.5</Data></Cell></Row>" +
+                "</Table></Worksheet></Workbook>");
+            try
+            {
+                Assert.Equal(new object[,] { { "pen", 2.0 }, { "ink", 3.5 } }, Read(xml, new Area(2, 3, 0, 1)));
+            }
+            finally
+            {
+                File.Delete(xml);
+            }
+        }
+
+        static object[,] Read(string path) => Read(path, new Area(0, 2, 0, 1));
+
+        static object[,] Read(string path, Area region)
         {
             using (var sheetName = new ExpressionValue())
             using (var options = new ExpressionValue())
             using (var result = new ExpressionValue())
             {
                 sheetName.SetScalarValue("Data");
-                var code = DataFunctions.GetDataFromExcel(IntPtr.Zero, path, null, sheetName.Address, 1, 0, new Area(0, 2, 0, 1), result.Address, options.Address,
+                var code = DataFunctions.GetDataFromExcel(IntPtr.Zero, path, null, sheetName.Address, 1, 0, region, result.Address, options.Address,
                     0, 0, 0, 1, 0, out _, out _, out int status);
                 Assert.Equal(ErrorCode.Success, code);
                 Assert.Equal(0, status);
