@@ -180,9 +180,12 @@ namespace PrilaNex.net
                 errorMessageLength = 0;
                 string errorMessage;
                 object queueHandle;
-                // A malformed activityUniqueId makes the Guid constructor throw here, before the
-                // guarded lookup below runs.
-                Guid guid = new Guid(activityUniqueId);
+                // A malformed activityUniqueId matches no activity.
+                if (!Guid.TryParse(activityUniqueId, out Guid guid))
+                {
+                    StringMarshaler.SendToNative("There is no activity with the specified unique id", out errorMessagePtr, out errorMessageLength);
+                    return -97005L;
+                }
                 ActivityInput[] activityInputInfos;
                 try
                 {
@@ -286,10 +289,19 @@ namespace PrilaNex.net
                 // append may change both the body and isHtml.
                 if (!string.IsNullOrEmpty(inReplyToPath))
                 {
-                    emailDetails = DataFunctions.GetEmailDetails(PrilaNexNative._resolveFilePath(argsPtr, inReplyToPath, FileAccessPurpose.Read, 0), true, true, string.Empty, string.Empty);
-                    if (appendTrail != 0)
+                    try
                     {
-                        DataFunctions.AppendTrailToEmailBody(ref emailBody, ref isHtml, emailDetails);
+                        emailDetails = DataFunctions.GetEmailDetails(PrilaNexNative._resolveFilePath(argsPtr, inReplyToPath, FileAccessPurpose.Read, 0), true, true, string.Empty, string.Empty);
+                        if (appendTrail != 0)
+                        {
+                            DataFunctions.AppendTrailToEmailBody(ref emailBody, ref isHtml, emailDetails);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.LogException(LogSeverity.Warning, e, "Error reading the email to reply to at " + inReplyToPath);
+                        DataFunctions.ReportStatus(argsPtr, -999999, e.Message);
+                        return 0;
                     }
                 }
                 MimeKit.BodyBuilder bodyBuilder = new MimeKit.BodyBuilder();
@@ -339,41 +351,41 @@ namespace PrilaNex.net
                 }
                 string text4 = "";
                 ExpressionValue expressionValue4 = new ExpressionValue(emailAttachments);
-                if (expressionValue4.IsArray)
-                {
-                    // Each attachment row is laid out as path, MIME type, display name. An
-                    // unparsable or missing type falls back to MimeKit's guess from the file. A
-                    // nonempty name replaces both the Content-Type name and the disposition file
-                    // name.
-                    for (int i = 0; i < expressionValue4.Rows; i++)
-                    {
-                        text4 = (expressionValue4.GetArrayCellValue(i, 0) as string);
-                        string text5 = expressionValue4.GetArrayCellValue(i, 1) as string;
-                        string text6 = expressionValue4.GetArrayCellValue(i, 2) as string;
-                        MimeKit.MimeEntity mimeEntity;
-                        if ((text5 != null) && MimeKit.ContentType.TryParse(text5, out MimeKit.ContentType contentType))
-                        {
-                            mimeEntity = bodyBuilder.Attachments.Add(text4, contentType);
-                        }
-                        else
-                        {
-                            mimeEntity = bodyBuilder.Attachments.Add(text4);
-                        }
-                        if (!string.IsNullOrEmpty(text6))
-                        {
-                            mimeEntity.ContentType.Name = text6;
-                            mimeEntity.ContentDisposition.FileName = text6;
-                        }
-                    }
-                }
                 try
                 {
+                    if (expressionValue4.IsArray)
+                    {
+                        // Each attachment row is laid out as path, MIME type, display name. An
+                        // unparsable or missing type falls back to MimeKit's guess from the file. A
+                        // nonempty name replaces both the Content-Type name and the disposition file
+                        // name.
+                        for (int i = 0; i < expressionValue4.Rows; i++)
+                        {
+                            text4 = (expressionValue4.GetArrayCellValue(i, 0) as string);
+                            string text5 = expressionValue4.GetArrayCellValue(i, 1) as string;
+                            string text6 = expressionValue4.GetArrayCellValue(i, 2) as string;
+                            MimeKit.MimeEntity mimeEntity;
+                            if ((text5 != null) && MimeKit.ContentType.TryParse(text5, out MimeKit.ContentType contentType))
+                            {
+                                mimeEntity = bodyBuilder.Attachments.Add(text4, contentType);
+                            }
+                            else
+                            {
+                                mimeEntity = bodyBuilder.Attachments.Add(text4);
+                            }
+                            if (!string.IsNullOrEmpty(text6))
+                            {
+                                mimeEntity.ContentType.Name = text6;
+                                mimeEntity.ContentDisposition.FileName = text6;
+                            }
+                        }
+                    }
                     message.Body = bodyBuilder.ToMessageBody();
                 }
                 catch (Exception e)
                 {
-                    // text4 holds the last attachment path processed, which is not always the one
-                    // that failed.
+                    // An attachment that cannot be read fails while it is added, so text4 holds
+                    // its path.
                     Logger.LogException(LogSeverity.Warning, e, "Error creating attachment for file at " + text4);
                     DataFunctions.ReportStatus(argsPtr, -98007, "The Attachments are not valid");
                     return 0;
@@ -1757,9 +1769,6 @@ namespace PrilaNex.net
                 if (num2 > 0)
                 {
                     listener.ReportStatus("", 0, 0, 999999, StatusCategory.Warning, "Some output file(s) were not generated", 1);
-                    // A missing file still makes this return false, so the caller stops before
-                    // outputs are reported.
-                    return false;
                 }
             }
             return true;

@@ -119,6 +119,50 @@ namespace PrilaNex.Tests.Runner
             }
         }
 
+        // A StartActivity.SK cell given the activity's name where its id belongs, and a SendEmail.SK cell replying to a mail
+        // file that is not there, each fail in their own cell with their status; the run goes on and ends SucceededWarn.
+        [Fact]
+        public void AMalformedActivityIdAndAMissingReplyToFailOnlyTheirCells()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            using (var fresh = new FreshDatabase())
+            {
+                long runId;
+                string folder;
+                using (var conn = fresh.Open())
+                {
+                    var db = fresh.Context(conn);
+                    db.CreateActivitySchema("Sales", "Sales");
+                    var book = new HSSFWorkbook();
+                    var sheet = book.CreateSheet("Sales");
+                    sheet.CreateRow(0).CreateCell(0).SetCellFormula("StartActivity.SK(\"Sales follow-up\",\"Sales follow-up\")");
+                    sheet.CreateRow(1).CreateCell(0).SetCellFormula("SendEmail.SK(\"runner@example.com\",\"bob@example.com\",\"Re: orders\",\"Noted.\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"orders.eml\")");
+                    var a = db.CreateActivityAsync("Sales replies", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(book), null,
+                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
+                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                }
+                try
+                {
+                    var runner = Runner(fresh);
+                    runner.DoWork(runner.GetWork(1, 0, out _).Single(), CancellationToken.None, _ => { });
+
+                    using (var conn = fresh.Open())
+                    {
+                        var run = fresh.Context(conn).GetActivityRunAsync(runId).Result;
+                        Assert.Equal(ActivityRunStatus.SucceededWarn, run.Status);
+                        Assert.Equal(new[] { (0, 97005), (1, 999999) }, run.LogEntries.Where(e => e.StatusCode != 0).Select(e => (e.Row, e.StatusCode)));
+                    }
+                }
+                finally
+                {
+                    if (Directory.Exists(folder))
+                        Directory.Delete(folder, true);
+                    Workbook.Initialize(Path.GetTempPath(), bin);
+                }
+            }
+        }
+
         // A package the runner cannot load is marked InternalError when acquired; its run ends Failed, not left running.
         [Fact]
         public void ARunWhosePackageCannotBeLoadedEndsFailed()
