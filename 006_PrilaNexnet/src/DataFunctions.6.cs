@@ -84,7 +84,7 @@ namespace PrilaNex.net
                     try
                     {
                         using ( TextReader reader = new StringReader ( fileLocation ) )
-                        using ( var jReader = new JsonTextReader ( reader ) )
+                        using ( var jReader = new JsonTextReader ( reader ) { DateParseHandling = DateParseHandling.None } )
                         {
                             root = JToken.Load ( jReader );
                         }
@@ -500,8 +500,8 @@ namespace PrilaNex.net
                 case JTokenType.Undefined:
                     return null;
                 default:
-                    // Strings, dates (left unparsed for files) and nested objects or arrays come
-                    // out as their JSON text.
+                    // Strings, dates (left unparsed) and nested objects or arrays come out as
+                    // their JSON text.
                     return token.ToString ();
             }
         }
@@ -735,16 +735,6 @@ namespace PrilaNex.net
                         messageIdIndex = rowIndex;
                 }
 
-                // Body extraction gets its own fresh folder per call so files from different calls
-                // never collide.
-                if ( htmlBodyIndex >= 0 || txtBodyIndex >= 0 )
-                {
-                    attachmentsHtmlPath = Path.Combine ( PrilaNexNative._getTempDataPath (), Guid.NewGuid ().ToString () );
-                    if ( !Directory.Exists ( attachmentsHtmlPath ) )
-                        Directory.CreateDirectory ( attachmentsHtmlPath );
-                }
-
-
                 // Attachments share the temp data root; each attachment later gets its own GUID
                 // subfolder inside it.
                 if ( attNameIndex >= 0 || attPathIndex >= 0 )
@@ -771,6 +761,14 @@ namespace PrilaNex.net
                     // row, with no error message.
                     if ( header is string filePath && filePath.Length > 0 )
                     {
+                        // Body extraction gets its own fresh folder per mail so the body files of
+                        // different mails never collide.
+                        if ( htmlBodyIndex >= 0 || txtBodyIndex >= 0 )
+                        {
+                            attachmentsHtmlPath = Path.Combine ( PrilaNexNative._getTempDataPath (), Guid.NewGuid ().ToString () );
+                            if ( !Directory.Exists ( attachmentsHtmlPath ) )
+                                Directory.CreateDirectory ( attachmentsHtmlPath );
+                        }
                         var actualFilePath = PrilaNexNative._resolveFilePath(argsPtr, filePath, FileAccessPurpose.Read, 0);
                         // Only the first failing file sets the message and code; later failures
                         // are silently counted as missing data.

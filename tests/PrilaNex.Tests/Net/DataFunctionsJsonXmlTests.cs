@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using PrilaNex.net;
 using Xunit;
 using static PrilaNex.Tests.Net.DataFunctionsEngine;
@@ -7,6 +8,7 @@ using static PrilaNex.Tests.Net.DataFunctionsEngine;
 namespace PrilaNex.Tests.Net
 {
     // DataFromJson.SK and DataFromXml.SK: a root path picks the rows, column paths pick the cells.
+    // DataFromEmail.SK: a row for each mail file, with the details asked for.
     [Collection("NativeEngine")]
     public class DataFunctionsJsonXmlTests
     {
@@ -26,6 +28,20 @@ namespace PrilaNex.Tests.Net
                 Assert.Equal(2, cells.GetLength(0));
                 Assert.Equal(1.0, cells[0, 0]);
                 Assert.Equal("ink", cells[1, 1]);
+            }
+        }
+
+        // A date string is text in inline JSON as it is in a file: left as written, whatever the culture.
+        [Fact]
+        public void InlineJsonKeepsADateStringAsWritten()
+        {
+            Load();
+            using (var headers = Array(new object[,] { { "d" } }))
+            using (var result = new ExpressionValue())
+            {
+                DataFunctions.QueryJsonFile(IntPtr.Zero, "[{\"d\":\"2020-01-02T00:00:00\"}]", out _, "$[*]", headers.Address, 1, result.Address, out _, out _, out int status);
+                Assert.Equal(0, status);
+                Assert.Equal("2020-01-02T00:00:00", Cells(result)[0, 0]);
             }
         }
 
@@ -54,6 +70,36 @@ namespace PrilaNex.Tests.Net
             finally
             {
                 File.Delete(path);
+            }
+        }
+
+        // Each mail's text body goes to a file of its own.
+        [Fact]
+        public void EachMailGivesItsOwnTextBodyFile()
+        {
+            Load();
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                foreach (var name in new[] { "first", "second" })
+                    File.WriteAllText(Path.Combine(folder, name + ".eml"), $"From: a@example.com\r\nTo: b@example.com\r\nSubject: {name}\r\nContent-Type: text/plain\r\n\r\nThe {name} body.\r\n");
+                using (var files = Array(new object[,] { { Path.Combine(folder, "first.eml") }, { Path.Combine(folder, "second.eml") } }))
+                using (var details = Array(new object[,] { { "TextBody" } }))
+                using (var result = new ExpressionValue())
+                {
+                    var code = DataFunctions.GetDataFromEmail(IntPtr.Zero, files.Address, details.Address, result.Address, out int status, out _, out _);
+                    Assert.Equal(ErrorCode.Success, code);
+                    Assert.Equal(0, status);
+                    var cells = Cells(result);
+                    Assert.Equal(new[] { "The first body.", "The second body." }, new[] { cells[0, 0], cells[1, 0] }.Select(f => File.ReadAllText((string)f).TrimEnd()));
+                    foreach (var body in cells)
+                        Directory.Delete(Path.GetDirectoryName((string)body), true);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
     }
