@@ -640,7 +640,7 @@ namespace PrilaNex.net
 				{
 					if (child is XmlText)
 					{
-						if (child.Value == element.Value)
+						if (child == element)
 							index = i;
 						++i;
 					}

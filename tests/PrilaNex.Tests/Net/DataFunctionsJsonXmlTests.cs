@@ -73,6 +73,21 @@ namespace PrilaNex.Tests.Net
             }
         }
 
+        // Without column paths each child of a row is a column: two text nodes of the same value are two columns.
+        [Fact]
+        public void XmlRowWithEqualTextSiblingsGivesAColumnForEach()
+        {
+            Load();
+            using (var result = new ExpressionValue())
+            {
+                var code = DataFunctions.QueryXmlFile(IntPtr.Zero, "<rows><row>x<b>y</b>x</row></rows>", out _, "/rows/row", IntPtr.Zero, 0, IntPtr.Zero, result.Address, out _, out _, out int status);
+                Assert.Equal(ErrorCode.Success, code);
+                Assert.Equal(0, status);
+                var cells = Cells(result);
+                Assert.Equal(new[] { "b=y", "text()[1]=x", "text()[2]=x" }, Enumerable.Range(0, cells.GetLength(1)).Select(c => cells[0, c] + "=" + cells[1, c]).OrderBy(c => c));
+            }
+        }
+
         // Each mail's text body goes to a file of its own.
         [Fact]
         public void EachMailGivesItsOwnTextBodyFile()
