@@ -41,7 +41,7 @@ namespace PrilaNex.net
 
             var sel = string.IsNullOrEmpty(selector) ? "$('table')" : selector;
 
-            // The root chain must start with $ or jquery; each call then works on the CQ returned
+            // The root chain must start with $ or jQuery; each call then works on the CQ returned
             // by the call before it.
             if (JQueryCall.ParseChain(calls, sel, true, out pos))
             {
@@ -648,7 +648,7 @@ namespace PrilaNex.net
 
         private class JQueryCall
         {
-            private static Regex rootFnRegex = new Regex(@"(\$|jquery)\s*");
+            private static Regex rootFnRegex = new Regex(@"(\$|jQuery)\s*");
             private static Regex fnRegex = new Regex(@"([A-Za-z_][A-Za-z_0-9]*)\s*");
 
             public string Function;
@@ -678,7 +678,7 @@ namespace PrilaNex.net
                         r = rootFnRegex;
                     }
 
-                    // Only the first name may be $ or jquery; every later name must be an
+                    // Only the first name may be $ or jQuery; every later name must be an
                     // identifier.
                     root = false;
 

@@ -30,6 +30,19 @@ namespace PrilaNex.Tests.Net
         }
 
         [Fact]
+        public void JQueryRootPicksTheTableAsDollarDoes()
+        {
+            Load();
+            using (var patterns = new ExpressionValue())
+            using (var result = new ExpressionValue())
+            {
+                DataFunctions.QueryHtmlFile(IntPtr.Zero, Page, out _, 0, "jQuery('#a')", patterns.Address, 1, result.Address, out _, out _, out int status);
+                Assert.Equal(0, status);
+                Assert.Equal("1", Cells(result)[1, 1]);
+            }
+        }
+
+        [Fact]
         public void SelectorWithoutTablesGivesNaAndItsStatus()
         {
             Load();
