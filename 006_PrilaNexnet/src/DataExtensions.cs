@@ -257,7 +257,8 @@ namespace PrilaNex.net
 }
 
     /// <summary>
-    /// Parses a SQL type string such as "varchar(50)" into BaseType "varchar" and Length 50.
+    /// Parses a SQL type string such as "varchar(50)" into BaseType "varchar" and Length 50. A
+    /// size that is not one number, as in "decimal(18,2)", leaves Length at -1.
     /// </summary>
     public class DbColumnInfo
     {
@@ -272,9 +273,9 @@ namespace PrilaNex.net
             {
                 Length = -1;
             }
-            else if (parenIndex != -1 && !Type.StartsWith("float", StringComparison.InvariantCultureIgnoreCase))
+            else if (parenIndex != -1 && !Type.StartsWith("float", StringComparison.InvariantCultureIgnoreCase) && int.TryParse(Between(type, "(", ")"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int length))
             {
-                Length = Convert.ToInt32(Between(type, "(", ")"));
+                Length = length;
             }
 
             EscapedName = EscapeIdentifier(name);

@@ -51,6 +51,32 @@ namespace PrilaNex.Tests.Net
             }
         }
 
+        // A column info can type a column with precision and scale, as SQL Server's gives decimal(18,2).
+        [Fact]
+        public void UpsertTakesATypeWithPrecisionAndScale()
+        {
+            Load();
+            var table = "df_export_" + Guid.NewGuid().ToString("N");
+            using (var admin = new NpgsqlConnection(TestDb.ServerConnectionString))
+            {
+                admin.Open();
+                new NpgsqlCommand($"create table {table} (id integer primary key, name text, qty numeric(10,2))", admin).ExecuteNonQuery();
+                try
+                {
+                    DataFunctions.ConnectionProvider = new ConnectionProvider(null, null, null, null, null, null, null);
+                    object[,] info = { { "id", "name", "qty" }, { "integer", "text", "numeric(10,2)" }, { "FALSE", "TRUE", "TRUE" }, { "", "", "" }, { "PRIMARY", "", "" } };
+                    Assert.Equal(new object[] { "INSERT", "INSERT" }, Export(table, info, new object[,] { { 1.0, "pen", 2.5 }, { 2.0, "ink", 0.25 } }));
+                    DataFunctions.ConnectionProvider.Complete(OverallRunStatus.Success);
+                    Assert.Equal("1:2.50,2:0.25", new NpgsqlCommand($"select string_agg(id || ':' || qty, ',' order by id) from {table}", admin).ExecuteScalar());
+                }
+                finally
+                {
+                    DataFunctions.ConnectionProvider.Complete(OverallRunStatus.Error);
+                    new NpgsqlCommand($"drop table if exists {table}", admin).ExecuteNonQuery();
+                }
+            }
+        }
+
         [Fact]
         public void ACancelledRunRollsBackWhatItExported()
         {
