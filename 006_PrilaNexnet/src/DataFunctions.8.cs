@@ -114,9 +114,6 @@ namespace PrilaNex.net
                 else
                     npoiWorkbook = new HSSFWorkbook();
 
-                // From this point the destination file is truncated. If an exception occurs before
-                // write, the file is left empty.
-                var fileout = new FileOutputStream(destPath);
                 ExpressionValue values = new ExpressionValue(valuesPtr);
                 ExpressionValue Options = null;
                 if (options != IntPtr.Zero)
@@ -330,7 +327,7 @@ namespace PrilaNex.net
                                     // and 5.
                                     var rel = headerRows + 3 + footerRows + r - lastRow;
                                     rangeRow = optionsSheet.Row(optionsArea.StartRow + rel + 1);
-                                    outRow = outSheet.createRow(rel + row);
+                                    outRow = outSheet.createRow(r + row);
                                 }
                                 else
                                 {
@@ -360,7 +357,7 @@ namespace PrilaNex.net
                                         if (hasHeaderRow && r < headerRows)
                                         {
                                             value = Options.GetArrayCellValue(r, c);
-                                            var targetRange = optionsSheet.Cells[optionsArea.StartRow + r, optionsArea.StartCol + c + 1];
+                                            var targetRange = optionsSheet.Cells[optionsArea.StartRow + r + 1, optionsArea.StartCol + c + 1];
                                             if ((targetRange.Value) is DateTime)
                                             {
                                                 isDate = true;
@@ -371,7 +368,7 @@ namespace PrilaNex.net
                                         {
                                             var rel = headerRows + 3 + footerRows + r - lastRow;
                                             value = Options.GetArrayCellValue(rel, c);
-                                            var targetRange = optionsSheet.Cells[optionsArea.StartRow + rel, optionsArea.StartCol + c + 1];
+                                            var targetRange = optionsSheet.Cells[optionsArea.StartRow + rel + 1, optionsArea.StartCol + c + 1];
                                             format = targetRange.Style.Numberformat.Format;
                                             if ((targetRange.Value) is DateTime)
                                             {
@@ -388,7 +385,7 @@ namespace PrilaNex.net
                                             }
 
 
-                                            var targetRange = setupSheet.Cells[formatArea.StartRow + r, formatArea.StartCol + c + 1];
+                                            var targetRange = setupSheet.Cells[formatArea.StartRow + rowIndexRel + 1, formatArea.StartCol + c + 1];
 
                                             format = targetRange.Style.Numberformat.Format;
                                             if ((targetRange.Value) is DateTime)
@@ -484,9 +481,9 @@ namespace PrilaNex.net
                             HSSFCellStyle stylecell = npoiWorkbook.createCellStyle();
                             ExportSheetsImpl.NpoiValue(argsPtr, values.ScalarValue
                                                     , 27005
-                                                    , outSheet.getRow(row + 1),
+                                                    , outSheet.getRow(row) ?? outSheet.createRow(row),
                                                     stylecell,
-                                                    col + 1, false, false, false);
+                                                    col, false, false, false);
 
                         }
                     }
@@ -496,8 +493,16 @@ namespace PrilaNex.net
                     {
                         outSheet.protectSheet(password);
                     }
-                    npoiWorkbook.write(fileout);
-                    fileout.close();
+                    // The destination is opened only now, so a failed export leaves it as it was.
+                    var fileout = new FileOutputStream(destPath);
+                    try
+                    {
+                        npoiWorkbook.write(fileout);
+                    }
+                    finally
+                    {
+                        fileout.close();
+                    }
                 }
             });
         }
@@ -739,7 +744,7 @@ namespace PrilaNex.net
                                         string format = Options.GetArrayCellValue(1, j) as string;
                                         if (cellValue is string)
                                         {
-                                            if (format.StartsWith("Character", StringComparison.InvariantCulture))
+                                            if (format.StartsWith("Character", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 // charLength stays 0 for a type that starts with
                                                 // "Character" but was not given as Character(width).
@@ -766,7 +771,7 @@ namespace PrilaNex.net
                                         else if (values.GetArrayCellValueType(i, j) == CellValueType.Number)
                                         {
 
-                                            if (string.Equals(format, "Date", StringComparison.InvariantCulture))
+                                            if (string.Equals(format, "Date", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 // 1 and 2958465 are the OLE Automation serial
                                                 // numbers for 1 Jan 1900 and 31 Dec 9999, the range
@@ -780,7 +785,7 @@ namespace PrilaNex.net
                                                 // month names or field order.
                                                 cellValue = "'" + DateTime.FromOADate((double)cellValue).ToString("dd/MMM/yyyy", CultureInfo.InvariantCulture) + "'";
                                             }
-                                            else if (format.StartsWith("Numeric", StringComparison.InvariantCulture))
+                                            else if (format.StartsWith("Numeric", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 if (decimalFormats[j] != null)
                                                 {
@@ -811,7 +816,7 @@ namespace PrilaNex.net
                                         else if (values.GetArrayCellValueType(i, j) == CellValueType.Boolean)
                                         {
 
-                                            if (!string.Equals(format, "Logical", StringComparison.InvariantCulture))
+                                            if (!string.Equals(format, "Logical", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 throw new FunctionStatusException(-111002, helper.ErrorMessage(cellValue, fieldOut, i, j, format, null));
 

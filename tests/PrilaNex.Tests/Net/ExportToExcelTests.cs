@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using OfficeOpenXml;
 using PrilaNex.Engine;
@@ -16,9 +17,9 @@ namespace PrilaNex.Tests.Net
     {
         /// <summary>
         /// Sheet Sales holding the cells, formatted by format, is exported by export (the engine's
-        /// model, the package, the file to write); check reads the file written.
+        /// model, the package, the file to write); check reads the .xlsx written (an .xls is read by export).
         /// </summary>
-        static void Export(object[,] cells, Action<Worksheet> format, Action<IntPtr, IntPtr, string> export, Action<ExcelPackage> check)
+        static void Export(object[,] cells, Action<Worksheet> format, Action<IntPtr, IntPtr, string> export, Action<ExcelPackage> check, string extension = ".xlsx")
         {
             Load();
             Microsoft.Office.Interop.Excel.Workbook book = new Application().Workbooks.Add();
@@ -30,12 +31,13 @@ namespace PrilaNex.Tests.Net
             format(sheet);
             IntPtr handle = EngineExport.Book(book);
             IntPtr package = EngineExport.Package(handle);
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
             try
             {
                 export(handle, package, path);
-                using (var written = new ExcelPackage(new FileInfo(path)))
-                    check(written);
+                if (check != null)
+                    using (var written = new ExcelPackage(new FileInfo(path)))
+                        check(written);
             }
             finally
             {
@@ -70,6 +72,43 @@ namespace PrilaNex.Tests.Net
                 Assert.Equal("FFFFFF00", totals.Cells[2, 1].Style.Fill.BackgroundColor.Rgb);
                 Assert.Equal("#,##0.00", totals.Cells[2, 2].Style.Numberformat.Format);
             });
+        }
+
+        // A range goes to an .xls below the two header rows of its options and above their footer row, each row with the
+        // number format of its own row of the range or options; a single value goes to the first cell of another sheet.
+        // An export that fails (a blank column flag) leaves the file as it was.
+        [Fact]
+        public void ARangeWithItsHeaderAndFooterAndASingleValueExportedToXls()
+        {
+            Export(new object[,] { { "North", 1250.5 }, { "South", 99.25 }, { null, null }, { "Region", "Amount" }, { "", "EUR" }, { true, true }, { "", "" }, { true, true }, { "Total", 1349.75 } }, sheet =>
+            {
+                sheet.Cells[1, 2].NumberFormat = "0.0";
+                sheet.Cells[2, 2].NumberFormat = "0.000";
+                sheet.Cells[4, 2].NumberFormat = "@";
+                sheet.Cells[9, 2].NumberFormat = "#,##0.00";
+            }, (handle, package, path) =>
+            {
+                ErrorCode ExportTo(string sheetName, ExpressionValue values, ExpressionValue options) => DataFunctions.ExportRangeToExcel(IntPtr.Zero, package, "Sales", values.Address, new Area(0, 1, 0, 1),
+                    path, sheetName, null, 0, null, 0, IntPtr.Zero, 1, options.Address, 2, 1, "Sales", new Area(3, 8, 0, 1), IntPtr.Zero, IntPtr.Zero, handle, IntPtr.Zero, IntPtr.Zero, 0, out _, out _, out _);
+                using (var values = Array(new object[,] { { "North", 1300.25 }, { "South", 99.5 } }))
+                using (var options = Array(new object[,] { { "Region", "Amount" }, { "", "EUR" }, { true, true }, { "", "" }, { true, true }, { "Total", 1399.75 } }))
+                using (var blankColumnFlag = Array(new object[,] { { "Region", "Amount" }, { "", "EUR" }, { true, true }, { "", "" }, { true, null }, { "Total", 1399.75 } }))
+                using (var single = new ExpressionValue())
+                {
+                    single.SetScalarValue(42.0);
+                    Assert.Equal(ErrorCode.Success, ExportTo("Totals", values, options));
+                    Assert.Equal(ErrorCode.Success, ExportTo("Answer", single, options));
+                    Assert.NotEqual(ErrorCode.Success, ExportTo("Answer", values, blankColumnFlag));
+                }
+                using (var file = File.OpenRead(path))
+                {
+                    var book = new NPOI.HSSF.UserModel.HSSFWorkbook(file);
+                    var amounts = Enumerable.Range(0, 5).Select(r => book.GetSheet("Totals").GetRow(r).GetCell(1)).ToList();
+                    Assert.Equal(new object[] { "Amount", "EUR", 1300.25, 99.5, 1399.75 }, amounts.Select(c => c.CellType == NPOI.SS.UserModel.CellType.Numeric ? (object)c.NumericCellValue : c.StringCellValue));
+                    Assert.Equal(new[] { "@", "General", "0.0", "0.000", "#,##0.00" }, amounts.Select(c => c.CellStyle.GetDataFormatString()));
+                    Assert.Equal(42.0, book.GetSheet("Answer").GetRow(0).GetCell(0).NumericCellValue);
+                }
+            }, null, ".xls");
         }
 
         // A sheet goes to a new .xlsx under its new name, its first row as footer (moved below the used rows).
