@@ -268,7 +268,7 @@ namespace PrilaNex.net
 							// first.
 							TemplatePrint templatePrintPtrToRemove = templatePrintArrayPtr.getTemplatePrintElement(templatePrintArrayCount - 1);
 							if (appendDown){
-	    							WriteToOut(templatePrintPtrToRemove.printArea.EndRow - templatePrintPtrToRemove.printArea.StartRow, templatePrintPtrToRemove.printArea.EndCol - templatePrintPtrToRemove.printArea.StartCol, ref transPreGap);
+	    							WriteToOut(templatePrintPtrToRemove.printArea.Rows, templatePrintPtrToRemove.printArea.Cols, ref transPreGap);
 							}
 							startRow = startRow - templatePrintPtrToRemove.printArea.StartRow;
 							startCol = startCol - templatePrintPtrToRemove.printArea.StartCol;
@@ -527,7 +527,7 @@ namespace PrilaNex.net
 										// = 5.
 										int curOrigRowInd1 = headerRows + 3 + footerRows + (i - valuesRows);
 										srcRow = optionsSheetPtr.Row(optionsArea.StartRow + curOrigRowInd1 + 1);
-										outRow = outSheet.Row(curOrigRowInd1 + startRow + 1);
+										outRow = outSheet.Row(i + startRow + 1);
 									}
 									else
 									{

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Excel;
 using OfficeOpenXml;
 using PrilaNex.Engine;
@@ -71,6 +72,28 @@ namespace PrilaNex.Tests.Net
                 Assert.True(totals.Cells[1, 2].Style.Font.Bold);
                 Assert.Equal("FFFFFF00", totals.Cells[2, 1].Style.Fill.BackgroundColor.Rgb);
                 Assert.Equal("#,##0.00", totals.Cells[2, 2].Style.Numberformat.Format);
+            });
+        }
+
+        // The footer row of the options goes below the range's rows with the height of its own row.
+        [Fact]
+        public void ARangeExportedToXlsxTakesItsFooterRowHeight()
+        {
+            Export(new object[,] { { "North", 1250.5 }, { "South", 99.25 }, { null, null }, { true, true }, { "", "" }, { true, true }, { "Total", 1349.75 } }, sheet => { }, (handle, package, path) =>
+            {
+                // The host's height of the footer row, as the engine's package of the host's workbook has it.
+                ((OfficeOpenXml.Fork.ExcelPackage)GCHandle.FromIntPtr(package).Target).Workbook.Worksheets["Sales"].Row(7).Height = 30;
+                using (var values = Array(new object[,] { { "North", 1300.25 }, { "South", 99.5 } }))
+                using (var options = Array(new object[,] { { true, true }, { "", "" }, { true, true }, { "Total", 1399.75 } }))
+                {
+                    var code = DataFunctions.ExportRangeToExcel(IntPtr.Zero, package, "Sales", values.Address, new Area(0, 1, 0, 1), path, "Totals", null, (int)Sk2BoolValues.True, null, 0,
+                        IntPtr.Zero, 0, options.Address, 0, 1, "Sales", new Area(3, 6, 0, 1), IntPtr.Zero, IntPtr.Zero, handle, IntPtr.Zero, IntPtr.Zero, (int)Sk2BoolValues.False, out _, out _, out _);
+                    Assert.Equal(ErrorCode.Success, code);
+                }
+            }, written =>
+            {
+                var totals = written.Workbook.Worksheets["Totals"];
+                Assert.Equal(new object[] { "Total", 30.0 }, new object[] { totals.Cells[3, 1].Value, totals.Row(3).Height });
             });
         }
 
