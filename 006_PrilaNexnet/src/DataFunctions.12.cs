@@ -341,9 +341,6 @@ namespace PrilaNex.net
                 // images from different files never mix.
                 for(int i = 0; fileNamesRange != null  && i < fileNamesRange.Rows; i++)
                 {
-                    string tempDataPath = PrilaNexNative._getTempDataPath();
-                    string tempFolder = Path.Combine(tempDataPath, Guid.NewGuid().ToString("N"));
-                    Directory.CreateDirectory(tempFolder);
                     // A single scalar file name is processed once per row of the range. Empty
                     // names are skipped and produce no rows.
                     var filename = (fileNamesRange.IsArray ? fileNamesRange.GetArrayCellValue(i, 0) : fileNamesRange.ScalarValue) as string;
@@ -358,99 +355,108 @@ namespace PrilaNex.net
                             return ErrorCode.FileDoesntExist;
                         }
 
-                        // The passwords follow the file names row for row. A scalar password
-                        // applies to every file, and a null or empty one omits the -password
-                        // switch.
-                        var password = (passwordsRange == null ? null : (passwordsRange.IsArray ? passwordsRange.GetArrayCellValue(i, 0) : passwordsRange.ScalarValue)) as string;
-                        double dpi = template.dpi;
-                        // A template dpi of zero or less falls back to 96. The page images are
-                        // rendered at this dpi, and template areas are matched against those
-                        // images.
-                        if (dpi <= 0.0)
-                        {
-                            dpi = 96.0;
-                        }
-                        string passwordDesc = string.IsNullOrEmpty(password) ? "" : " -password " + StringUtils.AsQuoted(password);
-                        string commandText = "-jar " + StringUtils.AsQuoted(pdfContentJarPath) + passwordDesc +
-                                             " -format " + StringUtils.AsQuoted(imageFormat) +
-                                             " -outputFolder " + StringUtils.AsQuoted(tempFolder) +
-                                             " -textFilename " + StringUtils.AsQuoted(wordPrefix) +
-                                             " -dpi " + StringUtils.AsQuoted(dpi.ToString()) +
-                                             " -imagePrefix " + StringUtils.AsQuoted(pagePrefix) + 
-                                             " -noAntiAlias " + StringUtils.AsQuoted(pdfPath) +
-                                             " -lines";
+                        // The folder is removed once the file has been read, whatever the outcome.
+                        string tempDataPath = PrilaNexNative._getTempDataPath();
+                        string tempFolder = Path.Combine(tempDataPath, Guid.NewGuid().ToString("N"));
+                        Directory.CreateDirectory(tempFolder);
                         try
                         {
-                            System.Diagnostics.Process p = new System.Diagnostics.Process();
-                            System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo()
+                            // The passwords follow the file names row for row. A scalar password
+                            // applies to every file, and a null or empty one omits the -password
+                            // switch.
+                            var password = (passwordsRange == null ? null : (passwordsRange.IsArray ? passwordsRange.GetArrayCellValue(i, 0) : passwordsRange.ScalarValue)) as string;
+                            double dpi = template.dpi;
+                            // A template dpi of zero or less falls back to 96. The page images are
+                            // rendered at this dpi, and template areas are matched against those
+                            // images.
+                            if (dpi <= 0.0)
                             {
-                                WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
-                                FileName = "java",
-                                Arguments = commandText,
-                                RedirectStandardError = true,
-                                UseShellExecute = false,
-                                CreateNoWindow = true
-                            };
-                            p.StartInfo = info;
-                            p.Start();
-
-
-                            // Reading stderr to the end blocks until the Java process closes its
-                            // error stream. This is what makes Words.json and the page images
-                            // available to the steps that follow.
-                            string standardError = p.StandardError.ReadToEnd();
-                            // A wrong or missing password is detected only by this text in stderr.
-                            // Other failures surface later when Words.json is read.
-                            if (!string.IsNullOrEmpty(standardError) && standardError.Contains("InvalidPasswordException"))
-                            {
-                                string error = "Error in reading the file";
-                                errorMsgPtr = Marshal.StringToCoTaskMemUni(error);
-                                errorMsgLength = error.Length;
-                                // The temporary folder is removed on the password path before
-                                // returning.
-                                Directory.Delete(tempFolder, true);
-                                return ErrorCode.InvalidPasswordException;
+                                dpi = 96.0;
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            errorMsgPtr = Marshal.StringToCoTaskMemUni(ex.Message);
-                            errorMsgLength = ex.Message.Length;
-                            Logger.LogException(LogSeverity.Debug, ex, "Error in reading the file");
-                            return ErrorCode.FileOpenFail;
-                        }
-
-                        PDFData dataInSample;
-                        using (StreamReader sr1 = new StreamReader(Path.Combine(tempFolder, "Words.json")))
-                        {
-                            dataInSample = JsonConvert.DeserializeObject<PDFData>(sr1.ReadToEnd());
-                        }
-                        // The page range is 1-based and clamped to the document. A minPage of 0
-                        // becomes 1. A maxPage of 0 or less means the last page. A maxPage of 50
-                        // on a 12-page file becomes 12.
-                        int minPageInt = Math.Max(minPage, 1);
-                        int maxPageInt = Math.Min(dataInSample.Pages.Count(), maxPage <= 0 ? dataInSample.Pages.Count() : maxPage);
-
-                        if (template.Mode == "Fixed")
-                        {
-                            GetTemplateMatchedData(filename, template, Path.Combine(configFilePath, "Template1.png"), dataInSample, tempFolder,
-                                minPageInt, maxPageInt, data,
-                                resultRange, resultOrder, optionsRange.Cols, wordsInSampleTemplate, ref rowIndex);
-                        }
-                        else if (template.Mode == "Table")
-                        {
-                            PDFData linesInSample = null;
-                            if(template.UseHorizontalSeparatorLines)
+                            string passwordDesc = string.IsNullOrEmpty(password) ? "" : " -password " + StringUtils.AsQuoted(password);
+                            string commandText = "-jar " + StringUtils.AsQuoted(pdfContentJarPath) + passwordDesc +
+                                                 " -format " + StringUtils.AsQuoted(imageFormat) +
+                                                 " -outputFolder " + StringUtils.AsQuoted(tempFolder) +
+                                                 " -textFilename " + StringUtils.AsQuoted(wordPrefix) +
+                                                 " -dpi " + StringUtils.AsQuoted(dpi.ToString()) +
+                                                 " -imagePrefix " + StringUtils.AsQuoted(pagePrefix) + 
+                                                 " -noAntiAlias " + StringUtils.AsQuoted(pdfPath) +
+                                                 " -lines";
+                            try
                             {
-                                // lines.json is read only when the template asks for horizontal
-                                // separator lines. Otherwise null is passed on.
-                                using (StreamReader sr1 = new StreamReader(Path.Combine(tempFolder, "lines.json")))
+                                using System.Diagnostics.Process p = new System.Diagnostics.Process();
+                                System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo()
                                 {
-                                    linesInSample = JsonConvert.DeserializeObject<PDFData>(sr1.ReadToEnd());
+                                    WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
+                                    FileName = "java",
+                                    Arguments = commandText,
+                                    RedirectStandardError = true,
+                                    UseShellExecute = false,
+                                    CreateNoWindow = true
+                                };
+                                p.StartInfo = info;
+                                p.Start();
+
+
+                                // Reading stderr to the end blocks until the Java process closes its
+                                // error stream. This is what makes Words.json and the page images
+                                // available to the steps that follow.
+                                using StreamReader errorReader = p.StandardError;
+                                string standardError = errorReader.ReadToEnd();
+                                // A wrong or missing password is detected only by this text in stderr.
+                                // Other failures surface later when Words.json is read.
+                                if (!string.IsNullOrEmpty(standardError) && standardError.Contains("InvalidPasswordException"))
+                                {
+                                    string error = "Error in reading the file";
+                                    errorMsgPtr = Marshal.StringToCoTaskMemUni(error);
+                                    errorMsgLength = error.Length;
+                                    return ErrorCode.InvalidPasswordException;
                                 }
                             }
-                            GetMatchedTableData(filename, template, configFilePath, dataInSample, linesInSample, tempFolder, 
-                                minPageInt, maxPageInt, data, resultRange, resultOrder, optionsRange.Cols, wordsInSampleTemplate, ListWordsInEndTemplate, ref rowIndex);
+                            catch (Exception ex)
+                            {
+                                errorMsgPtr = Marshal.StringToCoTaskMemUni(ex.Message);
+                                errorMsgLength = ex.Message.Length;
+                                Logger.LogException(LogSeverity.Debug, ex, "Error in reading the file");
+                                return ErrorCode.FileOpenFail;
+                            }
+
+                            PDFData dataInSample;
+                            using (StreamReader sr1 = new StreamReader(Path.Combine(tempFolder, "Words.json")))
+                            {
+                                dataInSample = JsonConvert.DeserializeObject<PDFData>(sr1.ReadToEnd());
+                            }
+                            // The page range is 1-based and clamped to the document. A minPage of 0
+                            // becomes 1. A maxPage of 0 or less means the last page. A maxPage of 50
+                            // on a 12-page file becomes 12.
+                            int minPageInt = Math.Max(minPage, 1);
+                            int maxPageInt = Math.Min(dataInSample.Pages.Count(), maxPage <= 0 ? dataInSample.Pages.Count() : maxPage);
+
+                            if (template.Mode == "Fixed")
+                            {
+                                GetTemplateMatchedData(filename, template, Path.Combine(configFilePath, "Template1.png"), dataInSample, tempFolder,
+                                    minPageInt, maxPageInt, data,
+                                    resultRange, resultOrder, optionsRange.Cols, wordsInSampleTemplate, ref rowIndex);
+                            }
+                            else if (template.Mode == "Table")
+                            {
+                                PDFData linesInSample = null;
+                                if(template.UseHorizontalSeparatorLines)
+                                {
+                                    // lines.json is read only when the template asks for horizontal
+                                    // separator lines. Otherwise null is passed on.
+                                    using (StreamReader sr1 = new StreamReader(Path.Combine(tempFolder, "lines.json")))
+                                    {
+                                        linesInSample = JsonConvert.DeserializeObject<PDFData>(sr1.ReadToEnd());
+                                    }
+                                }
+                                GetMatchedTableData(filename, template, configFilePath, dataInSample, linesInSample, tempFolder, 
+                                    minPageInt, maxPageInt, data, resultRange, resultOrder, optionsRange.Cols, wordsInSampleTemplate, ListWordsInEndTemplate, ref rowIndex);
+                            }
+                        }
+                        finally
+                        {
+                            try { Directory.Delete(tempFolder, true); } catch { }
                         }
                     }
                 }

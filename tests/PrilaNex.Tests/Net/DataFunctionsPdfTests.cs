@@ -13,7 +13,7 @@ namespace PrilaNex.Tests.Net
 {
     // DataFromPDF.SK in Fixed mode: the template area of the sample's first page (its number masked)
     // is found on each page image of the PDF, and the number at each match is read from the page's
-    // words (export-pdf-content.jar and PdfImageAnalyzer64.dll beside the add-in).
+    // words (export-pdf-content.jar and PdfImageAnalyzer64.dll beside the add-in); the file's rendering is removed once it is read.
     [Collection("NativeEngine")]
     public class DataFunctionsPdfTests
     {
@@ -39,6 +39,10 @@ namespace PrilaNex.Tests.Net
                 File.WriteAllText(Path.Combine(folder, "Config.json"), "{\"dpi\":96,\"Mode\":\"Fixed\",\"Width\":816,\"Height\":1056,\"Template1\":{\"PageNumber\":1," +
                     "\"Area\":{\"X\":92,\"Y\":78,\"Width\":130,\"Height\":24},\"Variables\":[{\"Name\":\"Number\",\"Area\":{\"X\":85,\"Y\":0,\"Width\":45,\"Height\":24}}]}}");
 
+                // The folders the PDF's page images and words are rendered to, under the engine's temp path.
+                var temp = PrilaNexNative._getTempDataPath();
+                string[] Rendered() => Directory.GetDirectories(temp).Where(d => File.Exists(Path.Combine(d, "Words.json"))).ToArray();
+                var before = Rendered();
                 using (var files = Array(new object[,] { { pdf } }))
                 using (var options = Array(new object[,] { { "Number", "Page No" }, { "", "sk_field" }, { "Number", null }, { null, null } }))
                 using (var result = new ExpressionValue())
@@ -46,6 +50,7 @@ namespace PrilaNex.Tests.Net
                     var code = DataFunctions.DataFromPDF(IntPtr.Zero, files.Address, IntPtr.Zero, folder, options.Address, 0, 0, result.Address, out _, out _);
                     Assert.Equal(ErrorCode.Success, code);
                     Assert.Equal(new object[,] { { 1001.0, 1.0 }, { 1002.0, 2.0 } }, Cells(result));
+                    Assert.Empty(Rendered().Except(before));
                 }
             }
             finally
