@@ -65,77 +65,83 @@ namespace PrilaNex.net
 
                 if (!string.IsNullOrEmpty(fileName))
                 {
-                    //create temp folder
-                    var tempFolderPath = Path.Combine(PrilaNexNative._getTempDataPath(), Guid.NewGuid().ToString("N"));
-                    Directory.CreateDirectory(tempFolderPath);
-
                     var filePath = PrilaNexNative._resolveFilePath(argsPtr, fileName, FileAccessPurpose.Read, 0);
                     if (!File.Exists(filePath))
                         return null;
 
-                    // A dpi of zero or less falls back to 96.
-                    var dpi = config.dpi > 0 ? config.dpi : 96;
-                    var passwordArg = string.IsNullOrEmpty(password) ? "" : " -password " + password.AsQuoted();
-                    var arguments = "-jar " + exportPdfContentJarPath.AsQuoted() + passwordArg + " -format " + imageFormat.AsQuoted() + " -outputFolder " + tempFolderPath.AsQuoted()
-                        + " -textFilename " + namePrefix.AsQuoted() + " -dpi " + dpi.ToString().AsQuoted() + " -imagePrefix " + imagePrefix.AsQuoted() + " -noAntiAlias " + filePath.AsQuoted() + " -lines";
-
+                    //create temp folder
+                    var tempFolderPath = Path.Combine(PrilaNexNative._getTempDataPath(), Guid.NewGuid().ToString("N"));
+                    Directory.CreateDirectory(tempFolderPath);
                     try
                     {
-                        Process cmd = new Process();
-                        ProcessStartInfo startInfo = new ProcessStartInfo
+                        // A dpi of zero or less falls back to 96.
+                        var dpi = config.dpi > 0 ? config.dpi : 96;
+                        var passwordArg = string.IsNullOrEmpty(password) ? "" : " -password " + password.AsQuoted();
+                        var arguments = "-jar " + exportPdfContentJarPath.AsQuoted() + passwordArg + " -format " + imageFormat.AsQuoted() + " -outputFolder " + tempFolderPath.AsQuoted()
+                            + " -textFilename " + namePrefix.AsQuoted() + " -dpi " + dpi.ToString().AsQuoted() + " -imagePrefix " + imagePrefix.AsQuoted() + " -noAntiAlias " + filePath.AsQuoted() + " -lines";
+
+                        try
                         {
-                            WindowStyle = ProcessWindowStyle.Hidden,
-                            FileName = "java",
-                            Arguments = arguments,
-                            RedirectStandardError = true,
-                            UseShellExecute = false,
-                            CreateNoWindow = true,
-                        };
-                        cmd.StartInfo = startInfo;
-                        cmd.Start();
-                        // Reading stderr to the end blocks until the tool closes the stream, so
-                        // Words.json is read only after the tool has finished writing.
-                        string errors = cmd.StandardError.ReadToEnd();
-                        // A wrong password is detected only by this exception name in the tool's
-                        // error output. The temp folder is removed before returning null.
-                        if (!string.IsNullOrEmpty(errors) && errors.Contains("InvalidPasswordException"))
+                            using Process cmd = new Process();
+                            ProcessStartInfo startInfo = new ProcessStartInfo
+                            {
+                                WindowStyle = ProcessWindowStyle.Hidden,
+                                FileName = "java",
+                                Arguments = arguments,
+                                RedirectStandardError = true,
+                                UseShellExecute = false,
+                                CreateNoWindow = true,
+                            };
+                            cmd.StartInfo = startInfo;
+                            cmd.Start();
+                            // Reading stderr to the end blocks until the tool closes the stream, so
+                            // Words.json is read only after the tool has finished writing.
+                            using StreamReader errorReader = cmd.StandardError;
+                            string errors = errorReader.ReadToEnd();
+                            // A wrong password is detected only by this exception name in the tool's
+                            // error output.
+                            if (!string.IsNullOrEmpty(errors) && errors.Contains("InvalidPasswordException"))
+                            {
+                                return null;
+                            }
+                        }
+                        catch
                         {
-                            Directory.Delete(tempFolderPath, true);
                             return null;
                         }
-                    }
-                    catch
-                    {
-                        return null;
-                    }
                     
-                    PDFData data = null;
-                    using (var reader = new StreamReader(Path.Combine(tempFolderPath, "Words.json")))
-                        data = JsonConvert.DeserializeObject<PDFData>(reader.ReadToEnd());
+                        PDFData data = null;
+                        using (var reader = new StreamReader(Path.Combine(tempFolderPath, "Words.json")))
+                            data = JsonConvert.DeserializeObject<PDFData>(reader.ReadToEnd());
 
-                    var pageCount = data.Pages.Count();
-                    var rangeStart = Math.Max(minPage, 1);
-                    // maxPage of zero or less means "to the last page", and both ends are clamped
-                    // to the document. For example, 10 pages with minPage 0 and maxPage 0 gives
-                    // pages 1 to 10; maxPage 25 gives 10.
-                    var rangeEnd = Math.Min(pageCount, maxPage <= 0 ? pageCount : maxPage);
+                        var pageCount = data.Pages.Count();
+                        var rangeStart = Math.Max(minPage, 1);
+                        // maxPage of zero or less means "to the last page", and both ends are clamped
+                        // to the document. For example, 10 pages with minPage 0 and maxPage 0 gives
+                        // pages 1 to 10; maxPage 25 gives 10.
+                        var rangeEnd = Math.Min(pageCount, maxPage <= 0 ? pageCount : maxPage);
 
-                    if (config.Mode == "Fixed")
-                    {
-                        // Fixed mode records only start points and no tables.
-                        return GetTemplateMatchedData(fileName, config, Path.Combine(configFilePath, "Template1.png"), data, tempFolderPath, rangeStart, rangeEnd, pdfData, wordsInSampleStartTemplate);
-                    }
-                    else if (config.Mode == "Table")
-                    {
-                        PDFData lines = null;
-                        // lines.json is read only when separator lines are used, since only then
-                        // does the table step look up horizontal lines.
-                        if (config.UseHorizontalSeparatorLines)
+                        if (config.Mode == "Fixed")
                         {
-                            using (var reader = new StreamReader(Path.Combine(tempFolderPath, "lines.json")))
-                                lines = JsonConvert.DeserializeObject<PDFData>(reader.ReadToEnd());
+                            // Fixed mode records only start points and no tables.
+                            return GetTemplateMatchedData(fileName, config, Path.Combine(configFilePath, "Template1.png"), data, tempFolderPath, rangeStart, rangeEnd, pdfData, wordsInSampleStartTemplate);
                         }
-                        return GetMatchedTableData(fileName, config, configFilePath, data, lines, tempFolderPath, rangeStart, rangeEnd, pdfData, wordsInSampleStartTemplate, wordsInSampleEndTemplate);
+                        else if (config.Mode == "Table")
+                        {
+                            PDFData lines = null;
+                            // lines.json is read only when separator lines are used, since only then
+                            // does the table step look up horizontal lines.
+                            if (config.UseHorizontalSeparatorLines)
+                            {
+                                using (var reader = new StreamReader(Path.Combine(tempFolderPath, "lines.json")))
+                                    lines = JsonConvert.DeserializeObject<PDFData>(reader.ReadToEnd());
+                            }
+                            return GetMatchedTableData(fileName, config, configFilePath, data, lines, tempFolderPath, rangeStart, rangeEnd, pdfData, wordsInSampleStartTemplate, wordsInSampleEndTemplate);
+                        }
+                    }
+                    finally
+                    {
+                        try { Directory.Delete(tempFolderPath, true); } catch { }
                     }
                 }
             }
