@@ -212,7 +212,7 @@ namespace PrilaNex.net
                     return false;
                 }
             }
-            Process process = Process.Start(new ProcessStartInfo
+            using Process process = Process.Start(new ProcessStartInfo
             {
                 WindowStyle = ProcessWindowStyle.Hidden,
                 FileName = toolLocation,
@@ -222,7 +222,8 @@ namespace PrilaNex.net
             });
             // Stderr is read to its end before waiting for exit. Waiting first could block if the
             // child fills the pipe.
-            string error = process.StandardError.ReadToEnd();
+            using StreamReader errorReader = process.StandardError;
+            string error = errorReader.ReadToEnd();
             process.WaitForExit();
             // Any text on stderr counts as failure. The exit code is not checked.
             if (!string.IsNullOrEmpty(error))
