@@ -161,6 +161,7 @@ namespace PrilaNex.ActivityRunner
             var runStatus = OverallRunStatus.InternalError;
             try
             {
+                ProcRunner.DownloadActivityFile(configSettings, null, runInfo.ActivityId, runInfo.ActivityVersion);
                 helper.DownloadInputFiles(false);
                 runStatus = helper.Run();
                 var result = new InternalActivityRunResult
@@ -423,6 +424,7 @@ namespace PrilaNex.ActivityRunner
                 {
                     Logger.LogException(LogSeverity.Error, e, $"Failed to run stored procedure {activityProcName}");
                     ((IProgressListener)this).ReportStatus("", 0, 0, 999999, StatusCategory.Error, $"Failed to run stored procedure {activityProcName}. {e.Message}", 1);
+                    connectionProvider.Complete(OverallRunStatus.Failed);
                     return OverallRunStatus.Failed;
                 }
             }
@@ -457,6 +459,7 @@ namespace PrilaNex.ActivityRunner
                 catch (Exception e)
                 {
                     ((IProgressListener)this).ReportStatus("", 0, 0, -999999, StatusCategory.Error, e.Message, 1);
+                    connectionProvider.Complete(OverallRunStatus.Failed);
                     return OverallRunStatus.Failed;
                 }
                 try
@@ -745,11 +748,11 @@ namespace PrilaNex.ActivityRunner
                     hasUserWarnings = true;
                 if (runId != null)
                 {
-                    ++statusId;
+                    var id = ++statusId;
                     //Wait for the previous status to complete first, because of transaction conflicts.
                     WaitForPendingTask();
                     // Messages are cut to 4000 characters to fit the log entry.
-                    statusTask = AttemptStatusDbOperationAsync(() => statusDb.InsertActivityRunLogEntryAsync(runId.Value, statusId, sheetName, row, col, statusCode, (byte)category, firstMsg.Substring(0, Math.Min(firstMsg.Length, 4000)), numOccurrences), 5,
+                    statusTask = AttemptStatusDbOperationAsync(() => statusDb.InsertActivityRunLogEntryAsync(runId.Value, id, sheetName, row, col, statusCode, (byte)category, firstMsg.Substring(0, Math.Min(firstMsg.Length, 4000)), numOccurrences), 5,
                         "Failed to write ActivityRunLogEntry. Operation will be retried.");
                 }
                 else
@@ -1069,17 +1072,16 @@ namespace PrilaNex.ActivityRunner
             {
                 errorMessage = string.Empty;
                 // Storing the same path again returns the same id without uploading again; the id
-                // is recorded before the upload, so a failed upload still returns it next time
-                // with no error message.
+                // is recorded only after the upload, so a failed upload is tried again next time.
                 if (files.TryGetValue(filePath, out var fileId))
                     return fileId;
                 fileId = schemaName + "." + tableName + "." + Guid.NewGuid().ToString("N");
-                files.Add(filePath, fileId);
                 EnsureConnectionAndTransaction();
                 try
                 {
                     using (var s = File.OpenRead(filePath))
                         _db.UploadStoredFile(schemaName, tableName, fileId, Path.GetFileName(filePath), s, DateTime.UtcNow.ToOADate());
+                    files.Add(filePath, fileId);
                 }
                 catch (Exception e)
                 {

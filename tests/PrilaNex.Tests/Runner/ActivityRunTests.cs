@@ -101,6 +101,26 @@ namespace PrilaNex.Tests.Runner
             }
         }
 
+        // A failed procedure's transaction is rolled back and its connection closed: no session is left in a transaction.
+        [Fact]
+        public void FailedProcedureLeavesNoTransactionOpen()
+        {
+            using (var fresh = new FreshDatabase())
+            {
+                var runId = Queue(fresh, Define(fresh, "Broken total", "public.no_such_total"));
+                using (var runner = new RunnerProcess(fresh.Name))
+                {
+                    Assert.Equal(ActivityRunStatus.Failed, WaitForEnd(fresh, runId, 60));
+                    using (var conn = fresh.Open())
+                    {
+                        var cmd = conn.Connection.CreateCommand();
+                        cmd.CommandText = "select count(*) from pg_stat_activity where datname = current_database() and state like 'idle in transaction%'";
+                        Assert.Equal(0L, cmd.ExecuteScalar());
+                    }
+                }
+            }
+        }
+
         // POST cancel stops the stored procedure the run waits on; the run ends Failed with the reason in its log.
         [Fact]
         public void CancelOverHttpStopsTheRunningProcedure()

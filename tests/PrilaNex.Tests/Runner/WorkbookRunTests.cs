@@ -3,6 +3,7 @@ using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using MimeKit;
 using Newtonsoft.Json;
@@ -115,6 +116,117 @@ namespace PrilaNex.Tests.Runner
                     if (Directory.Exists(folder))
                         Directory.Delete(folder, true);
                     Workbook.Initialize(Path.GetTempPath(), bin);
+                }
+            }
+        }
+
+        // Each sheet's status is a log entry of its own, even when the first write is refused once and retried.
+        [Fact]
+        public void ALogEntryWrittenOnRetryKeepsItsOwnId()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            using (var fresh = new FreshDatabase())
+            {
+                long runId;
+                string folder;
+                using (var conn = fresh.Open())
+                {
+                    var db = fresh.Context(conn);
+                    db.CreateActivitySchema("Sales", "Sales");
+                    var cmd = conn.Connection.CreateCommand();
+                    cmd.CommandText = @"create sequence public.tries; create function public.refuse_once() returns trigger language plpgsql as $$ begin if nextval('public.tries') = 1 then raise exception 'busy'; end if; return new; end $$;
+create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for each row execute function public.refuse_once();";
+                    cmd.ExecuteNonQuery();
+                    var book = new HSSFWorkbook();
+                    book.CreateSheet("Sales").CreateRow(0).CreateCell(0).SetCellFormula("1+1");
+                    book.CreateSheet("Costs").CreateRow(0).CreateCell(0).SetCellFormula("2+2");
+                    var a = db.CreateActivityAsync("Sales log", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(book), null,
+                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
+                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                }
+                try
+                {
+                    var runner = Runner(fresh);
+                    runner.DoWork(runner.GetWork(1, 0, out _).Single(), CancellationToken.None, _ => { });
+                    using (var conn = fresh.Open())
+                        Assert.Equal(new[] { (1L, "Sales"), (2L, "Costs") }, fresh.Context(conn).GetActivityRunsByWorkflowRunId(runId).Item2.Select(e => (e.Id, e.SheetName)));
+                }
+                finally
+                {
+                    if (Directory.Exists(folder))
+                        Directory.Delete(folder, true);
+                    Workbook.Initialize(Path.GetTempPath(), bin);
+                }
+            }
+        }
+
+        // The web's update-UI request runs the workbook of an activity version this runner has not run from the queue.
+        [Fact]
+        public void AnInternalRunLoadsThePackageOfItsActivity()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            using (var fresh = new FreshDatabase())
+            {
+                Activity a;
+                using (var conn = fresh.Open())
+                {
+                    var db = fresh.Context(conn);
+                    db.CreateActivitySchema("Sales", "Sales");
+                    a = db.CreateActivityAsync("Sales form", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(MailBook()), null,
+                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                }
+                var folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
+                try
+                {
+                    // The web names the package's UpdateUI.xlsx; this package's one workbook serves.
+                    var result = Runner(fresh).InternalRun(new InternalActivityRunInfo { ActivityId = a.Id, ActivityUniqueId = a.UniqueId, ActivityVersion = a.Version, Inputs = new ActivityRunInput[0], FileName = "Sales.xls" });
+                    Assert.Equal(OverallRunStatus.Succeeded, result.Status);
+                }
+                finally
+                {
+                    if (Directory.Exists(folder))
+                        Directory.Delete(folder, true);
+                    Workbook.Initialize(Path.GetTempPath(), bin);
+                }
+            }
+        }
+
+        // StoreFile.SK on a file not there yet fails; once the file is there, the same path is stored and loads back.
+        [Fact]
+        public void AFileStoredAfterAFailedStoreLoadsBack()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var path = Path.Combine(dir, "report.txt");
+            using (var fresh = new FreshDatabase())
+            {
+                using (var conn = fresh.Open())
+                {
+                    var db = fresh.Context(conn);
+                    db.CreateActivitySchema("Sales", "Sales");
+                    var cmd = conn.Connection.CreateCommand();
+                    cmd.CommandText = @"create table public.files (""Id"" citext primary key, ""Name"" text not null, ""Compression"" text not null, ""Created"" double precision not null, ""Content"" oid)";
+                    cmd.ExecuteNonQuery();
+                    var a = db.CreateActivityAsync("Sales files", "", false, "Reports", "Sales", 0, ActivityType.StoredProcedure, "h", new MemoryStream(new byte[] { 1 }), null,
+                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Wait();
+                }
+                var runner = Runner(fresh);
+                // The run's listener, as Workbook.Run is given it.
+                var listener = (IProgressListener)Activator.CreateInstance(typeof(PrilaNex.ActivityRunner.ActivityRunner).GetNestedType("Helper", BindingFlags.NonPublic),
+                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { runner.GetWork(1, 0, out _).Single(), runner, CancellationToken.None, dir }, null);
+                try
+                {
+                    listener.StoreFile(path, "public", "files", out var error);
+                    Assert.NotEmpty(error);
+                    File.WriteAllText(path, "North 250");
+                    var id = listener.StoreFile(path, "public", "files", out error);
+                    Assert.Empty(error);
+                    Assert.Equal("North 250", File.ReadAllText(listener.LoadFile(id, out error)));
+                }
+                finally
+                {
+                    Directory.Delete(dir, true);
                 }
             }
         }
