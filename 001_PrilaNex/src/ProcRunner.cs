@@ -733,7 +733,7 @@ namespace PrilaNex
                     if (value != null)
                     {
                         var type = outInfo.OutputType;
-                        if (type == DotNetProcOutputType.DateTime)
+                        if (type == DotNetProcOutputType.Date)
                         {
                             // DateTime values are stored as OLE Automation dates. For example,
                             // 2000-01-01 becomes 36526.
@@ -824,7 +824,7 @@ namespace PrilaNex
                                         var col = cols[c];
                                         var colType = col.ColumnType;
                                         var colValue = col.GetValue(item);
-                                        if (colType == DotNetProcOutputType.DateTime)
+                                        if (colType == DotNetProcOutputType.Date)
                                         {
                                             colValue = colValue != null ? ((DateTime)colValue).ToOADate() : colValue;
                                         }
@@ -1164,12 +1164,12 @@ namespace PrilaNex
             if (runId.HasValue)
             {
                 // statusId numbers the log entries of this run in order, starting at 1.
-                statusId++;
+                var id = ++statusId;
                 WaitForPendingTask();
                 // Writes are queued one at a time, and messages are cut to their first 4000
                 // characters.
                 statusTask = AttemptStatusDbOperationAsync(() =>
-                    statusDb.InsertActivityRunLogEntryAsync(runId.Value, statusId, "", 0, 0, statusCode, (byte)category, msg.Substring(0, Math.Min(msg.Length, 4000)), 1), 5, "Failed to write ActivityRunLogEntry. Operation will be retried.");
+                    statusDb.InsertActivityRunLogEntryAsync(runId.Value, id, "", 0, 0, statusCode, (byte)category, msg.Substring(0, Math.Min(msg.Length, 4000)), 1), 5, "Failed to write ActivityRunLogEntry. Operation will be retried.");
             }
         }
 

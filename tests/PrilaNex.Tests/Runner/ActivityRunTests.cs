@@ -3,14 +3,18 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PrilaNex.AppModel;
 using PrilaNex.Database;
+using PrilaNex.Integration;
+using PrilaNex.Plugins;
 using PrilaNex.Tests.Database;
 using Xunit;
 
@@ -193,6 +197,62 @@ namespace PrilaNex.Tests.Runner
 
             [Procedure(Id, "Wait")]
             public Task Wait(SlowInputs inputs, IProcContext context, SlowOutputs outputs) => Task.Delay(Timeout.Infinite, context.CancellationToken);
+        }
+
+        public class DueOutputs { public DateTime Due { get; set; } }
+
+        /// <summary>A plug-in run in this process through ProcRunner, as the runner and the web run one: one procedure that gives a date.</summary>
+        [ModuleName("Dues", "Due dates")]
+        public class DueModule : IDotNetModule
+        {
+            // Explicit, so DotNetModuleInfo finds no public property to read a config name from: that check names AppModel's
+            // ActiveDirectoryInfo, which Mono cannot load (no System.DirectoryServices.AccountManagement), and the failed type
+            // would then stop the web server's startup in this test process.
+            LogExceptionDelegate IDotNetModule.Log { get; set; }
+            public void Initialize(ModuleInitMode mode) { }
+
+            [Procedure("0c6f4e2a-31d5-4b8e-a0f7-9d2e6b4c1a58", "Due")]
+            public Task Due(SlowInputs inputs, IProcContext context, DueOutputs outputs)
+            {
+                outputs.Due = new DateTime(2024, 1, 31);
+                return Task.CompletedTask;
+            }
+        }
+
+        // A plug-in's DateTime output is stored as an OLE Automation day number, as a workbook's date output is.
+        [Fact]
+        public void PluginDateOutputIsStoredAsADayNumber()
+        {
+            var procedure = new DotNetModuleInfo(new DueModule(), null, null).Procedures.Single();
+            var runner = new ProcRunner(new ProcConfigSettings(), new Dictionary<Guid, DotNetProcedureInfo> { [procedure.UniqueId] = procedure }, procedure.UniqueId, 0, 0, null,
+                ActivityRunType.InternalRun, null, new ActivityRunInfo(), new ActivityRunInput[0], new[] { new ActivityRunOutput() }, CancellationToken.None, Path.GetTempPath());
+            Assert.Equal(OverallRunStatus.Succeeded, runner.RunDotNetProcedureAsync(new List<string>(), new RunActionContext()).Result);
+            Assert.Equal("[[45322.0]]", JObject.Parse(runner.RunOutputs.Single().Value)["Raw"].ToString(Formatting.None));
+        }
+
+        // Each status a plug-in reports is a log entry of its own, even when the first write is refused once and retried.
+        [Fact]
+        public void PluginStatusWrittenOnRetryKeepsItsOwnId()
+        {
+            using (var fresh = new FreshDatabase())
+            {
+                var activityId = Define(fresh);
+                var runId = Queue(fresh, activityId);
+                using (var conn = fresh.Open())
+                {
+                    var cmd = conn.Connection.CreateCommand();
+                    cmd.CommandText = @"create sequence public.tries; create function public.refuse_once() returns trigger language plpgsql as $$ begin if nextval('public.tries') = 1 then raise exception 'busy'; end if; return new; end $$;
+create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for each row execute function public.refuse_once();";
+                    cmd.ExecuteNonQuery();
+                }
+                var runner = new ProcRunner(new ProcConfigSettings { PrilaNexDbConnectionString = new DbConnectionConfig("Npgsql", TestDb.ConnectionStringFor(fresh.Name)) }, new Dictionary<Guid, DotNetProcedureInfo>(),
+                    Guid.Empty, activityId, 0, runId, ActivityRunType.Normal, null, new ActivityRunInfo(), new ActivityRunInput[0], null, CancellationToken.None, Path.GetTempPath());
+                ((IProcContext)runner).ReportStatus(1, StatusCategory.Info, "Checked");
+                ((IProcContext)runner).ReportStatus(2, StatusCategory.Info, "Dated");
+                runner.SetEndedStatus(OverallRunStatus.Succeeded);
+                using (var conn = fresh.Open())
+                    Assert.Equal(new[] { (1L, "Checked"), (2L, "Dated") }, new DbContext(conn, new BlobStorageProvidersConfig()).GetActivityRunsByWorkflowRunId(runId).Item2.Select(e => (e.Id, e.Message)));
+            }
         }
 
         static long Define(FreshDatabase fresh, string name = "Nightly total", string procedure = "public.nightly_total")
