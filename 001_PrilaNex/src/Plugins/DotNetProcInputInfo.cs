@@ -5,6 +5,7 @@ using PrilaNex.Integration;
 using PrilaNex.net;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 
@@ -227,15 +228,15 @@ namespace PrilaNex.Plugins
                 {
                     case DotNetProcInputType.Date:
                         // Dates arrive as OLE Automation day numbers, e.g. "45000.5" is noon on
-                        // that day. double.Parse uses the current culture.
-                        value = DateTime.FromOADate(double.Parse(inputValue));
+                        // that day, written as JSON numbers in the invariant culture.
+                        value = DateTime.FromOADate(double.Parse(inputValue, CultureInfo.InvariantCulture));
                         break;
                     case DotNetProcInputType.Boolean:
                         // Only the exact lowercase words are accepted; "True" or "1" throw.
                         value = inputValue == "true" ? true : (inputValue == "false" ? false : throw new FormatException("The value " + inputValue + " is not boolean"));
                         break;
                     case DotNetProcInputType.Number:
-                        value = double.Parse(inputValue);
+                        value = double.Parse(inputValue, CultureInfo.InvariantCulture);
                         break;
                     case DotNetProcInputType.Text:
                     case DotNetProcInputType.FilePath:
@@ -324,6 +325,10 @@ namespace PrilaNex.Plugins
                     // Mirrors SetInputValue, which reads dates as OLE Automation day numbers.
                     value = ((DateTime)value).ToOADate();
                     break;
+                case DotNetProcInputType.TextList:
+                    // Mirrors SetInputValue, which reads a two-dimensional array.
+                    value = ((List<string>)value).Select(s => new[] { s }).ToArray();
+                    break;
                 case DotNetProcInputType.Table:
                     value = ListToArray(value);
                     break;
@@ -342,10 +347,12 @@ namespace PrilaNex.Plugins
                 {
                     var columnInfo = TableColumns[col];
                     // File-path cells are left null in the output rows, matching the
-                    // outside-the-table file list that DeserializeTable accepts.
+                    // outside-the-table file list that DeserializeTable accepts. Dates are written
+                    // as OLE Automation day numbers, which SetValue reads.
                     if (columnInfo.ColumnType != DotNetProcInputType.FilePath)
                     {
-                        arr[col] = columnInfo.GetValue(list[i]);
+                        var v = columnInfo.GetValue(list[i]);
+                        arr[col] = v is DateTime d ? (object)d.ToOADate() : v;
                     }
                 }
                 ret.Add(arr);

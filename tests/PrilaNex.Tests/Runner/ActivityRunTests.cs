@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -199,9 +200,18 @@ namespace PrilaNex.Tests.Runner
             public Task Wait(SlowInputs inputs, IProcContext context, SlowOutputs outputs) => Task.Delay(Timeout.Infinite, context.CancellationToken);
         }
 
+        public class DueLine { public DateTime? Due { get; set; } }
+        public class DueInputs
+        {
+            public double? Rate { get; set; }
+            public DateTime? Start { get; set; }
+            [StaticTextOptions("North", "South")]
+            public List<string> Regions { get; set; }
+            public List<DueLine> Lines { get; set; }
+        }
         public class DueOutputs { public DateTime Due { get; set; } }
 
-        /// <summary>A plug-in run in this process through ProcRunner, as the runner and the web run one: one procedure that gives a date.</summary>
+        /// <summary>A plug-in run in this process through ProcRunner, as the runner and the web run one: one procedure that gives a date, one that takes inputs of each kind.</summary>
         [ModuleName("Dues", "Due dates")]
         public class DueModule : IDotNetModule
         {
@@ -217,13 +227,37 @@ namespace PrilaNex.Tests.Runner
                 outputs.Due = new DateTime(2024, 1, 31);
                 return Task.CompletedTask;
             }
+
+            [Procedure("7e3b9d14-5a2c-4f61-b8e0-2d9c7a4f3e16", "Enter")]
+            public Task Enter(DueInputs inputs, IProcContext context, SlowOutputs outputs) => Task.CompletedTask;
+        }
+
+        // The input values a plug-in update gives back (GetInputValue) are read again (SetInputValue) when the page posts them with the
+        // next update or run: JSON numbers whatever the server's culture, dates as day numbers, a text list as a one-column grid.
+        [Fact]
+        public void PluginInputValuesReadBackUnderAGermanCulture()
+        {
+            var held = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var given = new DueInputs { Rate = 1.5, Start = new DateTime(2024, 1, 31, 12, 0, 0), Regions = new List<string> { "North", "South" }, Lines = new List<DueLine> { new DueLine { Due = new DateTime(2024, 2, 29) } } };
+                var read = new DueInputs();
+                foreach (var input in new DotNetModuleInfo(new DueModule(), null, null).Procedures.Single(p => p.Name == "Enter").Inputs)
+                    input.SetInputValue(read, input.GetInputValue(given));
+                Assert.Equal(JsonConvert.SerializeObject(given), JsonConvert.SerializeObject(read));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = held;
+            }
         }
 
         // A plug-in's DateTime output is stored as an OLE Automation day number, as a workbook's date output is.
         [Fact]
         public void PluginDateOutputIsStoredAsADayNumber()
         {
-            var procedure = new DotNetModuleInfo(new DueModule(), null, null).Procedures.Single();
+            var procedure = new DotNetModuleInfo(new DueModule(), null, null).Procedures.Single(p => p.Name == "Due");
             var runner = new ProcRunner(new ProcConfigSettings(), new Dictionary<Guid, DotNetProcedureInfo> { [procedure.UniqueId] = procedure }, procedure.UniqueId, 0, 0, null,
                 ActivityRunType.InternalRun, null, new ActivityRunInfo(), new ActivityRunInput[0], new[] { new ActivityRunOutput() }, CancellationToken.None, Path.GetTempPath());
             Assert.Equal(OverallRunStatus.Succeeded, runner.RunDotNetProcedureAsync(new List<string>(), new RunActionContext()).Result);
