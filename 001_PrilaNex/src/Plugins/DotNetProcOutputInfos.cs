@@ -24,9 +24,6 @@ namespace PrilaNex.Plugins
             Output = output;
             prop = info;
             var type = info.PropertyType;
-            // The formatter reads Format here, while _info is still null, so it always gets a null
-            // format even when a DisplayFormat attribute is present.
-            formatter = new ProcValueFormatter(Format, type);
             var filetype = info.Attribute<FileTypeAttribute>();
             if (type == typeof(bool) || type == typeof(bool?))
             {
@@ -76,6 +73,8 @@ namespace PrilaNex.Plugins
                 if(_info is I_info_display_format fmt)   
                     fmt.display_format = format;
             }
+            // Created last, because Format reads the display format set just above.
+            formatter = new ProcValueFormatter(Format, type);
         }
 
         ILogger logger => Output.Procedure.Module.logger;

@@ -210,6 +210,8 @@ namespace PrilaNex.Tests.Runner
             public List<DueLine> Lines { get; set; }
         }
         public class DueOutputs { public DateTime Due { get; set; } }
+        public class DueTotal { [DisplayFormat("#,##0.00")] public double Amount { get; set; } }
+        public class DueTotals { public List<DueTotal> Totals { get; set; } }
 
         /// <summary>A plug-in run in this process through ProcRunner, as the runner and the web run one: one procedure that gives a date, one that takes inputs of each kind.</summary>
         [ModuleName("Dues", "Due dates")]
@@ -229,7 +231,7 @@ namespace PrilaNex.Tests.Runner
             }
 
             [Procedure("7e3b9d14-5a2c-4f61-b8e0-2d9c7a4f3e16", "Enter")]
-            public Task Enter(DueInputs inputs, IProcContext context, SlowOutputs outputs) => Task.CompletedTask;
+            public Task Enter(DueInputs inputs, IProcContext context, DueTotals outputs) => Task.CompletedTask;
         }
 
         // The input values a plug-in update gives back (GetInputValue) are read again (SetInputValue) when the page posts them with the
@@ -251,6 +253,14 @@ namespace PrilaNex.Tests.Runner
             {
                 CultureInfo.CurrentCulture = held;
             }
+        }
+
+        // A table output's cells are shown in their column's DisplayFormat.
+        [Fact]
+        public void PluginTableOutputIsShownInItsColumnFormat()
+        {
+            var column = new DotNetModuleInfo(new DueModule(), null, null).Procedures.Single(p => p.Name == "Enter").Outputs.Single().TableColumns.Single();
+            Assert.Equal("1,234.50", column.FormatValue(1234.5));
         }
 
         // A plug-in's DateTime output is stored as an OLE Automation day number, as a workbook's date output is.
