@@ -137,10 +137,6 @@ namespace PrilaNex.Integration
             type = GetType().Name;
         }
 
-        /// <summary>
-        /// SentEmailsWidget has no case, so JSON whose "type" is SentEmailsWidget throws
-        /// NotImplementedException here even though the class exists.
-        /// </summary>
         public static PageWidget Create(string type)
         {
             switch (type)
@@ -181,6 +177,8 @@ namespace PrilaNex.Integration
                     return new InputsWidget();
                 case "OutputsWidget":
                     return new OutputsWidget();
+                case "SentEmailsWidget":
+                    return new SentEmailsWidget();
                 case "MainAreaWidget":
                     return new MainAreaWidget();
                 case "ApprovalStatusWidget":
@@ -357,10 +355,6 @@ namespace PrilaNex.Integration
 
     public class OutputsWidget : PageWidget
     {
-        /// <summary>
-        /// Typed as SentEmailsWidget, which Create cannot build, so this slot can be written out
-        /// but not read back when it is present.
-        /// </summary>
         public SentEmailsWidget sent_emails { get; set; }
         public Dictionary<string, OutputWidget> widgets { get; set; }
         public WidgetsLayout layout { get; set; }

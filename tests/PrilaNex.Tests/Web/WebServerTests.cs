@@ -461,17 +461,17 @@ namespace PrilaNex.Tests.Web
         }
 
         /// <summary>
-        /// Books registers one procedure (a text input Title) through api/extapp/start under a
-        /// temporary token of its own, as the app does when it starts.
+        /// Books registers one procedure (a text input Title, the page template given) through
+        /// api/extapp/start under a temporary token of its own, as the app does when it starts.
         /// </summary>
-        async Task<(long Id, Guid UniqueId, string Key)> RegisterBooksProcedureAsync()
+        async Task<(long Id, Guid UniqueId, string Key)> RegisterBooksProcedureAsync(object pageTemplate = null)
         {
             var key = "books." + Guid.NewGuid().ToString("N");
             var db = server.OpenDb(out var conn);
             using (conn)
                 await db.CreateTemporaryTokenAsync(0, key, "Books", Guid.Empty, DateTime.UtcNow.ToOADate());
             var uniqueId = Guid.NewGuid();
-            var procedure = new { name = "Lend" + uniqueId.ToString("N"), unique_id = uniqueId, inputs = new[] { new { type = "text", name = "Title" } }, outputs = new object[0] };
+            var procedure = new { name = "Lend" + uniqueId.ToString("N"), unique_id = uniqueId, inputs = new[] { new { type = "text", name = "Title" } }, outputs = new object[0], page_template = pageTemplate };
             var start = await AppCallAsync(key, "api/extapp/start", new { modules = new[] { new { name = "Library", display_name = "Library", procedures = new[] { procedure } } } });
             return ((long)JObject.Parse(await start.Content.ReadAsStringAsync())[uniqueId.ToString()]["id"], uniqueId, key);
         }
@@ -488,6 +488,21 @@ namespace PrilaNex.Tests.Web
         {
             var inputId = (long)(await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{id}"))["Inputs"][0]["Id"];
             return await server.GetJsonAsync(HttpMethod.Post, "api/activities/start", new { ActivityId = id, Inputs = new[] { new { ActivityParameterId = inputId, Value = "\"Moby Dick\"" } } });
+        }
+
+        /// <summary>A page template whose outputs area shows the run's sent e-mails is stored with the procedure as Books sent it.</summary>
+        [Fact]
+        public async Task ExternalAppPageTemplateKeepsItsSentEmailsWidget()
+        {
+            var template = new { type = "RootWidget", main_area = new { type = "MainAreaWidget", outputs = new { type = "OutputsWidget", sent_emails = new { type = "SentEmailsWidget" } } } };
+            var (id, _, _) = await RegisterBooksProcedureAsync(template);
+            var db = server.OpenDb(out var conn);
+            using (conn)
+            {
+                var (stream, _, _, _) = await db.DownloadActivityFileAsync(id, 1);
+                using (var reader = new StreamReader(stream))
+                    Assert.Equal(JsonConvert.SerializeObject(template), JObject.Parse(reader.ReadToEnd())["page_template"].ToString(Formatting.None));
+            }
         }
 
         [Fact]
