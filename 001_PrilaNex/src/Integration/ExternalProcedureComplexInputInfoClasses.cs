@@ -178,9 +178,7 @@ namespace PrilaNex.Integration
         }
 
         /// <summary>
-        /// Integer inputs derive from ProcedureInputInfo, not NumberInputInfo, so they reach
-        /// NotImplementedException here. So does a table column of the table or filepaths kind,
-        /// which throws instead.
+        /// Integer inputs are numbers too. A table column of the table or filepaths kind throws.
         /// </summary>
         private CellValueUsage ToCellUsage()
         {
@@ -190,7 +188,7 @@ namespace PrilaNex.Integration
                 return CellValueUsage.Time;
             else if (this is BooleanInputInfo)
                 return CellValueUsage.Bool;
-            else if (this is NumberInputInfo)
+            else if (this is NumberInputInfo || this is IntegerInputInfo)
                 return CellValueUsage.Number;
             else if (this is TextInputInfo)
                 return CellValueUsage.Text;

@@ -461,18 +461,20 @@ namespace PrilaNex.Tests.Web
         }
 
         /// <summary>
-        /// Books registers one procedure (a text input Title, the page template given) through
-        /// api/extapp/start under a temporary token of its own, as the app does when it starts.
+        /// Books registers one procedure (an input Title of the type given, text by default; the page
+        /// template given) through api/extapp/start under a temporary token of its own, as the app
+        /// does when it starts.
         /// </summary>
-        async Task<(long Id, Guid UniqueId, string Key)> RegisterBooksProcedureAsync(object pageTemplate = null)
+        async Task<(long Id, Guid UniqueId, string Key)> RegisterBooksProcedureAsync(object pageTemplate = null, string inputType = "text")
         {
             var key = "books." + Guid.NewGuid().ToString("N");
             var db = server.OpenDb(out var conn);
             using (conn)
                 await db.CreateTemporaryTokenAsync(0, key, "Books", Guid.Empty, DateTime.UtcNow.ToOADate());
             var uniqueId = Guid.NewGuid();
-            var procedure = new { name = "Lend" + uniqueId.ToString("N"), unique_id = uniqueId, inputs = new[] { new { type = "text", name = "Title" } }, outputs = new object[0], page_template = pageTemplate };
+            var procedure = new { name = "Lend" + uniqueId.ToString("N"), unique_id = uniqueId, inputs = new[] { new { type = inputType, name = "Title" } }, outputs = new object[0], page_template = pageTemplate };
             var start = await AppCallAsync(key, "api/extapp/start", new { modules = new[] { new { name = "Library", display_name = "Library", procedures = new[] { procedure } } } });
+            Assert.Equal(HttpStatusCode.OK, start.StatusCode);
             return ((long)JObject.Parse(await start.Content.ReadAsStringAsync())[uniqueId.ToString()]["id"], uniqueId, key);
         }
 
@@ -503,6 +505,15 @@ namespace PrilaNex.Tests.Web
                 using (var reader = new StreamReader(stream))
                     Assert.Equal(JsonConvert.SerializeObject(template), JObject.Parse(reader.ReadToEnd())["page_template"].ToString(Formatting.None));
             }
+        }
+
+        /// <summary>An integer input is registered as a number input.</summary>
+        [Fact]
+        public async Task ExternalAppProcedureWithAnIntegerInputIsRegistered()
+        {
+            var (id, _, _) = await RegisterBooksProcedureAsync(inputType: "integer");
+            var input = (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{id}"))["Inputs"][0];
+            Assert.Equal(new[] { CellValueUsage.Number }, input["Info"]["CellUsages"].ToObject<CellValueUsage[]>());
         }
 
         [Fact]
