@@ -1739,7 +1739,8 @@ namespace PrilaNex.ActivityRunner
                             var results = MailKit.IMailFolderExtensions.Fetch(this.inbox, new MailKit.UniqueIdRange((uint)checkUidValidity, (uint)checkUid + 1, (uint)checkUid + 200), (MailKit.MessageSummaryItems)(
                                 MailKit.MessageSummaryItems.UniqueId
                                 | MailKit.MessageSummaryItems.InternalDate
-                                | MailKit.MessageSummaryItems.Envelope));
+                                | MailKit.MessageSummaryItems.Envelope
+                                | MailKit.MessageSummaryItems.BodyStructure));
 
                             Logger.LogMessage(LogSeverity.Debug,
                                 FormattableString.Invariant($"{LogPrefix} Found {results.Count} emails with unique id greater than {checkUid}. Attempting to check if these emails match filter conditions"));
@@ -2066,9 +2067,8 @@ namespace PrilaNex.ActivityRunner
 
             /// <summary>
             /// A criterion matches when any of the collected values matches, compared without
-            /// regard to case. Addresses come from the envelope as full mailbox strings, so From
-            /// can include a display name. HasAttachments is not known from the summary fetched
-            /// here and is always reported as "true".
+            /// regard to case. Addresses are the envelope's mailbox addresses, without display
+            /// names. HasAttachments is read from the body structure fetched with the summary.
             /// </summary>
             private bool Filter(MailKit.IMessageSummary message, EmailFilterCriterion criterion)
             {
@@ -2084,16 +2084,16 @@ namespace PrilaNex.ActivityRunner
                     case EmailFilterField.From:
                         if (message != null)
                         {
-                            valuesToCheck.AddRange(message.Envelope.From.Select(a => a.ToString()));
+                            valuesToCheck.AddRange(message.Envelope.From.Mailboxes.Select(a => a.Address));
                         }
                         break;
 
                     case EmailFilterField.To:
-                        valuesToCheck.AddRange(message.Envelope.To.Select(a => a.ToString()));
+                        valuesToCheck.AddRange(message.Envelope.To.Mailboxes.Select(a => a.Address));
                         break;
 
                     case EmailFilterField.Cc:
-                        valuesToCheck.AddRange(message.Envelope.Cc.Select(a => a.ToString()));
+                        valuesToCheck.AddRange(message.Envelope.Cc.Mailboxes.Select(a => a.Address));
                         break;
 
                     case EmailFilterField.Subject:
@@ -2101,7 +2101,7 @@ namespace PrilaNex.ActivityRunner
                         break;
 
                     case EmailFilterField.HasAttachments:
-                        valuesToCheck.Add("true");
+                        valuesToCheck.Add(message.Attachments.Any() ? "true" : "false");
                         break;
 
                     default:

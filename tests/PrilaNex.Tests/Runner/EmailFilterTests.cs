@@ -17,9 +17,9 @@ namespace PrilaNex.Tests.Runner
         static MessageSummary CreateMessage()
         {
             var message = new MessageSummary(0) { Envelope = new Envelope { Subject = "  Monthly Sales report " } };
-            message.Envelope.From.Add(new MailboxAddress("", "alice@corp.example"));
-            message.Envelope.To.Add(new MailboxAddress("", "bob@corp.example"));
-            message.Envelope.Cc.Add(new MailboxAddress("", "carol@partner.example"));
+            message.Envelope.From.Add(new MailboxAddress("Alice", "alice@corp.example"));
+            message.Envelope.To.Add(new MailboxAddress("Bob", "bob@corp.example"));
+            message.Envelope.Cc.Add(new MailboxAddress("Carol", "carol@partner.example"));
             return message;
         }
 
@@ -42,6 +42,7 @@ namespace PrilaNex.Tests.Runner
         [InlineData(EmailFilterField.Subject, EmailFilterOperation.MatchesRegex, "^Monthly .* report$", true)]
         [InlineData(EmailFilterField.Subject, EmailFilterOperation.StartsWith, "Weekly", false)]
         [InlineData(EmailFilterField.To, EmailFilterOperation.Equals, "carol@partner.example", false)]
+        [InlineData(EmailFilterField.HasAttachments, EmailFilterOperation.Equals, "False", true)]
         public void EachOperationMatchesTheField(EmailFilterField field, EmailFilterOperation op, string value, bool expected)
         {
             Assert.Equal(expected, Matches(Leaf(field, op, value)));
