@@ -52,8 +52,7 @@ namespace PrilaNex.ActivityRunner
                 }
                 try
                 {
-                    // Only one provider is cleaned per pass; when both have a cache folder, the
-                    // Amazon S3 one wins and the Azure one is never touched.
+                    // Each provider with a cache folder is cleaned in every pass.
                     if (!String.IsNullOrEmpty(blobStorageProvidersConfig.AmazonS3?.CacheFolder))
                     {
                         using (var blobStorageClient = new AmazonS3BlobStorage(blobStorageProvidersConfig.AmazonS3).CreateClient(Logger.LogException, "PrilaNex"))
@@ -61,7 +60,7 @@ namespace PrilaNex.ActivityRunner
                             ProcessDirectory(blobStorageClient, blobStorageProvidersConfig.AmazonS3.CacheFolder, token);
                         }
                     }
-                    else if (!String.IsNullOrEmpty(blobStorageProvidersConfig.AzureBlob?.CacheFolder))
+                    if (!String.IsNullOrEmpty(blobStorageProvidersConfig.AzureBlob?.CacheFolder))
                     {
                         using (var blobStorageClient = new AzureBlobStorage(blobStorageProvidersConfig.AzureBlob).CreateClient(Logger.LogException, "PrilaNex"))
                         {
