@@ -19,6 +19,7 @@ namespace PrilaNex.ActivityRunner
         private Settings settings;
         private DbBackupType? backupType;
         private Timer timer;
+        private double remainingDueTime;
         private bool stopped;
 
         public DbBackupRestoreAgent(ConfigSettings configSettings)
@@ -56,6 +57,12 @@ namespace PrilaNex.ActivityRunner
             {
                 if (stopped)
                     return;
+                // A wait longer than the timer holds is armed again for the rest when it fires.
+                if (remainingDueTime > 0)
+                {
+                    ChangeTimer(null, remainingDueTime);
+                    return;
+                }
                 // Read under the lock, because ChangeTimer writes backupType from other ticks.
                 backupType = this.backupType;
                 configSettings = this.configSettings;
@@ -227,7 +234,7 @@ namespace PrilaNex.ActivityRunner
             return true;
         }
 
-        private static void ScheduleNextCheckAndDeleteOldBackups(Action<DbBackupType?, int> changeTimer, ConfigSettings configSettings, bool succeeded, bool logFailedBecauseSimpleMode)
+        private static void ScheduleNextCheckAndDeleteOldBackups(Action<DbBackupType?, double> changeTimer, ConfigSettings configSettings, bool succeeded, bool logFailedBecauseSimpleMode)
         {
             var settings = configSettings.DatabaseMaintenance;
             // On failure, or when neither folder is set, the timer retries after RetryDueTime and
@@ -303,9 +310,8 @@ namespace PrilaNex.ActivityRunner
                     backupType = DbBackupType.Log;
                     nextBackupTime = nextLog;
                 }
-                // A slot in the past fires at once. Casting the milliseconds to int overflows for
-                // waits over about 24.8 days.
-                changeTimer(backupType, nextBackupTime < now ? 0 : (int)(nextBackupTime - now).TotalMilliseconds);
+                // A slot in the past fires at once.
+                changeTimer(backupType, nextBackupTime < now ? 0 : (nextBackupTime - now).TotalMilliseconds);
             }
             else if (!string.IsNullOrEmpty(settings.RestoreFolder))
             {
@@ -331,7 +337,7 @@ namespace PrilaNex.ActivityRunner
                 // Without any earlier restore the base stays MinValue, so the next restore is due
                 // at once.
                 var next = lastRestore.AddDays(settings.RestoreFrequencyInDays);
-                changeTimer(null, next < now ? 0 : (int)(next - now).TotalMilliseconds);
+                changeTimer(null, next < now ? 0 : (next - now).TotalMilliseconds);
             }
         }
 
@@ -381,7 +387,7 @@ namespace PrilaNex.ActivityRunner
             return backups.Where(_ => File.Exists(_.FilePath)).ToList();
         }
 
-        private void ChangeTimer(DbBackupType? backupType, int dueTime)
+        private void ChangeTimer(DbBackupType? backupType, double dueTime)
         {
             lock (lockObj)
             {
@@ -389,7 +395,10 @@ namespace PrilaNex.ActivityRunner
                     return;
                 if (backupType != null)
                     this.backupType = backupType.Value;
-                timer.Change(dueTime, Timeout.Infinite);
+                // The timer holds at most int.MaxValue milliseconds (about 24.8 days); OnTimerTick
+                // arms it again for the rest.
+                remainingDueTime = dueTime - int.MaxValue;
+                timer.Change((int)Math.Min(dueTime, int.MaxValue), Timeout.Infinite);
             }
         }
 
@@ -476,9 +485,10 @@ namespace PrilaNex.ActivityRunner
             public string RestorePrefix { get; set; } = "PrilaNexDb_";
             /// <summary>
             /// The retry delay is in milliseconds. It uses 15 minutes in restore mode or when logs
-            /// are off, and otherwise the log interval, with any fraction cut off by the int cast.
+            /// are off (an interval of zero or below, as the scheduler reads it), and otherwise the
+            /// log interval.
             /// </summary>
-            public int RetryDueTime => (int)(!string.IsNullOrEmpty(RestoreFolder) || LogBackupFrequencyInMinutes == 0 ? 15 : LogBackupFrequencyInMinutes) * 60 * 1000;
+            public double RetryDueTime => (!string.IsNullOrEmpty(RestoreFolder) || !(LogBackupFrequencyInMinutes > 0) ? 15 : LogBackupFrequencyInMinutes) * 60 * 1000;
         }
 
         private class BackupInfo

@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -8,7 +10,8 @@ using Xunit;
 
 namespace PrilaNex.Tests.Runner
 {
-    // One pass of the runner's hourly cache cleanup (FileCleanup.ProcessDirectory) on a cache folder.
+    // One pass of the runner's hourly cache cleanup (FileCleanup.ProcessDirectory) on a cache folder; the database
+    // backup agent the runner starts after it.
     public class CleanupTests
     {
         [Fact]
@@ -41,6 +44,34 @@ namespace PrilaNex.Tests.Runner
             finally
             {
                 Directory.Delete(cache, true);
+            }
+        }
+
+        // The agent arms its timer without throwing (which would end the runner) for a wait longer than a timer holds
+        // (full and diff backups every 30 days, log backups off, a full backup just taken) and for the retry wait when
+        // log backups are off through a negative interval and no folder is set.
+        [Theory]
+        [InlineData(true, 0)]
+        [InlineData(false, -1)]
+        public void BackupAgentArmsItsTimerForLongAndRetryWaits(bool monthlyBackups, double logMinutes)
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Backups-" + Path.GetRandomFileName())).FullName;
+            try
+            {
+                var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
+                var settings = new ConfigSettings(configuration);
+                settings.DatabaseMaintenance.LogBackupFrequencyInMinutes = logMinutes;
+                if (monthlyBackups)
+                {
+                    File.WriteAllText(Path.Combine(folder, "PrilaNexDb_Full_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss_fff", CultureInfo.InvariantCulture) + ".bak"), "");
+                    settings.DatabaseMaintenance.PrimaryBackupFolder = folder;
+                    settings.DatabaseMaintenance.FullBackupFrequencyInDays = settings.DatabaseMaintenance.DiffBackupFrequencyInDays = 30;
+                }
+                new DbBackupRestoreAgent(settings).Stop();
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
     }
