@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Reflection;
 using System.IO;
 using System.IO.Compression;
@@ -264,7 +265,12 @@ namespace PrilaNex.Tests.Web
         /// Publishes a package as the add-in does: its config (one workbook whose file hash is
         /// given) and its publish history, the earlier published versions and an unpublished entry.
         /// </summary>
-        async Task<HttpResponseMessage> PublishAsync(string name, Guid uniqueId, string fileHash, params JToken[] published)
+        Task<HttpResponseMessage> PublishAsync(string name, Guid uniqueId, string fileHash, params JToken[] published) =>
+            PublishAsync(name, uniqueId, fileHash, null, published);
+
+        /// <param name="setup">changes the package's config before it is written</param>
+        /// <param name="entries">further files of the package</param>
+        async Task<HttpResponseMessage> PublishAsync(string name, Guid uniqueId, string fileHash, Action<ActivityInfo> setup, JToken[] published, params (string Name, string Text)[] entries)
         {
             await server.SendAsync(HttpMethod.Post, "api/activities/create/newSchema", new StringContent(JsonConvert.SerializeObject(new { Name = "Sales", DisplayName = "Sales" }), Encoding.UTF8, "application/json"));
             var package = new MemoryStream();
@@ -275,8 +281,11 @@ namespace PrilaNex.Tests.Web
                     MainFileName = name + ".xlsx", IsActive = true, Group = "Planning", Function = name, UniqueId = uniqueId, Schema = "Sales",
                     Type = ActivityType.Workbook, FileHashes = new[] { new FileHash { RelativeName = name + ".xlsx", Hash = fileHash } },
                 };
+                setup?.Invoke(info);
                 Add(zip, "PrilaNexConfig.json", JsonConvert.SerializeObject(info));
                 Add(zip, "PrilaNexPublishHistory.json", JsonConvert.SerializeObject(published.Append(JToken.FromObject(new ActivityFile { Version = 0 }))));
+                foreach (var entry in entries)
+                    Add(zip, entry.Name, entry.Text);
             }
             var form = new MultipartFormDataContent
             {
@@ -293,9 +302,9 @@ namespace PrilaNex.Tests.Web
                 w.Write(text);
         }
 
-        async Task<JObject> PublishNewAsync(string name)
+        async Task<JObject> PublishNewAsync(string name, Action<ActivityInfo> setup = null, params (string Name, string Text)[] entries)
         {
-            var response = await PublishAsync(name, Guid.NewGuid(), "0a1b2c");
+            var response = await PublishAsync(name, Guid.NewGuid(), "0a1b2c", setup, new JToken[0], entries);
             Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
             return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
@@ -351,6 +360,56 @@ namespace PrilaNex.Tests.Web
             var run = await server.GetJsonAsync(HttpMethod.Post, "api/run/Polled", new { id = (long)id });
             Assert.Equal((long)id, (long)run["id"]);
             Assert.Empty(run["errors"]);
+        }
+
+        [Fact]
+        public async Task ApiRunTakesTheDatesOfATable()
+        {
+            var days = new ActivityInputInfo { Name = "Days", RangeType = RangeType.Table, HeaderRows = 1, ColumnHeaderValues = new object[,] { { "Day" } }, CellUsages = new[] { CellValueUsage.Date } };
+            await PublishNewAsync("Dated", info => info.InputInfos = new[] { days });
+            var id = await server.GetJsonAsync(HttpMethod.Post, "api/run/Dated", new { async = true, inputs = new { Days = new[] { new { Day = "2024-03-05" } } } });
+            var db = server.OpenDb(out var conn);
+            using (conn)
+                Assert.Equal("[[45356.0]]", (await db.GetActivityRunAsync((long)id)).Inputs.Single().Value);
+        }
+
+        /// <summary>
+        /// A server whose culture writes dates with '.' and reads '.' as a thousands separator: a day
+        /// number given as text is read, and the run's date outputs are written, as the schema's
+        /// %d/%m/%Y announces.
+        /// </summary>
+        [Fact]
+        public async Task ApiRunDatesDoNotFollowTheServerCulture()
+        {
+            var activity = await PublishNewAsync("Due", info =>
+            {
+                info.InputInfos = new[] { new ActivityInputInfo { Name = "When", RangeType = RangeType.Single, CellUsages = new[] { CellValueUsage.Date } } };
+                info.OutputInfos = new[]
+                {
+                    new ActivityOutputInfo { Name = "On", RangeType = RangeType.Single, CellUsages = new[] { CellValueUsage.Date } },
+                    new ActivityOutputInfo { Name = "Plan", RangeType = RangeType.Table, HeaderRows = 1, CellUsages = new[] { CellValueUsage.Date } },
+                };
+            });
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var id = (long)await server.GetJsonAsync(HttpMethod.Post, "api/run/Due", new { async = true, inputs = new { When = "45356.5" } });
+                var db = server.OpenDb(out var conn);
+                using (conn)
+                {
+                    Assert.Equal("45356.5", (await db.GetActivityRunAsync(id)).Inputs.Single().Value);
+                    var outputs = await db.GetActivityOutputsAsync((long)activity["Id"]);
+                    db.InsertActivityRunOutput(new ActivityRunOutput { ActivityRunId = id, ActivityParameterId = outputs.Single(o => o.Name == "On").Id, Value = "{\"Raw\":[[45000.0]]}" }, null);
+                    db.InsertActivityRunOutput(new ActivityRunOutput { ActivityRunId = id, ActivityParameterId = outputs.Single(o => o.Name == "Plan").Id, Value = "{\"Raw\":[[\"Day\"],[45000.0]]}" }, null);
+                }
+                var run = await server.GetJsonAsync(HttpMethod.Post, "api/run/Due", new { id });
+                Assert.Equal("15/3/2023", (string)run["outputs"]["On"]["value"]);
+                Assert.Equal("15/3/2023", (string)run["outputs"]["Plan"]["data"][0][0]);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
         }
 
         [Fact]

@@ -140,7 +140,7 @@ namespace PrilaNex.Web.Controllers
                                 var dt = (double)val;
                                 // For example, 45000 becomes "15/3/2023", with no zero padding and
                                 // the time of day dropped.
-                                data[i][j] = DateTime.FromOADate(dt).Date.ToString("d/M/yyyy");
+                                data[i][j] = DateTime.FromOADate(dt).Date.ToString("d/M/yyyy", CultureInfo.InvariantCulture);
                             }
                         }
                     }
@@ -187,7 +187,7 @@ namespace PrilaNex.Web.Controllers
                             {
                                 // The day number is converted to a date string. For example, 45000
                                 // becomes "15/3/2023".
-                                this.value = DateTime.FromOADate(dbl).Date.ToString("d/M/yyyy");
+                                this.value = DateTime.FromOADate(dbl).Date.ToString("d/M/yyyy", CultureInfo.InvariantCulture);
                                 type = "date";
                                 format = "%d/%m/%Y";
                             }
@@ -296,7 +296,7 @@ namespace PrilaNex.Web.Controllers
         /// <summary>
         /// Turns a JSON date into an OLE Automation day number. An empty string becomes null.
         /// "5/Mar/2024" or "2024-03-05" is parsed as a local date. A numeric string is taken as the
-        /// day number, parsed with the current culture. A long is widened to double. Any other
+        /// day number, parsed with the invariant culture. A long is widened to double. Any other
         /// value is left as it is, so callers must check for double themselves.
         /// </summary>
         private static void _ConvertJsonValueToDate(ref object value)
@@ -312,7 +312,7 @@ namespace PrilaNex.Web.Controllers
                 {
                     value = dt.ToOADate();
                 }
-                else if (double.TryParse(str, out var dbl))
+                else if (double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out var dbl))
                 {
                     value = dbl;
                 }
@@ -442,7 +442,7 @@ namespace PrilaNex.Web.Controllers
                                         var val = row[key];
                                         if (inputInfo.CellUsages[k] == CellValueUsage.Date)
                                         {
-                                            var dtval = (object)val;
+                                            var dtval = (val as JValue)?.Value;
                                             _ConvertJsonValueToDate(ref dtval);
                                             if (!(dtval is double))
                                             {
