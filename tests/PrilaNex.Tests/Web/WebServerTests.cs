@@ -117,7 +117,8 @@ namespace PrilaNex.Tests.Web
         }
 
         /// <summary>A local user made as the product makes one: UserManager over the database's user store.</summary>
-        public async Task<long> CreateUserAsync(string userName, string password)
+        /// <param name="admin">whether the user gets the administrators' roles and rights</param>
+        public async Task<long> CreateUserAsync(string userName, string password, bool admin = true)
         {
             var db = OpenDb(out var conn);
             using (conn)
@@ -127,6 +128,8 @@ namespace PrilaNex.Tests.Web
                 if (!result.Succeeded)
                     throw new InvalidOperationException(string.Join(", ", result.Errors));
                 var id = (await db.GetUserByUserNameAsync(userName)).Id;
+                if (!admin)
+                    return id;
                 await db.IncludeRolesForUserAsync(id, new[] { "sk.Admin", "sk.SecurityAdmin" }, "");
                 foreach (var right in new[] { "sk.Admin", "sk.CreateActivitySchema", "sk.CreateActivity", "sk.ViewActivity", "sk.ViewSecurityActions" })
                     db.GrantUserRights(id, right, "", "");
@@ -410,6 +413,115 @@ namespace PrilaNex.Tests.Web
             {
                 CultureInfo.DefaultThreadCurrentCulture = null;
             }
+        }
+
+        /// <summary>A request of another user, signed in with a password.</summary>
+        async Task<HttpResponseMessage> SendAsUserAsync(string userName, string password, HttpMethod method, string path, object body = null)
+        {
+            var token = (string)JObject.Parse(await (await server.RequestTokenAsync(userName, password)).Content.ReadAsStringAsync())["access_token"];
+            var request = new HttpRequestMessage(method, path) { Content = body == null ? null : new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json") };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return await server.Client.SendAsync(request);
+        }
+
+        static string TempFolder => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "temp");
+
+        /// <summary>The entries of the folder that are not in before, once they have had up to five seconds to go.</summary>
+        static async Task<string[]> LeftInAsync(string folder, string[] before)
+        {
+            string[] left;
+            for (int i = 0; (left = Directory.GetFileSystemEntries(folder).Except(before).ToArray()).Length > 0 && i < 50; i++)
+                await Task.Delay(100);
+            return left;
+        }
+
+        /// <summary>
+        /// An activity whose inputs Data and More have a sample file in the package; the input given
+        /// is one whose id is not the activity's.
+        /// </summary>
+        async Task<(long ActivityId, long InputId)> PublishSampledAsync(string name)
+        {
+            var activity = await PublishNewAsync(name, info => info.InputInfos = new[] { "Data", "More" }.Select(n =>
+                new ActivityInputInfo { Name = n, RangeType = RangeType.Single, CellUsages = new[] { CellValueUsage.String }, SampleFilePath = @"samples\data.csv" }).ToArray(),
+                ("samples/data.csv", "a,b"));
+            var details = await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}");
+            return ((long)activity["Id"], details["Inputs"].Select(i => (long)i["Id"]).First(i => i != (long)activity["Id"]));
+        }
+
+        /// <summary>A user who may run the activity only through a link downloads its input's sample; no copy is left in temp.</summary>
+        [Fact]
+        public async Task SampleFileIsServedThroughALink()
+        {
+            var (activityId, inputId) = await PublishSampledAsync("Linked");
+            var userId = await server.CreateUserAsync("linker", "Link!Pass1", false);
+            ActivityLink link;
+            var db = server.OpenDb(out var conn);
+            using (conn)
+            {
+                link = await db.CreateActivityLinkAsync(activityId, activityId, "{}", "Shared");
+                db.GrantUserRights(userId, "sk.RunActivityLink", "", "");
+            }
+            var before = Directory.GetFileSystemEntries(TempFolder);
+            var response = await SendAsUserAsync("linker", "Link!Pass1", HttpMethod.Get, $"api/activities/downloadsample/input/{inputId}/{link.Id}");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            var token = JsonConvert.DeserializeObject<string>(await response.Content.ReadAsStringAsync());
+            Assert.Equal("a,b", await server.Client.GetStringAsync($"api/activities/downloadsample/token/{token}"));
+            Assert.Empty(await LeftInAsync(TempFolder, before));
+        }
+
+        /// <summary>A sample's download token names an input; the file download does not take it for the file entry of that number.</summary>
+        [Fact]
+        public async Task SampleTokenServesNoFileEntry()
+        {
+            var (_, inputId) = await PublishSampledAsync("Sampled");
+            var token = await server.GetJsonAsync(HttpMethod.Get, $"api/activities/downloadsample/input/{inputId}");
+            // Another user's file holds that number.
+            using (var conn = new NpgsqlConnection(server.ConnectionString))
+            {
+                conn.Open();
+                using (var cmd = new NpgsqlCommand(@"insert into sk.""FileEntries"" (""Id"", ""Name"", ""Compression"", ""Created"", ""Content"") values (@inputId, 'salaries.csv', '', 0, lo_from_bytea(0, 'secret')) on conflict do nothing", conn))
+                {
+                    cmd.Parameters.AddWithValue("inputId", inputId);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            Assert.Equal(HttpStatusCode.NotFound, (await server.Client.GetAsync($"api/files/download/{token}")).StatusCode);
+        }
+
+        /// <summary>
+        /// An activity under a maker-checker flow, started by a maker (the first stage's role): the
+        /// submission waits for the checker, and the maker may reject it but not approve it.
+        /// </summary>
+        [Fact]
+        public async Task MakerMayRejectWhatTheySubmitted()
+        {
+            // Its own module, so that the submission stays out of the drafts of Sales.
+            await server.GetJsonAsync(HttpMethod.Post, "api/activities/create/newSchema", new { Name = "Approvals", DisplayName = "Approvals" });
+            var activity = await PublishNewAsync("Checked", info => info.Schema = "Approvals");
+            Assert.Equal(HttpStatusCode.NoContent, (await server.SendAsync(HttpMethod.Post, "api/roles/create/Makers", new StringContent("{}", Encoding.UTF8, "application/json"))).StatusCode);
+            var userId = await server.CreateUserAsync("maker", "Make!Pass1", false);
+            var flow = new MakerCheckerInfo { Stages = new[] { new MakerCheckerStage { Name = "Make", Roles = new[] { "Makers" } }, new MakerCheckerStage { Name = "Check", Roles = new[] { "Checkers" } } } };
+            using (var conn = new NpgsqlConnection(server.ConnectionString))
+            {
+                conn.Open();
+                using (var cmd = new NpgsqlCommand(@"with f as (insert into sk.""ApprovalFlows"" (""Name"", ""Info"") values ('Check', @info) returning ""Id"") update sk.""Activities"" set ""ApprovalFlowId"" = (select ""Id"" from f) where ""Id"" = @id", conn))
+                {
+                    cmd.Parameters.AddWithValue("info", JsonConvert.SerializeObject(flow));
+                    cmd.Parameters.AddWithValue("id", (long)activity["Id"]);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            var db = server.OpenDb(out var dbConn);
+            using (dbConn)
+            {
+                await db.IncludeRolesForUserAsync(userId, new[] { "Makers" }, "");
+                db.GrantUserRights(userId, "sk.RunActivity", "", "");
+            }
+            var response = await SendAsUserAsync("maker", "Make!Pass1", HttpMethod.Post, "api/activities/start", new { ActivityId = (long)activity["Id"], ActivityVersion = (long)activity["Version"], Inputs = new object[0] });
+            var run = JObject.Parse(await response.Content.ReadAsStringAsync());
+            Assert.True(response.IsSuccessStatusCode, run.ToString());
+            Assert.False((bool)run["Activity"]["HasAccessToRun"]);
+            Assert.True((bool)run["Activity"]["HasAccessToReject"]);
         }
 
         [Fact]

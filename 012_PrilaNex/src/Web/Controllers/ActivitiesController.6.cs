@@ -147,12 +147,12 @@ namespace PrilaNex.Web.Controllers
             // Also validated against activity link for input being accessed through a link
             var input = await db.GetActivityInputByIdAsync(id);
             // Access is granted either by run rights on the input's activity, or through an
-            // activity link the user may run whose LinkedActivityId equals the input id.
+            // activity link the user may run whose LinkedActivityId is the input's activity.
             if (await db.GetActivityByIdWithAccessCheckAsync(userId, controller.IsInternetRequest, "sk.RunActivity", input.ActivityId) == null)
             {
                 ActivityLink inputLink;
                 if (linkId == 0 || (inputLink = await db.GetActivityLinkWithAccessCheckAsync(userId, controller.IsInternetRequest, "sk.RunActivityLink", linkId)) == null
-                    || inputLink.LinkedActivityId != id)
+                    || inputLink.LinkedActivityId != input.ActivityId)
                 {
                     throw new ApiException(HttpStatusCode.Forbidden, "Access check failed for sample file download") { MessageIsInternal = true };
                 }
@@ -161,8 +161,9 @@ namespace PrilaNex.Web.Controllers
             if (string.IsNullOrEmpty(info.SampleFilePath))
                 throw new ApiException(HttpStatusCode.BadRequest, "Sample input file is not available");
 
-            // Create a token for the id
-            var id2 = id.ToString(CultureInfo.InvariantCulture);
+            // Create a token for the id. The prefix keeps it apart from file entry tokens, which
+            // carry a bare number.
+            var id2 = "sample." + id.ToString(CultureInfo.InvariantCulture);
             return await FilesController.GenerateAndStoreToken(db, id2, userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
         }
 
@@ -179,10 +180,9 @@ namespace PrilaNex.Web.Controllers
                 throw new ApiException(HttpStatusCode.NotFound, "Invalid token");
             }
             long id;
-            // The token payload is the input id written with the invariant culture when the token
-            // was created. Anything that does not parse as a number is rejected like an unknown
-            // token.
-            if (!long.TryParse(id2, out id))
+            // The token payload is "sample." and the input id written with the invariant culture
+            // when the token was created. Anything else is rejected like an unknown token.
+            if (!id2.StartsWith("sample.") || !long.TryParse(id2.Substring("sample.".Length), out id))
             {
                 throw new ApiException(HttpStatusCode.NotFound, "Invalid token");
             }
@@ -261,12 +261,13 @@ namespace PrilaNex.Web.Controllers
                             // The entry is extracted to its own temp file because the archive and
                             // package stream are disposed when this method returns, while the
                             // response body is read later. The random name avoids collisions
-                            // between concurrent downloads.
+                            // between concurrent downloads; the file is deleted when the response
+                            // closes it.
                             var file = Path.Combine(uff, Guid.NewGuid().ToString("N"));
                             
                             entry.ExtractToFile(file);
 
-                            return FilesController.CreateFileResponse(Path.GetFileName(filepath), entry.Length, File.OpenRead(file), mimeType);
+                            return FilesController.CreateFileResponse(Path.GetFileName(filepath), entry.Length, new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose), mimeType);
                         }
                     }
                 }
@@ -522,7 +523,7 @@ namespace PrilaNex.Web.Controllers
                 var roles = await controller.GetActiveRoles(userId);
                 var hasAdmin = await db.HasAccessAsync(userId, controller.IsInternetRequest, "sk.Admin");
                 activity.HasAccessToRun = approvalFlow.CanApprove(approvalStatus, userId, roles, hasAdmin).GetValueOrDefault();
-                activity.HasAccessToReject = approvalFlow.CanApprove(approvalStatus, userId, roles, hasAdmin).GetValueOrDefault();
+                activity.HasAccessToReject = approvalFlow.CanReject(approvalStatus, userId, roles, hasAdmin).GetValueOrDefault();
                 // No run is queued at this point. The returned object carries the draft id and
                 // status so the client can show the pending approval.
                 run = new ActivityRun
