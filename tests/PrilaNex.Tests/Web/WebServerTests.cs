@@ -312,6 +312,15 @@ namespace PrilaNex.Tests.Web
             return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
+        /// <summary>The uploaded package and the copy publishing reads are gone once the request is answered.</summary>
+        [Fact]
+        public async Task PublishingLeavesNothingInUploads()
+        {
+            var before = Directory.GetFileSystemEntries(AppData("uploads"));
+            await PublishNewAsync("Tidy");
+            Assert.Empty(await LeftInAsync(AppData("uploads"), before));
+        }
+
         [Fact]
         public async Task PublishedActivityIsListed()
         {
@@ -424,13 +433,14 @@ namespace PrilaNex.Tests.Web
             return await server.Client.SendAsync(request);
         }
 
-        static string TempFolder => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "temp");
+        /// <summary>The server's working folder App_Data/&lt;name&gt;.</summary>
+        static string AppData(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", name);
 
-        /// <summary>The entries of the folder that are not in before, once they have had up to five seconds to go.</summary>
+        /// <summary>The names of the folder's entries that are not in before, once they have had up to five seconds to go.</summary>
         static async Task<string[]> LeftInAsync(string folder, string[] before)
         {
             string[] left;
-            for (int i = 0; (left = Directory.GetFileSystemEntries(folder).Except(before).ToArray()).Length > 0 && i < 50; i++)
+            for (int i = 0; (left = Directory.GetFileSystemEntries(folder).Except(before).Select(Path.GetFileName).ToArray()).Length > 0 && i < 50; i++)
                 await Task.Delay(100);
             return left;
         }
@@ -461,12 +471,12 @@ namespace PrilaNex.Tests.Web
                 link = await db.CreateActivityLinkAsync(activityId, activityId, "{}", "Shared");
                 db.GrantUserRights(userId, "sk.RunActivityLink", "", "");
             }
-            var before = Directory.GetFileSystemEntries(TempFolder);
+            var before = Directory.GetFileSystemEntries(AppData("temp"));
             var response = await SendAsUserAsync("linker", "Link!Pass1", HttpMethod.Get, $"api/activities/downloadsample/input/{inputId}/{link.Id}");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var token = JsonConvert.DeserializeObject<string>(await response.Content.ReadAsStringAsync());
             Assert.Equal("a,b", await server.Client.GetStringAsync($"api/activities/downloadsample/token/{token}"));
-            Assert.Empty(await LeftInAsync(TempFolder, before));
+            Assert.Empty(await LeftInAsync(AppData("temp"), before));
         }
 
         /// <summary>A sample's download token names an input; the file download does not take it for the file entry of that number.</summary>

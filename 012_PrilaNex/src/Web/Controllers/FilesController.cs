@@ -194,8 +194,9 @@ namespace PrilaNex.Web.Controllers
 
         /// <summary>
         /// Streams that cannot seek, or cannot write when writable is requested, are copied to a
-        /// uniquely named file under App_Data/uploads and reopened from there; the original stream
-        /// is disposed, so callers must use only the returned stream.
+        /// uniquely named file under App_Data/uploads and reopened from there, to be deleted when
+        /// the returned stream is closed; the original stream is disposed, so callers must use only
+        /// the returned stream.
         /// </summary>
         internal static async Task<Stream> GetSeekableStream(Stream stream, bool writable = false)
         {
@@ -210,7 +211,7 @@ namespace PrilaNex.Web.Controllers
                     await stream.CopyToAsync(s);
 
                 stream.Dispose();
-                stream = writable ? File.Open(tempFilePath, FileMode.Open) : File.OpenRead(tempFilePath);
+                stream = new FileStream(tempFilePath, FileMode.Open, writable ? FileAccess.ReadWrite : FileAccess.Read, FileShare.None, 4096, FileOptions.DeleteOnClose);
             }
 
             return stream;
