@@ -312,12 +312,17 @@ namespace PrilaNex.Tests.Web
             return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
-        /// <summary>The uploaded package and the copy publishing reads are gone once the request is answered.</summary>
+        /// <summary>
+        /// The uploaded package and the copy publishing reads are gone once the request is answered,
+        /// also when the request is refused (here for want of AllowDivergent).
+        /// </summary>
         [Fact]
         public async Task PublishingLeavesNothingInUploads()
         {
             var before = Directory.GetFileSystemEntries(AppData("uploads"));
             await PublishNewAsync("Tidy");
+            var refused = await server.SendAsync(HttpMethod.Post, "api/activities/create", new MultipartFormDataContent { { new StringContent("Tidy"), "Name" }, { new ByteArrayContent(new byte[10]), "file", "Tidy.zip" } });
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             Assert.Empty(await LeftInAsync(AppData("uploads"), before));
         }
 

@@ -352,8 +352,10 @@ namespace PrilaNex.Web.Controllers
 
             var parentPath = Path.Combine(ContentRootPath, "App_Data", "uploads");
             // Uploaded parts are written to disk under App_Data/uploads; they are removed in the
-            // finally block below, also when publishing fails.
+            // finally block below, also when the request is refused or publishing fails.
             var form = await Request.Content.ReadAsMultipartAsync(new MultipartFormDataStreamProvider(parentPath));
+            try
+            {
             NameValueCollection col = form.FormData;
 
             // Get modified data from Post
@@ -392,8 +394,6 @@ namespace PrilaNex.Web.Controllers
             // The upload stream is copied into a seekable stream because publishing may need to
             // read the file more than once.
             using var stream = await FilesController.GetSeekableStream(reqStream, true);
-            try
-            {
                 return await PublishActivityAsync(
                     this, dbConnections, GetEnvironment(), runners, stream, userId, name, useMetadata, allowDivergent: allowDivergent);
             }
