@@ -326,6 +326,21 @@ namespace PrilaNex.Tests.Web
             Assert.Empty(await LeftInAsync(AppData("uploads"), before));
         }
 
+        /// <summary>
+        /// A procedure made in the browser is packaged in App_Data/temp; neither the folder nor its
+        /// zip is left there, also when the procedure is refused (an input naming no cell).
+        /// </summary>
+        [Fact]
+        public async Task ProcedureCreationLeavesNothingInTemp()
+        {
+            await server.SendAsync(HttpMethod.Post, "api/activities/create/newSchema", new StringContent(JsonConvert.SerializeObject(new { Name = "Sales", DisplayName = "Sales" }), Encoding.UTF8, "application/json"));
+            var before = Directory.GetFileSystemEntries(AppData("temp"));
+            await server.GetJsonAsync(HttpMethod.Post, "api/activities/create/procedure", new { Name = "Steps", Schema = "Sales", Group = "Planning", Function = "Steps", Type = ActivityType.Procedure, ProcedureInfo = new { } });
+            var refused = new { Name = "Misstep", Schema = "Sales", Group = "Planning", Function = "Misstep", Type = ActivityType.Procedure, ProcedureInfo = new { Inputs = new[] { new { ObjectRef = new { ExprType = ProcExprType.CellRef, ObjectId = 9 } } } } };
+            Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Post, "api/activities/create/procedure", new StringContent(JsonConvert.SerializeObject(refused), Encoding.UTF8, "application/json"))).StatusCode);
+            Assert.Empty(await LeftInAsync(AppData("temp"), before));
+        }
+
         [Fact]
         public async Task PublishedActivityIsListed()
         {

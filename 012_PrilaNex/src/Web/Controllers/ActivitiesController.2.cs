@@ -104,6 +104,8 @@ namespace PrilaNex.Web.Controllers
 			var tempPath = Path.Combine(tempRoot, Guid.NewGuid().ToString("N"));
 			var tempZipFile = tempPath + ".zip";
 			Directory.CreateDirectory(tempPath);
+			try
+			{
 
 			// Save the procedure info to file
 			using (StreamWriter sw = new StreamWriter(Path.Combine(tempPath, "ProcedureInfo.json")))
@@ -217,7 +219,12 @@ namespace PrilaNex.Web.Controllers
 
 
 			return result;
-
+			}
+			finally
+			{
+				Directory.Delete(tempPath, true);
+				File.Delete(tempZipFile);
+			}
 		}
 
 		/// <summary>
