@@ -341,6 +341,36 @@ namespace PrilaNex.Tests.Web
             Assert.Empty(await LeftInAsync(AppData("temp"), before));
         }
 
+        /// <summary>
+        /// The data source of an analysis: a table of the product database the analysis owns, keyed
+        /// by Item, whose values are picked from a list.
+        /// </summary>
+        static TableViewInfo LedgerSource(string table) => new TableViewInfo
+        {
+            Schema = "public", Table = table, OwnsTable = true, ComputedColumns = new ComputedColumnInfo[0], LinkedTables = new AnalysisLinkedDataSource[0],
+            BaseColumns = new[] { new TableColumnInfo { Name = "Item", UniqueName = "Item", DisplayName = "Item", Usage = TableColumnType.Integer, PickerType = PickerDefinitionType.List, Picker = "{\"List\":[{\"Value\":\"7\"}]}" } },
+            Indexes = new[] { new TableIndexInfo { Name = "PK_" + table, Type = TableIndexType.PrimaryKey, Columns = new[] { new TableIndexColumnInfo { Name = "Item" } } } },
+        };
+
+        /// <summary>
+        /// An analysis made in the browser (create/analysis) and a report saved from it
+        /// (save/analysis) are packaged in App_Data/temp; nothing of the packaging is left there,
+        /// and the report's stored package downloads with its config.
+        /// </summary>
+        [Fact]
+        public async Task AnalysesAreSavedAndDownload()
+        {
+            await server.SendAsync(HttpMethod.Post, "api/activities/create/newSchema", new StringContent(JsonConvert.SerializeObject(new { Name = "Sales", DisplayName = "Sales" }), Encoding.UTF8, "application/json"));
+            var before = Directory.GetFileSystemEntries(AppData("temp"));
+            await server.GetJsonAsync(HttpMethod.Post, "api/activities/create/analysis", new { Name = "Ledger", Schema = "Sales", Group = "Planning", Function = "Ledger", Type = ActivityType.Analysis, DataSource = LedgerSource("ledger_made") });
+            var saved = await server.GetJsonAsync(HttpMethod.Post, "api/activities/save/analysis", new { Name = "Report", Schema = "Sales", Group = "Planning", Function = "Report", Type = ActivityType.SavedAnalysis, Table = new { ComputedColumns = new object[0] }, Inputs = new object[0] });
+            Assert.Empty(await LeftInAsync(AppData("temp"), before));
+            var token = await server.GetJsonAsync(HttpMethod.Get, $"api/activities/download/{saved["Id"]}/1");
+            using (var zip = new ZipArchive(new MemoryStream(await server.Client.GetByteArrayAsync($"api/files/download/{token}"))))
+            using (var config = new StreamReader(zip.GetEntry("PrilaNexConfig.json").Open()))
+                Assert.Equal("Report", JsonConvert.DeserializeObject<ActivityInfo>(config.ReadToEnd()).Function);
+        }
+
         [Fact]
         public async Task PublishedActivityIsListed()
         {

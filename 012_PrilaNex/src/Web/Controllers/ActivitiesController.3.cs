@@ -141,6 +141,8 @@ namespace PrilaNex.Web.Controllers
             // include itself.
             string zipPath = tempActivityDir + ".zip";
             Directory.CreateDirectory(tempActivityDir);
+            try
+            {
             using (var dataSourceFile =
                 new StreamWriter(Path.Combine(tempActivityDir, "AnalysisDataSource.json")))
             {
@@ -270,6 +272,12 @@ namespace PrilaNex.Web.Controllers
             analysisActivity.HasAccessToEdit = savedActivity != null;
 
             return saved;
+            }
+            finally
+            {
+                Directory.Delete(tempActivityDir, true);
+                File.Delete(zipPath);
+            }
         }
 
         [Route("save/analysis"), HttpPost]
@@ -318,6 +326,8 @@ namespace PrilaNex.Web.Controllers
                 Guid.NewGuid().ToString("N")));
             var tempZipPath = tempActivityPath + ".zip";
             System.IO.Directory.CreateDirectory(tempActivityPath);
+            try
+            {
 
             // The source activity id is copied onto the table before the table is written to
             // TableDefinition.json, so the archived definition and the returned table both carry
@@ -391,7 +401,7 @@ namespace PrilaNex.Web.Controllers
             // so it matches the content stored in the archive.
             var hash = activityInfo.CalculateSavedHash();
 
-            using (var configFile = new StreamWriter(Path.Combine(tempActivityPath, "PrilaNexConfig.Json")))
+            using (var configFile = new StreamWriter(Path.Combine(tempActivityPath, "PrilaNexConfig.json")))
             {
                 var json = JsonConvert.SerializeObject(activityInfo);
                 configFile.Write(json);
@@ -456,6 +466,12 @@ namespace PrilaNex.Web.Controllers
             savedAnalysisActivity.HasAccessToEdit = savedActivity != null;
 
             return saved;
+            }
+            finally
+            {
+                Directory.Delete(tempActivityPath, true);
+                File.Delete(tempZipPath);
+            }
         }
         [Route("create/allowedSchemas"), HttpGet]
         public async Task<ListItems<ActivitySchema>> AllowedSchemasForActivity()
