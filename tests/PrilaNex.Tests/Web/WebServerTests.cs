@@ -371,6 +371,23 @@ namespace PrilaNex.Tests.Web
                 Assert.Equal("Report", JsonConvert.DeserializeObject<ActivityInfo>(config.ReadToEnd()).Function);
         }
 
+        /// <summary>
+        /// An analysis published as a package (api/activities/create) keeps its picker definition
+        /// where its input's picker reads it: the list of the Item column is offered.
+        /// </summary>
+        [Fact]
+        public async Task PublishedAnalysisOffersItsPickerValues()
+        {
+            var activity = await PublishNewAsync("Stock", info =>
+            {
+                info.Type = ActivityType.Analysis;
+                info.InputInfos = new[] { new ActivityInputInfo { Name = "Input", RangeType = RangeType.Fixed, CellUsages = new[] { CellValueUsage.ValueType }, Pickers = new object[] { new PickerDefinitionRef { DefinitionName = "Stock" } } } };
+            }, ("AnalysisDataSource.json", JsonConvert.SerializeObject(LedgerSource("stock_published"))));
+            var inputId = (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}"))["Inputs"][0]["Id"];
+            var values = await server.GetJsonAsync(HttpMethod.Post, $"api/activities/picker/{activity["Id"]}/{inputId}/0", new { ColumnName = "Item" });
+            Assert.Equal("7", (string)values["Items"].Single()["Value"]);
+        }
+
         [Fact]
         public async Task PublishedActivityIsListed()
         {

@@ -304,7 +304,7 @@ namespace PrilaNex.Web.Controllers
                         conn = db.BeginTransaction(false);
 
                         await db.CreateTableAsync(tableViewInfo, tableSchema);
-                        await db.UpdatePickerDefinitionAsync(schema, name, PickerDefinitionType.Analysis.ToString(), pickerDefn);
+                        await db.UpdatePickerDefinitionAsync(schema, name, PickerDefinitionType.Condition.ToString(), pickerDefn);
 
                     }
 
