@@ -601,6 +601,22 @@ namespace PrilaNex.Tests.Web
             Assert.True((bool)run["Activity"]["HasAccessToReject"]);
         }
 
+        /// <summary>
+        /// The run downloads copy files into a folder of App_Data/temp and zip it beside the folder:
+        /// the folder goes once the zip is made (the zip is served by token), and also when there
+        /// is nothing to zip.
+        /// </summary>
+        [Fact]
+        public async Task RunDownloadsLeaveNoFolderInTemp()
+        {
+            var activity = await PublishNewAsync("Archived");
+            var runId = (long)await server.GetJsonAsync(HttpMethod.Post, "api/run/Archived", new { async = true });
+            var before = Directory.GetDirectories(AppData("temp"));
+            await server.GetJsonAsync(HttpMethod.Post, "api/activities/downloadRunHistoryFiles", new { RunQuery = new { ActivityId = (long)activity["Id"] }, FolderStr = new string[0], AllInputs = false, AllOutputs = false, InputParameters = new long[0], OutputParameters = new long[0] });
+            Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/activities/downloadFiles/{runId}")).StatusCode);
+            Assert.Empty(Directory.GetDirectories(AppData("temp")).Except(before).Select(Path.GetFileName));
+        }
+
         [Fact]
         public async Task RolesListTheBuiltInAdministrators()
         {

@@ -277,6 +277,8 @@ namespace PrilaNex.Web.Controllers
             var folderName = $"RunhistoryFiles.{Guid.NewGuid().ToString("N")}";
             var folder = Path.Combine(ContentRootPath, "App_Data", "temp", folderName);
             Directory.CreateDirectory(folder);
+            try
+            {
             query.PrevRunId = null; //iterate from begin:
                                     //get approximately the same number of rows
                                     //that would be shown on page in case
@@ -294,6 +296,11 @@ namespace PrilaNex.Web.Controllers
 
             return await FilesController.GenerateAndStoreToken(db, fileName, userId, db.LoggedInSessionId,
                 RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         private static string CreateFolderStr(string parentFolder, Dictionary<string, int> foldersTypeMap, string[] folderNames, string[] folderStr)
@@ -421,6 +428,8 @@ namespace PrilaNex.Web.Controllers
             long netContentLength = 0;
             var tokenPrefix = string.Empty;
             Directory.CreateDirectory(folder);            
+            try
+            {
             var run = await db.GetActivityRunAsync(runId, null, false);
             if (!await HasAccessToActivityRunAsync(userId, run, "sk.ViewActivity"))
             {
@@ -474,6 +483,11 @@ namespace PrilaNex.Web.Controllers
             ZipFile.CreateFromDirectory(folder, filePath, CompressionLevel.Fastest, false);
             return $"{tokenPrefix}" + await FilesController.GenerateAndStoreToken(db, fileName1, userId,
                 db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         [Route("input/download/{runId}/{inputId}/{row?}/{col?}")]
