@@ -609,12 +609,36 @@ namespace PrilaNex.Tests.Web
         [Fact]
         public async Task RunDownloadsLeaveNoFolderInTemp()
         {
-            var activity = await PublishNewAsync("Archived");
-            var runId = (long)await server.GetJsonAsync(HttpMethod.Post, "api/run/Archived", new { async = true });
+            var activity = await PublishNewAsync("Archived", info => info.InputInfos = new[] { new ActivityInputInfo { Name = "Note", RangeType = RangeType.Single, CellUsages = new[] { CellValueUsage.String } } });
+            var inputId = (long)(await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}"))["Inputs"][0]["Id"];
+            var runId = (long)await server.GetJsonAsync(HttpMethod.Post, "api/run/Archived", new { async = true, inputs = new { Note = "kept" } });
             var before = Directory.GetDirectories(AppData("temp"));
             await server.GetJsonAsync(HttpMethod.Post, "api/activities/downloadRunHistoryFiles", new { RunQuery = new { ActivityId = (long)activity["Id"] }, FolderStr = new string[0], AllInputs = false, AllOutputs = false, InputParameters = new long[0], OutputParameters = new long[0] });
             Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/activities/downloadFiles/{runId}")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/activities/input/download/{runId}/{inputId}")).StatusCode);
             Assert.Empty(Directory.GetDirectories(AppData("temp")).Except(before).Select(Path.GetFileName));
+        }
+
+        /// <summary>
+        /// A draft of an activity whose worksheet input has a text column and a file column: the
+        /// draft holds the sheet, then the files of the file column, and the file of a cell of
+        /// that column is found.
+        /// </summary>
+        [Fact]
+        public async Task DraftFileOfAWorksheetCellIsFound()
+        {
+            var activity = await PublishNewAsync("Attached", info => info.InputInfos = new[] { new ActivityInputInfo { Name = "Sheet", RangeType = RangeType.WorkSheet, CellUsages = new[] { CellValueUsage.String, CellValueUsage.FileId } } });
+            var inputId = (long)(await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}"))["Inputs"][0]["Id"];
+            var draft = new { ActivityId = (long)activity["Id"], ActivityVersion = (long)activity["Version"], Inputs = new object[] { new { ActivityParameterId = inputId, Value = "[[\"Ann\",null]]" }, new { ActivityParameterId = inputId, ArrayIndex = 1, FileId = 7 } } };
+            long draftId;
+            var db = server.OpenDb(out var conn);
+            using (conn)
+            {
+                var now = DateTime.UtcNow.ToOADate();
+                draftId = (await db.CreateNewDraftAsync(server.UserId, (long)activity["Id"], DraftType.User.ToString(), "With file", now, now, JsonConvert.SerializeObject(draft), "")).Id;
+            }
+            // The download token names the file entry: "<expiry>-7-<random>".
+            Assert.Contains("-7-", (string)await server.GetJsonAsync(HttpMethod.Get, $"api/activities/input/download/draft_{draftId}/{inputId}/0/1"));
         }
 
         [Fact]

@@ -62,8 +62,9 @@ namespace PrilaNex.Web.Controllers
                     // this branch needs at least one entry.
                     int rows = JsonConvert.DeserializeObject<object[][]>(ris[0].Value).Length;
                     // Draft inputs hold the sheet value at index 0, and file entries follow column
-                    // by column. Example: 5 rows, col 2, row 3 gives 2*5 + 3 + 1 = 14.
-                    int ri2 = row >= 0 ? col * rows + row + 1 : -1;
+                    // by column over the FileId columns only. Example: 5 rows, col 2 with one
+                    // earlier FileId column, row 3 gives 1*5 + 3 + 1 = 9.
+                    int ri2 = row >= 0 ? info.CellUsages.Take(col).Count(u => u == CellValueUsage.FileId) * rows + row + 1 : -1;
                     if (ri2 >= 0 && ri2 < ris.Count && (ris[ri2].FileId ?? 0) != 0)
                     {
                         return await FilesController.GenerateAndStoreToken(db, ris[ri2].FileId.Value.ToString(CultureInfo.InvariantCulture), userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
@@ -187,6 +188,8 @@ namespace PrilaNex.Web.Controllers
                 var tokenPrefix = string.Empty;
 
                 Directory.CreateDirectory(folder);
+                try
+                {
                 List<ActivityRunParameter> ris = null;
                 if (typeof(T) == typeof(ActivityOutputInfo))
                 {
@@ -249,6 +252,11 @@ namespace PrilaNex.Web.Controllers
                 // the parent temp directory.
                 ZipFile.CreateFromDirectory(folder, zipFile, CompressionLevel.Fastest, false);
                 return tokenPrefix + await FilesController.GenerateAndStoreToken(db, fileName2, userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
+                }
+                finally
+                {
+                    Directory.Delete(folder, true);
+                }
             }
             ActivityRunParameter ri2 = null;
             if (typeof(T) == typeof(ActivityOutputInfo))
