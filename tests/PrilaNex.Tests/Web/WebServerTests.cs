@@ -616,6 +616,7 @@ namespace PrilaNex.Tests.Web
             await server.GetJsonAsync(HttpMethod.Post, "api/activities/downloadRunHistoryFiles", new { RunQuery = new { ActivityId = (long)activity["Id"] }, FolderStr = new string[0], AllInputs = false, AllOutputs = false, InputParameters = new long[0], OutputParameters = new long[0] });
             Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/activities/downloadFiles/{runId}")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/activities/input/download/{runId}/{inputId}")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/checklists/downloadFiles/{runId}?type=outputs")).StatusCode);
             Assert.Empty(Directory.GetDirectories(AppData("temp")).Except(before).Select(Path.GetFileName));
         }
 
@@ -702,6 +703,19 @@ namespace PrilaNex.Tests.Web
             var response = await server.SendAsync(HttpMethod.Get, "api/workflows/details/424242");
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Contains("does not exist", await response.Content.ReadAsStringAsync());
+        }
+
+        /// <summary>A checklist is started as its own workflow, not as another activity the request names.</summary>
+        [Fact]
+        public async Task ChecklistStartsOnlyItsOwnWorkflow()
+        {
+            var step = await PublishNewAsync("Step");
+            var other = await PublishNewAsync("Payroll");
+            var checklist = await server.GetJsonAsync(HttpMethod.Post, "api/checklists/create", new { Name = "Close", Schema = "Sales", Group = "Planning", WorkflowId = 0, Activities = new[] { new { Id = (long)step["Id"] } }, Inputs = new object[0] });
+            var start = new { ChecklistId = (long)checklist["Id"], WorkflowId = (long)other["Id"], WorkflowVersion = 1, Inputs = new object[0] };
+            var response = await server.SendAsync(HttpMethod.Post, "api/checklists/start", new StringContent(JsonConvert.SerializeObject(start), Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Contains("Invalid workflow", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]

@@ -83,6 +83,12 @@ namespace PrilaNex.Web.Controllers
         {
             var userId = GetUserId();
             var checklist = await this.db.GetChecklistDetailsByIdAsync(runInfo.ChecklistId, false);
+            // Only the checklist's own workflow may be started here, since StartActual below skips
+            // the access check.
+            if (checklist.WorkflowId != runInfo.WorkflowId)
+            {
+                throw new ApiException(HttpStatusCode.BadRequest, "Invalid workflow");
+            }
             // Read once before the loop so each activity is checked against the same snapshot of
             // pending runs.
             var pendingRunActivityIds = (await this.db.GetPendingRunsAsync()).Select(r => r.ActivityId).ToHashSet();
@@ -255,6 +261,8 @@ namespace PrilaNex.Web.Controllers
             long netContentLength = 0;
             string tokenPrefix = String.Empty;
             Directory.CreateDirectory(folder);
+            try
+            {
 
             (string name, var pars) = await this.db.GetChecklistRunOutputsAsync(runId);
 
@@ -310,6 +318,11 @@ namespace PrilaNex.Web.Controllers
             // The prefix stays empty when every output had content; otherwise the client receives
             // "<PARTIAL>" followed by the token.
             return tokenPrefix + await FilesController.GenerateAndStoreToken(this.db, zipFileName, userId, this.db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         private static string CleanName(string name)
