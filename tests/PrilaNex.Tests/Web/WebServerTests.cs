@@ -617,6 +617,7 @@ namespace PrilaNex.Tests.Web
             Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/activities/downloadFiles/{runId}")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/activities/input/download/{runId}/{inputId}")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/checklists/downloadFiles/{runId}?type=outputs")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Get, $"api/workflows/downloadFiles/{runId}")).StatusCode);
             Assert.Empty(Directory.GetDirectories(AppData("temp")).Except(before).Select(Path.GetFileName));
         }
 
@@ -695,6 +696,17 @@ namespace PrilaNex.Tests.Web
             Assert.True(Directory.Exists(Path.Combine(server.DocsFolder, "sub", "new")));
             var token = await server.GetJsonAsync(HttpMethod.Post, "api/documents/getdownloadtoken", new { Config = sub, Paths = new[] { "file://Docs/sub/a.txt" } });
             Assert.Equal("hello", await server.Client.GetStringAsync($"api/documents/download/{token}"));
+        }
+
+        /// <summary>A workflow made in the browser is packaged as a zip in App_Data/temp; the zip goes once it is stored.</summary>
+        [Fact]
+        public async Task WorkflowCreationLeavesNothingInTemp()
+        {
+            await server.SendAsync(HttpMethod.Post, "api/activities/create/newSchema", new StringContent(JsonConvert.SerializeObject(new { Name = "Sales", DisplayName = "Sales" }), Encoding.UTF8, "application/json"));
+            var before = Directory.GetFileSystemEntries(AppData("temp"));
+            var workflow = new { Name = "Chain", Schema = "Sales", Group = "Planning", Function = "Chain", Inputs = new object[0], Outputs = new object[0] };
+            await server.GetJsonAsync(HttpMethod.Post, "api/workflows/create", new { Workflow = workflow, WorkflowDefinition = new { Activities = new object[0], Connections = new object[0], ParameterMappings = new object[0] } });
+            Assert.Empty(await LeftInAsync(AppData("temp"), before));
         }
 
         [Fact]

@@ -131,7 +131,8 @@ namespace PrilaNex.Web.Controllers
             var folder = Path.Combine(ContentRootPath, "App_Data", "temp");
             string zipFile, layoutFile;
             DbContext.CreateWorkflowZipFile(createWorkflowRequest, folder, out zipFile, out layoutFile);
-            using (var stream = File.OpenRead(zipFile))
+            // The zip is deleted when the stream is closed, once it is stored.
+            using (var stream = new FileStream(zipFile, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose))
             {
                 return await db.WriteWorkflowAsync(createWorkflowRequest, userId, stream, layoutFile);
             }
@@ -148,6 +149,8 @@ namespace PrilaNex.Web.Controllers
             string tokenPrefix = string.Empty;
 
             Directory.CreateDirectory(folder);
+            try
+            {
             var (name, pars) = await db.GetWorkflowRunOutputsAsync(runId);
 
             // Every distinct activity in the run must pass the view check before any file is
@@ -207,6 +210,11 @@ namespace PrilaNex.Web.Controllers
 
             var token = await FilesController.GenerateAndStoreToken(db, name2, userId, db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
             return tokenPrefix + token;
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         private static string CleanName(string name) => Regex.Replace(name, "[^a-zA-Z0-9_]", "");
