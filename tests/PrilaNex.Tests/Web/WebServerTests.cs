@@ -655,9 +655,22 @@ namespace PrilaNex.Tests.Web
         {
             Assert.Equal(HttpStatusCode.NoContent, (await server.SendAsync(HttpMethod.Post, "api/roles/create/Auditors", new StringContent("{}", Encoding.UTF8, "application/json"))).StatusCode);
             var token = await server.GetJsonAsync(HttpMethod.Post, "api/rights/downloadAll", new { });
+            var before = Directory.GetFileSystemEntries(AppData("temp"));
             var csv = await server.Client.GetStringAsync($"api/rights/downloadAll/{token}");
             Assert.Contains("Role,Auditors,Role Created,,Web Tester,", csv);
             Assert.Contains("User,Web Tester,Role Added,", csv);
+            // The CSV is written to App_Data/temp for the response and goes with it.
+            Assert.Empty(await LeftInAsync(AppData("temp"), before));
+        }
+
+        /// <summary>A right granted to a role of the external application Books is listed under the product Books.</summary>
+        [Fact]
+        public async Task RoleRightChangesAreListedUnderTheRolesProduct()
+        {
+            Assert.Equal(HttpStatusCode.NoContent, (await server.SendAsync(HttpMethod.Post, "api/roles/create/Books.Lenders", new StringContent("{}", Encoding.UTF8, "application/json"))).StatusCode);
+            await server.GetJsonAsync(HttpMethod.Post, "api/rights/sk.ViewActivity/roles/grant", new { RoleNames = new[] { "Books.Lenders" } });
+            var result = await server.GetJsonAsync(HttpMethod.Post, "api/rights/accessControlActions", new { ApproxRows = 50, TargetType = "All", Product = "Books" });
+            Assert.Contains(result["Actions"], a => (string)a["ActionType"] == "Right Granted" && (string)a["TargetRoleName"] == "Lenders");
         }
 
         [Fact]

@@ -1024,13 +1024,13 @@ namespace PrilaNex.Web.Controllers
                         skip = true;
                     }
                 }
-                // Right changes always carry an empty product. Because of this, any non-empty
-                // product filter excludes every right change, including role-targeted ones that
-                // already passed the role product check.
+                // Right changes always carry an empty product. A product filter therefore
+                // excludes right changes targeted at a user; role-targeted ones were checked
+                // against the role's product above.
                 acAction.ActionProduct = "";
                 acAction.ActionDetail = s.RightName;
                 acAction.ActionSubDetail = s.KeyColumnName + " = " + s.KeyColumnValue;
-                if (!String.IsNullOrEmpty(queryProduct) && !queryProduct.EqualsI(acAction.ActionProduct))
+                if (s.TargetUserId.HasValue && !String.IsNullOrEmpty(queryProduct) && !queryProduct.EqualsI(acAction.ActionProduct))
                 {
                     skip = true;
                 }
@@ -1289,11 +1289,9 @@ namespace PrilaNex.Web.Controllers
             // Exports every recorded action, newest first, with no type, product or user filter.
             actions.AddRange(await GetFilteredAccessControlActions(true, long.MaxValue, "All", "", null, int.MaxValue));
 
-            // Each export gets its own subfolder, so the fixed date-based file name cannot clash
-            // between requests.
-            var tempFolder = Path.Combine(ContentRootPath, "App_Data", "temp", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(tempFolder);
-            var csvFileName = Path.Combine(tempFolder, "Actions_" + DateTime.Today.ToString("yyyy-MM-dd") + ".csv");
+            // Each export gets its own uniquely named file, deleted when the response closes it;
+            // it is sent under the date-based name.
+            var csvFileName = Path.Combine(ContentRootPath, "App_Data", "temp", Guid.NewGuid().ToString("N") + ".csv");
             using (var f = File.OpenWrite(csvFileName))
             {
                 using (var sw = new StreamWriter(f))
@@ -1324,7 +1322,8 @@ namespace PrilaNex.Web.Controllers
                     }
                 }
             }
-            return FilesController.CreateFileResponse(csvFileName, "text/csv");
+            var csvStream = new FileStream(csvFileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
+            return FilesController.CreateFileResponse("Actions_" + DateTime.Today.ToString("yyyy-MM-dd") + ".csv", csvStream.Length, csvStream, "text/csv");
         }
     }
 }
