@@ -643,6 +643,30 @@ namespace PrilaNex.Tests.Web
             Assert.Contains("-7-", (string)await server.GetJsonAsync(HttpMethod.Get, $"api/activities/input/download/draft_{draftId}/{inputId}/0/1"));
         }
 
+        /// <summary>
+        /// An external application's starter project, made from the C# template of the site's
+        /// valrorix/templates folder, is built in App_Data/temp and zipped; nothing of it is left there.
+        /// </summary>
+        [Fact]
+        public async Task StarterProjectLeavesNothingInTemp()
+        {
+            var templates = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "valrorix");
+            var project = Directory.CreateDirectory(Path.Combine(templates, "templates", "csharp", "$project_name")).FullName;
+            File.WriteAllText(Path.Combine(project, "$module_name.cs"), "// $app_display_name");
+            try
+            {
+                var token = await server.GetJsonAsync(HttpMethod.Post, "api/activities/downloadproject/info", new { Language = "C#", ProjectName = "Shelf", DisplayName = "Shelf", ModuleName = "Shelves", AppKey = "shelf" });
+                var before = Directory.GetFileSystemEntries(AppData("temp"));
+                using (var zip = new ZipArchive(new MemoryStream(await server.Client.GetByteArrayAsync($"api/activities/downloadproject/token/{token}"))))
+                    Assert.Equal("Shelf/Shelves.cs", zip.Entries.Single().FullName);
+                Assert.Empty(await LeftInAsync(AppData("temp"), before));
+            }
+            finally
+            {
+                Directory.Delete(templates, true);
+            }
+        }
+
         [Fact]
         public async Task RolesListTheBuiltInAdministrators()
         {

@@ -135,6 +135,11 @@ namespace PrilaNex.Web.Controllers
 
             var outputDir = Path.Combine(ContentRootPath, "App_Data", "temp", identifier);
             Directory.CreateDirectory(outputDir);
+            // The zip is written beside the output folder, which is removed once the zip is made;
+            // the zip is deleted when the response closes it.
+            var projectFileName = outputDir + ".zip";
+            try
+            {
 
             var templatesDir = ContentRootPath;
             // The csproj sits in the content root only in a development layout, where the
@@ -147,12 +152,17 @@ namespace PrilaNex.Web.Controllers
 
             var projectDir = FillValroRixTemplateProject(info, templateProjDir, outputDir);
 
-            var projectFileName = Path.Combine(outputDir, info.ProjectName + ".zip");
             // includeBaseDirectory is true, so the zip holds the project folder itself rather than
             // only its contents.
             ZipFile.CreateFromDirectory(projectDir, projectFileName, CompressionLevel.Optimal, true);
+            }
+            finally
+            {
+                Directory.Delete(outputDir, true);
+            }
 
-            return FilesController.CreateFileResponse(projectFileName, "application/zip");
+            var stream = new FileStream(projectFileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
+            return FilesController.CreateFileResponse(info.ProjectName + ".zip", stream.Length, stream, "application/zip");
         }
 
         static string FillValroRixTemplateProject(ValroRixProjectInfo info, string templateDir, string outputDir)
