@@ -61,6 +61,8 @@ namespace PrilaNex.Tests.Web
             Directory.CreateDirectory(Path.Combine(site, "bin"));
             DocsFolder = Path.Combine(site, "docs_" + database);
             Directory.CreateDirectory(DocsFolder);
+            ReposFolder = Path.Combine(site, "repos_" + database);
+            Directory.CreateDirectory(ReposFolder);
             const string section = @"type=""System.Configuration.AppSettingsSection, System.Configuration, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a""";
             File.WriteAllText(Path.Combine(site, "web.config"), $@"<?xml version=""1.0"" encoding=""utf-8""?>
 <configuration>
@@ -69,7 +71,7 @@ namespace PrilaNex.Tests.Web
     <add name=""PrilaNex"" providerName=""Npgsql"" connectionString=""{ConnectionString}"" />
     <add name=""Reports"" providerName=""Npgsql"" connectionString=""{ConnectionString}"" />
   </connectionStrings>
-  <appSettings><add key=""Environment"" value=""Test"" /><add key=""ExtAppsApiPort"" value=""{port}"" /></appSettings>
+  <appSettings><add key=""Environment"" value=""Test"" /><add key=""ExtAppsApiPort"" value=""{port}"" /><add key=""GitReposDirectory"" value=""{ReposFolder}"" /><add key=""GitHttpBackendPath"" value=""/usr/lib/git-core/git-http-backend"" /></appSettings>
   <staticFolders configSource=""staticFolders.config"" />
   <extApps configSource=""extApps.config"" />{string.Concat(sections.Select(n => $@"<{n} configSource=""{n}.config"" />"))}
 </configuration>");
@@ -92,6 +94,8 @@ namespace PrilaNex.Tests.Web
 
         public string ConnectionString { get; }
         public string DocsFolder { get; }
+        /// <summary>The Git hosting's repositories (GitReposDirectory): docs/&lt;repo&gt; and guides/&lt;repo&gt;.</summary>
+        public string ReposFolder { get; }
         /// <summary>The port of the external application Books (its Url).</summary>
         public int BooksPort { get; } = FreePort();
         public HttpClient Client { get; }
@@ -138,17 +142,20 @@ namespace PrilaNex.Tests.Web
         }
 
         /// <summary>The client's login: a per-login key, the password encrypted under it, the token endpoint.</summary>
-        public async Task<HttpResponseMessage> RequestTokenAsync(string userName, string password, string newPassword = null)
+        public async Task<HttpResponseMessage> RequestTokenAsync(string userName, string password, string newPassword = null, string scope = null)
         {
             var keyResponse = await Client.PostAsync("api/users/generatekey", new StringContent(JsonConvert.SerializeObject(new { username = userName }), Encoding.UTF8, "application/json"));
             keyResponse.EnsureSuccessStatusCode();
             var key = JsonConvert.DeserializeObject<string>(await keyResponse.Content.ReadAsStringAsync());
-            return await Client.PostAsync("api/Token", new FormUrlEncodedContent(new Dictionary<string, string>
+            var form = new Dictionary<string, string>
             {
                 ["grant_type"] = "password",
                 ["username"] = userName,
                 ["password"] = Encrypt(password, key) + (newPassword == null ? "" : "\n" + Encrypt(newPassword, key)),
-            }));
+            };
+            if (scope != null)
+                form["scope"] = scope;
+            return await Client.PostAsync("api/Token", new FormUrlEncodedContent(form));
         }
 
         static string Encrypt(string text, string key)
@@ -190,6 +197,7 @@ namespace PrilaNex.Tests.Web
             app.Dispose();
             Client.Dispose();
             Directory.Delete(DocsFolder, true);
+            Directory.Delete(ReposFolder, true);
             NpgsqlConnection.ClearAllPools();
             using (var conn = new NpgsqlConnection(TestDb.ServerConnectionString))
             {
@@ -744,6 +752,25 @@ namespace PrilaNex.Tests.Web
             var workflow = new { Name = "Chain", Schema = "Sales", Group = "Planning", Function = "Chain", Inputs = new object[0], Outputs = new object[0] };
             await server.GetJsonAsync(HttpMethod.Post, "api/workflows/create", new { Workflow = workflow, WorkflowDefinition = new { Activities = new object[0], Connections = new object[0], ParameterMappings = new object[0] } });
             Assert.Empty(await LeftInAsync(AppData("temp"), before));
+        }
+
+        /// <summary>
+        /// A token issued for reading Git repositories only (scope git:read), given as Git clients
+        /// give it (Basic, user OAUTH_USER): it is taken for reading, and a push asks for credentials.
+        /// </summary>
+        [Fact]
+        public async Task GitReadTokenDoesNotPush()
+        {
+            var response = await server.RequestTokenAsync(WebServerFixture.UserName, WebServerFixture.Password, scope: "git:read");
+            var token = (string)JObject.Parse(await response.Content.ReadAsStringAsync())["access_token"];
+            Task<HttpResponseMessage> GitAsync(HttpMethod method, string path)
+            {
+                var request = new HttpRequestMessage(method, "git/docs/Manual/" + path) { Content = method == HttpMethod.Post ? new ByteArrayContent(new byte[0]) : null };
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("OAUTH_USER:" + token)));
+                return server.Client.SendAsync(request);
+            }
+            Assert.NotEqual(HttpStatusCode.Unauthorized, (await GitAsync(HttpMethod.Get, "info/refs?service=git-upload-pack")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await GitAsync(HttpMethod.Post, "git-receive-pack")).StatusCode);
         }
 
         [Fact]
