@@ -79,6 +79,8 @@ namespace PrilaNex.Web.Controllers
                 throw new ApiException(HttpStatusCode.NotFound, "File not found");
 
             string parentDirectory = Path.GetFullPath(Path.Combine(gitHostingConfig.GitReposDirectory, repoType.ToLowerInvariant(), repoName));
+            if (!parentDirectory.StartsWith(Path.GetFullPath(Path.Combine(gitHostingConfig.GitReposDirectory, repoType.ToLowerInvariant())) + Path.DirectorySeparatorChar))
+                throw new ApiException(HttpStatusCode.NotFound, "File not found");
             string fullDirPath = Path.GetFullPath(Path.Combine(parentDirectory, path ?? ""));
             if ((fullDirPath != parentDirectory && !fullDirPath.StartsWith(parentDirectory + Path.DirectorySeparatorChar)) || !Directory.Exists(fullDirPath))
                 throw new ApiException(HttpStatusCode.NotFound, "File not found");
