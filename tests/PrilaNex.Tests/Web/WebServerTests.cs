@@ -265,6 +265,17 @@ namespace PrilaNex.Tests.Web
             Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client.SendAsync(Request("api/renewtoken"))).StatusCode);
         }
 
+        /// <summary>A user whose password holds ':' calls the run API with Basic authentication.</summary>
+        [Fact]
+        public async Task BasicAuthTakesAPasswordWithAColon()
+        {
+            await server.CreateUserAsync("colon", "Co:lon!Pass1");
+            var request = new HttpRequestMessage(HttpMethod.Post, "api/run/NoSuchApi") { Content = new StringContent("{}", Encoding.UTF8, "application/json") };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("colon:Co:lon!Pass1")));
+            // Signed in, the request finds no activity of that API name.
+            Assert.Equal(HttpStatusCode.NotFound, (await server.Client.SendAsync(request)).StatusCode);
+        }
+
         [Fact]
         public async Task RequestWithoutTokenIsUnauthorized()
         {

@@ -525,13 +525,14 @@ namespace PrilaNex.Web.Identity
 
 		public static async Task<(long? userId, string username)> GetBasicAuthUserAsync(System.Net.Http.Headers.AuthenticationHeaderValue auth, UserManager manager)
 		{
-			// The decoded credentials must split into exactly two parts on ':'. A password
-			// containing ':' therefore produces more parts and is rejected.
-			var parts = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Parameter)).Split(new char[]{ ':' });
-			if (parts.Length == 2)
+			// The decoded credentials split at the first ':'. A password may itself contain ':'
+			// (RFC 7617).
+			var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Parameter));
+			int sep = credentials.IndexOf(':');
+			if (sep >= 0)
 			{
-				var username = parts[0];
-				var password = parts[1];
+				var username = credentials.Substring(0, sep);
+				var password = credentials.Substring(sep + 1);
 				var user = await manager.FindByNameAsync(username);
 				// A locked-out user skips the password check here and is rejected by the lockout
 				// branch below, so lockout is logged rather than a wrong password.
