@@ -987,6 +987,38 @@ namespace PrilaNex.Tests.Web
             Directory.Delete(dir, true);
         }
 
+        /// <summary>Books queues an e-mail to be retried for half an hour, on a server whose culture reads '.' as a thousands separator.</summary>
+        [Fact]
+        public async Task EmailRetryHoursAreReadInvariantly()
+        {
+            var key = "mail." + Guid.NewGuid().ToString("N");
+            var db = server.OpenDb(out var conn);
+            using (conn)
+                await db.CreateTemporaryTokenAsync(0, key, "Books", Guid.Empty, DateTime.UtcNow.ToOADate());
+            var form = new MultipartFormDataContent();
+            foreach (var field in new Dictionary<string, string> { ["run_id"] = "4343", ["id"] = "1", ["config_key"] = "pickup", ["bcc"] = "", ["retain"] = "false", ["retry_hours"] = "0.5", ["immediate"] = "false", ["keep_alive"] = "false" })
+                form.Add(new StringContent(field.Value), field.Key);
+            form.Add(new StringContent("To: reader@localhost\r\nSubject: Due\r\n\r\nBack by Friday.\r\n"), "file", "due.eml");
+            var request = new HttpRequestMessage(HttpMethod.Post, "api/extapp/sendemail") { Content = form };
+            request.Headers.Authorization = new AuthenticationHeaderValue("ValroRixKey", key);
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(HttpStatusCode.OK, (await server.Client.SendAsync(request)).StatusCode);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
+            using (var pg = new NpgsqlConnection(server.ConnectionString))
+            {
+                pg.Open();
+                using (var cmd = new NpgsqlCommand(@"select ""MaxRetryTime"" from sk.""SentEmails"" where ""ActivityRunId"" = 4343", pg))
+                    // Half an hour after the e-mail was queued, in days.
+                    Assert.InRange((double)cmd.ExecuteScalar() - DateTime.UtcNow.ToOADate(), 0.0205, 0.0209);
+            }
+        }
+
         [Fact]
         public async Task EnvironmentsAreListed()
         {

@@ -360,7 +360,7 @@ namespace PrilaNex.Web.Controllers
 			string bcc = formData["bcc"];
 			if (!bool.TryParse(formData["retain"], out bool retain))
 				throw new ApiException(HttpStatusCode.BadRequest, "retain must be true or false");
-			if (!double.TryParse(formData["retry_hours"], out double retryHours))
+			if (!double.TryParse(formData["retry_hours"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double retryHours))
 				throw new ApiException(HttpStatusCode.BadRequest, "retry_hours must be a number");
 			// A negative retry_hours is treated as zero, which means no retry.
 			if (retryHours < 0)
