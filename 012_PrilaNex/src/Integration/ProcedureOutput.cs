@@ -113,16 +113,13 @@ namespace PrilaNex.Integration
       return ao;
     }
 
-    /// <summary>
-    /// Integer has no case, so an IntegerOutputInfo reaches the final NotImplementedException.
-    /// </summary>
     private CellValueUsage ToCellUsage()
     {
       if (this is DateOutputInfo)
         return CellValueUsage.date;
       if (this is BooleanOutputInfo)
         return CellValueUsage.boolean;
-      if (this is NumberOutputInfo)
+      if (this is NumberOutputInfo || this is IntegerOutputInfo)
         return CellValueUsage.number;
       if (this is TextOutputInfo)
         return CellValueUsage.text;

@@ -850,18 +850,18 @@ namespace PrilaNex.Tests.Web
         }
 
         /// <summary>
-        /// Books registers one procedure (an input Title of the type given, text by default; the page
-        /// template given) through api/extapp/start under a temporary token of its own, as the app
-        /// does when it starts.
+        /// Books registers one procedure (an input Title of the type given, text by default; the outputs
+        /// and page template given) through api/extapp/start under a temporary token of its own, as the
+        /// app does when it starts.
         /// </summary>
-        async Task<(long Id, Guid UniqueId, string Key)> RegisterBooksProcedureAsync(object pageTemplate = null, string inputType = "text")
+        async Task<(long Id, Guid UniqueId, string Key)> RegisterBooksProcedureAsync(object pageTemplate = null, string inputType = "text", object[] outputs = null)
         {
             var key = "books." + Guid.NewGuid().ToString("N");
             var db = server.OpenDb(out var conn);
             using (conn)
                 await db.CreateTemporaryTokenAsync(0, key, "Books", Guid.Empty, DateTime.UtcNow.ToOADate());
             var uniqueId = Guid.NewGuid();
-            var procedure = new { name = "Lend" + uniqueId.ToString("N"), unique_id = uniqueId, inputs = new[] { new { type = inputType, name = "Title" } }, outputs = new object[0], page_template = pageTemplate };
+            var procedure = new { name = "Lend" + uniqueId.ToString("N"), unique_id = uniqueId, inputs = new[] { new { type = inputType, name = "Title" } }, outputs = outputs ?? new object[0], page_template = pageTemplate };
             var start = await AppCallAsync(key, "api/extapp/start", new { modules = new[] { new { name = "Library", display_name = "Library", procedures = new[] { procedure } } } });
             Assert.Equal(HttpStatusCode.OK, start.StatusCode);
             return ((long)JObject.Parse(await start.Content.ReadAsStringAsync())[uniqueId.ToString()]["id"], uniqueId, key);
@@ -896,13 +896,14 @@ namespace PrilaNex.Tests.Web
             }
         }
 
-        /// <summary>An integer input is registered as a number input.</summary>
+        /// <summary>An integer input and an integer output are registered as numbers.</summary>
         [Fact]
         public async Task ExternalAppProcedureWithAnIntegerInputIsRegistered()
         {
-            var (id, _, _) = await RegisterBooksProcedureAsync(inputType: "integer");
-            var input = (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{id}"))["Inputs"][0];
-            Assert.Equal(new[] { CellValueUsage.Number }, input["Info"]["CellUsages"].ToObject<CellValueUsage[]>());
+            var (id, _, _) = await RegisterBooksProcedureAsync(inputType: "integer", outputs: new[] { new { type = "integer", name = "Copies" } });
+            var details = await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{id}");
+            Assert.Equal(new[] { CellValueUsage.Number }, details["Inputs"][0]["Info"]["CellUsages"].ToObject<CellValueUsage[]>());
+            Assert.Equal(new[] { CellValueUsage.Number }, details["Outputs"][0]["Info"]["CellUsages"].ToObject<CellValueUsage[]>());
         }
 
         [Fact]
