@@ -19,7 +19,6 @@ namespace PrilaNex.Plugins
         Boolean,
         Number,
         Date,
-        DateTime,
         Text,
         FilePath,
         FilePathList,
