@@ -55,16 +55,6 @@ namespace PrilaNex.AppModel
                         "{" + Column.AsQuoted() + " < @_firstseen_} {order by " + Column.AsQuoted() + "} {limit @_count_}";
         }
 
-        /// <summary>
-        /// Backslash is escaped first. Otherwise the backslashes added in front of % would be
-        /// doubled again. Example: "a%b\" becomes "a\%b\\".
-        /// </summary>
-        public static string EscapeValueForLikeClause(string value)
-        {
-            // escape % and \ for a "like" clause with escape '\'
-            return value.Replace("\\", "\\\\").Replace("%", "\\%");
-        }
-
         private static RegexOptions regexOptions = RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant;
         private static Regex variableSyntax = new Regex(@"@[a-z0-9_]+", regexOptions);
         private static Regex topClauseSyntax = new Regex(@"^\s*top\s*\(\s*@_count_\s*\)\s*$", regexOptions);
