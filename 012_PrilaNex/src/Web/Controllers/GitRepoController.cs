@@ -70,12 +70,13 @@ namespace PrilaNex.Web.Controllers
                         if (lt != null && AppOAuthAuthorizationServerProvider.ExtractAndValidateToken(authServerOptions, lt.Token))
                         {
                             // The token's scope limits it here as on the bearer path below.
-                            string[] tokenScopes = (string.IsNullOrEmpty(lt.Scope) ? "full" : lt.Scope).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                            string tokenScope = string.IsNullOrEmpty(lt.Scope) ? "full" : lt.Scope;
+                            string[] tokenScopes = tokenScope.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             if (!tokenScopes.Contains("full") && !tokenScopes.Contains(scope))
                                 return null;
                             userId = lt.UserId;
                             var user = await db.FindUserByIdAsync(userId);
-                            SetNonTokenUser(this, new NonTokenUser(lt.UserId, user.UserName, lt.Token, string.IsNullOrEmpty(lt.Scope) ? "full": lt.Scope));
+                            SetNonTokenUser(this, new NonTokenUser(lt.UserId, user.UserName, lt.Token, tokenScope));
                             db.SetLoggedInUserInfo(userId, lt.UniqueId);
                             return user;
                         }
