@@ -146,11 +146,11 @@ namespace PrilaNex.Database
             return activity;
         }
 
-        /// <summary>The activity (with details when asked) and its latest run.</summary>
+        /// <summary>The activity (with details when asked) and, for a single-run activity, its latest run of any user.</summary>
         public async Task<Activity> GetActivityDetailsAndLastRunAsync(long id, bool withDetails = true)
         {
             var activity = await GetActivityDetailsAsync(id, withDetails).ConfigureAwait(false);
-            if (activity != null)
+            if (activity != null && activity.SingleRun)
                 activity.LastRun = await Connection.QueryFirstOrDefaultAsync<ActivityRun>(_QueryStore["GetActivityLastRunQuery"], new { id, userId = (long?)null }, Transaction).ConfigureAwait(false);
             return activity;
         }

@@ -621,6 +621,26 @@ namespace PrilaNex.Tests.Web
         }
 
         /// <summary>
+        /// Two users run a multi-run activity: the designer of the first shows the first user's
+        /// own run, not the newer run of the other.
+        /// </summary>
+        [Fact]
+        public async Task DesignerShowsTheUsersOwnRun()
+        {
+            var activity = await PublishNewAsync("Rerun");
+            var start = new { ActivityId = (long)activity["Id"], ActivityVersion = (long)activity["Version"], Inputs = new object[0] };
+            var mine = await server.GetJsonAsync(HttpMethod.Post, "api/activities/start", start);
+            var userId = await server.CreateUserAsync("rerunner", "Rerun!Pass1", false);
+            var db = server.OpenDb(out var conn);
+            using (conn)
+                db.GrantUserRights(userId, "sk.RunActivity", "", "");
+            Assert.True((await SendAsUserAsync("rerunner", "Rerun!Pass1", HttpMethod.Post, "api/activities/start", start)).IsSuccessStatusCode);
+            var lastRun = (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}?design=true"))["LastRun"];
+            Assert.Equal((long)mine["Id"], (long)lastRun["Id"]);
+            Assert.Equal(server.UserId, (long)lastRun["UserId"]);
+        }
+
+        /// <summary>
         /// The run downloads copy files into a folder of App_Data/temp and zip it beside the folder:
         /// the folder goes once the zip is made (the zip is served by token), and also when there
         /// is nothing to zip.
