@@ -107,17 +107,20 @@ namespace PrilaNex.Database
             => Connection.Execute(_QueryStore["UpsertEmailTriggerRecordQuery"], new { activityId, id, fileId, receivedTime, queued }, Transaction);
 
         /// <summary>
-        /// Queues a run of the activity for each received email not yet queued, the email's file
-        /// given as the email input, for the user of the activity's schedule (0 without one); a
-        /// single-run activity gets them all, AcquireRuns takes them one at a time.
+        /// Queues a run of the activity version for each received email not yet queued, with a row
+        /// for each input of that version in order: the email's file on the email input, no value
+        /// on the others (AcquireRuns gives them their presets). The runs are for the user of the
+        /// activity's schedule (0 without one); a single-run activity gets them all, AcquireRuns
+        /// takes them one at a time.
         /// </summary>
         public void QueueActivityRunsForEmails(long activityId, long activityVersion, long emailInputId, double time)
         {
             var records = Connection.Query<EmailTriggerRecord>(_QueryStore["GetUnqueuedEmailTriggerRecordsQuery"], new { activityId }, Transaction).ToList();
             var userId = Connection.QuerySingleOrDefault<long?>(_QueryStore["GetActivityScheduleUserQuery"], new { activityId }, Transaction) ?? 0;
+            var inputIds = Connection.Query<long>(_QueryStore["GetActivityVersionInputIdsQuery"], new { activityId, activityVersion }, Transaction).ToList();
             foreach (var record in records)
             {
-                InsertQueuedRunAsync(activityId, activityVersion, new[] { new ActivityRunInput { ActivityId = activityId, ActivityParameterId = emailInputId, FileId = record.FileId } },
+                InsertQueuedRunAsync(activityId, activityVersion, inputIds.Select(inputId => new ActivityRunInput { ActivityId = activityId, ActivityParameterId = inputId, FileId = inputId == emailInputId ? record.FileId : null }),
                     userId, time, null, ActivityRunType.Normal, null, ActivityRunStatus.Queued, null, null, null).GetAwaiter().GetResult();
                 Connection.Execute(_QueryStore["UpsertEmailTriggerRecordQuery"], new { activityId, id = record.Id, fileId = record.FileId, receivedTime = record.ReceivedTime, queued = true }, Transaction);
             }
@@ -152,6 +155,7 @@ on conflict (""ActivityId"") do update set ""LastReceivedTime"" = excluded.""Las
             Add("UpsertEmailTriggerRecordQuery", @"insert into sk.""EmailTriggerRecords"" (""ActivityId"", ""Id"", ""FileId"", ""ReceivedTime"", ""Queued"") values (@activityId, @id, @fileId, @receivedTime, @queued)
 on conflict (""ActivityId"", ""Id"") do update set ""FileId"" = excluded.""FileId"", ""ReceivedTime"" = excluded.""ReceivedTime"", ""Queued"" = excluded.""Queued"";");
             Add("GetActivityScheduleUserQuery", @"select ""UserId"" from sk.""ActivitySchedules"" where ""ActivityId"" = @activityId;");
+            Add("GetActivityVersionInputIdsQuery", @"select ""Id"" from sk.""ActivityInputs"" where ""ActivityId"" = @activityId and ""ActivityVersion"" = @activityVersion order by ""Id"";");
         }
     }
 }

@@ -99,5 +99,26 @@ namespace PrilaNex.Tests.Database
                 Assert.DoesNotContain(db.AcquireRuns(Guid.NewGuid().ToString(), 5, 13, 0, null, null, null, null, 1, out _), r => r.ActivityId == activity.Id);
             }
         }
+
+        /// <summary>A run queued for an email gives the runner every input in order: the others with their presets, the email input with the file.</summary>
+        [Fact]
+        public void EmailRunCarriesEveryInputOfTheActivity()
+        {
+            using (var conn = fresh.Open())
+            {
+                var db = fresh.Context(conn);
+                var inputs = new[] { new ActivityInput { Name = "Region", PresetValue = "\"EU\"" }, new ActivityInput { Name = "Email" } };
+                var activity = db.CreateActivityAsync("Mail2", "", false, "G", "F", 0, ActivityType.Workbook, "h", new MemoryStream(new byte[] { 1 }), null,
+                    inputs, new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                var fileId = db.UploadFileEntry("m.eml", new MemoryStream(new byte[] { 2 }), 10).Id;
+                db.InsertOrUpdateEmailTriggerRecord(activity.Id, "m", fileId, 10, false);
+
+                db.QueueActivityRunsForEmails(activity.Id, activity.Version, inputs[1].Id, 11);
+                var run = db.AcquireRuns(Guid.NewGuid().ToString(), 50, 12, 0, null, null, null, null, 1, out _).Single(r => r.ActivityId == activity.Id);
+                Assert.Equal(inputs.Select(i => i.Id), run.Inputs.Select(i => i.ActivityParameterId));
+                Assert.Equal(new[] { "\"EU\"", null }, run.Inputs.Select(i => i.PresetValue));
+                Assert.Equal(new long?[] { null, fileId }, run.Inputs.Select(i => i.FileId));
+            }
+        }
     }
 }
