@@ -31,10 +31,11 @@ namespace PrilaNex.Database
                 new { activityId, types }, Transaction).ConfigureAwait(false)).ToList();
         }
 
-        /// <summary>The drafts of the activities of a schema (module), newest first.</summary>
+        /// <summary>The user's own drafts and everyone's approval drafts of the activities of a schema (module), or of every module when moduleName is empty; newest first.</summary>
         public async Task<List<Draft>> GetModuleDraftsAsync(string moduleName, long userId)
         {
-            return (await Connection.QueryAsync<Draft>(_QueryStore["GetDraftsQuery"] + @" where coalesce(a.""Schema"", '') = coalesce(@moduleName, '')::citext order by d.""ModificationTime"" desc;", new { moduleName }, Transaction).ConfigureAwait(false)).ToList();
+            return (await Connection.QueryAsync<Draft>(_QueryStore["GetDraftsQuery"] + @" where (coalesce(@moduleName, '') = '' or a.""Schema"" = @moduleName::citext) and (d.""UserId"" = @userId or d.""Type"" = @approval) order by d.""ModificationTime"" desc;",
+                new { moduleName, userId, approval = DraftType.Approval.ToString() }, Transaction).ConfigureAwait(false)).ToList();
         }
 
         public Task DeleteDraftByIdAsync(long id) => Connection.ExecuteAsync(_QueryStore["DeleteDraftQuery"], new { id }, Transaction);

@@ -839,6 +839,31 @@ namespace PrilaNex.Tests.Web
             Assert.Empty(drafts["Items"]);
         }
 
+        /// <summary>
+        /// Two users' autosaved drafts of one activity: the activity list with userSpecific, of the
+        /// module and of all modules, shows each user their own draft.
+        /// </summary>
+        [Fact]
+        public async Task ActivityListShowsTheUsersOwnAutosavedDraft()
+        {
+            // Its own module, so that the drafts stay out of the drafts of Sales.
+            await server.GetJsonAsync(HttpMethod.Post, "api/activities/create/newSchema", new { Name = "Autosaves", DisplayName = "Autosaves" });
+            var activityId = (long)(await PublishNewAsync("Autosaving", info => info.Schema = "Autosaves"))["Id"];
+            var users = new[] { "saver1", "saver2" };
+            var db = server.OpenDb(out var conn);
+            using (conn)
+                for (int i = 0; i < users.Length; i++)
+                    await db.CreateNewDraftAsync(await server.CreateUserAsync(users[i], "Save!Pass1"), activityId, DraftType.Autosaved.ToString(), "", i, i, users[i], "");
+            foreach (var user in users)
+                foreach (var path in new[] { "api/activities/Autosaves?userSpecific=true", "api/activities?userSpecific=true" })
+                {
+                    var response = await SendAsUserAsync(user, "Save!Pass1", HttpMethod.Get, path);
+                    var text = await response.Content.ReadAsStringAsync();
+                    Assert.True(response.IsSuccessStatusCode, text);
+                    Assert.Equal(user, (string)JObject.Parse(text)["Activities"].Single(a => (long)a["Id"] == activityId)["Drafts"].Single()["Value"]);
+                }
+        }
+
         [Fact]
         public async Task ExternalConnectionTablesAreListed()
         {
