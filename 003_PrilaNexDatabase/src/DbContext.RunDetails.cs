@@ -47,21 +47,23 @@ namespace PrilaNex.Database
         }
 
         /// <summary>
-        /// One page of an activity's runs, newest first: the newest before PrevRunId, or the
-        /// oldest after NextRunId. Without user ids in the query a
-        /// single-run activity shows everyone's runs and any other only the user's own; for a
-        /// workflow only the workflow runs themselves are listed.
+        /// One page of an activity's runs, newest first, with their inputs and outputs: the newest
+        /// before PrevRunId, or the oldest after NextRunId, of the query's versions when it names
+        /// any. Without user ids in the query a multi-run activity shows only the user's own runs
+        /// and a single-run activity everyone's; for a workflow only the workflow runs themselves
+        /// are listed.
         /// </summary>
-        public async Task<List<ActivityRun>> GetActivityRunHistoryAsync(ActivityRunHistoryQuery query, long userId, bool singleRun, bool isWorkflow)
+        public async Task<List<ActivityRun>> GetActivityRunHistoryAsync(ActivityRunHistoryQuery query, long userId, bool multiRun, bool isWorkflow)
         {
-            var userIds = query.UserIds != null && query.UserIds.Length > 0 ? query.UserIds : singleRun ? null : new[] { userId };
-            return (await Connection.QueryAsync<ActivityRun>(_QueryStore["GetActivityRunHistoryQuery"], new
+            var userIds = query.UserIds != null && query.UserIds.Length > 0 ? query.UserIds : multiRun ? new[] { userId } : null;
+            var runs = (await Connection.QueryAsync<ActivityRun>(_QueryStore["GetActivityRunHistoryQuery"], new
             {
                 activityId = query.ActivityId,
                 userIds,
                 queueTimeMin = query.QueueTimeMin,
                 queueTimeMax = query.QueueTimeMax,
                 statuses = query.Statuses == null || query.Statuses.Length == 0 ? null : query.Statuses.Select(s => s.ToString()).ToArray(),
+                versions = query.Versions == null || query.Versions.Length == 0 ? null : query.Versions,
                 draftTypes = query.DraftFilter == null || query.DraftFilter.Length == 0 ? null : query.DraftFilter.Select(d => d.ToString()).ToArray(),
                 prevRunId = query.PrevRunId,
                 nextRunId = query.NextRunId,
@@ -69,6 +71,15 @@ namespace PrilaNex.Database
                 topOnly = isWorkflow,
                 rows = query.ApproxRows <= 0 ? 50 : query.ApproxRows
             }, Transaction).ConfigureAwait(false)).OrderByDescending(r => r.Id).ToList();
+            var runIds = runs.Select(r => r.Id).ToArray();
+            var inputs = (await Connection.QueryAsync<ActivityRunInput>(_QueryStore["GetActivityRunInputsQuery"], new { runIds }, Transaction).ConfigureAwait(false)).ToLookup(p => p.ActivityRunId);
+            var outputs = (await Connection.QueryAsync<ActivityRunOutput>(_QueryStore["GetActivityRunOutputsQuery"], new { runIds }, Transaction).ConfigureAwait(false)).ToLookup(p => p.ActivityRunId);
+            foreach (var run in runs)
+            {
+                run.Inputs = inputs[run.Id].ToArray();
+                run.Outputs = outputs[run.Id].ToArray();
+            }
+            return runs;
         }
 
         public async Task<List<ActivityRunInput>> GetActivityRunInputAsync(long runId, long parameterId)
@@ -192,7 +203,7 @@ namespace PrilaNex.Database
             Add("GetActivityRunHistoryQuery", $@"select {runCols} from sk.""ActivityRuns"" r left join sk.""Activities"" a on a.""Id"" = r.""ActivityId"" left join sk.""Users"" u on u.""Id"" = r.""UserId""
 where (@activityId::bigint is null or r.""ActivityId"" = @activityId) and (@userIds::bigint[] is null or r.""UserId"" = any(@userIds))
 and (@queueTimeMin::float8 is null or r.""QueueTime"" >= @queueTimeMin) and (@queueTimeMax::float8 is null or r.""QueueTime"" <= @queueTimeMax)
-and (@statuses::text[] is null or r.""Status"" = any(@statuses)) and (@linkId::bigint is null or r.""ActivityLinkId"" = @linkId)
+and (@statuses::text[] is null or r.""Status"" = any(@statuses)) and (@versions::int[] is null or r.""ActivityVersion"" = any(@versions)) and (@linkId::bigint is null or r.""ActivityLinkId"" = @linkId)
 and (@draftTypes::text[] is null or exists (select 1 from sk.""Drafts"" d where d.""Id"" = r.""DraftId"" and d.""Type"" = any(@draftTypes)))
 and (@prevRunId::bigint is null or r.""Id"" < @prevRunId) and (@nextRunId::bigint is null or r.""Id"" > @nextRunId) and (not @topOnly or r.""ParentRunId"" is null)
 order by case when @nextRunId::bigint is null then -r.""Id"" else r.""Id"" end limit @rows;");

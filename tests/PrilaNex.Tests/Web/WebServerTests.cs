@@ -661,6 +661,37 @@ namespace PrilaNex.Tests.Web
         }
 
         /// <summary>
+        /// Two runs of an activity with a file input, started with uploaded files: the run history's
+        /// download of all inputs holds each run's file under its run id, and none of another
+        /// user's run of the (multi-run) activity, nor any when only another version is asked for.
+        /// </summary>
+        [Fact]
+        public async Task RunHistoryDownloadHoldsTheRunsInputFiles()
+        {
+            var activity = await PublishNewAsync("Scanned", info => info.InputInfos = new[] { new ActivityInputInfo { Name = "Scan", RangeType = RangeType.Single, CellUsages = new[] { CellValueUsage.FileId } } });
+            var inputId = (long)(await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}"))["Inputs"][0]["Id"];
+            async Task<object> RunWithFileAsync(string name)
+            {
+                var upload = await server.SendAsync(HttpMethod.Post, "api/files/upload", new MultipartFormDataContent { { new StringContent(inputId.ToString()), "ActivityInputId" }, { new StringContent(name), "file", name } });
+                var fileId = (long)JObject.Parse(await upload.Content.ReadAsStringAsync())["Items"][0]["Id"];
+                return new { ActivityId = (long)activity["Id"], ActivityVersion = (long)activity["Version"], Inputs = new[] { new { ActivityParameterId = inputId, FileId = fileId } } };
+            }
+            var runIds = new[] { (long)(await server.GetJsonAsync(HttpMethod.Post, "api/activities/start", await RunWithFileAsync("a.txt")))["Id"], (long)(await server.GetJsonAsync(HttpMethod.Post, "api/activities/start", await RunWithFileAsync("b.txt")))["Id"] };
+            var db = server.OpenDb(out var conn);
+            using (conn)
+                db.GrantUserRights(await server.CreateUserAsync("scanner", "Scan!Pass1", false), "sk.RunActivity", "", "");
+            Assert.True((await SendAsUserAsync("scanner", "Scan!Pass1", HttpMethod.Post, "api/activities/start", await RunWithFileAsync("c.txt"))).IsSuccessStatusCode);
+            async Task<string[]> ZipAsync(params int[] versions)
+            {
+                var token = (string)await server.GetJsonAsync(HttpMethod.Post, "api/activities/downloadRunHistoryFiles", new { RunQuery = new { ActivityId = (long)activity["Id"], Versions = versions }, AllInputs = true, AllOutputs = false, InputParameters = new long[0], OutputParameters = new long[0], FolderStr = new[] { "RunIdFolders" } });
+                using (var zip = new ZipArchive(new MemoryStream(await server.Client.GetByteArrayAsync($"api/files/download/{token}"))))
+                    return zip.Entries.Select(e => e.FullName).OrderBy(n => n).ToArray();
+            }
+            Assert.Equal(new[] { $"{runIds[0]}/Inputs_{inputId}_a.txt", $"{runIds[1]}/Inputs_{inputId}_b.txt" }, await ZipAsync());
+            Assert.Empty(await ZipAsync((int)activity["Version"] + 1));
+        }
+
+        /// <summary>
         /// A draft of an activity whose worksheet input has a text column and a file column: the
         /// draft holds the sheet, then the files of the file column, and the file of a cell of
         /// that column is found.
