@@ -72,16 +72,19 @@ namespace PrilaNex.Database
             return new ChecklistRun { Id = runId, IsWorkflow = isWorkflow, ChecklistId = checklist.Id, Checklist = checklist, ActivityRuns = runs.Where(r => r.Id != runId).ToList() };
         }
 
-        /// <summary>One page of a checklist's runs (its workflow's runs), newest first, with their inputs.</summary>
+        /// <summary>
+        /// One page of a checklist's runs (its workflow's runs), newest first, with their inputs;
+        /// null or empty UserIds or Statuses filter nothing.
+        /// </summary>
         public async Task<List<ChecklistRunDetails>> GetChecklistRunHistoryAsync(ChecklistRunHistoryQuery query, long userId, long workflowId)
         {
             var runs = (await Connection.QueryAsync<ChecklistRunDetails>(_QueryStore["GetChecklistRunHistoryQuery"], new
             {
                 workflowId,
-                userIds = query.UserIds,
+                userIds = query.UserIds == null || query.UserIds.Length == 0 ? null : query.UserIds,
                 queueTimeMin = query.QueueTimeMin,
                 queueTimeMax = query.QueueTimeMax,
-                statuses = query.Statuses?.Select(s => s.ToString()).ToArray(),
+                statuses = query.Statuses == null || query.Statuses.Length == 0 ? null : query.Statuses.Select(s => s.ToString()).ToArray(),
                 prevRunId = query.PrevRunId,
                 nextRunId = query.NextRunId,
                 rows = query.ApproxRows <= 0 ? 50 : query.ApproxRows
@@ -98,7 +101,12 @@ namespace PrilaNex.Database
             return runs;
         }
 
-        public Task<(string Name, List<ActivityRunOutput> Outputs)> GetChecklistRunOutputsAsync(long runId) => GetWorkflowRunOutputsAsync(runId);
+        /// <summary>The checklist run's name and the outputs with a file of the runs under it.</summary>
+        public async Task<(string Name, List<ActivityRunOutput> Outputs)> GetChecklistRunOutputsAsync(long runId)
+        {
+            var (name, outputs) = await GetWorkflowRunOutputsAsync(runId).ConfigureAwait(false);
+            return (name, outputs.Where(o => o.FileId.HasValue).ToList());
+        }
 
         /// <summary>The checklists of the given activities (their workflows), with their last runs when asked.</summary>
         public async Task<List<Checklist>> GetChecklistsAsync(IEnumerable<Activity> activities, bool withLastRuns)

@@ -856,6 +856,36 @@ namespace PrilaNex.Tests.Web
             Assert.Contains("Invalid workflow", await response.Content.ReadAsStringAsync());
         }
 
+        /// <summary>
+        /// A checklist run whose activity gave a file output and a number output: the download
+        /// zips the file, and the run history with empty user and status filters lists the run.
+        /// </summary>
+        [Fact]
+        public async Task ChecklistRunDownloadsItsFileOutputs()
+        {
+            var step = await PublishNewAsync("Filed", info => info.OutputInfos = new[]
+            {
+                new ActivityOutputInfo { Name = "Report", RangeType = RangeType.Single, CellUsages = new[] { CellValueUsage.FileId } },
+                new ActivityOutputInfo { Name = "Total", RangeType = RangeType.Single, CellUsages = new[] { CellValueUsage.Number } },
+            });
+            var checklist = await server.GetJsonAsync(HttpMethod.Post, "api/checklists/create", new { Name = "Filing", Schema = "Sales", Group = "Planning", WorkflowId = 0, Activities = new[] { new { Id = (long)step["Id"] } }, Inputs = new object[0] });
+            long runId;
+            var db = server.OpenDb(out var conn);
+            using (conn)
+            {
+                runId = (await db.QueueActivityRunAsync((long)checklist["WorkflowId"], executionUserId: server.UserId)).Id;
+                var childId = (await db.QueueActivityRunAsync((long)step["Id"], executionUserId: server.UserId, additionalRunId: runId)).Id;
+                var outputs = await db.GetActivityOutputsAsync((long)step["Id"]);
+                db.InsertActivityRunOutput(new ActivityRunOutput { ActivityRunId = childId, ActivityParameterId = outputs.Single(o => o.Name == "Report").Id }, new FileEntry { Name = "report.txt", Content = Encoding.UTF8.GetBytes("filed") });
+                db.InsertActivityRunOutput(new ActivityRunOutput { ActivityRunId = childId, ActivityParameterId = outputs.Single(o => o.Name == "Total").Id, Value = "{\"Raw\":[[7.0]]}" }, null);
+            }
+            var token = await server.GetJsonAsync(HttpMethod.Get, $"api/checklists/downloadFiles/{runId}?type=outputs");
+            using (var zip = new ZipArchive(new MemoryStream(await server.Client.GetByteArrayAsync($"api/files/download/{token}"))))
+                Assert.Equal("Filed/Report/report.txt", zip.Entries.Single().FullName);
+            var history = await server.GetJsonAsync(HttpMethod.Post, "api/checklists/runhistory", new { ChecklistId = (long)checklist["Id"], UserIds = new long[0], Statuses = new string[0] });
+            Assert.Equal(runId, (long)history["Runs"].Single()["Id"]);
+        }
+
         [Fact]
         public async Task UnknownChecklistIsRefused()
         {
