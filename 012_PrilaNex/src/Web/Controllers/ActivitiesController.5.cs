@@ -216,7 +216,7 @@ namespace PrilaNex.Web.Controllers
                     nameMap.Add("Run By", 2);
                     nameMap.Add("Version", 3);
 
-                    foreach (var inp in runGroup.ElementAtOrDefault(0).Inputs)
+                    foreach (var inp in runGroup.SelectMany(run => run.Inputs))
                     {
                         var inpInfo = JsonConvert.DeserializeObject<ActivityInputInfo>(inp.ParameterInfo);
                         if (!nameMap.ContainsKey("Input." + inpInfo.Name))
@@ -225,7 +225,7 @@ namespace PrilaNex.Web.Controllers
                             nameMap.Add("Input." + inpInfo.Name, nameMap.Count);
                         }
                     }
-                    foreach (var outp in runGroup.ElementAtOrDefault(0).Outputs)
+                    foreach (var outp in runGroup.SelectMany(run => run.Outputs))
                     {
                         var outpInfo = JsonConvert.DeserializeObject<ActivityOutputInfo>(outp.ParameterInfo);
                         if (!nameMap.ContainsKey("Output." + outpInfo.Name))
