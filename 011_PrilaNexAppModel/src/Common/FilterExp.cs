@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace PrilaNex.AppModel
@@ -135,7 +136,7 @@ namespace PrilaNex.AppModel
                 {
                     case Identifier id:
                         if (nameMap.TryGetValue(id.Value, out int i))
-                            return data[i];
+                            return JsonValue(data[i]);
                         errors.Add("Unknown column " + id.Value);
                         return null;
                     case NumberValue n:
@@ -144,6 +145,27 @@ namespace PrilaNex.AppModel
                         return t.Value;
                     default:
                         return null;
+                }
+            }
+
+            /// <summary>
+            /// A run's parameter value is JSON: a string compares as the text it holds, and an
+            /// output's value of one cell ({"Raw":[[cell]],...}) as that cell. Other values stay as they are.
+            /// </summary>
+            static object JsonValue(object v)
+            {
+                if (!(v is string s) || !(s.StartsWith("\"") || s.StartsWith("{")))
+                    return v;
+                try
+                {
+                    var value = JsonConvert.DeserializeObject(s, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+                    if (value is JObject o && o["Raw"] is JArray rows && rows.Count == 1 && rows[0] is JArray row && row.Count == 1)
+                        value = (row[0] as JValue)?.Value;
+                    return value is JToken ? v : value;
+                }
+                catch (JsonReaderException)
+                {
+                    return v;
                 }
             }
 

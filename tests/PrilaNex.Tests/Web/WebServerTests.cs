@@ -692,6 +692,51 @@ namespace PrilaNex.Tests.Web
         }
 
         /// <summary>
+        /// Three runs of an activity, the newest still queued without outputs: the run history's
+        /// download filtered on a number output, on a number input and on a text input holds the
+        /// files of the runs whose values match.
+        /// </summary>
+        [Fact]
+        public async Task RunHistoryDownloadIsFilteredOnTheRunsValues()
+        {
+            var activity = await PublishNewAsync("Tallied", info =>
+            {
+                info.InputInfos = new[] { ("Data", CellValueUsage.FileId), ("Year", CellValueUsage.Number), ("Region", CellValueUsage.String) }.Select(p => new ActivityInputInfo { Name = p.Item1, RangeType = RangeType.Single, CellUsages = new[] { p.Item2 } }).ToArray();
+                info.OutputInfos = new[] { ("Report", CellValueUsage.FileId), ("Count", CellValueUsage.Number) }.Select(p => new ActivityOutputInfo { Name = p.Item1, RangeType = RangeType.Single, CellUsages = new[] { p.Item2 } }).ToArray();
+            });
+            var inputIds = (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}"))["Inputs"].Select(i => (long)i["Id"]).ToArray();
+            var runIds = new List<long>();
+            foreach (var (year, region) in new[] { (2026, "EU"), (2025, "EU"), (2026, "US") })
+            {
+                var name = $"data{runIds.Count + 1}.txt";
+                var upload = await server.SendAsync(HttpMethod.Post, "api/files/upload", new MultipartFormDataContent { { new StringContent(inputIds[0].ToString()), "ActivityInputId" }, { new StringContent(name), "file", name } });
+                var fileId = (long)JObject.Parse(await upload.Content.ReadAsStringAsync())["Items"][0]["Id"];
+                var inputs = new object[] { new { ActivityParameterId = inputIds[0], FileId = fileId }, new { ActivityParameterId = inputIds[1], Value = JsonConvert.SerializeObject(year) }, new { ActivityParameterId = inputIds[2], Value = JsonConvert.SerializeObject(region) } };
+                runIds.Add((long)(await server.GetJsonAsync(HttpMethod.Post, "api/activities/start", new { ActivityId = (long)activity["Id"], ActivityVersion = (long)activity["Version"], Inputs = inputs }))["Id"]);
+            }
+            var outputs = (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}"))["Outputs"].Select(o => (long)o["Id"]).ToArray();
+            var db = server.OpenDb(out var conn);
+            using (conn)
+                foreach (var (runId, count) in new[] { (runIds[0], 15.0), (runIds[1], 4.0) })
+                {
+                    db.InsertActivityRunOutput(new ActivityRunOutput { ActivityRunId = runId, ActivityParameterId = outputs[0] }, new FileEntry { Name = "report.csv", Content = Encoding.UTF8.GetBytes("counted") });
+                    db.InsertActivityRunOutput(new ActivityRunOutput { ActivityRunId = runId, ActivityParameterId = outputs[1], Value = JsonConvert.SerializeObject(new ActivityOutputValue { Raw = new object[,] { { count } }, Display = new[,] { { count.ToString() } } }) }, null);
+                    db.SetActivitySucceededStatus(runId, DateTime.UtcNow.ToOADate(), ActivityRunStatus.Succeeded.ToString(), false);
+                }
+            async Task<string[]> ZipAsync(bool outputFilter, string name, string op, JObject value)
+            {
+                var condition = new JObject { ["T"] = "condition", ["Op"] = op, ["L"] = new JObject { ["T"] = "identifier", ["V"] = name }, ["R"] = value };
+                var runQuery = new JObject { ["ActivityId"] = (long)activity["Id"], [outputFilter ? "OutputFilterConditions" : "InputFilterConditions"] = new JArray(condition) };
+                var token = (string)await server.GetJsonAsync(HttpMethod.Post, "api/activities/downloadRunHistoryFiles", new { RunQuery = runQuery, AllInputs = !outputFilter, AllOutputs = outputFilter, InputParameters = new long[0], OutputParameters = new long[0], FolderStr = new[] { "RunIdFolders" } });
+                using (var zip = new ZipArchive(new MemoryStream(await server.Client.GetByteArrayAsync($"api/files/download/{token}"))))
+                    return zip.Entries.Select(e => e.FullName).OrderBy(n => n).ToArray();
+            }
+            Assert.Equal(new[] { $"{runIds[0]}/Outputs_{outputs[0]}_report.csv" }, await ZipAsync(true, "Output.Count", ">", new JObject { ["T"] = "number", ["V"] = 10 }));
+            Assert.Equal(new[] { $"{runIds[0]}/Inputs_{inputIds[0]}_data1.txt", $"{runIds[2]}/Inputs_{inputIds[0]}_data3.txt" }, await ZipAsync(false, "Input.Year", "=", new JObject { ["T"] = "number", ["V"] = 2026 }));
+            Assert.Equal(new[] { $"{runIds[0]}/Inputs_{inputIds[0]}_data1.txt", $"{runIds[1]}/Inputs_{inputIds[0]}_data2.txt" }, await ZipAsync(false, "Input.Region", "=", new JObject { ["T"] = "text", ["V"] = "EU" }));
+        }
+
+        /// <summary>
         /// A draft of an activity whose worksheet input has a text column and a file column: the
         /// draft holds the sheet, then the files of the file column, and the file of a cell of
         /// that column is found.
