@@ -9,6 +9,8 @@ using MimeKit;
 using Newtonsoft.Json;
 using NPOI.HSSF.UserModel;
 using PrilaNex.AppModel;
+using PrilaNex.AppModel.Sql;
+using PrilaNex.Database;
 using PrilaNex.net;
 using PrilaNex.Tests.Database;
 using Xunit;
@@ -25,44 +27,27 @@ namespace PrilaNex.Tests.Runner
         [Fact]
         public void AWorkbookRunSendsTheMailOfItsSendEmailCellToThePickupFolder()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
-            var pickup = Path.Combine(bin, "Temp", "emails");
+            var pickup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "emails");
             var before = Directory.Exists(pickup) ? Directory.GetFiles(pickup, "*.eml") : new string[0];
             using (var fresh = new FreshDatabase())
             {
-                long runId;
-                string folder;
+                Activity a;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
-                    var a = db.CreateActivityAsync("Sales mail", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(MailBook()), null,
-                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
-                    folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
-                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                    a = CreateActivity(db, "Sales mail", ActivityType.Workbook, Package(MailBook()));
                 }
-                try
-                {
-                    var runner = Runner(fresh);
-                    var run = runner.GetWork(1, 0, out _).Single();
-                    runner.DoWork(run, CancellationToken.None, _ => { });
+                var runId = RunQueued(fresh, a);
 
-                    var written = Directory.GetFiles(pickup, "*.eml").Except(before).Single();
-                    var mail = MimeMessage.Load(written);
-                    File.Delete(written);
-                    Assert.Equal("Orders by region", mail.Subject);
-                    Assert.Equal("bob@example.com", mail.To.Mailboxes.Single().Address);
-                    Assert.Equal("Sales loaded.", mail.TextBody.TrimEnd());
-                    using (var conn = fresh.Open())
-                        Assert.Equal(ActivityRunStatus.Succeeded, fresh.Context(conn).GetActivityRunOnly(runId).Status);
-                }
-                finally
-                {
-                    // The runner's folders under the test output; the engine as the other tests have it.
-                    if (Directory.Exists(folder))
-                        Directory.Delete(folder, true);
-                    Workbook.Initialize(Path.GetTempPath(), bin);
-                }
+                var written = Directory.GetFiles(pickup, "*.eml").Except(before).Single();
+                var mail = MimeMessage.Load(written);
+                File.Delete(written);
+                Assert.Equal("Orders by region", mail.Subject);
+                Assert.Equal("bob@example.com", mail.To.Mailboxes.Single().Address);
+                Assert.Equal("Sales loaded.", mail.TextBody.TrimEnd());
+                using (var conn = fresh.Open())
+                    Assert.Equal(ActivityRunStatus.Succeeded, fresh.Context(conn).GetActivityRunOnly(runId).Status);
             }
         }
 
@@ -71,51 +56,34 @@ namespace PrilaNex.Tests.Runner
         [Fact]
         public void AWorkbookRunQueuesItsFollowUpAndStoresAFileItLoadsBack()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
             using (var fresh = new FreshDatabase())
             {
-                long runId, followUpId;
-                string folder;
+                long followUpId;
+                Activity a;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
-                    var cmd = conn.Connection.CreateCommand();
-                    cmd.CommandText = @"create table public.files (""Id"" citext primary key, ""Name"" text not null, ""Compression"" text not null, ""Created"" double precision not null, ""Content"" oid)";
-                    cmd.ExecuteNonQuery();
-                    var followUp = db.CreateActivityAsync("Sales follow-up", "", false, "Reports", "Sales", 0, ActivityType.StoredProcedure, "h", new MemoryStream(new byte[] { 1 }), null,
-                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    CreateFilesTable(conn);
+                    var followUp = CreateActivity(db, "Sales follow-up", ActivityType.StoredProcedure, new MemoryStream(new byte[] { 1 }));
                     followUpId = followUp.Id;
                     var book = new HSSFWorkbook();
                     var sheet = book.CreateSheet("Sales");
                     sheet.CreateRow(0).CreateCell(0).SetCellFormula($"QueueActivity.SK(\"Sales follow-up\",\"{followUp.UniqueId}\",\"success\")");
                     sheet.CreateRow(1).CreateCell(0).SetCellFormula("StoreFile.SK(\"report.txt\",\"public\",\"files\")");
                     sheet.CreateRow(2).CreateCell(0).SetCellFormula("LoadFile.SK(A2)");
-                    var a = db.CreateActivityAsync("Sales report", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(book, ("report.txt", "North 250")), null,
-                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
-                    folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
-                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                    a = CreateActivity(db, "Sales report", ActivityType.Workbook, Package(book, ("report.txt", "North 250")));
                 }
-                try
-                {
-                    var runner = Runner(fresh);
-                    runner.DoWork(runner.GetWork(1, 0, out _).Single(), CancellationToken.None, _ => { });
+                var runId = RunQueued(fresh, a);
 
-                    using (var conn = fresh.Open())
-                    {
-                        var runs = fresh.Context(conn).GetActivityRunsByWorkflowRunId(runId).Item1;
-                        Assert.Equal(new[] { (runId, ActivityRunStatus.Succeeded), (runs[1].Id, ActivityRunStatus.Queued) }, runs.Select(r => (r.Id, r.Status)));
-                        Assert.Equal(followUpId, runs[1].ActivityId);
-                        var cmd = conn.Connection.CreateCommand();
-                        cmd.CommandText = @"select ""Name"" || ': ' || convert_from(lo_get(""Content""), 'UTF8') from public.files";
-                        Assert.Equal("report.txt: North 250", cmd.ExecuteScalar());
-                    }
-                }
-                finally
+                using (var conn = fresh.Open())
                 {
-                    if (Directory.Exists(folder))
-                        Directory.Delete(folder, true);
-                    Workbook.Initialize(Path.GetTempPath(), bin);
+                    var runs = fresh.Context(conn).GetActivityRunsByWorkflowRunId(runId).Item1;
+                    Assert.Equal(new[] { (runId, ActivityRunStatus.Succeeded), (runs[1].Id, ActivityRunStatus.Queued) }, runs.Select(r => (r.Id, r.Status)));
+                    Assert.Equal(followUpId, runs[1].ActivityId);
+                    var cmd = conn.Connection.CreateCommand();
+                    cmd.CommandText = @"select ""Name"" || ': ' || convert_from(lo_get(""Content""), 'UTF8') from public.files";
+                    Assert.Equal("report.txt: North 250", cmd.ExecuteScalar());
                 }
             }
         }
@@ -124,11 +92,9 @@ namespace PrilaNex.Tests.Runner
         [Fact]
         public void ALogEntryWrittenOnRetryKeepsItsOwnId()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
             using (var fresh = new FreshDatabase())
             {
-                long runId;
-                string folder;
+                Activity a;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
@@ -140,24 +106,11 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                     var book = new HSSFWorkbook();
                     book.CreateSheet("Sales").CreateRow(0).CreateCell(0).SetCellFormula("1+1");
                     book.CreateSheet("Costs").CreateRow(0).CreateCell(0).SetCellFormula("2+2");
-                    var a = db.CreateActivityAsync("Sales log", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(book), null,
-                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
-                    folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
-                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                    a = CreateActivity(db, "Sales log", ActivityType.Workbook, Package(book));
                 }
-                try
-                {
-                    var runner = Runner(fresh);
-                    runner.DoWork(runner.GetWork(1, 0, out _).Single(), CancellationToken.None, _ => { });
-                    using (var conn = fresh.Open())
-                        Assert.Equal(new[] { (1L, "Sales"), (2L, "Costs") }, fresh.Context(conn).GetActivityRunsByWorkflowRunId(runId).Item2.Select(e => (e.Id, e.SheetName)));
-                }
-                finally
-                {
-                    if (Directory.Exists(folder))
-                        Directory.Delete(folder, true);
-                    Workbook.Initialize(Path.GetTempPath(), bin);
-                }
+                var runId = RunQueued(fresh, a);
+                using (var conn = fresh.Open())
+                    Assert.Equal(new[] { (1L, "Sales"), (2L, "Costs") }, fresh.Context(conn).GetActivityRunsByWorkflowRunId(runId).Item2.Select(e => (e.Id, e.SheetName)));
             }
         }
 
@@ -165,7 +118,6 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
         [Fact]
         public void AnInternalRunLoadsThePackageOfItsActivity()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
             using (var fresh = new FreshDatabase())
             {
                 Activity a;
@@ -173,10 +125,8 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                 {
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
-                    a = db.CreateActivityAsync("Sales form", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(MailBook()), null,
-                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    a = CreateActivity(db, "Sales form", ActivityType.Workbook, Package(MailBook()));
                 }
-                var folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
                 try
                 {
                     // The web names the package's UpdateUI.xlsx; this package's one workbook serves.
@@ -185,9 +135,7 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                 }
                 finally
                 {
-                    if (Directory.Exists(folder))
-                        Directory.Delete(folder, true);
-                    Workbook.Initialize(Path.GetTempPath(), bin);
+                    RemoveRunnerFolder(a);
                 }
             }
         }
@@ -204,11 +152,8 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                 {
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
-                    var cmd = conn.Connection.CreateCommand();
-                    cmd.CommandText = @"create table public.files (""Id"" citext primary key, ""Name"" text not null, ""Compression"" text not null, ""Created"" double precision not null, ""Content"" oid)";
-                    cmd.ExecuteNonQuery();
-                    var a = db.CreateActivityAsync("Sales files", "", false, "Reports", "Sales", 0, ActivityType.StoredProcedure, "h", new MemoryStream(new byte[] { 1 }), null,
-                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    CreateFilesTable(conn);
+                    var a = CreateActivity(db, "Sales files", ActivityType.StoredProcedure, new MemoryStream(new byte[] { 1 }));
                     db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Wait();
                 }
                 var runner = Runner(fresh);
@@ -236,11 +181,9 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
         [Fact]
         public void AMalformedActivityIdAndAMissingReplyToFailOnlyTheirCells()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
             using (var fresh = new FreshDatabase())
             {
-                long runId;
-                string folder;
+                Activity a;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
@@ -249,28 +192,15 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                     var sheet = book.CreateSheet("Sales");
                     sheet.CreateRow(0).CreateCell(0).SetCellFormula("StartActivity.SK(\"Sales follow-up\",\"Sales follow-up\")");
                     sheet.CreateRow(1).CreateCell(0).SetCellFormula("SendEmail.SK(\"runner@example.com\",\"bob@example.com\",\"Re: orders\",\"Noted.\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"orders.eml\")");
-                    var a = db.CreateActivityAsync("Sales replies", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", Package(book), null,
-                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
-                    folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
-                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                    a = CreateActivity(db, "Sales replies", ActivityType.Workbook, Package(book));
                 }
-                try
-                {
-                    var runner = Runner(fresh);
-                    runner.DoWork(runner.GetWork(1, 0, out _).Single(), CancellationToken.None, _ => { });
+                var runId = RunQueued(fresh, a);
 
-                    using (var conn = fresh.Open())
-                    {
-                        var run = fresh.Context(conn).GetActivityRunAsync(runId).Result;
-                        Assert.Equal(ActivityRunStatus.SucceededWarn, run.Status);
-                        Assert.Equal(new[] { (0, 97005), (1, 999999) }, run.LogEntries.Where(e => e.StatusCode != 0).Select(e => (e.Row, e.StatusCode)));
-                    }
-                }
-                finally
+                using (var conn = fresh.Open())
                 {
-                    if (Directory.Exists(folder))
-                        Directory.Delete(folder, true);
-                    Workbook.Initialize(Path.GetTempPath(), bin);
+                    var run = fresh.Context(conn).GetActivityRunAsync(runId).Result;
+                    Assert.Equal(ActivityRunStatus.SucceededWarn, run.Status);
+                    Assert.Equal(new[] { (0, 97005), (1, 999999) }, run.LogEntries.Where(e => e.StatusCode != 0).Select(e => (e.Row, e.StatusCode)));
                 }
             }
         }
@@ -286,8 +216,7 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                 {
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
-                    var a = db.CreateActivityAsync("Sales broken", "", false, "Reports", "Sales", 0, ActivityType.Workbook, "h", new MemoryStream(new byte[] { 1, 2, 3 }), null,
-                        new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+                    var a = CreateActivity(db, "Sales broken", ActivityType.Workbook, new MemoryStream(new byte[] { 1, 2, 3 }));
                     runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
                 }
                 var runner = Runner(fresh);
@@ -297,6 +226,46 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                 using (var conn = fresh.Open())
                     Assert.Equal(ActivityRunStatus.Failed, fresh.Context(conn).GetActivityRunOnly(runId).Status);
             }
+        }
+
+        /// <summary>An activity of the Sales schema's Reports group, made from the package.</summary>
+        static Activity CreateActivity(DbContext db, string name, ActivityType type, Stream package) =>
+            db.CreateActivityAsync(name, "", false, "Reports", "Sales", 0, type, "h", package, null,
+                new ActivityInput[0], new ActivityOutput[0], Guid.NewGuid(), "Sales", null, null, 1, 0).Result;
+
+        /// <summary>The user's table StoreFile.SK and LoadFile.SK are given: public.files.</summary>
+        static void CreateFilesTable(ScopedDbConnection conn)
+        {
+            var cmd = conn.Connection.CreateCommand();
+            cmd.CommandText = @"create table public.files (""Id"" citext primary key, ""Name"" text not null, ""Compression"" text not null, ""Created"" double precision not null, ""Content"" oid)";
+            cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>Queues a run of the activity, which the runner takes and does; returns the run's id.</summary>
+        static long RunQueued(FreshDatabase fresh, Activity a)
+        {
+            long runId;
+            using (var conn = fresh.Open())
+                runId = fresh.Context(conn).QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+            try
+            {
+                var runner = Runner(fresh);
+                runner.DoWork(runner.GetWork(1, 0, out _).Single(), CancellationToken.None, _ => { });
+                return runId;
+            }
+            finally
+            {
+                RemoveRunnerFolder(a);
+            }
+        }
+
+        /// <summary>Deletes the runner's folder of the activity under the test output, and sets the engine as the other tests have it.</summary>
+        static void RemoveRunnerFolder(Activity a)
+        {
+            var folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Workbook.Initialize(Path.GetTempPath(), AppDomain.CurrentDomain.BaseDirectory);
         }
 
         /// <summary>The ActivityRunner with the shipped ActivityRunner.exe.config, pointed at the fresh database.</summary>
