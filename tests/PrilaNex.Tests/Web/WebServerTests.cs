@@ -704,7 +704,9 @@ namespace PrilaNex.Tests.Web
                 info.InputInfos = new[] { ("Data", CellValueUsage.FileId), ("Year", CellValueUsage.Number), ("Region", CellValueUsage.String) }.Select(p => new ActivityInputInfo { Name = p.Item1, RangeType = RangeType.Single, CellUsages = new[] { p.Item2 } }).ToArray();
                 info.OutputInfos = new[] { ("Report", CellValueUsage.FileId), ("Count", CellValueUsage.Number) }.Select(p => new ActivityOutputInfo { Name = p.Item1, RangeType = RangeType.Single, CellUsages = new[] { p.Item2 } }).ToArray();
             });
-            var inputIds = (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}"))["Inputs"].Select(i => (long)i["Id"]).ToArray();
+            var details = await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}");
+            var inputIds = details["Inputs"].Select(i => (long)i["Id"]).ToArray();
+            var outputs = details["Outputs"].Select(o => (long)o["Id"]).ToArray();
             var runIds = new List<long>();
             foreach (var (year, region) in new[] { (2026, "EU"), (2025, "EU"), (2026, "US") })
             {
@@ -714,7 +716,6 @@ namespace PrilaNex.Tests.Web
                 var inputs = new object[] { new { ActivityParameterId = inputIds[0], FileId = fileId }, new { ActivityParameterId = inputIds[1], Value = JsonConvert.SerializeObject(year) }, new { ActivityParameterId = inputIds[2], Value = JsonConvert.SerializeObject(region) } };
                 runIds.Add((long)(await server.GetJsonAsync(HttpMethod.Post, "api/activities/start", new { ActivityId = (long)activity["Id"], ActivityVersion = (long)activity["Version"], Inputs = inputs }))["Id"]);
             }
-            var outputs = (await server.GetJsonAsync(HttpMethod.Get, $"api/activities/details/{activity["Id"]}"))["Outputs"].Select(o => (long)o["Id"]).ToArray();
             var db = server.OpenDb(out var conn);
             using (conn)
                 foreach (var (runId, count) in new[] { (runIds[0], 15.0), (runIds[1], 4.0) })
