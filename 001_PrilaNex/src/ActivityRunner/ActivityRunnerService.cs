@@ -154,6 +154,12 @@ namespace PrilaNex.ActivityRunner
                         dbBackupRestoreAgent = new DbBackupRestoreAgent(configSettings);
                         return;
                     }
+                    catch (Exception ex)
+                    {
+                        Logger.LogException(LogSeverity.Critical, ex, "Failed to connect to the database. Service will stop");
+                        hc.Stop();
+                        return;
+                    }
                     if (connected)
                     {
                         DbContext db;
