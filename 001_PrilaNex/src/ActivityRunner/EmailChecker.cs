@@ -412,12 +412,13 @@ namespace PrilaNex.ActivityRunner
 
                                     string url = null;
                                     Logger.LogMessage(LogSeverity.Debug, "Attempting auto-discovery of Url for exchange connection " + connectionName);
-                                    // The redirect callback accepts every URL that auto-discovery
-                                    // offers. The callback also captures the URL for the log.
+                                    // The redirect callback accepts every https URL that
+                                    // auto-discovery offers. The callback also captures the URL
+                                    // for the log.
                                     this.exchangeService.AutodiscoverUrl(connectionInfo.Email, u =>
                                     {
                                         url = u;
-                                        return true;
+                                        return new Uri(u).Scheme == Uri.UriSchemeHttps;
                                     });
                                     Logger.LogMessage(LogSeverity.Debug, "Exchange connection " + connectionName + " was configured with url " + url + " via auto-discovery");
                                 }
@@ -903,17 +904,6 @@ namespace PrilaNex.ActivityRunner
                                     newEmailFileCount++;
 
                                     this.emailFileIds[message.Id.UniqueId] = fileId;
-
-                                    if (tempFilePath != null)
-                                    {
-                                        try
-                                        {
-                                            File.Delete(tempFilePath);
-                                        }
-                                        catch { }
-
-                                        this.emailFilePaths.Remove(message.Id.UniqueId);
-                                    }
                                 }
 
                                 db.InsertOrUpdateEmailTriggerRecord(trigger.Activity.Id, message.Id.UniqueId, fileId, message.DateTimeReceived.ToUniversalTime().ToOADate(), false);
@@ -963,6 +953,7 @@ namespace PrilaNex.ActivityRunner
                 catch (Exception ex)
                 {
                     Logger.LogException(LogSeverity.Warn, ex, $"Failed to {(mergedWithOthers ? "queue activity runs" : "write email records")} to the database. The operation will be retried");
+                    this.emailFileIds.Clear();
                     // wakeup is also called on failure, so runs from an earlier successful commit
                     // are still picked up.
                     this.wakeup();
@@ -1961,17 +1952,6 @@ namespace PrilaNex.ActivityRunner
                                     newEmailFileCount++;
 
                                     this.emailFileIds[uniqueIdString] = fileId;
-
-                                    if (tempFilePath != null)
-                                    {
-                                        try
-                                        {
-                                            File.Delete(tempFilePath);
-                                        }
-                                        catch { }
-
-                                        this.emailFilePaths.Remove(uniqueIdString);
-                                    }
                                 }
 
                                 db.InsertOrUpdateEmailTriggerRecord(
@@ -2018,6 +1998,7 @@ namespace PrilaNex.ActivityRunner
                 catch (Exception ex)
                 {
                     Logger.LogException(LogSeverity.Warn, ex, $"{LogPrefix} Failed to write email records to the database. The operation will be retried");
+                    this.emailFileIds.Clear();
                     return retryTask;
                 }
 
