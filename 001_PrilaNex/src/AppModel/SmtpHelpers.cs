@@ -67,7 +67,7 @@ namespace PrilaNex.AppModel
                 Port = networkElement?.Port,
                 Username = networkElement?.UserName,
                 Password = networkElement?.Password,
-                SslOptions = networkElement?.EnableSsl == true ? MailSecureSocketOptions.SslOnConnect : MailSecureSocketOptions.None,
+                SslOptions = networkElement?.EnableSsl == true ? MailSecureSocketOptions.StartTls : MailSecureSocketOptions.None,
             };
         }
 
