@@ -120,8 +120,7 @@ namespace PrilaNex.Integration
         }
 
         /// <summary>
-        /// Integer has no case and reaches NotImplementedException, so an integer output or column
-        /// throws in ToActivityOutput. Number is tested after Date and Boolean, but none of these
+        /// Integer shares the number usage. Number is tested after Date and Boolean, but none of these
         /// types inherit from one another, so the order does not change the result.
         /// </summary>
         private CellValueUsage ToCellUsage()
@@ -129,6 +128,7 @@ namespace PrilaNex.Integration
             if (this is DateOutputInfo) return CellValueUsage.dateAtMidnight;
             if (this is BooleanOutputInfo) return CellValueUsage.boolean;
             if (this is NumberOutputInfo) return CellValueUsage.number;
+            if (this is IntegerOutputInfo) return CellValueUsage.number;
             if (this is TextOutputInfo) return CellValueUsage.text;
             if (this is FilePathOutputInfo) return CellValueUsage.filepath;
             if (this is TimeOutputInfo) return CellValueUsage.hhmmss;
