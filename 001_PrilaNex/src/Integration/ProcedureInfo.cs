@@ -525,8 +525,9 @@ namespace PrilaNex.Integration
                     }
 
                     // Only a target that has mappings survives to here, unless none of its inputs
-                    // require one. In that case mappings may be null and this call throws.
-                    mappings.TryGetValue(i.Name, out WorkflowParameterMapping mapping);
+                    // require one. In that case mappings may be null and no mapping is found.
+                    WorkflowParameterMapping mapping = null;
+                    if (mappings != null) mappings.TryGetValue(i.Name, out mapping);
                     if (mapping == null && !ProcedureInfo.RequiresMappedValue(info, i.PresetValue))
                     {
                         return new ActivityRunInput[] { new ActivityRunInput { ActivityParameterId = i.Id } };
