@@ -520,7 +520,7 @@ namespace PrilaNex
             if (!runId.HasValue)
             {
                 Suggestions = new ActivityRunInput[groupedRunInputs.Length];
-                for (int i = 0; i < proc.Inputs.Count; i++)
+                for (int i = 0; i < Math.Min(proc.Inputs.Count, groupedRunInputs.Length); i++)
                 {
                     inputValidations.TryGetValue(proc.Inputs[i].Name, out var vtp);
                     Suggestions[i] = new ActivityRunInput()
@@ -1104,7 +1104,14 @@ namespace PrilaNex
         {
             if (runId.HasValue)
             {
-                WaitForPendingTask();
+                try
+                {
+                    WaitForPendingTask();
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(LogSeverity.Warning, ex, "Failed to write ActivityRunLogEntry.");
+                }
             }
 
             try
