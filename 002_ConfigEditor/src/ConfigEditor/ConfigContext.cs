@@ -227,6 +227,7 @@ namespace ConfigEditor
                 MaskPasswords();
                 parent.parent.HasChanges = true;
                 RaisePropertyChanged("Value");
+                RaisePropertyChanged("DisplayValue");
             }
         }
 
