@@ -517,8 +517,8 @@ namespace ConfigEditor
                 return ErrorMessage("An ExchangeService object could not be created", ex);
             }
 
-            // An empty url means autodiscovery from the email address. The proxy and SCP settings
-            // are applied only on this path.
+            // An empty url means autodiscovery from the email address. The SCP setting is applied
+            // only on this path.
             if (string.IsNullOrEmpty(Url))
             {
                 try
@@ -544,6 +544,11 @@ namespace ConfigEditor
             {
                 try
                 {
+                    if (!string.IsNullOrEmpty(ProxyAddress))
+                    {
+                        service.WebProxy = ProxyBasedHttpClientFactory.CreateProxy(info);
+                    }
+
                     service.Url = new Uri(Url);
                 }
                 catch (Exception ex)
