@@ -295,7 +295,14 @@ namespace ConfigEditor
             // priority is given to Password authentication
             if(!string.IsNullOrEmpty(this.Password))
             {
-                authenticationMethods.Add(new PasswordAuthenticationMethod(Username, Password));
+                try
+                {
+                    authenticationMethods.Add(new PasswordAuthenticationMethod(Username, Password));
+                }
+                catch (Exception ex)
+                {
+                    return ErrorMessage("FTP connection failed", ex);
+                }
             }
 
             // Private key support should work well if the key file didn't require a passphrase, or if it did, but the passphrase
@@ -333,7 +340,14 @@ namespace ConfigEditor
             // UseProxy never returns null, so this is the plain no-proxy case.
             if (UseProxy == false)
             {
-                connectionInfo = new ConnectionInfo(this.Host, port, this.Username, authenticationMethods.ToArray());
+                try
+                {
+                    connectionInfo = new ConnectionInfo(this.Host, port, this.Username, authenticationMethods.ToArray());
+                }
+                catch (Exception ex)
+                {
+                    return ErrorMessage("FTP connection failed", ex);
+                }
             }
             else
             {
@@ -360,9 +374,16 @@ namespace ConfigEditor
                 {
                     return "Proxy Port is not valid";
                 }
-                connectionInfo = new ConnectionInfo(this.Host, port, this.Username, 
-                    proxyType, this.ProxyHost, proxyPort, this.ProxyUsername, this.ProxyPassword,
-                    authenticationMethods.ToArray());
+                try
+                {
+                    connectionInfo = new ConnectionInfo(this.Host, port, this.Username, 
+                        proxyType, this.ProxyHost, proxyPort, this.ProxyUsername, this.ProxyPassword,
+                        authenticationMethods.ToArray());
+                }
+                catch (Exception ex)
+                {
+                    return ErrorMessage("FTP connection failed", ex);
+                }
             }
 
             using (var client = new SftpClient(connectionInfo))
