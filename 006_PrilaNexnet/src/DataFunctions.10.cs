@@ -544,7 +544,7 @@ namespace PrilaNex.net
 							}
 							else if (!string.IsNullOrEmpty(contentDisposition?.FileName))
 							{
-								fileName = contentDisposition.FileName;
+								fileName = contentDisposition.FileName.Trim('"');
 							}
 							else if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
 							{
