@@ -158,7 +158,7 @@ namespace PrilaNex.net
                             }
                             else if (!string.IsNullOrEmpty(contentDisposition?.FileName))
                             {
-                                fileName = contentDisposition.FileName;
+                                fileName = contentDisposition.FileName.Trim('"');
                             }
                             else if (Uri.TryCreate(url, UriKind.Absolute, out var requestUri))
                             {
@@ -406,7 +406,7 @@ namespace PrilaNex.net
                         // upload with no destination range at all falls through to a temp file.
                         if (destination == null && (!upload || hasDestinationInput))
                         {
-                            result.SetArrayCellValue(i, 0, destinationInput[i, 0]);
+                            result.SetArrayCellValue(i, 0, destinationInput[hasDestinationInput ? i : 0, 0]);
                             continue;
                         }
 
