@@ -83,7 +83,7 @@ namespace PrilaNex.net
                                     PdfImagePoint[] resultEnd = PdfImageAnalyzer.MatchTemplate(pageFile, Path.Combine(configFolder, "Template2.png"), variableAreasInEndMask.ToArray());
                                     foreach (PdfImagePoint endPoint2 in resultEnd.Where(r => r.Max >= (template.MatchAccuracy ?? 1)).OrderBy(r => r.Points).ToArray())
                                     {
-                                        if (ValidateImagePoint(GetDataInTemplateArea(data.Pages[j - 1], template.Template2, template.Width, template.Height, endPoint2), wordsInSampleEndTemplate))
+                                        if ((j > i || endPoint2.Y > startPoint.Y) && ValidateImagePoint(GetDataInTemplateArea(data.Pages[j - 1], template.Template2, template.Width, template.Height, endPoint2), wordsInSampleEndTemplate))
                                         {
                                             endPoint = endPoint2;
                                             foundEndTemplate2 = true;
@@ -103,7 +103,7 @@ namespace PrilaNex.net
                                                     pageFile = Path.Combine(tempFolder, "Page" + n + ".png");
                                                     foreach (PdfImagePoint endPointStart in PdfImageAnalyzer.MatchTemplate(pageFile, Path.Combine(configFolder, "Template1.png"), variableAreas.ToArray()).Where(r => r.Max >= (template.MatchAccuracy ?? 1)).OrderBy(r => r.Points))
                                                     {
-                                                        if (ValidateImagePoint(GetDataInTemplateArea(data.Pages[n - 1], template.Template1, template.Width, template.Height, endPointStart), wordsInSampleStartTemplate))
+                                                        if ((n > i || endPointStart.Y > startPoint.Y) && ValidateImagePoint(GetDataInTemplateArea(data.Pages[n - 1], template.Template1, template.Width, template.Height, endPointStart), wordsInSampleStartTemplate))
                                                         {
                                                             if (template.EndsOnNextStart.IsEnd)
                                                             {
@@ -142,7 +142,7 @@ namespace PrilaNex.net
                             {
                                 foreach (PdfImagePoint endPointStart in PdfImageAnalyzer.MatchTemplate(pageFile, Path.Combine(configFolder, "Template1.png"), variableAreas.ToArray()).Where(r => r.Max >= (template.MatchAccuracy ?? 1)).OrderBy(r => r.Points).ToArray())
                                 {
-                                    if (ValidateImagePoint(GetDataInTemplateArea(data.Pages[j - 1], template.Template1, template.Width, template.Height, endPointStart), wordsInSampleStartTemplate))
+                                    if ((j > i || endPointStart.Y > startPoint.Y) && ValidateImagePoint(GetDataInTemplateArea(data.Pages[j - 1], template.Template1, template.Width, template.Height, endPointStart), wordsInSampleStartTemplate))
                                     {
 
                                         if (template.EndsOnNextStart.IsEnd)
