@@ -252,7 +252,7 @@ namespace PrilaNex.net
                     {
                         var matchTemplate = PdfImageAnalyzer
                             .MatchTemplate(nextPage_image, Path.Combine(configFolder, "Template2.png"), maskedAreas2.ToArray())
-                            .Where(point => point.X >= template.Template2.Area.X && point.X <= template.Width - template.Template2.Area.RightMargin && point.Y >= template.Template2.Area.Y && point.Y <= template.Height - template.Template2.Area.BottomMargin)
+                            .Where(point => point.X >= template.Template2.Area.X && point.X <= template.Width - template.Template2.Area.RightMargin && point.Y >= template.Template2.Area.Y && point.Y <= template.Height - template.Template2.Area.BottomMargin && (pageNoToFind != pageNo || point.Y > start.Y))
                             .OrderBy(point => point.X);
                         foreach (var point in matchTemplate.ToArray())
                         {
@@ -279,7 +279,7 @@ namespace PrilaNex.net
                                 {
                                     var nextPage3_image = Path.Combine(tempFolder, "Page" + nextPageNoToFind.ToString() + ".png");
                                     var matchTemplate22 = PdfImageAnalyzer.MatchTemplate(nextPage3_image, Path.Combine(configFolder, "Template1.png"), maskedAreas1.ToArray())
-                                        .Where(candidate => candidate.X >= template.Template1.Area.X && candidate.X <= template.Width - template.Template1.Area.RightMargin && candidate.Y >= template.Template1.Area.Y && candidate.Y <= template.Height - template.Template1.Area.BottomMargin)
+                                        .Where(candidate => candidate.X >= template.Template1.Area.X && candidate.X <= template.Width - template.Template1.Area.RightMargin && candidate.Y >= template.Template1.Area.Y && candidate.Y <= template.Height - template.Template1.Area.BottomMargin && (nextPageNoToFind != pageNo || candidate.Y > start.Y))
                                         .OrderBy(candidate => candidate.Y);
                                     foreach (var point1 in matchTemplate22)
                                     {
@@ -317,7 +317,7 @@ namespace PrilaNex.net
                 {
                     var matchTemplate = PdfImageAnalyzer
                         .MatchTemplate(nextPage_image, Path.Combine(configFolder, "Template1.png"), maskedAreas1.ToArray())
-                        .Where(point => point.X >= template.Template1.Area.X && point.X <= template.Width - template.Template1.Area.RightMargin && point.Y >= template.Template1.Area.Y && point.Y <= template.Height - template.Template1.Area.BottomMargin)
+                        .Where(point => point.X >= template.Template1.Area.X && point.X <= template.Width - template.Template1.Area.RightMargin && point.Y >= template.Template1.Area.Y && point.Y <= template.Height - template.Template1.Area.BottomMargin && (pageNoToFind != pageNo || point.Y > start.Y))
                         .OrderBy(point => point.Y);
                     foreach (var point in matchTemplate.ToArray())
                     {
