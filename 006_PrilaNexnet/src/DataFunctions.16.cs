@@ -275,6 +275,7 @@ namespace PrilaNex.net
                             DataFunctions.ReportStatus(argsPtr, -103003, "The parent location of the specified directory does not exist.");
                             return;
                         }
+                        Directory.CreateDirectory(directory);
 
                         if (format == ArchiveFormat.SevenZip || format == ArchiveFormat.BZip2)
                         {
@@ -293,7 +294,7 @@ namespace PrilaNex.net
                                 if (innerFileName == null)
                                     return;
 
-                                var extractPath = Path.Combine(directory, innerFileName);
+                                var extractPath = CombineWithinDirectory(directory, innerFileName);
                                 // The path check asks for write access only when files may be
                                 // replaced.
                                 var resolvedPath = PrilaNexNative._resolveFilePath(argsPtr, extractPath, (overwrite != 0 ? FileAccessPurpose.Write : FileAccessPurpose.Any), 1);
@@ -331,12 +332,13 @@ namespace PrilaNex.net
                                         {
                                             System.IO.Stream zstm = zfileStr.GetInputStream(zfileStr[i]);
                                             // Zip entry names use forward slashes, which are
-                                            // converted to Windows separators. Entries in
-                                            // subfolders rely on their folders already existing.
-                                            var extractPath = Path.Combine(directory, zfileStr[i].Name.Replace("/", "\\"));
+                                            // converted to Windows separators. The folders of
+                                            // entries in subfolders are created as needed.
+                                            var extractPath = CombineWithinDirectory(directory, zfileStr[i].Name.Replace("/", "\\"));
                                             var resolvedPath = PrilaNexNative._resolveFilePath(argsPtr, extractPath, (overwrite != 0 ? FileAccessPurpose.Write : FileAccessPurpose.Any), 1);
                                             if (overwrite == 0 && File.Exists(resolvedPath))
                                                 continue;
+                                            Directory.CreateDirectory(Path.GetDirectoryName(resolvedPath));
 
                                             using (FileStream outputFileStream = new FileStream(resolvedPath, FileMode.Create, FileAccess.Write))
                                             {
@@ -357,7 +359,7 @@ namespace PrilaNex.net
                                             // has no data to write.
                                             if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\"))
                                                 continue;
-                                            var extractPath = Path.Combine( directory, entry.FullName.Replace("/", "\\") );
+                                            var extractPath = CombineWithinDirectory( directory, entry.FullName.Replace("/", "\\") );
                                             var resolvedPath = PrilaNexNative._resolveFilePath(argsPtr, extractPath, (overwrite != 0 ? FileAccessPurpose.Write : FileAccessPurpose.Any), 1);
                                             if (overwrite == 0 && File.Exists( resolvedPath ))
                                                 continue;
