@@ -199,11 +199,11 @@ order by {uniqueIdColName};
                 var allOutputCols = keyCols.Union(outputCols);
                 var updateSetOutputColList = string.Join(", ", allOutputCols.Select(info => info.EscapedName));
                 // Upsert never deletes. Other operations delete table rows whose key is not among
-                // the input, unless a duplicate exists.
+                // the input, unless a duplicate or error exists.
                 var existenceDeleteCheck = (operation == DbOperation.UpdateOrInsert) ? "" :
                     $@"
 delete from {table} as dst where 
-not exists (select 1 from {tempTablePrefix} where {actionColName} = 'DUP' limit 1)
+not exists (select 1 from {tempTablePrefix} where {actionColName} in ('DUP', 'ERROR') limit 1)
 and not exists (select 1 from {tempTablePrefix} as src where {keyColsJoinCsv})
 ";
                 if (operation == DbOperation.BatchReplace)
