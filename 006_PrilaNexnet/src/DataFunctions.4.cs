@@ -204,7 +204,7 @@ namespace PrilaNex.net
                 FileStream fs = null;
                 try
                 {
-                    fs = new FileStream(fileName, FileMode.Open);
+                    fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     // CQ.Create reads the whole stream before returning, so the finally block can
                     // dispose the stream afterwards. Only a missing file is mapped to a status;
                     // other IO errors propagate.
