@@ -305,17 +305,16 @@ namespace PrilaNex.net
                     int titleRows = 1 - excludeHeaders;
                     result.ConvertToArray ( numberOfResultRows + titleRows, totalNumberOfResultColumns, false, false );
                     columnSelection = new object[1, totalNumberOfResultColumns];
-                    // Fill in headers
-                    if ( excludeHeaders == 0 )
+                    // Fill in headers, and the column map used for default values
+                    if ( excludeHeaders == 0 || columnHeaders?.GetLength ( 0 ) == 3 )
                     {
                         int position = 0;
 
                         for ( int k = 0; k < maximumSubRows.Count; k++ )
                         {
-                            // Titles are read from row 0 even when there are no patterns. That row
-                            // comes from the patterns path only, because a null header list with
-                            // one column goes through the scalar branch above.
-                            string headerTitle = columnHeaders[0, k].ToString ();
+                            // Titles are read from row 0; with no header list, as with the brace
+                            // array syntax, the title is left empty.
+                            string headerTitle = columnHeaders?[0, k] ?? "";
                             if ( headerTitle.EndsWith ( "[*]" ) )
                                 headerTitle = headerTitle.Remove ( headerTitle.Length - 3, 3 );
                             // A pattern ending in "[*]" gets indexed titles. Example: "tags[*]"
@@ -326,7 +325,8 @@ namespace PrilaNex.net
                             while ( position < maxPosition )
                             {
                                 columnSelection[0, position] = (double)k;
-                                result.SetArrayCellValue ( 0, position, ( headerTitle + ( columnHeaders[0, k].ToString ().EndsWith ( "[*]" ) ? "[" + arrayIndex + "]" : "" ) ) );
+                                if ( excludeHeaders == 0 )
+                                    result.SetArrayCellValue ( 0, position, ( headerTitle + ( ( columnHeaders?[0, k] ?? "" ).EndsWith ( "[*]" ) ? "[" + arrayIndex + "]" : "" ) ) );
                                 position++;
                                 arrayIndex++;
                             }
@@ -878,9 +878,10 @@ namespace PrilaNex.net
             // missing-data value.
             if ( !result.IsArray )
                 result.SetScalarValue ( ErrorTypeMethods.ToErrorWrapper ( ErrorType.MissingData ) );
-            // Overwrites whatever status Execute set with the first per-file code, or zero when
-            // every file was read.
-            errorCode = localErrorCode;
+            // The first per-file code is used only when Execute set no status of its own; it is
+            // zero when every file was read.
+            if ( errorCode == 0 )
+                errorCode = localErrorCode;
             return error;
         }
     }

@@ -482,7 +482,9 @@ namespace PrilaNex.net
                                         {
                                             if (xPath[j3] == '[')
                                             {
-                                                propertyOccurences[j][xPath.Remove(j3)]++;
+                                                int baseCount;
+                                                propertyOccurences[j].TryGetValue(xPath.Remove(j3), out baseCount);
+                                                propertyOccurences[j][xPath.Remove(j3)] = Math.Max(baseCount, 1) + 1;
                                                 break;
                                             }
                                         }
@@ -880,6 +882,7 @@ namespace PrilaNex.net
                     }
                     catch // Exception is thrown if token is not found
                     {
+                        result.Add(null);
                     }
                 }
             }
