@@ -108,8 +108,9 @@ namespace PrilaNex.net
                                     return;
                             }
                             // For gzip the result is the path of the extracted file, built from
-                            // the name stored in the header. Zip and 7z return an empty string.
-                            string fileExtractedOutsideArchive = Path.Combine(directory, fileInGZipArchive);
+                            // the file name stored in the header ("e" drops its folders). Zip and
+                            // 7z return an empty string.
+                            string fileExtractedOutsideArchive = Path.Combine(directory, Path.GetFileName(fileInGZipArchive));
                             result.SetArrayValue(new string[] { fileExtractedOutsideArchive }, 1, 1);
                         }
                         else
@@ -248,12 +249,19 @@ namespace PrilaNex.net
         /// </summary>
         private static string ReadGZipFileName(IntPtr argsPtr, FileStream originalFileStream, string filePath)
         {
-            // Byte 3 is the flag byte. The name is read only when that byte equals 0x08 exactly.
+            // Byte 3 is the flag byte. The name is read only when its 0x08 bit is set.
             originalFileStream.Seek(3, SeekOrigin.Begin);
-            if (originalFileStream.ReadByte() == 0x08)
+            int flags = originalFileStream.ReadByte();
+            if (flags >= 0 && (flags & 0x08) != 0)
             {
-                // The fixed header is 10 bytes long, so the name starts right after it.
+                // The fixed header is 10 bytes long. The name follows it, after the extra field
+                // when the 0x04 bit is set.
                 originalFileStream.Seek(10, SeekOrigin.Begin); // Contains filename
+                if ((flags & 0x04) != 0)
+                {
+                    int xlen = originalFileStream.ReadByte() | (originalFileStream.ReadByte() << 8);
+                    originalFileStream.Seek(xlen, SeekOrigin.Current);
+                }
                 int readbyte;
                 List<byte> filenameLetters = new List<byte>();
                 // The name ends at a zero byte. Reading also stops at end of stream, because
@@ -263,6 +271,17 @@ namespace PrilaNex.net
                 string fileExtracted = Encoding.ASCII.GetString(filenameLetters.ToArray());
                 originalFileStream.Seek(0, SeekOrigin.Begin);
                 return fileExtracted;
+            }
+            else if (flags >= 0)
+            {
+                // With no stored name, the member is named as 7-Zip names it: the archive name
+                // without its extension, ".tar" for a tgz, tpz or apk, and "~" added when the
+                // archive name has no extension.
+                originalFileStream.Seek(0, SeekOrigin.Begin);
+                string extension = Path.GetExtension(filePath).ToLowerInvariant();
+                if (extension == ".tgz" || extension == ".tpz" || extension == ".apk")
+                    return Path.GetFileNameWithoutExtension(filePath) + ".tar";
+                return extension.Length > 0 ? Path.GetFileNameWithoutExtension(filePath) : Path.GetFileName(filePath) + "~";
             }
             else
             {
@@ -472,7 +491,7 @@ namespace PrilaNex.net
                             String attachmentPath = (valuesAttachments.IsArray ? valuesAttachments.GetArrayCellValue(i, 0) : valuesAttachments.ScalarValue) as string;
                             if (!string.IsNullOrEmpty(attachmentPath))
                             {
-                                string type = valuesAttachments.GetArrayCellValue(i, 1) as string;
+                                string type = valuesAttachments.IsArray ? valuesAttachments.GetArrayCellValue(i, 1) as string : null;
                                 Attachment att;
                                 if (type != null)
                                     att = new Attachment(attachmentPath, type);
