@@ -349,23 +349,25 @@ namespace PrilaNex.net
                             try
                             {
                                 v = Convert.ChangeType(v, dstCol.DataType);
-                                // A string that converts but is longer than the column's MaxLength
-                                // is rejected here. A negative MaxLength means no limit is known,
-                                // so no length check is made.
-                                if (dstCol.DataType == typeof(string) && dstCol.MaxLength >= 0 && ((string)v).Length > dstCol.MaxLength)
-                                {
-                                    invalidColumns.Add(dstCol.ColumnName);
-                                    included = false;
-                                }
                             }
                             catch
                             {
                                 invalidColumns.Add(dstCol.ColumnName);
                                 included = false;
+                                continue;
                             }
                         }
-                        // Rejected values are still assigned to the row. The row itself is simply
-                        // never added to the table.
+                        // A string, given or converted, that is longer than the column's MaxLength
+                        // is rejected here. A negative MaxLength means no limit is known, so no
+                        // length check is made.
+                        if (v is string text && dstCol.MaxLength >= 0 && text.Length > dstCol.MaxLength)
+                        {
+                            invalidColumns.Add(dstCol.ColumnName);
+                            included = false;
+                            continue;
+                        }
+                        // Values that fail conversion or length are not assigned. The row itself is
+                        // simply never added to the table.
                         newRow[j] = v ?? DBNull.Value;
                     }
                     if (included)
