@@ -241,6 +241,12 @@ namespace PrilaNex.net
 
                             generalElementsFound = true;
 
+                        }
+
+                        if (result == WebParserResult.Success)
+                        {
+                            generalElementsFound = true;
+
                             // All pre blocks and general elements go into one shared table, one
                             // row per element.
                             if (Tables.Count == 0)
@@ -248,7 +254,6 @@ namespace PrilaNex.net
                                 Tables.Add(new List<List<TableCell>>());
                             }
                             Tables[0].Add(ReadGeneralElement(element, columnCalls));
-
                         }
                     }
                 }
