@@ -2035,7 +2035,7 @@ namespace PrilaNex.net
                 }
                 spreadsheetCoreHost = new SpreadsheetCoreHost(num);
                 string[] array = new string[activityInfo.InputInfos?.Length ?? 0];
-                ChangedInput changedInput = new ChangedInput(activityInfo.InputInfos, inputs, changedInputIndex, changedInputColumn);
+                ChangedInput changedInput = new ChangedInput(activityInfo.InputInfos ?? new ActivityInputInfo[0], inputs, changedInputIndex, changedInputColumn);
                 while (inputs != null)
                 {
                     if (!TrySetInputs(spreadsheetCoreHost, activityInfo, inputs, changedInput))
@@ -2108,7 +2108,7 @@ namespace PrilaNex.net
                         break;
                     }
                 }
-                listener.SetSuggestedInputs(activityInfo.InputInfos, array);
+                listener.SetSuggestedInputs(activityInfo.InputInfos ?? new ActivityInputInfo[0], array);
             }
             finally
             {
