@@ -25,7 +25,7 @@ namespace MigrateData
 				// Surrounding quotes are stripped: "C:\a.zip" becomes C:\a.zip. The notification
 				// is deferred to Input priority so the cleaned text reaches the bound box after
 				// the current edit ends.
-				if (value.StartsWith("\"") && value.EndsWith("\""))
+				if (value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\""))
 				{
 					this._ArchivePath = value.Substring(1, value.Length - 2);
 					this.window.Dispatcher.BeginInvoke(new Action(() => RaisePropertyChanged("ArchivePath")), DispatcherPriority.Input);
