@@ -24,7 +24,7 @@ namespace MigrateData
 					return;
 				// A pasted path wrapped in quotes is unwrapped. The change is announced later, at
 				// Input priority, so the box shows the cleaned path once the edit finishes.
-				if (value.StartsWith("\"") && value.EndsWith("\""))
+				if (value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\""))
 				{
 					this._ArchivePath = value.Substring(1, value.Length - 2);
 					this.window.Dispatcher.BeginInvoke(new Action(() => RaisePropertyChanged("ArchivePath")), DispatcherPriority.Input);
