@@ -53,7 +53,7 @@ namespace MigrateData
                 // A path pasted with surrounding quotes is stored without them; the notification
                 // is posted later so the box shows the stripped text after the binding finishes
                 // its update.
-                if (value.StartsWith("\"") && value.EndsWith("\""))
+                if (value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\""))
                 {
                     _Path = value.Substring(1, value.Length - 2);
                     window.Dispatcher.BeginInvoke((Action)(() =>
@@ -171,9 +171,14 @@ namespace MigrateData
                 // Only checked tables without errors are written, so unchecked or failed tables
                 // drop out of the saved file.
                 this.ToXElement().Save(dialog.FileName);
-                this.Path = dialog.FileName;
-                // Reloaded so the list shows exactly what was saved.
-                this.LoadConfig();
+                // The archive import context keeps its archive path, since the saved plain XML
+                // cannot be read back as an archive.
+                if (!(migrateContext is ImportFromArchiveContext))
+                {
+                    this.Path = dialog.FileName;
+                    // Reloaded so the list shows exactly what was saved.
+                    this.LoadConfig();
+                }
             }
         }
 
@@ -246,7 +251,13 @@ namespace MigrateData
                 return;
             }
 
-            // A file without a Parameters or Tables element throws here, outside the try above.
+            // A file without a Parameters or Tables element is reported as a load failure.
+            if (config.Element("Parameters") == null || config.Element("Tables") == null)
+            {
+                Error = "Failed to load config file";
+                RaisePropertyChanged("CheckedCount");
+                return;
+            }
             foreach (XElement xPar in config.Element("Parameters").Elements("Parameter"))
             {
                 Parameters.Add(new ParameterItem(this, (string)xPar.Attribute("name"),
