@@ -100,7 +100,7 @@ namespace PrilaNex.net
             {
                 return;
             }
-            Execute((T)parameter);
+            Execute(parameter == null ? default(T) : (T)parameter);
         }
 
         public string Name { get; set; }
