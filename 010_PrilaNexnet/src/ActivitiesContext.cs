@@ -169,7 +169,7 @@ namespace PrilaNex.net
                 foreach (var activityPath in Directory.GetDirectories(schemaPath))
                 {
                     var activityInfo = LocalActivityInfo.FromDirectory(activityPath);
-                    if (activityInfo != null)
+                    if (activityInfo != null && !localActivities.ContainsKey(activityInfo.UniqueId))
                         localActivities.Add(activityInfo.UniqueId, activityInfo);
                 }
             }
@@ -877,6 +877,7 @@ namespace PrilaNex.net
                     {
                         if (string.IsNullOrEmpty(description))
                         {
+                            if (activity.HashHistories != null)
                             foreach (var kv in activity.HashHistories)
                             {
                                 if (!kv.Key.EqualsI(WebApiClient.BaseUrl))
