@@ -183,8 +183,8 @@ namespace PrilaNex.net
                                 while(true)
                                 {
                                     // Takes everything from the current write position up to the
-                                    // last ')', which excludes the closing bracket of the call.
-                                    int replaceLength = incompleteFormula.LastIndexOf(')') - formulaStartIndex;
+                                    // closing bracket of the call, which is excluded.
+                                    int replaceLength = incompleteFormula.LastIndexOf(')') - (brackets ? 1 : 0) - formulaStartIndex;
 
                                     
                                     child = incompleteFormula.Substring(formulaStartIndex, replaceLength);
@@ -227,9 +227,15 @@ namespace PrilaNex.net
 
                                                 }
                                                 currentValidString = GetMaxValidString(formulaPtr, ref index, getCharLength, true);
-                                                incompleteFormula = formula + child + ',' + currentValidString + surroundSuffix + (brackets ? ")" : string.Empty);
-                                                formulaStartIndex += child.Length + 1;
-                                                formula += child + ',';
+                                                var separator = string.IsNullOrEmpty(currentValidString) ? string.Empty : ",";
+                                                incompleteFormula = formula + child + separator + currentValidString + surroundSuffix + (brackets ? ")" : string.Empty);
+                                                formulaStartIndex += child.Length + separator.Length;
+                                                formula += child + separator;
+                                                if (string.IsNullOrEmpty(currentValidString))
+                                                {
+                                                    tailReplaced = true;
+                                                    break;
+                                                }
                                             }
                                         }
                                     }
