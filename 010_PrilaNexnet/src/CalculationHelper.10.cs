@@ -20,7 +20,7 @@ namespace PrilaNex.net {
 
                 try
                 {
-                    numberFormat = sourceCell.NumberFormatLocal;
+                    numberFormat = sourceCell.NumberFormat;
                     try
                     {
                         if (!Equals(numberFormat, "General")) {
