@@ -267,14 +267,18 @@ namespace PrilaNex.net
 
             if (toColums)
             {
-                // Only the span of the first existing area is used. Area coordinates are
+                // Each existing area is split over its own span. Area coordinates are
                 // one-based, while condition indices are zero-based from the target start, which
                 // is why the code subtracts startColTarget + 1 below.
-                startColArea = areas[index][0].StartCol;
-
-                endColArea = areas[index][0].EndCol;
+                List<Area> oldAreas = new List<Area>(areas[index]);
 
                 areas[index].Clear();
+
+                foreach (Area oldArea in oldAreas)
+                {
+                startColArea = oldArea.StartCol;
+
+                endColArea = oldArea.EndCol;
 
                 for (int iCol = startColArea; iCol < endColArea + 1; iCol++)
                 {
@@ -318,16 +322,21 @@ namespace PrilaNex.net
                         }
                     }
                 }
+                }
             }
             else
             {
                 // This mirrors the column case: each row is kept whole or split into horizontal
                 // runs of true columns.
-                startRowArea = areas[index][0].StartRow;
-
-                endRowArea = areas[index][0].EndRow;
+                List<Area> oldAreas = new List<Area>(areas[index]);
 
                 areas[index].Clear();
+
+                foreach (Area oldArea in oldAreas)
+                {
+                startRowArea = oldArea.StartRow;
+
+                endRowArea = oldArea.EndRow;
 
                 for (int iRow = startRowArea; iRow < endRowArea + 1; iRow++)
                 {
@@ -366,6 +375,7 @@ namespace PrilaNex.net
                             colStart = -1;
                         }
                     }
+                }
                 }
             }
         }
