@@ -147,7 +147,7 @@ namespace PrilaNex.net
                             }
                             // A run that would pass the last target row is cut to end on it.
                             // Setting j to Count makes this the final run.
-                            if (beginRow + targetLength - 1 >= endRowTarget)
+                            if (beginRow + targetLength - 1 >= endRowTarget + 1)
                             {
                                 targetLength = endRowTarget - beginRow + 2;
                                 j = borderList[index].Count;
@@ -172,7 +172,7 @@ namespace PrilaNex.net
                             }
                             // Columns are trimmed the same way, and the range is rebuilt on the
                             // next line.
-                            if (beginRow + targetLength - 1 >= endColTarget)
+                            if (beginRow + targetLength - 1 >= endColTarget + 1)
                             {
                                 targetLength = endColTarget - beginRow + 2;
                                 j = borderList[index].Count;
@@ -300,7 +300,7 @@ namespace PrilaNex.net
                             {
                                 break;
                             }
-                            length = endColTarget - startRow + 2;
+                            length = endColTarget - startRow + 1;
                         }
                         GetRange(worksheetTarget, startRowTarget + 1, startRow, endRowTarget - startRowTarget + 1, length, out sourceRange);
                     }
@@ -317,7 +317,7 @@ namespace PrilaNex.net
                             {
                                 break;
                             }
-                            length = endRowTarget - startRow + 2;
+                            length = endRowTarget - startRow + 1;
                         }
                         GetRange(worksheetTarget, startRow, startColTarget + 1, length, endColTarget - startColTarget + 1, out sourceRange);
                     }
