@@ -155,7 +155,7 @@ namespace PrilaNex.net
             /// <summary>
             /// Calls process once for every chart series in the workbook, first charts embedded on
             /// worksheets, then chart sheets. The key has three parts joined by SPLITCHAR: the
-            /// sheet name, the series position and the series name. For chart sheets the key starts
+            /// sheet name, the chart and series positions and the series name. For chart sheets the key starts
             /// empty, then holds the chart name and the series name, so the two kinds of key cannot
             /// share a first part unless a worksheet name is empty.
             /// </summary>
@@ -166,9 +166,11 @@ namespace PrilaNex.net
                 {
                     foreach (Worksheet worksheet in workbook.Worksheets)
                     {
+                        int chartCount = 0;
                         foreach (var chartObjectObj in worksheet.ChartObjects())
                         {
                             var chartObject = (ChartObject)chartObjectObj;
+                            chartCount += 1;
                             var seriesCollection = chartObject.Chart.SeriesCollection();
                             // The position counter starts again at 1 for each chart object, so
                             // series with the same name in one chart still get distinct keys.
@@ -177,6 +179,7 @@ namespace PrilaNex.net
                             {
                                 var series = (Microsoft.Office.Interop.Excel.Series)seriesObj; 
                                 string childLookUpValue = worksheet.Name + CalculationHelper.SPLITCHAR +
+                                    chartCount.ToString(CultureInfo.InvariantCulture) + "." +
                                     seriesCount.ToString(CultureInfo.InvariantCulture) + CalculationHelper.SPLITCHAR + series.Name;
                                 seriesCount += 1;
                                 process(childLookUpValue, series);
