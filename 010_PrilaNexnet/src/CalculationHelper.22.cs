@@ -157,7 +157,7 @@ namespace PrilaNex.net
                 }
                 // Selecting sheets causes an irritating sheet flipping. This may result in severe bugs in certain scenarios.
                 // Select the child worksheet
-                if ((sheet.Application.ActiveSheet as Worksheet).Name != sheet.Name)
+                if ((sheet.Application.ActiveSheet as Worksheet)?.Name != sheet.Name)
                 {
                     sheet.Select(Type.Missing);
                 }
