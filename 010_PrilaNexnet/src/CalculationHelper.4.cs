@@ -74,7 +74,9 @@ namespace PrilaNex.net
                                         value = prefix + "!" + value;
                                     // When two headers repeat the same text, the later column
                                     // overwrites the earlier one.
-                                    dic[range.Value2] = value;
+                                    object header = range.Value2;
+                                    if (header != null)
+                                        dic[Convert.ToString(header)] = value;
                                 }
 
                                 // Fields whose name matches no source header are left out, with no
