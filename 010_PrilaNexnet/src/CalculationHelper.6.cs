@@ -260,10 +260,16 @@ namespace PrilaNex.net
                 var app = (Excel.Application)ExcelDnaUtil.Application;
                 Excel.XlCalculation oldCalc = app.Calculation;
                 // Manual mode keeps Excel from recalculating while the copy is saved; the old mode
-                // is restored only when no exception occurs.
+                // is restored afterwards, even when saving fails.
                 app.Calculation = Excel.XlCalculation.xlCalculationManual;
-                CopyCleanSaveAndCloseActiveWorkbook(filePath);
-                app.Calculation = oldCalc;
+                try
+                {
+                    CopyCleanSaveAndCloseActiveWorkbook(filePath);
+                }
+                finally
+                {
+                    app.Calculation = oldCalc;
+                }
                 return ErrorCode.Success;
             }
             catch (NativeException)
