@@ -325,10 +325,11 @@ namespace PrilaNex.net
         {
             string sheetName = sheet.Name;
             string result = sheetName;
-            // A name must be quoted when it starts with a digit, contains anything other than
-            // letters, digits or '_', or carries a book name. For example "Data" gives Data!, "My
-            // Sheet" gives 'My Sheet'!, and "Q'1" gives 'Q''1'!.
-            if (char.IsDigit(sheetName.FirstOrDefault()) || sheetName.Any(c => !char.IsLetterOrDigit(c) && c != '_') || includeBookName)
+            // A name must be quoted when it starts with a digit, reads as a cell reference (one to
+            // three letters followed by digits), contains anything other than letters, digits or
+            // '_', or carries a book name. For example "Data" and "Sheet1" give Data! and Sheet1!,
+            // "Q1" gives 'Q1'!, "My Sheet" gives 'My Sheet'!, and "Q'1" gives 'Q''1'!.
+            if (char.IsDigit(sheetName.FirstOrDefault()) || System.Text.RegularExpressions.Regex.IsMatch(sheetName, "^[A-Za-z]{1,3}[0-9]+$") || sheetName.Any(c => !char.IsLetterOrDigit(c) && c != '_') || includeBookName)
             {
                 // Need to quote the worksheet name, doubling any internal single-quotes
                 result = "'" + (includeBookName ? "[" + ((Microsoft.Office.Interop.Excel.Workbook)(sheet.Parent)).Name + "]" : "") + sheetName.Replace("'", "''") + "'";
