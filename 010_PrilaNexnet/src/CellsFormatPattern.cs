@@ -483,7 +483,7 @@ namespace PrilaNex.net
                 }
 
                 if (condition != null && !condition.IsError(ErrorType.NONE)
-                    && !condition.GetBool(r, range.Columns - 1))
+                    && !condition.GetBool(r, srcRange.Columns - 1))
                 {
                     var cell = dest.Offset(row, range.Columns - 1);
                     var cell2 = dest.Offset(row - 1, range.Columns - 1);
