@@ -129,6 +129,9 @@ namespace PrilaNex.net
         {
             var (corresponding_connection_name, providerName) = MapDbConnectionConfig(ref name, ref connString);
 
+            if (corresponding_connection_name == null && name.EqualsI(ApplicationDbConnName))
+                name = ApplicationDbConnName;
+
             if (connections.TryGetValue(name, out var cached))
                 return cached;
 
