@@ -72,7 +72,7 @@ namespace PrilaNex.net {
 			int topRow = area.StartRow;
 			int leftCol = area.StartCol;
 			Microsoft.Office.Interop.Excel.Worksheet excelSheet = ((Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application).ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet;
-			if (excelSheet == null) {
+			if (excelSheet == null || FormulaConstantsData == null) {
 				return;
 			}
 			string currentSheetName = excelSheet.Name;
