@@ -64,11 +64,11 @@ namespace PrilaNex.net {
         }
 
         public void Load() {
-            // BuildGraph returns null when no data-flow handle is returned; this loop needs a
-            // list.
+            // BuildGraph returns null when no data-flow handle is returned; that is treated as
+            // an empty list.
             var graphs = this.BuildGraph();
 
-            foreach (var graph in graphs) {
+            foreach (var graph in graphs ?? new List<Graph>()) {
                 // Graphs with edges get a Sugiyama layered layout; a graph with only isolated
                 // steps gets a simple tree layout, chosen in CreateCore.
                 this.Cores.Add(CreateCore(graph.EdgeCount > 0));
@@ -682,7 +682,7 @@ namespace PrilaNex.net {
                         }
                     }
                 
-                    // If the formula has no '(' then idx is -1 and Substring throws.
+                    // If the formula has no '(' then idx is -1 and Function stays null.
                     var idx = formula.IndexOf('(');
                     var searchStr = "SelectRows.SK(DataFromDatabase.SK(";
                     // A database import wrapped in SelectRows.SK is shown as the import, not as
@@ -690,7 +690,7 @@ namespace PrilaNex.net {
                     if (formula.Contains(searchStr)) {
                         this.Function = "DataFromDatabase.SK";
                     }
-                    else {
+                    else if (idx >= 0) {
                         this.Function = formula.Substring(0, idx);
                     }
 
@@ -916,7 +916,7 @@ namespace PrilaNex.net {
                 else if (Function == "DataFromHtml.SK") {
                     return iconPathMSO + "ImportHtmlDocument.ico";
                 }
-                else if (Function == "DataFromJson.SK" || Function.Contains("DataFrom")) {
+                else if (Function == "DataFromJson.SK" || Function?.Contains("DataFrom") == true) {
                     return iconPathMSO + "ImportParadox.ico";
                 }
                 else if (Function == "GetAllFiles.SK") {
@@ -934,7 +934,7 @@ namespace PrilaNex.net {
                 else if (Function == "ExportToWord.SK") {
                     return iconPathMSO + "ExportWord.ico";
                 }
-                else if (Function.Contains("Export")) {
+                else if (Function?.Contains("Export") == true) {
                     return iconPathMSO + "ExportParadox.ico";
                 }
                 else if (Function == "SendEmail.SK") {
