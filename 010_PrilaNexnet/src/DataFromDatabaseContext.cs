@@ -229,7 +229,7 @@ namespace PrilaNex.net
                 IsMaxRowsEnabled = true;
                 loader.GetRangeArgument(5, out _MaxRows);
                 if (_MaxRows.IsBlank)
-                    return;
+                    IsMaxRowsEnabled = false;
             }
 
             _EnforceReportRange = false;
@@ -291,8 +291,10 @@ namespace PrilaNex.net
                 {
                     if (!(param.ParamValue.EvaluatedValue is Range))
                     {
-                        var type = param.ParamValue.EvaluatedValue.GetType();
-                        if (type == typeof(double) || type == typeof(bool))
+                        var type = param.ParamValue.EvaluatedValue?.GetType();
+                        if (type == null)
+                            sb.Append(",");
+                        else if (type == typeof(double) || type == typeof(bool))
                             sb.Append(",").Append(Convert.ToString(param.ParamValue.EvaluatedValue, CultureInfo.InvariantCulture));
                         else if (type == typeof(string))
                             sb.Append(",").Append((param.ParamValue.EvaluatedValue as string).AsQuoted());
@@ -750,7 +752,7 @@ namespace PrilaNex.net
                     {
                         var com = con.CreateCommand();
                         com.CommandType = CommandType.StoredProcedure;
-                        com.CommandText = TableName.Replace("\"", "`");
+                        com.CommandText = TableName;
 
                         //fills the Parameters collection with parameters from the stored procedure; 
                         System.Data.Odbc.OdbcCommandBuilder.DeriveParameters(com as System.Data.Odbc.OdbcCommand);
