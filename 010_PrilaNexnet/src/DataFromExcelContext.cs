@@ -482,9 +482,11 @@ namespace PrilaNex.net {
                                 else if (cd.MatchIndex == "1/0-1")
                                     cd.MatchIndex = "Optional";
                                 cd.MatchType = matchType;
-                                // Unlike the header read above, this read has no row-1 guard and
-                                // uses the raw cell value without converting it to a string.
-                                cd.Header = IncludeHeaders ? matchText : ReferenceCell.Offset[-1, col - 1].Value;
+                                // Like the header read above, this read is empty in row 1 and
+                                // converts the cell value to a string.
+                                cd.Header = IncludeHeaders
+                                    ? matchText
+                                    : (ReferenceCell.Row <= 1 ? (string)"" : CellValueFormatter.CellValueToStr(ReferenceCell.Offset[-1, col - 1].Value));
                                 cd.MatchText = matchText;
                             }
                         }
@@ -579,8 +581,8 @@ namespace PrilaNex.net {
             if (this.workbook != null && !this.wasAlreadyOpen)
             {
                 this.workbook.Close(false, Type.Missing, Type.Missing);
-                this.workbook = null;
             }
+            this.workbook = null;
 
             this.wasAlreadyOpen = false;
             Excel.Application excelApp = (Excel.Application)ExcelDnaUtil.Application;
@@ -787,8 +789,9 @@ namespace PrilaNex.net {
                 sb.Append(this.FilePaths.PathRange.FormulaText).Append(",");
                 Excel.Range r = this.FilePaths.PathRange.EvaluatedValue as Excel.Range;
                 // Only the top-left cell address of the path range is passed in block mode.
-                r = r.Resize[1, 1];
-                sb.Append(r.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1]).Append(",");
+                if (r != null)
+                    sb.Append(r.Resize[1, 1].Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1]);
+                sb.Append(",");
             }
             if (!IsDataInBlocks) sb.Append(FilePaths.PathRange.FormulaText).Append(",");
             sb.Append(ShowSheetNameRange ? SheetNameRange.FormulaText : StringUtils.AsQuoted(SheetName)).Append(",");
@@ -1286,7 +1289,7 @@ namespace PrilaNex.net {
                         Excel.Range outCell = ReferenceCell.Cells[hOffset + 1, c + 1];
                         Excel.Range colFormat = formatRow.Cells[1, first + 1];
                         // paste formats only if the destination has the default format and the source has a specific one
-                        if (outCell.NumberFormatLocal == "General")
+                        if (outCell.NumberFormat == "General")
                         {
                             if (!(colFormat.NumberFormatLocal == "Text" || colFormat.NumberFormatLocal == "General" || colFormat.NumberFormatLocal == "Number"))
                             {
@@ -1802,7 +1805,7 @@ namespace PrilaNex.net {
                 if (_IsDataInBlocks)
                 {
                     ParentBlock.Clear();
-                    ParentBlock.Add(new Block(this, _SelectWorkbookRegion));
+                    ParentBlock.Add(new Block(this, _SelectWorkbookRegion ?? RefEditValue.Empty(this)));
                 }
             }
         }
@@ -2137,16 +2140,18 @@ namespace PrilaNex.net {
             }
 
             /// <summary>
-            /// The anchor position is relative to its block's start, 1-based. Example: block
-            /// StartRow.Min 3 and anchor row 4 give RowPos 2.
+            /// The anchor position is relative to the top-left cell of its block's range (the block's
+            /// start when it has no range), 1-based. Example: block range at row 3 and anchor row 4
+            /// give RowPos 2.
             /// </summary>
             void SetRowColPos()
             {
                 Excel.Range r = AnchorRange.EvaluatedValue as Excel.Range;
                 if (r != null)
                 {
-                    RowPos = r.Row - block.StartRow.Min + 1;
-                    ColPos = r.Column - block.StartCol.Min + 1 ;
+                    Excel.Range br = block.BlockRange?.EvaluatedValue as Excel.Range;
+                    RowPos = r.Row - (br != null ? br.Row : block.StartRow.Min) + 1;
+                    ColPos = r.Column - (br != null ? br.Column : block.StartCol.Min) + 1 ;
                 }
             }
 
