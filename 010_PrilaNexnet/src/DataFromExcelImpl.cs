@@ -1,6 +1,7 @@
 using PrilaNex.AppModel;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -26,6 +27,7 @@ namespace PrilaNex.net
         private int rowsPerSrcRow;
         private bool hasMetaFields;
         private bool hasMultiMatch;
+        private int discardBlanksSourceRow;
         private ValueTuple<int, char>[][] resultToSourceColumns;
         private bool disposedValue;
         private IDataFromX DataFromX { get; }
@@ -227,7 +229,7 @@ namespace PrilaNex.net
 
                             case -3:
                                 ResultValue.SetArrayCellValue(resultOffset + n, j,
-                                    elAtATime ? "row" : (object) (double) (rowIndex + RowOffset + Area.StartRow + 1));
+                                    elAtATime ? "row" : (object) (double) (Args.DiscardBlankRows ? discardBlanksSourceRow + 1 : rowIndex + RowOffset + Area.StartRow + 1));
                                 break;
 
                             case -4:
@@ -324,6 +326,7 @@ namespace PrilaNex.net
                 r =>
                 {
                     if (rowData.IsBlank) return VisitCommand.NEXT_ROW;
+                    discardBlanksSourceRow = r;
                     rowVisitor(nonBlankCount++, rowData);
                     if (Args.MaxDataRows > 0 && nonBlankCount - RowOffset >= Args.MaxDataRows)
                     {
@@ -918,7 +921,7 @@ namespace PrilaNex.net
                                         tempAnchors.Add(values[rowPos, colPos].Value);
                                     }
                                 }
-                                else if (!anchor.ConditionValue.Equals(values[rowPos, colPos].Value))
+                                else if (!(values[rowPos, colPos].Value is double cellNumber && double.TryParse(anchor.ConditionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var anchorNumber) && cellNumber == anchorNumber))
                                 {
                                     matchesAbsoluteAnchors = false;
                                 }
@@ -1035,7 +1038,7 @@ namespace PrilaNex.net
                                 anchorVals.Add(values[rowPos, colPos].Value);
                             }
                         }
-                        else if (!anchor.ConditionValue.Equals(values[rowPos, colPos].Value))
+                        else if (!(values[rowPos, colPos].Value is double cellNumber && double.TryParse(anchor.ConditionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var anchorNumber) && cellNumber == anchorNumber))
                         {
                             relAnchorsFound = false;
                         }
@@ -1400,22 +1403,22 @@ namespace PrilaNex.net
                     switch (block.RepeatDir)
                     {
                         case Direction.Vertical:
-                            state.TotalHeight += block.Anchors.Max(t => t.RowPos) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.RowPos) : 0) + state.CurrentRowIndex - state.RowIndex;
-                            state.TotalWidth = Math.Max(state.TotalWidth, block.Anchors.Max(t => t.ColPos) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.ColPos) : 0) + state.CurrentColIndex - state.ColIndex);
-                            state.RowIndex = block.Anchors.Max(t => t.RowPos) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.RowPos) : 0) + state.CurrentRowIndex;
+                            state.TotalHeight += (block.Anchors.Count > 0 ? block.Anchors.Max(t => t.RowPos) : 0) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.RowPos) : 0) + state.CurrentRowIndex - state.RowIndex;
+                            state.TotalWidth = Math.Max(state.TotalWidth, (block.Anchors.Count > 0 ? block.Anchors.Max(t => t.ColPos) : 0) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.ColPos) : 0) + state.CurrentColIndex - state.ColIndex);
+                            state.RowIndex = (block.Anchors.Count > 0 ? block.Anchors.Max(t => t.RowPos) : 0) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.RowPos) : 0) + state.CurrentRowIndex;
                             state.CurrentRowIndex = state.RowIndex;
                             break;
 
                         case Direction.Horizontal:
-                            state.TotalWidth += block.Anchors.Max(t => t.ColPos) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.ColPos) : 0) + state.CurrentColIndex - state.ColIndex;
-                            state.TotalHeight = Math.Max(state.TotalHeight, block.Anchors.Max(t => t.RowPos) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.RowPos) : 0) + state.CurrentRowIndex - state.RowIndex);
-                            state.ColIndex = block.Anchors.Max(t => t.ColPos) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.ColPos) : 0) + state.CurrentColIndex;
+                            state.TotalWidth += (block.Anchors.Count > 0 ? block.Anchors.Max(t => t.ColPos) : 0) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.ColPos) : 0) + state.CurrentColIndex - state.ColIndex;
+                            state.TotalHeight = Math.Max(state.TotalHeight, (block.Anchors.Count > 0 ? block.Anchors.Max(t => t.RowPos) : 0) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.RowPos) : 0) + state.CurrentRowIndex - state.RowIndex);
+                            state.ColIndex = (block.Anchors.Count > 0 ? block.Anchors.Max(t => t.ColPos) : 0) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.ColPos) : 0) + state.CurrentColIndex;
                             state.CurrentColIndex = state.ColIndex;
                             break;
 
                         case Direction.None:
-                            state.TotalHeight = Math.Max(state.TotalHeight, block.Anchors.Max(t => t.RowPos) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.RowPos) : 0) + state.CurrentRowIndex - state.RowIndex);
-                            state.TotalWidth = Math.Max(state.TotalWidth, block.Anchors.Max(t => t.ColPos) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.ColPos) : 0) + state.CurrentColIndex - state.ColIndex);
+                            state.TotalHeight = Math.Max(state.TotalHeight, (block.Anchors.Count > 0 ? block.Anchors.Max(t => t.RowPos) : 0) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.RowPos) : 0) + state.CurrentRowIndex - state.RowIndex);
+                            state.TotalWidth = Math.Max(state.TotalWidth, (block.Anchors.Count > 0 ? block.Anchors.Max(t => t.ColPos) : 0) + (block.RelativeAnchors.Count > 0 ? block.RelativeAnchors.Max(t => t.ColPos) : 0) + state.CurrentColIndex - state.ColIndex);
                             break;
                     }
 					state.Repetitions++;
