@@ -156,8 +156,8 @@ namespace PrilaNex.net
 
 		private void GetFirstWorksheetPart(IDataFromExcelImpl instance)
 		{
-			// With no sheets this passes null, and GetWorksheetPart throws -21003.
-			Sheet firstSheet = Sheets.FirstOrDefault();
+			// With no worksheets this passes null, and GetWorksheetPart throws -21003.
+			Sheet firstSheet = Sheets.FirstOrDefault(s => { try { return WbPart.GetPartById(s.Id) is WorksheetPart; } catch { return false; } });
 			GetWorksheetPart(instance, firstSheet);
 		}
 
@@ -534,6 +534,8 @@ namespace PrilaNex.net
 			// skip the rest of the row.
 			XCellInfo cellInfo = new XCellInfo();
 			LoadSStr = loadSharedStrings;
+			CurrentRowIndex = 0;
+			CurrentColIndex = 0;
 			using (OpenXmlReader reader = OpenXmlReader.Create(WsPart))
 			{
 				while (reader.Read())
@@ -545,6 +547,7 @@ namespace PrilaNex.net
 							cellInfo.SkipRow = false;
 							Row rowElement = reader.LoadCurrentElement() as Row;
 							cellInfo.Row = GetRowIndex(rowElement);
+							CurrentColIndex = 0;
 							OpenXmlElementList cells = rowElement.ChildElements;
 							foreach (OpenXmlElement child in cells)
 							{
