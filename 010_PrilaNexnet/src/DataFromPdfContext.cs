@@ -147,10 +147,11 @@ namespace PrilaNex.net
 						ImportColumns.Add(item);
 					}
 				}
-				// The setup and options cells already exist in the sheet, so their labels and
-				// setup name are not written again on accept.
+				// The setup and options cells already exist in the sheet, so their labels are not
+				// written again on accept, nor is the setup name unless its cell was read as a path.
+				if (writeConfigNameLabel)
+					writeConfigName = false;
 				writeConfigNameLabel = false;
-				writeConfigName = false;
 			}
 		}
 
@@ -879,7 +880,7 @@ namespace PrilaNex.net
 			if (existingOptionsRange != null)
 			{
 				int rows = existingOptionsRange.Rows.Count;
-				int cols = OptionsWidth;
+				int cols = Math.Max(1, OptionsWidth);
 				Range optionsRange = existingOptionsRange.Resize[rows, cols];
 
 				_OptionsRange = RefEditValue.FromRange(optionsRange, this, true, true);
