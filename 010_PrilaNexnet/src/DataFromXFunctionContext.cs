@@ -30,7 +30,7 @@ namespace PrilaNex.net
                 get { return this.format; }
                 set
                 {
-                    // "Percentage" is kept as Number format plus IsPercent. IsPercent is never
+                    // "Percentage" is kept as Number format plus IsPercent. IsPercent is
                     // cleared when another format is set later.
                     if (value == "Percentage")
                     {
@@ -38,7 +38,10 @@ namespace PrilaNex.net
                         format = "Number";
                     }
                     else
+                    {
+                        IsPercent = false;
                         format = value;
+                    }
                 }
             }
             public string DefaultValue { get; set; } = "#N/A";
