@@ -98,10 +98,14 @@ namespace PrilaNex.net
         #endregion
 
         /// <summary>
-        /// Dates are also read with double.Parse, so a Date cell whose text is not numeric throws
-        /// here.
+        /// Numeric text is read as a number; other text, such as a Date cell's ISO date-time, is
+        /// read as a date and returned as an OLE Automation date.
         /// </summary>
-        private double ParseNumberOrDate(string text) => double.Parse(text, CultureInfo.InvariantCulture);
+        private double ParseNumberOrDate(string text)
+        {
+            if (double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double number)) return number;
+            return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.None).ToOADate();
+        }
 
         private object FromErrorString(string errorStr)
         {
@@ -146,6 +150,7 @@ namespace PrilaNex.net
                     return value == "1";
                 case "Number":
                 case "Date":
+                case "DateTime":
                     return ParseNumberOrDate(value);
                 case "Error":
                     return FromErrorString(value);
