@@ -71,7 +71,7 @@ namespace PrilaNex.net
                         {
                             try
                             {
-                                foreach (var matchedPlace in PdfImageAnalyzer.MatchTemplate(pagePath, Path.Combine(configFolder, "Template2.png"), templateRects2.ToArray()).Where(a => a.Point.X + gap + template.Table.Area.X + template.Table.Area.Width <= template.Width).OrderBy(a => a.Point.Y).ToArray())
+                                foreach (var matchedPlace in PdfImageAnalyzer.MatchTemplate(pagePath, Path.Combine(configFolder, "Template2.png"), templateRects2.ToArray()).Where(a => a.Point.X + gap + template.Table.Area.X + template.Table.Area.Width <= template.Width && (j != i || a.Point.Y > start.Y)).OrderBy(a => a.Point.Y).ToArray())
                                 {
                                     if (ValidateImagePoint(GetDataInTemplateArea(data.Pages[j - 1], template.Template2, template.Width, template.Height, matchedPlace), wordsInSampleEndTemplate))
                                     {
@@ -89,7 +89,7 @@ namespace PrilaNex.net
                                             for (int k = i; k <= j; k++)
                                             {
                                                 pagePath = Path.Combine(tempFolder, "Page" + k.ToString() + ".png");
-                                                foreach (var matchedPlaceK in PdfImageAnalyzer.MatchTemplate(pagePath, Path.Combine(configFolder, "Template1.png"), templateRects.ToArray()).Where(a => a.Point.X + template.Table.Area.X + template.Table.Area.Width <= template.Width).OrderBy(a => a.Point.Y).ToArray())
+                                                foreach (var matchedPlaceK in PdfImageAnalyzer.MatchTemplate(pagePath, Path.Combine(configFolder, "Template1.png"), templateRects.ToArray()).Where(a => a.Point.X + template.Table.Area.X + template.Table.Area.Width <= template.Width && (k != i || a.Point.Y > start.Y)).OrderBy(a => a.Point.Y).ToArray())
                                                 {
                                                     if (ValidateImagePoint(GetDataInTemplateArea(data.Pages[k - 1], template.Template1, template.Width, template.Height, matchedPlaceK), wordsInSampleStartTemplate))
                                                     {
@@ -127,7 +127,7 @@ namespace PrilaNex.net
                         if (end.X == 0 && end.Y == 0)
                         {
                             // Check the matches with the next start template
-                            foreach (var matchedPlace in PdfImageAnalyzer.MatchTemplate(pagePath, Path.Combine(configFolder, "Template1.png"), templateRects.ToArray()).Where(a => a.Point.X + template.Table.Area.X + template.Table.Area.Width <= template.Width).OrderBy(a => a.Point.Y).ToArray())
+                            foreach (var matchedPlace in PdfImageAnalyzer.MatchTemplate(pagePath, Path.Combine(configFolder, "Template1.png"), templateRects.ToArray()).Where(a => a.Point.X + template.Table.Area.X + template.Table.Area.Width <= template.Width && (j != i || a.Point.Y > start.Y)).OrderBy(a => a.Point.Y).ToArray())
                             {
                                 if (ValidateImagePoint(GetDataInTemplateArea(data.Pages[j - 1], template.Template1, template.Width, template.Height, matchedPlace), wordsInSampleStartTemplate))
                                 {
