@@ -248,7 +248,7 @@ namespace PrilaNex.net
                     {
                         var allEnd2MatchedP = PdfImageAnalyzer.MatchTemplate(testImage, Path.Combine(configFolder, "Template2.png"),
                          maskedAreas2.ToArray()).Where(point => point.X > start.X + offset - 0.50 && point.X < template.Width + 0.50 &&
-                              point.Y > start.Y + template.Table.Area.Height && point.Y < (template.Height + 0.50 - template.FooterSize)).OrderBy(point => point.X);
+                              (j != pageNo || point.Y > start.Y + template.Table.Area.Height) && point.Y < (template.Height + 0.50 - template.FooterSize)).OrderBy(point => point.X);
 
                         foreach (PdfImagePoint endPoint2 in allEnd2MatchedP.ToArray())
                         {
@@ -272,9 +272,9 @@ namespace PrilaNex.net
                                 {
                                     testImage = Path.Combine(tempFolder, "Page" + k + ".png");
                                     var allStart1MatchedP = PdfImageAnalyzer.MatchTemplate(testImage,
-                                       Path.Combine(configFolder, "Template1.png"), maskedAreas1.ToArray()).Where(point =>
-                                           k == 1 ? point.Y >= template.TitleHeaderSize && point.Y <= (template.Height - template.TitleFooterSize) :
-                                           point.Y >= template.HeaderSize && point.Y <= (template.Height - template.FooterSize)).OrderBy(point => point.Y);
+                                       Path.Combine(configFolder, "Template1.png"), maskedAreas1.ToArray()).Where(point => (k != pageNo || point.Y > start.Y) &&
+                                           (k == 1 ? point.Y >= template.TitleHeaderSize && point.Y <= (template.Height - template.TitleFooterSize) :
+                                           point.Y >= template.HeaderSize && point.Y <= (template.Height - template.FooterSize))).OrderBy(point => point.Y);
 
                                     foreach (PdfImagePoint startPoint1 in allStart1MatchedP)
                                     {
@@ -309,7 +309,7 @@ namespace PrilaNex.net
                 if (end.X == 0 && end.Y == 0)
                 {
                     var allStart1MatchedP = PdfImageAnalyzer.MatchTemplate(testImage, Path.Combine(configFolder, "Template1.png"),
-                       maskedAreas1.ToArray()).Where(point => point.Y > start.Y).OrderBy(point => point.Y);
+                       maskedAreas1.ToArray()).Where(point => j != pageNo || point.Y > start.Y).OrderBy(point => point.Y);
 
                     foreach (PdfImagePoint startPoint1 in allStart1MatchedP.ToArray())
                     {
