@@ -178,11 +178,11 @@ order by {uidColumn};
                 var insClause3 = string.Join(", ", keyCols.Union(outputCols).Select(info => info.EscapedName));
 
                 // The delete removes table rows whose key is missing from the staged data, and
-                // does nothing if any DUP exists. For BatchReplace, the and-exists clause added
+                // does nothing if any DUP or ERROR row exists. For BatchReplace, the and-exists clause added
                 // below limits it to rows in the listed batches.
                 var sql4 = usingDelete ? $@"
 delete from {table} as dst where 
-not exists (select 1 from {tableName} where {actionColumnRef} = 'DUP' limit 1)
+not exists (select 1 from {tableName} where {actionColumnRef} in ('DUP', 'ERROR') limit 1)
 and not exists (select 1 from {tableName} as src where {keyClause2Dup})
 " : "";
 
