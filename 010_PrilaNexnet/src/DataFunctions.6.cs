@@ -220,9 +220,9 @@ namespace PrilaNex.net
                     bool onlyTextOrAttribOrRootName = true;
                     for (int i = 0; i < results.Count; i++)
                     {
-                        // An attribute cannot be expanded into children, so any attribute match
-                        // switches to the single-column layout.
-                        if (results[i][0] is XmlNode node && node.NodeType == XmlNodeType.Attribute)
+                        // An attribute or text node cannot be expanded into children, so any such
+                        // match switches to the single-column layout.
+                        if (results[i][0] is XmlNode node && (node.NodeType == XmlNodeType.Attribute || node.NodeType == XmlNodeType.Text))
                         {
                             onlyTextOrAttribOrRootName = false;
                             break;
@@ -368,7 +368,7 @@ namespace PrilaNex.net
                         {
                             if (results[i][0] is XmlNode node)
                             {
-                                if (node.NodeType == XmlNodeType.Attribute)
+                                if (node.NodeType == XmlNodeType.Attribute || node.NodeType == XmlNodeType.Text)
                                 {
                                     result.SetArrayCellValue(i, 0, node.Value);
                                 }
@@ -450,7 +450,16 @@ namespace PrilaNex.net
                                         // The value's key is its absolute path relative to the row
                                         // node; the first column can therefore split into several
                                         // output columns, one per distinct child path.
-                                        xPath = GetXPathToNode(objAsNode).Remove(0, GetXPathToNode(matchedNodesList[i]).Length + 1);
+                                        try
+                                        {
+                                            string rowXPath = GetXPathToNode(matchedNodesList[i]);
+                                            xPath = GetXPathToNode(objAsNode);
+                                            xPath = xPath.StartsWith(rowXPath + "/") ? xPath.Remove(0, rowXPath.Length + 1) : "";
+                                        }
+                                        catch
+                                        {
+                                            xPath = "";
+                                        }
                                     }
 
                                     if (properties[j].TryGetValue(xPath, out List<object> currObj))
