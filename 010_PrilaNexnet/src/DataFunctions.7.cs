@@ -137,8 +137,8 @@ namespace PrilaNex.net
                 }
 
                 string bodyDirectory = null;
-                // Body files go into a new GUID folder per call, since every message writes to the
-                // fixed names body.txt and body.html.
+                // Body files go into a new GUID folder per call, with a subfolder per message, since
+                // every message writes to the fixed names body.txt and body.html.
                 if (textBodyIndex >= 0 || htmlBodyIndex >= 0) {
                     bodyDirectory = Path.Combine(PrilaNexNative._getTempDataPath(), Guid.NewGuid().ToString());
                     if (!Directory.Exists(bodyDirectory))
@@ -165,7 +165,7 @@ namespace PrilaNex.net
                         var resolvedFilePath = PrilaNexNative._resolveFilePath(argsPtr, filePath, FileAccessPurpose.Read, 0);
                         try {
                             if (File.Exists(resolvedFilePath)) {
-                                emailDetails = GetEmailDetails(resolvedFilePath, textBodyIndex >= 0, htmlBodyIndex >= 0, bodyDirectory, directory);
+                                emailDetails = GetEmailDetails(resolvedFilePath, textBodyIndex >= 0, htmlBodyIndex >= 0, bodyDirectory == null ? null : Directory.CreateDirectory(Path.Combine(bodyDirectory, Guid.NewGuid().ToString())).FullName, directory);
                             } else {
                                 // Only the first failure is kept for the message and code; later
                                 // files still produce rows so the result stays aligned with the
@@ -251,9 +251,10 @@ namespace PrilaNex.net
             // not-available value.
             if (!result.IsArray)
                 result.SetScalarValue(ErrorType.ValueNotAvailableError.ToErrorWrapper());
-            // This overwrites any status code set by Execute with the per-file code, which is 0
+            // The per-file code is used only when Execute set no status code of its own; it is 0
             // when no file failed.
-            errorCode = localErrorCode;
+            if (errorCode == 0)
+                errorCode = localErrorCode;
             return status;
         }
 
