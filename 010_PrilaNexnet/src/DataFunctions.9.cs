@@ -564,10 +564,9 @@ namespace PrilaNex.net
                                         // output rows read options rows 4 and 5.
                                         int iRowSrc1 = headerRows + 3 + footerRows + i - outRows;
                                         rowFormat = optionsWorksheet.Row(optionsArea.StartRow + iRowSrc1 + 1);
-                                        // The footer destination row is derived from the options
-                                        // index iRowSrc1, not from i, so footer rows are placed at
-                                        // offsets computed from that index.
-                                        rowDest = destinationWorksheet.Row(iRowSrc1 + startRow + 1);
+                                        // The footer destination row is derived from the output
+                                        // index i, so footer heights apply to the footer output rows.
+                                        rowDest = destinationWorksheet.Row(i + startRow + 1);
                                     }
                                     else
                                     {
