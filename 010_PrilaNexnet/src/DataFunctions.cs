@@ -333,11 +333,12 @@ namespace PrilaNex.net
                         // last page, and a minPage above end produces no rows.
                         int end = Math.Min(data.Pages.Count(), maxPage <= 0 ? data.Pages.Count() : maxPage);
 
+                        // The output width comes from options when supplied, otherwise from all
+                        // result slots.
+                        int outputCols = options != null ? options.Cols : resultOrder.Length;
                         if (config.Mode == "Fixed")
                         {
-                            // options.Cols is read even when options is null, so the output width
-                            // depends on options being supplied.
-                            GetTemplateMatchedData(fileName, config, Path.Combine(configFilePath, "Template1.png"), data, tempFolder, start, end, sampleData, result, resultOrder, options.Cols, wordsInSampleTemplate, ref row);
+                            GetTemplateMatchedData(fileName, config, Path.Combine(configFilePath, "Template1.png"), data, tempFolder, start, end, sampleData, result, resultOrder, outputCols, wordsInSampleTemplate, ref row);
                         }
                         else if (config.Mode == "Table")
                         {
@@ -350,7 +351,7 @@ namespace PrilaNex.net
                                     linesData = JsonConvert.DeserializeObject<PDFData>(json);
                                 }
                             }
-                            GetMatchedTableData(fileName, config, configFilePath, data, linesData, tempFolder, start, end, sampleData, result, resultOrder, options.Cols, wordsInSampleTemplate, dataInSample2, ref row);
+                            GetMatchedTableData(fileName, config, configFilePath, data, linesData, tempFolder, start, end, sampleData, result, resultOrder, outputCols, wordsInSampleTemplate, dataInSample2, ref row);
                         }
                     }
                 }
