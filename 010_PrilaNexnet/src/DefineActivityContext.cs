@@ -600,7 +600,7 @@ namespace PrilaNex.net
                     JsonConvert.DeserializeObject<ActivityDisplayInfo>(DisplayInfo,
                         new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error });
                 }
-                catch (JsonSerializationException)
+                catch (JsonException)
                 {
                     ErrorMessage = "DisplayInfo must be valid json";
                     return false;
@@ -613,7 +613,7 @@ namespace PrilaNex.net
                     JsonConvert.DeserializeObject<ActivityEmailTriggerInfo>(EmailTriggerInfo,
                         new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error });
                 }
-                catch (JsonSerializationException)
+                catch (JsonException)
                 {
                     ErrorMessage = "Email Trigger must be valid json";
                     return false;
@@ -2078,7 +2078,7 @@ namespace PrilaNex.net
                     ErrorMessage = "Please select a range";
                     return false;
                 }
-                if (!int.TryParse(HeaderRows, out int headerRows))
+                if (!int.TryParse(HeaderRows, out int headerRows) && HasColHeaders)
                 {
                     ErrorMessage = "Header Rows must be an integer";
                     return false;
@@ -2088,7 +2088,7 @@ namespace PrilaNex.net
                     ErrorMessage = "More than one header row is currently not supported";
                     return false;
                 }
-                if (!int.TryParse(HeaderColumns, out int headerCols))
+                if (!int.TryParse(HeaderColumns, out int headerCols) && HasRowHeaders)
                 {
                     ErrorMessage = "Header Columns must be an integer";
                     return false;
