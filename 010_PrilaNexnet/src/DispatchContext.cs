@@ -101,7 +101,11 @@ namespace PrilaNex.net
             inChangeBlock = true;
             Dispatcher main = MainDispatcher;
 
-            var list = contexts;
+            List<DispatchContext> list;
+            lock (contexts)
+            {
+                list = new List<DispatchContext>(contexts);
+            }
             for (int i = list.Count - 1; i >= 0; i--)
             {
                 var ctx = (list[i] as DispatchContext);
@@ -109,7 +113,10 @@ namespace PrilaNex.net
                 // remove dead contexts as we go
                 if (dispatcher == null || !dispatcher.Thread.IsAlive)
                 {
-                    list.RemoveAt(i);
+                    lock (contexts)
+                    {
+                        contexts.Remove(ctx);
+                    }
                     continue;
                 }
 
@@ -122,26 +129,34 @@ namespace PrilaNex.net
             }
 
 
-            lock (lockObj)
+            try
             {
-                // Runs under the same lock the posted batches and synchronized collections take,
-                // so no batch runs in the middle of these changes.
-                changeAction();
+                lock (lockObj)
+                {
+                    // Runs under the same lock the posted batches and synchronized collections take,
+                    // so no batch runs in the middle of these changes.
+                    changeAction();
+                }
             }
-
-            for (int i = list.Count - 1; i >= 0; i--)
+            finally
             {
-                var ctx = (list[i] as DispatchContext);
-                var dispatcher = ctx.Dispatcher;
-                // A snapshot is taken and the list cleared, so the posted batch is unaffected by
-                // later additions.
-                var actions = ctx.queuedActions.ToArray();
-                ctx.queuedActions.Clear();
-                // One operation per context, posted even when the snapshot is empty, which
-                // refreshes pendingOperation.
-                EnqueueCombinedAction(ctx, actions);
+                lock (contexts)
+                {
+                    for (int i = contexts.Count - 1; i >= 0; i--)
+                    {
+                        var ctx = (contexts[i] as DispatchContext);
+                        var dispatcher = ctx.Dispatcher;
+                        // A snapshot is taken and the list cleared, so the posted batch is unaffected by
+                        // later additions.
+                        var actions = ctx.queuedActions.ToArray();
+                        ctx.queuedActions.Clear();
+                        // One operation per context, posted even when the snapshot is empty, which
+                        // refreshes pendingOperation.
+                        EnqueueCombinedAction(ctx, actions);
+                    }
+                    inChangeBlock = false;
+                }
             }
-            inChangeBlock = false;
         }
         static void EnqueueCombinedAction(DispatchContext context, Action[] actions)
         {
@@ -167,17 +182,18 @@ namespace PrilaNex.net
 
         public static void QueueOrInvoke(Dispatcher dispatcher, Action action)
         {
-            if (inChangeBlock)
+            lock (contexts)
             {
-                var ctx = DispatchContext.FromDispatcher(dispatcher);
-                ctx.queuedActions.Add(action);
+                if (inChangeBlock)
+                {
+                    var ctx = DispatchContext.FromDispatcher(dispatcher);
+                    ctx.queuedActions.Add(action);
+                    return;
+                }
             }
-            else
-            {
-                // Outside a change block the caller blocks until the target dispatcher has run the
-                // action.
-                dispatcher.Invoke(action);
-            }
+            // Outside a change block the caller blocks until the target dispatcher has run the
+            // action.
+            dispatcher.Invoke(action);
         }
 
         static readonly System.Object lockObj = new System.Object();
