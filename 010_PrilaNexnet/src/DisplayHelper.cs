@@ -110,7 +110,7 @@ namespace PrilaNex.net
             // after that single pane.
             for (int p = 1; p <= window.Panes.Count; p++)
             {
-                if (p == 1 && window.FreezePanes == true) continue;
+                if (window.FreezePanes == true && (p == 1 || (paneCount == 4 && p < 4))) continue;
                 if (p == 3 && window.FreezePanes == true) continue;
                 var pane = window.Panes[p];
                 SetScroll(range, pane, tryCenter, direction);
