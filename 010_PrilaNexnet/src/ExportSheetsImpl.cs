@@ -180,6 +180,7 @@ namespace PrilaNex.net
           hlsColor.H = 0;
           hlsColor.S = 0;
           hlsColor.L = colorMax;
+          hlsColor.A = alp;
           return hlsColor;
         }
 
@@ -455,7 +456,7 @@ namespace PrilaNex.net
         cell.setCellType(PoiCellTypeNumeric);
         cell.setCellValue((double)(int)val);
       }
-      else if (date)
+      else if (date && val != null)
       {
         cell.setCellType(PoiCellTypeNumeric);
         cell.setCellValue((double)val);
