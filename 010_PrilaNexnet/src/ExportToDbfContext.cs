@@ -127,7 +127,7 @@ namespace PrilaNex.net
 		/// <summary>
 		/// Rebuilds state from an existing formula. Argument 0 is the data range, 1 the path, 2
 		/// Report.SK with the column references, 3 the options range and 4 the file type. Without a
-		/// data range, loading stops early and initializing stays true.
+		/// data range, loading stops early with an empty options range and the default file type.
 		/// </summary>
 		protected override void LoadExistingFormula(LoadFormulaHelper loader)
 		{
@@ -137,6 +137,9 @@ namespace PrilaNex.net
 
 			if (!loader.GetRangeArgument(0, out _DataRange))
 			{
+				_OptionsRange = RefEditValue.Empty(this);
+				FileType = "dBase III";
+				initializing = false;
 				return;
 			}
 
@@ -196,9 +199,9 @@ namespace PrilaNex.net
 				{
 					ColumnInfo info = new ColumnInfo();
 					info.Export = true;
-					// Options columns are matched to Report.SK references by position. An options
-					// block wider than the reference list makes selectedHeaders[i - 1] throw.
-					info.InitialHeader = selectedHeaders[i - 1];
+					// Options columns are matched to Report.SK references by position. Columns
+					// beyond the reference list use their own header cell as the initial header.
+					info.InitialHeader = i <= selectedHeaders.Count ? selectedHeaders[i - 1] : CellValueFormatter.CellValueToStr(valuesArray[1, i]);
 
 					object o = valuesArray[1, i];
 					info.Header = CellValueFormatter.CellValueToStr(o);
@@ -274,7 +277,7 @@ namespace PrilaNex.net
 				return;
 			}
 			StringBuilder sb = new StringBuilder();
-			if (DataRange != null)
+			if (DataRange?.EvaluatedValue is Microsoft.Office.Interop.Excel.Range)
 			{
 				string tempPath = Path.Combine(PrilaNexNative._getTempDataPath(), Guid.NewGuid().ToString("N") + ".dbf");
 				BuildOptionsArray();
@@ -304,13 +307,13 @@ namespace PrilaNex.net
 				// Drops the trailing comma. With no exported columns this removes the "(" of
 				// Report.SK instead.
 				sb.Remove(sb.Length - 1, 1);
-				sb.Append("),");
+				sb.Append(")");
 
-				// The extra comma leaves an empty argument where the options range sits in the
-				// real formula; the inline array that follows takes the next position.
+				// This comma ends the Report.SK argument; the inline array that follows takes the
+				// position of the options range in the real formula.
 				sb.Append(",");
 				sb.Append(optionsArrayStr).Append(",");
-				sb.Append(FileType).Append(",");
+				sb.Append(FileType.AsQuoted()).Append(",");
 
 				sb.Append("Headers.SK(");
 				if (_IsHeadersChecked)
@@ -433,10 +436,14 @@ namespace PrilaNex.net
 				sb.Append(FilePath.FileNames.AsQuoted()).Append(",");
 			}
 			sb.Append("Report.SK(");
-			// DataRange is dereferenced with no null check, although the branch above allows null.
-			Microsoft.Office.Interop.Excel.Range firstCellRange = (DataRange.EvaluatedValue as Microsoft.Office.Interop.Excel.Range).Resize[1, 1];
-			GetHeaders();
-			foreach (ColumnInfo info in ColumnInfos.OrderBy(ci => ci.DisplayIndex))
+			// Without a data range no column references are written.
+			Microsoft.Office.Interop.Excel.Range dataRangeValue = DataRange?.EvaluatedValue as Microsoft.Office.Interop.Excel.Range;
+			Microsoft.Office.Interop.Excel.Range firstCellRange = dataRangeValue != null ? dataRangeValue.Resize[1, 1] : null;
+			if (firstCellRange != null)
+			{
+				GetHeaders();
+			}
+			foreach (ColumnInfo info in ColumnInfos.Where(ci => firstCellRange != null).OrderBy(ci => ci.DisplayIndex))
 			{
 				if (info.Export)
 				{
@@ -451,7 +458,10 @@ namespace PrilaNex.net
 					}
 				}
 			}
-			sb.Length--;
+			if (sb[sb.Length - 1] == ',')
+			{
+				sb.Length--;
+			}
 			sb.Append("),");
 
 			sb.Append(_OptionsRange.FormulaText).Append(",");
