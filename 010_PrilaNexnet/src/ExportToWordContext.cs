@@ -154,6 +154,8 @@ namespace PrilaNex.net
 
 		private void ReadFile(bool retainXml = false)
 		{
+			StaticFields.Clear();
+			RepeatItems.Clear();
 			if (!string.IsNullOrEmpty(InputFilePath.FileNames))
 			{
 				try
