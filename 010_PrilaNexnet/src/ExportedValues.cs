@@ -28,6 +28,7 @@ namespace PrilaNex.net {
 
             // Detach the context columns from references.
             List<ColumnInfo> allCols;
+            List<ColumnInfo> sourceCols = context.ColumnInfos.OrderBy(oi => oi.OriginalIndex).ToList();
             // A non-negative OriginalIndex on the first entry means the list came from an earlier
             // pass, so it is replayed in the order the user last arranged.
             if (context.ColumnInfos.Count > 0 && context.ColumnInfos[0].OriginalIndex >= 0)
@@ -64,7 +65,7 @@ namespace PrilaNex.net {
                     // With generated headers, column 3 takes the third old entry; columns past the
                     // old count get null and a fresh entry.
                     if (autoCreatedHeaders)
-                        info = allCols.ElementAtOrDefault(col);
+                        info = sourceCols.ElementAtOrDefault(col);
                     else
                         info = allCols.FirstOrDefault(o => o.Header == header && o.OriginalIndex == -1);
 
