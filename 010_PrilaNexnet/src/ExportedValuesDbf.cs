@@ -287,8 +287,6 @@ namespace PrilaNex.net
 			if (row == 0)
 			{
 				context.ColumnInfos[col].Header = value as string;
-				dynamic value2 = headers.Value2;
-				value2[1, col + 1] = value;
 				context.UpdateCalcPreviewAndFormula();
 			}
 		}
