@@ -408,7 +408,7 @@ namespace PrilaNex.net
                         // non-blank choice can be restored below.
                         RefEditValue dummy = RightOperand;
 
-                        var valueList = (ObservableCollection<DisplayString>)_ValueList.Collection;
+                        var valueList = (ObservableCollection<DisplayString>)_ValueList.Collection ?? new ObservableCollection<DisplayString>();
                         valueList.Clear();
 
                         if (value.IsRowIndex)
@@ -1722,7 +1722,7 @@ namespace PrilaNex.net
                     c.LeftOperand = null;
                 }
 
-                if (c.RightOperand.DisplayText == info.Description)
+                if (c.RightOperand != null && c.RightOperand.DisplayText == info.Description)
                 {
                     c.RightOperand = RefEditValue.Empty(Context as WindowContext);
                 }
