@@ -167,16 +167,16 @@ namespace PrilaNex.net
 
         internal Size GetArrangedSize(int childrenCount, Size finalSize)
         {
-            // The width and height of every cell are summed, not the row extents. Three 50x20
-            // cells on one row report a size of 150x60.
+            // The size reaches the right and bottom edges of the furthest cells. Three 50x20
+            // cells on one row report a size of 150x20.
             if (!(cellPosition == null || (cellPosition.Count == 0 || childrenCount == 0)))
             {
                 double totalWidth = 0;
                 double totalHeight = 0;
                 foreach (var cellp in cellPosition)
                 {
-                    totalWidth += cellp.CellSize.Width;
-                    totalHeight += cellp.CellSize.Height;
+                    totalWidth = Math.Max(totalWidth, cellp.X + cellp.CellSize.Width);
+                    totalHeight = Math.Max(totalHeight, cellp.Y + cellp.CellSize.Height);
                 }
                 return new Size(totalWidth, totalHeight);
             }
