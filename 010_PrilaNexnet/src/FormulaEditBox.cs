@@ -284,7 +284,10 @@ namespace PrilaNex.net {
 		protected override void OnLostFocus(RoutedEventArgs e) {
 			base.OnLostFocus(e);
 			var node = DataContext as FormulaNode;
-			// Reads node without a null check, so a box with no FormulaNode would throw here.
+			// A box with no FormulaNode has nothing to reset.
+			if (node == null) {
+				return;
+			}
 			if (F2mode) {
 				node.RemoveHighlights();
 			}
