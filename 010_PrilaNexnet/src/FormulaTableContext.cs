@@ -36,9 +36,14 @@ namespace PrilaNex.net
             ExcelEventHandlers.IsCalculating = true;
             IntPtr result = (IntPtr)CalculationHandler._getAllFormulas();
             ExcelEventHandlers.IsCalculating = false;
-            // A zero pointer means there is nothing to list: both lists stay empty and neither
-            // collection view is created.
-            if (result == IntPtr.Zero) return;
+            // A zero pointer means there is nothing to list: both lists stay empty and both
+            // collection views are created over them.
+            if (result == IntPtr.Zero)
+            {
+                FormulaList = new System.Windows.Data.ListCollectionView(_FormulaList);
+                ConstantList = new System.Windows.Data.ListCollectionView(_ConstantList);
+                return;
+            }
 
             FormulaRegions formulaRegions = new FormulaRegions(result);
             formulaRegions.Load(true, false, true);
