@@ -118,6 +118,14 @@ namespace PrilaNex.net
             {
                 Error = "The path is too long";
             }
+            catch (DirectoryNotFoundException e)
+            {
+                Error = e.Message;
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                Error = e.Message;
+            }
         }      
 
         public XElement ToXElement()
