@@ -444,6 +444,8 @@ namespace PrilaNex.net
             List<KeyValuePair<string, string>> dictionary = new List<KeyValuePair<string, string>>();
 
             Range selection = ArgRange.EvaluatedValue as Range;
+            if (selection == null)
+                return dictionary;
 
             // A linked range gives its row count; otherwise the evaluated height is used.
             int countVal;
@@ -453,9 +455,12 @@ namespace PrilaNex.net
                 GetNum(Height.EvaluatedValue, out countVal);
 
             // Resize fails when the height is 0 or less, for example when the height is not
-            // numeric.
-            Range fillRange = selection.get_Resize(countVal, selection.Columns.Count);
-            dictionary.Add(new KeyValuePair<string, string>("Fill Range", fillRange.get_Address(ReferenceStyle: XlReferenceStyle.xlA1)));
+            // numeric, so the fill range is only listed for a positive height.
+            if (countVal > 0)
+            {
+                Range fillRange = selection.get_Resize(countVal, selection.Columns.Count);
+                dictionary.Add(new KeyValuePair<string, string>("Fill Range", fillRange.get_Address(ReferenceStyle: XlReferenceStyle.xlA1)));
+            }
 
             string value = null;
             // Each source cell is listed with its formula, or else with its formatted value.
