@@ -642,8 +642,9 @@ namespace PrilaNex.net
 					// New names are numbered one past the highest existing number, e.g.
 					// PrilaNexFormula7 when PrilaNexFormula6 is the highest. cachedFormulaNum is kept
 					// in step so the next add in this session does not reuse the number.
-					book.Names.Add(FormulaInfoNamePrefix + (formulaNum + 1).ToString(CultureInfo.InvariantCulture), formula, false);
+					name = book.Names.Add(FormulaInfoNamePrefix + (formulaNum + 1).ToString(CultureInfo.InvariantCulture), formula, false);
 					cachedFormulaNum++;
+					AddNameToFormulaInfoCache(name);
 				}
 				else
 				{
