@@ -87,7 +87,7 @@ namespace PrilaNex.net
                     // trailing Headers.SK(...) argument stops the loop.
                     if (string.IsNullOrEmpty(property))
                     {
-                        return;
+                        break;
                     }
 
 
