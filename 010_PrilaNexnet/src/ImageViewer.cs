@@ -597,8 +597,8 @@ namespace PrilaNex.net
 
             // Matching is done by substring, so the "unMatch"-prefixed names are removed too.
             // Setup rectangles, named "rect", "col" and "row", are kept.
-            foreach (Rectangle rect in canvasImage.Descendants<Rectangle>().Where(r => r.Name.Contains("startArea") || r.Name.Contains("endArea") || r.Name.Contains("maskArea") 
-                                                                                    || r.Name.Contains("tableArea") || r.Name.Contains("rowSeparator")  || r.Name.Contains("colSeparator")))
+            foreach (Rectangle rect in canvasImage.Descendants<Rectangle>().Where(r => r.Name.Contains("startArea") || r.Name.Contains("endArea") || r.Name.Contains("maskStartArea") || r.Name.Contains("maskEndArea") 
+                                                                                    || r.Name.Contains("tableArea") || r.Name.Contains("rowSeparator")  || r.Name.Contains("colSeparator")).ToList())
             {
                 canvasImage.Children.Remove(rect);
             }
