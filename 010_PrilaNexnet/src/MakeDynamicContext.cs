@@ -421,33 +421,40 @@ namespace PrilaNex.net
             {
                 bool created = false;
                 Name xName = null, yName = null, bubbleName = null;
+                bool xNew = false, yNew = false, bubbleNew = false;
                 try {
                     if (chartSeriesInfo.XValuesRange != null)
                     {
                         if (String.IsNullOrWhiteSpace(chartSeriesInfo.XValuesNamedVarSuffix))
                         {
                             PrilaNexRibbon.ShowErrorMessage("Specify valid named reference for XValues!", 0);
-                            continue;
+                            return false;
                         }
+                        int count = _Workbook.Names.Count;
                         xName = AddName(chartSeriesInfo.XValuesNamedVar, chartSeriesInfo.XValuesRange);
+                        xNew = _Workbook.Names.Count > count;
                     }
                     if (chartSeriesInfo.ValuesRange != null)
                     {
                         if (String.IsNullOrWhiteSpace(chartSeriesInfo.ValuesNamedVarSuffix))
                         {
                             PrilaNexRibbon.ShowErrorMessage("Specify valid named reference for Values!", 0);
-                            continue;
+                            return false;
                         }
+                        int count = _Workbook.Names.Count;
                         yName = AddName(chartSeriesInfo.ValuesNamedVar, chartSeriesInfo.ValuesRange);
+                        yNew = _Workbook.Names.Count > count;
                     }
                     if (chartSeriesInfo.BubbleValuesRange != null)
                     {
                         if (String.IsNullOrWhiteSpace(chartSeriesInfo.BubbleValuesNamedVarSuffix))
                         {
                             PrilaNexRibbon.ShowErrorMessage("Specify valid named reference for BubbleValues!", 0);
-                            continue;
+                            return false;
                         }
+                        int count = _Workbook.Names.Count;
                         bubbleName = AddName(chartSeriesInfo.BubbleValuesNamedVar, chartSeriesInfo.BubbleValuesRange);
+                        bubbleNew = _Workbook.Names.Count > count;
                     }
                     if (xName != null)
                         chartSeriesInfo.Series.XValues = NormaliseNamedVarFormula(xName.Name);
@@ -467,11 +474,11 @@ namespace PrilaNex.net
                 {
                     if (!created)
                     {
-                        if (xName != null)
+                        if (xName != null && xNew)
                             xName.Delete();
-                        if (yName != null)
+                        if (yName != null && yNew)
                             yName.Delete();
-                        if (bubbleName != null)
+                        if (bubbleName != null && bubbleNew)
                             bubbleName.Delete();
                     }
                 }
