@@ -122,6 +122,7 @@ namespace PrilaNex.net
       _Markdown = loader.GetScalarArgumentValue(0, out _MarkdownCell, typeof(string), false) as string;
       if (_MarkdownCell == null)
         _MarkdownCell = RefEditValue.Empty(this);
+      IsMarkdownReadOnly = (_MarkdownCell.EvaluatedValue as Excel.Range)?.Has_Formula() ?? false;
       loader.GetRangeArgument(1, out _NamesRange);
       loader.GetRangeArgument(2, out _ValuesRange);
 
@@ -582,7 +583,7 @@ namespace PrilaNex.net
           // Read-only rows come from formulas, arrays or missing entries in a sheet range. Only
           // editable rows are written back.
           if (!Substitutions[index].IsNameReadOnly)
-            startCell.Offset[index, 0].SetCellValue(Substitutions[index].Name);
+            startCell.Offset[index / range.Columns.Count, index % range.Columns.Count].SetCellValue(Substitutions[index].Name);
         }
         if (writeSubstitutionRanges)
           SetCellStyle(range, ValueStyle);
@@ -606,9 +607,9 @@ namespace PrilaNex.net
             // Literal values whose formula text equals their displayed text are stored as plain
             // values. Anything else, including references, is stored as a formula.
             if (!(value is Excel.Range) && formula == CellValueFormatter.CellValueToStr(value))
-              startCell.Offset[index, 0].SetCellValue(formula);
+              startCell.Offset[index / range.Columns.Count, index % range.Columns.Count].SetCellValue(formula);
             else
-              startCell.Offset[index, 0].Formula = "=" + formula;
+              startCell.Offset[index / range.Columns.Count, index % range.Columns.Count].Formula = "=" + formula;
           }
         }
         if (writeSubstitutionRanges)
