@@ -407,7 +407,7 @@ namespace PrilaNex.net
                 // Area is zero-based and its end is inclusive. A selection of B2:C4 becomes rows
                 // 1..3 and columns 1..2.
                 Area selectedArea = new Area(selection.Row - 1, selection.Row + selection.Rows.Count - 2, selection.Column - 1, selection.Column + selection.Columns.Count - 2);
-                CurrentRefEdit.NotifyMouseSelection(ref selectedArea, true);
+                refedit.NotifyMouseSelection(ref selectedArea, true);
                 // The RefEdit may adjust the area by ref, so the selection is rebuilt from what it
                 // returns.
                 if (CalculationHelper.GetRange(selection.Worksheet, selectedArea, out selection) != ErrorCode.Success) return;
