@@ -49,7 +49,7 @@ namespace PrilaNex.net
         /// </summary>
         public static string RelativePath(this string path, string folder)
         {
-            string[] parts = folder.Split(Path.DirectorySeparatorChar);
+            string[] parts = folder.TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
             string[] parts2 = path.Split(Path.DirectorySeparatorChar);
             int level = 0;
             for (; level < Math.Min(parts.Length, parts2.Length); level++)
@@ -63,8 +63,8 @@ namespace PrilaNex.net
             var level2 = level;
             for (; level < parts.Length; level++)
             {
-                // One "..\" per remaining folder segment; a trailing separator on folder leaves an
-                // empty last segment and adds an extra "..\".
+                // One "..\" per remaining folder segment; a trailing separator on folder is trimmed
+                // beforehand, so it adds no extra "..\".
                 sb.Append("..\\");
             }
             for (; level2 < parts2.Length; level2++)
