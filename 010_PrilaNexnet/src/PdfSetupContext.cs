@@ -1291,13 +1291,14 @@ namespace PrilaNex.net
             {
                 if (_NextStartOffset == value)
                     return;
-                // TryParse writes the parsed number straight into StartOffset, the value saved in
-                // the config.
-                if (!int.TryParse(value, out StartOffset))
+                // The parsed number is stored in StartOffset, the value saved in the config.
+                int offset;
+                if (!int.TryParse(value, out offset))
                 {
                     PrilaNexRibbon.ShowMessage("Offset for Next Start must be a number", false);
                     return;
                 }
+                StartOffset = offset;
                 _NextStartOffset = value;
                 RaisePropertyChanged("NextStartOffset");
             }
@@ -1311,11 +1312,13 @@ namespace PrilaNex.net
             {
                 if (_EndAreaOffset == value)
                     return;
-                if (!int.TryParse(value, out EndOffset))
+                int offset;
+                if (!int.TryParse(value, out offset))
                 {
                     PrilaNexRibbon.ShowMessage("Offset for End Area must be a number", false);
                     return;
                 }
+                EndOffset = offset;
                 _EndAreaOffset = value;
                 RaisePropertyChanged("EndAreaOffset");
             }
@@ -1382,11 +1385,13 @@ namespace PrilaNex.net
             {
                 if (_EndPageOffset == value)
                     return;
-                if (!int.TryParse(value, out PageOffset))
+                int offset;
+                if (!int.TryParse(value, out offset))
                 {
                     PrilaNexRibbon.ShowMessage("Offset for End of Page must be a number", false);
                     return;
                 }
+                PageOffset = offset;
                 _EndPageOffset = value;
                 RaisePropertyChanged("EndPageOffset");
             }
@@ -1510,8 +1515,19 @@ namespace PrilaNex.net
             }
         }
 
+        private static bool IsValidSize(string size)
+        {
+            int n;
+            return size == null || int.TryParse(size, out n);
+        }
+
         private void SaveConfig()
         {
+            if (!IsValidSize(_TitleHeaderSize) || !IsValidSize(_HeaderSize) || !IsValidSize(_TitleFooterSize) || !IsValidSize(_FooterSize))
+            {
+                MessageBox.Show("Header and footer sizes must be numbers.", "PrilaNex...", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                return;
+            }
             // Saving drops the cached test matches, because they were made with the previous
             // config.
             FileMatches.Clear();
@@ -1633,7 +1649,7 @@ namespace PrilaNex.net
                 {
                     Area = fixedArea,
                     PageNumber = FixedModeAreas[0].SetupPage,
-                    Variables = MaskAreas.Select(m => new Variables
+                    Variables = MaskAreas.Where(m => m.GetAreaProps(fixedArea) != null).Select(m => new Variables
                     {
                         Name = m.AreaName,
                         Area = m.GetAreaProps(fixedArea)
@@ -2167,6 +2183,9 @@ namespace PrilaNex.net
                 // offsets are recomputed while the config is read.
                 _IsEndArea = config.EndsOnEndTemplate.IsEnd;
                 _EndAreaOffset = config.EndsOnEndTemplate.Offset.ToString();
+                EndOffset = config.EndsOnEndTemplate.Offset;
+                StartOffset = config.EndsOnNextStart.Offset;
+                PageOffset = config.EndsOnPage.Offset;
                 _IsNextStart = config.EndsOnNextStart.IsEnd;
                 _NextStartOffset = config.EndsOnNextStart.Offset.ToString();
                 _TableEndsOnPage = config.EndsOnPage.IsEnd;
