@@ -240,7 +240,7 @@ returning src.{escapedUidCol}{addParams};
 				FileStream fileStream = null;
 				try
 				{
-					fileStream = new FileStream(resolvedPath, FileMode.Open);
+					fileStream = new FileStream(resolvedPath, FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
 					// The stream is disposed in finally, so CQ.Create must read it fully before
 					// returning.
 					return CQ.Create(fileStream);
@@ -287,8 +287,9 @@ returning src.{escapedUidCol}{addParams};
 			{
 				StringMarshaler.SendToNative(error, out errorMsgPtr, out errorMsgLength);
 			}
-			// This overwrites whatever statusCode Execute produced with the parser's own code.
-			statusCode = localErrorCode;
+			// A failure Execute caught keeps its statusCode; otherwise the parser's own code is given.
+			if (statusCode == 0)
+				statusCode = localErrorCode;
 			return funResult;
 		}
 
