@@ -14,7 +14,7 @@ namespace PrilaNex.Tests
         private string rootPath;
         private string _Name;
         private string _Category = "UnitTest";
-        public const string DateTimeFormat = "dd-MMM-yyyy hh\\:mm\\:ss";
+        public const string DateTimeFormat = "dd-MMM-yyyy HH\\:mm\\:ss";
         /// <summary>
         /// Defaults to the start of today, written in the same format the marking command parses.
         /// </summary>
@@ -108,7 +108,7 @@ namespace PrilaNex.Tests
             // throwing. AssumeLocal keeps the result comparable with the local LastWriteTime.
             if (!DateTime.TryParseExact(ModifiedThreshold ?? string.Empty, DateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out d))
             {
-                MessageBox.Show("Threshold cannot be parsed as a date. Use format dd-MMM-yyyy hh:mm:ss");
+                MessageBox.Show("Threshold cannot be parsed as a date. Use format dd-MMM-yyyy HH:mm:ss");
                 return;
             }
 
