@@ -366,6 +366,9 @@ namespace PrilaNex.Tests
         private void OnRefreshMetaCommandExecuted(DelegateCommand cmd)
         {
             LoadMeta();
+            RunResults.Clear();
+            OutputResults.Clear();
+            Initialize();
             IdentifyFunctions();
             WriteMetaFile();
             context.UpdateConfig(this);
