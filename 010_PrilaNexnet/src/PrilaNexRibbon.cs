@@ -414,7 +414,7 @@ namespace PrilaNex.net {
                     }
                     return foundCell;
                 }
-                foundCell = range.FindNext();
+                foundCell = range.FindNext(foundCell);
             } while (foundCell.get_Address() != firstCell);
             return null;
         }
@@ -574,7 +574,10 @@ namespace PrilaNex.net {
                             else
                                 cell.set_Value(Type.Missing, "");
                         }
-                        foreach (Excel.Range r in usedRange.SpecialCells(Excel.XlCellType.xlCellTypeFormulas)) {
+                        var remainingFormulas = CalculationHelper.SpecialCells(usedRange, Excel.XlCellType.xlCellTypeFormulas);
+                        if (remainingFormulas == null)
+                            continue;
+                        foreach (Excel.Range r in remainingFormulas) {
                             if (CalculationHelper.Has_Array(r))
                                 continue;
                             var formula = r.Formula as string;
