@@ -120,6 +120,7 @@ namespace PrilaNex.net
             }
 
             var hasAnyOutputSheet = false;
+            var hasAnyInputSheet = Sheets.Exists(s => s.IsInput);
             // Each marked sheet writes one row and moves the cursor down one row. Unmarked sheets
             // write nothing, so the rows stay contiguous and the next load can stop at the first
             // blank.
@@ -141,9 +142,10 @@ namespace PrilaNex.net
                     hasAnyOutputSheet = true;
                 }
 
-                // Output sheets and unmarked sheets are both hidden. Only input sheets are left as
+                // Output sheets and unmarked sheets are both hidden, unless no sheet is marked as
+                // input, since Excel keeps at least one sheet visible. Only input sheets are left as
                 // they are.
-                if (!item.IsInput)
+                if (!item.IsInput && hasAnyInputSheet)
                     book.Sheets[item.Name].Visible = XlSheetVisibility.xlSheetHidden;
             }
 
