@@ -68,9 +68,10 @@ namespace PrilaNex.net
             Guid uniqueId = Guid.Parse(loader.GetScalarArgumentValue(1, out var u, typeof(string), false) as string);
 
             // With no name there is nothing to restore. The method returns here with initializing
-            // still true, so UpdateFormula does nothing.
+            // cleared, so UpdateFormula works once an activity is chosen.
             if (string.IsNullOrEmpty(nameAsParam))
             {
+                initializing = false;
                 return;
             }
 
@@ -78,7 +79,7 @@ namespace PrilaNex.net
             {
                 // The lookup throws when the id is not among the remote activities, and control
                 // falls through to the local lookup. If that also throws, the method returns with
-                // initializing still true, so UpdateFormula stays inert.
+                // initializing cleared, so UpdateFormula works once an activity is chosen.
                 Activity = RemoteActivities[uniqueId];
                 GetRemoteActivityDetails(Activity.Id).Wait();
             }
@@ -90,6 +91,7 @@ namespace PrilaNex.net
                 }
                 catch
                 {
+                    initializing = false;
                     return;
                 }
             }
@@ -147,13 +149,13 @@ namespace PrilaNex.net
                 GetActivities().Wait();
             }
 
-            ActivitiesListWindow.Show(ActivityNamesList, (t) =>
+            ActivitiesListWindow.Show(ActivityNamesList, async (t) =>
             {
                 // Picker indices list local activities first, then remote ones, in the same order
                 // GetActivities appended them. With 3 local activities, index 4 is remote entry 1.
                 if (t >= LocalActivities.Count)
                 {
-                    GetRemoteActivityDetails(RemoteActivities.ElementAt(t - LocalActivities.Count).Value.Id).Wait();
+                    await GetRemoteActivityDetails(RemoteActivities.ElementAt(t - LocalActivities.Count).Value.Id);
                 }
                 else
                 {
@@ -253,9 +255,9 @@ namespace PrilaNex.net
                 foreach (string activityDir in Directory.GetDirectories(schemaDir))
                 {
                     var l = LocalActivityInfo.FromDirectory(activityDir);
-                    if (l == null) continue;
+                    // A second folder with the same UniqueId is skipped.
+                    if (l == null || LocalActivities.ContainsKey(l.UniqueId)) continue;
 
-                    // Add throws if two local folders report the same UniqueId.
                     LocalActivities.Add(l.UniqueId, l);
                     ActivityNamesList.Add(l.Schema + "." + Path.GetFileName(l.DirectoryPath));
                 }
