@@ -112,7 +112,7 @@ namespace PrilaNex.net
                 else
                     return "Column " + MiscHelper.ColumnNumberToString(startCol + col); // no headers in range
             }
-            else if ((startRow >= 0) && context.HeadersAboveTable)
+            else if ((startRow >= 1) && context.HeadersAboveTable)
                 return CellValueFormatter.CellValueToStr(headCell.Offset[-1, col].Value2);
             else
                 return "Column " + MiscHelper.ColumnNumberToString(startCol + col); // no headers in range
@@ -128,7 +128,7 @@ namespace PrilaNex.net
             {
                 // The row-number column is read back. With startRow 4, a stored value of 3 gives
                 // sheet row 7.
-                int rn = Convert.ToInt32(GetFormattedValue(row, cols));
+                int rn = Convert.ToInt32(values.IsArray ? values.GetArrayCellValue(row, cols) : values.ScalarValue, CultureInfo.InvariantCulture);
                 return (startRow + rn).ToString(CultureInfo.InvariantCulture);
             }
         }
@@ -145,7 +145,7 @@ namespace PrilaNex.net
                 return;
             else
             {
-                int rn = Convert.ToInt32(GetFormattedValue(row, cols));
+                int rn = Convert.ToInt32(values.IsArray ? values.GetArrayCellValue(row, cols) : values.ScalarValue, CultureInfo.InvariantCulture);
                 // The stored row number is 1-based, while GoToCell takes a 0-based row here.
                 context.GoToCell(rn - 1, col, false);
             }
