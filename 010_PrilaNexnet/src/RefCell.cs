@@ -68,10 +68,11 @@ namespace PrilaNex.net {
             if (i >= 0)
             {
                 sheetName = cellReference.Substring(0, i);
-                // A quoted name like 'My Sheet' loses its quotes. A lone quote is kept as is.
+                // A quoted name like 'My Sheet' loses its quotes, and doubled quotes inside it
+                // become single ones. A lone quote is kept as is.
                 if (sheetName.Length >= 2 && sheetName[0] == '\'' && sheetName.Last() == '\'')
                 {
-                    sheetName = sheetName.Substring(1, sheetName.Length - 2);
+                    sheetName = sheetName.Substring(1, sheetName.Length - 2).Replace("''", "'");
                 }
                 cellReference = cellReference.Substring(i + 1);
                 // A second '!' makes the reference invalid.
@@ -138,9 +139,10 @@ namespace PrilaNex.net {
             string s = ReferenceHelpers.RowColToAddress(Row, Column, RowAbsolute, ColumnAbsolute);
             if (SheetNameExplicit)
             {
-                // Only names with a space are quoted.
-                if (Sheet.Name.IndexOf(' ') == -1) return Sheet.Name + '!' + s;
-                return '\'' + Sheet.Name + "'!" + s;
+                // Only names of letters, digits and underscores that do not start with a digit
+                // are left unquoted. Apostrophes inside a quoted name are doubled.
+                if (Sheet.Name.All(ch => char.IsLetterOrDigit(ch) || ch == '_') && !char.IsDigit(Sheet.Name[0])) return Sheet.Name + '!' + s;
+                return '\'' + Sheet.Name.Replace("'", "''") + "'!" + s;
             }
             return s;
         }
