@@ -121,7 +121,9 @@ namespace PrilaNex.net
                     // notification still sees Text equal to the remembered value and keeps
                     // syncing.
                     selectedItemDescription = selectedItem.Description;
-                    parent.UpdateDisplayText(selectedItem.Description);
+                    if (parent == null)
+                        parent = this.Ancestors<RefEdit>().FirstOrDefault();
+                    parent?.UpdateDisplayText(selectedItem.Description);
                 }
 
                 // Returning true tells the event manager this listener handled the notification.
