@@ -46,8 +46,11 @@ namespace PrilaNex.net {
 				string wbName = range.Worksheet.Name;
 				editValue.DisplayText =
 					CalculationHelper.FullAddress(range, rowAbs, colAbs, false);
-				if (wbName == context.ReferenceCell?.Worksheet.Name)
+				if (wbName == context.ReferenceCell?.Worksheet.Name &&
+						(range.Worksheet.Parent as Microsoft.Office.Interop.Excel.Workbook).Name == (context.ReferenceCell.Worksheet.Parent as Microsoft.Office.Interop.Excel.Workbook).Name)
 					editValue.FormulaText = range.get_Address(rowAbs, colAbs);
+				else if (wbName == context.ReferenceCell?.Worksheet.Name)
+					editValue.FormulaText = CalculationHelper.FullAddress(range, rowAbs, colAbs, true);
 				else
 					editValue.FormulaText = editValue.DisplayText;
 				editValue.IsNull = false;
@@ -256,6 +259,8 @@ namespace PrilaNex.net {
 				return;
 
 			int posOfExclamationMark = displayText.IndexOf('!');
+			if (posOfExclamationMark < 0)
+				return;
 			int originalTextWorksheetNameStartPos = posOfExclamationMark;
 			originalTextWorksheetNameStartPos -= ReferenceHelpers.SheetNameLengthFromEnd(displayText, originalTextWorksheetNameStartPos);
 			string prefix = displayText.Substring(0, originalTextWorksheetNameStartPos);
