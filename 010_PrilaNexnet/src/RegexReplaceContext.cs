@@ -125,11 +125,12 @@ namespace PrilaNex.net
             // Passed by ref because a Find and Replace pattern comes back unescaped.
             // IsSpecCharRegex may also set GenericString and tick checkboxes here. Any regex
             // rebuild these trigger is skipped, because initializing is still true.
-            this._replacementSetting = GetSettingFromRegex(ref this._regexExp);
+            string loadedRegexText = this._regexExp;
+            this._replacementSetting = GetSettingFromRegex(ref loadedRegexText);
             
             if ((ReplacementSetting.Value == ReplaceLiteral) || (ReplacementSetting.Value == ReplaceGeneric))
             {
-                _genericString = this.RegexExp;
+                _genericString = loadedRegexText;
             }
             if(ReplacementSetting.Value == RemoveExcessSpace)
             {
