@@ -196,9 +196,9 @@ namespace PrilaNex.net
         {
             height = width = 0;
             // Only the total cell count of the data range is used to derive a missing dimension.
-            // The cast assumes the data argument evaluated to a range; a non-range value here has
-            // no Count to read.
-            int argCount = (ArgRange.EvaluatedValue as Excel.Range).Count;
+            // A data argument that did not evaluate to a range counts as zero cells.
+            Excel.Range argRange = ArgRange.EvaluatedValue as Excel.Range;
+            int argCount = argRange != null ? argRange.Count : 0;
 
             GetNum(TargetHeightRange.EvaluatedValue, out height);
             GetNum(TargetWidthRange.EvaluatedValue, out width);
