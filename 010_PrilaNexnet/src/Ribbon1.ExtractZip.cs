@@ -145,7 +145,7 @@ namespace PrilaNex.net {
 
                 FilePaths.SetPathRangeInternal(RefEditValue.FromRange(range.Cells[row+1, col+1] as Range, this));
             }
-            range = range.Cells[row+1, col+1] as Range;
+            range = range.Cells[row+1, 1] as Range;
             
             return null;
         }
