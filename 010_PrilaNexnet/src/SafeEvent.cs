@@ -29,12 +29,6 @@ namespace PrilaNex.net
 
         System.Collections.Generic.List<Entry> _syncHandlers = new System.Collections.Generic.List<Entry>();
 
-        /// <summary>
-        /// Reused on each Raise to hold entries for other threads; filled under the lock and
-        /// drained afterwards, outside it.
-        /// </summary>
-        System.Collections.Generic.List<Entry> scratch = new System.Collections.Generic.List<Entry>();
-
         public SafeEvent(object source)
         {
             this.source = source;
@@ -94,6 +88,7 @@ namespace PrilaNex.net
 
         public void Raise(TArgs args)
         {
+            var scratch = new System.Collections.Generic.List<Entry>();
             lock (this)
             {
                 Dispatcher current = Dispatcher.CurrentDispatcher;
