@@ -223,12 +223,16 @@ namespace PrilaNex.net
                         sb.Append(selStr);
                         prevStr = selStr;
                     }
+                    else
+                    {
+                        prevStr = selStr;
+                    }
                     // A trailing filler has not been written yet, because fillers wait for a
                     // following concrete piece. The last element emits it so the selection can
                     // still extend to its end.
                     if (isLastSeight)
                     {
-                        if (string.IsNullOrEmpty(prevStr) || prevStr != anyString)
+                        if (string.IsNullOrEmpty(prevStr) || prevStr == anyString)
                         {
                             if (selStr == anyString)
                             {
@@ -454,8 +458,8 @@ namespace PrilaNex.net
 
             if (!ignoreSuffix && SuffixPattern != null && SuffixPattern.Any())
             {
-                // A non-useful separator is held back and written only if a useful alphanumeric
-                // granule follows it. This keeps a trailing loose "[^\w]*" out of the result.
+                // A non-useful separator is held back and written only if a useful granule
+                // follows it. This keeps a trailing loose "[^\w]*" out of the result.
                 string prevChar = null;
                 for (int i = 0; i < SuffixPattern.Count; i++)
                 {
@@ -472,6 +476,7 @@ namespace PrilaNex.net
                         if (!string.IsNullOrEmpty(prevChar))
                         {
                             sb.Append(prevChar);
+                            prevChar = null;
                         }
 
                         sb.Append(p.GetPropString());
@@ -482,6 +487,11 @@ namespace PrilaNex.net
                         var val = p.GetPropString();
                         if (p.IsUseful)
                         {
+                            if (!string.IsNullOrEmpty(prevChar))
+                            {
+                                sb.Append(prevChar);
+                                prevChar = null;
+                            }
                             sb.Append(val);
                         }
                         else
