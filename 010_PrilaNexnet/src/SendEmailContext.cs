@@ -567,8 +567,9 @@ namespace PrilaNex.net
                     EmlFilePath.SetPathRangeInternal(RefEditValue.FromRange(refCell.Cells[1, 2]
                             , this, throwInvalidExpression: true, throwFormulaException: true));
 
-                    // Unlike the HTML and save branches, this one does not clear the old formula
-                    // cell.
+                    // As in the HTML and save branches, the old formula cell is cleared before
+                    // the formula moves.
+                    ReferenceCell.Cells[1, 1].Clear();
                     ReferenceCell = refCell.Cells[3, 1];
                 }
             }
