@@ -72,11 +72,11 @@ namespace PrilaNex.net
             // here, before the empty-name check below.
             Guid uniqueId = Guid.Parse(loader.GetScalarArgumentValue(1, out v, typeof(string)) as string);
 
-            if (String.IsNullOrEmpty(ActivityName)) return;
+            if (String.IsNullOrEmpty(ActivityName)) { initializing = false; return; }
 
             // A remote lookup failing, either because the id is not in RemoteActivities or the
             // details call throws, falls back to the local folders; if neither knows the id the
-            // dialog keeps no activity and returns with initializing still true.
+            // dialog keeps no activity and returns with initializing cleared.
             try
             {
                 // remote activity
@@ -91,15 +91,19 @@ namespace PrilaNex.net
                 }
                 catch
                 {
+                    initializing = false;
                     return;
                 }
             }
 
             // Formula arguments are the activity name, its unique id, then one range per input in
-            // order, so fewer than Inputs.Count + 2 arguments leaves the inputs blank and keeps
-            // initializing set.
+            // order, so fewer than Inputs.Count + 2 arguments leaves the inputs blank and clears
+            // initializing.
             if (loader.ArgumentCount < Inputs.Count + 2)
+            {
+                initializing = false;
                 return;
+            }
 
             for (int i = 0; i < Inputs.Count; i++)
             {
@@ -146,9 +150,9 @@ namespace PrilaNex.net
                 foreach (var appsFolder in appsFolders)
                 {
                     var inf = LocalActivityInfo.FromDirectory(appsFolder);
-                    // Folders that FromDirectory cannot read as an activity are skipped rather
-                    // than failing the whole listing.
-                    if (inf == null)
+                    // Folders that FromDirectory cannot read as an activity, and a second folder
+                    // with the same UniqueId, are skipped rather than failing the whole listing.
+                    if (inf == null || LocalActivities.ContainsKey(inf.UniqueId))
                         continue;
                     LocalActivities.Add(inf.UniqueId, inf);
                     ActivityNamesList.Add(inf.Schema + "." + System.IO.Path.GetFileName(inf.DirectoryPath));
@@ -240,12 +244,12 @@ namespace PrilaNex.net
                 GetActivities().Wait();
             }
 
-            ActivitiesListWindow.Show(ActivityNamesList, t =>
+            ActivitiesListWindow.Show(ActivityNamesList, async t =>
             {
                 // Splits the picked index using the list layout built in GetActivities: with 3
                 // local and 2 remote activities, t = 4 selects RemoteActivities.ElementAt(1).
                 if (t >= LocalActivities.Count)
-                    GetRemoteActivityDetails(RemoteActivities.ElementAt(t - LocalActivities.Count).Value.Id).Wait();
+                    await GetRemoteActivityDetails(RemoteActivities.ElementAt(t - LocalActivities.Count).Value.Id);
                 else
                     GetLocalActivityDetails(LocalActivities.ElementAt(t).Key);
                 // The setters are bypassed above because the fields were written directly, so the
