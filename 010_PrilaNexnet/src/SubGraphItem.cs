@@ -39,17 +39,17 @@ namespace PrilaNex.net
             }
             base.OnRender(drawingContext);
 
-            // PointToScreen throws if the item is not connected to a presentation source, so this
-            // relies on OnRender running only while shown.
-            Point start = PointToScreen(new Point(0, 0));
+            // Positions are measured in this item's own device-independent coordinates, starting
+            // from its origin.
+            Point start = new Point(0, 0);
             // First throws if the item template has no Panel named "panel".
             var verticalPanel = TreeExtensions.Descendants<Panel>(this).First(r => r.Name == "panel");
-            Point verticalPanelLeft = verticalPanel.PointToScreen(new Point(0, verticalPanel.ActualHeight / 2));
+            Point verticalPanelLeft = verticalPanel.TranslatePoint(new Point(0, verticalPanel.ActualHeight / 2), this);
             Point verticalPanelRight = verticalPanelLeft;
             verticalPanelRight.Offset(verticalPanel.ActualWidth, 0);
 
-            // Midpoint between this item's left edge and the panel's left edge, taken from screen
-            // points so it lands in local coordinates; a panel 40 px in gives left = 20,
+            // Midpoint between this item's left edge and the panel's left edge, taken from points
+            // translated into local coordinates; a panel 40 px in gives left = 20,
             // leftEllipseWidth = 40, circle radius 8.
             double left = (verticalPanelLeft.X - start.X) * 0.5;
             // Midpoint between the panel's right edge and the item's right edge; with ActualWidth
