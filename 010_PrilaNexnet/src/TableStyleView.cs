@@ -48,8 +48,13 @@ namespace PrilaNex.net
             // Reading the style elements goes through COM and is slow. It is queued at Render
             // priority so the data context change returns first, and OnRender draws nothing until
             // stylesSet becomes true.
+            FormatAsTableContext.TableStyleItem queuedItem = item;
             this.Dispatcher.BeginInvoke(new Action(() =>
                 {
+                    if (this.item != queuedItem)
+                    {
+                        return;
+                    }
                     this.SetStyles();
                     this.stylesSet = true;
                     this.InvalidateVisual();
@@ -299,7 +304,7 @@ namespace PrilaNex.net
                     calcRow = sp1 + sp1;
                 }
 
-                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp1 : this.colStp2;
+                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp2 : this.colStp1;
 
                 if (bandStyle.ValidBackBrush == true)
                 {
@@ -382,7 +387,7 @@ namespace PrilaNex.net
                     calcRow = sp1 + sp1;
                 }
 
-                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp1 : this.colStp2;
+                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp2 : this.colStp1;
 
                 if (bandStyle.ValidFontBrush == true)
                 {
@@ -464,7 +469,7 @@ namespace PrilaNex.net
                     calcRow = sp1 + sp1;
                 }
 
-                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp1 : this.colStp2;
+                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp2 : this.colStp1;
 
                 if (bandStyle.ValidLeftBorderBrush == true)
                 {
@@ -569,7 +574,7 @@ namespace PrilaNex.net
                     calcRow = sp1 + sp1;
                 }
 
-                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp1 : this.colStp2;
+                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp2 : this.colStp1;
 
                 if (bandStyle.ValidRightBorderBrush == true)
                 {
@@ -671,7 +676,7 @@ namespace PrilaNex.net
                     calcRow = sp1 + sp1;
                 }
 
-                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp1 : this.colStp2;
+                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp2 : this.colStp1;
 
                 // Column bands can set the top edge too, using their outer top on row 0 and their
                 // inside horizontal line below it.
@@ -776,7 +781,7 @@ namespace PrilaNex.net
                     calcRow = sp1 + sp1;
                 }
 
-                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp1 : this.colStp2;
+                TableStyleElementItem bandStyle = calcRow > sp1 ? this.colStp2 : this.colStp1;
 
                 if ((row == 4) && (bandStyle.ValidBottomBorderBrush == true))
                 {
