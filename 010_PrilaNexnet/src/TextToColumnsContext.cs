@@ -503,7 +503,8 @@ namespace PrilaNex.net
                 regexRng.Resize[1, 1].Value2 = IsDelimited ? DelimitedValue : FixedWidthValue;
             }
             // Only the columns that were written get the value style.
-            SetCellStyle(optionsRng.Resize[4, acceptedCount], ValueStyle);
+            if (acceptedCount > 0)
+                SetCellStyle(optionsRng.Resize[4, acceptedCount], ValueStyle);
 
         }
 
