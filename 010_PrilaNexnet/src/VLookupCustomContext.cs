@@ -320,7 +320,7 @@ namespace PrilaNex.net
                     pivotColCount++;
                 }
 
-                if (Handler._formulaNodeType(childrenNodePtrs[i]) == FormulaNodeType.FunctionCall && Handler._formulaNodeHeader(childrenNodePtrs[i]) == "Report.SK")
+                if (Handler._formulaNodeType(childrenNodePtrs[i]) == FormulaNodeType.FunctionCall && Handler._formulaNodeHeader(childrenNodePtrs[i]).EqualsI("Report.SK"))
                 {
                     RowPivotFuncNodePtr = childrenNodePtrs[i];
                     reportFormula = Handler._formulaNodeFormula(childrenNodePtrs[i]);
@@ -350,6 +350,9 @@ namespace PrilaNex.net
 
             if (RowPivotFuncNodePtr != IntPtr.Zero)
                 GetPivotReportExpression(RowPivotFuncNodePtr, twoDPivot, pivotRowCount, pivotColCount);
+
+            if (reportFormula == null)
+                return;
 
 
             // The report is replaced by one that returns, for each pivot cell, the source row
