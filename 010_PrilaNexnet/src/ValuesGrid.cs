@@ -126,6 +126,8 @@ namespace PrilaNex.net
 		private void Grid_CurrentCellChanged(object sender, EventArgs e)
 		{
 			var cell = grid.CurrentCellAddress;
+			if (Source == null)
+				return;
 			Source.SetSelectedCell(cell.Y, cell.X);
 		}
 
