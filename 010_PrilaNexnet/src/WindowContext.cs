@@ -134,17 +134,23 @@ namespace PrilaNex.net
 
 			ExcelAsyncUtil.QueueAsMacro(() =>
 			{
-				bool success = action();
-
-				wasDispatcher.BeginInvoke(new Action(() =>
+				bool success = false;
+				try
 				{
-					Waiting = false;
-					// onComplete runs only when the action returned true; Waiting is cleared
-					// either way.
-					if (success && onComplete != null)
-						onComplete();
+					success = action();
+				}
+				finally
+				{
+					wasDispatcher.BeginInvoke(new Action(() =>
+					{
+						Waiting = false;
+						// onComplete runs only when the action returned true; Waiting is cleared
+						// either way.
+						if (success && onComplete != null)
+							onComplete();
 
-				}));
+					}));
+				}
 			});
 		}
 
