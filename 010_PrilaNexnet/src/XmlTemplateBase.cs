@@ -466,7 +466,7 @@ namespace PrilaNex.net
                     var itemCount = itemRangeVal.Columns.Count;
                     var itemColumnTop = itemRangeVal.Resize[1, 1];
                     var columnValueFrequencyDict = (_HeadersAbove ? new Dictionary<string, int>() : null);
-                    if (_HeadersAbove && _ShowHeadersAbove)
+                    if (_HeadersAbove && (itemRangeVal.Row > 1))
                     {
                         for (var i = 0; i < itemCount; i++)
                         {
