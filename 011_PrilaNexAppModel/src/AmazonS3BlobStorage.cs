@@ -147,7 +147,7 @@ namespace PrilaNex.AppModel
                         // The upload leaves the position at the end, so the stream is rewound
                         // before it is copied into the cache.
                         fileStream.Seek(0, SeekOrigin.Begin);
-                        using (var streamToReadFrom = File.OpenWrite(filePath))
+                        using (var streamToReadFrom = File.Create(filePath))
                         {
                             fileStream.CopyTo(streamToReadFrom);
                         }
