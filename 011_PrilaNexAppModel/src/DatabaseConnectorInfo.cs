@@ -450,7 +450,10 @@ namespace PrilaNex.AppModel
                 // An unfamiliar invariant is identified by its factory's class name. That lets a
                 // differently registered build of a known provider reuse the known connection
                 // properties.
-                var className = DbProviderFactories.GetFactory(row).GetType().Name;
+                var factory = SafeCall(() => DbProviderFactories.GetFactory(row));
+                if (factory == null)
+                    return null;
+                var className = factory.GetType().Name;
                 if (byFactoryClassName.TryGetValue(className, out knownConnector))
                 {
                     var displayName = byDatabaseType.TryGetValue(knownConnector.DatabaseType, out var knownType) ? knownType.DisplayName : "";
