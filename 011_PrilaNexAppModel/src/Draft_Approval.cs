@@ -88,7 +88,7 @@ namespace PrilaNex.AppModel
             };
             // On the first approval the flow moves to Stages[1], so Stages needs at least two
             // entries.
-            if (status.Items == null)
+            if ((status.Items?.Length ?? 0) == 0)
             {
                 status.Items = new[]{item};
                 status.NextStageName = Stages[1].Name;
