@@ -100,6 +100,10 @@ namespace PrilaNex.AppModel.OAuth2
                     issued = issued.AddSeconds(Double.Parse(val));
                 }
             }
+            else if (idToken != null)
+            {
+                return expiry;
+            }
 
             return issued < expiry ? issued : expiry;
         }
