@@ -69,9 +69,8 @@ namespace PrilaNex.Utils
                 regex = defaultRegex;
             }
             // Anchors the pattern so it must match the whole input. A pattern with alternation,
-            // such as "a|b", becomes "^a|b$", which anchors only the outer branches.
-            if (!regex.StartsWith("^")) regex = "^" + regex;
-            if (!regex.EndsWith("$")) regex = regex + "$";
+            // such as "a|b", becomes "^(?:a|b)$", which anchors every branch.
+            regex = "^(?:" + regex + ")$";
             return new Regex(regex, RegexOptions.IgnoreCase);
         }
 
