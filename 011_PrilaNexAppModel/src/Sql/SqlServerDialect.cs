@@ -46,7 +46,8 @@ namespace PrilaNex.AppModel.Sql
       {
          if(value == null || value == DBNull.Value)
             return "null";
-         var code = Type.GetTypeCode(value.GetType());
+         // An enum is written as its quoted name, the form statuses and run types are stored in.
+         var code = value is Enum ? TypeCode.String : Type.GetTypeCode(value.GetType());
          switch(code)
          {
             case TypeCode.Boolean: return (((bool)value) ? "1" : "0");
@@ -58,9 +59,9 @@ namespace PrilaNex.AppModel.Sql
             case TypeCode.UInt32:
             case TypeCode.Int64: 
             case TypeCode.UInt64:
-            // Integer and decimal types print without a culture, so a decimal could pick up the
-            // current culture's separator.
-            case TypeCode.Decimal: return value.ToString();
+            // Integer and decimal values print in the invariant culture, so the decimal point
+            // stays a dot.
+            case TypeCode.Decimal: return Convert.ToString(value, CultureInfo.InvariantCulture);
             // G9 and G17 give enough digits to round-trip float and double, and the invariant
             // culture keeps the decimal point a dot.
             case TypeCode.Single: return ((float)value).ToString("G9", CultureInfo.InvariantCulture);
