@@ -538,8 +538,8 @@ namespace PrilaNex.Web.Controllers
                 var raw = values.Raw;
                 if (filteredRowInds == null)
                 {
-                    // With no filter, only the header rows are exported.
-                    filteredRowInds = Enumerable.Range(0, info.HeaderRows).ToArray();
+                    // With no filter, every row is exported.
+                    filteredRowInds = Enumerable.Range(0, (int)raw.GetLength(0)).ToArray();
                 }
                 else
                 {
