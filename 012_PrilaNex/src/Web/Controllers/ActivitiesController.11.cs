@@ -604,6 +604,19 @@ namespace PrilaNex.Web.Controllers
         [HttpPost]
         public async Task RetryEmails(long runId)
         {
+            var activityRun = await db.GetActivityRunAsync(runId);
+            if (activityRun == null)
+            {
+                throw new ApiException(HttpStatusCode.BadRequest, "Invalid id");
+            }
+
+            if (!await HasAccessToActivityRunAsync(
+                GetUserId(), activityRun, "sk.RunActivity"))
+            {
+                throw new ApiException(HttpStatusCode.Forbidden, "Access check to retry emails of activity run failed")
+                { MessageIsInternal = true };
+            }
+
             Random rnd = new Random();
             while (!await TryResetEmailRetryRecordsAsync(runId))
             {
@@ -662,6 +675,19 @@ namespace PrilaNex.Web.Controllers
         [HttpPost]
         public async Task AbortEmails(long runId)
         {
+            var activityRun = await db.GetActivityRunAsync(runId);
+            if (activityRun == null)
+            {
+                throw new ApiException(HttpStatusCode.BadRequest, "Invalid id");
+            }
+
+            if (!await HasAccessToActivityRunAsync(
+                GetUserId(), activityRun, "sk.RunActivity"))
+            {
+                throw new ApiException(HttpStatusCode.Forbidden, "Access check to abort emails of activity run failed")
+                { MessageIsInternal = true };
+            }
+
             Random rnd = new Random();
             while (!await TryAbortEmailsAsync(runId))
             {
