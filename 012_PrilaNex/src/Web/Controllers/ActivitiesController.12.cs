@@ -216,8 +216,8 @@ namespace PrilaNex.Web.Controllers
 									// ChangedInputColumn 1 and a 3-row new grid, cells
 									// [0..2][0..1] are overwritten and any later columns keep
 									// their old values. A null column index copies nothing.
-									for (int r = 0; r < newValue.Length; r++)
-										for (int c = 0; c <= (runInfo.ChangedInputColumn ?? -1); c++)
+									for (int r = 0; r < newValue.Length && r < existing.Length; r++)
+										for (int c = 0; c <= (runInfo.ChangedInputColumn ?? -1) && c < existing[r].Length && c < newValue[r].Length; c++)
 											existing[r][c] = newValue[r][c];
 
 									input.Value = JsonConvert.SerializeObject(existing);
