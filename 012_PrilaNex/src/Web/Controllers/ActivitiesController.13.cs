@@ -244,9 +244,9 @@ namespace PrilaNex.Web.Controllers
                     if (query.NextRunId != null)
                     {
                         // This keeps only drafts whose file-name ID is below the NextRunId cursor.
-                        // It calls GetIdNoExt on ExcelFileName without the null check used
+                        // Drafts without an Excel file are compared by their own Id, as
                         // elsewhere in this method.
-                        drafts.RemoveWhere(d => query.NextRunId!.Value <= d.ExcelFileName.GetIdNoExt());
+                        drafts.RemoveWhere(d => query.NextRunId!.Value <= (d.ExcelFileName == null ? d.Id : d.ExcelFileName.GetIdNoExt()));
 
                         if (drafts.Count > query.ApproxRows)
                             drafts.RemoveRange(0, drafts.Count - query.ApproxRows);
