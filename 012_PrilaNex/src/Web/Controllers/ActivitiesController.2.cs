@@ -46,6 +46,7 @@ namespace PrilaNex.Web.Controllers
 						MessageIsInternal = true
 					};
 				}
+				procedure.UniqueId = modifyActivityCheck.UniqueId;
 			}
 
 			if(procedure.Id == 0)
@@ -327,8 +328,9 @@ namespace PrilaNex.Web.Controllers
 					}
 
 					// A picker may name the table being defined even when it does not exist yet;
-					// any other table must already be in the schema.
-					if (pickerInfo.Table != info.Table && !tables.Contains(pickerInfo.Table))
+					// any other table must already be in its schema.
+					var pickerTables = pickerInfo.Schema == info.Schema ? tables : db.GetTables(pickerInfo.Schema);
+					if (!(pickerInfo.Schema == info.Schema && pickerInfo.Table == info.Table) && !pickerTables.Contains(pickerInfo.Table))
 					{
 						throw new ArgumentException($"Column {col.Name} has a database picker with a table that does not exist");
 					}
