@@ -73,6 +73,7 @@ namespace PrilaNex.Web.Controllers
                             "Access check to modify activity failed")
                         { MessageIsInternal = true };
                 }
+                analysis.Schema = existingActivity.Schema;
             }
 
             // Only a new activity needs a schema, and the caller must be allowed to create
