@@ -337,17 +337,21 @@ namespace PrilaNex.Web.Controllers
 
                     var status = JsonConvert.DeserializeObject<ApprovalFlowStatus>(draft.Status);
                     // When a draft carries an approval status, the run and reject rights come from
-                    // that status and replace the earlier value. This reads approvalFlow, which is
-                    // set only when the activity has an approval flow id.
-                    activity.HasAccessToRun = approvalFlow.CanApprove(status, userId, activeRoles, isUserAdmin.Value).GetValueOrDefault();
-                    activity.HasAccessToReject = approvalFlow.CanReject(status, userId, activeRoles, isUserAdmin.Value).GetValueOrDefault();
+                    // that status and replace the earlier value. This happens only when the
+                    // activity has an approval flow id, since approvalFlow is set only then.
+                    if (approvalFlow != null)
+                    {
+                        activity.HasAccessToRun = approvalFlow.CanApprove(status, userId, activeRoles, isUserAdmin.Value).GetValueOrDefault();
+                        activity.HasAccessToReject = approvalFlow.CanReject(status, userId, activeRoles, isUserAdmin.Value).GetValueOrDefault();
+                    }
                     activity.ApprovalUsers = await db.FindUsersByIdsAsync(status.Items.Select(i => i.UserId).Distinct().ToList());
                 }
             }
 
             // Validation runs before the type-specific conversions, and the errors are written
             // onto each input's PresetValueError.
-            ValidateStaticFolders(activity.Inputs);
+            if (activity.Inputs != null)
+                ValidateStaticFolders(activity.Inputs);
 
             if (activity.Type == ActivityType.SavedAnalysisReport)
             {
