@@ -53,7 +53,14 @@ namespace PrilaNex.Web.Controllers
         [Route("linkdetails/{id}"), HttpGet]
         public async Task<ActivityLink> LinkDetails(long id)
         {
-            return await db.GetActivityLinkDetailsAsync(id, true);
+            var link = await db.GetActivityLinkDetailsAsync(id, true);
+            // Users who may view the link's activity, or run the link itself, read its details.
+            if (link != null && await db.GetActivityByIdWithAccessCheckAsync(GetUserId(), IsInternetRequest, "sk.ViewActivity", link.ActivityId) == null
+                && await db.GetActivityLinkWithAccessCheckAsync(GetUserId(), IsInternetRequest, "sk.RunActivityLink", id) == null)
+            {
+                throw new ApiException(HttpStatusCode.Forbidden, "Access check for viewing activity link failed") { MessageIsInternal = true };
+            }
+            return link;
         }
 
         [Route("writelink"), HttpPost]
@@ -67,6 +74,7 @@ namespace PrilaNex.Web.Controllers
             {
                 throw new ApiException(HttpStatusCode.BadRequest, "Name must not contain special characters");
             }
+            await CheckLinkEditRights(linkToWrite.Id == 0 ? (long?)null : linkToWrite.Id, linkToWrite.ActivityId);
             if(linkToWrite.Id == 0)
             {
                 return await db.CreateActivityLinkAsync(linkToWrite.ActivityId,
@@ -81,7 +89,26 @@ namespace PrilaNex.Web.Controllers
         [Route("deletelink"), HttpPost]
         public async Task DeleteLink(ActivityLink linkToDelete)
         {
+            await CheckLinkEditRights(linkToDelete.Id, 0);
             await db.DeleteActivityLinkAsync(linkToDelete.Id);
+        }
+
+        private async Task CheckLinkEditRights(long? linkId, long activityId)
+        {
+            if (linkId != null)
+            {
+                var existing = await db.GetActivityLinkDetailsAsync(linkId.Value, true);
+                if (existing == null)
+                {
+                    throw new ApiException(HttpStatusCode.Forbidden, "Access check for editing activity link failed") { MessageIsInternal = true };
+                }
+                activityId = existing.ActivityId;
+            }
+            var activity = await db.GetActivityByIdWithAccessCheckAsync(GetUserId(), IsInternetRequest, "sk.EditActivity", activityId);
+            if (activity == null)
+            {
+                throw new ApiException(HttpStatusCode.Forbidden, "Access check for editing activity link failed") { MessageIsInternal = true };
+            }
         }
 
         private async Task<bool> CheckRunRights(long userId, ActivityRunHistoryQuery query)
@@ -298,7 +325,7 @@ namespace PrilaNex.Web.Controllers
                 .TakeWhile(f => { count++; var take = count <= query.ApproxRows || f.Modified == prev; prev = f.Modified; return take; })
                     .ToList();
 
-            var wasTruncated = totalCount != count && count > 0;
+            var wasTruncated = versions.Count < count;
 
             ListItems<ActivityFile> items = new ListItems<ActivityFile>{
                 Items = versions,
