@@ -151,6 +151,11 @@ namespace PrilaNex.Web.Controllers
         [HttpGet]
         public async Task<List<ActivityRunInput>> GetMappedRunInputs(long workflowRunId, long activityId, long activityIndex)
         {
+            if ((await db.GetActivityByIdWithAccessCheckAsync(GetUserId(), this.IsInternetRequest,
+                "sk.ViewActivity", activityId)) == null)
+            {
+                throw new ApiException(HttpStatusCode.Forbidden, "You do not have permissions for this operation");
+            }
             return await db.GetMappedRunInputsAsync(workflowRunId, activityId, activityIndex);
         }
 
