@@ -207,7 +207,7 @@ namespace PrilaNex.Web.Controllers
             }
             // Checked after the access checks, so a caller without edit rights gets Forbidden
             // before this message.
-            if ((checklist.WorkflowId == null))
+            if (checklist.Id != 0 && (checklist.WorkflowId == null))
             {
                 throw new ApiException(HttpStatusCode.BadRequest, "This checklist can no longer be modified because it has been edited as a workflow");
             }
