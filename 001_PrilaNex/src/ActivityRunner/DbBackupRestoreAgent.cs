@@ -33,7 +33,15 @@ namespace PrilaNex.ActivityRunner
                 Logger.LogMessage(LogSeverity.Warning, "Automatic restore will be disabled because PrimaryBackupFolder is set.");
             // The first schedule is worked out from the files and database state already there, so
             // a restart picks up where the last run stopped.
-            ScheduleNextCheckAndDeleteOldBackups(ChangeTimer, configSettings, true, false);
+            try
+            {
+                ScheduleNextCheckAndDeleteOldBackups(ChangeTimer, configSettings, true, false);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(LogSeverity.Warning, ex, "Failed to schedule the next database maintenance");
+                ChangeTimer(null, settings.RetryDueTime);
+            }
         }
 
         public void Stop()
@@ -85,7 +93,15 @@ namespace PrilaNex.ActivityRunner
                 ChangeTimer(backupType, settings.RetryDueTime);
                 return;
             }
-            ScheduleNextCheckAndDeleteOldBackups(ChangeTimer, configSettings, succeeded, logFailedBecauseSimpleMode);
+            try
+            {
+                ScheduleNextCheckAndDeleteOldBackups(ChangeTimer, configSettings, succeeded, logFailedBecauseSimpleMode);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(LogSeverity.Warning, ex, "Failed to schedule the next database maintenance");
+                ChangeTimer(null, settings.RetryDueTime);
+            }
         }
 
         private static void TakeBackup(DbBackupType backupType, ConfigSettings configSettings, out bool logFailedBecauseSimpleMode, out bool succeeded)
@@ -119,8 +135,17 @@ namespace PrilaNex.ActivityRunner
         private static bool RestoreFromBackup(ConfigSettings configSettings)
         {
             var settings = configSettings.DatabaseMaintenance;
-            var backupsByType = GetBackups(settings.RestoreFolder, settings.RestoreFolderOnDbServer, settings.RestorePrefix)
-                .ToLookup(_ => _.BackupType);
+            ILookup<DbBackupType, BackupInfo> backupsByType;
+            try
+            {
+                backupsByType = GetBackups(settings.RestoreFolder, settings.RestoreFolderOnDbServer, settings.RestorePrefix)
+                    .ToLookup(_ => _.BackupType);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(LogSeverity.Warning, ex, "Failed to read the restore folder");
+                return false;
+            }
             var lastFullBackup = backupsByType[DbBackupType.Full].FirstOrDefault();
             if (lastFullBackup == null)
                 return false;
