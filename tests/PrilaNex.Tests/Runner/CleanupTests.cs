@@ -74,5 +74,31 @@ namespace PrilaNex.Tests.Runner
                 Directory.Delete(folder, true);
             }
         }
+
+        // A tick that finds the restore folder, or the backup folder it then lists, missing does not throw from the
+        // timer callback (which would end the runner).
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void BackupAgentTickWithAMissingFolderDoesNotThrow(bool restore)
+        {
+            var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
+            var settings = new ConfigSettings(configuration);
+            var agent = new DbBackupRestoreAgent(settings);
+            try
+            {
+                var missing = Path.Combine(Path.GetTempPath(), "Backups-" + Path.GetRandomFileName());
+                if (restore)
+                    settings.DatabaseMaintenance.RestoreFolder = missing;
+                else
+                    settings.DatabaseMaintenance.PrimaryBackupFolder = missing;
+                typeof(DbBackupRestoreAgent).GetMethod("OnTimerTick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(agent, new object[] { null });
+            }
+            finally
+            {
+                agent.Stop();
+            }
+        }
     }
 }
