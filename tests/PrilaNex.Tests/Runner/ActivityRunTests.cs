@@ -274,6 +274,18 @@ namespace PrilaNex.Tests.Runner
             Assert.Equal("[[45322.0]]", JObject.Parse(runner.RunOutputs.Single().Value)["Raw"].ToString(Formatting.None));
         }
 
+        // A run without a run id that is given fewer inputs than the plug-in declares ends with its status (its suggestions
+        // cover the inputs given) instead of throwing before its transactions are completed.
+        [Fact]
+        public void PluginRunGivenFewerInputsThanItDeclaresEnds()
+        {
+            var procedure = new DotNetModuleInfo(new DueModule(), null, null).Procedures.Single(p => p.Name == "Enter");
+            var runner = new ProcRunner(new ProcConfigSettings(), new Dictionary<Guid, DotNetProcedureInfo> { [procedure.UniqueId] = procedure }, procedure.UniqueId, 0, 0, null,
+                ActivityRunType.InternalRun, null, new ActivityRunInfo(), new ActivityRunInput[0], new[] { new ActivityRunOutput() }, CancellationToken.None, Path.GetTempPath());
+            Assert.Equal(OverallRunStatus.Succeeded, runner.RunDotNetProcedureAsync(new List<string>(), new RunActionContext()).Result);
+            Assert.Empty(runner.Suggestions);
+        }
+
         // Each status a plug-in reports is a log entry of its own, even when the first write is refused once and retried.
         [Fact]
         public void PluginStatusWrittenOnRetryKeepsItsOwnId()
