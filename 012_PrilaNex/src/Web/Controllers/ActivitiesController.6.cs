@@ -489,14 +489,14 @@ namespace PrilaNex.Web.Controllers
 
                 // For draft submitted after approval flow complete, the original user is needed for access checks
                 // so use the userId from the draft rather than the one of the user currently submitting the draft
-                var runAs = draft?.UserId ?? userId;
+                var runAs = (approvalFlow != null ? draft?.UserId : null) ?? userId;
                 run = await QueueOrRunActivity(controller, configSettings, extAppsConfig, dotNetPluginsInfo, activity, runInfo.Inputs,
                 runAs, runInfo.WorkflowRunId, type, runEx, runners);
 
-                if (draftId != null)
+                if (draftId != null && draft.UserId == runAs)
                 {
                     // The draft is removed only after the run has been queued, so a failure while
-                    // queuing leaves the draft in place.
+                    // queuing leaves the draft in place. Another user's draft is left to its owner.
                     await db.DeleteDraftByIdAsync(draftId.Value);
                 }
                 if (waitUntilComplete)
