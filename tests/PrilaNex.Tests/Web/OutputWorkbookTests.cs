@@ -34,5 +34,29 @@ namespace PrilaNex.Tests.Web
                 File.Delete(path);
             }
         }
+
+        [Fact]
+        public void WithNoRowFilterEveryRowIsExported()
+        {
+            ControllerBase.ContentRootPath = AppDomain.CurrentDomain.BaseDirectory;
+            var controller = new ActivitiesController(null, null, null, null, null, null, null, null, null, null);
+            var values = new ActivityOutputValue { Raw = new object[,] { { "Item", "Count" }, { "pen", 3.0 }, { "ink", 5.0 } } };
+            var info = new ActivityOutputInfo { Name = "Counts", HeaderRows = 1, RangeType = RangeType.RangeWithColumnHeaders, CellUsages = new[] { CellValueUsage.Text, CellValueUsage.Number } };
+            var path = Path.Combine(ControllerBase.ContentRootPath, "App_Data", "temp", controller.ProcessWorkbook(values, info, null));
+            try
+            {
+                using (var package = new ExcelPackage(new FileInfo(path)))
+                {
+                    var sheet = package.Workbook.Worksheets["Sheet1"];
+                    Assert.Equal("Item", sheet.Cells[1, 1].Value);
+                    Assert.Equal("ink", sheet.Cells[3, 1].Value);
+                    Assert.Equal(5.0, sheet.Cells[3, 2].Value);
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
     }
 }
