@@ -902,6 +902,15 @@ namespace PrilaNex.Tests.Web
             Assert.Contains("Invalid workflow", await response.Content.ReadAsStringAsync());
         }
 
+        /// <summary>A new checklist, which has no workflow yet, is created when the request names none.</summary>
+        [Fact]
+        public async Task NewChecklistWithoutAWorkflowIsCreated()
+        {
+            var step = await PublishNewAsync("Opening");
+            var checklist = await server.GetJsonAsync(HttpMethod.Post, "api/checklists/create", new { Name = "Open", Schema = "Sales", Group = "Planning", Activities = new[] { new { Id = (long)step["Id"] } }, Inputs = new object[0] });
+            Assert.Equal((long)step["Id"], (long)checklist["Activities"].Single()["Id"]);
+        }
+
         /// <summary>
         /// A checklist run whose activity gave a file output and a number output: the download
         /// zips the file, and the run history with empty user and status filters lists the run.
