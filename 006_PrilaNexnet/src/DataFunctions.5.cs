@@ -178,9 +178,9 @@ namespace PrilaNex.net
 					bool treatAsRaw = true;
 					for (int i = 0; i < tokens.Count; i++)
 					{
-						// Attribute tokens are never expanded. Any attribute among the tokens
-						// sends all rows to the single-column output of values or markup.
-						if ((tokens[i][0] as XmlNode)?.NodeType == XmlNodeType.Attribute)
+						// Attribute and text tokens are never expanded. Any such token among the
+						// tokens sends all rows to the single-column output of values or markup.
+						if ((tokens[i][0] as XmlNode)?.NodeType == XmlNodeType.Attribute || (tokens[i][0] as XmlNode)?.NodeType == XmlNodeType.Text)
 						{
 							treatAsRaw = false;
 							break;
@@ -323,7 +323,7 @@ namespace PrilaNex.net
 							object o = tokens[i][0];
 							if (o is XmlNode node)
 							{
-								if (node.NodeType == XmlNodeType.Attribute)
+								if (node.NodeType == XmlNodeType.Attribute || node.NodeType == XmlNodeType.Text)
 								{
 									result.SetArrayCellValue(i, 0, node.Value);
 								}
@@ -372,7 +372,14 @@ namespace PrilaNex.net
 									}
 									else
 									{
-										colName = GetXPathToNode(node).Remove(0, GetXPathToNode(nodeList[row]).Length + 1);
+										try
+										{
+											colName = GetXPathToNode(node).Remove(0, GetXPathToNode(nodeList[row]).Length + 1);
+										}
+										catch
+										{
+											colName = "";
+										}
 										// Text and attribute nodes give their value. An element
 										// whose only content is one text child and that has no
 										// attributes gives that text. Anything else gives its
@@ -405,7 +412,9 @@ namespace PrilaNex.net
 										{
 											if (colName[i2] == '[')
 											{
-												repaths[i][colName.Remove(i2)]++;
+												int baseCount;
+												repaths[i].TryGetValue(colName.Remove(i2), out baseCount);
+												repaths[i][colName.Remove(i2)] = Math.Max(baseCount, 1) + 1;
 												break;
 											}
 										}
@@ -729,6 +738,7 @@ namespace PrilaNex.net
 						}
 						catch
 						{
+							row.Add(null);
 						}
 					}
 				}
