@@ -333,6 +333,10 @@ namespace PrilaNex.net
                 this.columnInfos = new List<DbColumnInfo>();
                 this.columnInfos.AddRange(columnInfos.ToList());
                 indices = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
+                for (int c = 0; c < this.columnInfos.Count; c++)
+                {
+                    indices.Add(this.columnInfos[c].Name, c);
+                }
             }
 
             private int rowIndex = -1;
@@ -712,9 +716,9 @@ namespace PrilaNex.net
 
                 indices = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
 
-                // Name lookups start at uidCol + 1, so they are one higher than the list positions
-                // used by GetName and the getters.
-                var col = uidCol + 1;
+                // Name lookups start at 0, so they match the list positions used by GetName and
+                // the getters.
+                var col = 0;
                 foreach (var c in this.columnInfos)
                 {
                     indices.Add(c.Name, col);
