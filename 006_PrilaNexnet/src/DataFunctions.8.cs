@@ -434,11 +434,11 @@ namespace PrilaNex.net
                                     {
                                         outSheet.addMergedRegion(
                                             new CellRangeAddress(
-                                                System.Math.Max(1, cell.Start.Row - formatArea.StartRow) + row,
-                                                System.Math.Max(1, cell.Start.Column - formatArea.StartCol) + col,
+                                                System.Math.Max(1, cell.Start.Row - formatArea.StartRow) + row - 1,
+                                                System.Math.Min(formatArea.EndRow + 1, cell.End.Row) - formatArea.StartRow + row - 1,
 
-                                                System.Math.Min(formatArea.EndRow + 1, cell.End.Row) - formatArea.StartRow + row,
-                                                System.Math.Min(formatArea.EndCol + 1, cell.End.Column) - formatArea.StartCol + col)
+                                                System.Math.Max(1, cell.Start.Column - formatArea.StartCol) + col - 1,
+                                                System.Math.Min(formatArea.EndCol + 1, cell.End.Column) - formatArea.StartCol + col - 1)
                                         );
 
                                     }
@@ -547,7 +547,7 @@ namespace PrilaNex.net
         }
 
         /// <summary>
-        /// Same mapping as the overload above, for a legacy sheet.
+        /// Same mapping as the overload above, for a legacy sheet, whose rows and columns count from 0.
         /// </summary>
         private static void MergeHeaderOrFooter(bool[] ExportCol, Sheet outSheet, int startRow, int startCol, Area srcMergedArea, Area hfArea)
         {
@@ -577,7 +577,7 @@ namespace PrilaNex.net
                 {
                     outSheet.addMergedRegion(
                         new CellRangeAddress(
-                            startRow + mergeArea.StartRow - hfArea.StartRow + 1, startCol + outStartColIndex + 1, startRow + mergeArea.EndRow - hfArea.StartRow + 1, startCol + outEndColIndex + 1
+                            startRow + mergeArea.StartRow - hfArea.StartRow, startRow + mergeArea.EndRow - hfArea.StartRow, startCol + outStartColIndex, startCol + outEndColIndex
                         )
                     );
 
