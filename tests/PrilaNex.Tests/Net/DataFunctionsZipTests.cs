@@ -85,11 +85,13 @@ namespace PrilaNex.Tests.Net
                     Assert.Equal(Path.Combine(dir, "data.csv"), path);
                     Assert.Equal("a;b\n1;2\n", File.ReadAllText(path));
 
-                    // Without a name in its header the member is still extracted, but the result
-                    // cannot name it.
+                    // Without a name in its header the member is extracted under the archive's
+                    // name less its extension, and the result gives that path.
                     File.WriteAllBytes(gz, GZip("x", null));
-                    NativeEngine.Call("DataFunctions_ExtractZip", IntPtr.Zero, gz, null, dir, 1, result.Address);
-                    Assert.True(Reported(-103008));
+                    Assert.Equal(ErrorCode.Success, NativeEngine.Call("DataFunctions_ExtractZip", IntPtr.Zero, gz, null, dir, 1, result.Address));
+                    path = (string)Cells(result)[0, 0];
+                    Assert.Equal(Path.Combine(dir, "upload"), path);
+                    Assert.Equal("x", File.ReadAllText(path));
                 }
             }
             finally
