@@ -73,6 +73,22 @@ namespace PrilaNex.Tests.Net
             }
         }
 
+        // A root path ending in text() gives a row for each text node, its text the one cell.
+        [Fact]
+        public void XmlRootPathOfTextNodesGivesTheirTexts()
+        {
+            Load();
+            using (var result = new ExpressionValue())
+            {
+                var code = DataFunctions.QueryXmlFile(IntPtr.Zero, "<rows><row>a &amp; b</row><row>c</row></rows>", out _, "/rows/row/text()", IntPtr.Zero, 0, IntPtr.Zero, result.Address, out _, out _, out int status);
+                Assert.Equal(ErrorCode.Success, code);
+                Assert.Equal(0, status);
+                var cells = Cells(result);
+                Assert.Equal(new object[] { "a & b", "c" }, new[] { cells[0, 0], cells[1, 0] });
+                Assert.Equal(1, cells.GetLength(1));
+            }
+        }
+
         // Without column paths each child of a row is a column: two text nodes of the same value are two columns.
         [Fact]
         public void XmlRowWithEqualTextSiblingsGivesAColumnForEach()
