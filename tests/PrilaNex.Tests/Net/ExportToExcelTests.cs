@@ -134,6 +134,40 @@ namespace PrilaNex.Tests.Net
             }, null, ".xls");
         }
 
+        // A merged area of the range, and one of the header rows of the options, cover the same cells of an .xls
+        // as their cells' values.
+        [Fact]
+        public void MergedCellsOfTheRangeAndOfItsHeaderKeepTheirCellsInXls()
+        {
+            Export(new object[,] { { "Sales", null }, { "North", 1250.5 }, { null, null }, { "Sales", null }, { true, true }, { "", "" }, { true, true } }, sheet =>
+            {
+                sheet.Range["A1:B1"].Merge();
+                sheet.Range["A4:B4"].Merge();
+            }, (handle, package, path) =>
+            {
+                using (var values = Array(new object[,] { { "Sales", null }, { "North", 1300.25 } }))
+                using (var body = Array(new object[,] { { "North", 1300.25 } }))
+                using (var options = Array(new object[,] { { "Sales", null }, { true, true }, { "", "" }, { true, true } }))
+                {
+                    Assert.Equal(ErrorCode.Success, DataFunctions.ExportRangeToExcel(IntPtr.Zero, package, "Sales", values.Address, new Area(0, 1, 0, 1), path, "Range", null, 0, null, 0,
+                        IntPtr.Zero, 0, IntPtr.Zero, 0, 0, null, new Area(), IntPtr.Zero, IntPtr.Zero, handle, IntPtr.Zero, IntPtr.Zero, 0, out _, out _, out _));
+                    Assert.Equal(ErrorCode.Success, DataFunctions.ExportRangeToExcel(IntPtr.Zero, package, "Sales", body.Address, new Area(1, 1, 0, 1), path, "Header", null, 0, null, 0,
+                        IntPtr.Zero, 1, options.Address, 1, 0, "Sales", new Area(3, 6, 0, 1), IntPtr.Zero, IntPtr.Zero, handle, IntPtr.Zero, IntPtr.Zero, 0, out _, out _, out _));
+                }
+                using (var file = File.OpenRead(path))
+                {
+                    var book = new NPOI.HSSF.UserModel.HSSFWorkbook(file);
+                    foreach (var name in new[] { "Range", "Header" })
+                    {
+                        var sheet = book.GetSheet(name);
+                        Assert.Equal("Sales", sheet.GetRow(0).GetCell(0).StringCellValue);
+                        Assert.Equal(1, sheet.NumMergedRegions);
+                        Assert.Equal("A1:B1", sheet.GetMergedRegion(0).FormatAsString());
+                    }
+                }
+            }, null, ".xls");
+        }
+
         // A sheet goes to a new .xlsx under its new name, its first row as footer (moved below the used rows).
         [Fact]
         public void SheetExportedWithItsFirstRowAsFooter()
