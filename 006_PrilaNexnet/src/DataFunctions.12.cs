@@ -436,7 +436,7 @@ namespace PrilaNex.net
                             {
                                 GetTemplateMatchedData(filename, template, Path.Combine(configFilePath, "Template1.png"), dataInSample, tempFolder,
                                     minPageInt, maxPageInt, data,
-                                    resultRange, resultOrder, optionsRange.Cols, wordsInSampleTemplate, ref rowIndex);
+                                    resultRange, resultOrder, optionsRange?.Cols ?? resultOrder.Length, wordsInSampleTemplate, ref rowIndex);
                             }
                             else if (template.Mode == "Table")
                             {
@@ -451,7 +451,7 @@ namespace PrilaNex.net
                                     }
                                 }
                                 GetMatchedTableData(filename, template, configFilePath, dataInSample, linesInSample, tempFolder, 
-                                    minPageInt, maxPageInt, data, resultRange, resultOrder, optionsRange.Cols, wordsInSampleTemplate, ListWordsInEndTemplate, ref rowIndex);
+                                    minPageInt, maxPageInt, data, resultRange, resultOrder, optionsRange?.Cols ?? resultOrder.Length, wordsInSampleTemplate, ListWordsInEndTemplate, ref rowIndex);
                             }
                         }
                         finally
