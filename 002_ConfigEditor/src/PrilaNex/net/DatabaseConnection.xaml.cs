@@ -186,6 +186,7 @@ namespace PrilaNex.net
 
 					connector = conn;
 					CreateBuilder();
+					_Password = null;
 					RaisePropertyChanged("ConnectorName");
 					RaisePropertyChanged("MaskedConnection");
 				}
