@@ -204,8 +204,9 @@ namespace DatabaseSetup
 
 		/// <summary>
 		/// Derives the application's connection string from the admin one. It keeps the server and
-		/// swaps in the database, the fixed login and the entered password. A blank string returns
-		/// false silently. A string that fails to parse is reported and returns false.
+		/// swaps in the database, the login (fixed, or on Oracle the database's user) and the
+		/// entered password. A blank string returns false silently. A string that fails to parse is
+		/// reported and returns false.
 		/// </summary>
 		private bool CheckConnectionString()
 		{
@@ -452,6 +453,7 @@ where {key} = 'SchedulerID'
 
         private void appFolderBox_TextChanged(object sender, EventArgs e)
         {
+			this.err.SetError(appFolderBox, "");
 			var filename = Path.Combine(appFolderBox.Text, "Web.config");
 			if (File.Exists(filename))
 			{
@@ -495,8 +497,7 @@ where {key} = 'SchedulerID'
 				
 			} else if(!String.IsNullOrEmpty(appFolderBox.Text))
             {
-				MessageBox.Show("Specified folder is incorrect as it does not contain a web.config file",
-					"Error...", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				this.err.SetError(appFolderBox, "Specified folder is incorrect as it does not contain a web.config file");
 
 			}
 			
