@@ -122,7 +122,7 @@ namespace ConfigEditor
 
                 // this handles the case that you are receiving the path via drag/drop and it is wrapped in ""
                 // try removing them and updating the value for subsequent operations
-                if (value.StartsWith("\"") && value.EndsWith("\""))
+                if (value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\""))
                 {
                     // The quotes are trimmed after the binding has pushed its value, so the
                     // refresh is posted at Input priority. This lets the text box pick up the
