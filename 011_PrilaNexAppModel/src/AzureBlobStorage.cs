@@ -448,7 +448,8 @@ namespace PrilaNex.AppModel
 
 						BlobClient clientDest = bc.GetBlobClient(FullKey(newFileName));
 						BlobClient clientSrc = bc.GetBlobClient(FullKey(p));
-						await clientDest.StartCopyFromUriAsync(clientSrc.Uri);
+						var copyOperation = await clientDest.StartCopyFromUriAsync(clientSrc.Uri);
+						await copyOperation.WaitForCompletionAsync();
 						await clientSrc.DeleteAsync(DeleteSnapshotsOption.IncludeSnapshots);
 					}
 				}
