@@ -49,7 +49,8 @@ namespace PrilaNex.AppModel.Sql
       {
          if(value == null || value == DBNull.Value)
             return "null";
-         switch(Type.GetTypeCode(value.GetType()))
+         // An enum is written as its quoted name, the form statuses and run types are stored in.
+         switch(value is Enum ? TypeCode.String : Type.GetTypeCode(value.GetType()))
          {
             case TypeCode.Boolean: return (((bool)value) ? "true" : "false");
             case TypeCode.SByte:
