@@ -245,7 +245,7 @@ namespace PrilaNex.AppModel
                 
                 foreach (var fileName in fileNames)
                 {
-                    var filePath = FullKey(Path.Combine(folderPath, GetCleanFileName(fileName)));
+                    var filePath = Path.Combine(folderPath, GetCleanFileName(fileName));
                     if (Exists(filePath))
                     {
                         Delete(filePath);
@@ -361,7 +361,7 @@ namespace PrilaNex.AppModel
                     var fileRelPath = WithinRoot(Path.Combine(fullDirectoryPath, fileName));
                     var changedBackupSaveName = filenameWithoutExtenstion + "-backup";
 
-                    if (this.Exists(fileRelPath))
+                    if (File.Exists(fileRelPath))
                     {
                         string newPath;
                         int j = 1;
@@ -369,7 +369,7 @@ namespace PrilaNex.AppModel
                         while (true)
                         {
                             newPath = Path.Combine(fullDirectoryPath, changedBackupSaveName + j.ToString() + fileExtension);
-                            if(!this.Exists(newPath))
+                            if(!File.Exists(newPath))
                                 break;
                             j++;
                         }
