@@ -84,5 +84,19 @@ namespace PrilaNex.Tests.AppModel
             }
             Directory.Delete(root, true);
         }
+
+        [Fact]
+        public async Task DeletesFromAStorageWithARelativeRoot()
+        {
+            var root = "fsblob-" + Path.GetRandomFileName();
+            using (var client = new FileSystemBlobStorage(root).CreateClient(null, "docs"))
+            {
+                client.WriteBlob("sub/a.txt", new MemoryStream(Encoding.UTF8.GetBytes("hello")));
+                var helper = new DocHelper(1, "docs", false, (user, internet, right, source, path) => Task.FromResult<DocumentLink>(null));
+                Assert.Equal("", await client.DeleteFiles("sub", new[] { "a.txt" }, helper));
+                Assert.False(client.Exists("sub/a.txt"));
+            }
+            Directory.Delete(root, true);
+        }
     }
 }
