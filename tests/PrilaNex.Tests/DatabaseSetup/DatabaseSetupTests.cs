@@ -82,6 +82,27 @@ namespace PrilaNex.Tests.DatabaseSetup
             Directory.Delete(dir, true);
         }
 
+        // Each keystroke in the folder box gives a partial path; it is marked beside the box, no message box opens.
+        [Fact]
+        public void ApplicationFolderWithoutWebConfigOpensNoMessageBox()
+        {
+            using (var form = new global::DatabaseSetup.MainForm())
+            using (var timer = new Timer { Interval = 100 })
+            {
+                int boxes = 0;
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form open in Application.OpenForms)
+                        if (open != form) { open.Close(); boxes++; break; }
+                };
+                timer.Start();
+                var box = Field<TextBox>(form, "appFolderBox");
+                box.Text = Path.Combine(Path.GetTempPath(), "ds-" + Guid.NewGuid().ToString("N"));
+                Assert.Equal(0, boxes);
+                Assert.NotEqual("", Field<ErrorProvider>(form, "err").GetError(box));
+            }
+        }
+
         [Fact]
         public void CreateDatabaseOnPostgreSqlMakesDatabaseLoginAndExtension()
         {
