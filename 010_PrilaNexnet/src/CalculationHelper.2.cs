@@ -320,6 +320,9 @@ namespace PrilaNex.net
             Excel.Application excelApp = (Excel.Application)ExcelDnaUtil.Application;
             object value = cellRange.Value;
 
+            if (value == null)
+                return string.Empty;
+
 
             // Value, unlike Value2, gives DateTime for date-formatted cells.
             if (value.GetType() == typeof(System.DateTime))
