@@ -139,13 +139,17 @@ namespace PrilaNex.net
 			foreach (var arg in Args)
 			{
 				var range = arg.ArgRange.EvaluatedValue as Excel.Range;
+				if (range == null)
+				{
+					continue;
+				}
 				// Resizing to the first row yields one cell per column.
 				foreach (Excel.Range col2 in range.Resize[1, range.Columns.Count])
 				{
 					// The result columns are walked across all arguments in order, so col maps
 					// each output column to its source column. Only cells still "General" get a
 					// format. A text format "@" is never copied.
-					if (ReferenceCell.Cells[1, col + 1].NumberFormatLocal == "General")
+					if (ReferenceCell.Cells[1, col + 1].NumberFormat == "General")
 					{
 						if (col2.NumberFormat != "@")
 						{
@@ -324,6 +328,7 @@ namespace PrilaNex.net
                 {
                     _IsHeadersChecked = value;
                     RaisePropertyChanged(nameof(IsHeadersChecked));
+                    context.UpdateFormula();
                 }
             }
 
