@@ -78,6 +78,26 @@ namespace PrilaNex.Tests.Net
             }
         }
 
+        [Fact]
+        public void ADateCellOfSpreadsheetMlGivesItsDate()
+        {
+            Load();
+            var xml = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(xml, "<?xml version=\"1.0\"?><Workbook xmlns=\"urn:schemas-microsoft-com:office:spreadsheet\" xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\">" +
+                "<Worksheet ss:Name=\"Data\"><Table>" +
+                "<Row><Cell><Data ss:Type=\"String\">name</Data></Cell><Cell><Data ss:Type=\"String\">due</Data></Cell></Row>" +
+                "<Row><Cell><Data ss:Type=\"String\">pen</Data></Cell><Cell><Data ss:Type=\"DateTime\">2024-03-15T00:00:00.000</Data></Cell></Row>" +
+                "</Table></Worksheet></Workbook>");
+            try
+            {
+                Assert.Equal(new object[,] { { "pen", new DateTime(2024, 3, 15).ToOADate() } }, Read(xml, new Area(1, 1, 0, 1)));
+            }
+            finally
+            {
+                File.Delete(xml);
+            }
+        }
+
         static object[,] Read(string path) => Read(path, new Area(0, 2, 0, 1));
 
         static object[,] Read(string path, Area region)
