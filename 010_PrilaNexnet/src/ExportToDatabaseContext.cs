@@ -1359,7 +1359,7 @@ namespace PrilaNex.net
             }
     
             // Stops before a table is known, so FormulaText keeps its last value.
-            if (this.DbTableName == null)
+            if (string.IsNullOrEmpty(this.DbTableName))
             {
                 return;
             }
@@ -1419,10 +1419,14 @@ namespace PrilaNex.net
                         columns.Append(",");
                     }
 
-                    // Throws if a selected range column has no MatchingDbColumn or maps to a
+                    // Stops if a selected range column has no MatchingDbColumn or maps to a
                     // column that is not written; Validate rejects that case before a formula is
                     // accepted.
-                    columns.Append(RefEditValue.FromRange(colRange2.Offset[0, dbColumnDict[rangeCol.MatchingDbColumn]], this).FormulaText);
+                    if (rangeCol.MatchingDbColumn == null || !dbColumnDict.TryGetValue(rangeCol.MatchingDbColumn, out int colIndex))
+                    {
+                        return;
+                    }
+                    columns.Append(RefEditValue.FromRange(colRange2.Offset[0, colIndex], this).FormulaText);
                     // iRange counts every range column, selected or not, so each reference points
                     // at the sheet column at the same position in the input range.
                     sb.Append(RefEditValue.FromRange(refRange.Offset[0, iRange], this).FormulaText);
@@ -1564,7 +1568,7 @@ namespace PrilaNex.net
             sb.Append(",");
 
             //Append Headers where 0 => Copy Headers, 1=> Column Names
-            sb.Append("Headers.SK(").Append(this.CopyHeaders ? this.IsHeadersChecked ? "0,1" : "0" : "").Append(")");
+            sb.Append("Headers.SK(").Append(this.CopyHeaders ? this.IsHeadersChecked ? "0,1" : "0" : this.IsHeadersChecked ? "1" : "").Append(")");
 
             sb.Append(")");
             this.FormulaText = sb.ToString();
