@@ -272,11 +272,13 @@ namespace PrilaNex.net
                 this._Cell = cell;
             }
             public TemplateCellItem(ExportToExcelContext context, string customValue)
+                : this(context)
             {
                 this._Info = ColumnInfo.Custom;
                 this.CustomValue = RefEditValue.FromFormulaText(customValue, context, true);
             }
             public TemplateCellItem(ExportToExcelContext context, RefEditValue cell, string customValue)
+                : this(context)
             {
                 this._Info = ColumnInfo.Custom;
                 this.CustomValue = RefEditValue.FromFormulaText(customValue, context, true);
@@ -706,7 +708,7 @@ namespace PrilaNex.net
                     }
                     else if (gap.StartsWith("Insert "))
                     {
-                        this._Insert = true;
+                        this.Insert = true;
                         // Each Insert part is optional and parsed on its own. Example: "Insert 2
                         // 1" sets top to 2 and left to 1, and leaves the cross gap at its "0"
                         // default. A part that fails to parse also keeps its default.
@@ -742,7 +744,7 @@ namespace PrilaNex.net
                     }
                     else
                     {
-                        this._Overwrite = true;
+                        this.Overwrite = true;
                         // Option names are matched without regard to case. Duplicate words
                         // collapse in the set.
                         HashSet<string> overwriteOptions = new HashSet<string>(gap.Split(' '), StringComparer.InvariantCultureIgnoreCase);
@@ -798,8 +800,7 @@ namespace PrilaNex.net
                             this.AppendRight = true;
                     else if (rxRefs.IsMatch(AppendReference))
                     {
-                        _Overwrite = true;
-                        RaisePropertyChanged("Overwrite");
+                        this.Overwrite = true;
                     }
                     else
                         this.AppendReference = "";
@@ -918,11 +919,11 @@ namespace PrilaNex.net
                     {
                         eci = new ExportColumnItem(this, this.ColumnInfos[ExportedColumns[i]]);
                     }
-                    // Options row layout, 1-based: row headerRows holds the column header,
-                    // headerRows+1 the #N/A-to-blank flag, headerRows+2 the format, and
-                    // headerRows+3 the export-column formula. Example: with 1 header row these are
+                    // Options row layout, 1-based: row headerRows holds the column header (with no
+                    // header rows, the row above the range), headerRows+1 the #N/A-to-blank flag,
+                    // headerRows+2 the format, and headerRows+3 the export-column formula. Example: with 1 header row these are
                     // rows 1 to 4.
-                    var val = arr.GetValue((int)headerRows, i + 1);
+                    var val = headerRows > 0 ? arr.GetValue((int)headerRows, i + 1) : ((Range)this.existingOptionsRange.Cells[(int)headerRows, i + 1]).Value2;
                     eci.Header = CellValueFormatter.CellValueToStr(val);
                     if (arr.GetLength(0) > headerRows + footerRows)
                         eci.HashNA2Blank = CellValueFormatter.CellValueToStr(arr.GetValue((int)headerRows + 1, i + 1));
@@ -1587,7 +1588,10 @@ namespace PrilaNex.net
                         this.FilePath.IsFolder = false;
                         // Returning to a single sheet resets the partition and the file-related
                         // fields. The column lists are kept.
-                        this.Initialize(true, true);
+                        this._PartitionBy = ColumnInfo.Custom;
+                        this._CustomPartitionByValue = RefEditValue.Empty(this);
+                        this._IntoFiles = RefEditValue.Empty(this);
+                        this.PredecessorRange = RefEditValue.Empty(this);
                     }
                     this.UpdateOptionsRange();
                     this.GetHeaders(true);
@@ -1639,9 +1643,10 @@ namespace PrilaNex.net
                     else
                     {
                         this.FilePath.IsFolder = false;
-                        // The column lists are kept, but the partition is also kept because
-                        // resetPartitionBy is false.
-                        this.Initialize(true, false);
+                        // Leaving a file per group resets the file-related fields. The column
+                        // lists and the partition are kept.
+                        this._IntoFiles = RefEditValue.Empty(this);
+                        this.PredecessorRange = RefEditValue.Empty(this);
                     }
                     this.UpdateColumnSpec();
                     this.RaisePropertyChanged("SingleSheet");
@@ -1888,6 +1893,7 @@ namespace PrilaNex.net
                         this._ReplaceSheet = false;
                         this._AppendRight = false;
                         this._IsAsGroupingModify = false;
+                        this._Insert = false;
 
                         this.OverwriteValues = true;
                         this.Borders = this.ContentFormats = this.NumberFormats = true;
@@ -2266,7 +2272,7 @@ namespace PrilaNex.net
                 if (this.NewRows)
                 {
                     Regex rowRefRegex = new Regex(@"^([0-9]+):([0-9]+)$");
-                    if (!rowRefRegex.IsMatch(this.AppendReference)) return "Invalid Insert Rows reference";
+                    if (!rowRefRegex.IsMatch(this.AppendReference ?? string.Empty)) return "Invalid Insert Rows reference";
                     int start = int.Parse(rowRefRegex.Match(this.AppendReference).Groups[1].Value);
                     int end = int.Parse(rowRefRegex.Match(this.AppendReference).Groups[2].Value);
                     // 1048576 is the last worksheet row.
