@@ -679,9 +679,9 @@ namespace PrilaNex.net
                 // Protect on a checked sheet and a loaded width of 2, startCol is max(2, 4) = 4.
                 int startCol = Math.Max(this.initialCols, hasFooterCols ? 6 : hasFooterRows ? 5 : hasProtect ? 4 : hasCondition ? 3 : this.EditSheetName ? 2 : 1);
                 target = target.Resize[1, 1];
-                // The header row goes above the table, so it is skipped on row 1 unless a wider
-                // table was loaded.
-                if (target.Row > 1 || this.initialCols > 1)
+                // The header row goes above the table, so it is skipped when the table starts on
+                // row 1.
+                if (target.Row > 1)
                 {
                     target.Offset[-1, Type.Missing].Value2 = "Sheet Name";
                     if (this.EditSheetName || this.initialCols >= 2)
