@@ -50,6 +50,21 @@ namespace PrilaNex.Tests.Net
         }
 
         [Fact]
+        public void SheetNamesOtherThanWordsAreWrittenBackQuoted()
+        {
+            Range active = ActiveCellOnData();
+            Worksheet dashed = active.Application.ActiveWorkbook.Worksheets.Add();
+            dashed.Name = "Q-1";
+            Worksheet quoted = active.Application.ActiveWorkbook.Worksheets.Add();
+            quoted.Name = "O'Brien";
+            var refs = new ListRefCells(active, "'Q-1'!A1,'O''Brien'!B2");
+
+            Assert.False(refs.IsError());
+            Assert.Equal("O'Brien", refs.Cells[1].Sheet.Name);
+            Assert.Equal("'Q-1'!A1,'O''Brien'!B2", refs.ToString());
+        }
+
+        [Fact]
         public void UnknownSheetOrBadReferenceIsAnError()
         {
             Assert.True(new ListRefCells(ActiveCellOnData(), "Nowhere!A1").IsError());
