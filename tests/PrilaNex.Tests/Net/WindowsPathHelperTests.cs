@@ -22,6 +22,12 @@ namespace PrilaNex.Tests.Net
         }
 
         [Fact]
+        public void RelativePathFromAFolderWrittenWithATrailingSeparator()
+        {
+            Assert.Equal("..\\In\\Sales.csv", PathHelper.RelativePath(P("", "Data", "In", "Sales.csv"), P("", "Data", "Books", "")));
+        }
+
+        [Fact]
         public void FileReadMessageNamesTheMostSpecificCause()
         {
             // FileNotFoundException is an IOException: it must get its own message, not the "already open" one.
