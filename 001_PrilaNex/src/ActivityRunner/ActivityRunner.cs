@@ -1258,8 +1258,9 @@ namespace PrilaNex.ActivityRunner
                     }
                 }
                 // Validation messages come from StatusMessages gathered during this run, matched
-                // on the input's validation cell.
-                Suggestions = infos.Select((info, i) =>
+                // on the input's validation cell. Only the inputs the run was given get a
+                // suggestion; a run may be given fewer than the workbook declares.
+                Suggestions = infos.Take(groupedRunInputs.Length).Select((info, i) =>
                 {
                     var validationCategory = StatusCategory.Information;
                     string validationMessage = null;
