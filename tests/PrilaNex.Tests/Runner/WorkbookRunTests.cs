@@ -228,6 +228,30 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
             }
         }
 
+        // A queued run given fewer inputs than its workbook declares (a StartActivity.SK cell may give none) runs on the
+        // workbook's own value for the rest and ends Succeeded.
+        [Fact]
+        public void ARunGivenFewerInputsThanItsWorkbookDeclaresSucceeds()
+        {
+            using (var fresh = new FreshDatabase())
+            {
+                Activity a;
+                using (var conn = fresh.Open())
+                {
+                    var db = fresh.Context(conn);
+                    db.CreateActivitySchema("Sales", "Sales");
+                    var book = new HSSFWorkbook();
+                    book.CreateSheet("Sales").CreateRow(0).CreateCell(1).SetCellValue("North");
+                    var region = new ActivityInputInfo { Name = "Region", SheetName = "Sales", Row = 0, Col = 1, Height = 1, Width = 1, RangeType = RangeType.Cell,
+                        CellUsages = new[] { CellValueUsage.Text }, Specifications = new[] { ActivityInputSpecification.Optional }, Blanks = new[] { true } };
+                    a = CreateActivity(db, "Sales region", ActivityType.Workbook, Package(book, new[] { region }));
+                }
+                var runId = RunQueued(fresh, a);
+                using (var conn = fresh.Open())
+                    Assert.Equal(ActivityRunStatus.Succeeded, fresh.Context(conn).GetActivityRunOnly(runId).Status);
+            }
+        }
+
         /// <summary>An activity of the Sales schema's Reports group, made from the package.</summary>
         static Activity CreateActivity(DbContext db, string name, ActivityType type, Stream package) =>
             db.CreateActivityAsync(name, "", false, "Reports", "Sales", 0, type, "h", package, null,
@@ -292,7 +316,10 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
         }
 
         /// <summary>A workbook activity's package: the workbook as Sales.xls, the files beside it, PrilaNexConfig.json.</summary>
-        static Stream Package(HSSFWorkbook book, params (string Name, string Text)[] files)
+        static Stream Package(HSSFWorkbook book, params (string Name, string Text)[] files) => Package(book, new ActivityInputInfo[0], files);
+
+        /// <summary>The package with the inputs its PrilaNexConfig.json declares.</summary>
+        static Stream Package(HSSFWorkbook book, ActivityInputInfo[] inputs, params (string Name, string Text)[] files)
         {
             var package = new MemoryStream();
             using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
@@ -303,7 +330,7 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                     using (var entry = new StreamWriter(zip.CreateEntry(file.Name).Open()))
                         entry.Write(file.Text);
                 using (var entry = new StreamWriter(zip.CreateEntry("PrilaNexConfig.json").Open()))
-                    entry.Write(JsonConvert.SerializeObject(new ActivityInfo { MainFileName = "Sales.xls", Type = ActivityType.Workbook, InputInfos = new ActivityInputInfo[0], OutputInfos = new ActivityOutputInfo[0] }));
+                    entry.Write(JsonConvert.SerializeObject(new ActivityInfo { MainFileName = "Sales.xls", Type = ActivityType.Workbook, InputInfos = inputs, OutputInfos = new ActivityOutputInfo[0] }));
             }
             package.Position = 0;
             return package;
