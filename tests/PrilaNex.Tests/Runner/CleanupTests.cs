@@ -100,5 +100,17 @@ namespace PrilaNex.Tests.Runner
                 agent.Stop();
             }
         }
+
+        // The agent the runner makes when restore is set and the database server cannot be reached arms its retry instead of
+        // throwing from the start (which would end the runner).
+        [Fact]
+        public void RestoreAgentMadeWithTheServerUnreachableDoesNotThrow()
+        {
+            var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
+            configuration.ConnectionStrings.ConnectionStrings["PrilaNex"].ConnectionString = "Host=localhost;Port=1;Username=postgres;Password=postgres;Database=prilanex";
+            var settings = new ConfigSettings(configuration);
+            settings.DatabaseMaintenance.RestoreFolder = Path.GetTempPath();
+            new DbBackupRestoreAgent(settings).Stop();
+        }
     }
 }
