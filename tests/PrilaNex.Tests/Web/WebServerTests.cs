@@ -565,6 +565,24 @@ namespace PrilaNex.Tests.Web
             Assert.Empty(await LeftInAsync(AppData("temp"), before));
         }
 
+        /// <summary>A user who may run a link, and nothing else of its activity, reads the link's details.</summary>
+        [Fact]
+        public async Task LinkDetailsAreReadThroughTheLink()
+        {
+            var activityId = (long)(await PublishNewAsync("LinkSource"))["Id"];
+            var userId = await server.CreateUserAsync("linkreader", "Link!Pass2", false);
+            ActivityLink link;
+            var db = server.OpenDb(out var conn);
+            using (conn)
+            {
+                link = await db.CreateActivityLinkAsync(activityId, activityId, "{}", "Reader");
+                db.GrantUserRights(userId, "sk.RunActivityLink", "", "");
+            }
+            var response = await SendAsUserAsync("linkreader", "Link!Pass2", HttpMethod.Get, $"api/activities/linkdetails/{link.Id}");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("Reader", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["Name"]);
+        }
+
         /// <summary>A sample's download token names an input; the file download does not take it for the file entry of that number.</summary>
         [Fact]
         public async Task SampleTokenServesNoFileEntry()
