@@ -112,5 +112,33 @@ namespace PrilaNex.Tests.Net
                 File.Delete(file);
             }
         }
+
+        // Values the table's columns cannot hold (a text for a number, a text longer than the
+        // column) stop the write; the operation is reported naming those columns.
+        [Fact]
+        public void ValuesTheColumnsCannotHoldAreReportedNamingTheColumns()
+        {
+            PrilaNex.Engine.NativeEngine.Load();
+            string table = "netcore_proc_" + Guid.NewGuid().ToString("N");
+            string file = Workbook(new object[] { "Item", "Qty" }, new object[] { "pen", 2.0 }, new object[] { "pencil", "many" });
+            Sql($"create table public.{table} (item varchar(3) not null, qty integer)");
+            try
+            {
+                var listener = new RecordingListener();
+                var provider = new ConnectionProvider(new DbConnectionConfig("Npgsql", TestDb.ServerConnectionString), null, null, null, null, null, null);
+                ProcedureCalculator.Calculate(Procedure(file, table, "Item"), new List<string>(), provider, listener);
+                provider.Complete(OverallRunStatus.Succeeded);
+                var status = Assert.Single(listener.Statuses);
+                Assert.Equal("Write items", status.Sheet);
+                Assert.Equal(28019, status.Code);
+                Assert.Contains("'item'", status.Message);
+                Assert.Contains("'qty'", status.Message);
+            }
+            finally
+            {
+                Sql($"drop table if exists public.{table}");
+                File.Delete(file);
+            }
+        }
     }
 }
