@@ -81,9 +81,9 @@ namespace PrilaNex.net
         bool ICommand.CanExecute(object parameter) { return true; }
         void ICommand.Execute(object parameter)
         {
-            // An argument of the wrong type is dropped silently; null is passed on.
+            // An argument of the wrong type is dropped silently; null is passed on as default(T).
             if (parameter != null && !typeof(T).IsAssignableFrom(parameter.GetType())) return;
-            Execute((T)parameter);
+            Execute(parameter == null ? default(T) : (T)parameter);
         }
 
         public string Name { get; set; }
