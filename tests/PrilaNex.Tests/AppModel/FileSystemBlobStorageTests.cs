@@ -98,5 +98,22 @@ namespace PrilaNex.Tests.AppModel
             }
             Directory.Delete(root, true);
         }
+
+        [Fact]
+        public void UploadKeepsTheReplacedFileAsABackupInAStorageWithARelativeRoot()
+        {
+            var root = "fsblob-" + Path.GetRandomFileName();
+            using (var client = new FileSystemBlobStorage(root).CreateClient(null, "docs"))
+            {
+                client.WriteBlob("sub/a.txt", new MemoryStream(Encoding.UTF8.GetBytes("hello world")));
+                Assert.True(client.UploadFiles("sub", new Stream[] { new MemoryStream(Encoding.UTF8.GetBytes("bye")) }, out var duplicates, new[] { "a.txt" }, out _));
+                Assert.Equal(("a-backup1.txt", "a.txt"), (duplicates.Single().OldName, duplicates.Single().NewName));
+                using (var s = client.ReadBlob("sub/a.txt"))
+                    Assert.Equal("bye", new StreamReader(s).ReadToEnd());
+                using (var s = client.ReadBlob("sub/a-backup1.txt"))
+                    Assert.Equal("hello world", new StreamReader(s).ReadToEnd());
+            }
+            Directory.Delete(root, true);
+        }
     }
 }
