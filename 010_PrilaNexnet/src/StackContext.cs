@@ -160,7 +160,7 @@ namespace PrilaNex.net
                     foreach (Range range in firstRange.Resize[1, firstRange.Columns.Count])
                     {
                         // resultRow counts columns across the first row despite its name.
-                        if ((ReferenceCell.Cells[1, resultRow + 1] as Range).NumberFormatLocal == "General")
+                        if ((ReferenceCell.Cells[1, resultRow + 1] as Range).NumberFormat == "General")
                         {
                             if (!(range.NumberFormat == "@"))
                             {
@@ -184,7 +184,7 @@ namespace PrilaNex.net
                     {
                         foreach (Range subRange in range.Resize[1, range.Columns.Count])
                         {
-                            if ((ReferenceCell.Cells[1, columnNumber + 1] as Range).NumberFormatLocal == "General")
+                            if ((ReferenceCell.Cells[1, columnNumber + 1] as Range).NumberFormat == "General")
                             {
                                 if (!(subRange.NumberFormat == "@"))
                                 {
