@@ -360,7 +360,7 @@ namespace PrilaNex.net
             {
                 // Only cells still in "General" format pick up the source column's format, so
                 // formats the user set are kept.
-                string formatInfo = ReferenceCell.Cells[1, index + 1].NumberFormatLocal;
+                string formatInfo = ReferenceCell.Cells[1, index + 1].NumberFormat;
 
                 if (formatInfo == "General" && !ReportItems[index].IsCustom)
                 {
