@@ -30,7 +30,7 @@ namespace PrilaNex.Tests.Net
             return file;
         }
 
-        static ProcInfo Procedure(string file, string table, string itemHeader)
+        static ProcInfo Procedure(string file, string table, string itemHeader, string sheetName = "Data")
         {
             var proc = new ProcInfo();
             proc.Objects.Add(new ProcTable { Id = 1, Name = "Items", Columns = { new ProcTableColumn { ColumnId = 1 }, new ProcTableColumn { ColumnId = 2 } } });
@@ -41,7 +41,7 @@ namespace PrilaNex.Tests.Net
                 Info = new DataTableFromExcelInfo
                 {
                     SingleFilePath = Const(file),
-                    SingleSheetName = Const("Data"),
+                    SingleSheetName = Const(sheetName),
                     DstTable = new ProcTableRefExpr { ObjectId = 1 },
                     Columns = { new DataTableFromExcelColumn { ValueToFind = Const(itemHeader), DstTableColumnId = 1 }, new DataTableFromExcelColumn { ValueToFind = Const("Qty"), DstTableColumnId = 2 } },
                 },
@@ -105,6 +105,45 @@ namespace PrilaNex.Tests.Net
                 Assert.Equal("Read items", status.Sheet);
                 Assert.Equal(21007, status.Code);
                 Assert.Contains("'Article'", status.Message);
+            }
+            finally
+            {
+                Sql($"drop table if exists public.{table}");
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void WithNoSheetNamedTheFirstWorksheetIsReadPastALeadingChartSheet()
+        {
+            PrilaNex.Engine.NativeEngine.Load();
+            string table = "netcore_proc_" + Guid.NewGuid().ToString("N");
+            string file = Path.Combine(Path.GetTempPath(), "PrilaNexProc" + Guid.NewGuid().ToString("N") + ".xlsx");
+            using (var package = new ExcelPackage(new FileInfo(file)))
+            {
+                package.Workbook.Worksheets.AddChart("Chart", OfficeOpenXml.Drawing.Chart.eChartType.ColumnClustered);
+                var sheet = package.Workbook.Worksheets.Add("Data");
+                sheet.Cells[1, 1].Value = "Item";
+                sheet.Cells[1, 2].Value = "Qty";
+                sheet.Cells[2, 1].Value = "pen";
+                sheet.Cells[2, 2].Value = 2.0;
+                package.Save();
+            }
+            Sql($"create table public.{table} (item text not null, qty integer)");
+            try
+            {
+                var listener = new RecordingListener();
+                var provider = new ConnectionProvider(new DbConnectionConfig("Npgsql", TestDb.ServerConnectionString), null, null, null, null, null, null);
+                ProcedureCalculator.Calculate(Procedure(file, table, "Item", null), new List<string>(), provider, listener);
+                provider.Complete(OverallRunStatus.Succeeded);
+                Assert.Empty(listener.Statuses);
+
+                using (var conn = new NpgsqlConnection(TestDb.ServerConnectionString))
+                {
+                    conn.Open();
+                    using (var cmd = new NpgsqlCommand($"select string_agg(item || '=' || qty, ',') from public.{table}", conn))
+                        Assert.Equal("pen=2", cmd.ExecuteScalar());
+                }
             }
             finally
             {
