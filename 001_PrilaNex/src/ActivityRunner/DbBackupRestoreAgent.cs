@@ -33,15 +33,7 @@ namespace PrilaNex.ActivityRunner
                 Logger.LogMessage(LogSeverity.Warning, "Automatic restore will be disabled because PrimaryBackupFolder is set.");
             // The first schedule is worked out from the files and database state already there, so
             // a restart picks up where the last run stopped.
-            try
-            {
-                ScheduleNextCheckAndDeleteOldBackups(ChangeTimer, configSettings, true, false);
-            }
-            catch (Exception ex)
-            {
-                Logger.LogException(LogSeverity.Warning, ex, "Failed to schedule the next database maintenance");
-                ChangeTimer(null, settings.RetryDueTime);
-            }
+            ScheduleNext(true, false);
         }
 
         public void Stop()
@@ -93,6 +85,15 @@ namespace PrilaNex.ActivityRunner
                 ChangeTimer(backupType, settings.RetryDueTime);
                 return;
             }
+            ScheduleNext(succeeded, logFailedBecauseSimpleMode);
+        }
+
+        /// <summary>
+        /// Schedules the next check; when the folders or the database cannot be read for that, the
+        /// failure is logged and the timer retries after RetryDueTime.
+        /// </summary>
+        private void ScheduleNext(bool succeeded, bool logFailedBecauseSimpleMode)
+        {
             try
             {
                 ScheduleNextCheckAndDeleteOldBackups(ChangeTimer, configSettings, succeeded, logFailedBecauseSimpleMode);
