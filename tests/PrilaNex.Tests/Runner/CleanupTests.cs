@@ -58,7 +58,7 @@ namespace PrilaNex.Tests.Runner
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Backups-" + Path.GetRandomFileName())).FullName;
             try
             {
-                var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
+                var configuration = RunnerConfiguration();
                 var settings = new ConfigSettings(configuration);
                 settings.DatabaseMaintenance.LogBackupFrequencyInMinutes = logMinutes;
                 if (monthlyBackups)
@@ -82,7 +82,7 @@ namespace PrilaNex.Tests.Runner
         [InlineData(false)]
         public void BackupAgentTickWithAMissingFolderDoesNotThrow(bool restore)
         {
-            var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
+            var configuration = RunnerConfiguration();
             var settings = new ConfigSettings(configuration);
             var agent = new DbBackupRestoreAgent(settings);
             try
@@ -106,11 +106,15 @@ namespace PrilaNex.Tests.Runner
         [Fact]
         public void RestoreAgentMadeWithTheServerUnreachableDoesNotThrow()
         {
-            var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
+            var configuration = RunnerConfiguration();
             configuration.ConnectionStrings.ConnectionStrings["PrilaNex"].ConnectionString = "Host=localhost;Port=1;Username=postgres;Password=postgres;Database=prilanex";
             var settings = new ConfigSettings(configuration);
             settings.DatabaseMaintenance.RestoreFolder = Path.GetTempPath();
             new DbBackupRestoreAgent(settings).Stop();
         }
+
+        /// <summary>The shipped ActivityRunner.exe.config.</summary>
+        static Configuration RunnerConfiguration() =>
+            ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActivityRunner.exe.config") }, ConfigurationUserLevel.None);
     }
 }
