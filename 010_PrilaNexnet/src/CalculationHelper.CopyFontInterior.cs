@@ -20,9 +20,8 @@ namespace PrilaNex.net
             // still copied.
             try
             {
-                // -4105 is xlColorIndexAutomatic, so an automatic font colour is left as it is on
-                // the target format.
-                if ((int)tse.Font.ColorIndex != -4105)
+                // An automatic font colour is left as it is on the target format.
+                if ((int)tse.Font.ColorIndex != (int)Excel.XlColorIndex.xlColorIndexAutomatic)
                 {
                     font.Color = tse.Font.Color;
                 }
@@ -31,7 +30,7 @@ namespace PrilaNex.net
 
             try
             {
-                if ((int)tse.Font.Underline != -4142)
+                if ((int)tse.Font.Underline != (int)Excel.XlUnderlineStyle.xlUnderlineStyleNone)
                 {
                     font.Underline = tse.Font.Underline;
                 }
@@ -60,8 +59,8 @@ namespace PrilaNex.net
 
             try
             {
-                // -4142 is xlNone, so an element with no fill leaves the target fill untouched.
-                if ((int)tse.Interior.ColorIndex != -4142)
+                // An element with no fill leaves the target fill untouched.
+                if ((int)tse.Interior.ColorIndex != (int)Excel.XlColorIndex.xlColorIndexNone)
                 {
                     targetInterior.Color = tse.Interior.Color;
                 }
@@ -70,7 +69,7 @@ namespace PrilaNex.net
 
             try
             {
-                if ((int)tse.Interior.PatternColorIndex != -4142)
+                if ((int)tse.Interior.PatternColorIndex != (int)Excel.XlColorIndex.xlColorIndexNone)
                 {
                     targetInterior.PatternColor = tse.Interior.PatternColor;
                     // Pattern is set after PatternColor and only when a pattern colour is set, so

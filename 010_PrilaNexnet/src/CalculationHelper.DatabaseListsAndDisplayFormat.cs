@@ -546,17 +546,16 @@ namespace PrilaNex.net
                 Interior sourceInterior = Interior(sourceCell);
                 try
                 {
-                    // -4142 is the value this code treats as having no fill. In that case the
-                    // target's colour is left unchanged. Each property is copied in its own try,
-                    // so one failure does not skip the other.
-                    if ((int)(sourceInterior.ColorIndex) != -4142)
+                    // With no fill on the source, the target's colour is left unchanged. Each
+                    // property is copied in its own try, so one failure does not skip the other.
+                    if ((int)(sourceInterior.ColorIndex) != (int)XlColorIndex.xlColorIndexNone)
                         targetInterior.Color = sourceInterior.Color;
                 }
                 catch { }
 
                 try
                 {
-                    if ((int)(sourceInterior.PatternColorIndex) != -4142)
+                    if ((int)(sourceInterior.PatternColorIndex) != (int)XlColorIndex.xlColorIndexNone)
                     {
                         targetInterior.PatternColor = sourceInterior.PatternColor;
                         targetInterior.Pattern = sourceInterior.Pattern;

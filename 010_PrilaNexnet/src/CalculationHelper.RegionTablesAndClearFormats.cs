@@ -306,9 +306,9 @@ namespace PrilaNex.net
                 object interiorColorIndex = srcInterior.ColorIndex;
                 try
                 {
-                    // ColorIndex is DBNull when the source has mixed values, and -4142 means no
-                    // fill. In both cases the target fill is left as it is.
-                    if (interiorColorIndex != (object)System.DBNull.Value && (int)interiorColorIndex != -4142)
+                    // ColorIndex is DBNull when the source has mixed values. With mixed values or
+                    // no fill, the target fill is left as it is.
+                    if (interiorColorIndex != (object)System.DBNull.Value && (int)interiorColorIndex != (int)XlColorIndex.xlColorIndexNone)
                     {
                         interior.Color = srcInterior.Color;
                     }
@@ -319,7 +319,7 @@ namespace PrilaNex.net
                     object colorIndex = srcInterior.PatternColorIndex;
                     // Pattern and pattern color are copied only when the source pattern has a real
                     // color.
-                    if (colorIndex != (object)System.DBNull.Value && (int)colorIndex != -4142)
+                    if (colorIndex != (object)System.DBNull.Value && (int)colorIndex != (int)XlColorIndex.xlColorIndexNone)
                     {
                         interior.PatternColor = srcInterior.PatternColor;
                         interior.Pattern = srcInterior.Pattern;
@@ -349,21 +349,21 @@ namespace PrilaNex.net
                 object fontColorIndex = srcFont.ColorIndex;
                 try
                 {
-                    // An automatic (-4105) or mixed font color is not copied. Nor is the color
+                    // An automatic or mixed font color is not copied. Nor is the color
                     // copied when isColorNumberFormat reports that the number format sets its own
                     // color, since that format would override the font.
-                    if (fontColorIndex != (object)System.DBNull.Value && (int)fontColorIndex != -4105 && !isColorNumberFormat(srcNumFormat))
+                    if (fontColorIndex != (object)System.DBNull.Value && (int)fontColorIndex != (int)XlColorIndex.xlColorIndexAutomatic && !isColorNumberFormat(srcNumFormat))
                     {
                         font.Color = srcFont.Color;
                     }
                 }
                 catch { }
 
-                // An underline of -4142 means none, so the target's underline is kept.
+                // With no underline on the source, the target's underline is kept.
                 object fontUnderline = srcFont.Underline;
                 try
                 {
-                    if (fontUnderline != (object)System.DBNull.Value && (int)fontUnderline != -4142)
+                    if (fontUnderline != (object)System.DBNull.Value && (int)fontUnderline != (int)XlUnderlineStyle.xlUnderlineStyleNone)
                     {
                         font.Underline = fontUnderline;
                     }
@@ -439,9 +439,9 @@ namespace PrilaNex.net
                         Microsoft.Office.Interop.Excel.Border target = rng.Borders[brdrIndex];
                         try
                         {
-                            // An automatic (-4105) border color is not copied, so only the line
+                            // An automatic border color is not copied, so only the line
                             // style and weight are applied.
-                            if ((int)srcBorder.ColorIndex != -4105)
+                            if ((int)srcBorder.ColorIndex != (int)XlColorIndex.xlColorIndexAutomatic)
                             {
                                 target.Color = srcBorder.Color;
                             }
@@ -466,7 +466,7 @@ namespace PrilaNex.net
                         Microsoft.Office.Interop.Excel.Border target = rng.Borders[brdrIndex];
                         try
                         {
-                            if ((int)srcBorder.ColorIndex != -4105)
+                            if ((int)srcBorder.ColorIndex != (int)XlColorIndex.xlColorIndexAutomatic)
                             {
                                 target.Color = srcBorder.Color;
                             }
@@ -490,7 +490,7 @@ namespace PrilaNex.net
                     // from the right and bottom edges of the neighbouring columns and rows.
                     try
                     {
-                        if ((int)srcBorder.ColorIndex != -4105)
+                        if ((int)srcBorder.ColorIndex != (int)XlColorIndex.xlColorIndexAutomatic)
                         {
                             targetBorder.Color = srcBorder.Color;
                         }
