@@ -290,14 +290,14 @@ namespace PrilaNex.net
                 var application = (Excel.Application)ExcelDnaUtil.Application;
                 Excel.Worksheet worksheet = null;
                 ErrorCode errorCode = GetWorksheet(application, sheetName, out worksheet);
-                if (errorCode != 0)
+                if (errorCode != ErrorCode.Success)
                     return errorCode;
                 using (new SheetSelectionHelper(worksheet))
                 {
                     Excel.Range range = null;
                     // Callers pass zero-based row and column; Excel ranges are one-based.
                     errorCode = GetRange(worksheet, row + 1, col + 1, 1, 1, out range);
-                    if (errorCode != 0)
+                    if (errorCode != ErrorCode.Success)
                         return errorCode;
 
                     // Dirty forces a recalculation of that cell; otherwise arrays are re-entered
@@ -333,7 +333,7 @@ namespace PrilaNex.net
                 var application = (Excel.Application)ExcelDnaUtil.Application;
                 Excel.Worksheet worksheet = null;
                 ErrorCode errorCode = GetActiveWorksheet(application, out worksheet);
-                if (errorCode != 0)
+                if (errorCode != ErrorCode.Success)
                     return errorCode;
 
                 Excel.Range range = null;
@@ -342,14 +342,14 @@ namespace PrilaNex.net
                 if (height == 0 && width == 0)
                 {
                     errorCode = GetRange(worksheet, row + 1, col + 1, 1, 1, out range);
-                    if (errorCode != 0)
+                    if (errorCode != ErrorCode.Success)
                         return errorCode;
                     range.Formula = formula;
                 }
                 else
                 {
                     errorCode = GetRange(worksheet, row + 1, col + 1, height, width, out range);
-                    if (errorCode != 0)
+                    if (errorCode != ErrorCode.Success)
                         return errorCode;
                     ArrayHelpers.SetArrayFormula(range, formula, false, false);
                 }

@@ -185,7 +185,7 @@ namespace PrilaNex.net
                 // Row and column come in zero-based and Excel ranges are one-based, so both are
                 // shifted by one.
                 var error = GetRange(activeSheet, row + 1, col + 1, 1, 1, out cell);
-                if (error != 0)
+                if (error != ErrorCode.Success)
                     return error;
 
                 FunctionContextBase.UpdateFormulaInfoName(cell, false, false, null);
@@ -209,7 +209,7 @@ namespace PrilaNex.net
                 ExcelApp excelApp = ExcelDnaUtil.Application as ExcelApp;
                 Range range = null;
                 var error = GetRange(excelApp.ActiveWorkbook, sheetName, area, out range);
-                if (error != 0)
+                if (error != ErrorCode.Success)
                     return error;
 
                 if (isArray == 0)
@@ -278,7 +278,7 @@ namespace PrilaNex.net
                 // Writes into the active sheet, not a named one; indices are zero-based like in
                 // SetFormulaName.
                 var error = GetRange(excelApp.ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet, row + 1, col + 1, 1, 1, out cell);
-                if (error != 0)
+                if (error != ErrorCode.Success)
                     return error;
 
                 // Value2 stores the text as a constant, not as a formula.
