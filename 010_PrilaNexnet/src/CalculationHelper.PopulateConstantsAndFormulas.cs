@@ -190,28 +190,28 @@ namespace PrilaNex.net
 
             // Starting After the last cell makes Find wrap around and return the first match from
             // the top of the range.
-            object last_cell = range[rowCount, columnCount];
+            object lastCell = range[rowCount, columnCount];
 
-            Range next_cell = range.Find(What: "=", After: last_cell, LookIn: XlFindLookIn.xlFormulas,
+            Range foundCell = range.Find(What: "=", After: lastCell, LookIn: XlFindLookIn.xlFormulas,
                                             LookAt: XlLookAt.xlPart, SearchOrder: XlSearchOrder.xlByColumns,
                                             SearchDirection: XlSearchDirection.xlNext, MatchCase: false, SearchFormat: false) as Range;
 
-            if (next_cell == null)
+            if (foundCell == null)
                 return;
 
             // The first match's address ends the outer loop once FindNext wraps back to it.
-            string next_cell_address = next_cell.Address[System.Type.Missing, System.Type.Missing, XlReferenceStyle.xlA1,
+            string firstFoundAddress = foundCell.Address[System.Type.Missing, System.Type.Missing, XlReferenceStyle.xlA1,
                                                             System.Type.Missing, System.Type.Missing];
 
             do
             {
-                int startRow = (int)next_cell.Row;
-                int column = (int)next_cell.Column;
+                int startRow = foundCell.Row;
+                int column = foundCell.Column;
 
                 // The block holds at most 256 rows starting at the found cell and stops at the
                 // last row of range. Example: range rows 1..1000, found at row 900 gives min(101,
                 // 256) = 101 rows.
-                Range largeFormulaArea = next_cell.Resize[Math.Min(firstRow + rowCount - startRow, 256), System.Type.Missing];
+                Range largeFormulaArea = foundCell.Resize[Math.Min(firstRow + rowCount - startRow, 256), System.Type.Missing];
 
                 bool hasArrayInArea = HasAnyArray(largeFormulaArea);
 
@@ -221,17 +221,17 @@ namespace PrilaNex.net
 
                 string formula = null;
 
-                object valueOfWicket = largeFormulaArea.Value2;
+                object blockValues = largeFormulaArea.Value2;
                 int row = startRow;
 
                 int indexFrom = 1;
                 int indexTo = 1;
 
-                string singleStringValue = valueOfWicket as string;
-                object[,] multiStringValue = valueOfWicket as object[,];
-                object[,] secondStringValue = null;
+                string valueText = blockValues as string;
+                object[,] blockValueArray = blockValues as object[,];
+                object[,] blockFormulas = null;
 
-                if (multiStringValue == null)
+                if (blockValueArray == null)
                 {
                     formula = GetSingleCellFormula(largeFormulaArea);
                 }
@@ -240,30 +240,30 @@ namespace PrilaNex.net
                     // Value2 is a 1-based 2-D array for a multi-cell block. indexFrom starts one
                     // below and is raised before each use, so the loop runs rows 1..indexTo.
                     indexFrom = 0;
-                    indexTo = multiStringValue.GetUpperBound(0);
+                    indexTo = blockValueArray.GetUpperBound(0);
 
                     try
                     {
                         // Reading all formulas at once may fail; the loop then reads them one cell
                         // at a time.
-                        secondStringValue = largeFormulaArea.Formula as object[,];
+                        blockFormulas = largeFormulaArea.Formula as object[,];
                     }
                     catch { }
                 }
 
                 do
                 {
-                    if (multiStringValue != null)
+                    if (blockValueArray != null)
                     {
                         ++indexFrom;
                         row = startRow + indexFrom - 1;
 
-                        if (secondStringValue == null)
+                        if (blockFormulas == null)
                             formula = (string)CalculationHelper.GetSingleCellFormula(largeFormulaArea.Cells[indexFrom, 1]);
                         else
-                            formula = secondStringValue[indexFrom, 1] as string;
+                            formula = blockFormulas[indexFrom, 1] as string;
 
-                        singleStringValue = multiStringValue[indexFrom, 1] as string;
+                        valueText = blockValueArray[indexFrom, 1] as string;
                     }
 
                     if (!string.IsNullOrEmpty(formula) && formula.StartsWith("="))
@@ -271,7 +271,7 @@ namespace PrilaNex.net
                         Range targetCell = null;
                         // A text value that equals its formula text may be plain text starting
                         // with '=', so Has_Formula decides.
-                        if (formula == singleStringValue)
+                        if (formula == valueText)
                         {
                             // The value equals the formula text: the cell may only hold text, so go on only if it really has a formula.
                             targetCell = largeFormulaArea[indexFrom, 1];
@@ -345,10 +345,10 @@ namespace PrilaNex.net
                 // already read are not found again.
                 largeFormulaArea = range[Math.Min(row - firstRow + 1, rowCount), column - firstColumn + 1];
 
-                next_cell = range.FindNext(largeFormulaArea);
+                foundCell = range.FindNext(largeFormulaArea);
             }
-            while (next_cell.Address[System.Type.Missing, System.Type.Missing, XlReferenceStyle.xlA1,
-                                System.Type.Missing, System.Type.Missing] != next_cell_address);
+            while (foundCell.Address[System.Type.Missing, System.Type.Missing, XlReferenceStyle.xlA1,
+                                System.Type.Missing, System.Type.Missing] != firstFoundAddress);
         }
 		#endregion Populate Formuls
 
