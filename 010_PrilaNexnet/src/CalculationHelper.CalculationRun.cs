@@ -19,27 +19,27 @@ namespace PrilaNex.net
             // cheaper path sends each formula as a single cell with zero size.
             bool hasMerged = HasAnyArray(block) || !false.Equals(block.MergeCells);
             int br = brStart, bc = bcStart;
-            int rDelta = 1, cDelta = 1, rDelta2 = 1, cDelta2 = 1;
-            string f1 = null, f2 = null;
-            object[,] blockF1 = null, blockF2 = null;
-            // Value2 of a single cell is a scalar, of a multi-cell block a one-based object[,]; f1
-            // holds the value so it can be compared with the formula text.
+            int rDelta = 1, cDelta = 1, lastRowIndex = 1, lastColIndex = 1;
+            string valueText = null, formula = null;
+            object[,] blockValueArray = null, blockFormulas = null;
+            // Value2 of a single cell is a scalar, of a multi-cell block a one-based object[,];
+            // valueText holds the value so it can be compared with the formula text.
             var blockValue = block.Value2;
-            f1 = blockValue as string;
-            blockF1 = blockValue as object[,];
+            valueText = blockValue as string;
+            blockValueArray = blockValue as object[,];
 
-            if (blockF1 != null)
+            if (blockValueArray != null)
             {
                 // Starts one below the lower bound because the loop increments before use; with a
                 // lower bound of 1 the first row handled is 1, and br then equals brStart.
-                rDelta = blockF1.GetLowerBound(0) - 1;
-                rDelta2 = blockF1.GetUpperBound(0);
-                cDelta2 = blockF1.GetUpperBound(1);
+                rDelta = blockValueArray.GetLowerBound(0) - 1;
+                lastRowIndex = blockValueArray.GetUpperBound(0);
+                lastColIndex = blockValueArray.GetUpperBound(1);
                 try
                 {
-                    // Reading Formula for the whole block can throw; blockF2 stays null and each
-                    // cell's formula is then read one at a time.
-                    blockF2 = block.Formula as object[,];
+                    // Reading Formula for the whole block can throw; blockFormulas stays null and
+                    // each cell's formula is then read one at a time.
+                    blockFormulas = block.Formula as object[,];
                 }
                 catch { }
                 // The loops break only after handling the upper bound, so each block is assumed to
@@ -47,42 +47,42 @@ namespace PrilaNex.net
                 for (; ; )
                 {
                     rDelta += 1;
-                    br = brStart + rDelta - blockF1.GetLowerBound(0);
-                    cDelta = blockF1.GetLowerBound(1) - 1;
+                    br = brStart + rDelta - blockValueArray.GetLowerBound(0);
+                    cDelta = blockValueArray.GetLowerBound(1) - 1;
                     for (; ; )
                     {
                         cDelta += 1;
-                        bc = bcStart + cDelta - blockF1.GetLowerBound(1);
-                        if (blockF2 == null)
-                            f2 = GetSingleCellFormula(block[rDelta, cDelta]);
+                        bc = bcStart + cDelta - blockValueArray.GetLowerBound(1);
+                        if (blockFormulas == null)
+                            formula = GetSingleCellFormula(block[rDelta, cDelta]);
                         else
-                            f2 = blockF2[rDelta, cDelta] as string;
-                        f1 = blockF1[rDelta, cDelta] as string;
-                        PopulateFormulaInCell(sheetName, handlerPtr, worksheetAddress, block, hasMerged, rDelta, cDelta, br, bc, f1, f2);
-                        if (cDelta >= cDelta2) break;
+                            formula = blockFormulas[rDelta, cDelta] as string;
+                        valueText = blockValueArray[rDelta, cDelta] as string;
+                        PopulateFormulaInCell(sheetName, handlerPtr, worksheetAddress, block, hasMerged, rDelta, cDelta, br, bc, valueText, formula);
+                        if (cDelta >= lastColIndex) break;
                     }
-                    if (rDelta >= rDelta2) break;
+                    if (rDelta >= lastRowIndex) break;
                 }
 
             }
             else
             {
-                f2 = GetSingleCellFormula(block);
-                PopulateFormulaInCell(sheetName, handlerPtr, worksheetAddress, block, hasMerged, rDelta, cDelta, br, bc, f1, f2);
+                formula = GetSingleCellFormula(block);
+                PopulateFormulaInCell(sheetName, handlerPtr, worksheetAddress, block, hasMerged, rDelta, cDelta, br, bc, valueText, formula);
             }
         }
 
-        private static void PopulateFormulaInCell(string sheetName, IntPtr handlerPtr, IntPtr worksheetAddress, Excel.Range block, bool hasMerged, int rDelta, int cDelta, int br, int bc, string f1, string f2)
+        private static void PopulateFormulaInCell(string sheetName, IntPtr handlerPtr, IntPtr worksheetAddress, Excel.Range block, bool hasMerged, int rDelta, int cDelta, int br, int bc, string valueText, string formula)
         {
             // Only text starting with "=" is treated as a formula; constants and empty cells are
             // not sent.
-            if (string.IsNullOrEmpty(f2) || !f2.StartsWith("="))
+            if (string.IsNullOrEmpty(formula) || !formula.StartsWith("="))
                 return;
 
             Excel.Range cellInBlock = null;
             // When value and formula text are equal the cell may hold text that merely looks like
             // a formula, so Has_Formula confirms it before sending.
-            if (f2 == f1)
+            if (formula == valueText)
             {
                 cellInBlock = block[rDelta, cDelta];
                 if (!Has_Formula(cellInBlock))
@@ -126,15 +126,15 @@ namespace PrilaNex.net
                         // height and width; other cells of the merge area are skipped.
                         if (oMergeArea.Row == br && oMergeArea.Column == bc)
                         {
-                            CalculationHandler._setCellFormula(handlerPtr, worksheetAddress, br - 1, bc - 1, oMergeArea.Rows.Count, oMergeArea.Columns.Count, f2, 1);
+                            CalculationHandler._setCellFormula(handlerPtr, worksheetAddress, br - 1, bc - 1, oMergeArea.Rows.Count, oMergeArea.Columns.Count, formula, 1);
                         }
                     }
                     else
-                        CalculationHandler._setCellFormula(handlerPtr, worksheetAddress, br - 1, bc - 1, 0, 0, f2, 0);
+                        CalculationHandler._setCellFormula(handlerPtr, worksheetAddress, br - 1, bc - 1, 0, 0, formula, 0);
                 }
             }
             else
-                CalculationHandler._setCellFormula(handlerPtr, worksheetAddress, br - 1, bc - 1, 0, 0, f2, 0);
+                CalculationHandler._setCellFormula(handlerPtr, worksheetAddress, br - 1, bc - 1, 0, 0, formula, 0);
         }
 
         private static void PopulateFormulas2007(string sheetName, IntPtr handlerPtr, IntPtr worksheetAddress, Excel.Range range)
@@ -326,7 +326,7 @@ namespace PrilaNex.net
         {
             // IsCalculating is raised so the add-in's own event handlers ignore this write, and
             // the previous value is always restored in finally.
-            var storage = ExcelEventHandlers.IsCalculating;
+            var wasCalculating = ExcelEventHandlers.IsCalculating;
             ExcelEventHandlers.IsCalculating = true;
             try
             {
@@ -363,7 +363,7 @@ namespace PrilaNex.net
             }
             finally
             {
-                ExcelEventHandlers.IsCalculating = storage;
+                ExcelEventHandlers.IsCalculating = wasCalculating;
             }
         }
 
@@ -409,8 +409,8 @@ namespace PrilaNex.net
                     {
                         // The list is taken before closing so the Workbooks collection is not
                         // enumerated while it changes; the active book is kept by name.
-                        foreach (Excel.Workbook workbook1 in application.Workbooks.Cast<Excel.Workbook>().Where(o => o.Name != name).ToList())
-                            ((Excel._Workbook)workbook1).Close(Type.Missing, Type.Missing, Type.Missing);
+                        foreach (Excel.Workbook otherWorkbook in application.Workbooks.Cast<Excel.Workbook>().Where(o => o.Name != name).ToList())
+                            ((Excel._Workbook)otherWorkbook).Close(Type.Missing, Type.Missing, Type.Missing);
                     }
                 }
 
@@ -471,12 +471,12 @@ namespace PrilaNex.net
             }
             catch { }
 
-            var cpOld = DataFunctions.ConnectionProvider;
+            var oldProvider = DataFunctions.ConnectionProvider;
             DataFunctions.ConnectionProvider = new ConnectionProvider(null, connStringPath, ftpPath, amazonS3Path, azureBlobPath, httpSessionsPath, activeDirPath);
 
             // State from the previous provider is carried over so a rebuilt provider keeps
             // existing connections.
-            DataFunctions.ConnectionProvider.CopyFromOldProvider(cpOld);
+            DataFunctions.ConnectionProvider.CopyFromOldProvider(oldProvider);
             CalculationLog.CancelAction = DataFunctions.ConnectionProvider.CancelCurrentCommand;
         }
 
