@@ -32,7 +32,7 @@ namespace PrilaNex.net
                 Dictionary<string, XlSheetVisibility> hiddenSheets = new Dictionary<string, XlSheetVisibility>();
                 var activeSheet = oldBook.ActiveSheet;
                 string activeSheetName = activeSheet.Name;
-                dynamic master = null;
+                dynamic cloneBook = null;
                 try
                 {
                     int count = 0;
@@ -81,7 +81,7 @@ namespace PrilaNex.net
                     CopySelectedSheets(excelApp);
                     // The copied sheets land in a new workbook that becomes active, so the active
                     // workbook right after the copy is the clone.
-                    master = excelApp.ActiveWorkbook;
+                    cloneBook = excelApp.ActiveWorkbook;
                 }
                 catch
                 {
@@ -99,8 +99,8 @@ namespace PrilaNex.net
                         oldBook.Sheets[sheet.Key].Visible = sheet.Value;
                     }
 
-                    if (master != null)
-                        master.Activate();
+                    if (cloneBook != null)
+                        cloneBook.Activate();
                 }
                 return ErrorCode.Success;
             }
@@ -147,13 +147,13 @@ namespace PrilaNex.net
                 }
 
                 string newBook = bookName;
-                int count1 = 1;
+                int copyNumber = 1;
                 // Open workbooks are compared by full path ignoring case; "Book.xlsx" becomes
                 // "Book(1).xlsx", then "Book(2).xlsx", until no open workbook has that path.
                 while (allBooks.Contains(newBook))
                 {
-                    newBook = Path.Combine(Path.GetDirectoryName(bookName), Path.GetFileNameWithoutExtension(bookName) + "(" + count1 + ")" + Path.GetExtension(bookName));
-                    ++count1;
+                    newBook = Path.Combine(Path.GetDirectoryName(bookName), Path.GetFileNameWithoutExtension(bookName) + "(" + copyNumber + ")" + Path.GetExtension(bookName));
+                    ++copyNumber;
                 }
 
                 // A file left on disk under the chosen name is deleted so a later save there
