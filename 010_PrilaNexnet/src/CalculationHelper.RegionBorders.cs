@@ -30,36 +30,36 @@ namespace PrilaNex.net
             if (borderList[index].Count == 1)
             {
                 Range rangeSourceSingle;
-                Range sourceRange;
+                Range targetRange;
                 if (index == 0)
                 {
                     rangeSourceSingle = worksheetSource.Cells[startRowSource + borderList[index][0] + 1, startColSource + 1];
-                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, endRowTarget - startRowTarget + 1, 1, out sourceRange);
+                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, endRowTarget - startRowTarget + 1, 1, out targetRange);
                 }
                 else if (index == 1)
                 {
                     rangeSourceSingle = worksheetSource.Cells[startRowSource + 1, startColSource + borderList[index][0] + 1];
-                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, 1, endColTarget - startColTarget + 1, out sourceRange);
+                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, 1, endColTarget - startColTarget + 1, out targetRange);
                 }
                 else if (index == 2)
                 {
                     rangeSourceSingle = worksheetSource.Cells[startRowSource + borderList[index][0] + 1, endColSource + 1];
-                    GetRange(worksheetTarget, startRowTarget + 1, endColTarget + 1, endRowTarget - startRowTarget + 1, 1, out sourceRange);
+                    GetRange(worksheetTarget, startRowTarget + 1, endColTarget + 1, endRowTarget - startRowTarget + 1, 1, out targetRange);
                 }
                 else
                 {
                     rangeSourceSingle = worksheetSource.Cells[endRowSource + 1, startColSource + borderList[index][0] + 1];
-                    GetRange(worksheetTarget, endRowTarget + 1, startColTarget + 1, 1, endColTarget - startColTarget + 1, out sourceRange);
+                    GetRange(worksheetTarget, endRowTarget + 1, startColTarget + 1, 1, endColTarget - startColTarget + 1, out targetRange);
                 }
                 // With hasDisplayFormat set, one condition spans the whole range; otherwise a
                 // separate condition is created for each cell.
                 if (hasDisplayFormat)
                 {
-                    ModifyBorderPropertyHelper(rangeSourceSingle, GetNewFormatCondition(sourceRange, formulaCell, null), index);
+                    ModifyBorderPropertyHelper(rangeSourceSingle, GetNewFormatCondition(targetRange, formulaCell, null), index);
                 }
                 else
                 {
-                    foreach (Range range in sourceRange)
+                    foreach (Range range in targetRange)
                     {
                         ModifyBorderPropertyHelper(rangeSourceSingle, GetNewFormatCondition(range, formulaCell, null), index);
                     }
@@ -73,7 +73,7 @@ namespace PrilaNex.net
                     {
                         // Accelerate modifying borders
                         Range rangeSource;
-                        Range sourceRange;
+                        Range targetRange;
                         int beginRow, targetLength;
                         if (index == 0 || index == 2)
                         {
@@ -85,12 +85,12 @@ namespace PrilaNex.net
                             if (index == 0)
                             {
                                 rangeSource = worksheetSource.Cells[startRowSource + borderList[index][j] + 1, startColSource + 1];
-                                GetRange(worksheetTarget, beginRow, startColTarget + 1, targetLength, 1, out sourceRange);
+                                GetRange(worksheetTarget, beginRow, startColTarget + 1, targetLength, 1, out targetRange);
                             }
                             else
                             {
                                 rangeSource = worksheetSource.Cells[startRowSource + borderList[index][j] + 1, endColSource + 1];
-                                GetRange(worksheetTarget, beginRow, endColTarget + 1, targetLength, 1, out sourceRange);
+                                GetRange(worksheetTarget, beginRow, endColTarget + 1, targetLength, 1, out targetRange);
                             }
                         }
                         else
@@ -101,21 +101,21 @@ namespace PrilaNex.net
                             if (index == 1)
                             {
                                 rangeSource = worksheetSource.Cells[startRowSource + 1, startColSource + borderList[index][j] + 1];
-                                GetRange(worksheetTarget, startRowTarget + 1, beginRow, 1, targetLength, out sourceRange);
+                                GetRange(worksheetTarget, startRowTarget + 1, beginRow, 1, targetLength, out targetRange);
                             }
                             else
                             {
                                 rangeSource = worksheetSource.Cells[endRowSource + 1, startColSource + borderList[index][j] + 1];
-                                GetRange(worksheetTarget, endRowTarget + 1, beginRow, 1, targetLength, out sourceRange);
+                                GetRange(worksheetTarget, endRowTarget + 1, beginRow, 1, targetLength, out targetRange);
                             }
                         }
                         if (hasDisplayFormat)
                         {
-                            ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(sourceRange, formulaCell, null), index);
+                            ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(targetRange, formulaCell, null), index);
                         }
                         else
                         {
-                            foreach (Range range in sourceRange)
+                            foreach (Range range in targetRange)
                             {
                                 ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(range, formulaCell, null), index);
                             }
@@ -129,7 +129,7 @@ namespace PrilaNex.net
                     for (int j = 0; j < borderList[index].Count; j++)
                     {
                         Range rangeSource;
-                        Range sourceRange;
+                        Range targetRange;
                         int beginRow, targetLength;
                         if (index == 0 || index == 2)
                         {
@@ -138,12 +138,12 @@ namespace PrilaNex.net
                             if (index == 0)
                             {
                                 rangeSource = worksheetSource.Cells[startRowSource + borderList[index][j] + 1, startColSource + 1];
-                                GetRange(worksheetTarget, beginRow, startColTarget + 1, targetLength, 1, out sourceRange);
+                                GetRange(worksheetTarget, beginRow, startColTarget + 1, targetLength, 1, out targetRange);
                             }
                             else
                             {
                                 rangeSource = worksheetSource.Cells[startRowSource + borderList[index][j] + 1, endColSource + 1];
-                                GetRange(worksheetTarget, beginRow, endColTarget + 1, targetLength, 1, out sourceRange);
+                                GetRange(worksheetTarget, beginRow, endColTarget + 1, targetLength, 1, out targetRange);
                             }
                             // A run that would pass the last target row is cut to end on it.
                             // Setting j to Count makes this the final run.
@@ -154,7 +154,7 @@ namespace PrilaNex.net
                             }
                             // The range is rebuilt after the trimming, so the clamped length is
                             // the one applied.
-                            GetRange(worksheetTarget, beginRow, index == 0 ? startColTarget + 1 : endColTarget + 1, targetLength, 1, out sourceRange);
+                            GetRange(worksheetTarget, beginRow, index == 0 ? startColTarget + 1 : endColTarget + 1, targetLength, 1, out targetRange);
                         }
                         else
                         {
@@ -163,12 +163,12 @@ namespace PrilaNex.net
                             if (index == 1)
                             {
                                 rangeSource = worksheetSource.Cells[startRowSource + 1, startColSource + borderList[index][j] + 1];
-                                GetRange(worksheetTarget, startRowTarget + 1, beginRow, 1, targetLength, out sourceRange);
+                                GetRange(worksheetTarget, startRowTarget + 1, beginRow, 1, targetLength, out targetRange);
                             }
                             else
                             {
                                 rangeSource = worksheetSource.Cells[endRowSource + 1, startColSource + borderList[index][j] + 1];
-                                GetRange(worksheetTarget, endRowTarget + 1, beginRow, 1, targetLength, out sourceRange);
+                                GetRange(worksheetTarget, endRowTarget + 1, beginRow, 1, targetLength, out targetRange);
                             }
                             // Columns are trimmed the same way, and the range is rebuilt on the
                             // next line.
@@ -177,15 +177,15 @@ namespace PrilaNex.net
                                 targetLength = endColTarget - beginRow + 2;
                                 j = borderList[index].Count;
                             }
-                            GetRange(worksheetTarget, index == 1 ? startRowTarget + 1 : endRowTarget + 1, beginRow, 1, targetLength, out sourceRange);
+                            GetRange(worksheetTarget, index == 1 ? startRowTarget + 1 : endRowTarget + 1, beginRow, 1, targetLength, out targetRange);
                         }
                         if (hasDisplayFormat)
                         {
-                            ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(sourceRange, formulaCell, null), index);
+                            ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(targetRange, formulaCell, null), index);
                         }
                         else
                         {
-                            foreach (Range range in sourceRange)
+                            foreach (Range range in targetRange)
                             {
                                 ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(range, formulaCell, null), index);
                             }
@@ -255,22 +255,22 @@ namespace PrilaNex.net
             if (borderList[index].Count == 1)
             {
                 Range rangeSource = worksheetSource.Cells[startRowSource + 1, startColSource + 1];
-                Range sourceRange;
+                Range targetRange;
                 if (index == 4)
                 {
-                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, endRowTarget - startRowTarget + 1, endColTarget - startColTarget, out sourceRange);
+                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, endRowTarget - startRowTarget + 1, endColTarget - startColTarget, out targetRange);
                 }
                 else
                 {
-                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, endRowTarget - startRowTarget, endColTarget - startColTarget + 1, out sourceRange);
+                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, endRowTarget - startRowTarget, endColTarget - startColTarget + 1, out targetRange);
                 }
                 if (hasDisplayFormat)
                 {
-                    ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(sourceRange, formulaCell, null), index);
+                    ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(targetRange, formulaCell, null), index);
                 }
                 else
                 {
-                    foreach (Range range in sourceRange)
+                    foreach (Range range in targetRange)
                     {
                         ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(range, formulaCell, null), index);
                     }
@@ -282,7 +282,7 @@ namespace PrilaNex.net
                 for (int j = 0; j < borderList[index].Count; j++)
                 {
                     Range rangeSource;
-                    Range sourceRange;
+                    Range targetRange;
                     if (index == 4)
                     {
                         rangeSource = worksheetSource.Cells[startRowSource + 1, startColSource + borderList[4][j] + 1];
@@ -302,7 +302,7 @@ namespace PrilaNex.net
                             }
                             length = endColTarget - startRow + 1;
                         }
-                        GetRange(worksheetTarget, startRowTarget + 1, startRow, endRowTarget - startRowTarget + 1, length, out sourceRange);
+                        GetRange(worksheetTarget, startRowTarget + 1, startRow, endRowTarget - startRowTarget + 1, length, out targetRange);
                     }
                     else
                     {
@@ -319,15 +319,15 @@ namespace PrilaNex.net
                             }
                             length = endRowTarget - startRow + 1;
                         }
-                        GetRange(worksheetTarget, startRow, startColTarget + 1, length, endColTarget - startColTarget + 1, out sourceRange);
+                        GetRange(worksheetTarget, startRow, startColTarget + 1, length, endColTarget - startColTarget + 1, out targetRange);
                     }
                     if (hasDisplayFormat)
                     {
-                        ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(sourceRange, formulaCell, null), index);
+                        ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(targetRange, formulaCell, null), index);
                     }
                     else
                     {
-                        foreach (Range range in sourceRange)
+                        foreach (Range range in targetRange)
                         {
                             ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(range, formulaCell, null), index);
                         }
@@ -340,7 +340,7 @@ namespace PrilaNex.net
             {
                 for (int j = 0; j < borderList[index].Count; j++)
                 {
-                    Range rangeSource, sourceRange;
+                    Range rangeSource, targetRange;
                     if (index == 4)
                     {
                         rangeSource = worksheetSource.Cells[startRowSource + 1, startColSource + borderList[4][j] + 1];
@@ -359,7 +359,7 @@ namespace PrilaNex.net
                         {
                             break;
                         }
-                        GetRange(worksheetTarget, startRowTarget + 1, startRow, endRowTarget - startRowTarget + 1, length, out sourceRange);
+                        GetRange(worksheetTarget, startRowTarget + 1, startRow, endRowTarget - startRowTarget + 1, length, out targetRange);
                     }
                     else
                     {
@@ -376,15 +376,15 @@ namespace PrilaNex.net
                         {
                             break;
                         }
-                        GetRange(worksheetTarget, startRow, startColTarget + 1, length, endColTarget - startColTarget + 1, out sourceRange);
+                        GetRange(worksheetTarget, startRow, startColTarget + 1, length, endColTarget - startColTarget + 1, out targetRange);
                     }
                     if (hasDisplayFormat)
                     {
-                        ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(sourceRange, formulaCell, null), index);
+                        ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(targetRange, formulaCell, null), index);
                     }
                     else
                     {
-                        foreach (Range range in sourceRange)
+                        foreach (Range range in targetRange)
                         {
                             ModifyBorderPropertyHelper(rangeSource, GetNewFormatCondition(range, formulaCell, null), index);
                         }
@@ -455,39 +455,39 @@ namespace PrilaNex.net
                     //只有一个单元格
                     Range srcRange = worksheetSource.Cells[startRowSource + 1, startColSource + 1];
 
-                    Range sourceRangeTop;
+                    Range targetLeftColumn;
                     // The index passed below decides which edge is styled. Index 0 goes on the
                     // first target column, 2 on the last column, 1 on the first row and 3 on the
                     // last row.
-                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, endRowTarget - startRowTarget + 1, 1, out sourceRangeTop);
-                    Range sourceRangeRight;
-                    GetRange(worksheetTarget, startRowTarget + 1, endColTarget + 1, endRowTarget - startRowTarget + 1, 1, out sourceRangeRight);
-                    Range sourceRangeLeft;
-                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, 1, endColTarget - startColTarget + 1, out sourceRangeLeft);
-                    Range sourceRangeBottom;
-                    GetRange(worksheetTarget, endRowTarget + 1, startColTarget + 1, 1, endColTarget - startColTarget + 1, out sourceRangeBottom);
+                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, endRowTarget - startRowTarget + 1, 1, out targetLeftColumn);
+                    Range targetRightColumn;
+                    GetRange(worksheetTarget, startRowTarget + 1, endColTarget + 1, endRowTarget - startRowTarget + 1, 1, out targetRightColumn);
+                    Range targetTopRow;
+                    GetRange(worksheetTarget, startRowTarget + 1, startColTarget + 1, 1, endColTarget - startColTarget + 1, out targetTopRow);
+                    Range targetBottomRow;
+                    GetRange(worksheetTarget, endRowTarget + 1, startColTarget + 1, 1, endColTarget - startColTarget + 1, out targetBottomRow);
                     if (hasDisplayFormat)
                     {
-                        ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(sourceRangeTop, formulaCell, null), 0);
-                        ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(sourceRangeRight, formulaCell, null), 2);
-                        ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(sourceRangeLeft, formulaCell, null), 1);
-                        ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(sourceRangeBottom, formulaCell, null), 3);
+                        ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(targetLeftColumn, formulaCell, null), 0);
+                        ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(targetRightColumn, formulaCell, null), 2);
+                        ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(targetTopRow, formulaCell, null), 1);
+                        ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(targetBottomRow, formulaCell, null), 3);
                     }
                     else
                     {
-                        foreach (Range range in sourceRangeTop)
+                        foreach (Range range in targetLeftColumn)
                         {
                             ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(range, formulaCell, null), 0);
                         }
-                        foreach (Range range in sourceRangeRight)
+                        foreach (Range range in targetRightColumn)
                         {
                             ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(range, formulaCell, null), 2);
                         }
-                        foreach (Range range in sourceRangeLeft)
+                        foreach (Range range in targetTopRow)
                         {
                             ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(range, formulaCell, null), 1);
                         }
-                        foreach (Range range in sourceRangeBottom)
+                        foreach (Range range in targetBottomRow)
                         {
                             ModifyBorderPropertyHelper(srcRange, GetNewFormatCondition(range, formulaCell, null), 3);
                         }
