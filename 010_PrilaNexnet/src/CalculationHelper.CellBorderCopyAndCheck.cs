@@ -5,9 +5,9 @@ namespace PrilaNex.net {
         /// It copies all the border properties received from the source cell.
         /// </summary>
         /// <param name="sourceCell">Excel cell whose border needs to be captured.</param>
-        /// <param name="targetCell">Formatting rule that receives the border.</param>
+        /// <param name="targetFormat">Formatting rule that receives the border.</param>
         /// <param name="index">Specifies which border of the cell is being processed.</param>
-        private static void ModifyBorderPropertyHelper(Microsoft.Office.Interop.Excel.Range sourceCell, Microsoft.Office.Interop.Excel.FormatCondition targetCell, int index) {
+        private static void ModifyBorderPropertyHelper(Microsoft.Office.Interop.Excel.Range sourceCell, Microsoft.Office.Interop.Excel.FormatCondition targetFormat, int index) {
             Microsoft.Office.Interop.Excel.XlBordersIndex edge;
             // Index 0 maps to left, 1 to top, and both 2 and 4 map to right. Every other value,
             // including 3, 5 and negatives, falls through to bottom.
@@ -19,9 +19,9 @@ namespace PrilaNex.net {
                 edge = Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeRight;
             else
                 edge = Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom;
-            Microsoft.Office.Interop.Excel.Border border1 = Borders(sourceCell)[edge];
-            Microsoft.Office.Interop.Excel.Border border2 = getBorderTarget(targetCell.Borders, edge);
-            CopyBorderProperties(border1, border2);
+            Microsoft.Office.Interop.Excel.Border sourceBorder = Borders(sourceCell)[edge];
+            Microsoft.Office.Interop.Excel.Border targetBorder = getBorderTarget(targetFormat.Borders, edge);
+            CopyBorderProperties(sourceBorder, targetBorder);
         }
 
         /// <summary>
