@@ -21,8 +21,8 @@ namespace PrilaNex.net
                 .Append(start == 1 ? "<" : ">=").Append(start == 1 ? stripeSize : otherStripeSize);
             string conditionFormula = sb.ToString();
             // The first rule carries the band's fill and font. The rules below carry only borders.
-            FormatCondition fc = GetNewFormatCondition(targetRange, formulaCell, conditionFormula);
-            CopyFontInteriorHelper(tse, fc);
+            FormatCondition bandFormat = GetNewFormatCondition(targetRange, formulaCell, conditionFormula);
+            CopyFontInteriorHelper(tse, bandFormat);
             sb.Clear();
 
 
@@ -34,24 +34,24 @@ namespace PrilaNex.net
 
             sb.Append("AND(").Append(conditionFormula).Append(",")
                 .Append("COLUMN(").Append(targetRange.Cells[1, 1].Address[false, false]).Append(")=");
-            string c = sb.ToString();
+            string bandInColumnPrefix = sb.ToString();
             // The left edge applies only to banded cells in the first column of the range.
-            string notColSummary = c + $"{col})";
+            string firstColumnCondition = bandInColumnPrefix + $"{col})";
             // The right edge applies only to banded cells in the last column of the range.
-            string notColSummary2 = c + $"{col + colCount - 1})";
+            string lastColumnCondition = bandInColumnPrefix + $"{col + colCount - 1})";
             sb.Clear();
-            FormatCondition fc2 = GetNewFormatCondition(targetRange, formulaCell, notColSummary);
-            CopyBordersHelper(tse, fc2, 0);
-            FormatCondition fc3 = GetNewFormatCondition(targetRange, formulaCell, notColSummary2);
-            CopyBordersHelper(tse, fc3, 2);
+            FormatCondition firstColumnFormat = GetNewFormatCondition(targetRange, formulaCell, firstColumnCondition);
+            CopyBordersHelper(tse, firstColumnFormat, 0);
+            FormatCondition lastColumnFormat = GetNewFormatCondition(targetRange, formulaCell, lastColumnCondition);
+            CopyBordersHelper(tse, lastColumnFormat, 2);
 
 
             // conditional setup for the inner sides of the columns
             sb.Append("AND(").Append(conditionFormula).Append(",")
                 .Append("NOT(COLUMN(").Append(targetRange.Cells[1, 1].Address[false, false]).Append(")=").Append(col + colCount - 1).Append("))");
-            string s2 = sb.ToString();
-            FormatCondition fc4 = GetNewFormatCondition(targetRange, formulaCell, s2);
-            CopyBordersHelper(tse, fc4, 4);
+            string innerColumnsCondition = sb.ToString();
+            FormatCondition innerColumnsFormat = GetNewFormatCondition(targetRange, formulaCell, innerColumnsCondition);
+            CopyBordersHelper(tse, innerColumnsFormat, 4);
 
             sb.Clear();
 
@@ -71,12 +71,12 @@ namespace PrilaNex.net
 
             // Every row of the band except the last gets the inner horizontal border at its
             // bottom. With stripeSize 1, nothing matches.
-            string conditionFormula3 = subFormula + "<" + (stripeSize - 1);
+            string innerRowsCondition = subFormula + "<" + (stripeSize - 1);
             FormatCondition firstRow = GetNewFormatCondition(targetRange, formulaCell, topConditionFormula);
             CopyBordersHelper(tse, firstRow, 1);
             FormatCondition lastRow = GetNewFormatCondition(targetRange, formulaCell, bottomConditionFormula);
             CopyBordersHelper(tse, lastRow, 3);
-            FormatCondition middleRows = GetNewFormatCondition(targetRange, formulaCell, conditionFormula3);
+            FormatCondition middleRows = GetNewFormatCondition(targetRange, formulaCell, innerRowsCondition);
             CopyBordersHelper(tse, middleRows, 5);
         }
 
@@ -133,16 +133,16 @@ namespace PrilaNex.net
             else
                 borderInfoTblStyleSource = XlBordersIndex.xlEdgeBottom;
 
-            XlBordersIndex index1;
+            XlBordersIndex styleBorderIndex;
             // Inner borders are read from the style's inside border, but they are drawn on the
             // right or bottom edge of each cell.
             if (index == 4)
-                index1 = XlBordersIndex.xlInsideVertical;
+                styleBorderIndex = XlBordersIndex.xlInsideVertical;
             else if (index == 5)
-                index1 = XlBordersIndex.xlInsideHorizontal;
+                styleBorderIndex = XlBordersIndex.xlInsideHorizontal;
             else
-                index1 = borderInfoTblStyleSource;
-            Border borderInfoTblStyle = tse.Borders[index1];      // This is the border information coming from the original table style (which has the border formatting we want to recreate)
+                styleBorderIndex = borderInfoTblStyleSource;
+            Border borderInfoTblStyle = tse.Borders[styleBorderIndex];      // This is the border information coming from the original table style (which has the border formatting we want to recreate)
             Border borderTarget = getBorderTarget(fcBorders, borderInfoTblStyleSource);
             CopyBorderProperties(borderInfoTblStyle, borderTarget);
         }
