@@ -20,7 +20,7 @@ namespace PrilaNex.net
             var columnCount = formatRange.Columns.Count;
             // The address has no $ signs, so each formula below shifts with every cell the
             // condition covers.
-            dynamic fr = formatRange.Cells[1, 1].Address[false, false];
+            dynamic firstCellAddress = formatRange.Cells[1, 1].Address[false, false];
 
             // formulas for first and last column/row based on the range
             if (rowCount == 1)
@@ -36,7 +36,7 @@ namespace PrilaNex.net
 
                 // Excludes the last row, so the inner borders fall only between rows. For a range
                 // starting at row 5 with 4 rows, the formula is NOT(ROW(B5)=8).
-                string formula = "NOT(ROW(" + fr + ")=" + (firstRow + rowCount - 1) + ")";
+                string formula = "NOT(ROW(" + firstCellAddress + ")=" + (firstRow + rowCount - 1) + ")";
                 FormatCondition fc1 = GetNewFormatCondition(formatRange, formulaCell, formula);
                 CopyBordersHelper(tse, fc1, 5);
             }
@@ -52,7 +52,7 @@ namespace PrilaNex.net
                 CopyBordersHelper(tse, GetNewFormatCondition(formatRange.Columns[columnCount, Type.Missing], formulaCell), 2);
 
                 // Excludes the last column in the same way, giving borders only between columns.
-                string formula = "NOT(COLUMN(" + fr + ")=" + (firstColumn + columnCount - 1) + ")";
+                string formula = "NOT(COLUMN(" + firstCellAddress + ")=" + (firstColumn + columnCount - 1) + ")";
                 FormatCondition fc1 = GetNewFormatCondition(formatRange, formulaCell, formula);
                 CopyBordersHelper(tse, fc1, 4);
             }
