@@ -17,8 +17,7 @@ namespace PrilaNex.net
                 Microsoft.Office.Interop.Excel.Workbook wb = ((Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application).ActiveWorkbook;
                 // The workbook-level name is made sure to exist before any formatting is applied.
                 CreateFormatName(wb);
-                string formulaAdr = formulaAddress;
-                GetFormulaCell(formulaAdr, sheetNameTarget);
+                GetFormulaCell(formulaAddress, sheetNameTarget);
                 var workSheet = default(Microsoft.Office.Interop.Excel.Worksheet);
                 var errCode = GetWorksheet(wb, sheetNameTarget, out workSheet);
                 if (errCode != ErrorCode.Success)
