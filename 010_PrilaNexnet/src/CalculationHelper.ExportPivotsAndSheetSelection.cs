@@ -35,10 +35,10 @@ namespace PrilaNex.net
                                     // The address is cut after its last single quote, so a quoted
                                     // sheet prefix like 'Name'!A1:B2 becomes !A1:B2; an unquoted
                                     // source keeps its full text.
-                                    var lastDotIdx = source.LastIndexOf(@"'");
-                                    if (lastDotIdx != -1)
+                                    var lastQuoteIdx = source.LastIndexOf(@"'");
+                                    if (lastQuoteIdx != -1)
                                     {
-                                        source = source.Substring(lastDotIdx + 1);
+                                        source = source.Substring(lastQuoteIdx + 1);
                                     }
                                     source = source.Replace("=", "");
                                     // Only sources that the external check does not report as 1
