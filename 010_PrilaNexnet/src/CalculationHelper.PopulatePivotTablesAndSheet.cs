@@ -292,7 +292,7 @@ namespace PrilaNex.net
                         cropped = true;
                     }
 
-                    // SKCELL-1137: Prevent populating entire usedRange unless we need to
+                    // Prevent populating entire usedRange unless we need to
                     if (cropped)
                     {
                         // Cropping rows alone leaves endCol at -1 and cropping columns alone
