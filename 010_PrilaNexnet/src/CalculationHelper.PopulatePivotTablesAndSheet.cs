@@ -55,7 +55,7 @@ namespace PrilaNex.net
                                 sourceRangeFormula = String.Format("OFFSET({0}, 1, 0, ROWS({0}) - 1)", sourceRangeFormula);
                                 functionBuilder.Append(sourceRangeFormula);
 
-                                var dic = new Dictionary<string, string>();
+                                var dataCellByHeader = new Dictionary<string, string>();
                                 string prefix = null;
                                 // A sheet prefix is added only when the pivot sits on a different
                                 // sheet from its data, so references on the same sheet stay
@@ -76,18 +76,18 @@ namespace PrilaNex.net
                                     // overwrites the earlier one.
                                     object header = range.Value2;
                                     if (header != null)
-                                        dic[Convert.ToString(header)] = value;
+                                        dataCellByHeader[Convert.ToString(header)] = value;
                                 }
 
                                 // Fields whose name matches no source header are left out, with no
                                 // error raised.
                                 foreach (PivotField pf in p.RowFields)
                                 {
-                                    if (dic.ContainsKey(pf.Name))
+                                    if (dataCellByHeader.ContainsKey(pf.Name))
                                     {
                                         functionBuilder.Append(",");
                                         functionBuilder.Append("PivotRowsBy.SK(");
-                                        functionBuilder.Append(dic[pf.Name]);
+                                        functionBuilder.Append(dataCellByHeader[pf.Name]);
                                         functionBuilder.Append(",");
                                         functionBuilder.Append(StringUtils.AsQuoted(pf.Name));
                                         functionBuilder.Append(")");
@@ -95,11 +95,11 @@ namespace PrilaNex.net
                                 }
                                 foreach (PivotField pf in p.ColumnFields)
                                 {
-                                    if (dic.ContainsKey(pf.Name))
+                                    if (dataCellByHeader.ContainsKey(pf.Name))
                                     {
                                         functionBuilder.Append(",");
                                         functionBuilder.Append("PivotColumnsBy.SK(");
-                                        functionBuilder.Append(dic[pf.Name]);
+                                        functionBuilder.Append(dataCellByHeader[pf.Name]);
                                         functionBuilder.Append(",");
                                         functionBuilder.Append(StringUtils.AsQuoted(pf.Name));
                                         functionBuilder.Append(")");
@@ -113,7 +113,7 @@ namespace PrilaNex.net
                                     // Data fields are matched by SourceName, because their Name is
                                     // the caption, such as "Sum of X", and not the header. The
                                     // counter i writes a comma only between emitted aggregates.
-                                    if (dic.ContainsKey(pf.SourceName))
+                                    if (dataCellByHeader.ContainsKey(pf.SourceName))
                                     {
                                         if (i++ != 0)
                                             functionBuilder.Append(",");
@@ -186,7 +186,7 @@ namespace PrilaNex.net
 
                                         if (bracketsCount != 0)
                                         {
-                                            functionBuilder.Append(dic[pf.SourceName]);
+                                            functionBuilder.Append(dataCellByHeader[pf.SourceName]);
                                             for (int j = 0; j < bracketsCount; j++)
                                                 functionBuilder.Append(")");
                                         }
