@@ -338,7 +338,7 @@ namespace PrilaNex.net
         [System.Diagnostics.DebuggerNonUserCode]
         public static Range SpecialCells(Microsoft.Office.Interop.Excel.Range ur, XlCellType cellType)
         {
-            bool b = ExcelEventHandlers.IsCalculating;
+            bool wasCalculating = ExcelEventHandlers.IsCalculating;
             // The flag is kept raised while SpecialCells runs and put back to its earlier value
             // afterwards, so nested calls keep the outer state.
             ExcelEventHandlers.IsCalculating = true;
@@ -354,7 +354,7 @@ namespace PrilaNex.net
             }
             finally
             {
-                ExcelEventHandlers.IsCalculating = b;
+                ExcelEventHandlers.IsCalculating = wasCalculating;
             }
         }
 
