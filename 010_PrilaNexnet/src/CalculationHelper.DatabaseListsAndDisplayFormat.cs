@@ -257,7 +257,7 @@ namespace PrilaNex.net
                     select r["RestrictionDefault"] as string is string temp && temp != "" ? temp : r["RestrictionName"] as string
                 ).ToArray();
 
-                metaTables = (connection.Connection as DbConnection).GetSchema("Tables");
+                metaTables = connection.Connection.GetSchema("Tables");
                 // If the restriction names do not match real columns, common column names are
                 // tried instead: first TABLE_SCHEMA, then the ODBC spelling TABLE_SCHEM.
                 if (columnNames.Any(n => !metaTables.Columns.Contains(n)))
