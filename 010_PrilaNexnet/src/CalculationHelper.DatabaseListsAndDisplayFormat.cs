@@ -293,9 +293,9 @@ namespace PrilaNex.net
                 {
                     if (StringUtils.EqualsI(connection.Factory.GetType().Name, DatabaseConnectorInfo.Oracle.FactoryClassName))
                     {
-                        DbCommand cmd2 = internalConnection.CreateCommand();
-                        cmd2.CommandText = "select OWNER, SYNONYM_NAME from ALL_SYNONYMS where TABLE_OWNER not in (" + string.Join(",", oracleSystemOwners.Select(o => "'" + o + "'")) + ")";
-                        using (DbDataReader r = cmd2.ExecuteReader())
+                        DbCommand synonymsCommand = internalConnection.CreateCommand();
+                        synonymsCommand.CommandText = "select OWNER, SYNONYM_NAME from ALL_SYNONYMS where TABLE_OWNER not in (" + string.Join(",", oracleSystemOwners.Select(o => "'" + o + "'")) + ")";
+                        using (DbDataReader r = synonymsCommand.ExecuteReader())
                         {
                             while (r.Read())
                                 results.Add((r.GetString(0), r.GetString(1)));
