@@ -47,56 +47,56 @@ namespace PrilaNex.net
                 {
                     // Widens the used range to whole rows and columns, so conditions that apply
                     // anywhere in those rows or columns are reached.
-                    var rr = sheet.UsedRange.EntireRow.EntireColumn;
-                    XL.FormatConditions fos = rr.FormatConditions;
-                    if (fos == null) continue;
-                    var count = fos.Count;
-                    List<int> linksToRemove = new List<int>();
+                    var wholeRowsAndColumns = sheet.UsedRange.EntireRow.EntireColumn;
+                    XL.FormatConditions conditions = wholeRowsAndColumns.FormatConditions;
+                    if (conditions == null) continue;
+                    var count = conditions.Count;
+                    List<int> markedIndices = new List<int>();
                     // FormatConditions is 1-based, so i runs from 1 to Count inclusive.
                     for (int i = 1; i <= count; i++)
                     {
-                        var fo = fos[i] as XL.FormatCondition;
-                        if (fo != null)
+                        var condition = conditions[i] as XL.FormatCondition;
+                        if (condition != null)
                         {
                             try
                             {
-                                var formula = fo.Formula1;
+                                var formula = condition.Formula1;
                                 // Only conditions whose formula begins with the marker prefix,
                                 // compared case-insensitively, are converted into fixed
                                 // formatting.
                                 if (!string.IsNullOrEmpty(formula) &&
                                       formula.StartsWith(formatFormula, StringComparison.CurrentCultureIgnoreCase))
-                                    linksToRemove.Add(i);
+                                    markedIndices.Add(i);
                             }
                             catch
                             {
                                 // A condition whose Formula1 cannot be read is treated as marked
                                 // too, so it is copied and removed along with the marker-based
                                 // ones.
-                                linksToRemove.Add(i);
+                                markedIndices.Add(i);
                             }
                         }
                     }
 
                     // Walks the marked indices from last to first, so copying formats reads each
                     // condition while the collection still holds it at its original 1-based index.
-                    for (int i = linksToRemove.Count; i > 0; i--)
+                    for (int i = markedIndices.Count; i > 0; i--)
                     {
-                        CopyFormatToTarget(fos[linksToRemove[i - 1]].Interior, fos[linksToRemove[i - 1]].NumberFormat, fos[linksToRemove[i - 1]].Font, fos[linksToRemove[i - 1]].Borders, fos[linksToRemove[i - 1]].AppliesTo);
+                        CopyFormatToTarget(conditions[markedIndices[i - 1]].Interior, conditions[markedIndices[i - 1]].NumberFormat, conditions[markedIndices[i - 1]].Font, conditions[markedIndices[i - 1]].Borders, conditions[markedIndices[i - 1]].AppliesTo);
                     }
                     // When every condition is marked, the whole collection is deleted in one call
                     // instead of one by one.
-                    if (linksToRemove.Count == count)
-                        fos.Delete();
+                    if (markedIndices.Count == count)
+                        conditions.Delete();
                     else
                     {
-                        for (int i = 0; i < linksToRemove.Count; i++)
+                        for (int i = 0; i < markedIndices.Count; i++)
                         {
                             // Each earlier Delete shifts later conditions down by one, so the i-th
                             // removal subtracts i. For example, marked indices 2 and 5 are deleted
                             // as 2, then 5 - 1 = 4.
-                            var fo = fos[linksToRemove[i] - i] as XL.FormatCondition;
-                            fo.Delete();
+                            var condition = conditions[markedIndices[i] - i] as XL.FormatCondition;
+                            condition.Delete();
 
 
                         }
