@@ -131,17 +131,17 @@ namespace PrilaNex.net
             {
                 int count = range.Columns.Count;
                 // get second row in range
-                var nf = (range.Cells[2, 1] as Excel.Range).Resize[range.Rows.Count - 1, 1];
+                var followingCells = (range.Cells[2, 1] as Excel.Range).Resize[range.Rows.Count - 1, 1];
 
                 for (int i = 0; i < count; i++)
                 {
                     if (i > 0)
                     {
                         first = first.Cells[1, 2] as Excel.Range;
-                        nf = nf.Offset[0, 1];
+                        followingCells = followingCells.Offset[0, 1];
                     }
                     // we need to guard against "expanding format"
-                    nf.NumberFormat = first.NumberFormat;
+                    followingCells.NumberFormat = first.NumberFormat;
                 }
             }
             else if (dir == 1) // vertical
@@ -150,17 +150,17 @@ namespace PrilaNex.net
                 // row. The range needs at least 2 columns.
                 int count = range.Rows.Count;
                 // get second column in range
-                var nf = (range.Cells[1, 2] as Excel.Range).Resize[1, range.Columns.Count - 1];
+                var followingCells = (range.Cells[1, 2] as Excel.Range).Resize[1, range.Columns.Count - 1];
 
                 for (int i = 0; i < count; i++)
                 {
                     if (i > 0)
                     {
                         first = first.Cells[2, 1] as Excel.Range;
-                        nf = nf.Offset[1, 0];
+                        followingCells = followingCells.Offset[1, 0];
                     }
                     // we need to guard against "expanding format"
-                    nf.NumberFormat = first.NumberFormat;
+                    followingCells.NumberFormat = first.NumberFormat;
                 }
             }
             else if (dir == 2) // cross
