@@ -24,8 +24,8 @@ namespace PrilaNex.net
                 {
                     return errCode;
                 }
-                var rngCheck = default(Microsoft.Office.Interop.Excel.Range);
-                GetRange(workSheet, targetArea, out rngCheck);
+                var tableRange = default(Microsoft.Office.Interop.Excel.Range);
+                GetRange(workSheet, targetArea, out tableRange);
                 Microsoft.Office.Interop.Excel.TableStyle tablStyl;
                 bool blnBandedColumns;
                 bool blnBandedRows;
@@ -85,7 +85,7 @@ namespace PrilaNex.net
                 // Elements are applied in a fixed order: whole table, then stripes, then first and
                 // last column, header and total row. Later calls write over the same cells, so the
                 // more specific elements win, much as they do in a real table.
-                if (tablElemntWholeTable.HasFormat) CopyStyleElement(tablElemntWholeTable, rngCheck);
+                if (tablElemntWholeTable.HasFormat) CopyStyleElement(tablElemntWholeTable, tableRange);
 
                 if (blnBandedColumns)
                 {
@@ -98,18 +98,18 @@ namespace PrilaNex.net
                     // firstCS + 1. Each call also receives the other stripe's size as the gap
                     // between its own repeats. With sizes 1 and 2, the first stripe starts at 1
                     // and skips 2, and the second starts at 2 and skips 1.
-                    if (tablElemntFirstColumnStripe.HasFormat) CopyColumnStripes(tablElemntFirstColumnStripe, rngCheck, 1, secondCS);
-                    if (tablElemntSecondColumnStripe.HasFormat) CopyColumnStripes(tablElemntSecondColumnStripe, rngCheck, firstCS + 1, firstCS);
+                    if (tablElemntFirstColumnStripe.HasFormat) CopyColumnStripes(tablElemntFirstColumnStripe, tableRange, 1, secondCS);
+                    if (tablElemntSecondColumnStripe.HasFormat) CopyColumnStripes(tablElemntSecondColumnStripe, tableRange, firstCS + 1, firstCS);
                 }
 
                 if (blnBandedRows)
                 {
-                    var rows = rngCheck;
+                    var rows = tableRange;
                     // With a header, banding starts on the second row so the header is not
                     // striped. A single-row region is banded as a whole.
-                    if (blnHeader && rngCheck.Rows.Count > 1)
+                    if (blnHeader && tableRange.Rows.Count > 1)
                     {
-                        rows = rngCheck.Cells[2, 1].Resize(rngCheck.Rows.Count - 1, rngCheck.Columns.Count);
+                        rows = tableRange.Cells[2, 1].Resize(tableRange.Rows.Count - 1, tableRange.Columns.Count);
                     }
 
                     // Missing row stripe elements count as size 1, as with the column stripes.
@@ -120,18 +120,18 @@ namespace PrilaNex.net
                     if (tablElemntSecondRowStripe.HasFormat) CopyRowStripes(tablElemntSecondRowStripe, rows, firstRS + 1, firstRS);
                 }
 
-                if (blnLastColumn && tablElemntLastColumn.HasFormat) CopyStyleElement(tablElemntLastColumn, rngCheck.Columns[rngCheck.Columns.Count]);
-                if (blnFirstColumn && tablElemntFirstColumn.HasFormat) CopyStyleElement(tablElemntFirstColumn, rngCheck.Columns[1]);
+                if (blnLastColumn && tablElemntLastColumn.HasFormat) CopyStyleElement(tablElemntLastColumn, tableRange.Columns[tableRange.Columns.Count]);
+                if (blnFirstColumn && tablElemntFirstColumn.HasFormat) CopyStyleElement(tablElemntFirstColumn, tableRange.Columns[1]);
                 // A one-row region never gets the header format, so that row is not treated as
                 // both header and body.
-                if (blnHeader && rngCheck.Rows.Count > 1 && tablElemntHeaderRow.HasFormat) CopyStyleElement(tablElemntHeaderRow, rngCheck.Rows[1]);
+                if (blnHeader && tableRange.Rows.Count > 1 && tablElemntHeaderRow.HasFormat) CopyStyleElement(tablElemntHeaderRow, tableRange.Rows[1]);
                 if (blnTotal)
                 {
                     // A total row needs at least one row that is not the header: more than two
                     // rows with a header, or more than one row without.
-                    if ((blnHeader && rngCheck.Rows.Count > 2) || (!blnHeader && rngCheck.Rows.Count > 1))
+                    if ((blnHeader && tableRange.Rows.Count > 2) || (!blnHeader && tableRange.Rows.Count > 1))
                     {
-                        if (tablElemntTotalRow.HasFormat) CopyStyleElement(tablElemntTotalRow, rngCheck.Rows[rngCheck.Rows.Count]);
+                        if (tablElemntTotalRow.HasFormat) CopyStyleElement(tablElemntTotalRow, tableRange.Rows[tableRange.Rows.Count]);
                     }
                 }
                 return ErrorCode.Success;
