@@ -333,11 +333,11 @@ namespace PrilaNex.net
         {
             return Execute(() =>
             {
-                // When upload is true, the destination is a local path, resolved for write or
+                // When download is true, the destination is a local path, resolved for write or
                 // placed in a temp folder, and the source goes to the client as given. When it is
                 // false, the source is resolved locally for read and the destination goes as
                 // given.
-                var upload = uploadInt == 0; // Else download
+                var download = uploadInt == 0; // Else upload
                 if (destinationFolder != null)
                 {
                     // The trailing separator is trimmed so the join at 336 does not double it. For
@@ -367,13 +367,13 @@ namespace PrilaNex.net
                 catch (Exception e)
                 {
                     Logger.LogException(LogSeverity.Error, e, "Failed to connect to ftp: " + name);
-                    ReportStatus(argsPtr, upload ? -123016 : -122016, "Connection to the FTP server '" + name + "' failed");
+                    ReportStatus(argsPtr, download ? -123016 : -122016, "Connection to the FTP server '" + name + "' failed");
                     return;
                 }
 
                 if (client == null)
                 {
-                    ReportStatus(argsPtr, upload ? -123015 : -122015, "Connection " + name + " config not found in ftpConnections.config");
+                    ReportStatus(argsPtr, download ? -123015 : -122015, "Connection " + name + " config not found in ftpConnections.config");
                     return;
                 }
 
@@ -390,28 +390,28 @@ namespace PrilaNex.net
                         }
                         else
                         {
-                            destination = destinationFolder + (upload ? "\\" : "/") + Path.GetFileName(sourcePath);
+                            destination = destinationFolder + (download ? "\\" : "/") + Path.GetFileName(sourcePath);
                         }
 
                         if (sourcePath == string.Empty)
                         {
                             result.SetArrayCellValue(i, 0, ErrorType.Na.ToErrorWrapper());
-                            ReportStatus(argsPtr, upload ? -123009 : -122009, "Source path should not be empty");
+                            ReportStatus(argsPtr, download ? -123009 : -122009, "Source path should not be empty");
                             continue;
                         }
 
                         // This row has no destination from the folder or the destination range. If
-                        // it is not an upload, or a destination range was given, its destination
-                        // cell is echoed back as the result, for example a blank or an error. An
-                        // upload with no destination range at all falls through to a temp file.
-                        if (destination == null && (!upload || hasDestinationInput))
+                        // it is not a download, or a destination range was given, its destination
+                        // cell is echoed back as the result, for example a blank or an error. A
+                        // download with no destination range at all falls through to a temp file.
+                        if (destination == null && (!download || hasDestinationInput))
                         {
                             result.SetArrayCellValue(i, 0, destinationInput[hasDestinationInput ? i : 0, 0]);
                             continue;
                         }
 
                         bool generateUniqueFileNameForDownload = false;
-                        if (string.IsNullOrEmpty(destination) && upload)
+                        if (string.IsNullOrEmpty(destination) && download)
                         {
                             var tempDirectory = Path.Combine(tempFilePath, Guid.NewGuid().ToString("N"));
                             Directory.CreateDirectory(tempDirectory);
@@ -419,7 +419,7 @@ namespace PrilaNex.net
                             destination = Path.Combine(tempDirectory, fileName);
                             generateUniqueFileNameForDownload = true;
                         }
-                        // This is only reachable when upload is false, because the upload case was
+                        // This is only reachable when download is false, because the download case was
                         // filled in just above. That is why only the -122010 code is used.
                         if (destination == string.Empty)
                         {
@@ -428,8 +428,8 @@ namespace PrilaNex.net
                             continue;
                         }
 
-                        string resolvedSourcePath = upload ? sourcePath : PrilaNexNative._resolveFilePath(argsPtr, sourcePath, FileAccessPurpose.Read, 0);
-                        string resolvedDestinationPath = upload && !generateUniqueFileNameForDownload ? PrilaNexNative._resolveFilePath(argsPtr, destination, FileAccessPurpose.Write, 0) : destination;
+                        string resolvedSourcePath = download ? sourcePath : PrilaNexNative._resolveFilePath(argsPtr, sourcePath, FileAccessPurpose.Read, 0);
+                        string resolvedDestinationPath = download && !generateUniqueFileNameForDownload ? PrilaNexNative._resolveFilePath(argsPtr, destination, FileAccessPurpose.Write, 0) : destination;
                         bool? sourceExists = null;
                         bool? destinationCreated = null;
                         var isDestinationExists = false;
@@ -438,7 +438,7 @@ namespace PrilaNex.net
                             // Out arguments write straight into these locals, so any flags
                             // TransferFile set before throwing are still visible in the catch
                             // below. A flag that was never assigned stays null.
-                            client.TransferFile(resolvedSourcePath, resolvedDestinationPath, upload, overwrite, ConnectionProvider.CancellationToken, out sourceExists, out destinationCreated, out isDestinationExists);
+                            client.TransferFile(resolvedSourcePath, resolvedDestinationPath, download, overwrite, ConnectionProvider.CancellationToken, out sourceExists, out destinationCreated, out isDestinationExists);
                         }
                         catch (Exception e)
                         {
@@ -447,7 +447,7 @@ namespace PrilaNex.net
                             // transfer started and then stopped.
                             if (sourceExists == false)
                             {
-                                ReportStatus(argsPtr, upload ? -123011 : - 122011, $"Source {StructuredMessage.FilePath(sourcePath)} could not be opened.\r\n{e.Message}");
+                                ReportStatus(argsPtr, download ? -123011 : - 122011, $"Source {StructuredMessage.FilePath(sourcePath)} could not be opened.\r\n{e.Message}");
                                 result.SetArrayCellValue(i, 0, ErrorType.Na.ToErrorWrapper());
                                 continue;
                             }
@@ -455,20 +455,20 @@ namespace PrilaNex.net
                             {
                                 if (isDestinationExists)
                                 {
-                                    ReportStatus(argsPtr, upload ? -123013 : 122013, $"Destination {StructuredMessage.FilePath(destination)} already exists");
+                                    ReportStatus(argsPtr, download ? -123013 : 122013, $"Destination {StructuredMessage.FilePath(destination)} already exists");
                                     // An existing destination is still returned as the result,
                                     // since a file is present at that path.
                                     result.SetArrayCellValue(i, 0, destination);
                                 }
                                 else
                                 {
-                                    ReportStatus(argsPtr, upload ? -123012 : - 122012, $"Destination {StructuredMessage.FilePath(destination)} could not be created\r\n{e.Message}");
+                                    ReportStatus(argsPtr, download ? -123012 : - 122012, $"Destination {StructuredMessage.FilePath(destination)} could not be created\r\n{e.Message}");
                                     result.SetArrayCellValue(i, 0, ErrorType.Na.ToErrorWrapper());
                                 }
                                 continue;
                             }
 
-                            ReportStatus(argsPtr, upload ? -123014 : -122014, $"File upload for source {StructuredMessage.FilePath(sourcePath)} to {StructuredMessage.FilePath(destination)} was initiated but could not complete");
+                            ReportStatus(argsPtr, download ? -123014 : -122014, $"File upload for source {StructuredMessage.FilePath(sourcePath)} to {StructuredMessage.FilePath(destination)} was initiated but could not complete");
                             result.SetArrayCellValue(i, 0, ErrorType.Na.ToErrorWrapper());
                             continue;
                         }
