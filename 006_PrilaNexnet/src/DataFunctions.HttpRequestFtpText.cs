@@ -340,7 +340,7 @@ namespace PrilaNex.net
                 var download = uploadInt == 0; // Else upload
                 if (destinationFolder != null)
                 {
-                    // The trailing separator is trimmed so the join at 336 does not double it. For
+                    // The trailing separator is trimmed so the join below does not double it. For
                     // example "out\" plus "a.csv" gives "out\a.csv".
                     destinationFolder = destinationFolder.RemoveSuffix("/").RemoveSuffix("\\");
                 }
@@ -506,8 +506,8 @@ namespace PrilaNex.net
                 var indexOfInvalidFields = new List<int>();
 
                 // A foreach over a 2-D array walks it row by row. The running index therefore
-                // equals a result column only when fields is a single row, which is the width used
-                // at 515 and 523.
+                // equals a result column only when fields is a single row: the result below is
+                // fields.GetLength(1) columns wide.
                 foreach (object item in fields)
                 {
                     indexOfOtherColumns++;
