@@ -224,18 +224,17 @@ namespace PrilaNex.net
                                     }
                                     int mainWidth = template.Width;
                                     int mainHeight = template.Height;
-                                    // Here right holds the word's scaled left edge and left its
-                                    // scaled right edge. The tests below therefore keep only words
-                                    // lying strictly between tableLeft and tableRight.
-                                    double right = mainWord.Left * mainWidth / mainPage.Width;
-                                    double left = mainWord.Right * mainWidth / mainPage.Width;
+                                    // The tests below keep only words lying strictly between
+                                    // tableLeft and tableRight.
+                                    double left = mainWord.Left * mainWidth / mainPage.Width;
+                                    double right = mainWord.Right * mainWidth / mainPage.Width;
                                     double top = mainWord.Top * mainHeight / mainPage.Height;
                                     double bottom = mainWord.Baseline * mainHeight / mainPage.Height;
 
 
                                     if (j == i)
                                     {
-                                        if (right > tableLeft && left < tableRight && top > top2)
+                                        if (left > tableLeft && right < tableRight && top > top2)
                                         {
                                             // On the start page, text must be below top2. It is
                                             // bounded by bottom2 when the table ends on this page,
@@ -257,7 +256,7 @@ namespace PrilaNex.net
                                     {
                                         // On the end page, text must be below the header and above
                                         // bottom2.
-                                        if (right > tableLeft && left < tableRight && bottom < bottom2 && top > template.HeaderSize)
+                                        if (left > tableLeft && right < tableRight && bottom < bottom2 && top > template.HeaderSize)
                                         {
                                             for (int k = (int)Math.Round(top); k <= Math.Round(bottom); k++)
                                             {
@@ -269,7 +268,7 @@ namespace PrilaNex.net
                                     {
                                         // Pages between start and end use the full body, between
                                         // header and footer.
-                                        if (right > tableLeft && left < tableRight && top > template.HeaderSize && bottom < mainHeight - template.FooterSize)
+                                        if (left > tableLeft && right < tableRight && top > template.HeaderSize && bottom < mainHeight - template.FooterSize)
                                         {
                                             for (int k = (int)Math.Round(top); k <= Math.Round(bottom); k++)
                                             {
@@ -456,16 +455,16 @@ namespace PrilaNex.net
                     continue;
                 }
                 {
-                    double mainRight = mainWord.Left * width / page.Width;
-                    double mainLeft = mainWord.Right * width / page.Width;
+                    double mainLeft = mainWord.Left * width / page.Width;
+                    double mainRight = mainWord.Right * width / page.Width;
                     double mainTop = mainWord.Top * height / page.Height;
                     double mainBottom = mainWord.Baseline * height / page.Height;
-                    double x_overlap = Math.Max(0, Math.Min(mainLeft, point.X + maskedArea.X + maskedArea.Width) - Math.Max(mainRight, point.X + maskedArea.X));
+                    double x_overlap = Math.Max(0, Math.Min(mainRight, point.X + maskedArea.X + maskedArea.Width) - Math.Max(mainLeft, point.X + maskedArea.X));
                     double y_overlap = Math.Max(0, Math.Min(mainBottom, point.Y + maskedArea.Y + maskedArea.Height) - Math.Max(mainTop, point.Y + maskedArea.Y));
                     double mainIntersectionArea = x_overlap * y_overlap;
                     // A zero-size word has zero overlap too, so r is NaN and the word is never
                     // taken.
-                    double mainWordArea = (mainLeft - mainRight) * (mainBottom - mainTop);
+                    double mainWordArea = (mainRight - mainLeft) * (mainBottom - mainTop);
                     double r = mainIntersectionArea / mainWordArea;
                     // A word is taken only if more than 90% of its box lies in the area shifted by
                     // point. Words are joined with single spaces in page.Words order.
