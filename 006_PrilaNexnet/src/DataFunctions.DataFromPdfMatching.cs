@@ -32,23 +32,23 @@ namespace PrilaNex.net
                 variableAreasInEndMask = template.Template2.Variables.Select(v => v.Area).ToList();
             }
             int currentRow = row;
-            int numCol = 0;
+            int tableCount = 0;
             for (int i = minPage; i <= maxPage; i++)
             {
                 string pageFile = Path.Combine(tempFolder, "Page" + i + ".png");
                 // Page images are named Page{n}.png with n starting at 1, while data.Pages is
                 // indexed from 0.
-                PdfImagePoint[] resultStart = PdfImageAnalyzer.MatchTemplate(pageFile, Path.Combine(configFolder, "Template1.png"), variableAreas.ToArray());
+                PdfImagePoint[] startMatches = PdfImageAnalyzer.MatchTemplate(pageFile, Path.Combine(configFolder, "Template1.png"), variableAreas.ToArray());
                 // A null MatchAccuracy requires a score of at least 1. Candidates are kept in
                 // ascending Points order, and each must also pass the word check against the
                 // sample.
-                List<PdfImagePoint> resultStart1 = resultStart.Where(r => r.Max >= (template.MatchAccuracy ?? 1)).OrderBy(r => r.Points).ToList();
-                List<PdfImagePoint> resultStart2 = new List<PdfImagePoint>();
-                foreach (PdfImagePoint startPoint in resultStart1)
+                List<PdfImagePoint> startCandidates = startMatches.Where(r => r.Max >= (template.MatchAccuracy ?? 1)).OrderBy(r => r.Points).ToList();
+                List<PdfImagePoint> validStarts = new List<PdfImagePoint>();
+                foreach (PdfImagePoint startPoint in startCandidates)
                 {
                     if (ValidateImagePoint(GetDataInTemplateArea(data.Pages[i - 1], template.Template1, template.Width, template.Height, startPoint), wordsInSampleStartTemplate))
                     {
-                        resultStart2.Add(startPoint);
+                        validStarts.Add(startPoint);
                     }
                 }
 
@@ -57,18 +57,18 @@ namespace PrilaNex.net
                 {
                     offset = template.Template2.Area.X - template.Template1.Area.X;
                 }
-                for (int startIndex = 0; startIndex < resultStart2.Count; startIndex++)
+                for (int startIndex = 0; startIndex < validStarts.Count; startIndex++)
                 {
-                    PdfImagePoint startPoint = resultStart2[startIndex];
+                    PdfImagePoint startPoint = validStarts[startIndex];
                     {
                         PdfImagePoint endPoint = new PdfImagePoint();
 
                         int pageNumber = i;
                         // The table rectangle keeps the same offset from the matched start
                         // template that it has in the template. Example: a match at Y=400, a table
-                        // at 250 and a template at 200 give top2=450.
-                        int top2 = startPoint.Y + template.Table.Area.Y - template.Template1.Area.Y;
-                        int bottom2 = 0;
+                        // at 250 and a template at 200 give tableTop=450.
+                        int tableTop = startPoint.Y + template.Table.Area.Y - template.Template1.Area.Y;
+                        int tableBottom = 0;
                         int tableLeft = startPoint.X + template.Table.Area.X - template.Template1.Area.X;
                         int tableRight = tableLeft + template.Table.Area.Width;
                         bool foundEndTemplate1 = false;
@@ -91,13 +91,13 @@ namespace PrilaNex.net
                                             {
                                                 // The table bottom lies EndsOnEndTemplate.Offset
                                                 // pixels above the matched end template.
-                                                bottom2 = endPoint.Y - template.EndsOnEndTemplate.Offset;
+                                                tableBottom = endPoint.Y - template.EndsOnEndTemplate.Offset;
                                                 break;
                                             }
                                             else
                                             {
                                                 pageNumber = j;
-                                                bottom2 = endPoint.Y - template.EndsOnEndTemplate.Offset;
+                                                tableBottom = endPoint.Y - template.EndsOnEndTemplate.Offset;
                                                 for (int n = i; n <= j; n++)
                                                 {
                                                     pageFile = Path.Combine(tempFolder, "Page" + n + ".png");
@@ -109,7 +109,7 @@ namespace PrilaNex.net
                                                             {
                                                                 endPoint = endPointStart;
                                                                 pageNumber = n;
-                                                                bottom2 = endPoint.Y - template.EndsOnNextStart.Offset;
+                                                                tableBottom = endPoint.Y - template.EndsOnNextStart.Offset;
                                                             }
                                                             foundEndTemplate1 = true;
                                                             break;
@@ -149,7 +149,7 @@ namespace PrilaNex.net
                                         {
                                             endPoint = endPointStart;
                                             pageNumber = j;
-                                            bottom2 = endPoint.Y - template.EndsOnNextStart.Offset;
+                                            tableBottom = endPoint.Y - template.EndsOnNextStart.Offset;
                                         }
                                         foundEndTemplate1 = true;
                                         break;
@@ -161,9 +161,9 @@ namespace PrilaNex.net
                                 // page 1.
                                 if (!foundEndTemplate1 && j == i && template.EndsOnPage.IsEnd)
                                 {
-                                    bottom2 = template.Height - (i == 1 ? template.TitleFooterSize : template.FooterSize) - template.EndsOnPage.Offset;
+                                    tableBottom = template.Height - (i == 1 ? template.TitleFooterSize : template.FooterSize) - template.EndsOnPage.Offset;
                                     pageNumber = i;
-                                    endPoint = new PdfImagePoint { X = startPoint.X, Y = bottom2 };
+                                    endPoint = new PdfImagePoint { X = startPoint.X, Y = tableBottom };
                                     break;
                                 }
                             }
@@ -234,12 +234,12 @@ namespace PrilaNex.net
 
                                     if (j == i)
                                     {
-                                        if (left > tableLeft && right < tableRight && top > top2)
+                                        if (left > tableLeft && right < tableRight && top > tableTop)
                                         {
-                                            // On the start page, text must be below top2. It is
-                                            // bounded by bottom2 when the table ends on this page,
+                                            // On the start page, text must be below tableTop. It is
+                                            // bounded by tableBottom when the table ends on this page,
                                             // otherwise by the footer.
-                                            if ((i == pageNumber ? bottom < bottom2 : bottom < mainHeight - (i == 1 ? template.TitleFooterSize : template.FooterSize)))
+                                            if ((i == pageNumber ? bottom < tableBottom : bottom < mainHeight - (i == 1 ? template.TitleFooterSize : template.FooterSize)))
                                             {
                                                 // Marks every pixel row the word covers, from its
                                                 // top down to its baseline. Descenders below the
@@ -255,8 +255,8 @@ namespace PrilaNex.net
                                     else if (j == pageNumber)
                                     {
                                         // On the end page, text must be below the header and above
-                                        // bottom2.
-                                        if (left > tableLeft && right < tableRight && bottom < bottom2 && top > template.HeaderSize)
+                                        // tableBottom.
+                                        if (left > tableLeft && right < tableRight && bottom < tableBottom && top > template.HeaderSize)
                                         {
                                             for (int k = (int)Math.Round(top); k <= Math.Round(bottom); k++)
                                             {
@@ -278,7 +278,7 @@ namespace PrilaNex.net
                                     }
                                 }
 
-                                PdfImageRect button = new PdfImageRect();
+                                PdfImageRect cellArea = new PdfImageRect();
                                 for (int k = 0; k < column.Count(); k++)
                                 {
                                     // foundTextStart is true when no pixel row after k holds text,
@@ -307,7 +307,7 @@ namespace PrilaNex.net
                                             // skipped. The row rectangle starts at the first text
                                             // row, and k moves there before the loop increments
                                             // it.
-                                            button.Y += diff;
+                                            cellArea.Y += diff;
                                             k = diff;
                                             continue;
                                         }
@@ -345,10 +345,10 @@ namespace PrilaNex.net
 
                                                 if (foundTextStart)
                                                 {
-                                                    // The last row on a page runs to bottom2 on the end
+                                                    // The last row on a page runs to tableBottom on the end
                                                     // page. Otherwise it runs to the page height less
                                                     // the footer, using the title footer on page 1.
-                                                    button.Height = j == pageNumber ? bottom2 - button.Y : template.Height - (j == 1 ? template.TitleFooterSize : template.FooterSize) - button.Y;
+                                                    cellArea.Height = j == pageNumber ? tableBottom - cellArea.Y : template.Height - (j == 1 ? template.TitleFooterSize : template.FooterSize) - cellArea.Y;
                                                 }
                                                 else
                                                 {
@@ -357,11 +357,11 @@ namespace PrilaNex.net
                                                     // 129, k=130, diff=12, separator 8, so the row ends
                                                     // at 130+(12-8)/2=132, and the next row starts at
                                                     // 132+8=140.
-                                                    button.Height = k + (diff - template.Table.RowSeparator.Size) / 2 - button.Y;
+                                                    cellArea.Height = k + (diff - template.Table.RowSeparator.Size) / 2 - cellArea.Y;
                                                 }
 
                                                 int col = 0;
-                                                button.X = tableLeft;
+                                                cellArea.X = tableLeft;
                                                 foreach (Column column1 in template.Table.Columns)
                                                 {
                                                     int mainDiff = 0;
@@ -370,7 +370,7 @@ namespace PrilaNex.net
                                                     {
                                                         // The last column takes whatever width remains up to
                                                         // tableRight.
-                                                        button.Width = tableRight - button.X;
+                                                        cellArea.Width = tableRight - cellArea.X;
                                                     }
                                                     else
                                                     {
@@ -380,12 +380,12 @@ namespace PrilaNex.net
                                                         // separator, and the next one starts half a width
                                                         // after it. ColumnSeparators needs at least
                                                         // Columns-1 entries.
-                                                        button.Width = tableLeft + template.Table.ColumnSeparators[col].Offset - button.X - mainDiff / 2;
+                                                        cellArea.Width = tableLeft + template.Table.ColumnSeparators[col].Offset - cellArea.X - mainDiff / 2;
                                                     }
 
                                                     // An empty point makes the row rectangle absolute
                                                     // page-image coordinates.
-                                                    string value = GetValueInMaskedArea(data.Pages[j - 1], template.Width, template.Height, new PdfImagePoint { }, button);
+                                                    string value = GetValueInMaskedArea(data.Pages[j - 1], template.Width, template.Height, new PdfImagePoint { }, cellArea);
 
 
                                                     if (resultOrder[col] > -1)
@@ -396,13 +396,13 @@ namespace PrilaNex.net
                                                     if (col < template.Table.ColumnSeparators.Count())
                                                     {
 
-                                                        button.X = tableLeft + template.Table.ColumnSeparators[col].Offset + mainDiff / 2;
+                                                        cellArea.X = tableLeft + template.Table.ColumnSeparators[col].Offset + mainDiff / 2;
                                                     }
 
                                                     col++;
                                                 }
 
-                                                button.Y += button.Height + template.Table.RowSeparator.Size;
+                                                cellArea.Y += cellArea.Height + template.Table.RowSeparator.Size;
                                                 k += diff;
 
                                                 if (resultOrder[staticValue.Count() + template.Table.Columns.Count()] > -1)
@@ -413,9 +413,9 @@ namespace PrilaNex.net
                                                 }
                                                 if (resultOrder[staticValue.Count() + template.Table.Columns.Count() + 1] > -1)
                                                 {
-                                                    // numCol counts emitted tables across all pages in
+                                                    // tableCount counts emitted tables across all pages in
                                                     // this call, written 1-based.
-                                                    result.SetArrayCellValue(currentRow, resultOrder[staticValue.Count() + template.Table.Columns.Count() + 1], numCol + 1.0);
+                                                    result.SetArrayCellValue(currentRow, resultOrder[staticValue.Count() + template.Table.Columns.Count() + 1], tableCount + 1.0);
                                                 }
                                                 if (resultOrder[staticValue.Count() + template.Table.Columns.Count() + 2] > -1)
                                                 {
@@ -434,7 +434,7 @@ namespace PrilaNex.net
                                 }
                             }
 
-                            numCol++;
+                            tableCount++;
                         }
                     }
                 }
