@@ -229,12 +229,12 @@ namespace PrilaNex.net
             // Table top in page pixels is the match position plus the table's offset from the
             // template in the sample. For example, start.Y 300, Table.Area.Y 150 and
             // Template1.Area.Y 100 give 350.
-            var fixedHeight = start.Y + template.Table.Area.Y - template.Template1.Area.Y;
-            var fixedEndY = 0;
+            var tableTop = start.Y + template.Table.Area.Y - template.Template1.Area.Y;
+            var tableBottom = 0;
             // The left edge uses the same shift as the top, so the table keeps its horizontal
             // position relative to the template.
-            var fixedLeft = start.X + template.Table.Area.X - template.Template1.Area.X;
-            var fixedRight = fixedLeft + template.Table.Area.Width;
+            var tableLeft = start.X + template.Table.Area.X - template.Template1.Area.X;
+            var tableRight = tableLeft + template.Table.Area.Width;
             var end_found = false;
             var end_point_found = false;
             var offset = 0.0d;
@@ -264,12 +264,12 @@ namespace PrilaNex.net
                                 end_point_found = true;
                                 if (pageNoToFind == pageNo)
                                 {
-                                    fixedEndY = (end.Y - template.EndsOnEndTemplate.Offset);
+                                    tableBottom = (end.Y - template.EndsOnEndTemplate.Offset);
                                     break;
                                 }
 
                                 finalPageNo = pageNoToFind;
-                                fixedEndY = (end.Y - template.EndsOnEndTemplate.Offset);
+                                tableBottom = (end.Y - template.EndsOnEndTemplate.Offset);
 
                                 // After an end template is found on a later page, the pages from
                                 // the start page up to that page are scanned again for another
@@ -277,21 +277,21 @@ namespace PrilaNex.net
                                 // the end instead, and the end point is then not recorded.
                                 for (int nextPageNoToFind = pageNo; nextPageNoToFind <= pageNoToFind; nextPageNoToFind++)
                                 {
-                                    var nextPage3_image = Path.Combine(tempFolder, "Page" + nextPageNoToFind.ToString() + ".png");
-                                    var matchTemplate22 = PdfImageAnalyzer.MatchTemplate(nextPage3_image, Path.Combine(configFolder, "Template1.png"), maskedAreas1.ToArray())
+                                    var rescanPage_image = Path.Combine(tempFolder, "Page" + nextPageNoToFind.ToString() + ".png");
+                                    var nextStartMatches = PdfImageAnalyzer.MatchTemplate(rescanPage_image, Path.Combine(configFolder, "Template1.png"), maskedAreas1.ToArray())
                                         .Where(candidate => candidate.X >= template.Template1.Area.X && candidate.X <= template.Width - template.Template1.Area.RightMargin && candidate.Y >= template.Template1.Area.Y && candidate.Y <= template.Height - template.Template1.Area.BottomMargin && (nextPageNoToFind != pageNo || candidate.Y > start.Y))
                                         .OrderBy(candidate => candidate.Y);
-                                    foreach (var point1 in matchTemplate22)
+                                    foreach (var nextStart in nextStartMatches)
                                     {
 
-                                        var wordsInFileForEndTemplate2 = GetDataInTemplateArea(data.Pages[nextPageNoToFind - 1], template.Template1, template.Width, template.Height, point1);
-                                        if (ValidateImagePoint(wordsInFileForEndTemplate2, wordsInSampleStartTemplate))
+                                        var wordsInFileForNextStart = GetDataInTemplateArea(data.Pages[nextPageNoToFind - 1], template.Template1, template.Width, template.Height, nextStart);
+                                        if (ValidateImagePoint(wordsInFileForNextStart, wordsInSampleStartTemplate))
                                         {
                                             if (template.EndsOnNextStart.IsEnd)
                                             {
-                                                end = point1;
+                                                end = nextStart;
                                                 finalPageNo = nextPageNoToFind;
-                                                fixedEndY = (end.Y - template.EndsOnNextStart.Offset);
+                                                tableBottom = (end.Y - template.EndsOnNextStart.Offset);
                                             }
                                             end_found = true;
                                             break;
@@ -329,7 +329,7 @@ namespace PrilaNex.net
                             {
                                 end = point;
                                 finalPageNo = pageNoToFind;
-                                fixedEndY = (end.Y - template.EndsOnNextStart.Offset);
+                                tableBottom = (end.Y - template.EndsOnNextStart.Offset);
                             }
                             end_found = true;
                             break;
@@ -339,9 +339,9 @@ namespace PrilaNex.net
                     // footer line minus the configured offset.
                     if (!end_found && pageNoToFind == pageNo && template.EndsOnPage.IsEnd)
                     {
-                        fixedEndY = template.Height - (pageNo == 1 ? template.TitleFooterSize : template.FooterSize) - template.EndsOnPage.Offset;
+                        tableBottom = template.Height - (pageNo == 1 ? template.TitleFooterSize : template.FooterSize) - template.EndsOnPage.Offset;
                         finalPageNo = pageNo;
-                        end = new PdfImagePoint() { X = start.X, Y = fixedEndY };
+                        end = new PdfImagePoint() { X = start.X, Y = tableBottom };
                         break;
                     }
                     if (end_found)
@@ -386,7 +386,7 @@ namespace PrilaNex.net
             {
                 // One flag per pixel row of the template-sized page. A row is true where a word
                 // inside the table columns covers it.
-                bool[] separators = new bool[template.Height];
+                bool[] coveredRows = new bool[template.Height];
                 Page page = data.Pages[pageNoToFind - 1];
                 foreach (var word in page.Words)
                 {
@@ -404,34 +404,34 @@ namespace PrilaNex.net
                     if (pageNoToFind == pageNo)
                     {
                         // On the start page, words count only below the table top. The bottom
-                        // limit is fixedEndY if the table also ends on this page, and the footer
+                        // limit is tableBottom if the table also ends on this page, and the footer
                         // otherwise. Page 1 uses the title footer size.
-                        if (left > fixedLeft && right < fixedRight && top > fixedHeight && (pageNoToFind == finalPageNo ? baseline < fixedEndY : baseline < (height - (pageNoToFind == 1 ? template.TitleFooterSize : template.FooterSize))))
+                        if (left > tableLeft && right < tableRight && top > tableTop && (pageNoToFind == finalPageNo ? baseline < tableBottom : baseline < (height - (pageNoToFind == 1 ? template.TitleFooterSize : template.FooterSize))))
                         {
                             for (int y = (int)Math.Round(top); y <= Math.Round(baseline); y++)
                             {
-                                separators[y] = true;
+                                coveredRows[y] = true;
                             }
                         }
                     }
                     else if (pageNoToFind == finalPageNo)
                     {
-                        // On the end page, words count from the header down to fixedEndY.
-                        if (left > fixedLeft && right < fixedRight && (top > template.HeaderSize && baseline < fixedEndY))
+                        // On the end page, words count from the header down to tableBottom.
+                        if (left > tableLeft && right < tableRight && (top > template.HeaderSize && baseline < tableBottom))
                         {
                             for (int y = (int)Math.Round(top); y <= Math.Round(baseline); y++)
                             {
-                                separators[y] = true;
+                                coveredRows[y] = true;
                             }
                         }
                     }
                     else
                     {
-                        if (left > fixedLeft && right < fixedRight && top > template.HeaderSize && baseline < (height - template.FooterSize))
+                        if (left > tableLeft && right < tableRight && top > template.HeaderSize && baseline < (height - template.FooterSize))
                         {
                             for (int y = (int)Math.Round(top); y <= Math.Round(baseline); y++)
                             {
-                                separators[y] = true;
+                                coveredRows[y] = true;
                             }
                         }
                     }
@@ -442,13 +442,13 @@ namespace PrilaNex.net
                 // the next covered row. A gap of at least RowSeparator.Size becomes a row
                 // separator. The final stretch with no covered rows after it closes the table for
                 // this page.
-                for (int begin = 0; begin < separators.Count(); begin++)
+                for (int begin = 0; begin < coveredRows.Count(); begin++)
                 {
-                    var isLast = separators.Where((t, i) => i > begin).ToArray().IndexOf(t => t) == -1;
-                    if (separators[begin] && !isLast)
+                    var isLast = coveredRows.Where((t, i) => i > begin).ToArray().IndexOf(t => t) == -1;
+                    if (coveredRows[begin] && !isLast)
                         continue;
 
-                    var diff = separators.Where((t, i) => i > begin).ToArray().IndexOf(t => t) + 1;
+                    var diff = coveredRows.Where((t, i) => i > begin).ToArray().IndexOf(t => t) + 1;
                     if (diff == 0)
                     {
                         isLast = true;
@@ -472,14 +472,14 @@ namespace PrilaNex.net
                     // line starts within 1 pixel of the table's left edge and of the gap row.
                     if (!isLast && template.UseHorizontalSeparatorLines &&
                         lines.Pages[pageNoToFind - 1].HorizontalLines.IndexOf(line =>
-                            Math.Abs(line.X - fixedLeft) <= 1 && Math.Abs(line.Y - begin) <= 1) < 0)
+                            Math.Abs(line.X - tableLeft) <= 1 && Math.Abs(line.Y - begin) <= 1) < 0)
                         continue;
 
                     if (!isLast)
                     {
                         hSeparators.Add(new Separator
                         {
-                            Offset = begin + diff / 2 - (pageNoToFind == pageNo ? fixedHeight : template.HeaderSize),
+                            Offset = begin + diff / 2 - (pageNoToFind == pageNo ? tableTop : template.HeaderSize),
                             Size = template.Table.RowSeparator.Size,
                         });
                     }
@@ -491,10 +491,10 @@ namespace PrilaNex.net
                         {
                             Area = new PdfImageRect
                             {
-                                X = fixedLeft,
-                                Y = pageNoToFind == pageNo ? fixedHeight : template.HeaderSize,
-                                Width = fixedRight - fixedLeft,
-                                Height = pageNoToFind == finalPageNo ? fixedEndY - (pageNoToFind == pageNo ? fixedHeight : template.HeaderSize) : (template.Height - (pageNoToFind == 1 ? template.TitleFooterSize : template.FooterSize)) - (pageNoToFind == pageNo ? fixedHeight : template.HeaderSize),
+                                X = tableLeft,
+                                Y = pageNoToFind == pageNo ? tableTop : template.HeaderSize,
+                                Width = tableRight - tableLeft,
+                                Height = pageNoToFind == finalPageNo ? tableBottom - (pageNoToFind == pageNo ? tableTop : template.HeaderSize) : (template.Height - (pageNoToFind == 1 ? template.TitleFooterSize : template.FooterSize)) - (pageNoToFind == pageNo ? tableTop : template.HeaderSize),
                             },
                             RowSeparators = hSeparators,
                         });
