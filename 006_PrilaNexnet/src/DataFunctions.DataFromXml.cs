@@ -14,7 +14,7 @@ namespace PrilaNex.net
 	{
 		public static ErrorCode QueryXmlFile(IntPtr argsPtr, string fileLocation, out int isFile, string startNodePath, IntPtr columnHeadersPtr, int excludeHeaders, IntPtr namespacesPtr, IntPtr resultPtr, out IntPtr errorMsgPtr, out int errorMsgLength, out int statusCode)
 		{
-			bool _isFile = false;
+			bool locationIsFile = false;
 			ErrorCode returnCode = Execute(out errorMsgPtr, out errorMsgLength, out statusCode, () =>
 			{
 
@@ -30,7 +30,7 @@ namespace PrilaNex.net
 				// files. Anything else is parsed as XML text.
 				if (Uri.TryCreate(fileLocation, UriKind.Absolute, out uriResult))
 				{
-					_isFile = true;
+					locationIsFile = true;
 					string absolutePath = PrilaNexNative._resolveFilePath(argsPtr, fileLocation, FileAccessPurpose.Read, 0);
 					if (!File.Exists(absolutePath))
 						throw new FunctionStatusException(-24002, StructuredMessage.FilePath(fileLocation) + " does not exist");
@@ -45,7 +45,7 @@ namespace PrilaNex.net
 				}
 				else
 				{
-					_isFile = false;
+					locationIsFile = false;
 					try
 					{
 						xDoc.LoadXml(fileLocation);
@@ -202,27 +202,27 @@ namespace PrilaNex.net
 						Dictionary<string, int> counts = new Dictionary<string, int>();
 						for (int i = 0; i < tokens.Count; i++)                         // for each token (node) we've extracted from our base xpath processing of the xml doc
 						{
-							string cp0 = GetXPathToNode((XmlNode)tokens[i][0]);     // Get full path to root node for this token
+							string tokenPath = GetXPathToNode((XmlNode)tokens[i][0]);     // Get full path to root node for this token
 																					//	Get all children of root node of this token
 							XmlNodeList childNodes = ((XmlNode)tokens[i][0]).SelectNodes("@*|text()|*");
 							int textNodeCount = 0;
 							foreach (XmlNode node in childNodes)                    // for each child node of this root node (a node to return if the user hasn't specified columns
 							{
 								List<object>? pair;
-								string attName3 = "";
+								string columnPath = "";
 								//	If it's an attribute, text or element then that's what we want to work with (what else is there? CDATA?)
 								if (node.NodeType == XmlNodeType.Attribute || node.NodeType == XmlNodeType.Text || node.NodeType == XmlNodeType.Element)
 								{
-									attName3 = GetXPathToNode(node);
+									columnPath = GetXPathToNode(node);
 									// Column names are paths relative to the token node. The extra
 									// 1 removes the separating slash, so "/tokens/token[2]/name"
 									// under "/tokens/token[2]" becomes "name".
-									attName3 = attName3.Remove(0, cp0.Length + 1);
+									columnPath = columnPath.Remove(0, tokenPath.Length + 1);
 									if (node.NodeType == XmlNodeType.Text)
 										++textNodeCount;
 									//	An extensive way to add a column - if the column already exists as indicated by the name(xpath) we simply add the latest value
 									//	else we add a new dictionary entry (column), and add the value which populates the first row (0th index) in our 'table' 
-									if (excelLikeCols.TryGetValue(attName3, out pair))
+									if (excelLikeCols.TryGetValue(columnPath, out pair))
 									{
 										if (node.NodeType == XmlNodeType.Element)
 											pair.Add(node.InnerXml);
@@ -240,7 +240,7 @@ namespace PrilaNex.net
 											pair.Add(node.InnerXml);
 										else
 											pair.Add(node.Value);
-										excelLikeCols.Add(attName3, pair);
+										excelLikeCols.Add(columnPath, pair);
 									}
 									//	Now we break down our xpath string for the node, and keep a count under the previous xpath.  If its more than one, we need to make sure
 									//	that previous node is given an index of [1]
@@ -248,11 +248,11 @@ namespace PrilaNex.net
 									//	in the xml file
 									//	First we need to find the last '[' prior to the end of the string in this xpath - this isn't simple as the childs could be some complex xpath
 									//	returning multiple or various different nodes...
-									if (attName3.EndsWith("]"))
+									if (columnPath.EndsWith("]"))
 									{
-										for (int i2 = attName3.Length - 1; i2 >= 0; i2--)
+										for (int i2 = columnPath.Length - 1; i2 >= 0; i2--)
 										{
-											if (attName3[i2] == '[')
+											if (columnPath[i2] == '[')
 											{
 												// A name ending in "[n]" counts toward its unindexed
 												// form, e.g. "antenna[2]" increments
@@ -260,7 +260,7 @@ namespace PrilaNex.net
 												// written without an index, so its entry already
 												// exists with a count of 1, and a count above 1
 												// later renames that column to "antenna[1]".
-												counts[attName3.Remove(i2)]++;
+												counts[columnPath.Remove(i2)]++;
 												break;
 											}
 										}
@@ -269,8 +269,8 @@ namespace PrilaNex.net
 									else
 									{
 										int count = 0;
-										if (!counts.TryGetValue(attName3, out count))
-											counts.Add(attName3, 1);
+										if (!counts.TryGetValue(columnPath, out count))
+											counts.Add(columnPath, 1);
 									}
 								}
 							}
@@ -298,14 +298,14 @@ namespace PrilaNex.net
 							}
 						}
 						//Sort columns so textual columns are differentiated
-						List<KeyValuePair<string, List<object>>> cols2 = excelLikeCols.OrderBy(x => x.Key).ToList();
+						List<KeyValuePair<string, List<object>>> sortedColumns = excelLikeCols.OrderBy(x => x.Key).ToList();
 						// excludeHeaders is expected to be 0 or 1. At 0, row 0 holds the column
 						// paths and values start at row 1.
 						int pivot = 1 - excludeHeaders;
-						result.ConvertToArray(ROWS + pivot, cols2.Count, false, false);
-						filler = new object[1,cols2.Count];
+						result.ConvertToArray(ROWS + pivot, sortedColumns.Count, false, false);
+						filler = new object[1,sortedColumns.Count];
 						int colIndex = 0;
-						foreach (KeyValuePair<string, List<object>> kvp in cols2)
+						foreach (KeyValuePair<string, List<object>> kvp in sortedColumns)
 						{
 							if (pivot == 1)
 								result.SetArrayCellValue(0, colIndex, kvp.Key);
@@ -584,7 +584,7 @@ namespace PrilaNex.net
 			// Out parameters cannot be captured by the lambda, so the flag travels through a local
 			// and is copied out after Execute returns, even when the lambda threw after deciding
 			// between file and text.
-			isFile = _isFile ? 1 : 0;
+			isFile = locationIsFile ? 1 : 0;
 			return returnCode;
 		}
 				
@@ -634,14 +634,14 @@ namespace PrilaNex.net
 
 		private static bool FindElementOrTextIndex(XmlNode element, ref int index)
 		{
-			XmlNode _parent = element.ParentNode;
-			if (_parent is XmlDocument)
+			XmlNode parentNode = element.ParentNode;
+			if (parentNode is XmlDocument)
 			{
 				index = 1;
 				return false;
 			}
 
-			XmlElement? parent = _parent as XmlElement;
+			XmlElement? parent = parentNode as XmlElement;
 			int i = 1;
 			if (element is XmlText)
 			{
