@@ -134,7 +134,7 @@ namespace PrilaNex.net
                         //root node is an array, try to split it into rows. if {} syntax is used, trying to split an array into rows won't work
                         if ( counter.Type == JTokenType.Array && !isArray )
                         {
-                            foreach ( var singleIteratorToken in ((counter as JArray) as JToken).Children () )
+                            foreach ( var singleIteratorToken in counter.Children () )
                             {
                                 resultList.Add ( ProcessRowJson ( singleIteratorToken, columnHeaders, rowPaths ) );
                             }
@@ -871,7 +871,7 @@ namespace PrilaNex.net
             // Per-file failures do not abort the whole call; only the first one is reported, and
             // only when the call itself succeeded, so the table is still returned with
             // missing-data rows.
-            if ( (int)error == 0 && firstError != null )
+            if ( error == ErrorCode.Success && firstError != null )
                 StringMarshaler.SendToNative ( firstError, out errorMsgPtr, out errorMsgLength );
 
             // If the body threw before the table was built, the result falls back to a single
