@@ -95,10 +95,10 @@ namespace PrilaNex.net
                     }
                 }
 
-                IEnumerable<JToken> firstToken;
+                IEnumerable<JToken> rootTokens;
                 try
                 {
-                    firstToken = root.SelectTokens ( startNodePath );
+                    rootTokens = root.SelectTokens ( startNodePath );
                 }
                 catch
                 {
@@ -107,41 +107,41 @@ namespace PrilaNex.net
 
                 {
                     //reuse iterator to build list
-                    JToken counter = null;
+                    JToken firstRootToken = null;
                     bool hasMoreThanOne = false;
-                    foreach ( var atomicToken in firstToken )
+                    foreach ( var atomicToken in rootTokens )
                     {
-                        if ( counter == null )
+                        if ( firstRootToken == null )
                         {
-                            counter = atomicToken;
+                            firstRootToken = atomicToken;
                         }
                         else
                         {
                             if ( !hasMoreThanOne )
                             {
                                 hasMoreThanOne = true;
-                                resultList.Add ( ProcessRowJson ( counter, columnHeaders, rowPaths ) );
+                                resultList.Add ( ProcessRowJson ( firstRootToken, columnHeaders, rowPaths ) );
                             }
                             resultList.Add ( ProcessRowJson ( atomicToken, columnHeaders, rowPaths ) );
                         }
                     }
 
-                    if ( counter == null )
+                    if ( firstRootToken == null )
                         throw new FunctionStatusException ( 25006, "No nodes matching the root JsonPath were found" );
 
                     if ( !hasMoreThanOne )
                     {
                         //root node is an array, try to split it into rows. if {} syntax is used, trying to split an array into rows won't work
-                        if ( counter.Type == JTokenType.Array && !isArray )
+                        if ( firstRootToken.Type == JTokenType.Array && !isArray )
                         {
-                            foreach ( var singleIteratorToken in counter.Children () )
+                            foreach ( var singleIteratorToken in firstRootToken.Children () )
                             {
                                 resultList.Add ( ProcessRowJson ( singleIteratorToken, columnHeaders, rowPaths ) );
                             }
                         }
                         else
                         {
-                            resultList.Add ( ProcessRowJson ( counter, columnHeaders, rowPaths ) );
+                            resultList.Add ( ProcessRowJson ( firstRootToken, columnHeaders, rowPaths ) );
                         }
                     }
                 }
