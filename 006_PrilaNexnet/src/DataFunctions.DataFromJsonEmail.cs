@@ -39,7 +39,7 @@ namespace PrilaNex.net
                 var rowPaths = new List<string>();
 
                 startNodePath = startNodePath.Trim ();
-                // Check for array syntax. I.E. {something}. Surely not the most elegant fix but it works for now
+                // Check for array syntax, i.e. {something}.
                 bool isArray = false;   
                 if ( startNodePath.StartsWith ( "{" ) && startNodePath.EndsWith ( "}" ) )
                 {
