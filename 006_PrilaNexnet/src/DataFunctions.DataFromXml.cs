@@ -608,8 +608,7 @@ namespace PrilaNex.net
 					// Only the second and later same-named siblings get an index, e.g. "b",
 					// "b[2]", "b[3]", which is why the "[1]" renaming above exists.
 					case XmlNodeType.Element:
-						// we don't want to add positional indexes to nodes that only 
-						// occur once - because I am lazy.
+						// Nodes that occur only once get no positional index.
 						if (FindElementOrTextIndex((XmlElement)node, ref index) && index > 1)
 							sb.Insert(0, "/" + node.Name + "[" + index.ToString() + "]");
 						else
