@@ -95,7 +95,7 @@ namespace PrilaNex.net
                     throw new FunctionStatusException(-27002, "The specified " + StructuredMessage.FilePath(destPath) + " is the path of a directory but a file path was expected.");
                 // With replaceExistingFile set, the old file is deleted, so a fresh workbook is
                 // created instead of appending.
-                if (replaceExistingFile == 1 && fi.Exists)
+                if (replaceExistingFile == (int)Sk2BoolValues.True && fi.Exists)
                 {
                     fi.Delete();
                 }
@@ -137,7 +137,7 @@ namespace PrilaNex.net
                 // needed for the column-selection row.
                 bool hasHeaderOptions = Options != null && Options.Rows >= headerRows + footerRows + 1;
                 bool hasFooterSubTotal = Options != null && Options.Rows >= headerRows + footerRows + 3;
-                bool hasHeaderRow = hasHeader == 1;
+                bool hasHeaderRow = hasHeader == (int)Sk2BoolValues.True;
 
                 bool[] ExportCol = Enumerable.ToArray(Enumerable.Repeat(true, values.Cols));
 
