@@ -139,26 +139,25 @@ namespace PrilaNex.net
                 bool hasFooterSubTotal = Options != null && Options.Rows >= headerRows + footerRows + 3;
                 bool hasHeaderRow = hasHeader == (int)Sk2BoolValues.True;
 
-                bool[] ExportCol = Enumerable.ToArray(Enumerable.Repeat(true, values.Cols));
+                bool[] naToBlankCols = Enumerable.ToArray(Enumerable.Repeat(true, values.Cols));
 
-                bool[] IsBoldCols = Enumerable.ToArray(Enumerable.Repeat(true, values.Cols));
+                bool[] writtenCols = Enumerable.ToArray(Enumerable.Repeat(true, values.Cols));
                 if (hasHeaderOptions)
                 {
-                    for (int i = 0; i < ExportCol.Length; i++)
+                    for (int i = 0; i < naToBlankCols.Length; i++)
                     {
-                        // Only an explicit false excludes a column. A null or non-Boolean flag
-                        // still exports.
-                        ExportCol[i] = (Options.GetArrayCellValue(headerRows, i) as bool?) != false;
+                        // Only an explicit false keeps #N/A in a column. A null or non-Boolean
+                        // flag writes #N/A as blank.
+                        naToBlankCols[i] = (Options.GetArrayCellValue(headerRows, i) as bool?) != false;
                     }
                 }
                 if (hasFooterSubTotal)
                 {
-                    for (int i = 0; i < ExportCol.Length; i++)
+                    for (int i = 0; i < naToBlankCols.Length; i++)
                     {
-                        // Despite its name, this row decides which columns are written at all.
-                        // Columns marked false are skipped, and later columns shift left into
-                        // their place.
-                        IsBoldCols[i] = (bool)Options.GetArrayCellValue(headerRows + 2, i);
+                        // This row decides which columns are written at all. Columns marked
+                        // false are skipped, and later columns shift left into their place.
+                        writtenCols[i] = (bool)Options.GetArrayCellValue(headerRows + 2, i);
                     }
                 }
 
@@ -289,7 +288,7 @@ namespace PrilaNex.net
 
                             var formats = new ExportFormats(formatOpsPtr).Load();
                             var otherFormats = new List<ExportFormat>[2] { new List<ExportFormat>(), new List<ExportFormat>() };
-                            HSSFDataFormat sageFormat = npoiWorkbook.createDataFormat();
+                            HSSFDataFormat dataFormat = npoiWorkbook.createDataFormat();
                             var dictStyles = new Dictionary<string, object>();
                             foreach (var format in formats.Value)
                             {
@@ -347,7 +346,7 @@ namespace PrilaNex.net
                                 outRow.setHeightInPoints((float)rangeRow.Height);
                                 for (int c = 0; c < values.Cols; c++)
                                 {
-                                    if (IsBoldCols[c])
+                                    if (writtenCols[c])
                                     {
 
                                         object value;
@@ -404,7 +403,7 @@ namespace PrilaNex.net
                                         else
                                         {
                                             styleCell = npoiWorkbook.createCellStyle();
-                                            styleCell.setDataFormat(sageFormat.getFormat(format));
+                                            styleCell.setDataFormat(dataFormat.getFormat(format));
                                             dictStyles.Add(format,
                                             styleCell);
                                         }
@@ -414,7 +413,7 @@ namespace PrilaNex.net
                                                     styleCell,
                                             colIndex + col,
                                                     isDate,
-                                                    ExportCol[c], false);
+                                                    naToBlankCols[c], false);
 
                                         colIndex++;
                                     }
@@ -458,7 +457,7 @@ namespace PrilaNex.net
                                     if (hasHeaderRow && headerRows > 0)
                                     {
                                         Area optionsHeaderArea = new Area(optionsArea.StartRow, optionsArea.StartRow + headerRows - 1, optionsArea.StartCol, optionsArea.EndCol);
-                                        MergeHeaderOrFooter(IsBoldCols, outSheet, row, col, AreaCell, optionsHeaderArea);
+                                        MergeHeaderOrFooter(writtenCols, outSheet, row, col, AreaCell, optionsHeaderArea);
                                     }
 
                                     if (footerRows > 0)
@@ -466,7 +465,7 @@ namespace PrilaNex.net
                                         Area optionsFooterArea = new Area(optionsArea.EndRow - footerRows + 1, optionsArea.EndRow, optionsArea.StartCol, optionsArea.EndCol);
                                         // Footer merges are placed after the data, so they start
                                         // lastRow - footerRows rows below the block start.
-                                        MergeHeaderOrFooter(IsBoldCols, outSheet, row + lastRow - footerRows, col, AreaCell, optionsFooterArea);
+                                        MergeHeaderOrFooter(writtenCols, outSheet, row + lastRow - footerRows, col, AreaCell, optionsFooterArea);
                                     }
 
 
@@ -477,7 +476,7 @@ namespace PrilaNex.net
 
                         else
                         {
-                            HSSFDataFormat sageFormat = npoiWorkbook.createDataFormat();
+                            HSSFDataFormat dataFormat = npoiWorkbook.createDataFormat();
                             HSSFCellStyle stylecell = npoiWorkbook.createCellStyle();
                             ExportSheetsImpl.NpoiValue(argsPtr, values.ScalarValue
                                                     , 27005
@@ -513,7 +512,7 @@ namespace PrilaNex.net
         /// example, a merge over band columns 2..4 with column 0 and column 3 skipped becomes
         /// output columns 1..2.
         /// </summary>
-        private static void MergeHeaderOrFooter(bool[] ExportCol, ExcelWorksheet outSheet, int startRow, int startCol, Area srcMergedArea, Area hfArea)
+        private static void MergeHeaderOrFooter(bool[] writtenCols, ExcelWorksheet outSheet, int startRow, int startCol, Area srcMergedArea, Area hfArea)
         {
             if (hfArea.Intersects(srcMergedArea))
             {
@@ -524,7 +523,7 @@ namespace PrilaNex.net
                 int outEndColIndex = mergeEndRelCol;
                 for (int i = 0; i < mergeStartRelCol; i++)
                 {
-                    if (!ExportCol[i])
+                    if (!writtenCols[i])
                     {
                         outStartColIndex--;
                         outEndColIndex--;
@@ -532,7 +531,7 @@ namespace PrilaNex.net
                 }
                 for (int j = mergeStartRelCol; j <= mergeEndRelCol; j++)
                 {
-                    if (!ExportCol[j])
+                    if (!writtenCols[j])
                     {
                         outEndColIndex--;
                     }
@@ -549,7 +548,7 @@ namespace PrilaNex.net
         /// <summary>
         /// Same mapping as the overload above, for a legacy sheet, whose rows and columns count from 0.
         /// </summary>
-        private static void MergeHeaderOrFooter(bool[] ExportCol, Sheet outSheet, int startRow, int startCol, Area srcMergedArea, Area hfArea)
+        private static void MergeHeaderOrFooter(bool[] writtenCols, Sheet outSheet, int startRow, int startCol, Area srcMergedArea, Area hfArea)
         {
             if (hfArea.Intersects(srcMergedArea))
             {
@@ -560,7 +559,7 @@ namespace PrilaNex.net
                 int outEndColIndex = mergeEndRelCol;
                 for (int i = 0; i < mergeStartRelCol; i++)
                 {
-                    if (!ExportCol[i])
+                    if (!writtenCols[i])
                     {
                         outStartColIndex--;
                         outEndColIndex--;
@@ -568,7 +567,7 @@ namespace PrilaNex.net
                 }
                 for (int j = mergeStartRelCol; j <= mergeEndRelCol; j++)
                 {
-                    if (!ExportCol[j])
+                    if (!writtenCols[j])
                     {
                         outEndColIndex--;
                     }
