@@ -40,11 +40,11 @@ namespace PrilaNex.net
             }
             string newProvider = "Microsoft.ACE.OLEDB";
             string oldProvider = "Microsoft.Jet.OLEDB";
-            string connStringPrefix;
-            connStringPrefix = providers.Where(s => s.StartsWith(oldProvider, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
-            if (connStringPrefix == null)
-                connStringPrefix = providers.Where(s => s.StartsWith(newProvider, StringComparison.InvariantCultureIgnoreCase)).LastOrDefault();
-            return connStringPrefix;
+            string provider;
+            provider = providers.Where(s => s.StartsWith(oldProvider, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+            if (provider == null)
+                provider = providers.Where(s => s.StartsWith(newProvider, StringComparison.InvariantCultureIgnoreCase)).LastOrDefault();
+            return provider;
         }
         /// <summary>
         /// Allocates a UTF-16 copy with CoTaskMem, which the native caller must free. length counts
@@ -171,19 +171,19 @@ namespace PrilaNex.net
             byte[] formatHeaderGZip = { 0x1F, 0x8B };
             byte[] formatHeaderBZip2 = { 0x42, 0x5A, 0x68 };
 
-            long fileSevenZip = BitConverter.ToInt64(formatHeaderSevenZip, 0);
-            int fileNonCompressed = BitConverter.ToInt32(formatHeaderZip, 0);
-            ushort fileCompressed = BitConverter.ToUInt16(formatHeaderGZip, 0);
+            long sevenZipSignature = BitConverter.ToInt64(formatHeaderSevenZip, 0);
+            int zipSignature = BitConverter.ToInt32(formatHeaderZip, 0);
+            ushort gzipSignature = BitConverter.ToUInt16(formatHeaderGZip, 0);
             byte[] actualHeader = new byte[8];
             // The file must exist and be readable, because OpenRead throws otherwise. Bytes that
             // are not read stay zero.
             using (FileStream file = File.OpenRead(actualPath))
                 file.Read(actualHeader, 0, 6);
-            if (BitConverter.ToInt64(actualHeader, 0) == fileSevenZip)
+            if (BitConverter.ToInt64(actualHeader, 0) == sevenZipSignature)
                 return ArchiveFormat.SevenZip;
-            else if (BitConverter.ToInt32(actualHeader, 0) == fileNonCompressed)
+            else if (BitConverter.ToInt32(actualHeader, 0) == zipSignature)
                 return ArchiveFormat.Zip;
-            else if (BitConverter.ToUInt16(actualHeader, 0) == fileCompressed)
+            else if (BitConverter.ToUInt16(actualHeader, 0) == gzipSignature)
                 return ArchiveFormat.GZip;
             else if (actualHeader[0] == formatHeaderBZip2[0] && actualHeader[1] == formatHeaderBZip2[1] && actualHeader[2] == formatHeaderBZip2[2])
                 return ArchiveFormat.BZip2;
@@ -363,9 +363,9 @@ namespace PrilaNex.net
                         // cells are skipped.
                         for (int i = 0; i < valuesTo.Cols; i++)
                         {
-                            String to1 = valuesTo.GetArrayCellValue(0, i) as String;
-                            if (!String.IsNullOrEmpty(to1))
-                                msg.Recipients.AddTo(to1, "", MsgKit.Enums.AddressType.Smtp);
+                            String toAddress = valuesTo.GetArrayCellValue(0, i) as String;
+                            if (!String.IsNullOrEmpty(toAddress))
+                                msg.Recipients.AddTo(toAddress, "", MsgKit.Enums.AddressType.Smtp);
                         }
                         for (int i = 0; valuesAttachments != null && i < valuesAttachments.Rows; i++)
                         {
@@ -391,15 +391,15 @@ namespace PrilaNex.net
                         }
                         for (int i = 0; valuesCc != null && i < valuesCc.Cols; i++)
                         {
-                            String cc1 = valuesCc.GetArrayCellValue(0, i) as String;
-                            if (!String.IsNullOrEmpty(cc1))
-                                msg.Recipients.AddCc(cc1, "", MsgKit.Enums.AddressType.Smtp);
+                            String ccAddress = valuesCc.GetArrayCellValue(0, i) as String;
+                            if (!String.IsNullOrEmpty(ccAddress))
+                                msg.Recipients.AddCc(ccAddress, "", MsgKit.Enums.AddressType.Smtp);
                         }
                         for (int i = 0; valuesBcc != null && i < valuesBcc.Cols; i++)
                         {
-                            String bcc1 = valuesBcc.GetArrayCellValue(0, i) as String;
-                            if (!String.IsNullOrEmpty(bcc1))
-                                msg.Recipients.AddBcc(bcc1, "", MsgKit.Enums.AddressType.Smtp);
+                            String bccAddress = valuesBcc.GetArrayCellValue(0, i) as String;
+                            if (!String.IsNullOrEmpty(bccAddress))
+                                msg.Recipients.AddBcc(bccAddress, "", MsgKit.Enums.AddressType.Smtp);
                         }
                         // The reply threads to the parent by its Message-ID. References is the
                         // parent's References list followed by the parent's own id, for example
@@ -469,12 +469,12 @@ namespace PrilaNex.net
                         }
                         for (int i = 0; i < valuesTo.Cols; i++)
                         {
-                            String to1 = valuesTo.GetArrayCellValue(0, i) as String;
-                            if (!String.IsNullOrEmpty(to1))
+                            String toAddress = valuesTo.GetArrayCellValue(0, i) as String;
+                            if (!String.IsNullOrEmpty(toAddress))
                             {
                                 try
                                 {
-                                    msg.To.Add(to1);
+                                    msg.To.Add(toAddress);
                                 }
                                 catch (Exception ex)
                                 {
@@ -512,12 +512,12 @@ namespace PrilaNex.net
                         }
                         for (int i = 0; valuesCc != null && i < valuesCc.Cols; i++)
                         {
-                            String cc1 = valuesCc.GetArrayCellValue(0, i) as String;
-                            if (!String.IsNullOrEmpty(cc1))
+                            String ccAddress = valuesCc.GetArrayCellValue(0, i) as String;
+                            if (!String.IsNullOrEmpty(ccAddress))
                             {
                                 try
                                 {
-                                    msg.CC.Add(cc1);
+                                    msg.CC.Add(ccAddress);
                                 }
                                 catch (Exception ex)
                                 {
@@ -527,12 +527,12 @@ namespace PrilaNex.net
                         }
                         for (int i = 0; valuesBcc != null && i < valuesBcc.Cols; i++)
                         {
-                            String bcc1 = valuesBcc.GetArrayCellValue(0, i) as String;
-                            if (!String.IsNullOrEmpty(bcc1))
+                            String bccAddress = valuesBcc.GetArrayCellValue(0, i) as String;
+                            if (!String.IsNullOrEmpty(bccAddress))
                             {
                                 try
                                 {
-                                    msg.Bcc.Add(bcc1);
+                                    msg.Bcc.Add(bccAddress);
                                 }
                                 catch (Exception ex)
                                 {
