@@ -201,18 +201,18 @@ namespace PrilaNex.net
             // Ownership of the command's scope handle passes to the returned DataReaderWrapper. It
             // is disposed here only if ExecuteReader throws.
             IDisposable disposable = ConnectionProvider.UseCommand(command);
-            bool success = true;
+            bool failed = true;
             IDataReader reader;
             try
             {
                 reader = command.ExecuteReader(behavior);
                 // Reaching this line means the reader exists, so the finally block must leave the
                 // handle alive for the wrapper.
-                success = false;
+                failed = false;
             }
             finally
             {
-                if (success)
+                if (failed)
                     disposable.Dispose();
             }
             return new DataReaderWrapper(reader, disposable);
@@ -256,25 +256,25 @@ namespace PrilaNex.net
                             string sql = @$"select * from ""sk"".""Users"" where ""Id"" = 1";
                             using (var reader = ExecuteSqlQuery(sql, argsPtr, conn.Connection, conn.Transaction, CommandBehavior.SingleRow))
                             {
-                                var r = reader.Reader;
-                                while (r.Read())
+                                var dataReader = reader.Reader;
+                                while (dataReader.Read())
                                 {
                                     // The result is one row wide across, with one column per
                                     // details row. Each field lands in the column that matches its
                                     // position in details.
                                     result.ConvertToArray(1, details.Rows, false, false);
                                     if (id >= 0)
-                                        result.SetArrayCellValue(0, id, Convert.ToDouble(r["id"], CultureInfo.InvariantCulture));
+                                        result.SetArrayCellValue(0, id, Convert.ToDouble(dataReader["id"], CultureInfo.InvariantCulture));
                                     if (userName >= 0)
-                                        result.SetArrayCellValue(0, userName, Convert.ToString(r["UserName"], CultureInfo.InvariantCulture));
+                                        result.SetArrayCellValue(0, userName, Convert.ToString(dataReader["UserName"], CultureInfo.InvariantCulture));
                                     if (firstName >= 0)
-                                        result.SetArrayCellValue(0, firstName, Convert.ToString(r["FirstName"], CultureInfo.InvariantCulture));
+                                        result.SetArrayCellValue(0, firstName, Convert.ToString(dataReader["FirstName"], CultureInfo.InvariantCulture));
                                     if (middleName >= 0)
-                                        result.SetArrayCellValue(0, middleName, Convert.ToString(r["MiddleName"], CultureInfo.InvariantCulture));
+                                        result.SetArrayCellValue(0, middleName, Convert.ToString(dataReader["MiddleName"], CultureInfo.InvariantCulture));
                                     if (lastName >= 0)
-                                        result.SetArrayCellValue(0, lastName, Convert.ToString(r["LastName"], CultureInfo.InvariantCulture));
+                                        result.SetArrayCellValue(0, lastName, Convert.ToString(dataReader["LastName"], CultureInfo.InvariantCulture));
                                     if (email >= 0)
-                                        result.SetArrayCellValue(0, email, Convert.ToString(r["Email"], CultureInfo.InvariantCulture));
+                                        result.SetArrayCellValue(0, email, Convert.ToString(dataReader["Email"], CultureInfo.InvariantCulture));
 
                                     // Only fetch the first result.
                                 }
@@ -346,16 +346,16 @@ namespace PrilaNex.net
 
             // The type is taken from the assigned value. Doubles, bools and strings get an
             // explicit DbType, and any other type keeps the provider default.
-            var t = param.Value.GetType();
-            if (t == typeof(double))
+            var valueType = param.Value.GetType();
+            if (valueType == typeof(double))
             {
                 param.DbType = DbType.Double;
             }
-            else if (t == typeof(bool))
+            else if (valueType == typeof(bool))
             {
                 param.DbType = DbType.Boolean;
             }
-            else if (t == typeof(string))
+            else if (valueType == typeof(string))
             {
                 // Strings that parse as one of the DateFormats are sent as DateTime values, read
                 // as local time. All other strings are sent as text.
@@ -369,7 +369,7 @@ namespace PrilaNex.net
                     param.DbType = DbType.String;
                 }
             }
-            else if (t == typeof(ErrorWrapper))
+            else if (valueType == typeof(ErrorWrapper))
             {
                 var error = ErrorTypeMethods.ToErrorType((ErrorWrapper)param.Value);
                 // Only a spreadsheet null error maps to SQL NULL. Any other error value stops the
