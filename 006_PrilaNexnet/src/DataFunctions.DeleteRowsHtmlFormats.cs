@@ -114,27 +114,27 @@ namespace PrilaNex.net
             // create the delete command
             var joinCondition = string.Join(" AND ", keyCols.Select(info => "dst." + info.EscapedName + " = src." + info.EscapedName));
 
-            string shareQuery;
+            string deleteQuery;
             if (transaction is System.Data.SqlClient.SqlTransaction)
             {
-                shareQuery =
+                deleteQuery =
                     "\r\nDELETE dst\r\n" +
                     "OUTPUT src." + escapedUidColName + string.Join("", outputCols.Select(c => ", deleted." + c.EscapedName)) + "\r\n" +
                     "FROM " + tempTableName + " as src INNER JOIN " + table + " as dst ON " + joinCondition + ";";
             }
             else
             {
-                shareQuery =
+                deleteQuery =
                     "\r\ndelete from " + table + " as dst\r\n" +
                     "using " + tempTableName + " as src\r\n" +
                     "where " + joinCondition + "\r\n" +
                     "returning src." + escapedUidColName + string.Join("", outputCols.Select(c => ", dst." + c.EscapedName)) + ";\r\n";
             }
 
-            using (var shareResult = ExecuteSqlQuery(shareQuery, argsPtr, transaction.Connection, transaction))
+            using (var deleteResult = ExecuteSqlQuery(deleteQuery, argsPtr, transaction.Connection, transaction))
             {
                 PrilaNexNative._checkCancellationAndReportProgress(argsPtr);
-                IDataReader reader = shareResult.Reader;
+                IDataReader reader = deleteResult.Reader;
 
                 var fieldsToReturn = reader.FieldCount;
                 // The result has one row per input row, even when fewer rows are deleted. Column 0
@@ -147,13 +147,13 @@ namespace PrilaNex.net
                     object val = CellValueFromDatabaseValue(reader, 0);
                     // The value comes back boxed as a double, so it is unboxed to double before
                     // being truncated to the int row index.
-                    int uid0b = (int)(double)val;
-                    result.SetArrayCellValue(uid0b, 0, "DELETE");
+                    int rowIndex = (int)(double)val;
+                    result.SetArrayCellValue(rowIndex, 0, "DELETE");
                     // get the rest of the return cols
                     for (int k = 1; k < fieldsToReturn; k++)
                     {
                         val = CellValueFromDatabaseValue(reader, k);
-                        result.SetArrayCellValue(uid0b, k, val);
+                        result.SetArrayCellValue(rowIndex, k, val);
                     }
                 }
             }
