@@ -107,10 +107,9 @@ namespace PrilaNex.net
 
         private static void CopyTempDataPostgreSql(IntPtr argsPtr, string tempTableName, ScopedDbConnection connection, List<DbColumnInfo> infos, ExpressionValue values)
         {
-            string uid = null; // no uid currently
             IDataReader source = new ExpressionValueReader(argsPtr, values, infos, "");
 
-            BulkCopyActualPostgreSql(argsPtr, tempTableName, source, connection, infos, uid);
+            BulkCopyActualPostgreSql(argsPtr, tempTableName, source, connection, infos, null);
         }
 
         private static void BulkCopyPostgreSql(IntPtr argsPtr, string tempTableName, ScopedDbConnection connection, List<DbColumnInfo> infos, int rows, int cols, IntPtr rowReaderPtr, string uid)
@@ -137,12 +136,8 @@ namespace PrilaNex.net
             {
                 using (source)
                 {
-                    int lastOriginalRow = -1;
-                    List<string> failedCols = new List<string>();
                     while (source.Read())
                     {
-                        lastOriginalRow++;
-                        failedCols.Clear();
                         writer.StartRow();
                         for (int i = 0; i < colTypes.Length; i++)
                         {
@@ -188,11 +183,8 @@ namespace PrilaNex.net
             IDataReader dataReader = new ExpressionValueRowReader(argsPtr, rows, cols, rowReaderPtr, infos, uid);
             using (dataReader)
             {
-                int count = 0;
-
                 while (dataReader.Read())
                 {
-                    count++;
                     DataRow dr = dt.NewRow();
 
                     for (int i = 0; i < dataReader.FieldCount; i++)
