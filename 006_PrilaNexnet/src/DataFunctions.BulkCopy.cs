@@ -79,12 +79,12 @@ namespace PrilaNex.net
                 DataSet dataSet = new DataSet();
                 adapter.Fill(dataSet);
 
-                int j = 0;
+                int rowCount = 0;
                 using (source)
                 {
                     while (source.Read())
                     {
-                        j++;
+                        rowCount++;
                         DataRow dataRow = dataSet.Tables[0].NewRow();
                         for (int i = 0; i < source.FieldCount; i++)
                         {
@@ -100,7 +100,7 @@ namespace PrilaNex.net
                 // The batch size equals the row count so the adapter sends every added row in one
                 // batch. With zero rows it is 0, which ADO.NET treats as the largest batch the
                 // server allows.
-                adapter.UpdateBatchSize = j;
+                adapter.UpdateBatchSize = rowCount;
                 adapter.Update(dataSet);
             }
         }
