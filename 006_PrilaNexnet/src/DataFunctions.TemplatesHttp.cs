@@ -38,14 +38,14 @@ namespace PrilaNex.net
 				//https://stackoverflow.com/questions/26885398/openxml-and-custom-xml-parts-finding-the-right-one/26887454#26887454
 				//https://stackoverflow.com/a/27017894
 				//https://stackoverflow.com/a/28398414/1248177
-				using (var invoiceDoc = WordprocessingDocument.Open(wordFilePath, true))
+				using (var wordDocument = WordprocessingDocument.Open(wordFilePath, true))
 				{
 					// The template part is found first and the data part fed second, so the data
 					// part always receives XML that has already been filled. Both loops stop at
 					// the first part whose root namespace matches.
-					var invoicePart = invoiceDoc.MainDocumentPart;
+					var mainPart = wordDocument.MainDocumentPart;
 					Stream newXmlStream=null;
-					foreach (var cxPart in invoicePart.CustomXmlParts)
+					foreach (var cxPart in mainPart.CustomXmlParts)
 					{
 						var xml = XElement.Load(cxPart.GetStream(FileMode.Open));
 						if (xml.Name.NamespaceName.EqualsI("http://www.prilanex.com/template"))
@@ -61,7 +61,7 @@ namespace PrilaNex.net
 							break;
 						}
 					}
-					foreach (var cxPart in invoicePart.CustomXmlParts)
+					foreach (var cxPart in mainPart.CustomXmlParts)
 					{
 						var xml = XElement.Load(cxPart.GetStream(FileMode.Open));
 						if (xml.Name.NamespaceName.EqualsI("http://www.prilanex.com/data"))
