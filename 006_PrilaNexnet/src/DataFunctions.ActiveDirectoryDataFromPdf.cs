@@ -211,15 +211,15 @@ namespace PrilaNex.net
             try
             {
                 PDFData data;
-                using (StreamReader sr1 = new StreamReader(Path.Combine(configFilePath, "Words.json")))
+                using (StreamReader reader = new StreamReader(Path.Combine(configFilePath, "Words.json")))
                 {
-                    data = JsonConvert.DeserializeObject<PDFData>(sr1.ReadToEnd());
+                    data = JsonConvert.DeserializeObject<PDFData>(reader.ReadToEnd());
 
                 }
                 Config template;
-                using (StreamReader sr1 = new StreamReader(Path.Combine(configFilePath, "Config.json")))
+                using (StreamReader reader = new StreamReader(Path.Combine(configFilePath, "Config.json")))
                 {
-                    template = JsonConvert.DeserializeObject<Config>(sr1.ReadToEnd());
+                    template = JsonConvert.DeserializeObject<Config>(reader.ReadToEnd());
                 }
                 // In Table mode the slots are ordered as table columns, then Template1 variables,
                 // then Template2 variables when the table ends on an end template. Fixed mode uses
@@ -318,7 +318,7 @@ namespace PrilaNex.net
                 var tHeight = template.Height;
                 List<WordDetails> wordsInSampleTemplate =
                     GetDataInTemplateArea(page, area1, tWidth, tHeight, new PdfImagePoint { X = template.Template1.Area.X, Y = template.Template1.Area.Y });
-                List<WordDetails> ListWordsInEndTemplate = new List<WordDetails>();
+                List<WordDetails> wordsInEndTemplate = new List<WordDetails>();
                 // The end-template words are only collected when a table ends on an end template.
                 // In every other case the list stays empty.
                 if (template.Mode == "Table" && template.EndsOnEndTemplate.IsEnd)
@@ -327,7 +327,7 @@ namespace PrilaNex.net
                     var areaEnd = template.Template2;
                     var tWidthEnd = template.Width;
                     var tHeightEnd = template.Height;
-                    ListWordsInEndTemplate = GetDataInTemplateArea(pageEnd, areaEnd, tWidthEnd, tHeightEnd, new PdfImagePoint { X = template.Template2.Area.X, Y = template.Template2.Area.Y });
+                    wordsInEndTemplate = GetDataInTemplateArea(pageEnd, areaEnd, tWidthEnd, tHeightEnd, new PdfImagePoint { X = template.Template2.Area.X, Y = template.Template2.Area.Y });
                 }
 
                 string pdfContentJarPath = GetExportPdfContentJarPath();
@@ -422,9 +422,9 @@ namespace PrilaNex.net
                             }
 
                             PDFData dataInSample;
-                            using (StreamReader sr1 = new StreamReader(Path.Combine(tempFolder, "Words.json")))
+                            using (StreamReader reader = new StreamReader(Path.Combine(tempFolder, "Words.json")))
                             {
-                                dataInSample = JsonConvert.DeserializeObject<PDFData>(sr1.ReadToEnd());
+                                dataInSample = JsonConvert.DeserializeObject<PDFData>(reader.ReadToEnd());
                             }
                             // The page range is 1-based and clamped to the document. A minPage of 0
                             // becomes 1. A maxPage of 0 or less means the last page. A maxPage of 50
@@ -445,13 +445,13 @@ namespace PrilaNex.net
                                 {
                                     // lines.json is read only when the template asks for horizontal
                                     // separator lines. Otherwise null is passed on.
-                                    using (StreamReader sr1 = new StreamReader(Path.Combine(tempFolder, "lines.json")))
+                                    using (StreamReader reader = new StreamReader(Path.Combine(tempFolder, "lines.json")))
                                     {
-                                        linesInSample = JsonConvert.DeserializeObject<PDFData>(sr1.ReadToEnd());
+                                        linesInSample = JsonConvert.DeserializeObject<PDFData>(reader.ReadToEnd());
                                     }
                                 }
                                 GetMatchedTableData(filename, template, configFilePath, dataInSample, linesInSample, tempFolder, 
-                                    minPageInt, maxPageInt, data, resultRange, resultOrder, optionsRange?.Cols ?? resultOrder.Length, wordsInSampleTemplate, ListWordsInEndTemplate, ref rowIndex);
+                                    minPageInt, maxPageInt, data, resultRange, resultOrder, optionsRange?.Cols ?? resultOrder.Length, wordsInSampleTemplate, wordsInEndTemplate, ref rowIndex);
                             }
                         }
                         finally
@@ -593,8 +593,8 @@ namespace PrilaNex.net
                     {
                         if (resultOrder[rc] > -1)
                         {
-                            string WordsInRect = GetValueInMaskedArea(data.Pages[i - 1], template.Width, template.Height, p, rects[rc]);
-                            result.SetArrayCellValue(newRow, resultOrder[rc], WordsInRect);
+                            string wordsInRect = GetValueInMaskedArea(data.Pages[i - 1], template.Width, template.Height, p, rects[rc]);
+                            result.SetArrayCellValue(newRow, resultOrder[rc], wordsInRect);
                         }
                     }
                     if (resultOrder[rects.Count] > -1)
