@@ -126,19 +126,19 @@ namespace PrilaNex.net
                     fallback = message;
                 // The column's sheet index comes from the first row of ColIndices; -1 means no
                 // sheet column, so no cell address is given.
-                int cidx = Convert.ToInt32(ColIndices.GetArrayCellValue(colIdx, 0));
+                int sheetCol = Convert.ToInt32(ColIndices.GetArrayCellValue(colIdx, 0));
                 string cell;
-                string ex = string.Empty;
-                if(cidx != -1)
+                string atCell = string.Empty;
+                if(sheetCol != -1)
                 {
                     // Both indices are zero-based and the address is one-based, hence the +1 on
                     // each. Offset 2, row 0 and column 0 give row 3 and column 1.
-                    cell = ReferenceHelpers.RowColToAddress(OffsetRowIdx + rowIdx + 1, cidx + 1);
-                    ex = " at cell " + cell;
+                    cell = ReferenceHelpers.RowColToAddress(OffsetRowIdx + rowIdx + 1, sheetCol + 1);
+                    atCell = " at cell " + cell;
                 }
                 // Row numbers in the message count data rows from 1, independent of the sheet
                 // offset.
-                return "The value" + (value != null ? " " + System.Convert.ToString(value, CultureInfo.InvariantCulture) : "") + FormattableString.Invariant($" in column '{header}' and data row {rowIdx + 1}") + ex + " " + fallback + ".";
+                return "The value" + (value != null ? " " + System.Convert.ToString(value, CultureInfo.InvariantCulture) : "") + FormattableString.Invariant($" in column '{header}' and data row {rowIdx + 1}") + atCell + " " + fallback + ".";
             }
         }
 
@@ -324,16 +324,16 @@ namespace PrilaNex.net
                 // gives the literal "a", a hard break, then the literal "b".
                 for (int i = 0; i <= value.Length; i++)
                 {
-                    var flag = false;
+                    var atNewline = false;
                     if (i != value.Length)
                     {
-                        flag = value[i] == '\n';
-                        if (!flag)
+                        atNewline = value[i] == '\n';
+                        if (!atNewline)
                             continue;
                     }
                     if (i > s)
                         inline.AppendChild(new LiteralInline(new StringSlice(value, s, i - 1)) { Span = { Start = start, End = end }, Line = line, Column = column });
-                    if (flag)
+                    if (atNewline)
                         inline.AppendChild(new LineBreakInline { Span = { Start = start, End = end }, Line = line, Column = column, IsHard = true });
                     s = i + 1;
                 }
