@@ -198,21 +198,21 @@ namespace PrilaNex.net
 
                     for (int i = 0; i < npoiWorkbook.getNumberOfSheets(); i++)
                     {
-                        HSSFSheet s = npoiWorkbook.getSheetAt(i);
-                        if (StringUtils.EqualsI(s.getSheetName(), name))
+                        HSSFSheet sheet = npoiWorkbook.getSheetAt(i);
+                        if (StringUtils.EqualsI(sheet.getSheetName(), name))
                         {
                             if (newSheet)
                             {
                                 // Rows are removed from the last one down, so removing a row does
                                 // not disturb the indexes still to be visited.
-                                for (int r = s.getLastRowNum(); r >= 0; r--)
+                                for (int r = sheet.getLastRowNum(); r >= 0; r--)
                                 {
-                                    HSSFRow rr = s.getRow(r);
-                                    if (null != rr)
-                                        s.removeRow(rr);
+                                    HSSFRow sheetRow = sheet.getRow(r);
+                                    if (null != sheetRow)
+                                        sheet.removeRow(sheetRow);
                                 }
                             }
-                            outSheet = s;
+                            outSheet = sheet;
                             break;
                         }
                     }
@@ -228,16 +228,16 @@ namespace PrilaNex.net
                             // The new block starts right of the rightmost non-blank cell in the
                             // referenced rows, plus gap. If there are none, it starts at column 0.
                             row = appendRef.getFirstRow();
-                            for (int i = appendRef.getLastRow(), c = row; c <= i; c++)
+                            for (int lastRow = appendRef.getLastRow(), r = row; r <= lastRow; r++)
                             {
-                                HSSFRow r = outSheet.getRow(c);
-                                if (null != r)
+                                HSSFRow sheetRow = outSheet.getRow(r);
+                                if (null != sheetRow)
                                 {
-                                    short last = r.getLastCellNum();
+                                    short last = sheetRow.getLastCellNum();
                                     for (int j = 0; j <= last; j++)
                                     {
-                                        HSSFCell a = r.getCell(j);
-                                        if ((null != a && a.getCellTypeEnum() != CellType.BLANK))
+                                        HSSFCell cell = sheetRow.getCell(j);
+                                        if ((null != cell && cell.getCellTypeEnum() != CellType.BLANK))
                                             col = System.Math.Max(col, j + gap + 1);
                                     }
                                 }
@@ -256,12 +256,12 @@ namespace PrilaNex.net
                             // the referenced columns, plus gap.
                             for (int r = 0; r < lastRow; r++)
                             {
-                                HSSFRow rr = outSheet.getRow(r);
-                                if (null != rr)
+                                HSSFRow sheetRow = outSheet.getRow(r);
+                                if (null != sheetRow)
                                 {
                                     for (int c = col; c <= lastColumn; c++)
                                     {
-                                        HSSFCell cell = rr.getCell(c);
+                                        HSSFCell cell = sheetRow.getCell(c);
                                         if (null != cell && cell.getCellTypeEnum() != CellType.BLANK)
                                             row = r + gap + 1;
                                     }
