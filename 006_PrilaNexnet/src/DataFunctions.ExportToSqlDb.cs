@@ -56,11 +56,11 @@ namespace PrilaNex.net
             {
                 try
                 {
-                    var stopwatch = DateTime.Now;
+                    var copyStart = DateTime.Now;
                     BulkCopyPostgreSql(argsPtr, tempTablePrefix, connection, inputCols, rows, cols, rowReaderPtr, uniqueIdColName);
                     CreateIndicesOnTempTablePostgreSql(argsPtr, tempTablePrefix, inputCols, extraColumns, primaryKeyCols, batchCols, connection, actionColName);
 
-                    Logger.LogMessage(LogSeverity.Information, "Bulk copy to temporary table completed in " + (DateTime.Now - stopwatch).TotalSeconds + " seconds");
+                    Logger.LogMessage(LogSeverity.Information, "Bulk copy to temporary table completed in " + (DateTime.Now - copyStart).TotalSeconds + " seconds");
                 }
                 catch (Exception ex) when (!(ex is NativeException))
                 {
@@ -88,7 +88,7 @@ namespace PrilaNex.net
             // Each entry starts with a comma, so the list can follow the action column directly
             // and disappears when there are no output columns.
             var resultColsCsv = string.Join("", outputCols.Select(c => ", " + c.EscapedName));
-            var resultColsCsv2 = string.Join("", outputCols.Select(c => ", dst." + c.EscapedName));
+            var dstResultColsCsv = string.Join("", outputCols.Select(c => ", dst." + c.EscapedName));
             var updateSetColList = string.Join("", outputCols.Select(c => ", " + c.EscapedName + " = src." + c.EscapedName));
             var insertColsCsv = string.Join(", ", inputCols.Where(info => info.CanInsertOrUpdate).Select(info => info.EscapedName ?? ""));
             var insertColsSrcCsv = string.Join(", ", inputCols.Where(info => info.CanInsertOrUpdate).Select(info => "src." + info.EscapedName));
@@ -167,7 +167,7 @@ from
 {tempTablePrefix} as src
 where {keyColsJoinCsv} and src.{actionColName} = 'UPDATE'
 and not exists (select 1 from {tempTablePrefix} where {actionColName} = 'ERROR' OR {actionColName} = 'DUP' limit 1)
-returning src.{uniqueIdColName}, 'UPDATE' as {actionColName}{resultColsCsv2}
+returning src.{uniqueIdColName}, 'UPDATE' as {actionColName}{dstResultColsCsv}
 )
 select * from u
 union all
@@ -288,7 +288,7 @@ drop table if exists {tempTablePrefix};
 {(tempTablePrefix == deleteTablePrefix ? "" : "drop table if exists " + deleteTablePrefix + ";")}
 ";
 
-            DateTime stopwatch2 = DateTime.Now;
+            DateTime mergeStart = DateTime.Now;
             using (var reader = ExecuteSqlQuery(query, argsPtr, connection.Connection, connection.Transaction))
             {
                 var dataReader = reader.Reader;
@@ -377,7 +377,7 @@ drop table if exists {tempTablePrefix};
                     throw new InvalidOperationException("The SQL statement failed to report a status.");
                 }
 
-                Logger.LogMessage(LogSeverity.Information, "Merge from temporary table and fetching results completed in " + (DateTime.Now - stopwatch2).TotalSeconds + " seconds");
+                Logger.LogMessage(LogSeverity.Information, "Merge from temporary table and fetching results completed in " + (DateTime.Now - mergeStart).TotalSeconds + " seconds");
                 return errorCode;
             }
         }
