@@ -162,12 +162,12 @@ namespace PrilaNex.net
             /// </summary>
             private long StartActivity(string activityUniqueId, IntPtr inputsAddress, string condition, out IntPtr errorMessagePtr, out int errorMessageLength)
             {
-                long num = StartActivityOriginal(activityUniqueId, inputsAddress, condition, out errorMessagePtr, out errorMessageLength);
-                if (!string.IsNullOrEmpty(condition) && num < 0)
+                long result = StartActivityOriginal(activityUniqueId, inputsAddress, condition, out errorMessagePtr, out errorMessageLength);
+                if (!string.IsNullOrEmpty(condition) && result < 0)
                 {
-                    num = StatusCodes.MapStartActivityCodeToQueueActivityCode((int)num);
+                    result = StatusCodes.MapStartActivityCodeToQueueActivityCode((int)result);
                 }
-                return num;
+                return result;
             }
 
             /// <summary>
@@ -204,15 +204,15 @@ namespace PrilaNex.net
                     StringMarshaler.SendToNative("There is no activity with the specified unique id", out errorMessagePtr, out errorMessageLength);
                     return -97005L;
                 }
-                string[] array = InputsFromExpressionValue(new ExpressionValue(inputsAddress), activityInputInfos, out int errorCode, out errorMessage);
-                if (array == null)
+                string[] inputJson = InputsFromExpressionValue(new ExpressionValue(inputsAddress), activityInputInfos, out int errorCode, out errorMessage);
+                if (inputJson == null)
                 {
                     StringMarshaler.SendToNative(errorMessage, out errorMessagePtr, out errorMessageLength);
                     // A null array with errorCode 0 still counts as an input failure, so the
                     // generic input-conversion code is returned instead of 0.
                     return (errorCode == 0) ? (-97006) : errorCode;
                 }
-                long result = listener.StartActivity(queueHandle, array, condition, out errorMessage);
+                long result = listener.StartActivity(queueHandle, inputJson, condition, out errorMessage);
                 StringMarshaler.SendToNative(errorMessage, out errorMessagePtr, out errorMessageLength);
                 return result;
             }
@@ -224,7 +224,7 @@ namespace PrilaNex.net
             /// </summary>
             private int SendEmail(IntPtr argsPtr, string from, IntPtr to, string subject, string emailBody, int isHtml, IntPtr emailAttachments, IntPtr cc, IntPtr bcc, string configName, int retain, double retryPeriod, string inReplyToPath, int appendTrail, IntPtr msgHeaders, int relaxedValidation)
             {
-                ExpressionValue expressionValue = new ExpressionValue(msgHeaders);
+                ExpressionValue headers = new ExpressionValue(msgHeaders);
                 MimeKit.MimeMessage message = null;
                 try
                 {
@@ -246,9 +246,9 @@ namespace PrilaNex.net
                     DataFunctions.ReportStatus(argsPtr, -98002, $"The from address {from} is not valid");
                     return 0;
                 }
-                List<string> item = new List<string>();
-                List<string> item2 = new List<string>();
-                List<string> item3 = new List<string>();
+                List<string> invalidTo = new List<string>();
+                List<string> invalidCc = new List<string>();
+                List<string> invalidBcc = new List<string>();
                 // This is shared with the local function so the catch blocks below can name the
                 // last address that was tried when the exception escaped.
                 string addressValueStr = null;
@@ -276,7 +276,7 @@ namespace PrilaNex.net
                 try
                 {
                     // The To value is read without an IsArray check, unlike CC and BCC below.
-                    AddAddresses(new ExpressionValue(to), message.To, item);
+                    AddAddresses(new ExpressionValue(to), message.To, invalidTo);
                 }
                 catch
                 {
@@ -323,12 +323,12 @@ namespace PrilaNex.net
                 }
                 try
                 {
-                    ExpressionValue expressionValue2 = new ExpressionValue(cc);
+                    ExpressionValue ccValue = new ExpressionValue(cc);
                     // A CC or BCC that is not an array, for example a blank argument, adds no
                     // recipients and is not an error.
-                    if (expressionValue2.IsArray)
+                    if (ccValue.IsArray)
                     {
-                        AddAddresses(expressionValue2, message.Cc, item2);
+                        AddAddresses(ccValue, message.Cc, invalidCc);
                     }
                 }
                 catch
@@ -338,10 +338,10 @@ namespace PrilaNex.net
                 }
                 try
                 {
-                    ExpressionValue expressionValue3 = new ExpressionValue(bcc);
-                    if (expressionValue3.IsArray)
+                    ExpressionValue bccValue = new ExpressionValue(bcc);
+                    if (bccValue.IsArray)
                     {
-                        AddAddresses(expressionValue3, message.Bcc, item3);
+                        AddAddresses(bccValue, message.Bcc, invalidBcc);
                     }
                 }
                 catch
@@ -349,34 +349,34 @@ namespace PrilaNex.net
                     DataFunctions.ReportStatus(argsPtr, -98006, $"The BCC address {addressValueStr} is not valid");
                     return 0;
                 }
-                string text4 = "";
-                ExpressionValue expressionValue4 = new ExpressionValue(emailAttachments);
+                string attachmentPath = "";
+                ExpressionValue attachments = new ExpressionValue(emailAttachments);
                 try
                 {
-                    if (expressionValue4.IsArray)
+                    if (attachments.IsArray)
                     {
                         // Each attachment row is laid out as path, MIME type, display name. An
                         // unparsable or missing type falls back to MimeKit's guess from the file. A
                         // nonempty name replaces both the Content-Type name and the disposition file
                         // name.
-                        for (int i = 0; i < expressionValue4.Rows; i++)
+                        for (int i = 0; i < attachments.Rows; i++)
                         {
-                            text4 = (expressionValue4.GetArrayCellValue(i, 0) as string);
-                            string text5 = expressionValue4.GetArrayCellValue(i, 1) as string;
-                            string text6 = expressionValue4.GetArrayCellValue(i, 2) as string;
+                            attachmentPath = (attachments.GetArrayCellValue(i, 0) as string);
+                            string mimeType = attachments.GetArrayCellValue(i, 1) as string;
+                            string attachmentName = attachments.GetArrayCellValue(i, 2) as string;
                             MimeKit.MimeEntity mimeEntity;
-                            if ((text5 != null) && MimeKit.ContentType.TryParse(text5, out MimeKit.ContentType contentType))
+                            if ((mimeType != null) && MimeKit.ContentType.TryParse(mimeType, out MimeKit.ContentType contentType))
                             {
-                                mimeEntity = bodyBuilder.Attachments.Add(text4, contentType);
+                                mimeEntity = bodyBuilder.Attachments.Add(attachmentPath, contentType);
                             }
                             else
                             {
-                                mimeEntity = bodyBuilder.Attachments.Add(text4);
+                                mimeEntity = bodyBuilder.Attachments.Add(attachmentPath);
                             }
-                            if (!string.IsNullOrEmpty(text6))
+                            if (!string.IsNullOrEmpty(attachmentName))
                             {
-                                mimeEntity.ContentType.Name = text6;
-                                mimeEntity.ContentDisposition.FileName = text6;
+                                mimeEntity.ContentType.Name = attachmentName;
+                                mimeEntity.ContentDisposition.FileName = attachmentName;
                             }
                         }
                     }
@@ -384,18 +384,18 @@ namespace PrilaNex.net
                 }
                 catch (Exception e)
                 {
-                    // An attachment that cannot be read fails while it is added, so text4 holds
+                    // An attachment that cannot be read fails while it is added, so attachmentPath holds
                     // its path.
-                    Logger.LogException(LogSeverity.Warning, e, "Error creating attachment for file at " + text4);
+                    Logger.LogException(LogSeverity.Warning, e, "Error creating attachment for file at " + attachmentPath);
                     DataFunctions.ReportStatus(argsPtr, -98007, "The Attachments are not valid");
                     return 0;
                 }
-                if (expressionValue.IsArray)
+                if (headers.IsArray)
                 {
-                    for (int j = 0; j < expressionValue.Rows; j++)
+                    for (int j = 0; j < headers.Rows; j++)
                     {
-                        string field = expressionValue.GetArrayCellValue(j, 0) as string;
-                        string value = expressionValue.GetArrayCellValue(j, 1) as string;
+                        string field = headers.GetArrayCellValue(j, 0) as string;
+                        string value = headers.GetArrayCellValue(j, 1) as string;
                         // A header that cannot be added is only logged. The message is still sent
                         // without it.
                         try
@@ -423,7 +423,7 @@ namespace PrilaNex.net
                 }
                 // retain is passed as true only for the value 1. The three lists hold the rejected
                 // To, CC and BCC addresses, in that order.
-                listener.SendEmail(message, configName, retain == 1, retryPeriod, new ValueTuple<List<string>, List<string>, List<string>>(item, item2, item3));
+                listener.SendEmail(message, configName, retain == 1, retryPeriod, new ValueTuple<List<string>, List<string>, List<string>>(invalidTo, invalidCc, invalidBcc));
                 return 1;
             }
 
@@ -477,97 +477,97 @@ namespace PrilaNex.net
                 errorMessageLength = 0;
                 string errorMessage;
                 ActivityRunOutput[] outputs = new ActivityRunOutput[0];
-                ExpressionValue expressionValue = new ExpressionValue(activityRunId);
-                string text = listener.GetActivityRunStatus(Convert.ToInt64(expressionValue.ScalarValue), out outputs, out errorMessage);
-                StringMarshaler.SendToNative(text, out statusPtr, out statusLength);
+                ExpressionValue runIdValue = new ExpressionValue(activityRunId);
+                string status = listener.GetActivityRunStatus(Convert.ToInt64(runIdValue.ScalarValue), out outputs, out errorMessage);
+                StringMarshaler.SendToNative(status, out statusPtr, out statusLength);
                 // An empty status string means the run could not be looked up. Only this case
                 // returns -1. Every other status returns 0, with or without outputs.
-                if (text == "")
+                if (status == "")
                 {
                     StringMarshaler.SendToNative(errorMessage, out errorMessagePtr, out errorMessageLength);
                     return -1;
                 }
                 // Outputs are written back only for successful runs. Other statuses send back just
                 // the status text and the error message.
-                if (text == "Succeeded" || text == "SucceededWarn")
+                if (status == "Succeeded" || status == "SucceededWarn")
                 {
-                    ExpressionValue expressionValue2 = new ExpressionValue(outputsPtr);
+                    ExpressionValue outputsValue = new ExpressionValue(outputsPtr);
                     if (outputs.Length != 0)
                     {
                         // The outputs value becomes a one-row array of nested values with one slot
                         // per raw output row. The names value gets one row per output with two
                         // columns, name and width.
-                        expressionValue2.ConvertToArray(1, outputs.Length, false, true);
-                        ExpressionValue expressionValue3 = new ExpressionValue(outputNamesPtr);
-                        expressionValue3.ConvertToArray(outputs.Length, 2);
-                        int num = 0;
+                        outputsValue.ConvertToArray(1, outputs.Length, false, true);
+                        ExpressionValue outputNames = new ExpressionValue(outputNamesPtr);
+                        outputNames.ConvertToArray(outputs.Length, 2);
+                        int slot = 0;
                         // Rows sharing an ActivityParameterId belong to one parameter, such as a
                         // column of files, so each group fills one slot. Parameter metadata is
                         // read from the group's first row.
-                        IEnumerable<IGrouping<long, ActivityRunOutput>> enumerable = outputs.GroupBy(o => o.ActivityParameterId);
-                        foreach (IGrouping<long, ActivityRunOutput> item in enumerable)
+                        IEnumerable<IGrouping<long, ActivityRunOutput>> outputGroups = outputs.GroupBy(o => o.ActivityParameterId);
+                        foreach (IGrouping<long, ActivityRunOutput> group in outputGroups)
                         {
-                            ActivityRunOutput activityRunOutput = item.First();
+                            ActivityRunOutput activityRunOutput = group.First();
                             ActivityParameterInfo activityParameterInfo = JsonConvert.DeserializeObject<ActivityParameterInfo>(activityRunOutput.ParameterInfo);
                             string value = activityParameterInfo.Name;
-                            expressionValue3.SetArrayCellValue(num, 0, value);
-                            expressionValue3.SetArrayCellValue(num, 1, activityParameterInfo.Width);
-                            ExpressionValue expressionValue4 = new ExpressionValue(expressionValue2.Sequence[num].Address);
+                            outputNames.SetArrayCellValue(slot, 0, value);
+                            outputNames.SetArrayCellValue(slot, 1, activityParameterInfo.Width);
+                            ExpressionValue slotValue = new ExpressionValue(outputsValue.Sequence[slot].Address);
                             // A group with several rows becomes a one-column array of file
                             // references, and rows without a file become #N/A. For example, three
                             // rows where only two have file ids give two references and one #N/A.
-                            if (item.Count() > 1)
+                            if (group.Count() > 1)
                             {
-                                int num2 = 0;
-                                expressionValue4.ConvertToArray(item.Count(), 1);
-                                foreach (ActivityRunOutput item2 in item)
+                                int row = 0;
+                                slotValue.ConvertToArray(group.Count(), 1);
+                                foreach (ActivityRunOutput output in group)
                                 {
-                                    if (item2.FileId.HasValue)
+                                    if (output.FileId.HasValue)
                                     {
                                         // File outputs are exposed as the text
                                         // "sk.FileEntries.<id>" rather than as file contents.
                                         // Invariant formatting keeps the id free of
                                         // culture-specific digits.
-                                        expressionValue4.SetArrayCellValue(num2, 0, FormattableString.Invariant($"sk.FileEntries.{item2.FileId}"));
+                                        slotValue.SetArrayCellValue(row, 0, FormattableString.Invariant($"sk.FileEntries.{output.FileId}"));
                                     }
                                     else
                                     {
-                                        expressionValue4.SetArrayCellValue(num2, 0, ErrorTypeMethods.ToErrorWrapper(ErrorType.NA));
+                                        slotValue.SetArrayCellValue(row, 0, ErrorTypeMethods.ToErrorWrapper(ErrorType.NA));
                                     }
-                                    num2++;
+                                    row++;
                                 }
                             }
                             else if (activityRunOutput.FileId.HasValue)
                             {
-                                expressionValue4.SetScalarValue(FormattableString.Invariant($"sk.FileEntries.{activityRunOutput.FileId}"));
+                                slotValue.SetScalarValue(FormattableString.Invariant($"sk.FileEntries.{activityRunOutput.FileId}"));
                             }
                             else if (activityRunOutput.Value != null)
                             {
                                 ActivityOutputValue activityOutputValue = JsonConvert.DeserializeObject<ActivityOutputValue>(activityRunOutput.Value);
                                 // A stored value is a 2-D Raw array copied cell by cell, so the
                                 // engine value takes that array's exact shape.
-                                expressionValue4.ConvertToArray(((Array)activityOutputValue.Raw).GetLength(0), ((Array)activityOutputValue.Raw).GetLength(1));
+                                slotValue.ConvertToArray(((Array)activityOutputValue.Raw).GetLength(0), ((Array)activityOutputValue.Raw).GetLength(1));
                                 for (int i = 0; i < ((Array)activityOutputValue.Raw).GetLength(0); i++)
                                 {
                                     for (int j = 0; j < ((Array)activityOutputValue.Raw).GetLength(1); j++)
                                     {
-                                        expressionValue4.SetArrayCellValue(i, j, ((Array)activityOutputValue.Raw).GetValue(i, j));
+                                        slotValue.SetArrayCellValue(i, j, ((Array)activityOutputValue.Raw).GetValue(i, j));
                                     }
                                 }
                             }
                             else
                             {
-                                expressionValue4.SetScalarValue(ErrorTypeMethods.ToErrorWrapper(ErrorType.NA));
+                                slotValue.SetScalarValue(ErrorTypeMethods.ToErrorWrapper(ErrorType.NA));
                             }
-                            expressionValue2.Sequence[num] = expressionValue4;
-                            num++;
+                            outputsValue.Sequence[slot] = slotValue;
+                            slot++;
                         }
                     }
                     else
                     {
                         // A successful run with no outputs returns #NULL! rather than an empty
                         // array.
-                        expressionValue2.SetScalarValue(ErrorTypeMethods.ToErrorWrapper(ErrorType.Null));
+                        outputsValue.SetScalarValue(ErrorTypeMethods.ToErrorWrapper(ErrorType.Null));
                     }
                     StringMarshaler.SendToNative(errorMessage, out errorMessagePtr, out errorMessageLength);
                     return 0;
@@ -586,78 +586,78 @@ namespace PrilaNex.net
                 errorMessagePtr = IntPtr.Zero;
                 errorMessageLength = 0;
                 User currentUser = listener.GetCurrentUser();
-                ExpressionValue expressionValue = new ExpressionValue(resultPtr);
+                ExpressionValue resultValue = new ExpressionValue(resultPtr);
                 // With no current user the result is set to #NULL! and -113005 is returned
                 // together with a message.
                 if (currentUser == null)
                 {
-                    expressionValue.SetScalarValue(ErrorTypeMethods.ToErrorWrapper(ErrorType.Null));
+                    resultValue.SetScalarValue(ErrorTypeMethods.ToErrorWrapper(ErrorType.Null));
                     StringMarshaler.SendToNative("User details are not fetched", out errorMessagePtr, out errorMessageLength);
                     return -113005;
                 }
-                ExpressionValue expressionValue2 = new ExpressionValue(detailsPtr);
-                int num = 0;
-                int result = -1;
-                int result2 = -1;
-                int result3 = -1;
-                int result4 = -1;
-                int result5 = -1;
-                int result6 = -1;
+                ExpressionValue details = new ExpressionValue(detailsPtr);
+                int row = 0;
+                int idColumn = -1;
+                int userNameColumn = -1;
+                int firstNameColumn = -1;
+                int middleNameColumn = -1;
+                int lastNameColumn = -1;
+                int emailColumn = -1;
                 // If a name appears more than once, only its last row is filled.
-                while (num < expressionValue2.Rows)
+                while (row < details.Rows)
                 {
-                    string text = (string)expressionValue2.GetArrayCellValue(num, 0);
-                    if (StringUtils.EqualsI(text, "id"))
+                    string field = (string)details.GetArrayCellValue(row, 0);
+                    if (StringUtils.EqualsI(field, "id"))
                     {
-                        result = num;
+                        idColumn = row;
                     }
-                    else if (StringUtils.EqualsI(text, "username"))
+                    else if (StringUtils.EqualsI(field, "username"))
                     {
-                        result2 = num;
+                        userNameColumn = row;
                     }
-                    else if (StringUtils.EqualsI(text, "firstname"))
+                    else if (StringUtils.EqualsI(field, "firstname"))
                     {
-                        result3 = num;
+                        firstNameColumn = row;
                     }
-                    else if (StringUtils.EqualsI(text, "middlename"))
+                    else if (StringUtils.EqualsI(field, "middlename"))
                     {
-                        result4 = num;
+                        middleNameColumn = row;
                     }
-                    else if (StringUtils.EqualsI(text, "lastname"))
+                    else if (StringUtils.EqualsI(field, "lastname"))
                     {
-                        result5 = num;
+                        lastNameColumn = row;
                     }
-                    else if (StringUtils.EqualsI(text, "email"))
+                    else if (StringUtils.EqualsI(field, "email"))
                     {
-                        result6 = num;
+                        emailColumn = row;
                     }
-                    num++;
+                    row++;
                 }
-                expressionValue.ConvertToArray(1, expressionValue2.Rows);
-                if (result >= 0)
+                resultValue.ConvertToArray(1, details.Rows);
+                if (idColumn >= 0)
                 {
                     // The id is passed as a double because engine numbers are doubles.
-                    expressionValue.SetArrayCellValue(0, result, (double)currentUser.Id);
+                    resultValue.SetArrayCellValue(0, idColumn, (double)currentUser.Id);
                 }
-                if (result2 >= 0)
+                if (userNameColumn >= 0)
                 {
-                    expressionValue.SetArrayCellValue(0, result2, currentUser.UserName);
+                    resultValue.SetArrayCellValue(0, userNameColumn, currentUser.UserName);
                 }
-                if (result3 >= 0)
+                if (firstNameColumn >= 0)
                 {
-                    expressionValue.SetArrayCellValue(0, result3, currentUser.FirstName);
+                    resultValue.SetArrayCellValue(0, firstNameColumn, currentUser.FirstName);
                 }
-                if (result4 >= 0)
+                if (middleNameColumn >= 0)
                 {
-                    expressionValue.SetArrayCellValue(0, result4, currentUser.MiddleName);
+                    resultValue.SetArrayCellValue(0, middleNameColumn, currentUser.MiddleName);
                 }
-                if (result5 >= 0)
+                if (lastNameColumn >= 0)
                 {
-                    expressionValue.SetArrayCellValue(0, result5, currentUser.LastName);
+                    resultValue.SetArrayCellValue(0, lastNameColumn, currentUser.LastName);
                 }
-                if (result6 >= 0)
+                if (emailColumn >= 0)
                 {
-                    expressionValue.SetArrayCellValue(0, result6, currentUser.Email);
+                    resultValue.SetArrayCellValue(0, emailColumn, currentUser.Email);
                 }
                 return 0;
             }
@@ -684,16 +684,16 @@ namespace PrilaNex.net
 
             private void CreateDocumentLink(IntPtr argsPtr, string type, string sourceName, string relativePath, string description, IntPtr resultPtr)
             {
-                ExpressionValue expressionValue = new ExpressionValue(resultPtr);
+                ExpressionValue result = new ExpressionValue(resultPtr);
                 // The result is set to #VALUE! first, so every early return below leaves an error
                 // in the cell instead of a stale value.
-                expressionValue.SetScalarValue(ErrorTypeMethods.ToErrorWrapper(ErrorType.Value));
+                result.SetScalarValue(ErrorTypeMethods.ToErrorWrapper(ErrorType.Value));
                 if (sourceName.StartsWith("s3://"))
                 {
-                    string name = Comparisons.RemovePrefix(sourceName, "s3://");
-                    if (!DataFunctions.ConnectionProvider.CheckAmazonS3BucketKey(name))
+                    string bucketKey = Comparisons.RemovePrefix(sourceName, "s3://");
+                    if (!DataFunctions.ConnectionProvider.CheckAmazonS3BucketKey(bucketKey))
                     {
-                        DataFunctions.ReportStatus(argsPtr, -147002, "Amazon s3 connection with key '" + name + "' must be configured in amazonS3Buckets.config");
+                        DataFunctions.ReportStatus(argsPtr, -147002, "Amazon s3 connection with key '" + bucketKey + "' must be configured in amazonS3Buckets.config");
                         return;
                     }
                 }
@@ -701,10 +701,10 @@ namespace PrilaNex.net
                 {
                     if (sourceName.StartsWith("azureblob://"))
                     {
-                        string name2 = Comparisons.RemovePrefix(sourceName, "azureblob://");
-                        if (!DataFunctions.ConnectionProvider.CheckAzureBlobStorageKey(name2))
+                        string storageKey = Comparisons.RemovePrefix(sourceName, "azureblob://");
+                        if (!DataFunctions.ConnectionProvider.CheckAzureBlobStorageKey(storageKey))
                         {
-                            DataFunctions.ReportStatus(argsPtr, -147002, "Azure Blob Storage connection with key '" + name2 + "' must be configured in azureBlobStorage.config");
+                            DataFunctions.ReportStatus(argsPtr, -147002, "Azure Blob Storage connection with key '" + storageKey + "' must be configured in azureBlobStorage.config");
                             return;
                         }
                     }
@@ -716,7 +716,7 @@ namespace PrilaNex.net
                 }
                 try
                 {
-                    expressionValue.SetScalarValue(listener.CreateDocumentLink(type, sourceName, relativePath, description));
+                    result.SetScalarValue(listener.CreateDocumentLink(type, sourceName, relativePath, description));
                 }
                 catch (Exception e)
                 {
@@ -731,33 +731,33 @@ namespace PrilaNex.net
             /// </summary>
             private void GrantRight(IntPtr argsPtr, IntPtr rightNamePtr, IntPtr userIdsPtr, IntPtr roleNamesPtr, string keyColumnName, string keyColumnValue)
             {
-                ExpressionValue expressionValue = new ExpressionValue(rightNamePtr);
-                string rightName = expressionValue.ScalarValue.ToString();
-                ExpressionValue expressionValue2 = new ExpressionValue(userIdsPtr);
-                List<long> list = new List<long>();
-                if (expressionValue2.IsArray)
+                ExpressionValue rightNameValue = new ExpressionValue(rightNamePtr);
+                string rightName = rightNameValue.ScalarValue.ToString();
+                ExpressionValue userIdsValue = new ExpressionValue(userIdsPtr);
+                List<long> userIds = new List<long>();
+                if (userIdsValue.IsArray)
                 {
-                    for (int i = 0; i < expressionValue2.Rows; i++)
+                    for (int i = 0; i < userIdsValue.Rows; i++)
                     {
-                        object arrayCellValue = expressionValue2.GetArrayCellValue(i, 0);
+                        object userId = userIdsValue.GetArrayCellValue(i, 0);
                         // Ids arrive as engine doubles and are truncated to long, so 17.0 becomes
                         // 17.
-                        list.Add((long)(double)arrayCellValue);
+                        userIds.Add((long)(double)userId);
                     }
                 }
-                ExpressionValue expressionValue3 = new ExpressionValue(roleNamesPtr);
-                List<string> list2 = new List<string>();
-                if (expressionValue3.IsArray)
+                ExpressionValue roleNamesValue = new ExpressionValue(roleNamesPtr);
+                List<string> roleNames = new List<string>();
+                if (roleNamesValue.IsArray)
                 {
-                    for (int j = 0; j < expressionValue3.Rows; j++)
+                    for (int j = 0; j < roleNamesValue.Rows; j++)
                     {
-                        object arrayCellValue2 = expressionValue3.GetArrayCellValue(j, 0);
-                        list2.Add((string)arrayCellValue2);
+                        object roleName = roleNamesValue.GetArrayCellValue(j, 0);
+                        roleNames.Add((string)roleName);
                     }
                 }
                 try
                 {
-                    listener.GrantRight(rightName, list, list2, keyColumnName, keyColumnValue);
+                    listener.GrantRight(rightName, userIds, roleNames, keyColumnName, keyColumnValue);
                 }
                 catch (Exception e)
                 {
@@ -863,30 +863,30 @@ namespace PrilaNex.net
                 }
                 while (true)
                 {
-                    int num = Index;
-                    int num2 = Column + 1;
+                    int nextIndex = Index;
+                    int nextColumn = Column + 1;
                     // At Index -1 or after an input's last column, the move wraps to column 0 of
                     // the next input.
-                    if (Index < 0 || num2 >= Columns(Index))
+                    if (Index < 0 || nextColumn >= Columns(Index))
                     {
-                        num2 = 0;
-                        num = Index + 1;
+                        nextColumn = 0;
+                        nextIndex = Index + 1;
                     }
-                    if (num >= Infos.Length)
-                    {
-                        break;
-                    }
-                    ActivityInputInfo activityInputInfo = Infos[num];
-                    if (!IsExplicit(num, num2))
+                    if (nextIndex >= Infos.Length)
                     {
                         break;
                     }
-                    if (activityInputInfo.RangeType != RangeType.RowCol && Inputs[num] == null)
+                    ActivityInputInfo activityInputInfo = Infos[nextIndex];
+                    if (!IsExplicit(nextIndex, nextColumn))
+                    {
+                        break;
+                    }
+                    if (activityInputInfo.RangeType != RangeType.RowCol && Inputs[nextIndex] == null)
                     {
                         return false;
                     }
-                    Index = num;
-                    Column = num2;
+                    Index = nextIndex;
+                    Column = nextColumn;
                 }
                 return true;
             }
@@ -897,20 +897,20 @@ namespace PrilaNex.net
             /// </summary>
             public bool MoveNext()
             {
-                int num = Index;
-                int num2 = Column + 1;
-                int num3 = Columns(num);
-                if (num2 >= num3)
+                int nextIndex = Index;
+                int nextColumn = Column + 1;
+                int columns = Columns(nextIndex);
+                if (nextColumn >= columns)
                 {
-                    num++;
-                    num2 = 0;
+                    nextIndex++;
+                    nextColumn = 0;
                 }
-                if (num >= Infos.Length)
+                if (nextIndex >= Infos.Length)
                 {
                     return false;
                 }
-                Index = num;
-                Column = num2;
+                Index = nextIndex;
+                Column = nextColumn;
                 return true;
             }
 
@@ -991,7 +991,7 @@ namespace PrilaNex.net
             width = info.Width;
             height = info.Height;
             ExpressionValue expressionValue = null;
-            bool flag = false;
+            bool built = false;
             try
             {
                 if (info.RangeType == RangeType.Scalar)
@@ -1015,23 +1015,23 @@ namespace PrilaNex.net
                                 break;
                         }
                     }
-                    object obj = JsonConvert.DeserializeObject(value);
-                    if (obj is long)
+                    object parsed = JsonConvert.DeserializeObject(value);
+                    if (parsed is long)
                     {
-                        obj = (double)(long)obj;
+                        parsed = (double)(long)parsed;
                     }
-                    expressionValue.SetScalarValue(obj ?? ErrorTypeMethods.ToErrorWrapper(ErrorType.NA));
+                    expressionValue.SetScalarValue(parsed ?? ErrorTypeMethods.ToErrorWrapper(ErrorType.NA));
                 }
                 else if (info.RangeType == RangeType.Column)
                 {
-                    object obj2 = JsonConvert.DeserializeObject(value);
-                    if (obj2 is long)
+                    object parsed = JsonConvert.DeserializeObject(value);
+                    if (parsed is long)
                     {
-                        obj2 = (double)(long)obj2;
+                        parsed = (double)(long)parsed;
                         expressionValue = new ExpressionValue();
-                        expressionValue.SetScalarValue(obj2);
+                        expressionValue.SetScalarValue(parsed);
                     }
-                    else if (obj2 is JArray jArray)
+                    else if (parsed is JArray jArray)
                     {
                         if (jArray.Count > 0)
                         {
@@ -1060,29 +1060,29 @@ namespace PrilaNex.net
                     else
                     {
                         expressionValue = new ExpressionValue();
-                        expressionValue.SetScalarValue(obj2 ?? ErrorTypeMethods.ToErrorWrapper(ErrorType.NA));
+                        expressionValue.SetScalarValue(parsed ?? ErrorTypeMethods.ToErrorWrapper(ErrorType.NA));
                     }
                 }
                 else if (info.RangeType == RangeType.Row)
                 {
-                    object obj3 = JsonConvert.DeserializeObject(value);
-                    if (obj3 is long)
+                    object parsed = JsonConvert.DeserializeObject(value);
+                    if (parsed is long)
                     {
-                        obj3 = (double)(long)obj3;
+                        parsed = (double)(long)parsed;
                         expressionValue = new ExpressionValue();
-                        expressionValue.SetScalarValue(obj3);
+                        expressionValue.SetScalarValue(parsed);
                     }
-                    else if (obj3 is JArray jArray2)
+                    else if (parsed is JArray jArray)
                     {
-                        if (jArray2.Count > 0)
+                        if (jArray.Count > 0)
                         {
                             // Only the first inner array is read. A row input is stored as a
                             // single nested row.
-                            int num = jArray2.First.Count();
-                            expressionValue = new ExpressionValue(1, num);
-                            for (int j = 0; j < num; j++)
+                            int rowWidth = jArray.First.Count();
+                            expressionValue = new ExpressionValue(1, rowWidth);
+                            for (int j = 0; j < rowWidth; j++)
                             {
-                                expressionValue.SetArrayCellValue(0, j, JArrayElementValue(jArray2[0][j]));
+                                expressionValue.SetArrayCellValue(0, j, JArrayElementValue(jArray[0][j]));
                             }
                         }
                         else
@@ -1094,80 +1094,80 @@ namespace PrilaNex.net
                     else
                     {
                         expressionValue = new ExpressionValue();
-                        expressionValue.SetScalarValue(obj3);
+                        expressionValue.SetScalarValue(parsed);
                     }
                 }
                 else if (info.RangeType == RangeType.RowCol || info.RangeType == RangeType.RowColTable)
                 {
-                    if (JsonConvert.DeserializeObject(value) is JArray jArray3)
+                    if (JsonConvert.DeserializeObject(value) is JArray dataRows)
                     {
-                        if (jArray3.Count > 0)
+                        if (dataRows.Count > 0)
                         {
-                            List<JToken> list = null;
+                            List<JToken> longStrings = null;
                             // When a RowCol value has LongString columns, the JSON can be the data
                             // array followed by a flat list of the long strings. Those strings are
                             // stored column by column, with one entry per data row for each
                             // LongString column.
-                            if (info.CellUsages.Contains(CellValueUsage.LongString) && jArray3.Count > 1 && !(jArray3[1] is JArray))
+                            if (info.CellUsages.Contains(CellValueUsage.LongString) && dataRows.Count > 1 && !(dataRows[1] is JArray))
                             {
-                                list = jArray3.Skip(1).ToList();
-                                jArray3 = jArray3.First as JArray;
+                                longStrings = dataRows.Skip(1).ToList();
+                                dataRows = dataRows.First as JArray;
                             }
                             // The full size includes header rows and columns. For RowCol the width
                             // comes from the requested column count instead of the JSON. For
                             // example, 4 data rows with 2 header rows, 1 header column and columns
                             // 3 give height 6 and width 4.
-                            int num2 = jArray3.Count + info.HeaderRows;
-                            int num3 = jArray3.First.Count() + info.HeaderCols;
+                            int totalRows = dataRows.Count + info.HeaderRows;
+                            int totalCols = dataRows.First.Count() + info.HeaderCols;
                             if (info.RangeType == RangeType.RowCol)
                             {
-                                width = (num3 = columns + info.HeaderCols);
+                                width = (totalCols = columns + info.HeaderCols);
                             }
-                            height = num2;
-                            if (num3 == 0)
+                            height = totalRows;
+                            if (totalCols == 0)
                             {
                                 return null;
                             }
-                            expressionValue = new ExpressionValue(num2, num3);
+                            expressionValue = new ExpressionValue(totalRows, totalCols);
                             int k = 0;
-                            int num4 = 0;
+                            int dataRow = 0;
                             for (; k < info.HeaderRows; k++)
                             {
-                                for (int l = 0; l < num3; l++)
+                                for (int l = 0; l < totalCols; l++)
                                 {
                                     // Header cells come from the values configured for the input,
                                     // not from the JSON.
                                     expressionValue.SetArrayCellValue(k, l, ((object[,])info.ColumnHeaderValues)[k, l]);
                                 }
                             }
-                            while (k < num2)
+                            while (k < totalRows)
                             {
                                 int m = 0;
-                                int num5 = 0;
-                                int num6 = 0;
+                                int dataColumn = 0;
+                                int longStringColumn = 0;
                                 for (; m < info.HeaderCols; m++)
                                 {
                                     expressionValue.SetArrayCellValue(k, m, ((object[,])info.RowHeaderValues)[k, m]);
                                 }
-                                while (m < num3)
+                                while (m < totalCols)
                                 {
-                                    // num5 counts data columns and num6 counts the LongString
+                                    // dataColumn counts data columns and longStringColumn counts the LongString
                                     // columns met so far in this row.
-                                    JToken dataToken = jArray3[num4][num5];
-                                    if (info.CellUsages[num5] == CellValueUsage.LongString && list != null)
+                                    JToken dataToken = dataRows[dataRow][dataColumn];
+                                    if (info.CellUsages[dataColumn] == CellValueUsage.LongString && longStrings != null)
                                     {
-                                        // The flat index is k * rows + row. For example, with 3
+                                        // The flat index is longStringColumn * dataRows.Count + dataRow. For example, with 3
                                         // data rows, the second LongString column in data row 1
                                         // reads entry 1 * 3 + 1 = 4.
-                                        dataToken = list[num6 * jArray3.Count + num4];
-                                        num6++;
+                                        dataToken = longStrings[longStringColumn * dataRows.Count + dataRow];
+                                        longStringColumn++;
                                     }
                                     expressionValue.SetArrayCellValue(k, m, JArrayElementValue(dataToken));
                                     m++;
-                                    num5++;
+                                    dataColumn++;
                                 }
                                 k++;
-                                num4++;
+                                dataRow++;
                             }
                         }
                         else
@@ -1181,13 +1181,13 @@ namespace PrilaNex.net
                 {
                     throw new NotImplementedException();
                 }
-                flag = true;
+                built = true;
             }
             finally
             {
-                // flag is only set after every branch has finished, so any exception disposes the
+                // built is only set after every branch has finished, so any exception disposes the
                 // partly built native value before it propagates.
-                if (!flag && expressionValue != null)
+                if (!built && expressionValue != null)
                 {
                     expressionValue.Dispose();
                     expressionValue = null;
@@ -1203,7 +1203,7 @@ namespace PrilaNex.net
         /// </summary>
         private static object IndexExpressionValue(ExpressionValue value, int i, int j, bool errorToString = true)
         {
-            object obj = null;
+            object cellValue = null;
             if (!value.IsArray)
             {
                 if (i > 0 || j > 0)
@@ -1214,7 +1214,7 @@ namespace PrilaNex.net
                     }
                     return "#N/A";
                 }
-                obj = value.ScalarValue;
+                cellValue = value.ScalarValue;
             }
             else
             {
@@ -1226,25 +1226,25 @@ namespace PrilaNex.net
                     }
                     return "#N/A";
                 }
-                obj = value.GetArrayCellValue(i, j);
+                cellValue = value.GetArrayCellValue(i, j);
             }
-            if (obj == Type.Missing)
+            if (cellValue == Type.Missing)
             {
                 return null;
             }
-            if (obj is double)
+            if (cellValue is double)
             {
-                return obj;
+                return cellValue;
             }
-            if (obj is bool)
+            if (cellValue is bool)
             {
-                return obj;
+                return cellValue;
             }
-            if (!errorToString && obj is ErrorWrapper)
+            if (!errorToString && cellValue is ErrorWrapper)
             {
-                return obj;
+                return cellValue;
             }
-            return CellValueFormatter.CellValueToStr(obj);
+            return CellValueFormatter.CellValueToStr(cellValue);
         }
 
         /// <summary>
@@ -1258,18 +1258,18 @@ namespace PrilaNex.net
             if (output.RangeType == RangeType.Scalar)
             {
                 CellValueFormatter cellValueFormatter = new CellValueFormatter(output.DisplayFormats[0], output.CellUsages[0]);
-                object o = IndexExpressionValue(value, 0, 0);
+                object cellValue = IndexExpressionValue(value, 0, 0);
                 ActivityOutputValue activityOutputValue;
                 if (output.CellUsages[0] == CellValueUsage.LongString)
                 {
                     // A redirection entry takes precedence over a file that exists at the path
                     // itself. If neither applies, the raw value becomes null.
-                    if (o is string text && (redirections.TryGetValue(text, out string value2) || File.Exists(value2 = (o as string))))
+                    if (cellValue is string path && (redirections.TryGetValue(path, out string filePath) || File.Exists(filePath = (cellValue as string))))
                     {
-                        filePaths = new string[1] { value2 };
+                        filePaths = new string[1] { filePath };
                         activityOutputValue = new ActivityOutputValue
                         {
-                            Raw = new object[1, 1] { { Path.GetFileName((string)o) } }
+                            Raw = new object[1, 1] { { Path.GetFileName((string)cellValue) } }
                         };
                     }
                     else
@@ -1283,13 +1283,13 @@ namespace PrilaNex.net
                 else if (output.CellUsages[0] == CellValueUsage.Password)
                 {
                     string display = null;
-                    if (o is string text2 && !string.IsNullOrEmpty(text2))
+                    if (cellValue is string fileId && !string.IsNullOrEmpty(fileId))
                     {
-                        display = listener.GetStoredFileDetails(new List<string> { text2 }).ElementAtOrDefault(0)?.Name;
+                        display = listener.GetStoredFileDetails(new List<string> { fileId }).ElementAtOrDefault(0)?.Name;
                     }
                     activityOutputValue = new ActivityOutputValue
                     {
-                        Raw = new object[1, 1] { { o } },
+                        Raw = new object[1, 1] { { cellValue } },
                         Display = new string[1, 1]
                         {
                             { display ?? "" }
@@ -1300,7 +1300,7 @@ namespace PrilaNex.net
                 {
                     activityOutputValue = new ActivityOutputValue
                     {
-                        Raw = new object[1, 1] { { o } }
+                        Raw = new object[1, 1] { { cellValue } }
                     };
                 }
                 if (activityOutputValue.Display == null)
@@ -1312,200 +1312,198 @@ namespace PrilaNex.net
                 }
                 return activityOutputValue;
             }
-            ActivityOutputValue activityOutputValue2 = new ActivityOutputValue();
+            ActivityOutputValue result = new ActivityOutputValue();
             // A #NULL! range, meaning no rows, is reported as empty 0x0 arrays.
             if (value.IsError(ErrorType.Null))
             {
-                activityOutputValue2.Raw = new object[0, 0];
-                activityOutputValue2.Display = new string[0, 0];
-                return activityOutputValue2;
+                result.Raw = new object[0, 0];
+                result.Display = new string[0, 0];
+                return result;
             }
-            activityOutputValue2.Raw = new object[value.Rows, value.Cols];
-            activityOutputValue2.Display = new string[value.Rows, value.Cols];
-            for (int num = 0; num < ((Array)activityOutputValue2.Raw).GetLength(0); num++)
+            result.Raw = new object[value.Rows, value.Cols];
+            result.Display = new string[value.Rows, value.Cols];
+            for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
             {
-                for (int num2 = 0; num2 < ((Array)activityOutputValue2.Raw).GetLength(1); num2++)
+                for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
                 {
-                    ((Array)activityOutputValue2.Raw).SetValue(IndexExpressionValue(value, num, num2), num, num2);
+                    ((Array)result.Raw).SetValue(IndexExpressionValue(value, row, col), row, col);
                 }
             }
-            int num3 = 0;
+            int formatFrom = 0;
             switch (output.RangeType)
             {
                 case RangeType.Column:
                 case RangeType.Row:
                     {
-                        CellValueFormatter cellValueFormatter2 = new CellValueFormatter(output.DisplayFormats[0], output.CellUsages[0]);
+                        CellValueFormatter cellValueFormatter = new CellValueFormatter(output.DisplayFormats[0], output.CellUsages[0]);
                         if (output.CellUsages[0] == CellValueUsage.LongString)
                         {
                             // A Row or Column output is one-dimensional, so the longer side gives
                             // the path count and the larger index gives the slot. For example, a
                             // 1x5 row writes cell (0,3) to slot 3.
-                            filePaths = new string[Math.Max(((Array)activityOutputValue2.Raw).GetLength(0), ((Array)activityOutputValue2.Raw).GetLength(1))];
-                            for (int num4 = 0; num4 < ((Array)activityOutputValue2.Raw).GetLength(0); num4++)
+                            filePaths = new string[Math.Max(((Array)result.Raw).GetLength(0), ((Array)result.Raw).GetLength(1))];
+                            for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
                             {
-                                for (int num5 = 0; num5 < ((Array)activityOutputValue2.Raw).GetLength(1); num5++)
+                                for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
                                 {
-                                    if (((Array)activityOutputValue2.Raw).GetValue(num4, num5) is string text3 && (redirections.TryGetValue(text3, out string value3) || File.Exists(value3 = text3)))
+                                    if (((Array)result.Raw).GetValue(row, col) is string path && (redirections.TryGetValue(path, out string filePath) || File.Exists(filePath = path)))
                                     {
-                                        filePaths[Math.Max(num4, num5)] = value3;
-                                        ((Array)activityOutputValue2.Raw).SetValue(Path.GetFileName(text3), num4, num5);
+                                        filePaths[Math.Max(row, col)] = filePath;
+                                        ((Array)result.Raw).SetValue(Path.GetFileName(path), row, col);
                                     }
                                     else
                                     {
-                                        ((Array)activityOutputValue2.Raw).SetValue(null, num4, num5);
+                                        ((Array)result.Raw).SetValue(null, row, col);
                                     }
                                 }
                             }
                         }
-                        for (int num6 = 0; num6 < ((Array)activityOutputValue2.Raw).GetLength(0); num6++)
+                        for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
                         {
-                            for (int num7 = 0; num7 < ((Array)activityOutputValue2.Raw).GetLength(1); num7++)
+                            for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
                             {
-                                activityOutputValue2.Display[num6, num7] = cellValueFormatter2.Format(((Array)activityOutputValue2.Raw).GetValue(num6, num7));
+                                result.Display[row, col] = cellValueFormatter.Format(((Array)result.Raw).GetValue(row, col));
                             }
                         }
-                        return activityOutputValue2;
+                        return result;
                     }
                 case RangeType.RowCol:
                     
-                    // filePaths has one slot per data row for each LongString column. num9
+                    // filePaths has one slot per data row for each LongString column. filePathIndex
                     // advances for every data cell of those columns, so slots are filled column by
                     // column.
-                    int num8 = output.CellUsages.Count((CellValueUsage u) => u == CellValueUsage.LongString);
-                    if (num8 > 0)
+                    int longStringColumns = output.CellUsages.Count((CellValueUsage u) => u == CellValueUsage.LongString);
+                    if (longStringColumns > 0)
                     {
-                        filePaths = new string[num8 * (((Array)activityOutputValue2.Raw).GetLength(0) - output.HeaderRows)];
+                        filePaths = new string[longStringColumns * (((Array)result.Raw).GetLength(0) - output.HeaderRows)];
                     }
-                    int num9 = 0;
-                    for (int num10 = 0; num10 < ((Array)activityOutputValue2.Raw).GetLength(1); num10++)
+                    int filePathIndex = 0;
+                    for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
                     {
-                        for (int num11 = 0; num11 < output.HeaderRows; num11++)
+                        for (int row = 0; row < output.HeaderRows; row++)
                         {
-                            activityOutputValue2.Display[num11, num10] = CellValueFormatter.CellValueToStr(((Array)activityOutputValue2.Raw).GetValue(num11, num10));
+                            result.Display[row, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, col));
                         }
-                        if (num10 < output.HeaderCols)
+                        if (col < output.HeaderCols)
                         {
-                            for (int num12 = output.HeaderRows; num12 < ((Array)activityOutputValue2.Raw).GetLength(0); num12++)
+                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
                             {
-                                activityOutputValue2.Display[num12, num10] = CellValueFormatter.CellValueToStr(((Array)activityOutputValue2.Raw).GetValue(num12, num10));
+                                result.Display[row, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, col));
                             }
                             continue;
                         }
                         // CellUsages and DisplayFormats are indexed by data column, with the
                         // header columns subtracted.
-                        CellValueUsage cellValueUsage = output.CellUsages[num10 - output.HeaderCols];
+                        CellValueUsage cellValueUsage = output.CellUsages[col - output.HeaderCols];
                         if (cellValueUsage == CellValueUsage.Password)
                         {
-                            List<string> list = new List<string>();
-                            for (int num13 = output.HeaderRows; num13 < ((Array)activityOutputValue2.Raw).GetLength(0); num13++)
+                            List<string> fileIds = new List<string>();
+                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
                             {
-                                if (!string.IsNullOrEmpty(((Array)activityOutputValue2.Raw).GetValue(num13, num10) as string ?? ""))
+                                if (!string.IsNullOrEmpty(((Array)result.Raw).GetValue(row, col) as string ?? ""))
                                 {
-                                    list.Add(((Array)activityOutputValue2.Raw).GetValue(num13, num10) as string);
+                                    fileIds.Add(((Array)result.Raw).GetValue(row, col) as string);
                                 }
                             }
-                            Dictionary<string, StoredFile> dictionary = listener.GetStoredFileDetails(list).ToDictionary((StoredFile s) => s.Id);
-                            for (int num14 = output.HeaderRows; num14 < ((Array)activityOutputValue2.Raw).GetLength(0); num14++)
+                            Dictionary<string, StoredFile> storedFiles = listener.GetStoredFileDetails(fileIds).ToDictionary((StoredFile s) => s.Id);
+                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
                             {
-                                dictionary.TryGetValue(((Array)activityOutputValue2.Raw).GetValue(num14, num10) as string ?? "", out StoredFile value4);
-                                activityOutputValue2.Display[num14, num10] = value4?.Name ?? "";
+                                storedFiles.TryGetValue(((Array)result.Raw).GetValue(row, col) as string ?? "", out StoredFile storedFile);
+                                result.Display[row, col] = storedFile?.Name ?? "";
                             }
                         }
                         else if (cellValueUsage == CellValueUsage.LongString)
                         {
-                            for (int num15 = output.HeaderRows; num15 < ((Array)activityOutputValue2.Raw).GetLength(0); num15++)
+                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
                             {
-                                if (((Array)activityOutputValue2.Raw).GetValue(num15, num10) is string text4)
+                                if (((Array)result.Raw).GetValue(row, col) is string path)
                                 {
-                                    if (redirections.TryGetValue(text4, out string value5) || File.Exists(value5 = text4))
+                                    if (redirections.TryGetValue(path, out string filePath) || File.Exists(filePath = path))
                                     {
-                                        filePaths[num9] = value5;
-                                        ((Array)activityOutputValue2.Raw).SetValue(Path.GetFileName(text4), num15, num10);
+                                        filePaths[filePathIndex] = filePath;
+                                        ((Array)result.Raw).SetValue(Path.GetFileName(path), row, col);
                                     }
                                     else
                                     {
-                                        ((Array)activityOutputValue2.Raw).SetValue(null, num15, num10);
+                                        ((Array)result.Raw).SetValue(null, row, col);
                                     }
                                 }
                                 else
                                 {
-                                    ((Array)activityOutputValue2.Raw).SetValue(null, num15, num10);
+                                    ((Array)result.Raw).SetValue(null, row, col);
                                 }
-                                activityOutputValue2.Display[num15, num10] = ((Array)activityOutputValue2.Raw).GetValue(num15, num10) as string;
-                                num9++;
+                                result.Display[row, col] = ((Array)result.Raw).GetValue(row, col) as string;
+                                filePathIndex++;
                             }
                         }
                         else
                         {
-                            CellValueFormatter cellValueFormatter3 = new CellValueFormatter(output.DisplayFormats[num10 - output.HeaderCols], cellValueUsage);
-                            for (int num16 = output.HeaderRows; num16 < ((Array)activityOutputValue2.Raw).GetLength(0); num16++)
+                            CellValueFormatter cellValueFormatter = new CellValueFormatter(output.DisplayFormats[col - output.HeaderCols], cellValueUsage);
+                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
                             {
-                                activityOutputValue2.Display[num16, num10] = cellValueFormatter3.Format(((Array)activityOutputValue2.Raw).GetValue(num16, num10));
+                                result.Display[row, col] = cellValueFormatter.Format(((Array)result.Raw).GetValue(row, col));
                             }
                         }
                     }
-                    return activityOutputValue2;
+                    return result;
                 case RangeType.RowColTable:
                     {
                         // In RowColTable the usages and formats apply per data row, not per
                         // column. Header rows have no formatter and are shown as plain text.
-                        for (int num17 = 0; num17 < ((Array)activityOutputValue2.Raw).GetLength(0); num17++)
+                        for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
                         {
-                            CellValueFormatter cellValueFormatter5;
-                            if (num17 >= output.HeaderRows)
+                            CellValueFormatter rowFormatter;
+                            if (row >= output.HeaderRows)
                             {
-                                CellValueFormatter cellValueFormatter4 = new CellValueFormatter(output.DisplayFormats[num17 - output.HeaderRows], output.CellUsages[num17 - output.HeaderRows]);
-                                cellValueFormatter5 = cellValueFormatter4;
+                                rowFormatter = new CellValueFormatter(output.DisplayFormats[row - output.HeaderRows], output.CellUsages[row - output.HeaderRows]);
                             }
                             else
                             {
-                                cellValueFormatter5 = null;
+                                rowFormatter = null;
                             }
-                            CellValueFormatter cellValueFormatter6 = cellValueFormatter5;
-                            for (int num18 = 0; num18 < output.HeaderCols; num18++)
+                            for (int col = 0; col < output.HeaderCols; col++)
                             {
-                                activityOutputValue2.Display[num17, num18] = CellValueFormatter.CellValueToStr(((Array)activityOutputValue2.Raw).GetValue(num17, num18));
+                                result.Display[row, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, col));
                             }
-                            for (int num19 = output.HeaderCols; num19 < ((Array)activityOutputValue2.Raw).GetLength(1); num19++)
+                            for (int col = output.HeaderCols; col < ((Array)result.Raw).GetLength(1); col++)
                             {
-                                if (num17 < output.HeaderRows)
+                                if (row < output.HeaderRows)
                                 {
-                                    activityOutputValue2.Display[num17, num19] = CellValueFormatter.CellValueToStr(((Array)activityOutputValue2.Raw).GetValue(num17, num19));
+                                    result.Display[row, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, col));
                                 }
                                 else
                                 {
-                                    activityOutputValue2.Display[num17, num19] = cellValueFormatter6.Format(((Array)activityOutputValue2.Raw).GetValue(num17, num19));
+                                    result.Display[row, col] = rowFormatter.Format(((Array)result.Raw).GetValue(row, col));
                                 }
                             }
                         }
-                        return activityOutputValue2;
+                        return result;
                     }
                 // ColRow treats the first row and the first column as headers, then falls through
                 // to format the remaining cells from index 1 onward with the first format.
                 case RangeType.ColRow:
                     {
-                        for (int num20 = 0; num20 < ((Array)activityOutputValue2.Raw).GetLength(0); num20++)
+                        for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
                         {
-                            activityOutputValue2.Display[num20, 0] = CellValueFormatter.CellValueToStr(((Array)activityOutputValue2.Raw).GetValue(num20, 0));
+                            result.Display[row, 0] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, 0));
                         }
-                        for (int num21 = 0; num21 < ((Array)activityOutputValue2.Raw).GetLength(1); num21++)
+                        for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
                         {
-                            activityOutputValue2.Display[0, num21] = CellValueFormatter.CellValueToStr(((Array)activityOutputValue2.Raw).GetValue(0, num21));
+                            result.Display[0, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(0, col));
                         }
-                        num3 = 1;
+                        formatFrom = 1;
                         break;
                     }
             }
-            CellValueFormatter cellValueFormatter7 = new CellValueFormatter(output.DisplayFormats[0], output.CellUsages[0]);
-            for (int num22 = num3; num22 < ((Array)activityOutputValue2.Raw).GetLength(0); num22++)
+            CellValueFormatter formatter = new CellValueFormatter(output.DisplayFormats[0], output.CellUsages[0]);
+            for (int row = formatFrom; row < ((Array)result.Raw).GetLength(0); row++)
             {
-                for (int num23 = num3; num23 < ((Array)activityOutputValue2.Raw).GetLength(1); num23++)
+                for (int col = formatFrom; col < ((Array)result.Raw).GetLength(1); col++)
                 {
-                    activityOutputValue2.Display[num22, num23] = cellValueFormatter7.Format(((Array)activityOutputValue2.Raw).GetValue(num22, num23));
+                    result.Display[row, col] = formatter.Format(((Array)result.Raw).GetValue(row, col));
                 }
             }
-            return activityOutputValue2;
+            return result;
         }
 
         /// <summary>
@@ -1553,33 +1551,33 @@ namespace PrilaNex.net
         {
             errorCode = 0;
             error = string.Empty;
-            ExpressionValue[] array = null;
+            ExpressionValue[] values = null;
             if (!value.IsArray && value.ScalarValue == Type.Missing)
             {
-                array = new ExpressionValue[0];
+                values = new ExpressionValue[0];
             }
             else
             {
-                array = value.Sequence;
+                values = value.Sequence;
             }
-            if (array == null)
+            if (values == null)
             {
                 errorCode = -999999;
                 error = "Expected an ExpressionValue sequence.";
                 return null;
             }
-            if (inputs.Length < array.Length)
+            if (inputs.Length < values.Length)
             {
                 errorCode = -97007;
-                error = FormattableString.Invariant($"Expected {inputs.Length} inputs but {array.Length} inputs were provided");
+                error = FormattableString.Invariant($"Expected {inputs.Length} inputs but {values.Length} inputs were provided");
                 return null;
             }
-            string[] array2 = new string[inputs.Length];
+            string[] inputJson = new string[inputs.Length];
             for (int i = 0; i < inputs.Length; i++)
             {
                 ActivityInput input = inputs[i];
                 ActivityInputInfo info = JsonConvert.DeserializeObject<ActivityInputInfo>(input.Info);
-                array2[i] = InputFromExpressionValue(input.Name, info, input.PresetValue, array.ElementAtOrDefault(i), out errorCode, out error, forUI: false);
+                inputJson[i] = InputFromExpressionValue(input.Name, info, input.PresetValue, values.ElementAtOrDefault(i), out errorCode, out error, forUI: false);
                 // The first input that fails stops the conversion. The error code and text are
                 // those of that input.
                 if (error != string.Empty)
@@ -1587,7 +1585,7 @@ namespace PrilaNex.net
                     return null;
                 }
             }
-            return array2;
+            return inputJson;
         }
 
         /// <summary>
@@ -1597,10 +1595,10 @@ namespace PrilaNex.net
         /// </summary>
         public static string SetThreadLocalTempDirectory()
         {
-            string text = Path.Combine(_tempDir, Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture));
-            Directory.CreateDirectory(text);
-            PrilaNexNative._setTempDataPath(text, 1);
-            return text;
+            string path = Path.Combine(_tempDir, Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture));
+            Directory.CreateDirectory(path);
+            PrilaNexNative._setTempDataPath(path, 1);
+            return path;
         }
 
         public static void DeleteThreadLocalTempDirectory()
@@ -1624,34 +1622,34 @@ namespace PrilaNex.net
         /// </summary>
         private static bool TrySetInputs(SpreadsheetCoreHost host, ActivityInfo activityInfo, List<string> inputs, ChangedInput changedInput)
         {
-            ActivityInputInfo[] array = activityInfo.InputInfos ?? new ActivityInputInfo[0];
-            if (inputs.Count > 0 && array == null)
+            ActivityInputInfo[] inputInfos = activityInfo.InputInfos ?? new ActivityInputInfo[0];
+            if (inputs.Count > 0 && inputInfos == null)
             {
                 Logger.LogMessage(LogSeverity.Warning, "Activity config file has no inputs");
                 return false;
             }
-            if (inputs.Count > array.Length)
+            if (inputs.Count > inputInfos.Length)
             {
-                Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"Activity config file has only {array.Length} inputs but {inputs.Count()} inputs were provided"));
+                Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"Activity config file has only {inputInfos.Length} inputs but {inputs.Count()} inputs were provided"));
                 return false;
             }
             if (!changedInput.MoveToLastExplicit())
             {
                 return false;
             }
-            int num = -1;
-            foreach (string item in inputs.Take(changedInput.Index + 1))
+            int index = -1;
+            foreach (string input in inputs.Take(changedInput.Index + 1))
             {
-                num++;
-                ActivityInputInfo activityInputInfo = array[num];
+                index++;
+                ActivityInputInfo activityInputInfo = inputInfos[index];
                 // A null input is skipped unless it is a mandatory scalar that allows blanks. That
                 // case is still written, as "" or #N/A, so the cell is cleared.
-                if (item != null || (activityInputInfo.RangeType == RangeType.Scalar && activityInputInfo.Specifications[0] == ActivityInputSpecification.InitialOrMandatory && activityInputInfo.Blanks[0]))
+                if (input != null || (activityInputInfo.RangeType == RangeType.Scalar && activityInputInfo.Specifications[0] == ActivityInputSpecification.InitialOrMandatory && activityInputInfo.Blanks[0]))
                 {
                     ExpressionValue expressionValue = null;
                     try
                     {
-                        expressionValue = ExpressionValueFromString(activityInputInfo, item, (num < changedInput.Index) ? changedInput.Columns(num) : (changedInput.Column + 1), out int width, out int height);
+                        expressionValue = ExpressionValueFromString(activityInputInfo, input, (index < changedInput.Index) ? changedInput.Columns(index) : (changedInput.Column + 1), out int width, out int height);
                         try
                         {
                             if (expressionValue != null)
@@ -1690,83 +1688,83 @@ namespace PrilaNex.net
         {
             if (redirectionsArray.IsArray)
             {
-                int num = 0;
-                int num2 = 0;
-                HashSet<ValueTuple<int, string>> hashSet = new HashSet<ValueTuple<int, string>>();
+                int failedCount = 0;
+                int missingCount = 0;
+                HashSet<ValueTuple<int, string>> failures = new HashSet<ValueTuple<int, string>>();
                 for (int i = 0; i < redirectionsArray.Rows; i++)
                 {
-                    string text = (string)redirectionsArray.GetArrayCellValue(i, 0);
-                    string text2 = (string)redirectionsArray.GetArrayCellValue(i, 1);
-                    redirections[text] = text2;
-                    bool flag = (bool)redirectionsArray.GetArrayCellValue(i, 2);
+                    string targetPath = (string)redirectionsArray.GetArrayCellValue(i, 0);
+                    string tempPath = (string)redirectionsArray.GetArrayCellValue(i, 1);
+                    redirections[targetPath] = tempPath;
+                    bool createFolder = (bool)redirectionsArray.GetArrayCellValue(i, 2);
                     if (!(bool)redirectionsArray.GetArrayCellValue(i, 3))
                     {
                         continue;
                     }
                     try
                     {
-                        if (text.StartsWith("s3://", StringComparison.OrdinalIgnoreCase))
+                        if (targetPath.StartsWith("s3://", StringComparison.OrdinalIgnoreCase))
                         {
-                            DataFunctions.CloudFileTransferActual("s3://", text, text2, true);
+                            DataFunctions.CloudFileTransferActual("s3://", targetPath, tempPath, true);
                             continue;
                         }
-                        if (text.StartsWith("azureblob://", StringComparison.OrdinalIgnoreCase))
+                        if (targetPath.StartsWith("azureblob://", StringComparison.OrdinalIgnoreCase))
                         {
-                            DataFunctions.CloudFileTransferActual("azureblob://", text, text2, true);
+                            DataFunctions.CloudFileTransferActual("azureblob://", targetPath, tempPath, true);
                             continue;
                         }
-                        foreach (string item in staticFolders)
+                        foreach (string staticFolder in staticFolders)
                         {
                             // A local target is only copied when it lies under a configured static
                             // folder. The prefix is compared without regard to case and must
                             // include the backslash. A target outside every folder is silently not
                             // copied.
-                            if (text.Length > item.Length + 1 && StringUtils.EqualsI(text.Substring(0, item.Length + 1), item + "\\"))
+                            if (targetPath.Length > staticFolder.Length + 1 && StringUtils.EqualsI(targetPath.Substring(0, staticFolder.Length + 1), staticFolder + "\\"))
                             {
-                                if (flag)
+                                if (createFolder)
                                 {
-                                    Directory.CreateDirectory(Path.GetDirectoryName(text));
+                                    Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
                                 }
-                                File.Copy(text2, text, overwrite: true);
+                                File.Copy(tempPath, targetPath, overwrite: true);
                                 break;
                             }
                         }
                     }
                     catch (FunctionStatusException ex)
                     {
-                        num++;
+                        failedCount++;
                         status = OverallRunStatus.FailedWarn;
                         // Identical status and message pairs are reported only once.
-                        hashSet.Add(new ValueTuple<int, string>(ex.StatusCode, ex.Message));
+                        failures.Add(new ValueTuple<int, string>(ex.StatusCode, ex.Message));
                     }
                     catch (FileNotFoundException e)
                     {
-                        num2++;
+                        missingCount++;
                         if (status == OverallRunStatus.Success)
                         {
                             // A missing temp file only lowers Success to SucceededWarn. A status
                             // that is already worse stays as it is.
                             status = OverallRunStatus.SucceededWarn;
                         }
-                        Logger.LogException(LogSeverity.Warning, e, "The file " + text + " could not be copied from the temporary file " + text2 + " because it does not exist");
+                        Logger.LogException(LogSeverity.Warning, e, "The file " + targetPath + " could not be copied from the temporary file " + tempPath + " because it does not exist");
                     }
                     catch (Exception e2)
                     {
-                        num++;
+                        failedCount++;
                         status = OverallRunStatus.FailedWarn;
-                        Logger.LogException(LogSeverity.Warning, e2, "The file " + text + " could not be copied from the temporary file " + text2);
+                        Logger.LogException(LogSeverity.Warning, e2, "The file " + targetPath + " could not be copied from the temporary file " + tempPath);
                     }
                 }
-                if (num > 0)
+                if (failedCount > 0)
                 {
-                    foreach (ValueTuple<int, string> item2 in hashSet)
+                    foreach (ValueTuple<int, string> failure in failures)
                     {
-                        listener.ReportStatus("", 0, 0, item2.Item1, StatusCategory.Error, item2.Item2, 1);
+                        listener.ReportStatus("", 0, 0, failure.Item1, StatusCategory.Error, failure.Item2, 1);
                     }
                     listener.ReportStatus("", 0, 0, -999999, StatusCategory.Error, "Failed to copy generated file(s) to the target location", 1);
                     return false;
                 }
-                if (num2 > 0)
+                if (missingCount > 0)
                 {
                     listener.ReportStatus("", 0, 0, 999999, StatusCategory.Warning, "Some output file(s) were not generated", 1);
                 }
@@ -1781,61 +1779,61 @@ namespace PrilaNex.net
             // null list.
             if (!fullRun)
             {
-                int num = -1;
+                int inputIndex = -1;
                 ActivityInputInfo[] inputInfos = activityInfo.InputInfos;
                 foreach (ActivityInputInfo activityInputInfo in inputInfos)
                 {
-                    num++;
-                    int num2 = -1;
-                    DbCellPickerValue[][] array = new DbCellPickerValue[((Array)activityInputInfo.Pickers).Length][];
+                    inputIndex++;
+                    int pickerIndex = -1;
+                    DbCellPickerValue[][] pickerValues = new DbCellPickerValue[((Array)activityInputInfo.Pickers).Length][];
                     foreach (object picker in (Array)activityInputInfo.Pickers)
                     {
-                        num2++;
-                        DbCellPickerValue[] array2 = null;
-                        if (picker is JObject source && source.ToObject<WbCellPickerInfo>() is WbCellPickerInfo { SheetName: not null, SheetName: not "" } wbCellPickerInfo)
+                        pickerIndex++;
+                        DbCellPickerValue[] values = null;
+                        if (picker is JObject pickerObject && pickerObject.ToObject<WbCellPickerInfo>() is WbCellPickerInfo { SheetName: not null, SheetName: not "" } wbCellPickerInfo)
                         {
-                            using ExpressionValue expressionValue = new ExpressionValue();
-                            host._getCalculatedValues(wbCellPickerInfo.SheetName, wbCellPickerInfo.Row, wbCellPickerInfo.Col, wbCellPickerInfo.Height, 1, expressionValue.Address);
-                            expressionValue.Update();
-                            if (!expressionValue.IsError(ErrorType.Null))
+                            using ExpressionValue pickerRange = new ExpressionValue();
+                            host._getCalculatedValues(wbCellPickerInfo.SheetName, wbCellPickerInfo.Row, wbCellPickerInfo.Col, wbCellPickerInfo.Height, 1, pickerRange.Address);
+                            pickerRange.Update();
+                            if (!pickerRange.IsError(ErrorType.Null))
                             {
-                                array2 = new DbCellPickerValue[expressionValue.Rows];
-                                for (int j = 0; j < expressionValue.Rows; j++)
+                                values = new DbCellPickerValue[pickerRange.Rows];
+                                for (int j = 0; j < pickerRange.Rows; j++)
                                 {
-                                    string text = CellValueFormatter.CellValueToStr(IndexExpressionValue(expressionValue, j, 0));
-                                    array2[j] = new DbCellPickerValue
+                                    string displayText = CellValueFormatter.CellValueToStr(IndexExpressionValue(pickerRange, j, 0));
+                                    values[j] = new DbCellPickerValue
                                     {
-                                        Value = text
+                                        Value = displayText
                                     };
                                 }
                             }
                         }
-                        array[num2] = array2;
+                        pickerValues[pickerIndex] = values;
                     }
-                    listener.SetPickerValues(num, array);
+                    listener.SetPickerValues(inputIndex, pickerValues);
                 }
             }
-            int num3 = -1;
+            int outputIndex = -1;
             ActivityOutputInfo[] outputInfos = activityInfo.OutputInfos;
             foreach (ActivityOutputInfo activityOutputInfo in outputInfos)
             {
-                num3++;
+                outputIndex++;
                 // On a partial run, outputs not marked CalculateImmediately are reported as null
                 // so their previous values are cleared.
                 if (!fullRun && !activityOutputInfo.CalculateImmediately)
                 {
-                    listener.ProcessOutput(num3, null, null);
+                    listener.ProcessOutput(outputIndex, null, null);
                     continue;
                 }
-                using ExpressionValue expressionValue2 = new ExpressionValue();
+                using ExpressionValue outputRange = new ExpressionValue();
                 // A size of 0 asks the engine for the range's actual extent in that direction.
-                host._getCalculatedValues(activityOutputInfo.SheetName, activityOutputInfo.Row, activityOutputInfo.Col, activityOutputInfo.RowsVariable ? 0 : activityOutputInfo.Height, activityOutputInfo.ColsVariable ? 0 : activityOutputInfo.Width, expressionValue2.Address);
-                expressionValue2.Update();
+                host._getCalculatedValues(activityOutputInfo.SheetName, activityOutputInfo.Row, activityOutputInfo.Col, activityOutputInfo.RowsVariable ? 0 : activityOutputInfo.Height, activityOutputInfo.ColsVariable ? 0 : activityOutputInfo.Width, outputRange.Address);
+                outputRange.Update();
                 ActivityOutputValue value;
                 string[] filePaths;
                 try
                 {
-                    value = OutputFromExpressionValue(listener, activityOutputInfo, expressionValue2, redirections, out filePaths);
+                    value = OutputFromExpressionValue(listener, activityOutputInfo, outputRange, redirections, out filePaths);
                 }
                 catch (Exception e)
                 {
@@ -1845,7 +1843,7 @@ namespace PrilaNex.net
                 }
                 try
                 {
-                    listener.ProcessOutput(num3, value, filePaths);
+                    listener.ProcessOutput(outputIndex, value, filePaths);
                     continue;
                 }
                 catch (Exception e2)
@@ -1867,7 +1865,7 @@ namespace PrilaNex.net
         /// </summary>
         private static List<string> GetNewInputsAndUpdateSuggestions(SpreadsheetCoreHost host, ActivityInfo activityInfo, List<string> inputs, string[] suggestions, ChangedInput changedInput, IProgressListener listener)
         {
-            List<string> list = new List<string>(inputs);
+            List<string> newInputs = new List<string>(inputs);
             while (changedInput.MoveNext())
             {
                 ActivityInputInfo activityInputInfo = changedInput.Infos[changedInput.Index];
@@ -1875,72 +1873,72 @@ namespace PrilaNex.net
                 {
                     break;
                 }
-                string text = suggestions[changedInput.Index];
-                string text2 = list[changedInput.Index];
-                bool flag = false;
-                using (ExpressionValue expressionValue = new ExpressionValue())
+                string suggestion = suggestions[changedInput.Index];
+                string input = newInputs[changedInput.Index];
+                bool stop = false;
+                using (ExpressionValue calculated = new ExpressionValue())
                 {
-                    bool num = activityInputInfo.RowsVariable || (activityInputInfo.RangeType == RangeType.RowCol && activityInputInfo.AllowDefaultValue);
+                    bool allRows = activityInputInfo.RowsVariable || (activityInputInfo.RangeType == RangeType.RowCol && activityInputInfo.AllowDefaultValue);
                     // Only the data area is read. The header rows and columns are skipped in both
                     // the origin and the size.
-                    host._getCalculatedValues(activityInputInfo.SheetName, activityInputInfo.Row + activityInputInfo.HeaderRows, activityInputInfo.Col + activityInputInfo.HeaderCols, num ? 0 : (activityInputInfo.Height - activityInputInfo.HeaderRows), activityInputInfo.ColsVariable ? 0 : (activityInputInfo.Width - activityInputInfo.HeaderCols), expressionValue.Address);
-                    expressionValue.Update();
+                    host._getCalculatedValues(activityInputInfo.SheetName, activityInputInfo.Row + activityInputInfo.HeaderRows, activityInputInfo.Col + activityInputInfo.HeaderCols, allRows ? 0 : (activityInputInfo.Height - activityInputInfo.HeaderRows), activityInputInfo.ColsVariable ? 0 : (activityInputInfo.Width - activityInputInfo.HeaderCols), calculated.Address);
+                    calculated.Update();
                     if (activityInputInfo.RangeType == RangeType.RowCol)
                     {
-                        int num2 = changedInput.Column;
+                        int firstColumn = changedInput.Column;
                         // A RowCol range with no rows skips over the remaining implicit columns of
                         // this input.
-                        if (expressionValue.IsError(ErrorType.Null))
+                        if (calculated.IsError(ErrorType.Null))
                         {
                             changedInput.MoveColumnToLastImplicit();
                             continue;
                         }
-                        object[,] array = null;
-                        if (text == null)
+                        object[,] suggestedCells = null;
+                        if (suggestion == null)
                         {
-                            array = new object[expressionValue.Rows, expressionValue.Cols];
+                            suggestedCells = new object[calculated.Rows, calculated.Cols];
                         }
                         else
                         {
-                            array = JsonConvert.DeserializeObject<object[,]>(text);
+                            suggestedCells = JsonConvert.DeserializeObject<object[,]>(suggestion);
                         }
-                        using ExpressionValue expressionValue2 = ExpressionValueFromString(activityInputInfo, list[changedInput.Index], changedInput.Columns(changedInput.Index), out int _, out int _);
-                        for (int i = num2; i < expressionValue.Cols; i++)
+                        using ExpressionValue userValue = ExpressionValueFromString(activityInputInfo, newInputs[changedInput.Index], changedInput.Columns(changedInput.Index), out int _, out int _);
+                        for (int i = firstColumn; i < calculated.Cols; i++)
                         {
-                            ActivityInputSpecification activityInputSpecification = activityInputInfo.Specifications[i];
-                            if (activityInputSpecification <= ActivityInputSpecification.InitialOrMandatory)
+                            ActivityInputSpecification specification = activityInputInfo.Specifications[i];
+                            if (specification <= ActivityInputSpecification.InitialOrMandatory)
                             {
-                                flag = true;
+                                stop = true;
                             }
                             // While no explicit column or change has been seen, the cursor moves
                             // along with each implicit column processed.
-                            if (!flag && activityInputSpecification > ActivityInputSpecification.InitialOrMandatory && i > num2)
+                            if (!stop && specification > ActivityInputSpecification.InitialOrMandatory && i > firstColumn)
                             {
                                 changedInput.MoveNext();
                             }
-                            for (int j = 0; j < expressionValue.Rows; j++)
+                            for (int j = 0; j < calculated.Rows; j++)
                             {
                                 int errorCode;
                                 string error;
-                                object value = IndexExpressionValue(expressionValue, j, i, errorToString: false);
+                                object value = IndexExpressionValue(calculated, j, i, errorToString: false);
                                 ValidateValueForJsonConversion(ref value, activityInputInfo.Name, out errorCode, out error, forUI: true);
-                                if (value is ErrorWrapper o)
+                                if (value is ErrorWrapper errorWrapper)
                                 {
-                                    value = CellValueFormatter.ErrorToString(ErrorTypeMethods.ToErrorType(o));
+                                    value = CellValueFormatter.ErrorToString(ErrorTypeMethods.ToErrorType(errorWrapper));
                                 }
-                                ((Array)array).SetValue(value, j, i);
+                                ((Array)suggestedCells).SetValue(value, j, i);
                                 // User-provided cells of mandatory-like columns keep the user's
                                 // value over the calculated one. A change between the two marks
                                 // the walk to stop.
-                                if (activityInputSpecification != ActivityInputSpecification.Optional && activityInputSpecification != ActivityInputSpecification.Calculated && (activityInputSpecification != ActivityInputSpecification.InitialOrOptional || !activityInputInfo.AllowDefaultValue))
+                                if (specification != ActivityInputSpecification.Optional && specification != ActivityInputSpecification.Calculated && (specification != ActivityInputSpecification.InitialOrOptional || !activityInputInfo.AllowDefaultValue))
                                 {
-                                    object value2 = IndexExpressionValue(expressionValue2, j + activityInputInfo.HeaderRows, i + activityInputInfo.HeaderCols, errorToString: false);
-                                    if (!(value2 is ErrorWrapper))
+                                    object userCell = IndexExpressionValue(userValue, j + activityInputInfo.HeaderRows, i + activityInputInfo.HeaderCols, errorToString: false);
+                                    if (!(userCell is ErrorWrapper))
                                     {
-                                        expressionValue.SetArrayCellValue(j, i, value2);
-                                        if (!flag && !object.Equals(value2, value))
+                                        calculated.SetArrayCellValue(j, i, userCell);
+                                        if (!stop && !object.Equals(userCell, value))
                                         {
-                                            flag = true;
+                                            stop = true;
                                         }
                                     }
                                 }
@@ -1948,22 +1946,22 @@ namespace PrilaNex.net
                         }
                         try
                         {
-                            text2 = InputFromExpressionValue(activityInputInfo.Name, activityInputInfo, null, expressionValue, out int errorCode2, out string error2, forUI: true);
+                            input = InputFromExpressionValue(activityInputInfo.Name, activityInputInfo, null, calculated, out int _, out string _, forUI: true);
                         }
                         catch
                         {
                         }
-                        if (array != null)
+                        if (suggestedCells != null)
                         {
-                            text = JsonConvert.SerializeObject(array);
+                            suggestion = JsonConvert.SerializeObject(suggestedCells);
                         }
                     }
                     else
                     {
-                        ActivityInputSpecification activityInputSpecification2 = activityInputInfo.Specifications[0];
+                        ActivityInputSpecification specification = activityInputInfo.Specifications[0];
                         try
                         {
-                            text = InputFromExpressionValue(activityInputInfo.Name, activityInputInfo, null, expressionValue, out int errorCode3, out string error3, forUI: true);
+                            suggestion = InputFromExpressionValue(activityInputInfo.Name, activityInputInfo, null, calculated, out int _, out string _, forUI: true);
                         }
                         catch
                         {
@@ -1971,24 +1969,24 @@ namespace PrilaNex.net
                         // Optional and calculated scalars always take the calculated value, and so
                         // does any input the user left null. InitialOrOptional keeps the user's
                         // value but stops the walk if it differs.
-                        if (activityInputSpecification2 == ActivityInputSpecification.Optional || activityInputSpecification2 == ActivityInputSpecification.Calculated || text2 == null)
+                        if (specification == ActivityInputSpecification.Optional || specification == ActivityInputSpecification.Calculated || input == null)
                         {
-                            text2 = text;
+                            input = suggestion;
                         }
-                        else if (activityInputSpecification2 == ActivityInputSpecification.InitialOrOptional && text2 != text)
+                        else if (specification == ActivityInputSpecification.InitialOrOptional && input != suggestion)
                         {
-                            flag = true;
+                            stop = true;
                         }
                     }
                 }
-                suggestions[changedInput.Index] = text;
-                list[changedInput.Index] = text2;
-                if (flag)
+                suggestions[changedInput.Index] = suggestion;
+                newInputs[changedInput.Index] = input;
+                if (stop)
                 {
                     break;
                 }
             }
-            return list;
+            return newInputs;
         }
 
         /// <summary>
@@ -2018,23 +2016,23 @@ namespace PrilaNex.net
                     Logger.LogMessage(LogSeverity.Warning, "Child activity " + childName + " does not exist");
                     return overallRunStatus;
                 }
-                string text = activityInfo.MainFileName;
-                // flag is true for a top-level run with no child name.
-                bool flag = string.IsNullOrEmpty(childName);
-                if (!flag)
+                string workbookName = activityInfo.MainFileName;
+                // topLevel is true for a run with no child name.
+                bool topLevel = string.IsNullOrEmpty(childName);
+                if (!topLevel)
                 {
-                    text = childName;
+                    workbookName = childName;
                 }
                 string directoryName = Path.GetDirectoryName(configPath);
-                string filePath = Path.Combine(directoryName, text);
-                IntPtr num = SpreadsheetCoreHost._setupWorkbook(filePath);
-                if (num == IntPtr.Zero)
+                string filePath = Path.Combine(directoryName, workbookName);
+                IntPtr workbookHandle = SpreadsheetCoreHost._setupWorkbook(filePath);
+                if (workbookHandle == IntPtr.Zero)
                 {
                     Logger.LogMessage(LogSeverity.Warning, "Failed to load workbook from " + filePath);
                     return overallRunStatus;
                 }
-                spreadsheetCoreHost = new SpreadsheetCoreHost(num);
-                string[] array = new string[activityInfo.InputInfos?.Length ?? 0];
+                spreadsheetCoreHost = new SpreadsheetCoreHost(workbookHandle);
+                string[] suggestions = new string[activityInfo.InputInfos?.Length ?? 0];
                 ChangedInput changedInput = new ChangedInput(activityInfo.InputInfos ?? new ActivityInputInfo[0], inputs, changedInputIndex, changedInputColumn);
                 while (inputs != null)
                 {
@@ -2042,29 +2040,29 @@ namespace PrilaNex.net
                     {
                         // On a partial run a failed input step still reports the suggestions
                         // gathered so far.
-                        if (!flag)
+                        if (!topLevel)
                         {
                             break;
                         }
                         return overallRunStatus;
                     }
-                    Dictionary<string, string> dictionary = new Dictionary<string, string>();
+                    Dictionary<string, string> redirections = new Dictionary<string, string>();
                     // The diagnostics copy is named from the workbook name with the ".xlsx" ending
                     // stripped. For example, "Main.xlsx" with run 42 gives "Main_42.xlsx".
-                    string text2 = generateDiagnostics ? ((text.Substring(0, text.Length - ".xlsx".Length) + "_" + runId.ToString() + ".xlsx")) : null;
+                    string diagnosticsName = generateDiagnostics ? ((workbookName.Substring(0, workbookName.Length - ".xlsx".Length) + "_" + runId.ToString() + ".xlsx")) : null;
                     bool recalculateEntireSheet;
-                    using (ExpressionValue expressionValue = new ExpressionValue())
+                    using (ExpressionValue redirectionsArray = new ExpressionValue())
                     {
                         ExternalMethods externalMethods = new ExternalMethods(listener);
-                        overallRunStatus = spreadsheetCoreHost._runWorkbook(text2, expressionValue.Address, externalMethods.ReportStatusMethod, externalMethods.ReportProgressMethod, externalMethods.ShouldCancelMethod, externalMethods.StartActivityMethod, externalMethods.WaitForActivityMethod, externalMethods.SendEmailMethod, externalMethods.StoreFileMethod, externalMethods.LoadFileMethod, externalMethods.GetCurrentUserMethod, externalMethods.WaitForInputMethod, externalMethods.CreateDocumentLinkMethod, externalMethods.GrantRightMethod);
+                        overallRunStatus = spreadsheetCoreHost._runWorkbook(diagnosticsName, redirectionsArray.Address, externalMethods.ReportStatusMethod, externalMethods.ReportProgressMethod, externalMethods.ShouldCancelMethod, externalMethods.StartActivityMethod, externalMethods.WaitForActivityMethod, externalMethods.SendEmailMethod, externalMethods.StoreFileMethod, externalMethods.LoadFileMethod, externalMethods.GetCurrentUserMethod, externalMethods.WaitForInputMethod, externalMethods.CreateDocumentLinkMethod, externalMethods.GrantRightMethod);
                         // The engine calls back through raw function pointers for the whole of
                         // _runWorkbook. GetFunctionPointerForDelegate does not keep a delegate
                         // alive by itself, so this keeps externalMethods, and with it every
                         // delegate it holds, reachable until the native run returns. Removing it
                         // lets the GC collect the delegates while native code can still call them.
                         GC.KeepAlive(externalMethods);
-                        expressionValue.Update();
-                        if (!TryCopyFiles(dictionary, expressionValue, staticFolders, listener, ref overallRunStatus))
+                        redirectionsArray.Update();
+                        if (!TryCopyFiles(redirections, redirectionsArray, staticFolders, listener, ref overallRunStatus))
                         {
                             return overallRunStatus;
                         }
@@ -2075,32 +2073,32 @@ namespace PrilaNex.net
                         return overallRunStatus;
                     }
                     recalculateEntireSheet = changedInput.IsAtEnd;
-                    if (!flag)
+                    if (!topLevel)
                     {
                         if (!recalculateEntireSheet)
                         {
                             listener.ClearPreviousStatus();
                         }
-                        inputs = GetNewInputsAndUpdateSuggestions(spreadsheetCoreHost, activityInfo, inputs, array, changedInput, listener);
+                        inputs = GetNewInputsAndUpdateSuggestions(spreadsheetCoreHost, activityInfo, inputs, suggestions, changedInput, listener);
                     }
                     // This comparison relies on the enum order, so a top-level run reports outputs
                     // for every status up to FailedWarn. A partial run reports only once it has
                     // reached the end.
-                    if ((flag && overallRunStatus <= OverallRunStatus.FailedWarn) || (!flag && recalculateEntireSheet))
+                    if ((topLevel && overallRunStatus <= OverallRunStatus.FailedWarn) || (!topLevel && recalculateEntireSheet))
                     {
-                        if (!TryReportOutputs(spreadsheetCoreHost, activityInfo, flag, dictionary, listener, ref overallRunStatus))
+                        if (!TryReportOutputs(spreadsheetCoreHost, activityInfo, topLevel, redirections, listener, ref overallRunStatus))
                         {
                             return overallRunStatus;
                         }
                     }
-                    if (text2 != null)
+                    if (diagnosticsName != null)
                     {
-                        string key = Path.Combine(directoryName, "Outputs", text2);
+                        string key = Path.Combine(directoryName, "Outputs", diagnosticsName);
                         // A diagnostics entry is only created when the engine redirected that
                         // file.
-                        if (dictionary.ContainsKey(key))
+                        if (redirections.ContainsKey(key))
                         {
-                            listener.CreateDiagnosticsFileEntry(dictionary[key]);
+                            listener.CreateDiagnosticsFileEntry(redirections[key]);
                         }
                     }
                     if (recalculateEntireSheet)
@@ -2108,7 +2106,7 @@ namespace PrilaNex.net
                         break;
                     }
                 }
-                listener.SetSuggestedInputs(activityInfo.InputInfos ?? new ActivityInputInfo[0], array);
+                listener.SetSuggestedInputs(activityInfo.InputInfos ?? new ActivityInputInfo[0], suggestions);
             }
             finally
             {
@@ -2164,22 +2162,22 @@ namespace PrilaNex.net
                 Logger.LogException(LogSeverity.Warning, e, "Failed to read activity config file");
                 return null;
             }
-            IntPtr num = SpreadsheetCoreHost._setupWorkbook(Path.Combine(Path.GetDirectoryName(configPath), activityInfo.MainFileName));
-            if (num == IntPtr.Zero)
+            IntPtr workbookHandle = SpreadsheetCoreHost._setupWorkbook(Path.Combine(Path.GetDirectoryName(configPath), activityInfo.MainFileName));
+            if (workbookHandle == IntPtr.Zero)
             {
                 return null;
             }
-            SpreadsheetCoreHost spreadsheetCoreHost = new SpreadsheetCoreHost(num);
+            SpreadsheetCoreHost spreadsheetCoreHost = new SpreadsheetCoreHost(workbookHandle);
             ExpressionValue expressionValue = new ExpressionValue();
             expressionValue.ConvertToArray(0, 6, true, false);
             try
             {
                 spreadsheetCoreHost._analyze(expressionValue.Address);
                 expressionValue.Update();
-                List<WorkbookFormulaInfo> list = new List<WorkbookFormulaInfo>();
+                List<WorkbookFormulaInfo> formulas = new List<WorkbookFormulaInfo>();
                 for (int i = 0; i < expressionValue.Rows; i++)
                 {
-                    list.Add(new WorkbookFormulaInfo
+                    formulas.Add(new WorkbookFormulaInfo
                     {
                         Function = (expressionValue.GetArrayCellValue(i, 0) as string),
                         DbConnectionName = (expressionValue.GetArrayCellValue(i, 1) as string),
@@ -2189,7 +2187,7 @@ namespace PrilaNex.net
                         DbObjName = (expressionValue.GetArrayCellValue(i, 5) as string)
                     });
                 }
-                return list;
+                return formulas;
             }
             finally
             {
