@@ -546,12 +546,12 @@ namespace PrilaNex.net
                                 ActivityOutputValue activityOutputValue = JsonConvert.DeserializeObject<ActivityOutputValue>(activityRunOutput.Value);
                                 // A stored value is a 2-D Raw array copied cell by cell, so the
                                 // engine value takes that array's exact shape.
-                                slotValue.ConvertToArray(((Array)activityOutputValue.Raw).GetLength(0), ((Array)activityOutputValue.Raw).GetLength(1));
-                                for (int i = 0; i < ((Array)activityOutputValue.Raw).GetLength(0); i++)
+                                slotValue.ConvertToArray(activityOutputValue.Raw.GetLength(0), activityOutputValue.Raw.GetLength(1));
+                                for (int i = 0; i < activityOutputValue.Raw.GetLength(0); i++)
                                 {
-                                    for (int j = 0; j < ((Array)activityOutputValue.Raw).GetLength(1); j++)
+                                    for (int j = 0; j < activityOutputValue.Raw.GetLength(1); j++)
                                     {
-                                        slotValue.SetArrayCellValue(i, j, ((Array)activityOutputValue.Raw).GetValue(i, j));
+                                        slotValue.SetArrayCellValue(i, j, activityOutputValue.Raw.GetValue(i, j));
                                     }
                                 }
                             }
@@ -1137,7 +1137,7 @@ namespace PrilaNex.net
                                 {
                                     // Header cells come from the values configured for the input,
                                     // not from the JSON.
-                                    expressionValue.SetArrayCellValue(k, l, ((object[,])info.ColumnHeaderValues)[k, l]);
+                                    expressionValue.SetArrayCellValue(k, l, info.ColumnHeaderValues[k, l]);
                                 }
                             }
                             while (k < totalRows)
@@ -1147,7 +1147,7 @@ namespace PrilaNex.net
                                 int longStringColumn = 0;
                                 for (; m < info.HeaderCols; m++)
                                 {
-                                    expressionValue.SetArrayCellValue(k, m, ((object[,])info.RowHeaderValues)[k, m]);
+                                    expressionValue.SetArrayCellValue(k, m, info.RowHeaderValues[k, m]);
                                 }
                                 while (m < totalCols)
                                 {
@@ -1307,7 +1307,7 @@ namespace PrilaNex.net
                 {
                     activityOutputValue.Display = new string[1, 1]
                     {
-                        { cellValueFormatter.Format(((object[,])activityOutputValue.Raw)[0, 0]) }
+                        { cellValueFormatter.Format(activityOutputValue.Raw[0, 0]) }
                     };
                 }
                 return activityOutputValue;
@@ -1322,11 +1322,11 @@ namespace PrilaNex.net
             }
             result.Raw = new object[value.Rows, value.Cols];
             result.Display = new string[value.Rows, value.Cols];
-            for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
+            for (int row = 0; row < result.Raw.GetLength(0); row++)
             {
-                for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
+                for (int col = 0; col < result.Raw.GetLength(1); col++)
                 {
-                    ((Array)result.Raw).SetValue(IndexExpressionValue(value, row, col), row, col);
+                    result.Raw.SetValue(IndexExpressionValue(value, row, col), row, col);
                 }
             }
             int formatFrom = 0;
@@ -1341,28 +1341,28 @@ namespace PrilaNex.net
                             // A Row or Column output is one-dimensional, so the longer side gives
                             // the path count and the larger index gives the slot. For example, a
                             // 1x5 row writes cell (0,3) to slot 3.
-                            filePaths = new string[Math.Max(((Array)result.Raw).GetLength(0), ((Array)result.Raw).GetLength(1))];
-                            for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
+                            filePaths = new string[Math.Max(result.Raw.GetLength(0), result.Raw.GetLength(1))];
+                            for (int row = 0; row < result.Raw.GetLength(0); row++)
                             {
-                                for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
+                                for (int col = 0; col < result.Raw.GetLength(1); col++)
                                 {
-                                    if (((Array)result.Raw).GetValue(row, col) is string path && (redirections.TryGetValue(path, out string filePath) || File.Exists(filePath = path)))
+                                    if (result.Raw.GetValue(row, col) is string path && (redirections.TryGetValue(path, out string filePath) || File.Exists(filePath = path)))
                                     {
                                         filePaths[Math.Max(row, col)] = filePath;
-                                        ((Array)result.Raw).SetValue(Path.GetFileName(path), row, col);
+                                        result.Raw.SetValue(Path.GetFileName(path), row, col);
                                     }
                                     else
                                     {
-                                        ((Array)result.Raw).SetValue(null, row, col);
+                                        result.Raw.SetValue(null, row, col);
                                     }
                                 }
                             }
                         }
-                        for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
+                        for (int row = 0; row < result.Raw.GetLength(0); row++)
                         {
-                            for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
+                            for (int col = 0; col < result.Raw.GetLength(1); col++)
                             {
-                                result.Display[row, col] = cellValueFormatter.Format(((Array)result.Raw).GetValue(row, col));
+                                result.Display[row, col] = cellValueFormatter.Format(result.Raw.GetValue(row, col));
                             }
                         }
                         return result;
@@ -1375,20 +1375,20 @@ namespace PrilaNex.net
                     int longStringColumns = output.CellUsages.Count((CellValueUsage u) => u == CellValueUsage.LongString);
                     if (longStringColumns > 0)
                     {
-                        filePaths = new string[longStringColumns * (((Array)result.Raw).GetLength(0) - output.HeaderRows)];
+                        filePaths = new string[longStringColumns * (result.Raw.GetLength(0) - output.HeaderRows)];
                     }
                     int filePathIndex = 0;
-                    for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
+                    for (int col = 0; col < result.Raw.GetLength(1); col++)
                     {
                         for (int row = 0; row < output.HeaderRows; row++)
                         {
-                            result.Display[row, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, col));
+                            result.Display[row, col] = CellValueFormatter.CellValueToStr(result.Raw.GetValue(row, col));
                         }
                         if (col < output.HeaderCols)
                         {
-                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
+                            for (int row = output.HeaderRows; row < result.Raw.GetLength(0); row++)
                             {
-                                result.Display[row, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, col));
+                                result.Display[row, col] = CellValueFormatter.CellValueToStr(result.Raw.GetValue(row, col));
                             }
                             continue;
                         }
@@ -1398,50 +1398,50 @@ namespace PrilaNex.net
                         if (cellValueUsage == CellValueUsage.Password)
                         {
                             List<string> fileIds = new List<string>();
-                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
+                            for (int row = output.HeaderRows; row < result.Raw.GetLength(0); row++)
                             {
-                                if (!string.IsNullOrEmpty(((Array)result.Raw).GetValue(row, col) as string ?? ""))
+                                if (!string.IsNullOrEmpty(result.Raw.GetValue(row, col) as string ?? ""))
                                 {
-                                    fileIds.Add(((Array)result.Raw).GetValue(row, col) as string);
+                                    fileIds.Add(result.Raw.GetValue(row, col) as string);
                                 }
                             }
                             Dictionary<string, StoredFile> storedFiles = listener.GetStoredFileDetails(fileIds).ToDictionary((StoredFile s) => s.Id);
-                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
+                            for (int row = output.HeaderRows; row < result.Raw.GetLength(0); row++)
                             {
-                                storedFiles.TryGetValue(((Array)result.Raw).GetValue(row, col) as string ?? "", out StoredFile storedFile);
+                                storedFiles.TryGetValue(result.Raw.GetValue(row, col) as string ?? "", out StoredFile storedFile);
                                 result.Display[row, col] = storedFile?.Name ?? "";
                             }
                         }
                         else if (cellValueUsage == CellValueUsage.LongString)
                         {
-                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
+                            for (int row = output.HeaderRows; row < result.Raw.GetLength(0); row++)
                             {
-                                if (((Array)result.Raw).GetValue(row, col) is string path)
+                                if (result.Raw.GetValue(row, col) is string path)
                                 {
                                     if (redirections.TryGetValue(path, out string filePath) || File.Exists(filePath = path))
                                     {
                                         filePaths[filePathIndex] = filePath;
-                                        ((Array)result.Raw).SetValue(Path.GetFileName(path), row, col);
+                                        result.Raw.SetValue(Path.GetFileName(path), row, col);
                                     }
                                     else
                                     {
-                                        ((Array)result.Raw).SetValue(null, row, col);
+                                        result.Raw.SetValue(null, row, col);
                                     }
                                 }
                                 else
                                 {
-                                    ((Array)result.Raw).SetValue(null, row, col);
+                                    result.Raw.SetValue(null, row, col);
                                 }
-                                result.Display[row, col] = ((Array)result.Raw).GetValue(row, col) as string;
+                                result.Display[row, col] = result.Raw.GetValue(row, col) as string;
                                 filePathIndex++;
                             }
                         }
                         else
                         {
                             CellValueFormatter cellValueFormatter = new CellValueFormatter(output.DisplayFormats[col - output.HeaderCols], cellValueUsage);
-                            for (int row = output.HeaderRows; row < ((Array)result.Raw).GetLength(0); row++)
+                            for (int row = output.HeaderRows; row < result.Raw.GetLength(0); row++)
                             {
-                                result.Display[row, col] = cellValueFormatter.Format(((Array)result.Raw).GetValue(row, col));
+                                result.Display[row, col] = cellValueFormatter.Format(result.Raw.GetValue(row, col));
                             }
                         }
                     }
@@ -1450,7 +1450,7 @@ namespace PrilaNex.net
                     {
                         // In RowColTable the usages and formats apply per data row, not per
                         // column. Header rows have no formatter and are shown as plain text.
-                        for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
+                        for (int row = 0; row < result.Raw.GetLength(0); row++)
                         {
                             CellValueFormatter rowFormatter;
                             if (row >= output.HeaderRows)
@@ -1463,17 +1463,17 @@ namespace PrilaNex.net
                             }
                             for (int col = 0; col < output.HeaderCols; col++)
                             {
-                                result.Display[row, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, col));
+                                result.Display[row, col] = CellValueFormatter.CellValueToStr(result.Raw.GetValue(row, col));
                             }
-                            for (int col = output.HeaderCols; col < ((Array)result.Raw).GetLength(1); col++)
+                            for (int col = output.HeaderCols; col < result.Raw.GetLength(1); col++)
                             {
                                 if (row < output.HeaderRows)
                                 {
-                                    result.Display[row, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, col));
+                                    result.Display[row, col] = CellValueFormatter.CellValueToStr(result.Raw.GetValue(row, col));
                                 }
                                 else
                                 {
-                                    result.Display[row, col] = rowFormatter.Format(((Array)result.Raw).GetValue(row, col));
+                                    result.Display[row, col] = rowFormatter.Format(result.Raw.GetValue(row, col));
                                 }
                             }
                         }
@@ -1483,24 +1483,24 @@ namespace PrilaNex.net
                 // to format the remaining cells from index 1 onward with the first format.
                 case RangeType.ColRow:
                     {
-                        for (int row = 0; row < ((Array)result.Raw).GetLength(0); row++)
+                        for (int row = 0; row < result.Raw.GetLength(0); row++)
                         {
-                            result.Display[row, 0] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(row, 0));
+                            result.Display[row, 0] = CellValueFormatter.CellValueToStr(result.Raw.GetValue(row, 0));
                         }
-                        for (int col = 0; col < ((Array)result.Raw).GetLength(1); col++)
+                        for (int col = 0; col < result.Raw.GetLength(1); col++)
                         {
-                            result.Display[0, col] = CellValueFormatter.CellValueToStr(((Array)result.Raw).GetValue(0, col));
+                            result.Display[0, col] = CellValueFormatter.CellValueToStr(result.Raw.GetValue(0, col));
                         }
                         formatFrom = 1;
                         break;
                     }
             }
             CellValueFormatter formatter = new CellValueFormatter(output.DisplayFormats[0], output.CellUsages[0]);
-            for (int row = formatFrom; row < ((Array)result.Raw).GetLength(0); row++)
+            for (int row = formatFrom; row < result.Raw.GetLength(0); row++)
             {
-                for (int col = formatFrom; col < ((Array)result.Raw).GetLength(1); col++)
+                for (int col = formatFrom; col < result.Raw.GetLength(1); col++)
                 {
-                    result.Display[row, col] = formatter.Format(((Array)result.Raw).GetValue(row, col));
+                    result.Display[row, col] = formatter.Format(result.Raw.GetValue(row, col));
                 }
             }
             return result;
@@ -1785,8 +1785,8 @@ namespace PrilaNex.net
                 {
                     inputIndex++;
                     int pickerIndex = -1;
-                    DbCellPickerValue[][] pickerValues = new DbCellPickerValue[((Array)activityInputInfo.Pickers).Length][];
-                    foreach (object picker in (Array)activityInputInfo.Pickers)
+                    DbCellPickerValue[][] pickerValues = new DbCellPickerValue[activityInputInfo.Pickers.Length][];
+                    foreach (object picker in activityInputInfo.Pickers)
                     {
                         pickerIndex++;
                         DbCellPickerValue[] values = null;
@@ -1926,7 +1926,7 @@ namespace PrilaNex.net
                                 {
                                     value = CellValueFormatter.ErrorToString(ErrorTypeMethods.ToErrorType(errorWrapper));
                                 }
-                                ((Array)suggestedCells).SetValue(value, j, i);
+                                suggestedCells.SetValue(value, j, i);
                                 // User-provided cells of mandatory-like columns keep the user's
                                 // value over the calculated one. A change between the two marks
                                 // the walk to stop.
