@@ -64,14 +64,14 @@ namespace PrilaNex.net
                 /// pointer in ptr is only valid while the delegate it came from has not been
                 /// collected.
                 /// </summary>
-                private T d;
+                private T callback;
 
                 private IntPtr ptr;
 
-                public Method(T d)
+                public Method(T callback)
                 {
-                    this.d = d;
-                    ptr = Marshal.GetFunctionPointerForDelegate(d);
+                    this.callback = callback;
+                    ptr = Marshal.GetFunctionPointerForDelegate(callback);
                 }
 
                 /// <summary>
@@ -162,7 +162,7 @@ namespace PrilaNex.net
             /// </summary>
             private long StartActivity(string activityUniqueId, IntPtr inputsAddress, string condition, out IntPtr errorMessagePtr, out int errorMessageLength)
             {
-                long result = StartActivityOriginal(activityUniqueId, inputsAddress, condition, out errorMessagePtr, out errorMessageLength);
+                long result = StartActivityCore(activityUniqueId, inputsAddress, condition, out errorMessagePtr, out errorMessageLength);
                 if (!string.IsNullOrEmpty(condition) && result < 0)
                 {
                     result = StatusCodes.MapStartActivityCodeToQueueActivityCode((int)result);
@@ -174,7 +174,7 @@ namespace PrilaNex.net
             /// Returns a run id when it succeeds and a negative status code when it fails. An error
             /// text is always sent back to native code, and it may be empty.
             /// </summary>
-            private long StartActivityOriginal(string activityUniqueId, IntPtr inputsAddress, string condition, out IntPtr errorMessagePtr, out int errorMessageLength)
+            private long StartActivityCore(string activityUniqueId, IntPtr inputsAddress, string condition, out IntPtr errorMessagePtr, out int errorMessageLength)
             {
                 errorMessagePtr = IntPtr.Zero;
                 errorMessageLength = 0;
