@@ -79,13 +79,13 @@ namespace PrilaNex.net
                     bool hasHeaderOptions = opts != null && opts.Rows >= (headerRows + footerRows + 1);
                     bool hasFooterHeaderOptions = opts != null && opts.Rows >= (headerRows + footerRows + 2);
                     bool hasFooterFooterOptions = opts != null && opts.Rows >= (headerRows + footerRows + 3);
-				bool hasGroupsV2 = hasHeader == 1;
+				bool hasHeaderRows = hasHeader == 1;
 				
-				// allCols holds the N/A-to-blank flag per column, and allCols2 holds whether each
-				// column is written at all.
-				bool[] allCols = Enumerable.Repeat(true, values.Cols).ToArray();
-				bool[] allCols2 = Enumerable.Repeat(true, values.Cols).ToArray();
-				ExpressionValue expValues2 = null;
+				// naToBlankCols holds the N/A-to-blank flag per column, and includedCols holds
+				// whether each column is written at all.
+				bool[] naToBlankCols = Enumerable.Repeat(true, values.Cols).ToArray();
+				bool[] includedCols = Enumerable.Repeat(true, values.Cols).ToArray();
+				ExpressionValue writtenCells = null;
 				
 				int preGap = 0;
 				int postGap = 0;
@@ -102,15 +102,13 @@ namespace PrilaNex.net
 						if (ou.Length == 1)
 							exportValues = applyBorders = naIsBlank = exportContentFormats = exportNumberFormats = true;
 						else {
-							string[,] oum;
-							oum = ou;
-							int oum0 = oum.GetLowerBound(0);
-							int oum2 = oum.GetUpperBound(0);
-							int oum1 = oum.GetLowerBound(1);
-							int oum3 = oum.GetUpperBound(1);
-							for (int x = oum0; x <= oum2; ++x)
-								for (int y = oum1; y <= oum3; ++y)
-						      		switch (oum[x, y])
+							int firstRow = ou.GetLowerBound(0);
+							int lastRow = ou.GetUpperBound(0);
+							int firstCol = ou.GetLowerBound(1);
+							int lastCol = ou.GetUpperBound(1);
+							for (int x = firstRow; x <= lastRow; ++x)
+								for (int y = firstCol; y <= lastCol; ++y)
+						      		switch (ou[x, y])
 						      		{
 									case "Values": exportValues = true;
 										break;
@@ -152,23 +150,23 @@ namespace PrilaNex.net
 				
 				if (hasHeaderOptions)
 				{
-					for (int i = 0; i < allCols.Length; ++i )
-						allCols[i] = !((opts.GetArrayCellValue(headerRows, i) as bool?) == false);
+					for (int i = 0; i < naToBlankCols.Length; ++i )
+						naToBlankCols[i] = !((opts.GetArrayCellValue(headerRows, i) as bool?) == false);
 				}
 				else if (!naIsBlank)
 				{
 					// With no flags row, N/A values are kept unless NAsToBlanks was requested, in
 					// which case every column stays true.
-					for (int i = 0; i < allCols.Length; ++i)
-						allCols[i] = false;
+					for (int i = 0; i < naToBlankCols.Length; ++i)
+						naToBlankCols[i] = false;
 				}
 				
 				if (hasFooterFooterOptions)
 				{
-					for (int i = 0; i < allCols.Length; ++i ){
+					for (int i = 0; i < naToBlankCols.Length; ++i ){
 						// Each cell in this row must hold a boolean. A false drops that column
 						// from the output, and later columns shift left to fill its place.
-						allCols2[i] = (bool)opts.GetArrayCellValue(headerRows+2, i);
+						includedCols[i] = (bool)opts.GetArrayCellValue(headerRows+2, i);
 					}
 				}
 
@@ -311,10 +309,10 @@ namespace PrilaNex.net
 								templateBordersFormatPattern.SetStyle(outCellPtrs);
 								
 								//Ensure it never fails when the ranges are bigger than the table
-								int startCol1 = templateCellPtrs.Start.Column;
-								int endCol1 = templateCellPtrs.End.Column;
-								int startRow1 = templateCellPtrs.Start.Row;
-								int endRow1 = templateCellPtrs.End.Row;
+								int templateCol = templateCellPtrs.Start.Column;
+								int templateEndCol = templateCellPtrs.End.Column;
+								int templateRow = templateCellPtrs.Start.Row;
+								int templateEndRow = templateCellPtrs.End.Row;
 
 								//Set the row and column dimension data
 								for (int i1 = 0; i1 < outCellPtrs.Rows; i1++)
@@ -323,11 +321,11 @@ namespace PrilaNex.net
 									// When the output range is taller than the template, template
 									// rows repeat from the top. For example, 2 template rows over
 									// 5 output rows read r, r+1, r, r+1, r.
-									if (startRow1 > endRow1)
+									if (templateRow > templateEndRow)
 									{
-										startRow1 = templateCellPtrs.Start.Row;
+										templateRow = templateCellPtrs.Start.Row;
 									}
-									ExcelRow excelRow = templateSheetPtr.Row(startRow1);
+									ExcelRow excelRow = templateSheetPtr.Row(templateRow);
 										
 									// Several template cells can target the same output row. The
 									// first creates the record, and later ones go through
@@ -337,24 +335,24 @@ namespace PrilaNex.net
 									else
 										templateRowsHeights[outRowIndex] = new RowMetaData(excelRow.CustomHeight, templateCell.isMerged, excelRow.Height);
 									
-									startRow1++;
+									templateRow++;
 								}
 								for (int i1 = 0; i1 < outCellPtrs.Columns; i1++)
 								{
 									int outColIndex = outCellPtrs.Start.Column + i1;
 									// Column widths wrap the same way as row heights.
-									if (startCol1 > endCol1)
+									if (templateCol > templateEndCol)
 									{
-										startCol1 = templateCellPtrs.Start.Column;
+										templateCol = templateCellPtrs.Start.Column;
 									}
-									ExcelColumn excelColumn = templateSheetPtr.Column(startCol1);
+									ExcelColumn excelColumn = templateSheetPtr.Column(templateCol);
 										
 									if (templateColsWidths.ContainsKey(outColIndex))
 										templateColsWidths[outColIndex].ChecknSetVal(templateCell.isMerged, excelColumn.Width);
 									else
 										templateColsWidths[outColIndex] = new OneDDimension(templateCell.isMerged, excelColumn.Width);
 									
-									startCol1++;
+									templateCol++;
 								}
 
 								// A merged range gets only the template's top-left value. Other
@@ -366,8 +364,8 @@ namespace PrilaNex.net
 									{
 										for (int k = 0; k < outCellPtrs.Rows; ++k)
 										{
-											object valueEpP2 = templateCell.dataArray.GetArrayCellValue(k, j);
-											object value = ExportSheetsImpl.EPPlusValue(argsPtr, valueEpP2, 27005, false, false);
+											object cellValue = templateCell.dataArray.GetArrayCellValue(k, j);
+											object value = ExportSheetsImpl.EPPlusValue(argsPtr, cellValue, 27005, false, false);
 											dataArray[k, j] = value;
 										}
 									}
@@ -375,8 +373,8 @@ namespace PrilaNex.net
 								}
 								else
 								{
-									object valueEpP2 = templateCell.dataArray.GetArrayCellValue(0, 0);
-									object value = ExportSheetsImpl.EPPlusValue(argsPtr, valueEpP2, 27005, false, false);
+									object cellValue = templateCell.dataArray.GetArrayCellValue(0, 0);
+									object value = ExportSheetsImpl.EPPlusValue(argsPtr, cellValue, 27005, false, false);
 									outCellPtrs.Value = value;
 								}
 							}
@@ -484,7 +482,7 @@ namespace PrilaNex.net
 							if (hasOptions) optionsSheetPtr = outPackage.Workbook.Worksheets[optionsSheetName];
 							// Header rows count only when hasHeader is 1. For example, 10 value
 							// rows, 2 header rows and 1 footer row give 13.
-							int valuesRows = (hasGroupsV2)
+							int valuesRows = (hasHeaderRows)
 							                          ? values.Rows + headerRows + footerRows
 							                          : values.Rows + footerRows;
 							if (appendDown)
@@ -513,7 +511,7 @@ namespace PrilaNex.net
 							
 									int originalRowInd = -1, srcRowInd = -1;
 									ExcelRow srcRow, outRow; 
-									if ((hasGroupsV2 && i < headerRows))
+									if ((hasHeaderRows && i < headerRows))
 									{
 										srcRow = optionsSheetPtr.Row(optionsArea.StartRow + i + 1);
 										outRow = outSheet.Row(i + startRow + 1);
@@ -531,7 +529,7 @@ namespace PrilaNex.net
 									}
 									else
 									{
-										originalRowInd = hasGroupsV2 ? (i - headerRows) : i;
+										originalRowInd = hasHeaderRows ? (i - headerRows) : i;
 										// rowIndices maps an output row to its source row for
 										// height and formats; without it the rows match one to
 										// one.
@@ -546,11 +544,11 @@ namespace PrilaNex.net
 									int tempi = 0;
 									for (int j = 0; j < values.Cols; ++j)
 									{
-										if (allCols2[j])
+										if (includedCols[j])
 										{
 											ExcelRange outCell = outSheet.Cells[i + startRow + 1, tempi + startCol + 1];
 											object value;
-											if ((hasGroupsV2) && (i < headerRows))
+											if ((hasHeaderRows) && (i < headerRows))
 											{
 												value =  opts.GetArrayCellValue(i, j);
 											}
@@ -565,7 +563,7 @@ namespace PrilaNex.net
 												value = values.GetArrayCellValue(originalRowInd, j);	
 											}
 											object epp = ExportSheetsImpl.EPPlusValue(argsPtr, value, 27005, false, false);
-											if (epp == ExcelErrorValue.NA && allCols[j]) epp = null;
+											if (epp == ExcelErrorValue.NA && naToBlankCols[j]) epp = null;
 											string eppStr = epp as string;
 											// A string starting with "=" becomes a formula only
 											// when formulas are exported. NAsToBlanks writes every
@@ -586,42 +584,42 @@ namespace PrilaNex.net
 							    		// column before it is used. Without options, it covers the
 							    		// whole grid and is filled below. Its cells mark which
 							    		// output cells take formats.
-							    		if (isOverwrite) expValues2 = new ExpressionValue(values.Rows, hasOptions ? 1 : values.Cols, false, false);
+							    		if (isOverwrite) writtenCells = new ExpressionValue(values.Rows, hasOptions ? 1 : values.Cols, false, false);
 									int output_col_n = 0;
 									for (int j = 0; j < values.Cols; ++j)
 									{
-										if (allCols2[j])
+										if (includedCols[j])
 										{
 											int srcColInd = (colIndicesValueExpr == null) ? j : Convert.ToInt32(colIndicesValueExpr.GetArrayCellValue(j, 0));
 											ExcelColumn srcColumn = null;
 											if (hasOptions && srcColInd >= 0)
 											{
 												ExcelRange fromFmtCellPtrs = srcSheet.Cells[formatArea.StartRow + 1, formatArea.StartCol + srcColInd + 1];
-												ExcelRange outCellPtrs = outSheet.Cells[(hasGroupsV2 ? headerRows : 0) + startRow + 1, output_col_n + startCol + 1, (hasGroupsV2 ? headerRows : 0) + startRow + values.Rows, output_col_n + startCol + 1];
+												ExcelRange outCellPtrs = outSheet.Cells[(hasHeaderRows ? headerRows : 0) + startRow + 1, output_col_n + startCol + 1, (hasHeaderRows ? headerRows : 0) + startRow + values.Rows, output_col_n + startCol + 1];
 												if (isOverwrite)
 												{
 													for (int i = 0; i < values.Rows; ++i)
 													{
-														object valueEpP2 = values.GetArrayCellValue(i, j);
-														object value = ExportSheetsImpl.EPPlusValue(argsPtr, valueEpP2, 27005, false, false);
-														object value2 = (allCols[j] && value == ExcelErrorValue.NA) ? null : value;
-														expValues2.SetArrayCellValue(i, 0, ((!skipBlanks || value2 != null) && (!skipNAs || value2 != ExcelErrorValue.NA)));
+														object cellValue = values.GetArrayCellValue(i, j);
+														object value = ExportSheetsImpl.EPPlusValue(argsPtr, cellValue, 27005, false, false);
+														object exported = (naToBlankCols[j] && value == ExcelErrorValue.NA) ? null : value;
+														writtenCells.SetArrayCellValue(i, 0, ((!skipBlanks || exported != null) && (!skipNAs || exported != ExcelErrorValue.NA)));
 													}
 												}
-												CellsFormatPattern templateCellsFormatPattern = new CellsFormatPattern(null, fromFmtCellPtrs, expValues2);
+												CellsFormatPattern templateCellsFormatPattern = new CellsFormatPattern(null, fromFmtCellPtrs, writtenCells);
 												templateCellsFormatPattern.SetStyle(outCellPtrs, !exportNumberFormats, !exportContentFormats);
 												if (applyBorders)
 												{
-													ExcelRange fromFmtCellPtrs2 = fromFmtCellPtrs;
+													ExcelRange borderSrcCells = fromFmtCellPtrs;
 													// When the format area spans several rows, borders
 													// are taken from its first two rows only.
-													if (formatArea.EndRow > formatArea.StartRow) fromFmtCellPtrs2 = srcSheet.Cells[formatArea.StartRow + 1, formatArea.StartCol + srcColInd + 1, formatArea.StartRow + 2, formatArea.StartCol + srcColInd + 1];
+													if (formatArea.EndRow > formatArea.StartRow) borderSrcCells = srcSheet.Cells[formatArea.StartRow + 1, formatArea.StartCol + srcColInd + 1, formatArea.StartRow + 2, formatArea.StartCol + srcColInd + 1];
 
-													BordersFormatPattern templateBordersFormatPattern = new BordersFormatPattern(null, fromFmtCellPtrs2, null);
+													BordersFormatPattern templateBordersFormatPattern = new BordersFormatPattern(null, borderSrcCells, null);
 													templateBordersFormatPattern.SetStyle(outCellPtrs);
 												}
 												
-												if (hasGroupsV2 && (headerRows > 0))
+												if (hasHeaderRows && (headerRows > 0))
 												{
 													ExcelRange headerOptsFmtSrcRangePtr = optionsSheetPtr.Cells[optionsArea.StartRow + 1, optionsArea.StartCol + j + 1, optionsArea.StartRow + headerRows, optionsArea.StartCol + j + 1];
 													CellsFormatPattern checkHeaderGroupSourceFormatPattern = new CellsFormatPattern(null, headerOptsFmtSrcRangePtr, null);
@@ -684,20 +682,20 @@ namespace PrilaNex.net
 											{
 												for (int i = 0; i < values.Rows; ++i)
 												{
-													object valueEpP2 = values.GetArrayCellValue(i, j);
-													object value = ExportSheetsImpl.EPPlusValue(argsPtr, valueEpP2, 27005, false, false);
-													expValues2.SetArrayCellValue(i, j, ((!skipBlanks || value != null) && (!skipNAs || value != ExcelErrorValue.NA)));
+													object cellValue = values.GetArrayCellValue(i, j);
+													object value = ExportSheetsImpl.EPPlusValue(argsPtr, cellValue, 27005, false, false);
+													writtenCells.SetArrayCellValue(i, j, ((!skipBlanks || value != null) && (!skipNAs || value != ExcelErrorValue.NA)));
 												}
 											}
 										}
 										ExcelRange fromFmtCellPtrs1 = srcSheet.Cells[formatArea.StartRow + 1, formatArea.StartCol + 1, formatArea.EndRow + 1, formatArea.EndCol + 1];
 										ExcelRange outCellPtrs1 = outSheet.Cells[startRow + 1, startCol + 1, startRow + values.Rows, startCol + values.Cols];
-										CellsFormatPattern templateCellsFormatPattern = new CellsFormatPattern(null, fromFmtCellPtrs1, expValues2);
+										CellsFormatPattern templateCellsFormatPattern = new CellsFormatPattern(null, fromFmtCellPtrs1, writtenCells);
 										templateCellsFormatPattern.SetStyle(outCellPtrs1, !exportNumberFormats, !exportContentFormats);
 										if (applyBorders)
 										{
 											BordersFormatPattern templateBordersFormatPattern = new BordersFormatPattern(null, fromFmtCellPtrs1, null);
-											templateBordersFormatPattern.SetEqualAreaStyle(outCellPtrs1, expValues2);
+											templateBordersFormatPattern.SetEqualAreaStyle(outCellPtrs1, writtenCells);
 										}
 									}
 									// Conditional cell formats are applied per cell, and cells
@@ -707,7 +705,7 @@ namespace PrilaNex.net
 										int j = 0, tfcc_j = -1;
 										for (; j < values.Cols; ++j)
 										{
-											if (allCols2[j])
+											if (includedCols[j])
 											{
 												++tfcc_j;
 												int srcColInd = (colIndicesValueExpr == null) ? j : Convert.ToInt32(colIndicesValueExpr.GetArrayCellValue(j, 0));
@@ -717,11 +715,11 @@ namespace PrilaNex.net
 													{
 														if (hasOptions && isOverwrite)
 														{
-															object valueEpP2 = values.GetArrayCellValue(i, j);
-															object value = ExportSheetsImpl.EPPlusValue(argsPtr, valueEpP2, 27005, false, false);
+															object cellValue = values.GetArrayCellValue(i, j);
+															object value = ExportSheetsImpl.EPPlusValue(argsPtr, cellValue, 27005, false, false);
 															if ((skipBlanks && value == null) || (skipNAs && value == ExcelErrorValue.NA)) continue;
 														}
-														else if (!hasOptions && (expValues2 != null && !expValues2.GetBool(i, j))) continue;
+														else if (!hasOptions && (writtenCells != null && !writtenCells.GetBool(i, j))) continue;
 														int srcRowInd = (rowIndicesValueExpr == null) ? i : Convert.ToInt32(rowIndicesValueExpr.GetArrayCellValue(i, 0));
 														foreach (ExportFormat curFormatOp in matchingFormatOptions[0])
 														{
@@ -745,7 +743,7 @@ namespace PrilaNex.net
 																	rowIndex %= curCF.SourceArea.Rows;
 																	colIndex %= curCF.SourceArea.Cols;
 																	ExcelRange fmtSrcCell = outPackage.Workbook.Worksheets[curCF.SourceSheetName].Cells[curCF.SourceArea.StartRow + 1 + rowIndex, curCF.SourceArea.StartCol + 1 + colIndex];
-																	ExcelRange fmtTarCell = outSheet.Cells[(hasGroupsV2 ? headerRows : 0) + startRow + 1 + i, startCol+ 1 + tfcc_j];
+																	ExcelRange fmtTarCell = outSheet.Cells[(hasHeaderRows ? headerRows : 0) + startRow + 1 + i, startCol+ 1 + tfcc_j];
 																	CellsFormatPattern.SetStyle(null, fmtSrcCell.Style, fmtTarCell.Style, !exportNumberFormats, !exportContentFormats);
 																}
 															}
@@ -758,7 +756,7 @@ namespace PrilaNex.net
 								} finally
                                 {
 									// The mask is disposed even when formatting throws.
-									expValues2?.Dispose();
+									writtenCells?.Dispose();
 								}
 							}
 							if (!hasOptions)	// merging src sheet only when no OPTIONS is defined
@@ -794,15 +792,15 @@ namespace PrilaNex.net
 								{
 									ExcelAddress mergedExcelRange = new ExcelAddress(mergedCell);
 									Area matArea = new Area(mergedExcelRange.Start.Row - 1, mergedExcelRange.End.Row - 1, mergedExcelRange.Start.Column - 1, mergedExcelRange.End.Column - 1);
-									if (hasGroupsV2 && (headerRows > 0))
+									if (hasHeaderRows && (headerRows > 0))
 									{
 										Area headerOptsFmtSrcRange = new Area(optionsArea.StartRow, (optionsArea.StartRow + headerRows - 1), optionsArea.StartCol, optionsArea.EndCol);
-										MergeHeaderOrFooter(allCols2, outSheet, startRow, startCol, matArea, headerOptsFmtSrcRange);
+										MergeHeaderOrFooter(includedCols, outSheet, startRow, startCol, matArea, headerOptsFmtSrcRange);
 									}
 									if (footerRows > 0)
 									{
 										Area footerOptsFmtSrcRange = new Area(optionsArea.EndRow - footerRows + 1, optionsArea.EndRow, optionsArea.StartCol, optionsArea.EndCol);
-										MergeHeaderOrFooter(allCols2, outSheet, startRow + valuesRows - footerRows, startCol, matArea, footerOptsFmtSrcRange);
+										MergeHeaderOrFooter(includedCols, outSheet, startRow + valuesRows - footerRows, startCol, matArea, footerOptsFmtSrcRange);
 									}
 								}
 							}
