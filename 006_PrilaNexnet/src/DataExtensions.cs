@@ -71,9 +71,7 @@ namespace PrilaNex.net
                 var SampleFlatWords = Words.Pages[SampleTemplate.PageNumber - 1];
                 var detectArea = new Template { Area = SampleTemplate.Area };
 
-                int _Width = config.Width;
-                int _Height = config.Height;
-                var SampleDetectedWords = GetDataInTemplateArea(SampleFlatWords, detectArea, _Width, _Height, new PdfImagePoint { X = SampleTemplate.Area.X, Y = SampleTemplate.Area.Y });
+                var SampleDetectedWords = GetDataInTemplateArea(SampleFlatWords, detectArea, config.Width, config.Height, new PdfImagePoint { X = SampleTemplate.Area.X, Y = SampleTemplate.Area.Y });
                 var baselinesInSampleTemplate = SampleDetectedWords.Select(x => x.Baseline).Distinct().OrderBy(x => x).ToList();
 
                 //get area of current user seleced area and its words detail.
@@ -89,12 +87,8 @@ namespace PrilaNex.net
                 };
 
 
-                var p5 = pageNo - 1;
-                var UserWords = sample.Pages[p5];
-                var currentArea = UserSelectedTemplate;
-                int _Width1 = config.Width;
-                int _Height1 = config.Height;
-                var UserDetectedWords = GetDataInTemplateArea(UserWords, currentArea, _Width1, _Height1, new PdfImagePoint { X = UserSelectedTemplate.Area.X, Y = UserSelectedTemplate.Area.Y });
+                var UserWords = sample.Pages[pageNo - 1];
+                var UserDetectedWords = GetDataInTemplateArea(UserWords, UserSelectedTemplate, config.Width, config.Height, new PdfImagePoint { X = UserSelectedTemplate.Area.X, Y = UserSelectedTemplate.Area.Y });
                 var baselinesInUserTemplate = UserDetectedWords.Select(x => x.Baseline).Distinct().OrderBy(x => x).ToList();
 
                 // If the sample area holds no words, no match is possible and the method falls
@@ -156,28 +150,20 @@ namespace PrilaNex.net
                                             else
                                             {
                                                 //get all variable area
-                                                var varailbles = config.Template1.Variables.Select(a => a.Area).ToList();
-                                                var ValueVars = new List<PdfImageRect>();
+                                                var startVariables = config.Template1.Variables.Select(a => a.Area).ToList();
+                                                var endVariables = new List<PdfImageRect>();
                                                 // Template2 variables and words are only gathered
                                                 // when the table ends on an end template. Otherwise
                                                 // they stay as empty lists.
                                                 if (config.EndsOnEndTemplate.IsEnd)
-                                                    ValueVars = config.Template2.Variables.Select(a => a.Area).ToList();
+                                                    endVariables = config.Template2.Variables.Select(a => a.Area).ToList();
                                                 //get words from selected template
-                                                var _Words1 = Words.Pages[config.Template1.PageNumber - 1];
-                                                var _Word1 = config.Template1;
-                                                var _Width2 = config.Width;
-                                                var _Height2 = config.Height;
-                                                var _SampleDetectedWords = GetDataInTemplateArea(_Words1, _Word1, _Width2, _Height2, new PdfImagePoint { X = config.Template1.Area.X, Y = config.Template1.Area.Y });
-                                                var _SampleDetectedWords1 = new List<WordDetails>();
+                                                var startTemplateWords = GetDataInTemplateArea(Words.Pages[config.Template1.PageNumber - 1], config.Template1, config.Width, config.Height, new PdfImagePoint { X = config.Template1.Area.X, Y = config.Template1.Area.Y });
+                                                var endTemplateWords = new List<WordDetails>();
 
                                                 if (config.EndsOnEndTemplate.IsEnd)
                                                 {
-                                                    var _Words2 = Words.Pages[config.Template2.PageNumber - 1];
-                                                    var _Word2 = config.Template2;
-                                                    var _Width3 = config.Width;
-                                                    var _Height3 = config.Height;
-                                                    _SampleDetectedWords1 = GetDataInTemplateArea(_Words2, _Word2, _Width3, _Height3, new PdfImagePoint { X = config.Template2.Area.X, Y = config.Template2.Area.Y });
+                                                    endTemplateWords = GetDataInTemplateArea(Words.Pages[config.Template2.PageNumber - 1], config.Template2, config.Width, config.Height, new PdfImagePoint { X = config.Template2.Area.X, Y = config.Template2.Area.Y });
                                                 }
                                                   PDFData lines = null;
 
@@ -193,8 +179,8 @@ namespace PrilaNex.net
                                                     }
                                                 }
                                                 // compare and extract data from the file,and check is data matches with sample data.
-                                                GetTable(startPoint, configFilePath, tempFolder, config, sample, _SampleDetectedWords, _SampleDetectedWords1,
-                                                    varailbles, ValueVars, lines, pageNo, sample.Pages.Count(), ref matchesInFile);
+                                                GetTable(startPoint, configFilePath, tempFolder, config, sample, startTemplateWords, endTemplateWords,
+                                                    startVariables, endVariables, lines, pageNo, sample.Pages.Count(), ref matchesInFile);
                                                 // If GetTable recorded nothing for this page, the
                                                 // page slot is replaced with a new entry that holds
                                                 // just this start point. The match is kept even when
