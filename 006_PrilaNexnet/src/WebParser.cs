@@ -121,8 +121,8 @@ namespace PrilaNex.net
                         ReadTable(element);
 
                         int row, col;
-                        int maxRowLength = 0;
-                        int maxColumnLength = 0;
+                        int minRow = 0;
+                        int minColumn = 0;
                         int tablesFound = 0;
                         bool foundTable = false;
                         int patternId = 0;
@@ -130,9 +130,7 @@ namespace PrilaNex.net
                         {
                             patternId++;
 
-                            // Array covariance lets the string[,] pattern be read as object[,].
-                            object[,] p = pattern;
-                            if (TableMatchesPattern(p, out row, out col))
+                            if (TableMatchesPattern(pattern, out row, out col))
                             {
                                 foundTable = true;
                                 // When more than one pattern matches, the smallest row and the
@@ -141,18 +139,18 @@ namespace PrilaNex.net
                                 // different patterns.
                                 if (tablesFound == 0)
                                 {
-                                    maxRowLength = row;
-                                    maxColumnLength = col;
+                                    minRow = row;
+                                    minColumn = col;
                                 }
                                 else
                                 {
-                                    if (row < maxRowLength)
+                                    if (row < minRow)
                                     {
-                                        maxRowLength = row;
+                                        minRow = row;
                                     }
-                                    if (col < maxColumnLength)
+                                    if (col < minColumn)
                                     {
-                                        maxColumnLength = col;
+                                        minColumn = col;
                                     }
                                 }
                                 tablesFound++;
@@ -169,18 +167,18 @@ namespace PrilaNex.net
 
                         if (foundTable)
                         {
-                            TruncateTable(maxRowLength, maxColumnLength);
+                            TruncateTable(minRow, minColumn);
                             Tables.Add(tableCells);
                         }
                     }
                     else if (element.NodeName == "PRE")
                     {
-                        foreach (var pattern0 in patterns)
+                        foreach (var pattern in patterns)
                         {
                             // A pre block is only accepted with a pattern whose only cell is
                             // empty; only the first row of the pattern and its [0,0] entry are
                             // checked.
-                            if (generalElementsFound || tableFound || pattern0[0, 0] != string.Empty || pattern0.GetLength(0) > 1)
+                            if (generalElementsFound || tableFound || pattern[0, 0] != string.Empty || pattern.GetLength(0) > 1)
                             {
                                 result = WebParserResult.DifferentTypeElementsError;
 
@@ -194,11 +192,11 @@ namespace PrilaNex.net
                     }
                     else
                     {
-                        foreach (var pattern0 in patterns)
+                        foreach (var pattern in patterns)
                         {
                             // General elements need patterns with exactly one row, and each entry
                             // in that row is a selector chain giving one column.
-                            if (tableFound || preFound || pattern0 != null && pattern0.GetLength(0) != 1)
+                            if (tableFound || preFound || pattern != null && pattern.GetLength(0) != 1)
                             {
                                 result = WebParserResult.DifferentTypeElementsError;
                                 Tables.Clear();
@@ -208,20 +206,20 @@ namespace PrilaNex.net
                             bool validSelectors = true;
                             // The selectors are parsed only while handling the first general
                             // element; the next elements reuse the columnCalls built here.
-                            if (!generalElementsFound && (pattern0[0, 0] != string.Empty || pattern0.GetLength(0) > 1))
+                            if (!generalElementsFound && (pattern[0, 0] != string.Empty || pattern.GetLength(0) > 1))
                             {
-                                foreach (string s in pattern0)
+                                foreach (string s in pattern)
                                 {
-                                    List<JQueryCall> call0 = new List<JQueryCall>();
-                                    int pos0 = 0;
+                                    List<JQueryCall> chain = new List<JQueryCall>();
+                                    int end = 0;
                                     if (s != null && s.Length > 0)
                                     {
-                                        validSelectors = JQueryCall.ParseChain(call0, s, false, out pos0);
+                                        validSelectors = JQueryCall.ParseChain(chain, s, false, out end);
                                     }
 
                                     if (validSelectors)
                                     {
-                                        columnCalls.Add(call0);
+                                        columnCalls.Add(chain);
                                     }
                                     else
                                     {
@@ -1242,9 +1240,9 @@ namespace PrilaNex.net
             {
                 for (int x = 0; x < pattern.GetLength(1); x++)
                 {
-                    var z = pattern[y, x] as string ?? string.Empty;
+                    var prefix = pattern[y, x] as string ?? string.Empty;
 
-                    if (z.Length == 0)
+                    if (prefix.Length == 0)
                     {
                         // Matches any
 
@@ -1252,8 +1250,8 @@ namespace PrilaNex.net
                     }
                     else
                     {
-                        var row2 = tableCells.ElementAtOrDefault(row + y);
-                        var cell = row2?.ElementAtOrDefault(col + x);
+                        var tableRow = tableCells.ElementAtOrDefault(row + y);
+                        var cell = tableRow?.ElementAtOrDefault(col + x);
                         if (cell == null)
                         {
                             return false;
@@ -1261,7 +1259,7 @@ namespace PrilaNex.net
 
                         // StartsWith(string) with no comparison type compares using the current
                         // culture.
-                        if (!cell.Value.StartsWith(z))
+                        if (!cell.Value.StartsWith(prefix))
                         {
                             return false;
                         }
@@ -1280,9 +1278,9 @@ namespace PrilaNex.net
         {
             tableCells.RemoveRange(0, row);
 
-            foreach (var row0 in tableCells)
+            foreach (var tableRow in tableCells)
             {
-                row0.RemoveRange(0, Math.Min(row0.Count, col));
+                tableRow.RemoveRange(0, Math.Min(tableRow.Count, col));
             }
         }
     }
