@@ -35,7 +35,7 @@ namespace PrilaNex.net
         }
 
         public DelegateCommand AddArgsCommand { get; private set; }
-        private void OnAddArgsCommandExecuted(DelegateCommand obj)
+        private void OnAddArgsCommandExecuted(DelegateCommand command)
         {
             Args.Add(new ArgContext(this) { ArgRange = RefEditValue.Empty(this) });
         }
@@ -268,7 +268,7 @@ namespace PrilaNex.net
             }
 
             public DelegateCommand DeleteCommand { get; private set; }
-            private void OnDeleteCommandExecuted(DelegateCommand obj)
+            private void OnDeleteCommandExecuted(DelegateCommand command)
             {
                 context.Args.Remove(this);
             }

@@ -52,7 +52,7 @@ namespace PrilaNex.net {
 
         public DelegateCommand SwitchViewCommand { get; private set; }
 
-        private void OnSwitchViewCommandExecuted(DelegateCommand obj) {
+        private void OnSwitchViewCommandExecuted(DelegateCommand command) {
             this.ViewTopologicalOrder = !this.ViewTopologicalOrder;
             if (this.ViewTopologicalOrder) {
                 // Entering the flat view re-selects the sorted list for the current core, so
@@ -1021,7 +1021,7 @@ namespace PrilaNex.net {
             }
 
             public DelegateCommand EditCommand { get; private set; }
-            private void OnEditCommandClicked(DelegateCommand obj) {
+            private void OnEditCommandClicked(DelegateCommand command) {
                 SelectRange(this.Range.Resize[1, 1]);
                 this.context.EditFormula();
             }

@@ -1400,7 +1400,7 @@ namespace PrilaNex.net {
         }
 
         public DelegateCommand SelectRangeCommand { get; private set; }
-        void OnSelectRangeCommandExecuted(DelegateCommand obj) {
+        void OnSelectRangeCommandExecuted(DelegateCommand command) {
             if (this.workbook == null)
             {
                 PrilaNexRibbon.ShowErrorMessage("There is no open workbook");
@@ -1954,7 +1954,7 @@ namespace PrilaNex.net {
             public int Serial { get; set; }
 
             public DelegateCommand SelectBlockRangeCommand { get; private set; }
-            void OnSelectBlockRangeCommandExecuted(DelegateCommand obj)
+            void OnSelectBlockRangeCommandExecuted(DelegateCommand command)
             {
                 RefEdit.SelectDataRange(() => RefEditValue.FromFormulaText(BlockRegion, context, true),
                 new RefEditWindow.Context("Select range to import", null, RefEditMode.RangeRegionFormula, 0, 0, !string.IsNullOrEmpty(BlockRegion)),
@@ -2122,7 +2122,7 @@ namespace PrilaNex.net {
             }
 
             public DelegateCommand SelectAnchorRangeCommand { get; private set; }
-            void OnSelectAnchorRangeCommandExecuted(DelegateCommand obj)
+            void OnSelectAnchorRangeCommandExecuted(DelegateCommand command)
             {
                 RefEdit.SelectDataRange(() => RefEditValue.FromFormulaText(AnchorRegion, context, true),
                 new RefEditWindow.Context("Select range to import", null, RefEditMode.RangeRegionFormula, 0, 0, !string.IsNullOrEmpty(AnchorRegion)),

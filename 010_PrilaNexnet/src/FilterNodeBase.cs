@@ -20,13 +20,13 @@ namespace PrilaNex.net
             NestCommand = new DelegateCommand(OnNestCommandExecuted);
         }
 
-        private void OnNestCommandExecuted(DelegateCommand obj)
+        private void OnNestCommandExecuted(DelegateCommand command)
         {
             // A root node has no parent, so nesting it does nothing.
             parent?.Nest(this);
         }
 
-        private void OnDeleteCommandExecuted(DelegateCommand obj)
+        private void OnDeleteCommandExecuted(DelegateCommand command)
         {
             // Deleting the root is ignored for the same reason.
             parent?.Delete(this);

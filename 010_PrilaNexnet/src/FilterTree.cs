@@ -958,7 +958,7 @@ namespace PrilaNex.net
                     x => OnNegateCommandExecuted(x));
             }
 
-            private void OnNegateCommandExecuted(DelegateCommand obj)
+            private void OnNegateCommandExecuted(DelegateCommand command)
             {
                 ToggleNegate();
                 _Tree.Update();
@@ -984,7 +984,7 @@ namespace PrilaNex.net
                 }
             }
 
-            private void OnAddCommandExecuted(DelegateCommand obj)
+            private void OnAddCommandExecuted(DelegateCommand command)
             {
                 Children.Add(new FilterFunctionName(this));
                 Children.Add(new FilterCondition(this, _Tree.LeftOperandList[0], FilterUIContext.OperatorFunction.Functions[0], _Tree));
@@ -1230,7 +1230,7 @@ namespace PrilaNex.net
 
             public DelegateCommand RemoveNegateCommand { get; private set; }
 
-            private void OnRemoveNegateCommandExecuted(DelegateCommand obj)
+            private void OnRemoveNegateCommandExecuted(DelegateCommand command)
             {
                 UndoNegate();
                 tree.Update();
@@ -1765,7 +1765,7 @@ namespace PrilaNex.net
             });
         }
 
-        private void OnAddCommandExecuted(DelegateCommand obj)
+        private void OnAddCommandExecuted(DelegateCommand command)
         {
             // The current root condition becomes the first operand of a new AND. Add then appends
             // a default second condition.
