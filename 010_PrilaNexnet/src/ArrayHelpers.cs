@@ -66,7 +66,7 @@ namespace PrilaNex.net
         /// </summary>
         private static string Replace(IntPtr formulaPtr,ref int i, string SR, Stack<string> stack,int row,int col,ref bool modified, bool appendEquals = false)
         {
-            bool flag = false;
+            bool rebuilt = false;
             var nodeFormula = Handler._formulaNodeFormula(formulaPtr);
             var nodeFormulaTemp = appendEquals ? '=' + nodeFormula : nodeFormula;
             var childrenCount = Handler._formulaNodeChildrenCount(formulaPtr);
@@ -87,10 +87,10 @@ namespace PrilaNex.net
                 return length;
             };
             
-            var formulaLenth = getCharLength(nodeFormulaTemp);
+            var formulaLength = getCharLength(nodeFormulaTemp);
             // A leaf with no children cannot be split further, so it is returned as is, even when
             // too long.
-            if (formulaLenth <= AllowedLength || childrenCount == 0)
+            if (formulaLength <= AllowedLength || childrenCount == 0)
                 return nodeFormulaTemp;
 
             var nodeType = Handler._formulaNodeType(formulaPtr);
@@ -105,16 +105,16 @@ namespace PrilaNex.net
             string surroundPrefix = null;
             string surroundSuffix = null;
             string formula = appendEquals ? "=" : string.Empty;
-            while (formulaLenth > AllowedLength)
+            while (formulaLength > AllowedLength)
             {
                 // After the first pass, the rebuilt text is parsed again and split once more,
                 // until it fits.
-                if(flag)//if the formula length is bigger more than the allowed.
+                if(rebuilt)
                 {
                     formula = Replace(Handler._parseFormula(formula.ElementAt(0) == '=' ? formula : "=" + formula, 0, 0, 0, null, Area.Empty()),
                         ref i, SR,stack,row,col,ref modified, formula.ElementAt(0) == '=');
                     modified = true;
-                    formulaLenth = getCharLength(formula);
+                    formulaLength = getCharLength(formula);
                 }
                 else
                 {
@@ -266,8 +266,8 @@ namespace PrilaNex.net
                     }
                     //append tail.
                     formula += surroundSuffix + (brackets ? ")" : string.Empty);
-                    formulaLenth = getCharLength(formula);
-                    flag = true;
+                    formulaLength = getCharLength(formula);
+                    rebuilt = true;
                 }
             }
             return formula;
