@@ -49,29 +49,29 @@ namespace PrilaNex.net
                 if (name.Parent is Microsoft.Office.Interop.Excel.Workbook)
                 {
                     string n = name.Name;
-                    if (n.StartsWith(InputPrefix) && int.TryParse(n.Substring(InputPrefix.Length), out int num))
+                    if (n.StartsWith(InputPrefix) && int.TryParse(n.Substring(InputPrefix.Length), out int number))
                     {
-                        inputNames[num] = name;
+                        inputNames[number] = name;
                     }
-                    else if (n.StartsWith(OutputPrefix) && int.TryParse(n.Substring(OutputPrefix.Length), out num))
+                    else if (n.StartsWith(OutputPrefix) && int.TryParse(n.Substring(OutputPrefix.Length), out number))
                     {
-                        outputNames[num] = name;
+                        outputNames[number] = name;
                     }
                     else if (n.StartsWith(PickerPrefix))
                     {
                         string[] nums = n.Substring(PickerPrefix.Length).Split('_');
-                        if (nums != null && nums.Length == 2 && int.TryParse(nums[0], out num) && int.TryParse(nums[1], out int num2))
+                        if (nums != null && nums.Length == 2 && int.TryParse(nums[0], out number) && int.TryParse(nums[1], out int pickerNumber))
                         {
-                            if (!pickerNames.TryGetValue(num, out Dictionary<int, Name> d))
+                            if (!pickerNames.TryGetValue(number, out Dictionary<int, Name> inputPickers))
                             {
-                                pickerNames[num] = d = new Dictionary<int, Name>();
+                                pickerNames[number] = inputPickers = new Dictionary<int, Name>();
                             }
-                            d[num2] = name;
+                            inputPickers[pickerNumber] = name;
                         }
                     }
-                    else if (n.StartsWith(ValidationPrefix) && int.TryParse(n.Substring(ValidationPrefix.Length), out num))
+                    else if (n.StartsWith(ValidationPrefix) && int.TryParse(n.Substring(ValidationPrefix.Length), out number))
                     {
-                        valNames[num] = name;
+                        valNames[number] = name;
                     }
                 }
             }
@@ -95,7 +95,7 @@ namespace PrilaNex.net
             var hashes = info.FileHashes ?? new[] {
                 new FileHash { RelativeName = "Inputs", Hash = "" },
                 new FileHash { RelativeName = "Outputs", Hash = "" } };
-            Dictionary<string, FileHash> d2 = hashes.ToDictionary(fh => fh.RelativeName,
+            Dictionary<string, FileHash> fileHashes = hashes.ToDictionary(fh => fh.RelativeName,
                 StringComparer.InvariantCultureIgnoreCase);
             string[] ignore = null;
             try
@@ -103,7 +103,7 @@ namespace PrilaNex.net
                 ignore = JsonConvert.DeserializeObject<string[]>(File.ReadAllText(Path.Combine(_Info.DirectoryPath, "ignore.json")));
             }
             catch { }
-            FolderTreeContext = new AppsFolderTreeContext(book.FullName, d2, 
+            FolderTreeContext = new AppsFolderTreeContext(book.FullName, fileHashes, 
                 new HashSet<string>(ignore ?? Enumerable.Empty<string>(), StringComparer.InvariantCultureIgnoreCase));
         }
 
@@ -331,16 +331,16 @@ namespace PrilaNex.net
                         {
                             columnRange = columnRange.Resize[1, columnRange.Columns.Count];
                         }
-                        string range1 = CalculationHelper.FullAddress(columnRange, true, true, false);
-                        string range2 = input.RowsVariable ?
-                            $"RegionDown.SK({range1})" : range1;
+                        string columnAddress = CalculationHelper.FullAddress(columnRange, true, true, false);
+                        string columnArgument = input.RowsVariable ?
+                            $"RegionDown.SK({columnAddress})" : columnAddress;
                         if (input.MultipleUsages[startCol].Specification <= ActivityInputSpecification.NoRestriction)
                         {
-                            greyRanges.Add(range2);
+                            greyRanges.Add(columnArgument);
                         }
                         else
                         {
-                            dependsArgs.Add(range2);
+                            dependsArgs.Add(columnArgument);
                         }
                         startCol = indexCol + 1;
                     }
@@ -2741,11 +2741,11 @@ namespace PrilaNex.net
             {
                 pickerType = PickerType.List;
             }
-            else if (picker is JObject o && o.ContainsKey("SheetName") || picker is WbCellPickerInfo)
+            else if (picker is JObject sheetPicker && sheetPicker.ContainsKey("SheetName") || picker is WbCellPickerInfo)
             {
                 pickerType = PickerType.Workbook;
             }
-            else if (picker is JObject o2 && o2.ContainsKey("DefinitionName") || picker is PickerDefinitionRef)
+            else if (picker is JObject conditionPicker && conditionPicker.ContainsKey("DefinitionName") || picker is PickerDefinitionRef)
             {
                 pickerType = PickerType.Condition;
             }
