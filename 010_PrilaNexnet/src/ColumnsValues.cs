@@ -58,18 +58,18 @@ namespace PrilaNex.net
                     }
                     else
                     {
-                        var num = GetOutOfRangeColNumber(col);
-                        header = num.ToString(CultureInfo.InvariantCulture);
+                        var columnNumber = GetOutOfRangeColNumber(col);
+                        header = columnNumber.ToString(CultureInfo.InvariantCulture);
                     }
                     var oi = optionalHeader ? colInfos.ElementAtOrDefault(col) : colInfos.FirstOrDefault(o => o.Header == header && o.OriginalIndex == -1) ;
                     if (oi == null)
                     {
                         // The pattern number is capped at the match count. For example, column
                         // index 4 with MatchCount 3 gives "$3", not "$5".
-                        var num = Math.Min(col + 1, context.MatchCount);
+                        var patternNumber = Math.Min(col + 1, context.MatchCount);
                         oi = new TextToColumnsContext.ColumnInfo
                         {
-                            Pattern = "$" + num.ToString(),
+                            Pattern = "$" + patternNumber.ToString(),
                             Import = context.UseRegex || context.InitialUseRegex || context.IsNew,
                             Format = "General",
                             DefaultValue = "",

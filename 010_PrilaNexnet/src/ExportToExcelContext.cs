@@ -949,23 +949,23 @@ namespace PrilaNex.net
                 if (pLoc != IntPtr.Zero)
                 {
                     var formula = WindowContext.Handler._formulaNodeFormula(pLoc);
-                    var r = RefEditValue.FromFormulaText(formula, this).EvaluatedValue as Range;
-                    bool flag = false;
-                    if (r != null)
+                    var partitionRange = RefEditValue.FromFormulaText(formula, this).EvaluatedValue as Range;
+                    bool matched = false;
+                    if (partitionRange != null)
                     {
                         foreach (var item in this.ColumnInfos)
                         {
                             // The partition argument matches a data column only by identical full
                             // address. Anything else is kept as custom formula text.
-                            if (item.Reference != null && CalculationHelper.FullAddress(item.Reference) == CalculationHelper.FullAddress(r))
+                            if (item.Reference != null && CalculationHelper.FullAddress(item.Reference) == CalculationHelper.FullAddress(partitionRange))
                             {
                                 this.PartitionBy = item;
-                                flag = true;
+                                matched = true;
                                 break;
                             }
                         }
                     }
-                    if (!flag)
+                    if (!matched)
                     {
                         this.PartitionBy = ColumnInfo.Custom;
                         this.CustomPartitionByValue = RefEditValue.FromFormulaText(formula ?? string.Empty, this);

@@ -500,12 +500,12 @@ namespace PrilaNex.net
 			if (formulaInfoNameCache == null) { return; }
 
 			string nameAddress = name.Name;
-			int num;
+			int formulaNumber;
 			if (nameAddress.StartsWith(FormulaInfoNamePrefix))
 			{
-				if (int.TryParse(nameAddress.Substring(FormulaInfoNamePrefix.Length), out num))
+				if (int.TryParse(nameAddress.Substring(FormulaInfoNamePrefix.Length), out formulaNumber))
 				{
-					cachedFormulaNum = Math.Max(num, cachedFormulaNum);
+					cachedFormulaNum = Math.Max(formulaNumber, cachedFormulaNum);
 
 					// RefersTo is trimmed before the null check, so a non-string RefersTo throws
 					// here.
@@ -566,14 +566,14 @@ namespace PrilaNex.net
 			foreach (Microsoft.Office.Interop.Excel.Name name in book.Names)
 			{
 				string nameAddress = name.Name;
-				int num;
+				int formulaNumber;
 				// Names containing '!' are sheet-scoped and are skipped. Only workbook-level info
 				// names count in the uncached scan.
 				if (!nameAddress.Contains('!') && nameAddress.StartsWith(FormulaInfoNamePrefix))
 				{
-					if (int.TryParse(nameAddress.Substring(FormulaInfoNamePrefix.Length), out num))
+					if (int.TryParse(nameAddress.Substring(FormulaInfoNamePrefix.Length), out formulaNumber))
 					{
-						formulaNum = Math.Max(num, formulaNum);
+						formulaNum = Math.Max(formulaNumber, formulaNum);
 
 						string formula = name.RefersTo as string;
 						if (formula != null && formula.StartsWith(formulaPrefix) && formula.EndsWith(")"))
