@@ -749,8 +749,7 @@ namespace PrilaNex.net
                             }
                             else
                             {
-                                int num;
-                                if (!int.TryParse(footerRows, out num))
+                                if (!int.TryParse(footerRows, out _))
                                 {
                                     footerRows = "=" + footerRows;
                                 }
@@ -766,8 +765,7 @@ namespace PrilaNex.net
                             }
                             else
                             {
-                                int num;
-                                if (!int.TryParse(footerCols, out num))
+                                if (!int.TryParse(footerCols, out _))
                                 {
                                     footerCols = "=" + footerCols;
                                 }
