@@ -145,16 +145,16 @@ namespace PrilaNex.net
                 ErrorMessage = "";
                 InProgress = true;
 
-                var x = await WebApiClient.GetActivitiesAsync();
+                var response = await WebApiClient.GetActivitiesAsync();
 
                 InProgress = false;
-                if (x.Result == null)
+                if (response.Result == null)
                 {
-                    ErrorMessage = x.Message ?? "Failed to refresh";
+                    ErrorMessage = response.Message ?? "Failed to refresh";
                 }
                 else
                 {
-                    remoteActivities = x.Result.Activities.Where(a => a.Type == ActivityType.ExcelActivity || a.Type == ActivityType.Report || a.Type == ActivityType.Dashboard || a.Type == ActivityType.APIIntegration || a.Type == ActivityType.AutomatedLook).ToDictionary(a => a.UniqueId);
+                    remoteActivities = response.Result.Activities.Where(a => a.Type == ActivityType.ExcelActivity || a.Type == ActivityType.Report || a.Type == ActivityType.Dashboard || a.Type == ActivityType.APIIntegration || a.Type == ActivityType.AutomatedLook).ToDictionary(a => a.UniqueId);
                 }
             }
 
