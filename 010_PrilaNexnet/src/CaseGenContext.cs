@@ -144,16 +144,16 @@ namespace PrilaNex.net
 					continue;
 				}
 				// Resizing to the first row yields one cell per column.
-				foreach (Excel.Range col2 in range.Resize[1, range.Columns.Count])
+				foreach (Excel.Range sourceCell in range.Resize[1, range.Columns.Count])
 				{
 					// The result columns are walked across all arguments in order, so col maps
 					// each output column to its source column. Only cells still "General" get a
 					// format. A text format "@" is never copied.
 					if (ReferenceCell.Cells[1, col + 1].NumberFormat == "General")
 					{
-						if (col2.NumberFormat != "@")
+						if (sourceCell.NumberFormat != "@")
 						{
-							ReferenceCell.Cells[1, col + 1].NumberFormatLocal = col2.NumberFormatLocal;
+							ReferenceCell.Cells[1, col + 1].NumberFormatLocal = sourceCell.NumberFormatLocal;
 						}
 					}
 
