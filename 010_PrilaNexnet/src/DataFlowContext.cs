@@ -176,12 +176,12 @@ namespace PrilaNex.net {
                             // With no fused edge between the two steps (for example both are
                             // inside the same fused vertex), the default weight 2 is used, the
                             // same as the Edge constructor default.
-                            var e = this.Core.Graph.Edges.FirstOrDefault(a => a.Source == precedant.FusedVertex && a.Target == vertex.FusedVertex);
-                            if (e == null) {
+                            var edge = this.Core.Graph.Edges.FirstOrDefault(a => a.Source == precedant.FusedVertex && a.Target == vertex.FusedVertex);
+                            if (edge == null) {
                                 indices.Weight = 2;
                             }
                             else {
-                                indices.Weight = e.Weight;
+                                indices.Weight = edge.Weight;
                             }
 
                             edges.Add(indices);
@@ -473,9 +473,9 @@ namespace PrilaNex.net {
                         // own vertices and precedent links.
                         this.CreateStaticVertices(vertices);
 
-                        var g = this.FuseVertices(vertices);
-                        g.Name = graph._subGraphFuncName(n);
-                        graphs.Add(g);
+                        var subGraph = this.FuseVertices(vertices);
+                        subGraph.Name = graph._subGraphFuncName(n);
+                        graphs.Add(subGraph);
                     }
 
                     // Only reached on success; if an exception is thrown above, the native graph
@@ -528,9 +528,9 @@ namespace PrilaNex.net {
                         // All precedents that overlap one input range are merged into one group,
                         // joined to the first one, so they show as a single step.
                         var c = 0;
-                        foreach (var item2 in intersectingVertices) {
+                        foreach (var intersecting in intersectingVertices) {
                             if (c > 0) {
-                                item2.Combine(intersectingVertices[0]);
+                                intersecting.Combine(intersectingVertices[0]);
                             }
 
                             c++;
@@ -623,9 +623,9 @@ namespace PrilaNex.net {
                         if (isStatic) {
                             // A static input becomes a vertex with no function, dependents or
                             // output, linked as a precedent of the function that reads it.
-                            var v = new Vertex(this, inputRange);
-                            vertex.Precedents.Add(v);
-                            temp.Add(v);
+                            var staticVertex = new Vertex(this, inputRange);
+                            vertex.Precedents.Add(staticVertex);
+                            temp.Add(staticVertex);
                         }
                     }
                 }
@@ -997,17 +997,17 @@ namespace PrilaNex.net {
                     // name, and only its description is shown.
                     if (this.FunctionType == "CustomFunction") {
                         var activeWb = ((Microsoft.Office.Interop.Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application).ActiveWorkbook;
-                        var n = DefFuncManager._getLocalFunctionCount(activeWb.FullName, out var cookie);
-                        var info = new IntPtr[n];
+                        var functionCount = DefFuncManager._getLocalFunctionCount(activeWb.FullName, out var cookie);
+                        var info = new IntPtr[functionCount];
                         DefFuncManager._getLocalFunctions(activeWb.FullName, info);
                         foreach (var item in info) {
-                            var d = new DefFuncInfo(item);
-                            d.Initialize(null);
+                            var funcInfo = new DefFuncInfo(item);
+                            funcInfo.Initialize(null);
 
-                            if (d.Name == this.Function) {
+                            if (funcInfo.Name == this.Function) {
                                 var list = new List<KeyValuePair<string, string>>();
-                                if (d.Description != null) {
-                                    list.Add(new KeyValuePair<string, string>("Description", d.Description));
+                                if (funcInfo.Description != null) {
+                                    list.Add(new KeyValuePair<string, string>("Description", funcInfo.Description));
                                 }
                                 return list;
                             }
