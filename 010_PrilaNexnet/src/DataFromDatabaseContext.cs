@@ -445,9 +445,9 @@ namespace PrilaNex.net
 
             if (ManualQueryEnabled)
             {
-                var a = _ManualQueryRange.EvaluatedValue as Range;
+                var queryRange = _ManualQueryRange.EvaluatedValue as Range;
                 // check if the value wasn't originally set by the formula
-                if (a == null || a.Value2 == null)
+                if (queryRange == null || queryRange.Value2 == null)
                 {
                     _ManualQueryRange = RefEditValue.FromRange(range.Cells[2, 2], this);
                 }
@@ -809,11 +809,11 @@ namespace PrilaNex.net
                                     for (int row = 1; row < rows; ++row)
                                     {
                                         object cellVal = input.GetArrayCellValue(row, 0);
-                                        string t = input.GetArrayCellValue(row, 1).ToString();
+                                        string typeCode = input.GetArrayCellValue(row, 1).ToString();
                                         string mode = (input.GetArrayCellValue(row, 15) as string);
 
                                         string typ;
-                                        switch (t.ToLowerInvariant())
+                                        switch (typeCode.ToLowerInvariant())
                                         {
                                             case "bf": typ = "BYTE"; break;
                                             case "bv": typ = "VARBYTE"; break;
@@ -828,7 +828,7 @@ namespace PrilaNex.net
                                             case "i ": typ = "INTEGER"; break;
                                             case "bo": typ = "BLOB"; break;
                                             case "co": typ = "CLOB"; break;
-                                            default: typ = t; break;
+                                            default: typ = typeCode; break;
                                         }
 
                                         string dir = (mode.ToString() == "I") ? "In" : ((mode.ToString() == "O") ? "Out" : "");
@@ -1136,9 +1136,9 @@ namespace PrilaNex.net
             {
                 get
                 {
-                    var r = ParamValue.EvaluatedValue as Range;
-                    if (r != null)
-                        return r.Value2;
+                    var paramRange = ParamValue.EvaluatedValue as Range;
+                    if (paramRange != null)
+                        return paramRange.Value2;
                     return ParamValue.EvaluatedValue;
                 }
             }
