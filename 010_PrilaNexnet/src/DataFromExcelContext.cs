@@ -287,25 +287,25 @@ namespace PrilaNex.net {
             // A null out-range means argument 1 was a literal. A numeric literal is treated as a
             // sheet index formula, so it goes into the range box (multiple-sheet mode). Text is a
             // plain sheet name.
-            object o = loader.GetScalarArgumentValue(1, out this._SheetNameRange, typeof(object));
+            object sheetArgument = loader.GetScalarArgumentValue(1, out this._SheetNameRange, typeof(object));
             if (this._SheetNameRange == null)
             {
-                double? d = o as double?;
-                if (d != null)
+                double? sheetIndex = sheetArgument as double?;
+                if (sheetIndex != null)
                 {
-                    _SheetNameRange = RefEditValue.FromFormulaText(CellValueFormatter.CellValueToStr(o), this, true);
+                    _SheetNameRange = RefEditValue.FromFormulaText(CellValueFormatter.CellValueToStr(sheetArgument), this, true);
                     SheetNameRangeSelection = MultipleSheets;
                 }
                 else
                 {
                     this._SheetNameRange = RefEditValue.Empty(this);
-                    _SheetName = CellValueFormatter.CellValueToStr(o);
+                    _SheetName = CellValueFormatter.CellValueToStr(sheetArgument);
                     SheetNameRangeSelection = SingleSheet;
                 }
             }
             else
             {
-                this._SheetName = o as string;
+                this._SheetName = sheetArgument as string;
                 SheetNameRangeSelection = MultipleSheets;
             }
 
@@ -397,8 +397,8 @@ namespace PrilaNex.net {
                             // "start/colNo" or "start/end-colNo", or allheaders/allvalues.
                             // Example: "Qty~2/3,prefix" gives text "Qty", start 2, colNo 3, type
                             // Prefix.
-                            string s = cd.MatchText;
-                            int pos = s.LastIndexOf('~');
+                            string matchSpec = cd.MatchText;
+                            int pos = matchSpec.LastIndexOf('~');
                             string matchText = "", matchTypeS;
                             int start = 1;
                             int end = 1;
@@ -409,8 +409,8 @@ namespace PrilaNex.net {
                             if (pos >= 0)
                             {
                                 matchSpecValid = true;
-                                matchText = s.Substring(0, pos);
-                                matchTypeS = s.Substring(pos + 1);
+                                matchText = matchSpec.Substring(0, pos);
+                                matchTypeS = matchSpec.Substring(pos + 1);
                                 // Groups: 1 start, 2 optional end, 3 colNo, 4
                                 // allheaders/allvalues, 5 the rest, which must be empty or
                                 // ",type".
@@ -1739,11 +1739,11 @@ namespace PrilaNex.net {
 
         public DelegateCommand<string> ModifySelectionCommand { get; private set; }
         void OnModifySelectionCommandExecuted(DelegateCommand<string> command, string parameter) {
-            int i;
-            if (!int.TryParse(parameter, out i))
+            int selection;
+            if (!int.TryParse(parameter, out selection))
                 return;
             foreach (ImportColumnItem item in ImportColumns)
-                item.IsSelected = i == 1 ? true : i == 0 ? false : !item.IsSelected;
+                item.IsSelected = selection == 1 ? true : selection == 0 ? false : !item.IsSelected;
         }
 
         List<int> GetContinuousImportSelection()
