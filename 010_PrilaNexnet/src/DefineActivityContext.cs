@@ -1960,14 +1960,14 @@ namespace PrilaNex.net
                 book.Names.Add(prefix + Index.ToString(CultureInfo.InvariantCulture),
                     "=INDEX(" + CalculationHelper.FullAddress(r, true, true, false) + ",,)", false);
                 ActivityParameterProps p = GetInfo();
-                string s = prefix + ": Do not edit directly\n" + Newtonsoft.Json.JsonConvert.SerializeObject(p);
+                string comment = prefix + ": Do not edit directly\n" + Newtonsoft.Json.JsonConvert.SerializeObject(p);
                 if (r.Comment != null)
                 {
-                    r.Comment.Text(s);
+                    r.Comment.Text(comment);
                 }
                 else
                 {
-                    r.AddComment(s);
+                    r.AddComment(comment);
                 }
                 Range vr = Validation.EvaluatedValue as Range;
                 if (vr != null)
@@ -2178,12 +2178,12 @@ namespace PrilaNex.net
                     }
                     if (!File.Exists(filePath))
                     {
-                        string e = Path.GetExtension(filePath);
-                        if (e == ".xls" && File.Exists(Path.ChangeExtension(filePath, ".xlsx")))
+                        string extension = Path.GetExtension(filePath);
+                        if (extension == ".xls" && File.Exists(Path.ChangeExtension(filePath, ".xlsx")))
                         {
                             ErrorMessage = "Change extension to .xlsx to match the actual file";
                         }
-                        else if (e == ".xlsx" && File.Exists(Path.ChangeExtension(filePath, ".xls")))
+                        else if (extension == ".xlsx" && File.Exists(Path.ChangeExtension(filePath, ".xls")))
                         {
                             ErrorMessage = "Change extension to .xls to match the actual file";
                         }
@@ -2705,17 +2705,17 @@ namespace PrilaNex.net
             {
                 if (picker.StartsWith("{"))
                 {
-                    var v = Newtonsoft.Json.JsonConvert.DeserializeObject<WbCellPickerInfo>(picker);
-                    if (!string.IsNullOrEmpty(v.SheetName)) return v;
-                    var w = Newtonsoft.Json.JsonConvert.DeserializeObject<DbCellPickerInfo>(picker);
-                    if (!string.IsNullOrEmpty(w.Table)) {
-                        if (string.IsNullOrEmpty(w.ConnectionName)) {
-                            w.ConnectionName = "Application";
+                    var sheetPicker = Newtonsoft.Json.JsonConvert.DeserializeObject<WbCellPickerInfo>(picker);
+                    if (!string.IsNullOrEmpty(sheetPicker.SheetName)) return sheetPicker;
+                    var dbPicker = Newtonsoft.Json.JsonConvert.DeserializeObject<DbCellPickerInfo>(picker);
+                    if (!string.IsNullOrEmpty(dbPicker.Table)) {
+                        if (string.IsNullOrEmpty(dbPicker.ConnectionName)) {
+                            dbPicker.ConnectionName = "Application";
                         }
-                        return w;
+                        return dbPicker;
                     }
-                    var x = Newtonsoft.Json.JsonConvert.DeserializeObject<PickerDefinitionRef>(picker);
-                    if (!string.IsNullOrEmpty(x.DefinitionName)) return x;
+                    var definitionRef = Newtonsoft.Json.JsonConvert.DeserializeObject<PickerDefinitionRef>(picker);
+                    if (!string.IsNullOrEmpty(definitionRef.DefinitionName)) return definitionRef;
                 }
             }
             catch { }
