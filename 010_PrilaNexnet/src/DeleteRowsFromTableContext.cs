@@ -1179,11 +1179,11 @@ namespace PrilaNex.net
             /// CleanColumnName. The backing field is cleared directly, so no change notice is
             /// raised unless a match is found.
             /// </summary>
-            public void GetRangeColumnNames(List<string> list1)
+            public void GetRangeColumnNames(List<string> columnNames)
             {
                 MatchingColumns.Clear();
                 _MatchingColumn = string.Empty;
-                foreach (var column in list1)
+                foreach (var column in columnNames)
                 {
                     MatchingColumns.Add(column);
                     if (column == DbColumnName || column.EqualsI(DatabaseExplorerContext.CleanColumnName(DbColumnName, _dbType)))
