@@ -1477,7 +1477,7 @@ namespace PrilaNex.net
                 {
                     b.Parent = blocks[parentIndex - 1];
                     b.Parent.Children.Add(b);
-                    b.Index = (int) b.Parent.Children.Count() - 1;
+                    b.Index = b.Parent.Children.Count() - 1;
                 }
 
                 b.StartRow.Min = Convert.ToInt32(BlockValue.GetArrayCellValue(i, 2));

@@ -2018,7 +2018,7 @@ namespace PrilaNex.net
                     info.ColumnHeaderValues = new object[info.HeaderRows, info.Width];
                     for (int i = 0; i < info.HeaderRows; i++)
                         for (int j = 0; j < info.Width; j++)
-                            ((object[,])info.ColumnHeaderValues)[i, j] = (resolvedRange.Cells[i + 1, j + 1] as Range).Text;
+                            info.ColumnHeaderValues[i, j] = (resolvedRange.Cells[i + 1, j + 1] as Range).Text;
                 }
 
                 if (HasRowHeaders)
@@ -2026,7 +2026,7 @@ namespace PrilaNex.net
                     info.RowHeaderValues = new object[info.Height, info.HeaderCols];
                     for (int i = 0; i < info.Height; i++)
                         for (int j = 0; j < info.HeaderCols; j++)
-                            ((object[,])info.RowHeaderValues)[i, j] = (resolvedRange.Cells[i + 1, j + 1] as Range).Text;
+                            info.RowHeaderValues[i, j] = (resolvedRange.Cells[i + 1, j + 1] as Range).Text;
                 }
 
                 if (info is ActivityInputInfo inp)
