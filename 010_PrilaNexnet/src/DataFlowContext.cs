@@ -382,28 +382,28 @@ namespace PrilaNex.net {
             var core = new LogicCore();
             if (hasEdges) {
                 core.DefaultLayoutAlgorithm = LayoutAlgorithmTypeEnum.EfficientSugiyama;
-                var param = (EfficientSugiyamaLayoutParameters)core.AlgorithmFactory.CreateLayoutParameters(LayoutAlgorithmTypeEnum.EfficientSugiyama);
-                param.Direction = LayoutDirection.LeftToRight;
-                param.VertexDistance = 100;
-                param.LayerDistance = 30;
-                param.EdgeRouting = SugiyamaEdgeRoutings.Traditional;
-                core.DefaultLayoutAlgorithmParams = param;
+                var sugiyamaParams = (EfficientSugiyamaLayoutParameters)core.AlgorithmFactory.CreateLayoutParameters(LayoutAlgorithmTypeEnum.EfficientSugiyama);
+                sugiyamaParams.Direction = LayoutDirection.LeftToRight;
+                sugiyamaParams.VertexDistance = 100;
+                sugiyamaParams.LayerDistance = 30;
+                sugiyamaParams.EdgeRouting = SugiyamaEdgeRoutings.Traditional;
+                core.DefaultLayoutAlgorithmParams = sugiyamaParams;
             }
             else {
                 core.DefaultLayoutAlgorithm = LayoutAlgorithmTypeEnum.SimpleTree;
-                var param1 = (SimpleTreeLayoutParameters)core.AlgorithmFactory.CreateLayoutParameters(LayoutAlgorithmTypeEnum.SimpleTree);
-                param1.VertexGap = 100;
-                param1.LayerGap = 25;
-                param1.OptimizeWidthAndHeight = true;
-                param1.Direction = LayoutDirection.LeftToRight;
-                core.DefaultLayoutAlgorithmParams = param1;
+                var treeParams = (SimpleTreeLayoutParameters)core.AlgorithmFactory.CreateLayoutParameters(LayoutAlgorithmTypeEnum.SimpleTree);
+                treeParams.VertexGap = 100;
+                treeParams.LayerGap = 25;
+                treeParams.OptimizeWidthAndHeight = true;
+                treeParams.Direction = LayoutDirection.LeftToRight;
+                core.DefaultLayoutAlgorithmParams = treeParams;
             }
 
             core.DefaultOverlapRemovalAlgorithm = OverlapRemovalAlgorithmTypeEnum.FSA;
-            var param2 = (OverlapRemovalParameters)core.AlgorithmFactory.CreateOverlapRemovalParameters(OverlapRemovalAlgorithmTypeEnum.FSA);
-            param2.HorizontalGap = 100;
-            param2.VerticalGap = 55;
-            core.DefaultOverlapRemovalAlgorithmParams = param2;
+            var overlapParams = (OverlapRemovalParameters)core.AlgorithmFactory.CreateOverlapRemovalParameters(OverlapRemovalAlgorithmTypeEnum.FSA);
+            overlapParams.HorizontalGap = 100;
+            overlapParams.VerticalGap = 55;
+            core.DefaultOverlapRemovalAlgorithmParams = overlapParams;
 
             core.DefaultEdgeRoutingAlgorithm = EdgeRoutingAlgorithmTypeEnum.None;
             core.EdgeCurvingEnabled = false;
