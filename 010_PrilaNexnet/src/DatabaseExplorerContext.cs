@@ -452,9 +452,9 @@ namespace PrilaNex.net
             var parent = (range.Worksheet.Parent as Microsoft.Office.Interop.Excel.Workbook);
             // The scratch workbook opens as the active one, so the user's workbook is activated
             // again right away. The scratch workbook is closed without saving at the end.
-            var bk2 = range.Application.Workbooks.Add();
+            var scratchBook = range.Application.Workbooks.Add();
             parent.Activate();
-            var cell = (bk2.Worksheets[1] as Worksheet).Cells[1, 1] as Range;
+            var cell = (scratchBook.Worksheets[1] as Worksheet).Cells[1, 1] as Range;
             var errColumns = new List<string>();
             // Resize[1] keeps only the header row, so this loop runs once per selected column.
             foreach (Range cel in range.Resize[1])
@@ -550,7 +550,7 @@ namespace PrilaNex.net
             {
                 ErrorMsg = "ERROR: Column(s) " + string.Join(", ", errColumns) + " contains data of multiple types.";
             }
-            bk2.Close(false);
+            scratchBook.Close(false);
         }
 
         /// <summary>
