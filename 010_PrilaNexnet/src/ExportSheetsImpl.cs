@@ -314,9 +314,9 @@ namespace PrilaNex.net
     {
       // Export regions are grouped by sheet. Named variables go to a list of their own, and the
       // empty sheet name holds the book-level names.
-      var model = new ExportRegions(PrilaNexNative._getExportRegions(bookPtr, oldToNewSheetNameMapPtr, exportBookType));
-      var c = model.Load().Value;
-      var sheetToRangesMap = c.GroupBy(r => r.SheetName, COMP);
+      var exportRegions = new ExportRegions(PrilaNexNative._getExportRegions(bookPtr, oldToNewSheetNameMapPtr, exportBookType));
+      var regions = exportRegions.Load().Value;
+      var sheetToRangesMap = regions.GroupBy(r => r.SheetName, COMP);
       foreach (var g in sheetToRangesMap)
       {
         var rangesOnly = g.Where(r => !r.IsNamedVar).ToList();
@@ -326,9 +326,9 @@ namespace PrilaNex.net
         data.NamedVars = namesOnly;
       }
 
-      var model2 = new ExportFormats(formatOpsPtr);
-      var c2 = model2.Load().Value;
-      var sheetToFormatsMap = c2.GroupBy(f => f.TargetSheetName, COMP);
+      var exportFormats = new ExportFormats(formatOpsPtr);
+      var formats = exportFormats.Load().Value;
+      var sheetToFormatsMap = formats.GroupBy(f => f.TargetSheetName, COMP);
       foreach (var g in sheetToFormatsMap)
       {
         var data = GetOrCreateSheetData(g.Key);
