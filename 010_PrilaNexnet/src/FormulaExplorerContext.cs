@@ -210,14 +210,14 @@ namespace PrilaNex.net
             // Insertion offset for the row expression: the fixed 16, plus the first argument's
             // text, plus each FilterBy.SK argument with one separator character each. The loop
             // stops at Report.SK, so only FilterBy.SK arguments before it are counted.
-            int temp1 = 16 + text.Length;
+            int rowPosOffset = 16 + text.Length;
             string reportFormula = null, modifiedFormulaText = null, finalSelectCellText = null;
             var found = false;
             for(int i = 1; i < childrenCount; i++) {
                 if(Handler._formulaNodeType(children[i]) == FormulaNodeType.FunctionCall &&
                     Handler._formulaNodeHeader(children[i]) == "FilterBy.SK") {
-                    string temp2 = Handler._formulaNodeFormula(children[i]);
-                    temp1 += temp2.Length + 1;
+                    string filterFormula = Handler._formulaNodeFormula(children[i]);
+                    rowPosOffset += filterFormula.Length + 1;
                 }
                 if(Handler._formulaNodeType(children[i]) == FormulaNodeType.FunctionCall &&
                    Handler._formulaNodeHeader(children[i]) == "Report.SK") {
@@ -271,7 +271,7 @@ namespace PrilaNex.net
             // trailing comma. The target is the colPos-th column of the source's first row.
             if(string.IsNullOrEmpty(reportFormula)) {
                 forRowPos += ",";
-                modifiedFormulaText = formula.Insert(temp1, forRowPos);
+                modifiedFormulaText = formula.Insert(rowPosOffset, forRowPos);
                 finalSelectCellText = CalculationHelper.FullAddress(columnRefBox.RangeInExcel().Resize[1, 1].
                     Offset[0, colPos - 1], false, false, false);
             } else {
