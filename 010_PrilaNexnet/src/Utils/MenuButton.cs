@@ -37,7 +37,7 @@ namespace PrilaNex.net.Utils
  if (newMenu != null) {
  newMenu.Closed += menuBtn.menu_Closed;
  newMenu.Placement = PlacementMode.Bottom;
- newMenu.PlacementTarget = ((UIElement)(menuBtn));
+ newMenu.PlacementTarget = menuBtn;
  // StaysOpen keeps the menu open when the click that opened it is released; the Closed handler
  // below then keeps IsChecked in step with the menu.
  newMenu.StaysOpen =true;
