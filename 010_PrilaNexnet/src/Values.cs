@@ -164,7 +164,7 @@ namespace PrilaNex.net
                 // marked selected.
                 if (first)
                 {
-                    ((PrilaNexWindow.CurrentDialog as DataFromTextWindow) as DataFromTextWindow).ColumnSpecs.ScrollIntoView(context.ImportColumns[importColumn]);
+                    (PrilaNexWindow.CurrentDialog as DataFromTextWindow).ColumnSpecs.ScrollIntoView(context.ImportColumns[importColumn]);
                 }
                 first = false;
                 context.ImportColumns[importColumn].IsSelected = true;
@@ -175,7 +175,7 @@ namespace PrilaNex.net
         public override void OnDoubleClick(int row, int col)
         {
             context.OnAddSelectedColumn(null, context.ColumnInfos[col]);
-            ((PrilaNexWindow.CurrentDialog as DataFromTextWindow) as DataFromTextWindow).ColumnSpecs.ScrollIntoView(context.ImportColumns.Last());
+            (PrilaNexWindow.CurrentDialog as DataFromTextWindow).ColumnSpecs.ScrollIntoView(context.ImportColumns.Last());
         }
 
         private void UpdateColumnInfos()
