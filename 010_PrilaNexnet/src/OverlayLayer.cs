@@ -176,9 +176,9 @@ namespace PrilaNex.net
             Tuple<int, int> gridSize = RefBox.GetGridSize(selection);
             RefBox startBox = new RefBox(activeCell, selection);
             RefBox endBox = new RefBox(activeCell, activeCell);
-            // ret records which axis the scroll follows: 1 means vertical, -1 means horizontal and
-            // 0 means no resize direction.
-            int ret = 0;
+            // scrollDirection records which axis the scroll follows: 1 means vertical, -1 means
+            // horizontal and 0 means no resize direction.
+            int scrollDirection = 0;
 
             RowColNormal norming = new RowColNormal();
             // The active cell must sit on a corner of the selection. norming records which edge it
@@ -216,7 +216,7 @@ namespace PrilaNex.net
                         {
                             if (!startBox.Resize(norming, Key.Right, gridSize.Item2))
                                 return;
-                            ret = -1;
+                            scrollDirection = -1;
                         }
                         else
                         {
@@ -232,7 +232,7 @@ namespace PrilaNex.net
                         {
                             if (!startBox.Resize(norming, Key.Down, gridSize.Item1))
                                 return;
-                            ret = 1;
+                            scrollDirection = 1;
                         }
                         else
                         {
@@ -256,7 +256,7 @@ namespace PrilaNex.net
                         {
                             if (!startBox.Resize(norming, Key.Left, gridSize.Item2))
                                 return;
-                            ret = -1;
+                            scrollDirection = -1;
                         }
                         else
                         {
@@ -272,7 +272,7 @@ namespace PrilaNex.net
                         {
                             if (!startBox.Resize(norming, Key.Up, gridSize.Item1))
                                 return;
-                            ret = 1;
+                            scrollDirection = 1;
                         }
                         else
                         {
@@ -293,7 +293,7 @@ namespace PrilaNex.net
                         {
                             if (!startBox.CtrlResize(norming, key))
                                 return;
-                            ret = key == Key.Up || key == Key.Down ? 1 : -1;
+                            scrollDirection = key == Key.Up || key == Key.Down ? 1 : -1;
                         }
                         else
                         {
@@ -309,7 +309,7 @@ namespace PrilaNex.net
                         {
                             if (!startBox.Resize(norming, key, 1))
                                 return;
-                            ret = key == Key.Up || key == Key.Down ? 1 : -1;
+                            scrollDirection = key == Key.Up || key == Key.Down ? 1 : -1;
                         }
                         else
                         {
@@ -329,7 +329,7 @@ namespace PrilaNex.net
                             // A plain arrow collapses the selection onto the moved active cell, so
                             // the start box and end box become the same box.
                             startBox = endBox;
-                            ret = key == Key.Up || key == Key.Down ? 1 : -1;
+                            scrollDirection = key == Key.Up || key == Key.Down ? 1 : -1;
                         }
                     }
                     break;
@@ -424,16 +424,16 @@ namespace PrilaNex.net
             // The scroll goes to the edge that moved. When the top or left edge is anchored, the
             // far end of the selection moved; otherwise the near end moved.
             var scrollBox = endBox.Start;
-            if (ret != 0)
+            if (scrollDirection != 0)
             {
-                if(ret == 1)
+                if(scrollDirection == 1)
                 {
                     if (norming.Row)
                         scrollBox = startBox.End;
                     else
                         scrollBox = startBox.Start;
                 }
-                else if(ret == -1)   // when -1 is passed, must be left/right shift event
+                else if(scrollDirection == -1)   // when -1 is passed, must be left/right shift event
                 {
                     if (norming.Col)
                         scrollBox = startBox.End;
@@ -442,7 +442,7 @@ namespace PrilaNex.net
                 }
             }
             
-            DisplayHelper.ScrollIntoView(scrollBox.Sheet.Cells[scrollBox.Row, scrollBox.Column], false, ret);
+            DisplayHelper.ScrollIntoView(scrollBox.Sheet.Cells[scrollBox.Row, scrollBox.Column], false, scrollDirection);
 
             e.Handled = true;
         }
@@ -697,14 +697,14 @@ namespace PrilaNex.net
         /// </summary>
         public static void Initialize(ref CallbackInfo callbackInfo)
         {
-            d_create = (createDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)callbackInfo.OverlayLayer_create, typeof(createDelegate));
-            d_destroy = (destroyDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)callbackInfo.OverlayLayer_destroy, typeof(destroyDelegate));
-            d_addRange = (addRangeDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)callbackInfo.OverlayLayer_addRange, typeof(addRangeDelegate));
-            d_deleteRange = (deleteRangeDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)callbackInfo.OverlayLayer_deleteRange, typeof(deleteRangeDelegate));
-            d_clearRanges = (clearRangesDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)callbackInfo.OverlayLayer_clearRanges, typeof(clearRangesDelegate));
-            d_updateVisibleRanges = (updateVisibleRangesDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)callbackInfo.OverlayLayer_updateVisibleRanges, typeof(updateVisibleRangesDelegate));
-            d_enable = (enableDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)callbackInfo.OverlayLayer_enable, typeof(enableDelegate));
-            d_disable = (disableDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)callbackInfo.OverlayLayer_disable, typeof(disableDelegate));
+            d_create = (createDelegate)Marshal.GetDelegateForFunctionPointer(callbackInfo.OverlayLayer_create, typeof(createDelegate));
+            d_destroy = (destroyDelegate)Marshal.GetDelegateForFunctionPointer(callbackInfo.OverlayLayer_destroy, typeof(destroyDelegate));
+            d_addRange = (addRangeDelegate)Marshal.GetDelegateForFunctionPointer(callbackInfo.OverlayLayer_addRange, typeof(addRangeDelegate));
+            d_deleteRange = (deleteRangeDelegate)Marshal.GetDelegateForFunctionPointer(callbackInfo.OverlayLayer_deleteRange, typeof(deleteRangeDelegate));
+            d_clearRanges = (clearRangesDelegate)Marshal.GetDelegateForFunctionPointer(callbackInfo.OverlayLayer_clearRanges, typeof(clearRangesDelegate));
+            d_updateVisibleRanges = (updateVisibleRangesDelegate)Marshal.GetDelegateForFunctionPointer(callbackInfo.OverlayLayer_updateVisibleRanges, typeof(updateVisibleRangesDelegate));
+            d_enable = (enableDelegate)Marshal.GetDelegateForFunctionPointer(callbackInfo.OverlayLayer_enable, typeof(enableDelegate));
+            d_disable = (disableDelegate)Marshal.GetDelegateForFunctionPointer(callbackInfo.OverlayLayer_disable, typeof(disableDelegate));
         }
 
         /// <summary>
