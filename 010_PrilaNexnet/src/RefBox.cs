@@ -691,23 +691,23 @@ namespace PrilaNex.net
                         }
                         else
                         {
-                            RefBox og = start;
+                            RefBox probe = start;
                             // Puts a one-row probe one box-height above where the bottom edge
                             // landed. Example: rows 3, with end landing at 10, probes row 8.
-                            og.Start.Row = og.End.Row = end.Start.Row - rows + 1;
-                            if (og.Start.Row < 1)
+                            probe.Start.Row = probe.End.Row = end.Start.Row - rows + 1;
+                            if (probe.Start.Row < 1)
                             {
                                 Start.Row = 1;
                                 End.Row = rows;
                             }
-                            else if (og.IsRowBlank())
+                            else if (probe.IsRowBlank())
                             {
                                 Start.Row = start.Start.Row;
                                 End.Row = Start.Row + rows - 1;
                             }
                             else
                             {
-                                Start.Row = og.Start.Row;
+                                Start.Row = probe.Start.Row;
                                 End.Row = end.Start.Row;
                             }
                         }
@@ -735,21 +735,21 @@ namespace PrilaNex.net
                         }
                         else
                         {
-                            RefBox og = start;
-                            og.Start.Row = og.End.Row = end.Start.Row - rows + 1;
-                            if (og.Start.Row < 1)
+                            RefBox probe = start;
+                            probe.Start.Row = probe.End.Row = end.Start.Row - rows + 1;
+                            if (probe.Start.Row < 1)
                             {
                                 Start.Row = 1;
                                 End.Row = rows;
                             }
-                            else if (og.IsRowBlank())
+                            else if (probe.IsRowBlank())
                             {
                                 Start.Row = start.Start.Row;
                                 End.Row = Start.Row + rows - 1;
                             }
                             else
                             {
-                                Start.Row = og.Start.Row;
+                                Start.Row = probe.Start.Row;
                                 End.Row = end.Start.Row;
                             }
                         }
@@ -778,21 +778,21 @@ namespace PrilaNex.net
                         }
                         else
                         {
-                            RefBox og = start;
-                            og.Start.Column = og.End.Column = end.Start.Column - cols + 1;
-                            if (og.Start.Column < 1)
+                            RefBox probe = start;
+                            probe.Start.Column = probe.End.Column = end.Start.Column - cols + 1;
+                            if (probe.Start.Column < 1)
                             {
                                 Start.Column = 1;
                                 End.Column = cols;
                             }
-                            else if (og.IsColumnBlank())
+                            else if (probe.IsColumnBlank())
                             {
                                 Start.Column = start.Start.Column;
                                 End.Column = Start.Column + cols - 1;
                             }
                             else
                             {
-                                Start.Column = og.Start.Column;
+                                Start.Column = probe.Start.Column;
                                 End.Column = end.Start.Column;
                             }
                         }
@@ -819,21 +819,21 @@ namespace PrilaNex.net
                         }
                         else
                         {
-                            RefBox og = start;
-                            og.Start.Column = og.End.Column = end.Start.Column - cols + 1;
-                            if (og.Start.Column < 1)
+                            RefBox probe = start;
+                            probe.Start.Column = probe.End.Column = end.Start.Column - cols + 1;
+                            if (probe.Start.Column < 1)
                             {
                                 Start.Column = 1;
                                 End.Column = cols;
                             }
-                            else if (og.IsColumnBlank())
+                            else if (probe.IsColumnBlank())
                             {
                                 Start.Column = start.Start.Column;
                                 End.Column = Start.Column + cols - 1;
                             }
                             else
                             {
-                                Start.Column = og.Start.Column;
+                                Start.Column = probe.Start.Column;
                                 End.Column = end.Start.Column;
                             }
                         }
@@ -859,29 +859,29 @@ namespace PrilaNex.net
                             normalty.Row = false;
                         if (!normalty.Row)
                         {
-                            RefBox og = new RefBox(ActiveCell, Start.Row, Start.Column, Start.Row, End.Column);
-                            og.Sheet = Sheet;
-                            og.ActiveCell = ActiveCell;
-                            if (!og.CtrlJumpRow(k))
+                            RefBox edge = new RefBox(ActiveCell, Start.Row, Start.Column, Start.Row, End.Column);
+                            edge.Sheet = Sheet;
+                            edge.ActiveCell = ActiveCell;
+                            if (!edge.CtrlJumpRow(k))
                                 return false;
-                            Start.Row = og.Start.Row;
+                            Start.Row = edge.Start.Row;
                         }
                         else
                         {
-                            RefBox og = new RefBox(ActiveCell, End.Row, Start.Column, End.Row, End.Column);
-                            og.Sheet = Sheet;
-                            og.ActiveCell = ActiveCell;
-                            if (!og.CtrlJumpRow(k))
+                            RefBox edge = new RefBox(ActiveCell, End.Row, Start.Column, End.Row, End.Column);
+                            edge.Sheet = Sheet;
+                            edge.ActiveCell = ActiveCell;
+                            if (!edge.CtrlJumpRow(k))
                                 return false;
                             // The bottom edge jumped to or above the top, so the box is cut to the
                             // top row and Up then grows it upward.
-                            if (og.Start.Row <= Start.Row)
+                            if (edge.Start.Row <= Start.Row)
                             {
                                 End.Row = Start.Row;
                                 normalty.Row = false;
                             }
                             else
-                                End.Row = og.Start.Row;
+                                End.Row = edge.Start.Row;
                         }
                         break;
                     }
@@ -891,29 +891,29 @@ namespace PrilaNex.net
                             normalty.Row = true;
                         if (normalty.Row)
                         {
-                            RefBox og = new RefBox(ActiveCell, End.Row, Start.Column, End.Row, End.Column);
-                            og.Sheet = Sheet;
-                            og.ActiveCell = ActiveCell;
-                            if (!og.CtrlJumpRow(k))
+                            RefBox edge = new RefBox(ActiveCell, End.Row, Start.Column, End.Row, End.Column);
+                            edge.Sheet = Sheet;
+                            edge.ActiveCell = ActiveCell;
+                            if (!edge.CtrlJumpRow(k))
                                 return false;
-                            End.Row = og.Start.Row;
+                            End.Row = edge.Start.Row;
                         }
                         else
                         {
-                            RefBox og = new RefBox(ActiveCell, Start.Row, Start.Column, Start.Row, End.Column);
-                            og.Sheet = Sheet;
-                            og.ActiveCell = ActiveCell;
-                            if (!og.CtrlJumpRow(k))
+                            RefBox edge = new RefBox(ActiveCell, Start.Row, Start.Column, Start.Row, End.Column);
+                            edge.Sheet = Sheet;
+                            edge.ActiveCell = ActiveCell;
+                            if (!edge.CtrlJumpRow(k))
                                 return false;
                             // The top edge jumped to or below the bottom, so the box is cut to the
                             // bottom row and later Down keys extend End.
-                            if (og.Start.Row >= End.Row)
+                            if (edge.Start.Row >= End.Row)
                             {
                                 normalty.Row = true;
                                 Start.Row = End.Row;
                             }
                             else
-                                Start.Row = og.Start.Row;
+                                Start.Row = edge.Start.Row;
                         }
                         break;
                     }
@@ -923,29 +923,29 @@ namespace PrilaNex.net
                             normalty.Col = false;
                         if (!normalty.Col)
                         {
-                            RefBox og = new RefBox(ActiveCell, Start.Row, Start.Column, End.Row, Start.Column);
-                            og.Sheet = Sheet;
-                            og.ActiveCell = ActiveCell;
-                            if (!og.CtrlJumpColumn(k))
+                            RefBox edge = new RefBox(ActiveCell, Start.Row, Start.Column, End.Row, Start.Column);
+                            edge.Sheet = Sheet;
+                            edge.ActiveCell = ActiveCell;
+                            if (!edge.CtrlJumpColumn(k))
                                 return false;
-                            Start.Column = og.Start.Column;
+                            Start.Column = edge.Start.Column;
                         }
                         else
                         {
-                            RefBox og = new RefBox(ActiveCell, Start.Row, End.Column, End.Row, End.Column);
-                            og.Sheet = Sheet;
-                            og.ActiveCell = ActiveCell;
-                            if (!og.CtrlJumpColumn(k))
+                            RefBox edge = new RefBox(ActiveCell, Start.Row, End.Column, End.Row, End.Column);
+                            edge.Sheet = Sheet;
+                            edge.ActiveCell = ActiveCell;
+                            if (!edge.CtrlJumpColumn(k))
                                 return false;
                             
                             // Column twin of the Up collapse.
-                            if (og.Start.Column <= Start.Column)
+                            if (edge.Start.Column <= Start.Column)
                             {
                                 End.Column = Start.Column;
                                 normalty.Col = false;
                             }
                             else
-                                End.Column = og.Start.Column;
+                                End.Column = edge.Start.Column;
                         }
                         break;
                     }
@@ -955,28 +955,28 @@ namespace PrilaNex.net
                             normalty.Col = true;
                         if (normalty.Col)
                         {
-                            RefBox og = new RefBox(ActiveCell, Start.Row, End.Column, End.Row, End.Column);
-                            og.Sheet = Sheet;
-                            og.ActiveCell = ActiveCell;
-                            if (!og.CtrlJumpColumn(k))
+                            RefBox edge = new RefBox(ActiveCell, Start.Row, End.Column, End.Row, End.Column);
+                            edge.Sheet = Sheet;
+                            edge.ActiveCell = ActiveCell;
+                            if (!edge.CtrlJumpColumn(k))
                                 return false;
-                            End.Column = og.Start.Column;
+                            End.Column = edge.Start.Column;
                         }
                         else
                         {
-                            RefBox og = new RefBox(ActiveCell, Start.Row, Start.Column, End.Row, Start.Column);
-                            og.Sheet = Sheet;
-                            og.ActiveCell = ActiveCell;
-                            if (!og.CtrlJumpColumn(k))
+                            RefBox edge = new RefBox(ActiveCell, Start.Row, Start.Column, End.Row, Start.Column);
+                            edge.Sheet = Sheet;
+                            edge.ActiveCell = ActiveCell;
+                            if (!edge.CtrlJumpColumn(k))
                                 return false;
                             // Column twin of the Down collapse.
-                            if (og.Start.Column >= End.Column)
+                            if (edge.Start.Column >= End.Column)
                             {
                                 Start.Column = End.Column;
                                 normalty.Col = true;
                             }
                             else
-                                Start.Column = og.Start.Column;
+                                Start.Column = edge.Start.Column;
                         }
                         break;
                     }
