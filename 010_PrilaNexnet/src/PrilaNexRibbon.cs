@@ -390,11 +390,11 @@ namespace PrilaNex.net {
 
         private static Excel.Range FindFirstFormulaCell(Excel.Range range)
         {
-            var obj = range[range.Rows.Count, range.Columns.Count];
-            var foundCell = range.Find("=", obj, Excel.XlFindLookIn.xlFormulas, Excel.XlLookAt.xlPart, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlNext, MatchCase: false, SearchFormat: false) as Excel.Range;
+            var lastCell = range[range.Rows.Count, range.Columns.Count];
+            var foundCell = range.Find("=", lastCell, Excel.XlFindLookIn.xlFormulas, Excel.XlLookAt.xlPart, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlNext, MatchCase: false, SearchFormat: false) as Excel.Range;
             if (foundCell == null)
                 return null;
-            var firstCell = foundCell.get_Address();
+            var firstAddress = foundCell.get_Address();
             do {
                 if (foundCell != null && CalculationHelper.Has_Formula(foundCell)) {
                     var formula = foundCell.Formula as string;
@@ -415,7 +415,7 @@ namespace PrilaNex.net {
                     return foundCell;
                 }
                 foundCell = range.FindNext(foundCell);
-            } while (foundCell.get_Address() != firstCell);
+            } while (foundCell.get_Address() != firstAddress);
             return null;
         }
         public void OnFunctionButtonClicked(Office.IRibbonControl ctrl)
@@ -824,32 +824,32 @@ namespace PrilaNex.net {
                 using (RegistryKey subKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\")) {
                     object value = subKey?.GetValue("Release");
                     if (value != null) {
-                        int num = (int) value;
-                        if (num >= 461808) {
+                        int release = (int) value;
+                        if (release >= 461808) {
                             return "4.7.2";
                         }
-                        if (num >= 461308) {
+                        if (release >= 461308) {
                             return "4.7.1";
                         }
-                        if (num >= 460798) {
+                        if (release >= 460798) {
                             return "4.7";
                         }
-                        if (num >= 394802) {
+                        if (release >= 394802) {
                             return "4.6.2";
                         }
-                        if (num >= 394254) {
+                        if (release >= 394254) {
                             return "4.6.1";
                         }
-                        if (num >= 393295) {
+                        if (release >= 393295) {
                             return "4.6";
                         }
-                        if (num >= 379893) {
+                        if (release >= 379893) {
                             return "4.5.2";
                         }
-                        if (num >= 378675) {
+                        if (release >= 378675) {
                             return "4.5.1";
                         }
-                        if (num >= 378389) {
+                        if (release >= 378389) {
                             return "4.5";
                         }
                     }
