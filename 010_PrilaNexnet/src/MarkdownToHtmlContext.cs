@@ -298,9 +298,9 @@ namespace PrilaNex.net
         // With no sheet range, the text is read as an array constant such as {"a","b""c"}. The
         // braces are stripped, the text is split on commas, and each item is unquoted with doubled
         // quotes collapsed, giving a and b"c. Names from typed lists are always editable.
-        string str = refEditValue.FormulaText.RemovePrefix("{").RemoveSuffix("}");
-        if (!string.IsNullOrEmpty(str))
-          result = str.SplitCSV(',').Select(p => (p.RemovePrefix("\"").RemoveSuffix("\"").Replace("\"\"", "\""), false)).ToList();
+        string arrayText = refEditValue.FormulaText.RemovePrefix("{").RemoveSuffix("}");
+        if (!string.IsNullOrEmpty(arrayText))
+          result = arrayText.SplitCSV(',').Select(p => (p.RemovePrefix("\"").RemoveSuffix("\"").Replace("\"\"", "\""), false)).ToList();
       }
       else if (!refEditValue.IsNull)
       {
@@ -330,9 +330,9 @@ namespace PrilaNex.net
       Excel.Range range = refEditValue.EvaluatedValue as Excel.Range;
       if (range == null)
       {
-        string str = refEditValue.FormulaText.RemovePrefix("{").RemoveSuffix("}");
-        if (!string.IsNullOrEmpty(str))
-          result = str.SplitCSV(',').Select(p => (RefEditValue.FromFormulaText(p, this), false)).ToList();
+        string arrayText = refEditValue.FormulaText.RemovePrefix("{").RemoveSuffix("}");
+        if (!string.IsNullOrEmpty(arrayText))
+          result = arrayText.SplitCSV(',').Select(p => (RefEditValue.FromFormulaText(p, this), false)).ToList();
       }
       else if (!refEditValue.IsNull)
       {
@@ -416,14 +416,14 @@ namespace PrilaNex.net
       var substitutions = new List<string>();
 
       var document = Markdig.Markdown.Parse(Markdown, DataFunctions.mdPipeline);
-      foreach (var obj in document.Descendants())
+      foreach (var node in document.Descendants())
       {
-        var block = obj as DataFunctions.SubstitutedBlock;
+        var block = node as DataFunctions.SubstitutedBlock;
         if (block != null)
           substitutions.Add(block.Name);
         else
         {
-          var inline = obj as DataFunctions.SubstitutedInline;
+          var inline = node as DataFunctions.SubstitutedInline;
           if (inline != null)
             substitutions.Add(inline.Name);
         }
