@@ -94,19 +94,19 @@ namespace PrilaNex.net
             {
                 // Argument 1 is a single string: a list of integers such as "10,5,8" is treated as
                 // fixed widths, and anything else as a delimiter name.
-                object v = loader.GetScalarArgumentValue(1, out _RegexRange, typeof(string), false);
-                if (v is string)
+                object widthsOrDelimiter = loader.GetScalarArgumentValue(1, out _RegexRange, typeof(string), false);
+                if (widthsOrDelimiter is string)
                 {
-                    string sv = v as string;
-                    if (ParseFixedWidth(sv))
+                    string widthsOrDelimiterText = widthsOrDelimiter as string;
+                    if (ParseFixedWidth(widthsOrDelimiterText))
                     {
                         _IsFixedWidth = true;
-                        _FixedWidthValue = sv;
+                        _FixedWidthValue = widthsOrDelimiterText;
                     }
                     else
                     {
                         _IsDelimited = true;
-                        _DelimitedValue = sv;
+                        _DelimitedValue = widthsOrDelimiterText;
                     }
                 }                         
             }
@@ -140,14 +140,14 @@ namespace PrilaNex.net
             {
               int count = optionsRange.Columns.Count;
 
-                var v = optionsRange.Value2;
-                object[,] v2 = v as object[,];
-                if (v2 == null)
+                var optionsValue = optionsRange.Value2;
+                object[,] options = optionsValue as object[,];
+                if (options == null)
                 {
                     // A one-cell range returns a scalar from Value2, so it is wrapped in a 1-based
                     // 3x1 array with the value at [1,1]. Rows 2 and 3 then read as null.
-                    v2 = (object[,])Array.CreateInstance(typeof(object), new int[] { 3, 1 }, new int[] { 1, 1 });
-                    v2[1, 1] = v;
+                    options = (object[,])Array.CreateInstance(typeof(object), new int[] { 3, 1 }, new int[] { 1, 1 });
+                    options[1, 1] = optionsValue;
                 }
 
                 // The options block has one column per output column. Row 1 holds the header (or
@@ -157,20 +157,20 @@ namespace PrilaNex.net
                 {
                     var colInfo = new ColumnInfo();
                     colInfo.Import = true;
-                    object cv = v2[1, i];
+                    object headerValue = options[1, i];
                     if (UseRegex)
                     {
                         colInfo.Header = i.ToString(CultureInfo.InvariantCulture);
-                        colInfo.Pattern = AppModel.CellValueFormatter.CellValueToStr(v2[1, i]);
+                        colInfo.Pattern = AppModel.CellValueFormatter.CellValueToStr(options[1, i]);
                     }
                     else
-                        colInfo.Header = AppModel.CellValueFormatter.CellValueToStr(cv);
-                    if(v2.GetLength(0) > 1)
-                        colInfo.Format = AppModel.CellValueFormatter.CellValueToStr(v2[2, i]);
-                    if (v2.GetLength(0) > 2)
-                        colInfo.DefaultValue = AppModel.CellValueFormatter.CellValueToStr(v2[3, i]);
-                    if (v2.GetLength(0) > 3)
-                        colInfo.IfErrorValue = AppModel.CellValueFormatter.CellValueToStr(v2[4, i]);
+                        colInfo.Header = AppModel.CellValueFormatter.CellValueToStr(headerValue);
+                    if(options.GetLength(0) > 1)
+                        colInfo.Format = AppModel.CellValueFormatter.CellValueToStr(options[2, i]);
+                    if (options.GetLength(0) > 2)
+                        colInfo.DefaultValue = AppModel.CellValueFormatter.CellValueToStr(options[3, i]);
+                    if (options.GetLength(0) > 3)
+                        colInfo.IfErrorValue = AppModel.CellValueFormatter.CellValueToStr(options[4, i]);
 
                     ColumnInfos.Add(colInfo);
                 }
