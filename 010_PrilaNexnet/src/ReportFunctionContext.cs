@@ -250,15 +250,13 @@ namespace PrilaNex.net
             {
                 string reference = info.GetFormulaText(context); 
                 // "@" in the pattern is the placeholder for the column reference.
-                var value = this.Value.Replace("@", info.IsRowIndex ? GetRowIndexReference(reference) : reference);
-                return value;
+                return this.Value.Replace("@", info.IsRowIndex ? GetRowIndexReference(reference) : reference);
             }
 
             public string ToFormula(ExportToExcelContext.ColumnInfo info, WindowContext context)
             {
                 string reference = info.GetFormulaText(context);
-                var value = this.Value.Replace("@", reference);
-                return value;
+                return this.Value.Replace("@", reference);
             }
 
             /// <summary>
