@@ -126,10 +126,10 @@ namespace PrilaNex.net
                 _FormulaCell = value;
                 // Any change of cell rebuilds the list from scratch, losing unsaved edits.
                 Messages.Clear();
-                var r = _FormulaCell.EvaluatedValue as EXL.Range;
-                if (r != null)
+                var cell = _FormulaCell.EvaluatedValue as EXL.Range;
+                if (cell != null)
                 {
-                    this.Formula = CalculationHelper.GetSingleCellFormula(r);
+                    this.Formula = CalculationHelper.GetSingleCellFormula(cell);
                     // A formula without a call may be "=Name"; Substring(1) drops the leading "="
                     // before the name is looked up in the workbook.
                     if (!Formula.Contains("("))
@@ -137,7 +137,7 @@ namespace PrilaNex.net
                         // Could just a reference name
                         try
                         {
-                            var name = (r.Worksheet.Parent as EXL.Workbook).Names.Item(Formula.Substring(1), Type.Missing, Type.Missing);
+                            var name = (cell.Worksheet.Parent as EXL.Workbook).Names.Item(Formula.Substring(1), Type.Missing, Type.Missing);
                             if (name != null)
                             {
                                 Formula = (string)name.RefersTo;
@@ -151,9 +151,9 @@ namespace PrilaNex.net
                     if (!string.IsNullOrEmpty(Formula))
                     {
                         // The returned pointer is the root node that GetFunctionNames walks.
-                        var f = Handler._parseFormula(Formula, 1, 0, 0, null, Area.Empty());
+                        var rootNodePtr = Handler._parseFormula(Formula, 1, 0, 0, null, Area.Empty());
                         var funcs = new List<string>();
-                        GetFunctionNames(f, funcs);
+                        GetFunctionNames(rootNodePtr, funcs);
                         foreach (var kvp in funcs.Distinct().SelectMany(func => StatusCodes.ByFunction.TryGetValue(func, out var m) ? m : new Dictionary<int, string>()).Distinct())
                         {
                             var msg = new MessageItem(kvp.Key, kvp.Value);
@@ -162,15 +162,15 @@ namespace PrilaNex.net
                         // ToDictionary throws on duplicate keys; the Distinct over key/value pairs
                         // only removes duplicates when two functions report the same code with the
                         // same text.
-                        var messsageDict = Messages.ToDictionary(m => m.StatusCode);
-                        this.infoArgs = FunctionContextBase.GetFormulaInfoArgs(r);
+                        var messageDict = Messages.ToDictionary(m => m.StatusCode);
+                        this.infoArgs = FunctionContextBase.GetFormulaInfoArgs(cell);
                         // Slots 2 to 5 of the formula information hold the Ignore, Message,
                         // Warning and Error lists; WriteCodes uses the same indexes and the two
                         // must stay in step.
-                        ReadCodes(infoArgs?.ElementAtOrDefault(2), "Ignore", messsageDict);
-                        ReadCodes(infoArgs?.ElementAtOrDefault(3), "Message", messsageDict);
-                        ReadCodes(infoArgs?.ElementAtOrDefault(4), "Warning", messsageDict);
-                        ReadCodes(infoArgs?.ElementAtOrDefault(5), "Error", messsageDict);
+                        ReadCodes(infoArgs?.ElementAtOrDefault(2), "Ignore", messageDict);
+                        ReadCodes(infoArgs?.ElementAtOrDefault(3), "Message", messageDict);
+                        ReadCodes(infoArgs?.ElementAtOrDefault(4), "Warning", messageDict);
+                        ReadCodes(infoArgs?.ElementAtOrDefault(5), "Error", messageDict);
                     }
                 }
                 else
