@@ -183,26 +183,26 @@ namespace PrilaNex.net
 
         public static System.Drawing.Color? GetColor(ExportSheetsImpl handler, Excel.ExcelColor color)
         {
-            var v = color.Rgb;
-            if (!String.IsNullOrEmpty(v))
+            var rgb = color.Rgb;
+            if (!String.IsNullOrEmpty(rgb))
             {
                 // Rgb holds hex digits without a leading '#', which FromHtml needs.
-                return System.Drawing.ColorTranslator.FromHtml("#" + v);
+                return System.Drawing.ColorTranslator.FromHtml("#" + rgb);
             }
             else if (!String.IsNullOrEmpty(color.Theme))
             {
-                var t = int.Parse(color.Theme);
+                var theme = int.Parse(color.Theme);
                 var tint = (double)color.Tint;
 
                 // Without a handler, theme colours resolve against a fixed built-in palette rather
                 // than the workbook's colour scheme.
                 if (handler != null)
                 {
-                    return handler.colorScheme.GetRgb(t, tint);
+                    return handler.colorScheme.GetRgb(theme, tint);
                 }
                 else
                 {
-                    return ExportSheetsImpl.GetThemeColors(new int[]{ 0xffffff, 0x0, 0xe1ecee, 0x7d491f, 0xbd814f, 0x4d50c0, 0x59bb9b, 0xa26480, 0xc6ac4b, 0x4696f7 }).GetRgb(t, tint);
+                    return ExportSheetsImpl.GetThemeColors(new int[]{ 0xffffff, 0x0, 0xe1ecee, 0x7d491f, 0xbd814f, 0x4d50c0, 0x59bb9b, 0xa26480, 0xc6ac4b, 0x4696f7 }).GetRgb(theme, tint);
                 }
             }
             else
