@@ -254,12 +254,12 @@ namespace PrilaNex.net
 
                 foreach (string activityDir in Directory.GetDirectories(schemaDir))
                 {
-                    var l = LocalActivityInfo.FromDirectory(activityDir);
+                    var activityInfo = LocalActivityInfo.FromDirectory(activityDir);
                     // A second folder with the same UniqueId is skipped.
-                    if (l == null || LocalActivities.ContainsKey(l.UniqueId)) continue;
+                    if (activityInfo == null || LocalActivities.ContainsKey(activityInfo.UniqueId)) continue;
 
-                    LocalActivities.Add(l.UniqueId, l);
-                    ActivityNamesList.Add(l.Schema + "." + Path.GetFileName(l.DirectoryPath));
+                    LocalActivities.Add(activityInfo.UniqueId, activityInfo);
+                    ActivityNamesList.Add(activityInfo.Schema + "." + Path.GetFileName(activityInfo.DirectoryPath));
                 }
 
             }
