@@ -155,15 +155,15 @@ namespace PrilaNex.net
                     // same page again still refreshes the start or end image.
                     context.LoadTemplateImgSource(this, value);
                     if (_SetupPage == value) return;
-                    int p;
+                    int page;
                     // On a non-number or out-of-range page the value is discarded, but the
                     // template image above has already been attempted with it.
-                    if (!int.TryParse(value, out p))
+                    if (!int.TryParse(value, out page))
                     {
                         PrilaNexRibbon.ShowErrorMessage(_AreaName + " Page must be a number", 0);
                         return;
                     }
-                    if (p < 1 || p > context.SamplePages)
+                    if (page < 1 || page > context.SamplePages)
                     {
                         PrilaNexRibbon.ShowErrorMessage(_AreaName + " Page must be a number between 1 and " + context.SamplePages, 0);
                         return;
@@ -1517,8 +1517,7 @@ namespace PrilaNex.net
 
         private static bool IsValidSize(string size)
         {
-            int n;
-            return size == null || int.TryParse(size, out n);
+            return size == null || int.TryParse(size, out _);
         }
 
         private void SaveConfig()
