@@ -42,12 +42,12 @@ namespace PrilaNex.net
         /// </summary>
         public string GetSeparator(string wholeText)
         {
-            string s = null;
+            string separator = null;
             if (!this.IsAlphaNumeric)
             {
-                s = wholeText.Substring(Index, Count).Trim();
+                separator = wholeText.Substring(Index, Count).Trim();
             }
-            return s;
+            return separator;
 
         }
 
@@ -72,35 +72,35 @@ namespace PrilaNex.net
         /// </summary>
         public Textgranules GetPrpInfo(string mainString)
         {
-            string s = mainString.Substring(Index, Count);
+            string text = mainString.Substring(Index, Count);
             if (IsAlphaNumeric)
             {
-                AlphaNumericBlock p = new AlphaNumericBlock(IsSelectionPart);
+                AlphaNumericBlock block = new AlphaNumericBlock(IsSelectionPart);
 
-                p.ExactString = s;
-                p.Length = s.Length;
-                p.IsNumeric = AlphaNumericBlock.HasDigit(s);
-                p.IsWords = AlphaNumericBlock.HasLetters(s);
+                block.ExactString = text;
+                block.Length = text.Length;
+                block.IsNumeric = AlphaNumericBlock.HasDigit(text);
+                block.IsWords = AlphaNumericBlock.HasLetters(text);
                 // The case checks only run when letters are present, so the flags keep their
                 // defaults for runs with no letters.
-                if (p.IsWords)
+                if (block.IsWords)
                 {
-                    p.OnlyUpper = AlphaNumericBlock.CheckAllUpper(s);
-                    p.OnlyLower = AlphaNumericBlock.CheckAllLower(s);
+                    block.OnlyUpper = AlphaNumericBlock.CheckAllUpper(text);
+                    block.OnlyLower = AlphaNumericBlock.CheckAllLower(text);
                 }
-                p.SetPattern(s);
+                block.SetPattern(text);
 
-                return p;
+                return block;
 
             }
             else
             {
-                SpecialCharBlock p = new SpecialCharBlock(IsSelectionPart);
-                p.Length = s.Length;
-                p.ExactString = s;
-                p.ExactStringWithoutSpace = System.Text.RegularExpressions.Regex.Replace(s, @"\s", "");
+                SpecialCharBlock block = new SpecialCharBlock(IsSelectionPart);
+                block.Length = text.Length;
+                block.ExactString = text;
+                block.ExactStringWithoutSpace = System.Text.RegularExpressions.Regex.Replace(text, @"\s", "");
 
-                return p;
+                return block;
             }
         }
 
@@ -287,7 +287,7 @@ namespace PrilaNex.net
                 foreach (var selection in item.InputSegments)
                 {
                     int serialNo = selection.SelectionID;
-                    string s = item.Text.Substring(selection.Index, selection.Count);
+                    string selectedText = item.Text.Substring(selection.Index, selection.Count);
 
                     if (isFirst)
                     {
@@ -340,7 +340,7 @@ namespace PrilaNex.net
                             }
                         }
                     }
-                    prp.SetOrVerifyProps(isFirst, s);
+                    prp.SetOrVerifyProps(isFirst, selectedText);
 
                     bool isFirstPart = patternRes.First().SelectionSerialNo == serialNo;
                     bool isLastPart = patternRes.Last().SelectionSerialNo == serialNo;
@@ -531,7 +531,7 @@ namespace PrilaNex.net
                 }
                 if (SpecCharSequences != null && SpecCharSequences.Any())
                 {
-                    System.Text.StringBuilder s = new System.Text.StringBuilder();
+                    System.Text.StringBuilder pattern = new System.Text.StringBuilder();
                     var kv2 = SpecCharSequences.First();
                     var specCharSeq = kv2.Value;
 
@@ -545,10 +545,10 @@ namespace PrilaNex.net
                         if (item.Item1)
                         {
                             var propInfo = SelectionProps[item.Item2];
-                            s.Append(propInfo.MakeSelectionString(specCharSeq.WholeTextSepartor));
+                            pattern.Append(propInfo.MakeSelectionString(specCharSeq.WholeTextSepartor));
                             if (propInfo.HasRightNeighbour)
                             {
-                                s.Append(System.Text.RegularExpressions.Regex.Escape(propInfo.RightNeighbour));
+                                pattern.Append(System.Text.RegularExpressions.Regex.Escape(propInfo.RightNeighbour));
                             }
 
 
@@ -564,31 +564,31 @@ namespace PrilaNex.net
                             }
                             else
                             {
-                                s.Append("(?:");
-                                s.Append(anyCharSeq);
-                                s.Append(exactSep);
-                                s.Append(anyCharSeq);
-                                s.Append(")");
+                                pattern.Append("(?:");
+                                pattern.Append(anyCharSeq);
+                                pattern.Append(exactSep);
+                                pattern.Append(anyCharSeq);
+                                pattern.Append(")");
 
                                 if (item.Item2 > 0)
                                 {
-                                    s.Append("{" + item.Item2 + "}");
+                                    pattern.Append("{" + item.Item2 + "}");
                                 }
                                 else
                                 {
-                                    s.Append("*");
+                                    pattern.Append("*");
                                 }
                             }
 
                         }
                     }
-                    return new List<string>() { s.ToString() };
+                    return new List<string>() { pattern.ToString() };
                 }
                 else
                 {
 
 
-                    System.Text.StringBuilder s = new System.Text.StringBuilder();
+                    System.Text.StringBuilder pattern = new System.Text.StringBuilder();
                     bool isfirst = false;
                     bool prevHasRghtBound = false;
                     foreach (var selItem in SelectionOrder)
@@ -599,17 +599,17 @@ namespace PrilaNex.net
                         // argument carries whether the previous selection had a right neighbour.
                         prevHasRghtBound = prp.HasRightNeighbour;
 
-                        s.Append(prp.ExtractIndependentRegex(null, selectionID, isfirst, prevHasRghtBound));
+                        pattern.Append(prp.ExtractIndependentRegex(null, selectionID, isfirst, prevHasRghtBound));
                         // The last selection has nothing after it, so no neighbour text is
                         // appended.
                         if (!prp.IsLast)
                         {
                             string isl = prp.GetRightNeighbour();
-                            s.Append(isl);
+                            pattern.Append(isl);
                         }
                         isfirst = prp.HasRightNeighbour;
                     }
-                    return new List<string>() { s.ToString() };
+                    return new List<string>() { pattern.ToString() };
                 }
 
             }
