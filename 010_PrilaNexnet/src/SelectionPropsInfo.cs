@@ -348,8 +348,6 @@ namespace PrilaNex.net
             (Dictionary<string, SpeCharSequenceInfo> specCharSeqInfo,
             int serialNo, bool ignorePrefix, bool ignoreSuffix)
         {
-            string serial = "A" + serialNo.ToString();
-
             StringBuilder sb = new StringBuilder();
 
             if (specCharSeqInfo != null && specCharSeqInfo.Any())
