@@ -120,11 +120,11 @@ namespace PrilaNex.net.Utils
                     return false;
                 }
 
-                var int1 = (Int32)value;
+                var valueInt = (Int32)value;
 
                 // Convert.ToInt32 rounds a fractional key to the nearest even integer, so a key of
                 // 2.5 matches 2 and a key of 3.5 matches 4.
-                if (System.Convert.ToInt32(key) == int1)
+                if (System.Convert.ToInt32(key) == valueInt)
                 {
                     return true;
                 }
@@ -137,9 +137,9 @@ namespace PrilaNex.net.Utils
                     return false;
                 }
 
-                var bool1 = (Boolean)value;
+                var valueBool = (Boolean)value;
 
-                if (System.Convert.ToBoolean(key) == bool1)
+                if (System.Convert.ToBoolean(key) == valueBool)
                 {
                     return true;
                 }
@@ -231,17 +231,17 @@ namespace PrilaNex.net.Utils
             {
                 if (parameter == null) return false;
 
-                var int1 = (Int32)value;
+                var valueInt = (Int32)value;
                 // Convert.ToInt32 throws on a string that is not an integer, so a parameter like
                 // "abc" bound to an int value throws rather than returning false.
-                return System.Convert.ToInt32(parameter) == int1;
+                return System.Convert.ToInt32(parameter) == valueInt;
             }
             else if (valueType == typeof(Boolean)) /// no nullable bool
             {
                 if (parameter == null) return false;
 
-                var bool1 = (Boolean)value;
-                return System.Convert.ToBoolean(parameter) == bool1;
+                var valueBool = (Boolean)value;
+                return System.Convert.ToBoolean(parameter) == valueBool;
             }
 
             else if (valueType != null && valueType.IsEnum && parameter is string) // safety
