@@ -313,10 +313,7 @@ namespace PrilaNex.net
         {
             if (HasExactString)
             {
-                StringBuilder sb = new StringBuilder();
-                string st = Regex.Escape(ExactString);
-                sb.Append(st);
-                return sb.ToString();
+                return Regex.Escape(ExactString);
             }
             else if (Pattern != null)
             {
@@ -574,8 +571,8 @@ namespace PrilaNex.net
                 var masterStruct = SelectionSequenceInfo[s];
                 if (IsFirst)
                 {
-                    int bf = masterStruct.CountBeforeSelction.HasValue ? (int)masterStruct.CountBeforeSelction : -1 ;
-                    lstStream.Add(Tuple.Create(false, bf));
+                    int charsBefore = masterStruct.CountBeforeSelction.HasValue ? (int)masterStruct.CountBeforeSelction : -1 ;
+                    lstStream.Add(Tuple.Create(false, charsBefore));
                 }
                 else if(prevAfterCharCount!= -1)
                 {
@@ -583,10 +580,10 @@ namespace PrilaNex.net
                     // this one's after-count. For example, 5 after the previous and 2 after this
                     // gives 3. The before-counts are the fallback, and an unknown previous count
                     // makes the gap unknown.
-                    int bf =  masterStruct.CountAfterSelection.HasValue ? prevAfterCharCount - (int)masterStruct.CountAfterSelection
+                    int gap =  masterStruct.CountAfterSelection.HasValue ? prevAfterCharCount - (int)masterStruct.CountAfterSelection
                         : masterStruct.CountBeforeSelction.HasValue && bCharCount!=-1 ? (int)masterStruct.CountBeforeSelction - bCharCount : -1;
                     
-                    lstStream.Add(Tuple.Create(false, bf));
+                    lstStream.Add(Tuple.Create(false, gap));
                 }
                 else
                 {
@@ -596,8 +593,8 @@ namespace PrilaNex.net
                 lstStream.Add(Tuple.Create(true, s)); 
                 if (isLast)
                 {
-                    int af = masterStruct.CountAfterSelection.HasValue ? (int)masterStruct.CountAfterSelection : -1;
-                    lstStream.Add(Tuple.Create(false, af));
+                    int charsAfter = masterStruct.CountAfterSelection.HasValue ? (int)masterStruct.CountAfterSelection : -1;
+                    lstStream.Add(Tuple.Create(false, charsAfter));
                 }
                 prevAfterCharCount = masterStruct.CountAfterSelection.HasValue ? (int)masterStruct.CountAfterSelection : -1;
                 bCharCount = masterStruct.CountBeforeSelction.HasValue ? (int)masterStruct.CountBeforeSelction : -1;
