@@ -567,15 +567,15 @@ namespace PrilaNex.net
             TranslateTransform translateTransform = GetTranslateTransform(image);
             ScaleTransform scaleTransform = GetScaleTransform(image);
 
-            // Despite the name, this is the full scaled thickness. The band is shifted back by
-            // half of it so it is centred on the offset.
-            double halfSizeAbs = isRowSep ? separator.Size * scaleTransform.ScaleY : separator.Size * scaleTransform.ScaleX;
+            // The band is shifted back by half of the scaled thickness so it is centred on the
+            // offset.
+            double scaledThickness = isRowSep ? separator.Size * scaleTransform.ScaleY : separator.Size * scaleTransform.ScaleX;
             double x = isRowSep ? (tableArea.X * scaleTransform.ScaleX) + translateTransform.X :
-                                  ((tableArea.X + separator.Offset) * scaleTransform.ScaleX) + translateTransform.X - (halfSizeAbs / 2);
-            double y = isRowSep ? ((tableArea.Y + separator.Offset) * scaleTransform.ScaleY) + translateTransform.Y - (halfSizeAbs / 2) :
+                                  ((tableArea.X + separator.Offset) * scaleTransform.ScaleX) + translateTransform.X - (scaledThickness / 2);
+            double y = isRowSep ? ((tableArea.Y + separator.Offset) * scaleTransform.ScaleY) + translateTransform.Y - (scaledThickness / 2) :
                                   (tableArea.Y * scaleTransform.ScaleY) + translateTransform.Y;
-            double width = isRowSep ? tableArea.Width * scaleTransform.ScaleX : halfSizeAbs;
-            double height = isRowSep ? halfSizeAbs : tableArea.Height * scaleTransform.ScaleY;
+            double width = isRowSep ? tableArea.Width * scaleTransform.ScaleX : scaledThickness;
+            double height = isRowSep ? scaledThickness : tableArea.Height * scaleTransform.ScaleY;
 
 
             Canvas.SetLeft(rect, x);
