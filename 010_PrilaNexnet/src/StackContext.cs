@@ -151,7 +151,7 @@ namespace PrilaNex.net
         {
             if (this.IsVertical)
             {
-                int resultRow = 0;
+                int resultColumn = 0;
                 // Vertical: every input shares the result columns, so only the first argument's
                 // top row supplies formats, one per column. Throws if Args is empty.
                 var firstRange = this.Args.First().ArgRange.EvaluatedValue as Microsoft.Office.Interop.Excel.Range;
@@ -159,15 +159,14 @@ namespace PrilaNex.net
                 {
                     foreach (Range range in firstRange.Resize[1, firstRange.Columns.Count])
                     {
-                        // resultRow counts columns across the first row despite its name.
-                        if ((ReferenceCell.Cells[1, resultRow + 1] as Range).NumberFormat == "General")
+                        if ((ReferenceCell.Cells[1, resultColumn + 1] as Range).NumberFormat == "General")
                         {
                             if (!(range.NumberFormat == "@"))
                             {
-                                (ReferenceCell.Cells[1, resultRow + 1] as Range).NumberFormatLocal = range.NumberFormatLocal;
+                                (ReferenceCell.Cells[1, resultColumn + 1] as Range).NumberFormatLocal = range.NumberFormatLocal;
                             }
                         }
-                        resultRow++;
+                        resultColumn++;
                     }
                 }
             }
