@@ -342,10 +342,10 @@ namespace PrilaNex.net
 
         internal static bool Inside(Excel.Range inner, Excel.Range outer)
         {
-            var a = AreaOf(inner);
-            var b = AreaOf(outer);
+            var innerArea = AreaOf(inner);
+            var outerArea = AreaOf(outer);
             return inner.Worksheet.Name == outer.Worksheet.Name
-                && a.StartRow >= b.StartRow && a.EndRow <= b.EndRow && a.StartCol >= b.StartCol && a.EndCol <= b.EndCol;
+                && innerArea.StartRow >= outerArea.StartRow && innerArea.EndRow <= outerArea.EndRow && innerArea.StartCol >= outerArea.StartCol && innerArea.EndCol <= outerArea.EndCol;
         }
     }
 
@@ -450,8 +450,8 @@ namespace PrilaNex.net
             bool down = formula.RepeatDirection != "Right";
             if (before != null)
             {
-                var b = UsingTemplateData.AreaOf(before);
-                if (down ? area.StartRow <= b.EndRow : area.StartCol <= b.EndCol)
+                var beforeArea = UsingTemplateData.AreaOf(before);
+                if (down ? area.StartRow <= beforeArea.EndRow : area.StartCol <= beforeArea.EndCol)
                 {
                     errorMessage = "The repeated ranges must follow each other " + (down ? "downwards" : "to the right");
                     return false;
@@ -459,8 +459,8 @@ namespace PrilaNex.net
             }
             if (after != null)
             {
-                var a = UsingTemplateData.AreaOf(after);
-                if (down ? area.EndRow >= a.StartRow : area.EndCol >= a.StartCol)
+                var afterArea = UsingTemplateData.AreaOf(after);
+                if (down ? area.EndRow >= afterArea.StartRow : area.EndCol >= afterArea.StartCol)
                 {
                     errorMessage = "The repeated ranges must follow each other " + (down ? "downwards" : "to the right");
                     return false;
