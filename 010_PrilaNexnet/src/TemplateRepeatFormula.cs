@@ -31,7 +31,7 @@ namespace PrilaNex.net
 				return;
 			Initialize();
 			string firstArg = formulaHelper.GetArgumentFormula(0);
-			string s;
+			string functionName;
 			// An empty first argument means the block uses the enclosing data range and header
 			// setting.
 			if (firstArg == string.Empty)
@@ -78,9 +78,9 @@ namespace PrilaNex.net
 				}
 				// Only a nested UsingTemplate.SK call becomes a child; any other function in this
 				// slot is ignored.
-				if (formulaHelper.GetFunctionArgument(4, out s))		//Function check
+				if (formulaHelper.GetFunctionArgument(4, out functionName))		//Function check
 				{
-					if (s == "UsingTemplate.SK")
+					if (functionName == "UsingTemplate.SK")
 					{
 						UsingTemplateTreeFormulaeChildren.Add(
 							new UsingTemplateFormula(Context, this, formulaHelper.GetArgumentLoader(4),
@@ -99,9 +99,9 @@ namespace PrilaNex.net
 					if (MainRange == null || !(MainRange.EvaluatedValue is Excel.Range))
 						MainRange = RefEditValue.Empty(Context);
 				}
-				if (formulaHelper.GetFunctionArgument(5, out s))		//Function check
+				if (formulaHelper.GetFunctionArgument(5, out functionName))		//Function check
 				{
-					if (s == "UsingTemplate.SK")
+					if (functionName == "UsingTemplate.SK")
 					{
 						var tempFormulae = new UsingTemplateFormula(Context, this, formulaHelper.GetArgumentLoader(5),
 							ThisDataRange, IsHeadersAboveData);
