@@ -172,14 +172,14 @@ namespace PrilaNex.net
             if (childrenCount > 4 && Handler._formulaNodeType(childrenNodePtrs[4]) == FormulaNodeType.FunctionCall && Handler._formulaNodeHeader(childrenNodePtrs[4]).EqualsI("Headers.SK"))
             {
 
-                int childrenCount2 = Handler._formulaNodeChildrenCount(childrenNodePtrs[4]);
-                IntPtr[] childrenNodePtrs2 = new IntPtr[childrenCount2];
-                Handler._formulaNodeChildren(childrenNodePtrs[4], childrenNodePtrs2);
-                for (int j = 0; j < childrenCount2; j++)
+                int headersArgCount = Handler._formulaNodeChildrenCount(childrenNodePtrs[4]);
+                IntPtr[] headersArgPtrs = new IntPtr[headersArgCount];
+                Handler._formulaNodeChildren(childrenNodePtrs[4], headersArgPtrs);
+                for (int j = 0; j < headersArgCount; j++)
                 {
                     int rowoffset;
-                    string r = Handler._formulaNodeFormula(childrenNodePtrs2[j]);
-                    if (int.TryParse(r, out rowoffset))
+                    string offsetText = Handler._formulaNodeFormula(headersArgPtrs[j]);
+                    if (int.TryParse(offsetText, out rowoffset))
                     {
 
                         if (rowoffset == 1)
@@ -329,13 +329,13 @@ namespace PrilaNex.net
                 if (Handler._formulaNodeType(childrenNodePtrs[i]) == FormulaNodeType.FunctionCall && Handler._formulaNodeHeader(childrenNodePtrs[i]).EqualsI("Headers.SK"))
                 {
 
-                    int childrenCount2 = Handler._formulaNodeChildrenCount(childrenNodePtrs[i]);
-                    IntPtr[] childrenNodePtrs2 = new IntPtr[childrenCount2];
-                    Handler._formulaNodeChildren(childrenNodePtrs[i], childrenNodePtrs2);
-                    for (int j = 0; j < childrenCount2; j++)
+                    int headersArgCount = Handler._formulaNodeChildrenCount(childrenNodePtrs[i]);
+                    IntPtr[] headersArgPtrs = new IntPtr[headersArgCount];
+                    Handler._formulaNodeChildren(childrenNodePtrs[i], headersArgPtrs);
+                    for (int j = 0; j < headersArgCount; j++)
                     {
-                        string r = Handler._formulaNodeFormula(childrenNodePtrs2[j]);
-                        if (int.TryParse(r, out int rowoffset) && rowoffset == 1)
+                        string offsetText = Handler._formulaNodeFormula(headersArgPtrs[j]);
+                        if (int.TryParse(offsetText, out int rowoffset) && rowoffset == 1)
                             HeadersAboveTable = true;
                     }
                 }
