@@ -262,13 +262,13 @@ namespace PrilaNex.net
             Names names = this._Workbook.Names;
             for (int i = 1; i <= names.Count; i++)
             {
-                string name2 = names.Item(i, System.Type.Missing, System.Type.Missing).Name;
-                string[] array = name2.Split(new char[]
+                string existingName = names.Item(i, System.Type.Missing, System.Type.Missing).Name;
+                string[] parts = existingName.Split(new char[]
 				{
 					'!'
 				});
-                name2 = array[array.Length - 1];
-                if (CalculationHelper.CaseInsensitiveComparer.Equals(name2, name))
+                existingName = parts[parts.Length - 1];
+                if (CalculationHelper.CaseInsensitiveComparer.Equals(existingName, name))
                     return true;
             }
             return false;
@@ -288,13 +288,13 @@ namespace PrilaNex.net
 
             // RefersTo includes the leading '=', so the candidate text is built the same way
             // before comparing.
-            string rng = "=" + refEditValue.DisplayText;
+            string refersTo = "=" + refEditValue.DisplayText;
             // A workbook-level name with the same text and target is reused unchanged.
             foreach (Name name in _App.ActiveWorkbook.Names)
             {
                 if (!(name.Parent is Worksheet))
                 {
-                    if (name.Name == nameStr && name.RefersTo == rng)
+                    if (name.Name == nameStr && name.RefersTo == refersTo)
                         return name;
                 }
             }
@@ -305,7 +305,7 @@ namespace PrilaNex.net
                 // called.
                 foreach (Name name in sheet.Names)
                 {
-                    if (name.RefersTo == rng)
+                    if (name.RefersTo == refersTo)
                         return name;
                 }
                 // Tries numbered names nameStr1, nameStr2 and so on. A name that exists with the
@@ -315,18 +315,18 @@ namespace PrilaNex.net
                 // throwing.
                 for (int i = 1; ; i++)
                 {
-                    string name2 = nameStr + i.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string numberedName = nameStr + i.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     try
                     {
-                        Name name = sheet.Names.Item(name2, System.Type.Missing, System.Type.Missing);
-                        if (name.RefersTo == rng)
+                        Name name = sheet.Names.Item(numberedName, System.Type.Missing, System.Type.Missing);
+                        if (name.RefersTo == refersTo)
                         {
                             return name;
                         }
                     }
                     catch
                     {
-                        return sheet.Names.Add(name2, rng, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing);
+                        return sheet.Names.Add(numberedName, refersTo, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing);
                     }
                 }
             }
@@ -334,18 +334,18 @@ namespace PrilaNex.net
             {
                 for (int j = 1; ; j++)
                 {
-                    string name2 = nameStr + j.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string numberedName = nameStr + j.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     try
                     {
-                        Name name = _Workbook.Names.Item(name2, System.Type.Missing, System.Type.Missing);
-                        if (name.RefersTo == rng)
+                        Name name = _Workbook.Names.Item(numberedName, System.Type.Missing, System.Type.Missing);
+                        if (name.RefersTo == refersTo)
                         {
                             return name;
                         }
                     }
                     catch
                     {
-                        return _Workbook.Names.Add(nameStr + j.ToString(System.Globalization.CultureInfo.InvariantCulture), rng, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing);
+                        return _Workbook.Names.Add(nameStr + j.ToString(System.Globalization.CultureInfo.InvariantCulture), refersTo, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing);
                     }
                 }
             }
