@@ -430,12 +430,12 @@ namespace PrilaNex.net {
             if (showUI)
                 functionName = functionName.Substring(1);
             var param = string.Empty;
-            const string dellimiter = "|";
-            if (!string.IsNullOrEmpty(functionName) && functionName.Contains(dellimiter)) {
-                var index = functionName.IndexOf(dellimiter);
-                var functionName1 = functionName.Substring(0, index);
+            const string delimiter = "|";
+            if (!string.IsNullOrEmpty(functionName) && functionName.Contains(delimiter)) {
+                var index = functionName.IndexOf(delimiter);
+                var nameBeforeDelimiter = functionName.Substring(0, index);
                 param = functionName.Substring(index + 1, functionName.Length - index - 1);
-                functionName = functionName1;
+                functionName = nameBeforeDelimiter;
             }
             if (showUI) {
                 var app = (Excel.Application) ExcelDnaUtil.Application;
@@ -472,38 +472,38 @@ namespace PrilaNex.net {
                 if (CalculationHelper.IsOutputFormula(formulaRange, out formulaStr)) {
                     if (formulaStr == "FillDown.SK") {
                         range = range[1, 1] as Excel.Range;
-                        var context0 = FormulaExplorerContext.CreateForFill(range.get_Offset(-(range.Row - formulaRange.Row + 1), 0));
+                        var context = FormulaExplorerContext.CreateForFill(range.get_Offset(-(range.Row - formulaRange.Row + 1), 0));
                         if (WindowContext.Handler == null)
                             return;
-                        new FormulaExplorerWindow(context0).ShowDialog();
+                        new FormulaExplorerWindow(context).ShowDialog();
                         return;
                     }
                     if (formulaStr == "StackRows.SK") {
-                        var context0 = FormulaExplorerContext.CreateForStack(formulaRange);
+                        var context = FormulaExplorerContext.CreateForStack(formulaRange);
                         if (WindowContext.Handler == null)
                             return;
-                        new FormulaExplorerWindow(context0).ShowDialog();
+                        new FormulaExplorerWindow(context).ShowDialog();
                         return;
                     }
                     if (formulaStr == "SelectRows.SK") {
-                        var context1 = FormulaExplorerContext.CreateForFilter(formulaRange);
+                        var context = FormulaExplorerContext.CreateForFilter(formulaRange);
                         if (WindowContext.Handler == null)
                             return;
-                        new FormulaExplorerWindow(context1).ShowDialog();
+                        new FormulaExplorerWindow(context).ShowDialog();
                         return;
                     }
                     if (formulaStr == "VLookup.SK") {
-                        var context0 = new VLookupCustomContext(formulaRange, false);
+                        var context = new VLookupCustomContext(formulaRange, false);
                         if (WindowContext.Handler == null)
                             return;
-                        new VLookupCustomWindow(context0).ShowDialog();
+                        new VLookupCustomWindow(context).ShowDialog();
                         return;
                     }
                     if (formulaStr == "PivotTable.SK") {
-                        var context1 = new VLookupCustomContext(formulaRange, true);
+                        var context = new VLookupCustomContext(formulaRange, true);
                         if (WindowContext.Handler == null)
                             return;
-                        new VLookupCustomWindow(context1).ShowDialog();
+                        new VLookupCustomWindow(context).ShowDialog();
                         return;
                     }
                 }
@@ -583,10 +583,10 @@ namespace PrilaNex.net {
                             var formula = r.Formula as string;
                             if (string.IsNullOrEmpty(formula))
                                 continue;
-                            var formula1 = CleanFormula(formula);
-                            if (IsOperation(formula1)) 
+                            var cleanedFormula = CleanFormula(formula);
+                            if (IsOperation(cleanedFormula)) 
                                 r.set_Value(Type.Missing, "");
-                            else if (string.Compare(formula, formula1) == 0) 
+                            else if (string.Compare(formula, cleanedFormula) == 0) 
                                 r.set_Value(Type.Missing, r.get_Value(Type.Missing));
                             else {
                                 r.Copy();
