@@ -268,7 +268,7 @@ namespace PrilaNex.net
             newClonedFormula = newClonedFormula.Replace(reportFormula, query2expr);
             newClonedFormula = newClonedFormula.Replace(resultFormula, evalFormula);
 
-            IntPtr ptrFormulaNode2 = Handler._parseFormula(newClonedFormula, (int)FormulaMode.R1C1, 0, 0, null, Area.Empty());
+            IntPtr matchRowsFormulaPtr = Handler._parseFormula(newClonedFormula, (int)FormulaMode.R1C1, 0, 0, null, Area.Empty());
             CalculationHelper.RunCalculation(() =>
             {
                 if (CalculationHelper.Has_Array(TopFormulaCell))
@@ -278,7 +278,7 @@ namespace PrilaNex.net
             });
 
 
-            ExpressionValue expr = new ExpressionValue(Handler._formulaNodeValuePtr(ptrFormulaNode2));
+            ExpressionValue expr = new ExpressionValue(Handler._formulaNodeValuePtr(matchRowsFormulaPtr));
             MatchRows = new RangeValues(TableRange, expr, this);
         }
         #endregion
@@ -438,19 +438,19 @@ namespace PrilaNex.net
 
             // The first table cell is given as a short A1 address when it is on the formula's
             // sheet, and as a full address otherwise. MatchFormula compares against this text.
-            string fbox = ((Worksheet)FormulaCell.Parent).Name == ((Worksheet)TableRange.Parent).Name ? firstcell.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : CalculationHelper.FullAddress(firstcell, true, true);
+            string firstCellAddress = ((Worksheet)FormulaCell.Parent).Name == ((Worksheet)TableRange.Parent).Name ? firstcell.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : CalculationHelper.FullAddress(firstcell, true, true);
             ReferenceHelpers.RangeReference resultExprRef;
             string functext;
             bool isRowIndex;
-            ReportFunctionContext.ReportFunction fc = ReportFunctionContext.ReportFunction.MatchFormula(this, resultFormula, fbox, out resultExprRef, out functext, out isRowIndex);
+            ReportFunctionContext.ReportFunction reportFunction = ReportFunctionContext.ReportFunction.MatchFormula(this, resultFormula, firstCellAddress, out resultExprRef, out functext, out isRowIndex);
             // An unrecognised result keeps its raw formula text as Function, and Field is left
             // unchanged.
-            if (fc == null)
+            if (reportFunction == null)
             {
                 Function = resultFormula;
                 return;
             }
-            Function = fc.Description;
+            Function = reportFunction.Description;
             if (isRowIndex)
             {
                 Field = "<Row Index>";
@@ -460,11 +460,10 @@ namespace PrilaNex.net
             // the table's columns. In any other case Field keeps its prior value.
             if (resultExprRef.SheetName.EqualsI(TableRange.Parent.Name as string) && TableRange.Row == resultExprRef.Start.Row && resultExprRef.Start.Col >= TableRange.Column && resultExprRef.Start.Col < TableRange.Column + TableRange.Columns.Count)
             {
-                Range firstcell2 = TableRange.Resize[1, 1];
                 // A header name is read only when a row exists above the table.
                 if (HeadersAboveTable && TableRange.Row > 1)
                 {
-                    Field = (firstcell2.Offset[-1, resultExprRef.Start.Col - TableRange.Column].Value2 as string) + " (Lookup Table)";
+                    Field = (firstcell.Offset[-1, resultExprRef.Start.Col - TableRange.Column].Value2 as string) + " (Lookup Table)";
                 }
                 else
                 {
@@ -503,19 +502,19 @@ namespace PrilaNex.net
 
             Range firstcell = TableRange.Resize[1, 1];
 
-            string fbox = ((Worksheet)FormulaCell.Parent).Name == ((Worksheet)firstcell.Parent).Name ? firstcell.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : CalculationHelper.FullAddress(firstcell, true, true);
+            string firstCellAddress = ((Worksheet)FormulaCell.Parent).Name == ((Worksheet)firstcell.Parent).Name ? firstcell.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : CalculationHelper.FullAddress(firstcell, true, true);
             ReferenceHelpers.RangeReference resultExprRef;
             string functext;
             bool isRowIndex;
-            ReportFunctionContext.ReportFunction fc = ReportFunctionContext.ReportFunction.MatchFormula(this, resultFormula, fbox, out resultExprRef, out functext, out isRowIndex);
+            ReportFunctionContext.ReportFunction reportFunction = ReportFunctionContext.ReportFunction.MatchFormula(this, resultFormula, firstCellAddress, out resultExprRef, out functext, out isRowIndex);
 
-            if (fc == null)
+            if (reportFunction == null)
             {
                 Function = resultFormula;
                 return;
             }
 
-            Function = fc.Description;
+            Function = reportFunction.Description;
             if (isRowIndex)
             {
                 Field = "<Row Index>";
@@ -524,10 +523,9 @@ namespace PrilaNex.net
 
             if (resultExprRef.SheetName.EqualsI(TableRange.Parent.Name as string) && TableRange.Row == resultExprRef.Start.Row && resultExprRef.Start.Col >= TableRange.Column && resultExprRef.Start.Col < TableRange.Column + TableRange.Columns.Count)
             {
-                Range firstcell2 = TableRange.Resize[1, 1];
                 if (HeadersAboveTable && TableRange.Row > 1)
                 {
-                    Field = firstcell2.Offset[-1, resultExprRef.Start.Col - TableRange.Column].Value2 as string;
+                    Field = firstcell.Offset[-1, resultExprRef.Start.Col - TableRange.Column].Value2 as string;
                 }
                 else
                 {
