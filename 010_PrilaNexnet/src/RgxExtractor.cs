@@ -532,8 +532,7 @@ namespace PrilaNex.net
                 if (SpecCharSequences != null && SpecCharSequences.Any())
                 {
                     System.Text.StringBuilder pattern = new System.Text.StringBuilder();
-                    var kv2 = SpecCharSequences.First();
-                    var specCharSeq = kv2.Value;
+                    var specCharSeq = SpecCharSequences.First().Value;
 
                     string exactSep = System.Text.RegularExpressions.Regex.Escape(specCharSeq.WholeTextSepartor);
                     // A one-character separator uses a negated class so a gap cannot run past the
