@@ -390,22 +390,22 @@ namespace PrilaNex.net
             }
             int rowCount = (Token != null ? 1 : 0) + (hasAccept ? 1 : 0);
             const int columnCount = 2;
-            var arr = new ExpressionValue(rowCount, columnCount);
+            var headers = new ExpressionValue(rowCount, columnCount);
 
             int row = 0; 
             if (Token != null)
             {
-                arr.SetArrayCellValue(row, 0, HttpRequestHeader.Authorization.ToString());
-                arr.SetArrayCellValue(row, 1, "Bearer " + Token.access_token);
+                headers.SetArrayCellValue(row, 0, HttpRequestHeader.Authorization.ToString());
+                headers.SetArrayCellValue(row, 1, "Bearer " + Token.access_token);
                 row++;
             }
             if (hasAccept)
             {
-                arr.SetArrayCellValue(row, 0, HttpRequestHeader.Accept.ToString());
-                arr.SetArrayCellValue(row, 1, accept);
+                headers.SetArrayCellValue(row, 0, HttpRequestHeader.Accept.ToString());
+                headers.SetArrayCellValue(row, 1, accept);
                 row++;
             }
-            return arr;
+            return headers;
         }
 
         /// <summary>
@@ -421,29 +421,29 @@ namespace PrilaNex.net
             }
             if (postType == "form-data")
             {
-                var input2 = input as List<KeyValuePair<string, string>>;
+                var formFields = input as List<KeyValuePair<string, string>>;
                 ExpressionValue exp = new ExpressionValue();
-                exp.ConvertToArray(input2.Count, 2);
-                for (int i = 0; i < input2.Count; i++)
+                exp.ConvertToArray(formFields.Count, 2);
+                for (int i = 0; i < formFields.Count; i++)
                 {
-                    exp.SetArrayCellValue(i, 0, input2[i].Key);
-                    exp.SetArrayCellValue(i, 1, input2[i].Value);
+                    exp.SetArrayCellValue(i, 0, formFields[i].Key);
+                    exp.SetArrayCellValue(i, 1, formFields[i].Value);
                 }
                 return exp;
             }
            else
             {
                 var exp = new ExpressionValue();
-                string s;
+                string body;
                 if (postType == "json")
                 {
-                    s = JsonConvert.SerializeObject(input);
+                    body = JsonConvert.SerializeObject(input);
                 }
                 else
                 {
-                    s = Convert.ToString(input ?? "", CultureInfo.InvariantCulture);
+                    body = Convert.ToString(input ?? "", CultureInfo.InvariantCulture);
                 }
-                exp.SetScalarValue(s);
+                exp.SetScalarValue(body);
                 return exp;
             }
         }
