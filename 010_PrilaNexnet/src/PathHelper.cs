@@ -49,28 +49,28 @@ namespace PrilaNex.net
         /// </summary>
         public static string RelativePath(this string path, string folder)
         {
-            string[] parts = folder.TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
-            string[] parts2 = path.Split(Path.DirectorySeparatorChar);
+            string[] folderParts = folder.TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
+            string[] pathParts = path.Split(Path.DirectorySeparatorChar);
             int level = 0;
-            for (; level < Math.Min(parts.Length, parts2.Length); level++)
+            for (; level < Math.Min(folderParts.Length, pathParts.Length); level++)
             {
-                if (!string.Equals(parts[level], parts2[level], StringComparison.InvariantCultureIgnoreCase))
+                if (!string.Equals(folderParts[level], pathParts[level], StringComparison.InvariantCultureIgnoreCase))
                 {
                     break;
                 }
             }
             var sb = new StringBuilder();
-            var level2 = level;
-            for (; level < parts.Length; level++)
+            var pathLevel = level;
+            for (; level < folderParts.Length; level++)
             {
                 // One "..\" per remaining folder segment; a trailing separator on folder is trimmed
                 // beforehand, so it adds no extra "..\".
                 sb.Append("..\\");
             }
-            for (; level2 < parts2.Length; level2++)
+            for (; pathLevel < pathParts.Length; pathLevel++)
             {
-                sb.Append(parts2[level2]);
-                if (level2 < parts2.Length - 1)
+                sb.Append(pathParts[pathLevel]);
+                if (pathLevel < pathParts.Length - 1)
                 {
                     sb.Append("\\");
                 }
