@@ -151,8 +151,8 @@ namespace PrilaNex.net {
         }
 
         protected override void OnAccept() {          
-            if (FilePaths.PathRange.EvaluatedValue is Range target1) {
-                var target = target1.Cells[1, 1] as Range;
+            if (FilePaths.PathRange.EvaluatedValue is Range pathRange) {
+                var target = pathRange.Cells[1, 1] as Range;
 
                 // The label is written one row above only when such a row exists and that cell is
                 // empty, so existing content is never overwritten.
