@@ -88,9 +88,9 @@ namespace PrilaNex.net
             // Passing true keeps HeadersAboveRight as read from Headers.SK even when the key range
             // starts on row 1, so reopened formulas keep their header setting.
             GetRowColumnHeaders(headers != null);
-            string argument1;
+            string matchFunctionName;
             string defaultsheetName = ReferenceCell.Worksheet.Name;
-            if (loader.GetFunctionArgument(2, out argument1) && argument1 == "MatchBy.SK")
+            if (loader.GetFunctionArgument(2, out matchFunctionName) && matchFunctionName == "MatchBy.SK")
             {
                 // MatchBy.SK wraps either a single comparison or an AND(...) call; the first child
                 // of argument 2 is that node, and only the AND form is a function call whose
