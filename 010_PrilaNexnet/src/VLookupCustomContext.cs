@@ -384,23 +384,23 @@ namespace PrilaNex.net
             if (string.IsNullOrEmpty(rows))
                 return;
 
-            string[] rs = rows.Split(',');
+            string[] rowNumbers = rows.Split(',');
 
-            int r0 = rs.Length;
+            int rowCount = rowNumbers.Length;
             // Holds one extra column. The last column carries the row number as text, and the
             // others are copied from that table row. Row numbers are 1-based within the table.
-            int c0 = TableRange.Columns.Count + 1;
-            ExpressionValue arrayExprValue = new ExpressionValue(r0, c0);
+            int columnCount = TableRange.Columns.Count + 1;
+            ExpressionValue arrayExprValue = new ExpressionValue(rowCount, columnCount);
 
-            for (int i = 0; i < r0; i++)
+            for (int i = 0; i < rowCount; i++)
             {
                 // Convert.ToInt32 throws if a piece of the joined text is not an integer.
-                int rowValue = Convert.ToInt32(rs[i]);
+                int rowValue = Convert.ToInt32(rowNumbers[i]);
 
-                for (int j = 0; j < c0; j++)
+                for (int j = 0; j < columnCount; j++)
                 {
-                    if (j == c0 - 1)
-                        arrayExprValue.SetArrayCellValue(i, j, rs[i]);
+                    if (j == columnCount - 1)
+                        arrayExprValue.SetArrayCellValue(i, j, rowNumbers[i]);
                     else
                     {
                         dynamic dynValue = TableRange.Resize[1, 1].Offset[rowValue - 1, j].Value2;
