@@ -400,10 +400,10 @@ namespace PrilaNex.net {
                     var formula = foundCell.Formula as string;
                     const string continueArrayFunc = "=ContinueArray.SK(";
                     if (formula.StartsWith(continueArrayFunc) && formula.EndsWith(")")) {
-                        var ref1 = StringUtils.SplitCSV(formula.Substring(continueArrayFunc.Length, formula.Length - continueArrayFunc.Length - 1), ',').ElementAtOrDefault(0);
-                        if (ref1 == null)
+                        var firstReference = StringUtils.SplitCSV(formula.Substring(continueArrayFunc.Length, formula.Length - continueArrayFunc.Length - 1), ',').ElementAtOrDefault(0);
+                        if (firstReference == null)
                             return null;
-                        foundCell = foundCell.Worksheet.Range[ref1];
+                        foundCell = foundCell.Worksheet.Range[firstReference];
                     }
                     else {
                         try {
