@@ -498,13 +498,13 @@ namespace PrilaNex.net
             }
             // References on the reference cell's sheet stay unqualified; other sheets get a
             // sheet-qualified address.
-            formulaBuilder.Append((isTableSheetSame) ? lookupRowHeaderReference.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : ((Range)lookupRowHeaderReference).FullAddress(true, true, false)).Append("=");
-            formulaBuilder.Append((isValueSheetSame) ? rowHeaderReference.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : ((Range)rowHeaderReference).FullAddress(true, true, false));
+            formulaBuilder.Append((isTableSheetSame) ? lookupRowHeaderReference.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : lookupRowHeaderReference.FullAddress(true, true, false)).Append("=");
+            formulaBuilder.Append((isValueSheetSame) ? rowHeaderReference.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : rowHeaderReference.FullAddress(true, true, false));
             if (valueRange.Columns.Count > 1)
             {
                 formulaBuilder.Append(",");
-                formulaBuilder.Append((isTableSheetSame) ? lookupColHeaderReference.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : ((Range)lookupColHeaderReference).FullAddress(true, true, false)).Append("=");
-                formulaBuilder.Append((isValueSheetSame) ? colHeaderReference.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : ((Range)colHeaderReference).FullAddress(true, true, false)).Append(")");
+                formulaBuilder.Append((isTableSheetSame) ? lookupColHeaderReference.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : lookupColHeaderReference.FullAddress(true, true, false)).Append("=");
+                formulaBuilder.Append((isValueSheetSame) ? colHeaderReference.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : colHeaderReference.FullAddress(true, true, false)).Append(")");
             }
 
             return formulaBuilder.ToString();
