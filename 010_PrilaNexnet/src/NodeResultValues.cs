@@ -46,7 +46,7 @@ namespace PrilaNex.net
 
             // Only the top-left cell is kept; later cell reads index from it, so rows and columns
             // past the range edge still resolve to sheet cells.
-            headCell = (Range)range.Resize[1, 1];
+            headCell = range.Resize[1, 1];
             // Stored zero-based so that adding a zero-based grid index gives the sheet position;
             // row 5 gives startRow 4.
             startRow = headCell.Row - 1;

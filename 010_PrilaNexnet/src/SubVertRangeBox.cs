@@ -15,7 +15,7 @@ namespace PrilaNex.net {
             // Only the top-left cell is kept, and every cell is reached relative to it. The row
             // and column counts come from the full range, so a multi-area range is measured by its
             // first area only.
-            headCell = (Excel.Range) range.Resize[1, 1];
+            headCell = range.Resize[1, 1];
             this.rows = range.Rows.Count;
             this.columns = range.Columns.Count;
             this.app = headCell.Application;

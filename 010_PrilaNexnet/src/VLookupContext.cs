@@ -325,7 +325,7 @@ namespace PrilaNex.net
                     ReferenceCell = result;
                 }
 
-                Range headerCell = (Range)ReferenceCell.Resize[1, 1];
+                Range headerCell = ReferenceCell.Resize[1, 1];
                 // When the reference cell is part of an array formula, the header goes above the
                 // array's first cell rather than above the reference cell.
                 if (CalculationHelper.Has_Array(ReferenceCell))
