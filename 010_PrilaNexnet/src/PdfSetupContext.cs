@@ -1505,7 +1505,7 @@ namespace PrilaNex.net
             ParseError(area, out error, out X, out Y, out width, out height);
             // The crop uses the area in the current DPI's pixels. A rectangle that falls outside
             // the image makes CroppedBitmap throw.
-            CroppedBitmap cImage = new CroppedBitmap((BitmapSource)src, new Int32Rect(Convert.ToInt32(X), Convert.ToInt32(Y), Convert.ToInt32(width), Convert.ToInt32(height)));
+            CroppedBitmap cImage = new CroppedBitmap(src, new Int32Rect(Convert.ToInt32(X), Convert.ToInt32(Y), Convert.ToInt32(width), Convert.ToInt32(height)));
             PngBitmapEncoder encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(cImage));
             // FileMode.Create replaces any earlier template image with the same name.
