@@ -74,7 +74,7 @@ namespace PrilaNex.Tests.Database
                 var link = db.CreateActivityLinkAsync(source.Id, Make("Target").Id, "[]", "Next").Result;
                 var run = db.QueueActivityRunAsync(source.Id).Result;
 
-                // ActivitiesController.14 finds the link of a link run among the run's links.
+                // ActivitiesController.RunActivityFromLink finds the link of a link run among the run's links.
                 Assert.Equal(link.Id, db.GetActivityRunAsync(run.Id).Result.ActivityLinks.Single().Id);
                 Assert.Equal("Target", db.GetActivityDetailsAsync(source.Id, true).Result.ActivityLinks.Single().LinkedActivityName);
                 Assert.Null(db.GetActivityDetailsAsync(source.Id, false).Result.ActivityLinks);
