@@ -78,24 +78,24 @@ namespace PrilaNex.Web.Controllers
             }
             // An activity is identified by the package's UniqueId, not by name. A null result
             // means this publish creates a new activity.
-            var idv = db.GetActivityIdByUniqueId(info.UniqueId);
+            var existing = db.GetActivityIdByUniqueId(info.UniqueId);
             string changeDescription = "";
-            if (null != idv)
+            if (null != existing)
             {
-                if (null == await db.GetActivityByIdWithAccessCheckAsync(userId, controller.IsInternetRequest, "sk.EditActivity", idv.Id))
+                if (null == await db.GetActivityByIdWithAccessCheckAsync(userId, controller.IsInternetRequest, "sk.EditActivity", existing.Id))
                     throw new ApiException(HttpStatusCode.Forbidden, "Access check to modify activity failed") { MessageIsInternal = true };
 
                 // compare publications
-                var localPublishHistory = (await db.GetVersionHistoryForActivityAsync(idv.Id, long.MaxValue)).ToList();
+                var localPublishHistory = (await db.GetVersionHistoryForActivityAsync(existing.Id, long.MaxValue)).ToList();
                 // When checkVersions is given, cv.Id is the expected stored version, or null to
                 // demand that nothing is stored yet. cv.Version is the expected package version.
                 if (checkVersions is { } cv)
                 {
                     if (cv.Id is null)
                         throw new ApiException(HttpStatusCode.BadRequest, "The activity already exists locally");
-                    if (cv.Id != idv.Version)
+                    if (cv.Id != existing.Version)
                         throw new ApiException(HttpStatusCode.BadRequest,
-                            $"The local version was expected to be {cv.Id} but it is {idv.Version}");
+                            $"The local version was expected to be {cv.Id} but it is {existing.Version}");
                     if (cv.Version != pkgPublishHistory.Last().Version)
                         throw new ApiException(HttpStatusCode.BadRequest,
                             $"The package version was expected to be {cv.Version} but it is {pkgPublishHistory.Last().Version}");
@@ -129,10 +129,10 @@ namespace PrilaNex.Web.Controllers
                 }
                 // A new activity has no stored history, so only the package's own changes are
                 // described. A copy is passed because ReducePublishChanges modifies its argument.
-                var ccList = ReducePublishChanges(new List<ActivityFile>(pkgPublishHistory));
-                changeDescription = 0 == ccList.Count
+                var packageChanges = ReducePublishChanges(new List<ActivityFile>(pkgPublishHistory));
+                changeDescription = 0 == packageChanges.Count
                     ? ""
-                    : JsonConvert.SerializeObject(new ActivityChangeDescription { Changes = ccList });
+                    : JsonConvert.SerializeObject(new ActivityChangeDescription { Changes = packageChanges });
             }
 
             var procedureName = "";
@@ -143,7 +143,7 @@ namespace PrilaNex.Web.Controllers
             {
                 throw new ApiException(HttpStatusCode.BadRequest, $"The schema {schema} does not exist");
             }
-            if (null == idv)
+            if (null == existing)
             {
                 // we are creating an activity
                 if (null == await db.GetSchemaWithCreateActivityAccessAsync(userId, controller.IsInternetRequest, schema))
@@ -153,10 +153,10 @@ namespace PrilaNex.Web.Controllers
             var oldInputPresetValues = new Dictionary<string, string>();
             Activity oldActivity = null;
 
-            if (null != idv)
+            if (null != existing)
             {
                 // Get previous preset values.
-                oldActivity = await db.GetActivityDetailsAndLastRunAsync(idv.Id, false);
+                oldActivity = await db.GetActivityDetailsAndLastRunAsync(existing.Id, false);
                 if (null == oldActivity)
                     throw new ApiException(HttpStatusCode.BadRequest, "Id provided is invalid.");
 
@@ -231,7 +231,7 @@ namespace PrilaNex.Web.Controllers
                     Description = info.Description,
                     Function = info.Function,
                     Group = info.Group,
-                    Id = idv?.Id ?? 0,
+                    Id = existing?.Id ?? 0,
                     Inputs = inputs,
                     IsActive = info.IsActive,
                     Name = name,
@@ -242,7 +242,7 @@ namespace PrilaNex.Web.Controllers
                     SingleRun = info.SingleRun,
                     Type = info.Type,
                     UniqueId = info.UniqueId,
-                    Version = (idv?.Version ?? 0) + 1,
+                    Version = (existing?.Version ?? 0) + 1,
                     DisplayInfo = info.DisplayInfo,
                     EmailTriggerInfo = info.EmailTriggerInfo
                 };
@@ -311,7 +311,7 @@ namespace PrilaNex.Web.Controllers
                     // Rewound for the same reason as the workflow path: the package bytes are
                     // stored as uploaded.
                     stream.Seek(0, SeekOrigin.Begin);
-                    if (null == idv)
+                    if (null == existing)
                         activity = await db.CreateActivityAsync(name, info.Description, info.SingleRun, info.Group, info.Function, info.Order,
                             info.Type, hash, stream, changeDescription, inputs, outputs, info.UniqueId, schema, info.DisplayInfo, info.EmailTriggerInfo,
                             DateTime.UtcNow.ToOADate(), userId);
