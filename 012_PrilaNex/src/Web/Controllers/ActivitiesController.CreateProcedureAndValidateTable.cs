@@ -122,25 +122,24 @@ namespace PrilaNex.Web.Controllers
 			SetActivityInfo(info, procedure, tempPath);
 
 			// Create an Activity Info for each input
-			var inpObjs = procedureInfo.Objects.ToDictionary(o => o.Id);
+			var objectsById = procedureInfo.Objects.ToDictionary(o => o.Id);
 			info.InputInfos = procedureInfo.Inputs.Select((ProcInput pi) => {
 				// Each input is assumed to reference a cell object by id; a missing id or a
 				// different object type throws here.
-				var c = (ProcCell)inpObjs[((ProcCellRefExpr)pi.ObjectRef).ObjectId];
-				var ai = new ActivityInputInfo()
+				var cell = (ProcCell)objectsById[((ProcCellRefExpr)pi.ObjectRef).ObjectId];
+				return new ActivityInputInfo()
 				{
 					Blanks = new bool[] { false },
-					CellUsages = new CellValueUsage[] { c.ValueType.ToUsage() },
+					CellUsages = new CellValueUsage[] { cell.ValueType.ToUsage() },
 					Height = 1,
 					Width = 1,
 					Pickers = new object[] { null },
-					Name = c.Name,
+					Name = cell.Name,
 					RangeType = RangeType.SingleRange,
 					Specifications = new ActivityInputSpecification[] { default },
 					SqlNames = new string[] { null },
 					DisplayFormats = new string[] { null }
 				};
-				return ai;
 			}).ToArray();
 
 			// Create an Activity Info for each output
