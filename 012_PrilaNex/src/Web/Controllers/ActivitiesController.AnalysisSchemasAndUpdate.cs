@@ -265,12 +265,11 @@ namespace PrilaNex.Web.Controllers
                 JsonConvert.SerializeObject(savedActivity));
 
             saved.DataSource = fixedTableViewInfo;
-            AnalysisActivity analysisActivity = saved;
             // Edit access is checked again for the caller so the response reports it for the saved
             // record. A null result only sets HasAccessToEdit to false and does not fail the
             // request.
             savedActivity = await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest, "sk.EditActivity", saved.Id);
-            analysisActivity.HasAccessToEdit = savedActivity != null;
+            saved.HasAccessToEdit = savedActivity != null;
 
             return saved;
             }
@@ -462,9 +461,8 @@ namespace PrilaNex.Web.Controllers
 
             saved.Table = analysis.Table;
             saved.SourceId = analysis.SourceId;
-            SavedAnalysisActivity savedAnalysisActivity = saved;
-            savedActivity = await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest, "sk.EditActivity", savedAnalysisActivity.Id);
-            savedAnalysisActivity.HasAccessToEdit = savedActivity != null;
+            savedActivity = await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest, "sk.EditActivity", saved.Id);
+            saved.HasAccessToEdit = savedActivity != null;
 
             return saved;
             }
