@@ -205,7 +205,7 @@ namespace PrilaNex.Web.Controllers
             // than a digit, then any word characters. For example, "$module_name.py" matches
             // "module_name" and keeps ".py".
             var regex = new Regex(@"\$([\w-[\d]]\w*)");
-            var output =
+            return
                 regex.Replace(input, (m) =>
                 {
                     // A "$" preceded by another "$" is left as written, so "$$user_key" stays
@@ -217,7 +217,6 @@ namespace PrilaNex.Web.Controllers
                     else
                         return m.Value;
                 });
-            return output;
         }
 
         [Route("details/{id}/{draftId?}")]
@@ -480,16 +479,16 @@ namespace PrilaNex.Web.Controllers
             // leaveOpen keeps the caller's stream open for its own using block. Entry names are
             // compared with forward slashes and ignoring case, and null is returned when no entry
             // matches.
-            using (var zipStream = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: true))
+            using (var archive = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: true))
             {
-                foreach (var entry in zipStream.Entries)
+                foreach (var entry in archive.Entries)
                 {
                     var fullName = entry.FullName.Replace("\\", "/");
                     if (string.Equals(fileName, fullName, StringComparison.OrdinalIgnoreCase))
                     {
-                        using (var entryStream = new StreamReader(entry.Open()))
+                        using (var entryReader = new StreamReader(entry.Open()))
                         {
-                            return entryStream.ReadToEnd();
+                            return entryReader.ReadToEnd();
                         }
                     }
                 }
