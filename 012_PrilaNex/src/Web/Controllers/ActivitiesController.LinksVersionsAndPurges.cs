@@ -37,10 +37,10 @@ namespace PrilaNex.Web.Controllers
             }
             if (!ValidateStaticFolders(inputs))
             {
-                var msd = new Dictionary<string, string[]>();
+                var modelState = new Dictionary<string, string[]>();
                 inputs.Where(i => !string.IsNullOrEmpty(i.PresetValueError))
-                    .ToList().ForEach(i => { msd.Add(i.Name,new string[] { i.PresetValueError });  });
-                throw new ApiException(HttpStatusCode.BadRequest, "Bad Request") { Content = new {Message=  "Bad Request", ModelState =  msd} };
+                    .ToList().ForEach(i => { modelState.Add(i.Name,new string[] { i.PresetValueError });  });
+                throw new ApiException(HttpStatusCode.BadRequest, "Bad Request") { Content = new {Message=  "Bad Request", ModelState =  modelState} };
             }
             if (inputValidation.DetectMaliciousInputs(
                 String.Join("\n", inputs.Select(i => i.PresetValue).Where(v => v != null) )))
@@ -379,8 +379,7 @@ namespace PrilaNex.Web.Controllers
             GetUserId();
             var activities = await db.GetActivitiesWithAccessCheckAsync(GetUserId(), IsInternetRequest, "sk.PurgeActivityRuns");
             var activityIds = activities.Select(a => a.Id).Distinct().ToList();
-            var purgableRuns = await db.GetActivityRunsDataSizeAsync(date, activityIds);
-            return purgableRuns;
+            return await db.GetActivityRunsDataSizeAsync(date, activityIds);
         }
 
         [Route("purgeRunData/{date}/{purgeType}"), HttpPost]
