@@ -43,8 +43,8 @@ namespace PrilaNex.Web.Controllers
         [HttpGet]
         public async Task<string> Download(long id, long version)
         {
-            var acc = GetUserId();
-            var activity = await db.GetActivityByIdWithAccessCheckAsync(acc, IsInternetRequest, "sk.ViewActivityFile", id);
+            var userId = GetUserId();
+            var activity = await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest, "sk.ViewActivityFile", id);
             if (activity == null)
                 throw new ApiException(HttpStatusCode.Forbidden, "Access check for downloading activity version failed") { MessageIsInternal = true };
             // Code-implemented activities have no stored package to download.
@@ -129,15 +129,15 @@ namespace PrilaNex.Web.Controllers
             
             // The caller receives a download token, not the file itself. The patched zip stays in
             // App_Data/temp for the file endpoint to serve.
-            return await FilesController.GenerateAndStoreToken(db, fileName, acc, db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
+            return await FilesController.GenerateAndStoreToken(db, fileName, userId, db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
         }
 
         [Route("downloadsample/input/{id}/{linkId?}")]
         [HttpGet]
         public async Task<string> DownloadSampleFile(long id, long linkId = 0)
         {
-            var acc = GetUserId();
-            return await DownloadSampleFileActual(this, db, authProvidersConfig.ValidateRequestIP, acc, id, linkId);
+            var userId = GetUserId();
+            return await DownloadSampleFileActual(this, db, authProvidersConfig.ValidateRequestIP, userId, id, linkId);
         }
 
 
@@ -163,8 +163,8 @@ namespace PrilaNex.Web.Controllers
 
             // Create a token for the id. The prefix keeps it apart from file entry tokens, which
             // carry a bare number.
-            var id2 = "sample." + id.ToString(CultureInfo.InvariantCulture);
-            return await FilesController.GenerateAndStoreToken(db, id2, userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
+            var identifier = "sample." + id.ToString(CultureInfo.InvariantCulture);
+            return await FilesController.GenerateAndStoreToken(db, identifier, userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
         }
 
         [Route("downloadsample/token/{token}")]
@@ -172,17 +172,16 @@ namespace PrilaNex.Web.Controllers
         [AllowAnonymous]
         public async Task<HttpResponseMessage> DownloadSampleFile(string token)
         {
-            var t2 = await FilesController.ValidateToken(db, token, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
+            var (identifier, _) = await FilesController.ValidateToken(db, token, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
 
-            var id2 = t2.Item1;
-            if (id2 == null)
+            if (identifier == null)
             {
                 throw new ApiException(HttpStatusCode.NotFound, "Invalid token");
             }
             long id;
             // The token payload is "sample." and the input id written with the invariant culture
             // when the token was created. Anything else is rejected like an unknown token.
-            if (!id2.StartsWith("sample.") || !long.TryParse(id2.Substring("sample.".Length), out id))
+            if (!identifier.StartsWith("sample.") || !long.TryParse(identifier.Substring("sample.".Length), out id))
             {
                 throw new ApiException(HttpStatusCode.NotFound, "Invalid token");
             }
@@ -214,7 +213,7 @@ namespace PrilaNex.Web.Controllers
                     Method = new HttpMethod("POST")
                 };
                 ApiRunController.SetUserHeaders(request, db);
-                request.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");;
+                request.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
                 var response = await client.SendAsync(request);
 
                 if (response.IsSuccessStatusCode)
@@ -240,15 +239,15 @@ namespace PrilaNex.Web.Controllers
             }
             else
             {
-                var (bin, _, _, _) = await db.DownloadActivityFileAsync(input.ActivityId, input.ActivityVersion);
+                var (package, _, _, _) = await db.DownloadActivityFileAsync(input.ActivityId, input.ActivityVersion);
 
-                using (bin)
-                using (var archive = new ZipArchive(bin, ZipArchiveMode.Read, true))
+                using (package)
+                using (var archive = new ZipArchive(package, ZipArchiveMode.Read, true))
                 {
                     foreach (var entry in archive.Entries)
                     {
-                        var n = entry.FullName.Replace("\\", "/");
-                        if (string.Equals(filepath, n, StringComparison.OrdinalIgnoreCase))
+                        var entryName = entry.FullName.Replace("\\", "/");
+                        if (string.Equals(filepath, entryName, StringComparison.OrdinalIgnoreCase))
                         {
                             string mimeType;
                             if (!extensionMapper.TryGetContentType(filepath, out mimeType))
@@ -256,14 +255,14 @@ namespace PrilaNex.Web.Controllers
                                 mimeType = "application/octet-stream";
                             }
 
-                            var uff = Path.Combine(ContentRootPath, "App_Data", "temp");
-                            Directory.CreateDirectory(uff);
+                            var tempFolder = Path.Combine(ContentRootPath, "App_Data", "temp");
+                            Directory.CreateDirectory(tempFolder);
                             // The entry is extracted to its own temp file because the archive and
                             // package stream are disposed when this method returns, while the
                             // response body is read later. The random name avoids collisions
                             // between concurrent downloads; the file is deleted when the response
                             // closes it.
-                            var file = Path.Combine(uff, Guid.NewGuid().ToString("N"));
+                            var file = Path.Combine(tempFolder, Guid.NewGuid().ToString("N"));
                             
                             entry.ExtractToFile(file);
 
@@ -281,13 +280,13 @@ namespace PrilaNex.Web.Controllers
         [HttpPost]
         public async Task<ActivityRun> RetryActivityRun(long id)
         {
-            var acc = GetUserId();
+            var userId = GetUserId();
             var run = await db.GetActivityRunAsync(id, null, true);
             if (run == null)
             {
                 throw new ApiException(HttpStatusCode.BadRequest, "Invalid run id") { MessageIsInternal = true };
             }
-            if (!await HasAccessToActivityRunAsync(acc, run, "sk.RunActivity"))
+            if (!await HasAccessToActivityRunAsync(userId, run, "sk.RunActivity"))
             {
                 throw new ApiException(HttpStatusCode.Forbidden, "Access check for running activity failed") { MessageIsInternal = true };
             }
@@ -314,7 +313,7 @@ namespace PrilaNex.Web.Controllers
             if (run.ActivityVersion == activity.Version)
             {
                 retryRun = await QueueOrRunActivity(this, configSettings, extAppsConfig, dotNetPluginsInfo, activity, run.Inputs,
-                acc, run.RunType == ActivityRunType.Checklist ? run.ParentRunId.Value : run.Id, ActivityRunType.Checklist, runInfo, runners);
+                userId, run.RunType == ActivityRunType.Checklist ? run.ParentRunId.Value : run.Id, ActivityRunType.Checklist, runInfo, runners);
             }
             else
             {
@@ -363,7 +362,7 @@ namespace PrilaNex.Web.Controllers
                 }
                 
                 retryRun = await QueueOrRunActivity(this, configSettings, extAppsConfig, dotNetPluginsInfo, activity, retryInputs.ToArray(),
-                acc, run.RunType == ActivityRunType.Checklist ? run.ParentRunId.Value : run.Id, ActivityRunType.Checklist, runInfo, runners);
+                userId, run.RunType == ActivityRunType.Checklist ? run.ParentRunId.Value : run.Id, ActivityRunType.Checklist, runInfo, runners);
             }
             
             return retryRun;   
@@ -373,8 +372,8 @@ namespace PrilaNex.Web.Controllers
         [HttpPost]
         public async Task<ActivityRun> Start(RunActivityInfo runInfo)
         {
-            long acc = GetUserId();
-            return await StartActual(this, runners, inputValidation, configSettings, extAppsConfig, dotNetPluginsInfo, acc, runInfo, runInfo.WaitForCompletion);
+            long userId = GetUserId();
+            return await StartActual(this, runners, inputValidation, configSettings, extAppsConfig, dotNetPluginsInfo, userId, runInfo, runInfo.WaitForCompletion);
         }
 
         internal static async Task<ActivityRun> StartActual(DbController controller, RunnersCollection runners, InputValidationConfig inputValidation, ProcConfigSettings configSettings, ExtAppsConfig extAppsConfig, DotNetPluginsInfo dotNetPluginsInfo, long userId, RunActivityInfo runInfo, bool waitUntilComplete, bool skipAccessCheck = false
@@ -469,7 +468,7 @@ namespace PrilaNex.Web.Controllers
             // No approval flow, or the flow is complete. Run the activity
             if (approvalFlow == null || approvalStatus.NextStageName == null)
             {                
-                var runEx = new ActivityRunInfo() { ApprovalFlowStatus = approvalStatus };
+                var newRunInfo = new ActivityRunInfo() { ApprovalFlowStatus = approvalStatus };
 
                 var type = runInfo.WorkflowRunId != null ? ActivityRunType.Workflow : ActivityRunType.Activity;
                 if (runInfo.WorkflowRunId != null)
@@ -478,20 +477,20 @@ namespace PrilaNex.Web.Controllers
                     // specific activity in the workflow.
                     if (runInfo.WorkflowActivityIndex == null)
                         throw new ApiException(HttpStatusCode.BadRequest, "WorkflowActivityIndex must be provided if WorkflowRunId is set");
-                    runEx.WorkflowActivityIndex = runInfo.WorkflowActivityIndex.Value;
+                    newRunInfo.WorkflowActivityIndex = runInfo.WorkflowActivityIndex.Value;
                 }
 
                 // Diagnostics are generated only for users who may also view the activity file.
                 if(runInfo.GenerateDiagnostics && await db.HasAccessAsync(userId, controller.IsInternetRequest, "sk.ViewActivityFile"))
                 {
-                    runEx.GenerateDiagnostics = true;
+                    newRunInfo.GenerateDiagnostics = true;
                 }
 
                 // For draft submitted after approval flow complete, the original user is needed for access checks
                 // so use the userId from the draft rather than the one of the user currently submitting the draft
                 var runAs = (approvalFlow != null ? draft?.UserId : null) ?? userId;
                 run = await QueueOrRunActivity(controller, configSettings, extAppsConfig, dotNetPluginsInfo, activity, runInfo.Inputs,
-                runAs, runInfo.WorkflowRunId, type, runEx, runners);
+                runAs, runInfo.WorkflowRunId, type, newRunInfo, runners);
 
                 if (draftId != null && draft.UserId == runAs)
                 {
