@@ -109,8 +109,8 @@ namespace PrilaNex.Web.Controllers
                         var input = inputs[i];
                         // Each input's value is stored under the Name from its parameter info, and
                         // a later duplicate name overwrites the earlier one.
-                        var parameterInfo = JsonConvert.DeserializeObject<ActivityInputInfo>(input.ParameterInfo).Name;
-                        variables[parameterInfo] = input.Value;
+                        var inputName = JsonConvert.DeserializeObject<ActivityInputInfo>(input.ParameterInfo).Name;
+                        variables[inputName] = input.Value;
                     }
                 }
 
@@ -348,7 +348,7 @@ namespace PrilaNex.Web.Controllers
                     {
                         // The first input in the group holds the table values as JSON, and the
                         // inputs after it are the file entries for the file-valued cells.
-                        var finps = g.Skip(1).ToList();
+                        var fileInputs = g.Skip(1).ToList();
                         var rows = val.Select((r, i) =>
                         {
                             var props = new Dictionary<string, object>();
@@ -362,7 +362,7 @@ namespace PrilaNex.Web.Controllers
                                 if (usage == CellValueUsage.File)
                                 {
                                     // DatasourceRunInputs are organized by column so all the files for a column are contiguous. The i (row index) indicates where in the files for the column to look
-                                    v = finps[f * val.Length + i].FileId;
+                                    v = fileInputs[f * val.Length + i].FileId;
                                     f++;
                                 }
                                 else if (usage == CellValueUsage.Raw && v != null)
