@@ -354,7 +354,7 @@ namespace PrilaNex.Web.Controllers
                             var props = new Dictionary<string, object>();
                             // Column count comes from the header values (second dimension), not
                             // from the row width, so every row must have at least this many cells.
-                            var ncols = ((object[,])info.ColumnHeaderValues).GetLength(1);
+                            var ncols = info.ColumnHeaderValues.GetLength(1);
                             for (int c = 0, f = 0; c < ncols; c++)
                             {
                                 var v = r[c];
@@ -371,7 +371,7 @@ namespace PrilaNex.Web.Controllers
                                     v = DateTime.FromOADate(Convert.ToDouble(v)).ToString("yyyy-MM-dd");
                                 }
 
-                                props[((object[,])info.ColumnHeaderValues)[0, c].ToString()] = v;
+                                props[info.ColumnHeaderValues[0, c].ToString()] = v;
                             }
                             return props;
                         }).ToList();
