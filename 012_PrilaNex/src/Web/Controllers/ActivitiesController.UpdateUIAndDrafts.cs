@@ -100,31 +100,31 @@ namespace PrilaNex.Web.Controllers
                 foreach (var input in JsonConvert.DeserializeObject<ProcedureInfo>(activity.ProcedureInfo).inputs)
                 {
                     if (input is I_info_text_options textInput && !string.IsNullOrEmpty(textInput.dynamic_options_name) &&
-                        resultJson.inputs.TryGetValue(textInput.dynamic_options_name, out var _inputResult) &&
-                        _inputResult is JArray __inputResult)
+                        resultJson.inputs.TryGetValue(textInput.dynamic_options_name, out var dynamicOptions) &&
+                        dynamicOptions is JArray dynamicOptionsArray)
                     {
                         // options
                         if (result.InputOptions == null)
                             result.InputOptions = new Dictionary<string, List<string>>();
                         if (!result.InputOptions.ContainsKey(textInput.dynamic_options_name))
                         {
-                            result.InputOptions[textInput.dynamic_options_name] = __inputResult.ToObject<List<string>>();
+                            result.InputOptions[textInput.dynamic_options_name] = dynamicOptionsArray.ToObject<List<string>>();
                         }
                     }
                     else if (input is TableInputInfo tableInput)
                     {
-                        resultJson.inputs.TryGetValue(input.name, out var inputResult0);
-                        var tableResult = inputResult0 as JArray;
+                        resultJson.inputs.TryGetValue(input.name, out var tableValue);
+                        var tableResult = tableValue as JArray;
                         List<Dictionary<string, List<string>>> tableInputOptions = null; // created when needed
                         foreach (var column in tableInput.columns)
                         {
-                            if (column is I_info_text_options textInput1 && !string.IsNullOrEmpty(textInput1.dynamic_options_name))
+                            if (column is I_info_text_options textColumn && !string.IsNullOrEmpty(textColumn.dynamic_options_name))
                             {
-                                if (textInput1.dynamic_options_name.StartsWith(".."))
+                                if (textColumn.dynamic_options_name.StartsWith(".."))
                                 {
-                                    var optionsInput = textInput1.dynamic_options_name.Substring(2);
-                                    if (resultJson.inputs.TryGetValue(optionsInput, out var inputResult1) &&
-                                        inputResult1 is JArray optionsResult)
+                                    var optionsInput = textColumn.dynamic_options_name.Substring(2);
+                                    if (resultJson.inputs.TryGetValue(optionsInput, out var optionsValue) &&
+                                        optionsValue is JArray optionsResult)
                                     {
                                         if (result.InputOptions == null)
                                             result.InputOptions = new Dictionary<string, List<string>>();
@@ -158,11 +158,11 @@ namespace PrilaNex.Web.Controllers
                                         }
 
                                         if (
-                                            row.TryGetValue(textInput1.dynamic_options_name, out var optionsResult) &&
+                                            row.TryGetValue(textColumn.dynamic_options_name, out var optionsResult) &&
                                             optionsResult is JArray &&
-                                            !rowOptions.ContainsKey(textInput1.dynamic_options_name))
+                                            !rowOptions.ContainsKey(textColumn.dynamic_options_name))
                                         {
-                                            rowOptions[textInput1.dynamic_options_name] =
+                                            rowOptions[textColumn.dynamic_options_name] =
                                                 optionsResult.ToObject<List<string>>();
                                         }
                                     }
@@ -192,8 +192,7 @@ namespace PrilaNex.Web.Controllers
                 var respText = "";
                 try
                 {
-                    var scriptResultText = await httpResponse.Content.ReadAsStringAsync();
-                    respText = scriptResultText;
+                    respText = await httpResponse.Content.ReadAsStringAsync();
                 }
                 catch { }
                 throw new ApiException(HttpStatusCode.InternalServerError,
@@ -212,12 +211,12 @@ namespace PrilaNex.Web.Controllers
                 {
                     try
                     {
-                        var obj = JsonConvert.DeserializeObject(input.Value);
-                        if (obj is string txt)
+                        var value = JsonConvert.DeserializeObject(input.Value);
+                        if (value is string txt)
                         {
                             resultText.AppendLine(txt);
                         }
-                        else if (obj is JArray arr)
+                        else if (value is JArray arr)
                         {
                             foreach (var row in arr)
                             {
@@ -264,25 +263,25 @@ namespace PrilaNex.Web.Controllers
                     resultText.AppendLine(input.name);
                     resultText.AppendLine(input.label);
                     resultText.AppendLine(input.tooltip);
-                    if (input is I_info_placeholder p)
-                        resultText.AppendLine(p.placeholder);
-                    if (input is I_info_text_options i_text && i_text.static_options != null)
+                    if (input is I_info_placeholder placeholderInput)
+                        resultText.AppendLine(placeholderInput.placeholder);
+                    if (input is I_info_text_options textInput && textInput.static_options != null)
                     {
-                        foreach (string option in i_text.static_options)
+                        foreach (string option in textInput.static_options)
                             resultText.AppendLine(option);
                     }
-                    if (input is TableInputInfo t && t.columns != null)
+                    if (input is TableInputInfo tableInput && tableInput.columns != null)
                     {
-                        foreach (ProcedureInputInfo column in t.columns)
+                        foreach (ProcedureInputInfo column in tableInput.columns)
                         {
                             resultText.AppendLine(column.name);
                             resultText.AppendLine(column.label);
                             resultText.AppendLine(column.tooltip);
-                            if (column is I_info_placeholder p2)
-                                resultText.AppendLine(p2.placeholder);
-                            if (column is I_info_text_options i_text2 && i_text2.static_options != null)
+                            if (column is I_info_placeholder placeholderColumn)
+                                resultText.AppendLine(placeholderColumn.placeholder);
+                            if (column is I_info_text_options textColumn && textColumn.static_options != null)
                             {
-                                foreach (string option in i_text2.static_options)
+                                foreach (string option in textColumn.static_options)
                                     resultText.AppendLine(option);
                             }
                         }
@@ -295,9 +294,9 @@ namespace PrilaNex.Web.Controllers
                 foreach (ProcedureOutputInfo output in proc.outputs)
                 {
                     resultText.AppendLine(output.name);
-                    if (output is TableOutputInfo t && t.columns != null)
+                    if (output is TableOutputInfo tableOutput && tableOutput.columns != null)
                     {
-                        foreach (ProcedureOutputInfo column in t.columns)
+                        foreach (ProcedureOutputInfo column in tableOutput.columns)
                         {
                             resultText.AppendLine(column.name);
                         }
