@@ -73,8 +73,7 @@ namespace PrilaNex.Web.Controllers
                     catch { }
                 }
             }
-            var ret = db.GetStoredFileDetails(fileIds).ToDictionary(f => f.Id, f => f.Name);
-            return ret;
+            return db.GetStoredFileDetails(fileIds).ToDictionary(f => f.Id, f => f.Name);
         }
 
         [Route("status/{id}")]
@@ -98,7 +97,7 @@ namespace PrilaNex.Web.Controllers
             bool getActivity)
         {
             DbContext db = controller.db;
-            bool IsInternetRequest = controller.IsInternetRequest;
+            bool isInternetRequest = controller.IsInternetRequest;
             var run = (await db.GetActivityRunAsync(id, childRunIds, true));
             if (run == null)
             {
@@ -112,15 +111,15 @@ namespace PrilaNex.Web.Controllers
                 }
                 else
                 {
-                    run.CanPurge = (await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest,
+                    run.CanPurge = (await db.GetActivityByIdWithAccessCheckAsync(userId, isInternetRequest,
                         "sk.PurgeActivityRuns", run.ActivityId)) != null;
                 }
                 if (getActivity)
                 {
                     run.Activity = await db.GetActivityDetailsAsync(run.ActivityId, true);
                     run.Activity.HasAccessToEdit = (await db.GetActivityByIdWithAccessCheckAsync(userId,
-                        IsInternetRequest, "sk.EditActivity", run.ActivityId)) != null;
-                    run.Activity.HasAccessToFile = (await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest,
+                        isInternetRequest, "sk.EditActivity", run.ActivityId)) != null;
+                    run.Activity.HasAccessToFile = (await db.GetActivityByIdWithAccessCheckAsync(userId, isInternetRequest,
                         "sk.ViewActivityFile", run.ActivityId)) != null;
                     run.StoredFileNames = GetStoredFileNames(db, run.Inputs);
                     var runInfo = string.IsNullOrEmpty(run.Info) ? null : JsonConvert.DeserializeObject<ActivityRunInfo>(run.Info);
@@ -168,8 +167,8 @@ namespace PrilaNex.Web.Controllers
 
         async Task<List<ActivityRun>> PendingRunsActual()
         {
-            var acts = await db.GetActivitiesWithAccessCheckAsync(GetUserId(), this.IsInternetRequest, "sk.ViewActivity");
-            var allowedActIds = new HashSet<long>(acts.Select(a => a.Id));
+            var activities = await db.GetActivitiesWithAccessCheckAsync(GetUserId(), this.IsInternetRequest, "sk.ViewActivity");
+            var allowedActIds = new HashSet<long>(activities.Select(a => a.Id));
             var pendingRuns = await db.GetPendingRunsAsync();
             var visiblePendingRuns = pendingRuns.Where(r => allowedActIds.Contains(r.ActivityId)).ToList();
             return visiblePendingRuns;
@@ -206,13 +205,13 @@ namespace PrilaNex.Web.Controllers
         {
             var runs = new List<ActivityRun>();
             await db.CancelActivityAsync(actRun, actRun.Type, runs);
-            var smallRuns = runs.Where(r => r.Type != ActivityType.ExternalApp).Select(r => r.Id).ToList();
-            if (smallRuns.Count > 0)
+            var runnerRunIds = runs.Where(r => r.Type != ActivityType.ExternalApp).Select(r => r.Id).ToList();
+            if (runnerRunIds.Count > 0)
             {
-                await runners.Cancel(db, smallRuns.ToArray());
+                await runners.Cancel(db, runnerRunIds.ToArray());
             }
-            var bigRuns = runs.Where(r => r.Type == ActivityType.ExternalApp);
-            var runsByProc = bigRuns.GroupBy(r => r.ProcedureName);
+            var extAppRuns = runs.Where(r => r.Type == ActivityType.ExternalApp);
+            var runsByProc = extAppRuns.GroupBy(r => r.ProcedureName);
             foreach (var group in runsByProc)
             {
                 string extAppKey = group.Key;
@@ -242,8 +241,8 @@ namespace PrilaNex.Web.Controllers
         public async Task<CancelAllResult> CancelAll()
         {
             var visiblePendingRuns = await PendingRunsActual();
-            var acts = await db.GetActivitiesWithAccessCheckAsync(GetUserId(), this.IsInternetRequest, "sk.RunActivity");
-            var rightToRunIds = new HashSet<long>(acts.Select(a => a.Id));
+            var activities = await db.GetActivitiesWithAccessCheckAsync(GetUserId(), this.IsInternetRequest, "sk.RunActivity");
+            var rightToRunIds = new HashSet<long>(activities.Select(a => a.Id));
             var runsToCancel = visiblePendingRuns.Where(r => rightToRunIds.Contains(r.ActivityId)).ToList();
             foreach (var run in runsToCancel)
             {
@@ -273,7 +272,7 @@ namespace PrilaNex.Web.Controllers
                     MessageIsInternal = true
                 };
             }
-            var act = await db.GetActivityDetailsAsync(query.ActivityId.Value, true);
+            var activity = await db.GetActivityDetailsAsync(query.ActivityId.Value, true);
             //writing activity runs to files on disk can be slow, hence
             //if the below download runs for a long time, the timer will clean the temp folder
             //and different errors take place erratically
@@ -289,7 +288,7 @@ namespace PrilaNex.Web.Controllers
                                     //that would be shown on page in case
                                     //the run history is browsed online
             query.ApproxRows = 100;
-            var runs = (await GetFilteredRuns(query, userId, act?.SingleRun == false, act.Type == ActivityType.Workflow))
+            var runs = (await GetFilteredRuns(query, userId, activity?.SingleRun == false, activity.Type == ActivityType.Workflow))
                 .Take(query.ApproxRows);
 
             await CreateFolderStructure(folder, runs, downloadQuery.FolderStr, downloadQuery.AllInputs, downloadQuery.AllOutputs
@@ -483,10 +482,10 @@ namespace PrilaNex.Web.Controllers
             {
                 throw new ApiException(HttpStatusCode.BadRequest, "Nothing to download");
             }
-            var fileName1 = CleanName(run.Name) + "." + folderName + ".zip";
-            var filePath = Path.Combine(ContentRootPath, "App_Data", "temp", fileName1);      
+            var zipFileName = CleanName(run.Name) + "." + folderName + ".zip";
+            var filePath = Path.Combine(ContentRootPath, "App_Data", "temp", zipFileName);      
             ZipFile.CreateFromDirectory(folder, filePath, CompressionLevel.Fastest, false);
-            return $"{tokenPrefix}" + await FilesController.GenerateAndStoreToken(db, fileName1, userId,
+            return $"{tokenPrefix}" + await FilesController.GenerateAndStoreToken(db, zipFileName, userId,
                 db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
             }
             finally
