@@ -223,11 +223,6 @@ namespace PrilaNex.Web.Controllers
                     continue;
                 }
                 var client = ApiRunController.GetHttpClient(extAppKey, extAppImpl);
-                var request = new HttpRequestMessage
-                {
-                    RequestUri = new Uri("cancel", UriKind.Relative),
-                    Method = HttpMethod.Post,
-                };
                 client.PostAsJsonAsync("cancel", runIds).FireAndForget(ex =>
                 {
                     Logger.LogException(LogSeverity.Warn, ex, "Cancel request to " + extAppKey +
