@@ -40,7 +40,7 @@ namespace PrilaNex.Web.Controllers
                 var input = await db.GetActivityInputByIdAsync(inputId);
                 var info = JsonConvert.DeserializeObject<ActivityInputInfo>(input.Info);
                 var runInfo = JsonConvert.DeserializeObject<RunActivityInfo>(draft.Value);
-                var ris = runInfo.Inputs.Where(ri => ri.ActivityParameterId == inputId).ToList();
+                var draftInputs = runInfo.Inputs.Where(ri => ri.ActivityParameterId == inputId).ToList();
 
                 if (info.RangeType == RangeType.Scalar || info.RangeType == RangeType.Vector)
                 {
@@ -48,9 +48,9 @@ namespace PrilaNex.Web.Controllers
                     // row picks the entry.
                     if (info.CellUsages[0] == CellValueUsage.FileId)
                     {
-                        if (row >= 0 && row < ris.Count && (ris[row].FileId ?? 0) != 0)
+                        if (row >= 0 && row < draftInputs.Count && (draftInputs[row].FileId ?? 0) != 0)
                         {
-                            return await FilesController.GenerateAndStoreToken(db, ris[row].FileId.Value.ToString(CultureInfo.InvariantCulture), userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
+                            return await FilesController.GenerateAndStoreToken(db, draftInputs[row].FileId.Value.ToString(CultureInfo.InvariantCulture), userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
                         }
                     }
                 }
@@ -60,14 +60,14 @@ namespace PrilaNex.Web.Controllers
                 {
                     // The row count comes from the sheet value stored in the first draft entry, so
                     // this branch needs at least one entry.
-                    int rows = JsonConvert.DeserializeObject<object[][]>(ris[0].Value).Length;
+                    int rows = JsonConvert.DeserializeObject<object[][]>(draftInputs[0].Value).Length;
                     // Draft inputs hold the sheet value at index 0, and file entries follow column
                     // by column over the FileId columns only. Example: 5 rows, col 2 with one
                     // earlier FileId column, row 3 gives 1*5 + 3 + 1 = 9.
-                    int ri2 = row >= 0 ? info.CellUsages.Take(col).Count(u => u == CellValueUsage.FileId) * rows + row + 1 : -1;
-                    if (ri2 >= 0 && ri2 < ris.Count && (ris[ri2].FileId ?? 0) != 0)
+                    int entryIndex = row >= 0 ? info.CellUsages.Take(col).Count(u => u == CellValueUsage.FileId) * rows + row + 1 : -1;
+                    if (entryIndex >= 0 && entryIndex < draftInputs.Count && (draftInputs[entryIndex].FileId ?? 0) != 0)
                     {
-                        return await FilesController.GenerateAndStoreToken(db, ris[ri2].FileId.Value.ToString(CultureInfo.InvariantCulture), userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
+                        return await FilesController.GenerateAndStoreToken(db, draftInputs[entryIndex].FileId.Value.ToString(CultureInfo.InvariantCulture), userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
                     }
                 }
                 else if (info.RangeType == RangeType.Scalar || info.RangeType == RangeType.WorkSheet)
@@ -76,7 +76,7 @@ namespace PrilaNex.Web.Controllers
                     {
                         if (info.CellUsages[0] == CellValueUsage.FilePath)
                         {
-                            var filePath = JsonConvert.DeserializeObject<string>(ris[0].Value);
+                            var filePath = JsonConvert.DeserializeObject<string>(draftInputs[0].Value);
                             return await FilesController.GenerateAndStoreToken(db, filePath, userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
                         }
                     }
@@ -86,7 +86,7 @@ namespace PrilaNex.Web.Controllers
                         {
                             if (info.CellUsages[col] == CellValueUsage.FilePath)
                             {
-                                var val = JsonConvert.DeserializeObject<object[][]>(ris[0].Value);
+                                var val = JsonConvert.DeserializeObject<object[][]>(draftInputs[0].Value);
                                 if (row >= 0 && row < val.Length)
                                 {
                                     var filePath = val[row][col] as string;
@@ -190,23 +190,23 @@ namespace PrilaNex.Web.Controllers
                 Directory.CreateDirectory(folder);
                 try
                 {
-                List<ActivityRunParameter> ris = null;
+                List<ActivityRunParameter> entries = null;
                 if (typeof(T) == typeof(ActivityOutputInfo))
                 {
-                    ris = (await db.GetActivityRunOutputAsync(runId, parId)).ToList<ActivityRunParameter>();
+                    entries = (await db.GetActivityRunOutputAsync(runId, parId)).ToList<ActivityRunParameter>();
                 }
                 else
                 {
-                    ris = (await db.GetActivityRunInputAsync(runId, parId)).ToList<ActivityRunParameter>();
+                    entries = (await db.GetActivityRunInputAsync(runId, parId)).ToList<ActivityRunParameter>();
                 }
-                foreach (var ri in ris)
+                foreach (var entry in entries)
                 {
                     if (parName == null)
                     {
-                        var activityParam = JsonConvert.DeserializeObject<T>(ri.ParameterInfo);
+                        var activityParam = JsonConvert.DeserializeObject<T>(entry.ParameterInfo);
                         parName = activityParam.Name;
                     }
-                    if (ri.FileId == null)
+                    if (entry.FileId == null)
                     {
                         // The "<PARTIAL>" prefix tells the caller that some entries had no file or
                         // an empty one. The zip is still built from whatever was copied.
@@ -214,7 +214,7 @@ namespace PrilaNex.Web.Controllers
                     }
                     else
                     {
-                        var (stream, fileName, _, length) = await db.DownloadFileEntryAsync(ri.FileId.Value, null);
+                        var (stream, fileName, _, length) = await db.DownloadFileEntryAsync(entry.FileId.Value, null);
                         using (stream)
                         {
                             netContentLength += length;
@@ -246,47 +246,47 @@ namespace PrilaNex.Web.Controllers
                 }
                 // The random folder name is reused in the zip name, so two zips of the same
                 // parameter never collide. The zip is written next to the folder, not inside it.
-                var fileName2 = CleanName(parName) + '.' + folderName + ".zip";
-                var zipFile = Path.Combine(ControllerBase.ContentRootPath, "App_Data", "temp", fileName2);
+                var zipFileName = CleanName(parName) + '.' + folderName + ".zip";
+                var zipFile = Path.Combine(ControllerBase.ContentRootPath, "App_Data", "temp", zipFileName);
                 // The zip must not be created inside the folder it is built from, so it goes into
                 // the parent temp directory.
                 ZipFile.CreateFromDirectory(folder, zipFile, CompressionLevel.Fastest, false);
-                return tokenPrefix + await FilesController.GenerateAndStoreToken(db, fileName2, userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
+                return tokenPrefix + await FilesController.GenerateAndStoreToken(db, zipFileName, userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
                 }
                 finally
                 {
                     Directory.Delete(folder, true);
                 }
             }
-            ActivityRunParameter ri2 = null;
+            ActivityRunParameter runParameter = null;
             if (typeof(T) == typeof(ActivityOutputInfo))
             {
                 // Vector and scalar values are stored one entry per index, so the index is the
                 // row. A worksheet keeps its grid at index 0, and any file entries are looked up
                 // from it further down.
-                ri2 = await db.GetActivityRunOutputAtIndexAsync(runId, parId, col == -1 ? row : 0);
+                runParameter = await db.GetActivityRunOutputAtIndexAsync(runId, parId, col == -1 ? row : 0);
             }
             else
             {
-                ri2 = await db.GetActivityRunInputAtIndexAsync(runId, parId, col == -1 ? row : 0);
+                runParameter = await db.GetActivityRunInputAtIndexAsync(runId, parId, col == -1 ? row : 0);
             }
-            if (ri2 == null)
+            if (runParameter == null)
             {
                 throw new ApiException(HttpStatusCode.NotFound, "The requested data was not found");
             }
-            var info = JsonConvert.DeserializeObject<T>(ri2.ParameterInfo);
+            var info = JsonConvert.DeserializeObject<T>(runParameter.ParameterInfo);
 
             if (info.RangeType == RangeType.Scalar || info.RangeType == RangeType.Vector)
             {
                 if (info.CellUsages[0] == CellValueUsage.FileId)
                 {
-                    if (ri2.FileId == null)
+                    if (runParameter.FileId == null)
                     {
                         throw new ApiException(HttpStatusCode.NotFound, "The requested data was not found");
                     }
                     else
                     {
-                        return await FilesController.GenerateAndStoreToken(db, ri2.FileId.Value.ToString(CultureInfo.InvariantCulture), userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
+                        return await FilesController.GenerateAndStoreToken(db, runParameter.FileId.Value.ToString(CultureInfo.InvariantCulture), userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
                     }
                 }
             }
@@ -294,7 +294,7 @@ namespace PrilaNex.Web.Controllers
             string filePath = null;
             if (typeof(T) == typeof(ActivityOutputInfo))
             {
-                var val = JsonConvert.DeserializeObject<ActivityOutputValue>(ri2.Value);
+                var val = JsonConvert.DeserializeObject<ActivityOutputValue>(runParameter.Value);
                 // Output column indices include header columns, but CellUsages covers only the
                 // data columns, so the header width is taken off first.
                 var cellUsage = info.CellUsages[col - info.HeaderCols];
@@ -308,24 +308,24 @@ namespace PrilaNex.Web.Controllers
                     // columns, with header rows and header columns excluded. Example: 12 raw rows,
                     // 2 header rows, two earlier FileId columns, row 5 gives 1 + 2*(12-2) + (5-2)
                     // = 24.
-                    var ri3 = 1 + info.CellUsages.Take(col - info.HeaderCols).Count(u => u == CellValueUsage.FileId) * (((object[,])val.Raw).GetLength(0) - info.HeaderRows) + (row - info.HeaderRows);
-                    ri2 = await db.GetActivityRunOutputAtIndexAsync(runId, parId, ri3);
-                    if (ri2.FileId == null)
+                    var fileEntryIndex = 1 + info.CellUsages.Take(col - info.HeaderCols).Count(u => u == CellValueUsage.FileId) * (((object[,])val.Raw).GetLength(0) - info.HeaderRows) + (row - info.HeaderRows);
+                    runParameter = await db.GetActivityRunOutputAtIndexAsync(runId, parId, fileEntryIndex);
+                    if (runParameter.FileId == null)
                     {
                         throw new ApiException(HttpStatusCode.NotFound, "The requested data was not found");
                     }
-                    filePath = ri2.FileId.Value.ToString(CultureInfo.InvariantCulture);
+                    filePath = runParameter.FileId.Value.ToString(CultureInfo.InvariantCulture);
                 }
             }
             else
             {
                 if (info.RangeType == RangeType.Scalar && info.CellUsages[0] == CellValueUsage.FilePath)
                 {
-                    filePath = JsonConvert.DeserializeObject<string>(ri2.Value);
+                    filePath = JsonConvert.DeserializeObject<string>(runParameter.Value);
                 }
                 else if (info.RangeType == RangeType.WorkSheet)
                 {
-                    var val = JsonConvert.DeserializeObject<object[,]>(ri2.Value);
+                    var val = JsonConvert.DeserializeObject<object[,]>(runParameter.Value);
                     var cellUsage = info.CellUsages[col];
                     if (cellUsage == CellValueUsage.FilePath)
                     {
@@ -336,13 +336,13 @@ namespace PrilaNex.Web.Controllers
                         // Input worksheet file rows start at index 1, laid out column-major over
                         // FileId columns only. Example: 10 rows, target col 3 with one earlier
                         // FileId column, row 4 gives 1 + 1*10 + 4 = 15.
-                        var ri3 = 1 + info.CellUsages.Take(col).Count(u => u == CellValueUsage.FileId) * val.GetLength(0) + row;
-                        ri2 = await db.GetActivityRunInputAtIndexAsync(runId, parId, ri3);
-                        if (ri2.FileId == null)
+                        var fileEntryIndex = 1 + info.CellUsages.Take(col).Count(u => u == CellValueUsage.FileId) * val.GetLength(0) + row;
+                        runParameter = await db.GetActivityRunInputAtIndexAsync(runId, parId, fileEntryIndex);
+                        if (runParameter.FileId == null)
                         {
                             throw new ApiException(HttpStatusCode.NotFound, "The requested data was not found");
                         }
-                        filePath = ri2.FileId.Value.ToString(CultureInfo.InvariantCulture);
+                        filePath = runParameter.FileId.Value.ToString(CultureInfo.InvariantCulture);
                     }
                 }
             }
@@ -386,17 +386,17 @@ namespace PrilaNex.Web.Controllers
             {
                 throw new ApiException(HttpStatusCode.Forbidden, "Access check to download output data for activity failed") { MessageIsInternal = true };
             }
-            var ri = await db.GetActivityRunOutputAtIndexAsync(runId, outputId, 0);
+            var output = await db.GetActivityRunOutputAtIndexAsync(runId, outputId, 0);
             // An output that is stored as a file has no grid to export, so it is treated as not
             // found.
             if (
-                ri == null
-                || ri.FileId != null)
+                output == null
+                || output.FileId != null)
             {
                 throw new ApiException(HttpStatusCode.NotFound, "Not found");
             }
-            var value = JsonConvert.DeserializeObject<ActivityOutputValue>(ri.Value);
-            var info = JsonConvert.DeserializeObject<ActivityOutputInfo>(ri.ParameterInfo);
+            var value = JsonConvert.DeserializeObject<ActivityOutputValue>(output.Value);
+            var info = JsonConvert.DeserializeObject<ActivityOutputInfo>(output.ParameterInfo);
 
             var workBookName = ProcessWorkbook(value, info, transform.FilteredRowIndices);
 
