@@ -157,7 +157,7 @@ namespace PrilaNex.Web.Controllers
                 var output = run.Outputs.First(o => o.ActivityParameterId == outputId);
                 // Temp output values keep their raw grid with headers included, so the row and col
                 // values index it directly.
-                var filePath = ((object[,])JsonConvert.DeserializeObject<ActivityOutputValue>(output.Value).Raw)[row, col] as string;
+                var filePath = JsonConvert.DeserializeObject<ActivityOutputValue>(output.Value).Raw[row, col] as string;
                 if (!string.IsNullOrEmpty(filePath))
                 {
                     return await FilesController.GenerateAndStoreToken(db, filePath, userId, db.LoggedInSessionId, controller.RemoteIpAddress, validateRequestIP);
@@ -300,7 +300,7 @@ namespace PrilaNex.Web.Controllers
                 var cellUsage = info.CellUsages[col - info.HeaderCols];
                 if (cellUsage == CellValueUsage.FilePath)
                 {
-                    filePath = ((object[,])val.Raw)[row, col] as string;
+                    filePath = val.Raw[row, col] as string;
                 }
                 else if (cellUsage == CellValueUsage.FileId)
                 {
@@ -308,7 +308,7 @@ namespace PrilaNex.Web.Controllers
                     // columns, with header rows and header columns excluded. Example: 12 raw rows,
                     // 2 header rows, two earlier FileId columns, row 5 gives 1 + 2*(12-2) + (5-2)
                     // = 24.
-                    var fileEntryIndex = 1 + info.CellUsages.Take(col - info.HeaderCols).Count(u => u == CellValueUsage.FileId) * (((object[,])val.Raw).GetLength(0) - info.HeaderRows) + (row - info.HeaderRows);
+                    var fileEntryIndex = 1 + info.CellUsages.Take(col - info.HeaderCols).Count(u => u == CellValueUsage.FileId) * (val.Raw.GetLength(0) - info.HeaderRows) + (row - info.HeaderRows);
                     runParameter = await db.GetActivityRunOutputAtIndexAsync(runId, parId, fileEntryIndex);
                     if (runParameter.FileId == null)
                     {
@@ -539,7 +539,7 @@ namespace PrilaNex.Web.Controllers
                 if (filteredRowInds == null)
                 {
                     // With no filter, every row is exported.
-                    filteredRowInds = Enumerable.Range(0, (int)raw.GetLength(0)).ToArray();
+                    filteredRowInds = Enumerable.Range(0, raw.GetLength(0)).ToArray();
                 }
                 else
                 {
