@@ -66,19 +66,19 @@ namespace PrilaNex.Web.Controllers
                 var headings = worksheet.Cells[1, 1, 1, 4];
                 headings.Style.Font.Bold = true;
                 headings.Style.Fill.PatternType = ExcelFillStyle.Solid;
-                System.Drawing.Color head = System.Drawing.ColorTranslator.FromHtml("#F8CBAD");
-                headings.Style.Fill.BackgroundColor.SetColor(head);
+                System.Drawing.Color headingColor = System.Drawing.ColorTranslator.FromHtml("#F8CBAD");
+                headings.Style.Fill.BackgroundColor.SetColor(headingColor);
                 worksheet.Cells[1, 1].Style.Border.BorderAround(ExcelBorderStyle.Thin);
                 worksheet.Cells[1, 2].Style.Border.BorderAround(ExcelBorderStyle.Thin);
                 worksheet.Cells[1, 3].Style.Border.BorderAround(ExcelBorderStyle.Thin);
                 worksheet.Cells[1, 4].Style.Border.BorderAround(ExcelBorderStyle.Thin);
 
-                foreach (var e in logEntries)
+                foreach (var entry in logEntries)
                 {
-                    worksheet.Cells[r, 1].Value = EPPlusValue(e.StatusCode);
-                    worksheet.Cells[r, 2].Value = EPPlusValue(((StatusCategory)e.Category).ToString());
-                    worksheet.Cells[r, 3].Value = EPPlusValue(e.Message);
-                    worksheet.Cells[r, 4].Value = EPPlusValue((double)e.Occurrences);
+                    worksheet.Cells[r, 1].Value = EPPlusValue(entry.StatusCode);
+                    worksheet.Cells[r, 2].Value = EPPlusValue(((StatusCategory)entry.Category).ToString());
+                    worksheet.Cells[r, 3].Value = EPPlusValue(entry.Message);
+                    worksheet.Cells[r, 4].Value = EPPlusValue((double)entry.Occurrences);
                     r++;
                 }
 
@@ -120,13 +120,13 @@ namespace PrilaNex.Web.Controllers
             {
                 var worksheet = excelPackage.Workbook.Worksheets.Add("Sheet1");
 
-                foreach (CellProps e in gridCells)
+                foreach (CellProps gridCell in gridCells)
                 {
-                    var cell = worksheet.Cells[dictRows[e.row], dictCols[e.col]];
-                    var cellValue = EPPlusValue(e.value);
+                    var cell = worksheet.Cells[dictRows[gridCell.row], dictCols[gridCell.col]];
+                    var cellValue = EPPlusValue(gridCell.value);
                     cell.Value = cellValue;
 
-                    string format = e.formatString ?? "";
+                    string format = gridCell.formatString ?? "";
                     if (format.StartsWith("{0:") && format.Length >= 4)
                     {
                         format = format.Substring(3, format.Length - 4);
@@ -137,11 +137,11 @@ namespace PrilaNex.Web.Controllers
                         cell.Style.Numberformat.Format = format;
                     }
 
-                    if (e.row2 != null || e.col2 != null)
+                    if (gridCell.row2 != null || gridCell.col2 != null)
                     {
-                        string r2 = e.row2 != null ? e.row2 : e.row;
-                        string c2 = e.col2 != null ? e.col2 : e.col;
-                        var range = worksheet.Cells[dictRows[e.row], dictCols[e.col], dictRows[r2], dictCols[c2]];
+                        string lastRow = gridCell.row2 != null ? gridCell.row2 : gridCell.row;
+                        string lastCol = gridCell.col2 != null ? gridCell.col2 : gridCell.col;
+                        var range = worksheet.Cells[dictRows[gridCell.row], dictCols[gridCell.col], dictRows[lastRow], dictCols[lastCol]];
                         range.Merge = true;
                         range.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
                         range.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
@@ -328,11 +328,11 @@ namespace PrilaNex.Web.Controllers
             // Check for access based on link id or activity id
             if (input.LinkId != null)
             {
-                var al = await db.GetActivityLinkWithAccessCheckAsync(
+                var link = await db.GetActivityLinkWithAccessCheckAsync(
                     userId, controller.IsInternetRequest,
                     "sk.RunActivityLink", input.LinkId.Value);
 
-                if (al == null || al.LinkedActivityId != activityId)
+                if (link == null || link.LinkedActivityId != activityId)
                 {
                     throw new ApiException(HttpStatusCode.Forbidden,
                         "Access check failed to run activity from link")
@@ -357,13 +357,13 @@ namespace PrilaNex.Web.Controllers
                 throw new ApiException(HttpStatusCode.BadRequest, "Activity Id is not valid");
             }
 
-            var input1 = activityInfo.Inputs.FirstOrDefault(i => i.Id == inputId);
-            if (input1 == null)
+            var activityInput = activityInfo.Inputs.FirstOrDefault(i => i.Id == inputId);
+            if (activityInput == null)
             {
                 throw new ApiException(HttpStatusCode.BadRequest, "Activity Id is not valid");
             }
 
-            var inputInfo = JsonConvert.DeserializeObject<ActivityInputInfo>(input1.Info);
+            var inputInfo = JsonConvert.DeserializeObject<ActivityInputInfo>(activityInput.Info);
             JObject pickerJson = ((object[])inputInfo.Pickers)[pickerIndex] as JObject;
 
             var dbPicker = pickerJson.ToObject<DbCellPickerInfo>();
@@ -560,10 +560,10 @@ namespace PrilaNex.Web.Controllers
                 dbc?.Dispose();
             }
 
-            int count1 = values.Count(v => v.Direction == -1);
-            int count2 = values.Count(v => v.Direction == 1);
-            bool hasPrev = count1 == count; // Was able to get count number of less than value
-            bool hasNext = count2 == count; // Was able to get count number of greater than value
+            int prevCount = values.Count(v => v.Direction == -1);
+            int nextCount = values.Count(v => v.Direction == 1);
+            bool hasPrev = prevCount == count; // Was able to get count number of less than value
+            bool hasNext = nextCount == count; // Was able to get count number of greater than value
 
             // Remove extra value retrieved
             if (hasNext)
