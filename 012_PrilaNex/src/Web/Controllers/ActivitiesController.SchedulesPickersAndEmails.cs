@@ -364,7 +364,7 @@ namespace PrilaNex.Web.Controllers
             }
 
             var inputInfo = JsonConvert.DeserializeObject<ActivityInputInfo>(activityInput.Info);
-            JObject pickerJson = ((object[])inputInfo.Pickers)[pickerIndex] as JObject;
+            JObject pickerJson = inputInfo.Pickers[pickerIndex] as JObject;
 
             var dbPicker = pickerJson.ToObject<DbCellPickerInfo>();
 
