@@ -87,7 +87,7 @@ namespace PrilaNex.Web.Controllers
 
 			public static async Task<RunActivityHelper> Create(ControllerBase controller, PrilaNex.Database.DbContext db, Activity activity, long userId, RunActivityInfo runInfo, bool fullRun)
 			{
-				var ret = new RunActivityHelper()
+				var helper = new RunActivityHelper()
 				{
 					db = db,
 					activity = activity,
@@ -97,11 +97,11 @@ namespace PrilaNex.Web.Controllers
 					inputsList = await db.GetActivityInputsAsync(runInfo.ActivityId)
 				};
 
-				await FetchPerInputAccess(controller, db, userId, ret.inputsList);
+				await FetchPerInputAccess(controller, db, userId, helper.inputsList);
 				// The stored position is the input's index in definition order; ChangedInputIndex
 				// is compared against it.
-				ret.inputs = ret.inputsList.Select((input, index) => (Input: input, Index: index)).ToDictionary(i => i.Input.Id, i => i);
-				return ret;
+				helper.inputs = helper.inputsList.Select((input, index) => (Input: input, Index: index)).ToDictionary(i => i.Input.Id, i => i);
+				return helper;
 			}
 
 			public async Task EnforcePerInputRights(ControllerBase controller)
@@ -171,9 +171,9 @@ namespace PrilaNex.Web.Controllers
 						// position.
 						if (input.ArrayIndex <= 0)
 						{
-							var ip = inputs[input.ActivityParameterId];
-							var param = ip.Input;
-							int index = ip.Index;
+							var indexedInput = inputs[input.ActivityParameterId];
+							var param = indexedInput.Input;
+							int index = indexedInput.Index;
 							// Inputs are expected in definition order, so the first input past the
 							// changed index ends the loop; later inputs keep the values from the
 							// result. A null ChangedInputIndex makes this comparison false.
