@@ -89,7 +89,7 @@ namespace PrilaNex.Web.Controllers
 
                 ActivityOutputInfo outputInfo = null;
                 List<ActivityRunOutput> outputValues = null;
-                int outputRowsCount = -1;
+                int outputPosition = -1;
 
                 if (!string.IsNullOrEmpty(outputName))
                 {
@@ -101,10 +101,9 @@ namespace PrilaNex.Web.Controllers
 
                     outputInfo = outputsMap[outputParId];
                     outputValues = run.Outputs.Where(o => o.ActivityParameterId == outputParId).ToList();
-                    // outputRowsCount is not a row count: it is the position of this output among
-                    // the run's output parameter ids sorted ascending, and it selects the matching
-                    // entry in linkRunInfo.OutputTransforms.
-                    outputRowsCount = outputsIndex[outputParId];
+                    // The position of this output among the run's output parameter ids sorted
+                    // ascending selects the matching entry in linkRunInfo.OutputTransforms.
+                    outputPosition = outputsIndex[outputParId];
 
                     // The output's range type and per-column cell usages must match the input
                     // exactly, or the values could not be placed.
@@ -152,7 +151,7 @@ namespace PrilaNex.Web.Controllers
 
                     // Each filtered row index picks one output value; ArrayIndex is renumbered
                     // from 0 so the new input has no gaps.
-                    var outputIndices = linkRunInfo.OutputTransforms[outputRowsCount].FilteredRowIndices ?? new int[] { };
+                    var outputIndices = linkRunInfo.OutputTransforms[outputPosition].FilteredRowIndices ?? new int[] { };
 
                     int j = 0;
                     foreach (var i in outputIndices)
@@ -230,7 +229,7 @@ namespace PrilaNex.Web.Controllers
                             continue;
                         }
 
-                        var outputIndices = linkRunInfo.OutputTransforms[outputRowsCount].FilteredRowIndices ?? new int[] { };
+                        var outputIndices = linkRunInfo.OutputTransforms[outputPosition].FilteredRowIndices ?? new int[] { };
 
                         var oArrayAA = JsonConvert.DeserializeObject<ActivityOutputValueAA>(outputValue.Value);
                         // Filtered row indices are relative to the data area, so HeaderRows is
