@@ -261,10 +261,8 @@ namespace PrilaNex.Web.Controllers
                 throw new ApiException(HttpStatusCode.BadRequest, "The inputs provided are disallowed by security policy");
 
             // The source run id and link id are passed on with the new run.
-            ActivityRun newRun = await QueueOrRunActivity(this, configSettings, extAppsConfig, dotNetPluginsInfo, linkedActivity, newRunInputs.ToArray(), userId,
+            return await QueueOrRunActivity(this, configSettings, extAppsConfig, dotNetPluginsInfo, linkedActivity, newRunInputs.ToArray(), userId,
                 run.Id, ActivityRunType.Normal, null, runners, runLink.Id);
-
-            return newRun;
         }
 
         public async Task<string> DownloadActivityEmail(long emailId, long runId)
@@ -287,9 +285,7 @@ namespace PrilaNex.Web.Controllers
 
             // The token is tied to the user, session and remote address; address checking depends
             // on ValidateRequestIP.
-            string token = await FilesController.GenerateAndStoreToken(db, fileId, userId, db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
-
-            return token;
+            return await FilesController.GenerateAndStoreToken(db, fileId, userId, db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
         }
     }
 }
