@@ -356,11 +356,11 @@ namespace PrilaNex.Web.Controllers
             var form = await Request.Content.ReadAsMultipartAsync(new MultipartFormDataStreamProvider(parentPath));
             try
             {
-            NameValueCollection col = form.FormData;
+            NameValueCollection formData = form.FormData;
 
             // Get modified data from Post
             var userId = GetUserId();
-            var name = col["Name"];
+            var name = formData["Name"];
             // Only the name is screened here; the uploaded file itself is passed on as is.
             if (inputValidation.DetectMaliciousInputs(new string[] { name }))
             {
@@ -368,7 +368,7 @@ namespace PrilaNex.Web.Controllers
                     "The values provided are disallowed by security policy");
             }
 
-            var allowDivergentQuery = col["AllowDivergent"];
+            var allowDivergentQuery = formData["AllowDivergent"];
             // A missing flag is rejected explicitly rather than defaulting, because callers must
             // choose whether divergent activities are allowed.
             if (string.IsNullOrEmpty(allowDivergentQuery))
@@ -380,7 +380,7 @@ namespace PrilaNex.Web.Controllers
 
             // UseMetadata is optional and defaults to false, but a value that is present must
             // still parse as a boolean.
-            var useMetadata = bool.Parse(col["UseMetadata"] ?? "false");
+            var useMetadata = bool.Parse(formData["UseMetadata"] ?? "false");
             var files = form.FileData;
             // Only the first uploaded file is published; any further files are ignored and deleted
             // with the rest.
