@@ -284,14 +284,14 @@ namespace PrilaNex.Web.Controllers
                         query.NextRunId = query.PrevRunId!.Value - 1;
                         query.PrevRunId = null;
 
-                        List<ActivityRun> runsA = await GetFilteredRuns(
+                        List<ActivityRun> earlierRuns = await GetFilteredRuns(
                             query,
                             userId,
                             result.Activity != null ? !result.Activity.SingleRun : false,
                             result.Activity != null ? result.Activity.Type == ActivityType.LinkActivity : false);
 
-                        query.ApproxRows -= runsA.Count;
-                        result.Runs.InsertRange(0, runsA);
+                        query.ApproxRows -= earlierRuns.Count;
+                        result.Runs.InsertRange(0, earlierRuns);
                         loadDrafts = true;
                     }
 
