@@ -590,11 +590,10 @@ namespace PrilaNex.Web.Controllers
                 }
                 result.outputs[info.Name] = value;
             }
-            // Log categories map as follows: 3 gives errors, 2 gives warnings and 1 gives
-            // messages. Entries in other categories are not returned.
-            result.errors = run.LogEntries.Where(e => e.Category == 3).Select(e => e.Message).ToList();
-            result.warnings = run.LogEntries.Where(e => e.Category == 2).Select(e => e.Message).ToList();
-            result.messages = run.LogEntries.Where(e => e.Category == 1).Select(e => e.Message).ToList();
+            // Entries in other categories are not returned.
+            result.errors = run.LogEntries.Where(e => e.Category == (int)StatusCategory.Error).Select(e => e.Message).ToList();
+            result.warnings = run.LogEntries.Where(e => e.Category == (int)StatusCategory.Warning).Select(e => e.Message).ToList();
+            result.messages = run.LogEntries.Where(e => e.Category == (int)StatusCategory.Info).Select(e => e.Message).ToList();
             return result;
         }
 
