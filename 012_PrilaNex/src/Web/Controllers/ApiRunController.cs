@@ -423,11 +423,11 @@ namespace PrilaNex.Web.Controllers
                                 // Column keys come from the first header row. Each row object is
                                 // reordered into an array in that column order, and a missing key
                                 // gives a null cell.
-                                var colCount = ((object[,])inputInfo.ColumnHeaderValues).GetLength(1);
+                                var colCount = inputInfo.ColumnHeaderValues.GetLength(1);
                                 var keys = new string[colCount];
                                 for (var j = 0; j < colCount; j++)
                                 {
-                                    keys[j] = ((object[,])inputInfo.ColumnHeaderValues)[0, j].ToString();
+                                    keys[j] = inputInfo.ColumnHeaderValues[0, j].ToString();
                                 }
                                 var rJArr = new JArray();
                                 // The cast assumes every element is an object, like the first one.
