@@ -392,9 +392,9 @@ namespace PrilaNex.Web.Controllers
                 {
                     try
                     {
-                        if (jarr[0] is JObject jobj1)
+                        if (jarr[0] is JObject firstObject)
                         {
-                            if (jobj1.ContainsKey("fileId") && inputInfo.CellUsages[0] == CellValueUsage.File && inputInfo.RangeType != RangeType.Table)
+                            if (firstObject.ContainsKey("fileId") && inputInfo.CellUsages[0] == CellValueUsage.File && inputInfo.RangeType != RangeType.Table)
                             {
                                 // A Single file input accepts an array only when it holds exactly
                                 // one element.
@@ -407,7 +407,7 @@ namespace PrilaNex.Web.Controllers
                                     throw new ArgumentException($"Unexpected object in {input.Name}");
                                 }
                             }
-                            else if (jobj1.ContainsKey("fileContentBase64") && inputInfo.CellUsages[0] == CellValueUsage.File && inputInfo.RangeType != RangeType.Table)
+                            else if (firstObject.ContainsKey("fileContentBase64") && inputInfo.CellUsages[0] == CellValueUsage.File && inputInfo.RangeType != RangeType.Table)
                             {
                                 if (inputInfo.RangeType == RangeType.RowList || (inputInfo.RangeType == RangeType.Single && jarr.Count == 1))
                                 {
@@ -511,15 +511,15 @@ namespace PrilaNex.Web.Controllers
                     }
                 }
 
-                var c = fileIds.Count;
+                var fileCount = fileIds.Count;
                 // Rows per file are stored only when every identifier is non-zero. If any fileId
                 // is 0, the input falls through to the single-value row below with the raw value
                 // serialized.
-                if (c > 0 && fileIds.Find(f => f.fileId == 0) == null)
+                if (fileCount > 0 && fileIds.Find(f => f.fileId == 0) == null)
                 {
                     // Each file gets its own row, with ArrayIndex matching its position in the
                     // request. For example, three files give indexes 0, 1 and 2.
-                    for (var j = 0; j < c; j++)
+                    for (var j = 0; j < fileCount; j++)
                     {
                         runInputs.Add(new ActivityRunInput()
                         {
@@ -625,21 +625,21 @@ namespace PrilaNex.Web.Controllers
             // and no new run is started.
             if (runInfo.id != null)
             {
-                var run0 = await db.GetActivityRunAsync(runInfo.id.Value, null, false);
-                if (run0 == null)
+                var polledRun = await db.GetActivityRunAsync(runInfo.id.Value, null, false);
+                if (polledRun == null)
                 {
                     throw new ApiException(HttpStatusCode.NotFound, "Not found");
                 }
                 // Viewing a run needs the view permission on its activity. Starting a run needs
                 // the separate run permission checked further down.
-                if (await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest, "sk.ViewActivity", run0.ActivityId) == null)
+                if (await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest, "sk.ViewActivity", polledRun.ActivityId) == null)
                 {
                     throw new ApiException(HttpStatusCode.Forbidden, "Access check to view activity run via API failed")
                     {
                         MessageIsInternal = true
                     };
                 }
-                return MapResult(run0);
+                return MapResult(polledRun);
             }
 
             var activity = await db.GetActivityByApiNameAsync(apiname);
@@ -710,19 +710,19 @@ namespace PrilaNex.Web.Controllers
         {
             var userId = await AuthorizeAsync(true);
 
-            var par = await db.GetActivityRunOutputAtIndexAsync(runId, outputId, index);
-            if (par == null || !par.FileId.HasValue)
+            var output = await db.GetActivityRunOutputAtIndexAsync(runId, outputId, index);
+            if (output == null || !output.FileId.HasValue)
             {
                 throw new ApiException(HttpStatusCode.NotFound, "Not found");
             }
-            if (await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest, "sk.ViewActivity", par.ActivityId) == null)
+            if (await db.GetActivityByIdWithAccessCheckAsync(userId, IsInternetRequest, "sk.ViewActivity", output.ActivityId) == null)
             {
                 throw new ApiException(HttpStatusCode.Forbidden, "Access check to download output of activity run failed")
                 {
                     MessageIsInternal = true
                 };
             }
-            var fileId = par.FileId.Value;
+            var fileId = output.FileId.Value;
             var fileIdStr = fileId.ToString(CultureInfo.InvariantCulture);
 
             var result = await FilesController.DownloadActual(Request, db, fileIdStr, extensionMapper);
@@ -753,16 +753,16 @@ namespace PrilaNex.Web.Controllers
             {
                 if (!clients.TryGetValue(app, out client))
                 {
-                    var baddr = appInfo.Url;
+                    var baseAddress = appInfo.Url;
                     // A trailing slash makes relative request paths append to the base address.
                     // Without it, the last path segment of the base would be replaced.
-                    if (!baddr.EndsWith("/"))
+                    if (!baseAddress.EndsWith("/"))
                     {
-                        baddr += "/";
+                        baseAddress += "/";
                     }
                     clients[app] = client = new HttpClient()
                     {
-                        BaseAddress = new Uri(baddr)
+                        BaseAddress = new Uri(baseAddress)
                     };
                 }
             }
@@ -794,15 +794,15 @@ namespace PrilaNex.Web.Controllers
             }
             // The token resolves to the stored path and the user and session that created it. It
             // is checked against the caller's IP when that option is on.
-            var (path, api) = await FilesController.ValidateToken(db, token, RemoteIpAddress, ts.ValidateRequestIP);
+            var (path, tokenInfo) = await FilesController.ValidateToken(db, token, RemoteIpAddress, ts.ValidateRequestIP);
 
             var request = new HttpRequestMessage()
             {
                 RequestUri = new Uri(path.ParseUrlSafeBase64(), UriKind.Relative),
                 Method = new HttpMethod("GET")
             };
-            request.Headers.TryAddWithoutValidation("x-valrorix-user-id", api.UserId.ToString("0"));
-            request.Headers.TryAddWithoutValidation("x-valrorix-session-id", api.SessionUniqueId.ToString());
+            request.Headers.TryAddWithoutValidation("x-valrorix-user-id", tokenInfo.UserId.ToString("0"));
+            request.Headers.TryAddWithoutValidation("x-valrorix-session-id", tokenInfo.SessionUniqueId.ToString());
 
             var response = await GetHttpClient(app, appInfo).SendAsync(request);
 
@@ -879,16 +879,16 @@ namespace PrilaNex.Web.Controllers
                 // disposed in this method.
                 try
                 {
-                    var path1 = await response.Content.ReadAsStringAsync();
+                    var partnerPath = await response.Content.ReadAsStringAsync();
                     // A leading slash is removed so that the redeemed path stays relative to the
                     // application's base address.
-                    if (path1.StartsWith("/"))
+                    if (partnerPath.StartsWith("/"))
                     {
-                        path1 = path1.Substring(1);
+                        partnerPath = partnerPath.Substring(1);
                     }
                     return new HttpResponseMessage(response.StatusCode)
                     {
-                        Content = new StringContent(JsonConvert.SerializeObject(await FilesController.GenerateAndStoreToken(db, path1.ToUrlSafeBase64(), db.LoggedInUserId, db.LoggedInSessionId, RemoteIpAddress, ts.ValidateRequestIP)), Encoding.UTF8, "application/json")
+                        Content = new StringContent(JsonConvert.SerializeObject(await FilesController.GenerateAndStoreToken(db, partnerPath.ToUrlSafeBase64(), db.LoggedInUserId, db.LoggedInSessionId, RemoteIpAddress, ts.ValidateRequestIP)), Encoding.UTF8, "application/json")
                     };
                 }
                 finally
@@ -902,13 +902,13 @@ namespace PrilaNex.Web.Controllers
 
         private async Task<HttpResponseMessage> SendProxyResponse(HttpResponseMessage response)
         {
-            var sendOK = true;
+            var ownsResponse = true;
             try
             {
-                var response2 = new HttpResponseMessage(response.StatusCode);
+                var proxyResponse = new HttpResponseMessage(response.StatusCode);
                 foreach (var header in response.Headers)
                 {
-                    response2.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
+                    proxyResponse.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
                 }
                 string[] contentDispositionPassThrough = null;
                 // Content headers from upstream are first added to the outgoing message's general
@@ -921,19 +921,19 @@ namespace PrilaNex.Web.Controllers
                     {
                         contentDispositionPassThrough = contentDispositionValues;
                     }
-                    response2.Headers.TryAddWithoutValidation(header.Key, contentDispositionValues);
+                    proxyResponse.Headers.TryAddWithoutValidation(header.Key, contentDispositionValues);
                 }
                 // Chunked framing from upstream must not be copied. The host sets its own transfer
                 // encoding for the pushed stream.
-                response2.Headers.Remove("transfer-encoding");
+                proxyResponse.Headers.Remove("transfer-encoding");
                 // From here on the PushStreamContent callback owns the upstream response and
                 // disposes it once the body is copied. Clearing the flag stops the finally block
                 // from disposing it before the client has read the stream.
-                sendOK = false;
-                response2.StatusCode = response.StatusCode;
+                ownsResponse = false;
+                proxyResponse.StatusCode = response.StatusCode;
                 // The body is streamed rather than buffered. The stream is closed in finally so
                 // the client sees the end of the response even if the copy fails.
-                response2.Content = new PushStreamContent(async (stream, content, context) =>
+                proxyResponse.Content = new PushStreamContent(async (stream, content, context) =>
                 {
                     try
                     {
@@ -952,15 +952,15 @@ namespace PrilaNex.Web.Controllers
                 // through the proxy keep their file name.
                 if (contentDispositionPassThrough != null)
                 {
-                    response2.Content.Headers.TryAddWithoutValidation("Content-Disposition", contentDispositionPassThrough);
+                    proxyResponse.Content.Headers.TryAddWithoutValidation("Content-Disposition", contentDispositionPassThrough);
                 }
-                return response2;
+                return proxyResponse;
             }
             finally
             {
                 // This is true only if something threw before ownership passed to the push
                 // callback. In that case nothing else will dispose the upstream response.
-                if (sendOK)
+                if (ownsResponse)
                 {
                     response.Dispose();
                 }
