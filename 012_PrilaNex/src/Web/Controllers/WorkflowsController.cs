@@ -65,15 +65,15 @@ namespace PrilaNex.Web.Controllers
             if (!await ActivitiesController.HasAccessToActivityRunAsync(this, this.db, userId, root, "sk.ViewActivity"))
                 throw new ApiException(HttpStatusCode.Forbidden, "You do not have permissions for this operation");
 
-            var runsActual = new WorkflowRunResult { ActivityRuns = runs.Item1, LogEntries = runs.Item2 };
+            var result = new WorkflowRunResult { ActivityRuns = runs.Item1, LogEntries = runs.Item2 };
             if (details)
             {
                 // A pending run is shown with the latest workflow version (null), and a finished
                 // run with the exact version it ran.
-                runsActual.Workflow = await db.GetWorkflowAsync(root.ActivityId, root.Status.IsPending() ? null : (long?)root.ActivityVersion, userId);
+                result.Workflow = await db.GetWorkflowAsync(root.ActivityId, root.Status.IsPending() ? null : (long?)root.ActivityVersion, userId);
             }
 
-            return runsActual;
+            return result;
         }
 
         private void AssignWorkflowUniqueIdToDefinition(WorkflowDefinition wfd, Guid uniqueId)
@@ -165,8 +165,8 @@ namespace PrilaNex.Web.Controllers
             {
                 if (par.FileId.HasValue)
                 {
-                    var parameterInfos = Newtonsoft.Json.JsonConvert.DeserializeObject<ActivityOutputInfo>(par.ParameterInfo);
-                    var parName = parameterInfos.Name;
+                    var parameterInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<ActivityOutputInfo>(par.ParameterInfo);
+                    var parName = parameterInfo.Name;
 
                     var (stream, visibleName, mimeType, length) = await db.DownloadFileEntryAsync(par.FileId.Value);
                     using (stream)
@@ -202,13 +202,13 @@ namespace PrilaNex.Web.Controllers
 
             // The random folder name is inside the zip name, so two downloads of the same run do
             // not collide. The token is stored against this file name.
-            var name2 = CleanName(name) + "." + folderName + ".zip";
-            var zipFile = Path.Combine(ContentRootPath, "App_Data", "temp", name2);
+            var zipFileName = CleanName(name) + "." + folderName + ".zip";
+            var zipFile = Path.Combine(ContentRootPath, "App_Data", "temp", zipFileName);
             // The zip is written beside the working folder, not inside it, so CreateFromDirectory
             // does not try to include its own output.
             ZipFile.CreateFromDirectory(folder, zipFile, CompressionLevel.Fastest, false);
 
-            var token = await FilesController.GenerateAndStoreToken(db, name2, userId, db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
+            var token = await FilesController.GenerateAndStoreToken(db, zipFileName, userId, db.LoggedInSessionId, RemoteIpAddress, authProvidersConfig.ValidateRequestIP);
             return tokenPrefix + token;
             }
             finally
