@@ -109,14 +109,14 @@ namespace PrilaNex.Web.Controllers
             dirInfo.Index.RelFileName = "index.adoc";
             dirInfo.Links = new List<DocFileInfo>();
             
-            foreach (string fnm in Directory.EnumerateFiles(dirPath, "*.adoc"))
+            foreach (string filePath in Directory.EnumerateFiles(dirPath, "*.adoc"))
             {
-                string fileName = Path.GetFileName(fnm);
+                string fileName = Path.GetFileName(filePath);
 
                 if (StringUtils.EqualsI(fileName, "index.adoc"))
                     continue;
 
-                var info = await GetAsciiDocInfoAsync(fnm);
+                var info = await GetAsciiDocInfoAsync(filePath);
 
                 if (info == null || string.IsNullOrEmpty(info.Order)) 
                     continue;
@@ -128,8 +128,7 @@ namespace PrilaNex.Web.Controllers
 
             foreach (var subdir in Directory.EnumerateDirectories(dirPath))
             {
-                string fileName = subdir;
-                string subIdxPath = Path.Combine(fileName, "index.adoc");
+                string subIdxPath = Path.Combine(subdir, "index.adoc");
                 
                 if (!File.Exists(subIdxPath))
                     continue;
@@ -137,7 +136,7 @@ namespace PrilaNex.Web.Controllers
                 var info = await GetAsciiDocInfoAsync(subIdxPath);
                 if (info == null)
                     continue;
-                info.RelFileName = Path.Combine(Path.GetFileName(fileName), "index.adoc").Replace('\\', '/');
+                info.RelFileName = Path.Combine(Path.GetFileName(subdir), "index.adoc").Replace('\\', '/');
 
                 dirInfo.Links.Add(info);
             }
@@ -149,16 +148,13 @@ namespace PrilaNex.Web.Controllers
 
         public static async Task<DocFileInfo> GetAsciiDocInfoAsync(string path)
         {
-            string line = null;
             bool first = true;
             string title = "";
             string accessRight = "";
             string order = "";
 
-            await foreach (var l in Utilities.ReadLinesAsync(path))
+            await foreach (var line in Utilities.ReadLinesAsync(path))
             {
-                line = l;
-
                 if (first)
                 {
                     if (string.IsNullOrWhiteSpace(line) || !line.StartsWith("= "))
