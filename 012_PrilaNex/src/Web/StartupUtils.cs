@@ -175,8 +175,8 @@ namespace PrilaNex.Web
                 // used only if the direct peer is itself in a range.
                 if (intermediaryAddresses.Count > 0)
                 {
-                    if (IPAddress.TryParse(remoteIP, out var remoteIP2)
-                        && intermediaryAddresses.Any(iar => iar.Contains(remoteIP2)))
+                    if (IPAddress.TryParse(remoteIP, out var peerAddress)
+                        && intermediaryAddresses.Any(iar => iar.Contains(peerAddress)))
                     {
                         for (int i = 1; i <= forwardedForHeaders.Count; i++)
                         {
