@@ -97,8 +97,7 @@ namespace PrilaNex.Web
             var response = await client.PostAsJsonAsync(url + (url.EndsWith("/") ? "" : "/") + "run", runInfo);
             if (response.IsSuccessStatusCode)
             {
-                var result = JsonConvert.DeserializeObject<InternalActivityRunResult>(await response.Content.ReadAsStringAsync());
-                return result;
+                return JsonConvert.DeserializeObject<InternalActivityRunResult>(await response.Content.ReadAsStringAsync());
             }
             throw new Exception(response.ReasonPhrase);
         }
