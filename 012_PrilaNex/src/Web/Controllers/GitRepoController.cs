@@ -92,8 +92,7 @@ namespace PrilaNex.Web.Controllers
                 if (!scopes.Contains("full") && !scopes.Contains(scope))
                     return null;
 
-                var user = await db.FindUserByIdAsync(userId);
-                return user;
+                return await db.FindUserByIdAsync(userId);
             }
         }
 
