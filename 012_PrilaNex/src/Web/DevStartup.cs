@@ -177,83 +177,83 @@ namespace PrilaNex.Web
             // value passed when abandoned runs are identified.
             if (string.IsNullOrEmpty(machineGuid))
                 machineGuid = "575E649E-D20E-4FF1-8B51-820DC0C2B178";
-            var m = Guid.Parse(machineGuid);
-            container.RegisterInstance(new RunnersCollection(m));
+            var serverId = Guid.Parse(machineGuid);
+            container.RegisterInstance(new RunnersCollection(serverId));
 
             var p = new ProcConfigSettings();
             // Mono leaves ElementInformation.Source empty; web.config itself is then the source.
             p.ConfigDirectoryPath = Path.GetDirectoryName(webConfig.ConnectionStrings.ElementInformation.Source ?? webConfig.FilePath);
             p.ContentRootPath = AppDomain.CurrentDomain.BaseDirectory;
             p.NamedDbConnectionsFilePath = webConfig.ConnectionStrings.ElementInformation.Source ?? webConfig.FilePath;
-            var cs = webConfig.ConnectionStrings.ConnectionStrings["PrilaNex"];
-            p.PrilaNexDbConnectionString = new DbConnectionConfig(cs.ProviderName, cs.ConnectionString);
+            var connectionSettings = webConfig.ConnectionStrings.ConnectionStrings["PrilaNex"];
+            p.PrilaNexDbConnectionString = new DbConnectionConfig(connectionSettings.ProviderName, connectionSettings.ConnectionString);
 
             DbContext.SetDefaults(int.Parse(appSettings["defaultDatabaseTimeout"] ?? "90"));
             // One connection per async scope, so a DbContext and UserManager in the same request
             // share it.
-            container.Register(() => cs.Create(true), Scoped);
+            container.Register(() => connectionSettings.Create(true), Scoped);
             container.Register(() =>
             {
                 var conn = container.GetInstance<ScopedDbConnection>();
                 var blobConfig = container.GetInstance<BlobStorageProvidersConfig>();
-                var rv = new DbContext(conn, blobConfig);
+                var dbContext = new DbContext(conn, blobConfig);
                 // The context is absent outside a request, for example during startup, and the
                 // DbContext is then returned without user info.
                 var ctx = (IOwinContext)CallContext.LogicalGetData("IOwinContext");
                 if (ctx != null)
                 {
-                    var uid = ctx.Get<long?>("PrilaNex.LoggedInUserId");
+                    var userId = ctx.Get<long?>("PrilaNex.LoggedInUserId");
                     var sessionId = ctx.Get<Guid?>("PrilaNex.LoggedInSessionId");
                     // This relies on the session id being set whenever the user id is, as the
                     // bearer handler below sets both together.
-                    if (uid.HasValue)
-                        rv.SetLoggedInUserInfo(uid.Value, sessionId.Value);
+                    if (userId.HasValue)
+                        dbContext.SetLoggedInUserInfo(userId.Value, sessionId.Value);
                 }
-                return rv;
+                return dbContext;
             }, Scoped);
 
-            var csf = new ClientFeaturesConfig
+            var clientFeatures = new ClientFeaturesConfig
             {
                 DisableInputDownload = bool.Parse(appSettings["DisableInputDownload"] ?? "false")
             };
 
-            var git = new GitHostingConfig
+            var gitHosting = new GitHostingConfig
             {
                 GitHttpBackendPath = appSettings["GitHttpBackendPath"],
                 GitReposDirectory = appSettings["GitReposDirectory"],
             };
-            git.SetupDefaults(AppDomain.CurrentDomain.BaseDirectory);
+            gitHosting.SetupDefaults(AppDomain.CurrentDomain.BaseDirectory);
 
-            var ad = webConfig.GetConfigPath("activeDirectories");
+            var activeDirectoriesPath = webConfig.GetConfigPath("activeDirectories");
             var saml2 = webConfig.GetConfigPath("saml2");
             var oauth2 = webConfig.GetConfigPath("oauth2");
-            var ses = webConfig.GetConfigPath("httpSessions");
+            var httpSessionsPath = webConfig.GetConfigPath("httpSessions");
             // Each section's file is null when the section is not present in web.config.
-            var af = StartupUtils.ParseAuthProvidersConfig(appSettings, ad, saml2, oauth2, ses);
+            var authProviders = StartupUtils.ParseAuthProvidersConfig(appSettings, activeDirectoriesPath, saml2, oauth2, httpSessionsPath);
 
-            var ai = new DbConnectionsConfig(webConfig.ConnectionStrings.ElementInformation.Source ?? webConfig.FilePath);
+            var dbConnections = new DbConnectionsConfig(webConfig.ConnectionStrings.ElementInformation.Source ?? webConfig.FilePath);
             var allowInsecureHttp = bool.Parse(appSettings["AllowInsecureHttp"] ?? "true");
             // The setting is parsed as a double and then truncated, so "1.9" becomes 1.
             var passwordExpiry = (int)double.Parse(appSettings["PasswordExpiry"] ?? "0");
 
             StaticFolder.LoadFoldersFromConfig(webConfig.GetConfigPath("staticFolders"));
 
-            var iv = new InputValidationConfig();
-            iv.SetMaliciousInputRegex(appSettings["MaliciousInputRegex"]);
+            var inputValidation = new InputValidationConfig();
+            inputValidation.SetMaliciousInputRegex(appSettings["MaliciousInputRegex"]);
 
-            var fnv = new FileNameValidationConfig();
-            fnv.ValidateFileExtensions = bool.Parse(appSettings["ValidateFileExtensions"] ?? "true");
-            fnv.SetAllowedFileNameRegex(appSettings["AllowedFileNameRegex"]);
+            var fileNameValidation = new FileNameValidationConfig();
+            fileNameValidation.ValidateFileExtensions = bool.Parse(appSettings["ValidateFileExtensions"] ?? "true");
+            fileNameValidation.SetAllowedFileNameRegex(appSettings["AllowedFileNameRegex"]);
 
-            var uv = new UserValidationConfig();
-            uv.SetAllowedLocalUserNameRegex(appSettings["AllowedLocalUserNameRegex"]);
-            uv.SetAllowedADUserNameRegex(appSettings["AllowedADUserNameRegex"]);
-            uv.SetAllowedNameRegex(appSettings["AllowedNameRegex"]);
-            uv.SetAllowedEmailRegex(appSettings["AllowedEmailRegex"]);
-            uv.PreviousPasswords = (int)double.Parse(appSettings["PreviousPasswords"] ?? "3");
+            var userValidation = new UserValidationConfig();
+            userValidation.SetAllowedLocalUserNameRegex(appSettings["AllowedLocalUserNameRegex"]);
+            userValidation.SetAllowedADUserNameRegex(appSettings["AllowedADUserNameRegex"]);
+            userValidation.SetAllowedNameRegex(appSettings["AllowedNameRegex"]);
+            userValidation.SetAllowedEmailRegex(appSettings["AllowedEmailRegex"]);
+            userValidation.PreviousPasswords = (int)double.Parse(appSettings["PreviousPasswords"] ?? "3");
 
-            var fd = new FileDownloadValidationConfig();
-            fd.SetDownloadTokenTimeout(double.Parse(appSettings["DownloadTokenTimeout"] ?? "5"));
+            var fileDownloadValidation = new FileDownloadValidationConfig();
+            fileDownloadValidation.SetDownloadTokenTimeout(double.Parse(appSettings["DownloadTokenTimeout"] ?? "5"));
 
             p.ActiveDirectoriesFilePath = webConfig.GetConfigPath("activeDirectories");
             p.HttpSessionsFilePath = webConfig.GetConfigPath("httpSessions");
@@ -280,33 +280,33 @@ namespace PrilaNex.Web
 
             var fileStorageConnections = new FileStorageConnections(ftpConns, s3, azure, Logger.LogException);
 
-            var ec = new EmailConnectionsConfig(webConfig.GetConfigPath("emailConnections"), (s) => Logger.LogMessage(LogSeverity.Warning, s));
-            var se = Path.Combine(p.ConfigDirectoryPath, "smtp.config");
-            var th = ConfigHelpers.ReadTrustedHosts(p.ConfigDirectoryPath);
-            var smtp = new SendEmailConfig(se, th, webConfig);
+            var emailConnections = new EmailConnectionsConfig(webConfig.GetConfigPath("emailConnections"), (s) => Logger.LogMessage(LogSeverity.Warning, s));
+            var smtpConfigPath = Path.Combine(p.ConfigDirectoryPath, "smtp.config");
+            var trustedHosts = ConfigHelpers.ReadTrustedHosts(p.ConfigDirectoryPath);
+            var smtp = new SendEmailConfig(smtpConfigPath, trustedHosts, webConfig);
 
-            var ext = new ExtAppsConfig(webConfig.GetConfigPath("extApps"), (s) => Logger.LogMessage(LogSeverity.Warning, s));
-            ext.ApiPort = int.Parse(appSettings["ExtAppsApiPort"] ?? "57664");
+            var extApps = new ExtAppsConfig(webConfig.GetConfigPath("extApps"), (s) => Logger.LogMessage(LogSeverity.Warning, s));
+            extApps.ApiPort = int.Parse(appSettings["ExtAppsApiPort"] ?? "57664");
 
-            var ce = new ConnectedEnvironmentsConfig(Path.Combine(p.ConfigDirectoryPath, "environments.config"), (s) => Logger.LogMessage(LogSeverity.Warning, s));
+            var connectedEnvironments = new ConnectedEnvironmentsConfig(Path.Combine(p.ConfigDirectoryPath, "environments.config"), (s) => Logger.LogMessage(LogSeverity.Warning, s));
 
             container.Register<IContentTypeProvider>(() => new FileExtensionContentTypeProvider(), Singleton);
 
             container.RegisterInstance(fileStorageConnections);
             container.RegisterInstance(p);
             container.RegisterInstance(p.BlobStorageProvidersConfig);
-            container.RegisterInstance(af);
-            container.RegisterInstance(ai);
-            container.RegisterInstance(csf);
-            container.RegisterInstance(git);
-            container.RegisterInstance(iv);
-            container.RegisterInstance(fnv);
-            container.RegisterInstance(uv);
-            container.RegisterInstance(ec);
+            container.RegisterInstance(authProviders);
+            container.RegisterInstance(dbConnections);
+            container.RegisterInstance(clientFeatures);
+            container.RegisterInstance(gitHosting);
+            container.RegisterInstance(inputValidation);
+            container.RegisterInstance(fileNameValidation);
+            container.RegisterInstance(userValidation);
+            container.RegisterInstance(emailConnections);
             container.RegisterInstance(smtp);
             container.Register<EmailService>();
-            container.RegisterInstance(ext);
-            container.RegisterInstance(ce);
+            container.RegisterInstance(extApps);
+            container.RegisterInstance(connectedEnvironments);
 
             // Plugins are loaded after all core registrations so they can see them in the
             // container.
@@ -322,12 +322,12 @@ namespace PrilaNex.Web
 
             // Authentication is wired before the static file and Web API middleware, so bearer
             // tokens are read before those handlers run.
-            ConfigureAuth(appBuilder, container, af.TokenValidityMins, af.LockoutPeriodMins, allowInsecureHttp, passwordExpiry, uv, iv);
+            ConfigureAuth(appBuilder, container, authProviders.TokenValidityMins, authProviders.LockoutPeriodMins, allowInsecureHttp, passwordExpiry, userValidation, inputValidation);
 
             // The version check and the abandoned-run scan happen after the container is filled
             // but before any request is handled.
             StartupUtils.CheckVersion(ModuleInitMode.ApplicationStartup, p, pl, environment);
-            StartupUtils.IdentifyAbandonedRuns(p, m);
+            StartupUtils.IdentifyAbandonedRuns(p, serverId);
 
             appBuilder.UseStaticFiles();
 
@@ -472,14 +472,14 @@ namespace PrilaNex.Web
             var jwtHelper = new JwtHelper("PrilaNex", "Web", "JWT_SIGNING_KEY_PLACEHOLDER");
             container.RegisterInstance(jwtHelper);
 
-            var sk = new OAuthAuthorizationServerOptions
+            var oauthOptions = new OAuthAuthorizationServerOptions
             {
                 AuthenticationType = "skOAuth2",
                 TokenEndpointPath = new PathString("/api/Token"),
                 AccessTokenExpireTimeSpan = TimeSpan.FromMinutes(tokenSpan),
                 AllowInsecureHttp = allowInsecureHttp
             };
-            container.RegisterInstance(sk);
+            container.RegisterInstance(oauthOptions);
             var provider = appBuilder.GetDataProtectionProvider();
             // When the host supplies no data protection provider, DPAPI is used, and tokens are
             // then tied to this machine.
@@ -487,18 +487,18 @@ namespace PrilaNex.Web
                 provider = new Microsoft.Owin.Security.DataProtection.DpapiDataProtectionProvider("TordeLia");
             container.Register(() =>
             {
-                var rv = new UserManager(new UserStore(container.GetInstance<DbContext>(), lockoutTime), container.GetInstance<AuthProvidersConfig>(), passwordExpiry);
-                var pt = new DataProtectorTokenProvider<User, long>(provider.Create("TordeLia"));
+                var userManager = new UserManager(new UserStore(container.GetInstance<DbContext>(), lockoutTime), container.GetInstance<AuthProvidersConfig>(), passwordExpiry);
+                var tokenProvider = new DataProtectorTokenProvider<User, long>(provider.Create("TordeLia"));
                 // Password reset and confirmation tokens from this provider expire after one hour.
-                pt.TokenLifespan = TimeSpan.FromHours(1);
-                rv.UserTokenProvider = pt;
-                rv.EmailService = container.GetInstance<EmailService>();
-                return rv;
+                tokenProvider.TokenLifespan = TimeSpan.FromHours(1);
+                userManager.UserTokenProvider = tokenProvider;
+                userManager.EmailService = container.GetInstance<EmailService>();
+                return userManager;
             }, Scoped);
-            var sp = new AppOAuthAuthorizationServerProvider(() => container.GetInstance<DbContext>(), userValidation, container.GetInstance<AuthProvidersConfig>(), container.GetInstance<ClientFeaturesConfig>(), inputValidation, () => container.GetInstance<UserManager>(), lockoutTime);
-            sk.Provider = sp;
+            var serverProvider = new AppOAuthAuthorizationServerProvider(() => container.GetInstance<DbContext>(), userValidation, container.GetInstance<AuthProvidersConfig>(), container.GetInstance<ClientFeaturesConfig>(), inputValidation, () => container.GetInstance<UserManager>(), lockoutTime);
+            oauthOptions.Provider = serverProvider;
             appBuilder.SetDefaultSignInAsAuthenticationType("skOAuth2");
-            appBuilder.UseOAuthAuthorizationServer(sk);
+            appBuilder.UseOAuthAuthorizationServer(oauthOptions);
 
             var bearer = new OAuthBearerAuthenticationProvider
             {
