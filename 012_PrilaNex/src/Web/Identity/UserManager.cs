@@ -232,16 +232,16 @@ namespace PrilaNex.Web.Identity
             var srcName = user.Source == UserSource.ActiveDirectory ? "AD" : user.SourceName;
             if (!string.IsNullOrEmpty(srcName))
             {
-                var s = authSources.FirstOrDefault(a => StringUtils.EqualsI(a.SourceName, srcName));
-                if (s == null)
+                var authSource = authSources.FirstOrDefault(a => StringUtils.EqualsI(a.SourceName, srcName));
+                if (authSource == null)
                 {
-                    var u = await (Store as UserStore).GetUserAuthSourceByNameAndSourceAsync(srcName, srcUserName).ConfigureAwait(false);
-                    if (u != null)
+                    var existingLink = await (Store as UserStore).GetUserAuthSourceByNameAndSourceAsync(srcName, srcUserName).ConfigureAwait(false);
+                    if (existingLink != null)
                     {
                         return IdentityResult.Failed(new[] { $"The {srcName} username {srcUserName} is already linked to a different user. Please contact your administrator" });
                     }
                 }
-                else if (!StringUtils.EqualsI(s.UserName, srcUserName))
+                else if (!StringUtils.EqualsI(authSource.UserName, srcUserName))
                 {
                     return IdentityResult.Failed(new[] { $"This user is already linked to a different {srcName} username. Please contact your administrator" });
                 }
@@ -267,9 +267,9 @@ namespace PrilaNex.Web.Identity
             if (user.Source != UserSource.Local)
             {
                 //check if the users auth sources list has a duplicate with the username
-                var r = await ValidateAuthSourceUserNameAsync(user).ConfigureAwait(false);
-                if (r != null)
-                    return r;
+                var validation = await ValidateAuthSourceUserNameAsync(user).ConfigureAwait(false);
+                if (validation != null)
+                    return validation;
             }
 
             //Check if the username is modified
@@ -277,9 +277,9 @@ namespace PrilaNex.Web.Identity
             {
                 if (!StringUtils.EqualsI(existingUser.UserName, user.UserName))
                 {
-                    var r = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
-                    if (r != null)
-                        return r;
+                    var validation = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
+                    if (validation != null)
+                        return validation;
                 }
             }
             else if (user.Source == UserSource.AuthSource)
@@ -288,9 +288,9 @@ namespace PrilaNex.Web.Identity
                 if (!StringUtils.EqualsI(existingUser.UserName, user.UserName))
                 {
                     //validate (local) as new username
-                    var r = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
-                    if (r != null)
-                        return r;
+                    var validation = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
+                    if (validation != null)
+                        return validation;
                 }
             }
             else if (user.Source == UserSource.ActiveDirectory)
@@ -322,33 +322,33 @@ namespace PrilaNex.Web.Identity
                         if (StringUtils.EqualsI(existingUser.UserName, srcUserName))
                         {
                             //external username was same as current username, now it has been changed
-                            var r = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
-                            if (r != null)
-                                return r;
+                            var validation = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
+                            if (validation != null)
+                                return validation;
                         }
                         else
                         {
                             var local = await (Store as UserStore).GetUserByUserNameAsync(srcUserName).ConfigureAwait(false);
                             if (local != null)
                                 return IdentityResult.Failed(new[] { "This username is already taken. Please contact your administrator" });
-                            var r = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
-                            if (r != null)
-                                return r;
+                            var validation = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
+                            if (validation != null)
+                                return validation;
                         }
                     }
                 }
             }
             else if (existingUser.Source == UserSource.ActiveDirectory && user.Source == UserSource.Local)
             {
-                var sourceNames = await (Store as UserStore).FindUserAuthSourcesById(user.Id).ConfigureAwait(false);
-                var s = sourceNames.FirstOrDefault(a => StringUtils.EqualsI(a.SourceName, "AD"));
+                var authSources = await (Store as UserStore).FindUserAuthSourcesById(user.Id).ConfigureAwait(false);
+                var adSource = authSources.FirstOrDefault(a => StringUtils.EqualsI(a.SourceName, "AD"));
                 // Going from AD to Local, keeping the old name or taking the linked AD username
                 // needs no check, since both already belong to this user.
-                if (!StringUtils.EqualsI(existingUser.UserName, user.UserName) && (s == null || !StringUtils.EqualsI(user.UserName, s.UserName)))
+                if (!StringUtils.EqualsI(existingUser.UserName, user.UserName) && (adSource == null || !StringUtils.EqualsI(user.UserName, adSource.UserName)))
                 {
-                    var r = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
-                    if (r != null)
-                        return r;
+                    var validation = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
+                    if (validation != null)
+                        return validation;
                 }
             }
             else if (existingUser.Source == UserSource.AuthSource && user.Source == UserSource.Local)
@@ -357,9 +357,9 @@ namespace PrilaNex.Web.Identity
                 if (!StringUtils.EqualsI(existingUser.UserName, user.UserName))
                 {
                     //validate (local) as new username
-                    var r = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
-                    if (r != null)
-                        return r;
+                    var validation = await ValidateNewLocalUserNameAsync(user.UserName).ConfigureAwait(false);
+                    if (validation != null)
+                        return validation;
                 }
             }
 
