@@ -512,10 +512,10 @@ namespace PrilaNex.Web.Identity
 		{
 			try
 			{
-				var t = options.AccessTokenFormat.Unprotect(token);
+				var ticket = options.AccessTokenFormat.Unprotect(token);
 				// An unreadable token, a token whose expiry is unset, or an expired token all
 				// yield false.
-				return (t.Properties.ExpiresUtc > DateTime.UtcNow);
+				return (ticket.Properties.ExpiresUtc > DateTime.UtcNow);
 			}
 			catch
 			{
