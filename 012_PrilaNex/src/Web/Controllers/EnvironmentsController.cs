@@ -71,14 +71,14 @@ namespace PrilaNex.Web.Controllers
             if (!connEnvsConfig.ConnectedEnvironments.TryGetValue(envKey, out env))
                 throw new ApiException(HttpStatusCode.BadRequest, "Invalid environment " + envKey);
 
-            var us = await db.GetUserSettingsByKeyAsync(userId, "Temp.EnvAuthTokens", envKey);
-            if (us == null)
+            var envAuthSetting = await db.GetUserSettingsByKeyAsync(userId, "Temp.EnvAuthTokens", envKey);
+            if (envAuthSetting == null)
             {
                 Log(LogSeverity.Warn, null, "CompleteLoging called without a previous PrepareForLogin call");
                 throw new ApiException(HttpStatusCode.BadRequest, "Invalid request");
             }
 
-            var loginState = JsonConvert.DeserializeObject<UsersController.CrossEnvLogin>(us.Value);
+            var loginState = JsonConvert.DeserializeObject<UsersController.CrossEnvLogin>(envAuthSetting.Value);
 
             var (client, request) = GetHttpClient(envKey, env, "api/users/crossenv/completelogin", "POST", null, "application/json");
             request.Content = new StringContent(JsonConvert.SerializeObject(loginState), Encoding.UTF8, "application/json");
@@ -130,20 +130,20 @@ namespace PrilaNex.Web.Controllers
 
             StrongBox<ClientLoginToken> loginTokenRef = new StrongBox<ClientLoginToken>();
 
-            string retStr = await (await MakeEnvRequestAsync(userId, envKey, $"api/sso/refresh/{protocol}/{key}", "POST", loginTokenRef, "application/json")).Content.ReadAsStringAsync();
+            string responseText = await (await MakeEnvRequestAsync(userId, envKey, $"api/sso/refresh/{protocol}/{key}", "POST", loginTokenRef, "application/json")).Content.ReadAsStringAsync();
 
-            var ret = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(retStr, Encoding.UTF8, "application/json") };
+            var response = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(responseText, Encoding.UTF8, "application/json") };
 
             try
             {
                 // The remote reply is expected to be a bare number; any other body is passed
                 // through unchanged and the stored token is left untouched.
-                double ssoExpiry = JsonConvert.DeserializeObject<double>(retStr);
+                double ssoExpiry = JsonConvert.DeserializeObject<double>(responseText);
                 loginTokenRef.Value.ssoExpiry = ssoExpiry;
             }
             catch
             {
-                return ret;
+                return response;
             }
             // An SSO expiry of zero or less means the remote session has ended, so the stored
             // token is removed instead of saved.
@@ -156,7 +156,7 @@ namespace PrilaNex.Web.Controllers
                 await db.DeleteUserSettingByKeyAsync(userId, "Temp.EnvAuthTokens", envKey);
             }
 
-            return ret;
+            return response;
         }
 
         [Route("logout/{envKey}")]
@@ -164,7 +164,7 @@ namespace PrilaNex.Web.Controllers
         public async Task Logout(string envKey)
         {
             long userId = GetUserId();
-            var ret = await MakeEnvRequestAsync(userId, envKey, "api/logout", "POST", null, "application/json");
+            await MakeEnvRequestAsync(userId, envKey, "api/logout", "POST", null, "application/json");
             // Runs only when the remote logout succeeded, because MakeEnvRequestAsync throws on a
             // failure status and the local token is then kept.
             await db.DeleteUserSettingByKeyAsync(userId, "Temp.EnvAuthTokens", envKey);
@@ -330,11 +330,11 @@ namespace PrilaNex.Web.Controllers
             if (!connEnvsConfig.ConnectedEnvironments.TryGetValue(envKey, out env))
                 throw new ApiException(HttpStatusCode.BadRequest, "Invalid environment " + envKey);
 
-            var us = await db.GetUserSettingsByKeyAsync(userId, "Temp.EnvAuthTokens", envKey);
-            if (us == null)
+            var envAuthSetting = await db.GetUserSettingsByKeyAsync(userId, "Temp.EnvAuthTokens", envKey);
+            if (envAuthSetting == null)
                 throw new ApiException(HttpStatusCode.BadRequest, "No active session");
 
-            var loginToken = JsonConvert.DeserializeObject<ClientLoginToken>(us.Value);
+            var loginToken = JsonConvert.DeserializeObject<ClientLoginToken>(envAuthSetting.Value);
             if (loginTokenRef != null)
                 loginTokenRef.Value = loginToken;
 
