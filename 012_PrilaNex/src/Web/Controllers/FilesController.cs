@@ -207,8 +207,8 @@ namespace PrilaNex.Web.Controllers
 
                 string tempFilePath = System.IO.Path.Combine(path, Guid.NewGuid().ToString("N"));
 
-                using (var s = new FileStream(tempFilePath, FileMode.CreateNew))
-                    await stream.CopyToAsync(s);
+                using (var tempFile = new FileStream(tempFilePath, FileMode.CreateNew))
+                    await stream.CopyToAsync(tempFile);
 
                 stream.Dispose();
                 stream = new FileStream(tempFilePath, FileMode.Open, writable ? FileAccess.ReadWrite : FileAccess.Read, FileShare.None, 4096, FileOptions.DeleteOnClose);
@@ -449,11 +449,11 @@ namespace PrilaNex.Web.Controllers
 
                     using (var stream = file.OpenReadStream())
                     {
-                        var e = db.UploadFileEntry(filePath, stream, DateTime.UtcNow.ToOADate());
+                        var entry = db.UploadFileEntry(filePath, stream, DateTime.UtcNow.ToOADate());
                         // Content is cleared so the serialized result does not carry the file
                         // bytes.
-                        e.Content = null;
-                        results.Add(e);
+                        entry.Content = null;
+                        results.Add(entry);
                     }
                 }
 
