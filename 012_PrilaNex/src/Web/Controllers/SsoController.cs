@@ -97,14 +97,14 @@ namespace PrilaNex.Web.Controllers
         [Route("api/sso/oidc/{key}")]
         public async Task<HttpResponseMessage> OidcReturn(string key, string code = null, string state = null)
         {
-            var s = await TakeStateAsync("oidc", key, state);
+            var storedState = await TakeStateAsync("oidc", key, state);
             IAuthResponse response = null;
-            if (s != null && !string.IsNullOrEmpty(code) && authProvidersConfig.OAuth2.TryGetValue(key, out var info))
+            if (storedState != null && !string.IsNullOrEmpty(code) && authProvidersConfig.OAuth2.TryGetValue(key, out var info))
             {
-                var values = await info.RequestTokenAsync(new Dictionary<string, string> { ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = s.ReturnUrl }, Logger.LogException);
+                var values = await info.RequestTokenAsync(new Dictionary<string, string> { ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = storedState.ReturnUrl }, Logger.LogException);
                 response = values == null ? null : new OidcTokenResponse(info, values);
             }
-            return await CompleteAsync(s, response);
+            return await CompleteAsync(storedState, response);
         }
 
         /// <summary>A SAML2 provider's return: the Response and the relay state posted by the browser.</summary>
@@ -114,9 +114,9 @@ namespace PrilaNex.Web.Controllers
         public async Task<HttpResponseMessage> Saml2Return(string key)
         {
             var form = await Request.Content.ReadAsFormDataAsync();
-            var s = await TakeStateAsync("saml2", key, form["RelayState"]);
-            var response = s != null && authProvidersConfig.Saml2.TryGetValue(key, out var info) ? new Saml2Response(info, form["SAMLResponse"]) : null;
-            return await CompleteAsync(s, response);
+            var storedState = await TakeStateAsync("saml2", key, form["RelayState"]);
+            var response = storedState != null && authProvidersConfig.Saml2.TryGetValue(key, out var info) ? new Saml2Response(info, form["SAMLResponse"]) : null;
+            return await CompleteAsync(storedState, response);
         }
 
         /// <summary>
