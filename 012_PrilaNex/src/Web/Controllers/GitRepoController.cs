@@ -61,23 +61,23 @@ namespace PrilaNex.Web.Controllers
                         StringUtils.SplitByLast(
                                 Encoding.UTF8.GetString(Convert.FromBase64String(authHeader.Parameter)), 
                                 ':', 
-                                out string first,
-                                out string second) && 
-                        StringUtils.EqualsI(first, "OAUTH_USER"))
+                                out string basicUserName,
+                                out string basicPassword) && 
+                        StringUtils.EqualsI(basicUserName, "OAUTH_USER"))
                     {
-                        var lt = await db.VerifyLoginTokenAsync(second);
+                        var loginToken = await db.VerifyLoginTokenAsync(basicPassword);
 
-                        if (lt != null && AppOAuthAuthorizationServerProvider.ExtractAndValidateToken(authServerOptions, lt.Token))
+                        if (loginToken != null && AppOAuthAuthorizationServerProvider.ExtractAndValidateToken(authServerOptions, loginToken.Token))
                         {
                             // The token's scope limits it here as on the bearer path below.
-                            string tokenScope = string.IsNullOrEmpty(lt.Scope) ? "full" : lt.Scope;
+                            string tokenScope = string.IsNullOrEmpty(loginToken.Scope) ? "full" : loginToken.Scope;
                             string[] tokenScopes = tokenScope.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             if (!tokenScopes.Contains("full") && !tokenScopes.Contains(scope))
                                 return null;
-                            userId = lt.UserId;
+                            userId = loginToken.UserId;
                             var user = await db.FindUserByIdAsync(userId);
-                            SetNonTokenUser(this, new NonTokenUser(lt.UserId, user.UserName, lt.Token, tokenScope));
-                            db.SetLoggedInUserInfo(userId, lt.UniqueId);
+                            SetNonTokenUser(this, new NonTokenUser(loginToken.UserId, user.UserName, loginToken.Token, tokenScope));
+                            db.SetLoggedInUserInfo(userId, loginToken.UniqueId);
                             return user;
                         }
                     }
@@ -316,8 +316,8 @@ namespace PrilaNex.Web.Controllers
                 if (headers.TryGetValue("Status", out var statusLine))
                 {
                     string[] parts = statusLine.Split(' ');
-                    if(parts.Length > 0 && int.TryParse(parts[0], out int s))
-                        status = s;
+                    if(parts.Length > 0 && int.TryParse(parts[0], out int parsedStatus))
+                        status = parsedStatus;
                 }
 
                 var resp = new HttpResponseMessage((HttpStatusCode)status);
