@@ -191,7 +191,7 @@ namespace PrilaNex.Integration
                         // An empty or null date string is serialized unchanged instead of being
                         // parsed.
                         if (usage == CellValueUsage.DateTime && string.IsNullOrEmpty((string)input) == false)
-                            input = ((DateTime)XmlConvert.ToDateTime((string)input, XmlDateTimeSerializationMode.Unspecified)).ToOADate();
+                            input = XmlConvert.ToDateTime((string)input, XmlDateTimeSerializationMode.Unspecified).ToOADate();
                         arInput.Value = JsonConvert.SerializeObject(input);
                     }
                     activityRunInputs.Add(arInput);
@@ -281,14 +281,14 @@ namespace PrilaNex.Integration
                         {
                             string name = (string)info.ColumnHeaderValues[0, c];
                             object rawValue = ao_[name].ToObject<object>();
-                            ((object[,])rawDequeuedValue.Raw)[displayIndex, c] = rawValue;
+                            rawDequeuedValue.Raw[displayIndex, c] = rawValue;
 
                             var usage = info.CellUsages[c];
                             if (usage == CellValueUsage.Id)
                             {
                                 long? fileId = (long?)rawValue;
                                 var fileName = (fileId != null) ? getFileName(fileId.Value) : null;
-                                (rawDequeuedValue.Raw as object[,])[displayIndex, c] = rawDequeuedValue.Display[displayIndex, c] = fileName;
+                                rawDequeuedValue.Raw[displayIndex, c] = rawDequeuedValue.Display[displayIndex, c] = fileName;
                                 // A null file id still takes up a fileCol slot, but no file row is
                                 // added for it. That leaves gaps in ArrayIndex, which the later
                                 // sort does not close.
@@ -320,7 +320,7 @@ namespace PrilaNex.Integration
                                     // The date cell is stored as an OLE Automation double in Raw,
                                     // but display formatting uses the parsed DateTime.
                                     rawValue = XmlConvert.ToDateTime((string)rawValue, XmlDateTimeSerializationMode.Unspecified);
-                                    (rawDequeuedValue.Raw as object[,])[displayIndex, c] = ((DateTime)rawValue).ToOADate();
+                                    rawDequeuedValue.Raw[displayIndex, c] = ((DateTime)rawValue).ToOADate();
                                 }
                                 // One formatter per column is built lazily from the type of the
                                 // first non-null value in that column. Later rows in the same
@@ -372,12 +372,12 @@ namespace PrilaNex.Integration
                     }
                     else
                     {
-                        (rawDequeuedValue.Raw as object[,])[0, 0] = output;
+                        rawDequeuedValue.Raw[0, 0] = output;
 
                         if (usage == CellValueUsage.DateTime)
                         {
                             output = XmlConvert.ToDateTime((string)output, XmlDateTimeSerializationMode.Unspecified);
-                            (rawDequeuedValue.Raw as object[,])[0, 0] = ((DateTime)output).ToOADate();
+                            rawDequeuedValue.Raw[0, 0] = ((DateTime)output).ToOADate();
                         }
                         ProcValueFormatter formatter = new ProcValueFormatter(info.DisplayFormats[0], output.GetType());
                         rawDequeuedValue.Display[0, 0] = formatter.Format(output);
