@@ -273,14 +273,14 @@ namespace PrilaNex.Integration
                     {
                         rawDequeuedValue.Raw[0, c] = rawDequeuedValue.Display[0, c] = (string)info.ColumnHeaderValues[0, c];
                     }
-                    foreach (JObject ao_ in (JArray)output)
+                    foreach (JObject outputRow in (JArray)output)
                     {
                         ++displayIndex;
                         int fileCol = 0;
                         for (int c = 0; c < cols; c++)
                         {
                             string name = (string)info.ColumnHeaderValues[0, c];
-                            object rawValue = ao_[name].ToObject<object>();
+                            object rawValue = outputRow[name].ToObject<object>();
                             rawDequeuedValue.Raw[displayIndex, c] = rawValue;
 
                             var usage = info.CellUsages[c];
@@ -347,7 +347,7 @@ namespace PrilaNex.Integration
                     continue;
                 }
 
-                var arOutput2 = new ActivityRunOutput()
+                var singleOutput = new ActivityRunOutput()
                 {
                     ActivityId = activityId,
                     ActivityParameterId = ao.Id,
@@ -356,8 +356,8 @@ namespace PrilaNex.Integration
 
                 if (info.CellUsages[0] == CellValueUsage.Id)
                 {
-                    arOutput2.FileId = (long?)output;
-                    if (arOutput2.FileId != null) arOutput2.FileName = getFileName(arOutput2.FileId.Value);
+                    singleOutput.FileId = (long?)output;
+                    if (singleOutput.FileId != null) singleOutput.FileName = getFileName(singleOutput.FileId.Value);
                 }
                 else
                 {
@@ -382,10 +382,10 @@ namespace PrilaNex.Integration
                         ProcValueFormatter formatter = new ProcValueFormatter(info.DisplayFormats[0], output.GetType());
                         rawDequeuedValue.Display[0, 0] = formatter.Format(output);
                     }
-                    arOutput2.Value = JsonConvert.SerializeObject(rawDequeuedValue);
+                    singleOutput.Value = JsonConvert.SerializeObject(rawDequeuedValue);
                 }
 
-                activityRunOutputs.Add(arOutput2);
+                activityRunOutputs.Add(singleOutput);
             }
 
             return activityRunOutputs;
@@ -457,12 +457,12 @@ namespace PrilaNex.Integration
 
             // Remove any activities in target set that have other connections coming
             // into them that are not autostart or whose source is not complete.
-            foreach (var tg in wfInfo.Item4.Where(c => targetSet.Contains(c.TargetActivity)).ToLookup(c => c.TargetActivity))
+            foreach (var targetConnections in wfInfo.Item4.Where(c => targetSet.Contains(c.TargetActivity)).ToLookup(c => c.TargetActivity))
             {
                 // A target waits until every incoming connection is auto-start and its source has
                 // completed. A connection from the workflow itself counts as satisfied.
-                if (tg.Any(c => !c.AutoStart || (complRunsMap.ContainsKey(c.SourceActivity) == false && c.SourceActivity != (workflowRun.ActivityId, 0))))
-                    targetSet.Remove(tg.Key);
+                if (targetConnections.Any(c => !c.AutoStart || (complRunsMap.ContainsKey(c.SourceActivity) == false && c.SourceActivity != (workflowRun.ActivityId, 0))))
+                    targetSet.Remove(targetConnections.Key);
             }
 
             var targetActivityIds = new HashSet<long>(targetSet.Select(c => c.Item1));
@@ -604,17 +604,17 @@ namespace PrilaNex.Integration
                 // that already has any run is not queued again.
                 complRunsMap = statusWfAndRuns.Item2.ToDictionary(r => (r.ActivityId, r.WorkflowActivityIndex ?? 0));
 
-                foreach (var ai in activityInputsAllMap)
+                foreach (var targetInputs in activityInputsAllMap)
                 {
-                    long aId = ai.Key.Item1;
-                    int index = ai.Key.Item2;
+                    long targetActivityId = targetInputs.Key.Item1;
+                    int index = targetInputs.Key.Item2;
 
-                    long revision = activitiesMap[aId].Version;
+                    long revision = activitiesMap[targetActivityId].Version;
 
-                    if (ai.Value.Contains(null) == false && complRunsMap.ContainsKey((aId, index)) == false)
+                    if (targetInputs.Value.Contains(null) == false && complRunsMap.ContainsKey((targetActivityId, index)) == false)
                     {
                         // This blocks on the async queue call while the transaction is open.
-                        var taskRes = statusDb.QueueActivityRunAsync(aId, revision, ai.Value,
+                        var taskRes = statusDb.QueueActivityRunAsync(targetActivityId, revision, targetInputs.Value,
                             workflowRun.UserId, DateTime.UtcNow.ToOADate(), workflowRun.Id,
                             ActivityRunType.WorkflowActivity, null, ActivityRunStatus.Queued, null, new ActivityRunInfo()
                             {
@@ -682,8 +682,8 @@ namespace PrilaNex.Integration
                         workflowRun.ActivityId, workflowRun.ActivityVersion).ConfigureAwait(false);
                     if (string.IsNullOrEmpty(wfInfo.Item1.Info) == false)
                     {
-                        var wfi = JsonConvert.DeserializeObject<WorkflowInfo>(wfInfo.Item1.Info);
-                        if (wfi?.CancelOnAnyFailure == true)
+                        var workflowInfo = JsonConvert.DeserializeObject<WorkflowInfo>(wfInfo.Item1.Info);
+                        if (workflowInfo?.CancelOnAnyFailure == true)
                         {
                             var deletedQueuedRuns = new List<ActivityRun>();
                             await statusDb.CancelActivityAsync(workflowRun,
