@@ -39,10 +39,8 @@ namespace PrilaNex.Integration
             var validationsMap = enqueueRequestValidations.ToLookup(v => v.input_name);
 
             var activityRunInputs = new List<ActivityRunInput>();
-            int InputsIndex = -1;
             foreach (ActivityInput ai in activityInputs)
             {
-                ++InputsIndex;
                 ActivityInputInfo info = inputInfos[ai.Name];
                 object input = jsonInputs[ai.Name];
                 var status = validationsMap[ai.Name].FirstOrDefault();
