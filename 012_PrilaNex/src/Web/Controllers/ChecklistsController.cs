@@ -244,8 +244,8 @@ namespace PrilaNex.Web.Controllers
             historyResult.Checklist = checklist;
             // The workflow activity shares the checklist's UniqueId, and its id is the key for the
             // run history.
-            var workflwoId = this.db.GetActivityIdByUniqueId(checklist.UniqueId).Id;
-            historyResult.Runs = await this.db.GetChecklistRunHistoryAsync(query, userId, workflwoId);
+            var workflowId = this.db.GetActivityIdByUniqueId(checklist.UniqueId).Id;
+            historyResult.Runs = await this.db.GetChecklistRunHistoryAsync(query, userId, workflowId);
             return historyResult;
         }
 
