@@ -364,7 +364,7 @@ namespace PrilaNex.Web.Controllers
                     else
                         inputRunsList = run.Inputs;
                     
-                    await DownLoadParameterFiles(run, inputRunsList, parentFolder, foldersTypeMap, folderStr, indexes, "Inputs");
+                    await DownloadParameterFiles(run, inputRunsList, parentFolder, foldersTypeMap, folderStr, indexes, "Inputs");
                 }
                 if (outputs)
                 {
@@ -373,13 +373,13 @@ namespace PrilaNex.Web.Controllers
                         outputRunsList = run.Outputs.Where(prm => outputparamsMap.Contains(prm.ActivityParameterId));                       
                     else
                         outputRunsList = run.Outputs;                    
-                    await DownLoadParameterFiles(run, outputRunsList, parentFolder, foldersTypeMap, folderStr, indexes, "Outputs");
+                    await DownloadParameterFiles(run, outputRunsList, parentFolder, foldersTypeMap, folderStr, indexes, "Outputs");
                 }
             }
             return true;
         }
              
-        private async Task<bool> DownLoadParameterFiles(ActivityRun run, IEnumerable<ActivityRunParameter> runParams,
+        private async Task<bool> DownloadParameterFiles(ActivityRun run, IEnumerable<ActivityRunParameter> runParams,
             string parentFolder, Dictionary<string, int> foldersTypeMap, string[] folderStr, IEnumerable<int> indexes, string paramType)
         {
             foreach (var param in runParams)
