@@ -401,9 +401,9 @@ namespace PrilaNex.AppModel
         // when missing.
         if (pickupDirectory == "{devDirectory}")
         {
-          string dev = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "emails");
-          Directory.CreateDirectory(dev);
-          pickupDirectory = dev;
+          string devDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "emails");
+          Directory.CreateDirectory(devDirectory);
+          pickupDirectory = devDirectory;
         }
 
         return (null, null, pickupDirectory);
