@@ -357,10 +357,10 @@ namespace PrilaNex.Web
             // There are two connections. Only db begins a transaction below, and status and error
             // writes go through statusDb, outside it.
             using (var connection = dbConnectionString.Create(true))
-            using (var sc = dbConnectionString.Create(true))
+            using (var statusConnection = dbConnectionString.Create(true))
             {
                 var db = new DbContext(connection, blobStorageProvidersConfig);
-                var statusDb = new DbContext(sc, blobStorageProvidersConfig);
+                var statusDb = new DbContext(statusConnection, blobStorageProvidersConfig);
 
                 using (db.BeginTransaction(false))
                 {
