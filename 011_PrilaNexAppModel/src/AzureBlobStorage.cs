@@ -58,14 +58,14 @@ namespace PrilaNex.AppModel
 
 		public static string GetRegex(string pattern)
 		{
-			string ptn = ".*";
+			string regex = ".*";
 			if (pattern.Equals("*.*"))
-				return ptn;
+				return regex;
 
 			// The following regex supports 'Glob' pattern matching.
 			// Note that it does not support other patterns like Character classes, Ranges, etc. 
 			// First convert 'Glob' to a simple Regex.
-			ptn = pattern.Replace(".", "\\.").Replace("*", ".*").Replace("?", ".?");
+			regex = pattern.Replace(".", "\\.").Replace("*", ".*").Replace("?", ".?");
 
 
 			// CASE .txt -> matches only text files, not directories. 
@@ -79,15 +79,15 @@ namespace PrilaNex.AppModel
 			{
 				if (pattern.EndsWith("*."))
 				{
-					ptn = "[^\\.]*[\\.]?"; // means any text excluding '.' which can be followed by a '.' OR
+					regex = "[^\\.]*[\\.]?"; // means any text excluding '.' which can be followed by a '.' OR
 				}
 				else
 				{
-					ptn = "[^\\.]*" + ptn.RemoveSuffix("\\.") + "[\\.]?"; //Same as above followed by the text as per pattern.
+					regex = "[^\\.]*" + regex.RemoveSuffix("\\.") + "[\\.]?"; //Same as above followed by the text as per pattern.
 				}
 			}
 
-			return "^" + ptn + "$";
+			return "^" + regex + "$";
 		}
 		private class Client : IBlobStorageClient
 		{
@@ -109,8 +109,8 @@ namespace PrilaNex.AppModel
 				var blobClient = bc.GetBlobClient(key);
 
 				BlobOpenReadOptions options = new BlobOpenReadOptions(false);
-				var s = blobClient.OpenRead(options);
-				return new StreamWrapper(s, s, s.Length);
+				var blobStream = blobClient.OpenRead(options);
+				return new StreamWrapper(blobStream, blobStream, blobStream.Length);
 			}
 
 			public void WriteBlob(string key, Stream fileStream)
@@ -125,7 +125,7 @@ namespace PrilaNex.AppModel
 
 			public List<FileDetails> GetAllFiles(string directoryPath, bool recursion)
 			{
-				var x = new List<FileDetails>();
+				var files = new List<FileDetails>();
 				int baseCount = (!string.IsNullOrEmpty(info.Prefix) ? info.Prefix + "/" + directoryPath : directoryPath).Count(c => c == '/');
 				var list = bc.GetBlobs(prefix: FullKey(directoryPath));
 
@@ -141,9 +141,9 @@ namespace PrilaNex.AppModel
 						CreationDate = obj.Properties.CreatedOn?.DateTime ?? DateTime.MinValue,
 						LastModified = obj.Properties.LastModified?.DateTime ?? DateTime.MinValue
 					};
-					x.Add(file);
+					files.Add(file);
 				}
-				return x;
+				return files;
 			}
 
 			public async Task<(DocDetailsResponse, string)> GetDocList(string directoryPath, DocHelper helper, string marker, string searchText, int maxEntries = 0, int maxKeysPerReq = 100)
@@ -205,18 +205,18 @@ namespace PrilaNex.AppModel
 						}
 						else //folders
 						{
-							string f = string.Join("/", obj.Name.Split('/').Take(baseCount + 1)); //this is the local folder. nested folders could be there
-							if (!folders.Contains(f))
+							string folder = string.Join("/", obj.Name.Split('/').Take(baseCount + 1)); //this is the local folder. nested folders could be there
+							if (!folders.Contains(folder))
 							{
-								folders.Add(f);
-								string fName = GetCleanFileName(f);
+								folders.Add(folder);
+								string fName = GetCleanFileName(folder);
 								if (!string.IsNullOrEmpty(searchText) && fName.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) < 0) //filtering folders if searchText is provided by the user
 									continue;
-								if (await helper.AccessDeniedCheck(GetServerSidePath(GetClientSidePath(f), out _), "sk.ViewDocument"))
+								if (await helper.AccessDeniedCheck(GetServerSidePath(GetClientSidePath(folder), out _), "sk.ViewDocument"))
 									continue;
 								files.Add(new DocumentDetails()
 								{
-									FullPath = GetClientSidePath(f),
+									FullPath = GetClientSidePath(folder),
 									Name = fName,
 									Size = 0,
 									Type = "folder",
@@ -239,19 +239,19 @@ namespace PrilaNex.AppModel
 					return (response, msg + " There may be a connectivity issue with Azure Blob Storage");
 				}
 
-				var marker2 = "";
+				var nextMarker = "";
 				if (maxEntriesForReq != 0)
 				{
 					if (files.Count > maxEntries) //we need marker only if total available files is more than page size for pagination
 					{
 						files.RemoveAt(files.Count - 1);
-						marker2 = files.Last().FullPath; //setting up with client side format path - sent to client side
+						nextMarker = files.Last().FullPath; //setting up with client side format path - sent to client side
 					}
 				}
 				response = new DocDetailsResponse()
 				{
 					Documents = files.ToArray(),
-					NextMarker = marker2
+					NextMarker = nextMarker
 				};
 				return (response, "");
 			}
@@ -319,18 +319,18 @@ namespace PrilaNex.AppModel
 
 			public string GetClientSidePath(string path)
 			{
-				string p;
+				string clientPath;
 				if (!string.IsNullOrEmpty(info.Prefix) && path.StartsWith(info.Prefix))
 				{
-					p = path.Substring(info.Prefix.Length);
+					clientPath = path.Substring(info.Prefix.Length);
 				}
 				else
 				{
-					p = path;
+					clientPath = path;
 				}
 
-				p = PathCombine("azureblob://" + ConfigKey, p); // full client path is configkey://<prefix>/<directory relative to prefix addressing we did with the user - no traces of full path>
-				return p;
+				clientPath = PathCombine("azureblob://" + ConfigKey, clientPath); // full client path is configkey://<prefix>/<directory relative to prefix addressing we did with the user - no traces of full path>
+				return clientPath;
 			}
 
 			public bool CreateNewFolder(string path, out string errorMsg)
@@ -375,10 +375,10 @@ namespace PrilaNex.AppModel
 				{
 					//setting up path to be sent to client
 					string fileName = GetCleanFileName(fileNames[i]);
-					string p = PathCombine(folderPath, fileName);
+					string path = PathCombine(folderPath, fileName);
 
-					blobsToDelete.Add(FullKey(p));
-					if (await helper.AccessDeniedCheck(p, "sk.EditDocument"))
+					blobsToDelete.Add(FullKey(path));
+					if (await helper.AccessDeniedCheck(path, "sk.EditDocument"))
 						errorMsg += " " + fileName + ",";
 				}
 				if (!string.IsNullOrEmpty(errorMsg))
@@ -417,10 +417,10 @@ namespace PrilaNex.AppModel
 				{
 					//setting up path to be sent to client
 					string fileName = GetCleanFileName(changeNameInfo[i].OldName);
-					string p = PathCombine(folderPath, fileName);
+					string path = PathCombine(folderPath, fileName);
 					string newFileName = GetCleanFileName(changeNameInfo[i].NewName);
 					string newPath = PathCombine(folderPath, newFileName);
-					if (await helper.AccessDeniedCheck(p, "sk.EditDocument"))
+					if (await helper.AccessDeniedCheck(path, "sk.EditDocument"))
 						errorMsg1 += " " + fileName + ",";
 					if (Exists(FullKey(newPath)))
 						errorMsg2 += "file with the new name " + newFileName + " already exists,";
@@ -443,11 +443,11 @@ namespace PrilaNex.AppModel
 					for (int i = 0; i < changeNameInfo.Length; i++)
 					{
 						//Sadly there is no direct renameTo method available - copying file to new name and deleting old file
-						string p = PathCombine(folderPath, GetCleanFileName(changeNameInfo[i].OldName));
-						string newFileName = PathCombine(folderPath, GetCleanFileName(changeNameInfo[i].NewName));
+						string oldPath = PathCombine(folderPath, GetCleanFileName(changeNameInfo[i].OldName));
+						string newPath = PathCombine(folderPath, GetCleanFileName(changeNameInfo[i].NewName));
 
-						BlobClient clientDest = bc.GetBlobClient(FullKey(newFileName));
-						BlobClient clientSrc = bc.GetBlobClient(FullKey(p));
+						BlobClient clientDest = bc.GetBlobClient(FullKey(newPath));
+						BlobClient clientSrc = bc.GetBlobClient(FullKey(oldPath));
 						var copyOperation = await clientDest.StartCopyFromUriAsync(clientSrc.Uri);
 						await copyOperation.WaitForCompletionAsync();
 						await clientSrc.DeleteAsync(DeleteSnapshotsOption.IncludeSnapshots);
@@ -469,32 +469,32 @@ namespace PrilaNex.AppModel
 				foreach (var stream in fileStreams)
 				{
 					string fileName = fileNames[i];
-					string f = Path.GetFileNameWithoutExtension(fileName);
+					string nameWithoutExtension = Path.GetFileNameWithoutExtension(fileName);
 					string extension = Path.GetExtension(fileName);
-					string p = PathCombine(directoryPath, fileName);
-					string changedName = f + "-backup";
+					string path = PathCombine(directoryPath, fileName);
+					string changedName = nameWithoutExtension + "-backup";
 					bool replaceExisting = false;
 					//handling duplicates
-					if (Exists(FullKey(p)))
+					if (Exists(FullKey(path)))
 					{
 						replaceExisting = true;
-						int num = 1;
-						string p2;
+						int backupNumber = 1;
+						string backupPath;
 						while (true)
 						{
-							p2 = PathCombine(directoryPath, changedName + num + extension);
-							if (!Exists(FullKey(p2)))
+							backupPath = PathCombine(directoryPath, changedName + backupNumber + extension);
+							if (!Exists(FullKey(backupPath)))
 								break;
-							num++;
+							backupNumber++;
 						}
 						duplicates.Add(new DocChangeNameInfo()
 						{
-							OldName = changedName + num + extension,
+							OldName = changedName + backupNumber + extension,
 							NewName = fileName
 						});
 						try
 						{
-							bc.GetBlobClient(FullKey(p2)).SyncCopyFromUri(bc.GetBlobClient(FullKey(p)).Uri);
+							bc.GetBlobClient(FullKey(backupPath)).SyncCopyFromUri(bc.GetBlobClient(FullKey(path)).Uri);
 						}
 						catch (Exception e)
 						{
@@ -506,9 +506,9 @@ namespace PrilaNex.AppModel
 					try
 					{
 						if (replaceExisting)
-							bc.GetBlobClient(FullKey(p)).Upload(stream, true);
+							bc.GetBlobClient(FullKey(path)).Upload(stream, true);
 						else
-							WriteBlob(FullKey(p), stream);
+							WriteBlob(FullKey(path), stream);
 					}
 					catch (Exception e)
 					{
