@@ -30,10 +30,9 @@ namespace PrilaNex.AppModel
         {
             var refs = nameRefRegex.Matches(formula);
 
-            foreach (System.Text.RegularExpressions.Match _M in refs)
+            foreach (System.Text.RegularExpressions.Match match in refs)
             {
-                string mc = _M.Groups[1].Value;
-                yield return mc;
+                yield return match.Groups[1].Value;
             }
         }
 
@@ -97,11 +96,11 @@ namespace PrilaNex.AppModel
             }
 
             var refs = GetReferencedColumns(computedCol.Formula);
-            foreach (string mc in refs)
+            foreach (string columnName in refs)
             {
                 ColumnMeta colMeta;
                 string subresult = "";
-                if (colList.TryGetValue(mc, out colMeta))
+                if (colList.TryGetValue(columnName, out colMeta))
                 {
                     subresult = colMeta.CheckDependencies(colList, displayNamesList, colMetaArray, flow + " -> " + GetColInfo(), strict);
                 }
@@ -348,7 +347,7 @@ namespace PrilaNex.AppModel
             // precedes it.
             newAnalysisSource.LinkedTables = new AnalysisLinkedDataSource[analysisSource.LinkedTables.Length];
             newAnalysisSource.ComputedColumns = new ComputedColumnInfo[0];
-            bool flagHasLink = false;
+            bool hasLink = false;
             int linkCount = 0;
             foreach (ColumnMeta cM in colMetaArray)
             {
@@ -368,7 +367,7 @@ namespace PrilaNex.AppModel
                     // or to the top level when no link came earlier.
                     if (analysisColList.Count != 0)
                     {
-                        if (flagHasLink == false)
+                        if (hasLink == false)
                         {
                             newAnalysisSource.ComputedColumns = analysisColList.ToArray();
                         }
@@ -380,7 +379,7 @@ namespace PrilaNex.AppModel
                     }
 
                     newAnalysisSource.LinkedTables[linkCount] = subLinkedTable;
-                    flagHasLink = true;
+                    hasLink = true;
                     linkCount++;
                 }
                 if (cM.computedCol != null)
@@ -390,7 +389,7 @@ namespace PrilaNex.AppModel
             // The last batch of computed columns, after the final link, is flushed here.
             if (analysisColList.Count != 0)
             {
-                if (flagHasLink == false)
+                if (hasLink == false)
                 {
                     newAnalysisSource.ComputedColumns = analysisColList.ToArray();
                 }
