@@ -6,13 +6,13 @@ using System.ComponentModel;
 namespace PrilaNex.AppModel
 {
     /// <summary>
-    /// Per-column state for the dependency check. Here flag means already ordered or a base column,
+    /// Per-column state for the dependency check. Here done means already ordered or a base column,
     /// and inside means the column is on the current visit path.
     /// </summary>
     public class ColumnMeta
     {
         private string displayName;
-        public bool flag { get; set; }
+        public bool done { get; set; }
         private bool inside;
         public TableViewInfo mainDataSource { get; set; }
         public AnalysisLinkedDataSource linkedDataSource { get; set; }
@@ -36,10 +36,10 @@ namespace PrilaNex.AppModel
             }
         }
 
-        public ColumnMeta(string columnName, bool flag = false)
+        public ColumnMeta(string columnName, bool done = false)
         {
             displayName = columnName;
-            this.flag = flag;
+            this.done = done;
         }
 
         private string escapeDisplay()
@@ -117,7 +117,7 @@ namespace PrilaNex.AppModel
 
             // Marking this column done stops later visits from checking it again or reporting a
             // false cycle.
-            flag = true;
+            done = true;
             colMetaArray.Add(this);
             return result;
         }
@@ -181,7 +181,7 @@ namespace PrilaNex.AppModel
 
                 // Every column of the linked source is marked done, so each source is added to
                 // colMetaArray only once.
-                colMeta.flag = true;
+                colMeta.done = true;
             }
 
             colMetaArray.Add(this);
@@ -202,7 +202,7 @@ namespace PrilaNex.AppModel
         {
             string result = "";
 
-            if (flag)
+            if (done)
                 return "";
 
             // Revisiting a column already on the current path means a cycle.
@@ -213,7 +213,7 @@ namespace PrilaNex.AppModel
             inside = true;
 
             // The early return leaves inside set to true. This does no harm only because base
-            // columns are created with flag already set.
+            // columns are created with done already set.
             if (mainDataSource != null)
             {
                 return ""; // base source table, no need to check
@@ -266,7 +266,7 @@ namespace PrilaNex.AppModel
             ColumnMeta colM;
             foreach (var column in analysisSource.BaseColumns)
             {
-                // Base columns start flagged because they depend on nothing.
+                // Base columns start done because they depend on nothing.
                 colList[column.UniqueName] = colM = new ColumnMeta(column.DisplayName, true);
                 colM.mainDataSource = analysisSource;
                 displayNames[column.DisplayName] = colM;
@@ -301,7 +301,7 @@ namespace PrilaNex.AppModel
             foreach (var column in analysisSource.ComputedColumns)
             {
                 ColumnMeta colMeta = colList[column.UniqueName];
-                if (colMeta != null && !colMeta.flag)
+                if (colMeta != null && !colMeta.done)
                 {
                     string result = colMeta.CheckDependencies(colList, displayNames, colMetaArray, "", true);
                     if (result != "")
@@ -314,7 +314,7 @@ namespace PrilaNex.AppModel
                 foreach (var column in lds.ComputedColumns)
                 {
                     ColumnMeta colMeta = colList[column.UniqueName];
-                    if (colMeta != null && !colMeta.flag)
+                    if (colMeta != null && !colMeta.done)
                     {
                         string result = colMeta.CheckDependencies(colList, displayNames, colMetaArray, "", true);
                         if (result != "")
@@ -329,8 +329,8 @@ namespace PrilaNex.AppModel
                 {
                     ColumnMeta colMeta = colList[column.UniqueName];
                     // Break exits this source's column loop, not just the current column, since
-                    // the first column visited flags them all.
-                    if (colMeta.flag) break;
+                    // the first column visited marks them all done.
+                    if (colMeta.done) break;
                     string result = colMeta.CheckDependencies(colList, displayNames, colMetaArray, "", true);
                     if (result != "")
                         return result;

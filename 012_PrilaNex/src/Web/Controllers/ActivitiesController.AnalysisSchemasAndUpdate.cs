@@ -358,9 +358,9 @@ namespace PrilaNex.Web.Controllers
                 foreach (var c in savedComputedColumns)
                 {
                     var cm = goodNames[c.UniqueName];
-                    // The flag on a ColumnMeta is skipped here, so a column already handled while
+                    // A ColumnMeta marked done is skipped here, so a column already handled while
                     // resolving an earlier column's dependencies is not checked a second time.
-                    if (cm != null && !cm.flag)
+                    if (cm != null && !cm.done)
                     {
                         diagnostics += cm.CheckDependencies(goodNames, goodDisplays, good);
                         // Checking stops at the first column that reports a problem, so the
