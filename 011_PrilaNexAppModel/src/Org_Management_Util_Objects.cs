@@ -24,12 +24,12 @@ namespace PrilaNex.AppModel
 
             var errors = new StringBuilder();
             var hashes = System.IO.File.ReadAllLines(hashesFile);
-            foreach (var l in hashes)
+            foreach (var line in hashes)
             {
-                // A line without a colon has no p[1], so indexing it throws.
-                var p = l.Split(':');
-                var file = System.IO.Path.Combine(folder, p[0]);
-                var hash = p[1];
+                // A line without a colon has no parts[1], so indexing it throws.
+                var parts = line.Split(':');
+                var file = System.IO.Path.Combine(folder, parts[0]);
+                var hash = parts[1];
                 if (!System.IO.File.Exists(file))
                 {
                     errors.Append(file).AppendLine(" is missing");
