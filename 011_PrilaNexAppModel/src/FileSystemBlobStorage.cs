@@ -334,28 +334,28 @@ namespace PrilaNex.AppModel
                     Directory.CreateDirectory(fullDirectoryPath);
                 }
 
-                bool flag = false;
-                int num = 0;
+                bool folderClash = false;
+                int index = 0;
                 foreach (var file in fileStreams)
                 {
-                    var fileName = fileNames[num];
+                    var fileName = fileNames[index];
                     if (Directory.Exists(WithinRoot(Path.Combine(fullDirectoryPath, fileName))))
                     {
-                        flag = true;
+                        folderClash = true;
                         duplicates.Add(new DocChangeNameInfo() { OldName = "", NewName = fileName });
                     }
-                    num++;
+                    index++;
                 }
 
-                if (flag)
+                if (folderClash)
                 {
                     return false;
                 }
 
-                num = 0;
+                index = 0;
                 foreach (var file in fileStreams)
                 {
-                    var fileName = fileNames[num];
+                    var fileName = fileNames[index];
                     var filenameWithoutExtenstion = Path.GetFileNameWithoutExtension(fileName);
                     var fileExtension = Path.GetExtension(fileName);
                     var fileRelPath = WithinRoot(Path.Combine(fullDirectoryPath, fileName));
@@ -384,7 +384,7 @@ namespace PrilaNex.AppModel
                         file.CopyTo(fileStream);
                     }
 
-                    num++;
+                    index++;
                 }
 
                 return true;
