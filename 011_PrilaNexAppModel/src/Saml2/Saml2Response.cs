@@ -26,9 +26,9 @@ namespace PrilaNex.AppModel.Saml2
             this.info = info;
             try
             {
-                var d = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
-                d.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(samlResponse ?? "")));
-                doc = d;
+                var document = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
+                document.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(samlResponse ?? "")));
+                doc = document;
             }
             catch (Exception ex) when (ex is FormatException || ex is XmlException)
             {
@@ -58,21 +58,21 @@ namespace PrilaNex.AppModel.Saml2
                 var assertions = doc.SelectNodes("/samlp:Response/saml:Assertion", ns);
                 if (assertions.Count != 1)
                     throw new CryptographicException("The response holds " + assertions.Count + " assertions");
-                var a = (XmlElement)assertions[0];
-                var id = a.GetAttribute("ID");
-                var signature = a.SelectSingleNode("ds:Signature", ns) as XmlElement ?? throw new CryptographicException("The assertion is not signed");
-                var signed = new SignedXml(a);
+                var candidate = (XmlElement)assertions[0];
+                var id = candidate.GetAttribute("ID");
+                var signature = candidate.SelectSingleNode("ds:Signature", ns) as XmlElement ?? throw new CryptographicException("The assertion is not signed");
+                var signed = new SignedXml(candidate);
                 signed.LoadXml(signature);
                 if (signed.SignedInfo.References.Count != 1 || ((Reference)signed.SignedInfo.References[0]).Uri != "#" + id || doc.SelectNodes("//*[@ID='" + id + "']").Count != 1)
                     throw new CryptographicException("The signature does not cover the assertion");
                 if (!signed.CheckSignature(new X509Certificate2(info.Certificate), true))
                     throw new CryptographicException("The assertion's signature does not verify with " + info.Certificate);
-                if (a.SelectSingleNode("saml:Conditions/saml:AudienceRestriction/saml:Audience", ns)?.InnerText != info.EntityId)
+                if (candidate.SelectSingleNode("saml:Conditions/saml:AudienceRestriction/saml:Audience", ns)?.InnerText != info.EntityId)
                     throw new CryptographicException("The assertion is not meant for " + info.EntityId);
                 var now = DateTime.UtcNow;
-                if (Time(a, "saml:Conditions/@NotBefore") > now.AddMinutes(5) || Time(a, "saml:Conditions/@NotOnOrAfter") <= now)
+                if (Time(candidate, "saml:Conditions/@NotBefore") > now.AddMinutes(5) || Time(candidate, "saml:Conditions/@NotOnOrAfter") <= now)
                     throw new CryptographicException("The assertion is not valid now");
-                assertion = a;
+                assertion = candidate;
             }
             catch (Exception ex)
             {
