@@ -49,7 +49,7 @@ namespace PrilaNex.AppModel.Sql
 			/// call is kept for every later call.
 			/// </summary>
 			static volatile Q _instance;
-			static readonly object l = new object();
+			static readonly object instanceLock = new object();
 			public static Q Get(T dialect)
 			{
 				// Double-checked locking: _instance is published only after Initialize finishes,
@@ -57,7 +57,7 @@ namespace PrilaNex.AppModel.Sql
 				// null and the next call retries.
 				if (_instance == null)
 				{
-					lock (l)
+					lock (instanceLock)
 					{
 						if (_instance == null)
 						{
@@ -144,12 +144,12 @@ namespace PrilaNex.AppModel.Sql
 		/// </summary>
 		public static string Essential(IEnumerable<DbIndexInformation> cols)
 		{
-			var fi = cols.First();
+			var first = cols.First();
 			var type =
-				fi.is_primary_key ? (fi.is_clustered ? "primary clustered" : "primary non-clustered") :
-				fi.is_unique ? "unique" : "index";
+				first.is_primary_key ? (first.is_clustered ? "primary clustered" : "primary non-clustered") :
+				first.is_unique ? "unique" : "index";
 			var keys = string.Join(", ", from c in cols where string.IsNullOrEmpty(c.column_type) || c.column_type == "KEY" select c.column_name + " " + c.order);
-			return type + " (" + keys + ")" + (string.IsNullOrEmpty(fi.filter_definition) ? "" : " where " + fi.filter_definition);
+			return type + " (" + keys + ")" + (string.IsNullOrEmpty(first.filter_definition) ? "" : " where " + first.filter_definition);
 		}
 	}
 
