@@ -774,13 +774,13 @@ namespace PrilaNex
                                         {
                                             filePaths[j] = fileName;
                                         }
-                                        ((object[,])v.Raw)[j, 0] = Path.GetFileName(fileName);
+                                        v.Raw[j, 0] = Path.GetFileName(fileName);
                                     }
                                     else
                                     {
-                                        ((object[,])v.Raw)[j, 0] = fileName;
+                                        v.Raw[j, 0] = fileName;
                                     }
-                                    v.Display[j, 0] = outInfo.FormatValue(((object[,])v.Raw)[j, 0]);
+                                    v.Display[j, 0] = outInfo.FormatValue(v.Raw[j, 0]);
                                 }
                             }
                             else
@@ -812,7 +812,7 @@ namespace PrilaNex
                                 for (int j = 0; j < cols.Count; j++)
                                 {
                                     var col = cols[j];
-                                    ((object[,])v.Raw)[0, j] = col.Name;
+                                    v.Raw[0, j] = col.Name;
                                     v.Display[0, j] = col.Name;
                                 }
                                 for (int n = 0; n < list.Count; n++)
@@ -843,7 +843,7 @@ namespace PrilaNex
                                             // columns do not shift the layout.
                                             fileIndex++;
                                         }
-                                        ((object[,])v.Raw)[n + 1, c] = colValue;
+                                        v.Raw[n + 1, c] = colValue;
                                         v.Display[n + 1, c] = col.FormatValue(colValue);
                                     }
                                 }
@@ -862,7 +862,7 @@ namespace PrilaNex
 
                         // Raw is set on every branch above, so every non-null output is saved. A
                         // null output value saves nothing.
-                        if ((object[,])v.Raw != null)
+                        if (v.Raw != null)
                         {
                             ProcessOutput(i, v, filePaths);
                         }
@@ -910,7 +910,7 @@ namespace PrilaNex
                     var headerCols = outInfo.HeaderCols;
                     // rows excludes the header rows. For example, a Raw with 4 rows and 1 header
                     // row gives 3 data rows.
-                    var rows = ((object[,])value.Raw).GetLength(0) - headerRows;
+                    var rows = value.Raw.GetLength(0) - headerRows;
                     for (int i = 0, j = 0; i < outInfo.CellUsages.Length; i++)
                     {
                         if (outInfo.CellUsages[i] == CellValueUsage.File)
@@ -959,8 +959,8 @@ namespace PrilaNex
                         Value = filePaths[i],
                     };
                     // Indexes are clamped to the grid, so a single-cell value serves every index.
-                    var r = Math.Min(i, ((object[,])value.Raw).GetLength(0) - 1);
-                    var c = Math.Min(i, ((object[,])value.Raw).GetLength(1) - 1);
+                    var r = Math.Min(i, value.Raw.GetLength(0) - 1);
+                    var c = Math.Min(i, value.Raw.GetLength(1) - 1);
                     // Entries that are not uploaded are stored as single-cell values taken from
                     // the grid.
                     if (iRunOutput.Value != null) // if file path was returned, so do not replace with slice singleton
@@ -976,7 +976,7 @@ namespace PrilaNex
                     }
                     else
                     {
-                        iRunOutput.Value = JsonConvert.SerializeObject(new ActivityOutputValue() { Raw = new object[,] { { ((object[,])value.Raw)[r, c] } }, Display = new string[,] { { value.Display[r, c] } } });
+                        iRunOutput.Value = JsonConvert.SerializeObject(new ActivityOutputValue() { Raw = new object[,] { { value.Raw[r, c] } }, Display = new string[,] { { value.Display[r, c] } } });
                         AttemptStatusDbOperation(() => statusDb.InsertActivityRunOutput(iRunOutput, null),
                             5,
                             FormattableString.Invariant($"Failed to insert activity run output {iRunOutput.ActivityParameterId} for activity run id {this.runId}"));
