@@ -300,13 +300,13 @@ namespace PrilaNex
                 var db = new DbContext(connection, configSettings.BlobStorageProvidersConfig);
                 db.OpenConnection();
 
-                foreach (var i in runInputs)
+                foreach (var input in runInputs)
                 {
-                    if (i.FileId != null)
+                    if (input.FileId != null)
                     {
                         string filePath;
 
-                        var (fileStream, fileName, _, _) = db.DownloadFileEntry(i.FileId.Value, null);
+                        var (fileStream, fileName, _, _) = db.DownloadFileEntry(input.FileId.Value, null);
                         using (var stream = fileStream)
                         {
                             // Each file gets its own GUID folder, so two inputs with the same file
@@ -324,10 +324,10 @@ namespace PrilaNex
 
                         // The value is stored as a JSON string, for example "C:\\tmp\\x\\a.csv",
                         // because input values are JSON text.
-                        i.Value = JsonConvert.SerializeObject(filePath);
+                        input.Value = JsonConvert.SerializeObject(filePath);
                         // This map lets a local path be traced back to the database file it came
                         // from.
-                        inputFileIdsByPath[filePath] = i.FileId;
+                        inputFileIdsByPath[filePath] = input.FileId;
                     }
                 }
 
@@ -372,8 +372,8 @@ namespace PrilaNex
         {
             foreach (var g in runInputs.GroupBy(i => i.ActivityParameterId))
             {
-                var i = g.First();
-                var info = JsonConvert.DeserializeObject<ActivityInputInfo>(i.ParameterInfo);
+                var input = g.First();
+                var info = JsonConvert.DeserializeObject<ActivityInputInfo>(input.ParameterInfo);
                 inputNames.Add(info.Name);
                 if (g.Count() > 1)
                 {
@@ -392,7 +392,7 @@ namespace PrilaNex
                         StaticFolder folder;
                         try
                         {
-                            folder = JsonConvert.DeserializeObject<StaticFolder>(i.PresetValue);
+                            folder = JsonConvert.DeserializeObject<StaticFolder>(input.PresetValue);
                             isStaticFolder = true;
                             if (StaticFolder.Folders.TryGetValue(folder.FolderKey, out staticFolderPath))
                             {
@@ -413,13 +413,13 @@ namespace PrilaNex
                     {
                         inputValues.Add(staticFolderPath);
                     }
-                    else if (i.PresetValue != null)
+                    else if (input.PresetValue != null)
                     {
-                        inputValues.Add(i.PresetValue);
+                        inputValues.Add(input.PresetValue);
                     }
-                    else if (i.Value != null)
+                    else if (input.Value != null)
                     {
-                        inputValues.Add(i.Value);
+                        inputValues.Add(input.Value);
                     }
                     else if ((info.RangeType == RangeType.Cell && (info.Specifications[0] != ActivityInputSpecification.None || info.Blanks[0]) && info.Specifications[0] != ActivityInputSpecification.Autocomplete)
                         || runId == null)
@@ -522,14 +522,14 @@ namespace PrilaNex
                 Suggestions = new ActivityRunInput[groupedRunInputs.Length];
                 for (int i = 0; i < Math.Min(proc.Inputs.Count, groupedRunInputs.Length); i++)
                 {
-                    inputValidations.TryGetValue(proc.Inputs[i].Name, out var vtp);
+                    inputValidations.TryGetValue(proc.Inputs[i].Name, out var validation);
                     Suggestions[i] = new ActivityRunInput()
                     {
                         ActivityId = activityId,
                         ActivityParameterId = groupedRunInputs[i].Key,
                         Value = proc.Inputs[i].GetInputValue(inputs),
-                        ValidationCategory = vtp.Item1,
-                        ValidationMessage = vtp.Item2,
+                        ValidationCategory = validation.Item1,
+                        ValidationMessage = validation.Item2,
                     };
                 }
             }
@@ -619,9 +619,9 @@ namespace PrilaNex
                             }
                         }
                         
-                        var d = db.DownloadActivityFile(activityId, activityVersion, null);
-                        stream = d.Stream;
-                        fileName = d.FileName;
+                        var download = db.DownloadActivityFile(activityId, activityVersion, null);
+                        stream = download.Stream;
+                        fileName = download.FileName;
                     }
                     catch (Exception ex) when (attempts > 0)
                     {
@@ -729,7 +729,7 @@ namespace PrilaNex
                 {
                     var value = outInfo.GetValue(outputs);
                     string[] filePaths = null;
-                    var v = new ActivityOutputValue();
+                    var outputValue = new ActivityOutputValue();
                     if (value != null)
                     {
                         var type = outInfo.OutputType;
@@ -763,8 +763,8 @@ namespace PrilaNex
                                 // A file list becomes a one-column grid with one row per entry.
                                 // filePaths entries stay null for files that are not uploaded.
                                 filePaths = new string[fileNames.Count];
-                                v.Raw = new object[fileNames.Count,1];
-                                v.Display = new string[fileNames.Count,1];
+                                outputValue.Raw = new object[fileNames.Count,1];
+                                outputValue.Display = new string[fileNames.Count,1];
                                 for (int j = 0; j< fileNames.Count; j++)
                                 {
                                     var fileName = fileNames[j];
@@ -774,21 +774,21 @@ namespace PrilaNex
                                         {
                                             filePaths[j] = fileName;
                                         }
-                                        v.Raw[j, 0] = Path.GetFileName(fileName);
+                                        outputValue.Raw[j, 0] = Path.GetFileName(fileName);
                                     }
                                     else
                                     {
-                                        v.Raw[j, 0] = fileName;
+                                        outputValue.Raw[j, 0] = fileName;
                                     }
-                                    v.Display[j, 0] = outInfo.FormatValue(v.Raw[j, 0]);
+                                    outputValue.Display[j, 0] = outInfo.FormatValue(outputValue.Raw[j, 0]);
                                 }
                             }
                             else
                             {
                                 // An empty list gives 0x0 grids, but they are still saved as an
                                 // output.
-                                v.Raw = new object[0, 0];
-                                v.Display = new string[0, 0];
+                                outputValue.Raw = new object[0, 0];
+                                outputValue.Display = new string[0, 0];
                             }
                         }
                         else if (type == DotNetProcOutputType.Table)
@@ -807,13 +807,13 @@ namespace PrilaNex
                                     filePaths = new string[fileCols * list.Count];
                                 }
                                 // Row 0 holds the column names, so data row n is stored at n + 1.
-                                v.Raw = new object[list.Count + 1, cols.Count];
-                                v.Display = new string[list.Count + 1, cols.Count];
+                                outputValue.Raw = new object[list.Count + 1, cols.Count];
+                                outputValue.Display = new string[list.Count + 1, cols.Count];
                                 for (int j = 0; j < cols.Count; j++)
                                 {
                                     var col = cols[j];
-                                    v.Raw[0, j] = col.Name;
-                                    v.Display[0, j] = col.Name;
+                                    outputValue.Raw[0, j] = col.Name;
+                                    outputValue.Display[0, j] = col.Name;
                                 }
                                 for (int n = 0; n < list.Count; n++)
                                 {
@@ -843,28 +843,28 @@ namespace PrilaNex
                                             // columns do not shift the layout.
                                             fileIndex++;
                                         }
-                                        v.Raw[n + 1, c] = colValue;
-                                        v.Display[n + 1, c] = col.FormatValue(colValue);
+                                        outputValue.Raw[n + 1, c] = colValue;
+                                        outputValue.Display[n + 1, c] = col.FormatValue(colValue);
                                     }
                                 }
                             }
                             else
                             {
-                                v.Raw = new object[0, 0];
-                                v.Display = new string[0, 0];
+                                outputValue.Raw = new object[0, 0];
+                                outputValue.Display = new string[0, 0];
                             }
                         }
                         else
                         {
-                            v.Raw = new object[,] { { value } };
-                            v.Display = new string[,] { { outInfo.FormatValue(value) } };
+                            outputValue.Raw = new object[,] { { value } };
+                            outputValue.Display = new string[,] { { outInfo.FormatValue(value) } };
                         }
 
                         // Raw is set on every branch above, so every non-null output is saved. A
                         // null output value saves nothing.
-                        if (v.Raw != null)
+                        if (outputValue.Raw != null)
                         {
-                            ProcessOutput(i, v, filePaths);
+                            ProcessOutput(i, outputValue, filePaths);
                         }
                     }
                 }
@@ -1184,9 +1184,9 @@ namespace PrilaNex
         {
             // For each input, only a strictly more severe category replaces the stored validation.
             // Equal or lower severity is ignored and not reported.
-            if (inputValidations.TryGetValue(inputName, out var vtp))
+            if (inputValidations.TryGetValue(inputName, out var validation))
             {
-                if (category <= vtp.Item1)
+                if (category <= validation.Item1)
                 {
                     return;
                 }
