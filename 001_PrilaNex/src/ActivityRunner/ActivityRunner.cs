@@ -573,9 +573,9 @@ namespace PrilaNex.ActivityRunner
                     // Configurations are sent one after another; succeeded stays true only when
                     // every configuration sent everything, and the retry flag is set when any
                     // configuration has emails waiting for retry.
-                    var (s, c) = SendEmailsForConfigAsync(g.Key, smtps[g.Key], g.ToList(), retryTime).GetAwaiter().GetResult();
-                    succeeded &= s;
-                    succeededRetryCandidates |= c;
+                    var (allSent, hasRetryCandidates) = SendEmailsForConfigAsync(g.Key, smtps[g.Key], g.ToList(), retryTime).GetAwaiter().GetResult();
+                    succeeded &= allSent;
+                    succeededRetryCandidates |= hasRetryCandidates;
                 }
                 if (!succeeded)
                 {
@@ -585,7 +585,7 @@ namespace PrilaNex.ActivityRunner
                 }
             }
 
-            async Task<(bool, bool)> SendEmailsForConfigAsync(string config, SmtpConfig smtpConfig, List<(MimeMessage, long, bool, double, string)> es, double retryTime)
+            async Task<(bool, bool)> SendEmailsForConfigAsync(string config, SmtpConfig smtpConfig, List<(MimeMessage, long, bool, double, string)> configEmails, double retryTime)
             {
                 // Sending runs on the thread pool so the calling thread is not held by slow SMTP
                 // traffic; the caller still blocks on the result.
@@ -596,9 +596,9 @@ namespace PrilaNex.ActivityRunner
                     var failCount = 0;
                     var retryCount = 0;
                     var index = 0;
-                    while (index < es.Count)
+                    while (index < configEmails.Count)
                     {
-                        var (message, id, retain, retryPeriod, invalid) = es[index];
+                        var (message, id, retain, retryPeriod, invalid) = configEmails[index];
                         var hasRecipients = message.To.Count > 0 || message.Cc.Count > 0 || message.Bcc.Count > 0;
                         var result = SendEmailResult.Success;
                         if (hasRecipients)
@@ -1096,8 +1096,8 @@ namespace PrilaNex.ActivityRunner
                 EnsureConnectionAndTransaction();
                 // Ids of the form sk.FileEntries.<number> are loaded as file entries by number;
                 // any other id is treated as a stored file id.
-                var m = Regex.Match(fileId, @"sk\.FileEntries\.(\d+)", RegexOptions.IgnoreCase);
-                long? id = m.Success ? (long?)long.Parse(m.Groups[1].Value) : null;
+                var match = Regex.Match(fileId, @"sk\.FileEntries\.(\d+)", RegexOptions.IgnoreCase);
+                long? id = match.Success ? (long?)long.Parse(match.Groups[1].Value) : null;
                 Stream stream;
                 string fileName;
                 try
@@ -1295,9 +1295,9 @@ namespace PrilaNex.ActivityRunner
                 // A message only completes the wait when its key matches the current prompt;
                 // messages for an earlier or different prompt are refused so the caller can route
                 // them elsewhere.
-                if (message is PromptInput p && p.Key == promptKey)
+                if (message is PromptInput input && input.Key == promptKey)
                 {
-                    promptValueSource.SetResult(p.Value);
+                    promptValueSource.SetResult(input.Value);
                     return true;
                 }
                 return false;
