@@ -54,7 +54,7 @@ namespace PrilaNex.Database
         /// Pooled connections keep the isolation level a previous user set; this puts the session
         /// back to read committed.
         /// </summary>
-        public void HackToRestoreTransactionIsolationLevel()
+        public void RestoreTransactionIsolationLevel()
         {
             var sql = Dialect is SqlServerDialect
                 ? "set transaction isolation level read committed;"

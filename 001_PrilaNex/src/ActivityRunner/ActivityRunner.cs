@@ -265,7 +265,7 @@ namespace PrilaNex.ActivityRunner
                     // A failed acquire can leave the connection at a different transaction
                     // isolation level, which is restored before the connection goes back to the
                     // pool.
-                    db.HackToRestoreTransactionIsolationLevel();
+                    db.RestoreTransactionIsolationLevel();
                     Logger.LogException(LogSeverity.Warning, e, "Failed to acquire runs. The operation will be retried");
                     return null;
                 }
