@@ -77,10 +77,10 @@ namespace PrilaNex.ActivityRunner
             var triggersByConnection = new List<TriggerInfo>();
             foreach (var activity in activities)
             {
-                var t = TriggerInfo.Create(activity);
-                if (t != null)
+                var trigger = TriggerInfo.Create(activity);
+                if (trigger != null)
                 {
-                    triggersByConnection.Add(t);
+                    triggersByConnection.Add(trigger);
                 }
             }
 
@@ -653,10 +653,10 @@ namespace PrilaNex.ActivityRunner
                             {
                                 var lastReceived = new DateTime(DateTime.FromOADate(r.LastReceivedTime).Ticks, DateTimeKind.Utc);
 
-                                var t = triggersByActivity[r.ActivityId];
-                                t.PrevLastReceived = lastReceived;
-                                t.PrevLastUidValidity = r.LastUidValidity;
-                                t.PrevLastUid = r.LastUid;
+                                var trigger = triggersByActivity[r.ActivityId];
+                                trigger.PrevLastReceived = lastReceived;
+                                trigger.PrevLastUidValidity = r.LastUidValidity;
+                                trigger.PrevLastUid = r.LastUid;
 
                                 if (lastReceived < checkTime)
                                 {
@@ -709,7 +709,7 @@ namespace PrilaNex.ActivityRunner
                     return retry;
                 }
 
-                SearchFilter greaterthanfilter = null;
+                SearchFilter receivedSinceFilter = null;
                 Folder inbox = null;
                 ItemView view = null;
                 FindItemsResults<Item> results;
@@ -732,7 +732,7 @@ namespace PrilaNex.ActivityRunner
                             // The filter is greater-or-equal, so messages at the watermark time
                             // are fetched again. Duplicates are dropped through the stored trigger
                             // records and the file id cache.
-                            greaterthanfilter = new SearchFilter.IsGreaterThanOrEqualTo(EmailMessageSchema.DateTimeReceived, checkTime);
+                            receivedSinceFilter = new SearchFilter.IsGreaterThanOrEqualTo(EmailMessageSchema.DateTimeReceived, checkTime);
                             inbox = Folder.Bind(this.exchangeService, WellKnownFolderName.Inbox);
                             view = new ItemView(200);
                         }
@@ -740,7 +740,7 @@ namespace PrilaNex.ActivityRunner
                         // The sort is added to every view, including each new page view, so paging
                         // stays in received-time order.
                         view.OrderBy.Add(EmailMessageSchema.DateTimeReceived, SortDirection.Ascending);
-                        results = inbox.FindItems(greaterthanfilter, view);
+                        results = inbox.FindItems(receivedSinceFilter, view);
                         if (results.Items.Count > 0)
                         {
                             // FindItems does not return recipient lists, so the header properties
@@ -857,7 +857,7 @@ namespace PrilaNex.ActivityRunner
 
                 ScopedDbConnection dbc = null;
                 int newEmailFileCount = 0;
-                bool mergedWithOthers = false;
+                bool recordsCommitted = false;
 
                 this.semaphore.Wait();
                 try
@@ -933,7 +933,7 @@ namespace PrilaNex.ActivityRunner
 
                     // Past this point the records are committed; the flag only changes the wording
                     // of the failure log.
-                    mergedWithOthers = true;
+                    recordsCommitted = true;
 
                     Logger.LogMessage(LogSeverity.Debug, FormattableString.Invariant($"Inserted {newEmailFileCount} new email files for Exchange connection {connectionName}"));
 
@@ -952,7 +952,7 @@ namespace PrilaNex.ActivityRunner
 
                 catch (Exception ex)
                 {
-                    Logger.LogException(LogSeverity.Warn, ex, $"Failed to {(mergedWithOthers ? "queue activity runs" : "write email records")} to the database. The operation will be retried");
+                    Logger.LogException(LogSeverity.Warn, ex, $"Failed to {(recordsCommitted ? "queue activity runs" : "write email records")} to the database. The operation will be retried");
                     this.emailFileIds.Clear();
                     // wakeup is also called on failure, so runs from an earlier successful commit
                     // are still picked up.
@@ -1611,10 +1611,10 @@ namespace PrilaNex.ActivityRunner
                             {
                                 var lastReceived = new DateTime(DateTime.FromOADate(r.LastReceivedTime).Ticks, DateTimeKind.Utc);
 
-                                var t = triggersByActivity[r.ActivityId];
-                                t.PrevLastReceived = lastReceived;
-                                t.PrevLastUidValidity = r.LastUidValidity;
-                                t.PrevLastUid = r.LastUid;
+                                var trigger = triggersByActivity[r.ActivityId];
+                                trigger.PrevLastReceived = lastReceived;
+                                trigger.PrevLastUidValidity = r.LastUidValidity;
+                                trigger.PrevLastUid = r.LastUid;
 
                                 if (lastReceived < checkTime)
                                 {
