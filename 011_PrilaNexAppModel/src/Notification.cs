@@ -191,21 +191,21 @@ namespace PrilaNex.AppModel
         public string Format(StructuredMessageFormat format)
         {
             StringBuilder sb = new StringBuilder();
-            int idx1 = 0, idx2 = 0;
+            int segmentIndex = 0, parameterIndex = 0;
             for (int i = 0; i < segmentsCounts.Count; i++)
             {
                 if (i != 0) sb.AppendLine();
                 int count = segmentsCounts[i];
-                for (int to = idx1 + count; idx1 < to; idx1++)
+                for (int lineEnd = segmentIndex + count; segmentIndex < lineEnd; segmentIndex++)
                 {
-                    string segment = segments[idx1];
+                    string segment = segments[segmentIndex];
                     if (segment != null)
                     {
                         sb.Append(segment);
                     }
                     else
                     {
-                        var parameter = parameters[idx2];
+                        var parameter = parameters[parameterIndex];
                         if (format == StructuredMessageFormat.Server)
                         {
                             sb.Append(parameter.DropFoldersFromFilePaths());
@@ -218,7 +218,7 @@ namespace PrilaNex.AppModel
                         {
                             sb.Append(parameter.ToString());
                         }
-                        idx2++;
+                        parameterIndex++;
                     }
                 }
             }
