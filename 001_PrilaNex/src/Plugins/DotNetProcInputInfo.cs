@@ -273,7 +273,7 @@ namespace PrilaNex.Plugins
         {
             // A fresh list of the property's exact List<T> type, so an empty or non-array payload
             // still sets an empty list rather than null.
-            var ret = Activator.CreateInstance(prop.PropertyType) as System.Collections.IList;
+            var rows = Activator.CreateInstance(prop.PropertyType) as System.Collections.IList;
 
             var array = JsonConvert.DeserializeObject(value) as JArray;
             if (array != null && array.Count > 0)
@@ -307,10 +307,10 @@ namespace PrilaNex.Plugins
                         }
                         TableColumns[col].SetValue(row, token);
                     }
-                    ret.Add(row);
+                    rows.Add(row);
                 }
             }
-            return ret;
+            return rows;
         }
 
         public string GetInputValue(object inputs)
@@ -339,10 +339,10 @@ namespace PrilaNex.Plugins
         private List<object[]> ListToArray(object value)
         {
             var list = value as System.Collections.IList;
-            var ret = new List<object[]>();
+            var rows = new List<object[]>();
             for (int i = 0; i < list.Count; i++)
             {
-                var arr = new object[TableColumns.Count];
+                var row = new object[TableColumns.Count];
                 for (int col = 0; col < TableColumns.Count; col++)
                 {
                     var columnInfo = TableColumns[col];
@@ -351,13 +351,13 @@ namespace PrilaNex.Plugins
                     // as OLE Automation day numbers, which SetValue reads.
                     if (columnInfo.ColumnType != DotNetProcInputType.FilePath)
                     {
-                        var v = columnInfo.GetValue(list[i]);
-                        arr[col] = v is DateTime d ? (object)d.ToOADate() : v;
+                        var cellValue = columnInfo.GetValue(list[i]);
+                        row[col] = cellValue is DateTime d ? (object)d.ToOADate() : cellValue;
                     }
                 }
-                ret.Add(arr);
+                rows.Add(row);
             }
-            return ret;
+            return rows;
         }
 
         public bool IsNullable => !_info.required;
@@ -413,29 +413,29 @@ namespace PrilaNex.Plugins
 
         internal static DbOptions ToIntegrationInfo(DbOptionsAttribute attr)
         {
-            var ret = new DbOptions();
-            ret.connection_name = attr.ConnectionName;
-            ret.schema = attr.Schema;
-            ret.table = attr.Table;
-            ret.column = attr.Column;
-            ret.group_column = attr.GroupColumn;
+            var options = new DbOptions();
+            options.connection_name = attr.ConnectionName;
+            options.schema = attr.Schema;
+            options.table = attr.Table;
+            options.column = attr.Column;
+            options.group_column = attr.GroupColumn;
             // Any other match type throws, which stops construction of the input.
             switch (attr.MatchType)
             {
                 case DbCellPickerMatchType.Contains:
-                    ret.live_filter = "contains";
+                    options.live_filter = "contains";
                     break;
                 case DbCellPickerMatchType.Prefix:
-                    ret.live_filter = "prefix";
+                    options.live_filter = "prefix";
                     break;
                 case DbCellPickerMatchType.WordPrefix:
-                    ret.live_filter = "word_prefix";
+                    options.live_filter = "word_prefix";
                     break;
                 default:
                     throw new NotImplementedException();
             }
 
-            return ret;
+            return options;
         }
 
     }
