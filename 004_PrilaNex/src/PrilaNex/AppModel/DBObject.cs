@@ -108,10 +108,10 @@ namespace PrilaNex.AppModel {
         public CSharpDiscUnionJsonConverter(string discName) : this(discName, "Create") { }
         public CSharpDiscUnionJsonConverter(string discName, string create) {
             this.discName = discName;
-            var mi = typeof(T).GetMethod(create, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
+            var factoryMethod = typeof(T).GetMethod(create, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
             // Throws at construction if T has no public static method of that name taking a TDisc
             // and returning T.
-            this.factory = (Func<TDisc, T>)mi.CreateDelegate(typeof(Func<TDisc, T>));
+            this.factory = (Func<TDisc, T>)factoryMethod.CreateDelegate(typeof(Func<TDisc, T>));
         }
         public override bool CanWrite => false;
         public override void WriteJson(JsonWriter writer, T value, JsonSerializer serializer) {
@@ -121,19 +121,19 @@ namespace PrilaNex.AppModel {
             if (reader.TokenType == JsonToken.StartObject) {
                 reader.Read();
                 if (reader.TokenType == JsonToken.PropertyName) {
-                    var d = reader.Value as string;
+                    var propertyName = reader.Value as string;
                     // The discriminator has to come before every other property, since it is read
                     // before the object exists.
-                    if (d != discName) throw new InvalidOperationException("First property in the json must be the disriminator. Use JsonProperty attribute with Order = int.MinValue on the discriminator property");
+                    if (propertyName != discName) throw new InvalidOperationException("First property in the json must be the disriminator. Use JsonProperty attribute with Order = int.MinValue on the discriminator property");
                     reader.Read();
                     // The reader now sits on the discriminator value and is consumed here, so
                     // Populate must not see that property again.
-                    var res = factory(serializer.Deserialize<TDisc>(reader));
+                    var result = factory(serializer.Deserialize<TDisc>(reader));
                     // Populate expects to start on StartObject, so the wrapper replays a
                     // StartObject and then the discriminator PropertyName before going on with the
                     // real reader.
-                    serializer.Populate(new WrappedJsonReader(reader, d), res);
-                    return res;
+                    serializer.Populate(new WrappedJsonReader(reader, propertyName), result);
+                    return result;
                 }
             } else if (reader.TokenType == JsonToken.Null) {
                 return default(T);
@@ -249,9 +249,9 @@ namespace PrilaNex.AppModel {
         /// same JSON; the original keeps its name and shares Columns with the copy.
         /// </summary>
         public string InfoWithoutName() {
-            var t = (TableIndexInfo)MemberwiseClone();
-            t.Name = "";
-            return JsonConvert.SerializeObject(t);
+            var copy = (TableIndexInfo)MemberwiseClone();
+            copy.Name = "";
+            return JsonConvert.SerializeObject(copy);
         }
         public static TableIndexInfo[] FromRawInfo(IEnumerable<Sql.DbIndexInformation> indexes) {
             // One index per index_name. Type and Clustered come from the first row only, and
