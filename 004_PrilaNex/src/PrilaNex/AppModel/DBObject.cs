@@ -221,9 +221,9 @@ namespace PrilaNex.AppModel {
                 if (DbType != expected.DbType)
                     sb.AppendLine($"    Column Type: {DbType} -> {expected.DbType}");
                 if (CaseSensitive != expected.CaseSensitive)
-                    sb.AppendLine(string.Format($"    Case Sensitivity: {CaseSensitive} -> {expected.CaseSensitive}"));
+                    sb.AppendLine($"    Case Sensitivity: {CaseSensitive} -> {expected.CaseSensitive}");
                 if (Nullable != expected.Nullable)
-                    sb.AppendLine(string.Format($"    Nullability: {Nullable} -> {expected.Nullable}"));
+                    sb.AppendLine($"    Nullability: {Nullable} -> {expected.Nullable}");
                 if (DefaultValue != expected.DefaultValue)
                     sb.AppendLine($"    Default Value: {DefaultValue} -> {expected.DefaultValue}");
                 return false;
