@@ -130,7 +130,7 @@ namespace PrilaNex.ActivityRunner
                     Environment.FailFast($"Could not find key Environment in the appSettings section in '{webConfigFile}'");
                 }
 
-                var rc = HostFactory.New(configure =>
+                var host = HostFactory.New(configure =>
                 {
                     configure.AddCommandLineSwitch("allowUpgrade", b => cmdLineArgs.allowUpgrade = b);
                     configure.AddCommandLineSwitch("forceUpgrade", b => cmdLineArgs.forceUpgrade = b);
@@ -254,7 +254,7 @@ namespace PrilaNex.ActivityRunner
                     Environment.ExitCode = (int)TopshelfExitCode.AbnormalExit;
                     Logger.LogException(LogSeverity.Critical, e.ExceptionObject as Exception);
                 });
-                exitCode = rc.Run();
+                exitCode = host.Run();
             }
             catch (Exception ex)
             {
