@@ -33,7 +33,7 @@ namespace PrilaNex.ActivityRunner
             // one level up.
             string pluginFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "bin");
 
-            List<IDotNetModule> mods;
+            List<IDotNetModule> modules;
             // Dependencies of the plugins are resolved from that folder while it is composed and
             // enumerated.
             using (SimpleAssemblyResolver.UseBaseDirectory(pluginFilePath))
@@ -45,10 +45,10 @@ namespace PrilaNex.ActivityRunner
                 }
                 // Materialized before the resolver scope ends; enumerating later could need
                 // assemblies the resolver no longer finds.
-                mods = programPlugins.DotNetModules.ToList();
+                modules = programPlugins.DotNetModules.ToList();
             }
 
-            return mods;
+            return modules;
         }
         #endregion
     }
