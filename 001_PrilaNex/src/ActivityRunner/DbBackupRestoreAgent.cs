@@ -140,7 +140,7 @@ namespace PrilaNex.ActivityRunner
             try
             {
                 backupsByType = GetBackups(settings.RestoreFolder, settings.RestoreFolderOnDbServer, settings.RestorePrefix)
-                    .ToLookup(_ => _.BackupType);
+                    .ToLookup(backup => backup.BackupType);
             }
             catch (Exception ex)
             {
@@ -157,7 +157,7 @@ namespace PrilaNex.ActivityRunner
                 lastDiffBackup = null;
             // Log backups taken at or after the base backup are kept. The list is newest first, so
             // it is reversed at the restore call to apply them oldest first.
-            var logBackups = backupsByType[DbBackupType.Log].Where(_ => _.Time >= (lastDiffBackup ?? lastFullBackup).Time).ToList();
+            var logBackups = backupsByType[DbBackupType.Log].Where(backup => backup.Time >= (lastDiffBackup ?? lastFullBackup).Time).ToList();
             bool restoreStarted = false;
             bool restoreCompletedNotAllLogsApplied = false;
             try
@@ -188,7 +188,7 @@ namespace PrilaNex.ActivityRunner
                     // From here on, a failure is reported as true, so the schedule moves to the
                     // next restore slot rather than the short retry delay.
                     restoreStarted = true;
-                    dbContext.RestoreDatabase(configSettings.PrilaNexDbName, lastFullBackup.FilePathOnDbServer, lastDiffBackup?.FilePathOnDbServer, logBackups.Select(_ => _.FilePathOnDbServer).Reverse(),
+                    dbContext.RestoreDatabase(configSettings.PrilaNexDbName, lastFullBackup.FilePathOnDbServer, lastDiffBackup?.FilePathOnDbServer, logBackups.Select(backup => backup.FilePathOnDbServer).Reverse(),
                         out restoreCompletedNotAllLogsApplied);
                     Logger.LogMessage(LogSeverity.Info, "Database restored successfully from backup taken at " + lastBackup.Time.ToString("dd/MMM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
                     configSettings.PrilaNexDbFound = true;
@@ -272,11 +272,11 @@ namespace PrilaNex.ActivityRunner
             }
             if (!string.IsNullOrEmpty(settings.PrimaryBackupFolder))
             {
-                var filesHaveBeenCopied = DeleteOldBackups(settings.PrimaryBackupFolder, settings.BackupPrefix, settings.FullBackupRetentionCountPrimary, out var lastFullBackup, out var lastDiffBackup, out var lastLogBackup);
+                var remainingBackups = DeleteOldBackups(settings.PrimaryBackupFolder, settings.BackupPrefix, settings.FullBackupRetentionCountPrimary, out var lastFullBackup, out var lastDiffBackup, out var lastLogBackup);
                 if (!string.IsNullOrEmpty(settings.SecondaryBackupFolder))
                 {
                     DeleteOldBackups(settings.SecondaryBackupFolder, settings.BackupPrefix, settings.FullBackupRetentionCountSecondary, out var lastFullBackupSecondary, out _, out _);
-                    foreach (var backup in filesHaveBeenCopied)
+                    foreach (var backup in remainingBackups)
                     {
                         var secondaryFilePath = Path.Combine(settings.SecondaryBackupFolder, Path.GetFileName(backup.FilePath));
                         if (!File.Exists(secondaryFilePath))
@@ -371,7 +371,7 @@ namespace PrilaNex.ActivityRunner
             out DateTime lastFullBackup, out DateTime lastDiffBackup, out DateTime lastLogBackup)
         {
             var backups = GetBackups(folder, folder, backupPrefix);
-            var grouped = backups.ToLookup(_ => _.BackupType);
+            var grouped = backups.ToLookup(backup => backup.BackupType);
             lastFullBackup = grouped[DbBackupType.Full].FirstOrDefault()?.Time ?? DateTime.MinValue;
             lastDiffBackup = grouped[DbBackupType.Diff].FirstOrDefault()?.Time ?? DateTime.MinValue;
             lastLogBackup = grouped[DbBackupType.Log].FirstOrDefault()?.Time ?? DateTime.MinValue;
@@ -394,7 +394,7 @@ namespace PrilaNex.ActivityRunner
             }
             // Older diff backups are dropped only when a log backup newer than the cutoff exists,
             // since that log chain makes those diffs no longer needed.
-            if (grouped[DbBackupType.Log].Any(_ => _.Time > firstRetainedFullBackup))
+            if (grouped[DbBackupType.Log].Any(backup => backup.Time > firstRetainedFullBackup))
             {
                 foreach (var backup in grouped[DbBackupType.Diff])
                 {
@@ -410,7 +410,7 @@ namespace PrilaNex.ActivityRunner
             }
             // Only files that still exist are returned, so they can be copied to the secondary
             // folder.
-            return backups.Where(_ => File.Exists(_.FilePath)).ToList();
+            return backups.Where(backup => File.Exists(backup.FilePath)).ToList();
         }
 
         private void ChangeTimer(DbBackupType? backupType, double dueTime)
@@ -444,28 +444,28 @@ namespace PrilaNex.ActivityRunner
                 if (settings.PrimaryBackupFolderOnDbServer == "")
                     settings.PrimaryBackupFolderOnDbServer = settings.PrimaryBackupFolder;
                 settings.SecondaryBackupFolder = section["dbSecondaryBackupFolder"] ?? "";
-                if (double.TryParse(section["dbFullBackupFrequencyInDays"] ?? "", out var d1))
-                    settings.FullBackupFrequencyInDays = d1;
+                if (double.TryParse(section["dbFullBackupFrequencyInDays"] ?? "", out var frequency))
+                    settings.FullBackupFrequencyInDays = frequency;
                 else
                     Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"dbFullBackupFrequencyInDays must be a valid number. Using default value of {settings.FullBackupFrequencyInDays}"));
-                if (int.TryParse(section["dbFullBackupRetentionCountPrimary"] ?? "", out var k1))
-                    settings.FullBackupRetentionCountPrimary = k1;
+                if (int.TryParse(section["dbFullBackupRetentionCountPrimary"] ?? "", out var primaryRetention))
+                    settings.FullBackupRetentionCountPrimary = primaryRetention;
                 else
                     Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"dbFullBackupRetentionCountPrimary must be a valid number. Using default value of {settings.FullBackupRetentionCountPrimary}"));
-                if (int.TryParse(section["dbFullBackupRetentionCountSecondary"] ?? "", out var k2))
-                    settings.FullBackupRetentionCountSecondary = k2;
+                if (int.TryParse(section["dbFullBackupRetentionCountSecondary"] ?? "", out var secondaryRetention))
+                    settings.FullBackupRetentionCountSecondary = secondaryRetention;
                 else
                     Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"dbFullBackupRetentionCountSecondary must be a valid number. Using default value of {settings.FullBackupRetentionCountSecondary}"));
-                if (double.TryParse(section["dbDiffBackupFrequencyInDays"] ?? "", out d1))
-                    settings.DiffBackupFrequencyInDays = d1;
+                if (double.TryParse(section["dbDiffBackupFrequencyInDays"] ?? "", out frequency))
+                    settings.DiffBackupFrequencyInDays = frequency;
                 else
                     Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"dbDiffBackupFrequencyInDays must be a valid number. Using default value of {settings.DiffBackupFrequencyInDays}"));
-                if (double.TryParse(section["dbLogBackupFrequencyInMinutes"] ?? "", out d1))
-                    settings.LogBackupFrequencyInMinutes = d1;
+                if (double.TryParse(section["dbLogBackupFrequencyInMinutes"] ?? "", out frequency))
+                    settings.LogBackupFrequencyInMinutes = frequency;
                 else
                     Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"dbLogBackupFrequencyInMinutes must be a valid number. Using default value of {settings.LogBackupFrequencyInMinutes}"));
-                if (DateTime.TryParse(section["dbBackupTime"] ?? "", out var d2))
-                    settings.BackupTime = d2.TimeOfDay;
+                if (DateTime.TryParse(section["dbBackupTime"] ?? "", out var parsedTime))
+                    settings.BackupTime = parsedTime.TimeOfDay;
                 else
                     Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"dbBackupTime must be a valid time. Using default value of {settings.BackupTime}"));
                 var backupPrefix = section["dbBackupPrefix"];
@@ -475,12 +475,12 @@ namespace PrilaNex.ActivityRunner
                 settings.RestoreFolderOnDbServer = section["dbRestoreFolderOnDbServer"] ?? "";
                 if (settings.RestoreFolderOnDbServer == "")
                     settings.RestoreFolderOnDbServer = settings.RestoreFolder;
-                if (double.TryParse(section["dbRestoreFrequencyInDays"] ?? "", out d1))
-                    settings.RestoreFrequencyInDays = d1;
+                if (double.TryParse(section["dbRestoreFrequencyInDays"] ?? "", out frequency))
+                    settings.RestoreFrequencyInDays = frequency;
                 else
                     Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"dbRestoreFrequencyInDays must be a valid number. Using default value of {settings.RestoreFrequencyInDays}"));
-                if (DateTime.TryParse(section["dbRestoreTime"] ?? "", out d2))
-                    settings.RestoreTime = d2.TimeOfDay;
+                if (DateTime.TryParse(section["dbRestoreTime"] ?? "", out parsedTime))
+                    settings.RestoreTime = parsedTime.TimeOfDay;
                 else
                     Logger.LogMessage(LogSeverity.Warning, FormattableString.Invariant($"dbRestoreTime must be a valid time. Using default value of {settings.RestoreTime}"));
                 var restorePrefix = section["dbRestorePrefix"];
