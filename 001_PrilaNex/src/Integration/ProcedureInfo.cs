@@ -418,25 +418,25 @@ namespace PrilaNex.Integration
         {
             isWorkflowComplete = false;
 
-            var tup1 = statusDb.GetActivityRunsByWorkflowRunId(workflowRunId);
+            var runsAndLogEntries = statusDb.GetActivityRunsByWorkflowRunId(workflowRunId);
             // The first run returned is taken as the workflow run itself. An empty result throws
             // here.
-            var workflowRun = tup1.Item1[0];
+            var workflowRun = runsAndLogEntries.Item1[0];
 
             if (workflowRun.Status == ActivityRunStatus.Cancelled) return;
 
             // A missing WorkflowActivityIndex is keyed as 0. A duplicate (activity, index) pair
             // makes ToDictionary throw.
-            var runsMap = tup1.Item1.ToDictionary(r => (r.ActivityId, r.WorkflowActivityIndex ?? 0));
-            var complRunsMap = tup1.Item1.Where(r => (r.LatestStatus ?? r.Status) == ActivityRunStatus.Exited || (r.LatestStatus ?? r.Status) == ActivityRunStatus.ExitedWithWarning)
+            var runsMap = runsAndLogEntries.Item1.ToDictionary(r => (r.ActivityId, r.WorkflowActivityIndex ?? 0));
+            var complRunsMap = runsAndLogEntries.Item1.Where(r => (r.LatestStatus ?? r.Status) == ActivityRunStatus.Exited || (r.LatestStatus ?? r.Status) == ActivityRunStatus.ExitedWithWarning)
                 .ToDictionary(r => (r.ActivityId, r.WorkflowActivityIndex ?? 0));
 
-            var tup2 = statusDb.GetWorkflowDetailsById(workflowRun.ActivityId);
+            var details = statusDb.GetWorkflowDetailsById(workflowRun.ActivityId);
             // The workflow counts as complete when the number of finished runs equals Item3's
             // count less one. Nothing is queued then, and the caller closes the workflow run.
-            isWorkflowComplete = tup2.Item3.Count - 1 == complRunsMap.Count;
+            isWorkflowComplete = details.Item3.Count - 1 == complRunsMap.Count;
             if (isWorkflowComplete) return;
-            var connections = tup2.Item4;
+            var connections = details.Item4;
 
             // Candidates are auto-start targets fed by the step that just finished and not yet
             // run.
@@ -455,8 +455,8 @@ namespace PrilaNex.Integration
             }
 
             var targetActivityIds = targetSet.Select(t => t.Item1).ToHashSet();
-            var activityInputsMap = tup2.Item7.Where(i => targetActivityIds.Contains(i.ActivityId)).ToLookup(i => i.ActivityId);
-            var parameterMappingsMap = tup2.Item5.Where(m => targetSet.Contains(m.TargetActivity))
+            var activityInputsMap = details.Item7.Where(i => targetActivityIds.Contains(i.ActivityId)).ToLookup(i => i.ActivityId);
+            var parameterMappingsMap = details.Item5.Where(m => targetSet.Contains(m.TargetActivity))
                 .ToLookup(m => m.TargetActivity).ToDictionary(p => p.Key, p => p.ToDictionary(m => m.ToParameterName));
 
             // ToList is needed because targetSet is modified inside the loop.
@@ -478,9 +478,9 @@ namespace PrilaNex.Integration
                 }
             }
 
-            var activitiesMap = tup2.Item6.Where(a => targetActivityIds.Contains(a.Id)).ToDictionary(a => a.Id);
+            var activitiesMap = details.Item6.Where(a => targetActivityIds.Contains(a.Id)).ToDictionary(a => a.Id);
 
-            var mappings1 = parameterMappingsMap.SelectMany(p => p.Value.Values).ToList();
+            var allMappings = parameterMappingsMap.SelectMany(p => p.Value.Values).ToList();
 
             // This is a copy, so adding the workflow run below leaves complRunsMap holding only
             // finished steps.
@@ -490,10 +490,10 @@ namespace PrilaNex.Integration
             // workflow's own inputs. Add throws if that key is already a finished step.
             inputRunsMap.Add(new ValueTuple<long, int>(workflowRun.ActivityId, 0), workflowRun);
 
-            var inputRunIds = mappings1.Where(m => m.FromParameterType == "Input")
+            var inputRunIds = allMappings.Where(m => m.FromParameterType == "Input")
                 .Select(m => m.SourceActivity).Distinct().Select(s => inputRunsMap[s].Id).ToList();
 
-            var outputRunIds = mappings1.Where(m => m.FromParameterType == "Output")
+            var outputRunIds = allMappings.Where(m => m.FromParameterType == "Output")
                 .Select(m => m.SourceActivity).Distinct().Select(s => complRunsMap[s].Id).ToList();
 
 
@@ -590,33 +590,33 @@ namespace PrilaNex.Integration
                 // lock the workflow run row and prevent everything (transitively) executed on it
                 // that would both allow for more activities to run when finished
                 // and block them in the meantime, because that would require another OS process.    
-                var tup3 = statusDb.LockWorkflowAndGetRunsById(workflowRun.Id);
+                var locked = statusDb.LockWorkflowAndGetRunsById(workflowRun.Id);
 
                 // Cancellation is checked again under the lock, because the workflow may have been
                 // cancelled since the unlocked check above.
-                if (tup3.Item1.Status == ActivityRunStatus.Cancelled) return;
+                if (locked.Item1.Status == ActivityRunStatus.Cancelled) return;
 
                 // Reloaded under the lock. A target that already has a run here, possibly queued
                 // by another finisher after the earlier read, is skipped below.
-                complRunsMap = tup3.Item2.ToDictionary(r => (r.ActivityId, r.WorkflowActivityIndex ?? 0));
+                complRunsMap = locked.Item2.ToDictionary(r => (r.ActivityId, r.WorkflowActivityIndex ?? 0));
 
                 foreach (var target in targetSet)
                 {
-                    var activityId2 = target.Item1;
-                    var workflowActivityIndex2 = target.Item2;
-                    var version = activitiesMap[activityId2].Version;
+                    var targetActivityId = target.Item1;
+                    var targetActivityIndex = target.Item2;
+                    var version = activitiesMap[targetActivityId].Version;
                     // A target is skipped if any of its inputs produced a null entry, meaning an
                     // unusable mapping. It is also skipped if it already has a run.
                     // selectRunInputs is lazy, so each call here evaluates the mappings again.
-                    if (selectRunInputs(target).Contains(null) || complRunsMap.ContainsKey((activityId2, workflowActivityIndex2))) continue;
-                    var run = statusDb.QueueActivityRunAsync(activityId2, version, selectRunInputs(target), workflowRun.UserId,
+                    if (selectRunInputs(target).Contains(null) || complRunsMap.ContainsKey((targetActivityId, targetActivityIndex))) continue;
+                    var run = statusDb.QueueActivityRunAsync(targetActivityId, version, selectRunInputs(target), workflowRun.UserId,
                         DateTime.UtcNow.ToOADate(), workflowRun.Id, ActivityRunType.WorkflowActivity,
-                        info: new ActivityRunInfo { WorkflowActivityIndex = workflowActivityIndex2 }).Result;
+                        info: new ActivityRunInfo { WorkflowActivityIndex = targetActivityIndex }).Result;
                 }
 
                 // The workflow run is moved from queued to started once its first steps are
                 // queued.
-                if (tup3.Item1.Status == ActivityRunStatus.Queued)
+                if (locked.Item1.Status == ActivityRunStatus.Queued)
                 {
                     statusDb.SetActivityStartedStatus(workflowRun.Id, DateTime.UtcNow.ToOADate());
                 }
@@ -672,11 +672,11 @@ namespace PrilaNex.Integration
                 // marked CancelledOnFailure and its info sets CancelOnAnyFailure.
                 if (workflowRun.Status == ActivityRunStatus.CancelledOnFailure)
                 {
-                    var tup3 = await statusDb.GetWorkflowDetailsByIdAsync(workflowRun.ActivityId, workflowRun.ActivityVersion).ConfigureAwait(false);
+                    var details = await statusDb.GetWorkflowDetailsByIdAsync(workflowRun.ActivityId, workflowRun.ActivityVersion).ConfigureAwait(false);
 
-                    if (!String.IsNullOrEmpty(tup3.Item1.Info))
+                    if (!String.IsNullOrEmpty(details.Item1.Info))
                     {
-                        var info = JsonConvert.DeserializeObject<WorkflowInfo>(tup3.Item1.Info);
+                        var info = JsonConvert.DeserializeObject<WorkflowInfo>(details.Item1.Info);
                         if (info != null && info.CancelOnAnyFailure)
                         {
                             var runIdsToCancel = new List<ActivityRun>();
