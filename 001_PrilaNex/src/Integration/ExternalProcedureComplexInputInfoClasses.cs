@@ -213,25 +213,25 @@ namespace PrilaNex.Integration
                     return options.static_options;
                 else
                 {
-                    var arr = new string[options.static_options.Length+1];
-                    arr[0] = "*";
-                    options.static_options.CopyTo(arr, 1);
-                    return arr;
+                    var withWildcard = new string[options.static_options.Length+1];
+                    withWildcard[0] = "*";
+                    options.static_options.CopyTo(withWildcard, 1);
+                    return withWildcard;
                 }
             }
             // Picker sources are checked in order: static, database, provider, dynamic. The first
             // one set wins and the rest are ignored.
             if (options.db_options != null)
             {
-                var op = options.db_options;
+                var dbOptions = options.db_options;
                 return new DbCellPickerInfo()
                 {
-                    ConnectionName = op.connection_name,
-                    Schema = op.schema,
-                    Table = op.table,
-                    Column = op.column,
-                    GroupColumn = op.group_column,
-                    MatchType = LiveFilterTextToMatchType(op.live_filter),
+                    ConnectionName = dbOptions.connection_name,
+                    Schema = dbOptions.schema,
+                    Table = dbOptions.table,
+                    Column = dbOptions.column,
+                    GroupColumn = dbOptions.group_column,
+                    MatchType = LiveFilterTextToMatchType(dbOptions.live_filter),
                     PreventOtherValues = options.must_match_options,
                 };
             }
