@@ -95,7 +95,7 @@ namespace PrilaNex.Plugins
                     case "Database":
                         // The copy is consumed by Remove below, so the names left over are exactly
                         // the ones that were never found.
-                        var req = new HashSet<string>(type.Value, StringComparer.InvariantCultureIgnoreCase);
+                        var requiredNames = new HashSet<string>(type.Value, StringComparer.InvariantCultureIgnoreCase);
                         // process app.config
                         var root = XElement.Load(configSettings.NamedDbConnectionsFilePath);
                         // Only direct "add" children of the root are read; an element without a
@@ -108,32 +108,32 @@ namespace PrilaNex.Plugins
                             // Remove succeeds only once.
                             var name = c.Attribute("name").Value;
                             // only consider those referenced in the module
-                            if (req.Remove(name))
+                            if (requiredNames.Remove(name))
                             {
-                                var conn = c.Attribute("connectionString").Value;
+                                var connectionString = c.Attribute("connectionString").Value;
                                 // we don't bother with providers that have an empty connection string, even for named db connections
                                 // these will just throw an error unless the connection string is set manually in the config file
                                 // by the user
 
                                 // the provider name is optional because SqlConnection is the default provider
-                                if (!string.IsNullOrEmpty(conn))
+                                if (!string.IsNullOrEmpty(connectionString))
                                 {
                                     // Stays null when the attribute is absent; DbConnectionConfig
                                     // receives the null.
-                                    var prov = c.Attribute("providerName")?.Value;
+                                    var providerName = c.Attribute("providerName")?.Value;
                                     // don't set the name of PrilaNex db so the user doesn't break their app
                                     if (StringUtils.EqualsI(name, "PrilaNex"))
                                         SetConfig(module, type.Key, name, configSettings.PrilaNexDbConnectionString);
                                     else
-                                        SetConfig(module, type.Key, name, new DbConnectionConfig(prov, conn));
+                                        SetConfig(module, type.Key, name, new DbConnectionConfig(providerName, connectionString));
                                 }
                             }
                         }
                         // anything left then doesn't exist
-                        if (req.Count > 0)
+                        if (requiredNames.Count > 0)
                         {
                             valid = false;
-                            Logger.LogMessage(LogSeverity.Error, "Keys " + string.Join(", ", req) + " were not found in " + configSettings.NamedDbConnectionsFilePath);
+                            Logger.LogMessage(LogSeverity.Error, "Keys " + string.Join(", ", requiredNames) + " were not found in " + configSettings.NamedDbConnectionsFilePath);
                         }
                         break;
                     case "SharedFolder":
