@@ -100,8 +100,7 @@ namespace PrilaNex.Plugins
                                 + ") have a DynamicOptionsAttribute with the same PropertyName " + prop.Name + ".");
                             _info.invalid = true;
                         }
-                        var inp = new DotNetProcInputInfo(this, prop, dynOptProps.FirstOrDefault());
-                        Inputs.Add(inp);
+                        Inputs.Add(new DotNetProcInputInfo(this, prop, dynOptProps.FirstOrDefault()));
                     }
                 }
                 // Any invalid input makes the whole procedure invalid.
@@ -137,8 +136,7 @@ namespace PrilaNex.Plugins
                     // on the instance it is given.
                     if (prop.CanRead)
                     {
-                        var outp = new DotNetProcOutputInfo(this, prop);
-                        Outputs.Add(outp);
+                        Outputs.Add(new DotNetProcOutputInfo(this, prop));
                     }
                 }
                 if (Outputs.Any(outp => outp.Invalid))
