@@ -172,10 +172,9 @@ union all select i.""Access"" from sk.""InternetRights"" i where @internet and i
     {
         void InitMetadata()
         {
-            var d = Dialect;
-            Add("GetIndexesQuery", d.IndexInformationQuery("@schema", "@table", "@reportAll"));
-            Add("GetTriggersQuery", d.TriggerInformationQuery("@schema"));
-            Add("GetDefaultConstraintNamesQuery", d.DefaultConstraintNamesQuery("@schema", "@table"));
+            Add("GetIndexesQuery", Dialect.IndexInformationQuery("@schema", "@table", "@reportAll"));
+            Add("GetTriggersQuery", Dialect.TriggerInformationQuery("@schema"));
+            Add("GetDefaultConstraintNamesQuery", Dialect.DefaultConstraintNamesQuery("@schema", "@table"));
             Add("GetConstraintsQuery", @"select tc.constraint_name, tc.table_name, kcu.column_name, kcu.ordinal_position, rc.unique_constraint_name, rc.match_option, rc.update_rule, rc.delete_rule, tc.constraint_type
 from information_schema.table_constraints tc
 join information_schema.key_column_usage kcu on kcu.constraint_schema = tc.constraint_schema and kcu.constraint_name = tc.constraint_name and kcu.table_name = tc.table_name
