@@ -122,12 +122,12 @@ namespace PrilaNex.AppModel
 
             public override bool FilterRow(Dictionary<string, int> nameMap, object[] data, ErrorList errors)
             {
-                var v1 = Value(left, nameMap, data, errors);
-                var v2 = right == null ? null : Value(right, nameMap, data, errors);
+                var leftValue = Value(left, nameMap, data, errors);
+                var rightValue = right == null ? null : Value(right, nameMap, data, errors);
                 // Numbers compare as numbers; anything else compares as text.
-                if (AsNumber(v1, out var d1) && (right == null || AsNumber(v2, out var d2)))
-                    return op.Solve(d1, right == null ? null : AsNumber(v2, out d2) ? d2 : null);
-                return op.Solve(v1 == null ? null : Convert.ToString(v1, CultureInfo.InvariantCulture), v2 == null ? null : Convert.ToString(v2, CultureInfo.InvariantCulture));
+                if (AsNumber(leftValue, out var leftNumber) && (right == null || AsNumber(rightValue, out var rightNumber)))
+                    return op.Solve(leftNumber, right == null ? null : AsNumber(rightValue, out rightNumber) ? rightNumber : null);
+                return op.Solve(leftValue == null ? null : Convert.ToString(leftValue, CultureInfo.InvariantCulture), rightValue == null ? null : Convert.ToString(rightValue, CultureInfo.InvariantCulture));
             }
 
             static object Value(Operand o, Dictionary<string, int> nameMap, object[] data, ErrorList errors)
