@@ -115,11 +115,11 @@ namespace PrilaNex.AppModel
             }
             foreach (var p in Properties(GetType()))
             {
-                if (!builder.TryGetValue(p.Name, out var v) || v == null || (v as string) == "")
+                if (!builder.TryGetValue(p.Name, out var entry) || entry == null || (entry as string) == "")
                     continue;
                 try
                 {
-                    p.SetValue(this, Convert((string)v, p.PropertyType, p.Name));
+                    p.SetValue(this, Convert((string)entry, p.PropertyType, p.Name));
                 }
                 catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException || ex is NotSupportedException)
                 {
@@ -134,13 +134,13 @@ namespace PrilaNex.AppModel
             var builder = new DbConnectionStringBuilder();
             foreach (var p in Properties(GetType()))
             {
-                var v = p.GetValue(this);
-                if (v == null)
+                var value = p.GetValue(this);
+                if (value == null)
                     continue;
-                string text = v is byte[] bytes ? bytes.ToHexString()
-                    : v is TimeSpan ts ? ts.TotalSeconds.ToString(CultureInfo.InvariantCulture)
-                    : v is bool b ? (b ? "true" : "false")
-                    : System.Convert.ToString(v, CultureInfo.InvariantCulture);
+                string text = value is byte[] bytes ? bytes.ToHexString()
+                    : value is TimeSpan ts ? ts.TotalSeconds.ToString(CultureInfo.InvariantCulture)
+                    : value is bool b ? (b ? "true" : "false")
+                    : System.Convert.ToString(value, CultureInfo.InvariantCulture);
                 builder[p.Name] = maskSecrets && IsSecret(p.Name) && text.Length > 0 ? "********" : text;
             }
             return builder.ConnectionString;
