@@ -55,11 +55,11 @@ namespace ScheduleRunner
                 // int.Parse throw, which the catch turns into -1.
                 DbContext.SetDefaults(int.Parse(ConfigurationManager.AppSettings["defaultDatabaseTimeout"] ?? "90"));
 
-                using (var cnn = connectionString.Create(true))
+                using (var connection = connectionString.Create(true))
                 {
                     // .Result blocks until Run finishes. Exceptions from Run arrive wrapped in an
                     // AggregateException and are logged by the catch.
-                    var result = Run(new DbContext(cnn, new BlobStorageProvidersConfig()), activityId, userId).Result;
+                    var result = Run(new DbContext(connection, new BlobStorageProvidersConfig()), activityId, userId).Result;
 
                     if (result == ActivityRunStatus.Completed || result == ActivityRunStatus.CompletedWithErrors)
                     {
@@ -169,11 +169,10 @@ namespace ScheduleRunner
             while (runStatus == ActivityRunStatus.Reading || runStatus == ActivityRunStatus.Parsing || runStatus == ActivityRunStatus.Queued || runStatus == ActivityRunStatus.Writing)
             {
                 await Task.Delay(1000);
-                var s = typeof(ActivityRunStatus);
                 var status = await db.GetActivityRunStatusAsync(run.Id);
                 // Enum.Parse throws on a name that ActivityRunStatus lacks, and that exception
                 // reaches Main.
-                runStatus = (ActivityRunStatus)Enum.Parse(s, status);
+                runStatus = (ActivityRunStatus)Enum.Parse(typeof(ActivityRunStatus), status);
             }
 
             return runStatus;
