@@ -32,10 +32,10 @@ namespace ExportActivityInfo
                 {
                     sqlConn.Open();
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
                     Console.Error.WriteLine("Failed to connect to the database");
-                    Logger.LogException(LogSeverity.Error, x, "Failed to connect to the database");
+                    Logger.LogException(LogSeverity.Error, ex, "Failed to connect to the database");
                     // Exit code -1 means no activity was processed and the CSV was not written.
                     return -1;
                 }
@@ -47,10 +47,10 @@ namespace ExportActivityInfo
                 {
                     dbContext.Init(version);
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
-                    Console.Error.WriteLine("Database version check failed. " + x.Message);
-                    Logger.LogException(LogSeverity.Error, x, "Database configuration failed");
+                    Console.Error.WriteLine("Database version check failed. " + ex.Message);
+                    Logger.LogException(LogSeverity.Error, ex, "Database configuration failed");
                     return -1;
                 }
 
@@ -80,11 +80,11 @@ namespace ExportActivityInfo
                     // extraction is never refreshed. Only workbook activities are downloaded.
                     if (!Directory.Exists(actPath) && activity.Type == ActivityType.Workbook)
                     {
-                        var stream = dbContext.DownloadActivityFile(activity.Id, activity.Version, null);
+                        var download = dbContext.DownloadActivityFile(activity.Id, activity.Version, null);
                         // Item1 is disposed both here and by the archive; disposing a stream twice
                         // is harmless.
-                        using (stream.Item1)
-                        using (var archive = new ZipArchive(stream.Item1, ZipArchiveMode.Read))
+                        using (download.Item1)
+                        using (var archive = new ZipArchive(download.Item1, ZipArchiveMode.Read))
                         {
                             archive.ExtractToDirectory(actPath);
                         }
@@ -100,7 +100,7 @@ namespace ExportActivityInfo
             return 0;
         }
 
-        private static string Q(string value)
+        private static string CsvField(string value)
         {
             if (string.IsNullOrEmpty(value))
             {
@@ -128,14 +128,14 @@ namespace ExportActivityInfo
 
                 File.AppendAllLines(resultPath, infos.Select(info =>
                 {
-                    return Q(activity.Schema) + "," +
-                                Q(activity.Name) + "," +
-                              Q(info.Function) + "," +
-                              Q(info.DbConnectionName) + "," +
-                              Q(info.DbConnectionValue) + "," +
-                              Q(info.DbObjType) + "," +
-                              Q(info.DbObjSchema) + "," +
-                              Q(info.DbObjName);
+                    return CsvField(activity.Schema) + "," +
+                                CsvField(activity.Name) + "," +
+                              CsvField(info.Function) + "," +
+                              CsvField(info.DbConnectionName) + "," +
+                              CsvField(info.DbConnectionValue) + "," +
+                              CsvField(info.DbObjType) + "," +
+                              CsvField(info.DbObjSchema) + "," +
+                              CsvField(info.DbObjName);
                 }));
             }
             return true;
