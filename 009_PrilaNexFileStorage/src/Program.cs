@@ -33,15 +33,15 @@ namespace PrilaNex.FileStorage
                 ConfigurationUserLevel.None);
             var config = new ConfigSettings(configuration);
             string message = string.Empty;
-            // Two connections are opened: cn keeps the paging queries, and cnWrite carries the
-            // downloads, migrations and transactions.
-            using (var cn = config.PrilaNexDbConnectionString.Create(false))
-            using (var cnWrite = config.PrilaNexDbConnectionString.Create(false))
+            // Two connections are opened: readConnection keeps the paging queries, and
+            // writeConnection carries the downloads, migrations and transactions.
+            using (var readConnection = config.PrilaNexDbConnectionString.Create(false))
+            using (var writeConnection = config.PrilaNexDbConnectionString.Create(false))
             {
                 try
                 {
-                    cn.Open();
-                    cnWrite.Open();
+                    readConnection.Open();
+                    writeConnection.Open();
                 }
                 catch (Exception ex)
                 {
@@ -50,7 +50,7 @@ namespace PrilaNex.FileStorage
                     return -1;
                 }
 
-                var db = new DbContext(cn, config.BlobStorageProvidersConfig);
+                var db = new DbContext(readConnection, config.BlobStorageProvidersConfig);
 
                 var programVersion = typeof(ConfigSettings).Assembly.GetName().Version;
 
@@ -67,7 +67,7 @@ namespace PrilaNex.FileStorage
                     return -1;
                 }
 
-                var writeDb = new DbContext(cnWrite, config.BlobStorageProvidersConfig);
+                var writeDb = new DbContext(writeConnection, config.BlobStorageProvidersConfig);
 
                 // The location is read once, before either loop starts. Every query and Exists
                 // check below uses this fixed value.
@@ -98,8 +98,8 @@ namespace PrilaNex.FileStorage
                     return client;
                 });
 
-                var file1Done = false;
-                var file2Done = false;
+                var fileEntriesDone = false;
+                var activityFilesDone = false;
                 int nTransfered = 0;
                 try
                 {
@@ -155,7 +155,7 @@ namespace PrilaNex.FileStorage
                         }
                     }
 
-                    file1Done = true;
+                    fileEntriesDone = true;
                     message = $"Finished migrating {nTransfered} entries from sk.FileEntries";
                     Console.WriteLine(message);
                     Console.WriteLine();
@@ -208,7 +208,7 @@ namespace PrilaNex.FileStorage
                         }
                     }
 
-                    file2Done = true;
+                    activityFilesDone = true;
                     message = $"Finished migrating {nTransfered} entries from sk.ActivityFiles";
                     Console.WriteLine(message);
                     Logger.LogMessage(LogSeverity.Information, message);
@@ -216,13 +216,13 @@ namespace PrilaNex.FileStorage
                 catch (Exception ex)
                 {
                     // If both flags are still false, the failure happened in the FileEntries pass.
-                    // If only file1Done is set, it happened in the ActivityFiles pass. If both are
-                    // set, the earlier "Finished" text is kept.
-                    if (!file1Done)
+                    // If only fileEntriesDone is set, it happened in the ActivityFiles pass. If both
+                    // are set, the earlier "Finished" text is kept.
+                    if (!fileEntriesDone)
                     {
                         message = $"Error encountered after migrating {nTransfered} entries from sk.FileEntries";
                     }
-                    else if (!file2Done)
+                    else if (!activityFilesDone)
                     {
                         message = $"Error encountered after migrating {nTransfered} entries from sk.ActivityFiles";
                     }
