@@ -82,7 +82,6 @@ namespace UpdateAddin
 
         private bool IsRunning(string processName)
         {
-            bool rc = false;
             Process[] processlist = Process.GetProcesses();
             foreach (Process theProcess in processlist)
             {
@@ -91,7 +90,7 @@ namespace UpdateAddin
                 if (theProcess.ProcessName.ToUpper() == processName.ToUpper())
                     return true;
             }
-            return rc;
+            return false;
         }
 
         private async Task DoUpdate()
@@ -268,7 +267,7 @@ namespace UpdateAddin
 
             private List<string> GetIntendedFiles(string updatesDir, string versionFilePath)
             {
-                List<string> rc = new List<string>();
+                List<string> intendedFiles = new List<string>();
 
                 string[] lines;
                 try
@@ -287,9 +286,9 @@ namespace UpdateAddin
                     if (string.Equals(name, "UpdateAddin.exe", StringComparison.InvariantCultureIgnoreCase))
                         continue;
 
-                    rc.Add(Path.Combine(updatesDir, name));
+                    intendedFiles.Add(Path.Combine(updatesDir, name));
                 }
-                return rc;
+                return intendedFiles;
             }
         }
 
