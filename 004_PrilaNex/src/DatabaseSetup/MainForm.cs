@@ -218,29 +218,29 @@ namespace DatabaseSetup
 			{
 				if (this.sqlServer.Checked)
 				{
-					var connStrs = new SqlConnectionStringBuilder(connStr);
-					connStrs.InitialCatalog = TxtDatabaseName.Text;
+					var builder = new SqlConnectionStringBuilder(connStr);
+					builder.InitialCatalog = TxtDatabaseName.Text;
 					// Removed so that the SQL login below is used instead of Windows
 					// authentication.
-					connStrs.Remove("Integrated Security");
-					connStrs.UserID = "PrilaNex";
-					connStrs.Password = PassPrilanex.Text;
-					this.txtReadWriteConn.Text = connStrs.ToString();
+					builder.Remove("Integrated Security");
+					builder.UserID = "PrilaNex";
+					builder.Password = PassPrilanex.Text;
+					this.txtReadWriteConn.Text = builder.ToString();
 				} else if (this.postgreSql.Checked) {
-					var connStrs = new NpgsqlConnectionStringBuilder(connStr);
-					connStrs.Database = TxtDatabaseName.Text;
-					connStrs.Username = "prilanex";
-					connStrs.Password = PassPrilanex.Text;
-					this.txtReadWriteConn.Text = connStrs.ToString();
+					var builder = new NpgsqlConnectionStringBuilder(connStr);
+					builder.Database = TxtDatabaseName.Text;
+					builder.Username = "prilanex";
+					builder.Password = PassPrilanex.Text;
+					this.txtReadWriteConn.Text = builder.ToString();
 				} else {
 					// On Oracle the database name maps to a user rather than a catalog, so the
 					// name is written as the user.
-					var connStrs = DatabaseConnectorInfo.Oracle.CreateConnectionStringBuilder(connStr);
+					var builder = DatabaseConnectorInfo.Oracle.CreateConnectionStringBuilder(connStr);
 					
-					connStrs["User ID"] = TxtDatabaseName.Text;
-					connStrs["Password"] = PassPrilanex.Text;
+					builder["User ID"] = TxtDatabaseName.Text;
+					builder["Password"] = PassPrilanex.Text;
 					
-					this.txtReadWriteConn.Text = connStrs.ToString();
+					this.txtReadWriteConn.Text = builder.ToString();
 				}
 				return true;
 			}
@@ -463,30 +463,30 @@ where {key} = 'SchedulerID'
 					var configFile = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 					// If there is no "PrilaNex" entry this is null, and the next line throws into
 					// the catch below.
-					var conn = configFile.ConnectionStrings.ConnectionStrings["PrilaNex"];
+					var settings = configFile.ConnectionStrings.ConnectionStrings["PrilaNex"];
 
-					TxtConnectionString.Text = conn.ConnectionString;
+					TxtConnectionString.Text = settings.ConnectionString;
 
 					// A missing providerName is treated as SQL Server.
-					var provider = String.IsNullOrEmpty(conn.ProviderName) ? "System.Data.SqlClient" : conn.ProviderName;
+					var provider = String.IsNullOrEmpty(settings.ProviderName) ? "System.Data.SqlClient" : settings.ProviderName;
 					if(provider == "System.Data.SqlClient")
                     {
-						var connStrs = new SqlConnectionStringBuilder(conn.ConnectionString);
-						TxtDatabaseName.Text = connStrs.InitialCatalog;
+						var builder = new SqlConnectionStringBuilder(settings.ConnectionString);
+						TxtDatabaseName.Text = builder.InitialCatalog;
 						this.sqlServer.Checked = true;
 					}
                     else if (StringUtils.EqualsI(provider, DatabaseConnectorInfo.PostgreSql.Invariant))
 					{
-						var connStrs = new NpgsqlConnectionStringBuilder(conn.ConnectionString);
-						TxtDatabaseName.Text = connStrs.Database;
+						var builder = new NpgsqlConnectionStringBuilder(settings.ConnectionString);
+						TxtDatabaseName.Text = builder.Database;
 						this.postgreSql.Checked = true;
 					}
                     else if(StringUtils.EqualsI(provider, DatabaseConnectorInfo.Oracle.Invariant))
                     {
-						var connStrs = DatabaseConnectorInfo.Oracle.CreateConnectionStringBuilder(conn.ConnectionString);
+						var builder = DatabaseConnectorInfo.Oracle.CreateConnectionStringBuilder(settings.ConnectionString);
 						// On Oracle the user id stands for the database name, matching how the
 						// create and drop scripts use it.
-						TxtDatabaseName.Text = connStrs["User Id"] as string;
+						TxtDatabaseName.Text = builder["User Id"] as string;
 						this.oracle.Checked = true;
 					}
 				} catch(Exception exception)
