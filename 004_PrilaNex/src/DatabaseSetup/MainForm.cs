@@ -223,13 +223,13 @@ namespace DatabaseSetup
 					// Removed so that the SQL login below is used instead of Windows
 					// authentication.
 					builder.Remove("Integrated Security");
-					builder.UserID = "PrilaNex";
+					builder.UserID = Scripts.SqlServerLogin;
 					builder.Password = PassPrilanex.Text;
 					this.txtReadWriteConn.Text = builder.ToString();
 				} else if (this.postgreSql.Checked) {
 					var builder = new NpgsqlConnectionStringBuilder(connStr);
 					builder.Database = TxtDatabaseName.Text;
-					builder.Username = "prilanex";
+					builder.Username = Scripts.PostgreSqlLogin;
 					builder.Password = PassPrilanex.Text;
 					this.txtReadWriteConn.Text = builder.ToString();
 				} else {
