@@ -190,7 +190,7 @@ namespace PrilaNex.AppModel
 							string fName = GetCleanFileName(obj.Name);
 							if (string.IsNullOrEmpty(fName) || (!string.IsNullOrEmpty(searchText) && fName.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) < 0)) //filtering files if searchText is provided by the user
 								continue;
-							if (await helper.AccessDeniedCheck(GetServerSidePath(GetClientSidePath(obj.Name), out _), "sk.ViewDocument"))
+							if (await helper.AccessDeniedCheck(GetServerSidePath(GetClientSidePath(obj.Name), out _), Right.ViewDocument))
 								continue;
 							DocumentDetails file = new DocumentDetails()
 							{
@@ -212,7 +212,7 @@ namespace PrilaNex.AppModel
 								string fName = GetCleanFileName(folder);
 								if (!string.IsNullOrEmpty(searchText) && fName.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) < 0) //filtering folders if searchText is provided by the user
 									continue;
-								if (await helper.AccessDeniedCheck(GetServerSidePath(GetClientSidePath(folder), out _), "sk.ViewDocument"))
+								if (await helper.AccessDeniedCheck(GetServerSidePath(GetClientSidePath(folder), out _), Right.ViewDocument))
 									continue;
 								files.Add(new DocumentDetails()
 								{
@@ -378,7 +378,7 @@ namespace PrilaNex.AppModel
 					string path = PathCombine(folderPath, fileName);
 
 					blobsToDelete.Add(FullKey(path));
-					if (await helper.AccessDeniedCheck(path, "sk.EditDocument"))
+					if (await helper.AccessDeniedCheck(path, Right.EditDocument))
 						errorMsg += " " + fileName + ",";
 				}
 				if (!string.IsNullOrEmpty(errorMsg))
@@ -420,7 +420,7 @@ namespace PrilaNex.AppModel
 					string path = PathCombine(folderPath, fileName);
 					string newFileName = GetCleanFileName(changeNameInfo[i].NewName);
 					string newPath = PathCombine(folderPath, newFileName);
-					if (await helper.AccessDeniedCheck(path, "sk.EditDocument"))
+					if (await helper.AccessDeniedCheck(path, Right.EditDocument))
 						errorMsg1 += " " + fileName + ",";
 					if (Exists(FullKey(newPath)))
 						errorMsg2 += "file with the new name " + newFileName + " already exists,";
