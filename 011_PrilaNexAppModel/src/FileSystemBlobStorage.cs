@@ -157,7 +157,7 @@ namespace PrilaNex.AppModel
                     var filepath = filepaths[i];
                     var relPath = Comparisons.RemovePrefix(filepath, rootPath);
 
-                    if(await helper.AccessDeniedCheck(relPath, "sk.ViewDocument"))
+                    if(await helper.AccessDeniedCheck(relPath, Right.ViewDocument))
                         continue;
 
                     var fullpath = GetClientSidePath(relPath);
@@ -232,7 +232,7 @@ namespace PrilaNex.AppModel
                     var fileName = GetCleanFileName(fileNames[i]);
                     var fileRelPath = Path.Combine(folderPath, fileName);
 
-                    if (await helper.AccessDeniedCheck(fileRelPath, "sk.EditDocument"))
+                    if (await helper.AccessDeniedCheck(fileRelPath, Right.EditDocument))
                     {
                         errorMsg += " " + fileName + ",";
                     }
@@ -277,7 +277,7 @@ namespace PrilaNex.AppModel
                     var fileRelPath = Path.Combine(folderPath, fileName);
                     var newPath = Path.Combine(folderPath, newName);
 
-                    if (await helper.AccessDeniedCheck(fileRelPath, "sk.EditDocument")) 
+                    if (await helper.AccessDeniedCheck(fileRelPath, Right.EditDocument)) 
                     {
                         errorMsg1 += " " + fileName + ",";
                     }
