@@ -80,7 +80,7 @@ namespace ScheduleRunner
         {
             // The access check runs before anything is read or queued. A null result means the
             // user may not run this activity.
-            var activity = await db.GetActivityByIdWithAccessCheckAsync(userId, isEditorRequired: false, functionCode: "sk.RunActivity", activityId: activityId);
+            var activity = await db.GetActivityByIdWithAccessCheckAsync(userId, isEditorRequired: false, functionCode: Right.RunActivity, activityId: activityId);
             if (activity == null)
             {
                 throw new UnauthorizedAccessException($"User {userId} does not have access to run activity {activityId}");
