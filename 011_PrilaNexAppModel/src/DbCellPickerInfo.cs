@@ -229,7 +229,7 @@ namespace PrilaNex.AppModel
                 // goes through quoted strings and all characters inside them
                 // quoting style is ' or " as in SQL
 
-                bool prevWasBackslash = false;
+                bool nextIsEscapedQuote = false;
 
                 // Starts with i on the opening quote. On return, i is on the closing quote, and
                 // the main loop's i++ moves past it.
@@ -241,9 +241,9 @@ namespace PrilaNex.AppModel
                     buffer.Append(c);
 
                     // a doubled quote inside the string stands for one quote, e.g. 'John''s car'
-                    if (prevWasBackslash)
+                    if (nextIsEscapedQuote)
                     {
-                        prevWasBackslash = false;
+                        nextIsEscapedQuote = false;
                     }
                     else if (c == quote)
                     {
@@ -252,7 +252,7 @@ namespace PrilaNex.AppModel
                         {
                             // The flag makes the next character, the second quote of a doubled
                             // pair, be copied without ending the string.
-                            prevWasBackslash = true;
+                            nextIsEscapedQuote = true;
                         }
                         else
                         {
