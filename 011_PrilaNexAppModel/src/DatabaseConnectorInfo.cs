@@ -649,7 +649,7 @@ namespace PrilaNex.AppModel
                     {
                         // Subkey names that are not versions are ignored.
                         var versions = key!.GetSubKeyNames()
-                        .Select(n => Version.TryParse(n, out var p) ? p : null)
+                        .Select(n => Version.TryParse(n, out var version) ? version : null)
                         .Where(v => v != null)
                         .ToList();
                         if (versions.Count == 0)
@@ -1010,19 +1010,19 @@ namespace PrilaNex.AppModel
         /// </summary>
         static void AddOracleListParameter(DbCommand command, string name, string itemType, Func<Array> getValues)
         {
-            var p = ((global::Oracle.DataAccess.Client.OracleCommand)command).CreateParameter();
-            p.OracleDbType = global::Oracle.DataAccess.Client.OracleDbType.Array;
-            p.UdtTypeName = StringUtils.EqualsI(itemType, "number") ? "SYS.ODCINUMBERLIST" : "SYS.ODCIVARCHAR2LIST";
-            p.ParameterName = name;
+            var parameter = ((global::Oracle.DataAccess.Client.OracleCommand)command).CreateParameter();
+            parameter.OracleDbType = global::Oracle.DataAccess.Client.OracleDbType.Array;
+            parameter.UdtTypeName = StringUtils.EqualsI(itemType, "number") ? "SYS.ODCINUMBERLIST" : "SYS.ODCIVARCHAR2LIST";
+            parameter.ParameterName = name;
             Array declaredValue = getValues();
             // A double[] becomes a number list. Any other array is cast to string[], and one of
             // another element type throws before Parameters.Add, so no half-built parameter is
             // left on the command.
             if (declaredValue is double[] values)
-                p.Value = new OdciNumberList() { Array = values };
+                parameter.Value = new OdciNumberList() { Array = values };
             else
-                p.Value = new OdciVarchar2List() { Array = (string[])declaredValue };
-            command.Parameters.Add(p);
+                parameter.Value = new OdciVarchar2List() { Array = (string[])declaredValue };
+            command.Parameters.Add(parameter);
         }
     }
 }
