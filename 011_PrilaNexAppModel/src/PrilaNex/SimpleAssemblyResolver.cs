@@ -178,8 +178,8 @@ namespace PrilaNex
                 {
                     try
                     {
-                        var an = AssemblyName.GetAssemblyName(path);
-                        _cache[an.Name] = (an, path);
+                        var assemblyName = AssemblyName.GetAssemblyName(path);
+                        _cache[assemblyName.Name] = (assemblyName, path);
                     }
                     catch
                     {
