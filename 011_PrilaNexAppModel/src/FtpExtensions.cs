@@ -34,10 +34,10 @@ namespace PrilaNex.AppModel
                 ConnectionInfo connectionInfo;
                 if ((info.UseProxy ?? false)
                     && Enum.TryParse(info.ProxyType, true, out ProxyTypes proxyType)
-                    && Int32.TryParse(info.ProxyPort, out int p))
+                    && Int32.TryParse(info.ProxyPort, out int proxyPort))
                     connectionInfo = new ConnectionInfo(
                         info.Host, port, info.Username, proxyType, 
-                        info.ProxyHost, p, 
+                        info.ProxyHost, proxyPort, 
                         info.ProxyUsername, info.ProxyPassword, authMethods.ToArray());
                 else
                     connectionInfo = new ConnectionInfo(
@@ -67,8 +67,8 @@ namespace PrilaNex.AppModel
                 {
                     // enter the IP address of the FTP proxy along with it's port number
                     var proxy = new FtpProxyProfile { ProxyHost = info.ProxyHost };
-                    if (Int32.TryParse(info.ProxyPort, out int p))
-                        proxy.ProxyPort = p;
+                    if (Int32.TryParse(info.ProxyPort, out int proxyPort))
+                        proxy.ProxyPort = proxyPort;
                     if (!string.IsNullOrEmpty(info.ProxyUsername))
                         proxy.ProxyCredentials = new NetworkCredential(info.ProxyUsername, info.ProxyPassword);
                     switch (info.ProxyType.ToLowerInvariant())
