@@ -84,8 +84,8 @@ namespace PrilaNex.AppModel
                         return false;
                     if (profileData)
                     {
-                        using (var p = UserPrincipal.FindByIdentity(context, userName))
-                            adUser = p == null ? null : ToUser(p);
+                        using (var principal = UserPrincipal.FindByIdentity(context, userName))
+                            adUser = principal == null ? null : ToUser(principal);
                     }
                     return true;
                 }
@@ -103,8 +103,8 @@ namespace PrilaNex.AppModel
             try
             {
                 using (var context = info.CreateContext())
-                using (var p = UserPrincipal.FindByIdentity(context, id))
-                    return p == null ? null : ToUser(p);
+                using (var principal = UserPrincipal.FindByIdentity(context, id))
+                    return principal == null ? null : ToUser(principal);
             }
             catch (Exception ex)
             {
