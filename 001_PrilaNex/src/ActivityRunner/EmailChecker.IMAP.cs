@@ -1,6 +1,6 @@
-// The other half of EmailChecker.IMAPConnection: OpenConnection, which Start retries until it
-// succeeds. It fills client, inbox, canIdle, count, credentials, uri and clientOpened (Cleanup drops
-// the client first) and connects and signs in as the IMAP test of 002 EmailConnectionContext.cs does.
+// EmailChecker.IMAPConnection's OpenConnection, which Start retries until it succeeds. It fills
+// client, inbox, canIdle, count, credentials, uri and clientOpened (Cleanup drops the client first)
+// as it connects and signs in.
 using System;
 using System.Net;
 using System.Threading.Tasks;
