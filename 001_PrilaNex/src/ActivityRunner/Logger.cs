@@ -1,5 +1,5 @@
-// The activity runner's own logger (ActivityRunner.log4net.xml beside the executable), written after
-// the server's (012 src/net/Logger.cs) and ScheduleRunner's (007 src/PrilaNex/net/Logger.cs) loggers;
+// The activity runner's own logger (ActivityRunner.log4net.xml beside the executable), like the
+// server's (012 src/net/Logger.cs) and ScheduleRunner's (007 src/PrilaNex/net/Logger.cs) loggers;
 // the runner's files call it as Logger.LogMessage, Logger.LogException and net.Logger.CreateLogger.
 using System;
 using System.IO;
