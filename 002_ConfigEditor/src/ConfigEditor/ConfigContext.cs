@@ -200,12 +200,12 @@ namespace ConfigEditor
                     _DisplayValue = FtpConnectionInfo.Parse(pair.Value, dir).ToString(true);
                     break;
                 case "amazonS3Buckets":
-                    string dir2 = System.IO.Path.GetDirectoryName(parent.section.ElementInformation.Source);
-                    _DisplayValue = AmazonS3BucketInfo.Parse(pair.Value, dir2).ToString(true);
+                    string s3Dir = System.IO.Path.GetDirectoryName(parent.section.ElementInformation.Source);
+                    _DisplayValue = AmazonS3BucketInfo.Parse(pair.Value, s3Dir).ToString(true);
                     break;
                 case "azureBlobStorage":
-                    string dir3 = System.IO.Path.GetDirectoryName(parent.section.ElementInformation.Source);
-                    _DisplayValue = AzureBlobStorageInfo.Parse(pair.Value, dir3).ToString(true);
+                    string azureDir = System.IO.Path.GetDirectoryName(parent.section.ElementInformation.Source);
+                    _DisplayValue = AzureBlobStorageInfo.Parse(pair.Value, azureDir).ToString(true);
                     break;
                 default:
                     IsReadOnly = false;
