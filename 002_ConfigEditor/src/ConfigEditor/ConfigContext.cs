@@ -246,10 +246,8 @@ namespace ConfigEditor
 
         public bool CanEdit
         {
-            // Uses the non-short-circuit | for the last check; with bool operands the result is
-            // the same.
             get { return parent.Name == "emailConnections" || parent.Name == "ftpConnections" || parent.Name == "activeDirectories" || 
-                    parent.Name == "amazonS3Buckets" | parent.Name == "azureBlobStorage"; }
+                    parent.Name == "amazonS3Buckets" || parent.Name == "azureBlobStorage"; }
         }
         public DelegateCommand EditCommand { get; }
         private void OnEdit(DelegateCommand command)
