@@ -55,10 +55,10 @@ namespace ConfigEditor
         private ConnectionsConfigContext parent;
         private ConnectionStringSettings settings;
 
-        public Connection(ConnectionsConfigContext parent, ConnectionStringSettings s)
+        public Connection(ConnectionsConfigContext parent, ConnectionStringSettings settings)
         {
             this.parent = parent;
-            settings = s;
+            this.settings = settings;
             DeleteCommand = new DelegateCommand(OnDelete);
             CanDelete = parent.CanAddKeys;
             EditCommand = new DelegateCommand(OnEdit);
