@@ -303,13 +303,13 @@ namespace ConfigEditor
                 }
 
                 // figure out the encryption provider name (may be different from framework default)
-                var section = configuration.GetSection("configProtectedData") as ProtectedConfigurationSection;
+                var protectedData = configuration.GetSection("configProtectedData") as ProtectedConfigurationSection;
                 // Assumes GetSection returns a ProtectedConfigurationSection here. A null would
                 // throw and end up in the catch below as a load error.
-                if(section.ElementInformation.IsPresent)
+                if(protectedData.ElementInformation.IsPresent)
                 {
                     // When several providers are listed, the last one wins.
-                    var providerSettings = section.Providers.OfType<ProviderSettings>().LastOrDefault();
+                    var providerSettings = protectedData.Providers.OfType<ProviderSettings>().LastOrDefault();
                     if (providerSettings != null)
                         this.EncryptionProvider = providerSettings.Name;
                 }
@@ -319,9 +319,9 @@ namespace ConfigEditor
                 {
                     ReadSectionGroup(group, "");
                 }
-                foreach (ConfigurationSection section2 in configuration.Sections)
+                foreach (ConfigurationSection section in configuration.Sections)
                 {
-                    ReadSection(section2, "");
+                    ReadSection(section, "");
                 }
 
                 HasChanges = false;
@@ -377,12 +377,12 @@ namespace ConfigEditor
                 return;
             }
 
-            var smtper = section as System.Net.Configuration.SmtpSection;
-            if (smtper != null)
+            var smtp = section as System.Net.Configuration.SmtpSection;
+            if (smtp != null)
             {
                 // SMTP sections get no editKeys argument, so the choice for them rests with that
                 // context.
-                Configs.Add(new SmtpConfigContext(this, smtper, name));
+                Configs.Add(new SmtpConfigContext(this, smtp, name));
                 return;
             }
         }
