@@ -355,18 +355,18 @@ namespace ConfigEditor
                     System.Windows.MessageBoxButton.YesNo,
                     System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
             {
-                var saveFileDialog1 = new System.Windows.Forms.SaveFileDialog
+                var dialog = new System.Windows.Forms.SaveFileDialog
                 {
                     Filter = "text files (.txt)|*.txt",
                     FilterIndex = 1,
                     DefaultExt = ".txt"
                 };
 
-                if (saveFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     try
                     {
-                        using (var file = saveFileDialog1.OpenFile())
+                        using (var file = dialog.OpenFile())
                         {
                             buffer.Seek(0, SeekOrigin.Begin);
                             buffer.CopyTo(file);
