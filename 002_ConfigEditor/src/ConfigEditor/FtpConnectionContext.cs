@@ -217,11 +217,11 @@ namespace ConfigEditor
             {
                 FtpProxyProfile profile = new FtpProxyProfile() { ProxyHost = this.info.ProxyHost };
                 // A proxy without a numeric port is rejected before any client is created.
-                if(!int.TryParse(this.ProxyPort, out int port))
+                if(!int.TryParse(this.ProxyPort, out int proxyPort))
                 {
                     return "Proxy port is not valid";
                 }
-                profile.ProxyPort = port;
+                profile.ProxyPort = proxyPort;
                 // Anonymous is allowed on some proxies
                 if (!string.IsNullOrEmpty(this.ProxyUsername))
                 {
@@ -249,9 +249,9 @@ namespace ConfigEditor
 
             client.Host = this.Host;
             // A port that is not numeric is ignored and the client keeps its default.
-            if (int.TryParse(this.Port, out int port2))
+            if (int.TryParse(this.Port, out int port))
             {
-                client.Port = port2;
+                client.Port = port;
             }
             if (!string.IsNullOrEmpty(this.Username))
             {
