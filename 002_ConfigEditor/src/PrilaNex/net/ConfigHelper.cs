@@ -186,14 +186,14 @@ namespace PrilaNex.net
 			if (fileName != name + ".config")
 				return false;
 
-			XmlElement sessions = doc.CreateElement("section");
-			sessions.SetAttribute("name", name);
-			sessions.SetAttribute("type", "System.Configuration.AppSettingsSection, System.Configuration, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
-			configSections.AppendChild(sessions);
+			XmlElement declaration = doc.CreateElement("section");
+			declaration.SetAttribute("name", name);
+			declaration.SetAttribute("type", "System.Configuration.AppSettingsSection, System.Configuration, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
+			configSections.AppendChild(declaration);
 
-			XmlElement httpSessions = doc.CreateElement(name);
-			httpSessions.SetAttribute("configSource", name + ".config");
-			root.AppendChild(httpSessions);
+			XmlElement section = doc.CreateElement(name);
+			section.SetAttribute("configSource", name + ".config");
+			root.AppendChild(section);
 			return true;
 		}
 	}
