@@ -136,22 +136,22 @@ namespace PrilaNex.net
 					_Connection = value ?? string.Empty;
 					// Falls back to ConnectorName when no connector is chosen, so a pasted string
 					// can still select its connector.
-					DatabaseConnectorInfo conn = DatabaseConnectorInfo.Match(connectors, connector?.Invariant ?? ConnectorName, _Connection);
+					DatabaseConnectorInfo matched = DatabaseConnectorInfo.Match(connectors, connector?.Invariant ?? ConnectorName, _Connection);
 
-					if (conn != null)
+					if (matched != null)
 					{
 						// For OLE DB and ODBC with no matching connector, the generic name is kept
 						// so CreateBuilder can report a missing provider or driver instead of a
 						// missing connector.
-						if (conn != connector)
-							_ConnectorName = conn.DisplayName;
+						if (matched != connector)
+							_ConnectorName = matched.DisplayName;
 					}
 					else if (connector?.Invariant == "System.Data.OleDb")
 						_ConnectorName = "System.Data.OleDb";
 					else if (connector?.Invariant == "System.Data.Odbc")
 						_ConnectorName = "System.Data.Odbc";
 
-					connector = conn;
+					connector = matched;
 					CreateBuilder();
 					RaisePropertyChanged("ConnectorName");
 					RaisePropertyChanged("Connection");
@@ -172,19 +172,19 @@ namespace PrilaNex.net
 					_Password = properties.FirstOrDefault(p => p.PropType == DatabaseConnectorPropertyType.Password)?.Value ?? "";
 					_Connection = value ?? string.Empty;
 					_MaskedConnection = value ?? string.Empty;
-					DatabaseConnectorInfo conn = DatabaseConnectorInfo.Match(connectors, connector?.Invariant ?? ConnectorName, _Connection);
+					DatabaseConnectorInfo matched = DatabaseConnectorInfo.Match(connectors, connector?.Invariant ?? ConnectorName, _Connection);
 
-					if (conn != null)
+					if (matched != null)
 					{
-						if (conn != connector)
-							_ConnectorName = conn.DisplayName;
+						if (matched != connector)
+							_ConnectorName = matched.DisplayName;
 					}
 					else if (connector?.Invariant == "System.Data.OleDb")
 						_ConnectorName = "System.Data.OleDb";
 					else if (connector?.Invariant == "System.Data.Odbc")
 						_ConnectorName = "System.Data.Odbc";
 
-					connector = conn;
+					connector = matched;
 					CreateBuilder();
 					_Password = null;
 					RaisePropertyChanged("ConnectorName");
@@ -465,8 +465,8 @@ namespace PrilaNex.net
 							dt = conn.Connection.GetSchema("Databases");
 						foreach (DataRow dr in dt.Rows)
 						{
-							string stringValue = (string)dr["database_name"];
-							list.Add(stringValue);
+							string databaseName = (string)dr["database_name"];
+							list.Add(databaseName);
 						}
 					}
 				}
