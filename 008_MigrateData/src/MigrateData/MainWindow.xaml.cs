@@ -69,13 +69,13 @@ namespace MigrateData
         {
             switch (operation)
             {
-                case "ImportFromDatabase":
+                case ImportFromDatabaseContext.Operation:
                     window.DataContext = new ImportFromDatabaseContext(window);
                     break;
-                case "ExportToArchive":
+                case ExportToArchiveContext.Operation:
                     window.DataContext = new ExportToArchiveContext(window);
                     break;
-                case "ImportFromArchive":
+                case ImportFromArchiveContext.Operation:
                     window.DataContext = new ImportFromArchiveContext(window);
                     break;
             }
