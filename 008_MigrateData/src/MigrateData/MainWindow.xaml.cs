@@ -44,7 +44,7 @@ namespace MigrateData
             var textBox = sender as TextBox;
             // Clearing the box pushes the empty text at once, so the filter resets without
             // pressing Return.
-            if (textBox.Text == "") // Can be '= string.Empty' if preferred
+            if (textBox.Text == "")
             {
                 textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             }
