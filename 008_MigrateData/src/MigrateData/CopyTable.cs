@@ -69,12 +69,10 @@ namespace MigrateData {
 				dialect.IndexInformationQuery(dialect.QuoteValue(schema), dialect.QuoteValue(table), dialect.TRUE)
 			);
 
-			var def = new TableDef {
+			return new TableDef {
 				Columns = columns.ToList(),
 				Indexes = indexes.ToList(),
 			};
-
-			return def;
 		}
 
 		/// <summary>
@@ -229,9 +227,7 @@ namespace MigrateData {
 							if (i > 0)
 								writer.Write(",");
 
-							var name = data.GetName(i);
-
-							WriteValue(writer, name);
+							WriteValue(writer, data.GetName(i));
 						}
 
 						writer.WriteLine();
@@ -243,9 +239,7 @@ namespace MigrateData {
 								if (i > 0)
 									writer.Write(",");
 
-								var val = data.GetValue(i);
-
-								WriteValue(writer, val);
+								WriteValue(writer, data.GetValue(i));
 							}
 
 							writer.WriteLine();
