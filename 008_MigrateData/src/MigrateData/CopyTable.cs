@@ -408,8 +408,8 @@ select {escapedAction} as [Action], count({escapedAction}) as [Count] from {temp
 			var keyColumnList = string.Join(", ", keyColumns.Select(c => EscapeIdentifier(c.Name))).Replace("'", "''");
 			var batchColumnList = string.Join(", ", batchColumns.Select(c => EscapeIdentifier(c.Name))).Replace("'", "''");
 			// A GUID in the index name keeps the name unique on each run.
-			var hasKeyIndex = keyColumns.Count == 0 ? "" : "select @cmd = @cmd + 'CREATE CLUSTERED INDEX IX_Temp_" + Guid.NewGuid().ToString("N") + " ON " + tempTableName + " (" + keyColumnList + ");'";
-			var hasBatchIndex = batchColumns.Count == 0 ? "" : "select @cmd = @cmd + 'CREATE NONCLUSTERED INDEX IX_Temp_" + Guid.NewGuid().ToString("N") + " ON " + tempTableName + " (" + batchColumnList + ");'";
+			var keyIndexCommand = keyColumns.Count == 0 ? "" : "select @cmd = @cmd + 'CREATE CLUSTERED INDEX IX_Temp_" + Guid.NewGuid().ToString("N") + " ON " + tempTableName + " (" + keyColumnList + ");'";
+			var batchIndexCommand = batchColumns.Count == 0 ? "" : "select @cmd = @cmd + 'CREATE NONCLUSTERED INDEX IX_Temp_" + Guid.NewGuid().ToString("N") + " ON " + tempTableName + " (" + batchColumnList + ");'";
 			var columnsCheck = string.Join(" OR ", columns.Select(c => "a.name = '" + c.Name.Replace("'", "''") + "'"));
 
 			var sql = $@"
@@ -426,8 +426,8 @@ ON a.name = b.name
 WHERE a.object_id = object_id('{quotedBasedOn}') order by b.[order]
 select @cmd = @cmd + '{escapedAction} nvarchar(10);'
 
-{hasKeyIndex}
-{hasBatchIndex}
+{keyIndexCommand}
+{batchIndexCommand}
 
 SELECT @cmd = @cmd + 'ALTER TABLE {tempTableName} ADD DEFAULT '+b.definition+' FOR '+ QUOTENAME(a.name)+';'
     FROM sys.columns a 
