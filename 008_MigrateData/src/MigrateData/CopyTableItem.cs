@@ -128,7 +128,7 @@ namespace MigrateData
 			{
 				try
 				{
-					Impl(migrationInfo).ChangeTable();
+					CreateCopyTable(migrationInfo).ChangeTable();
 					Message = "Changes complete. Retry migration.";
 					ChangesRequired = false;
 				}
@@ -139,7 +139,7 @@ namespace MigrateData
 			});
 		}
 
-		public CopyTable Impl(MigrationInfo migrationInfo)
+		public CopyTable CreateCopyTable(MigrationInfo migrationInfo)
 		{
 			var mi = migrationInfo;
 			var ti = new CopyInfo

@@ -278,7 +278,7 @@ namespace MigrateData
                 {
                     table.Message = "";
                     table.Error = "";
-                    var copyTable = table.Impl(migrationInfo);
+                    var copyTable = table.CreateCopyTable(migrationInfo);
                     try
                     {
                         var (changesRequired, validateError) = copyTable.InitAndValidate();
