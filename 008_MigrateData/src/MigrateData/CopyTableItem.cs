@@ -38,9 +38,9 @@ namespace MigrateData
 			}
 		}
 
-		public void SetChecked(bool c)
+		public void SetChecked(bool isChecked)
 		{
-			this._IsChecked = c;
+			this._IsChecked = isChecked;
 			RaisePropertyChanged("IsChecked");
 		}
 
@@ -141,8 +141,7 @@ namespace MigrateData
 
 		public CopyTable CreateCopyTable(MigrationInfo migrationInfo)
 		{
-			var mi = migrationInfo;
-			var ti = new CopyInfo
+			var copyInfo = new CopyInfo
 			{
 				SchemaName = this.Schema,
 				TableName = this.Table,
@@ -150,7 +149,7 @@ namespace MigrateData
 				DeleteCriteria = this.DeleteCriteria,
 				BatchColumns = this.BatchColumns.Split(new [] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries)
 			};
-			return new CopyTable(mi, ti);
+			return new CopyTable(migrationInfo, copyInfo);
 		}
 
 		internal XElement ToXElement()
