@@ -65,11 +65,11 @@ namespace MigrateData
 			}
 		}
 
-		private bool FilterTables(object t)
+		private bool FilterTables(object item)
 		{
-			var tb = (DbTable)t;
-			if (existing.Contains(tb.Name)) return false;
-			if (!string.IsNullOrWhiteSpace(SearchTableText) && tb.Name.IndexOf(SearchTableText, StringComparison.OrdinalIgnoreCase) < 0)
+			var table = (DbTable)item;
+			if (existing.Contains(table.Name)) return false;
+			if (!string.IsNullOrWhiteSpace(SearchTableText) && table.Name.IndexOf(SearchTableText, StringComparison.OrdinalIgnoreCase) < 0)
 				return false;
 			return true;
 		}
@@ -142,9 +142,9 @@ namespace MigrateData
 			}
 		}
 
-		public void SetChecked(bool c)
+		public void SetChecked(bool isChecked)
 		{
-			this._IsChecked = c;
+			this._IsChecked = isChecked;
 			RaisePropertyChanged("IsChecked");
 		}
 	}
