@@ -89,11 +89,11 @@ namespace MigrateData
         private void OnBrowseArchive(DelegateCommand command)
         {
             // Only archive contexts have an archive path to browse.
-            if (!(this is ArchiveContext ac)) return;
+            if (!(this is ArchiveContext archiveContext)) return;
             FileDialog dialog;
             // Export writes a new archive, so it gets a save dialog; import needs an existing
             // file.
-            if (!ac.ArchiveIsInput)
+            if (!archiveContext.ArchiveIsInput)
             {
                 dialog = new SaveFileDialog();
             }
@@ -104,7 +104,7 @@ namespace MigrateData
             dialog.Filter = "ZIP files (.zip)|*.zip";
             dialog.FilterIndex = 1;
 
-            var dir = ac.ArchivePath;
+            var dir = archiveContext.ArchivePath;
             var assemblyDir = System.AppDomain.CurrentDomain.BaseDirectory;
             if (String.IsNullOrEmpty(dir))
             {
@@ -122,7 +122,7 @@ namespace MigrateData
 
             if (dialog.ShowDialog() == DialogResult.OK)
             {
-                ac.ArchivePath = dialog.FileName;
+                archiveContext.ArchivePath = dialog.FileName;
             }
         }
 
@@ -252,9 +252,9 @@ namespace MigrateData
                 {
                     migrationInfo = new MigrationInfo() { Source = source, SourceArchive = archive, Target = target };
                 }
-                foreach (var par in this.Config.Parameters)
+                foreach (var parameter in this.Config.Parameters)
                 {
-                    migrationInfo.AddParameter(par.Name, par.Type, par.Value);
+                    migrationInfo.AddParameter(parameter.Name, parameter.Type, parameter.Value);
                 }
 
                 operation(migrationInfo, tempDir);
@@ -368,7 +368,7 @@ namespace MigrateData
         /// </summary>
         internal List<DbSchema> GetAllTables()
         {
-            var res = new List<DbSchema>();
+            var schemas = new List<DbSchema>();
             if (dbSourceConfig != null)
             {
                 using (var source = dbSourceConfig.Create(true))
@@ -376,11 +376,11 @@ namespace MigrateData
                     foreach (var schema in source.GetSchemaNames())
                     {
                         var tables = source.GetTableAndViewNames(schema, false).ToList();
-                        res.Add(new DbSchema(Config, schema, tables));
+                        schemas.Add(new DbSchema(Config, schema, tables));
                     }
                 }
             }
-            return res;
+            return schemas;
         }
     }
 }
