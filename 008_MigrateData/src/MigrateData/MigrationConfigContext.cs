@@ -258,11 +258,11 @@ namespace MigrateData
                 RaisePropertyChanged("CheckedCount");
                 return;
             }
-            foreach (XElement xPar in config.Element("Parameters").Elements("Parameter"))
+            foreach (XElement xParameter in config.Element("Parameters").Elements("Parameter"))
             {
-                Parameters.Add(new ParameterItem(this, (string)xPar.Attribute("name"),
-                    (string)xPar.Attribute("type"),
-                    (string)xPar.Attribute("value")));
+                Parameters.Add(new ParameterItem(this, (string)xParameter.Attribute("name"),
+                    (string)xParameter.Attribute("type"),
+                    (string)xParameter.Attribute("value")));
             }
             foreach (XElement xTable in config.Element("Tables").Elements("Table"))
             {
@@ -286,9 +286,9 @@ namespace MigrateData
             Parameters.Add(new ParameterItem(this, "", "ExcelDate", ""));
         }
         public DelegateCommand<ParameterItem> DeleteParameterCommand { get; }
-        private void OnDeleteParameter(DelegateCommand<ParameterItem> command, ParameterItem parItem)
+        private void OnDeleteParameter(DelegateCommand<ParameterItem> command, ParameterItem parameter)
         {
-            Parameters.Remove(parItem);
+            Parameters.Remove(parameter);
         }
         private void OnDeleteTable(DelegateCommand<CopyTableItem> command, CopyTableItem tableItem)
         {
@@ -304,9 +304,9 @@ namespace MigrateData
             var xRoot = new XElement("Root");
 
             var xParameters = new XElement("Parameters");
-            foreach (var par in Parameters)
+            foreach (var parameter in Parameters)
             {
-                xParameters.Add(par.ToXElement());
+                xParameters.Add(parameter.ToXElement());
             }
             xRoot.Add(xParameters);
 
