@@ -10,7 +10,7 @@ namespace MigrateData
     {
         private static string[] dateFormats = { "d/MMM/yyyy", "dd/MMM/yyyy", "d-MMM-yyyy", "dd-MMM-yyyy", "d MMM yyyy", "dd MMM yyyy" };
 
-        private List<(string Name, string Type, string Value)> parDefs = new List<(string Name, string Type, string Value)>();
+        private List<(string Name, string Type, string Value)> parameterDefinitions = new List<(string Name, string Type, string Value)>();
         public ZipArchive SourceArchive { get; set; }
         public PrilaNex.AppModel.Sql.ScopedDbConnection Source { get; set; }
         public PrilaNex.AppModel.Sql.ScopedDbConnection Target { get; set; }
@@ -23,43 +23,43 @@ namespace MigrateData
             get
             {
                 var result = new List<System.Data.Common.DbParameter>();
-                foreach (var entry in parDefs)
+                foreach (var entry in parameterDefinitions)
                 {
                     var name = entry.Name;
                     var type = entry.Type;
                     var value = entry.Value;
                     // Uses Source's factory, or Target's when Source is null. Throws if both are
                     // null.
-                    var par = (Source ?? Target).Factory.CreateParameter();
-                    par.ParameterName = name;
+                    var parameter = (Source ?? Target).Factory.CreateParameter();
+                    parameter.ParameterName = name;
                     // An unknown type still adds the parameter, with only its name set.
                     switch (type)
                     {
                         case "Text":
-                            par.DbType = DbType.String;
-                            par.Value = value;
+                            parameter.DbType = DbType.String;
+                            parameter.Value = value;
                             break;
                         case "Number":
-                            par.DbType = DbType.Double;
+                            parameter.DbType = DbType.Double;
                             // Parses with the invariant culture, so "1.5" reads the same on every
                             // machine.
-                            par.Value = double.Parse(value, CultureInfo.InvariantCulture);
+                            parameter.Value = double.Parse(value, CultureInfo.InvariantCulture);
                             break;
                         case "ExcelDate":
-                            par.DbType = DbType.Double;
+                            parameter.DbType = DbType.Double;
                             // Month names must be invariant English abbreviations. Anything else
                             // throws FormatException.
                             var dt = DateTime.ParseExact(value, dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
                             // Stored as a spreadsheet serial date, e.g. "1-Jan-2000" becomes
                             // 36526.
-                            par.Value = dt.ToOADate();
+                            parameter.Value = dt.ToOADate();
                             break;
                         case "Date":
-                            par.DbType = DbType.DateTime;
-                            par.Value = DateTime.ParseExact(value, dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
+                            parameter.DbType = DbType.DateTime;
+                            parameter.Value = DateTime.ParseExact(value, dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
                             break;
                     }
-                    result.Add(par);
+                    result.Add(parameter);
                 }
                 return result;
             }
@@ -68,7 +68,7 @@ namespace MigrateData
         public void AddParameter(string name, string type, string value)
         {
             // Stores the raw text unchecked, and keeps duplicate names.
-            parDefs.Add((name, type, value));
+            parameterDefinitions.Add((name, type, value));
         }
     }
 
