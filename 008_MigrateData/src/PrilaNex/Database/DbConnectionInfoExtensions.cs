@@ -95,7 +95,7 @@ SELECT
                 // view would always fall through to sp_addextendedproperty.
                 case SqlServerDialect _:
 
-                    var cmd1 = $@"
+                    var upsertProperty = $@"
 IF EXISTS (
     SELECT 1 FROM sys.extended_properties ep
     JOIN sys.tables t ON ep.major_id = t.object_id and ep.minor_id = 0
@@ -120,16 +120,16 @@ BEGIN
         @level1type = N'TABLE',  @level1name = {s_tableName};
 END
 ";
-                    await connection.Connection.ExecuteAsync(cmd1);
+                    await connection.Connection.ExecuteAsync(upsertProperty);
                     break;
 
                 case PostgreSqlDialect _:
 
-                    var cmd2 = $@"
+                    var commentSql = $@"
 SELECT
     obj_description(format('%I.%I', {s_schema}, {s_tableName})::regclass::oid) AS table_comment;
 ";
-                    var text = await connection.Connection.QuerySingleOrDefaultAsync<string>(cmd2);
+                    var text = await connection.Connection.QuerySingleOrDefaultAsync<string>(commentSql);
                     // An empty or non-JSON comment starts from an empty object so the first
                     // property creates a valid JSON comment.
                     var jobject = ParseComment(text) ?? new JObject();
@@ -137,9 +137,9 @@ SELECT
 
                     // Identifiers are quoted with QuoteIdentifier here, while the read above used
                     // QuoteValue inside format(); both must name the same relation.
-                    cmd2 = $"COMMENT ON TABLE {dialect.QuoteIdentifier(schema)}.{dialect.QuoteIdentifier(tableName)} IS {dialect.QuoteValue(jobject.ToString(Formatting.None))};";
+                    commentSql = $"COMMENT ON TABLE {dialect.QuoteIdentifier(schema)}.{dialect.QuoteIdentifier(tableName)} IS {dialect.QuoteValue(jobject.ToString(Formatting.None))};";
 
-                    await connection.Connection.ExecuteAsync(cmd2);
+                    await connection.Connection.ExecuteAsync(commentSql);
                     break;
 
                 default:
@@ -192,8 +192,8 @@ obj.schema_id = SCHEMA_ID({dialect.QuoteValue(schemaName)}) and obj.name = {dial
                     return rows.SelectMany(c =>
                     {
                         // A column with an empty or non-JSON comment contributes no rows.
-                        var cp = ParseComment(c.property_value);
-                        return cp?.Properties().Select(jp =>
+                        var comment = ParseComment(c.property_value);
+                        return comment?.Properties().Select(jp =>
                            new DbColumnCustomMetadata
                            {
                                table_name = c.table_name,
@@ -263,21 +263,21 @@ ORDER BY
             {
                 case SqlServerDialect _:
 
-                    var query1 = new System.Text.StringBuilder();
+                    var propertyStatements = new System.Text.StringBuilder();
                     // ToDictionary throws if the same (column, property) pair comes back twice.
                     // Each pair is unique per column in extended properties.
-                    var existingMap = (await connection.GetColumnCustomMetadataAsync(schemaName, tableName)).ToDictionary(
+                    var existingProperties = (await connection.GetColumnCustomMetadataAsync(schemaName, tableName)).ToDictionary(
                         p => (p.column_name, p.property_name), p => p.property_value);
 
                     foreach (var p in customProperties)
                     {
-                        if (existingMap.TryGetValue((p.column_name, p.property_name), out var curValue))
+                        if (existingProperties.TryGetValue((p.column_name, p.property_name), out var curValue))
                         {
                             // Equal values are skipped so unchanged properties produce no
                             // statement.
                             if (curValue != p.property_value)
                             {
-                                query1.Append($@"
+                                propertyStatements.Append($@"
 EXEC sp_updateextendedproperty  
     @name = {dialect.QuoteValue(p.property_name)}, 
     @value = {dialect.QuoteValue(p.property_value)}, 
@@ -289,7 +289,7 @@ EXEC sp_updateextendedproperty
                         }
                         else
                         {
-                            query1.Append($@"
+                            propertyStatements.Append($@"
 EXEC sp_addextendedproperty 
     @name = {dialect.QuoteValue(p.property_name)}, 
     @value = {dialect.QuoteValue(p.property_value)}, 
@@ -300,16 +300,16 @@ EXEC sp_addextendedproperty
                         }
                     }
 
-                    if (query1.Length > 0)
+                    if (propertyStatements.Length > 0)
                     {
-                        await connection.Connection.ExecuteAsync(query1.ToString());
+                        await connection.Connection.ExecuteAsync(propertyStatements.ToString());
                     }
                     break;
 
                 case PostgreSqlDialect _:
 
-                    var query2 = new System.Text.StringBuilder();
-                    var existingMap2 = (await connection.GetPostgresColumnCommentAsync(schemaName, tableName)).ToDictionary(
+                    var commentStatements = new System.Text.StringBuilder();
+                    var existingComments = (await connection.GetPostgresColumnCommentAsync(schemaName, tableName)).ToDictionary(
                         p => p.column_name,
                         p => p.property_value);
 
@@ -318,7 +318,7 @@ EXEC sp_addextendedproperty
                     // earlier one.
                     foreach (var g in customProperties.GroupBy(p => p.column_name))
                     {
-                        existingMap2.TryGetValue(g.Key, out var cur);
+                        existingComments.TryGetValue(g.Key, out var cur);
 
                         // Existing keys are kept and incoming ones overwrite them. For example,
                         // {"a":"1"} merged with b=2 becomes {"a":"1","b":"2"}. A non-JSON comment
@@ -336,14 +336,14 @@ EXEC sp_addextendedproperty
                         // same.
                         if (cur != newValue)
                         {
-                            query2.Append($@"
+                            commentStatements.Append($@"
 COMMENT ON COLUMN {dialect.QuoteIdentifier(schemaName)}.{dialect.QuoteIdentifier(tableName)}.{dialect.QuoteIdentifier(g.Key)} IS {dialect.QuoteValue(newValue)};");
                         }
                     }
 
-                    if (query2.Length > 0)
+                    if (commentStatements.Length > 0)
                     {
-                        await connection.Connection.ExecuteAsync(query2.ToString());
+                        await connection.Connection.ExecuteAsync(commentStatements.ToString());
                     }
                     break;
 
