@@ -75,7 +75,7 @@ namespace OfficeOpenXml.Fork
 
         /// <summary>
         /// The error text of each value cell holding an error value, by sheet name and address:
-        /// EPPlus 4.5.3.3 saves such a value as text. An encrypted package is no zip to mend, so
+        /// EPPlus 4.5.3.3 saves such a value as text. An encrypted package is no zip to rewrite, so
         /// its error values stay text.
         /// </summary>
         private Dictionary<string, Dictionary<string, string>> ErrorCells()
@@ -95,7 +95,7 @@ namespace OfficeOpenXml.Fork
 
         /// <summary>
         /// Marks the cells of the saved package's sheets as error cells (t="e", the error text as
-        /// value); the package is written anew with the mended sheets.
+        /// value); the package is written anew with those sheets changed.
         /// </summary>
         private static void WriteErrorCells(string path, Dictionary<string, Dictionary<string, string>> cells)
         {
@@ -104,9 +104,9 @@ namespace OfficeOpenXml.Fork
             XNamespace main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
             XNamespace relationships = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
             XNamespace package = "http://schemas.openxmlformats.org/package/2006/relationships";
-            var mended = new MemoryStream();
+            var rewritten = new MemoryStream();
             using (var zip = new ZipArchive(System.IO.File.OpenRead(path), ZipArchiveMode.Read))
-            using (var output = new ZipArchive(mended, ZipArchiveMode.Create, true))
+            using (var output = new ZipArchive(rewritten, ZipArchiveMode.Create, true))
             {
                 var targets = Load(zip, "xl/_rels/workbook.xml.rels").Root.Elements(package + "Relationship")
                     .ToDictionary(r => (string)r.Attribute("Id"), r => (string)r.Attribute("Target"));
@@ -142,7 +142,7 @@ namespace OfficeOpenXml.Fork
                     }
                 }
             }
-            System.IO.File.WriteAllBytes(path, mended.ToArray());
+            System.IO.File.WriteAllBytes(path, rewritten.ToArray());
         }
 
         private static XDocument Load(ZipArchive zip, string name)
