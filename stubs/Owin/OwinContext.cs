@@ -116,17 +116,17 @@ namespace Microsoft.Owin
         /// <summary>Parses an application/x-www-form-urlencoded body or query string.</summary>
         public static ReadableStringCollection ParseUrlEncoded(string text)
         {
-            var d = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            var values = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             foreach (var pair in (text ?? "").Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var eq = pair.IndexOf('=');
                 var name = Decode(eq < 0 ? pair : pair.Substring(0, eq));
                 var value = eq < 0 ? "" : Decode(pair.Substring(eq + 1));
-                if (!d.TryGetValue(name, out var list))
-                    d[name] = list = new List<string>();
+                if (!values.TryGetValue(name, out var list))
+                    values[name] = list = new List<string>();
                 list.Add(value);
             }
-            return new ReadableStringCollection(d.ToDictionary(p => p.Key, p => p.Value.ToArray(), StringComparer.OrdinalIgnoreCase));
+            return new ReadableStringCollection(values.ToDictionary(p => p.Key, p => p.Value.ToArray(), StringComparer.OrdinalIgnoreCase));
         }
 
         static string Decode(string s) => Uri.UnescapeDataString(s.Replace('+', ' '));
@@ -211,37 +211,37 @@ namespace Microsoft.Owin
         /// <summary>Sends the buffered response to the client and closes it.</summary>
         internal async Task SendAsync()
         {
-            var r = ListenerContext.Response;
-            r.StatusCode = Response.StatusCode;
+            var listenerResponse = ListenerContext.Response;
+            listenerResponse.StatusCode = Response.StatusCode;
             if (!string.IsNullOrEmpty(Response.ReasonPhrase))
-                r.StatusDescription = Response.ReasonPhrase;
+                listenerResponse.StatusDescription = Response.ReasonPhrase;
             foreach (var h in Response.Headers)
             {
                 if (h.Key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase) || h.Key.Equals("Transfer-Encoding", StringComparison.OrdinalIgnoreCase))
                     continue;
                 if (h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
                 {
-                    r.ContentType = string.Join(",", h.Value);
+                    listenerResponse.ContentType = string.Join(",", h.Value);
                     continue;
                 }
                 foreach (var v in h.Value)
                 {
-                    try { r.AppendHeader(h.Key, v); }
+                    try { listenerResponse.AppendHeader(h.Key, v); }
                     catch (ArgumentException) { }
                 }
             }
             var body = (MemoryStream)((OwinResponse)Response).Buffer;
             if (ListenerContext.Request.HttpMethod == "HEAD")
             {
-                r.ContentLength64 = body.Length;
+                listenerResponse.ContentLength64 = body.Length;
             }
             else
             {
-                r.ContentLength64 = body.Length;
+                listenerResponse.ContentLength64 = body.Length;
                 body.Position = 0;
-                await body.CopyToAsync(r.OutputStream);
+                await body.CopyToAsync(listenerResponse.OutputStream);
             }
-            r.Close();
+            listenerResponse.Close();
         }
     }
 
