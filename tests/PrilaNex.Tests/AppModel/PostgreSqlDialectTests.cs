@@ -13,20 +13,20 @@ namespace PrilaNex.Tests.AppModel
     // The dialect's SQL run on the test PostgreSQL, each test in a schema of its own.
     public class PostgreSqlDialectTests : IDisposable
     {
-        static readonly PostgreSqlDialect d = PostgreSqlDialect.Instance;
+        static readonly PostgreSqlDialect dialect = PostgreSqlDialect.Instance;
         readonly string schema = "am_" + Guid.NewGuid().ToString("N").Substring(0, 10);
         readonly NpgsqlConnection conn = new NpgsqlConnection(TestDb.ServerConnectionString);
 
         public PostgreSqlDialectTests()
         {
             conn.Open();
-            conn.Execute($"create extension if not exists citext; create schema {d.QuoteIdentifier(schema)};");
+            conn.Execute($"create extension if not exists citext; create schema {dialect.QuoteIdentifier(schema)};");
             conn.ReloadTypes();
         }
 
         public void Dispose()
         {
-            conn.Execute($"drop schema {d.QuoteIdentifier(schema)} cascade;");
+            conn.Execute($"drop schema {dialect.QuoteIdentifier(schema)} cascade;");
             conn.Dispose();
         }
 
@@ -36,19 +36,19 @@ namespace PrilaNex.Tests.AppModel
             public string _Schema_ { get; }
             public string _Name_ { get; }
             public string _Alias_ { get; }
-            public ISqlDialect _Dialect_ => d;
+            public ISqlDialect _Dialect_ => dialect;
             public ITable _WithAlias_() => this;
-            public override string ToString() => d.TableName(_Schema_, _Name_, TableType.Normal) + (_Alias_ == null ? "" : d.AliasSyntax + _Alias_);
+            public override string ToString() => dialect.TableName(_Schema_, _Name_, TableType.Normal) + (_Alias_ == null ? "" : dialect.AliasSyntax + _Alias_);
         }
 
         [Fact]
         public void QuotedNamesAndLiteralsRoundTrip()
         {
-            var t = d.TableName(schema, "we\"ird", TableType.Normal);
+            var t = dialect.TableName(schema, "we\"ird", TableType.Normal);
             var when = new DateTime(2020, 1, 2, 3, 4, 5, 678);
-            conn.Execute($"create table {t} ({d.QuoteIdentifier("te\"xt")} citext, n double precision, b boolean, t timestamp, d timestamp, i bigint, z citext);");
-            conn.Execute($"insert into {t} values ({d.LiteralValue("it's")}, {d.LiteralValue(0.1)}, {d.LiteralValue(true)}, {d.LiteralValue(when)}, {d.LiteralValue(when.Date)}, {d.LiteralValue(long.MaxValue)}, {d.LiteralValue(null)});");
-            var row = conn.QuerySingle($"select {d.QuoteIdentifier("te\"xt")} as s, n, b, t, d, i, z from {t}");
+            conn.Execute($"create table {t} ({dialect.QuoteIdentifier("te\"xt")} citext, n double precision, b boolean, t timestamp, d timestamp, i bigint, z citext);");
+            conn.Execute($"insert into {t} values ({dialect.LiteralValue("it's")}, {dialect.LiteralValue(0.1)}, {dialect.LiteralValue(true)}, {dialect.LiteralValue(when)}, {dialect.LiteralValue(when.Date)}, {dialect.LiteralValue(long.MaxValue)}, {dialect.LiteralValue(null)});");
+            var row = conn.QuerySingle($"select {dialect.QuoteIdentifier("te\"xt")} as s, n, b, t, d, i, z from {t}");
             Assert.Equal("it's", (string)row.s);
             Assert.Equal(0.1, (double)row.n);
             Assert.True((bool)row.b);
@@ -61,47 +61,47 @@ namespace PrilaNex.Tests.AppModel
         [Fact]
         public void ColumnTypesReadBackAsTheirTypes()
         {
-            conn.Execute($@"create table {d.TableName(schema, "types", TableType.Normal)} (
-                ci {d.ColumnType<string>()}, cs {d.ColumnType<UStringCS>(20)}, i {d.ColumnType<int>()}, l {d.ColumnType<long>()},
-                f {d.ColumnType<double>()}, b {d.ColumnType<bool>()}, t {d.ColumnType<DateTime>()}, g {d.ColumnType<Guid>()},
-                blob {d.ColumnType<byte[]>()}, inl {d.ColumnType<InlineByteA>()}, id {d.ColumnTypeAutoIncrement()}, def integer default 7);");
-            var cols = conn.Query<DbColumnInformation>(d.ColumnInformationQuery("@s", "@t"), new { s = schema, t = "types" }).ToDictionary(c => c.column_name);
-            Assert.Equal(typeof(UStringCI), d.DbType(cols["ci"]));
-            Assert.Equal(typeof(UStringCS), d.DbType(cols["cs"]));
-            Assert.Equal(20, d.GetTableColumnInfo(cols["cs"]).Length);
-            Assert.Equal(typeof(int), d.DbType(cols["i"]));
-            Assert.Equal(typeof(long), d.DbType(cols["l"]));
-            Assert.Equal(typeof(double), d.DbType(cols["f"]));
-            Assert.Equal(typeof(bool), d.DbType(cols["b"]));
-            Assert.Equal(typeof(DateTime), d.DbType(cols["t"]));
-            Assert.Equal(typeof(Guid), d.DbType(cols["g"]));
+            conn.Execute($@"create table {dialect.TableName(schema, "types", TableType.Normal)} (
+                ci {dialect.ColumnType<string>()}, cs {dialect.ColumnType<UStringCS>(20)}, i {dialect.ColumnType<int>()}, l {dialect.ColumnType<long>()},
+                f {dialect.ColumnType<double>()}, b {dialect.ColumnType<bool>()}, t {dialect.ColumnType<DateTime>()}, g {dialect.ColumnType<Guid>()},
+                blob {dialect.ColumnType<byte[]>()}, inl {dialect.ColumnType<InlineByteA>()}, id {dialect.ColumnTypeAutoIncrement()}, def integer default 7);");
+            var cols = conn.Query<DbColumnInformation>(dialect.ColumnInformationQuery("@s", "@t"), new { s = schema, t = "types" }).ToDictionary(c => c.column_name);
+            Assert.Equal(typeof(UStringCI), dialect.DbType(cols["ci"]));
+            Assert.Equal(typeof(UStringCS), dialect.DbType(cols["cs"]));
+            Assert.Equal(20, dialect.GetTableColumnInfo(cols["cs"]).Length);
+            Assert.Equal(typeof(int), dialect.DbType(cols["i"]));
+            Assert.Equal(typeof(long), dialect.DbType(cols["l"]));
+            Assert.Equal(typeof(double), dialect.DbType(cols["f"]));
+            Assert.Equal(typeof(bool), dialect.DbType(cols["b"]));
+            Assert.Equal(typeof(DateTime), dialect.DbType(cols["t"]));
+            Assert.Equal(typeof(Guid), dialect.DbType(cols["g"]));
             Assert.Equal("oid", cols["blob"].data_type);
             Assert.Equal("bytea", cols["inl"].data_type);
-            Assert.Equal(TableColumnType.AutoIncrement, d.GetTableColumnInfo(cols["id"]).Usage);
-            Assert.Equal("7", d.GetTableColumnInfo(cols["def"]).DefaultValue);
+            Assert.Equal(TableColumnType.AutoIncrement, dialect.GetTableColumnInfo(cols["id"]).Usage);
+            Assert.Equal("7", dialect.GetTableColumnInfo(cols["def"]).DefaultValue);
             // A null table name lists every table of the schema.
-            Assert.Equal(12, conn.Query<DbColumnInformation>(d.ColumnInformationQuery("@s", "null"), new { s = schema }).Count());
+            Assert.Equal(12, conn.Query<DbColumnInformation>(dialect.ColumnInformationQuery("@s", "null"), new { s = schema }).Count());
         }
 
         [Fact]
         public void UpsertInsertsThenUpdatesAndReturnsTheRow()
         {
             var table = new Table(schema, "kv", "x");
-            conn.Execute($"create table {d.TableName(schema, "kv", TableType.Normal)} (k integer primary key, v citext, n integer);");
+            conn.Execute($"create table {dialect.TableName(schema, "kv", TableType.Normal)} (k integer primary key, v citext, n integer);");
             TableColumn k = new TableColumn(table, "k"), v = new TableColumn(table, "v"), n = new TableColumn(table, "n");
-            var sql = d.Upsert(table, new (TableColumn, object)[] { (k, "@k") }, new (TableColumn, object)[] { (v, "@v"), (n, "1") }, false, new (TableColumn, object)[] { (v, "@v") });
+            var sql = dialect.Upsert(table, new (TableColumn, object)[] { (k, "@k") }, new (TableColumn, object)[] { (v, "@v"), (n, "1") }, false, new (TableColumn, object)[] { (v, "@v") });
             Assert.Equal("a", conn.QuerySingle(sql, new { k = 1, v = "a" }).v);
             var updated = conn.QuerySingle(sql, new { k = 1, v = "b" });
             Assert.Equal("b", (string)updated.v);
             Assert.Equal(1, (int)updated.n);
             // Without update columns a matching row is left as it is.
-            var keep = d.Upsert(table, new (TableColumn, object)[] { (k, "@k") }, new (TableColumn, object)[] { (v, "@v") }, false, new (TableColumn, object)[0]);
+            var keep = dialect.Upsert(table, new (TableColumn, object)[] { (k, "@k") }, new (TableColumn, object)[] { (v, "@v") }, false, new (TableColumn, object)[0]);
             Assert.Empty(conn.Query(keep, new { k = 1, v = "c" }));
-            Assert.Equal("b", conn.ExecuteScalar<string>($"select v from {d.TableName(schema, "kv", TableType.Normal)}"));
+            Assert.Equal("b", conn.ExecuteScalar<string>($"select v from {dialect.TableName(schema, "kv", TableType.Normal)}"));
             // updateAll updates every inserted column.
-            var all = d.Upsert(table, new (TableColumn, object)[] { (k, "@k") }, new (TableColumn, object)[] { (v, "@v"), (n, "2") }, true, null);
+            var all = dialect.Upsert(table, new (TableColumn, object)[] { (k, "@k") }, new (TableColumn, object)[] { (v, "@v"), (n, "2") }, true, null);
             Assert.Equal(2, (int)conn.QuerySingle(all, new { k = 1, v = "d" }).n);
-            Assert.Equal(1L, conn.ExecuteScalar<long>($"select count(*) from {d.TableName(schema, "kv", TableType.Normal)}"));
+            Assert.Equal(1L, conn.ExecuteScalar<long>($"select count(*) from {dialect.TableName(schema, "kv", TableType.Normal)}"));
         }
 
         [Fact]
@@ -111,15 +111,15 @@ namespace PrilaNex.Tests.AppModel
             conn.Execute($"create table {t} (k integer);");
             var col = new TableColumn(t, "k");
             var noCol = new TableColumn(t, "nope");
-            Assert.True(conn.ExecuteScalar<bool>($"select {d.TableExists(t)} and {d.TableDoesNotExist(missing)} and {d.ColumnExists(t, col)} and {d.ColumnDoesNotExist(t, noCol)} and {d.RowDoesNotExists(t, "k = 5")}"));
-            Assert.False(conn.ExecuteScalar<bool>($"select {d.TableExists(missing)} or {d.ColumnExists(t, noCol)}"));
+            Assert.True(conn.ExecuteScalar<bool>($"select {dialect.TableExists(t)} and {dialect.TableDoesNotExist(missing)} and {dialect.ColumnExists(t, col)} and {dialect.ColumnDoesNotExist(t, noCol)} and {dialect.RowDoesNotExists(t, "k = 5")}"));
+            Assert.False(conn.ExecuteScalar<bool>($"select {dialect.TableExists(missing)} or {dialect.ColumnExists(t, noCol)}"));
             // If runs the body only when the condition holds, else the else part.
-            conn.Execute(d.If(d.TableDoesNotExist(missing), $"create table {missing} (k integer);"));
-            conn.Execute(d.If(d.TableDoesNotExist(missing), "raise exception 'ran twice';", $"insert into {missing} values (1);"));
+            conn.Execute(dialect.If(dialect.TableDoesNotExist(missing), $"create table {missing} (k integer);"));
+            conn.Execute(dialect.If(dialect.TableDoesNotExist(missing), "raise exception 'ran twice';", $"insert into {missing} values (1);"));
             Assert.Equal(1L, conn.ExecuteScalar<long>($"select count(*) from {missing}"));
-            conn.Execute(d.CreateIndexIfNotExists(t, "unique nonclustered", "ix_e", null, d.QuoteIdentifier("k")));
-            conn.Execute(d.CreateIndexIfNotExists(t, "unique nonclustered", "ix_e", null, d.QuoteIdentifier("k")));
-            var index = conn.Query<DbIndexInformation>(d.IndexInformationQuery("@s", "@t", d.TRUE), new { s = schema, t = "e" }).Single();
+            conn.Execute(dialect.CreateIndexIfNotExists(t, "unique nonclustered", "ix_e", null, dialect.QuoteIdentifier("k")));
+            conn.Execute(dialect.CreateIndexIfNotExists(t, "unique nonclustered", "ix_e", null, dialect.QuoteIdentifier("k")));
+            var index = conn.Query<DbIndexInformation>(dialect.IndexInformationQuery("@s", "@t", dialect.TRUE), new { s = schema, t = "e" }).Single();
             Assert.True(index.is_unique);
             Assert.Equal("ASC", index.order);
         }
@@ -127,11 +127,11 @@ namespace PrilaNex.Tests.AppModel
         [Fact]
         public void PickerMatchesTheTextOfAnotherInputLiterally()
         {
-            var t = d.TableName(schema, "codes", TableType.Normal);
+            var t = dialect.TableName(schema, "codes", TableType.Normal);
             conn.Execute($"create table {t} (code citext); insert into {t} values ('A_1'), ('AB1'), ('B_1');");
             // The values start with the form's input Prefix, whose "_" is a character, not a wildcard.
             var picker = new DbCellPickerInfo { CustomQuery = $"select distinct {{top (@_count_)}} code as \"Value\" from {t} where {{code startswith @Prefix}} {{order by code}} {{limit @_count_}}" };
-            var values = DbContext.GetPickerValuesAsync(d, conn, picker, 21, "", "", "both", 0, new Dictionary<string, string> { ["@Prefix"] = "\"A_\"" }).Result;
+            var values = DbContext.GetPickerValuesAsync(dialect, conn, picker, 21, "", "", "both", 0, new Dictionary<string, string> { ["@Prefix"] = "\"A_\"" }).Result;
             Assert.Equal(new[] { "A_1" }, values.Select(v => v.Value));
         }
     }
