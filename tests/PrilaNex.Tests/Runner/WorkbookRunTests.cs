@@ -31,14 +31,14 @@ namespace PrilaNex.Tests.Runner
             var before = Directory.Exists(pickup) ? Directory.GetFiles(pickup, "*.eml") : new string[0];
             using (var fresh = new FreshDatabase())
             {
-                Activity a;
+                Activity activity;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
-                    a = CreateActivity(db, "Sales mail", ActivityType.Workbook, Package(MailBook()));
+                    activity = CreateActivity(db, "Sales mail", ActivityType.Workbook, Package(MailBook()));
                 }
-                var runId = RunQueued(fresh, a);
+                var runId = RunQueued(fresh, activity);
 
                 var written = Directory.GetFiles(pickup, "*.eml").Except(before).Single();
                 var mail = MimeMessage.Load(written);
@@ -59,7 +59,7 @@ namespace PrilaNex.Tests.Runner
             using (var fresh = new FreshDatabase())
             {
                 long followUpId;
-                Activity a;
+                Activity activity;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
@@ -72,9 +72,9 @@ namespace PrilaNex.Tests.Runner
                     sheet.CreateRow(0).CreateCell(0).SetCellFormula($"QueueActivity.SK(\"Sales follow-up\",\"{followUp.UniqueId}\",\"success\")");
                     sheet.CreateRow(1).CreateCell(0).SetCellFormula("StoreFile.SK(\"report.txt\",\"public\",\"files\")");
                     sheet.CreateRow(2).CreateCell(0).SetCellFormula("LoadFile.SK(A2)");
-                    a = CreateActivity(db, "Sales report", ActivityType.Workbook, Package(book, ("report.txt", "North 250")));
+                    activity = CreateActivity(db, "Sales report", ActivityType.Workbook, Package(book, ("report.txt", "North 250")));
                 }
-                var runId = RunQueued(fresh, a);
+                var runId = RunQueued(fresh, activity);
 
                 using (var conn = fresh.Open())
                 {
@@ -94,7 +94,7 @@ namespace PrilaNex.Tests.Runner
         {
             using (var fresh = new FreshDatabase())
             {
-                Activity a;
+                Activity activity;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
@@ -106,9 +106,9 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                     var book = new HSSFWorkbook();
                     book.CreateSheet("Sales").CreateRow(0).CreateCell(0).SetCellFormula("1+1");
                     book.CreateSheet("Costs").CreateRow(0).CreateCell(0).SetCellFormula("2+2");
-                    a = CreateActivity(db, "Sales log", ActivityType.Workbook, Package(book));
+                    activity = CreateActivity(db, "Sales log", ActivityType.Workbook, Package(book));
                 }
-                var runId = RunQueued(fresh, a);
+                var runId = RunQueued(fresh, activity);
                 using (var conn = fresh.Open())
                     Assert.Equal(new[] { (1L, "Sales"), (2L, "Costs") }, fresh.Context(conn).GetActivityRunsByWorkflowRunId(runId).Item2.Select(e => (e.Id, e.SheetName)));
             }
@@ -120,22 +120,22 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
         {
             using (var fresh = new FreshDatabase())
             {
-                Activity a;
+                Activity activity;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
-                    a = CreateActivity(db, "Sales form", ActivityType.Workbook, Package(MailBook()));
+                    activity = CreateActivity(db, "Sales form", ActivityType.Workbook, Package(MailBook()));
                 }
                 try
                 {
                     // The web names the package's UpdateUI.xlsx; this package's one workbook serves.
-                    var result = Runner(fresh).InternalRun(new InternalActivityRunInfo { ActivityId = a.Id, ActivityUniqueId = a.UniqueId, ActivityVersion = a.Version, Inputs = new ActivityRunInput[0], FileName = "Sales.xls" });
+                    var result = Runner(fresh).InternalRun(new InternalActivityRunInfo { ActivityId = activity.Id, ActivityUniqueId = activity.UniqueId, ActivityVersion = activity.Version, Inputs = new ActivityRunInput[0], FileName = "Sales.xls" });
                     Assert.Equal(OverallRunStatus.Succeeded, result.Status);
                 }
                 finally
                 {
-                    RemoveRunnerFolder(a);
+                    RemoveRunnerFolder(activity);
                 }
             }
         }
@@ -153,8 +153,8 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
                     CreateFilesTable(conn);
-                    var a = CreateActivity(db, "Sales files", ActivityType.StoredProcedure, new MemoryStream(new byte[] { 1 }));
-                    db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Wait();
+                    var activity = CreateActivity(db, "Sales files", ActivityType.StoredProcedure, new MemoryStream(new byte[] { 1 }));
+                    db.QueueActivityRunAsync(activity.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Wait();
                 }
                 var runner = Runner(fresh);
                 // The run's listener, as Workbook.Run is given it.
@@ -183,7 +183,7 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
         {
             using (var fresh = new FreshDatabase())
             {
-                Activity a;
+                Activity activity;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
@@ -192,9 +192,9 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                     var sheet = book.CreateSheet("Sales");
                     sheet.CreateRow(0).CreateCell(0).SetCellFormula("StartActivity.SK(\"Sales follow-up\",\"Sales follow-up\")");
                     sheet.CreateRow(1).CreateCell(0).SetCellFormula("SendEmail.SK(\"runner@example.com\",\"bob@example.com\",\"Re: orders\",\"Noted.\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"orders.eml\")");
-                    a = CreateActivity(db, "Sales replies", ActivityType.Workbook, Package(book));
+                    activity = CreateActivity(db, "Sales replies", ActivityType.Workbook, Package(book));
                 }
-                var runId = RunQueued(fresh, a);
+                var runId = RunQueued(fresh, activity);
 
                 using (var conn = fresh.Open())
                 {
@@ -216,8 +216,8 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                 {
                     var db = fresh.Context(conn);
                     db.CreateActivitySchema("Sales", "Sales");
-                    var a = CreateActivity(db, "Sales broken", ActivityType.Workbook, new MemoryStream(new byte[] { 1, 2, 3 }));
-                    runId = db.QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                    var activity = CreateActivity(db, "Sales broken", ActivityType.Workbook, new MemoryStream(new byte[] { 1, 2, 3 }));
+                    runId = db.QueueActivityRunAsync(activity.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
                 }
                 var runner = Runner(fresh);
                 var run = runner.GetWork(1, 0, out _).Single();
@@ -235,7 +235,7 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
         {
             using (var fresh = new FreshDatabase())
             {
-                Activity a;
+                Activity activity;
                 using (var conn = fresh.Open())
                 {
                     var db = fresh.Context(conn);
@@ -244,9 +244,9 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
                     book.CreateSheet("Sales").CreateRow(0).CreateCell(1).SetCellValue("North");
                     var region = new ActivityInputInfo { Name = "Region", SheetName = "Sales", Row = 0, Col = 1, Height = 1, Width = 1, RangeType = RangeType.Cell,
                         CellUsages = new[] { CellValueUsage.Text }, Specifications = new[] { ActivityInputSpecification.Optional }, Blanks = new[] { true } };
-                    a = CreateActivity(db, "Sales region", ActivityType.Workbook, Package(book, new[] { region }));
+                    activity = CreateActivity(db, "Sales region", ActivityType.Workbook, Package(book, new[] { region }));
                 }
-                var runId = RunQueued(fresh, a);
+                var runId = RunQueued(fresh, activity);
                 using (var conn = fresh.Open())
                     Assert.Equal(ActivityRunStatus.Succeeded, fresh.Context(conn).GetActivityRunOnly(runId).Status);
             }
@@ -266,11 +266,11 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
         }
 
         /// <summary>Queues a run of the activity, which the runner takes and does; returns the run's id.</summary>
-        static long RunQueued(FreshDatabase fresh, Activity a)
+        static long RunQueued(FreshDatabase fresh, Activity activity)
         {
             long runId;
             using (var conn = fresh.Open())
-                runId = fresh.Context(conn).QueueActivityRunAsync(a.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
+                runId = fresh.Context(conn).QueueActivityRunAsync(activity.Id, 0, null, 0, DateTime.UtcNow.ToOADate()).Result.Id;
             try
             {
                 var runner = Runner(fresh);
@@ -279,14 +279,14 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
             }
             finally
             {
-                RemoveRunnerFolder(a);
+                RemoveRunnerFolder(activity);
             }
         }
 
         /// <summary>Deletes the runner's folder of the activity under the test output, and sets the engine as the other tests have it.</summary>
-        static void RemoveRunnerFolder(Activity a)
+        static void RemoveRunnerFolder(Activity activity)
         {
-            var folder = ProcRunner.GetActivityFolderPath(a.Id, a.Version);
+            var folder = ProcRunner.GetActivityFolderPath(activity.Id, activity.Version);
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
             Workbook.Initialize(Path.GetTempPath(), AppDomain.CurrentDomain.BaseDirectory);
