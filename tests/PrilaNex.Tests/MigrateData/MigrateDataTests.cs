@@ -99,9 +99,9 @@ namespace PrilaNex.Tests.MigrateData
                     var info = new MigrationInfo { Target = dst };
                     info.AddParameter("@n", "Number", "1.5");
                     info.AddParameter("@d", "Date", "2-Jan-2024");
-                    var pars = info.Parameters;
-                    Assert.Equal(1.5, pars[0].Value);
-                    Assert.Equal(new DateTime(2024, 1, 2), pars[1].Value);
+                    var parameters = info.Parameters;
+                    Assert.Equal(1.5, parameters[0].Value);
+                    Assert.Equal(new DateTime(2024, 1, 2), parameters[1].Value);
                 }
             }
             finally
@@ -117,14 +117,14 @@ namespace PrilaNex.Tests.MigrateData
             using (var src = Open(source))
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
-                var d = src.Dialect;
+                var dialect = src.Dialect;
                 var def = new TableDef
                 {
-                    Columns = src.Connection.Query<DbColumnInformation>(d.ColumnInformationQuery("'app'", "'items'")).ToList(),
-                    Indexes = src.Connection.Query<DbIndexInformation>(d.IndexInformationQuery("'app'", "'items'", d.TRUE)).ToList(),
+                    Columns = src.Connection.Query<DbColumnInformation>(dialect.ColumnInformationQuery("'app'", "'items'")).ToList(),
+                    Indexes = src.Connection.Query<DbIndexInformation>(dialect.IndexInformationQuery("'app'", "'items'", dialect.TRUE)).ToList(),
                 };
-                using (var w = new StreamWriter(archive.CreateEntry("Data/app.items.def").Open()))
-                    w.Write(JsonConvert.SerializeObject(def));
+                using (var writer = new StreamWriter(archive.CreateEntry("Data/app.items.def").Open()))
+                    writer.Write(JsonConvert.SerializeObject(def));
             }
             return zip;
         }
