@@ -9,13 +9,13 @@ namespace PrilaNex.Tests.Net
     // report file read failures in their file boxes.
     public class WindowsPathHelperTests
     {
-        static string P(params string[] parts) => string.Join(Path.DirectorySeparatorChar.ToString(), parts);
+        static string LocalPath(params string[] parts) => string.Join(Path.DirectorySeparatorChar.ToString(), parts);
 
         [Fact]
         public void RelativePathClimbsOutOfTheFolderAndDownToTheFile()
         {
             // Segments are compared without case; the result always uses backslashes (a formula path).
-            string rel = PathHelper.RelativePath(P("", "Data", "In", "Sales.csv"), P("", "data", "Books"));
+            string rel = PathHelper.RelativePath(LocalPath("", "Data", "In", "Sales.csv"), LocalPath("", "data", "Books"));
             Assert.Equal("..\\In\\Sales.csv", rel);
             Assert.True(PathHelper.IsRelativePath("=RelativePath.SK(\"" + rel + "\")"));
             Assert.False(PathHelper.IsRelativePath("=RelativePath.SK(\"" + rel + "\")+1"));
@@ -24,7 +24,7 @@ namespace PrilaNex.Tests.Net
         [Fact]
         public void RelativePathFromAFolderWrittenWithATrailingSeparator()
         {
-            Assert.Equal("..\\In\\Sales.csv", PathHelper.RelativePath(P("", "Data", "In", "Sales.csv"), P("", "Data", "Books", "")));
+            Assert.Equal("..\\In\\Sales.csv", PathHelper.RelativePath(LocalPath("", "Data", "In", "Sales.csv"), LocalPath("", "Data", "Books", "")));
         }
 
         [Fact]
