@@ -305,14 +305,14 @@ namespace PrilaNex.Engine
             request.Method = method;
             if (headers != IntPtr.Zero)
             {
-                object[,] h = new ExpressionValue(headers).GetArray();
-                for (int i = 0; i < h.GetLength(0); i++)
-                    if (h[i, 0] is string name && !string.IsNullOrEmpty(name))
+                object[,] headerRows = new ExpressionValue(headers).GetArray();
+                for (int i = 0; i < headerRows.GetLength(0); i++)
+                    if (headerRows[i, 0] is string name && !string.IsNullOrEmpty(name))
                     {
                         if (name == HttpRequestHeader.Accept.ToString())
-                            request.Accept = h[i, 1] as string;
+                            request.Accept = headerRows[i, 1] as string;
                         else
-                            request.Headers[name] = h[i, 1] as string;
+                            request.Headers[name] = headerRows[i, 1] as string;
                     }
             }
             try
@@ -323,10 +323,10 @@ namespace PrilaNex.Engine
                     string text;
                     if (postFormat == "form-data")
                     {
-                        object[,] f = body.GetArray();
+                        object[,] fields = body.GetArray();
                         var pairs = new List<string>();
-                        for (int i = 0; i < f.GetLength(0); i++)
-                            pairs.Add(Uri.EscapeDataString(Convert.ToString(f[i, 0])) + "=" + Uri.EscapeDataString(Convert.ToString(f[i, 1])));
+                        for (int i = 0; i < fields.GetLength(0); i++)
+                            pairs.Add(Uri.EscapeDataString(Convert.ToString(fields[i, 0])) + "=" + Uri.EscapeDataString(Convert.ToString(fields[i, 1])));
                         text = string.Join("&", pairs);
                         request.ContentType = "application/x-www-form-urlencoded";
                     }
