@@ -112,9 +112,9 @@ namespace IdentityProvider
                         }));
                         break;
                     case "oidc/keys":
-                        var p = key.ExportParameters(false);
+                        var publicKey = key.ExportParameters(false);
                         Write(context, 200, "application/json", JsonConvert.SerializeObject(new { keys = new[] {
-                            new { kty = "RSA", use = "sig", alg = "RS256", kid = keyId, n = Base64UrlEncoder.Encode(p.Modulus), e = Base64UrlEncoder.Encode(p.Exponent) } } }));
+                            new { kty = "RSA", use = "sig", alg = "RS256", kid = keyId, n = Base64UrlEncoder.Encode(publicKey.Modulus), e = Base64UrlEncoder.Encode(publicKey.Exponent) } } }));
                         break;
                     case "oidc/authorize":
                         var redirectUri = query["redirect_uri"];
