@@ -106,7 +106,8 @@ namespace PrilaNex.Tests.Runner
             }
         }
 
-        // A failed procedure's transaction is rolled back and its connection closed: no session is left in a transaction.
+        // A failed procedure's transaction is rolled back and its connection closed: no session stays in a transaction.
+        // The runner's own polling opens short transactions, so a session is counted only while it stays idle in one.
         [Fact]
         public void FailedProcedureLeavesNoTransactionOpen()
         {
@@ -119,7 +120,8 @@ namespace PrilaNex.Tests.Runner
                     using (var conn = fresh.Open())
                     {
                         var cmd = conn.Connection.CreateCommand();
-                        cmd.CommandText = "select count(*) from pg_stat_activity where datname = current_database() and state like 'idle in transaction%'";
+                        cmd.CommandText = "select count(*) from pg_stat_activity where datname = current_database() and state like 'idle in transaction%' and state_change < now() - interval '2 seconds'";
+                        Thread.Sleep(3000);
                         Assert.Equal(0L, cmd.ExecuteScalar());
                     }
                 }
