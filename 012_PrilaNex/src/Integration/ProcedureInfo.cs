@@ -552,8 +552,7 @@ namespace PrilaNex.Integration
                             // Returning a one-item array holding null marks this target as
                             // unusable. The queue loop then skips any target whose inputs contain
                             // null.
-                            var dummyInput = new ActivityRunInput[1];
-                            return dummyInput;
+                            return new ActivityRunInput[1];
                         }
 
                         return srcInputs.Select(srcInput => new ActivityRunInput() { ActivityParameterId = i.Id, ArrayIndex = srcInput.ArrayIndex,
@@ -567,8 +566,7 @@ namespace PrilaNex.Integration
                         {
                             log(LogSeverity.Warning, null, $"Parameter mapping for input {i.Name} of activity {activitiesMap[target.Item1].Name} with id {target.Item1} from output {m.FromParameterName} of activity with id {m.FromActivityId} " +
                                 (srcOutputFirst == null ? $"could not be used because there were no outputs in run {arSrc.Id}" : "was incompatible"));
-                            var dummyInput = new ActivityRunInput[1];
-                            return dummyInput;
+                            return new ActivityRunInput[1];
                         }
 
                         return srcOutputs.Select(srcOutput =>
