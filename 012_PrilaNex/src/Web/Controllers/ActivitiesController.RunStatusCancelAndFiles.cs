@@ -170,8 +170,7 @@ namespace PrilaNex.Web.Controllers
             var activities = await db.GetActivitiesWithAccessCheckAsync(GetUserId(), this.IsInternetRequest, "sk.ViewActivity");
             var allowedActIds = new HashSet<long>(activities.Select(a => a.Id));
             var pendingRuns = await db.GetPendingRunsAsync();
-            var visiblePendingRuns = pendingRuns.Where(r => allowedActIds.Contains(r.ActivityId)).ToList();
-            return visiblePendingRuns;
+            return pendingRuns.Where(r => allowedActIds.Contains(r.ActivityId)).ToList();
         }
 
         [Route("wakeup")]
