@@ -622,8 +622,8 @@ namespace PrilaNex.AppModel
             var isSqlServer = driver.StartsWith("SQL SERVER", StringComparison.InvariantCultureIgnoreCase) || driver.EndsWith("SQL SERVER", StringComparison.InvariantCultureIgnoreCase);
             if (isSqlServer)
                 return DatabaseType.SqlServer;
-            var isMsAccess = driver.IndexOf("Microsoft Access", StringComparison.InvariantCultureIgnoreCase);
-            if (isMsAccess >= 0)
+            var msAccessIndex = driver.IndexOf("Microsoft Access", StringComparison.InvariantCultureIgnoreCase);
+            if (msAccessIndex >= 0)
                 return DatabaseType.MSAccess;
             return DatabaseType.Unknown;
         }
