@@ -88,10 +88,10 @@ namespace PrilaNex.Plugins
             var displayFormat = ReflectionUtils.Attribute<DisplayFormatAttribute>(info)?.Format;
             if (displayFormat != null)
             {
-                var hasFormat = this._info as I_info_display_format;
-                if (hasFormat != null)
+                var formatInfo = this._info as I_info_display_format;
+                if (formatInfo != null)
                 {
-                    hasFormat.display_format = displayFormat;
+                    formatInfo.display_format = displayFormat;
                 }
             }
 

@@ -188,10 +188,10 @@ namespace PrilaNex.Plugins
             {
                 // Only info types that implement the display-format interface take the format;
                 // others ignore it silently.
-                var hasFormat = this._info as I_info_display_format;
-                if (hasFormat != null)
+                var formatInfo = this._info as I_info_display_format;
+                if (formatInfo != null)
                 {
-                    hasFormat.display_format = displayFormat;
+                    formatInfo.display_format = displayFormat;
                 }
             }
 
@@ -199,10 +199,10 @@ namespace PrilaNex.Plugins
           
             if(sampleFileAttr != null)
             {
-                var hasSample = this._info as I_info_sample_file;
-                if (hasSample != null)
+                var sampleInfo = this._info as I_info_sample_file;
+                if (sampleInfo != null)
                 {
-                    hasSample.sample_file_names = new string[] { sampleFileAttr};
+                    sampleInfo.sample_file_names = new string[] { sampleFileAttr};
                 }
             }
 
