@@ -436,11 +436,11 @@ namespace PrilaNex.Web.Identity
 			result.inactivityTimeout = context.Options.AccessTokenExpireTimeSpan.TotalSeconds;
 			// Looks up SSO details with the unique id of the renewed record, so renewal keeps the
 			// original session link.
-			var tokenInfo2 = await db.GetAuthTokenByUniqueIdAsync(tokenInfo.UniqueId);
-			if (tokenInfo2 != null)
+			var ssoToken = await db.GetAuthTokenByUniqueIdAsync(tokenInfo.UniqueId);
+			if (ssoToken != null)
 			{
-				result.ssoExpiry = tokenInfo2.Expiry;
-				result.ssoProvider = tokenInfo2.ProviderName;
+				result.ssoExpiry = ssoToken.Expiry;
+				result.ssoProvider = ssoToken.ProviderName;
 			}
 			return result;
 		}
