@@ -585,8 +585,8 @@ namespace PrilaNex.AppModel
             /// </summary>
             public async System.Threading.Tasks.Task<string> RenameFiles(string folderPath, DocChangeNameInfo[] changeNameInfo, DocHelper helper)
             {
-                var errorMsg1 = "";
-                var errorMsg2 = "";
+                var permissionError = "";
+                var fileExistsError = "";
                 for (var i = 0; i < changeNameInfo.Length; i++)
                 {
                     // Only the last path segment of each name is used, so old and new files stay
@@ -599,26 +599,26 @@ namespace PrilaNex.AppModel
                     var accessDenied = await helper.AccessDeniedCheck(path, Right.EditDocument);
 
                     if (accessDenied)
-                        errorMsg1 += " " + fileName + ",";
+                        permissionError += " " + fileName + ",";
                     if (this.Exists(newPath))
                     {
-                        errorMsg2 += "file with the new name " + newFileName + " already exists,";
+                        fileExistsError += "file with the new name " + newFileName + " already exists,";
                     }
                 }
 
-                if (!string.IsNullOrEmpty(errorMsg1))
+                if (!string.IsNullOrEmpty(permissionError))
                 {
-                    errorMsg1 = "you donot have edit permission on some files:" + errorMsg1.RemoveSuffix(",");
+                    permissionError = "you donot have edit permission on some files:" + permissionError.RemoveSuffix(",");
                 }
-                if (!string.IsNullOrEmpty(errorMsg2))
+                if (!string.IsNullOrEmpty(fileExistsError))
                 {
-                    errorMsg2 = errorMsg2.RemoveSuffix(",");
+                    fileExistsError = fileExistsError.RemoveSuffix(",");
                 }
-                if (!string.IsNullOrEmpty(errorMsg1 + errorMsg2))
+                if (!string.IsNullOrEmpty(permissionError + fileExistsError))
                 {
                     // When only one of the two lists has entries, the other part is empty, so the
                     // result starts or ends with the separator.
-                    return string.Join("| ", errorMsg1, errorMsg2);
+                    return string.Join("| ", permissionError, fileExistsError);
                 }
                 try
                 {

@@ -411,8 +411,8 @@ namespace PrilaNex.AppModel
 			}
 			public async Task<string> RenameFiles(string folderPath, DocChangeNameInfo[] changeNameInfo, DocHelper helper)
 			{
-				string errorMsg1 = "";
-				string errorMsg2 = "";
+				string permissionError = "";
+				string fileExistsError = "";
 				for (int i = 0; i < changeNameInfo.Length; i++)
 				{
 					//setting up path to be sent to client
@@ -421,21 +421,21 @@ namespace PrilaNex.AppModel
 					string newFileName = GetCleanFileName(changeNameInfo[i].NewName);
 					string newPath = PathCombine(folderPath, newFileName);
 					if (await helper.AccessDeniedCheck(path, Right.EditDocument))
-						errorMsg1 += " " + fileName + ",";
+						permissionError += " " + fileName + ",";
 					if (Exists(FullKey(newPath)))
-						errorMsg2 += "file with the new name " + newFileName + " already exists,";
+						fileExistsError += "file with the new name " + newFileName + " already exists,";
 				}
-				if (!string.IsNullOrEmpty(errorMsg1))
+				if (!string.IsNullOrEmpty(permissionError))
 				{
-					errorMsg1 = "you do not have edit permission on some files:" + errorMsg1.RemoveSuffix(",");
+					permissionError = "you do not have edit permission on some files:" + permissionError.RemoveSuffix(",");
 				}
-				if (!string.IsNullOrEmpty(errorMsg2))
+				if (!string.IsNullOrEmpty(fileExistsError))
 				{
-					errorMsg2 = errorMsg2.RemoveSuffix(",");
+					fileExistsError = fileExistsError.RemoveSuffix(",");
 				}
-				if (!string.IsNullOrEmpty(errorMsg1 + errorMsg2))
+				if (!string.IsNullOrEmpty(permissionError + fileExistsError))
 				{
-					return errorMsg1 + "| " + errorMsg2;
+					return permissionError + "| " + fileExistsError;
 				}
 
 				try

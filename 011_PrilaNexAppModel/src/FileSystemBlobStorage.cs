@@ -266,9 +266,9 @@ namespace PrilaNex.AppModel
 
             public async Task<string> RenameFiles(string folderPath, DocChangeNameInfo[] changeNameInfo, DocHelper helper)
             {
-                string errorMsg1 = "";
-                string errorMsg2 = "";
-                string errorMsg3 = "";
+                string permissionError = "";
+                string fileExistsError = "";
+                string folderExistsError = "";
 
                 for (int i = 0; i < changeNameInfo.Length; i++)
                 {
@@ -279,38 +279,38 @@ namespace PrilaNex.AppModel
 
                     if (await helper.AccessDeniedCheck(fileRelPath, Right.EditDocument)) 
                     {
-                        errorMsg1 += " " + fileName + ",";
+                        permissionError += " " + fileName + ",";
                     }
 
                     if (Exists(newPath))
                     {
-                        errorMsg2 += "file with the new name " + newName + " already exists,";
+                        fileExistsError += "file with the new name " + newName + " already exists,";
                     }
 
                     if (Directory.Exists(this.FullKey(newPath)))
                     {
-                        errorMsg3 += "Folder with the new name " + newName + " already exists,";
+                        folderExistsError += "Folder with the new name " + newName + " already exists,";
                     }
                 }
 
-                if (!string.IsNullOrEmpty(errorMsg1))
+                if (!string.IsNullOrEmpty(permissionError))
                 {
-                    errorMsg1 = "you donot have edit permission on some files:" + Comparisons.RemoveSuffix(errorMsg1, ",");
+                    permissionError = "you donot have edit permission on some files:" + Comparisons.RemoveSuffix(permissionError, ",");
                 }
 
-                if (!string.IsNullOrEmpty(errorMsg2))
+                if (!string.IsNullOrEmpty(fileExistsError))
                 {
-                    errorMsg2 = Comparisons.RemoveSuffix(errorMsg2, ",");
+                    fileExistsError = Comparisons.RemoveSuffix(fileExistsError, ",");
                 }
 
-                if (!string.IsNullOrEmpty(errorMsg3))
+                if (!string.IsNullOrEmpty(folderExistsError))
                 {
-                    errorMsg3 = Comparisons.RemoveSuffix(errorMsg3, ",");
+                    folderExistsError = Comparisons.RemoveSuffix(folderExistsError, ",");
                 }
 
-                if (!string.IsNullOrEmpty(errorMsg1 + errorMsg2 + errorMsg3))
+                if (!string.IsNullOrEmpty(permissionError + fileExistsError + folderExistsError))
                 {
-                    return string.Join("| ", new string[] { errorMsg1, errorMsg2, errorMsg3 });
+                    return string.Join("| ", new string[] { permissionError, fileExistsError, folderExistsError });
                 }
 
                 for (int i = 0; i < changeNameInfo.Length; i++)
