@@ -108,29 +108,27 @@ namespace PrilaNex.AppModel
                     return "";
                 }
 
-                string path1 = Comparisons.RemovePrefix(path, "file://");
+                string serverPath = Comparisons.RemovePrefix(path, "file://");
 
-                string configKey = path1.Split('/').First();
+                string configKey = serverPath.Split('/').First();
                 if(configKey != this.ConfigKey)
                 {
                     errorMsg = "Invalid path. Config key in the path is invalid";
                     return "";
                 }
 
-                path1 = Comparisons.RemovePrefix(path1, configKey);
-                path1 = path1.Replace("/", "\\");
+                serverPath = Comparisons.RemovePrefix(serverPath, configKey);
+                serverPath = serverPath.Replace("/", "\\");
                 errorMsg = "";
-                return path1;
+                return serverPath;
             }
 
             public string GetClientSidePath(string path)
             {
-                string path1 = path;
-                if (!path1.StartsWith("\\"))
-                    path1 = "\\" + path1;
+                if (!path.StartsWith("\\"))
+                    path = "\\" + path;
 
-                path1 = String.Join("", new string[] { "file://", this.ConfigKey, path1 }).Replace('\\','/');
-                return path1;
+                return String.Join("", new string[] { "file://", this.ConfigKey, path }).Replace('\\','/');
             }
 
             public async Task<(DocDetailsResponse, string)> GetDocList(string directoryPath, DocHelper helper, string marker, string searchText, int maxEntries = 0, int maxKeysPerReq = 100)
