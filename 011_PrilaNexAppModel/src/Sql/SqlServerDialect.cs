@@ -324,12 +324,12 @@ end")}
       {
          var into = _table == null ? "" : $" into {_table}";
          // A plain insert places "output inserted.*" between the column list and values.
-         var outputString = output && !forUpsert ? " output inserted.*" : "";
+         var outputBeforeValues = output && !forUpsert ? " output inserted.*" : "";
          // Inside a MERGE the output clause must follow the values list, while a plain insert
          // takes it before values; forUpsert picks the position.
-         var outputString2 = output && forUpsert ? "\r\noutput inserted.*;" : ";";
+         var statementEnd = output && forUpsert ? "\r\noutput inserted.*;" : ";";
          return $@"
-insert{into} ({string.Join(",", pairs.Select(p => p.Col.ToString()))}){outputString} values ({string.Join(",", pairs.Select(p => Convert.ToString(p.value, CultureInfo.InvariantCulture)))}){outputString2}
+insert{into} ({string.Join(",", pairs.Select(p => p.Col.ToString()))}){outputBeforeValues} values ({string.Join(",", pairs.Select(p => Convert.ToString(p.value, CultureInfo.InvariantCulture)))}){statementEnd}
 ";
       }
 
