@@ -130,7 +130,7 @@ namespace GraphX.PCL.Logic.Models
     public class GXLogicCore<TVertex, TEdge, TGraph>
         where TVertex : class, IGraphXVertex
         where TEdge : class, IGraphXEdge<TVertex>
-        where TGraph : class, QuikGraph.IMutableBidirectionalGraph<TVertex, TEdge>
+        where TGraph : class, IMutableBidirectionalGraph<TVertex, TEdge>
     {
         public TGraph Graph { get; set; }
         public AlgorithmFactory AlgorithmFactory { get; } = new AlgorithmFactory();
