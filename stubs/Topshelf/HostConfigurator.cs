@@ -1,5 +1,5 @@
 // Replaces Topshelf's HostConfigurator, ServiceConfigurator<T>, ServiceRecoveryConfigurator and
-// HostSettings (the Topshelf package is not served here): the members ActivityRunner calls.
+// HostSettings (the served Topshelf 3.1.4 lacks some, see Topshelf.csproj): the members ActivityRunner calls.
 using System;
 using System.Collections.Generic;
 using Topshelf.Hosts;

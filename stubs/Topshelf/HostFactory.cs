@@ -1,5 +1,5 @@
 // Replaces Topshelf's HostFactory, Host, HostControl, TopshelfExitCode and UnhandledExceptionPolicyCode
-// (the Topshelf package is not served here). Only running in the console is supported: install,
+// (the served Topshelf 3.1.4 lacks some, see Topshelf.csproj). Only running in the console is supported: install,
 // uninstall, start and stop of a Windows service need Windows.
 using System;
 using Topshelf.HostConfigurators;
