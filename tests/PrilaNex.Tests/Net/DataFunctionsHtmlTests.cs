@@ -5,7 +5,7 @@ using static PrilaNex.Tests.Net.DataFunctionsEngine;
 
 namespace PrilaNex.Tests.Net
 {
-    // DataFromHtml.SK: a jQuery-style selector picks tables of the page (CsQuery's calls, on AngleSharp).
+    // DataFromHtml.SK: a jQuery-style selector picks tables of the page (CsQuery's calls).
     [Collection("NativeEngine")]
     public class DataFunctionsHtmlTests
     {
