@@ -519,8 +519,7 @@ namespace PrilaNex.Web.Controllers
             {
                 // Long values are written as double, so cells hold the numeric type the sheet
                 // uses.
-                long valLong = (long)val;
-                return (double)valLong;
+                return (double)(long)val;
             }
 
             return val;
