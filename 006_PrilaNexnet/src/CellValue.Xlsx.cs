@@ -79,7 +79,7 @@ namespace PrilaNex.net
                     bool hasHeaderOptions = opts != null && opts.Rows >= (headerRows + footerRows + 1);
                     bool hasFooterHeaderOptions = opts != null && opts.Rows >= (headerRows + footerRows + 2);
                     bool hasFooterFooterOptions = opts != null && opts.Rows >= (headerRows + footerRows + 3);
-				bool hasHeaderRows = hasHeader == 1;
+				bool hasHeaderRows = hasHeader == (int)Sk2BoolValues.True;
 				
 				// naToBlankCols holds the N/A-to-blank flag per column, and includedCols holds
 				// whether each column is written at all.
