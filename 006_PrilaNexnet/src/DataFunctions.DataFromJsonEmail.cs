@@ -544,7 +544,7 @@ namespace PrilaNex.net
 
         public static void GetAllAttachments ( MsgReader.Outlook.Storage.Message msg, string directory, List<Tuple<string, string, string>> attachments )
         {
-            foreach ( var currentAttachment in (List<object>)msg.Attachments )
+            foreach ( var currentAttachment in msg.Attachments )
             {
                 if ( currentAttachment.GetType () == typeof ( MsgReader.Outlook.Storage.Message ) )
                 {
