@@ -327,7 +327,7 @@ namespace PrilaNex.net
             // Value, unlike Value2, gives DateTime for date-formatted cells.
             if (value.GetType() == typeof(System.DateTime))
             {
-                return (string)excelApp.WorksheetFunction.Text(value, "d/mmm/yyyy"); 
+                return excelApp.WorksheetFunction.Text(value, "d/mmm/yyyy"); 
             }
             else if (value is string)
             {
