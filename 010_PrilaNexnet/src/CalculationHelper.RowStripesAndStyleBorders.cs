@@ -98,21 +98,21 @@ namespace PrilaNex.net
             try
             {
                 if ((int)borderSource.ColorIndex != (int)XlColorIndex.xlColorIndexAutomatic)
-                    borderTarget.Color = (object)borderSource.Color;
+                    borderTarget.Color = borderSource.Color;
             }
             catch
             {
             }
             try
             {
-                borderTarget.LineStyle = (object)borderSource.LineStyle;
+                borderTarget.LineStyle = borderSource.LineStyle;
             }
             catch
             {
             }
             try
             {
-                borderTarget.Weight = (object)borderSource.Weight;
+                borderTarget.Weight = borderSource.Weight;
             }
             catch
             {
