@@ -380,7 +380,7 @@ namespace PrilaNex.net {
                     // is in row 1.
                     cd.Header = IncludeHeaders
                         ? CellValueFormatter.CellValueToStr(cellValue)
-                        : (ReferenceCell.Row <= 1 ? (string)"" : CellValueFormatter.CellValueToStr(ReferenceCell.Offset[-1, col - 1].Value));
+                        : (ReferenceCell.Row <= 1 ? "" : CellValueFormatter.CellValueToStr(ReferenceCell.Offset[-1, col - 1].Value));
                     if (!string.IsNullOrEmpty(cd.MatchText))
                     {
                         // A numeric cell is a column number, e.g. 3 matches the third source
@@ -486,7 +486,7 @@ namespace PrilaNex.net {
                                 // converts the cell value to a string.
                                 cd.Header = IncludeHeaders
                                     ? matchText
-                                    : (ReferenceCell.Row <= 1 ? (string)"" : CellValueFormatter.CellValueToStr(ReferenceCell.Offset[-1, col - 1].Value));
+                                    : (ReferenceCell.Row <= 1 ? "" : CellValueFormatter.CellValueToStr(ReferenceCell.Offset[-1, col - 1].Value));
                                 cd.MatchText = matchText;
                             }
                         }
@@ -1059,7 +1059,7 @@ namespace PrilaNex.net {
             {
                 if (!IsHeadersChecked || IncludeHeaders || IsUnorganized)
                 {
-                    if (MessageBox.Show((Window)PrilaNexWindow.CurrentDialog, "The headers above the formula will be cleared and will be replaced with values from the file.\nAre you sure you want to continue?", "PrilaNex...", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+                    if (MessageBox.Show(PrilaNexWindow.CurrentDialog, "The headers above the formula will be cleared and will be replaced with values from the file.\nAre you sure you want to continue?", "PrilaNex...", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                     {
                         CalculationHelper.ClearRange(ReferenceCell);
                         ReferenceCell = ReferenceCell.Offset[-1,Type.Missing];
@@ -1524,7 +1524,7 @@ namespace PrilaNex.net {
             set {
                 // Changing the header mode rebuilds the column list, so the user must confirm. On
                 // Cancel the value is left unchanged.
-                if (_IsHeadersChecked != value && MessageBox.Show((Window)PrilaNexWindow.CurrentDialog, "The column specifications will reset if the header specification is changed.\nPress OK to continue.", "PrilaNex...", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK) {
+                if (_IsHeadersChecked != value && MessageBox.Show(PrilaNexWindow.CurrentDialog, "The column specifications will reset if the header specification is changed.\nPress OK to continue.", "PrilaNex...", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK) {
                     _IsHeadersChecked = value;
                     RaisePropertyChanged("IsHeadersChecked");
                     SearchColumn = "";
