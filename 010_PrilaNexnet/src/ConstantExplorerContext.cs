@@ -85,7 +85,7 @@ namespace PrilaNex.net {
 			if (curObj != null) {
 				FormulaConstants.MoveCurrentTo(curObj);
 			} else {
-				((this.GetWindow() as ConstantExplorerWindow).formulaGrid as DataGrid).SelectedCells.Clear();
+				(this.GetWindow() as ConstantExplorerWindow).formulaGrid.SelectedCells.Clear();
 			}
 		}
 	}
