@@ -194,7 +194,7 @@ namespace PrilaNex.net
 
             Range foundCell = range.Find(What: "=", After: lastCell, LookIn: XlFindLookIn.xlFormulas,
                                             LookAt: XlLookAt.xlPart, SearchOrder: XlSearchOrder.xlByColumns,
-                                            SearchDirection: XlSearchDirection.xlNext, MatchCase: false, SearchFormat: false) as Range;
+                                            SearchDirection: XlSearchDirection.xlNext, MatchCase: false, SearchFormat: false);
 
             if (foundCell == null)
                 return;
