@@ -34,7 +34,7 @@ namespace PrilaNex.net
             // The flag is raised only around the native call and lowered before the result is
             // checked, so the early return below never leaves it set.
             ExcelEventHandlers.IsCalculating = true;
-            IntPtr result = (IntPtr)CalculationHandler._getAllFormulas();
+            IntPtr result = CalculationHandler._getAllFormulas();
             ExcelEventHandlers.IsCalculating = false;
             // A zero pointer means there is nothing to list: both lists stay empty and both
             // collection views are created over them.
