@@ -443,12 +443,12 @@ namespace PrilaNex.net
             if (_ColumnInfoRange.EvaluatedValue is _Excel.Range)
             { }
             else
-                _ColumnInfoRange = RefEditValue.FromRange((((Range)range.Cells[2, 2]) as Range).Resize[2, Math.Max(1, DbColumns.Count)], this, true, true);
+                _ColumnInfoRange = RefEditValue.FromRange(((Range)range.Cells[2, 2]).Resize[2, Math.Max(1, DbColumns.Count)], this, true, true);
 
             if (HeaderInfos.EvaluatedValue is _Excel.Range)
             { }
             else
-                HeaderInfos = RefEditValue.FromRange((((Range)range.Cells[4, 2]) as Range).Resize[2, Math.Max(1, DbColumns.Count + 1)], this, true, true);
+                HeaderInfos = RefEditValue.FromRange(((Range)range.Cells[4, 2]).Resize[2, Math.Max(1, DbColumns.Count + 1)], this, true, true);
 
             range = (range.Cells[6, 2]) as Range;
             
@@ -593,7 +593,7 @@ namespace PrilaNex.net
                     // data cell in its sheet column. LoadExistingFormula reads it back by
                     // subtracting the data range's first column from this cell's column and by
                     // checking that the rows agree.
-                    sbFormula.Append(CalculationHelper.FullAddress(dataRange.Resize[1,1].Offset[0,index] as Range, true, true));
+                    sbFormula.Append(CalculationHelper.FullAddress(dataRange.Resize[1,1].Offset[0,index], true, true));
                     
 
                 }
@@ -624,7 +624,7 @@ namespace PrilaNex.net
                         // ones. This keeps the offset lined up with the column's cell in the
                         // column-info row that OnAccept wrote. Example: if columns 0 and 2 are
                         // compared, the offsets are 0 and 2.
-                        comaprecolumn.Append(CalculationHelper.FullAddress(firstCell.Resize[1, 1].Offset[0,compareCount] as Range, true, true));
+                        comaprecolumn.Append(CalculationHelper.FullAddress(firstCell.Resize[1, 1].Offset[0,compareCount], true, true));
                         actualCompareCount++;
                 }
                 compareCount++;
@@ -661,7 +661,7 @@ namespace PrilaNex.net
                     }
                     // As with the compare list, outputCount counts every database column, so each
                     // offset points at that column's own name cell in the column-info row.
-                    comaprecolumn.Append(CalculationHelper.FullAddress(firstCell.Resize[1, 1].Offset[0, outputCount] as Range, true, true));
+                    comaprecolumn.Append(CalculationHelper.FullAddress(firstCell.Resize[1, 1].Offset[0, outputCount], true, true));
                     actualoutputCount++;
                 }
                 outputCount++;
@@ -912,7 +912,7 @@ namespace PrilaNex.net
                 else
                 SelectedColumn = range.Resize[1, 1].Offset[0, selectedIndex];
 
-                (SelectedColumn.Worksheet as Worksheet).Select();
+                SelectedColumn.Worksheet.Select();
                 SelectedColumn.Select();
                 
 
