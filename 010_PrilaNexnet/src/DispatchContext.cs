@@ -73,7 +73,7 @@ namespace PrilaNex.net
             DispatchContext context = null;
             for (int i = contexts.Count - 1; i >= 0; i--)
             {
-                context = (contexts[i] as DispatchContext);
+                context = contexts[i];
                 Dispatcher threadDispatcher = context.Dispatcher;
 
                 // remove dead contexts as we go
@@ -108,7 +108,7 @@ namespace PrilaNex.net
             }
             for (int i = list.Count - 1; i >= 0; i--)
             {
-                var ctx = (list[i] as DispatchContext);
+                var ctx = list[i];
                 Dispatcher dispatcher = ctx.Dispatcher;
                 // remove dead contexts as we go
                 if (dispatcher == null || !dispatcher.Thread.IsAlive)
@@ -144,7 +144,7 @@ namespace PrilaNex.net
                 {
                     for (int i = contexts.Count - 1; i >= 0; i--)
                     {
-                        var ctx = (contexts[i] as DispatchContext);
+                        var ctx = contexts[i];
                         var dispatcher = ctx.Dispatcher;
                         // A snapshot is taken and the list cleared, so the posted batch is unaffected by
                         // later additions.
