@@ -407,7 +407,7 @@ namespace PrilaNex.net
                 {
                     try
                     {
-                        ((IDisposable)client).Dispose();
+                        client.Dispose();
                     }
                     catch { }
                 }
