@@ -44,13 +44,12 @@ namespace PrilaNex.net
                 string formula = "";
                 // A cell without a formula is parsed from its displayed value. The value gets a
                 // leading "=" so the parser always gets a formula; an empty cell becomes just "=".
-                formula = (string)(CalculationHelper.Has_Formula(FormulaCell) ? (string)FormulaCell.Formula : CellValueFormatter.CellValueToStr(FormulaCell.Value2));
-                var temp = (string)formula;
-                if (temp.Length == 0)
-                    temp = "=";
-                else if (temp[0] != '=') temp = "=" + temp;
+                formula = CalculationHelper.Has_Formula(FormulaCell) ? (string)FormulaCell.Formula : CellValueFormatter.CellValueToStr(FormulaCell.Value2);
+                if (formula.Length == 0)
+                    formula = "=";
+                else if (formula[0] != '=') formula = "=" + formula;
                 CreateHandler(false);
-                formulaNodePtr = Handler._parseFormula(temp, 1, 0, 0, null, Area.Empty());
+                formulaNodePtr = Handler._parseFormula(formula, 1, 0, 0, null, Area.Empty());
             }
             // A failed parse closes the panel, and Head and the commands are left unset.
             if(formulaNodePtr == IntPtr.Zero) {
