@@ -319,7 +319,7 @@ namespace PrilaNex.net
             // flag.
             if(IsCalculated)
                 return IntPtr.Zero;
-            ((Worksheet)FormulaCell.Worksheet).Select(Type.Missing);
+            FormulaCell.Worksheet.Select(Type.Missing);
             string sheetName = FormulaCell.Parent.Name;
             IntPtr defFuncCalcInfoPtr = IntPtr.Zero;
             CalculationHelper.RunCalculation(() => {
@@ -374,7 +374,7 @@ namespace PrilaNex.net
 
         public DelegateCommand GoToHomeCommand { get; private set; }
         void OnGoToHomeCommandExecuted(DelegateCommand command) {
-            ((Worksheet)FormulaCell.Worksheet).Select(Type.Missing);
+            FormulaCell.Worksheet.Select(Type.Missing);
             FormulaCell.Select();
 
         }
