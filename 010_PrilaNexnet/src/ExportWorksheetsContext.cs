@@ -922,8 +922,7 @@ namespace PrilaNex.net
 
         protected override List<Range> GetInputDataRangeOverride()
         {
-            var dataRanges = new List<Range>();
-            return dataRanges;
+            return new List<Range>();
         }
 
         /// <summary>
