@@ -41,9 +41,7 @@ namespace PrilaNex.net
             // Native code returns an int flag. Any nonzero value means merged, not just 1.
             bool isMergedCell = this._isMerged(tp) != 0;
 
-            TemplateCells res = new TemplateCells(printCellArea, templateCellArea, sheetName, ev, isMergedCell);
-
-            return res;
+            return new TemplateCells(printCellArea, templateCellArea, sheetName, ev, isMergedCell);
         }
 
         public int count { private set; get; }
