@@ -471,19 +471,19 @@ namespace PrilaNex.net
                 //source by cols
                 int numRepeat = colsTarget / colsSource;
 
-                for (int list = 0; list < sourceList.Count - 1; list++)
+                for (int group = 0; group < sourceList.Count - 1; group++)
                 {
                     // Exactly one source cell is stored per group, so sourceCells[i] lines up with
                     // areas[i] in ApplyFormats.
                     bool hasCellBuffer = false;
                     for (int repeat = 0; repeat < numRepeat; repeat++)
                     {
-                        Excel.Range sourceCell = worksheetSource.Cells[startRowSource + 1, sourceList[list] + startColSource + 1];
+                        Excel.Range sourceCell = worksheetSource.Cells[startRowSource + 1, sourceList[group] + startColSource + 1];
 
                         // A group starts one past the previous group's end index, or at the
                         // repeat's start for the first group.
-                        int startColumn = (list == 0 ? repeat * colsSource + startColTarget : repeat * colsSource + startColTarget + sourceList[list - 1] + 1);
-                        int endColumn = repeat * colsSource + startColTarget + sourceList[list];
+                        int startColumn = (group == 0 ? repeat * colsSource + startColTarget : repeat * colsSource + startColTarget + sourceList[group - 1] + 1);
+                        int endColumn = repeat * colsSource + startColTarget + sourceList[group];
 
                         if (!hasCellBuffer)
                         {
@@ -491,17 +491,17 @@ namespace PrilaNex.net
                             hasCellBuffer = true;
                         }
 
-                        areas[list].Add(new Area(startRowTarget + 1, endRowTarget + 1, startColumn + 1, endColumn + 1));
+                        areas[group].Add(new Area(startRowTarget + 1, endRowTarget + 1, startColumn + 1, endColumn + 1));
                     }
                     // The target width is not a multiple of the source width, so a partial repeat
                     // remains at the end.
                     if (colsTarget % colsSource != 0)
                     {
                         //first divided cell
-                        Excel.Range sourceCell = worksheetSource.Cells[startRowSource + 1, sourceList[list] + startColSource + 1];
+                        Excel.Range sourceCell = worksheetSource.Cells[startRowSource + 1, sourceList[group] + startColSource + 1];
 
-                        int startColumn = (list == 0 ? numRepeat * colsSource + startColTarget : numRepeat * colsSource + startColTarget + sourceList[list - 1] + 1);
-                        int endColumn = numRepeat * colsSource + startColTarget + sourceList[list];
+                        int startColumn = (group == 0 ? numRepeat * colsSource + startColTarget : numRepeat * colsSource + startColTarget + sourceList[group - 1] + 1);
+                        int endColumn = numRepeat * colsSource + startColTarget + sourceList[group];
 
                         // In case 2 last cols in Target range is divided the need of format source cell, this one only contains start cols.
                         if (startColumn <= endColTarget)
@@ -517,7 +517,7 @@ namespace PrilaNex.net
                                 hasCellBuffer = true;
                             }
 
-                            areas[list].Add(new Area(startRowTarget + 1, endRowTarget + 1, startColumn + 1, endColumn + 1));
+                            areas[group].Add(new Area(startRowTarget + 1, endRowTarget + 1, startColumn + 1, endColumn + 1));
                         }
                     }
                 }
@@ -527,15 +527,15 @@ namespace PrilaNex.net
                 //source by rows
                 int numRepeat = rowsTarget / rowsSource;
 
-                for (int list = 0; list < sourceList.Count - 1; list++)
+                for (int group = 0; group < sourceList.Count - 1; group++)
                 {
                     bool hasCellBuffer = false;
                     for (int repeat = 0; repeat < numRepeat; repeat++)
                     {
-                        Excel.Range sourceCell = worksheetSource.Cells[sourceList[list] + startRowSource + 1, startColSource + 1];
+                        Excel.Range sourceCell = worksheetSource.Cells[sourceList[group] + startRowSource + 1, startColSource + 1];
 
-                        int startRow = (list == 0 ? repeat * rowsSource + startRowTarget : repeat * rowsSource + startRowTarget + sourceList[list - 1] + 1);
-                        int endRow = repeat * rowsSource + startRowTarget + sourceList[list];
+                        int startRow = (group == 0 ? repeat * rowsSource + startRowTarget : repeat * rowsSource + startRowTarget + sourceList[group - 1] + 1);
+                        int endRow = repeat * rowsSource + startRowTarget + sourceList[group];
 
                         if (!hasCellBuffer)
                         {
@@ -543,15 +543,15 @@ namespace PrilaNex.net
                             hasCellBuffer = true;
                         }
 
-                        areas[list].Add(new Area(startRow + 1, endRow + 1, startColTarget + 1, endColTarget + 1));
+                        areas[group].Add(new Area(startRow + 1, endRow + 1, startColTarget + 1, endColTarget + 1));
                     }
                     if (rowsTarget % rowsSource != 0)
                     {
                         //first divided cell
-                        Excel.Range sourceCell = worksheetSource.Cells[sourceList[list] + startRowSource + 1, startColSource + 1];
+                        Excel.Range sourceCell = worksheetSource.Cells[sourceList[group] + startRowSource + 1, startColSource + 1];
 
-                        int startRow = (list == 0 ? numRepeat * rowsSource + startRowTarget : numRepeat * rowsSource + startRowTarget + sourceList[list - 1] + 1);
-                        int endRow = numRepeat * rowsSource + startRowTarget + sourceList[list];
+                        int startRow = (group == 0 ? numRepeat * rowsSource + startRowTarget : numRepeat * rowsSource + startRowTarget + sourceList[group - 1] + 1);
+                        int endRow = numRepeat * rowsSource + startRowTarget + sourceList[group];
 
                         // In case 2 last rows in Target range is divided the need of format source cell, this one only contains start rows.
                         if (startRow <= endRowTarget)
@@ -567,7 +567,7 @@ namespace PrilaNex.net
                                 hasCellBuffer = true;
                             }
 
-                            areas[list].Add(new Area(startRow + 1, endRow + 1, startColTarget + 1, endColTarget + 1));
+                            areas[group].Add(new Area(startRow + 1, endRow + 1, startColTarget + 1, endColTarget + 1));
                         }
                     }
                 }
