@@ -365,8 +365,8 @@ namespace PrilaNex.net
                 {
                     // When there are no headers, names come from sheet column letters. Example:
                     // data starting in column C gives "Column C", "Column D" and so on.
-                    var temp = range.Resize[1, 1].Column - 1;
-                    var header = "Column " + MiscHelper.ColumnNumberToString(temp + i);
+                    var firstColumnIndex = range.Resize[1, 1].Column - 1;
+                    var header = "Column " + MiscHelper.ColumnNumberToString(firstColumnIndex + i);
                     RangeColumn rangecolumn = new RangeColumn();
                     rangecolumn.RangeColumnName = header;
                     _RangeColumns.Add(rangecolumn);
