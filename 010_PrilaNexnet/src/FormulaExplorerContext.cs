@@ -123,13 +123,13 @@ namespace PrilaNex.net
                         }
                     });
                     ExpressionValue rowExp = new ExpressionValue(Handler._formulaNodeValuePtr(rowNodePtr));
-                    // temp holds the rows of all earlier parts. Example: parts of 4 and 6 rows
+                    // rowsBefore holds the rows of all earlier parts. Example: parts of 4 and 6 rows
                     // with rowPos 7 select the second part, row 7 - 4 = 3 within it.
-                    int temp = totalRowCount;
+                    int rowsBefore = totalRowCount;
                     totalRowCount += rowExp.Rows;
                     if(totalRowCount >= rowPos) {
                         string overallFormula = "=" + text;
-                        return GetSelectContext(rowNodePtr, topFormulaCell, overallFormula, (rowPos - temp), colPos);
+                        return GetSelectContext(rowNodePtr, topFormulaCell, overallFormula, (rowPos - rowsBefore), colPos);
                     }
                 }  else {
                     CalculationHelper.RunCalculation(() => {
@@ -141,10 +141,10 @@ namespace PrilaNex.net
                     });
                     string reference = Handler._formulaNodeReference(children[i]);
                     RefBox refBox = new RefBox(currentFormulaCell, reference);
-                    int temp = totalRowCount;
+                    int rowsBefore = totalRowCount;
                     totalRowCount += (refBox.End.Row - refBox.Start.Row + 1);
                     if(totalRowCount >= rowPos) {
-                        int row = refBox.Start.Row + (rowPos - temp - 1);
+                        int row = refBox.Start.Row + (rowPos - rowsBefore - 1);
                         // Columns past the reference's width clamp to its last column.
                         int col = ((refBox.End.Column - refBox.Start.Column + 1) > colPos) ? (refBox.Start.Column + colPos - 1) : refBox.End.Column;
                         Worksheet sheet = refBox.Sheet;
@@ -197,11 +197,11 @@ namespace PrilaNex.net
             // Expects at least one argument, the first being the column source. If it has no
             // reference, this falls back to a plain explorer on the active cell.
             string text = Handler._formulaNodeFormula(children[0]);
-            string temp = Handler._formulaNodeReference(children[0]);
-            if(string.IsNullOrEmpty(temp)) {
+            string columnReference = Handler._formulaNodeReference(children[0]);
+            if(string.IsNullOrEmpty(columnReference)) {
                 return new FormulaExplorerContext(IntPtr.Zero);
             }
-            RefBox columnRefBox = new RefBox(currentFormulaCell, temp);
+            RefBox columnRefBox = new RefBox(currentFormulaCell, columnReference);
             // This expression takes the place of the report columns and is calculated per result
             // row. The value read at rowPos - 1 becomes the row offset passed to the final parse.
             string forRowPos = "Report.SK(" + "ROWS(" + "FixRef.SK(" + columnRefBox.Start.ToString() + ")" +
