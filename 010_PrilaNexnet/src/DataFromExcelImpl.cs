@@ -902,8 +902,8 @@ namespace PrilaNex.net
                                     }
                                     else
                                     {
-                                        var temp = _regex.Match(values[rowPos, colPos].Text ?? String.Empty);
-                                        tempAnchors.Add(temp.Groups[temp.Groups.Count-1].Value);
+                                        var match = _regex.Match(values[rowPos, colPos].Text ?? String.Empty);
+                                        tempAnchors.Add(match.Groups[match.Groups.Count-1].Value);
                                     }
                                 }
                                 break;
@@ -1019,8 +1019,8 @@ namespace PrilaNex.net
                         }
                         else
                         {
-                            var temp = _regex.Match(values[rowPos, colPos].Text ?? string.Empty);
-                            anchorVals.Add(temp.Groups[temp.Groups.Count-1].Value);
+                            var match = _regex.Match(values[rowPos, colPos].Text ?? string.Empty);
+                            anchorVals.Add(match.Groups[match.Groups.Count-1].Value);
                         }
                         
                         break;
