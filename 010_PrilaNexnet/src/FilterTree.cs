@@ -483,12 +483,12 @@ namespace PrilaNex.net
 
                             if (valueSet != null)
                             {
-                                var temp = valueSet.ToList();
+                                var sortedValues = valueSet.ToList();
                                 // Tuples sort by formula text, then by display text. Error values
                                 // are appended unsorted after all the normal values.
-                                temp.Sort();
+                                sortedValues.Sort();
 
-                                foreach (var tuple1 in temp)
+                                foreach (var tuple1 in sortedValues)
                                 {
                                     valueList.Add(new DisplayString(tuple1.Item1, tuple1.Item2));
                                 }
