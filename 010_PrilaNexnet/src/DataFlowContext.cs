@@ -602,7 +602,7 @@ namespace PrilaNex.net {
         }
 
         private void CreateStaticVertices(List<Vertex> vertices) {
-            var temp = new List<Vertex>();
+            var staticVertices = new List<Vertex>();
             foreach (var vertex in vertices) {
                 if (vertex.FuncContext != null) {
                     var inputRanges = vertex.FuncContext.GetInputDataRange();
@@ -625,7 +625,7 @@ namespace PrilaNex.net {
                             // output, linked as a precedent of the function that reads it.
                             var staticVertex = new Vertex(this, inputRange);
                             vertex.Precedents.Add(staticVertex);
-                            temp.Add(staticVertex);
+                            staticVertices.Add(staticVertex);
                         }
                     }
                 }
@@ -633,7 +633,7 @@ namespace PrilaNex.net {
 
             // New vertices are added only after the loop, so they are never checked as candidates
             // while vertices is being enumerated.
-            vertices.AddRange(temp);
+            vertices.AddRange(staticVertices);
         }
 
         private void EditFormula() {
