@@ -319,7 +319,7 @@ namespace PrilaNex.net
                     inline.AppendChild(new HtmlInline(value) { Span = { Start = start, End = end }, Line = line, Column = column });
                     return;
                 }
-                var s = 0;
+                var segmentStart = 0;
                 // The loop runs one step past the end so the final segment is flushed. "a\nb"
                 // gives the literal "a", a hard break, then the literal "b".
                 for (int i = 0; i <= value.Length; i++)
@@ -331,30 +331,30 @@ namespace PrilaNex.net
                         if (!atNewline)
                             continue;
                     }
-                    if (i > s)
-                        inline.AppendChild(new LiteralInline(new StringSlice(value, s, i - 1)) { Span = { Start = start, End = end }, Line = line, Column = column });
+                    if (i > segmentStart)
+                        inline.AppendChild(new LiteralInline(new StringSlice(value, segmentStart, i - 1)) { Span = { Start = start, End = end }, Line = line, Column = column });
                     if (atNewline)
                         inline.AppendChild(new LineBreakInline { Span = { Start = start, End = end }, Line = line, Column = column, IsHard = true });
-                    s = i + 1;
+                    segmentStart = i + 1;
                 }
             }
 
             private static void AppendInlinesForWhitespace(StringSlice slice, SubstitutedInline inline, InlineProcessor processor)
             {
-                var s = slice.Start;
-                for (var i = s; i <= slice.End; i++)
+                var segmentStart = slice.Start;
+                for (var i = segmentStart; i <= slice.End; i++)
                 {
                     var c = slice.Text[i];
                     // Each newline in the whitespace becomes a hard line break; the runs of text
                     // between newlines become literals with their real source positions.
                     if (i == slice.End || c == '\n')
                     {
-                        if (i > s)
-                            inline.AppendChild(new LiteralInline(new StringSlice(slice.Text, s, (i - 1)))
+                        if (i > segmentStart)
+                            inline.AppendChild(new LiteralInline(new StringSlice(slice.Text, segmentStart, (i - 1)))
                             {
                                 Span =
                                 {
-                                    Start = processor.GetSourcePosition(s, out int line, out int column),
+                                    Start = processor.GetSourcePosition(segmentStart, out int line, out int column),
                                     End = processor.GetSourcePosition(i - 1)
                                 },
                                 Line = line,
@@ -372,7 +372,7 @@ namespace PrilaNex.net
                             lineBreakInline.Span.End = lineBreakInline.Span.Start;
                             inline.AppendChild(lineBreakInline);
                         }
-                        s = i + 1;
+                        segmentStart = i + 1;
                     }
                 }
             }
