@@ -456,12 +456,12 @@ namespace PrilaNex.net
                             // Tokens are replaced from the highest number down, so a shorter token
                             // such as SR1 is never replaced inside SR10. An expression that
                             // contains earlier tokens is resolved by the later passes.
-                            var s = SR + stack.Count;
+                            var token = SR + stack.Count;
                             var pop = stack.Peek();
                             if (stack.Count == 1)
                                 ExcelEventHandlers.IsCalculating = calculating;
 
-                            cell.CurrentArray.Replace(s, pop, XlLookAt.xlPart);
+                            cell.CurrentArray.Replace(token, pop, XlLookAt.xlPart);
                             stack.Pop();
                         }
                     }
