@@ -331,14 +331,14 @@ namespace PrilaNex.net {
                 // output, 1 means headers used for matching but excluded, anything else means no
                 // header row. The initially* flags remember the loaded mode so OnAccept can move
                 // the formula cell if the mode changes.
-                int h = (int)hsd;
-                if (h == 0)
+                int headerMode = (int)hsd;
+                if (headerMode == 0)
                 {
                     _IsHeadersChecked = true;
                     _IncludeHeaders = true;
                     initiallyInclude = true;
                 }
-                else if (h == 1)
+                else if (headerMode == 1)
                 {
                     _IsHeadersChecked = true;
                     _IncludeHeaders = false;
@@ -917,40 +917,40 @@ namespace PrilaNex.net {
 
             foreach(var colItem in ImportColumns)
             {
-                ColumnInfo c = colItem.Info;
-                if (StringUtils.EqualsI(c.MatchType, "Number"))
+                ColumnInfo info = colItem.Info;
+                if (StringUtils.EqualsI(info.MatchType, "Number"))
                 {
                     try
                     {
-                        int i = int.Parse(c.MatchText);
+                        int i = int.Parse(info.MatchText);
                         // A column number must lie within the preview width. Without a preview
                         // every number fails.
                         if (i <= 0 || i > (CalcPreview?.Columns ?? 0))
-                            return "Match text: " + c.MatchText + " is not a valid column number";
+                            return "Match text: " + info.MatchText + " is not a valid column number";
                     }
                     catch
                     {
-                        return "Match text: " + c.MatchText + " must be a number";
+                        return "Match text: " + info.MatchText + " must be a number";
                     }
                 }
                 else if (!colItem.IsSKField)
                 {
-                    if (!StringUtils.EqualsI(c.MatchIndex, "Required")
-                    && !StringUtils.EqualsI(c.MatchIndex, "Optional")
-                    && !StringUtils.EqualsI(c.MatchIndex, "All Headers")
-                    && !StringUtils.EqualsI(c.MatchIndex, "All Values")
+                    if (!StringUtils.EqualsI(info.MatchIndex, "Required")
+                    && !StringUtils.EqualsI(info.MatchIndex, "Optional")
+                    && !StringUtils.EqualsI(info.MatchIndex, "All Headers")
+                    && !StringUtils.EqualsI(info.MatchIndex, "All Values")
                     )
                     {
-                        Match m = Regex.Match(c.MatchIndex, @"^(\d+)/(?:(\d+)-)?(\d+)$");
+                        Match m = Regex.Match(info.MatchIndex, @"^(\d+)/(?:(\d+)-)?(\d+)$");
                         if (!m.Success)
-                            return "Match Index: " + c.MatchIndex + " is in an incorrect format";
+                            return "Match Index: " + info.MatchIndex + " is in an incorrect format";
                         int start = int.Parse(m.Groups[1].Value);
                         int colNo = int.Parse(m.Groups[3].Value);
                         int end = m.Groups[2].Length > 0 ? int.Parse(m.Groups[2].Value) : colNo;
                         // Example: "2/3" passes. "4/3" fails because start exceeds colNo. "1/4-3"
                         // fails because end exceeds colNo.
                         if (start == 0 || colNo == 0 || end > colNo || start > colNo)
-                            return "Match Index: " + c.MatchIndex + " is invalid";
+                            return "Match Index: " + info.MatchIndex + " is invalid";
                     }
                 }
             }
