@@ -48,18 +48,18 @@ namespace PrilaNex.net
             {
                 if (name.Parent is Microsoft.Office.Interop.Excel.Workbook)
                 {
-                    string n = name.Name;
-                    if (n.StartsWith(InputPrefix) && int.TryParse(n.Substring(InputPrefix.Length), out int number))
+                    string nameText = name.Name;
+                    if (nameText.StartsWith(InputPrefix) && int.TryParse(nameText.Substring(InputPrefix.Length), out int number))
                     {
                         inputNames[number] = name;
                     }
-                    else if (n.StartsWith(OutputPrefix) && int.TryParse(n.Substring(OutputPrefix.Length), out number))
+                    else if (nameText.StartsWith(OutputPrefix) && int.TryParse(nameText.Substring(OutputPrefix.Length), out number))
                     {
                         outputNames[number] = name;
                     }
-                    else if (n.StartsWith(PickerPrefix))
+                    else if (nameText.StartsWith(PickerPrefix))
                     {
-                        string[] nums = n.Substring(PickerPrefix.Length).Split('_');
+                        string[] nums = nameText.Substring(PickerPrefix.Length).Split('_');
                         if (nums != null && nums.Length == 2 && int.TryParse(nums[0], out number) && int.TryParse(nums[1], out int pickerNumber))
                         {
                             if (!pickerNames.TryGetValue(number, out Dictionary<int, Name> inputPickers))
@@ -69,7 +69,7 @@ namespace PrilaNex.net
                             inputPickers[pickerNumber] = name;
                         }
                     }
-                    else if (n.StartsWith(ValidationPrefix) && int.TryParse(n.Substring(ValidationPrefix.Length), out number))
+                    else if (nameText.StartsWith(ValidationPrefix) && int.TryParse(nameText.Substring(ValidationPrefix.Length), out number))
                     {
                         valNames[number] = name;
                     }
