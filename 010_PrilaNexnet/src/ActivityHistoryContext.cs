@@ -279,17 +279,17 @@ namespace PrilaNex.net {
 		/// gives a null cell but is still advanced.
 		/// </summary>
 		private void addRowSimple(ref List<SimplifiedGridRow> simplifiedGrid, ref int idxL, ref int idxR, Side side) {
-			var l = side <= Side.Both ? (idxL >= VersionsSimple.Count ? null : VersionsSimple[idxL]) : null;
+			var left = side <= Side.Both ? (idxL >= VersionsSimple.Count ? null : VersionsSimple[idxL]) : null;
 			if(side <= Side.Both) {
 				idxL++;
 			}
 
-			var r = side >= Side.Both ? (idxR >= CompareVersionsSimple.Count ? null : CompareVersionsSimple[idxR]) : null;
+			var right = side >= Side.Both ? (idxR >= CompareVersionsSimple.Count ? null : CompareVersionsSimple[idxR]) : null;
 			if(side >= Side.Both) {
 				idxR++;
 			}
 
-			simplifiedGrid.Add(new SimplifiedGridRow(l, r));
+			simplifiedGrid.Add(new SimplifiedGridRow(left, right));
 		}
 
 		public List<SimplifiedGridRow> SimplifiedGrid {
