@@ -61,11 +61,11 @@ namespace PrilaNex.net
             initializing = true;
             Initialize();
 
-            var nameAsParam = loader.GetScalarArgumentValue(0, out var n, typeof(string), false) as string;
+            var nameAsParam = loader.GetScalarArgumentValue(0, out _, typeof(string), false) as string;
 
             // Guid.Parse throws when argument 1 is null or not a valid guid. That happens before
             // the name check below.
-            Guid uniqueId = Guid.Parse(loader.GetScalarArgumentValue(1, out var u, typeof(string), false) as string);
+            Guid uniqueId = Guid.Parse(loader.GetScalarArgumentValue(1, out _, typeof(string), false) as string);
 
             // With no name there is nothing to restore. The method returns here with initializing
             // cleared, so UpdateFormula works once an activity is chosen.
