@@ -66,11 +66,10 @@ namespace PrilaNex.net
 
             Initialize();
 
-            RefEditValue v;
-            string ActivityName = loader.GetScalarArgumentValue(0, out v, typeof(string)) as string;
+            string ActivityName = loader.GetScalarArgumentValue(0, out _, typeof(string)) as string;
             // The second formula argument must parse as a Guid; a missing or malformed id throws
             // here, before the empty-name check below.
-            Guid uniqueId = Guid.Parse(loader.GetScalarArgumentValue(1, out v, typeof(string)) as string);
+            Guid uniqueId = Guid.Parse(loader.GetScalarArgumentValue(1, out _, typeof(string)) as string);
 
             if (String.IsNullOrEmpty(ActivityName)) { initializing = false; return; }
 
