@@ -1086,11 +1086,11 @@ namespace PrilaNex.net
         {
             for (int i = 0; i < colCount; ++i)
             {
-                var s = this.RangeColumns[i];
+                var rangeColumn = this.RangeColumns[i];
                 // With a header row, range[0, i + 1] is the cell one row above the data, since
                 // Range indexing is one-based; without headers the names are Column1, Column2 and
                 // so on.
-                s.RangeColumnName = !this.IsHeadersChecked ? FormattableString.Invariant($"Column{i + 1}") : CalculationHelper.CellRangeToVisualStr(range[0, i + 1]);
+                rangeColumn.RangeColumnName = !this.IsHeadersChecked ? FormattableString.Invariant($"Column{i + 1}") : CalculationHelper.CellRangeToVisualStr(range[0, i + 1]);
             }
         }
 
