@@ -152,7 +152,7 @@ namespace PrilaNex.net
 						Microsoft.Office.Interop.Excel.Range newValueRange = mainValue.RangeInExcel();
 						var startRange = mainStart.RangeInExcel();
 
-						// Wow, the bit of magic! Apparently, when a sheet is selected, with Ctrl+PageUp or whatever, Excel resizes/restores the window so that the value is always in view.
+						// Selecting the sheet (as Ctrl+PageUp does) makes Excel resize or restore the window so that the value is in view.
 						newValueRange.Worksheet.Select(System.Type.Missing);
 
 						var edit = OverlayLayer.Current?.CurrentRefEdit;
