@@ -66,10 +66,8 @@ namespace PrilaNex.Web
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 try
                 {
-                    // The raw value 0x3000 is needed because the enum on this framework target may
-                    // not define it; if the runtime rejects it, the empty catch keeps the earlier
-                    // protocol set.
-                    ServicePointManager.SecurityProtocol |= (SecurityProtocolType)0x3000;
+                    // If the runtime rejects TLS 1.3, the empty catch keeps the earlier protocol set.
+                    ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13;
                 }
                 catch { }
             }
