@@ -18,6 +18,7 @@ using Microsoft.Owin.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using OwinMonoHost;
 using PrilaNex.AppModel;
 using PrilaNex.Database;
 using PrilaNex.Integration;
@@ -29,7 +30,7 @@ using User = PrilaNex.Web.Identity.User;
 namespace PrilaNex.Tests.Web
 {
     /// <summary>
-    /// The web server as examples/WebHost starts it (WebApp.Start of DevStartup) on a fresh
+    /// The web server as examples/WebHost starts it (WebApp.Start of DevStartup, see StartServer) on a fresh
     /// database and a free loopback port, with one local user made through UserManager.
     /// </summary>
     public sealed class WebServerFixture : IDisposable
@@ -78,9 +79,15 @@ namespace PrilaNex.Tests.Web
             File.WriteAllText(Path.Combine(site, "staticFolders.config"), $@"<staticFolders><add key=""Docs"" value=""{DocsFolder}"" /></staticFolders>");
             File.WriteAllText(Path.Combine(site, "extApps.config"), $@"<extApps><add key=""Books"" value=""Url=http://localhost:{BooksPort}/;UniqueId={Guid.NewGuid()}"" /></extApps>");
             var url = $"http://localhost:{port}/";
-            app = WebApp.Start<DevStartup>(url);
+            app = StartServer(url);
             Client = new HttpClient { BaseAddress = new Uri(url) };
             UserId = CreateUserAsync(UserName, Password).GetAwaiter().GetResult();
+        }
+
+        /// <summary>DevStartup started as examples/WebHost starts it.</summary>
+        public static IDisposable StartServer(string url)
+        {
+            return WebApp.Start(url, builder => new DevStartup().Configuration(new MonoAppBuilder(builder, "PrilaNex.Web")));
         }
 
         public static int FreePort()
@@ -1227,7 +1234,7 @@ namespace PrilaNex.Tests.Web
             try
             {
                 // A server starting on the database reads its licence.
-                WebApp.Start<DevStartup>($"http://localhost:{WebServerFixture.FreePort()}/").Dispose();
+                WebServerFixture.StartServer($"http://localhost:{WebServerFixture.FreePort()}/").Dispose();
                 Assert.Null(ServerLicense.Instance.Company);
                 Assert.Equal(ServerLicenseStatus.Expired, ServerLicense.Instance.Status);
                 // A user's run is refused: recorded as not licensed, the app not called.
