@@ -16,12 +16,12 @@ namespace OwinMonoHost
 
         public ProtectedDataProtectionProvider(string appName)
         {
-            this.appName = appName ?? "";
+            this.appName = appName;
         }
 
         public IDataProtector Create(params string[] purposes)
         {
-            return new ProtectedDataProtector(HashPurposes(appName, purposes ?? new string[0]));
+            return new ProtectedDataProtector(HashPurposes(appName, purposes));
         }
 
         /// <summary>SHA-256 of the application name, the protector's purpose and the given purposes, each length-prefixed.</summary>
@@ -34,7 +34,7 @@ namespace OwinMonoHost
                     writer.Write(appName);
                     writer.Write("Microsoft.Owin.Security.IDataProtector");
                     foreach (var purpose in purposes)
-                        writer.Write(purpose ?? "");
+                        writer.Write(purpose);
                 }
                 using (var sha = SHA256.Create())
                     return sha.ComputeHash(stream.ToArray());
