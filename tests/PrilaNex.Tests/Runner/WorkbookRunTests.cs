@@ -304,7 +304,7 @@ create trigger refuse_once before insert on sk.""ActivityRunLogEntries"" for eac
 
         /// <summary>
         /// Sales.xls, whose SendEmail.SK cell takes the address in B1. (An .xls: NPOI writes and reads an .xlsx through
-        /// SharpZipLib, which fails under Mono once AngleSharp, in the HTML tests, registered its code pages in this process.)
+        /// SharpZipLib, which fails under Mono once AngleSharp has registered its code pages in the process.)
         /// </summary>
         static HSSFWorkbook MailBook()
         {
