@@ -233,7 +233,7 @@ namespace ConfigEditor
                 }
 
                 certificateError = sb.ToString();
-                return true;
+                return false;
             };
 
             var now = DateTime.UtcNow;
@@ -250,7 +250,7 @@ namespace ConfigEditor
             {
                 return string.Format("Error connecting to host {0} on port {1}. Additional details:\r\n ",
                            networkSettings.Host,
-                           networkSettings.Port) + e.Message;
+                           networkSettings.Port) + e.Message + (string.IsNullOrEmpty(certificateError) ? "" : "\r\n----\r\n" + certificateError);
             }
             finally
             {
