@@ -890,10 +890,10 @@ namespace PrilaNex.net
         private class RowMetaData : OneDDimension
         {
             /// <summary>
-            /// The base constructor takes isPrimary in its isSecVal position, so a true isPrimary
-            /// fills the secondary slot.
+            /// A true isSecValue (callers pass whether the template cell is merged) fills the
+            /// secondary slot, as in ChecknSetVal.
             /// </summary>
-            public RowMetaData(bool customHeight, bool isPrimary, double height) : base(isPrimary, height)
+            public RowMetaData(bool customHeight, bool isSecValue, double height) : base(isSecValue, height)
             {
                 CustomHeight = customHeight;
             }
