@@ -262,9 +262,6 @@ namespace PrilaNex.net
             {
                 string errorString = "Failed to set a formula in the range " + sheetName + "!" + area;
                 Logger.LogException(LogSeverity.Fatal, exception, errorString);
-                // A failed formula write ends the process after logging, so the return below is
-                // never reached in practice.
-                Environment.FailFast(errorString);
                 return ErrorCode.UnknownException;
             }
         }
