@@ -79,8 +79,8 @@ namespace PrilaNex.Tests
             }
 
             // Test case names are folder names under the test folder, compared without regard to
-            // case.
-            if (Directory.EnumerateDirectories(this.rootPath).Any(n => Path.GetFileName(n).EqualsI(Name)))
+            // case. A locked name is the chosen folder's own, so that folder is no duplicate.
+            if (!IsNameReadOnly && Directory.EnumerateDirectories(this.rootPath).Any(n => Path.GetFileName(n).EqualsI(Name)))
             {
                 MessageBox.Show("A test case with this name already exists");
                 return false;
