@@ -824,10 +824,11 @@ namespace PrilaNex.net
                             var dbColumn = RefEditValue.FromFormulaText(WindowContext.Handler._formulaNodeFormula(dbColumnPtr), this, true);
                             // The compare cell holds a database column name in the column-info
                             // row, and its value picks the DbColumn. If no name matches, IndexOf
-                            // returns -1.
+                            // returns -1 and the pair is skipped.
                             var column = DbColumns.IndexOf(DbColumns.Where(x => (x.DbColumnName == (dbColumn.EvaluatedValue as Range).Value2 as string)).FirstOrDefault());
 
-                            this.DbColumns[column].MatchingColumn =  this.RangeColumns[matchingColumnIndex] .RangeColumnName; 
+                            if (column >= 0)
+                                this.DbColumns[column].MatchingColumn =  this.RangeColumns[matchingColumnIndex] .RangeColumnName; 
                         }
                        
                     }
