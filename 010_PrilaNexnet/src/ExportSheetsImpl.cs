@@ -634,11 +634,11 @@ namespace PrilaNex.net
         case CopyFormatType.SecondRow:
           if (range.Rows > 1)
           {
-            // The second row's format is applied to the second row only, leaving the first row
-            // (often a header) unchanged.
+            // The second row's format is applied from the second row to the last, leaving the
+            // first row (often a header) unchanged.
             var row = range.Start.Row + 1;
-            var secondRow = range.Worksheet.Cells[row, range.Start.Column, row, range.End.Column];
-            return Tuple.Create((IFormatPattern)new NumberFormatCopyPattern(GetRowOrColRange(range, 1, true), true), secondRow);
+            var dataRows = range.Worksheet.Cells[row, range.Start.Column, range.End.Row, range.End.Column];
+            return Tuple.Create((IFormatPattern)new NumberFormatCopyPattern(GetRowOrColRange(range, 1, true), true), dataRows);
           }
           break;
         case CopyFormatType.Column:

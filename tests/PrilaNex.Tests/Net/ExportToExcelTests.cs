@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using Microsoft.Office.Interop.Excel;
 using OfficeOpenXml;
 using PrilaNex.Engine;
@@ -189,6 +191,24 @@ namespace PrilaNex.Tests.Net
                 Assert.Equal(new object[] { "North", 0.5, "South", 2.0, "Region", "Ratio" }, new[] { report.Cells[1, 1].Value, report.Cells[1, 2].Value,
                     report.Cells[2, 1].Value, report.Cells[2, 2].Value, report.Cells[3, 1].Value, report.Cells[3, 2].Value });
             });
+        }
+
+        // A region of a sheet export whose number format is copied from its second row gives that format to
+        // every row below its first.
+        [Fact]
+        public void SecondRowNumberFormatReachesEveryRowBelowTheFirst()
+        {
+            Load();
+            using (var package = new ExcelPackage())
+            using (var values = Array(new object[,] { { "Amount" }, { 1.5 }, { 2.5 }, { 3.5 } }))
+            {
+                var sheet = package.Workbook.Worksheets.Add("Report");
+                sheet.Cells[2, 1].Style.Numberformat.Format = "0.00";
+                var region = new ExportRegion("Report", "", "", new Area(0, 3, 0, 0), 0, 0, FormulaConversionType.Value, values.Address, 0, CopyFormatType.SecondRow);
+                typeof(ExportSheetsImpl).GetMethod("ProcessRanges", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(FormatterServices.GetUninitializedObject(typeof(ExportSheetsImpl)), new object[] { sheet, new[] { region } });
+                Assert.Equal(new[] { "General", "0.00", "0.00", "0.00" }, Enumerable.Range(1, 4).Select(r => sheet.Cells[r, 1].Style.Numberformat.Format));
+            }
         }
     }
 }
