@@ -539,6 +539,9 @@ namespace PrilaNex.net
                     // next separator. For example, "," gives "[^,]*?". A longer separator falls
                     // back to a lazy match of any characters.
                     string anyCharSeq = specCharSeq.WholeTextSepartor.Length > 1 ? ".*?" : "[^" + exactSep + "]*?";
+                    // A right neighbour is the whole text up to the next selection, separators
+                    // included, so the gap after it is not written again.
+                    bool neighbourWritten = false;
                     foreach (var item in specCharSeq.GetSeqStream(SelectionOrder))
                     {
                         if (item.Item1)
@@ -549,16 +552,17 @@ namespace PrilaNex.net
                             {
                                 pattern.Append(System.Text.RegularExpressions.Regex.Escape(propInfo.RightNeighbour));
                             }
+                            neighbourWritten = propInfo.HasRightNeighbour;
 
 
                         }
                         else
                         {
 
-                            // A stream count of zero adds nothing. A positive count repeats "gap,
-                            // separator, gap" exactly that many times, and a negative count lets
-                            // it repeat any number of times.
-                            if (item.Item2 == 0)
+                            // A stream count of zero, or a gap written as a right neighbour, adds
+                            // nothing. A positive count repeats "gap, separator, gap" exactly that
+                            // many times, and a negative count lets it repeat any number of times.
+                            if (item.Item2 == 0 || neighbourWritten)
                             {
                             }
                             else
