@@ -88,6 +88,9 @@ namespace PrilaNex.net
             // Passing true keeps HeadersAboveRight as read from Headers.SK even when the key range
             // starts on row 1, so reopened formulas keep their header setting.
             GetRowColumnHeaders(headers != null);
+            // The first two key columns are the defaults; the comparisons read below replace
+            // them, and a single comparison, which is not walked, keeps the first column.
+            GetDefaultHeaders();
             string matchFunctionName;
             string defaultsheetName = ReferenceCell.Worksheet.Name;
             if (loader.GetFunctionArgument(2, out matchFunctionName) && matchFunctionName == "MatchBy.SK")
