@@ -246,11 +246,12 @@ namespace PrilaNex.net
 
                 this.ReferenceCell.get_Resize(1, 1);
 
-                // An existing array formula at the target must be shrunk as a whole; resizing a
-                // single cell of an array is not allowed by Excel.
+                // An existing array formula at the target is taken from its top-left cell, where
+                // the formula is written back over the whole array; Excel allows no change to a
+                // single cell of an array.
                 if (CalculationHelper.Has_Array(ReferenceCell))
                 {
-                    this.ReferenceCell.CurrentArray.get_Resize(1, 1);
+                    this.ReferenceCell = this.ReferenceCell.CurrentArray.get_Resize(1, 1);
                 }
             }
         }
